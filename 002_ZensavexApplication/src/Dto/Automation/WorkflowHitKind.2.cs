@@ -1,0 +1,9 @@
+namespace Zensavex.Application.Dto.Automation;
+
+/// <summary>
+/// None is 0 and so is also the default.
+/// </summary>
+public enum WorkflowHitKind
+{
+    None, Node, Edge, Loop, Port
+}

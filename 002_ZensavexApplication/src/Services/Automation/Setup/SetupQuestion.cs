@@ -1,0 +1,31 @@
+using System.Collections.Immutable;
+using Zensavex.Application.Dto.Automation.Runs;
+
+namespace Zensavex.Application.Services.Automation.Setup;
+
+/// <summary>
+/// A choice the builder surfaces as a graph item. Carries the proof
+/// obligation its answer discharges.
+/// </summary>
+public sealed record SetupQuestion(
+    string Id,
+    string Text,
+    ImmutableArray<SetupOption> Options,
+    bool Multi,
+    bool AllowFreeText,
+    string Source)
+{
+    /// <summary>
+    /// Re-declaring Options replaces the positional property, so a default or missing array from
+    /// the constructor becomes an empty one through RunCollections.OrEmpty. A `with` expression
+    /// that sets Options skips this initializer and keeps whatever array it is given.
+    /// </summary>
+    public ImmutableArray<SetupOption> Options { get; init; } =
+        RunCollections.OrEmpty(Options);
+
+    /// <summary>
+    /// What the answer decides. <c>null</c> for a question that
+    /// discharges no proof.
+    /// </summary>
+    public SetupDecision? Decides { get; init; }
+}

@@ -1,0 +1,20 @@
+namespace Zensavex.Application.Services.Automation.Triggers;
+
+/// <summary>
+/// Raised when an incoming trigger envelope fails verification against its expectation.
+/// </summary>
+public sealed class TriggerEnvelopeException : Exception
+{
+    public string Code { get; }
+}
+
+/// <summary>
+/// Values a trigger envelope must match; Now is supplied rather than read from the clock.
+/// </summary>
+public sealed record TriggerEnvelopeExpectation(
+    string Issuer,
+    string Kid,
+    string TriggerId,
+    string DeliveryId,
+    DateTimeOffset OpExpiresAt,
+    DateTimeOffset Now);

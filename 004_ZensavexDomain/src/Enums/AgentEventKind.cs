@@ -1,0 +1,15 @@
+namespace Zensavex.Domain.Enums;
+
+/// <summary>
+/// The values are explicit and start at zero, so Started is the default.
+/// </summary>
+public enum AgentEventKind
+{
+    Started = 0,
+    Working = 1,
+    Waiting = 2,
+    Idle = 3,
+    Ended = 4,
+    SubagentStarted = 5,
+    SubagentStopped = 6
+}

@@ -1,0 +1,467 @@
+using Zensavex.Domain.Dto;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Zensavex.App.ViewModels;
+
+/// <summary>
+/// Edits the global Git user identity, and—when a repository is open—that repository's
+/// local identity, via <see cref="Zensavex.Application.Services.IGitUserService"/>.
+/// </summary>
+public partial class GitUserSettingsViewModel : ViewModelBase, IClosableViewModel
+{
+    private readonly IServiceScopeFactory _scopeFactory;
+    private readonly string? _repoPath;
+    private readonly Guid? _repositoryId;
+
+    public SettingsCommitCoordinator? Commits { get; set; }
+
+    public GitUserSettingsViewModel(
+        IServiceScopeFactory scopeFactory, string? repoPath = null, Guid? repositoryId = null)
+    {
+        _scopeFactory = scopeFactory;
+        _repoPath = repoPath;
+        _repositoryId = repositoryId;
+    }
+
+    /// <summary>
+    /// Local identity editing depends on the repository path alone.
+    /// </summary>
+    public bool HasLocalScope => _repoPath != null;
+
+    /// <summary>Closes the modal; wired by the window opening it.</summary>
+    public Action? RequestClose { get; set; }
+
+    // --- Values ---
+
+    private IdentitySnapshot _baseline = IdentitySnapshot.Empty;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges))]
+    private string globalName = string.Empty;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges))]
+    private string globalEmail = string.Empty;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges))]
+    private string localName = string.Empty;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges))]
+    private string localEmail = string.Empty;
+
+    [ObservableProperty]
+    private string? statusMessage;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges))]
+    private bool globalSign;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges))]
+    private string globalSigningKey = string.Empty;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges))]
+    private string globalSigningFormat = "openpgp";
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges))]
+    private bool localSign;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges))]
+    private string localSigningKey = string.Empty;
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges))]
+    private string localSigningFormat = "openpgp";
+
+    public IReadOnlyList<string> SigningFormats { get; } = ["openpgp", "ssh"];
+    /// <summary>
+    /// Record value equality compares all ten fields against the last saved or loaded snapshot.
+    /// </summary>
+    public bool HasUnsavedChanges => _baseline != CurrentValues();
+
+    /// <summary>
+    /// This covers only free-text fields. Sign toggles and formats are left out because they save
+    /// as soon as they change when a coordinator is set.
+    /// </summary>
+    public bool HasPendingTextChanges =>
+        GlobalName != _baseline.GlobalName ||
+        GlobalEmail != _baseline.GlobalEmail ||
+        LocalName != _baseline.LocalName ||
+        LocalEmail != _baseline.LocalEmail ||
+        GlobalSigningKey != _baseline.GlobalSigningKey ||
+        LocalSigningKey != _baseline.LocalSigningKey;
+
+    public bool HasGlobalIdentityChanges =>
+        GlobalName != _baseline.GlobalName || GlobalEmail != _baseline.GlobalEmail;
+
+    public bool HasLocalIdentityChanges =>
+        LocalName != _baseline.LocalName || LocalEmail != _baseline.LocalEmail;
+
+    /// <summary>
+    /// Restores the text fields only. Sign and format values stay as they are.
+    /// </summary>
+    public void DiscardTextChanges()
+    {
+        GlobalName = _baseline.GlobalName;
+        GlobalEmail = _baseline.GlobalEmail;
+        LocalName = _baseline.LocalName;
+        LocalEmail = _baseline.LocalEmail;
+        GlobalSigningKey = _baseline.GlobalSigningKey;
+        LocalSigningKey = _baseline.LocalSigningKey;
+        // Raises the derived flags explicitly, although each setter above also raises them through
+        // its change handler.
+        NotifyTextChanges();
+    }
+
+    [RelayCommand]
+    private void DiscardGlobalIdentity()
+    {
+        GlobalName = _baseline.GlobalName;
+        GlobalEmail = _baseline.GlobalEmail;
+    }
+
+    [RelayCommand]
+    private void DiscardLocalIdentity()
+    {
+        LocalName = _baseline.LocalName;
+        LocalEmail = _baseline.LocalEmail;
+    }
+
+    [RelayCommand]
+    private void DiscardGlobalSigningKey() => GlobalSigningKey = _baseline.GlobalSigningKey;
+
+    [RelayCommand]
+    private void DiscardLocalSigningKey() => LocalSigningKey = _baseline.LocalSigningKey;
+
+    private void NotifyTextChanges()
+    {
+        // Not generated by NotifyPropertyChangedFor, so every path that changes the baseline or a
+        // text field must call this method.
+        OnPropertyChanged(nameof(HasPendingTextChanges));
+        OnPropertyChanged(nameof(HasGlobalIdentityChanges));
+        OnPropertyChanged(nameof(HasLocalIdentityChanges));
+        OnPropertyChanged(nameof(HasUnsavedChanges));
+    }
+
+    public SettingsSaveState GlobalIdentitySave { get; } = new();
+    public SettingsSaveState LocalIdentitySave { get; } = new();
+    public SettingsSaveState GlobalSigningSave { get; } = new();
+    public SettingsSaveState LocalSigningSave { get; } = new();
+    public SettingsSaveState GlobalSigningFormatSave { get; } = new();
+    public SettingsSaveState LocalSigningFormatSave { get; } = new();
+    public SettingsSaveState GlobalSigningKeySave { get; } = new();
+    public SettingsSaveState LocalSigningKeySave { get; } = new();
+
+    private bool _hydrating;
+    private bool _loaded;
+
+    // --- Commands ---
+
+    [RelayCommand]
+    public async Task LoadAsync()
+    {
+        // The finally clears _hydrating even if loading throws, so auto-save does not stay blocked
+        // for the life of the view model.
+        try { await LoadCoreAsync(); }
+        finally { _hydrating = false; }
+    }
+
+    private async Task LoadCoreAsync() => await RunGuardedAsync(async () =>
+    {
+        // Set before any property is assigned from the service, so the change handlers below see
+        // hydration and skip auto-save.
+        _hydrating = true;
+        using var scope = _scopeFactory.CreateScope();
+        var svc = scope.ServiceProvider
+            .GetRequiredService<Zensavex.Application.Services.IGitUserService>();
+
+        var global = await svc.GetGlobalAsync();
+        GlobalName = global.Name ?? string.Empty;
+        GlobalEmail = global.Email ?? string.Empty;
+        var globalSigning = await svc.GetSigningAsync(null);
+        GlobalSign = globalSigning.Sign;
+        GlobalSigningKey = globalSigning.Key ?? string.Empty;
+        GlobalSigningFormat = NormalizeFormat(globalSigning.Format);
+
+        // Local identity needs only a repository path, but local signing needs a repository id.
+        // Either may be present without the other.
+        if (_repoPath != null)
+        {
+            var local = await svc.GetLocalAsync(_repoPath);
+            LocalName = local?.Name ?? string.Empty;
+            LocalEmail = local?.Email ?? string.Empty;
+        }
+
+        if (_repositoryId.HasValue)
+        {
+            var localSigning = await svc.GetSigningAsync(_repositoryId);
+            LocalSign = localSigning.Sign;
+            LocalSigningKey = localSigning.Key ?? string.Empty;
+            LocalSigningFormat = NormalizeFormat(localSigning.Format);
+        }
+        // The baseline is taken only after every section is filled, so a completed load leaves
+        // HasUnsavedChanges false.
+        CaptureBaseline();
+        _loaded = true;
+        _hydrating = false;
+    });
+
+    /// <summary>
+    /// Anything other than a case-insensitive "ssh", including null, becomes "openpgp", so the
+    /// value always matches an entry in SigningFormats.
+    /// </summary>
+    private static string NormalizeFormat(string? format)
+        => string.Equals(format, "ssh", StringComparison.OrdinalIgnoreCase) ? "ssh" : "openpgp";
+
+    [RelayCommand]
+    public Task SaveAsync()
+    {
+        // Clears any earlier status first, so a failed save does not leave an old "Saved."
+        // showing.
+        StatusMessage = null;
+        return RunGuardedAsync(async () =>
+        {
+            using var scope = _scopeFactory.CreateScope();
+            var svc = scope.ServiceProvider
+                .GetRequiredService<Zensavex.Application.Services.IGitUserService>();
+
+            // Blank fields are sent as null, and the others are trimmed. Global settings are
+            // written before local ones.
+            await svc.SaveGlobalAsync(new GitUserConfig(
+                Name: string.IsNullOrWhiteSpace(GlobalName) ? null : GlobalName.Trim(),
+                Email: string.IsNullOrWhiteSpace(GlobalEmail) ? null : GlobalEmail.Trim()));
+
+            await svc.SetSigningAsync(null, new SigningConfig(
+                Sign: GlobalSign,
+                Key: string.IsNullOrWhiteSpace(GlobalSigningKey) ? null : GlobalSigningKey.Trim(),
+                Format: GlobalSigningFormat), isGlobal: true);
+
+            if (_repoPath != null)
+            {
+                await svc.SaveLocalAsync(_repoPath, new GitUserConfig(
+                    Name: string.IsNullOrWhiteSpace(LocalName) ? null : LocalName.Trim(),
+                    Email: string.IsNullOrWhiteSpace(LocalEmail) ? null : LocalEmail.Trim()));
+            }
+
+            if (_repositoryId.HasValue)
+            {
+                await svc.SetSigningAsync(_repositoryId, new SigningConfig(
+                    Sign: LocalSign,
+                    Key: string.IsNullOrWhiteSpace(LocalSigningKey) ? null : LocalSigningKey.Trim(),
+                    Format: LocalSigningFormat), isGlobal: false);
+            }
+
+            // Re-baselines every field at once, so all sections read as saved after a full save.
+            CaptureBaseline();
+            StatusMessage = "Saved.";
+        });
+    }
+
+    [RelayCommand]
+    private Task SaveGlobalIdentityAsync() => CommitIdentityAsync(local: false);
+
+    [RelayCommand]
+    private Task SaveLocalIdentityAsync() => CommitIdentityAsync(local: true);
+
+    private async Task CommitIdentityAsync(bool local)
+    {
+        // Local identity cannot be saved without a repository path, so the call does nothing.
+        if (local && _repoPath == null) return;
+        var name = local ? LocalName : GlobalName;
+        var email = local ? LocalEmail : GlobalEmail;
+        var config = new GitUserConfig(Clean(name), Clean(email));
+        // Without a coordinator, the save runs through RunGuardedAsync, and success is shown only
+        // through StatusMessage.
+        if (Commits is null)
+        {
+            await RunGuardedAsync(async () =>
+            {
+                using (var scope = _scopeFactory.CreateScope())
+                {
+                    var service = scope.ServiceProvider.GetRequiredService<Zensavex.Application.Services.IGitUserService>();
+                    if (local)
+                        await service.SaveLocalAsync(_repoPath!, config);
+                    else
+                        await service.SaveGlobalAsync(config);
+                }
+                // Only the saved section's name and email move into the baseline, so unsaved edits
+                // in other sections still count as pending.
+                ApplyIdentitySnapshot();
+                StatusMessage = "Saved.";
+            });
+            return;
+        }
+
+        await Commits.CommitAsync(
+            local ? LocalIdentitySave : GlobalIdentitySave,
+            async () =>
+            {
+                using var scope = _scopeFactory.CreateScope();
+                var service = scope.ServiceProvider.GetRequiredService<Zensavex.Application.Services.IGitUserService>();
+                if (local)
+                    await service.SaveLocalAsync(_repoPath!, config);
+                else
+                    await service.SaveGlobalAsync(config);
+            },
+            afterSuccess: ApplyIdentitySnapshot);
+
+        void ApplyIdentitySnapshot()
+        {
+            // The baseline stores the raw, untrimmed text, so the field reads as unchanged right
+            // after saving, even though the written value was trimmed.
+            _baseline = local
+                ? _baseline with { LocalName = name, LocalEmail = email }
+                : _baseline with { GlobalName = name, GlobalEmail = email };
+            NotifyTextChanges();
+        }
+    }
+
+    private static string? Clean(string value)
+        => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+
+    partial void OnGlobalSignChanged(bool value) => AutoSigning(false, "commit.gpgsign", value ? "true" : "false");
+    /// <summary>
+    /// Signing keys are not auto-saved, because a partly typed key would be written. They only
+    /// update the pending-change flags.
+    /// </summary>
+    partial void OnGlobalSigningKeyChanged(string value) => NotifyTextChanges();
+    partial void OnGlobalSigningFormatChanged(string value) => AutoSigning(false, "gpg.format", value);
+    partial void OnLocalSignChanged(bool value) => AutoSigning(true, "commit.gpgsign", value ? "true" : "false");
+    partial void OnLocalSigningKeyChanged(string value) => NotifyTextChanges();
+    partial void OnLocalSigningFormatChanged(string value) => AutoSigning(true, "gpg.format", value);
+
+    partial void OnGlobalNameChanged(string value) => NotifyTextChanges();
+    partial void OnGlobalEmailChanged(string value) => NotifyTextChanges();
+    partial void OnLocalNameChanged(string value) => NotifyTextChanges();
+    partial void OnLocalEmailChanged(string value) => NotifyTextChanges();
+
+    private void AutoSigning(bool local, string key, string value)
+    {
+        // Auto-save fires only after the first load has finished and outside hydration, so the
+        // values LoadAsync or a revert writes are never sent back as edits. Local changes are
+        // dropped when no repository id exists, because signing settings are addressed by id, not
+        // by path.
+        if (_hydrating || !_loaded || Commits is null || local && !_repositoryId.HasValue) return;
+        // Fire-and-forget so the property setter returns at once. Outcomes reach the user through
+        // the per-setting SettingsSaveState and the afterSuccess and afterFailure callbacks.
+        _ = CommitSigningKeyAsync(local, key, value, revertOnFailure: true);
+    }
+
+    [RelayCommand]
+    private Task SaveGlobalSigningKeyAsync()
+        => CommitSigningKeyAsync(false, "user.signingkey", GlobalSigningKey, revertOnFailure: false);
+
+    [RelayCommand]
+    private Task SaveLocalSigningKeyAsync()
+        => CommitSigningKeyAsync(true, "user.signingkey", LocalSigningKey, revertOnFailure: false);
+
+    private async Task CommitSigningKeyAsync(
+        bool local, string key, string? value, bool revertOnFailure)
+    {
+        var repo = local ? _repositoryId : null;
+        if (local && !repo.HasValue) return;
+        if (Commits is null)
+        {
+            await RunGuardedAsync(async () =>
+            {
+                using (var scope = _scopeFactory.CreateScope())
+                {
+                    var config = scope.ServiceProvider
+                        .GetRequiredService<Zensavex.Application.Services.IGitConfigService>();
+                    // Blank or whitespace input removes the key instead of writing an empty
+                    // string.
+                    if (string.IsNullOrWhiteSpace(value))
+                        await config.UnsetAsync(repo, key, isGlobal: !local);
+                    else
+                        await config.SetAsync(repo, key, value.Trim(), isGlobal: !local);
+                }
+                ApplySigningSnapshot();
+            });
+            return;
+        }
+
+        await Commits.CommitAsync(
+            key == "commit.gpgsign" ? (local ? LocalSigningSave : GlobalSigningSave)
+            : key == "gpg.format" ? (local ? LocalSigningFormatSave : GlobalSigningFormatSave)
+            : (local ? LocalSigningKeySave : GlobalSigningKeySave),
+            async () =>
+            {
+                using var scope = _scopeFactory.CreateScope();
+                var config = scope.ServiceProvider
+                    .GetRequiredService<Zensavex.Application.Services.IGitConfigService>();
+                if (string.IsNullOrWhiteSpace(value))
+                    await config.UnsetAsync(repo, key, isGlobal: !local);
+                else
+                    await config.SetAsync(repo, key, value.Trim(), isGlobal: !local);
+            },
+            afterSuccess: ApplySigningSnapshot,
+            afterFailure: () =>
+            {
+                if (revertOnFailure) RestoreSigningSnapshot();
+            });
+
+        void ApplySigningSnapshot()
+        {
+            // The baseline holds the untrimmed value that was passed in, not the trimmed one
+            // written to config. For commit.gpgsign, "true" maps to true and anything else to
+            // false.
+            _baseline = key == "commit.gpgsign"
+                ? (local ? _baseline with { LocalSign = value == "true" } : _baseline with { GlobalSign = value == "true" })
+                : key == "gpg.format"
+                ? (local ? _baseline with { LocalSigningFormat = value! } : _baseline with { GlobalSigningFormat = value! })
+                : (local ? _baseline with { LocalSigningKey = value! } : _baseline with { GlobalSigningKey = value! });
+            // For toggle and format auto-saves, this writes the just-stored baseline back into the
+            // bound property under _hydrating, so the setter stays in step with the baseline and
+            // does not trigger another auto-save.
+            if (revertOnFailure) RestoreSigningSnapshot();
+            NotifyTextChanges();
+        }
+
+        void RestoreSigningSnapshot()
+        {
+            // Set so the property writes below reach AutoSigning and return at once, instead of
+            // saving the reverted value again.
+            _hydrating = true;
+            try
+            {
+                // Only the sign flag and format are ever reverted. Signing-key saves pass
+                // revertOnFailure false, so a failed key keeps the user's typed text for another
+                // try.
+                if (key == "commit.gpgsign") { if (local) LocalSign = _baseline.LocalSign; else GlobalSign = _baseline.GlobalSign; }
+                else if (local) LocalSigningFormat = _baseline.LocalSigningFormat;
+                else GlobalSigningFormat = _baseline.GlobalSigningFormat;
+            }
+            finally { _hydrating = false; }
+        }
+    }
+
+    [RelayCommand]
+    private void Close() => RequestClose?.Invoke();
+
+    private IdentitySnapshot CurrentValues() => new(
+        GlobalName, GlobalEmail, LocalName, LocalEmail, GlobalSign, GlobalSigningKey, GlobalSigningFormat,
+        LocalSign, LocalSigningKey, LocalSigningFormat);
+
+    private void CaptureBaseline()
+    {
+        _baseline = CurrentValues();
+        NotifyTextChanges();
+    }
+
+    private sealed record IdentitySnapshot(
+        string GlobalName,
+        string GlobalEmail,
+        string LocalName,
+        string LocalEmail,
+        bool GlobalSign,
+        string GlobalSigningKey,
+        string GlobalSigningFormat,
+        bool LocalSign,
+        string LocalSigningKey,
+        string LocalSigningFormat)
+    {
+        /// <summary>
+        /// Holds the same defaults as the field initializers, so a new view model reports no
+        /// unsaved changes before loading.
+        /// </summary>
+        public static IdentitySnapshot Empty { get; } = new(
+            "", "", "", "", false, "", "openpgp", false, "", "openpgp");
+    }
+}

@@ -1,0 +1,522 @@
+using System.Diagnostics;
+using System.Collections.ObjectModel;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Data;
+using Avalonia.Threading;
+using Zensavex.App.LlmProviders;
+using Zensavex.App.Services;
+using Zensavex.App.Services.Onboarding;
+using Zensavex.App.ViewModels.Onboarding;
+using Zensavex.App.Views;
+using Zensavex.Application.Dto;
+using Zensavex.Application.Services;
+using Zensavex.Application.Sessions;
+using Zensavex.Domain;
+using System.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Zensavex.Application.Services.Auth;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Configuration;
+
+namespace Zensavex.App.ViewModels;
+
+public partial class MainWindowViewModel : ViewModelBase
+{
+    private async Task RefreshCoreAsync()
+    {
+        if (_scopeFactory is null)
+        {
+            return;
+        }
+
+        var stopwatch = Stopwatch.StartNew();
+        using var scope = _scopeFactory.CreateScope();
+        var repo = scope.ServiceProvider.GetRequiredService<IRepoService>();
+
+        var repositories = await repo.ListRepositoriesAsync();
+        // Existing nodes are reused and updated by id rather than rebuilt, keeping object identity
+        // so bindings, expansion and selection survive a refresh.
+        var existingRepoNodes = AllRepositories.ToDictionary(repository => repository.Id);
+        var desiredRepoNodes = new List<RepositoryNodeViewModel>(repositories.Count);
+
+        // Repositories are reconciled in case-insensitive name order, which becomes the order of
+        // AllRepositories.
+        foreach (var repository in repositories.OrderBy(repository => repository.Name, StringComparer.OrdinalIgnoreCase))
+        {
+            if (!existingRepoNodes.TryGetValue(repository.Id, out var node))
+            {
+                node = new RepositoryNodeViewModel(repository);
+            }
+            else
+            {
+                node.Apply(repository);
+            }
+
+            desiredRepoNodes.Add(node);
+        }
+
+        var desiredRepoIds = desiredRepoNodes.Select(repository => repository.Id).ToHashSet();
+        // Agent state for vanished repositories is dropped before the group reconcile removes
+        // their nodes, while the nodes can still be found in AllRepositories.
+        foreach (var removedRepo in AllRepositories.Where(repository => !desiredRepoIds.Contains(repository.Id)).ToList())
+        {
+            ForgetRepositoryAgentState(removedRepo);
+        }
+        ReconcileRepositoryGroup(AllRepositories, desiredRepoNodes);
+
+        foreach (var repoNode in AllRepositories)
+        {
+            var worktrees = await repo.ListWorktreesAsync(repoNode.Id);
+            var worktreeById = worktrees.ToDictionary(wt => wt.Id);
+            // Vanished worktrees go through DropWorktreeNode before the id reconcile, so per-node
+            // cleanup runs while the node is still in the collection.
+            foreach (var removedWorktree in repoNode.Worktrees.Where(wt => !worktreeById.ContainsKey(wt.Id)).ToList())
+            {
+                DropWorktreeNode(repoNode, removedWorktree);
+            }
+
+            var existingWorktreeNodes = repoNode.Worktrees.ToDictionary(worktree => worktree.Id);
+            var desiredWorktreeNodes = new List<WorktreeNodeViewModel>(worktrees.Count);
+
+            foreach (var worktree in worktrees)
+            {
+                // ADR 0101 §10 window 3: a worktree mid-deletion must not be
+                // resurrected by a concurrent refresh — the user's confirm is
+                // the signal, not the daemon's possibly-still-stale list.
+                if (_pendingWorktreeDeletions.Contains(worktree.Id)) continue;
+                if (!existingWorktreeNodes.TryGetValue(worktree.Id, out var node))
+                {
+                    node = new WorktreeNodeViewModel(worktree);
+                }
+                else
+                {
+                    node.Apply(worktree);
+                }
+
+                desiredWorktreeNodes.Add(node);
+            }
+
+            NodeReconciler.ReconcileById(repoNode.Worktrees, desiredWorktreeNodes, worktree => worktree.Id);
+            repoNode.SyncAgentWorkspaces();
+        }
+
+        // ADR 0100: the folder tree refreshes alongside the repo tree — folders are
+        // a first-class main-nav row kind (ADR 0102 makes it a true peer list).
+        await ReconcileFolderNodesAsync(scope);
+        // ADR 0101 §11: a just-adopted session arrives in /repositories' worktrees
+        // list (repo-owned) — classify it nested by path equality (§2.2) before
+        // the standalone pass, so it never also appears as a top-level peer.
+        MapNestedSessionRows();
+        // ADR 0102 §10 / 0101 §2: all remaining agent-backed worktrees are
+        // standalone sessions — daemon-owned main-nav peers (no leading repos/ path
+        // segment → excluded from /repositories entirely).
+        await ReconcileStandaloneSessionNodesAsync(scope);
+
+        // Grouping, selection and highlight all read the trees reconciled above, so they must run
+        // after every folder, nested and standalone session pass.
+        SyncRepositoryGroups();
+        ReconcileCurrentSelection();
+        // ADR 0101 §11: a fresh tree instance (projection rebuild) must adopt the
+        // retained session row — and the panel's destructure may have just built
+        // the session, or just navigated away from it (OpenSession/CreateSession ran
+        // before this await) — so reconcile the highlight whenever a list lands.
+        ReconcileWorkspaceHighlight();
+        // The Recent/Other worktree scopes derive from the repositories/worktrees
+        // collections we just reconciled.
+        OnPropertyChanged(nameof(FilteredRepositories));
+        OnPropertyChanged(nameof(CurrentRepositoryWorktrees));
+        // The empty state needs both no repositories and no folders.
+        HasNoRepositories = AllRepositories.Count == 0 && AllFolders.Count == 0;
+        PushOnboardingRepositoryState();
+        StartAgentTitleBackfill();
+        stopwatch.Stop();
+        _logger?.LogInformation("repos: refresh loaded {RepoCount} repos in {ElapsedMs}ms", AllRepositories.Count, stopwatch.ElapsedMilliseconds);
+    }
+
+    private void ReconcileWorkspaceHighlight()
+    {
+        // ADR 0101 §11: the destructured panel's CURRENT terminal is ground truth.
+        // ADR 0102: it may be a regular worktree, a nested folder session, or a
+        // standalone session — the terminal directory's own suffix disambiguates
+        // (repos/ vs folders/ vs sess/) and each layer resolves its own node type.
+        var terminalDirectory = AiPanel?.CurrentTerminalDirectory;
+        // An open terminal wins: its directory is matched ordinally against repository workspaces,
+        // then folder sessions, then standalone sessions; no match clears the highlight.
+        if (terminalDirectory is not null)
+        {
+            _highlightedRow = AllRepositories.SelectMany(r => r.AgentWorkspaces)
+                                  .FirstOrDefault(w => string.Equals(w.Path, terminalDirectory, StringComparison.Ordinal))
+                              ?? (WorkspaceRowViewModel?)FindFolderSessionByPath(terminalDirectory)
+                              ?? FindStandaloneSessionByPath(terminalDirectory);
+        }
+        else if (AiPanel?.HasNoWorkspaceOpen == true || AiPanel?.ShowSelectRepoEmptyState == true)
+        {
+            // The panel's empty messages name their own rows — a stale peer
+            // highlight (closing the folder session, ADR 0101 §2.3) contradicts them.
+            _highlightedRow = null;
+        }
+        else
+        {
+            // Peer selection — idempotent when unchanged (CurrentWorktree/CurrentFolder
+            // are current by construction), re-resolving against this refresh's trees.
+            switch (_highlightedRow)
+            {
+                // Re-resolves the previous highlight by id against this refresh's nodes; if the
+                // row is gone the lookup yields null and the highlight clears.
+                case WorktreeNodeViewModel current:
+                    _highlightedRow = AllRepositories.SelectMany(r => r.AgentWorkspaces)
+                        .FirstOrDefault(w => w.Id == current.Id);
+                    break;
+                case FolderSessionNodeViewModel folder:
+                    _highlightedRow = FindFolderSessionById(folder.Id);
+                    break;
+                case StandaloneSessionNodeViewModel session:
+                    _highlightedRow = FindStandaloneSessionById(session.Id);
+                    break;
+            }
+        }
+        UpdateSidebarHighlights();
+    }
+
+    private void SyncRepositoryGroups()
+    {
+        // Recent means agent activity or addition within the last 14 days, in UTC; e.g. a refresh
+        // at 20 March 12:00 UTC keeps anything touched since 6 March 12:00.
+        var cutoff = DateTime.UtcNow.AddDays(-14);
+
+        var recentRepositories = AllRepositories
+            .Where(r => r.LastAgentActivityAt >= cutoff || r.AddedAt >= cutoff)
+            .OrderBy(r => r.DisplayName, StringComparer.OrdinalIgnoreCase)
+            .ToList();
+
+        var recentFolders = AllFolders.Where(f => IsRecentFolder(f, cutoff)).ToList();
+        HasRecentRepositories = recentRepositories.Count > 0 || recentFolders.Count > 0;
+
+        var recentIds = recentRepositories.Select(r => r.Id).ToHashSet();
+        // When nothing is recent, Other holds every repository and folder and is shown without a
+        // header, so the sidebar reads as one flat list.
+        var otherRepositories = HasRecentRepositories
+            ? AllRepositories.Where(r => !recentIds.Contains(r.Id)).ToList()
+            : AllRepositories.ToList();
+        var recentFolderIds = recentFolders.Select(f => f.Id).ToHashSet();
+        var otherFolders = HasRecentRepositories
+            ? AllFolders.Where(f => !recentFolderIds.Contains(f.Id)).ToList()
+            : AllFolders.ToList();
+
+        ReconcileRepositoryGroup(RecentRepositories, recentRepositories);
+        ReconcileRepositoryGroup(OtherRepositories, otherRepositories);
+        NodeReconciler.ReconcileById(RecentFolders, recentFolders, f => f.Id);
+        NodeReconciler.ReconcileById(OtherFolders, otherFolders, f => f.Id);
+        _recentGroup.SyncOrgGroups();
+        _otherGroup.SyncOrgGroups();
+
+        _recentGroup.ShowHeader = false;
+        _recentGroup.IsVisible = HasRecentRepositories;
+        _otherGroup.ShowHeader = HasRecentRepositories;
+        // Other stays visible when grouping is off even if empty, but is hidden once everything is
+        // recent.
+        _otherGroup.IsVisible = !HasRecentRepositories || OtherRepositories.Count > 0 || OtherFolders.Count > 0;
+        _recentGroup.IsExpanded = true;
+
+        // The Other group's expansion is only forced when grouping switches on or off: collapsed
+        // once a Recent section appears, expanded when everything falls into one list. Otherwise
+        // the user's own expand/collapse choice survives refreshes.
+        var modeChanged = _lastGroupingActive != HasRecentRepositories;
+        if (modeChanged)
+        {
+            _lastGroupingActive = HasRecentRepositories;
+            _otherGroup.IsExpanded = !HasRecentRepositories;
+        }
+
+        (Guid, bool)? selectionState = CurrentRepository is { } repository
+            ? (repository.Id, recentIds.Contains(repository.Id))
+            : CurrentFolder is { } folder
+                ? (folder.Id, recentFolderIds.Contains(folder.Id))
+                : null;
+        // Reveal the selection only when the grouping mode flips or the selected item moves
+        // between Recent and Other (or a different item is selected); an unchanged selection
+        // leaves the groups as the user set them.
+        if (selectionState is not null && (modeChanged || _lastSelectionSection != selectionState))
+        {
+            EnsureSelectedRepositoryVisible();
+        }
+        _lastSelectionSection = selectionState;
+    }
+
+    private void EnsureSelectedRepositoryVisible()
+    {
+        if (CurrentRepository is not null)
+        {
+            if (RecentRepositories.Contains(CurrentRepository))
+            {
+                _recentGroup.IsExpanded = true;
+                _lastSelectionSection = (CurrentRepository.Id, true);
+            }
+
+            if (OtherRepositories.Contains(CurrentRepository))
+            {
+                _otherGroup.IsExpanded = true;
+                _lastSelectionSection = (CurrentRepository.Id, false);
+            }
+            return;
+        }
+
+        if (CurrentFolder is not null)
+        {
+            if (RecentFolders.Contains(CurrentFolder))
+            {
+                _recentGroup.IsExpanded = true;
+                _lastSelectionSection = (CurrentFolder.Id, true);
+            }
+
+            if (OtherFolders.Contains(CurrentFolder))
+            {
+                _otherGroup.IsExpanded = true;
+                _lastSelectionSection = (CurrentFolder.Id, false);
+            }
+        }
+    }
+
+    private static void ReconcileRepositoryGroup(
+        ObservableCollection<RepositoryNodeViewModel> target,
+        IReadOnlyList<RepositoryNodeViewModel> desired) =>
+        NodeReconciler.ReconcileById(target, desired, repository => repository.Id);
+
+    private void ReconcileCurrentSelection()
+    {
+        // ADR 0101 §11: the folder's own reconcile (vanished/renamed path).
+        ReconcileCurrentFolder();
+
+        // Rebinds the selection to the freshly reconciled node with the same id; if the repository
+        // has vanished, worktree and selection are cleared too.
+        if (CurrentRepository is not null)
+        {
+            var repositoryById = AllRepositories.FirstOrDefault(r => r.Id == CurrentRepository.Id);
+            if (repositoryById is null)
+            {
+                CurrentRepository = null;
+                CurrentWorktree = null;
+                Selection = null;
+                return;
+            }
+
+            if (!ReferenceEquals(repositoryById, CurrentRepository))
+            {
+                CurrentRepository = repositoryById;
+            }
+        }
+
+        // Same rebinding for the worktree, reached only when the repository survived.
+        if (CurrentWorktree is not null && CurrentRepository is not null)
+        {
+            var worktreeById = CurrentRepository.Worktrees.FirstOrDefault(w => w.Id == CurrentWorktree.Id);
+            if (worktreeById is null)
+            {
+                CurrentWorktree = null;
+                Selection = null;
+                return;
+            }
+
+            if (!ReferenceEquals(worktreeById, CurrentWorktree))
+            {
+                CurrentWorktree = worktreeById;
+                Selection = worktreeById;
+            }
+        }
+    }
+
+    private static Window? GetMainWindow() =>
+        (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+
+    internal FirstLaunchTracker FirstLaunch =>
+        _firstLaunch ??= new FirstLaunchTracker(_scopeFactory, () => IsolatedFolderSessions);
+
+    internal event Action? FirstLaunchStatusChanged;
+
+    private void NoteFirstLaunchStartedThisRun(Guid attemptId)
+    {
+        // The started-attempt set is locked on each access, so it may be touched from more than
+        // one thread.
+        lock (_firstLaunchesStartedThisRun)
+        {
+            _firstLaunchesStartedThisRun.Add(attemptId);
+        }
+    }
+
+    private bool FirstLaunchStartedThisRun(Guid attemptId)
+    {
+        lock (_firstLaunchesStartedThisRun)
+        {
+            return _firstLaunchesStartedThisRun.Contains(attemptId);
+        }
+    }
+
+    internal (Guid, string?, Guid?, Guid?)? FirstLaunchBinding => _firstLaunchBinding;
+
+    internal async Task<FirstLaunchRunResult> RunOnboardingCreateAsync(SetupTarget target, string agentKind)
+    {
+        ArgumentNullException.ThrowIfNull(target);
+        // Only one first-launch creation may run at a time; later requests return Busy instead of
+        // waiting.
+        if (_firstLaunchCreateInFlight.HasValue)
+        {
+            return FirstLaunchRunResult.Busy;
+        }
+
+        await LoadSetupForFirstLaunchAsync(true);
+        // With no stored attempt the create dialog opens for a first attempt; otherwise routing
+        // follows the reconciled attempt status.
+        if (SetupStore.Current.Attempt is null)
+        {
+            return await ShowOnboardingCreateAsync(target, agentKind, OnboardingCreateIntent.First, null);
+        }
+
+        var status = await ReconcileForRoutingAsync();
+        return await RouteFirstLaunchAsync(status);
+    }
+
+    internal async Task<FirstLaunchRunResult> OpenFirstAgentAsync()
+    {
+        if (_firstLaunchCreateInFlight.HasValue)
+        {
+            return FirstLaunchRunResult.Busy;
+        }
+
+        await LoadSetupForFirstLaunchAsync(true);
+        var status = await ReconcileForRoutingAsync();
+        return await RouteFirstLaunchAsync(status);
+    }
+
+    internal async Task<FirstLaunchRunResult> StartOverWithAnotherAgentAsync()
+    {
+        if (_firstLaunchCreateInFlight.HasValue)
+        {
+            return FirstLaunchRunResult.Busy;
+        }
+
+        await LoadSetupForFirstLaunchAsync(true);
+        var attempt = SetupStore.Current.Attempt;
+        if (attempt is null)
+        {
+            return FirstLaunchRunResult.NoAttempt;
+        }
+
+        // A confirmed attempt is not restarted; it is reopened instead.
+        if (attempt.ConfirmedAtUtc.HasValue)
+        {
+            return await OpenFirstAgentAsync();
+        }
+
+        var target = await TargetOfAsync(attempt);
+        // When the attempt's target can no longer be resolved, fall back to normal routing rather
+        // than showing the create dialog.
+        if (target is null)
+        {
+            var status = await ReconcileForRoutingAsync();
+            return await RouteFirstLaunchAsync(status);
+        }
+
+        return await ShowOnboardingCreateAsync(target, attempt.AgentKind, OnboardingCreateIntent.StartOver, attempt);
+    }
+
+    internal async Task<bool> ConfirmFirstLaunchAsync()
+    {
+        await LoadSetupForFirstLaunchAsync(false);
+        // Prefer the attempt bound to the running terminal; fall back to the stored attempt when
+        // nothing is bound.
+        var attemptId = _firstLaunchBinding is { } binding
+            ? binding.Item1
+            : SetupStore.Current.Attempt?.Id;
+        return attemptId is { } id && await ConfirmAttemptAsync(id);
+    }
+
+    internal async Task<string?> RestartFirstAgentAsync()
+    {
+        if (AiPanel is null || _firstLaunchBinding is not { } binding)
+        {
+            return null;
+        }
+
+        // The bound directory comes first; otherwise the bound folder session's path is used.
+        var directory = BoundDirectory(binding)
+            ?? (binding.Item3 is { } folderSessionId ? FindFolderSessionById(folderSessionId)?.Path : null);
+        if (string.IsNullOrWhiteSpace(directory))
+        {
+            return null;
+        }
+
+        var attempt = SetupStore.Current.Attempt;
+        // A repository id is passed only for a repository attempt with a bound repository; other
+        // attempts restart without one.
+        Guid? repositoryId = binding.Item2 is null || attempt is null || !IsRepositoryAttempt(attempt)
+            ? null
+            : attempt.TargetId;
+
+        StandaloneSessionNodeViewModel? session = null;
+        // A standalone session whose directory has disappeared has its folder recreated before the
+        // terminal restarts; if that fails, nothing is restarted.
+        if (binding.Item4 is { } sessionId && !Directory.Exists(directory))
+        {
+            session = FindStandaloneSessionById(sessionId);
+        }
+
+        if (session is not null && !await EnsureStandaloneSessionFolderAsync(session))
+        {
+            return null;
+        }
+
+        return await AiPanel.RestartPrimaryTerminalAsync(directory, repositoryId);
+    }
+
+    /// <summary>
+    /// Coalesces overlapping refresh requests: while a run is active, a new caller sets the
+    /// again-flag and shares the same completion task, so the running loop does one more pass
+    /// instead of starting a second concurrent run. The flags are plain fields, so callers are
+    /// expected to arrive on one thread.
+    /// </summary>
+    internal Task RefreshFirstLaunchAsync()
+    {
+        if (_firstLaunchRefreshing)
+        {
+            _firstLaunchRefreshAgain = true;
+            return _firstLaunchRefreshDone!.Task;
+        }
+
+        _firstLaunchRefreshing = true;
+        var done = _firstLaunchRefreshDone = new TaskCompletionSource();
+        _ = RunFirstLaunchRefreshAsync(done);
+        return done.Task;
+    }
+
+    private async Task RunFirstLaunchRefreshAsync(TaskCompletionSource done)
+    {
+        try
+        {
+            await LoadSetupForFirstLaunchAsync(false);
+            // Clearing the flag before each pass means a request that arrives during the pass
+            // forces another iteration; a request arriving before the pass started is already
+            // covered by it.
+            do
+            {
+                _firstLaunchRefreshAgain = false;
+                await RefreshFirstLaunchOnceAsync();
+            } while (_firstLaunchRefreshAgain);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Refreshing the first launch failed");
+        }
+        finally
+        {
+            // Reset in finally so a thrown pass never leaves the coalescer stuck busy; the
+            // completion is set with TrySetResult and never faulted, so awaiting callers never see
+            // the exception, which is only logged.
+            _firstLaunchRefreshing = false;
+            done.TrySetResult();
+        }
+    }
+}

@@ -1,0 +1,359 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Zensavex.App.Services;
+using Zensavex.Application.Dto.FolderSessions;
+using Zensavex.Application.Services.FolderSessions;
+using Zensavex.Domain.Dto;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+
+namespace Zensavex.App.ViewModels
+{
+    public partial class MainWindowViewModel : ViewModelBase
+    {
+        /// <summary>
+        /// Creates a session for the folder; see <see cref="CreateFolderSessionAndFocusAsync"/>.
+        /// </summary>
+        [RelayCommand]
+        private Task CreateFolderSessionAsync(FolderNodeViewModel folder) => CreateFolderSessionAndFocusAsync(folder);
+
+        /// <summary>
+        /// Creates a session for the given folder through the AI panel, refreshes, and then
+        /// selects the new session, returns to the folder or reports the failure, depending on
+        /// the outcome. <paramref name="folder"/> null falls back to <see cref="CurrentFolder"/>.
+        /// Returns null when there is no folder or panel, or when no attempt was made.
+        /// </summary>
+        internal async Task<FolderSessionLaunchOutcome?> CreateFolderSessionAndFocusAsync(
+            FolderNodeViewModel? folder, string? seedPrompt = null)
+        {
+            if (folder is null) folder = CurrentFolder;
+            if (folder is null || AiPanel is null) return null;
+            // The dialog's choices, captured for the onboarding check below.
+            CreateWorkspaceDialogResult? choices = null;
+            var flowOutcome = await AiPanel.CreateFolderSessionAsync(
+                FolderSessionLaunchTarget.For(folder), seedPrompt,
+                c => choices = c);
+            // No attempt was made.
+            if (flowOutcome is null) return null;
+            // From here on, flowOutcome is known to be non-null.
+            var rehydrated = flowOutcome;
+            // Adopt the refreshed instance of the folder when there is one.
+            await RefreshAsync();
+            // The lookup matches by Id because RefreshAsync may have replaced the node objects;
+            // the original instance is the fallback when the folder no longer appears in
+            // AllFolders.
+            folder = AllFolders.FirstOrDefault(f => f.Id == folder.Id) ?? folder;
+            switch (rehydrated.Kind)
+            {
+                case FolderSessionLaunchOutcomeKind.Created:
+                    // Focus follows the new session when an agent was launched.
+                    if (rehydrated.AgentLaunched &&
+                        FindFolderSessionById(rehydrated.SessionId) is { } createdNode)
+                    {
+                        SelectFolderSessionCore(createdNode);
+                        // The dialog choices come from the callback passed to the panel, so this
+                        // is null when the flow never reported them.
+                        if (OnboardingViewModel.IsPromptlessAgentLaunch(choices))
+                        {
+                            Onboarding.ArmTypeAndEnter(createdNode.Path);
+                        }
+                    }
+                    break;
+                case FolderSessionLaunchOutcomeKind.Cancelled:
+                    // Returns to the folder only when the workspace tab is selected and the panel
+                    // shows no terminal directory and no folder preparation; otherwise the cancel
+                    // leaves the current view as it is.
+                    if (IsWorkspaceTabSelected && AiPanel.CurrentTerminalDirectory is null &&
+                        AiPanel.FolderPreparation is null)
+                        SelectFolder(folder);
+                    Toasts.Show("Session cancelled");
+                    break;
+                case FolderSessionLaunchOutcomeKind.Failed:
+                    SelectFolder(folder);
+                    await ShowErrorDialogAsync("Couldn't create the folder session",
+                        (rehydrated.Message ?? "Something went wrong.")
+                        + (rehydrated.LeftNeedsRecovery
+                            ? " Zensavex kept what it created so nothing is lost; open the folder to recover or discard it."
+                            : string.Empty));
+                    break;
+            }
+            return rehydrated;
+        }
+
+        /// <summary>
+        /// Opens the file manager at the folder's canonical path. A failure is reported
+        /// in the status message and a toast.
+        /// </summary>
+        [RelayCommand]
+        private async Task OpenFolderInFinderAsync(FolderNodeViewModel node)
+        {
+            if (_filesystemOpener is null) return;
+            // A null node gives a null path, and the method then returns without opening anything.
+            var path = node?.CanonicalPath;
+            // An empty path has nothing to open.
+            if (path is null or "") return;
+            try
+            {
+                await _filesystemOpener.OpenFolderAsync(path);
+            }
+            catch (Exception ex)
+            {
+                // This catch block is reached only after the path check, so node was non-null when
+                // the path was read.
+                _logger?.LogWarning(ex, "Failed to open the file manager at folder {FolderId}", node!.Id);
+                StatusMessage = "Failed to open file manager: " + ex.Message;
+                Toasts.Show("Couldn't open the folder: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Opens a terminal at the folder's canonical path. Same failure handling as
+        /// <see cref="OpenFolderInFinderCommand"/>.
+        /// </summary>
+        [RelayCommand]
+        private async Task OpenFolderInTerminalAsync(FolderNodeViewModel node)
+        {
+            if (_terminalLauncher is null) return;
+            var path = node?.CanonicalPath;
+            if (path is null or "") return; // see OpenFolderInFinderAsync
+            try
+            {
+                await _terminalLauncher.LaunchAsync(path);
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogWarning(ex, "Failed to open a terminal at folder {FolderId}", node!.Id);
+                StatusMessage = "Failed to open terminal: " + ex.Message;
+                Toasts.Show("Couldn't open a terminal: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Launches the external editor at the folder's canonical path.
+        /// </summary>
+        [RelayCommand]
+        private async Task OpenFolderInEditorAsync(FolderNodeViewModel node)
+        {
+            if (_externalEditorLauncher is null) return;
+            var path = node?.CanonicalPath;
+            if (path is null or "") return; // see OpenFolderInFinderAsync
+            try
+            {
+                await _externalEditorLauncher.LaunchAsync(path);
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogWarning(ex, "Failed to open the external editor at folder {FolderId}", node!.Id);
+                StatusMessage = "Failed to open external editor: " + ex.Message;
+                Toasts.Show("Couldn't open the editor: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Removes a folder after confirmation, then drops its node and shows a toast.
+        /// Folders that still have sessions are refused with a dialog. When the removed
+        /// folder's page was showing, navigation moves to the inbox.
+        /// </summary>
+        [RelayCommand]
+        private async Task RemoveFolderAsync(FolderNodeViewModel? folder)
+        {
+            if (folder is null || _scopeFactory is null) return;
+            // Removal is refused while any session remains; the message uses "1 session" for one
+            // and, for example, "3 sessions" for three.
+            if (folder.Sessions.Count > 0)
+            {
+                await ShowErrorDialogAsync("Discard its sessions first",
+                    folder.DisplayName + " has "
+                    + (folder.Sessions.Count == 1 ? "1 session" : $"{folder.Sessions.Count} sessions")
+                    + ". Discard them on the folder's page; then remove the folder.");
+                return;
+            }
+            using (var scope = _scopeFactory.CreateScope())
+            {
+                var confirm = scope.ServiceProvider.GetService<IConfirmDialogService>();
+                // With no confirmation service the removal is skipped rather than done without
+                // asking.
+                if (confirm is null) return;
+                if (!await confirm.ConfirmRemoveFolderAsync(folder.DisplayName, folder.CanonicalPath)) return;
+            }
+            try
+            {
+#pragma warning disable CA2007
+                // A second scope, separate from the confirmation scope, which is disposed before
+                // the removal starts.
+                using var scope = _scopeFactory.CreateScope();
+                await scope.ServiceProvider.GetRequiredService<IFolderService>()
+                    .RemoveFolderAsync(folder.Id);
+#pragma warning restore CA2007
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogWarning(ex, "Removing folder {FolderId} failed", folder.Id);
+                await ShowErrorDialogAsync("Couldn't remove the folder", ex.Message);
+                return;
+            }
+            // Read before RemoveFolderNodeAsync drops the node, so it still reflects whether this
+            // folder's page was the one showing; reading it afterwards could miss that.
+            var pageWasShown = IsFolderPageSelected && ReferenceEquals(FolderPage.Node, folder);
+            await RemoveFolderNodeAsync(folder);
+            if (pageWasShown)
+            {
+                // Only when this folder was showing — removing any other folder
+                // leaves the user's navigation where it is.
+                SelectedActivityTab = ActivityTab.Inbox;
+            }
+            Toasts.Show("Folder removed: " + folder.DisplayName);
+        }
+
+        /// <summary>
+        /// Adds a picked local path. The folder service classifies it; without that
+        /// service the path is added as a repository. Depending on the verdict the path
+        /// is added as a repository or as a folder, an already tracked folder is opened,
+        /// or, for a folder inside a repository, the user is asked what to add.
+        /// </summary>
+        internal async Task AddLocalPathAsync(string? picked)
+        {
+            if (_scopeFactory is null) return;
+            FolderRootClassification? verdict;
+            try
+            {
+#pragma warning disable CA2007
+                using var scope = _scopeFactory.CreateScope();
+                var folderService = scope.ServiceProvider.GetService<IFolderService>();
+                if (folderService is null)
+                {
+                    // With no folder service the path is added as a repository without
+                    // classification; the return also skips the switch, where verdict would
+                    // otherwise be unassigned.
+                    await AddLocalRepositoryByPathAsync(picked);
+                    return;
+                }
+                verdict = await folderService.ClassifyAsync(picked);
+#pragma warning restore CA2007
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogWarning(ex, "Classifying a picked folder failed");
+                await ShowErrorDialogAsync("Couldn't add the folder", ex.Message);
+                return;
+            }
+            switch (verdict.Kind)
+            {
+                // A repository root and an already tracked repository both go through the
+                // repository path, which handles either case.
+                case FolderRootKind.IsRepositoryRoot:
+                case FolderRootKind.AlreadyTracked:
+                    await AddLocalRepositoryByPathAsync(picked);
+                    break;
+                case FolderRootKind.IsPlainFolder:
+                    // allowInsideRepository stays false because the service classified the path as
+                    // a plain folder; only the explicit choice in AddInsideRepositoryAsync passes
+                    // true.
+                    await AddFolderAsync(verdict.CanonicalPath!, allowInsideRepository: false);
+                    break;
+                case FolderRootKind.FolderAlreadyTracked:
+                    await OpenAddedFolderAsync(verdict.ExistingFolderId);
+                    break;
+                case FolderRootKind.InsideRepository:
+                    await AddInsideRepositoryAsync(verdict);
+                    break;
+                // Any kind not listed above ends here; when the verdict carries no rejection, the
+                // AddConsentMismatch message is used.
+                default: // Rejected: the service's message, or the one for its rejection.
+                    await ShowErrorDialogAsync("Couldn't add the folder",
+                        verdict.Message ?? FolderRejectedException.MessageFor(verdict.Rejection ?? FolderRejection.AddConsentMismatch));
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The picked folder sits inside a repository: asks whether to add it as a
+        /// folder or to add the enclosing repository instead. Cancelling adds nothing.
+        /// </summary>
+        private async Task AddInsideRepositoryAsync(FolderRootClassification verdict)
+        {
+            if (_scopeFactory is null) return;
+            var repositoryPath = verdict.RepositoryPath;
+            // With no enclosing repository path there is nothing to offer the user, so this is
+            // reported with the AddConsentMismatch message instead.
+            if (repositoryPath is null or "")
+            {
+                await ShowErrorDialogAsync("Couldn't add the folder",
+                    FolderRejectedException.MessageFor(FolderRejection.AddConsentMismatch));
+                return;
+            }
+            InsideRepositoryChoice? choice;
+            using (var scope = _scopeFactory.CreateScope())
+            {
+                var confirm = scope.ServiceProvider.GetService<IConfirmDialogService>();
+                // With no confirmation service, nothing is added.
+                if (confirm is null) return;
+                choice = await confirm.ConfirmAddInsideRepositoryAsync(verdict.CanonicalPath!, repositoryPath);
+            }
+            // A null choice means the dialog was cancelled, and in that case nothing is added.
+            if (choice is null) return; // cancelled
+            if (choice.UseAsFolder)
+                await AddFolderAsync(verdict.CanonicalPath!, allowInsideRepository: true);
+            else
+                await AddLocalRepositoryByPathAsync(repositoryPath);
+        }
+
+        /// <summary>
+        /// Registers a folder via IFolderService.AddFolderAsync, refreshes and lands on
+        /// its page. A failure is reported in the status message and a dialog.
+        /// </summary>
+        private async Task AddFolderAsync(string canonicalPath, bool allowInsideRepository)
+        {
+            if (_scopeFactory is null) return;
+            IsBusy = true;
+            StatusMessage = "Adding the folder…";
+            try
+            {
+                FolderSummary added;
+#pragma warning disable CA2007
+                using (var scope = _scopeFactory.CreateScope())
+                {
+                    added = await scope.ServiceProvider.GetRequiredService<IFolderService>()
+                        .AddFolderAsync(canonicalPath, allowInsideRepository);
+                }
+#pragma warning restore CA2007
+                // Refreshing first makes the new folder present in the lists, so that
+                // SelectFolderById can find it.
+                await RefreshAsync();
+                SelectFolderById(added.Id);
+                StatusMessage = "Added " + added.DisplayName;
+                Toasts.Show("Folder added: " + added.DisplayName);
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogError(ex, "Adding a folder failed");
+                StatusMessage = "Failed: " + ex.Message;
+                // IsBusy is cleared here, before the dialog is awaited, so the window is not left
+                // busy while the error dialog is open; finally clears it again on every path.
+                IsBusy = false;
+                await ShowErrorDialogAsync("Couldn't add the folder", ex.Message);
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+
+        /// <summary>
+        /// Lands on an already tracked folder's page, refreshing first when the folder
+        /// isn't listed yet.
+        /// </summary>
+        private async Task OpenAddedFolderAsync(Guid? folderId)
+        {
+            // A null id lands nowhere.
+            if (folderId is not { } id) return;
+            // Refreshes only when the id is missing, which avoids a reload when the folder is
+            // already listed.
+            if (AllFolders.All(f => f.Id != id))
+                await RefreshAsync();
+            SelectFolderById(id);
+        }
+    }
+}

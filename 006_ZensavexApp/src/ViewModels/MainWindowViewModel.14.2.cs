@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Zensavex.App.Asset;
+using App_AppPaths = Zensavex.App.AppPaths;
+using Zensavex.App.Brands;
+using Zensavex.App.Handlers;
+using Zensavex.App.Halting;
+using Zensavex.Application.Attributes;
+using Zensavex.Application.Brands;
+using Zensavex.App.Diagnostics;
+using Zensavex.Application.Diagnostics;
+using Zensavex.Application.Dto;
+using Zensavex.Application.Dto.FolderSessions;
+using Zensavex.Application.Services;
+using Zensavex.Application.Services.AgentStatus;
+using Zensavex.Application.Services.AgentStatus.AgentTurn;
+using Zensavex.Application.Services.Diagnostics;
+using Zensavex.App.Diagnostics.Boot;
+using Zensavex.App.Diagnostics.Coexistence;
+using Zensavex.App.Diagnostics.Shell;
+using Zensavex.App.Diagnostics.Teardown;
+using Zensavex.App.Diagnostics.WebView;
+using DiagnosticsPhase = Zensavex.App.Diagnostics.DiagnosticsPhase;
+using Zensavex.Application.Services.FolderSessions;
+using Zensavex.App.Services.Edits;
+using Microsoft.Extensions.Configuration;
+using Zensavex.Application.Configuration;
+using Zensavex.Application.Services.FileChanges;
+using Zensavex.Domain;
+using Zensavex.Domain.Dto;
+using Zensavex.App.Dialogs;
+using Zensavex.App.Handlers.Claude;
+using Zensavex.App.Services;
+using Zensavex.App.Services.Claude;
+using Zensavex.App.Services.Claude.SessionMarks;
+using Zensavex.App.Services.Claude.VoiceTurns;
+using Zensavex.App.Services.LiveEdits;
+using Zensavex.App.Services.Edits.Checkpoints;
+using Zensavex.App.Services.Notifications;
+using Zensavex.App.Services.Shell;
+using System.Text.Encodings.Web;
+using Microsoft.Extensions.FileSystemGlobbing;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using Zensavex.App.Services.FolderSessions;
+using Zensavex.App.Services.BoardManifestWrites;
+using Zensavex.App.Services.FolderRecovery;
+using Zensavex.App.Views.Dialogs;
+
+namespace Zensavex.App.ViewModels;
+
+public partial class MainWindowViewModel : ViewModelBase
+{
+    private string? ResolveGitOperationRoot(string path)
+    {
+        // Returns null when no folder session owns the path, so callers get no root for a path
+        // outside every session. When an owner is found but its session or Path is null, the given
+        // path is used as the root.
+        return TryResolveFolderSessionOwner(path, null, out var session)
+            ? session?.Path ?? path
+            : null;
+    }
+
+    /// <summary>
+    /// Failures are logged as warnings and never rethrown, so a failed schedule cannot fault the
+    /// caller's task.
+    /// </summary>
+    private async Task ScheduleEnterAsync(WorkspacePropertiesViewModel.ScheduleEnterRequest request)
+    {
+        try
+        {
+            var tabKey = AiPanel?.ActiveTabKeyFor(request.Path);
+            // With no active agent tab for the path, or no dialog service, nothing is shown and
+            // nothing is scheduled.
+            if (tabKey == null || _dialogService == null)
+                return;
+
+            var dialog = new ScheduleEnterDialogViewModel(request.FiveHourResetsAt, null);
+            if (!await _dialogService.ShowDialogAsync<bool>(dialog) || dialog.ResultDueUtc is not { } dueUtc)
+                return;
+
+            // The tab is checked again after the dialog closes, because it may have ended while
+            // the user was choosing a time. The key is compared ordinally, so only an exact match
+            // counts.
+            var panel = AiPanel;
+            if (panel is null || !panel.LiveTabs.Any(t => string.Equals(t.Key, tabKey, StringComparison.Ordinal)))
+            {
+                Toasts.Show("Enter was not scheduled. Start the terminal again and retry.", null, null, null);
+                return;
+            }
+
+            ScheduledEnters.Schedule(request.Path, tabKey, dueUtc, DateTime.UtcNow);
+            // The due time is marked as UTC before it is converted, so the toast shows local time
+            // even if the dialog returned an unspecified kind.
+            Toasts.Show($"Enter scheduled for {DateTime.SpecifyKind(dueUtc, DateTimeKind.Utc).ToLocalTime():HH:mm}", null, null, null);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Scheduling Enter failed for {Path}", request.Path);
+        }
+    }
+
+    private async Task LoadClaudeModelCatalogAsync()
+    {
+        try
+        {
+            // A null catalogue leaves the current model list as it is, but the outcome is still
+            // logged.
+            var catalog = await ClaudeModelCatalogSource();
+            if (catalog is not null)
+            {
+                // The provider is detected on every load and written onto a copy of the catalogue
+                // before it is adopted.
+                catalog = catalog with { Provider = await DetectClaudeApiProviderAsync() };
+                AiModels.Adopt(catalog);
+            }
+
+            _logger?.LogInformation("{Outcome}", ClaudeModelCatalogReader.Describe(ClaudeModelCatalogReader.LastLoad, catalog));
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Reading the Claude model catalogue failed");
+        }
+    }
+
+    private readonly record struct AgentTabSession(string SessionKey, string AgentKind, string TranscriptPath);
+
+    private sealed record CrashOffer(SessionLedger Ledger, SessionSnapshot Snapshot);
+
+    private sealed record FolderRecoveryStartupOffer(FolderRecoveryOffer Prompt, Guid FolderId, Guid SessionId);
+}

@@ -1,0 +1,607 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Serilog;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Zensavex.Domain;
+
+namespace Zensavex.App.ViewModels;
+
+public partial class MainWindowViewModel : ViewModelBase
+{
+    partial void OnSelectedActivityTabChanged(ActivityTab value)
+    {
+        // Any change sets this, whether from the user or from code such as the workspace selection
+        // commands.
+        _screenChosenSinceLaunch = true;
+        if (AiPanel != null)
+        {
+            AiPanel.IsWorkspaceScreenShown = value == ActivityTab.Workspace;
+        }
+
+        UpdateSidebarHighlights();
+        UpdateInboxOnScreen();
+        if (value != ActivityTab.Workspace)
+        {
+            Onboarding.CloseTypeAndEnter();
+        }
+
+        if (value == ActivityTab.Repositories)
+        {
+            // Activation is fire-and-forget. Exceptions from these tasks are not observed here.
+            _ = Dashboard.ActivateAsync();
+        }
+
+        if (value == ActivityTab.Skills)
+        {
+            _ = Skills.ActivateAsync();
+        }
+
+        if (value == ActivityTab.Automation)
+        {
+            // Automation is the only tab that returns early. Every other tab, including ones never
+            // preceded by Automation, calls NotifyHidden.
+            _automationProbedAt = DateTime.UtcNow;
+            _ = Automation.ActivateAsync();
+            return;
+        }
+
+        Automation.NotifyHidden();
+    }
+
+    partial void OnSidebarWidthChanged(double value)
+    {
+        // Only in-range widths set while expanded are remembered, so an expand animation always
+        // returns to the last valid expanded width.
+        if (IsSidebarExpanded && value >= SidebarExpandedMinWidth && value <= SidebarExpandedMaxWidth)
+        {
+            _rememberedExpandedWidth = value;
+        }
+    }
+
+    partial void OnIsolatedFolderSessionsChanged(bool value) => ApplyIsolatedFolderSessionsVisibility();
+
+    partial void OnCurrentFolderChanged(FolderNodeViewModel? value)
+    {
+        // A folder review is cleared when the folder changes to another id or to null.
+        if (_folderReview != null && _folderReview.Session.FolderId != value?.Id)
+        {
+            ClearFolderReview();
+        }
+
+        if (value != null)
+        {
+            if (CurrentRepository != null)
+            {
+                // Folder and repository selection are exclusive. Clearing the repository here may
+                // run its own change handler.
+                CurrentRepository = null;
+            }
+
+            EnsureSelectedRepositoryVisible();
+            _highlightedRow = null;
+            UpdateSidebarHighlights();
+            AiPanel?.ShowRepository(value.CanonicalPath, null);
+            return;
+        }
+
+        // The AI panel is emptied only when neither a folder nor a repository is selected.
+        if (CurrentRepository == null)
+        {
+            AiPanel?.ShowRepository(null, null);
+        }
+    }
+
+    partial void OnShowAllStandaloneSessionsChanged(bool value) => SyncStandaloneSessionRows();
+
+    // Animates the sidebar collapse or expansion, then toggles. Rapid repeated presses are a no-op while any transition is in flight so
+    // nothing can land the two settings in a mixed state.
+    [RelayCommand]
+    public void ToggleSidebar()
+    {
+        if (IsSidebarAnimating) { return; }
+        _ = ToggleSidebarAnimatedAsync();
+    }
+
+    private async Task ToggleSidebarAnimatedAsync()
+    {
+        // The browser is closed before either animation starts.
+        IsBrowserOpen = false;
+        if (IsSidebarExpanded)
+        {
+            IsSidebarAnimating = true;
+            try
+            {
+                var stopwatch = Stopwatch.StartNew();
+                while (stopwatch.Elapsed < SidebarAnimationDuration)
+                {
+                    // Elapsed is read again after the loop check, so it can pass the duration; the
+                    // clamp keeps t within 0..1. With a 200 ms duration, 50 ms elapsed gives t =
+                    // 0.25, a quarter of the way from the start width to the end width.
+                    double t = Math.Clamp(stopwatch.Elapsed.TotalMilliseconds / SidebarAnimationDuration.TotalMilliseconds, 0d, 1d);
+                    double width = Lerp(_rememberedExpandedWidth, IconRailWidth, t);
+                    SetSidebarWidthForAnimation(width);
+                    // Math.Min caps the interval at int.MaxValue before the cast, so a huge
+                    // interval cannot wrap to a negative delay. Fractional milliseconds are
+                    // truncated, so 16.67 ms waits 16 ms.
+                    int waitMs = unchecked((int)Math.Min(int.MaxValue, SidebarAnimationFrameInterval.TotalMilliseconds));
+                    await Task.Delay(waitMs);
+                }
+
+                // The loop exits before t reaches exactly 1, so the end width is set explicitly.
+                SetSidebarWidthForAnimation(IconRailWidth);
+            }
+            finally
+            {
+                // The flag is cleared even if a width update throws, otherwise ToggleSidebar would
+                // ignore every later press.
+                IsSidebarAnimating = false;
+            }
+
+            // The expanded state flips only after the animation completes. If the animation
+            // throws, this line is skipped and the state stays as it was.
+            IsSidebarExpanded = false;
+            WriteDebugTrace("ToggleSidebarCommand end collapsed");
+        }
+        else
+        {
+            IsSidebarAnimating = true;
+            try
+            {
+                var stopwatch = Stopwatch.StartNew();
+                while (stopwatch.Elapsed < SidebarAnimationDuration)
+                {
+                    double t = Math.Clamp(stopwatch.Elapsed.TotalMilliseconds / SidebarAnimationDuration.TotalMilliseconds, 0d, 1d);
+                    double width = Lerp(IconRailWidth, _rememberedExpandedWidth, t);
+                    SetSidebarWidthForAnimation(width);
+                    int waitMs = unchecked((int)Math.Min(int.MaxValue, SidebarAnimationFrameInterval.TotalMilliseconds));
+                    await Task.Delay(waitMs);
+                }
+
+                SetSidebarWidthForAnimation(_rememberedExpandedWidth);
+            }
+            finally
+            {
+                IsSidebarAnimating = false;
+            }
+
+            IsSidebarExpanded = true;
+        }
+    }
+    [RelayCommand]
+    private async Task OpenWorktreeInFinderAsync(WorktreeNodeViewModel? worktree)
+    {
+        if (worktree == null) { return; }
+        await OpenPathInFileManagerAsync(worktree.CanonicalPath);
+    }
+
+    [RelayCommand]
+    private async Task OpenRepositoryInFinderAsync(RepositoryNodeViewModel? repository)
+    {
+        if (repository == null) { return; }
+        await OpenPathInFileManagerAsync(repository.CanonicalPath);
+    }
+
+    /// <summary>
+    /// Opens the repository in its hosting provider (GitHub/GitLab) in the default browser. For remote repositories.
+    /// </summary>
+    [RelayCommand]
+    private async Task OpenRepositoryInProviderAsync(RepositoryNodeViewModel? repository)
+    {
+        if (repository == null) { return; }
+
+        // Origin is null when there are no remote URLs or no origin entry.
+        // TryGetRepositoryBrowserUri decides whether that yields a URL.
+        var origin = repository.RemoteUrls?.GetValueOrDefault(RemoteNames.Origin);
+        if (_providerLinkService == null)
+        {
+            WriteDebugTrace($"Provider link service is unavailable for '{repository.CanonicalPath}'.");
+            return;
+        }
+
+        if (!_providerLinkService.TryGetRepositoryBrowserUri(origin, out var webUri))
+        {
+            WriteDebugTrace($"Could not derive a hosting provider URL for '{repository.CanonicalPath}' (origin '{origin}').");
+            return;
+        }
+
+        WriteDebugTrace($"Opening repository '{repository.CanonicalPath}' in provider URL '{webUri}'.");
+
+        // Failures to open the link are traced, not shown to the user.
+        try
+        {
+            // Respect the user's browser preference for provider links.
+            if (UseDefaultBrowserForGitProviderLinks)
+            {
+                await _dialogService.ShowPathInDefaultBrowserAsync(webUri.AbsoluteUri);
+            }
+            else
+            {
+                await _dialogService.ShowPathInFolderAsync(webUri.AbsoluteUri);
+            }
+        }
+        catch (Exception ex)
+        {
+            WriteDebugTrace($"Failed to open repository '{repository.CanonicalPath}' in provider browser: {ex}");
+        }
+    }
+
+    [RelayCommand]
+    private async Task OpenWorktreeInTerminalAsync(WorktreeNodeViewModel? worktree)
+    {
+        if (worktree == null) { return; }
+        await OpenPathInTerminalAsync(worktree.CanonicalPath);
+    }
+
+    [RelayCommand]
+    private async Task OpenRepositoryInTerminalAsync(RepositoryNodeViewModel? repository)
+    {
+        if (repository == null) { return; }
+        await OpenPathInTerminalAsync(repository.CanonicalPath);
+    }
+
+    [RelayCommand]
+    private async Task OpenWorktreeInEditorAsync(WorktreeNodeViewModel? worktree)
+    {
+        if (worktree == null) { return; }
+        await OpenPathInEditorAsync(worktree.CanonicalPath);
+    }
+
+    [RelayCommand]
+    private async Task OpenRepositoryInEditorAsync(RepositoryNodeViewModel? repository)
+    {
+        if (repository == null) { return; }
+        await OpenPathInEditorAsync(repository.CanonicalPath);
+    }
+
+    [RelayCommand]
+    private void SelectRepository(RepositoryNodeViewModel? repository)
+    {
+        if (repository == null)
+        {
+            WriteDebugTrace("SelectRepositoryCommand ignored because repository is null.");
+            return;
+        }
+
+        WriteDebugTrace($"SelectRepositoryCommand repo='{repository.CanonicalPath}'.");
+
+        // Selection runs fire-and-forget, so the command returns before the context switch
+        // finishes.
+        _ = SelectRepositoryAndSwitchContextAsync(repository);
+    }
+
+    [RelayCommand]
+    private void SelectWorktree(WorktreeNodeViewModel? worktree)
+    {
+        if (worktree == null)
+        {
+            WriteDebugTrace("SelectWorktreeCommand ignored because worktree is null.");
+            return;
+        }
+
+        WriteDebugTrace($"SelectWorktreeCommand worktree='{worktree.CanonicalPath}'.");
+
+        _ = SelectWorktreeAndSwitchContextAsync(worktree);
+    }
+
+    [RelayCommand]
+    private void SelectWorkspace(WorktreeNodeViewModel? worktree)
+    {
+        if (worktree == null)
+        {
+            WriteDebugTrace("SelectWorkspaceCommand ignored because worktree is null.");
+            return;
+        }
+
+        // Overlay pages (Skills, Dashboard, Sessions, Automation) must always yield to a workspace
+        // selection: clicking a row in the tree has to bring the Workspace into view, which otherwise
+        // lived behind the overlay. SelectedActivityTab drives the overlay visibility (and the sidebar
+        // recolor); the existing AI transition preamble still runs in line with it.
+        SelectedActivityTab = ActivityTab.Workspace;
+        // The tab is set before the switch starts, so its change handler runs first.
+        _ = SelectWorkspaceAndSwitchContextAsync(worktree, explicitUserSwitch: true);
+    }
+
+    [RelayCommand]
+    private void OpenWorkspaceRow(WorkspaceRowViewModel? row)
+    {
+        // Both a null row and a row without a workspace are ignored.
+        if (row?.Workspace == null)
+        {
+            WriteDebugTrace("OpenWorkspaceRowCommand ignored because row or workspace is null.");
+            return;
+        }
+
+        WriteDebugTrace($"OpenWorkspaceRowCommand repo='{row.CanonicalPath}'.");
+        OnOpenWorkspaceRow(row);
+    }
+
+    /// <summary>
+    /// Respawns a cloud session as a local <c>claude</c> process in that workspace so the checkout
+    /// files can be shared, then switches to the Local environment and reopens the main session.
+    /// </summary>
+    [RelayCommand]
+    private void ContinueCloudLocally(WorktreeNodeViewModel? worktree)
+    {
+        if (worktree == null)
+        {
+            return;
+        }
+
+        // The Workspace tab is shown before the local continuation starts.
+        SelectedActivityTab = ActivityTab.Workspace;
+        ContinueCloudSessionLocally(worktree);
+    }
+
+    [RelayCommand]
+    private async Task CreateAgentWorkspaceAsync(RepositoryNodeViewModel? repository)
+    {
+        if (repository == null)
+        {
+            WriteDebugTrace("CreateAgentWorkspaceCommand ignored because repository is null.");
+            return;
+        }
+
+        if (_isCreatingAgentWorkspace)
+        {
+            WriteDebugTrace("CreateAgentWorkspaceCommand ignored because creation is already in progress.");
+            return;
+        }
+
+        try
+        {
+            // Resolve which manager to use (Zensavex built-in or the selected repository's legacy manager).
+            var hasLegacyManager = !await _defaultWorkspaceManagerPersistenceService.IsZensavexBuiltInManagerActiveAsync(repository.CanonicalPath);
+            if (hasLegacyManager)
+            {
+                // Manager detection probes the repository, so run it off the UI thread.
+                var detected = await Task.Run(() => _workspaceManagerService.Detect(repository.CanonicalPath));
+                // A legacy repository with no detected manager stops here, with only a trace.
+                if (detected.Count == 0)
+                {
+                    WriteDebugTrace($"CreateAgentWorkspaceCommand had no manager for legacy workspace '{repository.CanonicalPath}'.");
+                    return;
+                }
+            }
+
+            var defaultManager = await _defaultWorkspaceManagerPersistenceService.GetDefaultAsync(repository.CanonicalPath);
+            var creationRoot = await ResolveCreationRootAsync(repository);
+            // A null root means no root was chosen or configured, so no workspace is created.
+            if (creationRoot == null)
+            {
+                return;
+            }
+
+            await CreateWorkspaceAtRootAsync(repository, defaultManager, creationRoot, harness: null);
+        }
+        catch (Exception ex)
+        {
+            WriteDebugTrace($"CreateAgentWorkspaceCommand failed for '{repository.CanonicalPath}': {ex}");
+        }
+    }
+
+    private async Task<string?> ResolveCreationRootAsync(RepositoryNodeViewModel repository)
+    {
+        var organization = await _workspaceOrganizationPersistenceService.GetOrganizationAsync(repository.CanonicalPath);
+        // With several roots the user picks one. The first root is preselected only when it is not
+        // blank, and whatever the dialog returns is used as is.
+        if (organization.CreationRoots.Count > 1)
+        {
+            var primaryRoot = organization.CreationRoots[0]?.Trim();
+            var selectedRoot = await ShowBranchNameDialogAsync(
+                "New Workspace",
+                "Go",
+                string.IsNullOrWhiteSpace(primaryRoot) ? null : primaryRoot,
+                creationRootOptions: organization.CreationRoots);
+            return selectedRoot;
+        }
+
+        // With zero or one root, the first non-blank trimmed root is used, or null when there is
+        // none.
+        return organization.CreationRoots
+            .Select(static root => root?.Trim())
+            .FirstOrDefault(static root => !string.IsNullOrWhiteSpace(root));
+    }
+
+    private async Task CreateWorkspaceAtRootAsync(RepositoryNodeViewModel repository, string? managerName, string rootPath, string? harness)
+    {
+        string? result;
+        if (_lineEvaluator.IsLocal())
+        {
+            try
+            {
+                result = await _repositoryActionsService.CreateAgentWorkspaceAsync(repository.CanonicalPath, managerName, rootPathOverride: rootPath);
+            }
+            catch (Exception ex)
+            {
+                WriteDebugTrace($"CreateAgentWorkspaceCommand failed for '{repository.CanonicalPath}': {ex}");
+                // A local failure becomes a message string, so it reaches the same error dialog as
+                // a reported error.
+                result = $"Workspace creation failed: {ex.Message}";
+            }
+        }
+        else
+        {
+            result = await HandleLineValidationResultAsync(await _lineEvaluator.CreateAgentWorkspaceAsync(repository.CanonicalPath, managerName, rootPathOverride: rootPath), repository);
+            // A null from HandleLineValidationResultAsync ends the command here. A blank string
+            // falls through to the check below instead.
+            if (result == null)
+            {
+                return;
+            }
+        }
+
+        // A blank result means nothing was created and nothing is shown.
+        if (string.IsNullOrWhiteSpace(result))
+        {
+            WriteDebugTrace($"CreateAgentWorkspaceCommand produced no workspace for '{repository.CanonicalPath}'.");
+            return;
+        }
+
+        var afterCreateAction = await _actionsPersistenceService.GetAfterNewWorkspaceCreateAsync();
+        // The result is trimmed before it is used as a path or shown as a message.
+        var createdPath = result.Trim();
+        WriteDebugTrace($"CreateAgentWorkspaceCommand result repo='{repository.CanonicalPath}', path='{createdPath}', afterCreateAction='{afterCreateAction}', harnessA='{harness}'.");
+        // Error text comes back in the same string as a created path. LooksLikeErrorResult is the
+        // only thing that tells them apart.
+        if (LooksLikeErrorResult(createdPath))
+        {
+            WriteDebugTrace($"CreateAgentWorkspaceCommand treating result as error repo='{repository.CanonicalPath}' message='{createdPath}'.");
+            await _dialogService.ShowMessageAsync("New Workspace", createdPath);
+        }
+        else
+        {
+            var isLocalHandoff = ShouldAutoOpenAfterWorkspaceCreate(afterCreateAction);
+
+            // An explicit harness takes precedence over the repository default.
+            var effectiveHarness = (harness is not null)
+                ? AgentHarnessCatalog.ResolveHarnessId(harness)
+                : ResolveRepositoryDefaultHarness(repository);
+
+            var workspaceBootstrap = "";
+            // The bootstrap command is built only when this is not a local handoff; otherwise it
+            // stays empty.
+            if (!isLocalHandoff)
+            {
+                workspaceBootstrap = BuildAdditionalWorkspaceCreationCommand(repository, effectiveHarness, afterCreateAction, null);
+            }
+
+            // Local resources are prepared only when there is a bootstrap command to run.
+            if (!string.IsNullOrWhiteSpace(workspaceBootstrap))
+            {
+                await _cloudLocalWorkspacePreparationService.EnsureLocalWorkspaceResourcesAsync(repository.CanonicalPath, createdPath, effectiveHarness);
+            }
+
+            // The sidebar refresh comes before navigation. The bootstrap is queued only when
+            // auto-navigation happens, and after it.
+            await RefreshSidebarFromCacheAsync();
+            if (ShouldAutoNavigateAfterCreate(afterCreateAction))
+            {
+                await NavigateToWorktreePathAsync(repository.CanonicalPath, createdPath);
+                QueueWorkspaceBootstrapCommand(createdPath, workspaceBootstrap, repository.CanonicalPath);
+            }
+            WriteDebugTrace($"CreateAgentWorkspaceCommand refreshed sidebar repo='{repository.CanonicalPath}', path='{createdPath}'.");
+        }
+    }
+
+    [RelayCommand]
+    private async Task CreateStarterWorkspaceAsync(StarterTask? task)
+    {
+        if (task is null)
+        {
+            return;
+        }
+
+        await CreateStarterWorkspaceForTaskAsync(task);
+    }
+
+    [RelayCommand]
+    private void OpenRepositoryGit(RepositoryNodeViewModel? repository)
+    {
+        if (repository == null)
+        {
+            WriteDebugTrace("OpenRepositoryGitCommand ignored because repository is null.");
+            return;
+        }
+
+        WriteDebugTrace($"OpenRepositoryGitCommand requested repo='{repository.CanonicalPath}'.");
+        _ = OpenRepositoryGitAndSwitchContextAsync(repository);
+    }
+
+    [RelayCommand]
+    private void OpenWorkspaceGit(WorktreeNodeViewModel? worktree)
+    {
+        if (worktree == null)
+        {
+            WriteDebugTrace("OpenWorkspaceGitCommand ignored because worktree is null.");
+            return;
+        }
+
+        WriteDebugTrace($"OpenWorkspaceGitCommand requested worktree='{worktree.CanonicalPath}'.");
+        _ = OpenWorkspaceGitAndSwitchContextAsync(worktree);
+    }
+
+    [RelayCommand]
+    private async Task DeleteAgentWorkspaceAsync(WorktreeNodeViewModel? worktree)
+    {
+        if (worktree == null)
+        {
+            WriteDebugTrace("DeleteAgentWorkspaceCommand ignored because worktree is null.");
+            return;
+        }
+
+        await DeleteAgentWorkspaceServiceAsync(worktree, forceDelete: false);
+    }
+
+    [RelayCommand]
+    private async Task OpenReportProblemAsync()
+    {
+        try
+        {
+            // A failure to open the report page is traced, not shown.
+            await _dialogService.ShowPathInDefaultBrowserAsync(ReportProblemWorkerUrl);
+        }
+        catch (Exception ex)
+        {
+            WriteDebugTrace($"OpenReportProblemCommand failed for '{ReportProblemWorkerUrl}': {ex}");
+        }
+    }
+
+    /// <summary>
+    /// Re-runs the GitHub-desktop default browser handler install (no consent dialog) and reports the
+    /// outcome, so a user whose "Open on GitHub" link still opens the provider's website can repair the
+    /// registration directly from the Diagnostics banner.
+    /// </summary>
+    [RelayCommand]
+    private async Task FixStatusIntegrationAsync()
+    {
+        string result;
+        try
+        {
+            // The handler install runs off the UI thread. True means the registration was changed.
+            var installed = await Task.Run(() => GitHubDesktopLinkHandler.InstallDefaultBrowserHandler());
+            WriteDebugTrace($"FixStatusIntegrationCommand reinstalled the GitHub-desktop default-browser handler (changed={installed}).");
+            result = installed
+                ? "Fixed. Use the link again and choose “Always use Zensavex” when your operating system asks."
+                : "No change was needed, or this operating system could not be set to use Zensavex automatically. If your browser still opens the provider's website, choose Zensavex as the default application for web links in your operating system settings.";
+        }
+        catch (Exception ex)
+        {
+            WriteDebugTrace($"FixStatusIntegrationCommand failed: {ex}");
+            result = "Fixing the default-application registration failed. Try again, or restart Zensavex so its links connect.";
+        }
+
+        // A failure to show the dialog is traced separately, so it never replaces the install
+        // result.
+        try
+        {
+            await _dialogService.ShowMessageAsync("Status integration", result);
+        }
+        catch (Exception ex)
+        {
+            WriteDebugTrace($"FixStatusIntegrationCommand could not show the result dialog: {ex}");
+        }
+    }
+
+    /// <summary>Shows the About window: a modal child of the active window. The dialog closes itself.</summary>
+    [RelayCommand]
+    private async Task OpenAboutAsync()
+    {
+        try
+        {
+            // The owner is resolved from _ownerWindow through FindOwnerWindow. Any failure,
+            // including a failure to resolve the owner, is only traced.
+            await _aboutWindowService.ShowDialogAsync(RepoRoot.FindOwnerWindow(_ownerWindow));
+        }
+        catch (Exception ex)
+        {
+            WriteDebugTrace($"OpenAboutCommand failed: {ex}");
+        }
+    }
+}

@@ -1,0 +1,859 @@
+using Zensavex.App.Services;
+using Zensavex.Application.Dto;
+using Zensavex.Application.Services;
+using Zensavex.Application.Services.Diagnostics;
+using Zensavex.Domain.Exceptions;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Zensavex.App.ViewModels;
+
+public partial class MainWindowViewModel : ViewModelBase
+{
+    // ----------------------------------------------------------------
+    // Cherry-pick handler. Without a target request: the raising view's
+    // workspace (else the current one). "Cherry-pick onto…"
+    // (ChooseTarget): open the target dialog; its new-worktree option
+    // hands off to the shared create dialog. Failures surface through
+    // StatusMessage.
+    // ----------------------------------------------------------------
+    private async void OnCherryPickRequested(object? sender, CherryPickRequest req)
+    {
+        try
+        {
+            if (_scopeFactory is null)
+            {
+                // No host scope — nothing to run the cherry-pick through.
+                return;
+            }
+
+            // Work the view that raised the request, not shared
+            // selection: a history row cherry-picks into its own detail
+            // pane's workspace, which needn't be the sidebar's.
+            var source = (sender as WorktreeDetailViewModel)?.Node ?? CurrentWorktree;
+            if (!req.ChooseTarget)
+            {
+                // Only the direct path needs a source; the target dialog can still offer a
+                // repository's worktrees through CurrentRepository.
+                if (source is null)
+                {
+                    StatusMessage = "Select a workspace before cherry-picking.";
+                    return;
+                }
+                await RunCherryPickOntoAsync(source.Id, source.Path, [req.Sha], noCommit: false);
+                return;
+            }
+
+            // Target dialog case. Both flows need the dialog service —
+            // the picker and, from it, the shared create dialog.
+            if (_dialogService is null)
+            {
+                return;
+            }
+            // The picker lists the source repository's worktrees; with no source it falls back to
+            // the current repository, and with neither the list is empty.
+            var sourceRepository =
+                (source is not null
+                    ? AllRepositories.FirstOrDefault(r => r.Id == source.RepositoryId)
+                    : null) ?? CurrentRepository;
+
+            var pickerVm = new CherryPickTargetDialogViewModel(
+                req.Sha, sourceRepository?.Worktrees.ToList() ?? []);
+            // A cancelled dialog and a confirmed dialog without a result are both treated as
+            // cancel.
+            if (!await _dialogService.ShowDialogAsync<bool>(pickerVm) || pickerVm.Result is null)
+            {
+                return;
+            }
+
+            if (pickerVm.Result.OpenNewWorktree)
+            {
+                // Shared create dialog, reached through the picker's
+                // secondary option. Cancelled creation → nothing to
+                // cherry-pick.
+                var created = await OpenCreateWorktreeDialogAsync(sourceRepository);
+                // A null result means the create dialog was cancelled, so nothing is
+                // cherry-picked.
+                if (created is not null)
+                {
+                    await RunCherryPickOntoAsync(created.Id, created.Path, [req.Sha], noCommit: false);
+                }
+                return;
+            }
+            // Destination fixed by the picker.
+            await RunCherryPickOntoAsync(pickerVm.Result.WorktreeId,
+                pickerVm.Result.WorktreePath, [req.Sha], noCommit: false);
+        }
+        catch (Exception ex)
+        {
+            // async void has no caller to observe exceptions, so everything is caught here; an
+            // escaping exception would reach the synchronization context unhandled.
+            _logger?.LogError(ex, "History cherry-pick failed");
+            StatusMessage = $"Cherry-pick failed: {ex.Message}";
+        }
+    }
+
+    [RelayCommand]
+    private async Task RevertCommitsAsync(WorktreeNodeViewModel? worktreeNode)
+    {
+        var target = worktreeNode ?? CurrentWorktree;
+        if (target is null || _scopeFactory is null)
+        {
+            StatusMessage = "Select a workspace before reverting.";
+            return;
+        }
+        if (_dialogService is null)
+        {
+            return;
+        }
+        var dialogVm = new RevertDialogViewModel(
+            target.Id, target.BranchName, _scopeFactory);
+        await dialogVm.LoadAsync();
+        if (!await _dialogService.ShowDialogAsync<bool>(dialogVm) || dialogVm.Result is null)
+        {
+            return;
+        }
+        // Id and path are copied into locals before the dialog result is used so the lambda below
+        // captures fixed values, not the node, whose properties a refresh could change while the
+        // revert runs.
+        var targetWorktreeId = target.Id;
+        var targetWorktreePath = target.Path;
+        await RunGitOperationAsync(targetWorktreeId,
+            targetWorktreePath,
+            async () =>
+            {
+                using var scope = _scopeFactory.CreateScope();
+                var branchOps = scope.ServiceProvider.GetRequiredService<IBranchOpsService>();
+                await branchOps.RevertAsync(
+                    targetWorktreeId,
+                    dialogVm.Result.Shas,
+                    dialogVm.Result.NoCommit);
+            },
+            progressMessage:
+                $"Reverting {dialogVm.Result.Shas.Count} commit{(dialogVm.Result.Shas.Count == 1 ? "" : "s")}…",
+            doneMessage:
+                $"Reverted {dialogVm.Result.Shas.Count} commit{(dialogVm.Result.Shas.Count == 1 ? "" : "s")}.",
+            operationNoun: "Revert");
+    }
+
+    // ----------------------------------------------------------------
+    // Per-row branch commands.
+    // ----------------------------------------------------------------
+    [RelayCommand]
+    private async Task RenameBranchAsync(WorktreeNodeViewModel? node)
+    {
+        if (node is null || _scopeFactory is null) return;
+        // Whitespace-only names count as detached HEAD, the same as null or empty.
+        if (string.IsNullOrWhiteSpace(node.BranchName))
+        {
+            StatusMessage = "This workspace has no branch to rename (detached HEAD).";
+            return;
+        }
+        if (node.IsPrimary)
+        {
+            StatusMessage = "Cannot rename the primary branch from here.";
+            return;
+        }
+        if (_dialogService is null) return;
+
+        var oldName = node.BranchName;
+        var dialogVm = new RenameBranchDialogViewModel(oldName);
+        var confirmed = await _dialogService.ShowDialogAsync<bool>(dialogVm);
+        if (!confirmed) return;
+
+        // Trimmed before the comparison, so a name differing only by surrounding spaces counts as
+        // unchanged and no rename runs.
+        var newName = dialogVm.NewName.Trim();
+        // Ordinal comparison: a case-only change such as "Feature" to "feature" still goes through
+        // as a rename.
+        if (string.Equals(newName, oldName, StringComparison.Ordinal)) return;
+
+        IsBusy = true;
+        StatusMessage = $"Renaming '{oldName}' → '{newName}'…";
+        try
+        {
+            using var scope = _scopeFactory.CreateScope();
+            var worktreeService = scope.ServiceProvider.GetRequiredService<IWorktreeService>();
+            await worktreeService.RenameBranchAsync(node.Id, newName);
+
+            StatusMessage = $"Renamed branch to '{newName}'.";
+            await RefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogError(ex, "Branch rename failed");
+            StatusMessage = $"Rename failed: {ex.Message}";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    [RelayCommand]
+    private async Task DeleteBranchAsync(WorktreeNodeViewModel? node)
+    {
+        if (node is null || _scopeFactory is null) return;
+        if (string.IsNullOrWhiteSpace(node.BranchName))
+        {
+            StatusMessage = "This workspace has no branch to delete (detached HEAD).";
+            return;
+        }
+        if (node.IsPrimary)
+        {
+            StatusMessage = "Cannot delete the primary branch.";
+            return;
+        }
+        // The current workspace cannot be deleted from under the open view; the user must switch
+        // away first.
+        if (CurrentWorktree is not null && node.Id == CurrentWorktree.Id)
+        {
+            StatusMessage = "Switch to another workspace before deleting this one.";
+            return;
+        }
+
+        bool merged;
+        try
+        {
+            using var scope = _scopeFactory.CreateScope();
+            var worktreeService = scope.ServiceProvider.GetRequiredService<IWorktreeService>();
+            merged = await worktreeService.IsBranchMergedIntoDefaultAsync(node.Id);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Failed to check merged status; treating as unmerged");
+            // Unmerged makes the prompt warn and makes the later delete forced, so an unknown
+            // merge state errs toward telling the user.
+            merged = false; // Fail safe; warn the user.
+        }
+
+        // Check if there are uncommitted changes to warn about data loss
+        var hasUncommittedChanges = await HasUncommittedChangesAsync(node.Id);
+
+        bool confirmed;
+        using (var confirmScope = _scopeFactory.CreateScope())
+        {
+            var confirmSvc = confirmScope.ServiceProvider.GetRequiredService<IConfirmDialogService>();
+            confirmed = await confirmSvc.ConfirmDeleteBranchAsync(
+                node.BranchName, !merged, hasUncommittedChanges);
+        }
+        // Declining leaves everything untouched; the status message is only set after
+        // confirmation.
+        if (!confirmed) return;
+
+        StatusMessage = $"Deleting branch '{node.BranchName}'…";
+        // Same optimistic deletion as workspaces.
+        await DeleteWorktreeOptimisticAsync(
+            node,
+            deleteBranch: true,
+            forceBranchDelete: !merged,
+            doneMessage: $"Deleted branch '{node.BranchName}'.");
+    }
+
+    private async Task<bool> HasUncommittedChangesAsync(Guid worktreeId)
+    {
+        if (_scopeFactory is null) return false;
+
+        try
+        {
+            using var scope = _scopeFactory.CreateScope();
+            var worktreeService = scope.ServiceProvider.GetRequiredService<IWorktreeService>();
+            var result = await worktreeService.GetStatusAsync(worktreeId);
+            // Any status entry counts as uncommitted changes; the entries' kinds are not
+            // inspected.
+            return result.Count > 0;
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogDebug(ex, "Uncommitted-changes check failed before delete confirmation");
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Banner-driven resolver entry for the current worktree.
+    /// </summary>
+    [RelayCommand]
+    private Task OpenConflictResolverFromBannerAsync()
+    {
+        // With no current worktree the banner command completes without doing anything.
+        return CurrentWorktree is null
+            ? Task.CompletedTask
+            : OpenConflictResolverAsync(CurrentWorktree.Id, CurrentWorktree.Path);
+    }
+
+    /// <summary>
+    /// Runs the body with conflict-catch + status messaging. Shared by
+    /// the per-row merge/rebase commands. Conflicts and an operation
+    /// already in progress open the conflict resolver.
+    /// </summary>
+    /// <param name="targetWorktreeId">The worktree the operation runs against.</param>
+    /// <param name="targetWorktreePath">Path of that worktree, for the resolver.</param>
+    /// <param name="body">The work to run.</param>
+    /// <param name="progressMessage">Status shown during the call.</param>
+    /// <param name="doneMessage">Status shown on success.</param>
+    /// <param name="operationNoun">Short label for log/error messages.</param>
+    /// <param name="onFailure">
+    /// Optional continuation for failures that need more than a status line.
+    /// </param>
+    internal async Task RunGitOperationAsync(
+        Guid targetWorktreeId,
+        string targetWorktreePath,
+        Func<Task> body,
+        string progressMessage,
+        string? doneMessage,
+        string operationNoun,
+        Func<Exception, Task>? onFailure = null)
+    {
+        IsBusy = true;
+        StatusMessage = progressMessage;
+        try
+        {
+            await body();
+            // Status is set before the refresh so a failing refresh replaces the done message with
+            // the generic failure text below.
+            StatusMessage = doneMessage;
+            await RefreshAsync();
+        }
+        catch (GitMergeConflictException ex)
+        {
+            StatusMessage = $"{operationNoun}: {ex.ConflictedFiles.Count} conflicted file{(ex.ConflictedFiles.Count == 1 ? "" : "s")}. Opening resolver…";
+            // Busy is cleared before the resolver opens because the resolver is modal and awaits
+            // until closed; leaving it set would keep the main window busy for the whole
+            // resolution.
+            IsBusy = false; // resolver modal drives busy state from here
+            await OpenConflictResolverAsync(targetWorktreeId, targetWorktreePath);
+        }
+        catch (GitRebaseConflictException ex)
+        {
+            StatusMessage = $"{operationNoun}: {ex.ConflictedFiles.Count} conflicted file{(ex.ConflictedFiles.Count == 1 ? "" : "s")}. Opening resolver…";
+            IsBusy = false;
+            await OpenConflictResolverAsync(targetWorktreeId, targetWorktreePath);
+        }
+        catch (GitCherryPickConflictException ex)
+        {
+            StatusMessage = $"{operationNoun}: {ex.ConflictedFiles.Count} conflicted file{(ex.ConflictedFiles.Count == 1 ? "" : "s")}. Opening resolver…";
+            IsBusy = false;
+            await OpenConflictResolverAsync(targetWorktreeId, targetWorktreePath);
+        }
+        catch (GitOperationInProgressException)
+        {
+            // Another merge/rebase/cherry-pick is live there — the
+            // resolver is the way to finish or abort it.
+            StatusMessage = "An operation is already in progress; opening resolver…";
+            IsBusy = false;
+            await OpenConflictResolverAsync(targetWorktreeId, targetWorktreePath);
+        }
+        catch (Exception ex)
+        {
+            // The operation noun is passed as a structured log property rather than formatted into
+            // the message.
+            _logger?.LogError(ex, "{Operation} failed", operationNoun);
+            StatusMessage = $"{operationNoun} failed: {ex.Message}";
+            if (onFailure is not null)
+            {
+                // The status line names the failure before the
+                // continuation runs.
+                IsBusy = false;
+                try
+                {
+                    await onFailure(ex);
+                }
+                catch (Exception followUpEx)
+                {
+                    _logger?.LogWarning(followUpEx, "Reporting a failed {Operation} failed", operationNoun);
+                }
+            }
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    private async Task OpenConflictResolverAsync(Guid worktreeId, string worktreePath)
+    {
+        if (_scopeFactory is null || _dialogService is null) return;
+
+        var resolverVm = new ConflictResolverWindowViewModel(worktreeId, worktreePath, _scopeFactory);
+        await resolverVm.LoadAsync();
+        // The dialog's result is ignored; the tree is refreshed however the resolver closes.
+        await _dialogService.ShowDialogAsync(resolverVm);
+
+        try
+        {
+            // A refresh failure after the resolver is only logged, so it never surfaces as the
+            // operation's own failure.
+            await RefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Refresh after resolver close failed");
+        }
+    }
+
+    [RelayCommand]
+    private Task RefreshCommand() => RefreshAsync();
+
+    [RelayCommand]
+    private Task OpenSettingsAsync() =>
+        OpenSettingsCoreAsync(SettingsPane.Agents);
+
+    [RelayCommand]
+    private Task OpenAboutAsync() =>
+        OpenSettingsCoreAsync(SettingsPane.General, "DiagnosticsSection");
+
+    /// <summary>
+    /// Menu commands are blocked while a break is active or any modal is open; a null dialog
+    /// service does not block them.
+    /// </summary>
+    internal bool CanRunMenuBarCommand =>
+        !Health.IsBreakActive && _dialogService?.IsModalOpen != true;
+
+    [RelayCommand]
+    private Task OpenIntegrationsAsync() =>
+        OpenSettingsCoreAsync(SettingsPane.Integrations);
+
+    [RelayCommand]
+    private Task OpenRepositoryAccountsAsync()
+    {
+        // A selected repository row takes precedence over the current repository for choosing the
+        // accounts provider.
+        var repo = Selection as RepositoryNodeViewModel ?? CurrentRepository;
+        return OpenSettingsCoreAsync(
+            SettingsPane.Integrations,
+            accountsProviderKey: repo is null
+                ? null
+                : IntegrationsSettingsViewModel.ProviderKeyFor(repo.WebProvider, repo.ProviderHint));
+    }
+
+    [RelayCommand]
+    private Task OpenStatusIntegrationsAsync() =>
+        OpenSettingsCoreAsync(SettingsPane.Agents);
+
+    private Task OpenSettingsCoreAsync(
+        SettingsPane initialPane,
+        string? revealAnchor = null,
+        string? accountsProviderKey = null) =>
+        ShowDialogAsync(
+            scope => new SettingsViewModel(
+                scope, CurrentRepository?.CanonicalPath, CurrentRepository?.Id, CurrentRepository?.DisplayName)
+            {
+                SelectedPane = initialPane,
+                RevealOnOpen = revealAnchor,
+                // Apply-on-commit hook.
+                ApplyChangesAsync = ApplyCommittedSettingsAsync,
+                Integrations = { SelectedProviderKey = accountsProviderKey }
+            },
+            onClosed: async vm =>
+            {
+                // Runs after the modal closes so the login tab opens in the main window instead of
+                // behind the settings dialog.
+                if (vm.PendingClaudeLogin is { } login)
+                {
+                    // Settings has closed, so the opened tab is visible.
+                    // Fallback: no AI panel, or no workspace open for
+                    // the tab to run in.
+                    if (AiPanel is null ||
+                        !await AiPanel.OpenClaudeLoginTabAsync(login.Name, login.ConfigDirectory))
+                    {
+                        // The toast covers both a missing AI panel and a failed tab open; both
+                        // need an open workspace.
+                        Toasts.Show($"Open a workspace first, then sign {login.Name} in from Settings.");
+                    }
+                }
+
+                if (vm.PendingReportProblem)
+                {
+                    await ShowReportProblemDialogAsync(
+                        new ReportRequest(ReportTrigger.Help));
+                }
+            });
+
+    private async Task ApplyCommittedSettingsAsync(SettingsRefresh changes)
+    {
+        // Account changes reach onboarding, the repository detail and
+        // the worktree PR lists.
+        if (changes.HasFlag(SettingsRefresh.Accounts))
+        {
+            await PushOnboardingAccountStateAsync();
+            if (_repositoryDetail is not null)
+            {
+                await _repositoryDetail.ReloadAccountsAsync();
+            }
+            if (_worktreeDetail is not null)
+            {
+                await _worktreeDetail.LoadPrAccountsAndPrsCommand.ExecuteAsync(null);
+            }
+        }
+
+        if (changes.HasFlag(SettingsRefresh.Experimental))
+        {
+            await LoadExperimentalSettingsAsync(force: true);
+        }
+
+        if (changes.HasFlag(SettingsRefresh.ClaudeTelemetry))
+        {
+            await ReloadClaudeTelemetrySettingAsync(true);
+        }
+
+        if (changes.HasFlag(SettingsRefresh.Onboarding))
+        {
+            await Onboarding.LoadAsync(force: true);
+        }
+
+        if (changes.HasFlag(SettingsRefresh.AgentStatus))
+        {
+            await RecheckStatusOffHintAsync();
+        }
+
+        if (changes.HasFlag(SettingsRefresh.AgentOptions) && AiPanel is not null)
+        {
+            // Tab-bar menus hold point-in-time snapshots.
+            await AiPanel.RefreshAddTabOptionsAsync(force: true);
+        }
+
+        // Profile edits reach the open workspace's properties at commit
+        // rather than at the next workspace switch.
+        if (changes.HasFlag(SettingsRefresh.ClaudeProfiles) &&
+            AiPanel?.Properties is { Node: not null } propertiesVm)
+        {
+            await propertiesVm.RefreshAsync(true);
+        }
+
+        if (changes.HasFlag(SettingsRefresh.Health))
+        {
+            await Health.ApplySettingsAsync(DateTime.UtcNow, true);
+        }
+
+        // Both loads run for either flag so the issue list and archive stay consistent with the
+        // current accounts.
+        if (changes.HasFlag(SettingsRefresh.Inbox) || changes.HasFlag(SettingsRefresh.Accounts))
+        {
+            // Accounts too: the cached issues can go stale when an
+            // account is added or removed.
+            await Inbox.LoadIssuesAsync(force: true);
+
+            // Reload the archive on commit too.
+            await Inbox.LoadArchiveAsync(force: true);
+        }
+
+        // Badge, inbox and account changes all move the app badge.
+        if ((changes & (SettingsRefresh.Badge | SettingsRefresh.Inbox | SettingsRefresh.Accounts)) != 0)
+        {
+            await UpdateAppBadgeAsync(true);
+        }
+    }
+
+    [RelayCommand]
+    private Task CheckForUpdatesAsync() => ShowDialogAsync(
+        scope => new UpdateDialogViewModel(scope)
+        {
+            // Restart confirms through the same prompt as closing.
+            ConfirmRestartAsync = ConfirmCloseAsync
+        });
+
+    /// <summary>
+    /// View-model construction, optional async preload, the modal, then
+    /// the optional close callback. Shared by the menu-bar modal-dialog
+    /// commands.
+    /// </summary>
+    private async Task ShowDialogAsync<TVm>(
+        Func<IServiceScopeFactory, TVm> createVm,
+        Func<TVm, Task>? loadAsync = null,
+        Func<TVm, Task>? onClosed = null)
+        where TVm : class
+    {
+        // Without a scope factory or dialog service no view model is created and no callback runs.
+        if (_scopeFactory is null || _dialogService is null) return;
+
+        var vm = createVm(_scopeFactory);
+        if (loadAsync is not null)
+        {
+            // The preload finishes before the modal opens, so the dialog never shows unloaded
+            // data.
+            await loadAsync(vm);
+        }
+
+        await _dialogService.ShowDialogAsync(vm);
+
+        if (onClosed is not null)
+        {
+            await onClosed(vm);
+        }
+    }
+
+    [RelayCommand]
+    private async Task OpenStashAsync()
+    {
+        if (_scopeFactory is null) return;
+        if (CurrentWorktree is null || CurrentRepository is null)
+        {
+            StatusMessage = "Select a workspace before stashing.";
+            return;
+        }
+
+        if (_dialogService is null) return;
+
+        var dialogVm = new StashDialogViewModel(
+            CurrentRepository.Id,
+            CurrentWorktree.Id,
+            _scopeFactory);
+        await dialogVm.LoadAsync();
+
+        // Only a true result triggers a refresh; cancel or close leaves the tree as it was.
+        var applied = await _dialogService.ShowDialogAsync<bool>(dialogVm);
+        if (applied)
+        {
+            await RefreshAsync();
+        }
+    }
+
+    [RelayCommand]
+    private async Task OpenBisectAsync()
+    {
+        if (_scopeFactory is null) return;
+        if (CurrentWorktree is null)
+        {
+            StatusMessage = "Select a workspace before bisecting.";
+            return;
+        }
+
+        if (_dialogService is null) return;
+
+        var dialogVm = new BisectDialogViewModel(CurrentWorktree.Id, _scopeFactory);
+        await dialogVm.LoadAsync();
+        await _dialogService.ShowDialogAsync(dialogVm);
+    }
+
+    [RelayCommand]
+    private async Task OpenLfsAsync()
+    {
+        if (_scopeFactory is null) return;
+        if (CurrentRepository is null || CurrentWorktree is null)
+        {
+            StatusMessage = "Select a workspace before managing Git LFS.";
+            return;
+        }
+
+        if (_dialogService is null) return;
+
+        var dialogVm = new LfsDialogViewModel(CurrentRepository.Id, CurrentWorktree.Id, _scopeFactory);
+        await dialogVm.LoadAsync();
+        await _dialogService.ShowDialogAsync(dialogVm);
+    }
+
+    [RelayCommand]
+    private async Task OpenTagsAsync()
+    {
+        if (_scopeFactory is null) return;
+        if (CurrentRepository is null)
+        {
+            StatusMessage = "Select a repository before managing tags.";
+            return;
+        }
+
+        if (_dialogService is null) return;
+
+        var dialogVm = new TagsDialogViewModel(CurrentRepository.Id, _scopeFactory);
+        await dialogVm.LoadAsync();
+
+        var pushRequested = await _dialogService.ShowDialogAsync<bool>(dialogVm);
+        if (pushRequested)
+        {
+            await RefreshAsync();
+        }
+    }
+
+    [RelayCommand]
+    private async Task OpenReflogAsync()
+    {
+        if (_scopeFactory is null) return;
+        if (CurrentRepository is null)
+        {
+            StatusMessage = "Select a repository before viewing the reflog.";
+            return;
+        }
+
+        if (_dialogService is null) return;
+
+        var dialogVm = new ReflogDialogViewModel(CurrentRepository.Id, _scopeFactory);
+        await dialogVm.LoadAsync();
+
+        var reverted = await _dialogService.ShowDialogAsync<bool>(dialogVm);
+        if (reverted)
+        {
+            await RefreshAsync();
+        }
+    }
+
+    [RelayCommand]
+    private async Task OpenInteractiveRebaseAsync()
+    {
+        if (_scopeFactory is null) return;
+        if (CurrentWorktree is null)
+        {
+            StatusMessage = "Select a workspace before rebasing.";
+            return;
+        }
+
+        if (_dialogService is null) return;
+
+        var dialogVm = new InteractiveRebaseDialogViewModel(CurrentWorktree.Id, CurrentWorktree.BranchName, _scopeFactory);
+        await dialogVm.LoadAsync();
+        await RunInteractiveRebaseDialogAsync(dialogVm);
+    }
+
+    // History-row reword — the interactive-rebase dialog preloaded for
+    // the requested commit range.
+    private async void OnRewordRequested(object? sender, RewordRequest req)
+    {
+        try
+        {
+            // As in cherry-pick, the raising detail view's workspace wins over the current one.
+            var target = (sender as WorktreeDetailViewModel)?.Node ?? CurrentWorktree;
+            if (_scopeFactory is null || target is null)
+            {
+                return;
+            }
+            if (_dialogService is null) return;
+            var dialogVm = new InteractiveRebaseDialogViewModel(
+                target.Id, target.BranchName, _scopeFactory);
+            // Preloads just the requested range rather than the full branch, so the dialog opens
+            // on the reword.
+            await dialogVm.LoadForRewordAsync(req.Sha, req.CommitCount);
+            await RunInteractiveRebaseDialogAsync(dialogVm, target);
+        }
+        catch (Exception ex)
+        {
+            // async void handler: exceptions are caught here since no caller can observe them.
+            _logger?.LogError(ex, "Reword failed");
+            StatusMessage = $"Reword failed: {ex.Message}";
+        }
+    }
+
+    /// <summary>
+    /// Shared success/failure tail for every commit-rewriting rebase
+    /// surface (interactive rebase, history-row reword) — the
+    /// merge/rebase conflict handling in <see cref="RunGitOperationAsync"/>
+    /// applies unchanged.
+    /// </summary>
+    private async Task RunInteractiveRebaseDialogAsync(
+        InteractiveRebaseDialogViewModel dialogVm,
+        WorktreeNodeViewModel? target = null)
+    {
+        // Callers without a target use the current worktree, resolved after the dialog was built.
+        target ??= CurrentWorktree;
+        if (target is null || _dialogService is null)
+        {
+            return;
+        }
+        var confirmed = await _dialogService.ShowDialogAsync<bool>(dialogVm);
+        // A confirmed dialog with no result is treated as cancel, so no rebase runs.
+        if (!confirmed || dialogVm.Result is null)
+        {
+            return;
+        }
+        // From here it runs as the shared git operation (busy + conflict
+        // handling).
+        var targetWorktreeId = target.Id;
+        var targetWorktreePath = target.Path;
+        await RunGitOperationAsync(targetWorktreeId,
+            targetWorktreePath,
+            async () =>
+            {
+                using var scope = _scopeFactory.CreateScope();
+                var service = scope.ServiceProvider.GetRequiredService<IInteractiveRebaseService>();
+                await service.ApplyAsync(targetWorktreeId, dialogVm.Result.BaseRef, dialogVm.Result.Todo);
+            },
+            progressMessage: $"Rewriting {dialogVm.Result.Todo.Count} commit{(dialogVm.Result.Todo.Count == 1 ? "" : "s")}…",
+            doneMessage: "Interactive rebase complete.",
+            operationNoun: "Interactive rebase");
+    }
+
+    /// <summary>
+    /// Reload after a mutation. Serialized through <see cref="_refreshGate"/>
+    /// so overlapping reloads can't leave a collection half-rebuilt; the
+    /// late caller waits for the in-flight one.
+    /// </summary>
+    internal async Task RefreshAsync()
+    {
+        if (_scopeFactory is null) return;
+        // Waits rather than skipping: a late caller's mutation must be reflected, so it reloads
+        // again after the in-flight refresh finishes.
+        await _refreshGate.WaitAsync();
+        try
+        {
+            await RefreshCoreAsync();
+        }
+        finally
+        {
+            _refreshGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Removes a repository from the tree optimistically — updates the
+    /// collections, rebuilds repository groups, and re-selects — without
+    /// a full refresh.
+    /// </summary>
+    private async Task RemoveRepositoryNodeAsync(RepositoryNodeViewModel node)
+    {
+        // Takes the same gate as RefreshAsync so removal cannot interleave with a reload that is
+        // rebuilding the same collections.
+        await _refreshGate.WaitAsync();
+        try
+        {
+            // Match by Id rather than reference: a reload can rebuild
+            // AllRepositories with new node instances for the same Ids,
+            // which would make a captured reference stale and Remove a
+            // silent no-op.
+            var managed = AllRepositories.FirstOrDefault(r => r.Id == node.Id);
+            if (managed is not null)
+            {
+                // Clear the per-worktree agent state explicitly —
+                // otherwise a re-onboarded repository at the same path
+                // inherits stale state.
+                ForgetRepositoryAgentState(managed);
+                AllRepositories.Remove(managed);
+            }
+
+            // Nested session rows are remapped before groups sync, because grouping reads the
+            // mapped rows.
+            MapNestedSessionRows();
+            SyncRepositoryGroups();
+            // Selection is reconciled after the collections change so it never points at a removed
+            // node.
+            ReconcileCurrentSelection();
+            // The tree's filtered view is a separate tracked property
+            // from AllRepositories, so re-raise it here.
+            OnPropertyChanged(nameof(FilteredRepositories));
+            OnPropertyChanged(nameof(CurrentRepositoryWorktrees));
+            // The empty state counts folders too; a tree with only folders is not shown as empty.
+            HasNoRepositories = AllRepositories.Count == 0 && AllFolders.Count == 0;
+            PushOnboardingRepositoryState();
+        }
+        finally
+        {
+            _refreshGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Drops the agent state for the given repository's worktrees and
+    /// releases their owning folder session.
+    /// </summary>
+    private void ForgetRepositoryAgentState(RepositoryNodeViewModel repoNode)
+    {
+        // ToList snapshots the worktrees so the loop stays valid if forgetting agent state changes
+        // the collection.
+        foreach (var worktree in repoNode.Worktrees.ToList())
+        {
+            ForgetDeletedWorktreeAgentState(worktree);
+            // Clearing the owning session releases the folder session so it is not held by a
+            // removed worktree.
+            worktree.OwningFolderSession = null;
+        }
+    }
+}

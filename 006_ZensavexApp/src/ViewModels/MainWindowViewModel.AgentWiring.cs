@@ -1,0 +1,790 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Zensavex.App.Services;
+using Zensavex.Application.Dto;
+using Zensavex.Application.Services;
+using Zensavex.Application.Services.AgentStatus;
+using Zensavex.Domain.Enums;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Zensavex.App.ViewModels;
+
+// Agent status, transcript probes, desktop notification, window activation
+// and session-open routing.
+public partial class MainWindowViewModel {
+    // Confirm an escape interrupt off the UI thread, then apply it on the
+    // UI thread.
+    private async Task ProbeInterruptAsync(
+        IAgentTranscriptProbe probe,
+        string tabKey,
+        AgentTabSession tab,
+        DateTime keyPressedUtc)
+    {
+        // Stays false when the probe throws, so a failed probe is treated as unconfirmed rather
+        // than applied.
+        var confirmed = false;
+        try
+        {
+            // ConfigureAwait(false) keeps the transcript wait off the UI thread; nothing after it
+            // touches view state until the posted callback.
+            confirmed = await probe.WaitForInterruptAsync(
+                tab.AgentKind, tab.TranscriptPath, keyPressedUtc).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogDebug(ex,
+                "agent interrupt probe failed for tab {Tab}", tabKey);
+        }
+
+        // The UI-thread post runs whether or not the probe confirmed or threw, so the in-flight
+        // entry for this tab is always removed and a later escape can probe again.
+        Dispatcher.UIThread.Post(() =>
+        {
+            _interruptProbesInFlight.Remove(tabKey);
+            if (!confirmed) return;
+
+            try
+            {
+                // Confirmed asynchronously; `tab.SessionKey` is by
+                // construction what spawned the probe, so a clear in the
+                // interval turns this into a silent no-op.
+                if (_agentTracker.MarkInterrupted(tab.SessionKey) is not { } result)
+                    return;
+                _logger?.LogInformation(
+                    "agent interrupt detected agent={AgentKind} session={SessionId} tab={TabId} shows={Shows}",
+                    tab.AgentKind, tab.SessionKey, tabKey, result.VisibleKind);
+                ApplyVisibleAgentStatus(result, AgentEventKind.Stop, tab.AgentKind);
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogWarning(ex, "Applying an agent interrupt failed");
+            }
+        });
+    }
+
+    // Drop a worktree's agent status once its agent has gone stale.
+    private void ClearStaleAgentStatus(string worktreeDirectory)
+    {
+        if (ResolveStatusNodeByPath(worktreeDirectory) is not { } wt)
+            return;
+        ForgetTrackerSessionsOf(wt);
+        // Tracker sessions are forgotten even when the row shows no active agent, so settled
+        // Done/Failed state cannot resurface later.
+        if (!wt.IsAgentActive)
+            return;
+        wt.ClearAgentStatus();
+        Inbox.ClearAgentSessionsForWorktree(wt.Path);
+        RebuildRailWorkspaces();
+        Dashboard.NotifyAgentStatusChanged();
+    }
+
+    // Forget every tracker session whose status resolves to this row, plus
+    // the sticky keys those sessions (and a session row's own id) held.
+    private void ForgetTrackerSessionsOf(WorkspaceRowViewModel wt)
+    {
+        // Sessions with no cwd are skipped: they cannot resolve to a row, so they are never
+        // forgotten through this path.
+        var sessionKeys = _agentTracker.Snapshots
+            .Where(s => !string.IsNullOrEmpty(s.Cwd) &&
+                        ReferenceEquals(ResolveStatusNode(s.SessionKey, s.Cwd), wt))
+            .Select(s => s.SessionKey)
+            .ToList();
+        // Forget the tracker sessions before the sticky keys so both sides drop the same list of
+        // keys.
+        _agentTracker.Forget(sessionKeys);
+        foreach (var sessionKey in sessionKeys)
+            ForgetStickySessionKey(sessionKey);
+
+        // Folder and standalone session rows also own sticky keys under their own id, beyond those
+        // of the sessions that resolved to them.
+        if (wt is FolderSessionNodeViewModel folderSession)
+        {
+            ForgetStickyFolderSessionKeys(folderSession.Id);
+            return;
+        }
+        if (wt is StandaloneSessionNodeViewModel standaloneSession)
+            ForgetStickyStandaloneSessionKeys(standaloneSession.Id);
+    }
+
+    // A worktree node we're discarding (a worktree removed after its agent
+    // finished) may still lead tracker sessions — some settled to Done/
+    // Failed, which the dot renders even with no live tab. Forget that state
+    // so the removed worktree stops reporting its agent's last outcome.
+    private void ForgetDeletedWorktreeAgentState(WorktreeNodeViewModel wt)
+    {
+        ForgetTrackerSessionsOf(wt);
+        // A removed worktree's sessions leave the inbox with it — they
+        // can't route into a path that no longer resolves.
+        Inbox.ClearAgentSessionsForWorktree(wt.Path);
+        // Clear the visible state regardless of whether tracker sessions ever
+        // reached this node, so it must not linger on a node we are discarding.
+        if (!wt.HasAgentStatus)
+            return;
+        wt.ClearAgentStatus();
+        RebuildRailWorkspaces();
+        Dashboard.NotifyAgentStatusChanged();
+    }
+
+    // Status ordering of an agent event for a worktree's aggregated dot.
+    private static int AgentStatusRank(AgentEventKind kind, bool failed = false,
+                                       bool paused = false) =>
+        kind switch
+        {
+            AgentEventKind.PermissionRequest => 1, // waiting on the user
+            AgentEventKind.Stop => failed
+                ? 3
+                : 2,                     // Failed | Done
+            AgentEventKind.SubagentStop => failed
+                ? 3
+                : 0,                     // Failed | no rank of its own
+            AgentEventKind.Notification => paused
+                ? 4
+                : 5,               // paused-text dimmed-waiting | quiet waiting
+            AgentEventKind.UserPromptSubmit => 6, // working → frost (worktree dot)
+            _ => 0,                    // idle, or unknown harness/event kind
+        };
+
+    // The desktop "X is waiting" nudge, unless the inbox desktop
+    // notifications setting is off.
+    private async Task ShowAgentWaitingToastAsync(
+        WorkspaceRowViewModel wt,
+        string message,
+        string agentName)
+    {
+        try
+        {
+            // Without a scope factory the setting cannot be read, so the notification is shown as
+            // if the setting were on.
+            if (_scopeFactory is not null)
+            {
+                using var scope = _scopeFactory.CreateScope();
+                var settings = scope.ServiceProvider
+                    .GetRequiredService<ISettingsService>();
+                // The setting defaults to true, so a missing key still notifies.
+                if (!await settings.GetBoolAsync("notifications.inboxDesktopOn", true))
+                    return;
+            }
+            var worktreeLabel = wt.InboxContext;
+            // An empty or whitespace message leaves just the worktree label as the body, e.g.
+            // "repo/feature" rather than "repo/feature: ".
+            var body = string.IsNullOrWhiteSpace(message)
+                ? worktreeLabel
+                : $"{worktreeLabel}: {message}";
+            _desktopNotifier?.Show(agentName + " is waiting", body,
+                new NotificationTarget.Worktree(wt.Path));
+        }
+        catch (Exception ex)
+        {
+            // A failed settings read or notifier call only logs at debug; the agent event that
+            // triggered it is not affected.
+            _logger?.LogDebug(ex, "Showing the agent-waiting notification failed");
+        }
+    }
+
+    private bool IsGitViewOnScreen =>
+        IsWorktreeGitViewOnScreen || IsFolderReviewOnScreen;
+
+    // A worktree detail is showing either on the Git activity tab or as the
+    // opened, selected git tab of the workspace's AI panel.
+    private bool IsWorktreeGitViewOnScreen
+    {
+        get
+        {
+            if (_worktreeDetail is null)
+                return false;
+            if (SelectedActivityTab == ActivityTab.Git)
+                return true;
+            if (SelectedActivityTab != ActivityTab.Workspace)
+                return false;
+            var panel = AiPanel;
+            return panel is not null && panel.GitTabOpened && panel.IsGitTabSelected;
+        }
+    }
+
+    // Refresh whichever git view is on screen, throttled by the refresh
+    // interval (or the poll interval for the periodic tick) unless forced.
+    private void RefreshVisibleGitView(bool force, bool periodic = false)
+    {
+        if (!IsGitViewOnScreen)
+            return;
+        var now = GitViewUtcNow();
+        var interval = periodic ? GitViewPollInterval : GitViewRefreshInterval;
+        // Example: with a 5 s interval, a refresh 3 s after the last one is skipped unless forced.
+        if (!force && now - _gitViewRefreshedAt < interval)
+            return;
+        // The timestamp is stamped before the async refresh starts, so overlapping triggers within
+        // the interval are throttled even while a refresh is still running.
+        _gitViewRefreshedAt = now;
+        // The folder review takes precedence when both views could count as on screen.
+        if (IsFolderReviewOnScreen)
+        {
+            _folderReview.RefreshAsync(periodic);
+            return;
+        }
+        _worktreeDetail?.RefreshWorkingCopyAsync(periodic);
+    }
+
+    internal void NotifyWindowActivated()
+    {
+        _windowActive = true;
+        UpdateInboxOnScreen();
+        // Activation first marks the window active so WorkspaceInFront can resolve, then
+        // acknowledges what is now visible.
+        AcknowledgeWorkspaceInFront();
+        RefreshVisibleGitView(force: false);
+        // A break suppresses the automation probe; the timestamp is reset so the periodic tick
+        // waits a full interval after this probe.
+        if (IsAutomationOnScreen && !Health.IsBreakActive)
+        {
+            _automationProbedAt = DateTime.UtcNow;
+            Automation.ProbeAsync();
+        }
+    }
+
+    // The workspace row the user is actually looking at: the active window's
+    // workspace tab, outside the startup landing and any break.
+    private WorkspaceRowViewModel? WorkspaceInFront()
+    {
+        // Any of these means the user is not actually looking at a workspace, so nothing gets
+        // acknowledged.
+        if (!_windowActive || _startupLandingPending || Health.IsBreakActive ||
+            !IsWorkspaceTabSelected)
+            return null;
+        if (AiPanel?.SelectedWorkspacePath is not { Length: > 0 } path)
+            return null;
+        return ResolveStatusNodeByPath(path);
+    }
+
+    private bool IsWorkspaceInFront(WorkspaceRowViewModel wt) =>
+        ReferenceEquals(WorkspaceInFront(), wt);
+
+    private void AcknowledgeWorkspaceInFront()
+    {
+        if (WorkspaceInFront() is not { } wt)
+            return;
+        Inbox.ClearAgentSessionsForWorktree(wt.Path);
+        AcknowledgeAgentStatus(wt);
+    }
+
+    internal void NotifyWindowDeactivated()
+    {
+        _windowActive = false;
+        UpdateInboxOnScreen();
+    }
+
+    internal void EndStartupLanding()
+    {
+        _startupLandingPending = false;
+        UpdateInboxOnScreen();
+    }
+
+    private void UpdateInboxOnScreen() =>
+        Inbox.IsOnScreen = !_startupLandingPending &&
+                           SelectedActivityTab == ActivityTab.Inbox &&
+                           _windowActive;
+
+    // Drive the onboarding type-and-enter step: it shows only while the
+    // primary terminal tab of the workspace is visible and nothing covers it.
+    internal Task TickOnboardingAsync(bool windowActive, bool agentInputReady)
+    {
+        // Nothing to drive unless the step is pending and the AI panel exists.
+        if (!Onboarding.IsTypeAndEnterPending || AiPanel is not { } panel)
+            return Task.CompletedTask;
+
+        var primaryTab = panel.CurrentTerminalTabs.FirstOrDefault(t => t.IsPrimary);
+        var visible = windowActive
+            && !(_dialogService?.IsModalOpen ?? false)
+            && !Health.IsBreakActive
+            && IsWorkspaceTabSelected
+            && !panel.IsLaunching
+            && panel.IsTerminalHostVisible
+            && primaryTab is not null
+            && string.Equals(panel.CurrentSessionKey, primaryTab.Key, StringComparison.Ordinal)
+            && (Onboarding.TypeAndEnterAsPopover || panel.Properties.ShowPanel);
+        return Onboarding.TickTypeAndEnterAsync(
+            visible, panel.CurrentTerminalDirectory, agentInputReady);
+    }
+
+    private void OnModalOpening(object? sender, EventArgs e)
+    {
+        Onboarding.CloseTypeAndEnter();
+        Onboarding.CloseChecklist();
+    }
+
+    private void OnOnboardingTipsReenabled(object? sender, EventArgs e) =>
+        RefreshStatusOffHintAsync(AiPanel?.Properties.Node);
+
+    private bool IsAutomationOnScreen =>
+        SelectedActivityTab == ActivityTab.Automation;
+
+    internal void TickAutomationProbe(bool windowActive) =>
+        TickAutomationProbe(windowActive, DateTime.UtcNow);
+
+    internal void TickAutomationProbe(bool windowActive, DateTime nowUtc)
+    {
+        if (!windowActive)
+            return;
+        if (Health.IsBreakActive)
+            return;
+        if (!IsAutomationOnScreen)
+            return;
+        // A clock that went backwards probes again rather than waiting.
+        if (nowUtc >= _automationProbedAt &&
+            nowUtc - _automationProbedAt < AutomationProbeInterval)
+            return;
+        _automationProbedAt = nowUtc;
+        Automation.ProbeAsync();
+    }
+
+    internal void TickGitViewRefresh(bool windowActive)
+    {
+        if (!windowActive)
+            return;
+        if (Health.IsBreakActive)
+            return;
+        RefreshVisibleGitView(force: false, periodic: true);
+    }
+
+    internal void TickDocumentRefresh(bool windowActive)
+    {
+        // Unlike the git and automation ticks, this one runs with the window inactive and passes
+        // windowActive down to the panel.
+        if (Health.IsBreakActive || !IsWorkspaceTabSelected)
+            return;
+        AiPanel?.TickDocumentRefresh(windowActive);
+    }
+
+    // Seeing a worktree acknowledges the failures of the sessions it shows.
+    private void AcknowledgeAgentStatus(WorkspaceRowViewModel worktree) =>
+        _agentTracker.AcknowledgeFailures(_agentTracker.Snapshots
+            .Where(s => s.Failed &&
+                        !string.IsNullOrEmpty(s.Cwd) &&
+                        ReferenceEquals(ResolveStatusNode(s.SessionKey, s.Cwd), worktree))
+            .Select(s => s.SessionKey)
+            .ToList());
+
+    private static string AgentDisplayName(
+        WorkspaceRowViewModel worktree, string? reportedKind)
+    {
+        // A blank reported kind falls back to the row's harness kind; a null kind is treated as
+        // Claude Code.
+        var kind = string.IsNullOrWhiteSpace(reportedKind)
+            ? worktree.HarnessKind
+            : reportedKind;
+        if (kind is null || string.Equals(kind, "claude", StringComparison.Ordinal))
+            return "Claude Code";
+        if (AgentCardFacts.IsPresetHarness(kind))
+            return AiHarness.ForKind(kind).DisplayName;
+        return worktree.HarnessDisplayName;
+    }
+
+    /// <summary>
+    /// Re-aggregate a worktree's change count after an agent event, so the
+    /// tree's +/− badge tracks actual edits.
+    /// Throttled per worktree: immediate on a finished turn
+    /// (UserPromptSubmit/Stop/SubagentStop), a floor on other events.
+    /// Skipped while this worktree's review is already on screen.
+    /// </summary>
+    private async Task RefreshReviewCountAsync(
+        WorktreeNodeViewModel wt, AgentEventKind kind)
+    {
+        if (_scopeFactory is null || wt.IsPrimary || !wt.IsAgentWorkspace)
+            return;
+        // The on-screen review tab refreshes itself, so a background count read here would
+        // duplicate it.
+        if (_worktreeDetail?.Node.Id == wt.Id &&
+            IsGitViewOnScreen &&
+            _worktreeDetail.IsReviewTabSelected)
+            return;
+
+        var now = DateTime.UtcNow;
+        // Turn-boundary events always refresh; other events refresh at most once per
+        // ReviewCountRefreshInterval per worktree.
+        if (kind is not (AgentEventKind.UserPromptSubmit
+            or AgentEventKind.Stop or AgentEventKind.SubagentStop) &&
+            _reviewCountRefreshedAt.TryGetValue(wt.Id, out var last) &&
+            now - last < ReviewCountRefreshInterval)
+            return;
+        // Stamped before the await so concurrent events for the same worktree are throttled while
+        // a read is in flight.
+        _reviewCountRefreshedAt[wt.Id] = now;
+
+        // The ticket is taken before the await so ApplyReview can discard this result if a newer
+        // read began meanwhile.
+        var ticket = wt.BeginReviewRead();
+        try
+        {
+            using var scope = _scopeFactory.CreateScope();
+            var svc = scope.ServiceProvider
+                .GetRequiredService<IWorktreeService>();
+            var review = await svc.GetWorkspaceReviewAsync(wt.Id);
+            // Ticket-stamped: a newer read started during the await wins.
+            wt.ApplyReview(review, ticket, DateTime.UtcNow);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogDebug(ex,
+                "Refreshing review change count failed for {Path}", wt.Path);
+        }
+    }
+
+    private void OnAgentSessionActivateRequested(
+        object? sender, AgentSessionActivation activation)
+    {
+        // Bring the requested tab forward first, then focus its worktree.
+        if (activation.TabKey is { Length: > 0 } focusTab)
+            AiPanel?.SetActiveTab(focusTab);
+        FocusWorktree(activation.ActivatePath);
+    }
+
+    private void FocusWorktree(string worktreePath)
+    {
+        // Resolution order matters: standalone sessions, then folder sessions, then added folders,
+        // and only then worktrees, so a path under a session resolves to the session and not to an
+        // enclosing worktree.
+        if (StandaloneSessionAt(worktreePath) is { } standaloneSession)
+        {
+            FocusStandaloneSession(standaloneSession);
+            return;
+        }
+        if (TryResolveFolderSessionOwner(worktreePath, null, out var folderSession))
+        {
+            FocusFolderSession(folderSession);
+            return;
+        }
+        // An added folder (a top-level sidebar row) has no worktree node:
+        // focus it in place.
+        if (FolderAt(worktreePath) is { } folder)
+        {
+            SelectFolder(folder);
+            return;
+        }
+
+        var wt = FindWorktreeByPath(worktreePath);
+        if (wt is null) return;
+
+        // Clear the worktree's whole aggregated set of agent sessions.
+        Inbox.ClearAgentSessionsForWorktree(wt.Path);
+        AcknowledgeAgentStatus(wt);
+
+        // Agent workspaces land on the AI terminal; other worktrees open the git view.
+        if (wt.IsAgentWorkspace)
+        {
+            SelectWorkspace(wt);
+            AiPanel?.ShowAiTerminal();
+            return;
+        }
+
+        SelectWorktree(wt);
+        ShowWorkspaceScreen();
+        AiPanel?.ShowGit();
+    }
+
+    /// <summary>
+    /// Focus a worktree the user chose from an attention surface
+    /// (notification click), one dispatcher tick later on the UI thread.
+    /// </summary>
+    private void OnWorktreeFocusRequested(object? sender, string worktreePath) =>
+        Dispatcher.UIThread.Post(() => ActivateAgentWorktree(worktreePath));
+
+    internal void ActivateAgentWorktree(string worktreePath)
+    {
+        if (Health.IsBreakActive)
+        {
+            // A break covers the shell; deferred like every other navigation.
+            _deferredNavigation = () => ActivateAgentWorktree(worktreePath);
+            return;
+        }
+
+        try
+        {
+            ActivateMainWindow();
+            FocusWorktree(worktreePath);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex,
+                "Activating worktree from notification failed");
+        }
+    }
+
+    // The handler flips the activity tab and the Inbox tab, optionally
+    // focuses a specific entity, and activates the main window.
+    private void OnInboxFocusRequested(object? sender, InboxFocusRequest e) =>
+        Dispatcher.UIThread.Post(() => ActivateInbox(e.Kind, e.EntityId));
+
+    internal void ActivateInbox(InboxItemKind kind, Guid? entityId = null)
+    {
+        try
+        {
+            // A deliberate navigation to the inbox is the user's chosen
+            // landing.
+            _screenChosenSinceLaunch = true;
+            // Forced false first, so an inbox already on screen is re-derived in the finally block
+            // after the tab switch rather than keeping a stale value.
+            Inbox.IsOnScreen = false;
+            // Only handoff items open the Handoffs tab; every other kind lands on Following.
+            Inbox.SelectedTab = kind == InboxItemKind.Handoff
+                ? InboxTab.Handoffs
+                : InboxTab.Following;
+            if (entityId is { } id)
+                Inbox.FocusEntity(id);
+            SelectedActivityTab = ActivityTab.Inbox;
+            ActivateMainWindow();
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex,
+                "Activating inbox from notification failed");
+        }
+        finally
+        {
+            // Re-derive whether the inbox is on screen from the window
+            // state and the selected activity tab.
+            UpdateInboxOnScreen();
+        }
+    }
+
+    private void OnAppActivationRequested(object? sender, EventArgs e) =>
+        Dispatcher.UIThread.Post(ActivateMainWindow);
+
+    private void OnSessionOpenRequested(
+        object? sender,
+        SessionOpenRequest e) =>
+        Dispatcher.UIThread.Post(
+            async () => await HandleSessionOpenRequestAsync(e));
+
+    internal async Task HandleSessionOpenRequestAsync(SessionOpenRequest e)
+    {
+        try
+        {
+            if (Health.IsBreakActive)
+            {
+                // A break covers the shell; every other navigation
+                // defers the same way.
+                _deferredNavigation = () => OnSessionOpenRequested(this, e);
+                return;
+            }
+
+            // Activate main FIRST, before anything that can throw.
+            ActivateMainWindow();
+
+            // A folder session isn't a repo/worktree node, so it never
+            // resolves through FindRepositoryByPath below — checked first
+            // and short-circuited.
+            if (TryResolveFolderSessionOwner(
+                    e.Cwd,
+                    null,
+                    out var folderSession))
+            {
+                await OpenFolderSessionAgentAsync(
+                    folderSession,
+                    e.SessionId,
+                    e.Cwd);
+                return;
+            }
+            if (StandaloneSessionAt(e.Cwd) is { } standaloneSession)
+            {
+                await OpenStandaloneSessionAtAsync(
+                    standaloneSession,
+                    e.SessionId,
+                    e.Cwd);
+                return;
+            }
+
+            // An added folder isn't a repo/worktree node either: land
+            // on its agent tab.
+            if (FolderAt(e.Cwd) is { } folder)
+            {
+                await OpenAddedFolderAtAsync(folder, e.SessionId);
+                return;
+            }
+
+            var repo = FindRepositoryByPath(e.Cwd);
+            // Only assigned on change, so the property setter's side effects are not re-triggered
+            // for the same repository.
+            if (repo is not null && CurrentRepository != repo)
+                CurrentRepository = repo;
+            ShowWorkspaceScreen();
+
+            // Prefer the event's session id, falling back to the cwd's
+            // most recent one.
+            var cwdKey = WorkspacePathMatcher.Normalize(e.Cwd);
+            // A whitespace session id counts as missing; with no cwd entry either, resumeId is
+            // null.
+            var resumeId = !string.IsNullOrWhiteSpace(e.SessionId)
+                ? e.SessionId
+                : _sessionByCwd.TryGetValue(cwdKey, out var sid) ? sid : null;
+
+            if (AiPanel is not null)
+            {
+                await AiPanel.OpenSessionAsync(e.Cwd, repo?.Id, resumeId);
+            }
+
+        }
+        catch (Exception ex)
+        {
+            // This runs from an async void dispatcher callback: an exception
+            // escaping here would be unobserved and could take the app down.
+            // Opening a session is best-effort.
+            _logger?.LogWarning(ex, "Handling session-open request failed");
+        }
+    }
+
+    private static void ActivateMainWindow()
+    {
+        var window = GetMainWindow();
+        if (window is null) return;
+        // Activate alone does not restore a minimized window, so the state is set to Normal first.
+        if (window.WindowState == WindowState.Minimized)
+            window.WindowState = WindowState.Normal;
+        window.Activate();
+    }
+
+    // The worktree whose path best matches the cwd.
+    internal WorktreeNodeViewModel? FindWorktreeByPath(string cwd) =>
+        WorkspacePathMatcher.BestMatch(
+            cwd,
+            AllRepositories.SelectMany(repo => repo.Worktrees),
+            wt => wt.Path);
+
+    internal RepositoryNodeViewModel? FindRepositoryByPath(string cwd) =>
+        WorkspacePathMatcher.BestMatch(
+            cwd, AllRepositories, repo => repo.CanonicalPath);
+
+    // Active in-app AI sessions by state: rows whose agent is working or
+    // waiting and whose path has a running terminal in the AI panel.
+    internal (int Working, int Waiting) CountActiveInAppAgents()
+    {
+        var terminals = AiPanel?.RunningTerminals;
+        // With no running terminal nothing counts as in-app, whatever the rows' status.
+        if (terminals is null || terminals.Count == 0) return (0, 0);
+
+        var working = 0;
+        var waiting = 0;
+        foreach (var node in AllRepositories.SelectMany(repo => repo.Worktrees)
+            .Cast<WorkspaceRowViewModel>()
+            .Concat(AllFolderSessions)
+            .Concat(AllStandaloneSessions))
+        {
+            if (!node.IsAgentWorking && !node.IsAgentWaiting) continue;
+            var path = WorkspacePathMatcher.Normalize(node.Path);
+            // Both sides are normalized and compared with the matcher's comparison, so separator
+            // or case differences do not hide a running terminal.
+            if (!terminals.Any(running =>
+                    WorkspacePathMatcher.Normalize(running).Equals(
+                        path, WorkspacePathMatcher.PathComparison))) continue;
+            // A row both working and waiting counts as waiting.
+            if (node.IsAgentWaiting) waiting++;
+            else working++;
+        }
+        return (working, waiting);
+    }
+
+    public bool HasActiveInAppAgents
+    {
+        get
+        {
+            var (working, waiting) = CountActiveInAppAgents();
+            return working + waiting > 0;
+        }
+    }
+
+    /// <summary>
+    /// Whether closing the window needs a confirmation: active in-app AI
+    /// sessions, or a workflow with unsaved editor work.
+    /// </summary>
+    public bool NeedsCloseConfirmation =>
+        HasActiveInAppAgents || Automation.HasUnsavedWorkflows;
+
+    /// <summary>
+    /// Confirm closing the app while in-app agents run or workflows are
+    /// unsaved. Flushes the editor first, so the dialog counts what the
+    /// close would really lose; closes without asking when there is no
+    /// dialog host.
+    /// </summary>
+    public async Task<bool> ConfirmCloseAsync()
+    {
+        var (working, waiting) = CountActiveInAppAgents();
+        // Flush first so pending editor parses land before the unsaved list is read.
+        Automation.FlushPendingParses();
+        var unsavedNames = Automation.UnsavedWorkflowNames;
+        if (working + waiting == 0 && unsavedNames.Count == 0) return true;
+        // No dialog host (outside the app, or tests that don't supply one):
+        // default to closing.
+        if (_scopeFactory is null) return true;
+
+        using var scope = _scopeFactory.CreateScope();
+        var dialog = scope.ServiceProvider
+            .GetRequiredService<IConfirmDialogService>();
+        // Unsaved workflows take the dialog that lists them; agent counts are passed to both
+        // variants.
+        return unsavedNames.Count == 0
+            ? await dialog.ConfirmCloseWithActiveAgentsAsync(working, waiting)
+            : await dialog.ConfirmCloseWithUnsavedWorkflowsAsync(
+                unsavedNames, working, waiting);
+    }
+
+    private void OnRepositoriesChanged(object? sender, EventArgs e) =>
+        // The watcher fires off-thread: refresh on the UI dispatcher and
+        // skip if a scan is in flight.
+        Dispatcher.UIThread.Post(async () =>
+        {
+            // A refresh already in progress covers this change, so the event is dropped rather
+            // than queued.
+            if (IsBusy) return;
+            try
+            {
+                await RefreshAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogWarning(ex, "Auto-refresh after background scan failed");
+            }
+        });
+
+    // The worktree-detail callbacks shared by both hosts. The deletion
+    // callback is the one split: a detail hosted by the folder review
+    // handles deletion differently from a standalone one.
+    private void WireWorktreeDetail(
+        WorktreeDetailViewModel detail, bool hostedByFolderReview)
+    {
+        detail.Toasts = Toasts;
+        // Exactly one deletion handler is attached; unwiring removes both so it works for either
+        // host.
+        if (hostedByFolderReview)
+            detail.WorktreeDeleted += OnHostedWorktreeDeleteRequested;
+        else
+            detail.WorktreeDeleted += OnWorktreeDeleted;
+        detail.OpenResolverRequested += OnOpenResolverRequested;
+        detail.RewordRequested += OnRewordRequested;
+        detail.CherryPickRequested += OnCherryPickRequested;
+        detail.CreatePrRequested += OnCreatePrRequested;
+        detail.PrCreated += OnPrCreated;
+        detail.BranchSwitched += OnBranchSwitched;
+        detail.PrCheckedOut += OnWorktreeCreated;
+        detail.OpenIntegrationsAction = OpenRepositoryAccountsAsync;
+    }
+
+    private void UnwireWorktreeDetail(WorktreeDetailViewModel detail)
+    {
+        detail.WorktreeDeleted -= OnWorktreeDeleted;
+        detail.WorktreeDeleted -= OnHostedWorktreeDeleteRequested;
+        detail.OpenResolverRequested -= OnOpenResolverRequested;
+        detail.RewordRequested -= OnRewordRequested;
+        detail.CherryPickRequested -= OnCherryPickRequested;
+        detail.CreatePrRequested -= OnCreatePrRequested;
+        detail.PrCreated -= OnPrCreated;
+        detail.BranchSwitched -= OnBranchSwitched;
+        detail.PrCheckedOut -= OnWorktreeCreated;
+        detail.OpenIntegrationsAction = null;
+        // Cleared here though not set by wiring, so a resolver assigned elsewhere does not keep
+        // the detail referenced.
+        detail.PullRequestBaseResolver = null;
+    }
+}

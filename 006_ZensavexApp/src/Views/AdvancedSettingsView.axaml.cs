@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+
+namespace Zensavex.App.Views
+{
+    public partial class AdvancedSettingsView : UserControl
+    {
+        public AdvancedSettingsView()
+        {
+            // Loads the paired markup, whose compiled bindings expect a SettingsViewModel data
+            // context.
+            this.InitializeComponent();
+        }
+    }
+}

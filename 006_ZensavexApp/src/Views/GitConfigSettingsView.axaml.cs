@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+
+namespace Zensavex.App.Views;
+
+public partial class GitConfigSettingsView : UserControl
+{
+    /// <summary>
+    /// Layout and bindings live in the matching axaml, compiled against GitSettingsViewModel.
+    /// </summary>
+    public GitConfigSettingsView()
+    {
+        InitializeComponent();
+    }
+}

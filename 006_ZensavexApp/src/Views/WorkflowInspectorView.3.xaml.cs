@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Zensavex.App.Views;
+
+public partial class WorkflowInspectorView : UserControl
+{
+}

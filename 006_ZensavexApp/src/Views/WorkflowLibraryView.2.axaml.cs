@@ -1,0 +1,34 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml.Templates;
+using Zensavex.App.Converters;
+using Zensavex.App.ViewModels;
+
+namespace Zensavex.App.Views;
+
+public partial class WorkflowLibraryView : UserControl
+{
+    /// <summary>
+    /// A menu row that keyboard navigation may land on: marked as a menu row,
+    /// visible and enabled.
+    /// </summary>
+    private static readonly Func<Button, bool> IsNavigableMenuRow =
+        b => b.Classes.Contains(MenuRowClass) && b.IsEffectivelyVisible && b.IsEffectivelyEnabled;
+
+    /// <summary>
+    /// Brush converters and the template for workflow template choices used by
+    /// the library layout.
+    /// </summary>
+    private void AddLibraryResources()
+    {
+    // The keys must match the names the layout looks up, and assigning through the indexer
+    // replaces any entry already under that key instead of throwing.
+    Resources["NavToneBrushConverter"] = new NavToneBrushConverter();
+    Resources["WorkflowTriggerBrushConverter"] = new WorkflowTriggerBrushConverter();
+    // DataType makes this template match only WorkflowTemplateChoice items.
+    Resources["WorkflowTemplateChoiceTemplate"] = new DataTemplate
+    {
+        DataType = typeof(WorkflowTemplateChoice)
+    };
+    }
+}
