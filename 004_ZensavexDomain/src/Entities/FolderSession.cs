@@ -91,6 +91,8 @@ public partial class FolderSession
     /// Finished sessions can still be relaunched from Completed, so finished does not mean frozen.
     /// </summary>
     public bool IsFinished => IsFinishedState(_state);
+    /// <summary>Cleanup was requested; no move but the cleanup's own is allowed afterwards.</summary>
+    public bool IsCleanupRequested => _cleanupRequestedAt.HasValue;
     /// <summary>
     /// Ready, Review and Completed allow a launch only until cleanup is requested.
     /// </summary>
@@ -182,7 +184,7 @@ public partial class FolderSession
         return
             reason is FolderSessionRecoveryReason.ManifestMissing
             or FolderSessionRecoveryReason.ManifestUnreadable
-            or FolderSessionRecoveryReason.ManifestInvalid;
+            or FolderSessionRecoveryReason.ManifestProblem;
     }
 
     public static FolderSession Begin(

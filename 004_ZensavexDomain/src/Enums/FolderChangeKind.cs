@@ -13,5 +13,6 @@ public enum FolderChangeKind
     Modify = 1,
     Delete = 2,
     Rename = 3,
-    TypeChange = 4
+    TypeChange = 4,
+    Other = 5
 }

@@ -17,5 +17,7 @@ public enum FolderSessionRecoveryReason
     ApplyInterrupted = 3,
     ManifestMissing = 4,
     ManifestUnreadable = 5,
-    ManifestProblem = 6
+    ManifestProblem = 6,
+    MissingProjection = 7,
+    ProjectionContentConflict = 8
 }

@@ -35,6 +35,13 @@ public class GitAuthException : InvalidOperationException
 /// </summary>
 public class GitCloneAuthException : GitAuthException
 {
+    public GitCloneAuthException(string remote, GitAuthFailure failure, string detail)
+        : base(remote, detail)
+    {
+        Remote = remote;
+        Failure = failure;
+    }
+
     /// <summary>
     /// Remote is read-only and nothing shown assigns it, so it reads null unless set by a
     /// constructor.

@@ -14,6 +14,17 @@ namespace Zensavex.Domain.Exceptions;
 /// </remarks>
 public class TelegramApiException : Exception
 {
+    public TelegramApiException(
+        string method, int errorCode, string description, TimeSpan? retryAfter = null, long? migrateToChatId = null)
+        : base($"Telegram {method} failed ({errorCode}): {description}")
+    {
+        Method = method;
+        ErrorCode = errorCode;
+        Description = description;
+        RetryAfter = retryAfter;
+        MigrateToChatId = migrateToChatId;
+    }
+
     /// <summary>The Bot API method that failed, e.g. <c>sendMessage</c>.</summary>
     public string Method { get; }
 
