@@ -1,6 +1,5 @@
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Enums;
-using Zensavex.Domain.Git;
 
 namespace Zensavex.Application.Dto.FolderSessions;
 

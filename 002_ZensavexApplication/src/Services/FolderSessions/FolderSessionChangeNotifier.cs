@@ -1,4 +1,3 @@
-using Zensavex.Application.Services.Abstractions;
 
 namespace Zensavex.Application.Services.FolderSessions;
 

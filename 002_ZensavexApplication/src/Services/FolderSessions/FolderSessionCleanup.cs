@@ -338,7 +338,7 @@ internal sealed class FolderSessionCleanup
 	{
 		if (!options.KeepUnmergedBranches) return FolderRepoBranchDisposal.Delete;
 		// Before the checkout exists no merge can be judged, so the branch is kept.
-		if (record.Step < FolderRepoPreparationStep.CheckoutCreated) return FolderRepoBranchDisposal.Keep;
+		if (record.Step < FolderRepoPreparationStep.Created) return FolderRepoBranchDisposal.Keep;
 		string? base_ = record.SourceBranch ?? record.BaselineCommit;
 		// Without a source branch or baseline commit there is nothing to compare against, so the
 		// branch is kept.

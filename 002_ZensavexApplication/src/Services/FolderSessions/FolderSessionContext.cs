@@ -226,7 +226,7 @@ internal sealed class FolderSessionContext : IAsyncDisposable
             link is null && entry.RepositoryId is not null && entry.BaselineCommit is not null;
         // A worktree is recorded when a creating-or-later step (before Ready) carries a worktree
         // id that differs from the linked one, or when there is no link yet.
-        var worktreeRecorded = entry.Step is >= FolderRepoPreparationStep.WorktreeCreating and <
+        var worktreeRecorded = entry.Step is >= FolderRepoPreparationStep.AddStarted and <
                 FolderRepoPreparationStep.Ready &&
             entry.WorktreeId is Guid worktreeId && (link is null || link.WorktreeId != worktreeId);
         // Only these two row changes are fenced to Preparing; a plain step record passes in any

@@ -1,4 +1,3 @@
-using Zensavex.Application.Common;
 using Zensavex.Application.Dto.FolderSessions;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;

@@ -104,8 +104,8 @@ internal static class FolderSessionGuards
                     FolderRepoPreparationStep step = r.Step;
                     // Counts a repository only while its step is from Preparing up to, but not
                     // including, Connected.
-                    bool current = step >= FolderRepoPreparationStep.Preparing
-                        && step < FolderRepoPreparationStep.Connected;
+                    bool current = step >= FolderRepoPreparationStep.Planned
+                        && step < FolderRepoPreparationStep.Ready;
 
                     // A match on the id, the canonical path or the registration path is enough;
                     // any one of them claims the repository.

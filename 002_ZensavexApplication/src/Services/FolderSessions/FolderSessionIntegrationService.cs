@@ -1,6 +1,4 @@
 using Zensavex.Application.Dto.FolderSessions;
-using Zensavex.Application.Interface.FolderSessions;
-using Zensavex.Application.Interface.Integrations;
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;
@@ -410,7 +408,7 @@ internal sealed class FolderSessionIntegrationService(
         var remoteName = PrRemoteUrlHelper.PickRemoteName(repository.RemotesJson);
         // The remote-tracking check needs the canonical clone on disk; when it is absent the
         // answer stays null, meaning unknown.
-        if (remoteName is not null && FolderSessionLayout.Probe(repository.CanonicalPath) == FolderPathExistence.Present)
+        if (remoteName is not null && FolderSessionLayout.Probe(repository.CanonicalPath) == FolderPathExistence.Exists)
         {
             facts.SourceBranchOnRemote = await remotes.RemoteTrackingBranchExistsAsync(
                 repository.CanonicalPath, remoteName, recordedBranch, cancellationToken);

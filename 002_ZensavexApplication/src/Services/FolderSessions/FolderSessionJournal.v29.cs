@@ -18,6 +18,6 @@ internal sealed record LooseRecoverySavedJournalRecord(System.Guid ApplyId, stri
 /// Identity and NonAtomic are nullable, so a completed-operation entry may carry neither.
 /// </summary>
 internal sealed record LooseOpDoneJournalRecord(System.Guid ApplyId, int OpId, string Result,
-    Zensavex.Domain.Models.LooseFiles.Apply.LooseApplyIdentity? Identity = null, bool? NonAtomic = null) : FolderSessionJournalRecord;
+    LooseApplyIdentity? Identity = null, bool? NonAtomic = null) : FolderSessionJournalRecord;
 
 internal sealed record LooseOpFailedJournalRecord(System.Guid ApplyId, int OpId, string Code, int NativeError) : FolderSessionJournalRecord;

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Zensavex.Application.Abstractions;
 using Zensavex.Application.Dto.FolderSessions;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;

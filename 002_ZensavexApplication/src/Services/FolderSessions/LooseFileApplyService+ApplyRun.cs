@@ -7,7 +7,6 @@ using Zensavex.Domain.Enums;
 using Zensavex.Domain.Exceptions;
 using Zensavex.Domain.FolderSessions;
 using Zensavex.Domain.Interfaces;
-using Zensavex.Domain.Utilities;
 using Zensavex.Domain.ValueObjects;
 using Microsoft.Extensions.Logging;
 

@@ -5,7 +5,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 
 using Zensavex.Application.Dto.FolderSessions;
-using Zensavex.Application.Operations;
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Enums;
 using Zensavex.Domain.Exceptions;
