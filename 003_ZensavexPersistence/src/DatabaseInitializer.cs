@@ -269,23 +269,23 @@ public static class DatabaseInitializer
     internal static DatabaseFailureReason Classify(Exception ex)
     {
         // TimeoutException comes from the migration cap in RunAsync, not from SQLite.
-        if (ex is TimeoutException) return DatabaseFailureReason.Timeout;
+        if (ex is TimeoutException) return DatabaseFailureReason.TimedOut;
 
         if (ex is SqliteException sqlite)
         {
             return sqlite.SqliteErrorCode switch
             {
                 5 or 6 => DatabaseFailureReason.Locked,        // SQLITE_BUSY / SQLITE_LOCKED
-                8 or 14 => DatabaseFailureReason.Permission,   // SQLITE_READONLY / SQLITE_CANTOPEN
-                11 or 26 => DatabaseFailureReason.Corruption,  // SQLITE_CORRUPT / SQLITE_NOTADB
+                8 or 14 => DatabaseFailureReason.Unreadable,   // SQLITE_READONLY / SQLITE_CANTOPEN
+                11 or 26 => DatabaseFailureReason.Corrupt,  // SQLITE_CORRUPT / SQLITE_NOTADB
                 _ => DatabaseFailureReason.Unknown,
             };
         }
 
         // IOException also covers sidecar and file-system failures, which are reported as
         // permission problems.
-        if (ex is IOException) return DatabaseFailureReason.Permission;
-        if (ex is UnauthorizedAccessException) return DatabaseFailureReason.Permission;
+        if (ex is IOException) return DatabaseFailureReason.Unreadable;
+        if (ex is UnauthorizedAccessException) return DatabaseFailureReason.Unreadable;
 
         // Unmatched wrappers are unwrapped one level at a time until a known cause or the end of
         // the chain.

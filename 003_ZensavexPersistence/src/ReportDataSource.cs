@@ -52,7 +52,7 @@ public sealed class ReportDataSource : IReportDataSource
         {
             values.Add(repository.CanonicalPath, ReportLiteralKind.RepositoryPath);
             values.Add(repository.GitDir, ReportLiteralKind.RepositoryPath);
-            values.Add(repository.DefaultBranch, ReportLiteralKind.BranchName);
+            values.Add(repository.DefaultBranch, ReportLiteralKind.Branch);
             foreach (var remote in ParseRemotes(repository.RemotesJson))
             {
                 values.Add(remote.Name, ReportLiteralKind.RemoteName);
@@ -78,12 +78,12 @@ public sealed class ReportDataSource : IReportDataSource
         foreach (var worktree in worktrees)
         {
             values.Add(worktree.Path, ReportLiteralKind.WorktreePath);
-            values.Add(worktree.BranchName, ReportLiteralKind.BranchName);
-            values.Add(worktree.BaseBranch, ReportLiteralKind.BranchName);
+            values.Add(worktree.BranchName, ReportLiteralKind.Branch);
+            values.Add(worktree.BaseBranch, ReportLiteralKind.Branch);
             values.Add(worktree.HarnessCommand, ReportLiteralKind.Command);
-            values.Add(worktree.SourceIssueUrl, ReportLiteralKind.Url);
-            values.Add(worktree.SourceIssueTitle, ReportLiteralKind.Text);
-            values.Add(worktree.CloudSessionUrl, ReportLiteralKind.Url);
+            values.Add(worktree.SourceIssueUrl, ReportLiteralKind.WebUrl);
+            values.Add(worktree.SourceIssueTitle, ReportLiteralKind.Title);
+            values.Add(worktree.CloudSessionUrl, ReportLiteralKind.WebUrl);
         }
 
         var branches = await _db.Branches.AsNoTracking()
@@ -94,8 +94,8 @@ public sealed class ReportDataSource : IReportDataSource
             .ToListAsync(cancellationToken);
         foreach (var branch in branches)
         {
-            values.Add(branch.Name, ReportLiteralKind.BranchName);
-            values.Add(branch.Upstream, ReportLiteralKind.BranchName);
+            values.Add(branch.Name, ReportLiteralKind.Branch);
+            values.Add(branch.Upstream, ReportLiteralKind.Branch);
             values.Add(branch.RemoteName, ReportLiteralKind.RemoteName);
         }
 
@@ -107,9 +107,9 @@ public sealed class ReportDataSource : IReportDataSource
             .ToListAsync(cancellationToken);
         foreach (var ticket in ticketRefs)
         {
-            values.Add(ticket.ExternalId, ReportLiteralKind.ExternalId);
-            values.Add(ticket.Url, ReportLiteralKind.Url);
-            values.Add(ticket.Title, ReportLiteralKind.Text);
+            values.Add(ticket.ExternalId, ReportLiteralKind.IssueKey);
+            values.Add(ticket.Url, ReportLiteralKind.WebUrl);
+            values.Add(ticket.Title, ReportLiteralKind.Title);
         }
 
         // The signed-in provider account is the highest-privacy row in the database: it is never
@@ -127,11 +127,11 @@ public sealed class ReportDataSource : IReportDataSource
             .ToListAsync(cancellationToken);
         foreach (var account in accounts)
         {
-            values.Add(account.BaseUrl, ReportLiteralKind.ProviderUrl);
-            values.Add(account.UserLogin, ReportLiteralKind.AccountLogin);
-            values.Add(account.UserEmail, ReportLiteralKind.AccountEmail);
-            values.Add(account.DisplayName, ReportLiteralKind.AccountDisplayName);
-            values.Add(account.UserExternalId, ReportLiteralKind.AccountId);
+            values.Add(account.BaseUrl, ReportLiteralKind.ServerUrl);
+            values.Add(account.UserLogin, ReportLiteralKind.Login);
+            values.Add(account.UserEmail, ReportLiteralKind.Email);
+            values.Add(account.DisplayName, ReportLiteralKind.DisplayName);
+            values.Add(account.UserExternalId, ReportLiteralKind.UserId);
         }
 
         var pullRequests = await _db.PullRequests.AsNoTracking()
@@ -141,10 +141,10 @@ public sealed class ReportDataSource : IReportDataSource
             .ToListAsync(cancellationToken);
         foreach (var pullRequest in pullRequests)
         {
-            values.Add(pullRequest.SourceBranch, ReportLiteralKind.BranchName);
-            values.Add(pullRequest.TargetBranch, ReportLiteralKind.BranchName);
-            values.Add(pullRequest.Title, ReportLiteralKind.Text);
-            values.Add(pullRequest.ExternalUrl, ReportLiteralKind.Url);
+            values.Add(pullRequest.SourceBranch, ReportLiteralKind.Branch);
+            values.Add(pullRequest.TargetBranch, ReportLiteralKind.Branch);
+            values.Add(pullRequest.Title, ReportLiteralKind.Title);
+            values.Add(pullRequest.ExternalUrl, ReportLiteralKind.WebUrl);
         }
 
         await AddDistinctAsync(
@@ -152,7 +152,7 @@ public sealed class ReportDataSource : IReportDataSource
             _db.PullRequests,
             p => p.AuthorExternalId,
             p => p.LastSyncedAt,
-            ReportLiteralKind.AccountId,
+            ReportLiteralKind.UserId,
             cancellationToken);
 
         // Comments are the open-ended free text in the app, so only the most recent distinct
@@ -163,21 +163,21 @@ public sealed class ReportDataSource : IReportDataSource
             pullRequestComments,
             c => c.AuthorLogin,
             c => c.UpdatedAt,
-            ReportLiteralKind.AccountLogin,
+            ReportLiteralKind.Login,
             cancellationToken);
         await AddDistinctAsync(
             values,
             pullRequestComments,
             c => c.AuthorExternalId,
             c => c.UpdatedAt,
-            ReportLiteralKind.AccountId,
+            ReportLiteralKind.UserId,
             cancellationToken);
         await AddDistinctAsync(
             values,
             pullRequestComments,
             c => c.FilePath,
             c => c.UpdatedAt,
-            ReportLiteralKind.RelativePath,
+            ReportLiteralKind.FilePath,
             cancellationToken);
 
         var issues = await _db.AssignedIssues.AsNoTracking()
@@ -197,19 +197,19 @@ public sealed class ReportDataSource : IReportDataSource
             .ToListAsync(cancellationToken);
         foreach (var issue in issues)
         {
-            values.Add(issue.ExternalId, ReportLiteralKind.ExternalId);
-            values.Add(issue.ParentExternalId, ReportLiteralKind.ExternalId);
+            values.Add(issue.ExternalId, ReportLiteralKind.IssueKey);
+            values.Add(issue.ParentExternalId, ReportLiteralKind.IssueKey);
             values.Add(issue.RepositoryName, ReportLiteralKind.RepositoryName);
             values.Add(issue.ParentRepositoryName, ReportLiteralKind.RepositoryName);
             values.Add(issue.RepositoryUrl, ReportLiteralKind.RepositoryUrl);
-            values.Add(issue.ExternalUrl, ReportLiteralKind.Url);
-            values.Add(issue.Title, ReportLiteralKind.Text);
+            values.Add(issue.ExternalUrl, ReportLiteralKind.WebUrl);
+            values.Add(issue.Title, ReportLiteralKind.Title);
             // Ancestors may be null on older rows, so null is treated as having no ancestors.
             foreach (var ancestor in issue.Ancestors ?? [])
             {
-                values.Add(ancestor.ExternalId, ReportLiteralKind.ExternalId);
-                values.Add(ancestor.Title, ReportLiteralKind.Text);
-                values.Add(ancestor.ExternalUrl, ReportLiteralKind.Url);
+                values.Add(ancestor.ExternalId, ReportLiteralKind.IssueKey);
+                values.Add(ancestor.Title, ReportLiteralKind.Title);
+                values.Add(ancestor.ExternalUrl, ReportLiteralKind.WebUrl);
                 values.Add(ancestor.RepositoryName, ReportLiteralKind.RepositoryName);
             }
         }
@@ -231,10 +231,10 @@ public sealed class ReportDataSource : IReportDataSource
         {
             values.Add(pullRequest.RepositoryRemoteUrl, ReportLiteralKind.RepositoryUrl);
             values.Add(pullRequest.RepositoryName, ReportLiteralKind.RepositoryName);
-            values.Add(pullRequest.SourceBranch, ReportLiteralKind.BranchName);
-            values.Add(pullRequest.TargetBranch, ReportLiteralKind.BranchName);
-            values.Add(pullRequest.Title, ReportLiteralKind.Text);
-            values.Add(pullRequest.ExternalUrl, ReportLiteralKind.Url);
+            values.Add(pullRequest.SourceBranch, ReportLiteralKind.Branch);
+            values.Add(pullRequest.TargetBranch, ReportLiteralKind.Branch);
+            values.Add(pullRequest.Title, ReportLiteralKind.Title);
+            values.Add(pullRequest.ExternalUrl, ReportLiteralKind.WebUrl);
         }
 
         await AddDistinctAsync(
@@ -242,14 +242,14 @@ public sealed class ReportDataSource : IReportDataSource
             _db.InboxPullRequests,
             p => p.AuthorLogin,
             p => p.LastSyncedAt,
-            ReportLiteralKind.AccountLogin,
+            ReportLiteralKind.Login,
             cancellationToken);
         await AddDistinctAsync(
             values,
             _db.InboxPullRequests,
             p => p.AuthorExternalId,
             p => p.LastSyncedAt,
-            ReportLiteralKind.AccountId,
+            ReportLiteralKind.UserId,
             cancellationToken);
 
         // The terminal actor is whichever person last merged or closed the PR, so it exists only
@@ -259,14 +259,14 @@ public sealed class ReportDataSource : IReportDataSource
             _db.InboxPullRequests,
             p => p.TerminalActorLogin,
             p => p.LastSyncedAt,
-            ReportLiteralKind.AccountLogin,
+            ReportLiteralKind.Login,
             cancellationToken);
         await AddDistinctAsync(
             values,
             _db.InboxPullRequests,
             p => p.TerminalActorExternalId,
             p => p.LastSyncedAt,
-            ReportLiteralKind.AccountId,
+            ReportLiteralKind.UserId,
             cancellationToken);
 
         var inboxReviews = _db.InboxPullRequestReviews;
@@ -275,14 +275,14 @@ public sealed class ReportDataSource : IReportDataSource
             inboxReviews,
             r => r.AuthorLogin,
             r => r.SubmittedAt,
-            ReportLiteralKind.AccountLogin,
+            ReportLiteralKind.Login,
             cancellationToken);
         await AddDistinctAsync(
             values,
             inboxReviews,
             r => r.AuthorExternalId,
             r => r.SubmittedAt,
-            ReportLiteralKind.AccountId,
+            ReportLiteralKind.UserId,
             cancellationToken);
 
         var inboxComments = _db.InboxPullRequestComments;
@@ -291,21 +291,21 @@ public sealed class ReportDataSource : IReportDataSource
             inboxComments,
             c => c.AuthorLogin,
             c => c.UpdatedAt,
-            ReportLiteralKind.AccountLogin,
+            ReportLiteralKind.Login,
             cancellationToken);
         await AddDistinctAsync(
             values,
             inboxComments,
             c => c.AuthorExternalId,
             c => c.UpdatedAt,
-            ReportLiteralKind.AccountId,
+            ReportLiteralKind.UserId,
             cancellationToken);
         await AddDistinctAsync(
             values,
             inboxComments,
             c => c.FilePath,
             c => c.UpdatedAt,
-            ReportLiteralKind.RelativePath,
+            ReportLiteralKind.FilePath,
             cancellationToken);
 
         // Timeline events record their actor's login at the time it happened and the branch they
@@ -316,21 +316,21 @@ public sealed class ReportDataSource : IReportDataSource
             inboxEvents,
             e => e.ActorLogin,
             e => e.OccurredAt,
-            ReportLiteralKind.AccountLogin,
+            ReportLiteralKind.Login,
             cancellationToken);
         await AddDistinctAsync(
             values,
             inboxEvents,
             e => e.ActorExternalId,
             e => e.OccurredAt,
-            ReportLiteralKind.AccountId,
+            ReportLiteralKind.UserId,
             cancellationToken);
         await AddDistinctAsync(
             values,
             inboxEvents,
             e => e.BranchName,
             e => e.OccurredAt,
-            ReportLiteralKind.BranchName,
+            ReportLiteralKind.Branch,
             cancellationToken);
 
         var archived = await _db.ArchivedAgentNotifications.AsNoTracking()
@@ -390,9 +390,9 @@ public sealed class ReportDataSource : IReportDataSource
             values.Add(link.SourceRepositoryPath, ReportLiteralKind.RepositoryPath);
             values.Add(link.CommonGitDir, ReportLiteralKind.RepositoryPath);
             values.Add(link.SessionWorktreePath, ReportLiteralKind.WorktreePath);
-            values.Add(link.SourceBranch, ReportLiteralKind.BranchName);
-            values.Add(link.SessionBranch, ReportLiteralKind.BranchName);
-            values.Add(link.SourceRelativePath, ReportLiteralKind.RelativePath);
+            values.Add(link.SourceBranch, ReportLiteralKind.Branch);
+            values.Add(link.SessionBranch, ReportLiteralKind.Branch);
+            values.Add(link.SourceRelativePath, ReportLiteralKind.FilePath);
         }
 
         // All settings are passed through unfiltered as raw JSON keyed by setting name. Ordinal
@@ -419,12 +419,12 @@ public sealed class ReportDataSource : IReportDataSource
         var trackedWorktrees =
             await _db.Worktrees.CountAsync(w => w.Purpose == WorktreePurpose.Harness || w.HarnessKind != null, cancellationToken);
         var pullRequests = await _db.PullRequests.CountAsync(
-            p => p.State == PrState.Open || p.State == PrState.Draft,
+            p => p.State == PullRequestState.Open || p.State == PullRequestState.Draft,
             cancellationToken);
         // Only inbox rows that have not been retired are counted.
         var unreadInbox = await _db.InboxPullRequests.CountAsync(p => p.RetiredAt == null, cancellationToken);
         var openIssues =
-            await _db.AssignedIssues.CountAsync(i => i.State == ProviderIssueState.Open, cancellationToken);
+            await _db.AssignedIssues.CountAsync(i => i.State == IssueState.Open, cancellationToken);
         var folders = await _db.Folders.CountAsync(cancellationToken);
         var sessions = await _db.FolderSessions.CountAsync(cancellationToken);
         var accounts = await _db.IntegrationAccounts.AsNoTracking()

@@ -15,13 +15,13 @@ internal sealed class InboxPullRequestRepository : IInboxPullRequestRepository
     }
 
     /// <summary>
-    /// Includes retired and terminal PRs; only the CreatedByMe reason is filtered.
+    /// Includes retired and terminal PRs; only the Mine reason is filtered.
     /// </summary>
     public async Task<IReadOnlyList<InboxPullRequest>> ListMineForAccountAsync(Guid integrationAccountId,
         CancellationToken cancellationToken = default)
     {
         return await _db.InboxPullRequests
-            .Where(p => p.IntegrationAccountId == integrationAccountId && p.Reason == InboxPrReason.CreatedByMe)
+            .Where(p => p.IntegrationAccountId == integrationAccountId && p.Reason == InboxPrReason.Mine)
             .ToListAsync(cancellationToken);
     }
 
@@ -38,13 +38,13 @@ internal sealed class InboxPullRequestRepository : IInboxPullRequestRepository
     }
 
     /// <summary>
-    /// Only CreatedByMe PRs are considered here, unlike the open listing, which takes any reason.
+    /// Only Mine PRs are considered here, unlike the open listing, which takes any reason.
     /// </summary>
     public async Task<IReadOnlyList<InboxPullRequest>> ListTerminalUnretiredForAccountAsync(Guid integrationAccountId,
         CancellationToken cancellationToken = default)
     {
         return await _db.InboxPullRequests
-            .Where(p => p.IntegrationAccountId == integrationAccountId && p.Reason == InboxPrReason.CreatedByMe && p.RetiredAt == null
+            .Where(p => p.IntegrationAccountId == integrationAccountId && p.Reason == InboxPrReason.Mine && p.RetiredAt == null
                         && (p.State == PullRequestState.Merged || p.State == PullRequestState.Closed))
             .ToListAsync(cancellationToken);
     }
