@@ -141,7 +141,7 @@ public static class DatabaseInitializer
 		{
 			// Exceptions that are already DatabaseInitializationException pass through, so
 			// failures are never wrapped twice.
-			throw new DatabaseInitializationException(databasePath, Classify(ex), ex);
+			throw new DatabaseInitializationException($"The database at '{databasePath}' could not be initialized: {ex.Message}", databasePath, Classify(ex), ex);
 		}
 	}
 

@@ -417,7 +417,7 @@ public sealed class ReportDataSource : IReportDataSource
         var repositories = await _db.Repositories.CountAsync(cancellationToken);
         var worktrees = await _db.Worktrees.CountAsync(cancellationToken);
         var trackedWorktrees =
-            await _db.Worktrees.CountAsync(w => w.Purpose == WorktreePurpose.Harness || w.HarnessKind != null, cancellationToken);
+            await _db.Worktrees.CountAsync(w => w.Purpose == WorktreePurpose.Agent || w.HarnessKind != null, cancellationToken);
         var pullRequests = await _db.PullRequests.CountAsync(
             p => p.State == PullRequestState.Open || p.State == PullRequestState.Draft,
             cancellationToken);

@@ -99,15 +99,24 @@ public class ZensavexDbContext : DbContext
             b.HasOne(p => p.IntegrationAccount).WithMany().HasForeignKey(p => p.IntegrationAccountId);
             b.HasMany(p => p.Comments).WithOne(c => c.PullRequest).HasForeignKey(c => c.PullRequestId);
             b.Navigation(p => p.Comments).HasField("_comments");
+            // The entity says the body stays null until a snapshot sets it.
+            b.Property(p => p.Body).IsRequired(false);
         });
 
         modelBuilder.Entity<PullRequestComment>(b =>
         {
             b.ToTable("pull_request_comments");
+            b.Property(c => c.AuthorLogin).IsRequired(false);
             b.HasMany(c => c.FixJobs).WithOne(j => j.Comment).HasForeignKey(j => j.PullRequestCommentId);
         });
 
-        modelBuilder.Entity<CommentFixJob>(b => b.ToTable("comment_fix_jobs"));
+        modelBuilder.Entity<CommentFixJob>(b =>
+        {
+            b.ToTable("comment_fix_jobs");
+            // A queued job has neither a suggestion nor an error yet.
+            b.Property(j => j.SuggestionPath).IsRequired(false);
+            b.Property(j => j.ErrorMessage).IsRequired(false);
+        });
 
         modelBuilder.Entity<InboxPullRequest>(b =>
         {
@@ -137,6 +146,12 @@ public class ZensavexDbContext : DbContext
             b.HasOne(i => i.IntegrationAccount).WithMany().HasForeignKey(i => i.IntegrationAccountId);
             b.Property(i => i.Images).HasConversion(JsonListConverter<IssueImage>(), JsonListComparer<IssueImage>());
             b.Property(i => i.Ancestors).HasConversion(JsonListConverter<IssueAncestor>(), JsonListComparer<IssueAncestor>());
+            // Provider fields that a snapshot may leave null (no parent, no issue type).
+            b.Property(i => i.Body).IsRequired(false);
+            b.Property(i => i.StatusName).IsRequired(false);
+            b.Property(i => i.IssueType).IsRequired(false);
+            b.Property(i => i.ParentExternalId).IsRequired(false);
+            b.Property(i => i.ParentRepositoryName).IsRequired(false);
         });
 
         modelBuilder.Entity<Folder>(b => b.ToTable("folders"));

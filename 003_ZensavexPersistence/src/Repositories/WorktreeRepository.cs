@@ -32,7 +32,7 @@ internal sealed class WorktreeRepository : IWorktreeRepository
     {
         // Carry a review worktree's latest activity timestamp up to the parent
         // repository when it is newer than the one stored there.
-        if (worktree.Purpose == Domain.Enums.WorktreePurpose.ReviewPullRequest)
+        if (worktree.Purpose == Domain.Enums.WorktreePurpose.Review)
         {
             // Copied into a local so the query sends it to the database as a parameter.
             var candidate = worktree.LastActivityAt;

@@ -6,8 +6,8 @@ namespace Zensavex.Domain.Exceptions;
 /// Raised by <c>DatabaseFactory</c> when a persisted database file cannot be opened or recovered — the two states
 /// its callers are expected to act on differently (back up and restart fresh vs. reinstall).
 /// </summary>
-public sealed class DatabaseInitializationException(string message, string databasePath, DatabaseFailureReason reason)
-    : InvalidOperationException(message)
+public sealed class DatabaseInitializationException(string message, string databasePath, DatabaseFailureReason reason, Exception? innerException = null)
+    : InvalidOperationException(message, innerException)
 {
     /// <summary>The database file path; null when none applies, e.g. shadow-table migration.</summary>
     public string DatabasePath { get; } = databasePath;
