@@ -12,4 +12,5 @@ public sealed record CreateFolderSessionRequest(
     string? HarnessKind,
     string? HarnessCommand,
     Guid? ClaudeProfileId,
-    string? InitialPrompt);
+    string? InitialPrompt,
+    Guid? ReservedSessionId = null);

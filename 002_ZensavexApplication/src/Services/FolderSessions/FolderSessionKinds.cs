@@ -1,3 +1,4 @@
+using Zensavex.Application.Dto;
 using Zensavex.Application.Dto.FolderSessions;
 
 namespace Zensavex.Application.Services.FolderSessions;
