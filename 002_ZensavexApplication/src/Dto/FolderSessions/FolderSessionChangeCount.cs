@@ -14,7 +14,7 @@ public sealed record FolderSessionChangeCount(
 {
     // changes in Loose Files that are not conflicted; null while the loose group is not healthy.
     public static int? LooseCountOf(FolderChangeGroup loose) =>
-        loose.Health != FolderGroupHealth.Ok
+        loose.Health != FolderGroupHealth.Ready
             ? null
-            : loose.Changes.Count(c => c.Apply != FolderChangeApplyState.Conflicted);
+            : loose.Changes.Count(c => c.Conflict != FolderChangeConflict.Conflict);
 }

@@ -38,9 +38,9 @@ public sealed record FolderScanResult(
     /// folder mode, with no error issues.
     /// </summary>
     public bool CanCreate =>
-        (Root.Kind == FolderRootKind.ReadableFolder
+        (Root.Kind == FolderRootKind.PlainFolder
             || (Root.Kind == FolderRootKind.InsideRepository && FolderModeInsideRepository))
-        && Issues.All(i => i.Severity != FolderScanIssueSeverity.Error);
+        && Issues.All(i => i.Severity != FolderScanIssueSeverity.Blocking);
 
     /// <summary>
     /// Gets a value indicating whether any repository carries uncommitted

@@ -68,7 +68,7 @@ public sealed record RepoGroupIntegrationFacts(
     public bool FastForward => SourceCommitsNotInSession == 0 && !HistoryRewritten;
 
     /// <summary>The integration strategy the caller would select; also decides which warnings apply.</summary>
-    public MergeMode MergeMode => HistoryRewritten ? MergeMode.Replay : MergeMode.Merge;
+    public MergeMode MergeMode => HistoryRewritten ? MergeMode.NoFastForward : MergeMode.Default;
 }
 
 /// <summary>Why a repository group cannot be merged, carrying the caller's presentation <paramref name="Message"/>.</summary>

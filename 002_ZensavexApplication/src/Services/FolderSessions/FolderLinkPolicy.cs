@@ -25,7 +25,7 @@ internal static class FolderLinkPolicy
         FolderPathComparer sourceComparer)
     {
         // The link kind alone decides this case, before the target text is inspected.
-        if (kind == FolderObjectType.PosixAbsoluteSymbolicLink)
+        if (kind == FolderObjectType.Symlink && target.StartsWith('/'))
             return FolderLinkVerdict.Absolute;
         // A null character or the replacement character means the target cannot be written back as
         // a faithful path.

@@ -72,7 +72,7 @@ internal sealed class FolderSessionBaselines
         {
             // A move empties its original path, so that path's applied state becomes absent before
             // the destination is recorded.
-            if (change.Kind == FolderChangeKind.Moved && change.OriginalPath is { } originalPath
+            if (change.Kind == FolderChangeKind.Rename && change.OriginalPath is { } originalPath
                                                       && FolderPathKey.TryFrom(originalPath, out var fromKey, out _)
                                                       && !fromKey.IsRoot)
                 applied[fromKey] = LooseObjectFingerprint.Absent;

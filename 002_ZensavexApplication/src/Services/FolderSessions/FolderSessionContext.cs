@@ -313,7 +313,7 @@ internal sealed class FolderSessionContext : IAsyncDisposable
             throw new ArgumentException(
                 "A relinked repository names both rows and the repository's path.", nameof(entry));
         }
-        if (Session.State is FolderSessionState.Abandoning or FolderSessionState.CleanupPending || Session.IsCleanupRequested)
+        if (Session.State is FolderSessionState.Discarded || Session.IsCleanupRequested)
         {
             throw new InvalidOperationException("A folder session that is being thrown away can't be relinked.");
         }
@@ -616,7 +616,7 @@ internal sealed class FolderSessionContext : IAsyncDisposable
         RecordedState before)
     {
         ManifestRecovery? recovery = null;
-        if (session.State == FolderSessionState.Recovering)
+        if (session.State == FolderSessionState.NeedsRecovery)
         {
             recovery = manifest.Recovery;
             // An existing Recovery is kept, with its original time, while the origin and reason
@@ -643,7 +643,7 @@ internal sealed class FolderSessionContext : IAsyncDisposable
                 new ManifestCleanup
                 {
                     RequestedAt = requested,
-                    Reason = session.State == FolderSessionState.Abandoned
+                    Reason = session.State == FolderSessionState.Discarded
                         ? FolderSessionCleanupReason.Recovery
                         : before.State == FolderSessionState.Preparing ||
                             before.RecoveryFrom == FolderSessionState.Preparing
@@ -667,7 +667,7 @@ internal sealed class FolderSessionContext : IAsyncDisposable
     {
         if (manifest.State != session.State || manifest.StateChangedAt != session.StateChangedAt ||
             manifest.ApplyingFrom != session.ApplyingFrom ||
-            (manifest.Recovery is null) != (session.State != FolderSessionState.Recovering))
+            (manifest.Recovery is null) != (session.State != FolderSessionState.NeedsRecovery))
         {
             return false;
         }

@@ -194,9 +194,10 @@ public sealed class FolderIsRepositoryException(string repositoryPath, bool insi
 /// <summary>
 /// There are other sessions and the caller did not say what happens to them.
 /// </summary>
-public sealed class FolderHasSessionsException : InvalidOperationException
+public sealed class FolderHasSessionsException(int sessionCount)
+    : InvalidOperationException("This folder still has folder sessions. Discard them first.")
 {
-    public int SessionCount { get; }
+    public int SessionCount { get; } = sessionCount;
 }
 
 /// <summary>

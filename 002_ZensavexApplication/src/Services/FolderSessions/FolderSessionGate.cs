@@ -153,7 +153,7 @@ internal sealed class FolderSessionGate
         {
             // slot.Current is read after the timeout, so it names whoever holds the slot at that
             // moment and may be null if the occupant left in between.
-            throw new FolderSessionBusyException(FolderSessionBusyReason.BusyHere, slot.Current, pid: null);
+            throw new FolderSessionBusyException(FolderSessionBusyReason.BusyHere, slot.Current, ownerPid: null);
         }
 
         slot.Current = purpose;

@@ -91,7 +91,7 @@ internal sealed class FolderSessionIntegrationService(
     private static bool RowsMayBeRestored(FolderSessionManifest manifest) =>
         manifest.Cleanup is null
             && manifest.State is not (FolderSessionState.Preparing
-                or FolderSessionState.RecoveryRequired or FolderSessionState.Discarded);
+                or FolderSessionState.NeedsRecovery or FolderSessionState.Discarded);
 
     /// <summary>
     /// Ensures a repository's workspace rows and working scope exist, creating any that a row was
@@ -434,7 +434,7 @@ internal sealed class FolderSessionIntegrationService(
             FolderSessionState.ReviewRequired or FolderSessionState.MergeInProgress => null,
             FolderSessionState.Preparing => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.Preparing),
             FolderSessionState.Applying => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.Applying),
-            FolderSessionState.RecoveryRequired => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.NeedsRecovery),
+            FolderSessionState.NeedsRecovery => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.NeedsRecovery),
             FolderSessionState.Completed => "Everything in this folder session was brought back already.",
             _ => "Nothing has run in this folder session yet.",
         };
@@ -724,7 +724,7 @@ internal sealed class FolderSessionIntegrationService(
 
         // With history rewritten the baseline is no longer in HEAD, so a merge commit is forced;
         // otherwise a fast-forward is allowed when possible.
-        return (branch, historyRewritten ? MergeMode.CreateMergeCommit : MergeMode.FastForwardOrCreate);
+        return (branch, historyRewritten ? MergeMode.NoFastForward : MergeMode.Default);
     }
 
     /// <summary>
@@ -867,8 +867,8 @@ internal sealed class FolderSessionIntegrationService(
             // A group counts as left when it is missing, when any change of a non-canonical group
             // is unapplied, or when a canonical group with changes is not applied as a whole.
             return collection.Set.Groups.Any(group =>
-                group.Health == FolderGroupHealth.Missing
-                || (group.Transfer != FolderTransferMode.Canonical
+                group.Health == FolderGroupHealth.Blocked
+                || (group.Transfer != FolderTransferMode.GitIntegrate
                     ? group.Changes.Any(c => c.Apply != FolderChangeApplyState.Applied)
                     : group.Changes.Count > 0 && group.GroupApply != FolderChangeApplyState.Applied));
         }

@@ -226,7 +226,7 @@ internal sealed class FolderSessionLease : IDisposable
             // The record is written only after the lock is held and known to exclude, so its bytes
             // always belong to the lock holder. The parent is fsynced so the new entry survives a
             // crash.
-            FolderSessionFiles.WriteDurably(paths.LeaseOwner, JsonSerializer.SerializeToUtf8Bytes(owner, FolderSessionJson.Lines), fsyncParent: true, settings.FileSystem);
+            FolderSessionFiles.WriteDurably(paths.LeaseOwner, JsonSerializer.SerializeToUtf8Bytes(owner, FolderSessionJson.Lines), overwrite: true, settings.FileSystem);
 
             return new FolderSessionLease(paths, lockStream, owner);
         }
@@ -289,7 +289,7 @@ internal sealed class FolderSessionLease : IDisposable
             LiveFallbackClaims[owner.Claim] = 0;
             try
             {
-                FolderSessionFiles.WriteDurably(paths.LeaseOwner, JsonSerializer.SerializeToUtf8Bytes(owner, FolderSessionJson.Lines), fsyncParent: false, settings.FileSystem);
+                FolderSessionFiles.WriteDurably(paths.LeaseOwner, JsonSerializer.SerializeToUtf8Bytes(owner, FolderSessionJson.Lines), overwrite: false, settings.FileSystem);
             }
             catch (IOException) when (File.Exists(paths.LeaseOwner))
             {

@@ -95,7 +95,7 @@ internal static class FolderSessionLooseBaseline
             // The hash and the totals the seal claims are checked after the last line; the
             // entry count is also checked as it runs, so a file longer than its seal cannot
             // keep a client busy after the seal has already disowned it.
-            if (entry.Fingerprint.Type is FolderObjectType.File or FolderObjectType.Executable)
+            if (entry.Fingerprint.Type is FolderObjectType.File or FolderObjectType.ExecutableFile)
                 { fileCount++; totalBytes += entry.Fingerprint.Size; }
             // The count is checked after the entry is counted and before it is yielded. At most
             // EntryCount entries ever reach the caller, even from a longer file.
@@ -159,7 +159,7 @@ internal static class FolderSessionLooseBaseline
         var f = entry.Fingerprint;
         return f.Type switch
         {
-            FolderObjectType.File or FolderObjectType.Executable when f.Size >= 0 && IsSha256(f.Sha256) && f.LinkTarget is null => null,
+            FolderObjectType.File or FolderObjectType.ExecutableFile when f.Size >= 0 && IsSha256(f.Sha256) && f.LinkTarget is null => null,
             FolderObjectType.Symlink when f.Size == 0 && f.Sha256 is null && !string.IsNullOrEmpty(f.LinkTarget) => null,
             FolderObjectType.Directory when f.Size == 0 && f.Sha256 is null && f.LinkTarget is null => null,
             _ => "A baseline entry is a file with its hash, a link with its target, or a folder.",
@@ -300,7 +300,7 @@ internal sealed class FolderLooseBaselineWriter : ILooseBaselineWriter, IDisposa
 
         WriteLine(JsonSerializer.SerializeToUtf8Bytes(FolderLooseBaselineLine.From(entry), FolderSessionJson.Lines));
         EntryCount++;
-        if (entry.Fingerprint.Type is FolderObjectType.File or FolderObjectType.Executable)
+        if (entry.Fingerprint.Type is FolderObjectType.File or FolderObjectType.ExecutableFile)
         {
             FileCount++;
             TotalBytes += entry.Fingerprint.Size;

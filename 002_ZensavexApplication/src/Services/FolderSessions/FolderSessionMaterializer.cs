@@ -164,13 +164,12 @@ internal sealed class FolderSessionMaterializer(
 
             FolderWalkOptions options = new(
                 Root: _source,
-                UserExclusions: userExclusions,
-                RootComparer: _sourceComparer,
-                ExclusionComparer: FolderPathComparer.For(
+                Cuts: userExclusions,
+                SourceComparer: _sourceComparer,
+                SessionComparer: FolderPathComparer.For(
                     _request.SessionCaseSensitive
                 ),
-                FollowSymbolicLinks: true,
-                CaptureFingerprints: true,
+                StopAtGitCandidates: true,
                 ZensavexDataRoot: _zensavexData
             );
 
@@ -704,7 +703,7 @@ internal sealed class FolderSessionMaterializer(
                     entry.Stat.LinkTarget,
                     _sourceComparer
                 )
-                != FolderLinkResolution.FilePreservedAsLink
+                != FolderLinkVerdict.Recreate
                 || entry.Stat.LinkTarget is not { Length: > 0 } linkTarget
             )
                 throw SourceChanged(rel);
@@ -736,7 +735,7 @@ internal sealed class FolderSessionMaterializer(
             var made = this.Lstat_throwing(target, rel);
             // The link is read back, so the baseline records what was actually created and not
             // what was asked for.
-            if (made.Kind != Domain.Enums.FolderObjectType.SymbolicLink || !SameLinkTarget(made.LinkTarget, linkTarget))
+            if (made.Kind != Domain.Enums.FolderObjectType.Symlink || !SameLinkTarget(made.LinkTarget, linkTarget))
                 throw new FolderSessionPreparationException(
                     FolderPreparationFailure.LinkCreationFailed,
                     rel,
@@ -747,7 +746,7 @@ internal sealed class FolderSessionMaterializer(
                 new LooseBaselineEntry(
                     rel,
                     new LooseObjectFingerprint(
-                        Domain.Enums.FolderObjectType.SymbolicLink,
+                        Domain.Enums.FolderObjectType.Symlink,
                         Size: 0,
                         Sha256: null,
                         UnixMode: null,

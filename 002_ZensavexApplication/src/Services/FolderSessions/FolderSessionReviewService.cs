@@ -44,7 +44,7 @@ internal sealed class FolderSessionReviewService : IFolderSessionReviewService
 
         // Decoration runs only for a healthy loose group with changes and a loose context;
         // otherwise the collector's list is returned as is and no batch block is reported.
-        if (loose.Health == FolderGroupHealth.Ok && loose.Changes.Count > 0 && composite.Loose is { } context)
+        if (loose.Health == FolderGroupHealth.Ready && loose.Changes.Count > 0 && composite.Loose is { } context)
         {
             // Pre-classify the selectable changes so the list carries what each one will actually do when it
             // is applied back.
@@ -52,12 +52,12 @@ internal sealed class FolderSessionReviewService : IFolderSessionReviewService
                 .Where(c => c.IsSelectable)
                 .Select(c => new LooseApplySelection(
                     c.RelativePath,
-                    c.Kind == FolderChangeKind.Renamed ? c.OriginalRelativePath : null))
+                    c.Kind == FolderChangeKind.Rename ? c.OriginalRelativePath : null))
                 .ToList();
 
             // Only an explicit preflight refresh pays for hashing file contents; every other
             // refresh skips it, so verdicts that depend on content are computed without hashes.
-            var hashing = refresh == FolderChangeRefresh.Preflight ? LooseHashing.Eager : LooseHashing.Skip;
+            var hashing = refresh == FolderChangeRefresh.Preflight ? LooseHashing.Always : LooseHashing.UseIdentityCache;
             var preflight = await _apply.PreflightAsync(composite.Manifest, composite.Paths, context.Baseline, selectable,
                 hashing, cancellationToken);
 

@@ -1,5 +1,7 @@
 using Zensavex.Application.Dto.FolderSessions;
+using Zensavex.Domain.Enums;
 using Zensavex.Domain.Interfaces;
+using Zensavex.Domain.ValueObjects;
 using Zensavex.Domain.Interfaces.Git;
 using Microsoft.Extensions.Logging;
 
@@ -102,7 +104,7 @@ internal sealed class FolderSessionScanner : IFolderSessionScanner
         if (root.Kind is not (FolderRootKind.PlainFolder or FolderRootKind.InsideRepository))
         {
             return new FolderScanResult(root, request.UseFolderModeInsideRepository, [], [], 0,
-                new FolderSizeEstimate(0, 0, 0, 0), [], request.Exclusions, true, true, started)
+                FolderSizeEstimate.Empty, [], request.Exclusions, true, true, started)
             { Limits = limits, Duration = DateTime.UtcNow - started };
         }
 
@@ -122,7 +124,7 @@ internal sealed class FolderSessionScanner : IFolderSessionScanner
         var truncated = 0;
         var repositories = new List<DiscoveredRepository>();
         var sizes = new Dictionary<string, FolderDirectorySize>(StringComparer.Ordinal);
-        int files = 0, directories = 0, links = 0, emptyDirectories = 0;
+        int files = 0, directories = 0, links = 0, maxPath = 0;
         long bytes = 0;
 
         void Issue(FolderScanIssue issue)
@@ -164,7 +166,6 @@ internal sealed class FolderSessionScanner : IFolderSessionScanner
             }
 
             directories++;
-            if (entries.Count == 0) emptyDirectories++;
             foreach (var entry in entries)
             {
                 if (string.Equals(entry.Name, GitEntryName, StringComparison.OrdinalIgnoreCase))
@@ -172,10 +173,12 @@ internal sealed class FolderSessionScanner : IFolderSessionScanner
                 var child = relative.Length == 0 ? entry.Name : relative + "/" + entry.Name;
                 if (exclusions.Contains(child))
                     continue;
+                maxPath = Math.Max(maxPath, child.Length);
                 if (entry.LinkTarget is { } target)
                 {
                     links++;
-                    var verdict = FolderLinkPolicy.Classify(child, target, sessionCaseSensitive);
+                    var verdict = FolderLinkPolicy.Classify(_fileSystem, source, entry.FullName, FolderObjectType.Symlink,
+                        target, FolderPathComparer.For(sourceCaseSensitive));
                     if (verdict != FolderLinkVerdict.Recreate)
                     {
                         Issue(new FolderScanIssue(
@@ -219,7 +222,8 @@ internal sealed class FolderSessionScanner : IFolderSessionScanner
 
         progress?.Report(new FolderScanProgress(FolderScanPhase.Finishing, directories, files, bytes,
             repositories.Count, string.Empty));
-        var estimate = new FolderSizeEstimate(files, directories, links, emptyDirectories, bytes);
+        var estimate = new FolderSizeEstimate(files, directories, links, bytes, maxPath,
+            repositories.Sum(r => r.FileCount), repositories.Sum(r => r.TotalBytes));
         var result = new FolderScanResult(root, request.UseFolderModeInsideRepository, repositories, issues, truncated,
             estimate, FolderLargestDirectories.Select(sizes.Values), exclusions.Order(StringComparer.Ordinal).ToList(),
             sourceCaseSensitive, sessionCaseSensitive, started)
@@ -278,7 +282,8 @@ internal sealed class FolderSessionScanner : IFolderSessionScanner
         {
             var files = await _settings.GetAsync(SettingsKeys.FolderSessionWarnFileCount, cancellationToken);
             var megabytes = await _settings.GetAsync(SettingsKeys.FolderSessionWarnTotalMegabytes, cancellationToken);
-            return FolderSessionLimits.LimitsFrom(files, megabytes);
+            return new FolderScanLimits(FolderSessionLimits.ParseWarnFileCount(files),
+                FolderSessionLimits.ParseWarnTotalMegabytes(megabytes));
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

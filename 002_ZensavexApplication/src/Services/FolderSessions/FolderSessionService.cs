@@ -290,6 +290,6 @@ internal sealed class FolderSessionService : IFolderSessionService
         s.RecoveryReason, s.CreatedAt, s.StateChangedAt, s.CleanupRequestedAt, s.HarnessKind ?? string.Empty,
         s.ClaudeProfileId,
         s.RepoLinks.Select(l => new FolderSessionRepoSummary(l.SourceRelativePath, l.RepositoryId, l.WorktreeId,
-            l.SessionWorktreePath, l.SourceBranch ?? string.Empty, new Zensavex.Domain.ValueObjects.Sha(l.BaselineCommit ?? string.Empty),
+            l.SessionWorktreePath, l.SourceBranch ?? string.Empty, l.BaselineCommit,
             l.SessionBranch)).ToList());
 }

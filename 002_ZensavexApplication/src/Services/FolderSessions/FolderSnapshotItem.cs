@@ -30,5 +30,5 @@ internal sealed record FolderSnapshotItem(
     /// </summary>
     public bool IsTracked =>
         UnsupportedReason is null && this.Type is FolderObjectType.File
-            or FolderObjectType.Executable or FolderObjectType.SymbolicLink;
+            or FolderObjectType.ExecutableFile or FolderObjectType.Symlink;
 }

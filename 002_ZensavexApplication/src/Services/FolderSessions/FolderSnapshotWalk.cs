@@ -126,7 +126,7 @@ internal sealed class FolderSnapshotWalk
                 foreach (string path in entry.CollidingPaths ?? [])
                 {
                     if (FolderPathKey.TryFrom(
-                        path, out FolderPathKey key, context.Location.WorkTree))
+                        path, out FolderPathKey key, out _))
                     {
                         collisions.Add(key);
                     }
@@ -160,8 +160,8 @@ internal sealed class FolderSnapshotWalk
                     // A link entry whose stat kind isn't SymbolicLink is treated as a junction and
                     // keeps that reported kind with the junction reason, so IsTracked is false for
                     // it.
-                    items.Add(entry.Stat.Kind == FolderObjectType.SymbolicLink
-                        ? Item(entry, FolderObjectType.SymbolicLink, null)
+                    items.Add(entry.Stat.Kind == FolderObjectType.Symlink
+                        ? Item(entry, FolderObjectType.Symlink, null)
                         : Item(entry, entry.Stat.Kind, JunctionReason));
                     break;
                 // Context exclusions other than repository roots leave the parent looking empty if
@@ -296,9 +296,9 @@ internal sealed class FolderSnapshotWalk
             FolderSnapshotContext.GitPathOf(entry.RelativePath),
             entry.Key,
             type,
-            type is FolderObjectType.File or FolderObjectType.Executable ? entry.Stat.Size : 0,
+            type is FolderObjectType.File or FolderObjectType.ExecutableFile ? entry.Stat.Size : 0,
             entry.Stat.LastWriteUtc,
-            type is FolderObjectType.SymbolicLink or FolderObjectType.CloudPlaceholder
+            type is FolderObjectType.Symlink or FolderObjectType.Junction
                 ? entry.Stat.LinkTarget
                 : null,
             unsupportedReason);
@@ -307,7 +307,7 @@ internal sealed class FolderSnapshotWalk
     /// <param name="kind">The reported kind.</param>
     /// <returns>The row's kind.</returns>
     private static FolderObjectType KindOf(FolderObjectType kind) =>
-        kind == FolderObjectType.Unknown ? FolderObjectType.Other : kind;
+        kind == FolderObjectType.Other ? FolderObjectType.Other : kind;
 
     /// <summary>Lstats a path for the kind a name-failure row reports, or Other if it can't be.</summary>
     /// <param name="fileSystem">The filesystem port.</param>

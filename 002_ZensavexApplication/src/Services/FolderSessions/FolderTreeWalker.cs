@@ -37,18 +37,16 @@ internal static class FolderTreeWalker
         ArgumentNullException.ThrowIfNull(options);
 
         // Copied into a set so each child's cut test is a hash lookup.
-        var cuts = new HashSet<FolderPathKey>(options.SubtreeCuts);
+        var cuts = new HashSet<FolderPathKey>(options.Cuts, options.SourceComparer);
         var stack = new Stack<Frame>();
 
-        // The root is listed through its canonical path; its handle is disposed before the walk
-        // starts, and its listing is assumed not to vanish.
-        using (var root = fileSystem.OpenDirectory(string.Empty, FolderDirectoryAccess.Read))
+        // The root's listing is assumed not to vanish; one that can't be read rejects the walk.
+        var rootListing = List(options.Root);
+        if (rootListing.Names is null)
         {
-            stack.Push(new Frame(
-                string.Empty,
-                string.Empty,
-                List(root.CanonicalPath).Names!));
+            throw new FolderRejectedException(FolderRejection.Unreadable);
         }
+        stack.Push(new Frame(string.Empty, options.Root, rootListing.Names));
 
         while (stack.Count > 0)
         {
@@ -69,10 +67,8 @@ internal static class FolderTreeWalker
                 var child = frame.RelativePath.Length == 0 ? name : frame.RelativePath + '/' + name;
                 var full = Path.Combine(frame.FullPath, name);
 
-                var ignored = options.IgnoreRules.Match(child);
-                // A name that makes no key is dropped silently, like an ignored or cut one, and so
-                // never reaches the caller.
-                if (ignored || !FolderPathKey.TryFrom(child, out var key, out _) || cuts.Contains(key))
+                // A name that makes no key is dropped silently and so never reaches the caller.
+                if (!FolderPathKey.TryFrom(child, out var key, out _))
                 {
                     continue;
                 }
@@ -81,18 +77,18 @@ internal static class FolderTreeWalker
                 // never descended into.
                 var stat = LstatOrAbsent(fileSystem, full);
 
-                // Only a real directory is opened; a link is reported as the link it is.
-                var opened = default(FolderDirectoryOpenResult);
-                string? canonicalPath = null;
-                if (stat.Kind == FolderObjectType.Directory)
+                // A cut path is reported as excluded and never entered.
+                if (cuts.Contains(key))
                 {
-                    opened = fileSystem.OpenDirectory(child, options.DirectoryAccess, out var rootHandle);
-                    canonicalPath = rootHandle?.CanonicalPath;
+                    yield return new FolderWalkEntry(FolderWalkEntryKind.Excluded, child, key, full, stat);
+                    continue;
                 }
-                // Checked before yielding, so an entry replaced between lstat and open is not
-                // reported at all.
-                if (opened == FolderDirectoryOpenResult.VanishedOrReplaced)
+
+                // A folder holding Git's entry is a repository's checkout: reported, not walked.
+                if (options.StopAtGitCandidates && stat.Kind == FolderObjectType.Directory
+                    && (Directory.Exists(Path.Combine(full, GitEntryName)) || File.Exists(Path.Combine(full, GitEntryName))))
                 {
+                    yield return new FolderWalkEntry(FolderWalkEntryKind.GitCandidate, child, key, full, stat);
                     continue;
                 }
 
@@ -100,8 +96,10 @@ internal static class FolderTreeWalker
                     stat.Kind switch
                     {
                         FolderObjectType.Directory => FolderWalkEntryKind.Directory,
-                        FolderObjectType.File => FolderWalkEntryKind.File,
-                        _ => FolderWalkEntryKind.Excluded,
+                        FolderObjectType.File or FolderObjectType.ExecutableFile => FolderWalkEntryKind.File,
+                        FolderObjectType.Symlink or FolderObjectType.Junction => FolderWalkEntryKind.Link,
+                        FolderObjectType.None => FolderWalkEntryKind.Excluded,
+                        _ => FolderWalkEntryKind.Special,
                     },
                     child,
                     key,
@@ -115,33 +113,23 @@ internal static class FolderTreeWalker
                     continue;
                 }
 
-                // These rejections come after the directory's own entry has been yielded, so a
-                // caller may already hold it when the walk throws.
-                switch (opened)
-                {
-                    case FolderDirectoryOpenResult.Denied:
-                        throw new FolderRejectedException(FolderRejection.Unreadable);
-
-                    case FolderDirectoryOpenResult.Unsupported:
-                        throw new FolderRejectedException(FolderRejection.UnsupportedVolume);
-
-                    case FolderDirectoryOpenResult.Busy:
-                        throw new FolderRejectedException(FolderRejection.Busy);
-
-                    case FolderDirectoryOpenResult.ReadFenceUnproven:
-                        throw new FolderRejectedException(FolderRejection.SnapshotUnproven);
-                }
-
-                // Listing uses the canonical path from the opened handle, not the joined path.
-                var listing = List(canonicalPath!);
-                // A listing that failed for another reason is not vanished and is pushed with null
-                // names.
+                var listing = List(full);
+                // A folder that vanished contributes nothing.
                 if (listing.Vanished)
                 {
                     continue;
                 }
+                // A folder that can't be listed rejects the walk when the caller says so.
+                if (listing.Names is null)
+                {
+                    if (options.UnreadableIsFatal)
+                    {
+                        throw new FolderRejectedException(FolderRejection.Unreadable);
+                    }
+                    continue;
+                }
 
-                stack.Push(new Frame(child, full, listing.Names!));
+                stack.Push(new Frame(child, full, listing.Names));
             }
             else
             {
@@ -206,7 +194,7 @@ internal static class FolderTreeWalker
                 key,
                 full,
                 FolderEntryStat.Absent,
-                Members: members);
+                CollidingPaths: members);
         }
     }
 

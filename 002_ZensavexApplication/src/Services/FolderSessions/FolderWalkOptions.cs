@@ -11,6 +11,6 @@ internal sealed record FolderWalkOptions(
     IReadOnlyCollection<FolderPathKey> Cuts,
     FolderPathComparer SourceComparer,
     FolderPathComparer SessionComparer,
-    bool StopAtGitCandidates,
-    bool UnreadableIsFatal,
-    string ZensavexDataRoot);
+    bool StopAtGitCandidates = false,
+    bool UnreadableIsFatal = true,
+    string ZensavexDataRoot = "");

@@ -51,19 +51,19 @@ internal static class LooseChangeNormalizer
                 // addition.
                 case 'A':
                 case 'C':
-                    changes.Add(facts.Make(FolderChangeKind.Added, entry.Path, null,
+                    changes.Add(facts.Make(FolderChangeKind.Add, entry.Path, null,
                         NoMode, entry.NewMode, null, entry.NewObjectId, null));
                     break;
                 case 'D':
-                    changes.Add(facts.Make(FolderChangeKind.Deleted, entry.Path, null,
+                    changes.Add(facts.Make(FolderChangeKind.Delete, entry.Path, null,
                         entry.OldMode, NoMode, entry.OldObjectId, null, null));
                     break;
                 case 'M':
-                    changes.Add(facts.Make(FolderChangeKind.Modified, entry.Path, null,
+                    changes.Add(facts.Make(FolderChangeKind.Modify, entry.Path, null,
                         entry.OldMode, entry.NewMode, entry.OldObjectId, entry.NewObjectId, null));
                     break;
                 case 'T':
-                    changes.Add(facts.Make(FolderChangeKind.TypeChanged, entry.Path, null,
+                    changes.Add(facts.Make(FolderChangeKind.TypeChange, entry.Path, null,
                         entry.OldMode, entry.NewMode, entry.OldObjectId, entry.NewObjectId, null));
                     break;
                 case 'R':
@@ -79,14 +79,14 @@ internal static class LooseChangeNormalizer
                         || facts.WasFolder(KeyOf(entry.Path))
                         || walk.Directories.Contains(KeyOf(original)))
                     {
-                        changes.Add(facts.Make(FolderChangeKind.Deleted, original, null,
+                        changes.Add(facts.Make(FolderChangeKind.Delete, original, null,
                             entry.OldMode, NoMode, entry.OldObjectId, null, null));
-                        changes.Add(facts.Make(FolderChangeKind.Added, entry.Path, null,
+                        changes.Add(facts.Make(FolderChangeKind.Add, entry.Path, null,
                             NoMode, entry.NewMode, null, entry.NewObjectId, null));
                     }
                     else
                     {
-                        changes.Add(facts.Make(FolderChangeKind.Renamed, entry.Path, original,
+                        changes.Add(facts.Make(FolderChangeKind.Rename, entry.Path, original,
                             entry.OldMode, entry.NewMode, entry.OldObjectId, entry.NewObjectId,
                             entry.Similarity));
                     }
@@ -105,24 +105,24 @@ internal static class LooseChangeNormalizer
         for (int i = 0; i < changes.Count; i++)
         {
             var change = changes[i];
-            if (change.Kind == FolderChangeKind.Deleted
+            if (change.Kind == FolderChangeKind.Delete
             && walk.Directories.Contains(change.Key.Path))
             {
                 // The new side is a directory, which has no mode, blob or size.
                 changes[i] = change with
                 {
-                    Kind = FolderChangeKind.TypeChanged,
+                    Kind = FolderChangeKind.TypeChange,
                     NewType = FolderObjectType.Directory,
                     NewMode = null, NewBlobId = null, NewSize = null,
                 };
                 dependencyTargets.Add(change.Key.Path);
             }
-            else if (change.Kind == FolderChangeKind.Added && facts.WasFolder(change.Key.Path))
+            else if (change.Kind == FolderChangeKind.Add && facts.WasFolder(change.Key.Path))
             {
                 // The old side was a folder, which has no mode, blob or size.
                 changes[i] = change with
                 {
-                    Kind = FolderChangeKind.TypeChanged,
+                    Kind = FolderChangeKind.TypeChange,
                     OldType = FolderObjectType.Directory,
                     OldMode = null, OldBlobId = null, OldSize = null,
                 };
@@ -146,7 +146,7 @@ internal static class LooseChangeNormalizer
             && !facts.WasFolder(folder.Key)
             && Find(changes, folder.Key, comparer) < 0)
             {
-                changes.Add(facts.Folder(FolderChangeKind.Added, folder.GitPath, folder.Key,
+                changes.Add(facts.Folder(FolderChangeKind.Add, folder.GitPath, folder.Key,
                     FolderObjectType.None, FolderObjectType.Directory));
             }
         }
@@ -161,7 +161,7 @@ internal static class LooseChangeNormalizer
             && !entryAt.ContainsKey(key)
             && Find(changes, key, comparer) < 0)
             {
-                changes.Add(facts.Folder(FolderChangeKind.Deleted,
+                changes.Add(facts.Folder(FolderChangeKind.Delete,
                     FolderSnapshotContext.GitPathOf(folder.RelativePath), key,
                     FolderObjectType.Directory, FolderObjectType.None));
             }
@@ -184,9 +184,9 @@ internal static class LooseChangeNormalizer
                 changes[at] = change with
                 {
                     Kind = change.OldType == FolderObjectType.None
-                        ? FolderChangeKind.Added
-                        : change.OldType == item.Type ? FolderChangeKind.Modified
-                        : FolderChangeKind.TypeChanged,
+                        ? FolderChangeKind.Add
+                        : change.OldType == item.Type ? FolderChangeKind.Modify
+                        : FolderChangeKind.TypeChange,
                     NewType = item.Type,
                     NewMode = null, NewBlobId = null, NewSize = null,
                     UnsupportedReason = reason,
@@ -196,8 +196,8 @@ internal static class LooseChangeNormalizer
 
             // No diff row exists here, so the old side comes from the baseline alone.
             var before = facts.BaselineTypeAt(item.Key);
-            var kind = before == FolderObjectType.None ? FolderChangeKind.Added
-                : before == item.Type ? FolderChangeKind.Modified : FolderChangeKind.TypeChanged;
+            var kind = before == FolderObjectType.None ? FolderChangeKind.Add
+                : before == item.Type ? FolderChangeKind.Modify : FolderChangeKind.TypeChange;
             changes.Add(facts.Folder(kind, item.GitPath, item.Key, before, item.Type) with
             {
                 UnsupportedReason = reason,
@@ -207,7 +207,7 @@ internal static class LooseChangeNormalizer
         // A supported change strictly inside an unsupported directory or gitlink stub is
         // refused with the reason naming that folder.
         foreach (var unsupported in walk.Items.Where(static i => i.UnsupportedReason is not null
-            && (i.Type == FolderObjectType.Directory || i.Type == FolderObjectType.GitlinkStub)))
+            && (i.Type == FolderObjectType.Directory || i.Type == FolderObjectType.Submodule)))
         {
             for (int index = 0; index < changes.Count; index++)
             {
@@ -314,7 +314,7 @@ internal static class LooseChangeNormalizer
         {
             // A recorded rename marks its source as emptied, so a later check at that source reads
             // None.
-            if (record.Kind == FolderChangeKind.Renamed
+            if (record.Kind == FolderChangeKind.Rename
                 && record.OriginalPath is string origin
                 && FolderPathKey.TryFrom(origin, out var source, out _)
                 && !source.IsRoot)
@@ -348,7 +348,7 @@ internal static class LooseChangeNormalizer
             bool holds = Holds(result, change);
 
             if (holds
-                && change.Kind == FolderChangeKind.Renamed
+                && change.Kind == FolderChangeKind.Rename
                 && change.OriginalRelativePath is string from)
             {
                 // Matching content at the destination isn't enough for a rename; the source side
@@ -428,9 +428,9 @@ internal static class LooseChangeNormalizer
         return mode switch
         {
             NoMode => FolderObjectType.None,
-            FileMode => FolderObjectType.Regular,
-            ExecutableMode => FolderObjectType.Executable,
-            LinkMode => FolderObjectType.SymbolicLink,
+            FileMode => FolderObjectType.File,
+            ExecutableMode => FolderObjectType.ExecutableFile,
+            LinkMode => FolderObjectType.Symlink,
             GitlinkMode => throw new InvalidOperationException(
                 "The folder session's snapshot holds a nested repository entry, which it never should."),
             _ => throw new InvalidOperationException(
@@ -438,7 +438,7 @@ internal static class LooseChangeNormalizer
         };
     }
 
-    private static bool IsLink(FolderObjectType type) => type == FolderObjectType.SymbolicLink;
+    private static bool IsLink(FolderObjectType type) => type == FolderObjectType.Symlink;
 
     private static FolderPathKey KeyOf(string path)
     {
@@ -577,7 +577,7 @@ internal static class LooseChangeNormalizer
 
             return new FolderChange(
                 new FolderChangeKey(FolderChangeOwner.LooseFiles, key),
-                FolderTransferMode.Direct,
+                FolderTransferMode.FilesystemOverwrite,
                 path,
                 path,
                 originalPath,
@@ -589,17 +589,18 @@ internal static class LooseChangeNormalizer
                 newMode == NoMode ? null : newMode,
                 oldBlobId,
                 newBlobId,
-                oldType is FolderObjectType.Regular or FolderObjectType.Executable
+                oldType is FolderObjectType.File or FolderObjectType.ExecutableFile
                     && _baseline.TryGetValue(originalKey, out var baseline)
                     ? baseline.Fingerprint.Size
                     : null,
-                newType is FolderObjectType.Regular or FolderObjectType.Executable
+                newType is FolderObjectType.File or FolderObjectType.ExecutableFile
                     && _tracked.TryGetValue(path, out var entry)
                     ? entry.Size
                     : null,
-                kind == FolderChangeKind.Renamed ? similarity : null,
-                kind == FolderChangeKind.Renamed && _comparer.Equals(originalKey, key),
-                false);
+                kind == FolderChangeKind.Rename ? similarity : null,
+                kind == FolderChangeKind.Rename && _comparer.Equals(originalKey, key),
+                false,
+                null, FolderChangeConflict.NotChecked, null, false, FolderChangeApplyState.NotApplied, null);
         }
 
         /// <summary>
@@ -615,7 +616,7 @@ internal static class LooseChangeNormalizer
         {
             return new FolderChange(
                 new FolderChangeKey(FolderChangeOwner.LooseFiles, key),
-                FolderTransferMode.Direct,
+                FolderTransferMode.FilesystemOverwrite,
                 path,
                 path,
                 null,
@@ -631,7 +632,8 @@ internal static class LooseChangeNormalizer
                 null,
                 null,
                 false,
-                false);
+                false,
+                null, FolderChangeConflict.NotChecked, null, false, FolderChangeApplyState.NotApplied, null);
         }
     }
 }

@@ -65,23 +65,23 @@ internal sealed partial class LooseFileApplyService
                     // A replay settles through the store's recovery path. A live run appends the
                     // journal record first and then completes the apply.
                     if (_replay)
-                        await mpi._store.ConfirmRecoveredAsync(mpj, new LooseApplyRolledBackJournalRecord(_applyId), false,
+                        await _owner._store.ConfirmRecoveredAsync(_context, new LooseApplyRolledBackJournalRecord(_applyId), false,
                             RolledBackManifest);
                     else
                     {
-                        mpj.Append(new LooseApplyRolledBackJournalRecord(_applyId));
-                        await mpi._store.CompleteApplyAsync(mpj,
+                        _context.Append(new LooseApplyRolledBackJournalRecord(_applyId));
+                        await _owner._store.CompleteApplyAsync(_context,
                             new FolderSessionApplyCompletion("RolledBack", true));
                     }
                 }
                 catch (Exception e)
                 {
-                    mpi._logger.LogWarning(e,
+                    _owner._logger.LogWarning(e,
                         "Folder session {SessionId}: apply {ApplyId} was undone, but ending it failed; it is settled at the next start",
                         _sessionId, _applyId);
                 }
 
-                mpi._logger.LogInformation("Folder session {SessionId}: apply {ApplyId} was rolled back ({Undone} ops undone)",
+                _owner._logger.LogInformation("Folder session {SessionId}: apply {ApplyId} was rolled back ({Undone} ops undone)",
                     _sessionId, _applyId, undone);
                 // The result is returned even if ending the apply failed, because the files are
                 // already back in their Before state.
@@ -92,19 +92,19 @@ internal sealed partial class LooseFileApplyService
             {
                 // The journal record comes before the session transition, so the journal shows the
                 // need for recovery even if the transition throws.
-                mpj.Append(new LooseApplyNeedsRecoveryJournalRecord(_applyId, unconfirmed));
+                _context.Append(new LooseApplyNeedsRecoveryJournalRecord(_applyId, unconfirmed));
                 if (!_replay)
-                    await mpj.TransitionAsync((session, now) => session.MarkNeedsRecovery(now),
+                    await _context.TransitionAsync((session, now) => session.MarkNeedsRecovery(now),
                         NeedsRecoveryManifest, CancellationToken.None);
             }
             catch (Exception e)
             {
-                mpi._logger.LogWarning(e,
+                _owner._logger.LogWarning(e,
                     "Folder session {SessionId}: could not record that apply {ApplyId} needs recovery; the next start does",
                     _sessionId, _applyId);
             }
 
-            mpi._logger.LogWarning("Folder session {SessionId}: apply {ApplyId} could not be fully undone ({Unconfirmed} unconfirmed); it needs recovery",
+            _owner._logger.LogWarning("Folder session {SessionId}: apply {ApplyId} could not be fully undone ({Unconfirmed} unconfirmed); it needs recovery",
                 _sessionId, _applyId, unconfirmed);
             return Result(LooseApplyOutcome.NeedsRecovery, 0, 0, _items!, [], block: null, message: NeedsRecoveryMessage, recoveryFolder: _recovery.Folder);
         }
@@ -133,7 +133,7 @@ internal sealed partial class LooseFileApplyService
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                mpi._logger.LogDebug(e, "Folder session {SessionId}: could not look at the target of a failed op of apply {ApplyId}", _sessionId, _applyId);
+                _owner._logger.LogDebug(e, "Folder session {SessionId}: could not look at the target of a failed op of apply {ApplyId}", _sessionId, _applyId);
                 return null;
             }
         }
@@ -157,7 +157,7 @@ internal sealed partial class LooseFileApplyService
                         var identity = (effect.Identity ?? throw Unplannable()).ToIdentity();
                         // When nothing existed before, undoing means deleting what was written,
                         // guarded by its identity.
-                        if (op.Before.Type == FolderObjectType.Absent)
+                        if (op.Before.Type == FolderObjectType.None)
                             source.Delete(rel, identity);
                         else
                             Restore(op, AnchoredReplace.Existing(identity));
@@ -198,7 +198,7 @@ internal sealed partial class LooseFileApplyService
             {
                 // Any failure is reported as unconfirmed rather than thrown, so the rest of the
                 // undo still runs.
-                mpi._logger.LogWarning(e, "Folder session {SessionId}: could not undo op {OpId} of apply {ApplyId}", _sessionId, op.OpId, _applyId);
+                _owner._logger.LogWarning(e, "Folder session {SessionId}: could not undo op {OpId} of apply {ApplyId}", _sessionId, op.OpId, _applyId);
                 return "unconfirmed";
             }
         }
@@ -231,8 +231,8 @@ internal sealed partial class LooseFileApplyService
         private void TryAppend(FolderSessionJournalRecord record)
         {
             // Journal the undo as it goes. A failure here is logged and then carried on past.
-            try { mpj.Append(record); }
-            catch (Exception e) { mpi._logger.LogWarning(e, "Folder session {SessionId}: could not journal a step of undoing apply {ApplyId}", _sessionId, _applyId); }
+            try { _context.Append(record); }
+            catch (Exception e) { _owner._logger.LogWarning(e, "Folder session {SessionId}: could not journal a step of undoing apply {ApplyId}", _sessionId, _applyId); }
         }
 
         private static string CodeOf(Exception failure)
@@ -246,7 +246,7 @@ internal sealed partial class LooseFileApplyService
         public void SweepTemporaries()
         {
             if (_plan is null || _source is null) return;
-            mpi.SweepTemporaries(_source, _plan, _sessionId);
+            _owner.SweepTemporaries(_source, _plan, _sessionId);
         }
 
         private LooseApplyResult Result(LooseApplyOutcome outcome, int applied, int already,
@@ -254,11 +254,11 @@ internal sealed partial class LooseFileApplyService
             LooseBatchBlock? block, string? message, string? recoveryFolder)
         {
             return new LooseApplyResult(outcome, _applyId, applied, already, items, unexpected, block, message,
-                recoveryFolder, mpj.Session.State);
+                recoveryFolder, _context.Session.State);
         }
 
         private void Report(LooseApplyPhase phase, int done, int total)
-            => mpl?.Report(new LooseApplyProgress(phase, done, total));
+            => _progress?.Report(new LooseApplyProgress(phase, done, total));
 
         private static (LooseObjectFingerprint Print, FolderEntryStat Stat) ObserveNow(IFolderTree tree, string rel)
         {
@@ -267,15 +267,15 @@ internal sealed partial class LooseFileApplyService
             int? mode = null;
             switch (s.Kind)
             {
-                case FolderObjectType.Absent:
+                case FolderObjectType.None:
                     return (LooseObjectFingerprint.Absent, s);
                 case FolderObjectType.Directory:
                     return (DirectoryFingerprint, s);
-                case FolderObjectType.SymbolicLink or FolderObjectType.JunctionOrReparse:
+                case FolderObjectType.Symlink or FolderObjectType.Junction:
                     return (new LooseObjectFingerprint(s.Kind, 0, null, null, s.LinkTarget), s);
                 // Cloud placeholders are not hashed, since reading them could pull down their
                 // content. They fall through to OtherFingerprint.
-                case FolderObjectType.RegularFile or FolderObjectType.ExecutableFile when !s.IsCloudPlaceholder:
+                case FolderObjectType.File or FolderObjectType.ExecutableFile when !s.IsCloudPlaceholder:
                 {
                     using var stream = tree.OpenRead(rel, AnchoredIdentity.Of(s));
                     sha = Convert.ToHexStringLower(SHA256.HashData(stream));
@@ -291,9 +291,9 @@ internal sealed partial class LooseFileApplyService
         }
 
         /// <summary>A regular file of either flavour.</summary>
-        private static bool IsFile(FolderObjectType type) => type is FolderObjectType.RegularFile or FolderObjectType.ExecutableFile;
+        private static bool IsFile(FolderObjectType type) => type is FolderObjectType.File or FolderObjectType.ExecutableFile;
 
-        private static bool IsLink(FolderObjectType type) => type is FolderObjectType.SymbolicLink or FolderObjectType.JunctionOrReparse;
+        private static bool IsLink(FolderObjectType type) => type is FolderObjectType.Symlink or FolderObjectType.Junction;
 
         /// <summary>Same byte content: equal hash and size.</summary>
         private static bool SameBytes(LooseObjectFingerprint a, LooseObjectFingerprint b)
@@ -317,7 +317,7 @@ internal sealed partial class LooseFileApplyService
             _lastResults = lastResults;
 
             // Opening can be blocked. In that case _source stays unset and nothing is swept.
-            var block = mpi.OpenSource(mpj.Manifest, out var source);
+            var block = _owner.OpenSource(_context.Manifest, out var source);
             if (block is not null)
                 return block;
 
@@ -328,7 +328,7 @@ internal sealed partial class LooseFileApplyService
             if (needWorkspace)
             {
                 // The workspace is opened only when the replay needs it.
-                block = mpi.OpenWorkspace(mpj.Paths, _sessionId, out _session);
+                block = _owner.OpenWorkspace(_context.Paths, _sessionId, out _session);
                 if (block is not null)
                     return block;
             }
@@ -346,7 +346,7 @@ internal sealed partial class LooseFileApplyService
             Debug.Assert(_plan is not null);
             var plan = _plan;
 
-            var byPath = new Dictionary<FolderPathKey, List<LooseApplyOp>>(FolderPathComparer.For(mpj.Manifest.SourceCaseSensitive));
+            var byPath = new Dictionary<FolderPathKey, List<LooseApplyOp>>(FolderPathComparer.For(_context.Manifest.SourceCaseSensitive));
             foreach (var op in plan.Ops)
             {
                 var key = FolderPathKey.From(op.RelativePath);
@@ -372,7 +372,7 @@ internal sealed partial class LooseFileApplyService
                 }
                 catch (Exception e) when (e is AnchoredPathException or AnchoredTargetChangedException or IOException or UnauthorizedAccessException)
                 {
-                    mpi._logger.LogDebug(e, "Folder session {SessionId}: could not read a target of apply {ApplyId}", _sessionId, _applyId);
+                    _owner._logger.LogDebug(e, "Folder session {SessionId}: could not read a target of apply {ApplyId}", _sessionId, _applyId);
                     // An unreadable target leaves completedTo at -2, so the first op becomes
                     // Unknown instead of being guessed.
                     observed = null;
@@ -397,8 +397,8 @@ internal sealed partial class LooseFileApplyService
                 {
                     // When the object matches no op, the first op's outcome is unknown and the rest have not run.
                     var state = completedTo == -2
-                        ? i == 0 ? LooseReplayOpState.Unknown : LooseReplayOpState.NotRun
-                        : i <= completedTo ? LooseReplayOpState.Done : LooseReplayOpState.NotRun;
+                        ? i == 0 ? LooseReplayOpState.Unknown : LooseReplayOpState.NotStarted
+                        : i <= completedTo ? LooseReplayOpState.Done : LooseReplayOpState.NotStarted;
                     result.Add(new(list[i], state, stat));
                 }
             }

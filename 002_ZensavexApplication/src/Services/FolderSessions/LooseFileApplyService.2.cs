@@ -69,7 +69,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             }
             var done = ops.Where((r) => r.State == LooseReplayOpState.Done).Select((r) => (r.Op, DoneEffect(r))).ToList();
             var notStarted = ops.Where((r) => r.State == LooseReplayOpState.NotStarted).Select((r) => r.Op).ToList();
-            mpi._logger.LogInformation("Folder session {SessionId}: finishing apply {ApplyId} ({DoneCount} ops done, {LeftCount} to run)", _sessionId, _applyId, done.Count, notStarted.Count);
+            _owner._logger.LogInformation("Folder session {SessionId}: finishing apply {ApplyId} ({DoneCount} ops done, {LeftCount} to run)", _sessionId, _applyId, done.Count, notStarted.Count);
             return await WriteAsync(notStarted, done);
 
         }
@@ -103,7 +103,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             {
                 return Stayed(CopiesDamagedMessage);
             }
-            mpi._logger.LogInformation("Folder session {SessionId}: rolling back apply {ApplyId} ({UndoCount} ops to put back)", _sessionId, _applyId, undo.Count);
+            _owner._logger.LogInformation("Folder session {SessionId}: rolling back apply {ApplyId} ({UndoCount} ops to put back)", _sessionId, _applyId, undo.Count);
             var stamp = UndoAll(undo);
             return await SettleUndoAsync(stamp, undo.Count, UndoneMessage);
         }
@@ -153,14 +153,14 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             }
             catch (Exception ex) when (ex is not LooseApplySimulatedCrashException)
             {
-                mpi._logger.LogWarning(ex, "Folder session {SessionId}: could not put back op {OpId} of apply {ApplyId}", _sessionId, op.OpId, _applyId);
+                _owner._logger.LogWarning(ex, "Folder session {SessionId}: could not put back op {OpId} of apply {ApplyId}", _sessionId, op.OpId, _applyId);
                 return "unconfirmed";
             }
         }
 
         private LooseApplyResult Stayed(string message)
         {
-            mpi._logger.LogInformation("Folder session {SessionId}: apply {ApplyId} was neither finished nor rolled back; it still needs recovery", _sessionId, _applyId);
+            _owner._logger.LogInformation("Folder session {SessionId}: apply {ApplyId} was neither finished nor rolled back; it still needs recovery", _sessionId, _applyId);
             // Zero counts and empty item lists show that nothing was written; the recovery folder
             // is kept so that the apply can be retried later.
             return Result(LooseApplyOutcome.NeedsRecovery, 0, 0, Array.Empty<LooseApplyPreflightItem>(), Array.Empty<LooseApplyPreflightItem>(), null, message, _recovery.Folder);

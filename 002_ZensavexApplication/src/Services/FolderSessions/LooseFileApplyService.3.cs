@@ -167,12 +167,12 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                     _removedEntries.Add(from);
                     _removedFiles.Add(from);
                 }
-                if (p.Kind == FolderChangeKind.Deleted)
+                if (p.Kind == FolderChangeKind.Delete)
                 {
                     _removedEntries.Add(p.Key);
                     _removedFiles.Add(p.Key);
                 }
-                else if (p.Kind == FolderChangeKind.TypeChanged && p.Session is { Type: FolderObjectType.Directory })
+                else if (p.Kind == FolderChangeKind.TypeChange && p.Session is { Type: FolderObjectType.Directory })
                 {
                     _removedFiles.Add(p.Key);
                 }

@@ -63,7 +63,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             // current state.
             if (pick.ReviewedSession is { } reviewed && ChangedSinceReview(reviewed, now))
             {
-                return Settle(pick, current, previous, LooseConflictReason.ChangedSinceReview, now);
+                return Settle(pick, current, previous, LooseConflictReason.SessionChangedSinceReview, now);
             }
 
             if (previous is { } from)
@@ -86,10 +86,10 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                       && IsSpelledAsRenamed(pick.OriginalRelativePath!, pick.RelativePath);
                 if (!sameObject)
                 {
-                    return Settle(pick, current, previous, LooseConflictReason.ChangedSinceReview, now);
+                    return Settle(pick, current, previous, LooseConflictReason.SessionChangedSinceReview, now);
                 }
 
-                return new Pending(pick, current, previous, now, FolderChangeKind.Renamed, null);
+                return new Pending(pick, current, previous, now, FolderChangeKind.Rename, null);
             }
 
             // A plain selection takes its kind from the effective baseline against the current

@@ -40,8 +40,8 @@ internal sealed partial class LooseFileApplyService
 
             // --- THE RULE ---
             var verdict = LooseConflictRules.ForRename(new LooseRenameCheck(oldRel, rel,
-                mqm.EffectiveSourceBaseline(oldKey), currentOld.Fingerprint,
-                mqm.EffectiveSourceBaseline(p.Key), currentNew.Fingerprint,
+                _expectations.EffectiveSourceBaseline(oldKey), currentOld.Fingerprint,
+                _expectations.EffectiveSourceBaseline(p.Key), currentNew.Fingerprint,
                 sameEntry, sessionNow, LinkSafety(rel, sessionNow), linksSupported));
 
             var smart = verdict.Verdict;
@@ -79,7 +79,7 @@ internal sealed partial class LooseFileApplyService
                 // once per run.
                 if (!_writable.TryGetValue(parent, out var w))
                 {
-                    try { w = mqk.ProbeWritable(parent); }
+                    try { w = _source.ProbeWritable(parent); }
                     catch (AnchoredPathException ex) { return ReasonFor(ex); }
                     _writable[parent] = w;
                 }
@@ -98,21 +98,21 @@ internal sealed partial class LooseFileApplyService
             // Recursion is capped at 64 levels; anything deeper is treated as not emptied, so an
             // over-deep tree keeps its folder instead of overflowing the stack.
             if (depth > 64) return false;
-            var names = ListAnchored(mqk, rel, folder);
+            var names = ListAnchored(_source, rel, folder);
             if (names == null) return false;
             foreach (var name in names)
             {
-                mqs.ThrowIfCancellationRequested();
+                _cancellationToken.ThrowIfCancellationRequested();
                 string childRel = rel + "/" + name;
                 if (!FolderPathKey.TryFrom(childRel, out FolderPathKey childKey, out _)) return false;
                 // A child the batch removes needs no further look; every other child must be a
                 // baseline directory that is itself emptied, or the folder is not emptied.
                 if (_removedEntries.Contains(childKey)) continue;
-                if (mqm.Baseline(childKey).Type != FolderObjectType.Directory) return false;
+                if (_expectations.Baseline(childKey).Type != FolderObjectType.Directory) return false;
                 FolderEntryStat child;
                 // The baseline says directory, but the live entry must be one too; a file now
                 // standing there means the folder keeps content.
-                try { child = mqk.Inspect(childRel); }
+                try { child = _source.Inspect(childRel); }
                 catch (AnchoredPathException) { return false; }
                 if (child.Kind != FolderObjectType.Directory || !IsEmptiedByBatch(childRel, child, depth + 1)) return false;
             }
@@ -127,7 +127,7 @@ internal sealed partial class LooseFileApplyService
             if (!stat.Exists) return null;
             try
             {
-                return mqk.ProbeDeletable(rel) == AnchoredWritability.Writable
+                return _source.ProbeDeletable(rel) == AnchoredWritability.Writable
                     ? null : LooseConflictReason.TargetPlatformImmutable;
             }
             catch (AnchoredPathException ex) { return ReasonFor(ex); }
@@ -164,8 +164,8 @@ internal sealed partial class LooseFileApplyService
             catch (AnchoredPathException) { return null; }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
             {
-                mqi._logger.LogDebug(ex,
-                    "Could not list a folder for a preflight of folder session {SessionId}", mqj);
+                _owner._logger.LogDebug(ex,
+                    "Could not list a folder for a preflight of folder session {SessionId}", _sessionId);
                 return null;
             }
         }
@@ -207,11 +207,11 @@ internal sealed partial class LooseFileApplyService
                 var folder = FolderEntryStat.Absent;
                 if (parent.Length > 0)
                 {
-                    try { folder = mql.Inspect(parent); }
+                    try { folder = _session.Inspect(parent); }
                     catch (AnchoredPathException) { return false; }
                     if (folder.Kind != FolderObjectType.Directory) return false;
                 }
-                var names = ListAnchored(mql, parent, folder);
+                var names = ListAnchored(_session, parent, folder);
                 if (names == null) return false;
                 var spelled = names.Select(Spelled).ToHashSet(StringComparer.Ordinal);
                 // Each new segment from the first difference on must exist. At the first differing
@@ -231,7 +231,7 @@ internal sealed partial class LooseFileApplyService
         {
             try
             {
-                var (fingerprint, stat) = await FingerprintAsync(mql, LooseHashSide.Session, rel);
+                var (fingerprint, stat) = await FingerprintAsync(_session, LooseHashSide.Session, rel);
                 return (fingerprint, stat, LooseConflictReason.None);
             }
             catch (AnchoredPathException ex) when (ex.Problem is AnchoredPathProblem.ParentSwapped or AnchoredPathProblem.PartOfPathReplaced)
@@ -244,8 +244,8 @@ internal sealed partial class LooseFileApplyService
             }
             catch (Exception ex) when (ex is AnchoredPathException or AnchoredTargetChangedException or IOException or UnauthorizedAccessException)
             {
-                mqi._logger.LogDebug(ex,
-                    "Could not read a session file of folder session {SessionId} for a preflight", mqj);
+                _owner._logger.LogDebug(ex,
+                    "Could not read a session file of folder session {SessionId} for a preflight", _sessionId);
                 // The AnchoredPathException filter comes after the two specific cases above, so it
                 // only catches the problems they leave.
                 return (null, FolderEntryStat.Absent, LooseConflictReason.SessionUnreadable);
@@ -260,7 +260,7 @@ internal sealed partial class LooseFileApplyService
         {
             try
             {
-                var (fingerprint, stat) = await FingerprintAsync(mqk, LooseHashSide.Source, rel);
+                var (fingerprint, stat) = await FingerprintAsync(_source, LooseHashSide.Source, rel);
                 Observed[rel] = new SourceObservation(fingerprint, stat);
                 return new Observation(fingerprint, stat, LooseConflictReason.None);
             }
@@ -288,9 +288,9 @@ internal sealed partial class LooseFileApplyService
             }
             catch (Exception ex) when (ex is AnchoredTargetChangedException or IOException or UnauthorizedAccessException)
             {
-                mqi._logger.LogDebug(ex,
-                    "Could not read a file of the original folder of folder session {SessionId} for a preflight", mqj);
-                return new Observation(null, FolderEntryStat.Absent, LooseConflictReason.SourceUnreadable);
+                _owner._logger.LogDebug(ex,
+                    "Could not read a file of the original folder of folder session {SessionId} for a preflight", _sessionId);
+                return new Observation(null, FolderEntryStat.Absent, LooseConflictReason.Unreadable);
             }
         }
 
@@ -308,7 +308,7 @@ internal sealed partial class LooseFileApplyService
                 string rel = string.Join('/', components.Take(i));
                 try
                 {
-                    var stat = mqk.Inspect(rel);
+                    var stat = _source.Inspect(rel);
                     if (stat.Exists && stat.Kind != FolderObjectType.Directory)
                         return FolderPathKey.From(rel);
                 }
@@ -326,7 +326,7 @@ internal sealed partial class LooseFileApplyService
             AnchoredPathProblem.ParentSwapped => LooseConflictReason.SourceParentSwapped,
             AnchoredPathProblem.PartOfPathReplaced => LooseConflictReason.SourcePathReplaced,
             AnchoredPathProblem.EntryTypeChanged => LooseConflictReason.SourceTypeChanged,
-            _ => LooseConflictReason.SourceUnreadable,
+            _ => LooseConflictReason.Unreadable,
         };
 
         /// <summary>The SHA-256 of <paramref name="rel"/> on one side, taken from the identity + hash
@@ -336,8 +336,8 @@ internal sealed partial class LooseFileApplyService
             var identity = AnchoredIdentity.Of(stat);
             // The cache is consulted only in Content mode, and the cache key includes the entry's
             // identity, so a changed file misses the cache.
-            if (mqr == LooseHashing.Content
-                && mqi._hashes.TryGet(mqj, side, rel, identity, out var cached))
+            if (_hashing == LooseHashing.UseIdentityCache
+                && _owner._hashes.TryGet(_sessionId, side, rel, identity, out var cached))
                 return cached;
 
             string sha256;
@@ -345,11 +345,11 @@ internal sealed partial class LooseFileApplyService
             // whatever the path names now.
             await using (var stream = tree.OpenRead(rel, identity))
             {
-                var hash = await SHA256.HashDataAsync(stream, mqs);
+                var hash = await SHA256.HashDataAsync(stream, _cancellationToken);
                 sha256 = Convert.ToHexStringLower(hash);
             }
             // The hash is stored whatever the mode, so a later Content-mode run can reuse it.
-            mqi._hashes.Put(mqj, side, rel, identity, sha256);
+            _owner._hashes.Put(_sessionId, side, rel, identity, sha256);
             return sha256;
         }
 

@@ -384,7 +384,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                     continue;
                 }
 
-                var moved = change.Kind == FolderChangeKind.Moved;
+                var moved = change.Kind == FolderChangeKind.Rename;
                 if (selection.OriginalRelativePath is { } asked)
                 {
                     if (!moved || change.OriginalRelativePath is not { } original

@@ -143,14 +143,14 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
 
             switch (fingerprint.Type)
             {
-                case FolderObjectType.Absent:
+                case FolderObjectType.None:
                     Create(drafts, item, rel, after);
                     break;
 
                 case FolderObjectType.File:
                 case FolderObjectType.Symlink:
                 case FolderObjectType.Submodule:
-                case FolderObjectType.Unknown:
+                case FolderObjectType.Other:
                     // A non-folder that has to vanish or become a folder is deleted in the Remove
                     // phase first, so that the create can find its path empty.
                     if (after.IsAbsent || after.Type == FolderObjectType.Directory)
@@ -229,7 +229,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                     SessionFolderMode(rel), false),
                 FolderObjectType.File or FolderObjectType.Symlink => Draft(item, LooseApplyOpKind.PasteFromSession, rel, absent, after,
                     after.UnixMode & UnixPermissionBits, false),
-                FolderObjectType.Submodule or FolderObjectType.Unknown => Draft(item, LooseApplyOpKind.ReplaceCopied, rel, absent, after,
+                FolderObjectType.Submodule or FolderObjectType.Other => Draft(item, LooseApplyOpKind.ReplaceCopied, rel, absent, after,
                     null, false),
                 _ => throw new InvalidOperationException(
                     "A change the check let through can't be carried out as it stands, so Zensavex wrote nothing."),
@@ -568,7 +568,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         /// <summary>What an operation replaces: nothing for a path that was absent, otherwise the
         /// entry with the identity it must still have.</summary>
         private AnchoredReplace ReplaceFor(LooseApplyOp op)
-            => op.Before.Type == FolderObjectType.Absent
+            => op.Before.Type == FolderObjectType.None
                 ? AnchoredReplace.CreateNew
                 : AnchoredReplace.Existing(IdentityOf(op));
 

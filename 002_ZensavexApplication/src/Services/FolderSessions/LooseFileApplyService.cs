@@ -191,10 +191,10 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             // For a whole-tree group, the group's own apply state decides, and an empty group
             // never counts. For other groups, any single change that isn't a no-op is enough.
             return result.Set.Groups.Any(g =>
-                g.Health == FolderGroupHealth.Broken  // a record it cannot settle either way
-                    || (g.Transfer != FolderTransferMode.WholeTree
-                        ? g.Changes.Any(c => c.Apply != FolderChangeApplyState.NoOp)
-                        : g.Changes.Count > 0 && g.GroupApply != FolderChangeApplyState.NoOp));
+                g.Health == FolderGroupHealth.Blocked  // a record it cannot settle either way
+                    || (g.Transfer != FolderTransferMode.GitIntegrate
+                        ? g.Changes.Any(c => c.Apply != FolderChangeApplyState.Applied)
+                        : g.Changes.Count > 0 && g.GroupApply != FolderChangeApplyState.Applied));
         }
         catch (Exception ex)
         {
@@ -511,7 +511,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
     /// handled here.
     /// </summary>
     private static bool NeedsApplyRecovery(FolderSession session) =>
-        session.State == FolderSessionState.RecoveryNeeded &&
+        session.State == FolderSessionState.NeedsRecovery &&
         session.RecoveryFrom == FolderSessionState.Active &&
         session.RecoveryReason is FolderSessionRecoveryReason.ProcessEnded or FolderSessionRecoveryReason.ApplyFailed;
 }

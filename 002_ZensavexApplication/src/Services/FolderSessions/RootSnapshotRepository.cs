@@ -194,7 +194,7 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
 
         // A finished baseline is verified rather than rebuilt, so a second run over a prepared
         // session does no Git writes.
-        if (state.Kind == SnapshotRepoStateKind.FilesReady)
+        if (state.Kind == SnapshotRepoStateKind.Baselined)
         {
             // The baseline commit already exists: verify it rather than creating it again.
             var existing = new Sha(state.BaselineCommit!);
@@ -203,7 +203,7 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
             return new FolderSnapshotBaseline(existing, _time.GetUtcNow(), files, links, bytes);
         }
 
-        if (state.Kind != SnapshotRepoStateKind.NotStarted)
+        if (state.Kind is not (SnapshotRepoStateKind.Absent or SnapshotRepoStateKind.Empty))
         {
             // Any other state means the snapshot repository isn't fresh.
             throw new FolderSnapshotNotFreshException(state.Kind);
@@ -342,11 +342,11 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
             switch (entry.Fingerprint.Type)
             {
                 case FolderObjectType.File:
-                case FolderObjectType.Executable:
+                case FolderObjectType.ExecutableFile:
                     files++;
                     bytes += entry.Fingerprint.Size;
                     break;
-                case FolderObjectType.Link:
+                case FolderObjectType.Symlink:
                     links++;
                     break;
             }
@@ -386,7 +386,7 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
             // Links are compared by target and everything else by size; the type must always
             // match.
             var clean = item.Type == fingerprint.Type
-                && (item.Type == FolderObjectType.Link
+                && (item.Type == FolderObjectType.Symlink
                     ? SameLinkTarget(fingerprint.LinkTarget, item.LinkTarget)
                     : item.Size == fingerprint.Size);
 
@@ -467,7 +467,7 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
 
             // Only files carry a size to compare; a link's tree size is its target's length, which
             // the baseline doesn't record as Size.
-            if (was.Fingerprint.Type is FolderObjectType.File or FolderObjectType.Executable
+            if (was.Fingerprint.Type is FolderObjectType.File or FolderObjectType.ExecutableFile
                 && entry.Size != was.Fingerprint.Size)
             {
                 throw Mismatch("records a file with another size");
@@ -476,7 +476,7 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
 
         // Directories are left out of the count because Git trees record no empty directories.
         if (found.Count != expected.Values.Count(static e =>
-            e.Fingerprint.Type is FolderObjectType.File or FolderObjectType.Executable or FolderObjectType.Link))
+            e.Fingerprint.Type is FolderObjectType.File or FolderObjectType.ExecutableFile or FolderObjectType.Symlink))
         {
             throw Mismatch("is missing a copied file");
         }
@@ -487,8 +487,8 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
 
     private static bool ModeFits(string mode, FolderObjectType type) => type switch
     {
-        FolderObjectType.Link => mode == "120000",
-        FolderObjectType.Executable => mode == "100755" || (OperatingSystem.IsWindows() && mode == "100644"),
+        FolderObjectType.Symlink => mode == "120000",
+        FolderObjectType.ExecutableFile => mode == "100755" || (OperatingSystem.IsWindows() && mode == "100644"),
         FolderObjectType.File => mode == "100644",
         _ => false,
     };
@@ -610,8 +610,8 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
 
         foreach (var entry in context.Baseline)
         {
-            if (entry.Fingerprint.Type is FolderObjectType.File or FolderObjectType.Executable
-                or FolderObjectType.Link)
+            if (entry.Fingerprint.Type is FolderObjectType.File or FolderObjectType.ExecutableFile
+                or FolderObjectType.Symlink)
             {
                 // TryAdd keeps the first entry when two baseline paths map to one git path.
                 baselined.TryAdd(FolderSnapshotContext.GitPathOf(entry.RelativePath), entry);
@@ -691,8 +691,8 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
 
     /// <summary>Whether a path walked tracked differs from its baseline entry.</summary>
     private static bool Moved(LooseBaselineEntry was, FolderSnapshotItem now) => was.Fingerprint.Type != now.Type
-        || (now.Type != FolderObjectType.Link && (was.Fingerprint.Size != now.Size || was.LastWriteUtc != now.LastWriteUtc))
-        || (now.Type == FolderObjectType.Link && !SameLinkTarget(was.Fingerprint.LinkTarget, now.LinkTarget));
+        || (now.Type != FolderObjectType.Symlink && (was.Fingerprint.Size != now.Size || was.LastWriteUtc != now.LastWriteUtc))
+        || (now.Type == FolderObjectType.Symlink && !SameLinkTarget(was.Fingerprint.LinkTarget, now.LinkTarget));
 
     /// <inheritdoc />
     public async Task<LooseFileDiff> GetFileDiffAsync(
@@ -790,12 +790,12 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
             return V(LooseFileDiffKind.Structure);
         }
 
-        if (change.OldType == FolderObjectType.Link || change.NewType == FolderObjectType.Link)
+        if (change.OldType == FolderObjectType.Symlink || change.NewType == FolderObjectType.Symlink)
         {
-            var oldLink = change.OldType == FolderObjectType.Link && change.OldBlobId is { } linkOld
+            var oldLink = change.OldType == FolderObjectType.Symlink && change.OldBlobId is { } linkOld
                 ? await LinkTargetAsync(context, linkOld, cancellationToken)
                 : null;
-            var newLink = change.NewType == FolderObjectType.Link && change.NewBlobId is { } linkNew
+            var newLink = change.NewType == FolderObjectType.Symlink && change.NewBlobId is { } linkNew
                 ? await LinkTargetAsync(context, linkNew, cancellationToken)
                 : null;
             return V(LooseFileDiffKind.Link, oldLink: oldLink, newLink: newLink,
@@ -810,7 +810,7 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
         }
 
         // A rename's patch names both the old and the new path.
-        IReadOnlyList<string> paths = change.Kind == FolderChangeKind.Renamed
+        IReadOnlyList<string> paths = change.Kind == FolderChangeKind.Rename
             && change.OriginalOwnerRelativePath is { } original
                 ? new[] { original, change.OwnerRelativePath }
                 : new[] { change.OwnerRelativePath };
@@ -830,7 +830,7 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
     /// <summary>The baseline's digest at the change's old path.</summary>
     private static string? BaselineSha256(FolderSnapshotContext context, FolderChange change)
     {
-        if (change.OldType is not (FolderObjectType.File or FolderObjectType.Executable))
+        if (change.OldType is not (FolderObjectType.File or FolderObjectType.ExecutableFile))
         {
             return null;
         }
