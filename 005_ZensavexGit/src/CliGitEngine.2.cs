@@ -88,7 +88,7 @@ public partial class CliGitEngine
     /// The paths changed between the working copy and <paramref name="refName"/>;
     /// empty for an unborn <c>HEAD</c>.
     /// </summary>
-    public async Task<IReadOnlyList<ChangedPath>> GetChangedPathsAsync(
+    public async Task<IReadOnlyList<ChangedPath>> GetChangedPathsAgainstRefAsync(
         string worktreePath,
         string refName,
         CancellationToken cancellationToken = default
@@ -214,7 +214,7 @@ public partial class CliGitEngine
     /// The untracked files in the checkout that the given ignore patterns
     /// match and that git itself ignores; empty when git cannot answer.
     /// </summary>
-    public async Task<IReadOnlyList<string>> ListIgnoredCarryoverAsync(
+    public async Task<IReadOnlyList<string>> ListCarryoverFilesAsync(
         string checkoutPath,
         IReadOnlyList<string> patterns,
         CancellationToken cancellationToken = default
@@ -290,7 +290,7 @@ public partial class CliGitEngine
     /// that borrows the source repository's objects, so no local hooks or
     /// configuration take part.
     /// </summary>
-    public async Task PushIsolatedAsync(
+    public async Task PushCommitIsolatedAsync(
         IsolatedPushRequest request,
         CancellationToken cancellationToken = default
     )
@@ -304,7 +304,7 @@ public partial class CliGitEngine
             );
         }
 
-        if (!IsBranchRef(request.RemoteRef))
+        if (!IsBranchRef(request.RefSpec))
         {
             throw new ArgumentException(
                 "The pushed ref must be a plain refs/heads/… name.",
@@ -312,7 +312,7 @@ public partial class CliGitEngine
             );
         }
 
-        if (!IsPushUrl(request.PushUrl))
+        if (!IsPushUrl(request.RemoteUrl))
         {
             throw new ArgumentException(
                 "The push URL is not one Zensavex passes to git.",
@@ -320,16 +320,16 @@ public partial class CliGitEngine
             );
         }
 
-        if (!Directory.Exists(request.ScratchRoot))
+        if (!Directory.Exists(request.ScratchDir))
         {
             throw new ArgumentException("The scratch folder does not exist.", nameof(request));
         }
 
         // The objects directory is resolved before the scratch repository exists, so a bad source
         // path fails with nothing to clean up.
-        var objectsDirectory = ObjectsDirectoryOf(request.SourceRepositoryPath);
+        var objectsDirectory = ObjectsDirectoryOf(request.ResolvedGitPath);
         var isolatedRepoPath = Path.Combine(
-            Path.GetFullPath(request.ScratchRoot),
+            Path.GetFullPath(request.ScratchDir),
             "push-" + Guid.NewGuid().ToString("N")
         );
         try
@@ -337,7 +337,7 @@ public partial class CliGitEngine
             // An empty --template keeps hooks and other template content out of the bare
             // repository.
             var init = await RunGitWithArgsListAsync(
-                request.ScratchRoot,
+                request.ScratchDir,
                 ["init", "--bare", "-q", "--template=", isolatedRepoPath],
                 cancellationToken,
                 IsolatedPushTimeout
@@ -375,8 +375,8 @@ public partial class CliGitEngine
                     "push",
                     "--porcelain",
                     "--no-verify",
-                    request.PushUrl,
-                    request.Sha + ":" + request.RemoteRef,
+                    request.RemoteUrl,
+                    request.Sha + ":" + request.RefSpec,
                 ],
                 cancellationToken,
                 IsolatedPushTimeout

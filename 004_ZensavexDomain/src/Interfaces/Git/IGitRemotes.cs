@@ -33,4 +33,6 @@ public interface IGitRemotes
     Task<bool> IsCommitOnRemoteAsync(string worktreePath, string sha, CancellationToken cancellationToken = default);
     /// <summary>Probe: does <c>refs/remotes/&lt;remote&gt;/&lt;branch&gt;</c> resolve in this repo?</summary>
     Task<bool> RemoteTrackingBranchExistsAsync(string repoPath, string remoteName, string branchName, CancellationToken cancellationToken = default);
+    /// <summary>Pushes one commit to one branch ref of a pinned URL, with no local hooks or configuration taking part.</summary>
+    Task PushCommitIsolatedAsync(IsolatedPushRequest request, CancellationToken cancellationToken = default);
 }
