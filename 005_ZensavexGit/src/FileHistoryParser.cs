@@ -80,11 +80,11 @@ public static class FileHistoryParser
                 Sha: shaFull,
                 ShortSha: shaShort,
                 Subject: subject,
-                Date: dateTime,
+                At: dateTime,
                 Author: author,
-                Path: pathToUse,
-                StatusLabel: statusLine,
-                OldPath: pathCount == 2 && oldPath.Length > 0 ? oldPath : null));
+                PathAtCommit: pathToUse,
+                ChangeStatus: statusLine,
+                PreviousPath: pathCount == 2 && oldPath.Length > 0 ? oldPath : null));
         }
 
         return entries;

@@ -74,15 +74,15 @@ public static class HealthPorcelainV2Parser
         }
 
         return new WorktreeHealth(
-            Branch: branch,
-            UpstreamRef: upstreamRef,
+            BranchName: branch,
+            Upstream: upstreamRef,
             HasUpstream: hasUpstream,
-            Ahead: ahead,
-            Behind: behind,
-            HasUncommittedChanges: untracked > 0 || unmerged > 0,
-            UntrackedCount: untracked,
-            HasUnmergedChanges: unmerged > 0,
-            UnmergedCount: unmerged);
+            AheadCount: ahead,
+            BehindCount: behind,
+            IsDirty: untracked > 0 || unmerged > 0,
+            ChangedFileCount: untracked,
+            HasConflicts: unmerged > 0,
+            ConflictedFileCount: unmerged);
     }
 
     // Format is `# branch.ab +<ahead> -<behind>`.

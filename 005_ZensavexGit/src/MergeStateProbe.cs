@@ -27,7 +27,7 @@ public static class MergeStateProbe
         if (Directory.Exists(Path.Combine(gitDir, "rebase-merge")))
         {
             return File.Exists(Path.Combine(gitDir, "rebase-merge", "interactive"))
-                ? InProgressOperation.RebaseInteractive
+                ? InProgressOperation.InteractiveRebase
                 : InProgressOperation.Rebase;
         }
 

@@ -64,24 +64,17 @@ public static class ReflogParser
         {
             return new ReflogEntry(
                 Sha: new Sha(sha),
-                Selector: string.Empty,
-                Message: message,
-                Timestamp: ParseDate(date),
-                UnixSeconds: unixSeconds,
-                ParentShas: null,
-                Subject: "",
-                CommitSubject: selector);
+                ShortSha: new Sha(sha).Short,
+                Subject: message,
+                At: ParseDate(date),
+                SelectorRef: string.Empty);
         }
 
         return new ReflogEntry(
             Sha: new Sha(sha),
-            Selector: selector,
-            Message: message,
-            Timestamp: ParseDate(date),
-            UnixSeconds: unixSeconds,
-            ParentShas: null,
-            Subject: "",
-            CommitSubject: "");
+            ShortSha: selector,
+            Subject: message,
+            At: ParseDate(date));
     }
 
     /// <remarks>
@@ -109,15 +102,16 @@ public static class ReflogParser
             ? null
             : parents.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
+        // In the log's graph shape the fourth column carries the ref decorations and the last the
+        // author.
         return new ReflogEntry(
             Sha: new Sha(sha),
-            Selector: selector,
-            Message: message,
-            Timestamp: ParseDate(date),
-            UnixSeconds: unixSeconds,
-            ParentShas: parentShas,
-            Subject: subject,
-            CommitSubject: "");
+            ShortSha: selector,
+            Subject: message,
+            At: ParseDate(date),
+            Author: unixSeconds,
+            Parents: parentShas,
+            Decorations: subject);
     }
 
     /// <summary>

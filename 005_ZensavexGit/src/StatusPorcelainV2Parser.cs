@@ -96,12 +96,12 @@ public static class StatusPorcelainV2Parser
         }
 
         return new WorktreeFileStatus(
-            RelativePath: parts[8],
+            Path: parts[8],
             OriginalPath: null,
-            Staged: DecodeChar(xy[0]),
-            Unstaged: DecodeChar(xy[1]),
-            Untracked: false,
-            Unmerged: false);
+            IndexStatus: DecodeChar(xy[0]),
+            WorktreeStatus: DecodeChar(xy[1]),
+            IsUntracked: false,
+            IsUnmerged: false);
     }
 
     private static WorktreeFileStatus? ParseRenameOrCopy(string record, string? originalPath)
@@ -122,12 +122,12 @@ public static class StatusPorcelainV2Parser
         }
 
         return new WorktreeFileStatus(
-            RelativePath: parts[9],
+            Path: parts[9],
             OriginalPath: string.IsNullOrEmpty(originalPath) ? null : originalPath,
-            Staged: DecodeChar(xy[0]),
-            Unstaged: DecodeChar(xy[1]),
-            Untracked: false,
-            Unmerged: false);
+            IndexStatus: DecodeChar(xy[0]),
+            WorktreeStatus: DecodeChar(xy[1]),
+            IsUntracked: false,
+            IsUnmerged: false);
     }
 
     private static WorktreeFileStatus? ParseUnmerged(string record)
@@ -141,12 +141,12 @@ public static class StatusPorcelainV2Parser
         }
 
         return new WorktreeFileStatus(
-            RelativePath: parts[10],
+            Path: parts[10],
             OriginalPath: null,
-            Staged: FileStatusCode.Unmerged,
-            Unstaged: FileStatusCode.Unmerged,
-            Untracked: false,
-            Unmerged: true);
+            IndexStatus: FileStatusCode.Unmerged,
+            WorktreeStatus: FileStatusCode.Unmerged,
+            IsUntracked: false,
+            IsUnmerged: true);
     }
 
     private static WorktreeFileStatus ParseUntracked(string record)
@@ -154,12 +154,12 @@ public static class StatusPorcelainV2Parser
         // Format: ? <path>
         var path = record.Length >= 2 ? record[2..] : string.Empty;
         return new WorktreeFileStatus(
-            RelativePath: path,
+            Path: path,
             OriginalPath: null,
-            Staged: FileStatusCode.Untracked,
-            Unstaged: FileStatusCode.Untracked,
-            Untracked: true,
-            Unmerged: false);
+            IndexStatus: FileStatusCode.Untracked,
+            WorktreeStatus: FileStatusCode.Untracked,
+            IsUntracked: true,
+            IsUnmerged: false);
     }
 
     /// <summary>

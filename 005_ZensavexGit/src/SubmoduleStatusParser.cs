@@ -35,10 +35,10 @@ public static class SubmoduleStatusParser
             var prefix = line[0];
             var state = prefix switch
             {
-                '-' => SubmoduleState.NotInitialized,
-                '+' => SubmoduleState.Differs,
-                'U' => SubmoduleState.Conflicted,
-                _ => SubmoduleState.Normal,
+                '-' => SubmoduleState.Uninitialized,
+                '+' => SubmoduleState.OutOfDate,
+                'U' => SubmoduleState.Conflict,
+                _ => SubmoduleState.UpToDate,
             };
             var rest = line[1..].TrimStart();
 

@@ -50,7 +50,7 @@ public static class TagListParser
                 Name: name,
                 IsAnnotated: annotated,
                 TargetSha: new Sha(targetShaRaw),
-                Date: date,
+                CreatedAt: date,
                 Subject: string.IsNullOrEmpty(subject) ? null : subject));
         }
 

@@ -92,6 +92,12 @@ public class NoMainCheckoutException : InvalidOperationException
 /// </summary>
 public class GitMergeConflictException : InvalidOperationException
 {
+    public GitMergeConflictException(IReadOnlyList<string> conflictedFiles)
+        : base("The merge stopped on conflicts in " + conflictedFiles.Count + " file(s). Resolve them, or abort the merge.")
+    {
+        ConflictedFiles = conflictedFiles;
+    }
+
     /// <summary>
     /// The list names the files holding conflict markers; since the merge is left in progress,
     /// these are the files to resolve before continuing or aborting.
@@ -104,6 +110,12 @@ public class GitMergeConflictException : InvalidOperationException
 /// </summary>
 public class GitRebaseConflictException : InvalidOperationException
 {
+    public GitRebaseConflictException(IReadOnlyList<string> conflictedFiles)
+        : base("The rebase stopped on conflicts in " + conflictedFiles.Count + " file(s). Resolve them, or abort the rebase.")
+    {
+        ConflictedFiles = conflictedFiles;
+    }
+
     /// <summary>
     /// As with merges, the rebase is not aborted, so these files still hold markers when this is
     /// raised.
@@ -116,6 +128,13 @@ public class GitRebaseConflictException : InvalidOperationException
 /// </summary>
 public class GitCherryPickConflictException : InvalidOperationException
 {
+    public GitCherryPickConflictException(string sha, IReadOnlyList<string> conflictedFiles)
+        : base("The cherry-pick of " + sha + " stopped on conflicts in " + conflictedFiles.Count + " file(s). Resolve them, or abort the cherry-pick.")
+    {
+        Sha = sha;
+        ConflictedFiles = conflictedFiles;
+    }
+
     /// <summary>
     /// Sha identifies the commit being picked, so a resume or abort can name which pick stopped.
     /// </summary>
@@ -129,6 +148,12 @@ public class GitCherryPickConflictException : InvalidOperationException
 /// </summary>
 public class GitOperationInProgressException : InvalidOperationException
 {
+    public GitOperationInProgressException(string operationName)
+        : base("A " + operationName + " is in progress. Finish or abort it first.")
+    {
+        OperationName = operationName;
+    }
+
     /// <summary>
     /// OperationName tells the member which operation must finish or be aborted before this request
     /// can run.
@@ -156,6 +181,13 @@ public class GitWorkingTreeDirtyException : InvalidOperationException
 /// </summary>
 public class GitLocalChangesWouldBeOverwrittenException : InvalidOperationException
 {
+    public GitLocalChangesWouldBeOverwrittenException(string branch, IReadOnlyList<string> paths)
+        : base("Switching to " + branch + " would overwrite local changes to " + paths.Count + " file(s). Commit or stash them first.")
+    {
+        Branch = branch;
+        Paths = paths;
+    }
+
     /// <summary>
     /// The branch whose checkout was refused.
     /// </summary>
@@ -172,6 +204,13 @@ public class GitLocalChangesWouldBeOverwrittenException : InvalidOperationExcept
 /// </summary>
 public class GitBranchCheckedOutElsewhereException : InvalidOperationException
 {
+    public GitBranchCheckedOutElsewhereException(string branch, string worktreePath)
+        : base("Branch " + branch + " is already checked out in the worktree at " + worktreePath + ".")
+    {
+        Branch = branch;
+        WorktreePath = worktreePath;
+    }
+
     /// <summary>
     /// The branch whose checkout was refused.
     /// </summary>
