@@ -38,7 +38,7 @@ public partial class CliGitEngine : IGitEngine, IGitRepositoryProbe, IGitWorking
             Has("Permission denied (publickey") ||
             Has("Invalid username or password"))
         {
-            return GitAuthFailure.AuthenticationRequired;
+            return GitAuthFailure.SignIn;
         }
         // A 403 or "Repository not found" means the host answered but refused access. Hosts also
         // print "Repository not found" for private repositories the credentials cannot see.
@@ -46,7 +46,7 @@ public partial class CliGitEngine : IGitEngine, IGitRepositoryProbe, IGitWorking
             Has("Repository not found") ||
             Has("HTTP Basic: Access denied"))
         {
-            return GitAuthFailure.AccessDenied;
+            return GitAuthFailure.Denied;
         }
         return null;
 
@@ -1060,8 +1060,8 @@ public partial class CliGitEngine : IGitEngine, IGitRepositoryProbe, IGitWorking
     /// </summary>
     private static string? WhitespaceFlag(WhitespaceMode mode) => mode switch
     {
-        WhitespaceMode.IgnoreAll => "-w",
-        WhitespaceMode.IgnoreChange => "-b",
+        WhitespaceMode.IgnoreAllSpace => "-w",
+        WhitespaceMode.IgnoreSpaceChange => "-b",
         _ => null,
     };
 }
