@@ -475,7 +475,7 @@ public sealed class FolderFileSystem : IFolderFileSystem
     /// <summary>Classifies a Unix file mode.</summary>
     /// <remarks>
     /// Only a regular file (executable or not), a directory, and a symbolic link are told apart; anything else is
-    /// <see cref="FolderObjectType.Unclassified"/>.
+    /// <see cref="FolderObjectType.Other"/>.
     /// </remarks>
     internal static FolderObjectType UnixKind(uint mode)
     {
@@ -484,10 +484,10 @@ public sealed class FolderFileSystem : IFolderFileSystem
             0x8000u
                 => (mode & 0x40u) != 0
                     ? FolderObjectType.ExecutableFile
-                    : FolderObjectType.RegularFile,
+                    : FolderObjectType.File,
             0x4000u => FolderObjectType.Directory,
             0xA000u => FolderObjectType.Symlink,
-            _ => FolderObjectType.Unclassified,
+            _ => FolderObjectType.Other,
         };
     }
 
@@ -532,7 +532,7 @@ public sealed class FolderFileSystem : IFolderFileSystem
             kind,
             isDirectory || isLink ? 0 : size,
             lastWriteUtc,
-            Mode: null,
+            UnixMode: null,
             device,
             inode,
             isLink && (kind == FolderObjectType.Junction || isDirectory),
@@ -547,7 +547,7 @@ public sealed class FolderFileSystem : IFolderFileSystem
     /// </summary>
     internal static FolderObjectType KindForReparseTag(uint tag, bool isDirectory)
     {
-        var fromAttributes = isDirectory ? FolderObjectType.Directory : FolderObjectType.RegularFile;
+        var fromAttributes = isDirectory ? FolderObjectType.Directory : FolderObjectType.File;
         // A zero tag means the entry has no reparse point, so the plain attributes decide its
         // kind.
         if (tag == 0) return fromAttributes;
@@ -560,10 +560,10 @@ public sealed class FolderFileSystem : IFolderFileSystem
             return FolderObjectType.Symlink;
         // Any other name surrogate may redirect the path, so it is not treated as a plain entry.
         if ((tag & 0x20000000u) != 0)
-            return FolderObjectType.Unclassified;
+            return FolderObjectType.Other;
         // An unknown tag that is not known to affect only the data is not taken as a plain file.
         if (!IsDataOnlyReparseTag(tag))
-            return FolderObjectType.Unclassified;
+            return FolderObjectType.Other;
         return fromAttributes;
     }
 

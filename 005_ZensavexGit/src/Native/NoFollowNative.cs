@@ -101,6 +101,109 @@ internal static class NoFollowNative
     [DllImport("libc", SetLastError = true, EntryPoint = "fstat$INODE64")]
     private static extern int fstat_inode64(int fd, byte[] buffer);
 
+    [DllImport("libc", SetLastError = true, EntryPoint = "fstatat")]
+    private static extern int fstatat_(int directory, string name, byte[] buffer, int flags);
+
+    [DllImport("libc", SetLastError = true, EntryPoint = "fstatat$INODE64")]
+    private static extern int fstatat_inode64(int directory, string name, byte[] buffer, int flags);
+
+    [DllImport("libc", SetLastError = true, EntryPoint = "readlinkat")]
+    private static extern nint readlinkat_(int directory, string name, byte[] buffer, nuint size);
+
+    [DllImport("libc", SetLastError = true, EntryPoint = "mkdirat")]
+    private static extern int mkdirat_(int directory, string name, int mode);
+
+    [DllImport("libc", SetLastError = true, EntryPoint = "symlinkat")]
+    private static extern int symlinkat_(string target, int directory, string name);
+
+    [DllImport("libc", SetLastError = true, EntryPoint = "renameat2")]
+    private static extern int renameat2_(int fromDirectory, string from, int toDirectory, string to, uint flags);
+
+    [DllImport("libc", SetLastError = true, EntryPoint = "renameatx_np")]
+    private static extern int renameatx_np_(int fromDirectory, string from, int toDirectory, string to, uint flags);
+
+    // errno values that differ between Linux and macOS.
+    public static int ELoop => Mac ? 62 : 40;
+    public static int ENotEmpty => Mac ? 66 : 39;
+    public static int ENoSys => Mac ? 78 : 38;
+    public const int EReadOnlyFs = 30;
+    public const int ENotDirectory = ENOTDIR;
+    public const int ENoEntry = ENOENT;
+    public const int EExists = EEXIST;
+    public const int EInvalid = EINVAL;
+
+    /// <summary>fstatat's flag that reports a link itself.</summary>
+    public static int AtSymlinkNoFollow => Mac ? 0x20 : 0x100;
+
+    /// <summary>unlinkat's flag that removes a directory.</summary>
+    public static int AtRemoveDir => Mac ? 0x80 : 0x200;
+
+    /// <summary>The metadata of a name in an open directory, a link never followed; null when nothing is there.</summary>
+    public static UnixStat? StatAt(int directory, string name, NativeFileAbi abi)
+    {
+        byte[] buffer = new byte[256];
+        int result = abi == NativeFileAbi.MacOS && RuntimeInformation.ProcessArchitecture == Architecture.X64
+            ? fstatat_inode64(directory, name, buffer, AtSymlinkNoFollow)
+            : fstatat_(directory, name, buffer, AtSymlinkNoFollow);
+        if (result != 0)
+        {
+            int error = Marshal.GetLastPInvokeError();
+            if (error is ENOENT)
+            {
+                return null;
+            }
+            throw Violation(error, "The entry's metadata could not be read.");
+        }
+        return Decode(buffer, abi);
+    }
+
+    /// <summary>Where a link in an open directory points, byte for byte as stored.</summary>
+    public static string ReadLinkAt(int directory, string name)
+    {
+        byte[] buffer = new byte[4096];
+        nint count = readlinkat_(directory, name, buffer, (nuint)buffer.Length);
+        if (count < 0)
+        {
+            throw Violation(Marshal.GetLastPInvokeError(), "The link could not be read.");
+        }
+        return System.Text.Encoding.UTF8.GetString(buffer, 0, (int)count);
+    }
+
+    /// <summary>Where a link points, byte for byte as stored.</summary>
+    public static string ReadLinkTarget(string path)
+    {
+        byte[] buffer = new byte[4096];
+        nint count = readlink_(path, buffer, (nuint)buffer.Length);
+        if (count < 0)
+        {
+            throw Violation(Marshal.GetLastPInvokeError(), "The link could not be read.");
+        }
+        return System.Text.Encoding.UTF8.GetString(buffer, 0, (int)count);
+    }
+
+    public static int MkdirAt(int directory, string name, int mode) => mkdirat_(directory, name, mode);
+
+    public static int SymlinkAt(string target, int directory, string name) => symlinkat_(target, directory, name);
+
+    /// <summary>
+    /// A rename that fails with EEXIST instead of replacing what is at the target
+    /// (RENAME_NOREPLACE on Linux, RENAME_EXCL on macOS); -1 with errno set on failure.
+    /// </summary>
+    public static int RenameAtNoReplace(int fromDirectory, string from, int toDirectory, string to)
+    {
+        try
+        {
+            return Mac
+                ? renameatx_np_(fromDirectory, from, toDirectory, to, 0x4)
+                : renameat2_(fromDirectory, from, toDirectory, to, 0x1);
+        }
+        catch (EntryPointNotFoundException)
+        {
+            Marshal.SetLastPInvokeError(ENoSys);
+            return -1;
+        }
+    }
+
     /// <summary>Opens an absolute path; the raw descriptor, or -1 with errno set.</summary>
     public static int Open(string path, int flags) => open_(path, flags);
 
