@@ -81,6 +81,19 @@ public partial class CliGitEngine
         }
     }
 
+    /// <summary>
+    /// The excludes keep nested repositories and exclusions out of the snapshot. A listed path
+    /// they cover makes git add exit 1 after adding everything else, which is what is wanted.
+    /// </summary>
+    private static void ThrowIfAddFailed((int ExitCode, byte[] StdOut, string StdErr) result)
+    {
+        if (result.ExitCode == 1 && result.StdErr.Contains("ignored by one of your .gitignore files", StringComparison.Ordinal))
+        {
+            return;
+        }
+        ThrowIfFailed("git add", result);
+    }
+
     public async Task<SnapshotRepoState> InspectSnapshotAsync(SnapshotRepoLocation location, CancellationToken cancellationToken = default)
     {
         SnapshotRepoLocation.Validate(location);
@@ -133,21 +146,18 @@ public partial class CliGitEngine
         }
         await File.WriteAllTextAsync(location.ExcludesFile, excludes.ToString(), cancellationToken).ConfigureAwait(false);
 
-        // --template= keeps hooks and sample files out of the new git dir.
+        // --template= keeps hooks and sample files out of the new git dir. It is made bare, so
+        // nothing is written into the work tree (a .git there would make the user's folder, or a
+        // repository already in it, point elsewhere); every run names the work tree instead.
         ThrowIfFailed("git init", await RunGitBinaryAsync(
             location.IsolationDir,
-            ["-c", $"core.hooksPath={SnapshotNoHooksPath}", "init", "-q", "--template=",
-                "--initial-branch=" + SnapshotRepoLocation.BaselineBranch, "--separate-git-dir=" + location.GitDir, location.WorkTree],
+            ["-c", $"core.hooksPath={SnapshotNoHooksPath}", "init", "-q", "--bare", "--template=",
+                "--initial-branch=" + SnapshotRepoLocation.BaselineBranch, location.GitDir],
             timeout: DefaultTimeout,
             configure: SnapshotEnvironment(location),
             cancellationToken: cancellationToken).ConfigureAwait(false));
-        // --separate-git-dir leaves a .git pointer file in the work tree; the snapshot is driven by
-        // --git-dir alone, so the user's folder keeps no trace of it.
-        string pointer = Path.Combine(location.WorkTree, ".git");
-        if (File.Exists(pointer))
-        {
-            File.Delete(pointer);
-        }
+        ThrowIfFailed("git config", await RunSnapshotAsync(
+            location, SnapshotAccess.Write, ["config", "core.bare", "false"], cancellationToken).ConfigureAwait(false));
         ThrowIfFailed("git config", await RunSnapshotAsync(
             location, SnapshotAccess.Write, ["config", "core.worktree", location.WorkTree], cancellationToken).ConfigureAwait(false));
     }
@@ -160,10 +170,10 @@ public partial class CliGitEngine
         {
             return;
         }
-        ThrowIfFailed("git add", await RunSnapshotAsync(
+        ThrowIfAddFailed(await RunSnapshotAsync(
             location,
             SnapshotAccess.Write,
-            ["add", "-A", "-f", "--pathspec-from-file=-", "--pathspec-file-nul", "--"],
+            ["add", "-A", "--pathspec-from-file=-", "--pathspec-file-nul", "--"],
             cancellationToken,
             stdin: NulList(relativePaths.Select(LiteralPathspec)),
             indexFile: location.BaselineIndexFile,
@@ -241,10 +251,10 @@ public partial class CliGitEngine
         }
         if (presentPaths.Count > 0)
         {
-            ThrowIfFailed("git add", await RunSnapshotAsync(
+            ThrowIfAddFailed(await RunSnapshotAsync(
                 location,
                 SnapshotAccess.Write,
-                ["add", "-A", "-f", "--pathspec-from-file=-", "--pathspec-file-nul", "--"],
+                ["add", "-A", "--pathspec-from-file=-", "--pathspec-file-nul", "--"],
                 cancellationToken,
                 stdin: NulList(presentPaths.Select(LiteralPathspec)),
                 indexFile: scratchIndexPath,

@@ -236,4 +236,54 @@ public sealed class CliGitEngineTests : IDisposable
         Assert.Equal("trunk", state.BranchName);
         Assert.Empty(await _git.GetChangedPathsAgainstRefAsync(fresh, "HEAD"));
     }
+
+    [Fact]
+    public async Task A_snapshot_baseline_keeps_exclusions_out_and_a_scratch_index_diffs_against_it()
+    {
+        var work = Path.Combine(_root, "work");
+        Directory.CreateDirectory(Path.Combine(work, "skip"));
+        await File.WriteAllTextAsync(Path.Combine(work, "x.txt"), "x\n");
+        await File.WriteAllTextAsync(Path.Combine(work, "gone.txt"), "g\n");
+        await File.WriteAllTextAsync(Path.Combine(work, "skip", "z.txt"), "z\n");
+        var location = new SnapshotRepoLocation(Path.Combine(_root, "snapshot.git"), work, WorkTreeCaseSensitive: true);
+
+        await _git.InitSnapshotAsync(location, new SnapshotIsolationRules([], [new SnapshotExclusion("skip", true)]));
+        await _git.AddToSnapshotBaselineAsync(location, ["x.txt", "gone.txt", "skip"], new SnapshotWorkload(3, 6));
+        var baseline = await _git.CommitSnapshotBaselineAsync(location, "baseline", DateTimeOffset.UtcNow);
+
+        var state = await _git.InspectSnapshotAsync(location);
+        Assert.Equal(SnapshotRepoStateKind.Baselined, state.Kind);
+        Assert.Equal(baseline, state.BaselineCommit);
+        Assert.False(File.Exists(Path.Combine(work, ".git")));
+        var tree = await _git.ListSnapshotTreeAsync(location, baseline);
+        Assert.Equal(["gone.txt", "x.txt"], tree!.Select(e => e.Path).Order());
+
+        await File.WriteAllTextAsync(Path.Combine(work, "x.txt"), "x changed\n");
+        File.Delete(Path.Combine(work, "gone.txt"));
+        var scratch = Path.Combine(location.ScratchDir, "index");
+        await _git.StageSnapshotScratchAsync(location, scratch, baseline, ["gone.txt"], ["x.txt"], new SnapshotWorkload(1, 10));
+        var diff = await _git.DiffSnapshotScratchAsync(location, scratch, baseline);
+
+        Assert.Equal([('D', "gone.txt"), ('M', "x.txt")], diff.Entries.Select(e => (e.Status, e.Path)).Order());
+        Assert.Contains("+x changed", await _git.GetSnapshotPatchAsync(location, scratch, baseline, ["x.txt"]));
+        var blob = tree!.Single(e => e.Path == "x.txt").ObjectId;
+        Assert.Equal("x\n", System.Text.Encoding.UTF8.GetString(await _git.ReadSnapshotBlobAsync(location, blob, 100)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _git.ReadSnapshotBlobAsync(location, blob, 1));
+    }
+
+    [Fact]
+    public async Task An_isolated_push_lands_one_commit_on_the_pinned_url_and_refuses_a_non_branch_ref()
+    {
+        var repo = await NewRepoAsync();
+        var remote = Path.Combine(_root, "remote.git");
+        await _git.CloneBareAsync(repo, remote);
+        var sha = (await _git.GetHeadShaAsync(repo))!;
+
+        await _git.PushCommitIsolatedAsync(new IsolatedPushRequest(repo, sha, remote, "refs/heads/agent", _root));
+
+        Assert.Equal(sha, await _git.ResolveRefShaAsync(remote, "agent"));
+        Assert.Empty(Directory.GetDirectories(_root, "push-*"));
+        await Assert.ThrowsAsync<ArgumentException>(() => _git.PushCommitIsolatedAsync(
+            new IsolatedPushRequest(repo, sha, remote, "refs/tags/v1", _root)));
+    }
 }
