@@ -179,22 +179,26 @@ public partial class CliGitEngine
     {
         ArgumentNullException.ThrowIfNull(todo);
         // The to-do list is written where the sidecar reads it; git then runs the sidecar as its
-        // sequence editor, which copies the list over the one git wrote.
+        // sequence editor with two arguments, this list and git's own to-do file, and the
+        // sidecar copies the first over the second.
         string todoFile = Path.Combine(Path.GetTempPath(), $"zensavex-rebase-todo-{Guid.NewGuid():N}");
+        var messageFiles = new List<string>();
         var builder = new StringBuilder();
         foreach (RebaseTodoEntry entry in todo)
         {
-            builder.Append(TodoVerb(entry.Action)).Append(' ').Append(entry.Sha).Append(' ').Append(entry.Subject).Append('\n');
             if (entry.Action == RebaseAction.Reword && !string.IsNullOrEmpty(entry.NewMessage))
             {
-                // The new message goes in through an exec step that amends the commit just made.
-                builder.Append("exec git commit --amend -q -F ")
-                    .Append(QuoteForShell(WriteMessageFile(entry.NewMessage)))
-                    .Append('\n');
+                // The new message goes in through an exec step that amends the commit just
+                // picked, so no editor is needed for it.
+                string messageFile = WriteMessageFile(entry.NewMessage);
+                messageFiles.Add(messageFile);
+                builder.Append("pick ").Append(entry.Sha).Append(' ').Append(entry.Subject).Append('\n');
+                builder.Append("exec git commit --amend -q -F ").Append(QuoteForShell(messageFile)).Append('\n');
+                continue;
             }
+            builder.Append(TodoVerb(entry.Action)).Append(' ').Append(entry.Sha).Append(' ').Append(entry.Subject).Append('\n');
         }
-        await File.WriteAllTextAsync(todoFile, builder.ToString().Replace(
-            "reword ", "pick ", StringComparison.Ordinal), cancellationToken).ConfigureAwait(false);
+        await File.WriteAllTextAsync(todoFile, builder.ToString(), cancellationToken).ConfigureAwait(false);
         try
         {
             (int exitCode, byte[] stdout, string stderr) = await RunGitBinaryAsync(
@@ -219,12 +223,15 @@ public partial class CliGitEngine
         }
         finally
         {
-            try
+            foreach (string file in messageFiles.Append(todoFile))
             {
-                File.Delete(todoFile);
-            }
-            catch (IOException)
-            {
+                try
+                {
+                    File.Delete(file);
+                }
+                catch (IOException)
+                {
+                }
             }
         }
     }

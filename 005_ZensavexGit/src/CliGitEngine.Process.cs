@@ -97,6 +97,11 @@ public partial class CliGitEngine
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
+        if (!Directory.Exists(workingDirectory))
+        {
+            // Told apart from a missing git: the folder to run in is not there.
+            return (-1, [], $"fatal: cannot change to '{workingDirectory}': No such file or directory");
+        }
         var startInfo = new ProcessStartInfo(GitExecutable)
         {
             WorkingDirectory = workingDirectory,
