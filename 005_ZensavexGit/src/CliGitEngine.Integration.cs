@@ -65,6 +65,13 @@ public partial class CliGitEngine
                 ? new GitRebaseConflictException(conflicted)
                 : new GitMergeConflictException(conflicted);
         }
+        // A branch that has diverged from its upstream cannot be fast-forwarded; callers tell
+        // this refusal apart by the message's opening words.
+        if (result.StdErr.Contains("Not possible to fast-forward", StringComparison.OrdinalIgnoreCase)
+            || result.StdErr.Contains("divergent branches", StringComparison.OrdinalIgnoreCase))
+        {
+            throw new InvalidOperationException($"Fast-forward pull is not possible: {Detail(result)}");
+        }
         throw NetworkFailure("git pull", remoteName, result);
     }
 

@@ -286,4 +286,26 @@ public sealed class CliGitEngineTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => _git.PushCommitIsolatedAsync(
             new IsolatedPushRequest(repo, sha, remote, "refs/tags/v1", _root)));
     }
+
+    [Fact]
+    public async Task A_pull_that_cannot_fast_forward_says_so_in_the_words_the_app_reads()
+    {
+        var repo = await NewRepoAsync();
+        var remote = Path.Combine(_root, "origin.git");
+        await _git.CloneBareAsync(repo, remote);
+        await _git.SetConfigAsync(repo, "remote.origin.url", remote);
+        await _git.SetConfigAsync(repo, "remote.origin.fetch", "+refs/heads/*:refs/remotes/origin/*");
+        await File.WriteAllTextAsync(Path.Combine(repo, "x.txt"), "x\n");
+        await _git.StageAllAsync(repo);
+        await _git.CommitAsync(repo, "pushed");
+        await _git.PushSetUpstreamAsync(repo, "origin", "main");
+        await _git.UndoLastCommitAsync(repo);
+        await _git.CommitAsync(repo, "diverged");
+
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => _git.PullAsync(repo, "origin", "main", PullStrategy.FastForwardOnly));
+
+        Assert.StartsWith("Fast-forward pull is not possible", ex.Message);
+        Assert.Equal(new AheadBehind(1, 1, true), await _git.GetAheadBehindAsync(repo));
+    }
 }
