@@ -367,7 +367,7 @@ internal sealed class FolderSessionCleanup
 	private async Task<IReadOnlyList<Guid>> UnregistrationCandidatesAsync(FolderSessionContext context)
 	{
 		List<Guid> ids = context.Manifest.Repositories
-			.Where(r => r.WasRegistered && r.RepositoryId is not null)
+			.Where(r => r.RegisteredBySession == true && r.RepositoryId is not null)
 			.Select(r => r.RepositoryId!.Value).Distinct().ToList();
 		if (ids.Count == 0) return Array.Empty<Guid>();
 		try
@@ -425,11 +425,11 @@ internal sealed class FolderSessionCleanup
 					continue;
 				}
 				// A repository with any agent workspace stays registered.
-				if ((await _worktreeRows.ListForRepositoryAsync(id, CancellationToken.None)).Any(w => w.Purpose == WorktreePurpose.AgentWorkspace))
+				if ((await _worktreeRows.ListForRepositoryAsync(id, CancellationToken.None)).Any(w => w.Purpose == WorktreePurpose.Agent))
 					continue;
 				// deleteWorktrees is false so removing the registration touches no checkout on
 				// disk.
-				await _repositories.DeleteRepositoryAsync(id, deleteWorktrees: false, CancellationToken.None);
+				await _repositories.DeleteRepositoryAsync(id, deleteFolderFromDisk: false, CancellationToken.None);
 				_logger.LogInformation("Folder session {SessionId}: took back the registration of repository {RepositoryId}", context.Session.Id, id);
 			}
 			catch (Exception ex) when (ex is not OperationCanceledException)

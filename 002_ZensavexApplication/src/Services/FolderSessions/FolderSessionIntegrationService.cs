@@ -322,7 +322,7 @@ internal sealed class FolderSessionIntegrationService(
         if (facts.PendingMergeInSource)
         {
             facts.Block(
-                RepoGroupBlockKind.ResolveFirst,
+                RepoGroupBlockKind.PendingMerge,
                 $"A merge of {relativePath} into {state.BranchName ?? recordedBranch} is waiting for its conflicts to be resolved in the original checkout.");
         }
         else if (facts.SourceOperation != InProgressOperation.None)
@@ -431,7 +431,7 @@ internal sealed class FolderSessionIntegrationService(
         // to the default message.
         return manifest.State switch
         {
-            FolderSessionState.ReviewRequired or FolderSessionState.MergeInProgress => null,
+            FolderSessionState.Review or FolderSessionState.Running => null,
             FolderSessionState.Preparing => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.Preparing),
             FolderSessionState.Applying => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.Applying),
             FolderSessionState.NeedsRecovery => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.NeedsRecovery),
@@ -758,7 +758,7 @@ internal sealed class FolderSessionIntegrationService(
             facts.SessionTipSha,
             facts.SourceCheckoutWorktreeId,
             facts.SourceCheckoutPath,
-            CommitCreated: false,
+            CommittedLeftovers: false,
             context.Session.State);
     }
 
@@ -910,7 +910,7 @@ internal sealed class FolderSessionIntegrationService(
         // A session whose waiting merge is now in its branch and that has nothing left to
         // bring back is complete (§57.11.1).
         if (result == RepoMergeResult.Merged
-            && context.Session.State == FolderSessionState.MergeInProgress
+            && context.Session.State == FolderSessionState.Review
             && !context.Session.IsCleanupRequested
             && !await AnythingLeftAsync(sessionId))
         {
@@ -924,7 +924,7 @@ internal sealed class FolderSessionIntegrationService(
             head,
             finalEntry?.Id,
             finalEntry?.Path ?? current.SourceCheckoutPath,
-            CommitCreated: false,
+            CommittedLeftovers: false,
             context.Session.State);
     }
 
@@ -1178,11 +1178,11 @@ internal sealed class FolderSessionIntegrationService(
         var row = entry is null ? null : await FindSourceCheckoutRowAsync(entry, cancellationToken);
         return new RepoMergeOutcome(
             result,
-            Branch: null,
-            Head: null,
+            TargetBranch: null!,
+            MergedSha: null!,
             row?.Id,
             row?.Path ?? entry?.SourceCheckoutPath ?? string.Empty,
-            CommitCreated: false,
+            CommittedLeftovers: false,
             state);
     }
 

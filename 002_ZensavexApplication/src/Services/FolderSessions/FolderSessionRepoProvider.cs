@@ -327,7 +327,7 @@ internal sealed class FolderSessionRepoProvider : IFolderSessionRepoProvider
                 RepositoryId: repositoryId,
                 Path: worktree.Path,
                 BranchName: branch,
-                Purpose: WorktreePurpose.Manual,
+                Purpose: WorktreePurpose.Feature,
                 BaseBranch: carryRecorded.SourceBranch ?? baseline),
             CancellationToken.None);
 
@@ -405,7 +405,7 @@ internal sealed class FolderSessionRepoProvider : IFolderSessionRepoProvider
                 RepositoryId: repository.Id,
                 Path: listedWorktree.Path,
                 BranchName: listedWorktree.BranchName,
-                Purpose: WorktreePurpose.Manual,
+                Purpose: WorktreePurpose.Feature,
                 BaseBranch: record.SourceBranch ?? record.BaselineCommit),
             CancellationToken.None);
 
@@ -474,7 +474,7 @@ internal sealed class FolderSessionRepoProvider : IFolderSessionRepoProvider
         var policy = new WorktreeRemovalPolicy(
             p => FolderSessionFiles.SameLexicalPath(p, full)
                 && FolderSessionLayout.IsOwnedPath(dataRoot, key, p),
-            allowDenyAclForPathPacking: false);
+            PruneWholeRepository: false);
 
         var removal = await WorktreeRemoval.RemoveFromDiskAsync(
             _gitWorktrees, _logger, repoPath, full, _appPaths.RepositoriesRoot, policy,
@@ -586,7 +586,7 @@ internal sealed class FolderSessionRepoProvider : IFolderSessionRepoProvider
     {
         try
         {
-            await _repositories.DeleteRepositoryAsync(repositoryId, deleteFiles: false, CancellationToken.None);
+            await _repositories.DeleteRepositoryAsync(repositoryId, deleteFolderFromDisk: false, CancellationToken.None);
             _logger.LogWarning(
                 "Took back repository {RepositoryId}, registered in place of a folder session's repository",
                 repositoryId);
@@ -621,11 +621,11 @@ internal sealed class FolderSessionRepoProvider : IFolderSessionRepoProvider
     /// </summary>
     private async Task<Guid> EnsureSourceCheckoutRowAsync(ManifestRepository record, RepositoryListItem repository)
     {
-        foreach (var row in await _worktreeRows.ListForRepositoryAsync(repository.Id, CancellationToken.None))
+        foreach (var existing in await _worktreeRows.ListForRepositoryAsync(repository.Id, CancellationToken.None))
         {
             // A row already at the checkout's path is reused, however it was recorded, so repeated
             // registrations do not create duplicates.
-            if (SamePath(row.Path, record.SourceCheckoutPath)) return row.Id;
+            if (SamePath(existing.Path, record.SourceCheckoutPath)) return existing.Id;
         }
 
         IReadOnlyList<Domain.Dto.WorktreeInfo> listed;
