@@ -166,8 +166,8 @@ internal sealed partial class LooseFileApplyService
                         // A directory that now holds entries is kept rather than emptied by force.
                         // A directory already gone counts as restored.
                         try { source.DeleteEmptyDirectory(rel); return "restored"; }
-                        catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.DirectoryNotEmpty) { return "kept"; }
-                        catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.FileNotFound) { return "restored"; }
+                        catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.NotEmpty) { return "kept"; }
+                        catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.Missing) { return "restored"; }
                     case LooseApplyOpKind.RemoveDirectory:
                         source.CreateDirectory(rel, op.Mode);
                         return "restored";
@@ -365,7 +365,7 @@ internal sealed partial class LooseFileApplyService
                     // spelling is current.
                     observed = ObserveNow(_source!, list[^1].RelativePath);
                 }
-                catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.PathNotAnchored)
+                catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.InvalidName)
                 {
                     // The name cannot be looked up at all any more, so there is no object here.
                     observed = (LooseObjectFingerprint.Absent, FolderEntryStat.Absent);

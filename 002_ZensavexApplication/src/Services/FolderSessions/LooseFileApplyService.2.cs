@@ -120,7 +120,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                 // directory is never overwritten.
                 switch (op.Before.Type)
                 {
-                    case FolderObjectType.Missing:
+                    case FolderObjectType.None:
                         {
                             return "unconfirmed";
                         }

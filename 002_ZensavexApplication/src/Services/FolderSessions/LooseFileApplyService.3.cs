@@ -223,7 +223,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                     DeletableBlock(rel, source) is { } deletableBlock ? LooseConflictVerdict.Blocked(deletableBlock) :
                     source.Fingerprint.Type == FolderObjectType.Directory && sessionNow.Type != FolderObjectType.Directory
                         && !IsEmptiedByBatch(rel, source.Stat, 0) ?
-                        LooseConflictVerdict.Blocked(LooseConflictReason.CreatePathExists) : result;
+                        LooseConflictVerdict.Blocked(LooseConflictReason.SourceAppearedWithOtherContent) : result;
             }
             return Item(p, null, result, source.Fingerprint);
         }

@@ -18,7 +18,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             {
                 // Root is rejected as well as unparsable paths, since the working folder itself
                 // cannot be a file target.
-                return Settle(pick, default, null, LooseConflictReason.UnsafePath, null);
+                return Settle(pick, default, null, LooseConflictReason.InvalidName, null);
             }
 
             FolderPathKey? previous = null;
@@ -26,7 +26,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             {
                 if (!FolderPathKey.TryFrom(original, out var key, out _) || key.IsRoot)
                 {
-                    return Settle(pick, current, null, LooseConflictReason.UnsafePath, null);
+                    return Settle(pick, current, null, LooseConflictReason.InvalidName, null);
                 }
 
                 previous = key;
@@ -42,12 +42,12 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                 // written.
                 if (owner is not { } seen)
                 {
-                    return Settle(pick, current, previous, LooseConflictReason.InternalPathConflict, null);
+                    return Settle(pick, current, previous, LooseConflictReason.OwnedByRepository, null);
                 }
 
                 if (!seen.IsLooseFiles)
                 {
-                    return Settle(pick, current, previous, LooseConflictReason.OwnershipConflict, null);
+                    return Settle(pick, current, previous, LooseConflictReason.OwnedByRepository, null);
                 }
             }
 

@@ -47,7 +47,7 @@ internal sealed partial class LooseFileApplyService
             var smart = verdict.Verdict;
             // Only a merge writes over both sides, so only then are the platform checks run; the
             // first blocking check in this order decides the reason.
-            if (smart.Status is FolderChangeConflict.MergeBranches or FolderChangeConflict.MergeSessions)
+            if (smart.Status is FolderChangeConflict.Conflict or FolderChangeConflict.Blocked)
             {
                 // A merge is refused over any side that is locked, cannot be written or cannot be deleted.
                 if (TargetBlock(currentOld) is { } o) smart = LooseConflictVerdict.Blocked(o);
@@ -64,7 +64,7 @@ internal sealed partial class LooseFileApplyService
         /// <summary>Blocks an existing entry, other than a directory, that is read-only or immutable.</summary>
         private static LooseConflictReason? TargetBlock(Observation current) =>
             current.Stat is { Exists: true, Kind: not FolderObjectType.Directory } and var s &&
-                (s.IsReadOnly || s.IsImmutable) ? LooseConflictReason.TargetPlatformImmutable : null;
+                (s.IsReadOnly || s.IsImmutable) ? LooseConflictReason.ReadOnlyFile : null;
 
         /// <summary>Walks up from the parent of the entry (or of the file blocking it): a writable parent
         /// passes, a platform-locked one blocks, and any other answer moves on to the next parent up.</summary>
@@ -84,7 +84,7 @@ internal sealed partial class LooseFileApplyService
                     _writable[parent] = w;
                 }
                 if (w == AnchoredWritability.Writable) return null;
-                if (w == AnchoredWritability.PlatformLocked) return LooseConflictReason.TargetNotWritable;
+                if (w == AnchoredWritability.PlatformLocked) return LooseConflictReason.NotWritable;
                 // The topmost parent is "" (the source root); a root that settles nothing loses the root.
                 if (parent.Length == 0) throw new RootLostException(LooseBatchBlockKind.SourceRootMissing);
                 parent = ParentOf(parent);
@@ -128,7 +128,7 @@ internal sealed partial class LooseFileApplyService
             try
             {
                 return _source.ProbeDeletable(rel) == AnchoredWritability.Writable
-                    ? null : LooseConflictReason.TargetPlatformImmutable;
+                    ? null : LooseConflictReason.ReadOnlyFile;
             }
             catch (AnchoredPathException ex) { return ReasonFor(ex); }
         }
@@ -234,11 +234,11 @@ internal sealed partial class LooseFileApplyService
                 var (fingerprint, stat) = await FingerprintAsync(_session, LooseHashSide.Session, rel);
                 return (fingerprint, stat, LooseConflictReason.None);
             }
-            catch (AnchoredPathException ex) when (ex.Problem is AnchoredPathProblem.ParentSwapped or AnchoredPathProblem.PartOfPathReplaced)
+            catch (AnchoredPathException ex) when (ex.Problem is AnchoredPathProblem.NotADirectoryOnPath or AnchoredPathProblem.LinkOnPath)
             {
                 return (LooseObjectFingerprint.Absent, FolderEntryStat.Absent, LooseConflictReason.None);
             }
-            catch (AnchoredPathException ex) when (ex.Problem == AnchoredPathProblem.EntryTypeChanged)
+            catch (AnchoredPathException ex) when (ex.Problem == AnchoredPathProblem.NotAFile)
             {
                 return (null, FolderEntryStat.Absent, LooseConflictReason.SourceTypeChanged);
             }
@@ -264,7 +264,7 @@ internal sealed partial class LooseFileApplyService
                 Observed[rel] = new SourceObservation(fingerprint, stat);
                 return new Observation(fingerprint, stat, LooseConflictReason.None);
             }
-            catch (AnchoredPathException ex) when (ex.Problem == AnchoredPathProblem.PartOfPathReplaced)
+            catch (AnchoredPathException ex) when (ex.Problem == AnchoredPathProblem.LinkOnPath)
             {
                 // A file standing where a folder should be is harmless if the batch deletes it;
                 // the entry then reads as absent, and the file is remembered so WritableBlock
@@ -280,7 +280,7 @@ internal sealed partial class LooseFileApplyService
 
                 // This case is not stored in Observed, unlike the readable and removed-blocker
                 // cases.
-                return new Observation(null, FolderEntryStat.Absent, LooseConflictReason.SourcePathReplaced);
+                return new Observation(null, FolderEntryStat.Absent, LooseConflictReason.ParentIsLink);
             }
             catch (AnchoredPathException ex)
             {
@@ -321,11 +321,11 @@ internal sealed partial class LooseFileApplyService
         /// itself leaving, which the judgment cannot finish.</summary>
         private static LooseConflictReason ReasonFor(AnchoredPathException ex) => ex.Problem switch
         {
-            AnchoredPathProblem.SourceRootMissing => throw new RootLostException(LooseBatchBlockKind.SourceRootMissing),
-            AnchoredPathProblem.SourceRootMoved => throw new RootLostException(LooseBatchBlockKind.SourceRootMoved),
-            AnchoredPathProblem.ParentSwapped => LooseConflictReason.SourceParentSwapped,
-            AnchoredPathProblem.PartOfPathReplaced => LooseConflictReason.SourcePathReplaced,
-            AnchoredPathProblem.EntryTypeChanged => LooseConflictReason.SourceTypeChanged,
+            AnchoredPathProblem.RootMissing => throw new RootLostException(LooseBatchBlockKind.SourceRootMissing),
+            AnchoredPathProblem.RootMoved => throw new RootLostException(LooseBatchBlockKind.SourceRootMoved),
+            AnchoredPathProblem.NotADirectoryOnPath => LooseConflictReason.ParentNotDirectory,
+            AnchoredPathProblem.LinkOnPath => LooseConflictReason.ParentIsLink,
+            AnchoredPathProblem.NotAFile => LooseConflictReason.SourceTypeChanged,
             _ => LooseConflictReason.Unreadable,
         };
 
@@ -369,9 +369,9 @@ internal sealed partial class LooseFileApplyService
 
         private static bool IsPlatformBlock(LooseConflictVerdict verdict) => verdict.Status
             is FolderChangeConflict.Blocked &&
-               verdict.Reason is LooseConflictReason.TargetPlatformImmutable
-                               or LooseConflictReason.ReversalKindBlocked
-                               or LooseConflictReason.PlatformGuardWithheld;
+               verdict.Reason is LooseConflictReason.ReadOnlyFile
+                               or LooseConflictReason.UnsupportedObject
+                               or LooseConflictReason.NotWritable;
 
         private static string ParentOf(string rel)
         {

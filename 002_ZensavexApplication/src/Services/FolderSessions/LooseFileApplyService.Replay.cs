@@ -38,7 +38,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         {
             if (!NeedsApplyRecovery(context.Session))
             {
-                return new LooseApplyResult(LooseApplyOutcome.NothingToRecover, null, 0, 0,
+                return new LooseApplyResult(LooseApplyOutcome.StoppedBeforeWriting, null, 0, 0,
                     Array.Empty<LooseApplyPreflightItem>(), Array.Empty<LooseApplyPreflightItem>(),
                     null, NothingToRecoverMessage, null, context.Session.State);
             }
@@ -416,11 +416,11 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                (asked.ConfirmedKind == null || found.Kind == asked.ConfirmedKind) &&
                (found.Verdict.Status switch
                {
-                   FolderChangeConflict.Changed or FolderChangeConflict.OrderTwo =>
+                   FolderChangeConflict.Safe or FolderChangeConflict.NoLongerChanged =>
                        found.Kind != null && found.Session != null,
-                   FolderChangeConflict.OrderOne =>
+                   FolderChangeConflict.Conflict =>
                        asked.ForceOverwrite && found.Verdict.CanForce && found.Kind != null && found.Session != null,
-                   FolderChangeConflict.KindChanged => true,
+                   FolderChangeConflict.AlreadyApplied => true,
                    _ => false
                });
 

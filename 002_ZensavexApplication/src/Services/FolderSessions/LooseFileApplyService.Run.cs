@@ -61,17 +61,17 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                 // Only verdicts that allow a write get into the plan, and conflicts are left out.
                 // BinaryDiffers items are still recorded for the manifest, but they get no
                 // operations.
-                if (status is FolderChangeConflict.None or FolderChangeConflict.BinaryDiffers or FolderChangeConflict.Overwrite)
+                if (status is FolderChangeConflict.Safe or FolderChangeConflict.AlreadyApplied or FolderChangeConflict.Conflict)
                 {
                     var session = item.Session;
                     planItems.Add(new LooseApplyPlanItem
                     {
                         Index = i, RelativePath = item.RelativePath, OriginalPath = item.OriginalRelativePath, Kind = item.Kind!.Value,
-                        Status = status, Forced = status == FolderChangeConflict.Overwrite && request.Items[i].ForceOverwrite,
+                        Status = status, Forced = status == FolderChangeConflict.Conflict && request.Items[i].ForceOverwrite,
                         SessionBlobId = changes[i]?.NewBlobId, Session = ManifestFingerprint.From(session),
                     });
 
-                    if (status == FolderChangeConflict.BinaryDiffers)
+                    if (status == FolderChangeConflict.AlreadyApplied)
                     {
                         continue;
                     }
@@ -83,7 +83,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                         // A case-only rename is drafted as its own operation, and then the
                         // contents are brought to the session's version under the new name, with
                         // `from` carried along.
-                        if (item.RenameOperation == LooseRenameOperation.CaseOnly)
+                        if (item.RenameOperation == LooseRenameOperation.RenameCaseOnly)
                         {
                             drafts.Add(Draft(i, LooseApplyOpKind.RenameCaseOnly, item.RelativePath, before, before.Fingerprint,
                                 null, false) with { FromRelativePath = from });
@@ -173,13 +173,13 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                         if (IsFile(fingerprint.Type) && IsFile(after.Type) && SameBytes(fingerprint, after)
                             && before.Stat.LinkCount <= 1)
                         {
-                            op = Draft(item, LooseApplyOpKind.MoveEntry, rel, before, after,
+                            op = Draft(item, LooseApplyOpKind.RenameCaseOnly, rel, before, after,
                                 null, false);
                         }
                         else if (!IsFile(after.Type))
                         {
                             op = IsLink(after.Type)
-                                ? Draft(item, LooseApplyOpKind.ReplaceCopied, rel, before, after,
+                                ? Draft(item, LooseApplyOpKind.WriteFile, rel, before, after,
                                     null, true)
                                 : throw new InvalidOperationException(
                                     "A change the check let through can't be carried out as it stands, so Zensavex wrote nothing.");
@@ -192,7 +192,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                             var mode = IsFile(fingerprint.Type)
                                 ? ModifiedMode(fingerprint.UnixMode, after.UnixMode)
                                 : after.UnixMode & UnixPermissionBits;
-                            op = Draft(item, LooseApplyOpKind.PasteFromSession, rel, before, after,
+                            op = Draft(item, LooseApplyOpKind.WriteFile, rel, before, after,
                                 mode, true);
                         }
 
@@ -227,9 +227,9 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             {
                 FolderObjectType.Directory => Draft(item, LooseApplyOpKind.MakeDirectory, rel, absent, after,
                     SessionFolderMode(rel), false),
-                FolderObjectType.File or FolderObjectType.Symlink => Draft(item, LooseApplyOpKind.PasteFromSession, rel, absent, after,
+                FolderObjectType.File or FolderObjectType.Symlink => Draft(item, LooseApplyOpKind.WriteFile, rel, absent, after,
                     after.UnixMode & UnixPermissionBits, false),
-                FolderObjectType.Submodule or FolderObjectType.Other => Draft(item, LooseApplyOpKind.ReplaceCopied, rel, absent, after,
+                FolderObjectType.Submodule or FolderObjectType.Other => Draft(item, LooseApplyOpKind.WriteFile, rel, absent, after,
                     null, false),
                 _ => throw new InvalidOperationException(
                     "A change the check let through can't be carried out as it stands, so Zensavex wrote nothing."),
@@ -263,7 +263,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
 
             // Every folder a write goes into is made first, unless it is already there.
             var writes = drafts.Where(o => o.Kind is
-                LooseApplyOpKind.PasteFromSession or LooseApplyOpKind.ReplaceCopied or LooseApplyOpKind.CopyBlob).ToList();
+                LooseApplyOpKind.WriteFile or LooseApplyOpKind.WriteFile or LooseApplyOpKind.WriteFile).ToList();
             var toCreate = new List<LooseApplyOp>();
             var wantedMade = new HashSet<FolderPathKey>(_comparer);
             foreach (var op in writes)
@@ -400,7 +400,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                 var stat = _session.Inspect(rel);
                 return !stat.Exists;
             }
-            catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.RootNotFound)
+            catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.RootMissing)
             {
                 return true;
             }

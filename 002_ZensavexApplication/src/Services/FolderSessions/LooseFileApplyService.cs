@@ -167,7 +167,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         // Skipped changes are counted only for outcomes that leave the batch untouched. Other
         // outcomes report 0 here. For example, 5 items with 2 applied and 1 already applied gives
         // 3 skipped.
-        int skipped = result.Outcome is LooseApplyOutcome.UpToDate or LooseApplyOutcome.NotApplied
+        int skipped = result.Outcome is LooseApplyOutcome.Applied or LooseApplyOutcome.NotApplied
             ? request.Items.Count - result.Applied - result.AlreadyApplied
             : 0;
 
