@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Anthropic.SDK;
-using Anthropic.SDK.Common;
 using Anthropic.SDK.Messaging;
 using Zensavex.Domain.Interfaces;
 

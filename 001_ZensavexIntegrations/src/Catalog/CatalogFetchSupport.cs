@@ -105,7 +105,7 @@ internal static class CatalogFetchSupport
             }
             if (current is JsonException)
             {
-                return CatalogFetchOutcome.UnexpectedShape;
+                return CatalogFetchOutcome.ShapeChanged;
             }
         }
         // A null inner chain, or one with no recognised type, reports offline.
@@ -123,8 +123,8 @@ internal static class CatalogFetchSupport
     {
         CatalogFetchOutcome.Refused => "refused",
         CatalogFetchOutcome.Offline => "offline",
-        CatalogFetchOutcome.UnexpectedShape => ShapeDetail,
-        CatalogFetchOutcome.Timeout => TimedOutDetail,
+        CatalogFetchOutcome.ShapeChanged => ShapeDetail,
+        CatalogFetchOutcome.TimedOut => TimedOutDetail,
         CatalogFetchOutcome.TooLarge => TooLargeDetail,
         _ => outcome.ToString(),
     };

@@ -19,7 +19,7 @@ public partial class AzureDevOpsProvider : IProvider
         ArgumentNullException.ThrowIfNull(feedStatus);
         if (string.IsNullOrWhiteSpace(baseUrl))
         {
-            feedStatus.MarkIncomplete(FeedIncompleteReason.HostNotFound,
+            feedStatus.MarkIncomplete(FeedIncompleteReason.NotConfigured,
                 "no Azure DevOps organization URL configured");
             // Nothing is yielded, and the feed stays marked incomplete.
             yield break;
@@ -28,7 +28,7 @@ public partial class AzureDevOpsProvider : IProvider
         var remote = AzureDevOpsRemoteUrlParser.TryParse(remoteUrl);
         if (remote is null)
         {
-            feedStatus.MarkIncomplete(FeedIncompleteReason.HostNotFound,
+            feedStatus.MarkIncomplete(FeedIncompleteReason.NotConfigured,
                 $"'{remoteUrl}' is not an Azure DevOps remote");
             yield break;
         }
@@ -76,7 +76,7 @@ public partial class AzureDevOpsProvider : IProvider
         ArgumentNullException.ThrowIfNull(feedStatus);
         if (string.IsNullOrWhiteSpace(baseUrl))
         {
-            feedStatus.MarkIncomplete(FeedIncompleteReason.HostNotFound,
+            feedStatus.MarkIncomplete(FeedIncompleteReason.NotConfigured,
                 "no Azure DevOps organization URL configured");
             yield break;
         }

@@ -77,7 +77,7 @@ public partial class JiraProvider
         // The user name falls back from name to email to the id; the display name falls back to
         // that user name.
         var userName = FirstNonEmpty(name, email, externalId);
-        return new ProviderUser(externalId, userName, email, string.IsNullOrWhiteSpace(displayName) ? userName : displayName, GroupSlugs: null);
+        return new ProviderUser(externalId, userName, email, string.IsNullOrWhiteSpace(displayName) ? userName : displayName, TokenScopes: null);
     }
     /// <summary>
     /// The issues are fetched in full first and yielded afterwards, so a failure throws before any
@@ -92,7 +92,7 @@ public partial class JiraProvider
         // can still report.
         if (string.IsNullOrWhiteSpace(baseUrl))
         {
-            feedStatus.MarkIncomplete(FeedIncompleteReason.NoWorkspaces, "no Jira site URL configured");
+            feedStatus.MarkIncomplete(FeedIncompleteReason.NotConfigured, "no Jira site URL configured");
             yield break;
         }
         var issues = await FetchAssignedIssuesAsync(token, baseUrl, feedStatus, cancellationToken).ConfigureAwait(false);
@@ -177,7 +177,7 @@ public partial class JiraProvider
         else
         {
             _logger.LogWarning("Jira assigned-issue fetch hit MaxPages={Max}; results may be truncated.", MaxPages);
-            feedStatus.MarkIncomplete(FeedIncompleteReason.MaxPagesReached, $"hit MaxPages={MaxPages}");
+            feedStatus.MarkIncomplete(FeedIncompleteReason.Truncated, $"hit MaxPages={MaxPages}");
         }
         return issues;
     }

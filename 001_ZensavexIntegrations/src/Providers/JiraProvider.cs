@@ -297,7 +297,7 @@ public partial class JiraProvider : IIssueTrackerAutomation, IProvider
 
         return new IssueDetail(
             Key: key,
-            ExternalId: Text(issue, "id") ?? "",
+            Id: Text(issue, "id") ?? "",
             Summary: Text(fields, "summary") ?? "",
             Description: BodyText(fields, "description"),
             Status: status ?? new IssueStatusInfo("", "", null),
@@ -305,7 +305,7 @@ public partial class JiraProvider : IIssueTrackerAutomation, IProvider
             IssueType: issueTypeElem is { } it2 ? NormalizeIssueType(Text(it2, "name")) : null,
             IsSubtask: issueTypeElem is { } it3 && it3.TryGetProperty("subtask", out var sub) && sub.ValueKind == JsonValueKind.True,
             ProjectKey: projectElem is { } pr ? Text(pr, "key") : null,
-            Project: projectElem is { } pr2 ? Text(pr2, "name") : null,
+            ProjectName: projectElem is { } pr2 ? Text(pr2, "name") : null,
             Assignee: Object(fields, "assignee") is { } ase ? MapPerson(ase) : null,
             Reporter: Object(fields, "reporter") is { } rep ? MapPerson(rep) : null,
             Labels: labels,
@@ -339,8 +339,7 @@ public partial class JiraProvider : IIssueTrackerAutomation, IProvider
                 Object(comment, "author") is { } author ? MapPerson(author) : null,
                 BodyText(comment, "body") ?? "",
                 ParseJiraTime(Text(comment, "created")),
-                ParseJiraTime(Text(comment, "updated")),
-                Deleted: false));
+                ParseJiraTime(Text(comment, "updated"))));
         }
         return result;
     }

@@ -6,7 +6,6 @@ using Zensavex.Domain.Dto;
 using Zensavex.Domain.Enums;
 using Zensavex.Domain.Exceptions;
 using Zensavex.Domain.Interfaces;
-using Zensavex.Integrations.Discovery;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

@@ -80,7 +80,7 @@ public class YouTrackProvider : IProvider {
         ArgumentNullException.ThrowIfNull(feedStatus);
 
         if (string.IsNullOrWhiteSpace(baseUrl)) {
-            feedStatus.MarkIncomplete(FeedIncompleteReason.FatalError,
+            feedStatus.MarkIncomplete(FeedIncompleteReason.NotConfigured,
                 "no YouTrack base URL configured");
             yield break;
         }
@@ -148,7 +148,7 @@ public class YouTrackProvider : IProvider {
         else {
             _logger.LogWarning("YouTrack assigned-issue fetch hit MaxPages={Max}; results may be truncated.",
                 MaxPages);
-            feedStatus.MarkIncomplete(FeedIncompleteReason.MaxPagesCap, $"hit MaxPages={MaxPages}");
+            feedStatus.MarkIncomplete(FeedIncompleteReason.Truncated, $"hit MaxPages={MaxPages}");
         }
 
         return issues;
@@ -176,14 +176,14 @@ public class YouTrackProvider : IProvider {
         }
 
         return new IssueDto(
-            Kind: ProviderKind.YouTrack,
+            Provider: ProviderKind.YouTrack,
             ExternalId: id,
             Number: ReadIssueNumber(issue, id),
-            WebUrl: $"{siteRoot}/issue/{id}",
+            ExternalUrl: $"{siteRoot}/issue/{id}",
             Title: Str(issue, "summary") ?? string.Empty,
             Body: Str(issue, "description"),
-            RepoFullName: string.IsNullOrWhiteSpace(projectName) ? "YouTrack" : projectName!,
-            RepoWebUrl: BuildProjectUrl(siteRoot, projectKey),
+            RepositoryName: string.IsNullOrWhiteSpace(projectName) ? "YouTrack" : projectName!,
+            RepositoryUrl: BuildProjectUrl(siteRoot, projectKey),
             State: IssueState.Open,
             Labels: labels,
             CreatedAt: GetEpochDate(issue, "created"),
