@@ -22,12 +22,6 @@ namespace Microsoft.TeamFoundation.SourceControl.WebApi
         public string? CommitId { get; set; }
     }
 
-    public class TeamProjectReference
-    {
-        public Guid Id { get; set; }
-        public string? Name { get; set; }
-    }
-
     public class GitRepository
     {
         public Guid Id { get; set; }
@@ -37,7 +31,7 @@ namespace Microsoft.TeamFoundation.SourceControl.WebApi
         public string? SshUrl { get; set; }
         public string? WebUrl { get; set; }
         public bool? IsDisabled { get; set; }
-        public TeamProjectReference? Project { get; set; }
+        public Microsoft.TeamFoundation.Core.WebApi.TeamProjectReference? Project { get; set; }
     }
 
     public class IdentityRefWithVote : IdentityRef

@@ -71,7 +71,7 @@ public partial class AzureDevOpsProvider : IProvider
 
     private static bool IsActiveIssue(IssueDto issue)
     {
-        return issue.State == IssueState.Active;
+        return issue.State == IssueState.Open;
     }
 
     private static bool HasParentIssue(IssueDto issue)
@@ -99,7 +99,7 @@ public partial class AzureDevOpsProvider : IProvider
     private static IssueDto WithoutAncestors(IssueDto issue)
     {
         // Only active issues are cleared. Other issues are returned as they are.
-        if (issue.State != IssueState.Active)
+        if (issue.State != IssueState.Open)
         {
             return issue;
         }
@@ -169,7 +169,7 @@ public partial class AzureDevOpsProvider : IProvider
     private static IssueDto ResolveAncestors(IssueDto issue, Dictionary<string, IssueAncestorRef> byId)
     {
         // Non-active issues keep their ancestors untouched.
-        if (issue.State != IssueState.Active)
+        if (issue.State != IssueState.Open)
         {
             return issue;
         }

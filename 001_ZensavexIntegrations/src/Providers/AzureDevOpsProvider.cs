@@ -363,7 +363,7 @@ public partial class AzureDevOpsProvider : IProvider
     /// the base of <see cref="Microsoft.VisualStudio.Services.WebApi.Exceptions.ClientRequestThrottledException"/>,
     /// or a bare <see cref="VssServiceResponseException"/> with a 429 status.
     /// </remarks>
-    private static bool IsRateLimit(Exception ex) =>
+    internal static bool IsRateLimit(Exception ex) =>
         ex is Microsoft.VisualStudio.Services.WebApi.Exceptions.TooManyRequestsException ||
         (ex is VssServiceResponseException responseEx &&
          responseEx.HttpStatusCode == HttpStatusCode.TooManyRequests);
@@ -373,7 +373,7 @@ public partial class AzureDevOpsProvider : IProvider
     /// timestamp that has already passed, or any other throttling type, gives a null retry hint.
     /// For example, a RetryAfter 30 s from now yields about 00:00:30.
     /// </summary>
-    private static ProviderRateLimitedException ToRateLimited(Exception ex)
+    internal static ProviderRateLimitedException ToRateLimited(Exception ex)
     {
         // ADO exposes an absolute RetryAfter timestamp on the throttling exceptions when present.
         var retryAfter = ex switch
@@ -455,7 +455,7 @@ public partial class AzureDevOpsProvider : IProvider
     internal static PrCheck MapStatus(GitPullRequestStatus status) => new(
         Name: status.Context?.Name ?? string.Empty,
         State: MapStatusState(status.State),
-        TargetUrl: status.TargetUrl,
+        Url: status.TargetUrl,
         Description: status.Description);
 
     /// <summary>
@@ -464,10 +464,10 @@ public partial class AzureDevOpsProvider : IProvider
     /// </summary>
     internal static PrCheckState MapStatusState(GitStatusState state) => state switch
     {
-        GitStatusState.Succeeded => PrCheckState.Passed,
-        GitStatusState.Failed => PrCheckState.Failed,
+        GitStatusState.Succeeded => PrCheckState.Success,
+        GitStatusState.Failed => PrCheckState.Failure,
         GitStatusState.Error => PrCheckState.Error,
-        GitStatusState.NotApplicable => PrCheckState.NotApplicable,
+        GitStatusState.NotApplicable => PrCheckState.Skipped,
         GitStatusState.Pending => PrCheckState.Pending,
         GitStatusState.NotSet => PrCheckState.Pending,
         _ => PrCheckState.Pending,

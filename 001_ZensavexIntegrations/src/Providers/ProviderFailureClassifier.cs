@@ -132,15 +132,15 @@ public sealed class ProviderFailureClassifier : IProviderFailureClassifier
     private static ProviderFailure? Refusal(Exception ex) => ex switch
     {
         ProviderReadException read => FromStatus(read.StatusCode, read.Resource),
-        AuthorizationException => new ProviderFailure(AccountSyncProblemKind.AuthenticationRequired, null),
-        ForbiddenException => new ProviderFailure(AccountSyncProblemKind.AccountRestricted, null),
+        AuthorizationException => new ProviderFailure(AccountSyncProblemKind.TokenRefused, null),
+        ForbiddenException => new ProviderFailure(AccountSyncProblemKind.NoAccess, null),
         ApiException api => FromStatus((int)api.StatusCode, null),
         NGitLab.GitLabException gitLab => FromStatus((int)gitLab.StatusCode, null),
-        VssUnauthorizedException => new ProviderFailure(AccountSyncProblemKind.AuthenticationRequired, null),
+        VssUnauthorizedException => new ProviderFailure(AccountSyncProblemKind.TokenRefused, null),
         // The stored credential is missing or unreadable, which the user fixes by signing in again.
         LinkedCredentialUnavailableException unavailable when
-            unavailable.Failure is LinkedCredentialFailure.Missing or LinkedCredentialFailure.Unreadable
-            => new ProviderFailure(AccountSyncProblemKind.AuthenticationRequired, null),
+            unavailable.Failure is LinkedCredentialFailure.SourceMissing or LinkedCredentialFailure.SignedOut
+            => new ProviderFailure(AccountSyncProblemKind.TokenRefused, null),
         VssServiceResponseException vss => FromStatus((int)vss.HttpStatusCode, null),
         HttpRequestException { StatusCode: { } code } => FromStatus((int)code, null),
         _ => null,
@@ -151,9 +151,9 @@ public sealed class ProviderFailureClassifier : IProviderFailureClassifier
     /// </summary>
     private static ProviderFailure? FromStatus(int? status, string? resource) => status switch
     {
-        401 => new ProviderFailure(AccountSyncProblemKind.AuthenticationRequired, null),
+        401 => new ProviderFailure(AccountSyncProblemKind.TokenRefused, null),
         // A refused read carries the resource it was refused on.
-        403 => new ProviderFailure(AccountSyncProblemKind.AccountRestricted, null, resource),
+        403 => new ProviderFailure(AccountSyncProblemKind.NoAccess, null, resource),
         _ => null,
     };
 }
