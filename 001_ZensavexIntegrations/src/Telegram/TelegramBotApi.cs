@@ -445,7 +445,7 @@ public sealed partial class TelegramBotApi : ITelegramBotApi
       if (errorCode == (int)HttpStatusCode.Conflict)
         throw new TelegramConflictException(method, description);
 
-      throw new TelegramApiException(method, errorCode, description, retryAfter, migrateTo);
+      throw new TelegramApiException(method, errorCode, description, retryAfter is { } seconds ? TimeSpan.FromSeconds(seconds) : null, migrateTo);
     }
   }
 
