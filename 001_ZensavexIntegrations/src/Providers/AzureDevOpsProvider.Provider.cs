@@ -142,8 +142,14 @@ public partial class AzureDevOpsProvider : IProviderRepositoryCatalog
             account is not null && account.Contains('@') ? account : null, identity.DisplayName);
     }
 
-    public IAsyncEnumerable<PrDto> ListOpenPrsAsync(string token, string? baseUrl, ProviderUser me, string remoteUrl, FeedStatus feedStatus, CancellationToken cancellationToken = default) =>
-        ListUnmergedPrsAsync(token, baseUrl!, remoteUrl, me, feedStatus, cancellationToken);
+    /// <summary>The repository's open pull requests the user authored or is a reviewer on.</summary>
+    public async IAsyncEnumerable<PrDto> ListOpenPrsAsync(string token, string? baseUrl, ProviderUser me, string remoteUrl, FeedStatus feedStatus, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        await foreach (var pr in ListUnmergedPrsAsync(token, baseUrl!, remoteUrl, me, feedStatus, cancellationToken).ConfigureAwait(false))
+        {
+            if (pr.AuthorIsMe || pr.ReviewerIsMe) yield return pr;
+        }
+    }
 
     public IAsyncEnumerable<IssueDto> ListAssignedIssuesAsync(string token, string? baseUrl, ProviderUser me, FeedStatus feedStatus, CancellationToken cancellationToken = default) =>
         ListAssignedIssuesAsync(token, baseUrl!, feedStatus, cancellationToken);
