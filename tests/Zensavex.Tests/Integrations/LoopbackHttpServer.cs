@@ -11,24 +11,38 @@ namespace Zensavex.Tests.Integrations;
 /// </summary>
 internal sealed class LoopbackHttpServer : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private HttpListener _listener;
     private readonly Func<HttpListenerRequest, (int Status, string Body)> _handler;
     private readonly Task _loop;
 
     public LoopbackHttpServer(Func<HttpListenerRequest, (int Status, string Body)> handler)
     {
         _handler = handler;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUrl = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(BaseUrl + "/");
-        _listener.Start();
+        // A free port is found by binding port 0; another test may take it before the listener
+        // does, so a taken port is tried again with a new one.
+        for (var attempt = 0; ; attempt++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUrl = $"http://127.0.0.1:{port}";
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(BaseUrl + "/");
+            try
+            {
+                _listener.Start();
+                break;
+            }
+            catch (HttpListenerException) when (attempt < 10)
+            {
+                _listener.Close();
+            }
+        }
         _loop = Task.Run(LoopAsync);
     }
 
-    public string BaseUrl { get; }
+    public string BaseUrl { get; private set; }
 
     /// <summary>Each request as "METHOD path?query", with its Authorization header.</summary>
     public ConcurrentQueue<(string Line, string? Authorization)> Requests { get; } = new();
@@ -63,7 +77,14 @@ internal sealed class LoopbackHttpServer : IDisposable
 
     public void Dispose()
     {
-        _listener.Stop();
-        _listener.Close();
+        // Close alone stops the listener; a Stop before it would release the port and then try to
+        // bind it again on Close, which fails once another test holds that port.
+        try
+        {
+            _listener.Close();
+        }
+        catch (HttpListenerException)
+        {
+        }
     }
 }
