@@ -20,7 +20,7 @@ internal sealed partial class LooseFileApplyService
         {
             // Takes the OpId of the last op in done whose OpId is below this item's, or null when
             // there is none.
-            var opId = done.Where(e => e.Op.OpId < item.Op.OpId).Select(e => (int?)e.Op.OpId).LastOrDefault();
+            var opId = done.Where(e => e.Op.OpId < item.Index).Select(e => (int?)e.Op.OpId).LastOrDefault();
             if (opId is null)
                 return item.Session;
             return item.Session with { Mode = opId.Value & UnixPermissionBits };
@@ -94,7 +94,7 @@ internal sealed partial class LooseFileApplyService
                 // need for recovery even if the transition throws.
                 _context.Append(new LooseApplyNeedsRecoveryJournalRecord(_applyId, unconfirmed));
                 if (!_replay)
-                    await _context.TransitionAsync((session, now) => session.MarkNeedsRecovery(now),
+                    await _context.TransitionAsync((session, now) => session.MarkNeedsRecovery(FolderSessionRecoveryReason.ProjectionContentConflict, now),
                         NeedsRecoveryManifest, CancellationToken.None);
             }
             catch (Exception e)

@@ -12,7 +12,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
     private sealed partial class Run
     {
         /// <summary>Checks one selected path, its ownership and its current state against the review.</summary>
-        private async Task<Pending> ResolveSelectionAsync(LooseApplySelection pick)
+        public async Task<Pending> ResolveSelectionAsync(LooseApplySelection pick)
         {
             if (!FolderPathKey.TryFrom(pick.RelativePath, out var current, out _) || current.IsRoot)
             {
@@ -37,7 +37,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             var keys = previous is { } earlier ? new[] { current, earlier } : new[] { current };
             foreach (var key in keys)
             {
-                var owner = FolderPathOwnership.Resolve(key, _changeOwners, _internalPaths, _pathComparer);
+                var owner = FolderPathOwnership.Resolve(key, _roots, _exclusions, _comparer);
                 // No owner means the path belongs to the session's internal files, which are never
                 // written.
                 if (owner is not { } seen)
@@ -79,7 +79,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                 // A rename to a different key is only the same object when the old path is now
                 // gone and the new one exists; a case-only rename (keys equal under the comparer)
                 // needs both spellings to resolve to one disk entry.
-                var sameObject = !_pathComparer.Equals(from, current)
+                var sameObject = !_comparer.Equals(from, current)
                     ? was.IsAbsent && !now.IsAbsent
                     : !now.IsAbsent
                       && (was.IsAbsent || IsOneEntry(wasDisk, disk))
@@ -94,7 +94,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
 
             // A plain selection takes its kind from the effective baseline against the current
             // state.
-            var source = _fileChanges.EffectiveSourceBaseline(current);
+            var source = _expectations.EffectiveSourceBaseline(current);
             return new Pending(pick, current, null, now, LooseConflictRules.DeriveKind(source, now), null);
         }
     }
@@ -161,7 +161,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         // Replay works from the saved plan, so the request carries no items.
         var request = new LooseApplyRequest(sessionId, Array.Empty<LooseApplyRequestItem>());
         using var run = new ApplyRun(this, handle, request, null);
-        if (run.OpenForReplay(replay.Plan, replay.LastResults) is { } blocked)
+        if (run.OpenForReplay(replay.Plan, replay.LastResults, needWorkspace: false) is { } blocked)
         {
             // Replay is blocked; report why.
             return new InterruptedApplyAnalysis(

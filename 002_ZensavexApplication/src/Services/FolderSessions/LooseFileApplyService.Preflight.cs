@@ -84,7 +84,7 @@ internal sealed partial class LooseFileApplyService
                     _writable[parent] = w;
                 }
                 if (w == AnchoredWritability.Writable) return null;
-                if (w == AnchoredWritability.PlatformLocked) return LooseConflictReason.NotWritable;
+                if (w == AnchoredWritability.NotWritable) return LooseConflictReason.NotWritable;
                 // The topmost parent is "" (the source root); a root that settles nothing loses the root.
                 if (parent.Length == 0) throw new RootLostException(LooseBatchBlockKind.SourceRootMissing);
                 parent = ParentOf(parent);

@@ -142,7 +142,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         // recovery; the recovery id is used only when no apply is active at all.
         switch (manifest.ActiveApply)
         {
-            case { Kind: ManifestApplyKind.Apply } active:
+            case { Kind: FolderSessionApplyKind.LooseFiles } active:
                 return active.ApplyId;
             case { }:
                 return null;

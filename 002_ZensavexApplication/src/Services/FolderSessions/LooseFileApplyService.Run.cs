@@ -30,18 +30,18 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             // Only an apply that is still in progress and still holds the lease can be ended.
             // Otherwise there is nothing to end, and completing it would touch state this run
             // doesn't own.
-            if (context.Session.State != FolderSessionState.Applying || !context.HoldsLease)
+            if (_context.Session.State != FolderSessionState.Applying || !_context.HoldsLease)
             {
                 return;
             }
 
             try
             {
-                await service._store.CompleteApplyAsync(context, new FolderSessionApplyCompletion(outcome, true));
+                await _owner._store.CompleteApplyAsync(_context, new FolderSessionApplyCompletion(outcome, true));
             }
             catch (Exception e)
             {
-                service._logger.LogWarning(e,
+                _owner._logger.LogWarning(e,
                     "Folder session {SessionId}: could not end apply {ApplyId}; it is settled at the next start",
                     _sessionId, _applyId);
             }
@@ -67,7 +67,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                     planItems.Add(new LooseApplyPlanItem
                     {
                         Index = i, RelativePath = item.RelativePath, OriginalPath = item.OriginalRelativePath, Kind = item.Kind!.Value,
-                        Status = status, Forced = status == FolderChangeConflict.Conflict && request.Items[i].ForceOverwrite,
+                        Status = status, Forced = status == FolderChangeConflict.Conflict && _request.Items[i].ForceOverwrite,
                         SessionBlobId = changes[i]?.NewBlobId, Session = ManifestFingerprint.From(session),
                     });
 
@@ -487,7 +487,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                 OpEffect effect;
                 try
                 {
-                    service.BeforeOperation?.Invoke(op);
+                    _owner.BeforeOperation?.Invoke(op);
                     // LooseApplySimulatedCrashException is let through on purpose, so that it
                     // escapes with no rollback and leaves the journal as a real crash would.
                     effect = Execute(op, true);
@@ -533,10 +533,10 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             {
                 // The rollback gets every operation done so far, including any carried in through
                 // `done` from an earlier run.
-                return await RollBackAsync(done, failedOp, failure);
+                return await RollbackAfterFailureAsync(failure, failedOp, done);
             }
 
-            service.AfterStep?.Invoke(LooseApplyStep.Written);
+            _owner.AfterStep?.Invoke(LooseApplyStep.Written);
             return await FinishAsync(done);
         }
 
@@ -549,7 +549,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
 
             try
             {
-                context.AppendBatch(records.ToList());
+                _context.AppendBatch(records.ToList());
                 records.Clear();
                 return null;
             }
@@ -583,41 +583,41 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             var at = DateTime.UtcNow;
             var records = plan.Items.Select(item => new ManifestAppliedChange
             {
-                OpId = item.Index, RelativePath = item.RelativePath, OriginalPath = item.OriginalPath,
-                Kind = item.Kind, Status = item.Status, SessionBlobId = item.SessionBlobId, Session = item.Session,
-                Result = changed.Contains(item.Index) ? "Applied" : "AlreadyInRoot", At = at,
+                ApplyId = _applyId, RelativePath = item.RelativePath, OriginalPath = item.OriginalPath,
+                Kind = item.Kind, Forced = item.Forced, SessionBlobId = item.SessionBlobId, ResultFingerprint = item.Session,
+                Result = changed.Contains(item.Index) ? ManifestAppliedResult.Applied : ManifestAppliedResult.AlreadyApplied, At = at,
             }).ToList();
-            var applied = records.Count(r => r.Result == "Applied");
+            var applied = records.Count(r => r.Result == ManifestAppliedResult.Applied);
             var already = records.Count - applied;
 
             try
             {
                 // When records with this timestamp are already there, the manifest was already
                 // written, so the update is not done a second time.
-                if (!context.Manifest.AppliedChanges.Any(r => r.At == at))
+                if (!_context.Manifest.AppliedChanges.Any(r => r.At == at))
                 {
-                    await context.UpdateManifestAsync(
+                    await _context.UpdateManifestAsync(
                         m => m with { AppliedChanges = records },
                         new LooseApplyDoneJournalRecord(_applyId, applied, already));
 
-                    service.AfterStep?.Invoke(LooseApplyStep.Recorded);
+                    _owner.AfterStep?.Invoke(LooseApplyStep.Recorded);
                 }
 
-                var anythingLeft = await service.AnythingLeftAsync(_sessionId);
+                var anythingLeft = await _owner.AnythingLeftAsync(_sessionId);
                 // A replay confirms the recovery instead of completing the apply, because the
                 // apply it is finishing started in an earlier process.
                 if (_replay)
                 {
-                    await service._store.ConfirmRecoveredAsync(context, null, !anythingLeft);
+                    await _owner._store.ConfirmRecoveredAsync(_context, null, !anythingLeft);
                 }
                 else
                 {
-                    await service._store.CompleteApplyAsync(context, new FolderSessionApplyCompletion("Applied", anythingLeft));
+                    await _owner._store.CompleteApplyAsync(_context, new FolderSessionApplyCompletion("Applied", anythingLeft));
                 }
             }
             catch (Exception e) when (e is not LooseApplySimulatedCrashException)
             {
-                service._logger.LogWarning(e,
+                _owner._logger.LogWarning(e,
                     "Folder session {SessionId}: apply {ApplyId} wrote every change, but recording it failed",
                     _sessionId, _applyId);
                 // Every change is on disk, but recording failed. The apply is still ended, so the

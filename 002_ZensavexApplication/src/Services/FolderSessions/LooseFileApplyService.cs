@@ -167,7 +167,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         // Skipped changes are counted only for outcomes that leave the batch untouched. Other
         // outcomes report 0 here. For example, 5 items with 2 applied and 1 already applied gives
         // 3 skipped.
-        int skipped = result.Outcome is LooseApplyOutcome.Applied or LooseApplyOutcome.NotApplied
+        int skipped = result.Outcome is LooseApplyOutcome.Applied or LooseApplyOutcome.StoppedBeforeWriting
             ? request.Items.Count - result.Applied - result.AlreadyApplied
             : 0;
 
@@ -186,7 +186,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         // rather than hidden.
         try
         {
-            FolderChangeCollectionResult result =
+            CompositeChanges result =
                 await _collector.CollectAsync(sessionId, FolderChangeRefresh.Gesture, CancellationToken.None);
             // For a whole-tree group, the group's own apply state decides, and an empty group
             // never counts. For other groups, any single change that isn't a no-op is enough.
@@ -350,7 +350,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             foreach (LooseApplySelection s in selection)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                pending.Add(await run.ReadSessionSideAsync(s));
+                pending.Add(await run.ResolveSelectionAsync(s));
             }
             // Every item's session side is read before any item is judged. That way each verdict
             // can take the whole batch into account.
@@ -366,8 +366,8 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             _logger.LogDebug(
                 "Preflight of folder session {SessionId}: {ItemCount} changes, {BlockedCount} blocked, {ConflictCount} in conflict",
                 sessionId, items.Count,
-                items.Count(i => i.Verdict.Status == FolderChangeConflict.FtsBlocked),
-                items.Count(i => i.Verdict.Status == FolderChangeConflict.NotApplied));
+                items.Count(i => i.Verdict.Status == FolderChangeConflict.Blocked),
+                items.Count(i => i.Verdict.Status == FolderChangeConflict.Conflict));
             // The source observations made while judging are returned alongside the preflight, so
             // the caller can compare against them later.
             return (new LooseApplyPreflight(sessionId, items, BatchBlock: null), run.Observed);
@@ -451,9 +451,9 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             // cases below lets the source through.
             switch (tree.ProbeWritable(string.Empty))
             {
-                case AnchoredWritability.NothingThere:
+                case AnchoredWritability.Missing:
                     return Close(tree, LooseBatchBlockKind.SourceRootMissing);
-                case AnchoredWritability.Read:
+                case AnchoredWritability.NotWritable:
                     return Close(tree, LooseBatchBlockKind.SourceRootNotWritable);
             }
         }
@@ -476,7 +476,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
     private static LooseBatchBlockKind RootBlockFor(AnchoredPathProblem problem) => problem switch
     {
         AnchoredPathProblem.Missing => LooseBatchBlockKind.SourceRootMissing,
-        AnchoredPathProblem.Replaced or AnchoredPathProblem.NotAFolder or AnchoredPathProblem.Symlinked =>
+        AnchoredPathProblem.RootMoved or AnchoredPathProblem.NotADirectoryOnPath or AnchoredPathProblem.LinkOnPath =>
             LooseBatchBlockKind.SourceRootMoved,
         _ => LooseBatchBlockKind.SourceRootUnreadable
     };
@@ -489,20 +489,20 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         Guid sessionId, CancellationToken cancellationToken = default)
     {
         // Off the caller's thread, as the rest of the service's work is.
-        return Task.Run(() => AnalyzeCoreAsync(sessionId, cancellationToken), cancellationToken);
+        return Task.Run(() => AnalyzeInterruptedApplyAsync(sessionId, cancellationToken), cancellationToken);
     }
 
     public Task<LooseApplyResult> ResumeInterruptedAsync(
         Guid sessionId, IProgress<LooseApplyProgress>? progress = null)
     {
         // Once started, a replay runs to its end; it takes no token.
-        return Task.Run(() => ReplayCoreAsync(sessionId, resume: true, progress), CancellationToken.None);
+        return Task.Run(() => ReplayCoreAsync(sessionId, finish: true, progress), CancellationToken.None);
     }
 
     public Task<LooseApplyResult> RollBackInterruptedAsync(
         Guid sessionId, IProgress<LooseApplyProgress>? progress = null)
     {
-        return Task.Run(() => ReplayCoreAsync(sessionId, resume: false, progress), CancellationToken.None);
+        return Task.Run(() => ReplayCoreAsync(sessionId, finish: false, progress), CancellationToken.None);
     }
 
     /// <summary>
@@ -512,6 +512,6 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
     /// </summary>
     private static bool NeedsApplyRecovery(FolderSession session) =>
         session.State == FolderSessionState.NeedsRecovery &&
-        session.RecoveryFrom == FolderSessionState.Active &&
-        session.RecoveryReason is FolderSessionRecoveryReason.ProcessEnded or FolderSessionRecoveryReason.ApplyFailed;
+        session.RecoveryFrom == FolderSessionState.Applying &&
+        session.RecoveryReason is FolderSessionRecoveryReason.MissingProjection or FolderSessionRecoveryReason.ProjectionContentConflict;
 }
