@@ -1,0 +1,10 @@
+namespace Zensavex.Application.Services;
+
+/// <summary>The kind of an inbox row.</summary>
+public enum InboxItemKind
+{
+    PullRequest,
+    Issue,
+    Task,
+    Handoff
+}
