@@ -1,24 +1,6 @@
 namespace Zensavex.Application.Services;
 
 /// <summary>
-/// Describes one installed harness; CliPath is where detection found its binary.
-/// </summary>
-public sealed record AgentTitleGeneratorInfo(string HarnessKind, string DisplayName, string CliPath);
-
-/// <summary>
-/// Only this ref crosses the application boundary, so no transcript content travels with it; list
-/// results are sorted on LastActivityUtc, newest first.
-/// </summary>
-public sealed record AgentSessionRef(string HarnessKind, string SessionId, DateTime LastActivityUtc);
-
-/// <summary>
-/// LocalDate is a local calendar date rather than UTC, so a session near midnight is counted on the
-/// operator's local day. Days with no sessions still appear with Sessions set to zero, so a range
-/// of 1 to 7 March always gives seven records.
-/// </summary>
-public sealed record AgentSessionDaily(DateOnly LocalDate, int Sessions);
-
-/// <summary>
 /// Enumerates AI agent sessions across all installed harnesses, in a
 /// harness-agnostic shape. Implementations don't read transcript content;
 /// only the per-session ref (harness, id, last-activity timestamp) crosses

@@ -18,17 +18,3 @@ public interface ICommentReplyService
         string replyBody,
         CancellationToken cancellationToken = default);
 }
-
-/// <summary>
-/// BodySnippet carries a short excerpt of the comment body for display.
-/// </summary>
-public record NewCommentSummary(Guid Id, string ExternalId, string AuthorLogin, string BodySnippet);
-
-public record CommentSyncReport(int Added, int Updated, IReadOnlyList<NewCommentSummary> NewComments)
-{
-    /// <summary>
-    /// Uses an empty list for new comments, so callers can enumerate NewComments without a null
-    /// check.
-    /// </summary>
-    public CommentSyncReport(int Added, int Updated) : this(Added, Updated, Array.Empty<NewCommentSummary>()) { }
-}

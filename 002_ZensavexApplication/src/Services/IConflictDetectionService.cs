@@ -16,9 +16,3 @@ public interface IConflictDetectionService
     Task<ConflictSnapshot> DetectAsync(string localWorktreePath, CancellationToken cancellationToken);
 }
 
-/// <summary>
-/// Files lists the conflicted files for the reported state.
-/// </summary>
-public record ConflictSnapshot(
-    MergeState State,
-    IReadOnlyList<ConflictedFile> Files);
