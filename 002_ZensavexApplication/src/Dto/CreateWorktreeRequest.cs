@@ -15,7 +15,7 @@ public record CreateWorktreeRequest(
     bool CreateNewBranch,
     string BaseBranch,
     string? TicketRef = null,
-    WorktreePurpose Purpose = WorktreePurpose.General,
+    WorktreePurpose Purpose = WorktreePurpose.Feature,
     SourceIssueRef? SourceIssue = null,
     string? HarnessKind = null,
     string? HarnessCommand = null,

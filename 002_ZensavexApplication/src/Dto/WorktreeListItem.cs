@@ -1,4 +1,3 @@
-using Zensavex.Domain.Models;
 using Zensavex.Domain.ValueObjects;
 
 namespace Zensavex.Application.Dto;

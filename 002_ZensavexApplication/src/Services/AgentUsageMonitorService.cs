@@ -1,13 +1,9 @@
 using System.Collections.Concurrent;
 using System.Threading.Channels;
-using Zensavex.Domain.Agents;
-using Zensavex.Domain.Ids;
-using Zensavex.Domain.LocalConfig;
 using Zensavex.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using CodexUsageModel = Zensavex.Integrations.Codex.CodexUsageModel;
 
 namespace Zensavex.Application.Services;
 

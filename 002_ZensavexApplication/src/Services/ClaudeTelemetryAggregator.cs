@@ -1,10 +1,5 @@
 using System;
 using System.Linq;
-using Zensavex.Application.Abstractions;
-using Zensavex.Application.Abstractions.Origin;
-using Zensavex.Application.Abstractions.Repositories;
-using Zensavex.Application.Abstractions.Services;
-using Zensavex.Application.Telemetry;
 using Microsoft.Extensions.Logging;
 
 namespace Zensavex.Application.Services;

@@ -1,5 +1,4 @@
 using Zensavex.Persistence;
-using Zensavex.Persistence.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

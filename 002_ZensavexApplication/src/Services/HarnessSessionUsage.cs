@@ -1,7 +1,6 @@
 using Zensavex.Application.Dto;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;
-using Zensavex.Persistence.Database.Context;
 using Microsoft.EntityFrameworkCore;
 
 namespace Zensavex.Application.Services;

@@ -1,9 +1,6 @@
 using Zensavex.Application.Dto;
-using Zensavex.Application.Services.InboxSyncSources;
-using Zensavex.Domain.Constants;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;
-using Zensavex.Domain.Repositories;
 
 namespace Zensavex.Application.Services;
 

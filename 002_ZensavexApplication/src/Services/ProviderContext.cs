@@ -1,6 +1,5 @@
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Interfaces;
-using Zensavex.Domain.Services;
 
 namespace Zensavex.Application.Services;
 

@@ -2,7 +2,6 @@ using System.IO;
 
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Interfaces.Git;
-using Zensavex.Domain.Interfaces.Skills;
 
 namespace Zensavex.Application.Services;
 

@@ -3,7 +3,6 @@ using Zensavex.Domain.Interfaces.Git;
 
 namespace Zensavex.Application.Services;
 
-using Zensavex.Domain.Interfaces.Worktrees;
 
 /// <summary>Stash operations (git stash). Push/apply/pop are worktree-scoped; list/drop/diff are repo-scoped.</summary>
 public sealed class StashService : IStashService

@@ -542,7 +542,7 @@ public class WorktreeService(IWorktreeRepository worktrees, ITicketRefStore tick
     public Task<string> GetWorkspaceReviewDiffAsync(Guid worktreeId, int maxChars, CancellationToken cancellationToken = default)
         => _commitInspectionService.GetWorkspaceReviewDiffAsync(worktreeId, maxChars, cancellationToken);
 
-    public Task<string> GetWorkspaceReviewFileDiffAsync(Guid worktreeId, string refName, string filePath, WhitespaceMode whitespace = WhitespaceMode.Normal, CancellationToken cancellationToken = default)
+    public Task<string> GetWorkspaceReviewFileDiffAsync(Guid worktreeId, string refName, string filePath, WhitespaceMode whitespace = WhitespaceMode.None, CancellationToken cancellationToken = default)
         => _commitInspectionService.GetWorkspaceReviewFileDiffAsync(worktreeId, refName, filePath, whitespace, cancellationToken);
 
     public Task FetchAsync(Guid repositoryId, CancellationToken cancellationToken = default)
@@ -560,7 +560,7 @@ public class WorktreeService(IWorktreeRepository worktrees, ITicketRefStore tick
     public Task<BranchSyncState> FastForwardBranchAsync(Guid repositoryId, string branchName)
         => _syncService.FastForwardBranchAsync(repositoryId, branchName);
 
-    public Task<string> GetFileDiffAsync(Guid worktreeId, string relativePath, bool cached, WhitespaceMode whitespace = WhitespaceMode.Normal, CancellationToken cancellationToken = default)
+    public Task<string> GetFileDiffAsync(Guid worktreeId, string relativePath, bool cached, WhitespaceMode whitespace = WhitespaceMode.None, CancellationToken cancellationToken = default)
         => _commitInspectionService.GetFileDiffAsync(worktreeId, relativePath, cached, whitespace, cancellationToken);
 
     public Task<string> GetUntrackedFileDiffAsync(Guid worktreeId, string relativePath, CancellationToken cancellationToken = default)
@@ -783,7 +783,7 @@ public class WorktreeService(IWorktreeRepository worktrees, ITicketRefStore tick
         var wt = await RequireWorktreePathAsync(worktreeId, cancellationToken);
         // Hunks are re-parsed from the current unstaged diff, so hunkIndex refers to this fresh
         // parse and not to the diff the UI showed earlier.
-        var diff = await _gitEngine.GetFileDiffAsync(wt, relativePath, cached: false, WhitespaceMode.Normal, cancellationToken);
+        var diff = await _gitEngine.GetFileDiffAsync(wt, relativePath, cached: false, WhitespaceMode.None, cancellationToken);
         var hunks = DiffHunkParser.ParseHunks(diff);
 
         // If the file changed since the UI rendered it, the index can fall out of range. In that

@@ -1,5 +1,4 @@
 using Zensavex.Application.Dto;
-using Zensavex.Application.Interfaces;
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Enums;
 using Zensavex.Domain.Interfaces;

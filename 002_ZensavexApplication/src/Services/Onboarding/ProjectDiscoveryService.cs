@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Dto.FolderSessions;
-using Zensavex.Application.Dto.Profiles;
 using Zensavex.Application.Services.Automation.Setup;
 using Zensavex.Application.Services.FolderSessions;
 using Zensavex.Domain.Dto;
