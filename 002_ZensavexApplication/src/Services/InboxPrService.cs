@@ -386,7 +386,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
     public async Task<InboxPrSyncReport> SyncAllAsync(CancellationToken cancellationToken = default)
     {
         var accounts = await _db.IntegrationAccounts
-            .Where(a => a.Status == ConnectionStatus.Connected
+            .Where(a => a.Status == IntegrationAccountStatus.Active
                         && (a.Provider == ProviderKind.AzureDevOps || a.Provider == ProviderKind.GitHub || a.Provider == ProviderKind.GitLab))
             .Select(a => new { a.Id, a.Provider, a.DisplayName, a.BaseUrl })
             .ToListAsync(cancellationToken);

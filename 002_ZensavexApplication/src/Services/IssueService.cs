@@ -53,7 +53,7 @@ public sealed class IssueService(
     public async Task<IssueSyncReport> SyncAllAsync(CancellationToken cancellationToken = default)
     {
         var accounts = await _db.IntegrationAccounts
-            .Where(a => a.Status == ConnectionStatus.Connected)
+            .Where(a => a.Status == IntegrationAccountStatus.Active)
             .Select(a => new { a.Id, a.Provider, a.DisplayName, a.BaseUrl })
             .ToListAsync(cancellationToken);
 
@@ -198,7 +198,7 @@ public sealed class IssueService(
     private IQueryable<AssignedIssue> ActiveAccountIssues()
         => _db.AssignedIssues
             .AsNoTracking()
-            .Where(i => _db.IntegrationAccounts.Any(a => a.Id == i.IntegrationAccountId && a.Status == ConnectionStatus.Connected));
+            .Where(i => _db.IntegrationAccounts.Any(a => a.Id == i.IntegrationAccountId && a.Status == IntegrationAccountStatus.Active));
 
     private async Task<List<AssignedIssue>> WithoutHiddenAsync(List<AssignedIssue> rows, CancellationToken cancellationToken)
     {

@@ -94,13 +94,13 @@ public static class ProviderTokenScopes
         // feed. Jira, Linear and YouTrack return null for any feed other than Issue.
         return (kind, feed) switch
         {
-            (ProviderKind.GitHub, AccountSyncFeed.Issue) => "Issues: Read",
+            (ProviderKind.GitHub, AccountSyncFeed.Tasks) => "Issues: Read",
             (ProviderKind.GitHub, _) => "Pull requests: Read",
-            (ProviderKind.AzureDevOps, AccountSyncFeed.Issue) => "Work Items: Read",
+            (ProviderKind.AzureDevOps, AccountSyncFeed.Tasks) => "Work Items: Read",
             (ProviderKind.AzureDevOps, _) => "Code: Read",
-            (ProviderKind.Jira, AccountSyncFeed.Issue) => "Browse projects",
-            (ProviderKind.Linear, AccountSyncFeed.Issue) => "Permissions: Read",
-            (ProviderKind.YouTrack, AccountSyncFeed.Issue) => "Read Issue",
+            (ProviderKind.Jira, AccountSyncFeed.Tasks) => "Browse projects",
+            (ProviderKind.Linear, AccountSyncFeed.Tasks) => "Permissions: Read",
+            (ProviderKind.YouTrack, AccountSyncFeed.Tasks) => "Read Issue",
             (ProviderKind.GitLab, _) => "api",
             _ => null,
         };
@@ -139,11 +139,11 @@ public static class ProviderTokenScopes
                     new TokenPermission(
                         Name: "repo",
                         Access: "",
-                        Why: "pull requests, reviews, issues and CI of private repositories; merge and close pull requests"),
+                        UsedFor: "pull requests, reviews, issues and CI of private repositories; merge and close pull requests"),
                     new TokenPermission(
                         Name: "project",
                         Access: "",
-                        Why: "change an issue's Status on a Projects board",
+                        UsedFor: "change an issue's Status on a Projects board",
                         Optional: true),
                 ],
                 Notes: ["public_repo is enough if you only work in public repositories."]),
@@ -154,31 +154,31 @@ public static class ProviderTokenScopes
                     new TokenPermission(
                         Name: "Repository access",
                         Access: "All repositories",
-                        Why: "the Inbox searches every repository you can see"),
+                        UsedFor: "the Inbox searches every repository you can see"),
                     new TokenPermission(
                         Name: "Contents",
                         Access: "Read and write",
-                        Why: "merge, delete the merged branch"),
+                        UsedFor: "merge, delete the merged branch"),
                     new TokenPermission(
                         Name: "Pull requests",
                         Access: "Read and write",
-                        Why: "create, close, draft and review pull requests; comments"),
+                        UsedFor: "create, close, draft and review pull requests; comments"),
                     new TokenPermission(
                         Name: "Issues",
                         Access: "Read",
-                        Why: "assigned issues"),
+                        UsedFor: "assigned issues"),
                     new TokenPermission(
                         Name: "Commit statuses",
                         Access: "Read",
-                        Why: "CI status"),
+                        UsedFor: "CI status"),
                     new TokenPermission(
                         Name: "Metadata",
                         Access: "Read",
-                        Why: "added automatically"),
+                        UsedFor: "added automatically"),
                     new TokenPermission(
                         Name: "Projects (organization)",
                         Access: "Read and write",
-                        Why: "change an issue's Status on a Projects board",
+                        UsedFor: "change an issue's Status on a Projects board",
                         Optional: true),
                 ],
                 Notes:
@@ -209,7 +209,7 @@ public static class ProviderTokenScopes
                     new TokenPermission(
                         Name: "api",
                         Access: "",
-                        Why: "every read and write: merge requests, approvals, pipelines, issues and their status"),
+                        UsedFor: "every read and write: merge requests, approvals, pipelines, issues and their status"),
                 ],
                 Notes: ["read_api is not enough: every write would fail."]),
         ],
@@ -225,15 +225,15 @@ public static class ProviderTokenScopes
                     new TokenPermission(
                         Name: "Code",
                         Access: "Read & write",
-                        Why: "pull requests, reviews and votes, completion, branch policies, CI statuses"),
+                        UsedFor: "pull requests, reviews and votes, completion, branch policies, CI statuses"),
                     new TokenPermission(
                         Name: "Work Items",
                         Access: "Read & write",
-                        Why: "assigned work items and their state"),
+                        UsedFor: "assigned work items and their state"),
                     new TokenPermission(
                         Name: "Project and Team",
                         Access: "Read",
-                        Why: "project list and visibility"),
+                        UsedFor: "project list and visibility"),
                 ],
                 Notes: ["Organization: the one in your organization URL, or All accessible organizations."]),
         ]);
@@ -245,9 +245,9 @@ public static class ProviderTokenScopes
                 Title: "Cloud — API token",
                 Permissions:
                 [
-                    new TokenPermission(Name: "Browse projects", Access: "", Why: "assigned issues"),
+                    new TokenPermission(Name: "Browse projects", Access: "", UsedFor: "assigned issues"),
                     new TokenPermission(
-                        Name: "Transition issues", Access: "", Why: IssueStatusUse),
+                        Name: "Transition issues", Access: "", UsedFor: IssueStatusUse),
                 ],
                 Notes:
                 [
@@ -259,9 +259,9 @@ public static class ProviderTokenScopes
                 Title: "Server / Data Center 8.14+ — Personal Access Token",
                 Permissions:
                 [
-                    new TokenPermission(Name: "Browse projects", Access: "", Why: "assigned issues"),
+                    new TokenPermission(Name: "Browse projects", Access: "", UsedFor: "assigned issues"),
                     new TokenPermission(
-                        Name: "Transition issues", Access: "", Why: IssueStatusUse),
+                        Name: "Transition issues", Access: "", UsedFor: IssueStatusUse),
                 ],
                 Notes: ["The email field is still required, but it isn't sent to the server."]),
         ],
@@ -278,8 +278,8 @@ public static class ProviderTokenScopes
                     new TokenPermission(
                         Name: "Permissions",
                         Access: "Full access, or Read + Write",
-                        Why: "assigned issues and changing their status"),
-                    new TokenPermission(Name: "Team access", Access: "All teams", Why: "or the teams you work in"),
+                        UsedFor: "assigned issues and changing their status"),
+                    new TokenPermission(Name: "Team access", Access: "All teams", UsedFor: "or the teams you work in"),
                 ],
                 Notes: ["Create issues and Create comments alone don't cover the status change."]),
         ],
@@ -293,11 +293,12 @@ public static class ProviderTokenScopes
                 Permissions:
                 [
                     new TokenPermission(
-                        Name: "Scope", Access: "YouTrack", Why: "not YouTrack Administration"),
-                    new TokenPermission(Name: "Read Issue", Access: "", Why: "assigned issues"),
+                        Name: "Scope", Access: "YouTrack", UsedFor: "not YouTrack Administration"),
+                    new TokenPermission(Name: "Read Issue", Access: "", UsedFor: "assigned issues"),
                     new TokenPermission(
-                        Name: "Update Issue", Access: "", Why: IssueStatusUse),
-                ]),
+                        Name: "Update Issue", Access: "", UsedFor: IssueStatusUse),
+                ],
+                Notes: []),
         ],
         OrgNotes: ["Read Issue and Update Issue are project permissions of your own account; the token carries them."]);
 }
