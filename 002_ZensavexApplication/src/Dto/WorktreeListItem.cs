@@ -33,4 +33,5 @@ public record WorktreeListItem(
     string? SourceIssueUrl = null,
     bool IsDesignatedMainCheckout = false,
     string? AgentTitle = null,
-    string? PromptTitle = null);
+    string? PromptTitle = null,
+    bool IsFolderSession = false);

@@ -35,7 +35,7 @@ public sealed class AccountConnectException : InvalidOperationException
     /// no class name, no backend word.
     /// </summary>
     private static string MessageFor(AccountConnectFailure failure, ProviderKind provider) =>
-        failure == AccountConnectFailure.Unauthorized
+        failure == AccountConnectFailure.Refused
             ? provider == ProviderKind.Jira
                 // Jira has no token on its own -- the email and the token come together.
                 ? "Jira refused this email and token. Check both, or create a new token."

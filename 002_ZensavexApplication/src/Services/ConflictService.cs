@@ -66,7 +66,7 @@ public sealed class ConflictService : IConflictService
 
             case InProgressOperation.Rebase:
             // Plain and interactive rebases both continue through the same rebase command.
-            case InProgressOperation.RebaseInteractive:
+            case InProgressOperation.InteractiveRebase:
                 await _git.RebaseContinueAsync(wt.Path, cancellationToken);
                 _eventLog.Append(new EventLogEntry(DateTimeOffset.UtcNow, "Information", $"[Conflict] Rebase continued in {wt.Path}", null));
                 break;
@@ -101,7 +101,7 @@ public sealed class ConflictService : IConflictService
                 break;
 
             case InProgressOperation.Rebase:
-            case InProgressOperation.RebaseInteractive:
+            case InProgressOperation.InteractiveRebase:
                 await _git.RebaseAbortAsync(wt.Path, cancellationToken);
                 break;
 

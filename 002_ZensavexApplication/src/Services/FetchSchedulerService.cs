@@ -46,7 +46,7 @@ public class FetchSchedulerService : PeriodicSchedulerService
             // Repositories with an empty remotes list are skipped, since they have nothing to
             // fetch; only Active ones are read.
             var repoIds = await db.Repositories
-                .Where(r => r.Status == Domain.Entities.RepositoryStatus.Active && r.RemotesJson != "[]")
+                .Where(r => r.Status == Domain.Enums.RepositoryStatus.Active && r.RemotesJson != "[]")
                 .Select(r => r.Id)
                 .ToListAsync(cancellationToken);
 

@@ -2,6 +2,7 @@ namespace Zensavex.Application.Services;
 
 using Zensavex.Application.Dto;
 using Zensavex.Domain.Entities;
+using Zensavex.Domain.Enums;
 using Zensavex.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -97,8 +98,8 @@ public sealed class GitContextResolver : IGitContextResolver
                 w.Path,
                 w.BranchName,
                 w.IsPrimary,
-                w.Purpose == WorktreePurpose.CiFix,
-                w.Purpose == WorktreePurpose.BatchReview))
+                w.Purpose == WorktreePurpose.Agent,
+                w.Purpose == WorktreePurpose.Main))
             .ToListAsync(cancellationToken);
     }
 }

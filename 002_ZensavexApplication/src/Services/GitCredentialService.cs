@@ -35,7 +35,7 @@ public class GitCredentialService : IGitCredentialService
         CancellationToken cancellationToken = default)
     {
         var entries = await _git.ListConfigAsync(
-            repositoryPath: null,
+            repoPath: null!,
             regexp: CredentialKeysRegexp,
             cancellationToken: cancellationToken);
 
@@ -73,7 +73,7 @@ public class GitCredentialService : IGitCredentialService
         string? helper, CancellationToken cancellationToken = default)
     {
         var entries = await _git.ListConfigAsync(
-            repositoryPath: null, regexp: CredentialHelperRegexp, cancellationToken: cancellationToken);
+            repoPath: null!, regexp: CredentialHelperRegexp, cancellationToken: cancellationToken);
         // With several helpers set, a single global write would replace one of them while the
         // others keep applying, so the change is refused.
         if (entries.Count > 1)

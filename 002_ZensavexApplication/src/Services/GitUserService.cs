@@ -21,7 +21,7 @@ public class GitUserService : IGitUserService
     }
 
     public Task<GitUserConfig?> GetGlobalAsync(CancellationToken cancellationToken = default)
-        => _git.GetGitUserAsync(repositoryPath: null, cancellationToken);
+        => _git.GetGitUserAsync(repoPath: null!, cancellationToken);
 
     public async Task<GitUserConfig?> GetLocalAsync(string? repoPath, CancellationToken cancellationToken = default)
     {
@@ -86,10 +86,10 @@ public class GitUserService : IGitUserService
         // The raw string is kept beside the parsed value so a value ParseBool cannot read still
         // shows as an override.
         return new GitSigningOverride(
-            SignCommits: ParseBool(sign),
-            RawSignCommits: sign,
-            SigningKey: GitConfigLookup.LastValue(entries, "user.signingkey"),
-            SigningFormat: GitConfigLookup.LastValue(entries, "gpg.format"));
+            Sign: ParseBool(sign),
+            SignRaw: sign,
+            Key: GitConfigLookup.LastValue(entries, "user.signingkey"),
+            Format: GitConfigLookup.LastValue(entries, "gpg.format"));
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ public static class JiraDeploymentHint
     /// Classifies <paramref name="siteUrl"/> by host. A blank or unparsable
     /// value returns <see langword="null"/> so the dialog keeps its current
     /// selection; hosts whose shape is unknown default to
-    /// <see cref="JiraDeploymentKind.Server"/>.
+    /// <see cref="JiraDeploymentKind.SelfHosted"/>.
     /// </summary>
     public static JiraDeploymentKind? FromHost(string? siteUrl)
     {
@@ -45,6 +45,6 @@ public static class JiraDeploymentHint
         // Cloud.
         return uri.Host.Contains(CloudHostSuffix, StringComparison.OrdinalIgnoreCase)
             ? JiraDeploymentKind.Cloud
-            : JiraDeploymentKind.Server;
+            : JiraDeploymentKind.SelfHosted;
     }
 }

@@ -189,7 +189,7 @@ public static class ProviderTokenScopes
                         + "a second token replaces the first.",
                 ]),
         ],
-        OrgNotes:
+        Notes:
         [
             "An organization with SAML SSO needs a classic token authorized under Configure SSO.",
             "An organization can block classic tokens or require approval for fine-grained ones.",
@@ -213,7 +213,7 @@ public static class ProviderTokenScopes
                 ],
                 Notes: ["read_api is not enough: every write would fail."]),
         ],
-        OrgNotes: ["A group that enforces fine-grained tokens rejects legacy scopes like api."]);
+        Notes: ["A group that enforces fine-grained tokens rejects legacy scopes like api."]);
 
     private static readonly ProviderTokenGuide AzureDevOps = new(
         Flavors:
@@ -236,7 +236,8 @@ public static class ProviderTokenScopes
                         UsedFor: "project list and visibility"),
                 ],
                 Notes: ["Organization: the one in your organization URL, or All accessible organizations."]),
-        ]);
+        ],
+        Notes: []);
 
     private static readonly ProviderTokenGuide Jira = new(
         Flavors:
@@ -265,7 +266,7 @@ public static class ProviderTokenScopes
                 ],
                 Notes: ["The email field is still required, but it isn't sent to the server."]),
         ],
-        OrgNotes: ["Browse projects and Transition issues are project permissions of your own account; "
+        Notes: ["Browse projects and Transition issues are project permissions of your own account; "
             + "the token carries them."]);
 
     private static readonly ProviderTokenGuide Linear = new(
@@ -283,7 +284,7 @@ public static class ProviderTokenScopes
                 ],
                 Notes: ["Create issues and Create comments alone don't cover the status change."]),
         ],
-        OrgNotes: ["A workspace admin must allow member API keys (Settings → Administration → API)."]);
+        Notes: ["A workspace admin must allow member API keys (Settings → Administration → API)."]);
 
     private static readonly ProviderTokenGuide YouTrack = new(
         Flavors:
@@ -300,5 +301,5 @@ public static class ProviderTokenScopes
                 ],
                 Notes: []),
         ],
-        OrgNotes: ["Read Issue and Update Issue are project permissions of your own account; the token carries them."]);
+        Notes: ["Read Issue and Update Issue are project permissions of your own account; the token carries them."]);
 }

@@ -32,8 +32,8 @@ internal static class RepoOriginGroups
         string? label = hint switch
         {
             ProviderHint.AzureDevOps => FromAzureDevOps(url),
-            ProviderHint.Gitlab => FromGitLab(url),
-            ProviderHint.Github => FromGitHub(url),
+            ProviderHint.GitLab => FromGitLab(url),
+            ProviderHint.GitHub => FromGitHub(url),
             _ => null
         };
 

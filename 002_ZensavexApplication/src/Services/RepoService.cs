@@ -200,15 +200,28 @@ namespace Zensavex.Application.Services
                     w.PrunableReason,
                     w.LastActivityAt,
                     w.LastActivityAt,
-                    w.Purpose == WorktreePurpose.Integration,
+                    w.Purpose == WorktreePurpose.Agent,
                     w.SourceIssueNumber,
                     w.SourceIssueTitle,
                     w.HarnessKind,
                     w.CloudSessionId,
                     w.CloudSessionUrl,
                     w.SourceIssueUrl,
-                    w.Purpose == WorktreePurpose.GitHubCloud))
+                    w.Purpose == WorktreePurpose.Main))
                 .ToList();
+        }
+
+        public async Task<IReadOnlyList<AgentWorkspaceStart>> ListAgentWorkspaceStartsAsync(Guid repositoryId, DateTime fromUtc, DateTime untilUtc, int limit, CancellationToken ct)
+        {
+            return await _db.Worktrees.AsNoTracking()
+                .Where(w => w.RepositoryId == repositoryId
+                            && w.Purpose == WorktreePurpose.Agent
+                            && w.CreatedAt >= fromUtc
+                            && w.CreatedAt < untilUtc)
+                .OrderByDescending(w => w.CreatedAt)
+                .Take(limit)
+                .Select(w => new AgentWorkspaceStart(w.Id, w.HarnessKind ?? string.Empty, w.CreatedAt))
+                .ToListAsync(ct);
         }
 
         public Task<MigrateToWorktreePrecheck> InspectForMigrationAsync(string canonicalPath, string? knownDefaultBranch, CancellationToken cancellationToken = default)

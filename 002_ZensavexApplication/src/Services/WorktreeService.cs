@@ -184,7 +184,7 @@ public class WorktreeService(IWorktreeRepository worktrees, ITicketRefStore tick
             claudeProfileId: request.ClaudeProfileId,
             initialPrompt: request.InitialPrompt,
             cloudSession: request.CloudSession,
-            now: DateTime.UtcNow);
+            createdAtUtc: DateTime.UtcNow);
         _worktrees.Add(entity2);
         // One save persists both the ticket reference and the worktree row.
         await _uow.SaveChangesAsync(cancellationToken);
@@ -271,7 +271,7 @@ public class WorktreeService(IWorktreeRepository worktrees, ITicketRefStore tick
             entity.PrunableReason,
             entity.LastActivityAt,
             entity.LastActivityAt,
-            IsAgent: entity.Purpose == WorktreePurpose.Agent,
+            IsAgentWorkspace: entity.Purpose == WorktreePurpose.Agent,
             SourceIssueNumber: entity.SourceIssueNumber,
             SourceIssueTitle: entity.SourceIssueTitle,
             HarnessKind: entity.HarnessKind,

@@ -16,6 +16,7 @@ public enum WorktreePurpose
     Experiment = 3,
     Auto = 4,
     Agent = 5,
+    FolderSession = 6,
     /// <summary>
     /// Main keeps the value 7, not the next free number after Agent.
     /// </summary>

@@ -33,7 +33,7 @@ public static class CloneFailureText
 
         // A refusal is phrased the same for HTTPS and SSH, since the account's access is the cause
         // either way.
-        if (authFailure.Failure == GitAuthFailure.Refused)
+        if (authFailure.Failure == GitAuthFailure.Denied)
         {
             return host + " refused access to this repository. " +
                    "Check that the account Git signs in with can read it, then try again.";
