@@ -1,3 +1,4 @@
+using Zensavex.Domain.Enums;
 using Zensavex.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -48,8 +49,8 @@ public class CommentSyncSchedulerService : PeriodicSchedulerService
             // loads just the ids, and each sync then loads its own data.
             var candidates = await db.PullRequests
                 .Where(p => p.State == PullRequestState.Open
-                            && p.Repository!.Status == TrackingStatus.Watched
-                            && p.IntegrationAccount!.Status == AccountStatus.Active)
+                            && p.Repository!.Status == RepositoryStatus.Active
+                            && p.IntegrationAccount!.Status == IntegrationAccountStatus.Active)
                 .Select(p => p.Id)
                 .ToListAsync(cancellationToken);
 

@@ -66,12 +66,12 @@ public static class CommitGraphLayout
                 }
 
                 var passColor = ResolveLaneColor(laneColors, l, branchHint: null);
-                segments.Add(new LaneSegment(l, l, LaneKind.Continue, passColor));
+                segments.Add(new LaneSegment(l, l, LaneKind.Through, passColor));
             }
 
             if (lanePending)
             {
-                segments.Add(new LaneSegment(myLane, myLane, LaneKind.LineIn, myColor));
+                segments.Add(new LaneSegment(myLane, myLane, LaneKind.End, myColor));
             }
 
             var parents = c.ParentsOrEmpty;
@@ -90,7 +90,7 @@ public static class CommitGraphLayout
                 {
                     lanes[myLane] = firstParent;
                     pending[firstParent] = myLane;
-                    segments.Add(new LaneSegment(myLane, myLane, LaneKind.LineOut, myColor));
+                    segments.Add(new LaneSegment(myLane, myLane, LaneKind.Start, myColor));
                 }
 
                 // Extra parents of a merge either join an existing reserved lane or open a new
@@ -123,7 +123,7 @@ public static class CommitGraphLayout
             maxLanes = Math.Max(maxLanes, lanes.Count);
 
             rows[i] = new CommitGraphRow(
-                Entry: c,
+                Commit: c,
                 Lane: myLane,
                 LaneColorIndex: myColor,
                 Segments: segments,

@@ -206,8 +206,7 @@ public sealed class EntityResolutionService : IEntityResolutionService
         IsPrunable: w.IsPrunable,
         PrunableReason: w.PrunableReason,
         LastActivityAt: w.LastActivityAt,
-        LastRefreshedAt: w.LastActivityAt,
-        IsDirty: false,
+        RecentActivityAt: w.LastActivityAt,
         SourceIssueNumber: w.SourceIssueNumber,
         SourceIssueTitle: w.SourceIssueTitle);
 
@@ -222,6 +221,6 @@ public sealed class EntityResolutionService : IEntityResolutionService
         State: p.State,
         AuthorIsMe: p.AuthorIsMe,
         ReviewerIsMe: p.ReviewerIsMe,
-        AuthorLogin: p.AuthorExternalId ?? string.Empty,
+        AuthorExternalId: p.AuthorExternalId ?? string.Empty,
         LastSyncedAt: p.LastSyncedAt);
 }

@@ -6,7 +6,7 @@ public record EventLogEntry(
     DateTimeOffset Timestamp,
     string Level,
     string Message,
-    string? Exception,
+    string? Exception = null,
     string? Category = null);
 
 public class EventLogService : IEventLogService

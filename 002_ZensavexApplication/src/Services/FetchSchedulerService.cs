@@ -63,7 +63,7 @@ public class FetchSchedulerService : PeriodicSchedulerService
                     _logger.LogDebug("Periodic fetch completed for repo {RepoId}", id);
                     // Health is refreshed only after a successful fetch; a failed fetch leaves the
                     // previous health state in place.
-                    _repoHealth.RequestRefresh(id);
+                    _repoHealth.RequestRefresh([id]);
                 }
                 catch (Exception ex)
                 {

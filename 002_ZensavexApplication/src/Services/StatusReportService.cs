@@ -45,21 +45,21 @@ public sealed class StatusReportService : IStatusReportService
             worktreeCountByRepo.TryGetValue(r.Id, out int wtCount) ? wtCount : 0,
             r.LastSeenAt,
             r.IsBare,
-            Zensavex.Domain.Enums.RepositoryVisibility.Normal,
+            Zensavex.Domain.Enums.RepositoryVisibility.Unknown,
             r.LastAgentActivityAt)).ToList();
 
         var worktrees = worktreeRows.Select(w => new WorktreeListItem(
             w.Id, w.RepositoryId, w.Path, w.BranchName, w.HeadSha,
             w.IsPrimary, w.IsLocked, w.LockReason, w.IsPrunable, w.PrunableReason,
             w.LastActivityAt, w.LastActivityAt,
-            w.Purpose == Zensavex.Domain.Enums.WorktreePurpose.Scratch,
+            w.Purpose == Zensavex.Domain.Enums.WorktreePurpose.Agent,
             w.SourceIssueNumber,
             w.SourceIssueTitle,
             w.HarnessKind,
-            LastAgentActivityAt: null,
-            HasActiveAgentSession: null,
+            CloudSessionId: null,
+            CloudSessionUrl: null,
             w.SourceIssueUrl,
-            w.Purpose == Zensavex.Domain.Enums.WorktreePurpose.TrackedBranch)).ToList();
+            w.Purpose == Zensavex.Domain.Enums.WorktreePurpose.Main)).ToList();
 
         // Counts only open pull requests the user authored or was asked to review.
         int openPrCount = await _db.PullRequests.AsNoTracking()
