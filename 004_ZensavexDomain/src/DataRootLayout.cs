@@ -88,4 +88,8 @@ public static class DataRootLayout
     /// <summary>Template-source manifests and vendored template bundles.</summary>
     public static string AutomationTemplateSources(string dataRoot) =>
         Path.Combine(Automation(dataRoot), "template-sources");
+
+    /// <summary>Standalone sessions: a folder of their own per session, under "standalone".</summary>
+    public static string Standalone(string dataRoot) =>
+        Path.Combine(dataRoot, "standalone");
 }

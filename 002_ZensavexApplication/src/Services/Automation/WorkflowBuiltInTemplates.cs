@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Zensavex.Application.Services.Automation.Format;
+using Zensavex.Application.Services.Automation.Setup;
 
 namespace Zensavex.Application.Services.Automation
 {

@@ -865,8 +865,8 @@ public sealed class WorkflowEditorSession
         }
         foreach (var entry in entries)
         {
-            if (entry.State is WorkflowListState.Broken or WorkflowListState.NewerSchema
-                    or WorkflowListState.OtherVersion
+            if (entry.State is WorkflowListState.Invalid or WorkflowListState.NewerSchema
+                    or WorkflowListState.Link
                 || !WorkflowSlug.IsValidId(entry.Id)
                 || string.Equals(entry.Id, Id, StringComparison.Ordinal))
             {
@@ -940,7 +940,7 @@ public sealed class WorkflowEditorSession
         // also a link or has invalid text.
         ReadOnlyReason = content.IsTooLarge ? WorkflowReadOnlyReason.TooLarge
             : content.IsLink ? WorkflowReadOnlyReason.Link
-            : content.HadInvalidUtf8 ? WorkflowReadOnlyReason.InvalidText
+            : content.HadInvalidUtf8 ? WorkflowReadOnlyReason.NotUtf8
             : parse?.IsNewerSchema == true ? WorkflowReadOnlyReason.NewerSchema
             : WorkflowReadOnlyReason.None;
         DismissedDiskHash = null;

@@ -290,7 +290,7 @@ public static class WorkflowForms
                     "equals" => ("Equals", WorkflowFormControl.Text, (string?)"e.g. approved"),
                     "key" => ("Route", WorkflowFormControl.Text, (string?)"e.g. question"),
                     "description" => ("Description", WorkflowFormControl.Multiline, (string?)"When the router takes this route"),
-                    OptionKey => ("Option", options.IsEmpty ? WorkflowFormControl.Text : WorkflowFormControl.Options, (string?)"One of the choice's options"),
+                    OptionKey => ("Option", options.IsEmpty ? WorkflowFormControl.Text : WorkflowFormControl.Select, (string?)"One of the choice's options"),
                     _ => (field.Key, WorkflowFormControl.Text, (string?)null),
                 };
 
@@ -318,7 +318,7 @@ public static class WorkflowForms
 
         // Failure is checked first: a transition that is both failure and back is shown as
         // failure.
-        var kind = resolved.IsFailure ? WorkflowTransitionKind.Failure : resolved.IsBack ? WorkflowTransitionKind.Back : WorkflowTransitionKind.Forward;
+        var kind = resolved.IsFailure ? WorkflowTransitionKind.FailurePath : resolved.IsBack ? WorkflowTransitionKind.LoopBack : WorkflowTransitionKind.Flow;
 
         return new WorkflowTransitionForm(
             edge,
@@ -802,7 +802,7 @@ public static class WorkflowForms
             var options = Options(field, catalog);
 
             // A written value that is not one of the options still renders as itself.
-            if (value is WorkflowFieldValue.Text stale && control is WorkflowFormControl.Options or WorkflowFormControl.Duration or WorkflowFormControl.NodeReference && options.All(o => o.Value != stale.Value))
+            if (value is WorkflowFieldValue.Text stale && control is WorkflowFormControl.Select or WorkflowFormControl.Duration or WorkflowFormControl.NodeReference && options.All(o => o.Value != stale.Value))
             {
                 options = options.Add(new WorkflowFormOption(stale.Value, stale.Value, _document.Graph.FindNode(stale.Value) is not null));
             }
@@ -865,7 +865,7 @@ public static class WorkflowForms
         }
 
         private static bool IsScalarControl(WorkflowFormControl control) =>
-            control is WorkflowFormControl.Text or WorkflowFormControl.Multiline or WorkflowFormControl.Options or WorkflowFormControl.Number or WorkflowFormControl.Toggle or WorkflowFormControl.Duration or WorkflowFormControl.NodeReference;
+            control is WorkflowFormControl.Text or WorkflowFormControl.Multiline or WorkflowFormControl.Select or WorkflowFormControl.Number or WorkflowFormControl.Toggle or WorkflowFormControl.Duration or WorkflowFormControl.NodeReference;
 
         /// <summary>
         /// Whether a written value can be rendered by the control at all — the same shape

@@ -421,7 +421,7 @@ public static class WorkflowIntents
 
         // Clearing writes null to the preset field rather than removing the key, leaving how null
         // is written to SetField.
-        return WorkflowEdits.SetField(document, preset.NodeId, YamlPath.Of(PresetKey), null);
+        return WorkflowEdits.SetField(document, preset.NodeId, YamlPath.Of(PresetKey), (string?)null);
     }
 
     /// <summary>Sets a transition's label or one of its case or route's own keys; a key outside

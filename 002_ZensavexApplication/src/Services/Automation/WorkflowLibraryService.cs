@@ -1,6 +1,6 @@
 using Zensavex.Application.Dto.Automation;
 using Zensavex.Application.Services.Automation.Format;
-using Zensavex.Application.Settings;
+using Zensavex.Application.Services;
 
 namespace Zensavex.Application.Services.Automation;
 

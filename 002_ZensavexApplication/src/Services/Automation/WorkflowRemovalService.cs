@@ -44,7 +44,7 @@ public sealed class WorkflowRemovalService : IWorkflowRemovalService
         if (!WorkflowSlug.IsValidId(id))
         {
             return new WorkflowRemovalResult(
-                WorkflowRemovalOutcome.Failed, null, Message: "Zensavex does not remove a file with this name. Remove it in the folder.");
+                WorkflowRemovalOutcome.Failed, null, Reason: "Zensavex does not remove a file with this name. Remove it in the folder.");
         }
 
         // The path is taken before the probe so the link check below reads the entry itself, not
@@ -66,7 +66,7 @@ public sealed class WorkflowRemovalService : IWorkflowRemovalService
             error is IOException or UnauthorizedAccessException or PlatformNotSupportedException)
         {
             return new WorkflowRemovalResult(
-                WorkflowRemovalOutcome.Failed, null, Message: "Zensavex could not read the workflow library. Nothing was deleted.");
+                WorkflowRemovalOutcome.Failed, null, Reason: "Zensavex could not read the workflow library. Nothing was deleted.");
         }
 
         // A symbolic link is only ever a pointer. Whatever it points at lives where it lives, so trashing the
@@ -74,7 +74,7 @@ public sealed class WorkflowRemovalService : IWorkflowRemovalService
         if (kind is FolderObjectType.SymbolicLink or FolderObjectType.Junction)
         {
             return new WorkflowRemovalResult(
-                WorkflowRemovalOutcome.Link, null, Message: "This workflow is a link, which Zensavex does not change. Remove it in the folder.");
+                WorkflowRemovalOutcome.Link, null, Reason: "This workflow is a link, which Zensavex does not change. Remove it in the folder.");
         }
 
         // Nothing stands at the path — gone already or never made here. Either way there is nothing to move
@@ -107,12 +107,12 @@ public sealed class WorkflowRemovalService : IWorkflowRemovalService
                 // a bin, and this remove would delete it with no way to recover it.
                 return new WorkflowRemovalResult(
                     WorkflowRemovalOutcome.NoTrashOnVolume, null,
-                    Message: "This drive has no trash, so the file would have been deleted for good. Nothing was deleted.");
+                    Reason: "This drive has no trash, so the file would have been deleted for good. Nothing was deleted.");
 
             default:
                 // Any other outcome: nothing was removed.
                 return new WorkflowRemovalResult(
-                    WorkflowRemovalOutcome.Failed, null, Message: "Zensavex couldn't move the workflow to the trash. Nothing was deleted.");
+                    WorkflowRemovalOutcome.Failed, null, Reason: "Zensavex couldn't move the workflow to the trash. Nothing was deleted.");
         }
     }
 

@@ -45,7 +45,7 @@ public static class CanonicalYamlWriter
         {
             throw new YamlWriteException(
                 "The canonical text holds a character that UTF-8 cannot encode.",
-                canonicalText: text);
+                text: text);
         }
 
         // The text is parsed by the same reader that will later load the file, so anything the
@@ -56,7 +56,7 @@ public static class CanonicalYamlWriter
             throw new YamlWriteException(
                 "The canonical text does not read back as YAML.",
                 reRead.Diagnostics,
-                canonicalText: text);
+                text: text);
         }
 
         // The comparison is made against the ordered root, because the read-back follows the
@@ -67,7 +67,7 @@ public static class CanonicalYamlWriter
             throw new YamlWriteException(
                 "The canonical text reads back as a different document.",
                 path: divergence,
-                canonicalText: text);
+                text: text);
         }
 
         return text;
@@ -423,7 +423,7 @@ public static class CanonicalYamlWriter
                 // The prefix already contains the dash and its indent, so the first key takes no
                 // Spaces of its own.
                 var prefix = i == 0 && firstPrefix is not null ? firstPrefix : Spaces(indent);
-                var key = YamlScalarFormat.Spell(entry.Key, YamlFieldKind.String, YamlScalarContext.Block, inKey: true, indent);
+                var key = YamlScalarFormat.Spell(entry.Key, YamlFieldKind.String, YamlScalarContext.Block, isKey: true, indent);
                 Value(prefix + key.Text + ":", entry.Value, child, indent, entry.TrailingComment, inSequence: false);
             }
 
@@ -529,7 +529,7 @@ public static class CanonicalYamlWriter
                 return;
             }
 
-            var spelling = YamlScalarFormat.Spell(scalar, _rules.KindOf(path, scalar), YamlScalarContext.Block, inKey: false, indent);
+            var spelling = YamlScalarFormat.Spell(scalar, _rules.KindOf(path, scalar), YamlScalarContext.Block, isKey: false, indent);
 
             // A block scalar's first text stays on the head line and its body lines follow, with
             // the indentation already supplied by the spelling.
@@ -579,7 +579,7 @@ public static class CanonicalYamlWriter
                         return null;
                     }
 
-                    if (YamlScalarFormat.Spell(scalar, _rules.KindOf(path, scalar), YamlScalarContext.Flow, inKey: false, 0) is not { } spelling)
+                    if (YamlScalarFormat.Spell(scalar, _rules.KindOf(path, scalar), YamlScalarContext.Flow, isKey: false, 0) is not { } spelling)
                     {
                         return null;
                     }
@@ -599,7 +599,7 @@ public static class CanonicalYamlWriter
                             return null;
                         }
 
-                        var keyText = YamlScalarFormat.Spell(entry.Key, YamlFieldKind.String, YamlScalarContext.Flow, inKey: true, 0).Text;
+                        var keyText = YamlScalarFormat.Spell(entry.Key, YamlFieldKind.String, YamlScalarContext.Flow, isKey: true, 0).Text;
                         if (FlowText(entry.Value, path.Append(entry.Key.Value)) is not { } valueText)
                         {
                             return null;

@@ -635,7 +635,7 @@ public static class WorkflowBinder
             // Unknown and its text is kept as written.
             WorkflowLiteralKind literal = discriminator.Kind == WorkflowFieldKind.Literal
                 ? WorkflowValueGrammar.ClassifyLiteral(scalar)
-                : WorkflowLiteralKind.Unknown;
+                : WorkflowLiteralKind.String;
 
             return new(discriminator.Key, scalar.Value, literal);
         }
@@ -654,7 +654,7 @@ public static class WorkflowBinder
                 case YamlScalar scalar:  // A node id, given bare.
                     // A bare id uses its own path for both the edge and the target, and has no
                     // label and no back flag.
-                    _edges.Add(new(from, scalar.Value, exitKey, exit.Key, index, path, path, scalar.Span, null, BackEdge: false, exit.IsFailure, caseValue));
+                    _edges.Add(new(from, scalar.Value, exitKey, exit.Key, index, path, path, scalar.Span, null, IsBack: false, exit.IsFailure, caseValue));
                     return;
 
                 case YamlMapping target:
@@ -807,7 +807,7 @@ public static class WorkflowBinder
         {
             // The warning fires only for a plain scalar that was written in the file and is
             // followed by a comment. A quoted value keeps its '#' as text.
-            if (trailingComment is null || !scalar.IsPlain || scalar.Origin != YamlTextOrigin.Written)
+            if (trailingComment is null || !scalar.IsPlain || scalar.Origin != YamlScalarOrigin.Source)
                 return;
 
             Report(WorkflowDiagnosticSeverity.Warning, "workflow.comment-in-text",

@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
+using Zensavex.Application.Dto.Automation;
 
 namespace Zensavex.Application.Services.Automation.Format;
 
@@ -244,7 +245,7 @@ public sealed class WorkflowCatalogRules : WorkflowYamlRules
 		// No fixed kind of its own: the kind follows how the grammar classifies the literal.
 		public override YamlFieldKind KindFor(YamlScalar scalar) => WorkflowValueGrammar.ClassifyLiteral(scalar) switch
 		{
-			not TypedTextStyle.Unquoted => YamlFieldKind.Verbatim,
+			not WorkflowLiteralKind.String => YamlFieldKind.Verbatim,
 			_ => YamlFieldKind.String,
 		};
 	}

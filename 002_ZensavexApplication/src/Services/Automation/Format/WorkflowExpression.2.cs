@@ -5,17 +5,27 @@ namespace Zensavex.Application.Services.Automation.Format;
 /// <summary>Contextual reference root used by expressions and pipeline diagnostics.</summary>
 public enum WorkflowReferenceRoot
 {
-    /// <summary>Common step payload.</summary>
-    Common,
-    /// <summary>Step-type-owned payload.</summary>
-    StepType
+    /// <summary>The trigger's payload (<c>trigger.…</c>).</summary>
+    Trigger,
+    /// <summary>An earlier node's output (<c>nodes.id.…</c>).</summary>
+    Nodes,
+    /// <summary>The run itself (<c>run.…</c>).</summary>
+    Run,
+    /// <summary>Workflow variables (<c>vars.…</c>).</summary>
+    Vars,
+    /// <summary>The run's target (<c>target.…</c>).</summary>
+    Target,
+    /// <summary>The event a node waited for (<c>event.…</c>).</summary>
+    Event,
+    /// <summary>The run's inputs.</summary>
+    Inputs
 }
 
 /// <summary>Binary expression operators in deterministic precedence order data.</summary>
 public enum WorkflowBinaryOperator
 {
     /// <summary>Null-coalescing operator.</summary>
-    NullCoalescing,
+    Coalesce,
     /// <summary>Logical and.</summary>
     And,
     /// <summary>Logical or.</summary>
@@ -25,24 +35,17 @@ public enum WorkflowBinaryOperator
     /// <summary>Value inequality.</summary>
     NotEqual,
     /// <summary>Less-than comparison.</summary>
-    LessThan,
+    Less,
     /// <summary>Less-than-or-equal comparison.</summary>
-    LessThanOrEqual,
+    LessOrEqual,
     /// <summary>Greater-than comparison.</summary>
-    GreaterThan,
+    Greater,
     /// <summary>Greater-than-or-equal comparison.</summary>
-    GreaterThanOrEqual
-}
-
-/// <summary>Expression AST root.</summary>
-public abstract record WorkflowExpression
-{
-    /// <summary>Initializes an expression with its authored span.</summary>
-    /// <param name="Span">Source span.</param>
-    protected WorkflowExpression(WorkflowValueSpan Span) => this.Span = Span;
-
-    /// <summary>Expression source span.</summary>
-    public WorkflowValueSpan Span { get; init; }
+    GreaterOrEqual,
+    /// <summary>List or text containment.</summary>
+    Contains,
+    /// <summary>Membership in a list.</summary>
+    In
 }
 
 /// <summary>Reference expression such as <c>common.DocumentId</c> or <c>stepType.Query</c>.</summary>
@@ -158,7 +161,7 @@ public sealed record WorkflowBinaryExpression : WorkflowExpression
         WorkflowValueSpan Span) : base(Span)
     {
         // Operator is assigned separately from Left and Right. A default record with only the
-        // operands set would leave Operator at NullCoalescing, which is the enum's zero value.
+        // operands set would leave Operator at Coalesce, which is the enum's zero value.
         this.Operator = Operator;
         this.Left = Left;
         this.Right = Right;

@@ -190,7 +190,7 @@ internal static class WorkflowFormCatalog
                     { Choices = WorkflowFormChoices.Vocabulary, Labels = ImmutableArray.Create(new WorkflowFormOption("all", "All finish"), new WorkflowFormOption("any", "Any finishes"), new WorkflowFormOption("firstSuccess", "First success")) },
                 Field("waitLimit", "Give up waiting after", WorkflowFormControl.Duration))
         ],
-        [WorkflowNodeType.HumanGate] =
+        [WorkflowNodeType.Human] =
         [
             Section("Ask",
                 Field("mode", "Mode", WorkflowFormControl.Segment) with
@@ -223,7 +223,7 @@ internal static class WorkflowFormCatalog
                 Field("routeBy", "Route by", WorkflowFormControl.Select) with
                     { Choices = WorkflowFormChoices.ChoiceKeys, Help = "The choice whose answer picks the branch.", Visible = static c => c.InMode(["choice"]) })
         ],
-        [WorkflowNodeType.WaitForEvent] =
+        [WorkflowNodeType.Wait] =
         [
             Section("Wait for",
                 Field("event", "Event", WorkflowFormControl.Text) with
@@ -239,7 +239,7 @@ internal static class WorkflowFormCatalog
                 Field("ifNoEvent.after", "Stop waiting after", WorkflowFormControl.Duration),
                 Field("ifNoEvent.then", "Then", WorkflowFormControl.Segment) with { Choices = WorkflowFormChoices.Vocabulary, Labels = ThenLabels })
         ],
-        [WorkflowNodeType.Inbox] =
+        [WorkflowNodeType.ReadEvents] =
         [
             Section("Read",
                 Field("events", "Events", WorkflowFormControl.Chips) with { Placeholder = "e.g. jira.comment.created" },
@@ -251,7 +251,7 @@ internal static class WorkflowFormCatalog
         [
             Section("Delay", Field("duration", "Wait", WorkflowFormControl.Duration))
         ],
-        [WorkflowNodeType.SetVars] =
+        [WorkflowNodeType.Variables] =
         [
             Section("Variables",
                 Field("values", "Values", WorkflowFormControl.Pairs) with
@@ -269,13 +269,13 @@ internal static class WorkflowFormCatalog
                 Field("limit", "Results", WorkflowFormControl.Number) with
                     { Unit = "records", Visible = static c => c.Either("operation", MemoryOperations, ["search", "read"]) })
         ],
-        [WorkflowNodeType.Collect] =
+        [WorkflowNodeType.Artifacts] =
         [
             Section("Collect",
                 Field("collect", "Collect", WorkflowFormControl.Rows) with { Columns = ImmutableArray.Create("From", "Pattern"), Choices = WorkflowFormChoices.OtherNodes },
                 Field("keepFor", "Keep for", WorkflowFormControl.Duration))
         ],
-        [WorkflowNodeType.WorkflowEnd] =
+        [WorkflowNodeType.End] =
         [
             Section("End",
                 Field("status", "Finish run as", WorkflowFormControl.Segment) with

@@ -6,5 +6,5 @@ using System.Collections.Immutable;
 internal readonly record struct WorkflowToken(WorkflowTokenKind Kind, string Text, WorkflowValueSpan Span)
 {
     /// <summary>The word kind carrying exactly this text - the structural-match test.</summary>
-    public bool Is(string word) => Kind == WorkflowTokenKind.Word && string.Equals(Text, word, StringComparison.Ordinal);
+    public bool Is(string word) => Kind == WorkflowTokenKind.Identifier && string.Equals(Text, word, StringComparison.Ordinal);
 }

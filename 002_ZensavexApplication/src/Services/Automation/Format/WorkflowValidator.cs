@@ -488,7 +488,7 @@ public static class WorkflowValidator
 
                     // An empty case is reported on its own rather than as a duplicate.
 
-                    var unset = discriminator.Kind == WorkflowFieldKind.Literal && kind == WorkflowLiteralKind.Text && scalar.Value.Length == 0;
+                    var unset = discriminator.Kind == WorkflowFieldKind.Literal && kind == WorkflowLiteralKind.String && scalar.Value.Length == 0;
 
                     // The first spelling stays in seen; a duplicate is not added, so each later
                     // copy is reported against the first.
@@ -985,7 +985,7 @@ public static class WorkflowValidator
 
         private static string Show(string value, WorkflowLiteralKind kind)
         {
-            return kind == WorkflowLiteralKind.Text ? $"\"{value}\"" : value;
+            return kind == WorkflowLiteralKind.String ? $"\"{value}\"" : value;
         }
 
         /// <summary>

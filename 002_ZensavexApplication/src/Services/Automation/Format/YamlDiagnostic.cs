@@ -16,7 +16,7 @@ public sealed record YamlDiagnostic(
     int Offset,
     int Length)
 {
-    internal static YamlDiagnostic Error(YamlLineMap lines, string code, string message, int offset, int length)
+    internal static YamlDiagnostic Error(YamlLineMap lines, string code, string message, int offset, int length = 1)
     {
         // Out-of-range offsets are pulled into the text, and the length is cut so the extent never
         // runs past its end; an offset of exactly the text length is allowed, for errors at end of

@@ -25,7 +25,7 @@ internal abstract class YamlDraftNode
     public abstract YamlNode Freeze();
 }
 
-internal sealed class YamlDraftScalar(string value, YamlScalarStyle style, string sourceText)
+internal sealed class YamlDraftScalar(string value, YamlScalarStyle style, string? sourceText = null)
     : YamlDraftNode
 {
     public string Value { get; } = value;

@@ -98,7 +98,7 @@ public static class YamlScalarFormat
             return SpellString(scalar.Value, context, false, indentation);
         }
 
-        if (scalar.Origin == YamlScalarOrigin.Document)
+        if (scalar.Origin == YamlScalarOrigin.Source)
         {
             // A scalar read from the document keeps its authored spelling, unless that spelling is plain and would
             // no longer read back as the same string here.
@@ -380,8 +380,8 @@ public static class YamlScalarFormat
 
         // A scalar read from the document keeps its authored text, or, without one, its value when that reads
         // back as something other than a string.
-        YamlScalarOrigin.Document when scalar.SourceText is not null => scalar.SourceText,
-        YamlScalarOrigin.Document when scalar.IsPlain && YamlImplicitTypes.ResolvesToNonString(scalar.Value) => scalar.Value,
+        YamlScalarOrigin.Source when scalar.SourceText is not null => scalar.SourceText,
+        YamlScalarOrigin.Source when scalar.IsPlain && YamlImplicitTypes.ResolvesToNonString(scalar.Value) => scalar.Value,
         _ => null,
     };
 

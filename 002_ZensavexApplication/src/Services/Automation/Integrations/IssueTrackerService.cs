@@ -197,7 +197,7 @@ public sealed partial class IssueTrackerService : IIssueTrackerService
             {
                 var issue = await tracker.GetIssueAsync(
                         token, account.BaseUrl, sample,
-                        new IssueReadOptions(Changelog: true), ct)
+                        new IssueReadOptions(Comments: false, Changelog: true), ct)
                     .ConfigureAwait(false);
                 sampleStatus = issue.Status;
                 changes = issue.StatusChanges;
@@ -376,7 +376,7 @@ public sealed partial class IssueTrackerService : IIssueTrackerService
             return accounts[0];
         }
 
-        var connected = accounts.Where(a => a.Status == IntegrationAccountStatus.Connected).ToList();
+        var connected = accounts.Where(a => a.Status == IntegrationAccountStatus.Active).ToList();
         // Of three accounts with one connected, that one is returned; with two or more connected,
         // or none, the result is null.
         return connected.Count == 1 ? connected[0] : null;

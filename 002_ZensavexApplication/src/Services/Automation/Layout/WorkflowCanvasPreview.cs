@@ -1,6 +1,5 @@
 using Zensavex.Application.Dto.Automation;
 using Zensavex.Application.Services.Automation.Format;
-using Zensavex.Domain.Model.Automation;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;

@@ -455,7 +455,7 @@ public static class WorkflowEdgeRouter
                 var areas = WorkflowSceneBuilder.FramesAround([.. frames.Select(f => f.Core())], [.. frames.Select(f => f.Members)], nodes);
                 for (var i = 0; i < frames.Count; i++)
                 {
-                    frames[i].Obstacle = areas[i].Frame;
+                    frames[i].Obstacle = areas[i].Bounds;
                     frames[i].TitleBand = areas[i].TitleBand;
                 }
 
@@ -465,7 +465,7 @@ public static class WorkflowEdgeRouter
 
             // Until then a frame whose own lanes are all placed takes a provisional obstacle.
             foreach (var frame in frames.Where(f => f.Obstacle is null && f.IsComplete))
-                frame.Obstacle = WorkflowSceneBuilder.FramesAround([frame.Core()], [frame.Members], nodes)[0].Frame;
+                frame.Obstacle = WorkflowSceneBuilder.FramesAround([frame.Core()], [frame.Members], nodes)[0].Bounds;
         }
 
         Settle();

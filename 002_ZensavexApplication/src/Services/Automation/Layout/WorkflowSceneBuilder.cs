@@ -54,7 +54,7 @@ public static class WorkflowSceneBuilder {
                 ? pinned
                 : new WorkflowPoint(laid[node.Id].X, laid[node.Id].Y);
             var size = WorkflowAutoLayout.SizeOf(node);
-            var sceneNode = new WorkflowSceneNode(node, new WorkflowRect(origin.X, origin.Y, size.Width, size.Height), EndsRun: node.Spec is not null && !node.Spec.EndsRun);
+            var sceneNode = new WorkflowSceneNode(node, new WorkflowRect(origin.X, origin.Y, size.Width, size.Height), HasOut: node.Spec is not null && !node.Spec.EndsRun);
             nodesBuilder.Add(sceneNode);
             // When ids repeat, every node is still drawn, but edges resolve to the first node with
             // that id.
