@@ -126,10 +126,10 @@ public static class WorkflowBinder
 
             // A version above 1 is only a warning, and the version is still returned, so binding
             // goes on and the editor gets the real number.
-            if (version > 1)
+            if (version > WorkflowFormat.SchemaVersion)
             {
                 Report(WorkflowDiagnosticSeverity.Warning, "workflow.schema-version",
-                    string.Create(CultureInfo.InvariantCulture, $"This file uses a newer workflow format (schemaVersion {version}); this version of Zensavex reads 1 and opens it read-only."), null, path, node.Span);
+                    string.Create(CultureInfo.InvariantCulture, $"This file uses a newer workflow format (schemaVersion {version}); this version of Zensavex reads {WorkflowFormat.SchemaVersion} and opens it read-only."), null, path, node.Span);
             }
 
             return version;

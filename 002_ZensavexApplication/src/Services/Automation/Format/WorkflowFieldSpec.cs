@@ -109,18 +109,18 @@ public sealed record WorkflowFieldSpec(string Key, WorkflowFieldKind Kind)
     /// <see cref="WorkflowFieldKind.Literal"/> field marked as prose.
     /// </summary>
     public bool IsFreeText => Kind == WorkflowFieldKind.Template ||
-                              (Kind == WorkflowFieldKind.Literal && IsProse);
+                              (Kind == WorkflowFieldKind.Text && IsProse);
 
     /// <summary>Whether the field's kind holds a single scalar value.</summary>
-    public bool IsScalar => Kind is WorkflowFieldKind.Literal or WorkflowFieldKind.Enum or WorkflowFieldKind.SingleChoice
-        or WorkflowFieldKind.MultiChoice or WorkflowFieldKind.String or WorkflowFieldKind.Integer
-        or WorkflowFieldKind.Count;
+    public bool IsScalar => IsText || Kind is WorkflowFieldKind.Literal or WorkflowFieldKind.Integer
+        or WorkflowFieldKind.Count or WorkflowFieldKind.Boolean or WorkflowFieldKind.Duration or WorkflowFieldKind.NodeReference;
 
     /// <summary>
     /// Whether the field reads a textual value: unlike <see cref="IsScalar"/> this
     /// excludes <see cref="WorkflowFieldKind.Integer"/>, <see cref="WorkflowFieldKind.Count"/>
     /// and <see cref="WorkflowFieldKind.Literal"/>.
     /// </summary>
-    public bool IsText => IsScalar && Kind is not WorkflowFieldKind.Integer and not WorkflowFieldKind.Count
-        and not WorkflowFieldKind.Literal;
+    public bool IsText => Kind is WorkflowFieldKind.Text or WorkflowFieldKind.Expression or WorkflowFieldKind.Template
+        or WorkflowFieldKind.DynamicScalar or WorkflowFieldKind.Enum or WorkflowFieldKind.SingleChoice
+        or WorkflowFieldKind.MultiChoice or WorkflowFieldKind.String;
 }

@@ -270,7 +270,7 @@ public static class WorkflowNodeCatalog
             {
                 Requirement = new("workflow.agent-no-repository", "{name} has no repository.", "Session & target › Project"),
             },
-            Open("worktree", "run", "isolated", "main"),
+            Open("worktree", "run", "isolated", "main", "scratch"),
             Template("branch"),
             Template("instructions"),
             TypeMap("output"),

@@ -67,7 +67,7 @@ public static class YamlScalarFormat
             return context == YamlScalarContext.Flow ? null : new("");
         }
 
-        if (kind == YamlFieldKind.String && !isKey)
+        if (kind == YamlFieldKind.Verbatim && !isKey)
         {
             // A quoted or block spelling always reads back as a string, so the authored one is kept as it stands.
             if (scalar.SourceText is { } token && !scalar.IsPlain)
