@@ -5,7 +5,6 @@ using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;
 using Zensavex.Domain.Interfaces;
 using Zensavex.Domain.Interfaces.Git;
-using Zensavex.Domain.StatusCodes;
 using Zensavex.Git;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
