@@ -28,7 +28,8 @@ public static class AutomationServices
         ArgumentNullException.ThrowIfNull(services);
         // The automation folder, built from the app's paths.
         services.AddSingleton<IAutomationPaths>(sp =>
-            new AutomationPaths(sp.GetRequiredService<Domain.Interfaces.IAppPaths>()));
+            new AutomationPaths(sp.GetRequiredService<Domain.Interfaces.IAppPaths>().DataRoot,
+                sp.GetRequiredService<Domain.Interfaces.IAppPaths>().RepositoriesRoot));
         // The run store and its index.
         services.AddSingleton<IRunStore, RunStore>();
         services.AddSingleton<RunIndex>();
