@@ -1,4 +1,3 @@
-using Zensavex.Application.Dto.Automation.Pipelines;
 
 namespace Zensavex.Application.Dto.Automation.Runs;
 

@@ -96,7 +96,7 @@ public sealed record AutomationRun(
     /// </summary>
     [JsonIgnore]
     public bool IsFinished =>
-        this.Status is RunStatus.Succeeded or RunStatus.Failed or RunStatus.Canceled or RunStatus.Parked;
+        this.Status is RunStatus.Completed or RunStatus.Failed or RunStatus.Cancelled or RunStatus.Skipped;
 
     /// <summary>
     /// Builds a fresh run at Running with every collection empty, revision 0, and UpdatedAt equal

@@ -1,8 +1,4 @@
 using System.Collections.Immutable;
-using Zensavex.Application.Dto.Health;
-using Zensavex.Application.Features.VerifyChain;
-using Zensavex.Application.Features.VerifyLabels.Engine;
-using Zensavex.Application.Integrations;
 using Zensavex.Domain;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,8 +1,7 @@
-using Zensavex.Application.Common;
 
 using System.Collections.Immutable;
 
-using static Zensavex.Application.Common.RunCollections;
+using static Zensavex.Application.Dto.Automation.Runs.RunCollections;
 
 namespace Zensavex.Application.Dto.Automation.Runs {
     // One tuning instruction the user sent to a running agent. DeliveredAt is null until the
@@ -59,7 +58,7 @@ namespace Zensavex.Application.Dto.Automation.Runs {
         /// A default (uninitialized) Grants array is normalized through OrEmpty on construction and
         /// on every with-expression, so callers can enumerate it without checking IsDefault.
         /// </summary>
-        public ImmutableArray<string> Grants { get; init => field = OrEmpty(value); } = OrEmpty(Grants);
+        public ImmutableArray<string> Grants { get; init => field = RunCollections.OrEmpty(value); } = RunCollections.OrEmpty(Grants);
 
         /// <summary>A draft with default contents for the project.</summary>
         public static ProjectRules Draft(string workflowId, string project, string connection, ProjectRuleBody? rules = null) =>

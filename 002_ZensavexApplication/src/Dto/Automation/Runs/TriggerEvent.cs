@@ -1,5 +1,3 @@
-using Zensavex.Contract.Automation.Runs;
-using Zensavex.Contract.Automation.Runs.Node;
 
 namespace Zensavex.Application.Dto.Automation.Runs;
 

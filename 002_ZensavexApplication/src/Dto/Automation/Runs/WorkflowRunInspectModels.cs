@@ -1,23 +1,5 @@
 namespace Zensavex.Application.Dto.Automation.Runs;
 
-/// <summary>Why a workflow run is blocked.</summary>
-public enum WorkflowRunWaitKind
-{
-    /// <summary>
-    /// Unknown is member zero, so default(WorkflowRunWaitKind) and any unset or zero-valued field
-    /// read as Unknown rather than as a real wait reason. Keep it first so that default stays
-    /// meaningful.
-    /// </summary>
-    Unknown,
-    /// <summary>
-    /// Members take implicit values in declaration order: Unknown = 0, WorkflowSubject = 1,
-    /// Operator = 2. System.Text.Json writes enums as these numbers unless a string converter is
-    /// configured, and stored values may also be numeric. Inserting or reordering members would
-    /// therefore change how existing data is read back, so append new members at the end.
-    /// </summary>
-    WorkflowSubject,
-    Operator,
-}
 
 /// <summary>Why a run is in the waiting phase.</summary>
 /// <param name="Kind">The kind of wait.</param>

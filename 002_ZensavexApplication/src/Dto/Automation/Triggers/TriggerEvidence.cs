@@ -27,7 +27,13 @@ public enum TriggerReceiptState
 	Halted,
 
 	/// <summary>No destination leg could accept the record.</summary>
-	NotAccepted
+	NotAccepted,
+
+	/// <summary>Accepted, and its run's callback was delivered.</summary>
+	Delivered,
+
+	/// <summary>Accepted and delivered, then compacted to its identity.</summary>
+	Compacted
 }
 
 /// <summary>

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Text;
 using System.Text.RegularExpressions;
 using Zensavex.Application.Dto.Automation.Runs;
-using Zensavex.Integrations.AgentCli;
 
 namespace Zensavex.Application.Services.Automation.Runs;
 

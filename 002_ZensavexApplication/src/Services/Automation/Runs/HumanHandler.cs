@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Globalization;
 using Zensavex.Application.Dto.Automation;
 using Zensavex.Application.Dto.Automation.Runs;
-using Zensavex.Application.Services.Automation.Catalog;
 using Zensavex.Application.Services.Automation.Format;
 
 namespace Zensavex.Application.Services.Automation.Runs;

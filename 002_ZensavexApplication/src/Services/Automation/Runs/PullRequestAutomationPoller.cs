@@ -1,5 +1,4 @@
 using System.Globalization;
-using Zensavex.Application.Dto.Infrastructure;
 using Zensavex.Application.Dto.Automation.Runs;
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Enums;

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Zensavex.Application.Dto.Automation.Runs;
-using Zensavex.Application.Utils;
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Enums;
 

@@ -1,5 +1,4 @@
 using Zensavex.Application.Services.Automation.Model;
-using Zensavex.Domain.Automation;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using Zensavex.Application.Dto.Automation;
 using Zensavex.Application.Dto.Automation.Runs;
 using Zensavex.Application.Services.Automation.Format;
-using Zensavex.Application.Services.Automation.Format.Communication;
 
 namespace Zensavex.Application.Services.Automation.Runs;
 

@@ -1,12 +1,7 @@
 namespace Zensavex.Application.Services.Automation.Runs;
 
-using Zensavex.Application.Services.Automation.Conversation;
-using Zensavex.Application.Services.Automation.Engine;
-using Zensavex.Application.Services.Automation.History;
 using Zensavex.Application.Services.Automation.Integrations;
 using Zensavex.Application.Services.Automation.Model;
-using Zensavex.Application.Services.Automation.Store;
-using Zensavex.Application.Services.Automation.Workspaces;
 using Microsoft.Extensions.Logging;
 
 /// <summary>

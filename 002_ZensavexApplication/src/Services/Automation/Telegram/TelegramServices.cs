@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
 using System.Text.Json;
-using Zensavex.Application.Models;
-using Zensavex.Domain.Abstractions;
 using Microsoft.Extensions.Logging;
 
 namespace Zensavex.Application.Services.Automation.Telegram;
@@ -71,24 +69,3 @@ public sealed record TelegramSetupView(
     TelegramPollerStatus Poller,
     IReadOnlyList<TelegramGroupCandidate> Groups,
     IReadOnlyList<TelegramUserCandidate> Users);
-
-/// <summary>What the intent interpreter sees of one chat message: the messages, the active tickets
-/// (so "that ticket" reads as "DEMO-7 'Fix login spinner'" rather than an opaque key) and the
-/// chat's language.</summary>
-public sealed record TelegramIntentRequest(
-    IReadOnlyList<string> Messages,
-    IReadOnlyList<TelegramIntentTicket> ActiveTickets,
-    string Language);
-
-/// <summary>A ticket as the interpreter needs it.</summary>
-public sealed record TelegramIntentTicket(string Key, string Title, string Status);
-
-/// <summary>The interpreter's output: the <see cref="Kind"/> of intent plus, as that kind needs,
-/// the <see cref="TicketKey"/>, the <see cref="Workflow"/>, the <see cref="Instruction"/> and the
-/// <see cref="Clarify"/> question to put back.</summary>
-public sealed record TelegramIntent(
-    string Kind,
-    string? TicketKey,
-    string? Workflow,
-    string? Instruction,
-    string? Clarify);

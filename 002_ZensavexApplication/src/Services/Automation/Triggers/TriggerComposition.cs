@@ -2,10 +2,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 using Zensavex.Application.Dto.Automation.Runs;
-using Zensavex.Application.Dto.Channels.A2A;
 using Zensavex.Application.Services.Automation.Runs;
 using Zensavex.Application.Services.ZensavexServer;
-using Zensavex.Application.Services.Channels.A2A;
 using Zensavex.Domain.Interfaces;
 using Zensavex.Integrations;
 
