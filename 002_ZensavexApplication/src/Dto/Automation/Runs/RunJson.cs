@@ -57,6 +57,13 @@ public static class RunJson
     /// Canonical JSON-Lines settings for append-only structured lifecycle/resource events.
     /// </summary>
     public static JsonSerializerOptions Lines { get; } = Create(indented: false);
+
+    /// <summary>Property names the run files share.</summary>
+    public static class Field
+    {
+        public const string Schema = "schema";
+        public const string Habits = "habits";
+    }
 }
 
 sealed class RunJsonUnknownValueException(string message) : JsonException(message);

@@ -3,9 +3,9 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
-using Dto = Zensavex.Application.Dto.Automation.Runs;
 
 namespace Zensavex.Application.Services.Automation.Runs;
+using Dto = Zensavex.Application.Dto.Automation.Runs;
 
 /// <summary>
 /// A workflow's own memory — a JSON file of records, newest last, named by the workflow id.

@@ -208,7 +208,7 @@ public sealed partial class RunStore : IRunStore
     }
 
     /// <summary>Every name someone holds but no run backs yet: the folder and who holds it.</summary>
-    public IReadOnlyList<(string RunId, RunReservation Reservation)> ListReservations()
+    public IReadOnlyList<(string path, RunReservation reservation)> ListReservations()
     {
         var results = new List<(string RunId, RunReservation Reservation)>();
         foreach (var (runId, folder) in RunFolders(ActiveRoot))
@@ -540,6 +540,41 @@ public sealed partial class RunStore : IRunStore
                 return null;
             }
         }, ct);
+    }
+
+    /// <summary>Moves a finished run's folder into done/&lt;yyyy-MM&gt; and indexes its correlation keys. False when
+    /// its active folder is gone or could not be moved.</summary>
+    public bool Archive(string runId)
+    {
+        RunIds.EnsureRunId(runId, nameof(runId));
+        lock (_gate)
+        {
+            var source = ActivePath(runId);
+            if (!Directory.Exists(source))
+            {
+                return false;
+            }
+
+            var keys = ReadRunFile(Path.Combine(source, RunFileName), runId).Run?.CorrelationKeys ?? [];
+            var month = _time.GetUtcNow().UtcDateTime.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
+            var destination = Path.Combine(DoneRoot, month, runId);
+            try
+            {
+                RunFiles.CreatePrivateDirectory(Path.Combine(DoneRoot, month));
+                Directory.Move(source, destination);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _logger.LogWarning(ex, "Could not archive run {RunId}; it stays active", runId);
+                return false;
+            }
+
+            if (!IndexArchived(runId, month, keys))
+            {
+                DropIndex();
+            }
+            return true;
+        }
     }
 
     /// <summary>Puts an archived run back in the active folder so it can be retried. False when there is nothing to move.</summary>

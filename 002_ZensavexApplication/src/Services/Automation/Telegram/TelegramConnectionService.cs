@@ -116,6 +116,27 @@ public sealed class TelegramConnectionService : ITelegramConnectionService
         (string.IsNullOrWhiteSpace(host) ? string.Empty : $" ({host})") +
         ". Zensavex never changes a bot's webhook. Create a separate bot with @BotFather for Zensavex.";
 
+    /// <summary>Saves a group that asked to be found (with /start) as the bot's chat; the member who asked
+    /// becomes its first allowed user. Returns the refusal, or null.</summary>
+    public async Task<string?> UseGroupAsync(long chatId, CancellationToken cancellationToken = default)
+    {
+        var configuration = await _settings.ReadAsync(cancellationToken);
+        if (!configuration.HasBot)
+        {
+            return NoBot;
+        }
+
+        if (_setup.FindGroup(chatId) is not { } candidate)
+        {
+            return NoGroup;
+        }
+
+        await _settings.SaveGroupAsync(chatId, candidate.Title ?? string.Empty, [candidate.FromId], cancellationToken);
+        _setup.Settle(await _settings.ReadAsync(cancellationToken));
+
+        return null;
+    }
+
     public async Task<string?> SetAllowedUsersAsync(IReadOnlyCollection<long> userIds, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(userIds);
