@@ -65,4 +65,8 @@ public enum AgentFeedKind
     /// The harness concluded.
     /// </summary>
     TurnEnd,
+    /// <summary>
+    /// An instruction the user sent that started a turn of its own.
+    /// </summary>
+    InputSent,
 }

@@ -19,7 +19,11 @@ public sealed record AgentStepRequest(
     string? OutputSchemaJson, bool StrictOutput,
     TimeSpan Timeout, TimeSpan IdleTimeout, string Token,
     IReadOnlyList<string> GrantedTools, string? StageName = null,
-    string? Language = null);
+    string? Language = null)
+{
+    /// <summary>Whether the run came from outside (see ExternalRunPolicy); its agent is narrowed.</summary>
+    public bool External { get; init; }
+}
 
 /// <summary>
 /// AgentReported and Question default to false and null, so callers may omit them.

@@ -102,6 +102,12 @@ public sealed record AutomationRun(
     /// Builds a fresh run at Running with every collection empty, revision 0, and UpdatedAt equal
     /// to now; omitted trigger, vars and target get the same defaults the properties apply.
     /// </summary>
+    /// <summary>The delivery a run started from outside came with; null for a local run.</summary>
+    public RunExternal? External { get; init; }
+
+    /// <summary>The schema a run file is written in: 2 for a run started from outside, else <see cref="CurrentSchema"/>.</summary>
+    public static int SchemaFor(RunExternal? external) => external is null ? CurrentSchema : 2;
+
     public static AutomationRun Start(
         string id,
         string workflowId,
@@ -111,15 +117,16 @@ public sealed record AutomationRun(
         RunSubject? subject = null,
         RunValue? vars = null,
         RunValue? target = null,
-        ImmutableArray<string> correlationKeys = default) =>
-        new(1, id, workflowId, workflowHash, RunStatus.Running, subject!, correlationKeys, trigger ?? RunValue.Null,
+        ImmutableArray<string> correlationKeys = default,
+        RunExternal? external = null) =>
+        new(SchemaFor(external), id, workflowId, workflowHash, RunStatus.Running, subject!, correlationKeys, trigger ?? RunValue.Null,
             vars ?? RunValue.EmptyMap, target ?? RunValue.EmptyMap,
             new RunContext(null, now, 1, 0, null, default, 0L, false),
             ImmutableArray<RunToken>.Empty, ImmutableArray<NodeExecution>.Empty,
             ImmutableDictionary<string, int>.Empty, ImmutableArray<RunCycle>.Empty, ImmutableArray<RunDecision>.Empty,
             ImmutableArray<RunQuestion>.Empty, ImmutableArray<RunExpectation>.Empty, RunLinks.Empty,
             ImmutableArray<RunEffect>.Empty, ImmutableArray<string>.Empty, ImmutableArray<AutomationEvent>.Empty,
-            ImmutableArray<RunTimer>.Empty, now, 0L);
+            ImmutableArray<RunTimer>.Empty, now, 0L) { External = external };
 
     /// <summary>
     /// The key pairs the run id with the execution id, so the same execution id in two runs gives

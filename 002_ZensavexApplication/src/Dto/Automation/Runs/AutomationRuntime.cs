@@ -32,9 +32,12 @@ public sealed record RunActionInfo(
     string Uses,
     string Title,
     ImmutableArray<string> Parameters,
-    bool Writes,
+    bool Writes = false,
     ImmutableArray<string> Aliases = default)
 {
+    /// <summary>The action answers its own probe for effects already made (no generic probe needed).</summary>
+    public bool ChecksOwnEffects { get; init; }
+
     /// <summary>The parameters the action documents, in order.</summary>
     public ImmutableArray<string> Parameters { get; init => field = RunCollections.OrEmpty(value); } = RunCollections.OrEmpty(Parameters);
 

@@ -13,7 +13,7 @@ public sealed record RunCycle
     /// Outcome is a free string; only iterate, bounded, met and blocked carry meaning, and nothing
     /// here rejects other values.
     /// </summary>
-    public RunCycle(int Number, string Reason, string Outcome, string StartNodeId, DateTimeOffset StartedAt, DateTimeOffset? EndedAt)
+    public RunCycle(int Number, string Reason, string Outcome, string StartNodeId, DateTimeOffset StartedAt, DateTimeOffset? EndedAt = null)
     {
         this.Number = Number;
         this.Reason = Reason;

@@ -141,6 +141,7 @@ public abstract record RunValue
     }
 
     /// <summary>A map over the given entries — no entries is the shared empty map.</summary>
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     public static RunMap Map(params ReadOnlySpan<(string key, RunValue value)> entries)
     {
         var array = new List<KeyValuePair<string, RunValue>>(entries.Length);

@@ -60,7 +60,7 @@ public sealed partial class AgentFeedProjector
                 return [Item(at, AgentFeedKind.Error, $"Permission denied: {denied.Tool}",
                     denied.Tool, denied.CallId, isError: true)];
             case AgentStreamEvent.TurnEnded ended:
-                return [Item(at, AgentFeedKind.TurnEnded,
+                return [Item(at, AgentFeedKind.TurnEnd,
                     ended.IsError ? ended.Error ?? "The turn ended in an error." : "The turn ended.",
                     isError: ended.IsError)];
             case AgentStreamEvent.Note note:
@@ -218,7 +218,7 @@ public sealed partial class AgentFeedProjector
     /// started a turn of its own.
     /// </param>
     public static AgentFeedItem Input(string text, DateTimeOffset at, bool resume) => Item(
-        at, resume ? AgentFeedKind.AnswerSent : AgentFeedKind.InputSent, text);
+        at, resume ? AgentFeedKind.Answer : AgentFeedKind.InputSent, text);
 
     /// <summary>
     /// Shows a tool call: a command as itself, anything else by its tool
@@ -254,7 +254,7 @@ public sealed partial class AgentFeedProjector
         // When the call was never seen, call is null: the tool is left blank and the result is a
         // plain ToolResult.
         var call = _calls.GetValueOrDefault(finished.CallId);
-        var kind = call?.Check == true ? AgentFeedKind.CheckResult : AgentFeedKind.ToolResult;
+        var kind = call?.Check == true ? AgentFeedKind.Check : AgentFeedKind.ToolResult;
         return Item(at, kind, finished.Output, tool: call?.Tool, callId: finished.CallId,
             isError: finished.IsError, exitCode: finished.ExitCode);
     }

@@ -18,7 +18,7 @@ internal sealed class ArtifactsHandler : IRunNodeHandler
         var request = Request(context, visit);
         if (request is null)
         {
-            return new NodeOutcome.Continue("next", RunValue.Map(new("files", RunValue.EmptyList)));
+            return new NodeOutcome.Continue("next", RunValue.Map(("files", RunValue.EmptyList)));
         }
         // The command is only queued here; the node stays Running until an EffectFinished signal
         // arrives.
@@ -33,7 +33,7 @@ internal sealed class ArtifactsHandler : IRunNodeHandler
             // A successful effect with no result still yields the same empty `files` map, so later
             // nodes always see that shape.
             case RunInput.EffectFinished { Error: null } finished:
-                return new NodeOutcome.Continue("next", finished.Result ?? RunValue.Map(new("files", RunValue.EmptyList)));
+                return new NodeOutcome.Continue("next", finished.Result ?? RunValue.Map(("files", RunValue.EmptyList)));
 
             case RunInput.EffectFinished failed:
                 // Error is non-null here because the case above took every null-error finish.
@@ -45,7 +45,7 @@ internal sealed class ArtifactsHandler : IRunNodeHandler
                 var request = Request(context, visit);
                 if (request is null)
                 {
-                    return new NodeOutcome.Continue("next", RunValue.Map(new("files", RunValue.EmptyList)));
+                    return new NodeOutcome.Continue("next", RunValue.Map(("files", RunValue.EmptyList)));
                 }
                 context.Commands.Add(request);
                 // Ignore keeps the node suspended while the re-queued command runs.

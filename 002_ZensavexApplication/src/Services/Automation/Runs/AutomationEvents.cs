@@ -72,11 +72,11 @@ public static class AutomationEvents
         // ReceivedAt prefers the producer's occurredAt; receivedAt is used only when the envelope
         // carries none.
         return new AutomationEvent(
-            Type: p.Type,
-            ConnectionId: connection,
+            Id: p.Type,
+            Connection: connection,
             DedupeKey: dedupeKey,
             CorrelationKey: key,
-            ReceivedAt: p.OccurredAt ?? receivedAt,
+            OccurredAt: p.OccurredAt ?? receivedAt,
             Payload: payload,
             Source: source);
     }

@@ -47,7 +47,7 @@ public sealed class AutomationTriggerCatalog
         {
             // Disabled entries, those with errors and those with no triggers are skipped before
             // any file read.
-            if (entry.State != WorkflowLibraryState.Enabled
+            if (entry.State != WorkflowListState.Ok
                 || entry.ErrorCount > 0
                 || entry.TriggerCount == 0)
             {

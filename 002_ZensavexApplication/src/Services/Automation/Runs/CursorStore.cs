@@ -144,7 +144,7 @@ public sealed class CursorStore
         try
         {
             RunFiles.CreatePrivateDirectory(Path.GetDirectoryName(_path));
-            DurableFile.Write(_path, JsonSerializer.SerializeToUtf8Bytes(file, RunJson.File), replace: true, _fileSystem, DurableFilePermissions.Private);
+            DurableFile.Write(_path, JsonSerializer.SerializeToUtf8Bytes(file, RunJson.File), overwrite: true, _fileSystem, DurableFilePermissions.Private);
             // Cleared only after the write succeeds, so a failed write leaves the data marked for
             // the next save.
             _dirty = false;
@@ -188,7 +188,7 @@ public sealed class CursorStore
         CursorFile? file;
         try
         {
-            file = JsonSerializer.Deserialize(bytes, RunJson.File);
+            file = JsonSerializer.Deserialize<CursorFile>(bytes, RunJson.File);
         }
         catch (Exception ex) when (ex is JsonException or NotSupportedException or InvalidOperationException or ArgumentException)
         {

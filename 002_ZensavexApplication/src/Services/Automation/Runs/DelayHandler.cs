@@ -33,7 +33,7 @@ internal sealed class DelayHandler : IRunNodeHandler
             context.ArmTimer("delay", deadline, execution.Id, node.Id);
             context.Put(execution with
             {
-                Output = RunValue.Map(new("until", RunValue.Of(deadline.ToString("O", CultureInfo.InvariantCulture)))),
+                Output = RunValue.Map(("until", RunValue.Of(deadline.ToString("O", CultureInfo.InvariantCulture)))),
             });
         }
 

@@ -30,7 +30,7 @@ internal sealed class HumanHandler : IRunNodeHandler
 		if (mode is null)
 		{
 			return new NodeOutcome.Fail("expression.invalid",
-				$"“{stageName}” has a mode Zensavex does not know.", Recoverable: false);
+				$"“{stageName}” has a mode Zensavex does not know.", Retryable: false);
 		}
 
 		var scope = context.Scope();
@@ -44,7 +44,7 @@ internal sealed class HumanHandler : IRunNodeHandler
 			if (!template.IsValid)
 			{
 				return new NodeOutcome.Fail("expression.invalid",
-					$"The message of “{stageName}” does not parse: {template.Error}", Recoverable: false);
+					$"The message of “{stageName}” does not parse: {template.Error}", Retryable: false);
 			}
 			prompt = RunTemplateRenderer.TextOf(template.Value).Trim();
 		}
@@ -56,7 +56,7 @@ internal sealed class HumanHandler : IRunNodeHandler
 			if (!contentRender.IsValid)
 			{
 				return new NodeOutcome.Fail("expression.invalid",
-					$"The content of “{stageName}” does not parse: {contentRender.Error}", Recoverable: false);
+					$"The content of “{stageName}” does not parse: {contentRender.Error}", Retryable: false);
 			}
 			var extra = RunTemplateRenderer.TextOf(contentRender.Value).Trim();
 			if (extra is { Length: > 0 })
@@ -78,7 +78,7 @@ internal sealed class HumanHandler : IRunNodeHandler
 		if (mode == "choice" && options.IsEmpty)
 		{
 			return new NodeOutcome.Fail("expression.invalid",
-				$"“{stageName}” has no options to choose from (its routeBy names no choice).", Recoverable: false);
+				$"“{stageName}” has no options to choose from (its routeBy names no choice).", Retryable: false);
 		}
 
 		// Where the human is asked. Empty means "not said", and then Telegram is used.
@@ -90,8 +90,8 @@ internal sealed class HumanHandler : IRunNodeHandler
 		var detail = others.IsEmpty
 			? null
 			: string.Join('\n', others.Select(kv => $"{kv.Key}: {string.Join(" | ", kv.Value)}"));
-		context.Ask(execution, node, kind: "human", prompt: prompt, slot: null,
-			options: options, freeText: true, detail: detail, telegram: askTelegram);
+		context.Ask(execution, node, kind: "human", text: prompt, recommendation: null!,
+			options: options, allowFreeText: true, questionContext: detail, post: askTelegram);
 
 		// The first reminder is armed with repetition 1, matching the default count a reminder
 		// without data assumes.
@@ -194,7 +194,7 @@ internal sealed class HumanHandler : IRunNodeHandler
 			}
 
 			return new NodeOutcome.Fail("human.noAnswer",
-				$"Nobody answered “{RunStepContext.StageName(node)}” in time.", Recoverable: false);
+				$"Nobody answered “{RunStepContext.StageName(node)}” in time.", Retryable: false);
 		}
 
 		return NodeOutcome.Ignore;

@@ -9,4 +9,7 @@ public interface IAutomationSettings
 {
     // Policy is scoped to the workflow being edited.
     Task<WorkflowStartPolicy> StartPolicyAsync(string workflowId, CancellationToken ct);
+
+    // Whether automation is switched on at all (experimental.automation).
+    Task<bool> IsEnabledAsync(CancellationToken ct);
 }

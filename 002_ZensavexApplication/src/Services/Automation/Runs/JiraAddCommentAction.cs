@@ -30,7 +30,7 @@ public sealed class JiraAddCommentAction : IRunAction {
     public JiraAddCommentAction(IIssueTrackerService tracker) {
         _tracker = tracker;
         Info = new RunActionInfo(Id, "Jira: Comment",
-            RequiredInputs: ImmutableArray.Create("issue", "body"));
+            Parameters: ImmutableArray.Create("issue", "body"), Writes: true);
     }
 
     /// <inheritdoc/>

@@ -26,7 +26,7 @@ public sealed class JiraTransitionIssueAction(IIssueTrackerService tracker) : IR
         Id,
         "Jira: Transition issue",
         [ "issue", "to", "transition", "handoff", "acceptIfAlready" ],
-        SupportsProbe: true);
+        Writes: true);
 
     public async Task<RunValue> ExecuteAsync(ActionRequest request, CancellationToken ct)
     {

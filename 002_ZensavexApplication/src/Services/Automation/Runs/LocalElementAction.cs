@@ -29,7 +29,7 @@ namespace Zensavex.Application.Services.Automation.Runs
         public string Uses => _element.Uses;
 
 
-        public RunActionInfo Info => new(_element.Uses, _element.Title, _element.Inputs, ControlsExecution: true);
+        public RunActionInfo Info => new(_element.Uses, _element.Title, _element.Inputs, Writes: true);
 
 
         public async Task<RunValue> ExecuteAsync(ActionRequest request, CancellationToken ct)

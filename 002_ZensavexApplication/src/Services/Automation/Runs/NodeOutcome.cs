@@ -36,7 +36,7 @@ internal abstract record NodeOutcome
     public sealed record Suspend(ExecutionStatus Status) : NodeOutcome;
 
     /// <summary>The step failed; follow an error edge or fail the run.</summary>
-    public sealed record Fail(string Code, string Message, bool Retryable) : NodeOutcome;
+    public sealed record Fail(string Code, string Message, bool Retryable = false) : NodeOutcome;
 
     /// <summary>The run is finishing with the given status and output.</summary>
     public sealed record Finish(RunStatus Status, RunValue Output) : NodeOutcome;

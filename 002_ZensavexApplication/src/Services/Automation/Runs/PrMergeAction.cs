@@ -36,7 +36,7 @@ public sealed class PrMergeAction(IRunPullRequests pullRequests, IServiceScopeFa
         Id,
         "Merge pull request",
         ["pullRequest", "repository", "strategy", "deleteSourceBranch"],
-        Mutates: true,
+        Writes: true,
         Aliases: [GitLabAlias]);
 
     private sealed record Target(

@@ -40,7 +40,7 @@ public sealed class PrOpenAction(
         Id,
         "Open pull request",
         ["repository", "repositories", "sourceBranch", "targetBranch", "title", "body", "draft", "newIfMerged"],
-        AllowsScripting: true,
+        Writes: true,
         Aliases: [GitLabAlias]) { ChecksOwnEffects = true };
 
     /// <inheritdoc />

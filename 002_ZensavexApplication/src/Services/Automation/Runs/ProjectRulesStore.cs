@@ -175,7 +175,7 @@ public sealed class ProjectRulesStore : IProjectRulesStore
                 // revision -1, which no caller's expectedRevision can equal, because negative
                 // values are rejected above.
                 case FileState.NewerSchema:
-                    return new ProjectRulesWriteResult(Written: false, Current: null, CurrentRevision: -1);
+                    return new ProjectRulesWriteResult(Written: false, Rules: null, CurrentRevision: -1);
                 // Unavailable is a passing I/O failure. It throws rather than being treated as
                 // missing, which would overwrite a real file at revision 1.
                 default:
@@ -186,7 +186,7 @@ public sealed class ProjectRulesStore : IProjectRulesStore
             // and retry.
             if (revision != expectedRevision)
             {
-                return new ProjectRulesWriteResult(Written: false, Current: current, revision);
+                return new ProjectRulesWriteResult(Written: false, Rules: current, revision);
             }
 
             // The schema is stamped here, whatever the caller passed. The new revision is always
@@ -197,8 +197,8 @@ public sealed class ProjectRulesStore : IProjectRulesStore
                 Revision = expectedRevision + 1,
             };
             RunFiles.CreatePrivateDirectory(Path.GetDirectoryName(path)!);
-            DurableFile.Write(path, Serialize(stored), sync: true, _fileSystem, DurableFilePermissions.Private);
-            return new ProjectRulesWriteResult(Written: true, Current: stored, stored.Revision);
+            DurableFile.Write(path, Serialize(stored), overwrite: true, _fileSystem, DurableFilePermissions.Private);
+            return new ProjectRulesWriteResult(Written: true, Rules: stored, stored.Revision);
         }
     }
 
@@ -235,7 +235,7 @@ public sealed class ProjectRulesStore : IProjectRulesStore
 
             var file = new HabitsFile(HabitsFile.CurrentSchema, [.. habits]);
             RunFiles.CreatePrivateDirectory(Path.GetDirectoryName(path)!);
-            DurableFile.Write(path, Serialize(file), sync: true, _fileSystem, DurableFilePermissions.Private);
+            DurableFile.Write(path, Serialize(file), overwrite: true, _fileSystem, DurableFilePermissions.Private);
         }
     }
 

@@ -115,7 +115,7 @@ internal sealed class RouterHandler : IRunNodeHandler
 
             // The steward's pick answers the ambiguity question; a pick that is no route is ignored.
             case RunInput.Answer { Reply: { } reply } when signal.Question is { Kind: "ambiguity" } dispute:
-                var picked = RunQuestionFactory.Interpret(dispute, reply).Key;
+                var picked = RunQuestionFactory.Interpret(dispute, reply).Option;
                 // An unmatched pick leaves the question open and does not record it as answered,
                 // so the steward can still pick again.
                 if (picked is null || Slot(context, node, picked) is not { } slot)
@@ -127,7 +127,7 @@ internal sealed class RouterHandler : IRunNodeHandler
                 }
 
                 context.Answer(dispute, reply);
-                context.Decide(execution, reply.By, RunValue.Map([("route", RunValue.Of(picked))]), reply.Text, reviewId: dispute.Id);
+                context.Decide(execution, reply.By, RunValue.Map([("route", RunValue.Of(picked))]), reply.Text, questionId: dispute.Id);
                 // A human pick is reported with confidence 1, above MinConfidence.
                 return new NodeOutcome.Continue(slot, Output(picked, 1d, "chosen by the user"));
 

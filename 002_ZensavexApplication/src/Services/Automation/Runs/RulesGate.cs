@@ -121,7 +121,7 @@ public sealed class RulesGate
         // set that was actually read.
         string project = rules?.Project ?? ProjectOf(run);
         ProjectRules asked = rules ?? ProjectRules.Draft(run.WorkflowId, project,
-            run.Subject?.Connection, connectionRequired: null);
+            run.Subject?.Connection ?? "");
 
         // Only a confirmed stored body lets a write through without asking.
         if (rules is not null && ProjectRulesStore.IsConfirmed(rules) && Allows(rules.Rules, actionKind))
@@ -332,7 +332,7 @@ public sealed class RulesGate
                 // A project with nothing stored starts from the draft defaults, and revision 0
                 // below asks the store to create it rather than replace.
                 ProjectRules target = stored ?? ProjectRules.Draft(run.WorkflowId, project,
-                    run.Subject?.Connection, connectionRequired: null);
+                    run.Subject?.Connection ?? "");
                 ProjectRules? updated = change(target);
                 if (updated is null)
                     return false;

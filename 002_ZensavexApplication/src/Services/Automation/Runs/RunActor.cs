@@ -433,6 +433,36 @@ public sealed partial class RunActor : IAsyncDisposable
     }
 
     /// <summary>
+    /// One engine step over the run (with its project's current rules), its journal appended and the new run saved.
+    /// The saved run is null when the save failed; then the run stays as it was and nothing of the step is executed.
+    /// </summary>
+    private (RunStepResult Result, AutomationRun? Saved) StepAndSave(RunInput input)
+    {
+        var before = _run;
+        var result = _engine.Step(WithRules(before), _graph, input);
+        foreach (var entry in result.Journal)
+        {
+            _ports.Store.AppendJournal(before.Id, entry);
+        }
+
+        // An input the engine ignored leaves the very same run: there is nothing to store.
+        if (ReferenceEquals(result.Run, before))
+        {
+            return (result, before);
+        }
+
+        var run = result.Run with { Revision = before.Revision + 1, UpdatedAt = _ports.Time.GetUtcNow() };
+        if (!TrySave(run, out _))
+        {
+            return (result, null);
+        }
+
+        _run = run;
+        RaiseSaved(run);
+        return (result with { Run = run }, run);
+    }
+
+    /// <summary>
     /// Save the run; false when it could not be saved. A run that cannot be stored at all is reported through
     /// <paramref name="tooLarge"/>; an I/O failure is logged and the run stays as it was.
     /// </summary>
@@ -1014,7 +1044,7 @@ public sealed partial class RunActor : IAsyncDisposable
             {
                 request = request with
                 {
-                    GrantedTools = new([.. request.GrantedTools.Concat(grants).Distinct(StringComparer.Ordinal)])
+                    GrantedTools = [.. request.GrantedTools.Concat(grants).Distinct(StringComparer.Ordinal)]
                 };
             }
             // The run's origin has the last word, after the project's grants.

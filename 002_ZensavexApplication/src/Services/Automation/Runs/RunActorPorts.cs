@@ -102,5 +102,14 @@ public sealed record RunActorPorts
     public RunSkillBundle? Skills { get; init; }
 
     /// <summary>Gets the sink structured rendering messages are delivered to.</summary>
+    /// <summary>The gate a delivery run's effects pass; null means the no-server gate.</summary>
+    public IExternalEffectGate? ExternalEffects { get; init; }
+
+    /// <summary>Where a finished delivery run is recorded before it is archived.</summary>
+    public IExternalRunLedger? ExternalRuns { get; init; }
+
+    /// <summary>Whether an agent can be confined to a sandbox on this machine.</summary>
+    public bool SandboxAvailable { get; init; }
+
     public Microsoft.Extensions.Logging.ILogger Logger { get; init; } = NullLogger.Instance;
 }

@@ -49,7 +49,7 @@ public sealed class RunCapabilityCatalog : IRunCapabilityCatalog
         // A local element whose Uses matches a registered action is dropped, so registered actions
         // always win.
         var local = _elements.List()
-            .Select(e => new RunActionInfo(e.Uses, e.Title, e.Inputs, Local: true))
+            .Select(e => new RunActionInfo(e.Uses, e.Title, e.Inputs, Writes: true))
             .Where(i => !registered.Any(r => string.Equals(r.Uses, i.Uses, StringComparison.Ordinal)));
 
         var combined = new System.Collections.Generic.List<RunActionInfo>();

@@ -206,7 +206,7 @@ public sealed class RunEngine
         };
         context.Put(new RunToken(context.NextId("t"), trigger.Id, null, RunTokenState.Ready, null, null));
         context.Note("start", "Started at “" + RunStepContext.StageName(trigger) + "”.",
-            node: trigger.Id);
+            nodeId: trigger.Id);
     }
 
     /// <summary>
@@ -235,7 +235,7 @@ public sealed class RunEngine
         context.Commands.Add(new RunCommand.ReopenConversation());
         context.Note("reopen",
             $"Reopened at “{RunStepContext.StageName(node)}” by {reopen.Event.Id} ({reopen.Event.DedupeKey}).",
-            node: node.Id);
+            nodeId: node.Id);
         // The fresh token is driven into the wait node first, so the wait is armed before the
         // reopening event is offered and can take that event.
         Drive(context);

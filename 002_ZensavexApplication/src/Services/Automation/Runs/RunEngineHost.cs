@@ -96,7 +96,7 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
     {
         _services = services ?? throw new ArgumentNullException(nameof(services));
         // Without a logger factory, the host and its actor logs go nowhere but still work.
-        _logger = services.Loggers?.CreateLogger<RunEngineHost>() ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+        _logger = services.Loggers?.CreateLogger<RunEngineHost>() ?? (ILogger)Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
     }
 
     /// <inheritdoc />
@@ -253,7 +253,7 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
             Memory = _services.Memory,
             Artifacts = _services.Artifacts,
             Skills = _services.Skills,
-            Logger = loggers?.CreateLogger<RunActor>() ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance,
+            Logger = loggers?.CreateLogger<RunActor>() ?? (ILogger)Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance,
         };
 
         RunActorRegistry runs = new(_services.Store, _services.Index, interpreter, ports,
@@ -289,7 +289,6 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
                 router,
                 forge,
                 _services.Cursors,
-                _services.Settings,
                 _services.Time,
                 loggers?.CreateLogger<PullRequestAutomationPoller>());
 
@@ -678,7 +677,7 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
         ArgumentNullException.ThrowIfNull(automationEvent);
         Engine? engine = await EngineAsync(ct).ConfigureAwait(false);
         return engine is null
-            ? new IngressResult(false, false)
+            ? new IngressResult(false, false, null)
             : await engine.Router.PublishAsync(automationEvent, ct).ConfigureAwait(false);
     }
 
@@ -825,15 +824,15 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
 
         AutomationEvent automationEvent = new(
             type,
-            Id: null,
-            DeliveryId: "instruct:" + Guid.NewGuid().ToString("N"),
-            Status: null,
-            Time: Now,
-            Data: RunValue.Map(
+            Connection: "",
+            DedupeKey: "instruct:" + Guid.NewGuid().ToString("N"),
+            CorrelationKey: "",
+            OccurredAt: Now,
+            Payload: RunValue.Map(
                 ("text", RunValue.Of(trimmed)),
                 ("body", RunValue.Of(trimmed)),
                 ("source", RunValue.Of(source))),
-            Cause: cause);
+            Source: cause);
 
         return actor.Post(new RunInput.Instruction(Now, trimmed, automationEvent))
             ? null

@@ -112,7 +112,7 @@ internal static class RunFlow
     /// happens to cross it — that is what “bounded” means.
     /// </summary>
     public static void Leave(RunStepContext context, NodeExecution execution, WorkflowNode node, string exit,
-        RunValue? output, ExecutionStatus status)
+        RunValue? output = null, ExecutionStatus status = ExecutionStatus.Succeeded)
     {
         var edge = context.Edge(node.Id, exit);
         if (edge is null || context.Graph.FindNode(edge.To) is null)
@@ -231,7 +231,7 @@ internal static class RunFlow
 
         var node = context.Graph.FindNode(from.NodeId);
         context.Ask(from, node, kind: "limit", context.Texts.LoopLimitQuestion(name, max),
-            defaultAnswer: null, options: ImmutableArray.Create("Continue", "Stop"), throughAgent: false, timeoutSeconds: null);
+            recommendation: null!, options: ImmutableArray.Create("Continue", "Stop"), allowFreeText: false);
     }
 
     /// <summary>The iteration that is about to begin.</summary>
@@ -448,8 +448,8 @@ internal static class RunFlow
                 // Skip is offered only when a "next" transition leads to a real node.
                 var skip = CanSkip(context, node);
                 context.Ask(execution, node, kind: "failure", context.Texts.FailureQuestion(RunStepContext.StageName(node), message, skip),
-                    defaultAnswer: retryable ? "Retry" : null, options: skip ? ImmutableArray.Create("Retry", "Skip", "Stop") : ImmutableArray.Create("Retry", "Stop"),
-                    throughAgent: false, timeoutSeconds: null);
+                    recommendation: retryable ? "Retry" : null!, options: skip ? ImmutableArray.Create("Retry", "Skip", "Stop") : ImmutableArray.Create("Retry", "Stop"),
+                    allowFreeText: false);
                 break;
         }
     }
@@ -613,8 +613,8 @@ internal static class RunFlow
         // running.
         var moving = context.Run.Tokens.Any(t => t.State is RunTokenState.Ready or RunTokenState.Active)
             || context.Run.Executions.Any(e => e.Status == ExecutionStatus.Running);
-        var waiting = context.Run.Tokens.Any(t => t.State is RunTokenState.Waiting or RunTokenState.Parked)
-            || context.Run.Executions.Any(e => e.Status is ExecutionStatus.Waiting or ExecutionStatus.NeedsAnswer or ExecutionStatus.Queued);
+        var waiting = context.Run.Tokens.Any(t => t.State is RunTokenState.Waiting or RunTokenState.Joining)
+            || context.Run.Executions.Any(e => e.Status is ExecutionStatus.Waiting or ExecutionStatus.NeedsAnswer or ExecutionStatus.HandedOff);
         // Questions of kind "habit" never keep a run alive or make it wait for the user.
         var asking = context.Run.Questions.Any(q => q.IsPending && q.Kind != "habit");
 
@@ -628,7 +628,7 @@ internal static class RunFlow
             return;
         }
 
-        context.Run = context.Run with { Status = asking ? RunStatus.WaitingForUser : moving ? RunStatus.Running : RunStatus.Waiting };
+        context.Run = context.Run with { Status = asking ? RunStatus.NeedsAnswer : moving ? RunStatus.Running : RunStatus.Waiting };
     }
 
     /// <summary>The last <paramref name="max"/> items; the rest are dropped, not archived here.</summary>

@@ -75,7 +75,8 @@ public abstract record RunInput(DateTimeOffset At)
         int Attempt,
         RunAgentState Agent,
         RunWorkspace? Workspace,
-        string? Error) : RunInput(At);
+        string? Error = null,
+        string? ErrorCode = null) : RunInput(At);
 
     /// <summary>Kind: agent_verb.</summary>
     public sealed record AgentVerb(

@@ -69,6 +69,29 @@ internal static partial class RunLinkBook
         AddKey(context, string.Create(CultureInfo.InvariantCulture, $"tg:{topic.ChatId}:topic:{topic.TopicId}"));
     }
 
+    /// <summary>Records a pull request: a request already held under the same key is replaced (its first cycle kept),
+    /// a new one is added, and its key joins the run's correlation keys.</summary>
+    private static void Put(RunStepContext context, Dto.Automation.Runs.RunPullRequestLink link)
+    {
+        var links = context.Run.Links;
+        var key = KeyOf(link);
+        var held = links.PullRequests.FirstOrDefault(p => string.Equals(KeyOf(p), key, StringComparison.OrdinalIgnoreCase));
+        var pullRequests = held is null
+            ? links.PullRequests.Add(link)
+            : links.PullRequests.Replace(held, link with
+            {
+                Cycle = held.Cycle,
+                HeadSha = link.HeadSha ?? held.HeadSha,
+                RepositoryId = link.RepositoryId ?? held.RepositoryId,
+                SourceBranch = link.SourceBranch ?? held.SourceBranch,
+                TargetBranch = link.TargetBranch ?? held.TargetBranch,
+                Title = link.Title ?? held.Title,
+                SeenCycle = context.Run.Context.Cycle,
+            });
+        context.Run = context.Run with { Links = links with { PullRequests = pullRequests } };
+        AddKey(context, key);
+    }
+
     public static string KeyOf(Dto.Automation.Runs.RunPullRequestLink link) =>
         $"pr:{link.Provider}:{link.Repository}#{link.Id}";
 

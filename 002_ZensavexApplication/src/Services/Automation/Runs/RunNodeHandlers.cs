@@ -326,7 +326,7 @@ internal sealed class JoinHandler : IRunNodeHandler
 
         var ended = join with
         {
-            Status  = skipped ? ExecutionStatus.Skipped : ExecutionStatus.Done,
+            Status  = skipped ? ExecutionStatus.Skipped : ExecutionStatus.Succeeded,
             EndedAt = context.Now, Exit = exit.Slot,
             Error   = skipped ? join.Error : null,
         };
@@ -614,7 +614,7 @@ internal sealed class MemoryHandler : IRunNodeHandler
         {
             failure = new NodeOutcome.Fail(
                 "memory.invalid", $"“{stage}” asks for the memory operation “{operation}”, which Zensavex does not know.",
-                retryable: false);
+                Retryable: false);
             return null;
         }
 
@@ -626,7 +626,7 @@ internal sealed class MemoryHandler : IRunNodeHandler
             if (node.GetText("record") is not { } raw || string.IsNullOrWhiteSpace(raw))
             {
                 failure = new NodeOutcome.Fail("memory.invalid", $"“{stage}” writes to memory but has no record.",
-                    retryable: false);
+                    Retryable: false);
                 return null;
             }
 
@@ -637,7 +637,7 @@ internal sealed class MemoryHandler : IRunNodeHandler
             {
                 failure = new NodeOutcome.Fail(
                     "expression.invalid", $"The record of “{stage}” does not parse: {write.Error}",
-                    retryable: false);
+                    Retryable: false);
                 return null;
             }
 
@@ -649,7 +649,7 @@ internal sealed class MemoryHandler : IRunNodeHandler
             if (!search.IsValid)
             {
                 failure = new NodeOutcome.Fail(
-                    "expression.invalid", $"The query of “{stage}” does not parse: {search.Error}", retryable: false);
+                    "expression.invalid", $"The query of “{stage}” does not parse: {search.Error}", Retryable: false);
                 return null;
             }
 
@@ -689,7 +689,7 @@ internal sealed class ParallelHandler : IRunNodeHandler
         if (branches.IsEmpty)
         {
             return new NodeOutcome.Fail("exit.missing", $"“{stage}” has no branches.",
-                retryable: false);
+                Retryable: false);
         }
 
         // Every branch target is checked before the fork, so a bad edge fails the stage without
@@ -698,7 +698,7 @@ internal sealed class ParallelHandler : IRunNodeHandler
         {
             return new NodeOutcome.Fail(
                 "exit.missing", $"A branch of “{stage}” leads to “{stranded.To}”, which is not a node of this workflow.",
-                retryable: false);
+                Retryable: false);
         }
 
         // The output lists the target node of each branch in edge order, for example

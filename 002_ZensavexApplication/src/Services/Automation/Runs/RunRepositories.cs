@@ -76,7 +76,7 @@ internal static class RunRepositories
 
             // Ready repositories answer before ones that are not; only when none is ready does the
             // match stand on the others, and then it is refused by its status.
-            var ready = hits.Where(static r => r.Status == RepositoryStatus.Ready).ToList();
+            var ready = hits.Where(static r => r.Status == RepositoryStatus.Active).ToList();
             // Example: two hits, one ready, pick the ready one. Two hits both not ready: refused
             // as ambiguous before their status is reported.
             var chosen = ready.Count > 0 ? ready : hits;
@@ -87,7 +87,7 @@ internal static class RunRepositories
             }
 
             var match = chosen[0];
-            if (match.Status != RepositoryStatus.Ready)
+            if (match.Status != RepositoryStatus.Active)
             {
                 throw new InvalidOperationException(
                     $"The repository “{wanted}” is {match.Status.ToString().ToLowerInvariant()} in Zensavex.");

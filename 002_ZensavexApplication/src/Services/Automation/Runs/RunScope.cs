@@ -97,7 +97,7 @@ public sealed record RunScope(
         ArgumentNullException.ThrowIfNull(run);
 
         // A run without a subject shows null, not a map of empty fields.
-        var subject = run.Subject is null
+        RunValue subject = run.Subject is null
             ? RunValue.Null
             : RunValue.Map(
             [

@@ -107,12 +107,12 @@ internal sealed class RunStepContext
     }
 
     public static bool IsLive(RunToken token) =>
-        token.State is not (RunTokenState.Consumed or RunTokenState.Expired);
+        token.State is not (RunTokenState.Done or RunTokenState.Cancelled);
 
     public static bool IsLive(NodeExecution execution) =>
         execution.Status is
-            ExecutionStatus.Running or ExecutionStatus.WaitingHuman or ExecutionStatus.WaitingExternal
-            or ExecutionStatus.WaitingTimer or ExecutionStatus.Retrying;
+            ExecutionStatus.Running or ExecutionStatus.Waiting or ExecutionStatus.NeedsAnswer
+            or ExecutionStatus.HandedOff;
 
     public ImmutableArray<RunToken> LiveTokensIn(string execId) =>
         Run.Tokens.Where(t => IsLive(t) && string.Equals(t.ExecId, execId, StringComparison.Ordinal)).ToImmutableArray();
@@ -232,7 +232,7 @@ internal sealed class RunStepContext
         }
     }
 
-    public void WithdrawQuestions(string? execId)
+    public void WithdrawQuestions(string? execId = null)
     {
         // Enumerates the questions as they stood before any answer; Answer swaps in a new array
         // each time. A null execId withdraws pending questions of every execution.

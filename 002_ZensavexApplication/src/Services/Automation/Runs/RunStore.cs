@@ -438,7 +438,7 @@ public sealed partial class RunStore : IRunStore
             }
 
             RunFiles.CreatePrivateDirectory(folder);
-            DurableFile.Write(runFile, bytes, replace: true, _fileSystem, DurableFilePermissions.Private);
+            DurableFile.Write(runFile, bytes, overwrite: true, _fileSystem, DurableFilePermissions.Private);
             // The folder now answers for the id on its own.
             _issued.Remove(run.Id);
             if (destination is not null)
@@ -509,7 +509,7 @@ public sealed partial class RunStore : IRunStore
             var folder = FolderOf(runId);
             RunFiles.CreatePrivateDirectory(folder);
             // The pin lives inside the run folder so it moves with the run.
-            DurableFile.Write(Path.Combine(folder, WorkflowFileName), bytes, replace: true, _fileSystem, DurableFilePermissions.Private);
+            DurableFile.Write(Path.Combine(folder, WorkflowFileName), bytes, overwrite: true, _fileSystem, DurableFilePermissions.Private);
         }
     }
 
@@ -1086,7 +1086,7 @@ public sealed partial class RunStore : IRunStore
         try
         {
             RunFiles.CreatePrivateDirectory(DoneRoot);
-            DurableFile.Write(ArchiveIndexPath, JsonSerializer.SerializeToUtf8Bytes(file, RunJson.File), replace: true, _fileSystem, DurableFilePermissions.Private);
+            DurableFile.Write(ArchiveIndexPath, JsonSerializer.SerializeToUtf8Bytes(file, RunJson.File), overwrite: true, _fileSystem, DurableFilePermissions.Private);
 
             // After the write, so the cached length and time describe the bytes on disk.
             var info = new FileInfo(ArchiveIndexPath);

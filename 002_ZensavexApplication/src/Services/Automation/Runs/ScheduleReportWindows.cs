@@ -37,7 +37,7 @@ internal sealed class ScheduleReportWindows(IRunStore store, RunIndex index, Cur
             // Identifiers sorting below "r-" plus the stored date are skipped by ordinal
             // comparison, which bounds how much history is scanned.
             var floor = stored?.UtcDateTime.ToString("'r-'yyyyMMdd", CultureInfo.InvariantCulture);
-            var identifiers = index.FindAll(prefix).Concat(store.FindAllArchived(prefix))
+            var identifiers = index.FindAll(prefix, "").Concat(store.FindAllArchived(prefix, ""))
                 .Distinct(StringComparer.Ordinal)
                 .Where(id => floor is null || string.CompareOrdinal(id, floor) >= 0);
             foreach (var identifier in identifiers)

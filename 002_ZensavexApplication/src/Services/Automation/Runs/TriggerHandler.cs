@@ -45,14 +45,14 @@ internal sealed class TriggerHandler : IRunNodeHandler
         }
 
         context.Answer(question, answer.Reply);
-        context.Decide(visit.Execution, answer.Reply.By, RunValue.Map([("decision", RunValue.Of(chosen))]), reviewId: question.Id);
+        context.Decide(visit.Execution, answer.Reply.By, RunValue.Map([("decision", RunValue.Of(chosen))]), null, questionId: question.Id);
         // ConfirmStart is cleared once answered, so visiting the trigger again cannot ask a second
         // time.
         context.Run = context.Run with { Context = context.Run.Context with { ConfirmStart = false } };
 
         return StringComparer.OrdinalIgnoreCase.Equals(chosen, "Start")
             ? new NodeOutcome.Continue("next", context.Run.Trigger)
-            : new NodeOutcome.Finish(RunStatus.Skipped);
+            : new NodeOutcome.Finish(RunStatus.Skipped, RunValue.Null);
     }
 }
 

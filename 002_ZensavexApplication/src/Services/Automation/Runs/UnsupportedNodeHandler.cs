@@ -22,7 +22,7 @@ internal sealed class UnsupportedNodeHandler : IRunNodeHandler
     public NodeOutcome Enter(RunStepContext context, NodeVisit visit) =>
         new NodeOutcome.Fail(
             "node.unsupported",
-            visit.Node.Type == WorkflowNodeKind.Unknown
+            visit.Node.Type == WorkflowNodeType.Unknown
                 ? $"“{visit.Node.TypeName ?? "(no type)"}” is not a node type this version of Zensavex knows."
                 : $"Running a {visit.Node.Spec.TypeName} node is not supported by this version of Zensavex.",
             Retryable: false);

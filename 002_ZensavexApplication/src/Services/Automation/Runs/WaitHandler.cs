@@ -70,7 +70,7 @@ internal sealed class WaitHandler : IRunNodeHandler
         var expectations = System.Collections.Immutable.ImmutableArray.CreateBuilder<RunExpectation>(specs.Count);
         foreach (var (eventId, connection, filterNode) in specs)
         {
-            var filter = RunValue.EmptyMap;
+            RunValue filter = RunValue.EmptyMap;
             if (filterNode is YamlMapping mapping)
             {
                 var rendered = RunTemplateRenderer.RenderTemplateMap(mapping, context.Scope());
@@ -92,10 +92,10 @@ internal sealed class WaitHandler : IRunNodeHandler
                 With: filter,
                 Match: node.GetText("match"),
                 Baseline: context.Run.Context.Handoff,
-                BaselineGeneration: context.Run.Context.HandoffGeneration,
-                Armed: context.Now,
-                Wake: after is null ? null : context.Now + after.Value,
-                Deadline: remind is null ? null : context.Now + remind.Value));
+                Generation: context.Run.Context.HandoffGeneration,
+                RegisteredAt: context.Now,
+                Deadline: after is null ? null : context.Now + after.Value,
+                RemindAt: remind is null ? null : context.Now + remind.Value));
         }
 
         // The expectations are recorded on the run before the probes are queued, so a probe
@@ -233,7 +233,7 @@ internal sealed class WaitHandler : IRunNodeHandler
             {
                 // An unparsable match is noted and treated as no match, so a bad predicate leaves
                 // the wait open rather than failing it.
-                context.Note("ignored", "The match of " + expectation.NodeId + " does not parse: " + rendered.Error, execution: expectation.ExecId, node: expectation.NodeId);
+                context.Note("ignored", "The match of " + expectation.NodeId + " does not parse: " + rendered.Error, execId: expectation.ExecId, nodeId: expectation.NodeId);
                 return false;
             }
 

@@ -15,7 +15,7 @@ public static class WorkflowRunViewProjector
     /// <summary>The workflow-level stages the One-pager draws as cards; everything else renders as
     /// steps inside a stage.</summary>
     private static readonly ImmutableHashSet<WorkflowNodeType> StageTypes =
-        ImmutableHashSet.Create(WorkflowNodeType.Agent, WorkflowNodeType.Decision, WorkflowNodeType.Wait);
+        ImmutableHashSet.Create(WorkflowNodeType.Agent, WorkflowNodeType.Human, WorkflowNodeType.Wait);
 
     public static WorkflowRunView Project(AutomationRun run, WorkflowGraph graph, string workflowText,
         string? workflowName = null, Func<StepKey, bool>? isLive = null)
@@ -111,7 +111,7 @@ public static class WorkflowRunViewProjector
         // Pending questions of kind "habit" do not put the run in front of the user; every other
         // pending question does.
         bool awaitingHuman = run.Questions.Any(q => q.IsPending && q.Kind != "habit")
-                          || run.Status is RunStatus.WaitingReply or RunStatus.WaitingHuman;
+                          || run.Status is RunStatus.NeedsAnswer;
         if (awaitingHuman)
         {
             return WorkflowRunPhase.WaitingForYou;
@@ -120,7 +120,7 @@ public static class WorkflowRunViewProjector
         // A pending token counts as running too, so a run between stages is not reported as
         // waiting on something external.
         if (run.Executions.Any(e => e.Status == ExecutionStatus.Running) ||
-            run.Tokens.Any(t => t.State is RunTokenState.Pending or RunTokenState.Running))
+            run.Tokens.Any(t => t.State is RunTokenState.Ready or RunTokenState.Active))
         {
             return WorkflowRunPhase.Running;
         }

@@ -365,7 +365,7 @@ public sealed partial class TelegramChannel : ITelegramChannel
             var bytes = JsonSerializer.SerializeToUtf8Bytes(new OutboxFile(Schema, entries), RunJson.File);
             // A save that fails is only logged: the record stays in memory and the next save
             // writes the whole list again.
-            DurableFile.Write(FilePath, bytes, replaceExisting: true, _fileSystem, DurableFilePermissions.Private);
+            DurableFile.Write(FilePath, bytes, overwrite: true, _fileSystem, DurableFilePermissions.Private);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -423,4 +423,19 @@ public sealed partial class TelegramChannel : ITelegramChannel
 
     /// <summary>The outbox file's contents.</summary>
     private sealed record OutboxFile(int Schema, List<TelegramPostRecord> Entries);
+
+    /// <summary>One Bot API call, waited out and made once more when Telegram answers 429 with a retry-after of
+    /// at most a minute; any other failure, or a second 429, goes to the caller.</summary>
+    private async Task<T> SlowedDownAsync<T>(Func<Task<T>> call, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await call().ConfigureAwait(false);
+        }
+        catch (TelegramApiException ex) when (ex.RetryAfter is { } wait && wait <= TimeSpan.FromMinutes(1))
+        {
+            await Task.Delay(wait, _time, cancellationToken).ConfigureAwait(false);
+            return await call().ConfigureAwait(false);
+        }
+    }
 }

@@ -52,6 +52,9 @@ public sealed record TelegramConfiguration(
     /// </summary>
     public bool HasBot => !string.IsNullOrWhiteSpace(BotUsername);
 
+    /// <summary>A bot is connected and a group is chosen: runs can talk in the chat.</summary>
+    public bool IsReady => HasBot && ChatId is not null;
+
     /// <summary>
     /// Whether the user with this id may give Zensavex commands. Always false when nobody has been allowed: silence,
     /// not an open door.

@@ -186,7 +186,7 @@ public sealed class TelegramConnectionService : ITelegramConnectionService
         }
 
         var text = TelegramTexts.TestMessage(configuration.Language);
-        await _api.SendMessageAsync(token, new TelegramOutgoing(chatId, ReplyTo: null, text), cancellationToken);
+        await _api.SendMessageAsync(token, new TelegramOutgoing(chatId, ThreadId: null, text), cancellationToken);
 
         return null;
     }

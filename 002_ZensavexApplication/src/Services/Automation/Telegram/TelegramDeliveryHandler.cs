@@ -36,7 +36,7 @@ public sealed record TelegramDelivery(TelegramDeliveryState State, long ChatId, 
     /// <summary>
     ///     Has the post been sent at least once (no re-try needed)?
     /// </summary>
-    public bool Delivered => State is TelegramDeliveryState.Delivered or TelegramDeliveryState.Edited;
+    public bool Delivered => State is TelegramDeliveryState.Sent or TelegramDeliveryState.AlreadySent;
 
     /// <summary>
     ///     The last message Telegram answered the post with, for the item's record.

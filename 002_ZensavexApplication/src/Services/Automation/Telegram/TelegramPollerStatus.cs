@@ -16,7 +16,7 @@ public sealed record TelegramPollerStatus(
         new(TelegramPollerState.NotRunning, null!, DateTimeOffset.MinValue);
 
     /* Still trying on its own — shown as a reading, not as a verdict on the connection */
-    public bool IsReading => State is TelegramPollerState.Retrying or TelegramPollerState.RetriesExhausted;
+    public bool IsReading => State is TelegramPollerState.Offline or TelegramPollerState.RateLimited;
 }
 
 /* The current poller status, kept here so a window opened after the event already fired can

@@ -738,7 +738,7 @@ public sealed class TelegramRouter(
         {
             try
             {
-                var link = await _conversation.EnsureTopicAsync(run, ticketName: null, ct).ConfigureAwait(false);
+                var link = await _conversation.EnsureTopicAsync(run, title: null, ct).ConfigureAwait(false);
                 url = link?.Url;
             }
             catch (Exception exception) when (exception is TelegramApiException or HttpRequestException or TimeoutException or InvalidOperationException)
@@ -764,7 +764,7 @@ public sealed class TelegramRouter(
         var text = new System.Text.StringBuilder(texts.StatusHeader);
         foreach (var run in runs)
         {
-            var name = TelegramRunConversation.TopicNameOf(run, ticketName: null);
+            var name = TelegramRunConversation.TopicNameOf(run, title: null);
             text.Append('\n').Append(texts.StatusLine(name, run.Links.Telegram?.TopicUrl, run.Status));
         }
 
@@ -919,7 +919,7 @@ public sealed class TelegramRouter(
         // the order of replies must stay the same on a redelivery for the scopes to match.
         var index = context.Replies++;
         var scope = index == 0 ? context.Scope : context.Scope + ":r" + index.ToString(CultureInfo.InvariantCulture);
-        await _channel.SendAsync(new TelegramPost(scope, message.ChatId, html, MessageThreadId: message.ThreadId, Keyboard: keyboard), ct: ct).ConfigureAwait(false);
+        await _channel.SendAsync(new TelegramPost(scope, message.ThreadId, html, Keyboard: keyboard), ct).ConfigureAwait(false);
     }
 
     /// <summary>An answer as recorded: the option the text matches, otherwise the text itself.</summary>

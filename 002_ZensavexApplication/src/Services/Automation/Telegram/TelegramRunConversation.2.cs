@@ -41,4 +41,16 @@ public sealed partial class TelegramRunConversation : IRunConversation
             _logger.LogInformation("Run {RunId}: its topic could not be reopened ({Error})", run.Id, Describe(ex));
         }
     }
+
+    private async Task<(TelegramDelivery Delivery, TelegramTopicLink? Topic)> SendIntoAsync(AutomationRun run, string key,
+        TelegramTopicLink? topic, string html, TelegramKeyboard? keyboard, string? questionId, bool general, CancellationToken ct)
+    {
+        // A subject post needs a topic. Without one it is reported as not configured, not as
+        // failed.
+        if (!general && topic is null)
+            return (new TelegramDelivery(TelegramDeliveryState.NotConfigured, 0, null, []), null);
+        // General posts go to the group's general thread; the channel sends into the configured group.
+        var post = new TelegramPost(key, general ? null : topic!.ThreadId, html, keyboard, null, run.Id, questionId);
+        return (await _channel.SendAsync(post, ct).ConfigureAwait(false), general ? null : topic);
+    }
 }

@@ -92,7 +92,7 @@ public sealed class TelegramStateStore
         // The directory is created on every save, so a missing folder never makes the write fail.
         RunFiles.CreatePrivateDirectory(_root);
         var stored = new StoredState(Schema, state.BotId, state.Offset, [.. state.Handled], state.LastUpdateAt);
-        DurableFile.Write(FilePath, JsonSerializer.SerializeToUtf8Bytes(stored, RunJson.File), durable: true,
+        DurableFile.Write(FilePath, JsonSerializer.SerializeToUtf8Bytes(stored, RunJson.File), overwrite: true,
             fileSystem: _fileSystem, permissions: DurableFilePermissions.Private);
     }
 

@@ -305,7 +305,7 @@ public sealed class TelegramTopics : ITelegramTopics
       // was removed after startup.
       RunFiles.CreatePrivateDirectory(_root);
       var file = new TopicsFile(Schema, entries);
-      DurableFile.Write(FilePath, JsonSerializer.SerializeToUtf8Bytes(file, RunJson.File), writeThrough: true,
+      DurableFile.Write(FilePath, JsonSerializer.SerializeToUtf8Bytes(file, RunJson.File), overwrite: true,
         _fileSystem, DurableFilePermissions.Private);
       return entry;
     }
