@@ -30,5 +30,5 @@ public sealed record AgentStepRequest(
 /// </summary>
 public sealed record AgentTurnResult(
     AgentTurnOutcome Outcome, string? SessionId, string? FinalText,
-    string? OutputJson, IReadOnlyList<PermissionDenial> Denials, string? Error,
+    string? OutputJson = null, IReadOnlyList<PermissionDenial> Denials = null!, string? Error = null,
     bool AgentReported = false, AgentTurnQuestion? Question = null);

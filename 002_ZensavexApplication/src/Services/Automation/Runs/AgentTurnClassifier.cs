@@ -79,7 +79,7 @@ public static class AgentTurnClassifier
                     sessionId,
                     prose,
                     Denials: denials,
-                    Failure: "The agent's turn ran past its timeout."
+                    Error: "The agent's turn ran past its timeout."
                 );
 
             case AgentTurnStop.IdleTimeout:
@@ -88,7 +88,7 @@ public static class AgentTurnClassifier
                     sessionId,
                     prose,
                     Denials: denials,
-                    Failure: "The agent wrote nothing for longer than its idle timeout."
+                    Error: "The agent wrote nothing for longer than its idle timeout."
                 );
 
             case AgentTurnStop.Interrupted:
@@ -125,8 +125,8 @@ public static class AgentTurnClassifier
                 sessionId,
                 prose,
                 Denials: denials,
-                Failure: output.Summary ?? "The agent reported that the stage failed.",
-                Retryable: true
+                Error: output.Summary ?? "The agent reported that the stage failed.",
+                AgentReported: true
             );
         }
 
@@ -149,7 +149,7 @@ public static class AgentTurnClassifier
         {
             // No result event: a CLI that exited non-zero died mid-turn; otherwise the turn simply ended without one.
             return facts.ExitCode is not null and not 0
-                ? new AgentTurnResult(AgentTurnOutcome.Failed, sessionId, prose, Denials: denials, Failure: FailureText(facts))
+                ? new AgentTurnResult(AgentTurnOutcome.Failed, sessionId, prose, Denials: denials, Error: FailureText(facts))
                 : new AgentTurnResult(AgentTurnOutcome.EndedWithoutResult, sessionId, prose, Denials: denials);
         }
 
@@ -159,7 +159,7 @@ public static class AgentTurnClassifier
                 sessionId,
                 prose,
                 Denials: denials,
-                Failure: ended.Error ?? "The agent's turn ended in an error."
+                Error: ended.Error ?? "The agent's turn ended in an error."
             )
             : new AgentTurnResult(AgentTurnOutcome.EndedWithoutResult, sessionId, prose, Denials: denials);
     }

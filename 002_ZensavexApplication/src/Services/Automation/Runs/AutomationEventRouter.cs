@@ -666,10 +666,8 @@ public sealed partial class AutomationEventRouter : IAutomationIngress
             Issuer: null,
             AccountId: null,
             DeliveryId: null,
-            IssuedAt: null,
             RequestId: requestId,
-            Route: 0,
-            BodyValid: true)
+            Test: true)
         {
             Push = pins?.Push,
             FullAccess = pins?.FullAccess ?? false,

@@ -68,7 +68,7 @@ public sealed class JiraAddCommentAction : IRunAction {
 
         var issue = IssueOf(request);
         var detail = await _tracker.GetIssueAsync(ConnectionOf(request), issue,
-                new IssueReadOptions(IncludeComments: true, IncludeMarkup: false), ct)
+                new IssueReadOptions(Comments: true, Changelog: false), ct)
             .ConfigureAwait(false);
 
         // If several comments carry this run's footer, the latest one is taken.

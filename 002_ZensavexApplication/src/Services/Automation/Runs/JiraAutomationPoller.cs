@@ -10,6 +10,10 @@ public sealed partial class JiraAutomationPoller : PeriodicSchedulerService
 	private sealed partial class ArchiveWatch
 	{
 		public DateTimeOffset now;
+
+		// An archived ticket run is watched for a reopening while it finished within the reopen window.
+		public bool tdm(Dto.Automation.Runs.AutomationRun run) =>
+			run.Subject?.Key is { Length: > 0 } && now - run.UpdatedAt <= ReopenWindow;
 	}
 
 	private readonly RunActorRegistry _runs;

@@ -14,7 +14,7 @@ namespace Zensavex.Application.Services.Automation.Runs;
 public sealed class JiraCommentProbe(IIssueTrackerService tracker) : IExpectationProbe
 {
     /// <summary>The issue read each ask pays for: with its comments, without its history.</summary>
-    private static readonly IssueReadOptions WithComments = new(Comments: true, History: false);
+    private static readonly IssueReadOptions WithComments = new(Comments: true, Changelog: false);
 
     /// <inheritdoc />
     public bool Handles(string eventId) => string.Equals(eventId, "jira.comment.created", StringComparison.Ordinal);
@@ -45,6 +45,6 @@ public sealed class JiraCommentProbe(IIssueTrackerService tracker) : IExpectatio
         // subsequent asks.
         return comment is null
             ? ProbeResult.NotYet
-            : new ProbeResult(true, JiraEvents.CommentEvent(connection, issue, comment, "reconcile"));
+            : new ProbeResult(true, JiraEvents.CommentEvent(connection, issue, comment, "reconcile"), null, []);
     }
 }

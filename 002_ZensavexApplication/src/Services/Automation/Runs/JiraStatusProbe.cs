@@ -19,7 +19,7 @@ namespace Zensavex.Application.Services.Automation.Runs;
 public sealed class JiraStatusProbe : IExpectationProbe
 {
     /// <summary>Reads an issue with its status history and without its comments.</summary>
-    private static readonly IssueReadOptions WithHistory = new(IncludeComments: false, IncludeStatusHistory: true);
+    private static readonly IssueReadOptions WithHistory = new(Comments: false, Changelog: true);
 
     private readonly IIssueTrackerService jira;
 

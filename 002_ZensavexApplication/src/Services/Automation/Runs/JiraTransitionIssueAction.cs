@@ -14,7 +14,7 @@ public sealed class JiraTransitionIssueAction(IIssueTrackerService tracker) : IR
 {
     public const string Id = "jira.transitionIssue";
 
-    private static readonly IssueReadOptions WithHistory = new(Comments: false, History: true);
+    private static readonly IssueReadOptions WithHistory = new(Comments: false, Changelog: true);
 
     // What the intent and the read of changelog.created may differ by: the Cloud clocks are
     // near-enough synchronised, and "not earlier" is the whole of the check.
@@ -40,7 +40,7 @@ public sealed class JiraTransitionIssueAction(IIssueTrackerService tracker) : IR
 
         // Accepting is on by default, so a rerun finding the issue already at a target reports no
         // transition and leaves Jira untouched.
-        if (ActionArgs.Bool(request.With, "acceptIfAlready", defaultValue: true)
+        if (ActionArgs.Bool(request.With, "acceptIfAlready", fallback: true)
             && ids.Contains(issue.Status.Id, StringComparer.Ordinal))
         {
             return await OutputAsync(request, issue, issue.Status, transition: null,
@@ -201,7 +201,7 @@ public sealed class JiraTransitionIssueAction(IIssueTrackerService tracker) : IR
         // The changelog id of this very move has to be read after it happened: the run's own
         // output predates it, and is what the guard has to come to recognise.
         var latest = before.LatestChangelogId;
-        if (transitioned && ActionArgs.Bool(request.With, "handoff", defaultValue: false))
+        if (transitioned && ActionArgs.Bool(request.With, "handoff", fallback: false))
         {
             try
             {
@@ -233,7 +233,7 @@ public sealed class JiraTransitionIssueAction(IIssueTrackerService tracker) : IR
             ("transitioned", RunValue.Of(transitioned)));
 
         // The handoff block appears only when "handoff" is set, and its changelog id may be null.
-        return ActionArgs.Bool(request.With, "handoff", defaultValue: false)
+        return ActionArgs.Bool(request.With, "handoff", fallback: false)
             ? output.With("handoff", RunValue.Map(
                 ("status", RunValue.Of(status.Id)),
                 ("statusName", RunValue.Of(status.Name)),

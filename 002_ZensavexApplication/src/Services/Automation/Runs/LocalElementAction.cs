@@ -49,7 +49,7 @@ namespace Zensavex.Application.Services.Automation.Runs
             var invocation = new LocalElementInvocation(
                 Argv: _element.Argv,
                 WorkingDirectory: checkout,
-                InputJson: (request.With as RunMap ?? RunValue.EmptyMap).ToJson(),
+                StandardInput: (request.With as RunMap ?? RunValue.EmptyMap).ToJson(),
                 Timeout: TimeSpan.FromSeconds(_element.TimeoutSeconds));
 
 

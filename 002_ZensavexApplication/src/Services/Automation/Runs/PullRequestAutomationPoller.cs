@@ -73,7 +73,7 @@ public sealed class PullRequestAutomationPoller : PeriodicSchedulerService {
     private async Task<int> RunAsync(AutomationRun run, CancellationToken ct) {
         IReadOnlyList<PullRequestSnapshot> links;
         try {
-            links = await PullRequestEvents.ReadAsync(run, _prs, readActivity: true, ct).ConfigureAwait(false);
+            links = await PullRequestEvents.ReadAsync(run, _prs, withComments: true, ct).ConfigureAwait(false);
         } catch (Exception ex) when (ex is not OperationCanceledException) {
             _logger.LogInformation(ex, "Run {RunId}: its PRs could not be read this time", run.Id);
             return 0;

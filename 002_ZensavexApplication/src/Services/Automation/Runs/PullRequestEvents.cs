@@ -133,7 +133,7 @@ public static class PullRequestEvents
 
         // Pending takes priority over failure, so a failed check is reported only once every check
         // has settled. Cancelled and TimedOut count as failures.
-        return checks.Any(c => c.State is PrCheckState.Failed or PrCheckState.Cancelled or PrCheckState.TimedOut)
+        return checks.Any(c => c.State is PrCheckState.Failure or PrCheckState.Canceled or PrCheckState.Error)
             ? PullRequestChecks.Failed
             : PullRequestChecks.Passed;
     }
@@ -362,7 +362,7 @@ public static class PullRequestEvents
                         ("submittedAt", RunValue.Of(review.SubmittedAt.ToString("O", CultureInfo.InvariantCulture))))),
                     ("author", RunValue.Of(review.AuthorLogin ?? review.AuthorExternalId)),
                     ("comments", RunValue.List(snapshot.Comments
-                        .Where(c => !c.AuthorIsMe && c.Kind != CommentKind.Reaction && (!c.ResolutionKnown || !c.IsResolved))
+                        .Where(c => !c.AuthorIsMe && (!c.ResolutionKnown || !c.IsResolved))
                         .OrderBy(c => c.CreatedAt)
                         .Take(MaxReviewComments)
                         .Select(Comment))));
@@ -451,7 +451,7 @@ public static class PullRequestEvents
                 ("url", RunValue.Of(c.Url)),
                 ("description", RunValue.Of(c.Description)))))),
             ("failed", RunValue.Texts(s.Checks
-                .Where(c => c.State is PrCheckState.Failed or PrCheckState.Cancelled or PrCheckState.TimedOut)
+                .Where(c => c.State is PrCheckState.Failure or PrCheckState.Canceled or PrCheckState.Error)
                 .Select(c => c.Name))));
     }
 
