@@ -44,7 +44,7 @@ namespace Zensavex.Application.Services.Automation.Runs;
 /// The tests start it directly and drive the reconciler one tick at a time.
 /// </para>
 /// </remarks>
-public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunInbox, IRunAgentGateway, IWorkflowRunQuery, IWorkflowRunNotifier
+public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunInbox, IRunAgentGateway, IWorkflowRunQuery, IWorkflowRunNotifier, IExternalRunIngress
 {
     /// <summary>How often the automation switch is re-read while the engine is not up.</summary>
     public static readonly TimeSpan FlagRecheck = TimeSpan.FromSeconds(15);
@@ -253,6 +253,8 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
             Memory = _services.Memory,
             Artifacts = _services.Artifacts,
             Skills = _services.Skills,
+            ExternalEffects = _services.ExternalEffects,
+            ExternalRuns = _services.ExternalRuns,
             Logger = loggers?.CreateLogger<RunActor>() ?? (ILogger)Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance,
         };
 
@@ -263,7 +265,7 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
 
         AutomationEventRouter router = new(runs, _services.Index, _services.Store, _services.Cursors,
             _services.Triggers, _services.Settings, _services.Rules, _services.Tracker,
-            loggers?.CreateLogger<AutomationEventRouter>());
+            loggers?.CreateLogger<AutomationEventRouter>()) { Pins = _services.Pins };
 
         RunReconciler reconciler = new(runs, router, _services.Time,
             loggers?.CreateLogger<RunReconciler>());
@@ -292,7 +294,8 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
                 _services.Time,
                 loggers?.CreateLogger<PullRequestAutomationPoller>());
 
-        Engine engine = new(interpreter, runs, router, reconciler, jira, pullRequests);
+        Engine engine = new(interpreter, runs, router, reconciler, jira, pullRequests,
+            new ScheduleAutomationPoller(_services.Triggers, router, _services.Cursors, _services.Time));
 
         // Before the reconciler is ticked, and while nothing else is running: a run that is on
         // record as running had an agent, and that agent is the one that is not coming back.
@@ -439,9 +442,18 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
         Engine? engine = _engine;
         // The switch is read only when the engine is up, and the reconciler runs only when it is
         // on.
-        return engine is not null
-            && await IsOnAsync(ct).ConfigureAwait(false)
-            && await engine.Reconciler.TickAsync(ct).ConfigureAwait(false);
+        if (engine is null || !await IsOnAsync(ct).ConfigureAwait(false))
+        {
+            return false;
+        }
+
+        // Schedule triggers fire from the same tick: a slot that came due is published once.
+        if (engine.Schedule is { } schedule)
+        {
+            await schedule.PollAsync(ct).ConfigureAwait(false);
+        }
+
+        return await engine.Reconciler.TickAsync(ct).ConfigureAwait(false);
     }
 
     private async Task MaintainLoopAsync(CancellationToken ct)
@@ -837,6 +849,45 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
         return actor.Post(new RunInput.Instruction(Now, trimmed, automationEvent))
             ? null
             : "The run has already finished.";
+    }
+
+    /// <inheritdoc />
+    public async Task<ReceiptStartResult> StartForReceiptAsync(ExternalRunStart start, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(start);
+        Engine? engine = await EngineAsync(ct).ConfigureAwait(false);
+        // Automation that is off defers the receipt: the delivery is kept and offered again.
+        return engine is null
+            ? new ReceiptStartResult(ReceiptStartOutcome.Deferred, start.RunId, "automation_off")
+            : await engine.Router.StartForReceiptAsync(start, ct).ConfigureAwait(false);
+    }
+
+    /// <inheritdoc />
+    public async Task<StartResult> StartTestRunAsync(string workflowId, RunValue data, CancellationToken ct)
+    {
+        Engine? engine = await EngineAsync(ct).ConfigureAwait(false);
+        return engine is null
+            ? new StartResult(null, OffRefusal)
+            : await engine.Router.StartTestRunAsync(workflowId, data, ct).ConfigureAwait(false);
+    }
+
+    /// <inheritdoc />
+    public async Task<string> StopExternalRunAsync(string runId, string reason, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(runId);
+        Engine? engine = await EngineAsync(ct).ConfigureAwait(false);
+        if (engine is null)
+        {
+            return OffRefusal;
+        }
+
+        if (engine.Runs.Find(runId) is not { } actor || actor.Run.IsFinished)
+        {
+            return "The run has already finished.";
+        }
+
+        RunStepResult? after = await actor.SendAsync(new RunInput.Cancel(Now, reason)).ConfigureAwait(false);
+        return after?.Run.Status == RunStatus.Cancelled ? null! : "The run has already finished.";
     }
 
     /// <inheritdoc />
@@ -1616,5 +1667,6 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
         AutomationEventRouter Router,
         RunReconciler Reconciler,
         JiraAutomationPoller? Jira,
-        PullRequestAutomationPoller? PullRequests);
+        PullRequestAutomationPoller? PullRequests,
+        ScheduleAutomationPoller? Schedule = null);
 }

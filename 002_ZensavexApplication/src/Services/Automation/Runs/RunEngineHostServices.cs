@@ -63,6 +63,15 @@ public sealed record RunEngineHostServices
 
     public IWorkflowLibrary? Library { get; init; }
 
+    /// <summary>Where a finished delivery run is recorded before it is archived; null without a server.</summary>
+    public IExternalRunLedger? ExternalRuns { get; init; }
+
+    /// <summary>The gate a delivery run's effects pass; null means the no-server gate.</summary>
+    public IExternalEffectGate? ExternalEffects { get; init; }
+
+    /// <summary>The pins a webhook trigger's test runs carry; null where the host keeps none.</summary>
+    public IExternalRunPins? Pins { get; init; }
+
     public Func<CancellationToken, Task<string>>? Language { get; init; }
 
     public ILoggerFactory? Loggers { get; init; }
