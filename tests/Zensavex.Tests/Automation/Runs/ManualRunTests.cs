@@ -1,0 +1,91 @@
+using System.Collections.Immutable;
+
+using Zensavex.Application.Dto.Automation.Runs;
+using Zensavex.Application.Services.Automation.Runs;
+
+namespace Zensavex.Tests.Automation.Runs;
+
+public sealed class ManualRunTests
+{
+    private const string Workflow = """
+        schemaVersion: 1
+        name: Check and close
+        nodes:
+          T1:
+            type: trigger
+            event: zensavex.manual
+            next: X1
+          X1:
+            type: action
+            uses: test.measure
+            with:
+              size: "{{ trigger.size }}"
+            next: C1
+          C1:
+            type: condition
+            if: "{{ nodes.X1.output.big }}"
+            then: BIG
+            else: SMALL
+          BIG:
+            type: end
+            status: completed
+          SMALL:
+            type: end
+            status: skipped
+        """;
+
+    [Fact]
+    public async Task A_manual_run_goes_through_its_action_and_takes_the_condition_branch_to_the_end()
+    {
+        await using var harness = new RunEngineHarness();
+        harness.AddWorkflow("check", Workflow);
+        var action = new MeasureAction();
+        await harness.StartAsync(actions: [action]);
+
+        var started = await harness.Host.StartAsync("check", RunValue.Map(("size", RunValue.Of(12))), CancellationToken.None);
+        Assert.Null(started.Refusal);
+
+        var run = await harness.FinishedAsync(started.RunId!);
+        Assert.Equal(RunStatus.Completed, run.Status);
+        Assert.Equal(12d, action.Seen);
+        Assert.Contains(run.Executions, e => e.NodeId == "BIG");
+        Assert.DoesNotContain(run.Executions, e => e.NodeId == "SMALL");
+    }
+
+    [Fact]
+    public async Task A_run_whose_action_fails_stops_at_that_node_and_records_why()
+    {
+        await using var harness = new RunEngineHarness();
+        harness.AddWorkflow("check", Workflow);
+        await harness.StartAsync(actions: [new MeasureAction { Failure = "The ruler broke." }]);
+
+        var started = await harness.Host.StartAsync("check", RunValue.Map(("size", RunValue.Of(3))), CancellationToken.None);
+        var run = await harness.UntilAsync(started.RunId!, r => r.Executions.Any(e => e.NodeId == "X1" && e.Status == ExecutionStatus.Failed));
+
+        var failed = run.Executions.Single(e => e.NodeId == "X1");
+        Assert.Contains("The ruler broke.", failed.Error ?? "");
+        Assert.DoesNotContain(run.Executions, e => e.NodeId is "C1" or "BIG" or "SMALL");
+    }
+
+    /// <summary>An action the workflow names by <c>uses</c>: it reads its size and says whether it is big.</summary>
+    private sealed class MeasureAction : IRunAction
+    {
+        public string? Failure { get; init; }
+
+        public double? Seen { get; private set; }
+
+        public string Uses => "test.measure";
+
+        public RunActionInfo Info { get; } = new("test.measure", "Measure", ImmutableArray.Create("size"));
+
+        public Task<RunValue> ExecuteAsync(ActionRequest request, CancellationToken ct)
+        {
+            if (Failure is not null)
+                throw new InvalidOperationException(Failure);
+            Seen = request.With["size"] is RunNumber n ? n.Value : null;
+            return Task.FromResult<RunValue>(RunValue.Map(("big", RunValue.Of(Seen > 10))));
+        }
+
+        public Task<RunValue> ProbeAsync(ActionRequest request, CancellationToken ct) => Task.FromResult<RunValue>(RunValue.Null);
+    }
+}
