@@ -53,17 +53,23 @@ public sealed class ManualRunTests
     }
 
     [Fact]
-    public async Task A_run_whose_action_fails_stops_at_that_node_and_records_why()
+    public async Task A_run_whose_action_fails_stops_at_that_node_asks_and_fails_with_the_reason()
     {
         await using var harness = new RunEngineHarness();
         harness.AddWorkflow("check", Workflow);
         await harness.StartAsync(actions: [new MeasureAction { Failure = "The ruler broke." }]);
 
         var started = await harness.Host.StartAsync("check", RunValue.Map(("size", RunValue.Of(3))), CancellationToken.None);
-        var run = await harness.UntilAsync(started.RunId!, r => r.Executions.Any(e => e.NodeId == "X1" && e.Status == ExecutionStatus.Failed));
+        var asking = await harness.UntilAsync(started.RunId!, r => r.Status == RunStatus.NeedsAnswer);
+        var question = Assert.Single(asking.PendingQuestions());
+        Assert.Equal("failure", question.Kind);
+        Assert.Contains("The ruler broke.", question.Text);
 
-        var failed = run.Executions.Single(e => e.NodeId == "X1");
-        Assert.Contains("The ruler broke.", failed.Error ?? "");
+        // Stopping at the failure fails the run; the node keeps the reason and nothing after it ran.
+        Assert.Null(await harness.Host.AnswerAsync(question.Id, new RunAnswer("Stop", null, "zensavex", "test"), CancellationToken.None));
+        var run = await harness.FinishedAsync(started.RunId!);
+        Assert.Equal(RunStatus.Failed, run.Status);
+        Assert.Contains("The ruler broke.", run.Executions.Single(e => e.NodeId == "X1").Error ?? "");
         Assert.DoesNotContain(run.Executions, e => e.NodeId is "C1" or "BIG" or "SMALL");
     }
 

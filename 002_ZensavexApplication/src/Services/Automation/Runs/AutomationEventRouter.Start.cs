@@ -43,7 +43,10 @@ public sealed partial class AutomationEventRouter
         RunActor actor;
         try
         {
-            var subject = new RunSubject(e.Id, e.Connection, e.CorrelationKey, null, null, null);
+            // An event without a correlation key (a manual start) gives a run without a subject.
+            var subject = string.IsNullOrEmpty(e.CorrelationKey)
+                ? null
+                : new RunSubject(e.Id, e.Connection, e.CorrelationKey, null, null, null);
             var keys = string.IsNullOrEmpty(e.CorrelationKey)
                 ? ImmutableArray.Create(key)
                 : ImmutableArray.Create(key, e.CorrelationKey);
