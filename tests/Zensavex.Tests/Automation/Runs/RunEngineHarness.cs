@@ -59,6 +59,8 @@ internal sealed class RunEngineHarness : IAsyncDisposable
             RunsInBackground = false,
         });
         await Host.StartAsync(CancellationToken.None);
+        // The engine comes up in the background; the tests drive it once it is there.
+        await Host.WhenStartedAsync().WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     /// <summary>The run as stored, once it has finished (active or archived), within a few seconds.</summary>
