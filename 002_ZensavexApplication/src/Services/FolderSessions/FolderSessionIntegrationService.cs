@@ -1,6 +1,4 @@
 using Zensavex.Application.Dto.FolderSessions;
-using Zensavex.Application.Interface.FolderSessions;
-using Zensavex.Application.Interface.Integrations;
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;
@@ -93,7 +91,7 @@ internal sealed class FolderSessionIntegrationService(
     private static bool RowsMayBeRestored(FolderSessionManifest manifest) =>
         manifest.Cleanup is null
             && manifest.State is not (FolderSessionState.Preparing
-                or FolderSessionState.RecoveryRequired or FolderSessionState.Discarded);
+                or FolderSessionState.NeedsRecovery or FolderSessionState.Discarded);
 
     /// <summary>
     /// Ensures a repository's workspace rows and working scope exist, creating any that a row was
@@ -324,7 +322,7 @@ internal sealed class FolderSessionIntegrationService(
         if (facts.PendingMergeInSource)
         {
             facts.Block(
-                RepoGroupBlockKind.ResolveFirst,
+                RepoGroupBlockKind.PendingMerge,
                 $"A merge of {relativePath} into {state.BranchName ?? recordedBranch} is waiting for its conflicts to be resolved in the original checkout.");
         }
         else if (facts.SourceOperation != InProgressOperation.None)
@@ -410,7 +408,7 @@ internal sealed class FolderSessionIntegrationService(
         var remoteName = PrRemoteUrlHelper.PickRemoteName(repository.RemotesJson);
         // The remote-tracking check needs the canonical clone on disk; when it is absent the
         // answer stays null, meaning unknown.
-        if (remoteName is not null && FolderSessionLayout.Probe(repository.CanonicalPath) == FolderPathExistence.Present)
+        if (remoteName is not null && FolderSessionLayout.Probe(repository.CanonicalPath) == FolderPathExistence.Exists)
         {
             facts.SourceBranchOnRemote = await remotes.RemoteTrackingBranchExistsAsync(
                 repository.CanonicalPath, remoteName, recordedBranch, cancellationToken);
@@ -433,10 +431,10 @@ internal sealed class FolderSessionIntegrationService(
         // to the default message.
         return manifest.State switch
         {
-            FolderSessionState.ReviewRequired or FolderSessionState.MergeInProgress => null,
+            FolderSessionState.Review or FolderSessionState.Running => null,
             FolderSessionState.Preparing => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.Preparing),
             FolderSessionState.Applying => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.Applying),
-            FolderSessionState.RecoveryRequired => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.NeedsRecovery),
+            FolderSessionState.NeedsRecovery => FolderSessionRefusedException.MessageFor(FolderSessionRefusal.NeedsRecovery),
             FolderSessionState.Completed => "Everything in this folder session was brought back already.",
             _ => "Nothing has run in this folder session yet.",
         };
@@ -726,7 +724,7 @@ internal sealed class FolderSessionIntegrationService(
 
         // With history rewritten the baseline is no longer in HEAD, so a merge commit is forced;
         // otherwise a fast-forward is allowed when possible.
-        return (branch, historyRewritten ? MergeMode.CreateMergeCommit : MergeMode.FastForwardOrCreate);
+        return (branch, historyRewritten ? MergeMode.NoFastForward : MergeMode.Default);
     }
 
     /// <summary>
@@ -760,7 +758,7 @@ internal sealed class FolderSessionIntegrationService(
             facts.SessionTipSha,
             facts.SourceCheckoutWorktreeId,
             facts.SourceCheckoutPath,
-            CommitCreated: false,
+            CommittedLeftovers: false,
             context.Session.State);
     }
 
@@ -869,8 +867,8 @@ internal sealed class FolderSessionIntegrationService(
             // A group counts as left when it is missing, when any change of a non-canonical group
             // is unapplied, or when a canonical group with changes is not applied as a whole.
             return collection.Set.Groups.Any(group =>
-                group.Health == FolderGroupHealth.Missing
-                || (group.Transfer != FolderTransferMode.Canonical
+                group.Health == FolderGroupHealth.Blocked
+                || (group.Transfer != FolderTransferMode.GitIntegrate
                     ? group.Changes.Any(c => c.Apply != FolderChangeApplyState.Applied)
                     : group.Changes.Count > 0 && group.GroupApply != FolderChangeApplyState.Applied));
         }
@@ -912,7 +910,7 @@ internal sealed class FolderSessionIntegrationService(
         // A session whose waiting merge is now in its branch and that has nothing left to
         // bring back is complete (§57.11.1).
         if (result == RepoMergeResult.Merged
-            && context.Session.State == FolderSessionState.MergeInProgress
+            && context.Session.State == FolderSessionState.Review
             && !context.Session.IsCleanupRequested
             && !await AnythingLeftAsync(sessionId))
         {
@@ -926,7 +924,7 @@ internal sealed class FolderSessionIntegrationService(
             head,
             finalEntry?.Id,
             finalEntry?.Path ?? current.SourceCheckoutPath,
-            CommitCreated: false,
+            CommittedLeftovers: false,
             context.Session.State);
     }
 
@@ -1180,11 +1178,11 @@ internal sealed class FolderSessionIntegrationService(
         var row = entry is null ? null : await FindSourceCheckoutRowAsync(entry, cancellationToken);
         return new RepoMergeOutcome(
             result,
-            Branch: null,
-            Head: null,
+            TargetBranch: null!,
+            MergedSha: null!,
             row?.Id,
             row?.Path ?? entry?.SourceCheckoutPath ?? string.Empty,
-            CommitCreated: false,
+            CommittedLeftovers: false,
             state);
     }
 
