@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Zensavex.Application.Services;
 using Zensavex.Application.Services.FolderSessions;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Interfaces;
@@ -38,6 +39,24 @@ internal sealed class FolderSessionHarness : IAsyncDisposable
         services.AddSingleton<IGitBranches>(sp => sp.GetRequiredService<CliGitEngine>());
         services.AddSingleton<IGitWorktrees>(sp => sp.GetRequiredService<CliGitEngine>());
         services.AddSingleton<IGitSnapshot>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitRemotes>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitIntegration>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitConflicts>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitHistory>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitStash>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitConfig>(sp => sp.GetRequiredService<CliGitEngine>());
+        // The application core's services the folder sessions call, as DependencyInjection registers them.
+        services.AddScoped<IGitContextResolver, GitContextResolver>();
+        services.AddScoped<IMainCheckoutResolver, MainCheckoutResolver>();
+        services.AddScoped<ISettingsService, SettingsService>();
+        services.AddScoped<IRepoService, RepoService>();
+        services.AddScoped<IWorktreeService, WorktreeService>();
+        services.AddScoped<IWorktreeCarryoverService, WorktreeCarryoverService>();
+        services.AddScoped<ICommitService, CommitService>();
+        services.AddScoped<ISyncService, SyncService>();
+        services.AddScoped<ICommitInspectionService, CommitInspectionService>();
+        services.AddScoped<IBranchOpsService, BranchOpsService>();
+        services.AddScoped<IIntegrationAccountService, IntegrationAccountService>();
         services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
         services.AddSingleton(TimeProvider.System);
         services.AddFolderSessions();

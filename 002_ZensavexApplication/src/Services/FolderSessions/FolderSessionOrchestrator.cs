@@ -73,8 +73,10 @@ internal sealed class FolderSessionOrchestrator
             begin, scan.Root.CanonicalPath, insideRepository, cancellationToken);
         try
         {
-            await PrepareRepositoriesAsync(context, progress, scan, cancellationToken);
+            // The loose files go first, into the empty workspace; each repository's worktree then takes the
+            // place the copy left for it.
             await CopyLooseFilesAsync(context, progress, scan, verified, cancellationToken);
+            await PrepareRepositoriesAsync(context, progress, scan, cancellationToken);
 
             Report(progress, sessionId, FolderSessionPhase.Finishing, scan);
             context.Append(new PrepareDoneJournalRecord());

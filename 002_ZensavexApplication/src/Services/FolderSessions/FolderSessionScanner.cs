@@ -75,7 +75,11 @@ internal sealed class FolderSessionScanner : IFolderSessionScanner
             && string.Equals(Path.TrimEndingDirectorySeparator(root), Path.TrimEndingDirectorySeparator(canonical), StringComparison.Ordinal))
             return Blocked(path, canonical, FolderRejection.FileSystemRoot);
 
+        // Git finds no repository around a plain folder.
         var probe = await _probe.ProbeDiscoveryAsync(canonical, cancellationToken);
+        if (probe is null)
+            return new FolderRootClassification(FolderRootKind.PlainFolder, path, canonical, string.Empty, null, null,
+                "A folder.");
         if (probe.IsInsideGitDir)
             return Blocked(path, canonical, FolderRejection.InsideGitDir);
         if (!probe.IsInsideWorkTree)
@@ -245,10 +249,10 @@ internal sealed class FolderSessionScanner : IFolderSessionScanner
         try
         {
             var probe = await _probe.ProbeDiscoveryAsync(full, cancellationToken);
-            if (!probe.IsWorkTreeRoot || probe.IsSubmoduleGitDir)
+            if (probe is null || !probe.IsWorkTreeRoot || probe.IsSubmoduleGitDir)
             {
                 issues.Add(new FolderScanIssue(
-                    probe.IsSubmoduleGitDir ? FolderScanIssueKind.SubmoduleCheckout : FolderScanIssueKind.CorruptGitEntry,
+                    probe?.IsSubmoduleGitDir == true ? FolderScanIssueKind.SubmoduleCheckout : FolderScanIssueKind.CorruptGitEntry,
                     FolderScanIssueSeverity.Blocking, relative, "Git doesn't see a checkout here.", true));
                 return null;
             }

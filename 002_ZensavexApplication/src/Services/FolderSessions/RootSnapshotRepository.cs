@@ -432,8 +432,14 @@ internal sealed partial class RootSnapshotRepository : IRootSnapshotRepository
         var tree = await _git.ListSnapshotTreeAsync(context.Location, commit, cancellationToken);
         var found = new HashSet<FolderPathKey>(context.Comparer);
 
-        foreach (var entry in tree)
+        foreach (var entry in tree ?? [])
         {
+            // The listing names the folders too (ls-tree -t); only what they hold is checked.
+            if (entry.Mode == "040000")
+            {
+                continue;
+            }
+
             // Mode 160000 is Git's gitlink entry for a nested repository.
             if (entry.Mode == "160000")
             {
