@@ -8,6 +8,7 @@ using Zensavex.Domain.Interfaces;
 using Zensavex.Domain.Interfaces.Git;
 using Zensavex.Git;
 using Zensavex.Git.FileSystem;
+using Zensavex.Integrations;
 using Zensavex.Persistence;
 
 namespace Zensavex.Tests.FolderSessions;
@@ -57,6 +58,9 @@ internal sealed class FolderSessionHarness : IAsyncDisposable
         services.AddScoped<ICommitInspectionService, CommitInspectionService>();
         services.AddScoped<IBranchOpsService, BranchOpsService>();
         services.AddScoped<IIntegrationAccountService, IntegrationAccountService>();
+        services.AddZensavexIntegrations();
+        // The program hands the container its one event log.
+        services.AddSingleton<IEventLogService>(new EventLogService());
         services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
         services.AddSingleton(TimeProvider.System);
         services.AddFolderSessions();
