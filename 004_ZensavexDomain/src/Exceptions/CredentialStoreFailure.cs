@@ -18,5 +18,8 @@ public enum CredentialStoreFailure
     NotSupported = 4,
 
     /// <summary>Stored bytes that do not decode; the entry is unusable.</summary>
-    Corrupt = 5
+    Corrupt = 5,
+
+    /// <summary>Nothing is stored under the key.</summary>
+    NotFound = 6
 }

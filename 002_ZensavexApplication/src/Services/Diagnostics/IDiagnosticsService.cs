@@ -1,4 +1,3 @@
-using Zensavex.Application.Services.Settings;
 
 namespace Zensavex.Application.Services.Diagnostics;
 
@@ -8,7 +7,23 @@ public enum ReportTrigger
     /// <summary>Background capture.</summary>
     Silent,
     /// <summary>Capture for a specific incident; see <see cref="ReportRequest.Crash"/>.</summary>
-    Incident
+    Incident,
+    /// <summary>The command line's <c>zensavex report</c>.</summary>
+    Manual,
+    /// <summary>The command line's self-test report.</summary>
+    OverviewSelfTest,
+    /// <summary>The startup error screen.</summary>
+    StartupError,
+    /// <summary>A startup that failed before the window.</summary>
+    StartupFailure,
+    /// <summary>Offered at shutdown.</summary>
+    Shutdown,
+    /// <summary>Offered after the previous session ended unexpectedly.</summary>
+    UnexpectedExit,
+    /// <summary>The "Report a problem" menu item.</summary>
+    UserMenu,
+    /// <summary>The help menu.</summary>
+    Help,
 }
 
 /// <summary>

@@ -208,7 +208,7 @@ internal static partial class ReportLiteralMapping
         var value = literal.Value;
         switch (literal.Kind)
         {
-            case ReportLiteralKind.Path:
+            case ReportLiteralKind.RepositoryPath:
                 yield return new ScrubLiteral(value, LiteralKind.Repo, source);
                 // Example: "/src/app.git" yields the full path as a Repo entry and "app" as a
                 // RepoName entry.
@@ -218,22 +218,22 @@ internal static partial class ReportLiteralMapping
                 }
 
                 break;
-            case ReportLiteralKind.Worktree:
+            case ReportLiteralKind.WorktreePath:
                 yield return new ScrubLiteral(value, LiteralKind.Worktree, source);
                 break;
-            case ReportLiteralKind.Remote:
-            case ReportLiteralKind.PushRemote:
+            case ReportLiteralKind.RemoteUrl:
+            case ReportLiteralKind.ServerUrl:
                 foreach (var unchanged in ScrubLiterals.ForRemote(value, source))
                 {
                     yield return unchanged;
                 }
 
                 break;
-            case ReportLiteralKind.Worktrees:
+            case ReportLiteralKind.RemoteName:
                 // This kind is filed as Remote and ends the sequence at once.
                 yield return new ScrubLiteral(value, LiteralKind.Remote, source);
                 yield break;
-            case ReportLiteralKind.Url:
+            case ReportLiteralKind.WebUrl:
                 yield return new ScrubLiteral(value, LiteralKind.Ref, source);
                 foreach (var unchanged in ScrubLiterals.ForBaseUrl(value, source))
                 {
@@ -241,7 +241,7 @@ internal static partial class ReportLiteralMapping
                 }
 
                 break;
-            case ReportLiteralKind.RepoUrl:
+            case ReportLiteralKind.RepositoryUrl:
                 // As for Url, but the path segments after the host are added below as owners.
                 yield return new ScrubLiteral(value, LiteralKind.Ref, source);
                 foreach (var unchanged in ScrubLiterals.ForBaseUrl(value, source))
@@ -266,19 +266,19 @@ internal static partial class ReportLiteralMapping
                 }
 
                 break;
-            case ReportLiteralKind.BranchName:
+            case ReportLiteralKind.Branch:
                 yield return new ScrubLiteral(value, LiteralKind.Branch, source);
                 break;
             case ReportLiteralKind.Command:
                 yield return new ScrubLiteral(value, LiteralKind.Command, source);
                 break;
-            case ReportLiteralKind.WorkItemTitle:
+            case ReportLiteralKind.Title:
                 yield return new ScrubLiteral(value, LiteralKind.Title, source);
                 break;
-            case ReportLiteralKind.WorkItemKey:
+            case ReportLiteralKind.IssueKey:
                 yield return new ScrubLiteral(value, LiteralKind.Issue, source);
                 break;
-            case ReportLiteralKind.RepoSlug:
+            case ReportLiteralKind.RepositoryName:
                 yield return new ScrubLiteral(value, LiteralKind.RepoName, source);
                 // The whole slug is kept first; for "org/team/app" the pieces then add "org" and
                 // "team" as owners and "app" as a repo name.
@@ -295,27 +295,27 @@ internal static partial class ReportLiteralMapping
                 }
 
                 break;
-            case ReportLiteralKind.RemoteLogin:
+            case ReportLiteralKind.Login:
                 foreach (var login in ScrubLiterals.ForLogin(value, source))
                 {
                     yield return login;
                 }
 
                 break;
-            case ReportLiteralKind.ProviderLogin:
+            case ReportLiteralKind.UserId:
                 yield return new ScrubLiteral(value, LiteralKind.Login, source);
                 break;
             case ReportLiteralKind.Email:
                 yield return new ScrubLiteral(value, LiteralKind.Email, source);
                 break;
-            case ReportLiteralKind.Person:
+            case ReportLiteralKind.DisplayName:
                 foreach (var person in ScrubLiterals.ForPerson(value, source))
                 {
                     yield return person;
                 }
 
                 break;
-            case ReportLiteralKind.LocalPathSegment:
+            case ReportLiteralKind.FilePath:
                 // A single segment of a local path is filed as Path and ends the sequence at once.
                 yield return new ScrubLiteral(value, LiteralKind.Path, source);
                 yield break;

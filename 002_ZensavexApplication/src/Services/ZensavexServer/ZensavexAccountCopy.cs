@@ -31,9 +31,9 @@ public static class ZensavexAccountCopy
         => origin is null ? "the Zensavex server" : ZensavexCloud.Is(origin) ? "Zensavex Cloud" : origin.Authority;
 
     /// <summary>The server's name where a sentence must not repeat the workspace's host.</summary>
-    public static string ServerWithoutHost(ZensavexServerOrigin? origin, bool startsSentence = false)
+    public static string ServerWithoutHost(ZensavexServerOrigin? origin, bool capitalize = false)
         => ZensavexCloud.Is(origin) ? "Zensavex Cloud"
-            : startsSentence ? "The Zensavex server" : "the Zensavex server";
+            : capitalize ? "The Zensavex server" : "the Zensavex server";
 
     /// <summary>
     /// Why the account left this machine.

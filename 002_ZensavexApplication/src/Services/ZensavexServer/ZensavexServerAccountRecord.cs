@@ -60,6 +60,10 @@ public sealed record ZensavexServerAccountRecord
     /// <summary>UTC timestamp when the server confirmed the device key registration, if it has.</summary>
     public System.DateTimeOffset? DeviceKeyConfirmedAt { get; init; }
 
+    /// <summary>Whether the server has confirmed this device's key for the session.</summary>
+    [JsonIgnore]
+    public bool IsDeviceKeyConfirmed => DeviceKeyConfirmedAt is not null;
+
     /// <summary>Features advertised by the server at the time this account context was created.</summary>
     public IReadOnlyList<string> Features { get; init; } = [];
 
@@ -112,7 +116,7 @@ public sealed record ZensavexServerAccountRecord
 /// </summary>
 /// <param name="Availability">Whether the origin can currently be signed in at all.</param>
 /// <param name="Record">The durable record, when one is known for this origin.</param>
-public sealed record ZensavexAccountStanding(ZensavexAccountAvailability Availability, ZensavexServerAccountRecord? Record)
+public sealed record ZensavexAccountStanding(ZensavexAccountAvailability Availability, ZensavexServerAccountRecord? Record = null)
 {
     /// <summary>Nothing known about this server at all.</summary>
     public static readonly ZensavexAccountStanding None = new(ZensavexAccountAvailability.Available, Record: null);
@@ -124,7 +128,7 @@ public sealed record ZensavexAccountStanding(ZensavexAccountAvailability Availab
     /// The record when the origin is available and the record is in the valid state, otherwise null.
     /// </summary>
     public ZensavexServerAccountRecord? SignedIn =>
-        IsAvailable && Record is { State: ZensavexServerAccountState.Valid } ? Record : null;
+        IsAvailable && Record is { State: ZensavexServerAccountState.SignedIn } ? Record : null;
 
     /// <summary>True when the origin is available but has no signed-in record.</summary>
     public bool IsSignedOut => IsAvailable && SignedIn is null;

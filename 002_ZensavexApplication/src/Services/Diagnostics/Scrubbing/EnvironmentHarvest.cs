@@ -167,7 +167,7 @@ internal static class EnvironmentHarvest
             return;
         }
         // A rooted path is scrubbed as a local path; anything else is treated as a clone URL.
-        var kind = Path.IsPathRooted(value.Trim()) ? Domain.Dto.ReportLiteralKind.LocalPath : Domain.Dto.ReportLiteralKind.CloneUrl;
+        var kind = Path.IsPathRooted(value.Trim()) ? Domain.Dto.ReportLiteralKind.RepositoryPath : Domain.Dto.ReportLiteralKind.RemoteUrl;
         literals.AddRange(ReportLiteralMapping.Map(
             new Domain.Dto.ReportLiteral(value.Trim(), kind), LiteralSource.Env));
     }

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using Zensavex.Domain.Entities;
-using Zensavex.Domain.Values;
 
 namespace Zensavex.Application.Services.Diagnostics.Scrubbing;
 

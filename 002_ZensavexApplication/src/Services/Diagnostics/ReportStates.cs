@@ -1,0 +1,32 @@
+namespace Zensavex.Application.Services.Diagnostics;
+
+/// <summary>How a staged report item came out of its scrub.</summary>
+public enum ReportItemState
+{
+    /// <summary>Staged and scrubbed; it may be sent.</summary>
+    Ready,
+    /// <summary>Staged, but the scrub removed more than <see cref="Scrubbing.ScrubStats.UncertainThreshold"/> of its lines; off by default.</summary>
+    Uncertain,
+    /// <summary>There was nothing to stage for it (no crash, no logs in the window).</summary>
+    Excluded,
+    /// <summary>Staging it failed; it is never sent.</summary>
+    Failed,
+}
+
+/// <summary>What became of one send.</summary>
+public enum ReportSendOutcome
+{
+    Accepted,
+    Duplicate,
+    Failed,
+    Offline,
+    TooLarge,
+    RateLimited,
+    TooManyRecently,
+    IntakeDisabled,
+    SendingDisabled,
+    UpdateRequired,
+    Rejected,
+    Canceled,
+    Superseded,
+}
