@@ -433,6 +433,9 @@ public sealed class ProblemReportService : IProblemReportService
     private const string IntakeClosed = "closed";
     private const string UpdateRequired = "update-required";
 
+    /// <summary>One journal entry per line.</summary>
+    private static readonly JsonSerializerOptions JournalJson = new(DiagnosticsJson.Options) { WriteIndented = false };
+
     private sealed record SentEntry(string ReportId, string Sha256, string Reference, DateTimeOffset Utc);
 
     private sealed record IntakeState(string State, string AppVersion, DateTimeOffset Utc);
@@ -446,7 +449,7 @@ public sealed class ProblemReportService : IProblemReportService
         {
             try
             {
-                if (JsonSerializer.Deserialize<SentEntry>(line, DiagnosticsJson.Options) is { } entry) entries.Add(entry);
+                if (JsonSerializer.Deserialize<SentEntry>(line, JournalJson) is { } entry) entries.Add(entry);
             }
             catch (JsonException)
             {
@@ -461,7 +464,7 @@ public sealed class ProblemReportService : IProblemReportService
         {
             var path = DataRootLayout.SentJournal(_dataRoot);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.AppendAllText(path, JsonSerializer.Serialize(entry, DiagnosticsJson.Options) + "\n");
+            File.AppendAllText(path, JsonSerializer.Serialize(entry, JournalJson) + "\n");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -54,5 +54,5 @@ public sealed record CatalogEntry(
     /// Only the two Anthropic trust levels count as official; every other CatalogTrust value,
     /// including ones added later, reads as not official unless listed here.
     /// </summary>
-    public bool IsOfficial => Trust is CatalogTrust.AnthropicVerified or CatalogTrust.AnthropicPlugin;
+    public bool IsOfficial => Trust is CatalogTrust.Anthropic;
 }

@@ -65,7 +65,7 @@ public interface ISkillCatalogService
 public interface IStandaloneSkillInstaller
 {
     /// <summary>Downloads and validates, without writing anywhere permanent.</summary>
-    Task<(PreparedSkill Skill, string SourceUrl)> PrepareAsync(
+    Task<(PreparedSkill? Skill, string? Error)> PrepareAsync(
         CatalogEntry entry,
         CancellationToken cancellationToken = default);
 

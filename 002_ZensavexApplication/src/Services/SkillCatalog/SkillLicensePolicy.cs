@@ -139,7 +139,7 @@ public static partial class SkillLicensePolicy {
 		// or the frontmatter merely pointed at a license file. An unrecognised text is not null,
 		// so it ends in Verdict as Unknown instead.
 		return new(SkillLicenseKind.Unknown, null,
-			"Not copyable: no license was found for this skill.", IsCopyable: false);
+			"Not copyable: no license was found for this skill.", CanCopy: false);
 	}
 
 	/// <summary>
@@ -157,12 +157,12 @@ public static partial class SkillLicensePolicy {
 		return f.Kind switch
 		{
 			SkillLicenseKind.Permissive => new(f.Kind, f.Spdx,
-				$"{Capitalise(from)} is {f.What}, a permissive license: copying is allowed.", IsCopyable: true),
+				$"{Capitalise(from)} is {f.What}, a permissive license: copying is allowed.", CanCopy: true),
 			SkillLicenseKind.Copyleft => new(f.Kind, f.Spdx,
-				$"{Capitalise(from)} is {f.What}, a copyleft license: copying is allowed, but its obligations apply to the copy (keep the license and notices, share changes under the same terms).", IsCopyable: true),
+				$"{Capitalise(from)} is {f.What}, a copyleft license: copying is allowed, but its obligations apply to the copy (keep the license and notices, share changes under the same terms).", CanCopy: true),
 			SkillLicenseKind.SourceAvailable or SkillLicenseKind.Proprietary =>
-				new(f.Kind, f.Spdx, $"Not copyable: {from} {f.What}.", IsCopyable: false),
-			_ => new(SkillLicenseKind.Unknown, null, "Not copyable: " + from + " is not a license Zensavex recognises.", IsCopyable: false),
+				new(f.Kind, f.Spdx, $"Not copyable: {from} {f.What}.", CanCopy: false),
+			_ => new(SkillLicenseKind.Unknown, null, "Not copyable: " + from + " is not a license Zensavex recognises.", CanCopy: false),
 		};
 	}
 

@@ -596,7 +596,7 @@ public sealed partial class ZensavexServerAccountStore
         DurableFile.Write(
             FilePath,
             JsonSerializer.SerializeToUtf8Bytes(stored, Json),
-            syncDirectory: true,
+            overwrite: true,
             _fileSystem,
             DurableFilePermissions.Private);
     }

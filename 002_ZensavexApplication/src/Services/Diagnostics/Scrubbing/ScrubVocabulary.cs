@@ -38,14 +38,6 @@ internal static partial class ScrubVocabulary
             "workflow", "workflows"],
             StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>
-    /// Vocabulary the word detector shares with the removal rule: each word must not be drawn
-    /// from generated text (embedded constants, library and GitLab error strings),
-    /// and every name this codebase writes in a log line is in the set, so the two cannot
-    /// drift apart.
-    /// </summary>
-    private static readonly System.Collections.Generic.HashSet<string> Words = BuildWords();
-
     /// <summary>String constants whose values name state: setting keys, IPC methods, notification types.</summary>
     private static readonly string[] EmbeddedTokens =
     [
@@ -269,6 +261,14 @@ internal static partial class ScrubVocabulary
 
         return false;
     }
+
+    /// <summary>
+    /// Vocabulary the word detector shares with the removal rule: each word must not be drawn
+    /// from generated text (embedded constants, library and GitLab error strings),
+    /// and every name this codebase writes in a log line is in the set, so the two cannot
+    /// drift apart.
+    /// </summary>
+    private static readonly System.Collections.Generic.HashSet<string> Words = BuildWords();
 
     private static System.Collections.Generic.HashSet<string> BuildWords()
     {

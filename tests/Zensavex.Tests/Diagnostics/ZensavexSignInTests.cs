@@ -1,0 +1,125 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Zensavex.Application.Services;
+using Zensavex.Application.Services.ZensavexServer;
+using Zensavex.Domain.Interfaces;
+using Zensavex.Git.FileSystem;
+using Zensavex.Integrations.Credentials;
+using Zensavex.Stubs.ZensavexServer;
+
+namespace Zensavex.Tests.Diagnostics;
+
+/// <summary>A sign-in round as the app composes it, against the stand-in server on 127.0.0.1.</summary>
+public sealed class ZensavexSignInTests : IAsyncLifetime
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("zensavex-account-").FullName;
+    private StandInServer _server = null!;
+    private ServiceProvider _services = null!;
+
+    public async Task InitializeAsync()
+    {
+        _server = await StandInServer.StartAsync();
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton(TimeProvider.System);
+        services.AddSingleton<IAppPaths>(new Paths(_root));
+        services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
+        services.AddSingleton<IFilesystemOpener, Browser>();
+        services.AddSingleton<ICredentialStore>(new FileCredentialStore(Path.Combine(_root, "credentials")));
+        ZensavexServerComposition.AddZensavexServerAccount(services, "1.4.2", allowLoopbackHttp: true,
+            new ZensavexAccountOptions(AllowCustomServer: true, "account.json"));
+        _services = services.BuildServiceProvider();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _services.DisposeAsync();
+        await _server.DisposeAsync();
+        Directory.Delete(_root, recursive: true);
+    }
+
+    [Fact]
+    public async Task Sign_in_through_the_loopback_redirect_files_the_account_and_serves_api_calls()
+    {
+        var account = _services.GetRequiredService<ZensavexServerAccountService>();
+
+        var problem = await account.BeginSignInAsync(ZensavexSignInTarget.Address(_server.Origin));
+        Assert.Null(problem);
+        await account.LastSignIn!.WaitAsync(TimeSpan.FromSeconds(30));
+
+        var view = await account.GetViewAsync();
+        Assert.Null(view.Problem);
+        Assert.Equal(ZensavexServerAccountPhase.SignedIn, view.Phase);
+        Assert.Equal(_server.Email, view.AccountName);
+        Assert.True(view.OffersTriggers);
+        Assert.Equal(_server.Sessions.Keys.Single(), view.SessionId);
+
+        // The refresh token lives in the secret store, not in the account file.
+        var filed = await File.ReadAllTextAsync(Path.Combine(ZensavexServerAccountStore.RootOf(_root), "account.json"));
+        Assert.Contains(view.SessionId!, filed);
+        Assert.DoesNotContain("refresh", filed, StringComparison.OrdinalIgnoreCase);
+
+        var connection = _services.GetRequiredService<IZensavexServerConnection>();
+        var me = await connection.SendAsync("GET", "me");
+        Assert.Equal(200, me.Status);
+    }
+
+    [Fact]
+    public async Task Device_key_is_registered_by_answering_the_sealed_challenge()
+    {
+        var account = _services.GetRequiredService<ZensavexServerAccountService>();
+        Assert.Null(await account.BeginSignInAsync(ZensavexSignInTarget.Address(_server.Origin)));
+        await account.LastSignIn!.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Null(await account.SetUpDeviceKeyAsync());
+
+        Assert.True((await account.GetViewAsync()).DeviceKeyConfirmed);
+        Assert.NotNull(_server.Sessions.Values.Single().ConfirmedAt);
+        Assert.True(((IZensavexServerConnection)account).SignedInForBindings);
+    }
+
+    [Fact]
+    public async Task A_session_ended_on_the_server_parks_the_account()
+    {
+        var account = _services.GetRequiredService<ZensavexServerAccountService>();
+        Assert.Null(await account.BeginSignInAsync(ZensavexSignInTarget.Address(_server.Origin)));
+        await account.LastSignIn!.WaitAsync(TimeSpan.FromSeconds(30));
+        _server.RevokeAll();
+
+        await Assert.ThrowsAsync<ZensavexServerSignedOutException>(
+            () => _services.GetRequiredService<IZensavexServerConnection>().SendAsync("GET", "me"));
+
+        var view = await account.GetViewAsync();
+        Assert.Equal(ZensavexServerAccountPhase.SignedOut, view.Phase);
+        Assert.Equal(ZensavexAccountAttention.SignInAgain, view.Attention);
+        Assert.Equal(ZensavexAccountParkReason.SignedOutElsewhere, view.ParkReason);
+    }
+
+    private sealed class Paths(string root) : IAppPaths
+    {
+        public string DataRoot => root;
+        public string ArtifactsRoot => Path.Combine(root, "artifacts");
+        public string RepositoriesRoot => Path.Combine(root, "repositories");
+        public string EditorProxyPath => Path.Combine(root, "editor");
+    }
+
+    /// <summary>The browser: follows the authorization URL's redirect back to the loopback listener.</summary>
+    private sealed class Browser : IFilesystemOpener
+    {
+        public Task OpenFolderAsync(string absolutePath, CancellationToken cancellationToken = default) => Task.CompletedTask;
+
+        public Task OpenFileAsync(string absolutePath, CancellationToken cancellationToken = default) => Task.CompletedTask;
+
+        public Task OpenPrivacySettingsAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+
+        public Task OpenUrlAsync(string url, CancellationToken cancellationToken = default)
+        {
+            _ = Task.Run(async () =>
+            {
+                using var http = new HttpClient();
+                using var _ = await http.GetAsync(url);
+            });
+            return Task.CompletedTask;
+        }
+    }
+}
