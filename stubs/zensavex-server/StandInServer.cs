@@ -44,6 +44,9 @@ public sealed class StandInServer : IAsyncDisposable
     /// <summary>Sessions signed in so far (by id), with the device key each registered.</summary>
     public ConcurrentDictionary<string, SessionState> Sessions { get; } = new();
 
+    /// <summary>How many refresh tokens are still good.</summary>
+    public int LiveRefreshTokens => _refreshTokens.Count;
+
     /// <summary>Every token grant's refresh token, so a test can end a session from "elsewhere".</summary>
     public void RevokeAll()
     {

@@ -58,6 +58,7 @@ public sealed class ZensavexSignInTests : IAsyncLifetime
         var filed = await File.ReadAllTextAsync(Path.Combine(ZensavexServerAccountStore.RootOf(_root), "account.json"));
         Assert.Contains(view.SessionId!, filed);
         Assert.DoesNotContain("refresh", filed, StringComparison.OrdinalIgnoreCase);
+        Assert.NotEmpty(Directory.EnumerateFiles(ZensavexServerAccountStore.SecretsRootOf(_root), "*", SearchOption.AllDirectories));
 
         var connection = _services.GetRequiredService<IZensavexServerConnection>();
         var me = await connection.SendAsync("GET", "me");
@@ -93,6 +94,22 @@ public sealed class ZensavexSignInTests : IAsyncLifetime
         Assert.Equal(ZensavexServerAccountPhase.SignedOut, view.Phase);
         Assert.Equal(ZensavexAccountAttention.SignInAgain, view.Attention);
         Assert.Equal(ZensavexAccountParkReason.SignedOutElsewhere, view.ParkReason);
+    }
+
+    [Fact]
+    public async Task Sign_out_revokes_at_the_server_and_forgets_the_sign_in()
+    {
+        var account = _services.GetRequiredService<ZensavexServerAccountService>();
+        Assert.Null(await account.BeginSignInAsync(ZensavexSignInTarget.Address(_server.Origin)));
+        await account.LastSignIn!.WaitAsync(TimeSpan.FromSeconds(30));
+        var signedIn = await account.GetViewAsync();
+
+        Assert.Equal(ZensavexSignOutResult.Recut, await account.SignOutAsync("someone-else"));
+        Assert.Equal(ZensavexSignOutResult.SignedOut, await account.SignOutAsync(signedIn.SessionId));
+
+        Assert.Equal(ZensavexServerAccountPhase.SignedOut, (await account.GetViewAsync()).Phase);
+        Assert.Equal(0, _server.LiveRefreshTokens);
+        Assert.Empty(Directory.EnumerateFiles(ZensavexServerAccountStore.SecretsRootOf(_root), "*", SearchOption.AllDirectories));
     }
 
     private sealed class Paths(string root) : IAppPaths

@@ -19,6 +19,9 @@ public interface IZensavexServerAccountService
 
     /// <summary>Registers this device's key. Null when it is set up, else the sentence why not.</summary>
     Task<string?> SetUpDeviceKeyAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>Signs out of the server; with a session id, only if that sign-in is still the one on file.</summary>
+    Task<ZensavexSignOutResult> SignOutAsync(string? expectedSessionId = null, CancellationToken cancellationToken = default);
 }
 
 /// <summary>The signed-in connection the webhook triggers use.</summary>
