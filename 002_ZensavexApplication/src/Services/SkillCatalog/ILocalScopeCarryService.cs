@@ -29,5 +29,5 @@ public interface ILocalScopeCarryService
     /// Copies every top-level shared setting the record keeps (credentials and hooks among them), a
     /// settings key at a time so the rest of the file stays byte-for-byte whatever Claude wrote.
     /// </summary>
-    Task<string> CarryLocalSettingsAsync(Guid repositoryId, CancellationToken cancellationToken = default);
+    Task<string?> CarryLocalSettingsAsync(Guid repositoryId, CancellationToken cancellationToken = default);
 }
