@@ -43,7 +43,7 @@ public sealed record StartupFailure(
             // generic message with no hint.
             return db.Reason switch
             {
-                DatabaseFailureReason.Busy => (
+                DatabaseFailureReason.Locked => (
                     "Zensavex's database is locked by another process.",
                     "Close any other Zensavex window and any running zensavex command, then start Zensavex again. " +
                     "If the lock persists, check whether antivirus or file-sync software is holding state.db open."),
@@ -52,11 +52,11 @@ public sealed record StartupFailure(
                     "As a last resort, move state.db, state.db-wal and state.db-shm out of the data folder below " +
                     "and start Zensavex again. Zensavex will create an empty database. Repository files stay on disk, " +
                     "but this resets Zensavex's tracked repositories, integration accounts, reviews and settings."),
-                DatabaseFailureReason.PermissionOrIo => (
+                DatabaseFailureReason.Unreadable => (
                     "Zensavex could not read or write its database file.",
                     "Check that you can write to the data folder below, and that no antivirus or file-sync client " +
                     "is holding state.db open."),
-                DatabaseFailureReason.Timeout => (
+                DatabaseFailureReason.TimedOut => (
                     "Zensavex's database took too long to open.",
                     "Close any other Zensavex window and any running zensavex command, then start Zensavex again."),
                 _ => (

@@ -22,7 +22,7 @@ internal static class CredentialErrorText
         CredentialStoreFailure.AccessDenied =>
             "The operating system denied access to Zensavex's saved token. Try again, "
             + "or re-enter the token.",
-        CredentialStoreFailure.LockedByOperatingSystem =>
+        CredentialStoreFailure.Locked =>
             "Your keychain is locked, so Zensavex cannot read its saved token. Unlock it and try again.",
         _ => ex.Message,
     };

@@ -10,7 +10,7 @@ namespace Zensavex.App.ViewModels;
 /// catch a credential-store failure or any other error and render a friendly, secret-scrubbed message
 /// rather than throwing on the UI thread.
 /// </summary>
-public abstract class ViewModelBase : ObservableObject
+public abstract partial class ViewModelBase : ObservableObject
 {
     [ObservableProperty]
     private bool isBusy;
