@@ -297,7 +297,7 @@ internal sealed partial class IpcDispatcher
         var req = Deserialize<IpcWorktreeRmParams>(paramsElement);
         var result = await _services.GetRequiredService<IWorktreeService>()
             .DeleteWorktreeAsync(req.WorktreeId, req.DeleteLocalBranch, false, ct);
-        return Ok(new IpcWorktreeRmResult(Deleted: true, result.FolderRemoved, result.Detail));
+        return Ok(new IpcWorktreeRmResult(Removed: true, result.FolderRemoved, result.Detail));
     }
 
     private async Task<IpcResponse> HandlePrCheckoutAsync(JsonElement paramsElement, CancellationToken ct)
@@ -317,15 +317,15 @@ internal sealed partial class IpcDispatcher
         if (req.NestedInSessionId is { Length: > 0 } parentSession)
         {
             RecordNestedAgent(parentSession, ToStatusEvent(req));
-            return Ok(new IpcAgentEventResult(Routed: false));
+            return Ok(new IpcAgentEventResult(Matched: false));
         }
         // Events from agents working on a run step are logged but kept out of the status view.
         if (req.RunId is { Length: > 0 })
-            return Ok(new IpcAgentEventResult(Routed: false));
+            return Ok(new IpcAgentEventResult(Matched: false));
 
         _services.GetRequiredService<IAgentStatusNotifier>()
             .Notify(ToStatusEvent(req));
-        return Ok(new IpcAgentEventResult(Routed: true));
+        return Ok(new IpcAgentEventResult(Matched: true));
     }
 
     /// <summary>
@@ -374,7 +374,7 @@ internal sealed partial class IpcDispatcher
         _services.GetRequiredService<ISessionOpenNotifier>().Notify(
             new SessionOpenRequest(req.Cwd, req.SessionId));
         // The app selects the tab and reports failure itself (a bad path isn't the caller's).
-        return Ok(new IpcTerminalOpenResult(Signalled: true));
+        return Ok(new IpcTerminalOpenResult(Focused: true));
     }
 
     private IpcResponse HandleWorktreeFocus(JsonElement paramsElement)
@@ -393,13 +393,13 @@ internal sealed partial class IpcDispatcher
             return Error("bad_request", $"Unknown inbox tab '{req.Tab}'.");
         _services.GetRequiredService<IInboxFocusNotifier>().Notify(
             new InboxFocusRequest(tab, req.EntityId));
-        return Ok(new IpcInboxFocusResult(Signalled: true));
+        return Ok(new IpcInboxFocusResult(Focused: true));
     }
 
     private IpcResponse HandleAppActivate()
     {
         _services.GetRequiredService<IAppActivationNotifier>().Notify();
-        return Ok(new IpcAppActivateResult(Foregrounded: true));
+        return Ok(new IpcAppActivateResult(Activated: true));
     }
 
     /// <summary>
@@ -436,7 +436,7 @@ internal sealed partial class IpcDispatcher
             return Error("failed", ex.Message);
         }
         // A missing credential is a successful answer with Found set to false, not an error.
-        return Ok(new IpcCredentialsGetResult(Found: value is not null, Value: value));
+        return Ok(new IpcCredentialsGetResult(Found: value is not null, Secret: value));
     }
 
     private static T Deserialize<T>(JsonElement element)
