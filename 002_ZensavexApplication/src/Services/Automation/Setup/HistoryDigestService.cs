@@ -1,9 +1,6 @@
 using System.Collections.Immutable;
 
 using Zensavex.Application.Dto;
-using Zensavex.Application.Services.Integrations.Claude;
-using Zensavex.Application.Services.Integrations.Claude.Dashboard;
-using Zensavex.Application.Services.Integrations.Git;
 
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -133,7 +130,7 @@ public sealed class HistoryDigestService : IHistoryDigestService
                 // 4096, to bound callback traffic on large histories.
                 if (progress is not null && (read == 1 || read % 2048 == 0))
                 {
-                    progress(new HistoryDigestFacts(read, 0, 0, null, null, [], default)
+                    progress(new HistoryDigestFacts(read, 0, 0, null, null, [], default, 0)
                     {
                         ReadingPass = pass,
                         PartialCoverage = state.ProfilesUnavailable

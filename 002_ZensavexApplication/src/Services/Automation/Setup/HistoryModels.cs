@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Zensavex.Domain.Models.Setup;
 
 namespace Zensavex.Application.Services.Automation.Setup;
 
@@ -50,3 +49,8 @@ public sealed record HistoryDigestModel(
     /// <summary>A few anonymized occurrences per fact.</summary>
     public ImmutableArray<HistoryDigestEntry> EvidenceExamples { get; init; } = [];
 }
+
+/// <summary>
+/// Claude and Codex are per-source prompt counts, kept beside Prompts and not checked against it.
+/// </summary>
+public sealed record HistoryDigestTotals(int Prompts, int Sessions, int Projects, int Days, int Claude, int Codex);

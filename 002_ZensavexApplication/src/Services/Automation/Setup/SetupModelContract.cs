@@ -178,7 +178,7 @@ internal static class SetupModelContract
         if (string.IsNullOrEmpty(project)) return null;
 
         return new SetupModelRules(
-            ProjectKey: project,
+            Project: project,
             Connection: Text(r, "connection")?.Trim(),
             InProgress: Names(r, "inProgress"),
             Testing: Names(r, "testing"),

@@ -65,11 +65,4 @@ namespace Zensavex.Application.Services.Automation.Setup
         /// <summary>Gets concrete steps, most-relevant first.</summary>
         public ImmutableArray<string> Steps { get; init; } = RunCollections.OrEmpty(Steps);
     }
-
-    /// <summary>
-    /// A classified setup-turn failure: <see cref="SetupFailureKind.Recoverable"/> (the user can fix it —
-    /// give a token, pick a shape, rephrase — and the turn stays re-runnable) vs
-    /// <see cref="SetupFailureKind.Failure"/>.
-    /// </summary>
-    public sealed record SetupFailure(SetupFailureKind Kind, string Message);
 }

@@ -1,12 +1,9 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using Zensavex.Application.Dto.Automation;
-using Zensavex.Application.Dto.Git;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.Automation;
-using Zensavex.Application.Services.Automation.History;
 using Zensavex.Application.Services.Automation.Model;
-using Zensavex.Application.Services.MessageTemplates;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

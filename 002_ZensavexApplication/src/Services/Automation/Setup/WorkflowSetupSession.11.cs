@@ -1,7 +1,3 @@
-using Zensavex.Application.Dto.Automation.Authoring;
-using Zensavex.Application.Profiling;
-using Zensavex.Application.TextProcessing;
-using Zensavex.Domain.Interfaces.Services.Git;
 
 namespace Zensavex.Application.Services.Automation.Setup;
 

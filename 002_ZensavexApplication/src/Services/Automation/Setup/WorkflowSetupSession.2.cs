@@ -4,11 +4,8 @@ using Zensavex.Application.Dto;
 using Zensavex.Application.Dto.Automation;
 using Zensavex.Application.Dto.Automation.Runs;
 using Zensavex.Application.Services.Automation;
-using Zensavex.Application.Services.Automation.Discovery;
 using Zensavex.Application.Services.Automation.Model;
 using Zensavex.Application.Services.Automation.Runs;
-using Zensavex.Application.Services.Automation.Runs.Providers;
-using Zensavex.Domain.Automation.Model;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -3,17 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 
 using Zensavex.Application.Dto;
 using Zensavex.Application.Dto.Automation;
-using Zensavex.Application.Services.Git;
-using Zensavex.Application.Services.Models;
-using Zensavex.Application.Services.Notifications;
-using Zensavex.Application.Services.Options;
-using Zensavex.Application.Services.Repositories;
-using Zensavex.Application.Services.Skills;
-using Zensavex.Domain.Models;
-using Zensavex.Domain.Models.Automation;
-using Zensavex.Persistence.Attach;
-using Zensavex.Services.Integrations.IssueTracking;
-using Zensavex.Services.Models;
 
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

@@ -1,13 +1,7 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using Zensavex.Application.Abstractions.Automation.Setup;
-using Zensavex.Application.Services.Automation.Configuration;
-using Zensavex.Application.Services.Automation.Json;
 using Zensavex.Application.Services.Automation.Model;
-using Zensavex.Application.Services.Automation.Preflight;
-using Zensavex.Application.Services.Automation.Scripts;
-using Zensavex.Domain.Automation.Updates;
 using Microsoft.Extensions.Logging;
 namespace Zensavex.Application.Services.Automation.Setup;
 

@@ -4,14 +4,7 @@ using System.Security;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Zensavex.Application.Dto.Automation;
-using Zensavex.Application.Services.Automation.Canvas;
-using Zensavex.Application.Services.Automation.Dialog;
-using Zensavex.Application.Services.Automation.Diagnostics;
-using Zensavex.Application.Services.Automation.Execution;
 using Zensavex.Application.Services.Automation.Model;
-using Zensavex.Application.Services.Git;
-using Zensavex.Domain.Abstractions.Automation;
-using Zensavex.Domain.Abstractions.Integrations;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 

@@ -1,11 +1,7 @@
 using System.Text.Json;
 using Zensavex.Application.Dto.Automation.Runs;
-using Zensavex.Application.Dto.Automation.Authoring;
-using Zensavex.Application.TextProcessing;
 using Zensavex.Application.Services.Automation.Runs;
-using Zensavex.Application.Services.Platform;
 using Zensavex.Domain.Interfaces;
-using Zensavex.Domain.Interfaces.Services.Platform;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -181,7 +177,7 @@ public sealed class WorkflowSetupStore
                 DurableFile.Write(
                     _path,
                     JsonSerializer.SerializeToUtf8Bytes(state, RunJson.File),
-                    durable: true,
+                    overwrite: true,
                     _fileSystem,
                     DurableFilePermissions.Private);
             }

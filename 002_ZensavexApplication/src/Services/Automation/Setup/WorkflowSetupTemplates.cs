@@ -241,13 +241,13 @@ public static partial class WorkflowSetupTemplates
             onReturn,
             merge,
             null,
-            CleanupOnDone: true,
-            ContinueAssignedWork: true,
+            true,
+            true,
             null,
             null,
             null,
             null,
-            ReadyStatuses: default);
+            default);
         // The connection is taken from the context, not from the answers, and it may be null.
         return new SetupRulesDraft(project, context.JiraConnection, body);
     }

@@ -1,0 +1,5 @@
+namespace Zensavex.Application.Services.Automation.Setup;
+
+public interface IWorkflowSetupSession
+{
+}
