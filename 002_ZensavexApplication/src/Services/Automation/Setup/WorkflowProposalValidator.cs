@@ -248,7 +248,7 @@ public static class WorkflowProposalValidator
     private static string KnownRepositories(IReadOnlyList<RepositoryListItem> repositories)
     {
         var names = new List<string>();
-        foreach (var repository in repositories.Where(static r => r.Status == RepositoryStatus.Found))
+        foreach (var repository in repositories.Where(static r => r.Status == RepositoryStatus.Active))
         {
             var name = CandidateNames(repository).FirstOrDefault(n => Opens(repositories, n, repository));
             if (name is not null) names.Add(name);
