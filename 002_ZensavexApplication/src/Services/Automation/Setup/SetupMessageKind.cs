@@ -8,4 +8,12 @@ public enum SetupMessageKind
     User,
     Assistant,
     Local,
+    /// <summary>
+    /// A line the session writes while it works (System, Status), the user's own line as the
+    /// transcript shows it (Mine) and the block that lists ideas for review (InteractiveReview).
+    /// </summary>
+    System,
+    Status,
+    Mine,
+    InteractiveReview,
 }

@@ -23,6 +23,22 @@ public enum SetupPhase
     ManualDescription,
     TemplatePicking,
     /// <summary>
+    /// The steps the session's pieces name besides the ones above: the interview before a first
+    /// draft, its revision, the history check and discovery, the connection step, the template's
+    /// composing and naming, the advice on a finished draft and the save.
+    /// </summary>
+    Interviewing,
+    Adjusting,
+    HistoryThin,
+    Discovery,
+    Integration,
+    Connecting,
+    Composing,
+    Naming,
+    Advice,
+    Check,
+    Saving,
+    /// <summary>
     /// Failed ends the loop; a new start is needed to go on.
     /// </summary>
     Failed,

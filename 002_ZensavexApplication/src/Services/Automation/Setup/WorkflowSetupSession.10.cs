@@ -168,7 +168,7 @@ public sealed partial class WorkflowSetupSession
 
             var request = new HeadlessModelRequest(instructions, prompt, schema, due, Purpose,
                 Engine: analyzer.Engine, Model: analyzer.Model,
-                ClaudeConfigDirectory: analyzer.IsClaude ? profile.ConfigDirectory : null);
+                ClaudeConfigDir: analyzer.IsClaude ? profile.ConfigDirectory : null);
 
             await CaptureEffortAsync(analyzer, ct).ConfigureAwait(false);
 

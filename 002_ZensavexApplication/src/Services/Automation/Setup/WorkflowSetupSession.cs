@@ -891,7 +891,7 @@ public sealed partial class WorkflowSetupSession
     /// Whether the failure means the request never reached the provider.
     /// </summary>
     private static bool NeverReachedProvider(HeadlessModelFailure failure) =>
-        failure is HeadlessModelFailure.Unreachable or HeadlessModelFailure.TimedOut;
+        failure is HeadlessModelFailure.CliMissing or HeadlessModelFailure.NotLoggedIn;
 
     /// <summary>
     /// Until the history has been sent anywhere, the line under the toggle says it was collected;
