@@ -35,9 +35,9 @@ internal static class CliBuildInfo
             (OperatingSystem.IsWindows() ? "win" : "osx") + (
                 RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "-arm64" : "-x64"),
             IsDebugBuild: IsDebugBuild,
-            IsPreRelease: null,
+            IsSigned: null,
             InstallLocation: ClassifyInstallLocation(AppContext.BaseDirectory),
-            Branch: string.Empty);
+            AvaloniaVersion: string.Empty);
     });
 
     /// <summary>The process-lifetime manifest for the CLI (version fields resolved once).</summary>

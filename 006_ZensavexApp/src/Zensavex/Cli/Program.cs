@@ -132,7 +132,7 @@ public static class Program
                 services.AddSingleton<IGuiClient>(sp =>
                 {
                     var launcher = sp.GetRequiredService<IAppLauncher>();
-                    return new NamedPipeGuiClient(appLauncher: launcher);
+                    return new NamedPipeGuiClient(launcher: launcher);
                 });
 
                 // Only macOS routes credential storage through the desktop app over IPC.

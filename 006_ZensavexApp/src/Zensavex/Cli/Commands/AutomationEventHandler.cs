@@ -63,7 +63,7 @@ internal static class AutomationEventHandler
         var now = cx.Clock.GetUtcNow();
         var parameters = new IpcAutomationEventParams(
             Type: type!.Trim(), Connection: RunVerbHandler.NullIfBlank(connection), Key: RunVerbHandler.NullIfBlank(key), Dedupe: RunVerbHandler.NullIfBlank(dedupe),
-            Payload: payloadText, OccurredAtUtc: now);
+            PayloadJson: payloadText, OccurredAt: now);
 
         CliOutput.Trace(verbose, "pipe   " + gui.Endpoint, cx.Error());
         CliOutput.Trace(verbose, $"event  {parameters.Type} connection={parameters.Connection ?? "-"} key={parameters.Key ?? "-"} dedupe={parameters.Dedupe ?? "-"}", cx.Error());

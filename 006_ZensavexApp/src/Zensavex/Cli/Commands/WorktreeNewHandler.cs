@@ -46,12 +46,12 @@ internal static class WorktreeNewHandler
 
             var request = new CreateWorktreeRequest(
                 RepositoryId: repo.Id,
-                Path: proposedPath,
+                TargetPath: proposedPath,
                 BranchName: branch,
                 CreateNewBranch: true,
-                BaseBranchName: baseBranch ?? repo.DefaultBranch,
+                BaseBranch: baseBranch ?? repo.DefaultBranch,
                 TicketRef: isTicket ? ticket : null,
-                Purpose: WorktreePurpose.Development,
+                Purpose: WorktreePurpose.Feature,
                 SourceIssue: null);
 
             WorktreeListItem created;
@@ -71,7 +71,7 @@ internal static class WorktreeNewHandler
             }
 
             CliOutput.Write(
-                value: json
+                payload: json
                     ? (object)new { id = created.Id, path = created.Path, branch = created.BranchName, head = created.HeadSha?.Value }
                     : $"created  {created.BranchName}  {created.Path}",
                 json: json);

@@ -51,7 +51,7 @@ internal static class WorktreeRmHandler
                 CliOutput.Trace(verbose, "GUI not running — executing locally");
                 // Local removal runs without forceRemove, so the service may decline to remove a
                 // folder it would otherwise need forcing to delete.
-                WorktreeDeleteResult local = await worktrees.DeleteWorktreeAsync(wt.Id, deleteBranch, forceRemove: false, ct);
+                WorktreeDeleteResult local = await worktrees.DeleteWorktreeAsync(wt.Id, deleteBranch, forceBranchDelete: false, ct);
                 folderRemoved = local.FolderRemoved;
                 detail = local.Detail;
             }
