@@ -4,48 +4,43 @@ using Zensavex.Domain.Enums;
 namespace Zensavex.Domain.Validation;
 
 /// <summary>
-/// The ticket references a worktree can carry: a tracker key such as <c>AB-1234</c> or an issue
-/// number such as <c>#42</c> (surrounding blanks ignored). The branch a ticket names is derived here,
-/// so the app, the service and the command line agree on it.
+/// The ticket reference forms a worktree can be started from: a tracker key such as <c>AB-1234</c>
+/// or an issue number such as <c>#42</c>.
 /// </summary>
 public static partial class TicketRefValidator
 {
     [GeneratedRegex(@"^[A-Za-z][A-Za-z0-9]*-[0-9]+$")]
-    private static partial Regex TrackerKey();
+    private static partial Regex KeyPattern();
 
     [GeneratedRegex(@"^#[0-9]+$")]
-    private static partial Regex IssueNumber();
+    private static partial Regex NumberPattern();
 
-    /// <summary>True for <c>AB-1234</c> or <c>#42</c>.</summary>
     public static bool IsValid(string? ticketRef)
     {
-        if (string.IsNullOrWhiteSpace(ticketRef))
-        {
-            return false;
-        }
-        var text = ticketRef.Trim();
-        return TrackerKey().IsMatch(text) || IssueNumber().IsMatch(text);
+        if (string.IsNullOrWhiteSpace(ticketRef)) return false;
+        var value = ticketRef.Trim();
+        return KeyPattern().IsMatch(value) || NumberPattern().IsMatch(value);
     }
 
     /// <summary>
-    /// The branch for a valid reference: a tracker key upper-cased (<c>ab-12</c> gives <c>AB-12</c>),
-    /// an issue number without its <c>#</c>, which a shell would read as a comment (<c>#42</c> gives
-    /// <c>issue-42</c>).
+    /// The branch a ticket reference names: the key as written in upper case (<c>ab-12</c> gives
+    /// <c>AB-12</c>), or <c>issue-42</c> for <c>#42</c>, since a branch cannot start with '#'.
     /// </summary>
     public static string NormalizeBranchName(string ticketRef)
     {
-        var text = ticketRef.Trim();
-        return IssueNumber().IsMatch(text) ? "issue-" + text[1..] : text.ToUpperInvariant();
+        var value = ticketRef.Trim();
+        return NumberPattern().IsMatch(value) ? "issue-" + value[1..] : value.ToUpperInvariant();
     }
 
-    /// <summary>An issue number is GitHub's; a tracker key is read as Jira's; anything else is unknown.</summary>
+    /// <summary>
+    /// <c>#42</c> is a GitHub issue number; a key is taken for a Jira key. The key format alone can't
+    /// tell Jira from other trackers, so anything else stays Unknown.
+    /// </summary>
     public static TicketRefProvider InferProvider(string ticketRef)
     {
-        var text = ticketRef.Trim();
-        if (IssueNumber().IsMatch(text))
-        {
-            return TicketRefProvider.GitHub;
-        }
-        return TrackerKey().IsMatch(text) ? TicketRefProvider.Jira : TicketRefProvider.Unknown;
+        var value = ticketRef.Trim();
+        if (NumberPattern().IsMatch(value)) return TicketRefProvider.GitHub;
+        if (KeyPattern().IsMatch(value)) return TicketRefProvider.Jira;
+        return TicketRefProvider.Unknown;
     }
 }
