@@ -1,4 +1,3 @@
-using Zensavex.Application.Dto.Automation.Pipelines;
 
 namespace Zensavex.Application.Dto.Automation.Runs;
 
@@ -20,12 +19,16 @@ public sealed record AgentStepRequest(
     string? OutputSchemaJson, bool StrictOutput,
     TimeSpan Timeout, TimeSpan IdleTimeout, string Token,
     IReadOnlyList<string> GrantedTools, string? StageName = null,
-    string? Language = null);
+    string? Language = null)
+{
+    /// <summary>Whether the run came from outside (see ExternalRunPolicy); its agent is narrowed.</summary>
+    public bool External { get; init; }
+}
 
 /// <summary>
 /// AgentReported and Question default to false and null, so callers may omit them.
 /// </summary>
 public sealed record AgentTurnResult(
     AgentTurnOutcome Outcome, string? SessionId, string? FinalText,
-    string? OutputJson, IReadOnlyList<PermissionDenial> Denials, string? Error,
+    string? OutputJson = null, IReadOnlyList<PermissionDenial> Denials = null!, string? Error = null,
     bool AgentReported = false, AgentTurnQuestion? Question = null);
