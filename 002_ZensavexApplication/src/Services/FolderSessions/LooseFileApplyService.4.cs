@@ -12,13 +12,13 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
     private sealed partial class Run
     {
         /// <summary>Checks one selected path, its ownership and its current state against the review.</summary>
-        private async Task<Pending> ResolveSelectionAsync(LooseApplySelection pick)
+        public async Task<Pending> ResolveSelectionAsync(LooseApplySelection pick)
         {
             if (!FolderPathKey.TryFrom(pick.RelativePath, out var current, out _) || current.IsRoot)
             {
                 // Root is rejected as well as unparsable paths, since the working folder itself
                 // cannot be a file target.
-                return Settle(pick, default, null, LooseConflictReason.UnsafePath, null);
+                return Settle(pick, default, null, LooseConflictReason.InvalidName, null);
             }
 
             FolderPathKey? previous = null;
@@ -26,7 +26,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             {
                 if (!FolderPathKey.TryFrom(original, out var key, out _) || key.IsRoot)
                 {
-                    return Settle(pick, current, null, LooseConflictReason.UnsafePath, null);
+                    return Settle(pick, current, null, LooseConflictReason.InvalidName, null);
                 }
 
                 previous = key;
@@ -37,17 +37,17 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             var keys = previous is { } earlier ? new[] { current, earlier } : new[] { current };
             foreach (var key in keys)
             {
-                var owner = FolderPathOwnership.Resolve(key, _changeOwners, _internalPaths, _pathComparer);
+                var owner = FolderPathOwnership.Resolve(key, _roots, _exclusions, _comparer);
                 // No owner means the path belongs to the session's internal files, which are never
                 // written.
                 if (owner is not { } seen)
                 {
-                    return Settle(pick, current, previous, LooseConflictReason.InternalPathConflict, null);
+                    return Settle(pick, current, previous, LooseConflictReason.OwnedByRepository, null);
                 }
 
                 if (!seen.IsLooseFiles)
                 {
-                    return Settle(pick, current, previous, LooseConflictReason.OwnershipConflict, null);
+                    return Settle(pick, current, previous, LooseConflictReason.OwnedByRepository, null);
                 }
             }
 
@@ -63,7 +63,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             // current state.
             if (pick.ReviewedSession is { } reviewed && ChangedSinceReview(reviewed, now))
             {
-                return Settle(pick, current, previous, LooseConflictReason.ChangedSinceReview, now);
+                return Settle(pick, current, previous, LooseConflictReason.SessionChangedSinceReview, now);
             }
 
             if (previous is { } from)
@@ -79,22 +79,22 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                 // A rename to a different key is only the same object when the old path is now
                 // gone and the new one exists; a case-only rename (keys equal under the comparer)
                 // needs both spellings to resolve to one disk entry.
-                var sameObject = !_pathComparer.Equals(from, current)
+                var sameObject = !_comparer.Equals(from, current)
                     ? was.IsAbsent && !now.IsAbsent
                     : !now.IsAbsent
                       && (was.IsAbsent || IsOneEntry(wasDisk, disk))
                       && IsSpelledAsRenamed(pick.OriginalRelativePath!, pick.RelativePath);
                 if (!sameObject)
                 {
-                    return Settle(pick, current, previous, LooseConflictReason.ChangedSinceReview, now);
+                    return Settle(pick, current, previous, LooseConflictReason.SessionChangedSinceReview, now);
                 }
 
-                return new Pending(pick, current, previous, now, FolderChangeKind.Renamed, null);
+                return new Pending(pick, current, previous, now, FolderChangeKind.Rename, null);
             }
 
             // A plain selection takes its kind from the effective baseline against the current
             // state.
-            var source = _fileChanges.EffectiveSourceBaseline(current);
+            var source = _expectations.EffectiveSourceBaseline(current);
             return new Pending(pick, current, null, now, LooseConflictRules.DeriveKind(source, now), null);
         }
     }
@@ -161,7 +161,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         // Replay works from the saved plan, so the request carries no items.
         var request = new LooseApplyRequest(sessionId, Array.Empty<LooseApplyRequestItem>());
         using var run = new ApplyRun(this, handle, request, null);
-        if (run.OpenForReplay(replay.Plan, replay.LastResults) is { } blocked)
+        if (run.OpenForReplay(replay.Plan, replay.LastResults, needWorkspace: false) is { } blocked)
         {
             // Replay is blocked; report why.
             return new InterruptedApplyAnalysis(
