@@ -125,7 +125,7 @@ public static class CommitGraphLayout
             rows[i] = new CommitGraphRow(
                 Commit: c,
                 Lane: myLane,
-                LaneColorIndex: myColor,
+                ColorIndex: myColor,
                 Segments: segments,
                 Refs: refs,
                 LaneCount: lanes.Count);
