@@ -71,7 +71,7 @@ public sealed class AgentSessionStatusTracker
     public TrackerResult? MarkInterrupted(string sessionKey)
     {
         if (!_sessions.TryGetValue(sessionKey, out var s) ||
-            s.VisibleKind is not (AgentEventKind.Running or AgentEventKind.WaitingForInput))
+            s.VisibleKind is not (AgentEventKind.Working or AgentEventKind.Waiting))
         {
             return null;
         }
@@ -103,13 +103,13 @@ public sealed class AgentSessionStatusTracker
 
         // Subagent and SubagentComplete events always reach the switch below, even when they carry
         // an agent id.
-        if (e.Kind is not (AgentEventKind.Subagent or AgentEventKind.SubagentComplete))
+        if (e.Kind is not (AgentEventKind.SubagentStarted or AgentEventKind.SubagentStopped))
         {
             // Events raised inside a subagent only steer its prompt, pause and relight bookkeeping;
             // the lead's own status comes from the lead's events.
-            if (e.AgentId is not null && e.Kind != AgentEventKind.WaitingForInput)
+            if (e.AgentId is not null && e.Kind != AgentEventKind.Waiting)
             {
-                if (e.Kind == AgentEventKind.Completed && AgentErrorCodes.IsUsageLimit(e.Error))
+                if (e.Kind == AgentEventKind.Idle && AgentErrorCodes.IsUsageLimit(e.Error))
                 {
                     var wasPrompting = e.AgentId == s.PromptingAgentId;
                     if (wasPrompting)
@@ -120,8 +120,8 @@ public sealed class AgentSessionStatusTracker
                     // shows Running, or shows WaitingForInput because of that same agent's prompt.
                     // In every other state it is swallowed so that it does not repaint a finished
                     // or idle session.
-                    if (s.VisibleKind != AgentEventKind.Running &&
-                        !(wasPrompting && s.VisibleKind == AgentEventKind.WaitingForInput))
+                    if (s.VisibleKind != AgentEventKind.Working &&
+                        !(wasPrompting && s.VisibleKind == AgentEventKind.Waiting))
                     {
                         return Swallow(s);
                     }
@@ -137,13 +137,13 @@ public sealed class AgentSessionStatusTracker
                 // only on its second sighting. The first sighting just adds the agent to
                 // ResumeCandidates, for the same one-sighting-is-not-enough reason used for
                 // relighting.
-                if (s.Paused && e.Kind == AgentEventKind.Running && s.LimitedAgentIds.Contains(e.AgentId) &&
+                if (s.Paused && e.Kind == AgentEventKind.Working && s.LimitedAgentIds.Contains(e.AgentId) &&
                     !s.ResumeCandidates.Add(e.AgentId))
                 {
                     return ResumeFromPause(s);
                 }
 
-                if (e.Kind == AgentEventKind.Running && e.PermissionRequest == true)
+                if (e.Kind == AgentEventKind.Working && e.PermissionRequest == true)
                 {
                     s.PromptingAgentId = e.AgentId;
                     return Swallow(s);
@@ -154,15 +154,15 @@ public sealed class AgentSessionStatusTracker
                 if (e.AgentId == s.PromptingAgentId)
                 {
                     s.PromptingAgentId = null;
-                    if (s.VisibleKind == AgentEventKind.WaitingForInput)
+                    if (s.VisibleKind == AgentEventKind.Waiting)
                     {
-                        return Show(s, AgentEventKind.Running);
+                        return Show(s, AgentEventKind.Working);
                     }
                 }
 
-                if (e.Kind == AgentEventKind.Running && TryRelightAfterInterrupt(s, e.AgentId))
+                if (e.Kind == AgentEventKind.Working && TryRelightAfterInterrupt(s, e.AgentId))
                 {
-                    return ShowAfterInterrupt(s, AgentEventKind.Running);
+                    return ShowAfterInterrupt(s, AgentEventKind.Working);
                 }
                 return Swallow(s);
             }
@@ -175,7 +175,7 @@ public sealed class AgentSessionStatusTracker
 
         switch (e.Kind)
         {
-            case AgentEventKind.Subagent:
+            case AgentEventKind.SubagentStarted:
                 if (e.AgentId is not null)
                 {
                     s.PendingAgentIds.Add(e.AgentId);
@@ -193,18 +193,18 @@ public sealed class AgentSessionStatusTracker
                 }
                 // A new subagent after completion reopens the turn. Completion is deferred again
                 // until the pending subagents drain.
-                if (s.VisibleKind == AgentEventKind.Completed)
+                if (s.VisibleKind == AgentEventKind.Idle)
                 {
                     s.DoneDeferred = true;
-                    return Show(s, AgentEventKind.Running);
+                    return Show(s, AgentEventKind.Working);
                 }
                 if (TryRelightAfterInterrupt(s, e.AgentId))
                 {
-                    return ShowAfterInterrupt(s, AgentEventKind.Running);
+                    return ShowAfterInterrupt(s, AgentEventKind.Working);
                 }
                 return Swallow(s);
 
-            case AgentEventKind.SubagentComplete:
+            case AgentEventKind.SubagentStopped:
                 if (e.AgentId is not null)
                 {
                     s.PendingAgentIds.Remove(e.AgentId);
@@ -243,27 +243,27 @@ public sealed class AgentSessionStatusTracker
                 if (s.DoneDeferred && s.PendingCount == 0)
                 {
                     s.DoneDeferred = false;
-                    s.VisibleKind = AgentEventKind.Completed;
+                    s.VisibleKind = AgentEventKind.Idle;
                     s.Message = null;
                     s.Failed = false;
                     ClearPause(s);
-                    return new TrackerResult(s.Key, s.Cwd, AgentEventKind.Completed, null, false);
+                    return new TrackerResult(s.Key, s.Cwd, AgentEventKind.Idle, null, false);
                 }
-                if (promptEnded && s.VisibleKind == AgentEventKind.WaitingForInput)
+                if (promptEnded && s.VisibleKind == AgentEventKind.Waiting)
                 {
-                    return Show(s, AgentEventKind.Running);
+                    return Show(s, AgentEventKind.Working);
                 }
                 // After an interrupt, the session falls back to Idle once at most one background
                 // agent is reported; by the same reading, that remaining one is the agent now
                 // stopping. A null count fails this pattern, so nothing changes.
-                if (s.InterruptedTurn && s.VisibleKind == AgentEventKind.Running &&
+                if (s.InterruptedTurn && s.VisibleKind == AgentEventKind.Working &&
                     e.BackgroundAgentCount is <= 1)
                 {
-                    return ShowAfterInterrupt(s, AgentEventKind.Idle);
+                    return ShowAfterInterrupt(s, AgentEventKind.Started);
                 }
                 return Swallow(s);
 
-            case AgentEventKind.Idle:
+            case AgentEventKind.Started:
                 // A compaction restart keeps whatever the session already shows.
                 if (AgentStartSources.IsCompaction(e.StartSource) && s.VisibleKind is not null)
                 {
@@ -276,17 +276,17 @@ public sealed class AgentSessionStatusTracker
                 s.LiveBackgroundAgents = 0;
                 s.StoppedAgentIds.Clear();
                 s.PromptingAgentId = null;
-                return Show(s, AgentEventKind.Idle);
+                return Show(s, AgentEventKind.Started);
 
-            case AgentEventKind.Running:
+            case AgentEventKind.Working:
                 s.DoneDeferred = false;
                 if (e.PermissionRequest == true)
                 {
                     s.PromptingAgentId = null;
                 }
-                return Show(s, AgentEventKind.Running);
+                return Show(s, AgentEventKind.Working);
 
-            case AgentEventKind.WaitingForInput:
+            case AgentEventKind.Waiting:
                 // Notification kinds classified as noise must not repaint status.
                 if (AgentNotificationTypes.Classify(e.NotificationType) == AgentNotificationClass.Ignored)
                 {
@@ -294,11 +294,11 @@ public sealed class AgentSessionStatusTracker
                 }
                 // BecameWaiting is true only on a change into WaitingForInput. A repeated
                 // notification still updates the message but is not reported as a new wait.
-                var becameWaiting = s.VisibleKind != AgentEventKind.WaitingForInput;
-                var shown = Show(s, AgentEventKind.WaitingForInput, e.Message) with { BecameWaiting = becameWaiting };
+                var becameWaiting = s.VisibleKind != AgentEventKind.Waiting;
+                var shown = Show(s, AgentEventKind.Waiting, e.Message) with { BecameWaiting = becameWaiting };
                 return shown;
 
-            case AgentEventKind.Completed:
+            case AgentEventKind.Idle:
                 // A 429/overload ends the turn with a usage-limit error; the session is paused until
                 // the user acts.
                 if (AgentErrorCodes.IsUsageLimit(e.Error))
@@ -329,7 +329,7 @@ public sealed class AgentSessionStatusTracker
                     return ShowInterrupted(s, false);
                 }
 
-                var wasDeferred = s.VisibleKind == AgentEventKind.Completed;
+                var wasDeferred = s.VisibleKind == AgentEventKind.Idle;
                 var hadTasks = s.HadLiveBackgroundTasks;
                 var tasksDrained = false;
                 if (e.BackgroundTaskCount is int tasks)
@@ -355,14 +355,14 @@ public sealed class AgentSessionStatusTracker
                     // session Running.
                     if (agents + Math.Max(e.BackgroundShellCount ?? 0, 0) > 0)
                     {
-                        return Show(s, AgentEventKind.Running);
+                        return Show(s, AgentEventKind.Working);
                     }
                     if (teammates > 0 && s.PendingAgentIds.Count > 0)
                     {
                         s.DoneDeferred = true;
-                        return Show(s, AgentEventKind.Running);
+                        return Show(s, AgentEventKind.Working);
                     }
-                    return Show(s, AgentEventKind.Completed) with
+                    return Show(s, AgentEventKind.Idle) with
                     {
                         AnnounceDone = tasksDrained,
                     };
@@ -373,20 +373,20 @@ public sealed class AgentSessionStatusTracker
                 if (s.PendingCount > 0)
                 {
                     s.DoneDeferred = true;
-                    return Show(s, AgentEventKind.Running);
+                    return Show(s, AgentEventKind.Working);
                 }
-                return Show(s, AgentEventKind.Completed) with
+                return Show(s, AgentEventKind.Idle) with
                 {
                     AnnounceDone = tasksDrained,
                 };
 
-            case AgentEventKind.End:
+            case AgentEventKind.Ended:
                 // An interrupted turn never surfaced a status of its own, so it must not count as one.
                 var shownNonIdleStatus = !s.InterruptedTurn &&
-                    s.VisibleKind is not null and not AgentEventKind.Idle;
+                    s.VisibleKind is not null and not AgentEventKind.Started;
                 var visibleMessage = s.Failed ? s.Message : null;
                 _sessions.Remove(s.Key);
-                return new TrackerResult(s.Key, s.Cwd, AgentEventKind.End, visibleMessage, false)
+                return new TrackerResult(s.Key, s.Cwd, AgentEventKind.Ended, visibleMessage, false)
                 {
                     Failed = s.Failed,
                     EndedWithoutTurn = !shownNonIdleStatus,
@@ -404,7 +404,7 @@ public sealed class AgentSessionStatusTracker
     {
         s.VisibleKind = kind;
         // Completed never carries a message.
-        s.Message = kind == AgentEventKind.Completed ? null : message;
+        s.Message = kind == AgentEventKind.Idle ? null : message;
         s.Failed = false;
         s.InterruptedTurn = false;
         s.RelightCandidates.Clear();
@@ -414,23 +414,23 @@ public sealed class AgentSessionStatusTracker
 
     private static TrackerResult ShowPaused(Session s, string? message)
     {
-        s.VisibleKind = AgentEventKind.Running;
+        s.VisibleKind = AgentEventKind.Working;
         s.Message = string.IsNullOrWhiteSpace(message) ? null : message;
         s.Failed = false;
         s.Paused = true;
         s.RelightCandidates.Clear();
         // The visible kind stays Running while paused. The pause is carried separately by the
         // Paused flag.
-        return new TrackerResult(s.Key, s.Cwd, AgentEventKind.Running, s.Message, false, Paused: true);
+        return new TrackerResult(s.Key, s.Cwd, AgentEventKind.Working, s.Message, false, Paused: true);
     }
 
     private static TrackerResult ResumeFromPause(Session s)
     {
         if (!s.InterruptedTurn)
         {
-            return Show(s, AgentEventKind.Running);
+            return Show(s, AgentEventKind.Working);
         }
-        return ShowAfterInterrupt(s, AgentEventKind.Running);
+        return ShowAfterInterrupt(s, AgentEventKind.Working);
     }
 
     /// <summary>
@@ -456,11 +456,11 @@ public sealed class AgentSessionStatusTracker
         s.HadLiveBackgroundTasks = false;
         if (!backgroundAgentsSurvive)
         {
-            return Show(s, AgentEventKind.Idle);
+            return Show(s, AgentEventKind.Started);
         }
         // When background agents survive, the session shows Running only if the last stop reported
         // some live agents.
-        return ShowAfterInterrupt(s, s.LiveBackgroundAgents > 0 ? AgentEventKind.Running : AgentEventKind.Idle);
+        return ShowAfterInterrupt(s, s.LiveBackgroundAgents > 0 ? AgentEventKind.Working : AgentEventKind.Started);
     }
 
     private static bool TryRelightAfterInterrupt(Session s, string? agentId)
@@ -468,7 +468,7 @@ public sealed class AgentSessionStatusTracker
         // Relighting needs all of these: an interrupted turn currently showing Idle, background
         // counts seen at least once in this session, and an agent id that has not already stopped.
         // A missing id never relights.
-        if (!s.InterruptedTurn || s.VisibleKind != AgentEventKind.Idle || !s.SawBackgroundCounts ||
+        if (!s.InterruptedTurn || s.VisibleKind != AgentEventKind.Started || !s.SawBackgroundCounts ||
             agentId is null || s.StoppedAgentIds.Contains(agentId))
         {
             return false;
@@ -492,12 +492,12 @@ public sealed class AgentSessionStatusTracker
     {
         // A failure is shown with the Completed kind and the Failed flag set. AcknowledgeFailures
         // later clears the flag and keeps the kind.
-        s.VisibleKind = AgentEventKind.Completed;
+        s.VisibleKind = AgentEventKind.Idle;
         s.Message = message;
         s.Failed = true;
         s.InterruptedTurn = false;
         ClearPause(s);
-        return new TrackerResult(s.Key, s.Cwd, AgentEventKind.Completed, message, false, Failed: true);
+        return new TrackerResult(s.Key, s.Cwd, AgentEventKind.Idle, message, false, Failed: true);
     }
 
     /// <summary>
