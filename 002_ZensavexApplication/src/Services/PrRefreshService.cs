@@ -1,7 +1,4 @@
-using System.Threading.Channels;
-using Zensavex.Domain.Enums;
-using Zensavex.Persistence;
-using Microsoft.EntityFrameworkCore;
+using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -9,126 +6,71 @@ using Microsoft.Extensions.Logging;
 namespace Zensavex.Application.Services;
 
 /// <summary>
-/// The hosted side of <see cref="IPrRefreshService"/>: requests for one (repository, branch) that
-/// arrive within <see cref="DebounceDelay"/> of each other collapse into one refresh, which runs
-/// after the latest of them. The refresh asks <see cref="IPrService.RefreshPrForBranchAsync"/> of
-/// each active account that has pull requests in the repository (every active account when none
-/// has yet); a failure is logged and swallowed, and <see cref="PrRefreshed"/> is raised only when
-/// a refresh succeeded.
+/// Debounced per-(repository, branch) refresh of the branch's pull request: a request schedules
+/// one refresh after a short quiet period, later requests for the same pair in that period push it
+/// back, and the refresh asks the repository's first account through <see cref="IPrService"/>.
 /// </summary>
-public sealed class PrRefreshService : BackgroundService, IPrRefreshService
+public sealed class PrRefreshService(
+    IServiceScopeFactory scopeFactory,
+    ILogger<PrRefreshService> logger) : IHostedService, IPrRefreshService, IDisposable
 {
-    internal static readonly TimeSpan DebounceDelay = TimeSpan.FromSeconds(2);
+    internal static readonly TimeSpan Debounce = TimeSpan.FromSeconds(2);
 
-    private readonly IServiceScopeFactory _scopeFactory;
-    private readonly ILogger<PrRefreshService> _logger;
-    private readonly Channel<(Guid RepositoryId, string BranchName)> _requests =
-        Channel.CreateUnbounded<(Guid, string)>(new UnboundedChannelOptions { SingleReader = true });
-    private readonly Dictionary<(Guid, string), long> _latest = new();
-    private long _ticket;
-
-    public PrRefreshService(IServiceScopeFactory scopeFactory, ILogger<PrRefreshService> logger)
-    {
-        _scopeFactory = scopeFactory;
-        _logger = logger;
-    }
+    private readonly IServiceScopeFactory _scopeFactory = scopeFactory;
+    private readonly ILogger<PrRefreshService> _logger = logger;
+    private readonly ConcurrentDictionary<(Guid, string), CancellationTokenSource> _pending = new();
+    private readonly CancellationTokenSource _stopping = new();
 
     public event EventHandler<PrRefreshedEventArgs>? PrRefreshed;
 
-    public void RequestRefresh(Guid repositoryId, string branchName) =>
-        _requests.Writer.TryWrite((repositoryId, branchName));
-
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    public void RequestRefresh(Guid repositoryId, string branchName)
     {
-        try
-        {
-            await foreach (var key in _requests.Reader.ReadAllAsync(stoppingToken))
-            {
-                long ticket;
-                lock (_latest)
-                {
-                    ticket = ++_ticket;
-                    _latest[key] = ticket;
-                }
-                _ = RunAfterDebounceAsync(key, ticket, stoppingToken);
-            }
-        }
-        catch (OperationCanceledException)
-        {
-            // Host shutdown.
-        }
-    }
-
-    private async Task RunAfterDebounceAsync((Guid RepositoryId, string BranchName) key, long ticket, CancellationToken ct)
-    {
-        try
-        {
-            await Task.Delay(DebounceDelay, ct);
-        }
-        catch (OperationCanceledException)
-        {
+        if (_stopping.IsCancellationRequested || string.IsNullOrWhiteSpace(branchName))
             return;
-        }
-
-        lock (_latest)
-        {
-            // A later request for the same key restarted the wait; that one runs instead.
-            if (!_latest.TryGetValue(key, out var latest) || latest != ticket)
-            {
-                return;
-            }
-            _latest.Remove(key);
-        }
-
-        await RefreshAsync(key.RepositoryId, key.BranchName, ct);
+        var key = (repositoryId, branchName);
+        var cts = CancellationTokenSource.CreateLinkedTokenSource(_stopping.Token);
+        // The latest request wins: an earlier one still waiting is cancelled.
+        _pending.AddOrUpdate(key, cts, (_, old) => { old.Cancel(); return cts; });
+        _ = RunAsync(repositoryId, branchName, cts);
     }
 
-    private async Task RefreshAsync(Guid repositoryId, string branchName, CancellationToken ct)
+    private async Task RunAsync(Guid repositoryId, string branchName, CancellationTokenSource cts)
     {
         try
         {
+            await Task.Delay(Debounce, cts.Token);
             using var scope = _scopeFactory.CreateScope();
-            var db = scope.ServiceProvider.GetRequiredService<ZensavexDbContext>();
-            var prService = scope.ServiceProvider.GetRequiredService<IPrService>();
-
-            var accounts = await db.PullRequests
-                .Where(p => p.RepositoryId == repositoryId && p.IntegrationAccount!.Status == IntegrationAccountStatus.Active)
-                .Select(p => p.IntegrationAccountId)
-                .Distinct()
-                .ToListAsync(ct);
+            var accounts = await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>()
+                .ListForRepositoryAsync(repositoryId, cts.Token);
             if (accounts.Count == 0)
-            {
-                accounts = await db.IntegrationAccounts
-                    .Where(a => a.Status == IntegrationAccountStatus.Active)
-                    .Select(a => a.Id)
-                    .ToListAsync(ct);
-            }
-
-            var refreshed = false;
-            foreach (var accountId in accounts)
-            {
-                try
-                {
-                    await prService.RefreshPrForBranchAsync(repositoryId, accountId, branchName, ct);
-                    refreshed = true;
-                }
-                catch (Exception ex) when (ex is not OperationCanceledException)
-                {
-                    _logger.LogDebug(ex, "PR refresh for {Branch} with account {AccountId} failed", branchName, accountId);
-                }
-            }
-
-            if (refreshed)
-            {
-                PrRefreshed?.Invoke(this, new PrRefreshedEventArgs(repositoryId, branchName));
-            }
+                return;
+            await scope.ServiceProvider.GetRequiredService<IPrService>()
+                .RefreshPrForBranchAsync(repositoryId, accounts[0].Id, branchName, cts.Token);
+            PrRefreshed?.Invoke(this, new PrRefreshedEventArgs(repositoryId, branchName));
         }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
+            // Superseded by a later request, or stopping.
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "PR refresh for repository {RepositoryId} branch {Branch} failed", repositoryId, branchName);
+            // A failed refresh leaves the banner cache as it was.
+            _logger.LogDebug(ex, "PR refresh for {Branch} in {RepoId} failed", branchName, repositoryId);
+        }
+        finally
+        {
+            _pending.TryRemove(new KeyValuePair<(Guid, string), CancellationTokenSource>((repositoryId, branchName), cts));
+            cts.Dispose();
         }
     }
+
+    public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public Task StopAsync(CancellationToken cancellationToken)
+    {
+        _stopping.Cancel();
+        return Task.CompletedTask;
+    }
+
+    public void Dispose() => _stopping.Dispose();
 }
