@@ -44,6 +44,9 @@ public sealed class StandInServer : IAsyncDisposable
     /// <summary>Sessions signed in so far (by id), with the device key each registered.</summary>
     public ConcurrentDictionary<string, SessionState> Sessions { get; } = new();
 
+    /// <summary>Problem-report zips received, by report id.</summary>
+    public ConcurrentDictionary<string, byte[]> Reports { get; } = new();
+
     /// <summary>How many refresh tokens are still good.</summary>
     public int LiveRefreshTokens => _refreshTokens.Count;
 
@@ -260,6 +263,27 @@ public sealed class StandInServer : IAsyncDisposable
             }
 
             return Results.Json(new JsonObject { ["deliveries"] = claimed });
+        });
+
+        // The problem-report intake (a separate service in production; here on the same listener so a
+        // run can point ZENSAVEX_REPORT_ENDPOINT at it): keeps the zip, answers with a reference.
+        app.MapPost("/problem-reports", async (HttpRequest request) =>
+        {
+            if (request.ContentType != "application/zip" || request.Headers["X-Report-Id"].ToString() is not { Length: > 0 } reportId)
+                return Results.Json(new JsonObject { ["error"] = "bad_request", ["reason"] = "not-a-report" }, statusCode: 400);
+            using var buffer = new MemoryStream();
+            await request.Body.CopyToAsync(buffer);
+            var sha = Convert.ToHexStringLower(SHA256.HashData(buffer.ToArray()));
+            if (sha != request.Headers["X-Content-Sha256"].ToString())
+                return Results.Json(new JsonObject { ["error"] = "bad_request", ["reason"] = "digest-mismatch" }, statusCode: 400);
+            var duplicate = !Reports.TryAdd(reportId, buffer.ToArray());
+            return Results.Json(new JsonObject
+            {
+                ["id"] = reportId,
+                ["reference"] = "SI-" + reportId[..8].ToUpperInvariant(),
+                ["status"] = duplicate ? "duplicate" : "stored",
+                ["retentionDays"] = 30,
+            });
         });
 
         app.MapPost("/v1/me/deliveries/{deliveryId}/{step}", (HttpRequest request, string deliveryId, string step) =>

@@ -121,6 +121,30 @@ public sealed class ProblemReportTests : IDisposable
         Assert.Equal(bundle.Bytes, handler.Length);
     }
 
+    [Fact]
+    public async Task Report_is_uploaded_to_the_intake_the_endpoint_variable_names()
+    {
+        RecordCrash();
+        await using var intake = await Zensavex.Stubs.ZensavexServer.StandInServer.StartAsync();
+        IProblemReportService service;
+        Environment.SetEnvironmentVariable(Zensavex.Integrations.Diagnostics.HttpProblemReportTransport.EndpointVariable, intake.Origin + "/problem-reports");
+        try
+        {
+            service = Service();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(Zensavex.Integrations.Diagnostics.HttpProblemReportTransport.EndpointVariable, null);
+        }
+
+        var staged = await service.StageAsync(new ReportRequest(ReportTrigger.UserMenu));
+        var bundle = await service.BuildBundleAsync(staged, "", ["crash"]);
+        var result = await service.SendAsync(bundle);
+
+        Assert.Equal(ReportSendOutcome.Accepted, result.Outcome);
+        Assert.Equal(await File.ReadAllBytesAsync(bundle.ZipPath), intake.Reports[bundle.ReportId]);
+    }
+
     private sealed class Answer(HttpStatusCode status, string body) : HttpMessageHandler
     {
         public int Calls { get; private set; }
