@@ -3,22 +3,34 @@ using System.Diagnostics;
 namespace Zensavex.Application.Services.Diagnostics;
 
 /// <summary>
-/// What the system says about a process id: when it started and its name. Both are null when the
-/// process is gone or can't be read, which the session ledger treats as not running.
+/// Who a process id names right now: its start time and name, either null when it can't be read. Leases and the
+/// session ledger compare these with what they recorded, to tell a live holder from a reused pid.
 /// </summary>
 public sealed record ProcessIdentity(DateTimeOffset? StartUtc, string? Name)
 {
-    /// <summary>The live lookup the ledger uses outside tests.</summary>
-    public static ProcessIdentity Probe(int pid)
+    /// <summary>The process behind <paramref name="pid"/>, or null when no process has that id.</summary>
+    public static ProcessIdentity? Probe(int pid)
     {
+        Process process;
         try
         {
-            using var process = Process.GetProcessById(pid);
-            return new ProcessIdentity(new DateTimeOffset(process.StartTime.ToUniversalTime(), TimeSpan.Zero), process.ProcessName);
+            process = Process.GetProcessById(pid);
         }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException)
+        catch (ArgumentException)
         {
-            return new ProcessIdentity(null, null);
+            return null;
+        }
+
+        using (process)
+        {
+            if (process.HasExited) return null;
+            DateTimeOffset? start = null;
+            string? name = null;
+            try { start = new DateTimeOffset(process.StartTime.ToUniversalTime(), TimeSpan.Zero); }
+            catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException) { }
+            try { name = process.ProcessName; }
+            catch (Exception ex) when (ex is InvalidOperationException or NotSupportedException) { }
+            return new ProcessIdentity(start, name);
         }
     }
 }
