@@ -103,6 +103,28 @@ public class FolderSessionFlowTests
         Assert.Equal("the user's notes\n", await File.ReadAllTextAsync(Path.Combine(harness.Source, "notes.txt")));
     }
 
+    [Fact]
+    public async Task Discarding_a_session_takes_its_worktree_and_files_away_and_leaves_the_folder_alone()
+    {
+        await using var harness = await FolderSessionHarness.CreateAsync();
+        var (created, _) = await PrepareAsync(harness);
+        await RunAgentAsync(harness, created.SessionId,
+            () => File.WriteAllTextAsync(Path.Combine(created.WorkspaceRoot, "notes.txt"), "never brought back\n"));
+
+        FolderSessionDiscardResult result;
+        await using (var scope = harness.Scope())
+            result = await scope.ServiceProvider.GetRequiredService<IFolderSessionService>()
+                .DiscardAsync(created.SessionId, FolderSessionDiscardOptions.Default);
+
+        Assert.True(result.Completed, result.Detail);
+        Assert.False(Directory.Exists(created.WorkspaceRoot));
+        var app = Path.Combine(harness.Source, "app");
+        Assert.DoesNotContain(created.WorkspaceRoot, FolderSessionHarness.Git(app, "worktree", "list"));
+        Assert.Equal("first notes\n", await File.ReadAllTextAsync(Path.Combine(harness.Source, "notes.txt")));
+        await using (var scope = harness.Scope())
+            Assert.Null(await scope.ServiceProvider.GetRequiredService<IFolderSessionService>().GetAsync(created.SessionId));
+    }
+
     /// <summary>The session's agent starts, does <paramref name="work"/> and ends, as the agent panel drives it.</summary>
     private static async Task RunAgentAsync(FolderSessionHarness harness, Guid sessionId, Func<Task> work)
     {
