@@ -108,13 +108,23 @@ public class FolderSessionFlowTests
     {
         await using var harness = await FolderSessionHarness.CreateAsync();
         var (created, _) = await PrepareAsync(harness);
-        await RunAgentAsync(harness, created.SessionId,
-            () => File.WriteAllTextAsync(Path.Combine(created.WorkspaceRoot, "notes.txt"), "never brought back\n"));
+        var worktree = Path.Combine(created.WorkspaceRoot, "app");
+        await RunAgentAsync(harness, created.SessionId, async () =>
+        {
+            await File.WriteAllTextAsync(Path.Combine(created.WorkspaceRoot, "notes.txt"), "never brought back\n");
+            await File.WriteAllTextAsync(Path.Combine(worktree, "main.txt"), "never merged\n");
+            FolderSessionHarness.Git(worktree, "commit", "-q", "-am", "unmerged work");
+        });
 
         FolderSessionDiscardResult result;
         await using (var scope = harness.Scope())
-            result = await scope.ServiceProvider.GetRequiredService<IFolderSessionService>()
-                .DiscardAsync(created.SessionId, FolderSessionDiscardOptions.Default);
+        {
+            var service = scope.ServiceProvider.GetRequiredService<IFolderSessionService>();
+            // The dialog first says what would be lost: the repository's one commit its folder doesn't have.
+            var impact = Assert.Single((await service.GetDiscardImpactAsync(created.SessionId)).Repositories);
+            Assert.Equal((1, false, 0), (impact.CommitsNotInSource, impact.MergedIntoSource, impact.UncommittedFiles));
+            result = await service.DiscardAsync(created.SessionId, FolderSessionDiscardOptions.Default);
+        }
 
         Assert.True(result.Completed, result.Detail);
         Assert.False(Directory.Exists(created.WorkspaceRoot));

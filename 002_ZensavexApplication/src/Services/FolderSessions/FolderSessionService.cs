@@ -3,6 +3,7 @@ using Zensavex.Domain.Dto;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;
 using Zensavex.Domain.Interfaces;
+using Zensavex.Domain.Interfaces.Git;
 using Microsoft.Extensions.Logging;
 
 namespace Zensavex.Application.Services.FolderSessions;
@@ -53,6 +54,8 @@ internal sealed class FolderSessionService : IFolderSessionService
     private readonly IFolderSessionRepository _sessions;
     private readonly IUnitOfWork _unitOfWork;
     private readonly IFolderSessionChangeNotifier _notifier;
+    private readonly IGitWorkingCopy _workingCopy;
+    private readonly IGitBranches _branches;
     private readonly ILogger<FolderSessionService> _logger;
 
     public FolderSessionService(
@@ -64,6 +67,8 @@ internal sealed class FolderSessionService : IFolderSessionService
         IFolderSessionRepository sessions,
         IUnitOfWork unitOfWork,
         IFolderSessionChangeNotifier notifier,
+        IGitWorkingCopy workingCopy,
+        IGitBranches branches,
         ILogger<FolderSessionService> logger)
     {
         _scanner = scanner;
@@ -74,6 +79,8 @@ internal sealed class FolderSessionService : IFolderSessionService
         _sessions = sessions;
         _unitOfWork = unitOfWork;
         _notifier = notifier;
+        _workingCopy = workingCopy;
+        _branches = branches;
         _logger = logger;
     }
 
@@ -207,16 +214,39 @@ internal sealed class FolderSessionService : IFolderSessionService
         var read = _store.TryReadManifest(sessionId);
         if (read.Manifest is not { } manifest)
             return new FolderSessionDiscardImpact([], null, null, CheckFailed: true);
-        var repositories = manifest.Repositories
-            .Where(r => r.Step != FolderRepoPreparationStep.Removed)
-            .Select(r => new FolderSessionRepoDiscardImpact(r.RelativePath, r.SessionBranch,
-                r.SourceBranch ?? string.Empty, null, null, null, null, null!, CheckFailed: true))
-            .ToList();
+
+        // What each repository would lose: its uncommitted files and the session commits its folder doesn't have.
+        var repositories = new List<FolderSessionRepoDiscardImpact>();
+        foreach (var r in manifest.Repositories.Where(r => r.Step != FolderRepoPreparationStep.Removed))
+        {
+            int? uncommitted = null, notInSource = null;
+            bool? merged = null;
+            var failed = false;
+            try
+            {
+                if (r.SessionWorktreePath is { } worktree && Directory.Exists(worktree))
+                    uncommitted = (await _workingCopy.GetStatusAsync(worktree, cancellationToken)).Count;
+                if (r.SourceBranch is { } sourceBranch && r.Step >= FolderRepoPreparationStep.Created)
+                {
+                    var repository = r.RepositoryCanonicalPath ?? r.RegistrationPath;
+                    notInSource = (await _branches.GetAheadBehindBetweenAsync(
+                        repository, sourceBranch, r.SessionBranch, cancellationToken)).Ahead;
+                    merged = await _branches.IsBranchMergedAsync(repository, r.SessionBranch, sourceBranch, cancellationToken);
+                }
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.LogDebug(ex, "Folder session {SessionId}: what discarding loses could not be read", sessionId);
+                failed = true;
+            }
+            repositories.Add(new FolderSessionRepoDiscardImpact(r.RelativePath, r.SessionBranch,
+                r.SourceBranch ?? string.Empty, uncommitted, notInSource, merged, null, null!, failed));
+        }
+
         var backups = Directory.Exists(_store.PathsFor(sessionId).Recovery)
             ? Directory.GetDirectories(_store.PathsFor(sessionId).Recovery).Length
             : 0;
-        await Task.CompletedTask;
-        return new FolderSessionDiscardImpact(repositories, null, backups, repositories.Count > 0)
+        return new FolderSessionDiscardImpact(repositories, null, backups, repositories.Any(r => r.CheckFailed))
         {
             InterruptedApply = manifest.ActiveApply is not null,
         };
