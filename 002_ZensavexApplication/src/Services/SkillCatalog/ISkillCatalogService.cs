@@ -74,7 +74,7 @@ public interface IStandaloneSkillInstaller
     /// something else: <paramref name="harness"/> says which of the project's skills folders this
     /// install is writing into, and the caller passes its own harness word, so the app's scan can
     /// put "your Cursor folder" where a bare folder string would have to say ".agents/skills".</summary>
-    string Commit(PreparedSkill skill, string skillsRoot, string harness, string configDir);
+    string? Commit(PreparedSkill skill, string skillsRoot, string harness, string configDir);
 
     /// <summary>Throws away a staged download that will not be committed.</summary>
     void Discard(PreparedSkill skill);
@@ -83,5 +83,5 @@ public interface IStandaloneSkillInstaller
     IReadOnlyList<CatalogInstallRecord> InstallsOf(CatalogEntry entry);
 
     /// <summary>Removes every recorded install of a skill folder.</summary>
-    Task<string> UninstallAsync(CatalogInstallRecord record);
+    Task<string?> UninstallAsync(CatalogInstallRecord record);
 }

@@ -135,26 +135,26 @@ public static class SkillCatalogMerge
             var metric = counts?.UniqueInstalls is { } count
                 ? new CatalogMetric(CatalogMetricKind.ClaudeInstalls, count, "Claude Code installs", stats!.InstallsGeneratedAt)
                 : plugin.InstallCount is { } n
-                    ? new CatalogMetric(CatalogMetricKind.ClaudeManifest, n, "claude CLI", null)
+                    ? new CatalogMetric(CatalogMetricKind.ClaudeInstalls, n, "claude CLI", null)
                     : null;
 
             entries.Add(
                 new CatalogEntry(
-                    Id: "claude:" + plugin.PluginId,
+                    Key: "claude:" + plugin.PluginId,
                     Kind: CatalogItemKind.Plugin,
                     Name: plugin.Name,
-                    Summary: plugin.Description ?? listing?.Summary,
-                    Features: ["claude"],
+                    Description: plugin.Description ?? listing?.Summary,
+                    Harnesses: ["claude"],
                     Trust: TrustOf(sourceUrl, plugin.MarketplaceName),
                     PluginId: plugin.PluginId,
                     MarketplaceName: plugin.MarketplaceName,
                     Version: plugin.Version,
-                    SourceUrl: sourceUrl,
-                    SourcePath: plugin.SourcePath ?? listing?.RepositoryPath,
-                    ReviewedCommit: listing?.ReviewedCommit,
+                    RepositoryUrl: sourceUrl,
+                    RepositoryPath: plugin.SourcePath ?? listing?.RepositoryPath,
+                    Commit: listing?.ReviewedCommit,
                     Metric: metric,
-                    PopularityOrder: listing?.PopularityOrder,
-                    Installable: listing is not null || plugin.MarketplaceName == DirectoryMarketplace,
+                    DirectoryOrder: listing?.PopularityOrder,
+                    InAnthropicDirectory: listing is not null || plugin.MarketplaceName == DirectoryMarketplace,
                     ReviewedBy: listing?.ReviewState == "done" ? listing.ReviewedBy : null,
                     IconUrl: listing?.IconUrl,
                     // Prefer the stats snapshot's component counts over the directory's own
@@ -162,13 +162,15 @@ public static class SkillCatalogMerge
                     Components: counts is not null
                         ? new CatalogComponents(counts.Skills, counts.Commands, counts.Agents, counts.Hooks, counts.McpServers, counts.LspServers)
                         : listing is { Components.Count: > 0 } ? FromDirectory(listing.Components) : null,
-                    SandboxConstraints: listing is null
+                    DataAccess: listing is null
                         ? Array.Empty<string>()
                         : listing.Components.Select(c => c.AccessType).OfType<string>().Where(a => a != "stays_inside_claude").Distinct().ToList(),
                     AlwaysOnTokens: counts?.AlwaysOnTokens,
-                    LastUpdated: listing?.UpdatedAt ?? counts?.LastUpdated,
-                    InstalledAt: installedAt.TryGetValue(plugin.PluginId, out var scopes) ? scopes : new List<string>(),
-                    IsZensavex: plugin.PluginId == ZensavexPluginId,
+                    UpdatedAt: listing?.UpdatedAt ?? counts?.LastUpdated,
+                    InstalledIn: installedAt.TryGetValue(plugin.PluginId, out var scopes) ? scopes : new List<string>(),
+                    IsManagedByZensavex: plugin.PluginId == ZensavexPluginId,
+                    InstallPolicy: null,
+                    AuthPolicy: null,
                     InstallMode: CatalogInstallMode.ClaudePlugin));
         }
 
@@ -182,34 +184,34 @@ public static class SkillCatalogMerge
             {
                 // Without a display name from the plugin's interface, fall back to the
                 // marketplace's own plugin name rather than showing a blank row in the GUI.
-                var name = row.DisplayName ?? row.Name;
+                var name = string.IsNullOrEmpty(row.DisplayName) ? row.Name : row.DisplayName;
                 var summary = row.Description;
                 return new CatalogEntry(
-                    Id: "codex:" + row.PluginId,
+                    Key: "codex:" + row.PluginId,
                     Kind: CatalogItemKind.Plugin,
                     Name: name,
-                    Summary: summary,
-                    Features: ["codex"],
+                    Description: summary,
+                    Harnesses: ["codex"],
                     Trust: row.MarketplaceName is "openai-bundled" or "openai-primary-runtime" or "openai-curated"
                         ? CatalogTrust.OpenAI
                         : TrustOf(row.MarketplaceSourceUrl, row.MarketplaceName),
                     PluginId: row.PluginId,
                     MarketplaceName: row.MarketplaceName,
                     Version: row.Version,
-                    SourceUrl: row.MarketplaceSourceUrl,
-                    SourcePath: null,
-                    ReviewedCommit: null,
+                    RepositoryUrl: row.MarketplaceSourceUrl,
+                    RepositoryPath: null,
+                    Commit: null,
                     Metric: null,
-                    PopularityOrder: null,
-                    Installable: false,
+                    DirectoryOrder: null,
+                    InAnthropicDirectory: false,
                     ReviewedBy: null,
                     IconUrl: null,
                     Components: null,
-                    SandboxConstraints: Array.Empty<string>(),
+                    DataAccess: Array.Empty<string>(),
                     AlwaysOnTokens: null,
-                    LastUpdated: null,
-                    InstalledAt: row.Installed ? ["Codex"] : Array.Empty<string>(),
-                    IsZensavex: row.PluginId == ZensavexPluginId,
+                    UpdatedAt: null,
+                    InstalledIn: row.Installed ? ["Codex"] : Array.Empty<string>(),
+                    IsManagedByZensavex: row.PluginId == ZensavexPluginId,
                     InstallPolicy: row.InstallPolicy,
                     AuthPolicy: row.AuthPolicy,
                     Category: row.Category,
@@ -240,33 +242,34 @@ public static class SkillCatalogMerge
                 }
 
                 return new CatalogEntry(
-                    Id: "mcp:" + c.Id,
+                    Key: "mcp:" + c.Id,
                     Kind: CatalogItemKind.McpServer,
                     Name: c.Name,
-                    Summary: c.Description,
-                    Features: features,
+                    Description: c.Description,
+                    Harnesses: features,
                     Trust: c.VerifiedTier == "anthropic" ? CatalogTrust.Anthropic : CatalogTrust.ThirdParty,
                     PluginId: null,
                     MarketplaceName: null,
                     Version: null,
-                    SourceUrl: c.DocumentationUrl,
-                    SourcePath: null,
-                    ReviewedCommit: null,
+                    RepositoryUrl: c.DocumentationUrl,
+                    RepositoryPath: null,
+                    Commit: null,
                     Metric: c.PopularityScore is { } p ? new CatalogMetric(CatalogMetricKind.DirectoryPopularity, p, "Claude Directory popularity", null) : null,
-                    PopularityOrder: c.PopularityRank ?? c.Order,
-                    Installable: true,
+                    DirectoryOrder: c.PopularityRank ?? c.Order,
+                    InAnthropicDirectory: true,
                     ReviewedBy: c.VerifiedTier,
                     IconUrl: null,
                     Components: null,
-                    SandboxConstraints: c.ServerLabel is null ? Array.Empty<string>() : ["sends_data_to:" + c.ServerLabel],
+                    DataAccess: c.ServerLabel is null ? Array.Empty<string>() : ["sends_data_to:" + c.ServerLabel],
                     AlwaysOnTokens: null,
-                    LastUpdated: null,
-                    InstalledAt: Array.Empty<string>(),
-                    IsZensavex: false,
-                    InstallMode: features.Count > 0 ? CatalogInstallMode.McpServer : CatalogInstallMode.Instructions,
-                    SetupNotes: McpInstallCommandParser.SetupNotes(c.ClaudeCodeCommand),
-                    RemoteUrl: command,
-                    RegisteredBy: c.Author);
+                    UpdatedAt: null,
+                    InstalledIn: Array.Empty<string>(),
+                    IsManagedByZensavex: false,
+                    InstallPolicy: null,
+                    AuthPolicy: null,
+                    InstallMode: features.Count > 0 ? CatalogInstallMode.McpServer : CatalogInstallMode.None,
+                    ShelfNote: McpInstallCommandParser.SetupNotes(c.ClaudeCodeCommand),
+                    McpCommandLine: command);
             }).ToList();
     }
 

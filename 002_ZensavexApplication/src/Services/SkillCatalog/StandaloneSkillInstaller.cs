@@ -26,9 +26,9 @@ public sealed partial class StandaloneSkillInstaller : IStandaloneSkillInstaller
 
     private readonly string _dataRoot;
 
-    public StandaloneSkillInstaller(IGitHubCatalogClient github, IRecycleBin recycleBin, SkillCatalogProvenanceStore provenance, string dataRoot)
+    public StandaloneSkillInstaller(IGitHubCatalogClient github, IRecycleBin recycleBin, SkillCatalogProvenanceStore provenance, string dataRootLayoutRoot)
     {
-        _github = github; _recycleBin = recycleBin; _provenance = provenance; _dataRoot = dataRoot;
+        _github = github; _recycleBin = recycleBin; _provenance = provenance; _dataRoot = dataRootLayoutRoot;
     }
 
     /// <summary>Downloads the archive, unpacks only that skill's folder, and reads its evidence.</summary>
