@@ -272,7 +272,7 @@ public sealed class SessionLedger
     private ProcessIdentity SafeProbe(int pid)
     {
         // Any probe exception reads as unknown, which IsRunning treats as not running.
-        try { return _probe(pid); }
+        try { return _probe(pid) ?? Unreadable; }
         catch { return Unreadable; }  // a buggy probe reads as unknown, i.e. treated as not running
     }
 

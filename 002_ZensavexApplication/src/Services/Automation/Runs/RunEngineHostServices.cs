@@ -1,12 +1,7 @@
 namespace Zensavex.Application.Services.Automation.Runs;
 
-using Zensavex.Application.Services.Automation.Conversation;
-using Zensavex.Application.Services.Automation.Engine;
-using Zensavex.Application.Services.Automation.History;
 using Zensavex.Application.Services.Automation.Integrations;
 using Zensavex.Application.Services.Automation.Model;
-using Zensavex.Application.Services.Automation.Store;
-using Zensavex.Application.Services.Automation.Workspaces;
 using Microsoft.Extensions.Logging;
 
 /// <summary>
@@ -67,6 +62,15 @@ public sealed record RunEngineHostServices
     public IProjectRulesStore? Habits { get; init; }
 
     public IWorkflowLibrary? Library { get; init; }
+
+    /// <summary>Where a finished delivery run is recorded before it is archived; null without a server.</summary>
+    public IExternalRunLedger? ExternalRuns { get; init; }
+
+    /// <summary>The gate a delivery run's effects pass; null means the no-server gate.</summary>
+    public IExternalEffectGate? ExternalEffects { get; init; }
+
+    /// <summary>The pins a webhook trigger's test runs carry; null where the host keeps none.</summary>
+    public IExternalRunPins? Pins { get; init; }
 
     public Func<CancellationToken, Task<string>>? Language { get; init; }
 
