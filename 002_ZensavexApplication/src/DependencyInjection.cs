@@ -178,9 +178,9 @@ public static class DependencyInjection
 
         // Problem Report — error reporting.
         services.AddSingleton<Domain.Interfaces.IProblemReportTransport>(sp =>
-            new Integrations.Diagnostics.HttpProblemReportTransport(
+            new global::Zensavex.Integrations.Diagnostics.HttpProblemReportTransport(
                 sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<
-                    Integrations.Diagnostics.HttpProblemReportTransport>>(),
+                    global::Zensavex.Integrations.Diagnostics.HttpProblemReportTransport>>(),
                 sp.GetRequiredService<TimeProvider>()));
         services.AddScoped<Services.Diagnostics.IReportContextProvider,
             Services.Diagnostics.ReportContextProvider>();

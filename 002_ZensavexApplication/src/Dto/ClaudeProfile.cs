@@ -13,7 +13,9 @@ public sealed record ClaudeProfile(
     string? ConfigDirectory,
     string? AccountEmail = null,
     string? AccountLabel = null,
-    DateTime? LastVerifiedAt = null)
+    DateTime? LastVerifiedAt = null,
+    // The Chrome profile the Claude-in-Chrome extension runs under for this account; null when none is linked.
+    string? ChromeProfileDirectory = null)
 {
     /// <summary>The id of the always-present default profile.</summary>
     public static readonly Guid DefaultId = Guid.Empty;

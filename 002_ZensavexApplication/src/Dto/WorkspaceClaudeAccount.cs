@@ -10,4 +10,5 @@ public sealed record WorkspaceClaudeAccount(
     string ProfileName,
     string AccountText,
     bool IsDefaultProfile,
-    string ConfigDirectory);
+    string ConfigDirectory,
+    string? ChromeProfileDirectory = null);
