@@ -1,25 +1,35 @@
+using Microsoft.Extensions.DependencyInjection;
 using Zensavex.Application.Dto.Automation;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.Automation;
+using Zensavex.Persistence;
+using Zensavex.Tests.Persistence;
 
 namespace Zensavex.Tests.Automation;
 
-/// <summary>The workflow library on a temp data folder, with the library service and editor session on top.</summary>
-public sealed class WorkflowLibraryTests : IDisposable
+/// <summary>
+/// The workflow library on a temp data folder, with the library service (its run settings in the
+/// folder's state.db) and the editor session on top.
+/// </summary>
+public sealed class WorkflowLibraryTests : IAsyncLifetime
 {
-    private readonly string _dataRoot = Path.Combine(Path.GetTempPath(), "zensavex-workflows-" + Guid.NewGuid().ToString("N"));
-    private readonly WorkflowLibrary _library;
-    private readonly WorkflowLibraryService _service;
+    private PersistenceStore _store = null!;
+    private AsyncServiceScope _scope;
+    private WorkflowLibrary _library = null!;
+    private WorkflowLibraryService _service = null!;
 
-    public WorkflowLibraryTests()
+    public async Task InitializeAsync()
     {
-        _library = new WorkflowLibrary(AutomationPaths.ForDataRoot(_dataRoot));
-        _service = new WorkflowLibraryService(_library, new MemorySettings());
+        _store = await PersistenceStore.InitializedAsync();
+        _scope = _store.Scope();
+        _library = new WorkflowLibrary(AutomationPaths.ForDataRoot(_store.DataRoot));
+        _service = new WorkflowLibraryService(_library, new SettingsService(_scope.ServiceProvider.GetRequiredService<ZensavexDbContext>()));
     }
 
-    public void Dispose()
+    public async Task DisposeAsync()
     {
-        try { Directory.Delete(_dataRoot, recursive: true); } catch (IOException) { }
+        await _scope.DisposeAsync();
+        await _store.DisposeAsync();
     }
 
     [Fact]
@@ -28,7 +38,7 @@ public sealed class WorkflowLibraryTests : IDisposable
         var created = await _service.CreateBlankAsync("Nightly check");
         Assert.True(created.IsCreated, created.Refusal);
         Assert.Equal("nightly-check", created.Id);
-        Assert.True(File.Exists(Path.Combine(_dataRoot, "automation", "workflows", "nightly-check.workflow.yaml")));
+        Assert.True(File.Exists(Path.Combine(_store.DataRoot, "automation", "workflows", "nightly-check.workflow.yaml")));
 
         var listed = Assert.Single(await _library.ListAsync());
         Assert.Equal(("nightly-check", WorkflowListState.Ok, "Nightly check", 1), (listed.Id, listed.State, listed.Name, listed.TriggerCount));
@@ -85,32 +95,5 @@ public sealed class WorkflowLibraryTests : IDisposable
         Assert.Throws<ArgumentException>(() => _library.GetPath("../outside"));
         Assert.Equal(WorkflowWriteOutcome.BadId, (await _library.CreateAsync("Not An Id", "schemaVersion: 1\n")).Outcome);
         await Assert.ThrowsAsync<ArgumentException>(() => _library.ReadTemplateAsync("..", "x"));
-    }
-
-    /// <summary>The settings store, in memory: the library service only resets and reads run settings.</summary>
-    private sealed class MemorySettings : ISettingsService
-    {
-        private readonly Dictionary<string, string?> _values = new(StringComparer.Ordinal);
-
-        public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) =>
-            Task.FromResult(_values.GetValueOrDefault(key));
-
-        public Task SetAsync(string key, string? value, CancellationToken cancellationToken = default)
-        {
-            _values[key] = value;
-            return Task.CompletedTask;
-        }
-
-        public Task SetManyAsync(IReadOnlyDictionary<string, string> values, CancellationToken cancellationToken = default)
-        {
-            foreach (var (key, value) in values) _values[key] = value;
-            return Task.CompletedTask;
-        }
-
-        public async Task<bool> GetBoolAsync(string key, bool defaultValue, CancellationToken cancellationToken = default) =>
-            bool.TryParse(await GetAsync(key, cancellationToken), out var value) ? value : defaultValue;
-
-        public Task SetBoolAsync(string key, bool value, CancellationToken cancellationToken = default) =>
-            SetAsync(key, value ? "true" : "false", cancellationToken);
     }
 }
