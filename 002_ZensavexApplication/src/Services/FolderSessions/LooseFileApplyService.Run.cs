@@ -5,7 +5,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 
 using Zensavex.Application.Dto.FolderSessions;
-using Zensavex.Application.Operations;
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Enums;
 using Zensavex.Domain.Exceptions;
@@ -31,18 +30,18 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             // Only an apply that is still in progress and still holds the lease can be ended.
             // Otherwise there is nothing to end, and completing it would touch state this run
             // doesn't own.
-            if (context.Session.State != FolderSessionState.Applying || !context.HoldsLease)
+            if (_context.Session.State != FolderSessionState.Applying || !_context.HoldsLease)
             {
                 return;
             }
 
             try
             {
-                await service._store.CompleteApplyAsync(context, new FolderSessionApplyCompletion(outcome, true));
+                await _owner._store.CompleteApplyAsync(_context, new FolderSessionApplyCompletion(outcome, true));
             }
             catch (Exception e)
             {
-                service._logger.LogWarning(e,
+                _owner._logger.LogWarning(e,
                     "Folder session {SessionId}: could not end apply {ApplyId}; it is settled at the next start",
                     _sessionId, _applyId);
             }
@@ -62,17 +61,17 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                 // Only verdicts that allow a write get into the plan, and conflicts are left out.
                 // BinaryDiffers items are still recorded for the manifest, but they get no
                 // operations.
-                if (status is FolderChangeConflict.None or FolderChangeConflict.BinaryDiffers or FolderChangeConflict.Overwrite)
+                if (status is FolderChangeConflict.Safe or FolderChangeConflict.AlreadyApplied or FolderChangeConflict.Conflict)
                 {
                     var session = item.Session;
                     planItems.Add(new LooseApplyPlanItem
                     {
                         Index = i, RelativePath = item.RelativePath, OriginalPath = item.OriginalRelativePath, Kind = item.Kind!.Value,
-                        Status = status, Forced = status == FolderChangeConflict.Overwrite && request.Items[i].ForceOverwrite,
+                        Status = status, Forced = status == FolderChangeConflict.Conflict && _request.Items[i].ForceOverwrite,
                         SessionBlobId = changes[i]?.NewBlobId, Session = ManifestFingerprint.From(session),
                     });
 
-                    if (status == FolderChangeConflict.BinaryDiffers)
+                    if (status == FolderChangeConflict.AlreadyApplied)
                     {
                         continue;
                     }
@@ -84,7 +83,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                         // A case-only rename is drafted as its own operation, and then the
                         // contents are brought to the session's version under the new name, with
                         // `from` carried along.
-                        if (item.RenameOperation == LooseRenameOperation.CaseOnly)
+                        if (item.RenameOperation == LooseRenameOperation.RenameCaseOnly)
                         {
                             drafts.Add(Draft(i, LooseApplyOpKind.RenameCaseOnly, item.RelativePath, before, before.Fingerprint,
                                 null, false) with { FromRelativePath = from });
@@ -144,14 +143,14 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
 
             switch (fingerprint.Type)
             {
-                case FolderObjectType.Absent:
+                case FolderObjectType.None:
                     Create(drafts, item, rel, after);
                     break;
 
                 case FolderObjectType.File:
                 case FolderObjectType.Symlink:
                 case FolderObjectType.Submodule:
-                case FolderObjectType.Unknown:
+                case FolderObjectType.Other:
                     // A non-folder that has to vanish or become a folder is deleted in the Remove
                     // phase first, so that the create can find its path empty.
                     if (after.IsAbsent || after.Type == FolderObjectType.Directory)
@@ -174,13 +173,13 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                         if (IsFile(fingerprint.Type) && IsFile(after.Type) && SameBytes(fingerprint, after)
                             && before.Stat.LinkCount <= 1)
                         {
-                            op = Draft(item, LooseApplyOpKind.MoveEntry, rel, before, after,
+                            op = Draft(item, LooseApplyOpKind.RenameCaseOnly, rel, before, after,
                                 null, false);
                         }
                         else if (!IsFile(after.Type))
                         {
                             op = IsLink(after.Type)
-                                ? Draft(item, LooseApplyOpKind.ReplaceCopied, rel, before, after,
+                                ? Draft(item, LooseApplyOpKind.WriteFile, rel, before, after,
                                     null, true)
                                 : throw new InvalidOperationException(
                                     "A change the check let through can't be carried out as it stands, so Zensavex wrote nothing.");
@@ -193,7 +192,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                             var mode = IsFile(fingerprint.Type)
                                 ? ModifiedMode(fingerprint.UnixMode, after.UnixMode)
                                 : after.UnixMode & UnixPermissionBits;
-                            op = Draft(item, LooseApplyOpKind.PasteFromSession, rel, before, after,
+                            op = Draft(item, LooseApplyOpKind.WriteFile, rel, before, after,
                                 mode, true);
                         }
 
@@ -228,9 +227,9 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             {
                 FolderObjectType.Directory => Draft(item, LooseApplyOpKind.MakeDirectory, rel, absent, after,
                     SessionFolderMode(rel), false),
-                FolderObjectType.File or FolderObjectType.Symlink => Draft(item, LooseApplyOpKind.PasteFromSession, rel, absent, after,
+                FolderObjectType.File or FolderObjectType.Symlink => Draft(item, LooseApplyOpKind.WriteFile, rel, absent, after,
                     after.UnixMode & UnixPermissionBits, false),
-                FolderObjectType.Submodule or FolderObjectType.Unknown => Draft(item, LooseApplyOpKind.ReplaceCopied, rel, absent, after,
+                FolderObjectType.Submodule or FolderObjectType.Other => Draft(item, LooseApplyOpKind.WriteFile, rel, absent, after,
                     null, false),
                 _ => throw new InvalidOperationException(
                     "A change the check let through can't be carried out as it stands, so Zensavex wrote nothing."),
@@ -264,7 +263,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
 
             // Every folder a write goes into is made first, unless it is already there.
             var writes = drafts.Where(o => o.Kind is
-                LooseApplyOpKind.PasteFromSession or LooseApplyOpKind.ReplaceCopied or LooseApplyOpKind.CopyBlob).ToList();
+                LooseApplyOpKind.WriteFile or LooseApplyOpKind.WriteFile or LooseApplyOpKind.WriteFile).ToList();
             var toCreate = new List<LooseApplyOp>();
             var wantedMade = new HashSet<FolderPathKey>(_comparer);
             foreach (var op in writes)
@@ -401,7 +400,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                 var stat = _session.Inspect(rel);
                 return !stat.Exists;
             }
-            catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.RootNotFound)
+            catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.RootMissing)
             {
                 return true;
             }
@@ -488,7 +487,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                 OpEffect effect;
                 try
                 {
-                    service.BeforeOperation?.Invoke(op);
+                    _owner.BeforeOperation?.Invoke(op);
                     // LooseApplySimulatedCrashException is let through on purpose, so that it
                     // escapes with no rollback and leaves the journal as a real crash would.
                     effect = Execute(op, true);
@@ -534,10 +533,10 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             {
                 // The rollback gets every operation done so far, including any carried in through
                 // `done` from an earlier run.
-                return await RollBackAsync(done, failedOp, failure);
+                return await RollbackAfterFailureAsync(failure, failedOp, done);
             }
 
-            service.AfterStep?.Invoke(LooseApplyStep.Written);
+            _owner.AfterStep?.Invoke(LooseApplyStep.Written);
             return await FinishAsync(done);
         }
 
@@ -550,7 +549,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
 
             try
             {
-                context.AppendBatch(records.ToList());
+                _context.AppendBatch(records.ToList());
                 records.Clear();
                 return null;
             }
@@ -569,7 +568,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         /// <summary>What an operation replaces: nothing for a path that was absent, otherwise the
         /// entry with the identity it must still have.</summary>
         private AnchoredReplace ReplaceFor(LooseApplyOp op)
-            => op.Before.Type == FolderObjectType.Absent
+            => op.Before.Type == FolderObjectType.None
                 ? AnchoredReplace.CreateNew
                 : AnchoredReplace.Existing(IdentityOf(op));
 
@@ -584,41 +583,41 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
             var at = DateTime.UtcNow;
             var records = plan.Items.Select(item => new ManifestAppliedChange
             {
-                OpId = item.Index, RelativePath = item.RelativePath, OriginalPath = item.OriginalPath,
-                Kind = item.Kind, Status = item.Status, SessionBlobId = item.SessionBlobId, Session = item.Session,
-                Result = changed.Contains(item.Index) ? "Applied" : "AlreadyInRoot", At = at,
+                ApplyId = _applyId, RelativePath = item.RelativePath, OriginalPath = item.OriginalPath,
+                Kind = item.Kind, Forced = item.Forced, SessionBlobId = item.SessionBlobId, ResultFingerprint = item.Session,
+                Result = changed.Contains(item.Index) ? ManifestAppliedResult.Applied : ManifestAppliedResult.AlreadyApplied, At = at,
             }).ToList();
-            var applied = records.Count(r => r.Result == "Applied");
+            var applied = records.Count(r => r.Result == ManifestAppliedResult.Applied);
             var already = records.Count - applied;
 
             try
             {
                 // When records with this timestamp are already there, the manifest was already
                 // written, so the update is not done a second time.
-                if (!context.Manifest.AppliedChanges.Any(r => r.At == at))
+                if (!_context.Manifest.AppliedChanges.Any(r => r.At == at))
                 {
-                    await context.UpdateManifestAsync(
+                    await _context.UpdateManifestAsync(
                         m => m with { AppliedChanges = records },
                         new LooseApplyDoneJournalRecord(_applyId, applied, already));
 
-                    service.AfterStep?.Invoke(LooseApplyStep.Recorded);
+                    _owner.AfterStep?.Invoke(LooseApplyStep.Recorded);
                 }
 
-                var anythingLeft = await service.AnythingLeftAsync(_sessionId);
+                var anythingLeft = await _owner.AnythingLeftAsync(_sessionId);
                 // A replay confirms the recovery instead of completing the apply, because the
                 // apply it is finishing started in an earlier process.
                 if (_replay)
                 {
-                    await service._store.ConfirmRecoveredAsync(context, null, !anythingLeft);
+                    await _owner._store.ConfirmRecoveredAsync(_context, null, !anythingLeft);
                 }
                 else
                 {
-                    await service._store.CompleteApplyAsync(context, new FolderSessionApplyCompletion("Applied", anythingLeft));
+                    await _owner._store.CompleteApplyAsync(_context, new FolderSessionApplyCompletion("Applied", anythingLeft));
                 }
             }
             catch (Exception e) when (e is not LooseApplySimulatedCrashException)
             {
-                service._logger.LogWarning(e,
+                _owner._logger.LogWarning(e,
                     "Folder session {SessionId}: apply {ApplyId} wrote every change, but recording it failed",
                     _sessionId, _applyId);
                 // Every change is on disk, but recording failed. The apply is still ended, so the

@@ -29,7 +29,7 @@ namespace Zensavex.Application.Services.Automation.Runs
         public string Uses => _element.Uses;
 
 
-        public RunActionInfo Info => new(_element.Uses, _element.Title, _element.Inputs, ControlsExecution: true);
+        public RunActionInfo Info => new(_element.Uses, _element.Title, _element.Inputs, Writes: true);
 
 
         public async Task<RunValue> ExecuteAsync(ActionRequest request, CancellationToken ct)
@@ -49,7 +49,7 @@ namespace Zensavex.Application.Services.Automation.Runs
             var invocation = new LocalElementInvocation(
                 Argv: _element.Argv,
                 WorkingDirectory: checkout,
-                InputJson: (request.With as RunMap ?? RunValue.EmptyMap).ToJson(),
+                StandardInput: (request.With as RunMap ?? RunValue.EmptyMap).ToJson(),
                 Timeout: TimeSpan.FromSeconds(_element.TimeoutSeconds));
 
 

@@ -4,13 +4,9 @@ using System.Collections.Immutable;
 using System.Text.Json;
 using Zensavex.Application.Dto.Automation;
 using Zensavex.Application.Dto.Automation.Runs;
-using Zensavex.Application.Services.Automation.ExternalAssetValidation;
 using Zensavex.Application.Services.Automation.Integrations;
 using Zensavex.Application.Services.Automation.Runs;
-using Zensavex.Application.Services.Automation.Sinks;
-using Zensavex.Application.Services.Automation.Skills;
 using Zensavex.Application.Services.Automation.Model;
-using Zensavex.Domain.Constants.Automation;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -895,7 +891,7 @@ public sealed partial class WorkflowSetupSession
     /// Whether the failure means the request never reached the provider.
     /// </summary>
     private static bool NeverReachedProvider(HeadlessModelFailure failure) =>
-        failure is HeadlessModelFailure.Unreachable or HeadlessModelFailure.TimedOut;
+        failure is HeadlessModelFailure.CliMissing or HeadlessModelFailure.NotLoggedIn;
 
     /// <summary>
     /// Until the history has been sent anywhere, the line under the toggle says it was collected;
