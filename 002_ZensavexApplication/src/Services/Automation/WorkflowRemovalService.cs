@@ -71,7 +71,7 @@ public sealed class WorkflowRemovalService : IWorkflowRemovalService
 
         // A symbolic link is only ever a pointer. Whatever it points at lives where it lives, so trashing the
         // link is refused and reported rather than done.
-        if (kind is FolderObjectType.SymbolicLink or FolderObjectType.Junction)
+        if (kind is FolderObjectType.Symlink or FolderObjectType.Junction)
         {
             return new WorkflowRemovalResult(
                 WorkflowRemovalOutcome.Link, null, Reason: "This workflow is a link, which Zensavex does not change. Remove it in the folder.");
