@@ -9,6 +9,11 @@ namespace Zensavex.Application.Services.Automation.Runs;
 /// </summary>
 internal static class ExternalTriggers
 {
+    /// <summary>Whether a value is a UUID in its canonical form: 36 lowercase characters with hyphens.</summary>
+    public static bool IsCanonicalUuid(string? value) =>
+        value is { Length: 36 } && Guid.TryParseExact(value, "D", out var id)
+        && string.Equals(id.ToString("D"), value, StringComparison.Ordinal);
+
     /// <summary>Whether an event name is the server's own, which nothing else may publish.</summary>
     public static bool IsReserved(string? eventId) =>
         eventId is not null && WorkflowFormat.IsWebhookEvent(eventId);
