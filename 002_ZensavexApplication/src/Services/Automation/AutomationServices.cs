@@ -167,6 +167,9 @@ public static class AutomationServices
             sp.GetService<Microsoft.Extensions.Logging.ILogger<WorkflowSetupSession>>(),
             null,
             sp.GetService<ISetupAnalyzerEffort>()));
+        // A server delivery starts and stops its run through the one RunEngineHost the host
+        // composition runs.
+        services.AddSingleton<IExternalRunIngress>(sp => sp.GetRequiredService<RunEngineHost>());
         // Every registration above is a singleton, so each type is built at most once per
         // provider, on first resolution.
         return services;
