@@ -46,7 +46,7 @@ public class FetchSchedulerService : PeriodicSchedulerService
             // Repositories with an empty remotes list are skipped, since they have nothing to
             // fetch; only Active ones are read.
             var repoIds = await db.Repositories
-                .Where(r => r.Status == Domain.Entities.RepositoryStatus.Active && r.RemotesJson != "[]")
+                .Where(r => r.Status == Domain.Enums.RepositoryStatus.Active && r.RemotesJson != "[]")
                 .Select(r => r.Id)
                 .ToListAsync(cancellationToken);
 
@@ -63,7 +63,7 @@ public class FetchSchedulerService : PeriodicSchedulerService
                     _logger.LogDebug("Periodic fetch completed for repo {RepoId}", id);
                     // Health is refreshed only after a successful fetch; a failed fetch leaves the
                     // previous health state in place.
-                    _repoHealth.RequestRefresh(id);
+                    _repoHealth.RequestRefresh([id]);
                 }
                 catch (Exception ex)
                 {

@@ -7,7 +7,6 @@ using Zensavex.Domain.Enums;
 using Zensavex.Domain.Exceptions;
 using Zensavex.Domain.FolderSessions;
 using Zensavex.Domain.Interfaces;
-using Zensavex.Domain.Utilities;
 using Zensavex.Domain.ValueObjects;
 using Microsoft.Extensions.Logging;
 
@@ -21,7 +20,7 @@ internal sealed partial class LooseFileApplyService
         {
             // Takes the OpId of the last op in done whose OpId is below this item's, or null when
             // there is none.
-            var opId = done.Where(e => e.Op.OpId < item.Op.OpId).Select(e => (int?)e.Op.OpId).LastOrDefault();
+            var opId = done.Where(e => e.Op.OpId < item.Index).Select(e => (int?)e.Op.OpId).LastOrDefault();
             if (opId is null)
                 return item.Session;
             return item.Session with { Mode = opId.Value & UnixPermissionBits };
@@ -66,23 +65,23 @@ internal sealed partial class LooseFileApplyService
                     // A replay settles through the store's recovery path. A live run appends the
                     // journal record first and then completes the apply.
                     if (_replay)
-                        await mpi._store.ConfirmRecoveredAsync(mpj, new LooseApplyRolledBackJournalRecord(_applyId), false,
+                        await _owner._store.ConfirmRecoveredAsync(_context, new LooseApplyRolledBackJournalRecord(_applyId), false,
                             RolledBackManifest);
                     else
                     {
-                        mpj.Append(new LooseApplyRolledBackJournalRecord(_applyId));
-                        await mpi._store.CompleteApplyAsync(mpj,
+                        _context.Append(new LooseApplyRolledBackJournalRecord(_applyId));
+                        await _owner._store.CompleteApplyAsync(_context,
                             new FolderSessionApplyCompletion("RolledBack", true));
                     }
                 }
                 catch (Exception e)
                 {
-                    mpi._logger.LogWarning(e,
+                    _owner._logger.LogWarning(e,
                         "Folder session {SessionId}: apply {ApplyId} was undone, but ending it failed; it is settled at the next start",
                         _sessionId, _applyId);
                 }
 
-                mpi._logger.LogInformation("Folder session {SessionId}: apply {ApplyId} was rolled back ({Undone} ops undone)",
+                _owner._logger.LogInformation("Folder session {SessionId}: apply {ApplyId} was rolled back ({Undone} ops undone)",
                     _sessionId, _applyId, undone);
                 // The result is returned even if ending the apply failed, because the files are
                 // already back in their Before state.
@@ -93,19 +92,19 @@ internal sealed partial class LooseFileApplyService
             {
                 // The journal record comes before the session transition, so the journal shows the
                 // need for recovery even if the transition throws.
-                mpj.Append(new LooseApplyNeedsRecoveryJournalRecord(_applyId, unconfirmed));
+                _context.Append(new LooseApplyNeedsRecoveryJournalRecord(_applyId, unconfirmed));
                 if (!_replay)
-                    await mpj.TransitionAsync((session, now) => session.MarkNeedsRecovery(now),
+                    await _context.TransitionAsync((session, now) => session.MarkNeedsRecovery(FolderSessionRecoveryReason.ProjectionContentConflict, now),
                         NeedsRecoveryManifest, CancellationToken.None);
             }
             catch (Exception e)
             {
-                mpi._logger.LogWarning(e,
+                _owner._logger.LogWarning(e,
                     "Folder session {SessionId}: could not record that apply {ApplyId} needs recovery; the next start does",
                     _sessionId, _applyId);
             }
 
-            mpi._logger.LogWarning("Folder session {SessionId}: apply {ApplyId} could not be fully undone ({Unconfirmed} unconfirmed); it needs recovery",
+            _owner._logger.LogWarning("Folder session {SessionId}: apply {ApplyId} could not be fully undone ({Unconfirmed} unconfirmed); it needs recovery",
                 _sessionId, _applyId, unconfirmed);
             return Result(LooseApplyOutcome.NeedsRecovery, 0, 0, _items!, [], block: null, message: NeedsRecoveryMessage, recoveryFolder: _recovery.Folder);
         }
@@ -134,7 +133,7 @@ internal sealed partial class LooseFileApplyService
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                mpi._logger.LogDebug(e, "Folder session {SessionId}: could not look at the target of a failed op of apply {ApplyId}", _sessionId, _applyId);
+                _owner._logger.LogDebug(e, "Folder session {SessionId}: could not look at the target of a failed op of apply {ApplyId}", _sessionId, _applyId);
                 return null;
             }
         }
@@ -158,7 +157,7 @@ internal sealed partial class LooseFileApplyService
                         var identity = (effect.Identity ?? throw Unplannable()).ToIdentity();
                         // When nothing existed before, undoing means deleting what was written,
                         // guarded by its identity.
-                        if (op.Before.Type == FolderObjectType.Absent)
+                        if (op.Before.Type == FolderObjectType.None)
                             source.Delete(rel, identity);
                         else
                             Restore(op, AnchoredReplace.Existing(identity));
@@ -167,8 +166,8 @@ internal sealed partial class LooseFileApplyService
                         // A directory that now holds entries is kept rather than emptied by force.
                         // A directory already gone counts as restored.
                         try { source.DeleteEmptyDirectory(rel); return "restored"; }
-                        catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.DirectoryNotEmpty) { return "kept"; }
-                        catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.FileNotFound) { return "restored"; }
+                        catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.NotEmpty) { return "kept"; }
+                        catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.Missing) { return "restored"; }
                     case LooseApplyOpKind.RemoveDirectory:
                         source.CreateDirectory(rel, op.Mode);
                         return "restored";
@@ -199,7 +198,7 @@ internal sealed partial class LooseFileApplyService
             {
                 // Any failure is reported as unconfirmed rather than thrown, so the rest of the
                 // undo still runs.
-                mpi._logger.LogWarning(e, "Folder session {SessionId}: could not undo op {OpId} of apply {ApplyId}", _sessionId, op.OpId, _applyId);
+                _owner._logger.LogWarning(e, "Folder session {SessionId}: could not undo op {OpId} of apply {ApplyId}", _sessionId, op.OpId, _applyId);
                 return "unconfirmed";
             }
         }
@@ -232,8 +231,8 @@ internal sealed partial class LooseFileApplyService
         private void TryAppend(FolderSessionJournalRecord record)
         {
             // Journal the undo as it goes. A failure here is logged and then carried on past.
-            try { mpj.Append(record); }
-            catch (Exception e) { mpi._logger.LogWarning(e, "Folder session {SessionId}: could not journal a step of undoing apply {ApplyId}", _sessionId, _applyId); }
+            try { _context.Append(record); }
+            catch (Exception e) { _owner._logger.LogWarning(e, "Folder session {SessionId}: could not journal a step of undoing apply {ApplyId}", _sessionId, _applyId); }
         }
 
         private static string CodeOf(Exception failure)
@@ -247,7 +246,7 @@ internal sealed partial class LooseFileApplyService
         public void SweepTemporaries()
         {
             if (_plan is null || _source is null) return;
-            mpi.SweepTemporaries(_source, _plan, _sessionId);
+            _owner.SweepTemporaries(_source, _plan, _sessionId);
         }
 
         private LooseApplyResult Result(LooseApplyOutcome outcome, int applied, int already,
@@ -255,11 +254,11 @@ internal sealed partial class LooseFileApplyService
             LooseBatchBlock? block, string? message, string? recoveryFolder)
         {
             return new LooseApplyResult(outcome, _applyId, applied, already, items, unexpected, block, message,
-                recoveryFolder, mpj.Session.State);
+                recoveryFolder, _context.Session.State);
         }
 
         private void Report(LooseApplyPhase phase, int done, int total)
-            => mpl?.Report(new LooseApplyProgress(phase, done, total));
+            => _progress?.Report(new LooseApplyProgress(phase, done, total));
 
         private static (LooseObjectFingerprint Print, FolderEntryStat Stat) ObserveNow(IFolderTree tree, string rel)
         {
@@ -268,15 +267,15 @@ internal sealed partial class LooseFileApplyService
             int? mode = null;
             switch (s.Kind)
             {
-                case FolderObjectType.Absent:
+                case FolderObjectType.None:
                     return (LooseObjectFingerprint.Absent, s);
                 case FolderObjectType.Directory:
                     return (DirectoryFingerprint, s);
-                case FolderObjectType.SymbolicLink or FolderObjectType.JunctionOrReparse:
+                case FolderObjectType.Symlink or FolderObjectType.Junction:
                     return (new LooseObjectFingerprint(s.Kind, 0, null, null, s.LinkTarget), s);
                 // Cloud placeholders are not hashed, since reading them could pull down their
                 // content. They fall through to OtherFingerprint.
-                case FolderObjectType.RegularFile or FolderObjectType.ExecutableFile when !s.IsCloudPlaceholder:
+                case FolderObjectType.File or FolderObjectType.ExecutableFile when !s.IsCloudPlaceholder:
                 {
                     using var stream = tree.OpenRead(rel, AnchoredIdentity.Of(s));
                     sha = Convert.ToHexStringLower(SHA256.HashData(stream));
@@ -292,9 +291,9 @@ internal sealed partial class LooseFileApplyService
         }
 
         /// <summary>A regular file of either flavour.</summary>
-        private static bool IsFile(FolderObjectType type) => type is FolderObjectType.RegularFile or FolderObjectType.ExecutableFile;
+        private static bool IsFile(FolderObjectType type) => type is FolderObjectType.File or FolderObjectType.ExecutableFile;
 
-        private static bool IsLink(FolderObjectType type) => type is FolderObjectType.SymbolicLink or FolderObjectType.JunctionOrReparse;
+        private static bool IsLink(FolderObjectType type) => type is FolderObjectType.Symlink or FolderObjectType.Junction;
 
         /// <summary>Same byte content: equal hash and size.</summary>
         private static bool SameBytes(LooseObjectFingerprint a, LooseObjectFingerprint b)
@@ -318,7 +317,7 @@ internal sealed partial class LooseFileApplyService
             _lastResults = lastResults;
 
             // Opening can be blocked. In that case _source stays unset and nothing is swept.
-            var block = mpi.OpenSource(mpj.Manifest, out var source);
+            var block = _owner.OpenSource(_context.Manifest, out var source);
             if (block is not null)
                 return block;
 
@@ -329,7 +328,7 @@ internal sealed partial class LooseFileApplyService
             if (needWorkspace)
             {
                 // The workspace is opened only when the replay needs it.
-                block = mpi.OpenWorkspace(mpj.Paths, _sessionId, out _session);
+                block = _owner.OpenWorkspace(_context.Paths, _sessionId, out _session);
                 if (block is not null)
                     return block;
             }
@@ -347,7 +346,7 @@ internal sealed partial class LooseFileApplyService
             Debug.Assert(_plan is not null);
             var plan = _plan;
 
-            var byPath = new Dictionary<FolderPathKey, List<LooseApplyOp>>(FolderPathComparer.For(mpj.Manifest.SourceCaseSensitive));
+            var byPath = new Dictionary<FolderPathKey, List<LooseApplyOp>>(FolderPathComparer.For(_context.Manifest.SourceCaseSensitive));
             foreach (var op in plan.Ops)
             {
                 var key = FolderPathKey.From(op.RelativePath);
@@ -366,14 +365,14 @@ internal sealed partial class LooseFileApplyService
                     // spelling is current.
                     observed = ObserveNow(_source!, list[^1].RelativePath);
                 }
-                catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.PathNotAnchored)
+                catch (AnchoredPathException e) when (e.Problem == AnchoredPathProblem.InvalidName)
                 {
                     // The name cannot be looked up at all any more, so there is no object here.
                     observed = (LooseObjectFingerprint.Absent, FolderEntryStat.Absent);
                 }
                 catch (Exception e) when (e is AnchoredPathException or AnchoredTargetChangedException or IOException or UnauthorizedAccessException)
                 {
-                    mpi._logger.LogDebug(e, "Folder session {SessionId}: could not read a target of apply {ApplyId}", _sessionId, _applyId);
+                    _owner._logger.LogDebug(e, "Folder session {SessionId}: could not read a target of apply {ApplyId}", _sessionId, _applyId);
                     // An unreadable target leaves completedTo at -2, so the first op becomes
                     // Unknown instead of being guessed.
                     observed = null;
@@ -398,8 +397,8 @@ internal sealed partial class LooseFileApplyService
                 {
                     // When the object matches no op, the first op's outcome is unknown and the rest have not run.
                     var state = completedTo == -2
-                        ? i == 0 ? LooseReplayOpState.Unknown : LooseReplayOpState.NotRun
-                        : i <= completedTo ? LooseReplayOpState.Done : LooseReplayOpState.NotRun;
+                        ? i == 0 ? LooseReplayOpState.Unknown : LooseReplayOpState.NotStarted
+                        : i <= completedTo ? LooseReplayOpState.Done : LooseReplayOpState.NotStarted;
                     result.Add(new(list[i], state, stat));
                 }
             }
