@@ -32,7 +32,7 @@ internal static class ActionArgs
     /// Any other word, such as "maybe", and any missing or list value give fallback; a number is
     /// true when it is not zero.
     /// </summary>
-    public static bool Bool(RunValue with, string key, bool fallback) => with[key] switch
+    public static bool Bool(RunValue with, string key, bool fallback = false) => with[key] switch
     {
         RunBool b => b.Value,
         RunNumber n => n.Value != 0,

@@ -162,7 +162,7 @@ public sealed class PrMergeAction(IRunPullRequests pullRequests, IServiceScopeFa
         {
             "merge" or "merge-commit" or "merge_commit" => PrMergeStrategy.Merge,
             "squash" => PrMergeStrategy.Squash,
-            "rebase-merge" or "fast-forward" or "rebase" or "ff" => PrMergeStrategy.FastForward,
+            "rebase-merge" or "fast-forward" or "rebase" or "ff" => PrMergeStrategy.Rebase,
             _ => throw new ArgumentException(
                 $"“{request.Uses}” knows no merge strategy “{strategy}”: use merge, squash or rebase."),
         };
