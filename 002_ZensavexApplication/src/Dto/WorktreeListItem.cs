@@ -1,4 +1,3 @@
-using Zensavex.Domain.Models;
 using Zensavex.Domain.ValueObjects;
 
 namespace Zensavex.Application.Dto;
@@ -34,4 +33,5 @@ public record WorktreeListItem(
     string? SourceIssueUrl = null,
     bool IsDesignatedMainCheckout = false,
     string? AgentTitle = null,
-    string? PromptTitle = null);
+    string? PromptTitle = null,
+    bool IsFolderSession = false);

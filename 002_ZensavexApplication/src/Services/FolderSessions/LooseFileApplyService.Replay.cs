@@ -38,7 +38,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         {
             if (!NeedsApplyRecovery(context.Session))
             {
-                return new LooseApplyResult(LooseApplyOutcome.NothingToRecover, null, 0, 0,
+                return new LooseApplyResult(LooseApplyOutcome.StoppedBeforeWriting, null, 0, 0,
                     Array.Empty<LooseApplyPreflightItem>(), Array.Empty<LooseApplyPreflightItem>(),
                     null, NothingToRecoverMessage, null, context.Session.State);
             }
@@ -142,7 +142,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         // recovery; the recovery id is used only when no apply is active at all.
         switch (manifest.ActiveApply)
         {
-            case { Kind: ManifestApplyKind.Apply } active:
+            case { Kind: FolderSessionApplyKind.LooseFiles } active:
                 return active.ApplyId;
             case { }:
                 return null;
@@ -384,7 +384,7 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                     continue;
                 }
 
-                var moved = change.Kind == FolderChangeKind.Moved;
+                var moved = change.Kind == FolderChangeKind.Rename;
                 if (selection.OriginalRelativePath is { } asked)
                 {
                     if (!moved || change.OriginalRelativePath is not { } original
@@ -416,11 +416,11 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
                (asked.ConfirmedKind == null || found.Kind == asked.ConfirmedKind) &&
                (found.Verdict.Status switch
                {
-                   FolderChangeConflict.Changed or FolderChangeConflict.OrderTwo =>
+                   FolderChangeConflict.Safe or FolderChangeConflict.NoLongerChanged =>
                        found.Kind != null && found.Session != null,
-                   FolderChangeConflict.OrderOne =>
+                   FolderChangeConflict.Conflict =>
                        asked.ForceOverwrite && found.Verdict.CanForce && found.Kind != null && found.Session != null,
-                   FolderChangeConflict.KindChanged => true,
+                   FolderChangeConflict.AlreadyApplied => true,
                    _ => false
                });
 
