@@ -4,23 +4,17 @@ using Microsoft.Extensions.Logging;
 namespace Zensavex.Application.Services;
 
 /// <summary>
-/// Runs the assigned issue sync for every account on a fixed cycle (through <see cref="IIssueService.SyncAllAsync"/>,
-/// which takes the sync gate itself); timing comes from the base scheduler.
+/// Syncs the assigned issues of every connected account on a timer, the issue-side twin of
+/// <see cref="PrSyncSchedulerService"/>.
 /// </summary>
-public class IssueSyncSchedulerService : PeriodicSchedulerService
+public class IssueSyncSchedulerService(IServiceScopeFactory scopeFactory, ILogger<IssueSyncSchedulerService> logger) : PeriodicSchedulerService
 {
-    private readonly IServiceScopeFactory _scopeFactory;
-    private readonly ILogger<IssueSyncSchedulerService> _logger;
-
     internal static readonly TimeSpan CycleInterval = TimeSpan.FromMinutes(10);
     internal static readonly TimeSpan CycleMaxJitter = TimeSpan.FromSeconds(60);
-    internal static readonly TimeSpan CycleInitialDelay = TimeSpan.FromSeconds(20);
+    internal static readonly TimeSpan CycleInitialDelay = TimeSpan.FromSeconds(15);
 
-    public IssueSyncSchedulerService(IServiceScopeFactory scopeFactory, ILogger<IssueSyncSchedulerService> logger)
-    {
-        _scopeFactory = scopeFactory;
-        _logger = logger;
-    }
+    private readonly IServiceScopeFactory _scopeFactory = scopeFactory;
+    private readonly ILogger<IssueSyncSchedulerService> _logger = logger;
 
     protected override TimeSpan Interval => CycleInterval;
 
@@ -37,12 +31,9 @@ public class IssueSyncSchedulerService : PeriodicSchedulerService
             using var scope = _scopeFactory.CreateScope();
             await scope.ServiceProvider.GetRequiredService<IIssueService>().SyncAllAsync(cancellationToken);
         }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-        }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Scheduled assigned issue sync cycle failed");
+            _logger.LogWarning(ex, "Scheduled issue sync cycle failed");
         }
     }
 }
