@@ -1,6 +1,5 @@
 using System;
 using Zensavex.App.Services;
-using Zensavex.App.Services.Inbox;
 using Zensavex.App.ViewModels.Onboarding;
 using Zensavex.Domain;
 using CommunityToolkit.Mvvm.Input;
