@@ -183,7 +183,7 @@ internal static class ReportHandler
                 sendResult = sent is null
                     ? null
                     : new { outcome = sent.Outcome.ToString(), reference = sent.Reference, retentionDays = sent.RetentionDays },
-            }, output);
+            }, json: true, output);
         }
 
         if (!options.Send)

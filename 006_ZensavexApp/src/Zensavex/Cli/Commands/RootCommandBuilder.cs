@@ -400,7 +400,7 @@ internal static class RootCommandBuilder
             Console.In,
             Console.Out,
             Console.Error,
-            inputIsTerminal: !Console.IsInputRedirected,
+            isInteractive: !Console.IsInputRedirected,
             token));
         return cmd;
     }
