@@ -4,23 +4,17 @@ using Microsoft.Extensions.Logging;
 namespace Zensavex.Application.Services;
 
 /// <summary>
-/// Runs the inbox pull request sync for every account on a fixed cycle (through <see cref="IInboxPrService.SyncAllAsync"/>,
-/// which takes the sync gate itself); timing comes from the base scheduler.
+/// Syncs the watched pull-request feeds (review requested, mentioned) of every connected account
+/// into the inbox on a timer, beside <see cref="PrSyncSchedulerService"/>.
 /// </summary>
-public class InboxPrSyncSchedulerService : PeriodicSchedulerService
+public class InboxPrSyncSchedulerService(IServiceScopeFactory scopeFactory, ILogger<InboxPrSyncSchedulerService> logger) : PeriodicSchedulerService
 {
-    private readonly IServiceScopeFactory _scopeFactory;
-    private readonly ILogger<InboxPrSyncSchedulerService> _logger;
-
     internal static readonly TimeSpan CycleInterval = TimeSpan.FromMinutes(10);
     internal static readonly TimeSpan CycleMaxJitter = TimeSpan.FromSeconds(60);
-    internal static readonly TimeSpan CycleInitialDelay = TimeSpan.FromSeconds(20);
+    internal static readonly TimeSpan CycleInitialDelay = TimeSpan.FromSeconds(25);
 
-    public InboxPrSyncSchedulerService(IServiceScopeFactory scopeFactory, ILogger<InboxPrSyncSchedulerService> logger)
-    {
-        _scopeFactory = scopeFactory;
-        _logger = logger;
-    }
+    private readonly IServiceScopeFactory _scopeFactory = scopeFactory;
+    private readonly ILogger<InboxPrSyncSchedulerService> _logger = logger;
 
     protected override TimeSpan Interval => CycleInterval;
 
@@ -37,12 +31,9 @@ public class InboxPrSyncSchedulerService : PeriodicSchedulerService
             using var scope = _scopeFactory.CreateScope();
             await scope.ServiceProvider.GetRequiredService<IInboxPrService>().SyncAllAsync(cancellationToken);
         }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-        }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Scheduled inbox pull request sync cycle failed");
+            _logger.LogWarning(ex, "Scheduled inbox pull-request sync cycle failed");
         }
     }
 }
