@@ -1,7 +1,20 @@
 namespace Zensavex.Application.Services.Automation.Setup;
 
 /// <summary>One bubble in the setup dialog.</summary>
-public sealed record SetupMessage(string Id, SetupMessageKind Kind, string Text, DateTimeOffset At);
+public sealed record SetupMessage(string Id, SetupMessageKind Kind, string Text, DateTimeOffset At)
+{
+    /// <summary>
+    /// What a line the tool added is about ("history", "stopped", "saved", ...), so the dialog can
+    /// give it its icon and find it again; null on the user's and the assistant's own lines.
+    /// </summary>
+    public string? LocalKind { get; init; }
+
+    /// <summary>True when the line asks the user something rather than reporting.</summary>
+    public bool IsQuestion { get; init; }
+
+    /// <summary>The engine that wrote an assistant line; null for the others.</summary>
+    public string? Engine { get; init; }
+}
 
 /// <summary>A clickable answer in the setup dialog.</summary>
 public sealed record SetupOption(string Id, string Label);
