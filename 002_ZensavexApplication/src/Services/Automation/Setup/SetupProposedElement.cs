@@ -33,6 +33,9 @@ public sealed record SetupProposedElement(
     /// <summary>
     /// The element as it stands in the manifest.
     /// </summary>
+    /// <summary>What is wrong with this definition (such as two conflicting ones under one id); null when nothing is.</summary>
+    public string? Problem { get; init; }
+
     public LocalElement ToElement() =>
         new(1, Id, Title, Argv, Inputs,
             TimeoutSeconds, ReadOnly);

@@ -85,9 +85,9 @@ public sealed partial class WorkflowSetupSession
                 var outcome = await _digests
                     .BuildAsync(shrink ? HistoryDigestBudget.Default.Shrink() : null, ct)
                     .ConfigureAwait(false);
-                Hold(outcome, fromMemory: false);
+                Hold(outcome, previewed: false);
                 // Pending is cleared only after the digest is held, and the change is persisted.
-                Set(s => s with { Pending = null }, persist: true);
+                Set(s => s with { PendingText = null }, persist: true);
 
                 if (shrink)
                     AddMessage(SetupMessageKind.Local,
@@ -181,7 +181,7 @@ public sealed partial class WorkflowSetupSession
             // The raw reply is saved before any check, including failed or unreadable ones.
             Set(s => s with { LastRaw = response.Json }, persist: true);
 
-            if (response.Failure is not SetupFailureKind.None || response.Json is null)
+            if (response.Failure is not HeadlessModelFailure.None || response.Json is null)
             {
                 if (handover is not null && NeverReachedProvider(response.Failure))
                     TakeBack(handover);
@@ -317,8 +317,8 @@ public sealed partial class WorkflowSetupSession
             var rules = RulesOf(proposed.Rules);
 
             var verification = await VerifyStatusesAsync(candidate, rules,
-                wantedProject: answer.Connection?.ProjectKey,
-                sample: answer.Connection?.SampleIssue, environment, ct).ConfigureAwait(false);
+                answer.Connection?.ProjectKey,
+                answer.Connection?.SampleIssue, environment, ct).ConfigureAwait(false);
             // Unknown statuses are repaired only once per turn; after that they stay in the draft
             // and surface as the statuses-not-verified note.
             if (verification.Unknown.Length > 0

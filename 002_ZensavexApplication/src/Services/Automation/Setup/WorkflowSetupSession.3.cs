@@ -59,7 +59,7 @@ public sealed partial class WorkflowSetupSession
         // back whatever was showing, even when the probe throws or is cancelled.
         var busyText = Snapshot.BusyText;
         var progress = Snapshot.Progress;
-        Set(s => s with { Snapshot = s.Snapshot with { Busy = true, BusyText = Texts.Busy, Progress = null } }, announce: false);
+        Set(s => s with { Snapshot = s.Snapshot with { IsBusy = true, BusyText = Texts.Busy, Progress = null } }, raise: false);
         TrackerProjectProbe probe;
         try
         {
@@ -69,14 +69,14 @@ public sealed partial class WorkflowSetupSession
         {
             // Restored in finally: without it a failed or cancelled probe would leave the page
             // stuck busy.
-            Set(s => s with { Snapshot = s.Snapshot with { Busy = false, BusyText = busyText, Progress = progress } }, announce: false);
+            Set(s => s with { Snapshot = s.Snapshot with { IsBusy = false, BusyText = busyText, Progress = progress } }, raise: false);
         }
 
         // Every name the project knows counts: its statuses, its transitions and the statuses
         // they lead to, and the columns the observed changes moved between.
         var known = probe.Statuses.Select(s => s.Name)
-            .Concat(probe.Transitions.SelectMany(t => new[] { t.Name, t.TargetStatus?.Name }))
-            .Concat(probe.ObservedChanges.SelectMany(c => new[] { c.From, c.To }).OfType<string>())
+            .Concat(probe.Transitions.SelectMany(t => new[] { t.Name, t.To?.Name }))
+            .Concat(probe.ObservedChanges.SelectMany(c => new[] { c.FromStatusName, c.ToStatusName }).OfType<string>())
             .Where(n => !string.IsNullOrWhiteSpace(n))
             .Select(n => n!)
             .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -301,7 +301,7 @@ public sealed partial class WorkflowSetupSession
             // shows its total elapsed time.
             var current = renewProgress
                 ? now
-                : s.Snapshot.Progress?.StartedAt is { } started && s.Snapshot.Phase == phase
+                : s.Snapshot.Progress?.Since is { } started && s.Snapshot.Phase == phase
                     ? started
                     : now;
             return s with
@@ -313,7 +313,7 @@ public sealed partial class WorkflowSetupSession
                     Failure = null,
                     IsBusy = true,
                     BusyText = text,
-                    Progress = new SetupProgress(stage, renewProgress ? now : current)
+                    Progress = new SetupProgress(stage, renewProgress ? now : current, s.Snapshot.Analyzer ?? TurnAnalyzer(), s.Snapshot.DigestFacts ?? _facts!)
                 }
             };
         });
@@ -338,7 +338,7 @@ public sealed partial class WorkflowSetupSession
                 BusyText = null
             }
         });
-        AddMessage(SetupMessageKind.Local, Texts.Cancelled, localKind: "stopped");
+        AddMessage(SetupMessageKind.Local, Texts.Cancelled, key: "stopped");
     }
 
     private void Fail(SetupFailureKind kind, string message, string? pending, SetupSnapshot before) =>
@@ -381,8 +381,9 @@ public sealed partial class WorkflowSetupSession
     private string AddMessage(
         SetupMessageKind kind,
         string text,
-        string? localKind = null,
-        bool isQuestion = false)
+        string? key = null,
+        bool isQuestion = false,
+        bool busy = false)
     {
         // Ids come from a counter that is only ever incremented, so "m1", "m2", … never repeat
         // within a session, and Restore continues the sequence.
@@ -394,13 +395,16 @@ public sealed partial class WorkflowSetupSession
             Snapshot = s.Snapshot with
             {
                 Messages = s.Snapshot.Messages.Add(
-                    new SetupMessage(id, kind, text, now) { LocalKind = localKind, IsQuestion = isQuestion })
+                    new SetupMessage(id, kind, text, now) { LocalKind = key, IsQuestion = isQuestion }),
+                // A busy line is also what the working indicator says until the turn settles.
+                IsBusy = busy || s.Snapshot.IsBusy,
+                BusyText = busy ? text : s.Snapshot.BusyText,
             }
         });
         return id;
     }
 
-    private void Set(Func<SetupSessionState, SetupSessionState> change, bool persist = true)
+    private void Set(Func<SetupSessionState, SetupSessionState> change, bool persist = true, bool raise = true)
     {
         var next = change(_state);
         // Any state that ends up neither busy nor carrying busy text drops its progress, so
@@ -416,8 +420,9 @@ public sealed partial class WorkflowSetupSession
         {
             _store.Save(next);
         }
-        // Changed fires after every update, including ones that are not persisted.
-        Changed?.Invoke(this, EventArgs.Empty);
+        // Changed fires after every update, including ones that are not persisted, unless the
+        // caller asks for a quiet one.
+        if (raise) Changed?.Invoke(this, EventArgs.Empty);
     }
 
     private SetupSessionState Restore(SetupSessionState? saved)

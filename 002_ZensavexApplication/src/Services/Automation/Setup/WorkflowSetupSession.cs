@@ -443,7 +443,7 @@ public sealed partial class WorkflowSetupSession
                 // this one is connected.
                 var missing = NextMissingConnection(document, environment);
                 if (missing is not null)
-                    NeedConnection(missing, Texts.ConnectionNeeded(missing), builder: null);
+                    NeedConnection(missing, Texts.ConnectionNeeded(missing), null, null);
             }
             else if (help.Kind == "jira" && help.ProjectKey is { } projectKey
                      && environment.Jira(DigestJiraHosts()) is { } account)
@@ -704,7 +704,7 @@ public sealed partial class WorkflowSetupSession
 
         // Read before the progress below is stamped on.
         var before = Snapshot;
-        Busy(SetupPhase.Analyzing, Texts.ReadingHistory, stage: SetupProgressStage.ReadingHistory);
+        Busy(SetupPhase.Analyzing, Texts.ReadingHistory, null, SetupProgressStage.ReadingHistory);
         try
         {
             // A shrink only applies to a fresh gather. A preview handed in is used as it stands.
@@ -791,7 +791,7 @@ public sealed partial class WorkflowSetupSession
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Setup assistant: the history could not be read");
-            Fail(SetupFailureKind.Failed, "Zensavex could not read the agent history.", before: before);
+            Fail(SetupFailureKind.Failed, "Zensavex could not read the agent history.", null, before);
             return;
         }
 
@@ -807,7 +807,7 @@ public sealed partial class WorkflowSetupSession
     private void ShowReadingProgress(HistoryDigestFacts progress) =>
         Set(s => s.Snapshot.Progress is { Stage: SetupProgressStage.ReadingHistory } stage
             ? s with { Snapshot = s.Snapshot with { Progress = stage with { History = progress } } }
-            : s, others: false);
+            : s, raise: false);
 
     private void BeginManual()
     {
