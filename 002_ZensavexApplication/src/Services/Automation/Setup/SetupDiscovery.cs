@@ -28,6 +28,18 @@ public sealed record SetupDiscoveryState(
 	/// <summary>
 	/// A new discovery starts with three ideas visible, none selected and nothing confirmed.
 	/// </summary>
+	/// <summary>The analyzer the ideas were asked of; null for the session's own.</summary>
+	public SetupAnalyzer? Analyzer { get; init; }
+
+	/// <summary>How many of <see cref="Ideas"/> have been asked about so far.</summary>
+	public int Asked { get; init; }
+
+	/// <summary>
+	/// True once the whole shortlist is on screen and none is chosen: then only the model can
+	/// bring more ideas.
+	/// </summary>
+	public bool MoreIdeas() => Selected is null && !Ideas.IsDefaultOrEmpty && Visible >= Ideas.Length;
+
 	public static SetupDiscoveryState Empty { get; } = new(
 		"", ImmutableArray<SetupHistoryIdea>.Empty, 3, null,
 		ImmutableArray<int>.Empty, ImmutableDictionary<string, string>.Empty, false);

@@ -18,6 +18,10 @@ public sealed record SetupHistoryIdea(
 {
     /// <summary>Coverage scope label.</summary>
     public string? ScopeLabel { get; init; }
+
+    /// <summary>What the idea does, in one line: the work and what comes of it.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Text => Work + " → " + Outcome;
     /// <summary>
     /// Empty rather than null when unset, so callers can compare without null checks.
     /// </summary>

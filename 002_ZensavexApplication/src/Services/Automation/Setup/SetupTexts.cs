@@ -46,6 +46,9 @@ public sealed class SetupTexts
     public string ReadingHistory => T("Читаю историю…", "Reading history…");
     public string Thinking => T("Думаю…", "Thinking…");
     public string Checking => T("Проверяю проект…", "Checking the project…");
+    public string Busy => T("Проверяю…", "Checking…");
+    public string Building => T("Собираю процесс…", "Building the workflow…");
+    public string NoAnswers(string label) => F(T("{0}: без ответа", "{0}: no answer"), label);
 
     /// <summary>The digest is ready: what it read, what it found, what was masked.</summary>
     public string HistoryRead(HistoryDigestFacts facts, bool widened)

@@ -148,7 +148,7 @@ public sealed partial class WorkflowSetupSession {
         options.Add(new SetupOption("none", "None of these"));
         // Surface workflow-relevant tools if available
         var relevant = Digest?.Model.Facts
-            .Where(f => f.Kind == "tool" && !f.Text.StartsWith("claude") && !f.Text.StartsWith("procarchive") && !f.Text.StartsWith("sqlite") && !f.Text.StartsWith("gpg") && !f.Text.StartsWith("wrangler") && !f.Text.StartsWith("gh ") && !f.Text.EndsWith(":"))
+            .Where(f => f.Kind == "tool" && !f.Name.StartsWith("claude") && !f.Name.StartsWith("procarchive") && !f.Name.StartsWith("sqlite") && !f.Name.StartsWith("gpg") && !f.Name.StartsWith("wrangler") && !f.Name.StartsWith("gh ") && !f.Text.EndsWith(":"))
             .GroupBy(f => f.Text)
             .OrderByDescending(g => g.LongCount())
             .Take(12)
@@ -237,7 +237,7 @@ public sealed partial class WorkflowSetupSession {
                 IdeaUserInput(Digest!) + $"""
                 More-ideas request: {request}
                 Current shortlist: {string.Join(" / ", state.Ideas.Select(i => i.Title))}
-                """, IdeaSchema, TimeSpan.FromMinutes(4), Purpose, false, null, analyzer.Engine, analyzer.Model,
+                """, SetupDiscoveryContract.Schema, TimeSpan.FromMinutes(4), Purpose, false, null, analyzer.Engine, analyzer.Model,
                 analyzer.IsClaude ? profile.ConfigDirectory : null);
             await CaptureEffortAsync(analyzer, ct).ConfigureAwait(false);
             var handover = HandOver(analyzer.Engine, null);

@@ -37,3 +37,116 @@ public sealed partial class WorkflowSetupSession
         return ModelTurnAsync(userText ?? (string.IsNullOrEmpty(picked) ? null : picked), ct, null, origin);
     }
 }
+
+public sealed partial class WorkflowSetupSession
+{
+    /// <summary>
+    /// The conversation as a list the discovery pass edits in place: reading, replacing and
+    /// removing lines writes the session's messages back.
+    /// </summary>
+    private MessageLog Log => new(this);
+
+    private sealed class MessageLog(WorkflowSetupSession session)
+    {
+        private ImmutableArray<SetupMessage> Messages => session.Snapshot.Messages;
+
+        public int Count => Messages.Length;
+
+        public SetupMessage this[int index]
+        {
+            get => Messages[index];
+            set => Write(Messages.SetItem(index, value.At == default ? value with { At = session._time.GetUtcNow() } : value));
+        }
+
+        public int IndexOf(SetupMessage message) => Messages.IndexOf(message);
+
+        public void RemoveRange(int index, int count) => Write(Messages.RemoveRange(index, count));
+
+        public void RemoveAll(Func<SetupMessage, bool> match) => Write(Messages.RemoveAll(m => match(m)));
+
+        private void Write(ImmutableArray<SetupMessage> messages) =>
+            session.Set(s => s with { Snapshot = s.Snapshot with { Messages = messages } });
+    }
+
+    /// <summary>Removes the conversation lines that <paramref name="match"/> picks.</summary>
+    private void RemoveMessages(Func<SetupMessage, bool> match) => Log.RemoveAll(match);
+
+    /// <summary>
+    /// Rewrites the last line noted under <paramref name="key"/>, or adds it when there is none,
+    /// so a line that reports progress stays one line.
+    /// </summary>
+    private string AddOrReplace(string key, SetupMessageKind kind, string text)
+    {
+        var messages = Snapshot.Messages;
+        for (var i = messages.Length - 1; i >= 0; i--)
+        {
+            if (!string.Equals(messages[i].LocalKind, key, StringComparison.Ordinal)) continue;
+            Log[i] = messages[i] with { Kind = kind, Text = text };
+            return messages[i].Id;
+        }
+        return AddMessage(kind, text, key);
+    }
+
+    /// <summary>Says the history is being read, on the line the finished read will replace.</summary>
+    private void StartHistory() => AddOrReplace("history", SetupMessageKind.Local, Texts.ReadingHistory);
+
+    /// <summary>
+    /// The text two ideas are compared by: lower case, letters and digits only, single spaces.
+    /// </summary>
+    private static string Normalize(string? text)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return "";
+        var builder = new System.Text.StringBuilder(text.Length);
+        var space = false;
+        foreach (var c in text.Trim().ToLowerInvariant())
+        {
+            if (char.IsLetterOrDigit(c)) { if (space && builder.Length > 0) builder.Append(' '); builder.Append(c); space = false; }
+            else space = true;
+        }
+        return builder.ToString();
+    }
+
+    /// <summary>What an ideas request gives the model: the goal and the history digest.</summary>
+    private string IdeaUserInput(HistoryDigest digest)
+    {
+        var goal = Snapshot.Discovery?.Goal;
+        return (string.IsNullOrWhiteSpace(goal) ? "" : "Goal: " + goal + "\n") + "History digest:\n" + digest.Text + "\n";
+    }
+
+    /// <summary>
+    /// The ideas of a reply that cite facts this digest holds; a reply that is no list of ideas
+    /// throws, which the caller reports as a failed search.
+    /// </summary>
+    private static IEnumerable<SetupHistoryIdea> Parse(HistoryDigest digest, string? json)
+    {
+        var ideas = (json is null ? null : SetupDiscoveryContract.Read(json))
+            ?? throw new InvalidDataException("The analyzer returned an unreadable list of workflows.");
+        var facts = digest.Model.Facts.Select(f => f.Id).ToHashSet(StringComparer.Ordinal);
+        return ideas.Where(i => i.FactIds.Any(facts.Contains));
+    }
+}
+
+/// <summary>The fixed words and sizes of the discovery conversation.</summary>
+internal static class SetupDiscoveryFlow
+{
+    /// <summary>The answer that holds the user's goal.</summary>
+    public const string GoalAnswerKey = "goal";
+
+    /// <summary>The option that turns every idea down.</summary>
+    public const string NoneOption = "none";
+
+    /// <summary>How many ideas one screen shows, and how many more "more" shows.</summary>
+    public const int IdeaBatchSize = 3;
+
+    /// <summary>The most ideas one request for more may add.</summary>
+    public const int ExtraIdeaLimit = 3;
+
+    public const string ExtraIdeasTitle = "More ideas";
+
+    /// <summary>The goals offered as buttons when discovery starts.</summary>
+    public static ImmutableArray<string> QuickChoices { get; } =
+        ["explore", "review", "report", "Explore my recurring work", "Speed up reviews", "Prepare team updates"];
+
+    public const string ExtraIdeasInstruction = SetupDiscoveryContract.Instructions
+        + "\r\nThe user has seen the current shortlist and wants other directions: return only ideas that differ from it.";
+}
