@@ -28,7 +28,7 @@ public class FolderSessionRecoveryTests
 
         FolderSessionStartupReport report;
         await using (var scope = harness.Scope())
-            report = await scope.ServiceProvider.GetRequiredService<FolderSessionReconciliation>().ReconcileAsync(default);
+            report = await scope.ServiceProvider.GetRequiredService<IFolderSessionRecoveryService>().ReconcileAtStartupAsync();
 
         Assert.Contains(report.NeedsAttention, i => i.SessionId == sessionId);
         await using (var scope = harness.Scope())
@@ -41,11 +41,7 @@ public class FolderSessionRecoveryTests
 
         // Its reason allows a return to review once the user has looked.
         await using (var scope = harness.Scope())
-        {
-            var store = scope.ServiceProvider.GetRequiredService<FolderSessionStore>();
-            await using var context = await store.OpenAsync(sessionId, FolderSessionLeasePurpose.Recover);
-            await store.ConfirmRecoveredAsync(context, null, complete: false);
-        }
+            await scope.ServiceProvider.GetRequiredService<IFolderSessionRecoveryService>().MarkRecoveredAsync(sessionId);
 
         await using (var scope = harness.Scope())
         {
@@ -72,7 +68,7 @@ public class FolderSessionRecoveryTests
         File.Delete(manifestPath);
 
         await using (var scope = harness.Scope())
-            await scope.ServiceProvider.GetRequiredService<FolderSessionReconciliation>().ReconcileAsync(default);
+            await scope.ServiceProvider.GetRequiredService<IFolderSessionRecoveryService>().ReconcileAtStartupAsync();
 
         await using (var scope = harness.Scope())
         {
@@ -82,10 +78,9 @@ public class FolderSessionRecoveryTests
             Assert.Equal([FolderSessionState.Discarded],
                 Zensavex.Domain.Entities.FolderSession.AllowedTargets(row.State, row.RecoveryReason));
 
-            // Nothing changes a session whose record is missing.
-            var store = scope.ServiceProvider.GetRequiredService<FolderSessionStore>();
-            var refused = await Assert.ThrowsAsync<FolderSessionManifestException>(
-                () => store.OpenAsync(sessionId, FolderSessionLeasePurpose.Recover));
+            // Nothing changes a session whose record is missing: it can't be marked as fixed.
+            var refused = await Assert.ThrowsAsync<FolderSessionManifestException>(() => scope.ServiceProvider
+                .GetRequiredService<IFolderSessionRecoveryService>().MarkRecoveredAsync(sessionId));
             Assert.Equal(FolderSessionManifestProblem.Missing, refused.Problem);
             Assert.Throws<FolderSessionTransitionException>(() => row.ConfirmRecovered(DateTime.UtcNow));
         }
