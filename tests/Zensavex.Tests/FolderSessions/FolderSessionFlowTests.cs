@@ -27,6 +27,23 @@ public class FolderSessionFlowTests
     }
 
     [Fact]
+    public async Task A_link_out_of_the_folder_blocks_a_session_until_it_is_excluded()
+    {
+        await using var harness = await FolderSessionHarness.CreateAsync();
+        File.CreateSymbolicLink(Path.Combine(harness.Source, "docs", "elsewhere"), "../../outside");
+
+        await using var scope = harness.Scope();
+        var service = scope.ServiceProvider.GetRequiredService<IFolderSessionService>();
+        var scan = await service.ScanAsync(new FolderScanRequest(harness.Source, [], false));
+        var issue = Assert.Single(scan.Issues, i => i.Severity == FolderScanIssueSeverity.Blocking);
+        Assert.Equal((FolderScanIssueKind.LinkEscapesRoot, "docs/elsewhere"), (issue.Kind, issue.RelativePath));
+        Assert.False(scan.CanCreate);
+
+        var excluded = await service.ScanAsync(new FolderScanRequest(harness.Source, ["docs/elsewhere"], false));
+        Assert.True(excluded.CanCreate);
+    }
+
+    [Fact]
     public async Task Changes_made_in_a_session_are_reviewed_and_brought_back_to_the_folder()
     {
         await using var harness = await FolderSessionHarness.CreateAsync();
