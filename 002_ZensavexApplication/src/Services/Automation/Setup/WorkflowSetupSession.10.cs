@@ -1,12 +1,9 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using Zensavex.Application.Dto.Automation;
-using Zensavex.Application.Dto.Git;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.Automation;
-using Zensavex.Application.Services.Automation.History;
 using Zensavex.Application.Services.Automation.Model;
-using Zensavex.Application.Services.MessageTemplates;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -171,7 +168,7 @@ public sealed partial class WorkflowSetupSession
 
             var request = new HeadlessModelRequest(instructions, prompt, schema, due, Purpose,
                 Engine: analyzer.Engine, Model: analyzer.Model,
-                ClaudeConfigDirectory: analyzer.IsClaude ? profile.ConfigDirectory : null);
+                ClaudeConfigDir: analyzer.IsClaude ? profile.ConfigDirectory : null);
 
             await CaptureEffortAsync(analyzer, ct).ConfigureAwait(false);
 
