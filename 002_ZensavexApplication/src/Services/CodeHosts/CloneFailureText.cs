@@ -73,7 +73,7 @@ public static class CloneFailureText
         }
 
         // Scheme-less remotes are SSH exactly when the hosted clone URL check accepts them.
-        return GitUrlSecurity.AcceptHostedCloneUrl(trimmed) is not null;
+        return System.Text.RegularExpressions.Regex.IsMatch(trimmed, @"^[^\s/@:]+@[^\s/:]+:\S+$");
     }
 
     /// <summary>The host segment of a remote URL, whichever shape it takes; null when it has none.</summary>

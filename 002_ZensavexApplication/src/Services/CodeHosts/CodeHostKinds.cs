@@ -16,13 +16,13 @@ public static class CodeHostKinds
     /// The code-host kinds, in the order the bootstrap flow offers them: GitHub, GitLab, Gitea.
     /// See <see cref="IntegrationKinds.For"/>.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<ProviderKind> All { get; } = IntegrationKinds.For(IntegrationRole.CodeHost);
+    public static System.Collections.Generic.IReadOnlyList<ProviderKind> All { get; } = [ProviderKind.GitHub, ProviderKind.GitLab];
 
     /// <summary>
     /// Whether <paramref name="kind"/> is one of GitHub, GitLab, or Gitea.
     /// </summary>
     /// <returns><see langword="true"/> for the three code-host kinds; <see langword="false"/> otherwise.</returns>
-    public static bool IsCodeHost(ProviderKind kind) => kind is ProviderKind.GitHub or ProviderKind.GitLab or ProviderKind.Gitea;
+    public static bool IsCodeHost(ProviderKind kind) => kind is ProviderKind.GitHub or ProviderKind.GitLab;
 
     /// <summary>
     /// The user-facing name for <paramref name="kind"/> -- the same per-kind account label the code host's
