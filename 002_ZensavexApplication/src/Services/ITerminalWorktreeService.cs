@@ -9,7 +9,10 @@ namespace Zensavex.Application.Services;
 /// yet claimed by a confirmed launch. Carries the <see cref="RepositoryId"/> it was
 /// created under and its <see cref="LocalPath"/>.
 /// </summary>
-public sealed record SpeculativeTerminalWorktree(Guid RepositoryId, string LocalPath);
+public sealed record SpeculativeTerminalWorktree(Guid RepositoryId, string LocalPath, string BranchName = "", string BaseBranch = "")
+{
+    public string Path => LocalPath;
+}
 
 /// <summary>
 /// Creates terminal-session worktrees. The speculative path works in steps: Create, then either

@@ -67,10 +67,10 @@ public class TerminalWorktreeService : ITerminalWorktreeService
                 repositoryId,
                 targetPath,
                 branchName,
-                CreateBranch: true,
+                CreateNewBranch: true,
                 BaseBranch: resolvedBase,
-                ExistingBranch: null,
-                WorktreePurpose.Terminal,
+                TicketRef: null,
+                WorktreePurpose.Agent,
                 sourceIssue,
                 harnessKind,
                 harnessCommand,
@@ -187,10 +187,10 @@ public class TerminalWorktreeService : ITerminalWorktreeService
                 repositoryId,
                 targetPath,
                 branchName,
-                CreateBranch: false,
+                CreateNewBranch: false,
                 BaseBranch: resolvedBase,
-                ExistingBranch: null,
-                WorktreePurpose.Terminal,
+                TicketRef: null,
+                WorktreePurpose.Agent,
                 sourceIssue,
                 harnessKind,
                 harnessCommand,
@@ -305,7 +305,7 @@ public class TerminalWorktreeService : ITerminalWorktreeService
                 speculative.RepositoryId,
                 speculative.Path,
                 speculative.BranchName,
-                WorktreePurpose.Terminal,
+                WorktreePurpose.Agent,
                 speculative.BaseBranch,
                 sourceIssue,
                 harnessKind,
@@ -343,7 +343,7 @@ public class TerminalWorktreeService : ITerminalWorktreeService
             try
             {
                 await _gitEngine.DeleteBranchAsync(
-                    repo.CanonicalPath, speculative.BranchName, forceDelete: true, cancellationToken);
+                    repo.CanonicalPath, speculative.BranchName, force: true, cancellationToken);
             }
             catch (OperationCanceledException)
             {
