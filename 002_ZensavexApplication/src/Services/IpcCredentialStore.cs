@@ -30,7 +30,7 @@ public sealed class IpcCredentialStore(IGuiClient gui) : ICredentialStore
         if (!await gui.EnsureRunningAsync(cancellationToken))
         {
             throw new CredentialStoreException(
-                "get", key, CredentialStoreFailure.LocalKeychain,
+                "get", key, CredentialStoreFailure.NotAvailable,
                 null, Detail: "Zensavex must be running for this command: it holds the keychain entry this needs.");
         }
 
@@ -44,7 +44,7 @@ public sealed class IpcCredentialStore(IGuiClient gui) : ICredentialStore
             if (response is null)
             {
                 throw new CredentialStoreException(
-                    "get", key, CredentialStoreFailure.LocalKeychain,
+                    "get", key, CredentialStoreFailure.NotAvailable,
                     null, Detail: "Zensavex stopped answering while reading the credential.");
             }
 
@@ -73,6 +73,6 @@ public sealed class IpcCredentialStore(IGuiClient gui) : ICredentialStore
     }
 
     private static CredentialStoreException Unsupported(string operation, string key) => new(
-        operation, key, CredentialStoreFailure.UnsupportedPlatform,
+        operation, key, CredentialStoreFailure.NotSupported,
         Detail: "Credentials are managed in the Zensavex app; the CLI can only read them.");
 }

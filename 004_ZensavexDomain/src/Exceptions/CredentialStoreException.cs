@@ -32,4 +32,17 @@ public sealed class CredentialStoreException : InvalidOperationException
     /// did not fail (missing entitlement, corrupt stored bytes).
     /// </summary>
     public int? PlatformStatus { get; }
+
+    /// <summary>
+    /// A failed <paramref name="operation"/> on <paramref name="key"/>; <paramref name="Detail"/>, when
+    /// given, is the human-readable reason shown after the classification.
+    /// </summary>
+    public CredentialStoreException(string operation, string key, CredentialStoreFailure failure, int? platformStatus = null, string? Detail = null)
+        : base($"Credential store {operation} failed for '{key}' ({failure})" + (string.IsNullOrEmpty(Detail) ? "." : ": " + Detail))
+    {
+        Operation = operation;
+        Key = key;
+        Failure = failure;
+        PlatformStatus = platformStatus;
+    }
 }
