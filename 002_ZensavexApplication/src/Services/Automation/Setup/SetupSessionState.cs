@@ -37,6 +37,20 @@ public sealed record SetupSessionState(
     public string? TemplateStartId { get; init; }
 
     /// <summary>
+    /// The connection sheet on screen, and the id it was asked under: an answer is honoured only
+    /// for that id, so a sheet from before StartOver or a newer question is dropped.
+    /// </summary>
+    public SetupQuestion? ConnectionQuestion { get; init; }
+
+    public string? ConnectionAskedId { get; init; }
+
+    /// <summary>The engines the current draft's check was sent to; empty until one was.</summary>
+    public ImmutableArray<string> CheckSentTo { get; init; } = ImmutableArray<string>.Empty;
+
+    /// <summary>The model's last raw answer, kept even when it could not be read.</summary>
+    public string? LastRaw { get; init; }
+
+    /// <summary>
     /// Defaults to an empty array, so a file with no hints reads as empty rather than as a default
     /// array.
     /// </summary>

@@ -107,7 +107,7 @@ public sealed partial class WorkflowSetupSession {
             var before = Snapshot;
             Busy(SetupPhase.Analyzing, Texts.ReadingHistory, null, SetupProgressStage.ReadingHistory);
             try {
-                var outcome = await _digests.BuildAsync(ct: ct, progress: ShowReadingProgress).ConfigureAwait(false);
+                var outcome = await _digests.BuildAsync(null!, ct, ShowReadingProgress).ConfigureAwait(false);
                 Hold(outcome, false);
                 Settle(StablePhase(before));
             } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
@@ -148,7 +148,7 @@ public sealed partial class WorkflowSetupSession {
         options.Add(new SetupOption("none", "None of these"));
         // Surface workflow-relevant tools if available
         var relevant = Digest?.Model.Facts
-            .Where(f => f.Kind == "tool" && !f.Name.StartsWith("claude") && !f.Name.StartsWith("procarchive") && !f.Name.StartsWith("sqlite") && !f.Name.StartsWith("gpg") && !f.Name.StartsWith("wrangler") && !f.Name.StartsWith("gh ") && !f.Text.EndsWith(":"))
+            .Where(f => f.Kind == "tool" && !f.Name.StartsWith("claude") && !f.Name.StartsWith("procarchive") && !f.Name.StartsWith("sqlite") && !f.Name.StartsWith("gpg") && !f.Name.StartsWith("wrangler") && !f.Name.StartsWith("gh ") && !f.Name.EndsWith(":"))
             .GroupBy(f => f.Text)
             .OrderByDescending(g => g.LongCount())
             .Take(12)
@@ -222,7 +222,7 @@ public sealed partial class WorkflowSetupSession {
         var atStart = Log.Count; var visibleAtStart = Snapshot.Discovery is null ? 0 : state.Visible;
         Busy(SetupPhase.Analyzing, Texts.ReadingHistory, null, SetupProgressStage.ReadingHistory);
         try {
-            var outcome = await _digests.BuildAsync(ct: ct, progress: ShowReadingProgress).ConfigureAwait(false);
+            var outcome = await _digests.BuildAsync(null!, ct, ShowReadingProgress).ConfigureAwait(false);
             Hold(outcome, false);
             var coverage = outcome.Cancelled
                 ? "Hold on — Zensavex is still reading. More idea results are still gathering."

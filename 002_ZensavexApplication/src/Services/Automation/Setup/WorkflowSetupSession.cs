@@ -346,7 +346,7 @@ public sealed partial class WorkflowSetupSession
                         {
                             Phase = SetupPhase.Proposing,
                             Question = null,
-                            Progress = new SetupProgress(SetupProgressStage.Drafting),
+                            Progress = new SetupProgress(SetupProgressStage.Drafting, _time.GetUtcNow(), s.Snapshot.Analyzer ?? TurnAnalyzer(), s.Snapshot.DigestFacts ?? _facts!),
                         },
                     });
                     AddMessage(SetupMessageKind.System, Texts.Building, key: "building-step:0", busy: true);
@@ -366,7 +366,7 @@ public sealed partial class WorkflowSetupSession
                         {
                             Phase = SetupPhase.Proposing,
                             Question = null,
-                            Progress = new SetupProgress(SetupProgressStage.Drafting),
+                            Progress = new SetupProgress(SetupProgressStage.Drafting, _time.GetUtcNow(), s.Snapshot.Analyzer ?? TurnAnalyzer(), s.Snapshot.DigestFacts ?? _facts!),
                         },
                     });
                     AddMessage(SetupMessageKind.System, Texts.Building, key: "building-step:0", busy: true);
@@ -376,11 +376,10 @@ public sealed partial class WorkflowSetupSession
 
                 // Any other kind opens the connection help for that system. The asked id is
                 // cleared, so the same sheet cannot be answered twice.
-                Set(s => s with { Snapshot = s.Snapshot with
+                Set(s => s with { ConnectionAskedId = null, Snapshot = s.Snapshot with
                 {
                     Phase = SetupPhase.Connecting,
-                    Connection = Connections.Resolve(option.Label, Texts.Language),
-                    ConnectionAskedId = null,
+                    Connection = SetupConnections.Help(option.Label, Texts.ConnectionNeeded(option.Label), null, null, null),
                 } });
                 return;
             }
@@ -737,7 +736,7 @@ public sealed partial class WorkflowSetupSession
                 // The first gather in a discovery, or one resumed from a preview, records the hash
                 // later gathers are compared with.
                 if (referenced is null || before.DiscoveryBasisHash is null)
-                    Set(s => s with { DiscoveryBasisHash = hash });
+                    Set(s => s with { Snapshot = s.Snapshot with { DiscoveryBasisHash = hash } });
                 if (shrink) outcome = outcome with { Digest = outcome.Digest.Shrink() };
             }
 
@@ -749,8 +748,8 @@ public sealed partial class WorkflowSetupSession
                 Snapshot = s.Snapshot with
                 {
                     Discovery = null,
-                    DiscoveryPreview = null,
-                    CheckSentTo = ImmutableArray<string>.Empty,
+                    PendingPreviewHash = null,
+                    DigestSentTo = ImmutableArray<string>.Empty,
                     Progress = OutcomeProgress(outcome),
                 },
             });
