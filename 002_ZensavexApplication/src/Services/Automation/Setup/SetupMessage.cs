@@ -3,6 +3,9 @@ namespace Zensavex.Application.Services.Automation.Setup;
 /// <summary>One bubble in the setup dialog.</summary>
 public sealed record SetupMessage(string Id, SetupMessageKind Kind, string Text, DateTimeOffset At)
 {
+    /// <summary>An empty line, filled in with an initializer; its time is stamped where it is written.</summary>
+    public SetupMessage() : this("", SetupMessageKind.Local, "", default) { }
+
     /// <summary>
     /// What a line the tool added is about ("history", "stopped", "saved", ...), so the dialog can
     /// give it its icon and find it again; null on the user's and the assistant's own lines.

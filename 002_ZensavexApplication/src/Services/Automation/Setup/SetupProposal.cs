@@ -45,6 +45,12 @@ namespace Zensavex.Application.Services.Automation.Setup
 
         /// <summary>Gets the per-candidate decisions — the accountability view (chosen / excluded / ambiguous).</summary>
         public ImmutableArray<SetupProposedElement> Elements { get; init; } = RunCollections.OrEmpty(Elements);
+
+        /// <summary>Gets the warnings about repositories the workflow names that Zensavex does not open.</summary>
+        public ImmutableArray<string> RepositoryWarnings { get; init => field = RunCollections.OrEmpty(value); } = ImmutableArray<string>.Empty;
+
+        /// <summary>Gets the decision this draft already carries the answer to; null when none.</summary>
+        public SetupDecision? Answered { get; init; }
     }
 
     /// <summary>

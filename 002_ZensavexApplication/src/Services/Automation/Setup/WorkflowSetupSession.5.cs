@@ -149,7 +149,7 @@ public sealed partial class WorkflowSetupSession {
         // Surface workflow-relevant tools if available
         var relevant = Digest?.Model.Facts
             .Where(f => f.Kind == "tool" && !f.Name.StartsWith("claude") && !f.Name.StartsWith("procarchive") && !f.Name.StartsWith("sqlite") && !f.Name.StartsWith("gpg") && !f.Name.StartsWith("wrangler") && !f.Name.StartsWith("gh ") && !f.Name.EndsWith(":"))
-            .GroupBy(f => f.Text)
+            .GroupBy(f => f.Name)
             .OrderByDescending(g => g.LongCount())
             .Take(12)
             .Select(g => g.Key)

@@ -27,10 +27,10 @@ public sealed partial class WorkflowSetupSession
         var options = mapped.Options.ToList();
         // Grouping by value gives one option per hinted value, with its label listing every source
         // that suggested it.
-        foreach (var group in this._state.TemplateHints.Where(h => h.FieldId == question.Id).GroupBy(h => h.Value)) {
+        foreach (var group in this._state.TemplateHints.Where(h => h.Field == question.Id).GroupBy(h => h.Value)) {
             // Only the option's value is trimmed, so a hint value with surrounding spaces never
             // matches an option and is added as a new one.
-            var same = options.FirstOrDefault(o => o.Value?.Trim() == group.Key);
+            var same = options.FirstOrDefault(o => o.Id.Trim() == group.Key);
             if (same is not null) {
                 _ = options.Remove(same);
             }

@@ -150,3 +150,14 @@ internal static class SetupDiscoveryFlow
     public const string ExtraIdeasInstruction = SetupDiscoveryContract.Instructions
         + "\r\nThe user has seen the current shortlist and wants other directions: return only ideas that differ from it.";
 }
+
+public sealed partial class WorkflowSetupSession
+{
+    /// <summary>
+    /// The progress line once a history read is in hand: the analysis stage, from now, on the
+    /// session's analyzer, over what the read collected.
+    /// </summary>
+    private SetupProgress OutcomeProgress(HistoryDigestOutcome? outcome) =>
+        new(SetupProgressStage.AnalyzingHistory, _time.GetUtcNow(), Snapshot.Analyzer ?? TurnAnalyzer(),
+            outcome is null ? _facts! : HistoryDigestFacts.Of(outcome.Digest, outcome.ClaudeProfiles));
+}
