@@ -177,7 +177,7 @@ public sealed partial class WorkflowSetupSession
                 var listed = await integrations.ListAsync(ct).ConfigureAwait(false);
                 accounts = listed.Select(a => new SetupAccount(a.Id,
                         SetupConnections.KindOf(a.Provider) ?? a.Provider.ToString().ToLowerInvariant(),
-                        a.DisplayName, a.BaseUrl, a.Status == IntegrationAccountStatus.Connected))
+                        a.DisplayName, a.BaseUrl, a.Status == IntegrationAccountStatus.Active))
                     .ToImmutableArray();
             }
         }

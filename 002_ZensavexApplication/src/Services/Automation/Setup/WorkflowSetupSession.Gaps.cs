@@ -161,3 +161,44 @@ public sealed partial class WorkflowSetupSession
         new(SetupProgressStage.AnalyzingHistory, _time.GetUtcNow(), Snapshot.Analyzer ?? TurnAnalyzer(),
             outcome is null ? _facts! : HistoryDigestFacts.Of(outcome.Digest, outcome.ClaudeProfiles));
 }
+
+public sealed partial class WorkflowSetupSession
+{
+    /// <summary>
+    /// A turn whose answer carries no draft: the model's reply is said, then the connection it
+    /// needs is asked for, or its question is asked, or the start is handed back when it names
+    /// the manual or the template way.
+    /// </summary>
+    private async Task AnsweredAsync(SetupModelAnswer answer, string? reply, SetupEnvironment environment, CancellationToken ct)
+    {
+        if (reply is not null)
+            AddMessage(SetupMessageKind.Assistant, reply);
+
+        if (answer.Connection is { } connection && !environment.IsConnected(connection.Kind))
+        {
+            NeedConnection(connection.Kind, connection.Reason, connection.ProjectKey, connection.SampleIssue);
+            return;
+        }
+
+        if (answer.Question is { } asked)
+        {
+            var document = Snapshot.Proposal is { } proposal ? WorkflowDocuments.Parse(proposal.Yaml).Document : null;
+            var question = ModelQuestion(asked, document!);
+            Answering(question);
+            Set(s => s with
+            {
+                PendingText = null,
+                Snapshot = s.Snapshot with { Phase = SetupPhase.Asking, Question = question, IsBusy = false, BusyText = null },
+            });
+            return;
+        }
+
+        if (answer.Next is SetupModelContract.NextManual or SetupModelContract.NextTemplates)
+        {
+            await OfferStartAsync(reply ?? Texts.StartQuestion, ct).ConfigureAwait(false);
+            return;
+        }
+
+        Settle(StablePhase(Snapshot));
+    }
+}

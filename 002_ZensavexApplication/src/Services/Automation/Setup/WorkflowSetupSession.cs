@@ -200,11 +200,14 @@ public sealed partial class WorkflowSetupSession
                 Name: name,
                 Description: document.Graph.Description,
                 Yaml: content!.Text,
-                Evidence: ImmutableArray<string>.Empty,
-                Changes: ImmutableArray<WorkflowProposalChange>.Empty,
-                Facts: ImmutableArray<SetupEvidence>.Empty,
-                Gathered: false,
-                Gaps: ImmutableArray<string>.Empty)
+                Changes: ImmutableArray<string>.Empty,
+                Diff: ImmutableArray<WorkflowProposalChange>.Empty,
+                Evidence: ImmutableArray<SetupEvidence>.Empty,
+                Unverified: false,
+                Warnings: ImmutableArray<string>.Empty,
+                Elements: ImmutableArray<SetupProposedElement>.Empty,
+                Rules: null!,
+                Revision: 0)
             {
                 RepositoryWarnings = environment.RepositoryWarnings(document),
             };
