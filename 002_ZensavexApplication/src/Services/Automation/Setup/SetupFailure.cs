@@ -22,4 +22,17 @@ public sealed record SetupFailure(SetupFailureKind Kind, string Message)
 
     /// <summary>Another account the caller may retry against.</summary>
     public string? Alternative { get; init; }
+
+    /// <summary>How a retry goes on; null retries the failed step.</summary>
+    public SetupRetry? Retry { get; init; }
+}
+
+/// <summary>How a retry goes on after a failure.</summary>
+public enum SetupRetry
+{
+    /// <summary>Run the failed step again.</summary>
+    Again,
+
+    /// <summary>Nothing of the failed run is worth keeping: start over.</summary>
+    StartOver,
 }

@@ -28,4 +28,10 @@ public sealed record SetupQuestion(
     /// discharges no proof.
     /// </summary>
     public SetupDecision? Decides { get; init; }
+
+    /// <summary>
+    /// The words that raised the question, when it came out of a turn: choosing to build again
+    /// starts over from them.
+    /// </summary>
+    public string? TranscriptText { get; init; }
 }

@@ -202,3 +202,33 @@ public sealed partial class WorkflowSetupSession
         Settle(StablePhase(Snapshot));
     }
 }
+
+public sealed partial class WorkflowSetupSession
+{
+    /// <summary>
+    /// A history already gathered is checked again without reading it a second time: a thin one
+    /// hands the start back, any other goes to the model.
+    /// </summary>
+    private Task VerifyAsync(HistoryDigestOutcome outcome, CancellationToken ct) =>
+        outcome.Digest.IsThin ? OfferStartAsync(Texts.ThinHistory, ct) : ModelTurnAsync(null, ct);
+}
+
+/// <summary>The start question's fixed options.</summary>
+internal static class StartSetupQuestion
+{
+    /// <summary>The option that opens the connection sheet.</summary>
+    public const string ConnectionOption = "connection";
+
+    /// <summary>Asked when the history is too thin to propose from: describe it, or start from a template.</summary>
+    public static SetupQuestion HistoryThin(SetupTexts texts) =>
+        new("start.thin", texts.ThinHistory,
+            [new SetupOption("manual", texts.DescribeOption), new SetupOption("templates", texts.PickTemplate)],
+            false, true, "start");
+}
+
+/// <summary>What the connection sheet offers beside connecting: build a local element instead, or let the agent do the step.</summary>
+internal static class VerificationIntake
+{
+    public const string CreateElement = "create-element";
+    public const string AskAgent = "ask-agent";
+}
