@@ -27,6 +27,23 @@ public class FolderSessionFlowTests
     }
 
     [Fact]
+    public async Task A_link_out_of_the_folder_blocks_a_session_until_it_is_excluded()
+    {
+        await using var harness = await FolderSessionHarness.CreateAsync();
+        File.CreateSymbolicLink(Path.Combine(harness.Source, "docs", "elsewhere"), "../../outside");
+
+        await using var scope = harness.Scope();
+        var service = scope.ServiceProvider.GetRequiredService<IFolderSessionService>();
+        var scan = await service.ScanAsync(new FolderScanRequest(harness.Source, [], false));
+        var issue = Assert.Single(scan.Issues, i => i.Severity == FolderScanIssueSeverity.Blocking);
+        Assert.Equal((FolderScanIssueKind.LinkEscapesRoot, "docs/elsewhere"), (issue.Kind, issue.RelativePath));
+        Assert.False(scan.CanCreate);
+
+        var excluded = await service.ScanAsync(new FolderScanRequest(harness.Source, ["docs/elsewhere"], false));
+        Assert.True(excluded.CanCreate);
+    }
+
+    [Fact]
     public async Task Changes_made_in_a_session_are_reviewed_and_brought_back_to_the_folder()
     {
         await using var harness = await FolderSessionHarness.CreateAsync();
@@ -101,6 +118,38 @@ public class FolderSessionFlowTests
                     new LooseApplySelection("notes.txt", null), FolderChangeConflict.Conflict)]));
         Assert.NotEqual(LooseApplyOutcome.Applied, result.Outcome);
         Assert.Equal("the user's notes\n", await File.ReadAllTextAsync(Path.Combine(harness.Source, "notes.txt")));
+    }
+
+    [Fact]
+    public async Task Discarding_a_session_takes_its_worktree_and_files_away_and_leaves_the_folder_alone()
+    {
+        await using var harness = await FolderSessionHarness.CreateAsync();
+        var (created, _) = await PrepareAsync(harness);
+        var worktree = Path.Combine(created.WorkspaceRoot, "app");
+        await RunAgentAsync(harness, created.SessionId, async () =>
+        {
+            await File.WriteAllTextAsync(Path.Combine(created.WorkspaceRoot, "notes.txt"), "never brought back\n");
+            await File.WriteAllTextAsync(Path.Combine(worktree, "main.txt"), "never merged\n");
+            FolderSessionHarness.Git(worktree, "commit", "-q", "-am", "unmerged work");
+        });
+
+        FolderSessionDiscardResult result;
+        await using (var scope = harness.Scope())
+        {
+            var service = scope.ServiceProvider.GetRequiredService<IFolderSessionService>();
+            // The dialog first says what would be lost: the repository's one commit its folder doesn't have.
+            var impact = Assert.Single((await service.GetDiscardImpactAsync(created.SessionId)).Repositories);
+            Assert.Equal((1, false, 0), (impact.CommitsNotInSource, impact.MergedIntoSource, impact.UncommittedFiles));
+            result = await service.DiscardAsync(created.SessionId, FolderSessionDiscardOptions.Default);
+        }
+
+        Assert.True(result.Completed, result.Detail);
+        Assert.False(Directory.Exists(created.WorkspaceRoot));
+        var app = Path.Combine(harness.Source, "app");
+        Assert.DoesNotContain(created.WorkspaceRoot, FolderSessionHarness.Git(app, "worktree", "list"));
+        Assert.Equal("first notes\n", await File.ReadAllTextAsync(Path.Combine(harness.Source, "notes.txt")));
+        await using (var scope = harness.Scope())
+            Assert.Null(await scope.ServiceProvider.GetRequiredService<IFolderSessionService>().GetAsync(created.SessionId));
     }
 
     /// <summary>The session's agent starts, does <paramref name="work"/> and ends, as the agent panel drives it.</summary>
