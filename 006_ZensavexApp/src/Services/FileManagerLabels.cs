@@ -27,18 +27,3 @@ public static class FileManagerLabels
     /// <summary>Show the host OS's deleted-items holding area.</summary>
     public static string ShowInTrash => $"Show in {TrashName}";
 }
-
-/// <summary>
-/// Window-closing wording, per platform — the verbs that name the closing action.
-/// macOS ends the application, so it <c>Quit</c>s; a Windows window merely closes.
-/// </summary>
-public static class AppLabels
-{
-    /// <summary>"<c>Quit</c>" on macOS, "<c>Close</c>" on Windows.</summary>
-    public static string QuitVerb => OperatingSystem.IsWindows() ? "Close" : "Quit";
-
-    /// <summary>
-    /// Shown while closing proceeds: "<c>Quitting</c>" on macOS, "<c>Closing</c>" on Windows.
-    /// </summary>
-    public static string QuittingVerb => OperatingSystem.IsWindows() ? "Closing" : "Quitting";
-}
