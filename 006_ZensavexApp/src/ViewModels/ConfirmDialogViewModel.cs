@@ -181,6 +181,7 @@ public partial class ConfirmDialogViewModel : ViewModelBase
     public bool CanConfirm => !IsLoading && (!CheckboxRequired || IsChecked);
     public bool HasIdentity => !string.IsNullOrEmpty(IdentityText) || !string.IsNullOrEmpty(IdentityMono);
     public bool HasIdentityIcon => IdentityIcon is not null;
+    public bool HasIdentityGlyph => IdentityGlyph is not null;
     public bool HasIdentityMark => HasIdentityIcon || HasIdentityGlyph;
 
     public LucideIconKind IdentityGlyphKind => IdentityGlyph ?? (LucideIconKind)1382;
