@@ -1,6 +1,4 @@
 using System.Net.Http;
-using Zensavex.App.Models;
-using Zensavex.App.Services.Chat;
 
 namespace Zensavex.App.Services;
 

@@ -1,4 +1,3 @@
-using Zensavex.App.Models;
 
 namespace Zensavex.App.Services;
 

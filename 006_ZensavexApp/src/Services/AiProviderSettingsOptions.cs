@@ -3,11 +3,6 @@ using Zensavex.Application.Services;
 namespace Zensavex.App.Services;
 
 /// <summary>
-/// BaseCommand is the command text associated with this harness kind.
-/// </summary>
-public sealed record AiHarnessOption(string Kind, string DisplayName, string BaseCommand);
-
-/// <summary>
 /// Bars defaults to 0 and Description to empty when not supplied.
 /// </summary>
 public sealed record AiEffortOption(string Id, string DisplayName, string Description = "", int Bars = 0);

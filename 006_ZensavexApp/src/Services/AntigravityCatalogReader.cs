@@ -1,4 +1,3 @@
-using Zensavex.Application.Infrastructure.Agents;
 
 namespace Zensavex.App.Services;
 

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Text;
 using System.Text.Json;
 using Zensavex.Application.Services;
-using Zensavex.Domain.Models;
 
 namespace Zensavex.App.Services;
 

@@ -1,4 +1,3 @@
-using Zensavex.Services.Analytics;
 using Microsoft.Extensions.Logging;
 
 namespace Zensavex.App.Services.Telemetry;
