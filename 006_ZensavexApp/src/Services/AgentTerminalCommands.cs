@@ -83,6 +83,6 @@ public static class AgentTerminalCommands
         return ExternalTerminalCommand.Line(
             $"Install {AgentInstallHints.ProductNameFor(kind)}",
             command.Text,
-            useCmd ? ExternalTerminalShell.Cmd : ExternalTerminalShell.Default);
+            useCmd ? ExternalTerminalShell.WindowsCmd : ExternalTerminalShell.Default);
     }
 }
