@@ -80,5 +80,5 @@ public sealed class AgentCliPresence
     /// run must not read as an installed agent here.
     /// </summary>
     private static string? LocateOnDisk(string baseName)
-        => AgentCliLocator.Locate(baseName, CliInstaller.BuildAgentSearchPath());
+        => AgentCliLocator.Locate(baseName, CliInstaller.BuildAugmentedPath());
 }

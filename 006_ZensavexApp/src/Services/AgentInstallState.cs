@@ -9,4 +9,5 @@ public enum AgentInstallState
     Installed,
     NotFound,
     Missing,
+    NotWindows,
 }

@@ -67,7 +67,7 @@ public sealed class AgentUsageStore : IAgentUsageStore, IDisposable
         var removed = RemoveWhere(s => string.Equals(s.Cwd, key, StringComparison.Ordinal), now);
         if (removed.Count > 0)
         {
-            Changed?.Invoke(this, new AgentUsageChange(key, SessionKey: null));
+            Changed?.Invoke(this, new AgentUsageChange(key, SessionKey: null, TabId: null));
         }
     }
 
@@ -130,7 +130,7 @@ public sealed class AgentUsageStore : IAgentUsageStore, IDisposable
         PruneNested(now);
         // Listeners are told only about new child sessions and their stop or end, not every
         // heartbeat.
-        if (isNew || e.Kind is AgentEventKind.Stop or AgentEventKind.SessionEnd)
+        if (isNew || e.Kind is AgentEventKind.SubagentStopped or AgentEventKind.Ended)
         {
             Changed?.Invoke(
                 this,
@@ -207,7 +207,7 @@ public sealed class AgentUsageStore : IAgentUsageStore, IDisposable
         var now = UtcNow();
 
         // SessionEnd is handled before the fence check so repeated ends still refresh the fence.
-        if (e.Kind == AgentEventKind.SessionEnd)
+        if (e.Kind == AgentEventKind.Ended)
         {
             EndSession(sessionId, tabId, cwd, now);
             return;
@@ -219,7 +219,7 @@ public sealed class AgentUsageStore : IAgentUsageStore, IDisposable
         var key = KeyFor(sessionId, tabId, cwd);
         // A new session in a tab replaces any other session of that tab, so one tab shows one live
         // session.
-        if (e.Kind == AgentEventKind.SessionStart && tabId is not null)
+        if (e.Kind == AgentEventKind.Started && tabId is not null)
         {
             RemoveWhere(
                 s => IsOfTab(s, tabId) && !string.Equals(s.SessionKey, key, StringComparison.Ordinal),

@@ -140,7 +140,7 @@ public static class ClaudeModelCatalogReader
 
     private static ClaudeModelEntry E(string id, string family, string displayName,
         bool native, bool beta, bool suffix, params string[] unavailableOn) => new(id, family, displayName,
-            nativeOneM: native, betaOneM: beta, suffix1m: suffix)
+            NativeOneM: native, SupportsOneMBeta: beta, SupportsOneMSuffix: suffix)
         {
             DefaultEffort = FallbackDefaultEfforts.GetValueOrDefault(id),
             // `null` on the providers it is unavailable on.
@@ -548,12 +548,12 @@ public static class ClaudeModelCatalogReader
             var slice = blob[match.Index..end];
 
             entries.Add(new ClaudeModelEntry(
-                id: match.Groups[1].Value,
-                family: match.Groups[2].Value,
-                displayName: match.Groups[3].Value,
-                nativeOneM: slice.Contains("native_1m:!0", StringComparison.Ordinal),
-                betaOneM: slice.Contains("supports_1m_beta:!0", StringComparison.Ordinal),
-                suffix1m: slice.Contains("supports_1m_suffix:!0", StringComparison.Ordinal))
+                Id: match.Groups[1].Value,
+                Family: match.Groups[2].Value,
+                DisplayName: match.Groups[3].Value,
+                NativeOneM: slice.Contains("native_1m:!0", StringComparison.Ordinal),
+                SupportsOneMBeta: slice.Contains("supports_1m_beta:!0", StringComparison.Ordinal),
+                SupportsOneMSuffix: slice.Contains("supports_1m_suffix:!0", StringComparison.Ordinal))
             {
                 DefaultEffort = DefaultEffortPattern.Match(slice) is { Success: true } effort
                     ? effort.Groups[1].Value : null,

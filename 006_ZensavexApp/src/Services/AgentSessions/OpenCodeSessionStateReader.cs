@@ -279,8 +279,8 @@ public sealed class OpenCodeSessionStateReader : IAgentSessionStateReader
 
     private static AgentSessionState Compose(Turn? first, Turn latest) => AgentSessionState.Empty with
     {
-        Model = new ObservedSetting(Requested: first?.Model, Observed: latest.Model),
-        Mode = new ObservedSetting(Requested: first?.Agent, Observed: latest.Agent),
+        Model = new ObservedSetting(First: first?.Model, Latest: latest.Model),
+        Mode = new ObservedSetting(First: first?.Agent, Latest: latest.Agent),
     };
 
     /// <summary>

@@ -166,7 +166,7 @@ public sealed class ClaudeTelemetryLauncher
         string? resumeId = ResumeSessionIdOf(tokens);
 
         ClaudeTelemetryLaunch Skipped(TelemetrySkipReason reason) =>
-            new(launchId, TelemetryToken: null, worktreePath, tabKey, command, resumed,
+            new(launchId, Token: null, worktreePath, tabKey, command, resumed,
                 resumeId, UtcNow(), reason);
 
         // Some other agent, or anything not running Claude: it doesn't get telemetry.

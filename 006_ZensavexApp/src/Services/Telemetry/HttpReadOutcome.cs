@@ -9,5 +9,5 @@ namespace Zensavex.App.Services.Telemetry
     /// <summary>
     /// Ok is zero, so a default-initialized outcome reads as success.
     /// </summary>
-    internal enum HttpReadOutcome { Ok, Malformed, TooLarge, Abandon }
+    internal enum HttpReadOutcome { Ok, Malformed, TooLarge, Abandon, Silent }
 }

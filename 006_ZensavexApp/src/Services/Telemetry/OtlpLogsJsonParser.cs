@@ -124,25 +124,25 @@ internal static class OtlpLogsJsonParser
             return null;
 
         return new ClaudeApiRequestEvent(
-            sessionId: sessionId,
-            launchId: Read(LaunchIdAttribute),
-            projectionToken: token,
-            occurredUtc: ReadTimestamp(record, attributes, receivedUtc),
-            model: ReadString(attributes, "model"),
-            tokens: new(
+            SessionId: sessionId,
+            LaunchId: Read(LaunchIdAttribute),
+            Token: token,
+            TimestampUtc: ReadTimestamp(record, attributes, receivedUtc),
+            Model: ReadString(attributes, "model"),
+            Tokens: new(
                 ReadLong(attributes, "input_tokens") ?? 0,
                 ReadLong(attributes, "output_tokens") ?? 0,
                 ReadLong(attributes, "cache_creation_tokens") ?? 0,
                 ReadLong(attributes, "cache_read_tokens") ?? 0),
             // cost_usd (double) takes precedence; cost_usd_micros (int μUSD)
             // is the fallback.
-            costUsd: ReadDouble(attributes, "cost_usd")
+            CostUsd: ReadDouble(attributes, "cost_usd")
                 ?? (ReadLong(attributes, "cost_usd_micros") is { } micros ? micros / 1e6 : (double?)null),
-            querySource: ReadString(attributes, "query_source"),
-            workflowRunId: ReadString(attributes, "workflow.run_id"),
-            workflowName: ReadString(attributes, "workflow.name"),
-            requestId: ReadString(attributes, "request_id"),
-            agentId: ReadString(attributes, "agent_id"));
+            QuerySource: ReadString(attributes, "query_source"),
+            WorkflowRunId: ReadString(attributes, "workflow.run_id"),
+            WorkflowName: ReadString(attributes, "workflow.name"),
+            RequestId: ReadString(attributes, "request_id"),
+            AgentId: ReadString(attributes, "agent_id"));
     }
 
     private static DateTime ReadTimestamp(

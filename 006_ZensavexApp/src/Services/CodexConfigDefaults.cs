@@ -1,0 +1,5 @@
+namespace Zensavex.App.Services;
+
+// Written from its callers (HarnessDefaultHints, the setup analyzers): what Codex's own config
+// (config.toml's model and model_reasoning_effort) pins; null where it pins nothing.
+public sealed record CodexConfigDefaults(string? Model, string? Effort);
