@@ -54,6 +54,11 @@ internal static partial class MacWebViewDragInterop
 
     private static readonly Lock Gate = new();
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<nint, nint> OriginalByClass = new();
+    // The gated hit-test (HitTestTypes: id self, SEL, CGPoint*, id types -> id): a marked WebView answers
+    // no drag hit-test, so OS drags reach the registered ancestor; any other view runs its class's
+    // original implementation (t_running* guard a re-entry from a patched superclass).
+    private delegate nint HitTestDragTypesImp(nint self, nint cmd, nint point, nint types);
+    private static readonly HitTestDragTypesImp HitTestDragTypes = GatedHitTest;
     private static readonly nint GatedHitTestImp = Marshal.GetFunctionPointerForDelegate(HitTestDragTypes);
     [ThreadStatic] private static nint t_runningSelf;
     [ThreadStatic] private static nint t_runningClass;
@@ -204,6 +209,37 @@ internal static partial class MacWebViewDragInterop
 
         MacWebViewClassPatch.SetAssociatedPointer(view, DropTransparentMark, DropTransparentMark);
         return DropOverride.MarkedNow;
+    }
+
+    private static unsafe nint GatedHitTest(nint self, nint cmd, nint point, nint types)
+    {
+        if (MacWebViewClassPatch.objc_getAssociatedObject(self, DropTransparentMark) != nint.Zero)
+        {
+            return nint.Zero;
+        }
+        var start = MacWebViewClassPatch.object_getClass(self);
+        if (t_runningSelf == self && t_runningClass != nint.Zero)
+        {
+            start = MacWebViewClassPatch.class_getSuperclass(t_runningClass);
+        }
+        for (var cls = start; cls != nint.Zero; cls = MacWebViewClassPatch.class_getSuperclass(cls))
+        {
+            if (!OriginalByClass.TryGetValue(cls, out var original) || original == GatedHitTestImp)
+            {
+                continue;
+            }
+            var (previousSelf, previousClass) = (t_runningSelf, t_runningClass);
+            (t_runningSelf, t_runningClass) = (self, cls);
+            try
+            {
+                return ((delegate* unmanaged<nint, nint, nint, nint, nint>)original)(self, cmd, point, types);
+            }
+            finally
+            {
+                (t_runningSelf, t_runningClass) = (previousSelf, previousClass);
+            }
+        }
+        return nint.Zero;
     }
 
     private static void PatchClass(nint cls, nint original)
