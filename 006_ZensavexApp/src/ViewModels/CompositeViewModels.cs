@@ -132,35 +132,6 @@ public enum NavTone
 
 public enum PrChecksAggregate { None, Pending, Success, Failure }
 
-/// <summary>
-/// Sections of the settings window.
-/// </summary>
-public enum SettingsPane
-{
-    Agents, Integrations, Git, Notifications, TaskAutomation, Workspaces, General
-}
-
-/// <summary>Which parts of the app must refresh after settings change.</summary>
-[Flags]
-public enum SettingsRefresh
-{
-    /// <summary>
-    /// Values are distinct powers of two so they can be combined. For example, Health | Inbox
-    /// equals 33 and refreshes both parts. None is 0, meaning nothing needs refreshing.
-    /// </summary>
-    None = 0,
-    Health = 1,
-    Badge = 2,
-    AgentOptions = 4,
-    ClaudeTelemetry = 8,
-    Onboarding = 16,
-    Inbox = 32,
-    Accounts = 64,
-    ClaudeProfiles = 128,
-    AgentStatus = 256,
-    Experimental = 512
-}
-
 public enum WordChange { Unchanged, Added, Removed }
 
 public enum WorkflowConflictChoice { KeepEditing, Overwrite, Reload, SaveAsCopy }

@@ -101,7 +101,7 @@ internal static class SettingsSearchCatalog
             gate: SettingsSearchGate.CliRepair);
 
         // Accounts
-        yield return new SettingsSearchEntry(SettingsPane.Accounts, "Connected accounts",
+        yield return new SettingsSearchEntry(SettingsPane.Integrations, "Connected accounts",
             "Accounts", "AccountsSection",
             "integrations github gitlab jira azure devops linear youtrack provider scope scopes permissions");
         // Entries come out in Providers order. Each provider yields its own card, then three cards
@@ -111,7 +111,7 @@ internal static class SettingsSearchCatalog
         {
             // The section name is built from the provider's Section prefix, not its display name,
             // so Azure DevOps resolves to "AzureDevOpsProvider" with no space.
-            yield return new SettingsSearchEntry(SettingsPane.Accounts, provider.Name,
+            yield return new SettingsSearchEntry(SettingsPane.Integrations, provider.Name,
                 "Accounts", $"{provider.Section}Provider",
                 $"account accounts connect integration manage {provider.Keywords}",
                 providerKey: provider.Key);
@@ -127,21 +127,21 @@ internal static class SettingsSearchCatalog
                 // The label joins the account name and its credential so a search for either one
                 // finds the card. The search target is the whole AccountsSection, and accountId
                 // picks the account.
-                yield return new SettingsSearchEntry(SettingsPane.Accounts, $"{account.Name} {account.Credential}",
+                yield return new SettingsSearchEntry(SettingsPane.Integrations, $"{account.Name} {account.Credential}",
                     address, "AccountsSection",
                     "token pat key replace refused denied access sync now remove account credentials",
                     providerKey: provider.Key, accountId: account.Id);
                 // Per-account copy of the inbox filters. It shares its vocabulary with the
                 // aggregate card below, so one query can surface both.
-                yield return new SettingsSearchEntry(SettingsPane.Accounts, "Inbox filters",
+                yield return new SettingsSearchEntry(SettingsPane.Integrations, "Inbox filters",
                     address, "InboxFiltersSection", InboxFiltersKeywords,
                     providerKey: provider.Key, accountId: account.Id);
-                yield return new SettingsSearchEntry(SettingsPane.Accounts, "Task status",
+                yield return new SettingsSearchEntry(SettingsPane.Integrations, "Task status",
                     address, "TaskStatusSection", TaskStatusKeywords,
                     providerKey: provider.Key, accountId: account.Id);
             }
             // Last: typing a provider name also offers Connect as a jump target.
-            yield return new SettingsSearchEntry(SettingsPane.Accounts, $"{provider.Name} {provider.Example}",
+            yield return new SettingsSearchEntry(SettingsPane.Integrations, $"{provider.Name} {provider.Example}",
                 $"Accounts › {provider.Name} › Connect", $"{provider.Section}ConnectForm",
                 $"token pat key connect add account sign in permissions scopes",
                 providerKey: provider.Key, gate: SettingsSearchGate.ProviderKnown);
@@ -149,11 +149,11 @@ internal static class SettingsSearchCatalog
         // The policy vocabulary appears whether or not any account is connected:
         // settings are findable before integrations. These aggregate cards carry
         // no provider or account, so a jump opens the section.
-        yield return new SettingsSearchEntry(SettingsPane.Accounts, "Inbox filters", "Accounts",
+        yield return new SettingsSearchEntry(SettingsPane.Integrations, "Inbox filters", "Accounts",
             "InboxFiltersSection", InboxFiltersKeywords, gate: SettingsSearchGate.AnyProviderKnown);
         // Labelled "Task status rules" to tell it apart from the per-account "Task status" cards,
         // which use the same keywords and section.
-        yield return new SettingsSearchEntry(SettingsPane.Accounts, "Task status rules", "Accounts",
+        yield return new SettingsSearchEntry(SettingsPane.Integrations, "Task status rules", "Accounts",
             "TaskStatusSection", TaskStatusKeywords, gate: SettingsSearchGate.AnyProviderKnown);
 
         // Git
