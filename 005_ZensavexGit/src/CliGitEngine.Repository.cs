@@ -144,9 +144,9 @@ public partial class CliGitEngine
     public async Task<GitUserConfig> GetGitUserAsync(string repoPath, CancellationToken cancellationToken = default)
     {
         // No scope flag: the value git would use in this repository, local over global.
-        ProcessOutput name = await RunGitWithArgsListAsync(repoPath, ["config", "--get", "user.name"], cancellationToken)
+        ProcessOutput name = await RunGitWithArgsListAsync(repoPath ?? Path.GetTempPath(), ["config", "--get", "user.name"], cancellationToken)
             .ConfigureAwait(false);
-        ProcessOutput email = await RunGitWithArgsListAsync(repoPath, ["config", "--get", "user.email"], cancellationToken)
+        ProcessOutput email = await RunGitWithArgsListAsync(repoPath ?? Path.GetTempPath(), ["config", "--get", "user.email"], cancellationToken)
             .ConfigureAwait(false);
         return new GitUserConfig(
             name.ExitCode == 0 && name.StdOut.Trim().Length > 0 ? name.StdOut.Trim() : null,
@@ -180,7 +180,7 @@ public partial class CliGitEngine
         IReadOnlyList<string> args = regexp is null
             ? ["config", "-z", "-l"]
             : ["config", "-z", "--get-regexp", regexp];
-        ProcessOutput result = await RunGitWithArgsListAsync(repoPath, args, cancellationToken).ConfigureAwait(false);
+        ProcessOutput result = await RunGitWithArgsListAsync(repoPath ?? Path.GetTempPath(), args, cancellationToken).ConfigureAwait(false);
         if (result.ExitCode == 1)
         {
             return Array.Empty<(string, string)>();

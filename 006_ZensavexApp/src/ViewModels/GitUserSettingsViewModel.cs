@@ -126,13 +126,16 @@ public partial class GitUserSettingsViewModel : ViewModelBase
 	/// The shell's shared coordinator is preferred; otherwise a private one is created lazily once
 	/// and reused, so this view's commits always go through a single queue.
 	/// </summary>
-	private SettingsCommitCoordinator Queue => Commits ?? _ownQueue ??= new SettingsCommitCoordinator();
+	private SettingsCommitCoordinator Queue => Commits ?? (_ownQueue ??= new SettingsCommitCoordinator());
 
 	/// <summary>A config value changed here, for the terminal and the other views.</summary>
 	public event Action<GitConfigWrite>? ConfigWritten;
 
 	/// <summary>True when there is a repository to attach repository-scoped settings to.</summary>
 	public bool HasLocalScope => _repoPath != null;
+
+	/// <summary>True when local writes have a repository id to go to.</summary>
+	public bool HasRepositoryScope => _repositoryId is not null;
 
 	/// <summary>Display name of the repository the settings belong to.</summary>
 	public string RepositoryName { get; }
@@ -368,7 +371,7 @@ public partial class GitUserSettingsViewModel : ViewModelBase
 		return Queue.CommitAsync(state,
 			() => WriteAsync(global, SigningKeyKey, value),
 			SettingsRefresh.None,
-			confirmed: () =>
+			onCommitted: () =>
 			{
 				// The draft's baseline and value move only after the write succeeds, so a failed
 				// write leaves the displayed key unchanged.
@@ -385,7 +388,7 @@ public partial class GitUserSettingsViewModel : ViewModelBase
 		using var scope = _scopeFactory.CreateScope();
 		var svc = scope.ServiceProvider.GetRequiredService<IGitUserService>();
 		var global = await svc.GetGlobalAsync();
-		var globalSigning = await svc.GetSigningAsync();
+		var globalSigning = await svc.GetSigningAsync(null);
 		var local = _repoPath == null ? null : await svc.GetLocalAsync(_repoPath);
 		var localSigning = _repositoryId is { } repositoryId
 			? await svc.GetLocalSigningAsync(repositoryId)
@@ -446,7 +449,7 @@ public partial class GitUserSettingsViewModel : ViewModelBase
 		Queue.CommitAsync(state,
 			() => WriteAsync(global, key, value),
 			SettingsRefresh.None,
-			confirmed: () =>
+			onCommitted: () =>
 			{
 				confirm(value);
 				Show(() => show(value));
@@ -454,7 +457,7 @@ public partial class GitUserSettingsViewModel : ViewModelBase
 				RefreshOptions();
 				NotifyDisplay();
 			},
-			failed: () => Show(() => show(confirmed())));
+			onFailed: () => Show(() => show(confirmed())));
 	}
 
 	/// <summary>
