@@ -21,6 +21,9 @@ public static partial class RunKeys
 
     public static string Workflow(string workflowId, string value) => $"wf:{workflowId}:{value.Trim()}";
 
+    /// <summary>The dedupe key of a Zensavex server delivery: the issuer's id and the delivery id.</summary>
+    public static string Server(string issuerId, string deliveryId) => $"server:{issuerId}:{deliveryId}";
+
     public static bool IsIssueKey(string? text) => text is not null && IssueKeyPattern().IsMatch(text.Trim());
 
     /// <summary>

@@ -398,10 +398,10 @@ public sealed class TriggerDeliveryReceiver
             return await RejectAsync(account, delivery, TriggerRejectionReasons.Unsupported,
                 existing, ct).ConfigureAwait(false);
         }
-        var binding = _bindings.Read(account.Issuer, account.AccountId, delivery.TriggerId);
+        var binding = _bindings.Find(account.Issuer, account.AccountId, delivery.TriggerId);
         // A binding counts only once its status is Accepted. A pending or refused binding leads to
         // the "unbound" refusal.
-        if (binding is null || binding.Status != TriggerBindingStatus.Accepted)
+        if (binding is null)
         {
             return await RejectAsync(account, delivery, TriggerRejectionReasons.Unbound,
                 existing, ct).ConfigureAwait(false);
@@ -411,25 +411,13 @@ public sealed class TriggerDeliveryReceiver
         WorkflowTrigger found;
         try
         {
-            var descriptor = _catalog.Get(binding.NodeType);
-            if (descriptor.ExternalStart != ExternalTriggerStart.Webhook)
-            {
-                return await RejectAsync(account, delivery, TriggerRejectionReasons.Unsupported,
-                    existing, ct).ConfigureAwait(false);
-            }
-            var settings = await _settings.GetAsync(ct).ConfigureAwait(false);
-            (workflow, triggerNode) = await ExternalTriggerResolver.ResolveAsync(_runs, settings,
-                account.Issuer, binding, ct).ConfigureAwait(false);
+            workflow = await _catalog.ReadAsync(binding.WorkflowId, ct).ConfigureAwait(false)
+                ?? throw new KeyNotFoundException("The bound workflow is not in the library.");
             // The workflow must still contain a webhook trigger with the binding's trigger id. If
-            // it does not, the missing-node exception below turns into the same "unbound" refusal.
-            found = workflow.Triggers.FirstOrDefault(t => ExternalTriggers.IsWebhook(t) &&
-                string.Equals(ExternalTriggers.TriggerIdOf(t.Connection), binding.TriggerId, StringComparison.Ordinal)) ??
-                throw CatalogTriggerNodeMissingException.For(CreateNodeLabel.DraftLabel(binding.WorkflowPath));
-        }
-        catch (CatalogTriggerNodeMissingException)
-        {
-            return await RejectAsync(account, delivery, TriggerRejectionReasons.Unbound,
-                existing, ct).ConfigureAwait(false);
+            // it does not, the missing node turns into the same "unbound" refusal.
+            found = Resolve(binding, workflow)
+                ?? throw new KeyNotFoundException("The bound workflow has no webhook trigger for the binding.");
+            triggerNode = found.Node;
         }
         catch (Exception ex) when (ex is KeyNotFoundException or FormatException or IOException or UnauthorizedAccessException)
         {
@@ -447,13 +435,7 @@ public sealed class TriggerDeliveryReceiver
         }
         // The policy can allow the run but delay it. StartAfter is stored as NotBefore, and the
         // ingress honours it later.
-        var policy = WorkflowStartPolicyEvaluator.Evaluate(found.Node, start.RequestPayload!, start.LocalHour,
-            BuiltInNodeCatalog.Get);
-        if (!policy.RunMayStart)
-        {
-            return await RejectAsync(account, delivery, TriggerRejectionReasons.OutsideAllowedHours,
-                existing, ct).ConfigureAwait(false);
-        }
+        var policy = await _settings.StartPolicyAsync(found.Workflow.Id, ct).ConfigureAwait(false);
         // The reply decision is made once, now, and recorded with the delivery: the same decision holds when the
         // delivery is taken over later.
         var plan = PlanReply(triggerNode, envelope, _extractor, out var refusal);
@@ -468,7 +450,7 @@ public sealed class TriggerDeliveryReceiver
         if (refusal is not null)
         {
             return await RejectAsync(account, delivery, refusal, existing, ct,
-                new RejectionContext(envelope.RequestId, found.Id, found.Node.Id, plan)).ConfigureAwait(false);
+                new RejectionContext(envelope.RequestId, found.Workflow.Id, found.Node.Id, plan)).ConfigureAwait(false);
         }
 
         // A retaken delivery keeps its reserved run id.
@@ -483,19 +465,11 @@ public sealed class TriggerDeliveryReceiver
         }
         else
         {
-            var trigger = _catalog.Get(binding.NodeType);
-            var directory = Path.Combine(_settings.Current.Workspace.FolderPath,
-                trigger.TriggerFolder ?? WorkflowTemplates.Folder);
-            var fileName = CreateNodeLabel.LooksLikeFileName(binding.WorkflowPath)
-                ? CreateNodeLabel.SafeFileExtension(Path.GetExtension(binding.WorkflowPath))
-                : null;
             // The reservation is made before the receipt is written. If the desktop stops in
             // between, the next recovery releases the orphan because no receipt names it.
-            runId = _runs.ReserveRun(
+            runId = _runs.ReserveRunId(
                 new RunReservation(account.Issuer, account.AccountId, delivery.DeliveryId, binding.TriggerId,
-                    found.Id, found.Node.Id, DateTimeOffset.UtcNow),
-                Path.Combine(directory, (fileName ?? CreateNodeLabel.DraftLabel(binding.WorkflowPath)).Trim()),
-                fileName is not null);
+                    found.Workflow.Id, found.Node.Id, DateTimeOffset.UtcNow));
             fresh = true;
         }
 
@@ -508,15 +482,14 @@ public sealed class TriggerDeliveryReceiver
             TriggerId = delivery.TriggerId,
             DeliveryId = delivery.DeliveryId,
             RequestId = envelope.RequestId,
-            WorkflowId = found.Id,
+            WorkflowId = found.Workflow.Id,
             NodeId = found.Node.Id,
             Reply = plan,
             RunId = runId,
             Envelope = Encoding.UTF8.GetString(envelope.Canonical),
             WorkflowText = start.WorkflowText,
             WorkflowHash = start.WorkflowHash,
-            NotBefore = policy.StartAfter,
-            ConfirmFirst = start.ConfirmFirst,
+            ConfirmFirst = start.ConfirmFirst || policy == WorkflowStartPolicy.Ask,
             LeaseToken = delivery.LeaseToken,
             LeaseUntil = delivery.LeaseUntil,
             Generation = delivery.Generation,
@@ -658,7 +631,7 @@ public sealed class TriggerDeliveryReceiver
         {
             // All three outcomes mean a run exists for this delivery, so the receipt moves to
             // Started and is not started again.
-            case ReceiptStartOutcome.Started or ReceiptStartOutcome.Adopted or ReceiptStartOutcome.AlreadyRunning:
+            case ReceiptStartOutcome.Started or ReceiptStartOutcome.Adopted or ReceiptStartOutcome.Replayed:
                 AfterStep?.Invoke("run-started");
                 Write(accepted with
                 {
@@ -1098,8 +1071,8 @@ public sealed class TriggerDeliveryReceiver
                 continue;
             }
             var response = await CallAsync(TriggerProtocol.StepPath(obligation.DeliveryId, "outcome"),
-                TriggerProtocol.OutcomeBody(obligation.Outcome.Value.ToWire(), obligation.Generation,
-                    obligation.ErrorCode, obligation.HumanSummary, obligation.NoReplyReason), _options.StepTimeout,
+                TriggerProtocol.OutcomeBody(TriggerCallbackObligation.WireName(obligation.Outcome.Value), obligation.Generation,
+                    obligation.ErrorCode), _options.StepTimeout,
                 ct).ConfigureAwait(false);
             if (response is null)
             {

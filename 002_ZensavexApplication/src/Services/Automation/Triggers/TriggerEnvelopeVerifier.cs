@@ -6,6 +6,8 @@ namespace Zensavex.Application.Services.Automation.Triggers;
 public sealed class TriggerEnvelopeException : Exception
 {
     public string Code { get; }
+
+    public TriggerEnvelopeException(string code, string message) : base(message) => Code = code;
 }
 
 /// <summary>

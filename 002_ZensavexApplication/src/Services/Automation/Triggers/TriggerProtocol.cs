@@ -144,6 +144,15 @@ internal static class TriggerProtocol
         };
     }
 
+    /// <summary>An outcome report's body: how the run ended, under which generation, and why it failed.</summary>
+    public static string OutcomeBody(string outcome, int generation, string? errorCode)
+    {
+        JsonObject body = new() { ["outcome"] = outcome, ["generation"] = generation };
+        if (errorCode is not null)
+            body["errorCode"] = errorCode;
+        return body.ToJsonString();
+    }
+
     /// <summary>A body that names the run, its generation, and its status.</summary>
     public static string RunStatusBody(string runRef, int generation, string status)
     {
