@@ -1,5 +1,5 @@
 // Stand-in for the Zensavex server: the sign-in (OIDC discovery, authorize with PKCE, token,
-// revocation), the v1 API the desktop calls (me, me/sessions, device key, deliveries, triggers).
+// revocation), the v1 API the desktop calls (me, me/sessions, device key, deliveries and their steps, triggers).
 // State lives in memory; one account, auto-approved sign-ins.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -57,7 +57,13 @@ public sealed class StandInServer : IAsyncDisposable
         _accessTokens.Clear();
     }
 
-    /// <summary>Queues a webhook delivery for the next claim; the envelope is sealed to the session's device key.</summary>
+    /// <summary>Every step the desktop posted for a delivery (accept, reject, heartbeat, outcome...), with its body.</summary>
+    public ConcurrentQueue<(string DeliveryId, string Step, string Body)> Steps { get; } = new();
+
+    /// <summary>
+    /// Queues a webhook delivery for the next claim. Its envelope names the delivery and trigger, the request id, when
+    /// it came and until when it may be taken, and the payload (JSON, or else text).
+    /// </summary>
     public string EnqueueDelivery(string triggerId, string payloadJson)
     {
         var id = Guid.NewGuid().ToString("D");
@@ -250,12 +256,26 @@ public sealed class StandInServer : IAsyncDisposable
             while (claimed.Count < capacity && _deliveries.TryDequeue(out var delivery))
             {
                 var now = DateTimeOffset.UtcNow;
+                var text = delivery["payload"]!.GetValue<string>();
+                JsonNode? payload;
+                try { payload = JsonNode.Parse(text); }
+                catch (JsonException) { payload = JsonValue.Create(text); }
+                var envelope = new JsonObject
+                {
+                    ["deliveryId"] = delivery["deliveryId"]!.GetValue<string>(),
+                    ["triggerId"] = delivery["triggerId"]!.GetValue<string>(),
+                    ["requestId"] = delivery["deliveryId"]!.GetValue<string>(),
+                    ["type"] = "webhook",
+                    ["receivedAt"] = now.ToString("O"),
+                    ["expiresAt"] = now.AddHours(1).ToString("O"),
+                    ["payload"] = payload,
+                };
                 claimed.Add(new JsonObject
                 {
                     ["deliveryId"] = delivery["deliveryId"]!.GetValue<string>(),
                     ["triggerId"] = delivery["triggerId"]!.GetValue<string>(),
-                    ["envelope"] = SealTo(session, Encoding.UTF8.GetBytes(delivery["payload"]!.GetValue<string>())),
-                    ["leaseToken"] = Token(),
+                    ["envelope"] = envelope.ToJsonString(),
+                    ["leaseToken"] = Base64Url(RandomNumberGenerator.GetBytes(16)),
                     ["leaseUntil"] = now.AddMinutes(5).ToString("O"),
                     ["opExpiresAt"] = now.AddHours(1).ToString("O"),
                     ["generation"] = 1,
@@ -286,8 +306,15 @@ public sealed class StandInServer : IAsyncDisposable
             });
         });
 
-        app.MapPost("/v1/me/deliveries/{deliveryId}/{step}", (HttpRequest request, string deliveryId, string step) =>
-            GrantOf(request) is null ? Unauthorized() : Results.Json(new JsonObject { ["deliveryId"] = deliveryId, ["step"] = step }));
+        app.MapPost("/v1/me/deliveries/{deliveryId}/{step}", async (HttpRequest request, string deliveryId, string step) =>
+        {
+            if (GrantOf(request) is null) return Unauthorized();
+            using var reader = new StreamReader(request.Body, Encoding.UTF8);
+            Steps.Enqueue((deliveryId, step, await reader.ReadToEndAsync()));
+            var answer = new JsonObject { ["deliveryId"] = deliveryId, ["step"] = step };
+            if (step == "reject") answer["rejectRef"] = "rej_" + deliveryId[..8];
+            return Results.Json(answer);
+        });
     }
 
     private IResult Issue(Grant grant, string? nonce)

@@ -40,7 +40,8 @@ internal sealed class RunEngineHarness : IAsyncDisposable
     }
 
     public async Task StartAsync(TimeProvider? time = null, IReadOnlyList<IRunAction>? actions = null,
-        IRunConversation? conversation = null)
+        IRunConversation? conversation = null, IExternalRunLedger? externalRuns = null,
+        IExternalEffectGate? externalEffects = null)
     {
         var files = new FolderFileSystem();
         var rules = new ProjectRulesStore(Paths, files, TimeProvider.System, NullLogger<ProjectRulesStore>.Instance);
@@ -55,6 +56,8 @@ internal sealed class RunEngineHarness : IAsyncDisposable
             Time = time ?? TimeProvider.System,
             Actions = actions ?? [],
             Conversation = conversation,
+            ExternalRuns = externalRuns,
+            ExternalEffects = externalEffects,
             Language = _ => Task.FromResult("en"),
             RunsInBackground = false,
         });
