@@ -169,7 +169,7 @@ public sealed class TriggerRunActivity : ITriggerRunActivity
     // Newest first by At, so an answer retried after the run ended moves up to its last attempt
     // time.
     ordered.AddRange(items.OrderByDescending(i => i.At));
-    return new ImmutableListView<TriggerRunActivityItem>(ordered);
+    return ordered.AsReadOnly();
   }
 
   /// <inheritdoc />
