@@ -1,4 +1,9 @@
 using System.Collections.Immutable;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using Zensavex.Application.Dto.Automation;
@@ -12,6 +17,7 @@ using Zensavex.Application.Services.ZensavexServer;
 using Zensavex.Domain.Interfaces;
 using Zensavex.Git.FileSystem;
 using Zensavex.Integrations.Credentials;
+using Zensavex.Integrations.Webhooks;
 using Zensavex.Stubs.ZensavexServer;
 using Zensavex.Tests.Automation.Runs;
 
@@ -55,7 +61,7 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_delivery_claimed_from_the_server_starts_the_bound_workflows_run_and_its_outcome_is_sent()
+    public async Task A_delivery_claimed_from_the_server_starts_the_bound_workflows_run_and_its_callback_is_sent()
     {
         var connection = _services.GetRequiredService<IZensavexServerConnection>();
         var signedIn = connection.Standing.SignedIn!;
@@ -63,12 +69,19 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
         var created = await connection.SendAsync("POST", "triggers", "{}");
         var trigger = JsonNode.Parse(created.Body!)!;
         var triggerId = trigger["triggerId"]!.GetValue<string>();
-        using (var sender = new HttpClient())
+        using (var outside = new HttpClient())
         {
-            using var posted = await sender.PostAsync(trigger["url"]!.GetValue<string>(),
+            using var posted = await outside.PostAsync(trigger["url"]!.GetValue<string>(),
                 new StringContent("""{"size": 12}"""));
             Assert.True(posted.IsSuccessStatusCode);
         }
+
+        // The sender's own endpoint, where the trigger's answers go (https on 127.0.0.1, its network private).
+        using var sender = new AnswerEndpoint();
+        var secret = "whsec_" + Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+        var secretStore = _services.GetRequiredService<IZensavexServerSecretStore>();
+        await secretStore.SetAsync(WebhookTriggerService.CallbackSecretKey(signedIn.Issuer, signedIn.AccountId, triggerId),
+            secret, CancellationToken.None);
 
         await using var harness = new RunEngineHarness();
         harness.AddWorkflow("hook", $$$"""
@@ -79,6 +92,12 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
                 type: trigger
                 event: zensavex.webhook
                 connection: {{{triggerId}}}
+                reply:
+                  defaultUrl: {{{sender.Origin}}}/hooks/answer
+                  destinations:
+                    - origin: {{{sender.Origin}}}
+                      pathPrefix: /hooks/
+                      network: private
                 next: X1
               X1:
                 type: action
@@ -103,6 +122,17 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
             obligations, bindings, harness.Store, new AutomationTriggerCatalog(new WorkflowLibrary(harness.Paths)),
             new AutoSettings(), harness.Host, TimeProvider.System);
         using var poller = new TriggerDeliveryPoller(receiver, connection, TimeProvider.System);
+        var client = new WebhookCallbackClient(new SocketsHttpHandler(), new SocketsHttpHandler
+        {
+            SslOptions = { RemoteCertificateValidationCallback = (_, certificate, _, _) =>
+                certificate?.GetCertHashString() == sender.Certificate.GetCertHashString() },
+        });
+        using var dispatcher = new TriggerCallbackDispatcher(connection, obligations,
+            new TriggerReceiptStore(harness.Paths, files, TimeProvider.System), harness.Store,
+            new TriggerPreflight(connection, obligations, TimeProvider.System),
+            new TriggerCallbackSecrets(secretStore, TimeProvider.System), client, TimeProvider.System,
+            new TriggerCallbackOptions(), null, null, null, TriggerSessionOwnership.Release);
+        await dispatcher.StartAsync(CancellationToken.None);
         await poller.StartAsync(CancellationToken.None);
         try
         {
@@ -117,10 +147,19 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
             Assert.Equal(TriggerRunOutcome.Succeeded, obligation.Outcome);
             Assert.Equal(12d, action.Seen);
             Assert.NotNull(obligation.OutcomeReportedAt);
+
+            // The answer went to the sender, signed with the trigger's callback secret.
+            var (headers, answer) = await sender.Received.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            var data = JsonNode.Parse(answer)!;
+            Assert.Equal("zensavex.run.completed", data["type"]!.GetValue<string>());
+            Assert.Equal(deliveryId, data["data"]!["deliveryId"]!.GetValue<string>());
+            Assert.Equal(TriggerCallbackMessage.Signature([secret], deliveryId, long.Parse(headers["webhook-timestamp"]),
+                System.Text.Encoding.UTF8.GetBytes(answer)), headers["webhook-signature"]);
         }
         finally
         {
             await poller.StopAsync(CancellationToken.None);
+            await dispatcher.StopAsync(CancellationToken.None);
         }
     }
 
@@ -134,6 +173,73 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
             await Task.Delay(50);
         }
         throw new TimeoutException("The delivery did not get there.");
+    }
+
+    /// <summary>One https endpoint on 127.0.0.1 with a certificate of its own: takes one POST and answers 202.</summary>
+    private sealed class AnswerEndpoint : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+
+        public AnswerEndpoint()
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(names.Build());
+            using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            Certificate = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
+            _listener.Start();
+            Origin = "https://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _ = Task.Run(ServeAsync);
+        }
+
+        public string Origin { get; }
+
+        public X509Certificate2 Certificate { get; }
+
+        public TaskCompletionSource<(Dictionary<string, string> Headers, string Body)> Received { get; } = new();
+
+        private async Task ServeAsync()
+        {
+            try
+            {
+                using var socket = await _listener.AcceptTcpClientAsync();
+                await using var tls = new SslStream(socket.GetStream());
+                await tls.AuthenticateAsServerAsync(Certificate);
+                var buffer = new List<byte>();
+                var chunk = new byte[4096];
+                int end;
+                while ((end = IndexOfBlank(buffer)) < 0)
+                    buffer.AddRange(chunk.AsSpan(0, await tls.ReadAsync(chunk)).ToArray());
+                var head = System.Text.Encoding.ASCII.GetString(buffer.ToArray(), 0, end).Split("\r\n");
+                var headers = head.Skip(1).Select(l => l.Split(':', 2))
+                    .ToDictionary(p => p[0].Trim().ToLowerInvariant(), p => p[1].Trim());
+                var length = int.Parse(headers["content-length"]);
+                while (buffer.Count < end + 4 + length)
+                    buffer.AddRange(chunk.AsSpan(0, await tls.ReadAsync(chunk)).ToArray());
+                await tls.WriteAsync("HTTP/1.1 202 Accepted\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+                Received.TrySetResult((headers, System.Text.Encoding.UTF8.GetString(buffer.ToArray(), end + 4, length)));
+            }
+            catch (Exception ex)
+            {
+                Received.TrySetException(ex);
+            }
+        }
+
+        private static int IndexOfBlank(List<byte> bytes)
+        {
+            for (var i = 0; i + 3 < bytes.Count; i++)
+                if (bytes[i] == 13 && bytes[i + 1] == 10 && bytes[i + 2] == 13 && bytes[i + 3] == 10)
+                    return i;
+            return -1;
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+            Certificate.Dispose();
+        }
     }
 
     private sealed class AutoSettings : IAutomationSettings
