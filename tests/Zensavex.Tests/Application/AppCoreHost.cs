@@ -31,7 +31,14 @@ internal sealed class AppCoreHost : IAsyncDisposable
         services.AddScoped<IGitContextResolver, GitContextResolver>();
         services.AddScoped<IProviderContextResolver, ProviderContextResolver>();
         services.AddScoped<ISettingsService, SettingsService>();
+        services.AddScoped<IMainCheckoutResolver, MainCheckoutResolver>();
+        services.AddScoped<IRepoService, RepoService>();
+        services.AddScoped<IWorktreeService, WorktreeService>();
+        services.AddScoped<IWorktreeCarryoverService, WorktreeCarryoverService>();
         services.AddScoped<ICommitService, CommitService>();
+        services.AddScoped<ISyncService, SyncService>();
+        services.AddScoped<ICommitInspectionService, CommitInspectionService>();
+        services.AddScoped<IRepositoryProvisioningService, RepositoryProvisioningService>();
         services.AddSingleton<TimeProvider>(TimeProvider.System);
         services.AddSingleton<IIssueSyncGate, IssueSyncGate>();
         services.AddSingleton<IIssueSyncNotifier, IssueSyncNotifier>();
@@ -39,6 +46,7 @@ internal sealed class AppCoreHost : IAsyncDisposable
         services.AddSingleton<Zensavex.Git.CliGitEngine>();
         services.AddSingleton<IGitEngine>(sp => sp.GetRequiredService<Zensavex.Git.CliGitEngine>());
         services.AddSingleton<Zensavex.Domain.Interfaces.Git.IGitWorkingCopy>(sp => sp.GetRequiredService<Zensavex.Git.CliGitEngine>());
+        services.AddSingleton<Zensavex.Domain.Interfaces.Git.IGitWorktrees>(sp => sp.GetRequiredService<Zensavex.Git.CliGitEngine>());
         services.AddZensavexIntegrations();
         services.AddScoped<IIntegrationAccountService, IntegrationAccountService>();
         services.AddScoped<IIssueService, IssueService>();
