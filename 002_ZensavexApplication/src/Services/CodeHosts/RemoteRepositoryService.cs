@@ -58,7 +58,7 @@ internal sealed class RemoteRepositoryService(
             throw new RemoteRepositoryListException(
                 RemoteRepositoryListFailure.Other,
                 "This account is no longer connected. Connect it again in Settings › Accounts.",
-                inner: ex);
+                innerException: ex);
         }
 
         var kind = context.Account.Provider;
@@ -123,7 +123,7 @@ internal sealed class RemoteRepositoryService(
         {
             // Repositories in any status other than Ok are skipped, so a broken local copy never
             // marks a remote as already cloned.
-            if (repository.Status != Domain.Enums.RepositoryStatus.Ok)
+            if (repository.Status != Domain.Enums.RepositoryStatus.Active)
             {
                 continue;
             }
@@ -183,25 +183,25 @@ internal sealed class RemoteRepositoryService(
         // redacted exception message.
         return problem?.Kind switch
         {
-            AccountSyncProblemKind.Unauthorised => new RemoteRepositoryListException(
+            AccountSyncProblemKind.TokenRefused => new RemoteRepositoryListException(
                 RemoteRepositoryListFailure.NotAuthorized,
                 $"{name} refused the token: it may have expired or been revoked. Replace it in Settings › Accounts.",
-                inner: exception),
-            AccountSyncProblemKind.Forbidden => new RemoteRepositoryListException(
+                innerException: exception),
+            AccountSyncProblemKind.NoAccess => new RemoteRepositoryListException(
                 RemoteRepositoryListFailure.Forbidden,
                 $"{name} didn't let this token list repositories. Check its permissions in Settings › Accounts.",
-                inner: exception),
+                innerException: exception),
             AccountSyncProblemKind.RateLimited => new RemoteRepositoryListException(
                 RemoteRepositoryListFailure.RateLimited,
                 (problem.RetryAfter is { } wait) && wait > TimeSpan.Zero
                     ? $"{name} is limiting requests. Try again in {Describe(wait)}."
                     : $"{name} is limiting requests. Try again in a few minutes.",
                 retryAfter: problem.RetryAfter,
-                inner: exception),
+                innerException: exception),
             _ => new RemoteRepositoryListException(
                 RemoteRepositoryListFailure.Other,
                 $"Couldn't load repositories from {name}: {GitUrlSecurity.RedactText(exception.Message)}",
-                inner: exception),
+                innerException: exception),
         };
     }
 
