@@ -211,6 +211,10 @@ public static class DependencyInjection
         // Registers IPlatformProviderFactory and the platform providers.
         services.AddZensavexIntegrations();
         services.AddScoped<IIntegrationAccountService, IntegrationAccountService>();
+        // Per-account sync problems for the accounts settings page (the GUI resolves it).
+        services.AddScoped<IAccountSyncProblemReader, AccountSyncProblemReader>();
+        // The clone picker's repository listing (the GUI resolves it; nothing else registers it).
+        services.AddScoped<Services.CodeHosts.IRemoteRepositoryService, Services.CodeHosts.RemoteRepositoryService>();
         // Authenticated push/pull.
         services.AddScoped<IGitCredentialService, GitCredentialService>();
 
