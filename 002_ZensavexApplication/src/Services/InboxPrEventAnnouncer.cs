@@ -95,7 +95,7 @@ public sealed class InboxPrEventAnnouncer
         // The batch is non-empty here, so TopEventKind is expected to yield a value for it.
         var top = InboxPullRequest.TopEventKind(batch.Select(e => e.Kind))!.Value;
         // Authored PRs read "your PR" in the log line; any other reason reads just "PR".
-        var desktopPrefix = pr.Reason == InboxPrReason.Authored ? "your PR" : "PR";
+        var desktopPrefix = pr.Reason == InboxPrReason.Mine ? "your PR" : "PR";
 
         _eventLog.Append(new EventLogEntry(
             DateTimeOffset.UtcNow,
@@ -210,11 +210,11 @@ public sealed class InboxPrEventAnnouncer
             {
                 InboxPrEventKind.ChangesRequested => InboxPrPhrases.ChangesRequestedBy(Actors(ofKind)),
                 InboxPrEventKind.Approved => InboxPrPhrases.ApprovedBy(Actors(ofKind)),
-                InboxPrEventKind.Mentioned => InboxPrPhrases.MentionedYou(InboxPrPhrases.Join(Actors(ofKind))),
-                InboxPrEventKind.Comment => CommentPhrase(pr, ofKind),
+                InboxPrEventKind.Mention => InboxPrPhrases.MentionedYou(InboxPrPhrases.Join(Actors(ofKind))),
+                InboxPrEventKind.Commented => CommentPhrase(pr, ofKind),
                 InboxPrEventKind.CheckFailed => InboxPrPhrases.CheckFailed(CheckNames(ofKind)),
                 InboxPrEventKind.PostMergeCheckFailed => InboxPrPhrases.CheckFailed(CheckNames(ofKind)) + " after merge",
-                InboxPrEventKind.CheckPassed => InboxPrPhrases.CheckRecovered(CheckNames(ofKind)),
+                InboxPrEventKind.CheckRecovered => InboxPrPhrases.CheckRecovered(CheckNames(ofKind)),
                 InboxPrEventKind.Merged => InboxPrPhrases.MergedBy(InboxPrPhrases.Join(Actors(ofKind))),
                 InboxPrEventKind.Closed => InboxPrPhrases.ClosedBy(InboxPrPhrases.Join(Actors(ofKind))),
                 InboxPrEventKind.ReviewRequested => InboxPrPhrases.ReviewRequestedBy(InboxPrPhrases.Join(Actors(ofKind))),
@@ -264,15 +264,15 @@ public sealed class InboxPrEventAnnouncer
     private static string ToastTitle(InboxPrEventKind topKind, IReadOnlyList<InboxPullRequestEvent> batch) => topKind switch
     {
         InboxPrEventKind.ChangesRequested => "Changes requested on your PR",
-        InboxPrEventKind.Mentioned => "You were mentioned",
+        InboxPrEventKind.Mention => "You were mentioned",
         InboxPrEventKind.Merged => InboxPrPhrases.MergedBy(InboxPrPhrases.Join(Actors(batch.Where(e => e.Kind == topKind).ToList()))),
         InboxPrEventKind.Closed => InboxPrPhrases.ClosedBy(InboxPrPhrases.Join(Actors(batch.Where(e => e.Kind == topKind).ToList()))),
         InboxPrEventKind.ReviewRequested => "Review requested",
         InboxPrEventKind.Approved => "Your PR was approved",
         InboxPrEventKind.CheckFailed => "CI failed on your PR",
         InboxPrEventKind.PostMergeCheckFailed => "Post-merge CI failed",
-        InboxPrEventKind.CheckPassed => "CI recovered on your PR",
-        InboxPrEventKind.Comment => "New comments on your PR",
+        InboxPrEventKind.CheckRecovered => "CI recovered on your PR",
+        InboxPrEventKind.Commented => "New comments on your PR",
         _ => "New activity on your PR",
     };
 
@@ -306,7 +306,7 @@ public sealed class InboxPrEventAnnouncer
     /// comments.
     /// </summary>
     private static bool IsCommentKind(InboxPrEventKind kind) =>
-        kind is InboxPrEventKind.Mentioned or InboxPrEventKind.Comment;
+        kind is InboxPrEventKind.Mention or InboxPrEventKind.Commented;
 
     /// <summary>
     /// On equal times this returns the second argument, which makes no difference to the result.

@@ -279,7 +279,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
         var now = _time.GetUtcNow().UtcDateTime;
 
         var authoredKeys = await _db.InboxPullRequests
-            .Where(p => p.IntegrationAccountId == integrationAccountId && p.Reason == InboxPrReason.Authored && p.RetiredAt == null)
+            .Where(p => p.IntegrationAccountId == integrationAccountId && p.Reason == InboxPrReason.Mine && p.RetiredAt == null)
             .Select(p => new { p.RepositoryRemoteUrl, p.ExternalId })
             .ToListAsync(cancellationToken);
         var claimedKeys = reviewRequestedRows
@@ -530,7 +530,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
     /// <summary>Which row of a group anchors the projected item: authored first, then review-requested, then the rest.</summary>
     private static int AnchorRank(InboxPullRequest p) => p.Reason switch
     {
-        InboxPrReason.Authored => 0,
+        InboxPrReason.Mine => 0,
         InboxPrReason.ReviewRequested => 1,
         _ => 2,
     };
@@ -615,7 +615,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
             : null;
 
         var mentioned = events
-            .Where(e => e.Kind == InboxPrEventKind.Mentioned && e.DetailExternalId != null)
+            .Where(e => e.Kind == InboxPrEventKind.Mention && e.DetailExternalId != null)
             .Select(e => e.DetailExternalId!)
             .ToHashSet(StringComparer.Ordinal);
         var detailByKey = rows
@@ -664,7 +664,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
 
         var topKind = !endingOnly
             ? InboxPullRequest.TopEventKind(events.Select(e => e.Kind)) ?? events[0].Kind
-            : ending!.State == PullRequestState.Merged ? InboxPrEventKind.PullRequestMerged : InboxPrEventKind.PullRequestClosed;
+            : ending!.State == PullRequestState.Merged ? InboxPrEventKind.Merged : InboxPrEventKind.Closed;
 
         var eventItems = events
             .Select(e => new InboxPrEventItem(

@@ -207,7 +207,7 @@ public class InboxWorkspaceService : IInboxWorkspaceService
         // Only mention events that carry a comment id are kept; the set uses ordinal comparison,
         // so ids must match exactly, case included.
         var mentionedExternalIds = (await _db.InboxPullRequestEvents.AsNoTracking()
-            .Where(e => e.InboxPullRequestId == inboxPrId && e.Kind == InboxPrEventKind.CommentMention && e.DetailExternalId != null)
+            .Where(e => e.InboxPullRequestId == inboxPrId && e.Kind == InboxPrEventKind.Mention && e.DetailExternalId != null)
             .Select(e => e.DetailExternalId)
             .ToListAsync(cancellationToken))!
             .ToHashSet(StringComparer.Ordinal);
