@@ -21,19 +21,19 @@ public partial class ConflictedFileViewModel : ViewModelBase
 
     /// <summary>Short tag for the row — what kind of conflict this is.</summary>
     public string KindBadge => File.Kind switch {
-        ConflictKind.Content => "merge",
-        ConflictKind.BothAdded => "add/add",
-        ConflictKind.DeleteModify => "del/us",
-        ConflictKind.ModifyDelete => "del/them",
+        ConflictKind.ContentMerge => "merge",
+        ConflictKind.AddAdd => "add/add",
+        ConflictKind.DeletedByUs => "del/us",
+        ConflictKind.DeletedByThem => "del/them",
         ConflictKind.Binary => "binary",
         _ => string.Empty
     };
 
     /// <summary>True for editable textual conflicts.</summary>
-    public bool IsTextual => File.CanEdit && File.Kind is ConflictKind.Content or ConflictKind.BothAdded;
+    public bool IsTextual => File.CanEdit && File.Kind is ConflictKind.ContentMerge or ConflictKind.AddAdd;
 
     /// <summary>Delete/modify conflicts — one side deleted the file, so there is no text to merge.</summary>
-    public bool IsDeletion => File.CanEdit && File.Kind is ConflictKind.DeleteModify or ConflictKind.ModifyDelete;
+    public bool IsDeletion => File.CanEdit && File.Kind is ConflictKind.DeletedByUs or ConflictKind.DeletedByThem;
 
     public bool IsBinary => File.CanEdit && File.Kind == ConflictKind.Binary;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using Zensavex.App.Services;
 using Zensavex.Domain.Enums;
 
 namespace Zensavex.App.ViewModels;
@@ -130,7 +131,7 @@ public sealed class DiffExpansionContext
     // Exact, else whitespace-equivalent when the diff was produced ignoring whitespace.
     private bool LinesMatch(string contentLine, string diffLine) =>
         contentLine == diffLine
-        || (Source.Whitespace != WhitespaceMode.DontIgnore
+        || (Source.Whitespace != WhitespaceMode.None
             && StripWhitespace(contentLine) == StripWhitespace(diffLine));
 
     // Drops every whitespace character.

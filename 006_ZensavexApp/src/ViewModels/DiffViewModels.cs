@@ -7,7 +7,7 @@ public sealed record DiffExpandRequest(int GapIndex, DiffExpandDirection Directi
 public sealed record DiffContentSource(
     string Rev,
     string RelativePath,
-    WhitespaceMode Whitespace = WhitespaceMode.Default);
+    WhitespaceMode Whitespace = WhitespaceMode.None);
 
 public sealed record DiffExpanderSegment(
     int Start,
