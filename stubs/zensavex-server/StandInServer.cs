@@ -64,6 +64,9 @@ public sealed class StandInServer : IAsyncDisposable
     /// Queues a webhook delivery for the next claim. Its envelope names the delivery and trigger, the request id, when
     /// it came and until when it may be taken, and the payload (JSON, or else text).
     /// </summary>
+    /// <summary>The triggers created so far and not deleted, by id.</summary>
+    public ICollection<string> TriggerIds => _triggers.Keys;
+
     public string EnqueueDelivery(string triggerId, string payloadJson)
     {
         var id = Guid.NewGuid().ToString("D");
@@ -233,14 +236,45 @@ public sealed class StandInServer : IAsyncDisposable
             var id = Guid.NewGuid().ToString("D");
             body["triggerId"] = id;
             body["url"] = Origin + "/hooks/" + id;
+            body["paused"] = false;
             _triggers[id] = body;
-            return Results.Json(body);
+            // The two secrets are shown once, in this answer only.
+            var answer = (JsonObject)body.DeepClone();
+            answer["signingSecret"] = Token();
+            answer["callbackSecret"] = Token();
+            return Results.Json(answer);
         });
+
+        app.MapGet("/v1/triggers/{triggerId}", (string triggerId, HttpRequest request) => Authorized(request, grant =>
+            _triggers.TryGetValue(triggerId, out var trigger) ? Results.Json(trigger) : Problem(404, "trigger_not_found")));
+
+        app.MapDelete("/v1/triggers/{triggerId}", (string triggerId, HttpRequest request) => Authorized(request, grant =>
+            _triggers.TryRemove(triggerId, out _) ? Results.NoContent() : Problem(404, "trigger_not_found")));
+
+        app.MapPut("/v1/triggers/{triggerId}/paused", async (string triggerId, HttpRequest request) =>
+        {
+            if (GrantOf(request) is null) return Unauthorized();
+            if (!_triggers.TryGetValue(triggerId, out var trigger)) return Problem(404, "trigger_not_found");
+            var body = await JsonNode.ParseAsync(request.Body) as JsonObject;
+            trigger["paused"] = (bool?)body?["paused"] ?? false;
+            return Results.Json(trigger);
+        });
+
+        // Rotation of either secret ("signing-secret" or "callback-secret"): the new one is shown once.
+        app.MapPost("/v1/triggers/{triggerId}/{secret}", (string triggerId, string secret, HttpRequest request) => Authorized(request, grant =>
+            !_triggers.ContainsKey(triggerId) ? Problem(404, "trigger_not_found")
+            : secret switch
+            {
+                "signing-secret" => Results.Json(new JsonObject { ["signingSecret"] = Token() }),
+                "callback-secret" => Results.Json(new JsonObject { ["callbackSecret"] = Token() }),
+                _ => Problem(404, "not_found"),
+            }));
 
         // An outside service posting to a trigger's webhook URL: queued for the device to claim.
         app.MapPost("/hooks/{triggerId}", async (string triggerId, HttpRequest request) =>
         {
-            if (!_triggers.ContainsKey(triggerId)) return Results.NotFound();
+            if (!_triggers.TryGetValue(triggerId, out var trigger)) return Results.NotFound();
+            if ((bool?)trigger["paused"] == true) return Problem(409, "trigger_paused");
             using var reader = new StreamReader(request.Body, Encoding.UTF8);
             return Results.Json(new JsonObject { ["deliveryId"] = EnqueueDelivery(triggerId, await reader.ReadToEndAsync()) });
         });

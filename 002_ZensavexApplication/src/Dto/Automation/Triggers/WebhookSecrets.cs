@@ -20,7 +20,7 @@ public sealed record WebhookSecrets(
     /// <summary>
     /// The connection name for this trigger, derived from <see cref="TriggerId"/>.
     /// </summary>
-    public string Connection => $"zensavex-server:{TriggerId}";
+    public string Connection => TriggerId;
 
     /// <summary>Shows only the trigger's identifier, never the secrets.</summary>
     public override string ToString() => $"WebhookSecrets {{ {TriggerId} }}";
