@@ -241,7 +241,7 @@ public sealed class StandInServer : IAsyncDisposable
             // The two secrets are shown once, in this answer only.
             var answer = (JsonObject)body.DeepClone();
             answer["signingSecret"] = Token();
-            answer["callbackSecret"] = Token();
+            answer["callbackSecret"] = CallbackSecret();
             return Results.Json(answer);
         });
 
@@ -266,7 +266,7 @@ public sealed class StandInServer : IAsyncDisposable
             : secret switch
             {
                 "signing-secret" => Results.Json(new JsonObject { ["signingSecret"] = Token() }),
-                "callback-secret" => Results.Json(new JsonObject { ["callbackSecret"] = Token() }),
+                "callback-secret" => Results.Json(new JsonObject { ["callbackSecret"] = CallbackSecret() }),
                 _ => Problem(404, "not_found"),
             }));
 
@@ -412,6 +412,9 @@ public sealed class StandInServer : IAsyncDisposable
     private static IResult OAuthError(string error) => Results.Json(new JsonObject { ["error"] = error }, statusCode: 400);
 
     private static string Challenge(string verifier) => Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+
+    /// <summary>A callback secret in the form the desktop signs with: <c>whsec_</c> and 32 random bytes in base64.</summary>
+    private static string CallbackSecret() => "whsec_" + Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
 
     private static string Token() => Base64Url(RandomNumberGenerator.GetBytes(32));
 

@@ -20,6 +20,7 @@ using Zensavex.Integrations.Credentials;
 using Zensavex.Integrations.Webhooks;
 using Zensavex.Stubs.ZensavexServer;
 using Zensavex.Tests.Automation.Runs;
+using Zensavex.Tests.Persistence;
 
 namespace Zensavex.Tests.Automation.Triggers;
 
@@ -161,6 +162,57 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
             await poller.StopAsync(CancellationToken.None);
             await dispatcher.StopAsync(CancellationToken.None);
         }
+    }
+
+    [Fact]
+    public async Task A_webhook_created_through_the_service_is_bound_and_deleting_it_removes_it_at_the_server_and_here()
+    {
+        var connection = _services.GetRequiredService<IZensavexServerConnection>();
+        var signedIn = connection.Standing.SignedIn!;
+        var secretStore = _services.GetRequiredService<IZensavexServerSecretStore>();
+        // The repository the payloads land at, and the provider account that can push to it.
+        await using var store = await PersistenceStore.InitializedAsync();
+        var repository = new Zensavex.Domain.Entities.Repository
+        {
+            CanonicalPath = "/work/app", GitDir = "/work/app/.git", Fingerprint = "root-app", DefaultBranch = "main",
+            RemotesJson = "[{\"Name\":\"origin\",\"FetchUrl\":\"https://example.invalid/acme/app.git\",\"PushUrl\":\"https://example.invalid/acme/app.git\"}]",
+        };
+        await using (var scope = store.Scope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<Zensavex.Persistence.ZensavexDbContext>();
+            db.Repositories.Add(repository);
+            db.IntegrationAccounts.Add(new Zensavex.Domain.Entities.IntegrationAccount
+            {
+                Provider = Zensavex.Domain.Enums.ProviderKind.GitHub, DisplayName = "Me", BaseUrl = "https://example.invalid", UserExternalId = "u1",
+            });
+            await db.SaveChangesAsync();
+        }
+
+        await using var harness = new RunEngineHarness();
+        var files = new FolderFileSystem();
+        var bindings = new TriggerBindingStore(harness.Paths, files, TimeProvider.System);
+        var service = new WebhookTriggerService(connection, secretStore, bindings,
+            new RulesGate(new ProjectRulesStore(harness.Paths, files, TimeProvider.System, Microsoft.Extensions.Logging.Abstractions.NullLogger<ProjectRulesStore>.Instance)),
+            store.Services.GetRequiredService<IServiceScopeFactory>(), TimeProvider.System, null,
+            new TriggerReceiptStore(harness.Paths, files, TimeProvider.System));
+
+        var created = await service.CreateAsync(new WebhookSetupRequest("hook", "T1", repository.Id, "main", true, false), default);
+        Assert.Null(created.Refusal);
+        var secrets = created.Secrets!;
+        Assert.Contains(secrets.TriggerId, _server.TriggerIds);
+        var binding = bindings.Find(signedIn.Issuer, signedIn.AccountId, secrets.TriggerId)!;
+        Assert.Equal("acme/app", binding.Push.ProviderRepository);
+        Assert.Equal(secrets.CallbackSecret, await secretStore.GetAsync(
+            WebhookTriggerService.CallbackSecretKey(signedIn.Issuer, signedIn.AccountId, secrets.TriggerId)));
+        // The workflow's trigger names the webhook by the connection the editor writes.
+        var state = await service.GetAsync("hook", "T1", secrets.Connection, default);
+        Assert.Equal((secrets.TriggerId, secrets.Url), (state.TriggerId, state.Url));
+
+        Assert.True((await service.DeleteAsync(secrets.TriggerId, default)).Succeeded);
+        Assert.DoesNotContain(secrets.TriggerId, _server.TriggerIds);
+        Assert.Null(bindings.Find(signedIn.Issuer, signedIn.AccountId, secrets.TriggerId));
+        Assert.Null(await secretStore.GetAsync(
+            WebhookTriggerService.CallbackSecretKey(signedIn.Issuer, signedIn.AccountId, secrets.TriggerId)));
     }
 
     private static async Task<T> UntilAsync<T>(Func<T?> probe)
