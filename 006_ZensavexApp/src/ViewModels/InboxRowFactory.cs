@@ -31,7 +31,7 @@ public static class InboxRowFactory
         InboxPrEventKind.ReviewRequested => InboxRowKind.ReviewRequested,
         InboxPrEventKind.ChangesRequested => InboxRowKind.ChangesRequested,
         InboxPrEventKind.Approved => InboxRowKind.Approved,
-        InboxPrEventKind.Comments => InboxRowKind.NewComments,
+        InboxPrEventKind.Commented => InboxRowKind.NewComments,
         InboxPrEventKind.Mention => InboxRowKind.Mention,
         InboxPrEventKind.CheckFailed => InboxRowKind.CheckFailed,
         InboxPrEventKind.PostMergeCheckFailed => InboxRowKind.PostMergeCheckFailed,
@@ -47,11 +47,11 @@ public static class InboxRowFactory
     /// </summary>
     private static InboxPrLaunchKind LaunchKindFor(InboxRowKind kind) => kind switch
     {
-        InboxRowKind.ReviewRequested => InboxPrLaunchKind.Review,
+        InboxRowKind.ReviewRequested => InboxPrLaunchKind.ReviewRequested,
         InboxRowKind.NewComments or InboxRowKind.Mention => InboxPrLaunchKind.Reply,
-        InboxRowKind.CheckFailed => InboxPrLaunchKind.FixCheck,
-        InboxRowKind.PostMergeCheckFailed => InboxPrLaunchKind.FixPostMergeCheck,
-        _ => InboxPrLaunchKind.Address
+        InboxRowKind.CheckFailed => InboxPrLaunchKind.CiFailure,
+        InboxRowKind.PostMergeCheckFailed => InboxPrLaunchKind.PostMergeCiFailure,
+        _ => InboxPrLaunchKind.Activity
     };
 
     // The ref label for a pull request or merge request: the provider's
@@ -75,7 +75,7 @@ public static class InboxRowFactory
     /// </summary>
     private static string RefLabelFor(InboxPrItem item)
         => RefLabelFor(item.Provider, item.ExternalId,
-            item.AnchorReason == InboxPrReason.Authored, item.State == PullRequestState.Draft);
+            item.AnchorReason == InboxPrReason.Mine, item.State == PullRequestState.Draft);
 
     /// <summary>
     /// The title to show for a PR or MR, with the GitLab convention stripped.
@@ -183,7 +183,7 @@ public static class InboxRowFactory
 
     private static string CommentPhrase(InboxPrItem item)
     {
-        var comments = item.Events.Where(e => e.Kind == InboxPrEventKind.Comments).ToList();
+        var comments = item.Events.Where(e => e.Kind == InboxPrEventKind.Commented).ToList();
         var authors = Distinct(comments.Select(e => e.ActorLogin));
         // The Count check is needed because All is true on an empty list. Without it, a row with
         // no comment events would claim a reply from authors[0], which does not exist.
@@ -329,7 +329,7 @@ public static class InboxRowFactory
             // Review-requested and check kinds produce no pill here. Their information reaches the
             // pane through other pills and cards.
             if (kind is InboxPrEventKind.ChangesRequested or InboxPrEventKind.Approved
-                or InboxPrEventKind.Comments or InboxPrEventKind.Mention
+                or InboxPrEventKind.Commented or InboxPrEventKind.Mention
                 or InboxPrEventKind.Merged or InboxPrEventKind.Closed)
             {
                 pills.Add(new InboxPill(presentation.TileIcon, PhraseFor(itemKind, item), presentation.Tone));
@@ -454,7 +454,7 @@ public static class InboxRowFactory
         // others the branch head.
         var sha = postMerge ? item.MergeCommitShaShort : item.HeadShaShort;
         // A missing short SHA leaves out the commit pill. It is rendered in a monospace font.
-        if (!string.IsNullOrEmpty(sha)) pills.Add(new InboxPill(LucideIconKind.GitCommitHorizontal, sha, NavTone.Muted, IsMonospace: true));
+        if (!string.IsNullOrEmpty(sha)) pills.Add(new InboxPill(LucideIconKind.GitCommitHorizontal, sha, NavTone.Muted, Mono: true));
 
         foreach (var eventKind in item.Events.Select(e => e.Kind).Distinct().ToList())
         {
@@ -501,7 +501,7 @@ public static class InboxRowFactory
         // Only comment and mention events that carry a comment id count. An event without one
         // cannot name a comment.
         var newIds = item.Events
-            .Where(e => e.Kind is InboxPrEventKind.Comments or InboxPrEventKind.Mention && e.DetailExternalId is not null)
+            .Where(e => e.Kind is InboxPrEventKind.Commented or InboxPrEventKind.Mention && e.DetailExternalId is not null)
             .Select(e => e.DetailExternalId!)
             .ToHashSet(StringComparer.Ordinal);
         // Comments are matched to those ids by ordinal comparison of the provider's external id.
@@ -633,7 +633,7 @@ public static class InboxRowFactory
         NewSince = item.ArchivedAt,
         IsUnread = false,
         DetailFactory = row => AgentDetail(row, item.AgentName, null, item.Context, null, null,
-            item.WorkspacePath, item.Description, AgentChip(item.Failed ? AgentRowState.Failed : AgentRowState.Finished),
+            item.WorkspacePath, item.Description, AgentChip(item.Failed ? AgentRowState.Failed : AgentRowState.Done),
             "Open workspace", archived: true)
     };
 
