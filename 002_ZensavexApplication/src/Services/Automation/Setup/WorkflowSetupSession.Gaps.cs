@@ -150,3 +150,85 @@ internal static class SetupDiscoveryFlow
     public const string ExtraIdeasInstruction = SetupDiscoveryContract.Instructions
         + "\r\nThe user has seen the current shortlist and wants other directions: return only ideas that differ from it.";
 }
+
+public sealed partial class WorkflowSetupSession
+{
+    /// <summary>
+    /// The progress line once a history read is in hand: the analysis stage, from now, on the
+    /// session's analyzer, over what the read collected.
+    /// </summary>
+    private SetupProgress OutcomeProgress(HistoryDigestOutcome? outcome) =>
+        new(SetupProgressStage.AnalyzingHistory, _time.GetUtcNow(), Snapshot.Analyzer ?? TurnAnalyzer(),
+            outcome is null ? _facts! : HistoryDigestFacts.Of(outcome.Digest, outcome.ClaudeProfiles));
+}
+
+public sealed partial class WorkflowSetupSession
+{
+    /// <summary>
+    /// A turn whose answer carries no draft: the model's reply is said, then the connection it
+    /// needs is asked for, or its question is asked, or the start is handed back when it names
+    /// the manual or the template way.
+    /// </summary>
+    private async Task AnsweredAsync(SetupModelAnswer answer, string? reply, SetupEnvironment environment, CancellationToken ct)
+    {
+        if (reply is not null)
+            AddMessage(SetupMessageKind.Assistant, reply);
+
+        if (answer.Connection is { } connection && !environment.IsConnected(connection.Kind))
+        {
+            NeedConnection(connection.Kind, connection.Reason, connection.ProjectKey, connection.SampleIssue);
+            return;
+        }
+
+        if (answer.Question is { } asked)
+        {
+            var document = Snapshot.Proposal is { } proposal ? WorkflowDocuments.Parse(proposal.Yaml).Document : null;
+            var question = ModelQuestion(asked, document!);
+            Answering(question);
+            Set(s => s with
+            {
+                PendingText = null,
+                Snapshot = s.Snapshot with { Phase = SetupPhase.Asking, Question = question, IsBusy = false, BusyText = null },
+            });
+            return;
+        }
+
+        if (answer.Next is SetupModelContract.NextManual or SetupModelContract.NextTemplates)
+        {
+            await OfferStartAsync(reply ?? Texts.StartQuestion, ct).ConfigureAwait(false);
+            return;
+        }
+
+        Settle(StablePhase(Snapshot));
+    }
+}
+
+public sealed partial class WorkflowSetupSession
+{
+    /// <summary>
+    /// A history already gathered is checked again without reading it a second time: a thin one
+    /// hands the start back, any other goes to the model.
+    /// </summary>
+    private Task VerifyAsync(HistoryDigestOutcome outcome, CancellationToken ct) =>
+        outcome.Digest.IsThin ? OfferStartAsync(Texts.ThinHistory, ct) : ModelTurnAsync(null, ct);
+}
+
+/// <summary>The start question's fixed options.</summary>
+internal static class StartSetupQuestion
+{
+    /// <summary>The option that opens the connection sheet.</summary>
+    public const string ConnectionOption = "connection";
+
+    /// <summary>Asked when the history is too thin to propose from: describe it, or start from a template.</summary>
+    public static SetupQuestion HistoryThin(SetupTexts texts) =>
+        new("start.thin", texts.ThinHistory,
+            [new SetupOption("manual", texts.DescribeOption), new SetupOption("templates", texts.PickTemplate)],
+            false, true, "start");
+}
+
+/// <summary>What the connection sheet offers beside connecting: build a local element instead, or let the agent do the step.</summary>
+internal static class VerificationIntake
+{
+    public const string CreateElement = "create-element";
+    public const string AskAgent = "ask-agent";
+}
