@@ -24,6 +24,12 @@ public sealed record HistoryDigestOutcome(
     bool WindowWidened,
     ImmutableArray<string> ClaudeProfiles = default)
 {
+    /// <summary>Whether the sweep stopped before reading the whole window.</summary>
+    public bool Cancelled { get; init; }
+
+    /// <summary>The dates the sweep covered.</summary>
+    public (DateTimeOffset Start, DateTimeOffset End) Coverage { get; init; }
+
     /// <summary>
     /// A positional record parameter with a matching explicit property is not auto-assigned, so
     /// this initializer is the only path from the constructor argument to the backing field;

@@ -22,4 +22,8 @@ public sealed record ProposalCheck(
     WorkflowDocument Document,
     ImmutableArray<ProposalProblem> Problems,
     ImmutableArray<string> UnknownUses,
-    ImmutableArray<string> UnknownEvents);
+    ImmutableArray<string> UnknownEvents)
+{
+    /// <summary>Names the validator itself reports as unknown, with why.</summary>
+    public ImmutableDictionary<string, string> Unknown { get; init; } = ImmutableDictionary<string, string>.Empty;
+}

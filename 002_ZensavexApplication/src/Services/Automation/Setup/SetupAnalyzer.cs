@@ -57,4 +57,9 @@ public sealed record SetupAnalyzer(string Engine, string? Model = null, Guid? Cl
     /// <summary>True for the Claude engine.</summary>
     [JsonIgnore]
     public bool IsClaude => Engine == Claude;
+
+    /// <summary>The agent runner this analyzer's engine is run by.</summary>
+    [JsonIgnore]
+    public AgentRunner Runner => HeadlessExecutableResolver.IsOpenCode(Model) ? AgentRunner.OpenCode
+        : Engine switch { Claude => AgentRunner.ClaudeCode, Codex => AgentRunner.Codex, _ => AgentRunner.Other };
 }

@@ -20,4 +20,8 @@ public sealed record SetupMessage(string Id, SetupMessageKind Kind, string Text,
 }
 
 /// <summary>A clickable answer in the setup dialog.</summary>
-public sealed record SetupOption(string Id, string Label);
+public sealed record SetupOption(string Id, string Label)
+{
+    /// <summary>The number shown before the label, when the options are numbered; echoed instead of the label.</summary>
+    public int? LabelNumber { get; init; }
+}

@@ -34,4 +34,19 @@ public sealed record SetupQuestion(
     /// starts over from them.
     /// </summary>
     public string? TranscriptText { get; init; }
+
+    /// <summary>The id a choice must name to count as an answer to this question.</summary>
+    public string AnswerId => Id;
+
+    /// <summary>Whether several options may be picked at once.</summary>
+    public bool AllowsSeveralAnswers => Multi;
+
+    /// <summary>The parts the question asks, each with its own options: here the question itself is its one part.</summary>
+    public ImmutableArray<SetupQuestionPart> Parts => [new(new SetupQuestionLabel(Id, Text), Options, false)];
 }
+
+/// <summary>One asked part of a question: its label, its options, and whether it restates an earlier ask.</summary>
+public sealed record SetupQuestionPart(SetupQuestionLabel Part, ImmutableArray<SetupOption> Options, bool Restated);
+
+/// <summary>The id and label a part's picks are echoed under.</summary>
+public sealed record SetupQuestionLabel(string Id, string Label);

@@ -194,6 +194,18 @@ public sealed record SetupSnapshot
     [JsonIgnore]
     public string? DigestLineId { get; init; }
 
+    /// <summary>The step a running turn is on; cleared when the turn ends.</summary>
+    public string? Current { get; init; }
+
+    /// <summary>The last line shown when a step failed.</summary>
+    public string? Message { get; init; }
+
+    /// <summary>Whether the running step can still be stopped.</summary>
+    public bool CanCancel { get; init; }
+
+    /// <summary>Whether the failed step can be tried again.</summary>
+    public bool CanRetry { get; init; }
+
     /// <summary>
     /// Why saving right now would be refused, as one value - the single place the panel's
     /// Save control and a bare Enter's no-op learn the same answer. Saving again comes open the

@@ -48,6 +48,10 @@ public sealed class SetupTexts
     public string Checking => T("Проверяю проект…", "Checking the project…");
     public string Busy => T("Проверяю…", "Checking…");
     public string Building => T("Собираю процесс…", "Building the workflow…");
+    public string HistoryReady(int facts, Version? version) => F(T("История прочитана: фактов {0}.", "History read: {0} facts."), facts);
+    public string UnusableRetryModel => T("Эту модель не передать запуску; повтор идёт на текущей.", "That model cannot be handed to the run; the retry stays on the current one.");
+    public string UnusableRetryModelOpenCode => T("Модель OpenCode не передать запуску; повтор идёт на текущей.", "An OpenCode model cannot be handed to the run; the retry stays on the current one.");
+    public string EditingOnAgent => T("Правка затем идёт на агенте.", "The edit then runs on the agent.");
     public string NoAnswers(string label) => F(T("{0}: без ответа", "{0}: no answer"), label);
 
     /// <summary>The digest is ready: what it read, what it found, what was masked.</summary>

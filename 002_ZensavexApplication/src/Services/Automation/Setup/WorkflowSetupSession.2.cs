@@ -460,17 +460,17 @@ public sealed partial class WorkflowSetupSession
         // When a discovery idea is selected, its git facts replace the model's evidence entirely.
         if (selected is not null && Digest is { } read)
         {
-            resolved = read.Model.Facts.Where(fact => fact.IdeaRef == selected.Ref)
-                .SelectMany(fact => fact.GistIds.Select(read.Gist).Concat([fact.CommitId is { Length: > 0 } hash ? hash : fact.NodeId])
+            resolved = read.Model.Facts.Where(fact => selected.FactIds.Contains(fact.Id))
+                .SelectMany(fact => fact.ExampleIds.Concat([fact.Id])
                     .Where(id => id is not null)
                     .Distinct(StringComparer.Ordinal)
-                    .Select(id => new SetupEvidence(id, "git")))
+                    .Select(id => new SetupEvidence(fact.Name, id, read.Examples.TryGetValue(id, out var example) ? example.Text : fact.Name, fact.Project, "git")))
                 .ToImmutableArray();
         }
 
         // A draft counts as data-only only in history mode when every piece of evidence is from
         // git.
-        var dataOnly = Snapshot.Mode == SetupMode.History && !resolved.Any(item => item.Kind != "git");
+        var dataOnly = Snapshot.Mode == SetupMode.History && !resolved.Any(item => item.Scope != "git");
         var needed = ElementsNeeded(document, elements, previous);
         var issues = warnings.IsDefault ? ImmutableArray.CreateBuilder<string>() : warnings.ToBuilder();
         foreach (var element in RunCollections.OrEmpty(elements))
@@ -478,7 +478,7 @@ public sealed partial class WorkflowSetupSession
             // An invalid element is reported only when no prompt step still needs that element,
             // since a needed one is asked about as a question instead.
             if (LocalElementStore.Problem(element.ToElement()) is { } problem
-                && needed.All(node => node.Kind != PromptNodeKind.Element || node.ElementRef != element.Ref))
+                && needed.All(node => node.Id != element.Id))
             {
                 issues.Add("local." + element.Id + ": " + problem);
             }
@@ -501,7 +501,7 @@ public sealed partial class WorkflowSetupSession
 
         var question = answer?.Question is { } modelQuestion ? ModelQuestion(modelQuestion, document) : null;
         // A needed element question takes priority over any question the model asked.
-        var next = needed.FirstOrDefault(node => node.Kind == PromptNodeKind.Element);
+        var next = needed.FirstOrDefault();
         if (next is not null)
         {
             question = ElementQuestion(next);

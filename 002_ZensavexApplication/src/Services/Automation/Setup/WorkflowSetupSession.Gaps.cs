@@ -232,3 +232,17 @@ internal static class VerificationIntake
     public const string CreateElement = "create-element";
     public const string AskAgent = "ask-agent";
 }
+
+public sealed partial class WorkflowSetupSession
+{
+    /// <summary>A chosen option answers the decision its question was asked for, so that decision is what the next draft is credited with.</summary>
+    private void ApplyCaptures(string answerId, SetupQuestionPart part)
+    {
+        if (Snapshot.Question is { Decides: { } decides } asked && asked.AnswerId == answerId && asked.Options.Any(o => part.Options.Contains(o)))
+            Set(s => s with { LastAnswered = decides });
+    }
+
+    /// <summary>The question stays asked while the decision it was answered with produced no draft.</summary>
+    private SetupQuestion? BlockedQuestion(SetupDecision answered) =>
+        Snapshot.Question is { } question && question.Decides == answered ? question : null;
+}
