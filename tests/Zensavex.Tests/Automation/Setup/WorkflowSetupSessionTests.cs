@@ -1,0 +1,107 @@
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Zensavex.Application.Services.Automation;
+using Zensavex.Application.Services.Automation.Model;
+using Zensavex.Application.Services.Automation.Setup;
+using Zensavex.Domain.Interfaces;
+
+namespace Zensavex.Tests.Automation.Setup;
+
+/// <summary>
+/// The setup session as the automation composition wires it: the user's words go to the headless
+/// model, and its answer comes back as a proposed workflow.
+/// </summary>
+public class WorkflowSetupSessionTests
+{
+    private sealed class Paths(string root) : IAppPaths
+    {
+        public string DataRoot => root;
+        public string ArtifactsRoot => Path.Combine(root, "artifacts");
+        public string RepositoriesRoot => Path.Combine(root, "repos");
+        public string EditorProxyPath => Path.Combine(root, "editor");
+    }
+
+    /// <summary>Answers every turn with the next scripted JSON.</summary>
+    private sealed class ScriptedModel(params string[] answers) : IHeadlessModel
+    {
+        private int _turn;
+        public List<HeadlessModelRequest> Requests { get; } = [];
+        public string AvailableEngine => "claude";
+        public IReadOnlyList<string> InstalledEngines => ["claude"];
+        public Task<HeadlessModelResponse> AskAsync(HeadlessModelRequest request, CancellationToken ct)
+        {
+            Requests.Add(request);
+            return Task.FromResult(new HeadlessModelResponse(answers[Math.Min(_turn++, answers.Length - 1)], "claude", HeadlessModelFailure.None, null));
+        }
+    }
+
+    private static string Template()
+    {
+        using var stream = typeof(WorkflowSetupSession).Assembly.GetManifestResourceStream("Zensavex.Automation.Templates.standup-digest.workflow.yaml")!;
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    private static string Proposal() => JsonSerializer.Serialize(new
+    {
+        reply = "Here is a draft.",
+        question = (object?)null,
+        proposal = new
+        {
+            name = "Standup digest",
+            description = "Sums up yesterday's work.",
+            yaml = Template(),
+            changes = Array.Empty<string>(),
+            evidence = Array.Empty<object>(),
+            elements = Array.Empty<object>(),
+            rules = (object?)null,
+        },
+        connection = (object?)null,
+        next = "propose",
+    });
+
+    private static (WorkflowSetupSession Session, ServiceProvider Provider) Session(IHeadlessModel model)
+    {
+        var root = Path.Combine(Path.GetTempPath(), "zx-setup-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        var services = new ServiceCollection();
+        services.AddSingleton<IAppPaths>(new Paths(root));
+        services.AddSingleton(TimeProvider.System);
+        services.AddSingleton(model);
+        services.AddAutomation();
+        var provider = services.BuildServiceProvider();
+        return (provider.GetRequiredService<WorkflowSetupSession>(), provider);
+    }
+
+    [Fact]
+    public async Task TheUsersWordsBecomeAProposedWorkflow()
+    {
+        var model = new ScriptedModel(Proposal());
+        var (session, provider) = Session(model);
+        using var _ = provider;
+
+        await session.StartManualAsync(CancellationToken.None);
+        await session.SendAsync("every morning, sum up what I did yesterday", CancellationToken.None);
+
+        Assert.Null(session.Snapshot.Failure);
+        Assert.NotNull(session.Snapshot.Proposal);
+        Assert.Equal("Standup digest", session.Snapshot.Proposal!.Name);
+        Assert.Contains(model.Requests, r => r.Prompt.Contains("sum up what I did yesterday"));
+    }
+
+    [Fact]
+    public async Task AnAnswerThatCannotBeParsedFailsAndARetryProposes()
+    {
+        var model = new ScriptedModel("not json", "not json", "not json", Proposal());
+        var (session, provider) = Session(model);
+        using var _ = provider;
+
+        await session.StartManualAsync(CancellationToken.None);
+        await session.SendAsync("every morning, sum up what I did yesterday", CancellationToken.None);
+        Assert.NotNull(session.Snapshot.Failure);
+        Assert.Null(session.Snapshot.Proposal);
+
+        await session.RetryAsync(CancellationToken.None);
+        Assert.Null(session.Snapshot.Failure);
+        Assert.Equal("Standup digest", session.Snapshot.Proposal?.Name);
+    }
+}
