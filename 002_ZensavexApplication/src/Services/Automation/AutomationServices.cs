@@ -153,6 +153,8 @@ public static class AutomationServices
             sp.GetService<Microsoft.Extensions.Logging.ILogger<WorkflowSetupStore>>()));
         // TimeProvider and IWorkflowLibrary are required here, so resolving the session throws
         // unless both are registered elsewhere; the model, logger and effort setting may be null.
+        // The workflow library the setup session and the library page save to and read from.
+        services.AddSingleton<IWorkflowLibrary, WorkflowLibrary>();
         services.AddSingleton<WorkflowSetupSession>(sp => new WorkflowSetupSession(
             sp.GetRequiredService<IServiceScopeFactory>(),
             sp.GetRequiredService<IHistoryDigestService>(),

@@ -1,9 +1,16 @@
 using System.Text.Json;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Zensavex.Application.Services.Automation;
 using Zensavex.Application.Services.Automation.Model;
 using Zensavex.Application.Services.Automation.Setup;
+using Zensavex.Application.Services;
 using Zensavex.Domain.Interfaces;
+using Zensavex.Domain.Interfaces.Git;
+using Zensavex.Git;
+using Zensavex.Git.FileSystem;
+using Zensavex.Integrations;
+using Zensavex.Persistence;
 
 namespace Zensavex.Tests.Automation.Setup;
 
@@ -21,17 +28,17 @@ public class WorkflowSetupSessionTests
         public string EditorProxyPath => Path.Combine(root, "editor");
     }
 
-    /// <summary>Answers every turn with the next scripted JSON.</summary>
-    private sealed class ScriptedModel(params string[] answers) : IHeadlessModel
+    /// <summary>Answers every call with the current answer.</summary>
+    private sealed class ScriptedModel(string answer) : IHeadlessModel
     {
-        private int _turn;
+        public string Answer { get; set; } = answer;
         public List<HeadlessModelRequest> Requests { get; } = [];
         public string AvailableEngine => "claude";
         public IReadOnlyList<string> InstalledEngines => ["claude"];
         public Task<HeadlessModelResponse> AskAsync(HeadlessModelRequest request, CancellationToken ct)
         {
             Requests.Add(request);
-            return Task.FromResult(new HeadlessModelResponse(answers[Math.Min(_turn++, answers.Length - 1)], "claude", HeadlessModelFailure.None, null));
+            return Task.FromResult(new HeadlessModelResponse(Answer, "claude", HeadlessModelFailure.None, null));
         }
     }
 
@@ -65,7 +72,39 @@ public class WorkflowSetupSessionTests
         Directory.CreateDirectory(root);
         var services = new ServiceCollection();
         services.AddSingleton<IAppPaths>(new Paths(root));
+        services.AddLogging(b => b.SetMinimumLevel(LogLevel.Warning));
         services.AddSingleton(TimeProvider.System);
+        services.AddZensavexPersistence(Path.Combine(root, "state.db"));
+        services.AddSingleton<CliGitEngine>();
+        services.AddSingleton<IGitEngine>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitRepositoryProbe>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitWorkingCopy>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitDiffs>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitBranches>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitWorktrees>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitSnapshot>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitRemotes>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitIntegration>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitConflicts>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitHistory>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitStash>(sp => sp.GetRequiredService<CliGitEngine>());
+        services.AddSingleton<IGitConfig>(sp => sp.GetRequiredService<CliGitEngine>());
+        // The application core's services the folder sessions call, as DependencyInjection registers them.
+        services.AddScoped<IGitContextResolver, GitContextResolver>();
+        services.AddScoped<IMainCheckoutResolver, MainCheckoutResolver>();
+        services.AddScoped<ISettingsService, SettingsService>();
+        services.AddScoped<IRepoService, RepoService>();
+        services.AddScoped<IWorktreeService, WorktreeService>();
+        services.AddScoped<IWorktreeCarryoverService, WorktreeCarryoverService>();
+        services.AddScoped<ICommitService, CommitService>();
+        services.AddScoped<ISyncService, SyncService>();
+        services.AddScoped<ICommitInspectionService, CommitInspectionService>();
+        services.AddScoped<IBranchOpsService, BranchOpsService>();
+        services.AddScoped<IIntegrationAccountService, IntegrationAccountService>();
+        services.AddZensavexIntegrations();
+        // The program hands the container its one event log.
+        services.AddSingleton<IEventLogService>(new EventLogService());
+        services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
         services.AddSingleton(model);
         services.AddAutomation();
         var provider = services.BuildServiceProvider();
@@ -91,7 +130,7 @@ public class WorkflowSetupSessionTests
     [Fact]
     public async Task AnAnswerThatCannotBeParsedFailsAndARetryProposes()
     {
-        var model = new ScriptedModel("not json", "not json", "not json", Proposal());
+        var model = new ScriptedModel("not json");
         var (session, provider) = Session(model);
         using var _ = provider;
 
@@ -100,6 +139,7 @@ public class WorkflowSetupSessionTests
         Assert.NotNull(session.Snapshot.Failure);
         Assert.Null(session.Snapshot.Proposal);
 
+        model.Answer = Proposal();
         await session.RetryAsync(CancellationToken.None);
         Assert.Null(session.Snapshot.Failure);
         Assert.Equal("Standup digest", session.Snapshot.Proposal?.Name);
