@@ -80,7 +80,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
             {
                 // Taken before the facts are applied, so that only a transition into an ending is
                 // added to the ended list.
-                var wasEnded = stored.HasObservedEnding();
+                var wasEnded = stored.TerminalObservedAt is not null;
                 // A true result means the row came back as a fresh review request. Such a row
                 // skips the approval check on this pass and gets a new review-requested event
                 // below instead.
@@ -102,7 +102,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
                         case ReviewDemandChange.Satisfied:
                             satisfied++;
                             break;
-                        case ReviewDemandChange.ApprovalsWithdrawn:
+                        case ReviewDemandChange.Needed or ReviewDemandChange.NeededFromAutoArchive:
                             needsReviewAgain.Add(stored);
                             break;
                     }
@@ -110,7 +110,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
 
                 // Rows that had already ended before this pass are not added again; this keeps the
                 // spread pass from re-running an ending it already carried out.
-                if (!wasEnded && stored.HasObservedEnding())
+                if (!wasEnded && stored.TerminalObservedAt is not null)
                 {
                     ended.Add(stored);
                 }
@@ -316,9 +316,9 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
                 dto => PrKey(dto.RepositoryRemoteUrl, dto.ExternalId),
                 (stored, dto) =>
                 {
-                    var wasEnded = stored.HasObservedEnding();
+                    var wasEnded = stored.TerminalObservedAt is not null;
                     stored.ApplyReviewRequestFacts(dto, DeriveRepositoryName(dto.RepositoryRemoteUrl), now);
-                    if (!wasEnded && stored.HasObservedEnding())
+                    if (!wasEnded && stored.TerminalObservedAt is not null)
                     {
                         ended.Add(stored);
                     }
@@ -553,7 +553,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
         // When several rows have ended, the ending shown comes from the highest-ranked row, and
         // within a rank from the earliest observed ending.
         var endedRow = rows
-            .Where(r => r.HasObservedEnding())
+            .Where(r => r.TerminalObservedAt is not null)
             .OrderBy(AnchorRank)
             .ThenBy(r => r.TerminalObservedAt)
             .FirstOrDefault();
@@ -798,7 +798,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
     {
         // Ending events are recorded and announced only for rows whose IsSelfEvent is true; false
         // or null is skipped.
-        var mine = moved.Where(row => row.IsSelfEvent == true).ToList();
+        var mine = moved.Where(row => row.Reason == InboxPrReason.Mine).ToList();
         foreach (var row in mine)
         {
             await _db.Entry(row).Collection(p => p.Events).LoadAsync(cancellationToken);
@@ -825,7 +825,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
     {
         // One ending per pull request is enough, since each one already reaches every row of that
         // PR.
-        var endings = ended.Where(r => r.HasObservedEnding())
+        var endings = ended.Where(r => r.TerminalObservedAt is not null)
             .DistinctBy(GroupKey)
             .ToList();
         if (endings.Count == 0)
@@ -838,7 +838,7 @@ public class InboxPrService : IInboxPrService, IInboxPrRetirementService
         foreach (var e in endings)
         {
             var actor = e.TerminalActorExternalId is not null || e.TerminalActorLogin is not null
-                ? new PrTerminalActor(e.TerminalActorExternalId ?? string.Empty, e.TerminalActorLogin, e.TerminalActorIsMe)
+                ? new PrTerminalActor(e.TerminalActorExternalId ?? string.Empty, e.TerminalActorLogin, e.TerminalActorIsMe, null)
                 : null;
             moved.AddRange(await RecordEndingOnMatchingRowsAsync(
                 new InboxPrRef(e.Provider, e.ExternalId, e.ExternalUrl, e.RepositoryRemoteUrl),

@@ -173,7 +173,7 @@ public class PrReviewNotificationService(
         // Only the user's own open rows are walked here; finished ones go through the lifecycle
         // pass after the loop.
         var mineOpen = activePrs.Where(p => !IsTerminal(p.State)).OrderByDescending(p => p.LastSyncedAt);
-        var watchedRows = await repository.ListOpenForAccountAsync(integrationAccountId, InboxPrReason.Watch, cancellationToken);
+        var watchedRows = await repository.ListOpenForAccountAsync(integrationAccountId, InboxPrReason.ReviewRequested, cancellationToken);
         var mentionedRows = await repository.ListOpenForAccountAsync(integrationAccountId, InboxPrReason.Mentioned, cancellationToken);
         // Watched and mentioned rows follow the user's own PRs, so the cap below trims them first.
         var watched = watchedRows.Concat(mentionedRows).OrderByDescending(p => p.LastSyncedAt);
@@ -259,13 +259,13 @@ public class PrReviewNotificationService(
         // Whether comment news already existed before this pass; it decides below whether resolved
         // comments alone may trigger archiving.
         var hadCommentNews = pr.Events.Any(e =>
-            InboxPullRequest.IsCommentEvent(e) && pr.IsLiveEvent(e, markedExistingOnly: true));
+            InboxPullRequest.IsCommentEvent(e) && pr.IsLiveEvent(e, applyActivityCutoff: true));
         var recordedResolvedNews = false;
 
         // Resolution state of every comment this pass saw, passed on to sibling rows.
         var observedResolution = new Dictionary<string, bool>(StringComparer.Ordinal);
 
-        if (mode is InboxPrReason.Mine or InboxPrReason.Watch)
+        if (mode is InboxPrReason.Mine or InboxPrReason.ReviewRequested)
         {
             await foreach (var review in provider.ListPrReviewsAsync(token, account.BaseUrl, me, pr.RepositoryRemoteUrl, pr.ExternalId, cancellationToken))
             {
@@ -274,7 +274,7 @@ public class PrReviewNotificationService(
                 // or raise events.
                 if (!reviewKeys.Add(ReviewKey(review.ExternalId, review.Verdict))) continue; // already tracked
 
-                pr.RecordReview(review.ExternalId, review.AuthorExternalId, review.AuthorLogin, review.Verdict, review.SubmittedAt.UtcDateTime, markedExistingOnly: true, DateTime.UtcNow);
+                pr.RecordReview(review.ExternalId, review.AuthorExternalId, review.AuthorLogin, review.Verdict, review.SubmittedAt.UtcDateTime, notified: true, DateTime.UtcNow);
                 if (mode != InboxPrReason.Mine) continue;
 
                 if (!suppress)
@@ -293,9 +293,9 @@ public class PrReviewNotificationService(
                     actorExternalId: review.AuthorExternalId,
                     actorLogin: review.AuthorLogin,
                     actorIsMe: review.AuthorIsMe,
-                    occurredAt: review.SubmittedAt.UtcDateTime,
-                    newsworthy: !suppress,
-                    seenAt: seenAt,
+                    occurredAtUtc: review.SubmittedAt.UtcDateTime,
+                    announce: !suppress,
+                    nowUtc: seenAt,
                     null, null, null, null, null, review.ExternalId);
             }
         }
@@ -319,7 +319,7 @@ public class PrReviewNotificationService(
                 // Only comments whose resolution the provider reported are passed to sibling rows;
                 // an unknown state never overwrites one.
                 if (comment.ResolutionKnown) observedResolution[comment.ExternalId] = comment.IsResolved;
-                pr.RecordComment(comment.ExternalId, comment.AuthorExternalId, comment.AuthorLogin, comment.AuthorIsMe, comment.Body, age: comment.CreatedAt.UtcDateTime, emittedAt: comment.UpdatedAt.UtcDateTime, markedExistingOnly: true, DateTime.UtcNow,
+                pr.RecordComment(comment.ExternalId, comment.AuthorExternalId, comment.AuthorLogin, comment.AuthorIsMe, comment.Body, createdAtUtc: comment.CreatedAt.UtcDateTime, updatedAtUtc: comment.UpdatedAt.UtcDateTime, notified: true, DateTime.UtcNow,
                     filePath: comment.FilePath, line: comment.Line, threadId: comment.ThreadId, isResolved: previouslyResolved);
 
                 if (comment.AuthorIsMe) continue;
@@ -338,14 +338,14 @@ public class PrReviewNotificationService(
                 // TryRecordEvent returns null for a duplicate; only a freshly recorded event on an
                 // already-resolved comment sets the flag.
                 if (pr.TryRecordEvent(
-                        kind: isMention ? InboxPrEventKind.MentionOfMe : InboxPrEventKind.NewCommentOnMine,
+                        kind: isMention ? InboxPrEventKind.Mention : InboxPrEventKind.Commented,
                         dedupeKey: InboxPullRequest.CommentDedupeKey(comment.ExternalId),
                         actorExternalId: comment.AuthorExternalId,
                         actorLogin: comment.AuthorLogin,
                         actorIsMe: comment.AuthorIsMe,
-                        occurredAt: comment.CreatedAt.UtcDateTime,
-                        newsworthy: newsworthy,
-                        seenAt: seenAt,
+                        occurredAtUtc: comment.CreatedAt.UtcDateTime,
+                        announce: newsworthy,
+                        nowUtc: seenAt,
                         null, null, null, null, null, comment.ExternalId)
                     is not null
                     && previouslyResolved)
@@ -356,7 +356,7 @@ public class PrReviewNotificationService(
         // record check failures and recoveries.
         var (newChecks, retiredChecks) = mode switch
         {
-            InboxPrReason.Watch => await DetectCheckFailuresAsync(provider, account, token, pr, suppress, snapshotOnly: true, cancellationToken),
+            InboxPrReason.ReviewRequested => await DetectCheckFailuresAsync(provider, account, token, pr, suppress, snapshotOnly: true, cancellationToken),
             InboxPrReason.Mine => await DetectCheckFailuresAsync(provider, account, token, pr, suppress, snapshotOnly: false, cancellationToken),
             _ => (0, 0),
         };
@@ -414,7 +414,7 @@ public class PrReviewNotificationService(
     /// </summary>
     private static DateTime WatchBaseline(InboxPullRequest row, DateTime nowUtc) => row.Reason switch
     {
-        InboxPrReason.Watch => row.Events.Where(e => e.Kind == InboxPrEventKind.CommentAddedByOther)
+        InboxPrReason.ReviewRequested => row.Events.Where(InboxPullRequest.IsCommentEvent)
             .Select(e => (DateTime?)e.FirstSeenAt).Max() ?? row.FirstSeenAt,
         InboxPrReason.Mentioned => nowUtc - MentionLookback,
         _ => DateTime.MinValue,
@@ -424,7 +424,7 @@ public class PrReviewNotificationService(
     /// Polls one PR's CI check runs at its source head and records the snapshot. Unless
     /// <paramref name="snapshotOnly"/> is set, failures whose checks now pass are retired
     /// with a recovery event, and every newly failing or cancelled check is recorded with
-    /// a <see cref="InboxPrEventKind.CheckRunFailed"/> event.
+    /// a <see cref="InboxPrEventKind.CheckFailed"/> event.
     /// </summary>
     private async Task<(int NewChecks, int RetiredChecks)> DetectCheckFailuresAsync(
         IProvider provider, IntegrationAccount account, string token,
@@ -481,9 +481,9 @@ public class PrReviewNotificationService(
                 actorExternalId: string.Empty,
                 actorLogin: null,
                 actorIsMe: false,
-                occurredAt: now,
-                newsworthy: false,
-                seenAt: now,
+                occurredAtUtc: now,
+                announce: false,
+                nowUtc: now,
                 checkName, null, url, pr.SourceSha, null, null);
         }
 
@@ -495,7 +495,7 @@ public class PrReviewNotificationService(
         var failures = 0;
         foreach (var check in checks)
         {
-            if (check.State is not (PrCheckState.Failing or PrCheckState.Cancelled)) continue;
+            if (check.State is not (PrCheckState.Failure or PrCheckState.Canceled)) continue;
             // A check already failing on this head is not recorded twice, including two runs that
             // share a normalised name in one response.
             if (!tracked.Add(CheckKey((string)pr.SourceSha, InboxPullRequest.NormalizeCheckName(check.Name)))) continue;
@@ -503,14 +503,14 @@ public class PrReviewNotificationService(
             pr.RecordCheckFailure(check.Name, check.State, check.Url, true, DateTime.UtcNow, null);
             if (!suppress) failures++;
             pr.TryRecordEvent(
-                kind: InboxPrEventKind.CheckRunFailed,
+                kind: InboxPrEventKind.CheckFailed,
                 dedupeKey: InboxPullRequest.CheckFailedDedupeKey(pr.SourceSha, check.Name),
                 actorExternalId: string.Empty,
                 actorLogin: null,
                 actorIsMe: false,
-                occurredAt: now,
-                newsworthy: !suppress,
-                seenAt: now,
+                occurredAtUtc: now,
+                announce: !suppress,
+                nowUtc: now,
                 check.Name, check.Description, check.Url, pr.SourceSha, null, null);
         }
 
@@ -583,20 +583,20 @@ public class PrReviewNotificationService(
         var seenAt = _time.GetUtcNow().UtcDateTime;
         var failures = 0;
         foreach (var check in checks)
-            if (check.State is PrCheckState.Failing or PrCheckState.Cancelled && observed.Add(InboxPullRequest.NormalizeCheckName(check.Name)))
+            if (check.State is PrCheckState.Failure or PrCheckState.Canceled && observed.Add(InboxPullRequest.NormalizeCheckName(check.Name)))
             {
                 pr.RecordCheckFailure(check.Name, check.State, check.Url, true, DateTime.UtcNow, mergeSha);
                 // Post-merge failures are always newsworthy; there is no first-poll baseline here.
                 failures++;
                 pr.TryRecordEvent(
-                    kind: InboxPrEventKind.PostMergeCheckRunFailed,
+                    kind: InboxPrEventKind.PostMergeCheckFailed,
                     dedupeKey: InboxPullRequest.CheckFailedDedupeKey(mergeSha, check.Name),
                     actorExternalId: string.Empty,
                     actorLogin: null,
                     actorIsMe: false,
-                    occurredAt: seenAt,
-                    newsworthy: true,
-                    seenAt: seenAt,
+                    occurredAtUtc: seenAt,
+                    announce: true,
+                    nowUtc: seenAt,
                     check.Name, check.Description, check.Url, mergeSha, pr.TargetBranch, null);
             }
 
@@ -801,9 +801,9 @@ public class PrReviewNotificationService(
 
     private static InboxPrEventKind? EventKindFor(PrReviewVerdict verdict) => verdict switch
     {
-        PrReviewVerdict.ChangesRequested => InboxPrEventKind.ChangesRequestedByOther,
-        PrReviewVerdict.Approved => InboxPrEventKind.ApprovedByOther,
-        PrReviewVerdict.Commented => InboxPrEventKind.NewCommentOnMine,
+        PrReviewVerdict.ChangesRequested => InboxPrEventKind.ChangesRequested,
+        PrReviewVerdict.Approved => InboxPrEventKind.Approved,
+        PrReviewVerdict.Commented => InboxPrEventKind.Commented,
         _ => null,
     };
 }
