@@ -185,7 +185,11 @@ public sealed class CliCommandTests
             await RegisterAsync(services, repo);
         }
 
-        var result = await sandbox.RunInAsync(repo, null, null, "pr", "create", "--title", "Add login");
+        var created = await sandbox.RunInAsync(repo, null, null, "worktree", "new", "feature/login");
+        Assert.True(created.ExitCode == 0, created.Error);
+        var worktree = Path.Combine(Path.GetDirectoryName(repo)!, "shop-feature-login");
+
+        var result = await sandbox.RunInAsync(worktree, null, null, "pr", "create", "--title", "Add login");
 
         Assert.Equal(1, result.ExitCode);
         Assert.Contains("No integration account is bound to shop", result.Error);
