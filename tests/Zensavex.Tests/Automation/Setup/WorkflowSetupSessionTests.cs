@@ -144,4 +144,39 @@ public class WorkflowSetupSessionTests
         Assert.Null(session.Snapshot.Failure);
         Assert.Equal("Standup digest", session.Snapshot.Proposal?.Name);
     }
+
+    [Fact]
+    public async Task PickingOneOptionOfAQuestionAnswersItAndTheModelGoesOn()
+    {
+        var question = JsonSerializer.Serialize(new
+        {
+            reply = "One thing first.",
+            question = new
+            {
+                id = "when",
+                text = "When should it run?",
+                options = new[] { new { id = "morning", label = "Every morning" }, new { id = "evening", label = "Every evening" } },
+                multi = false,
+                allowFreeText = false,
+            },
+            proposal = (object?)null,
+            connection = (object?)null,
+            next = "ask",
+        });
+        var model = new ScriptedModel(question);
+        var (session, provider) = Session(model);
+        using var _ = provider;
+
+        await session.StartManualAsync(CancellationToken.None);
+        await session.SendAsync("sum up what I did yesterday", CancellationToken.None);
+        var asked = session.Snapshot.Question;
+        Assert.NotNull(asked);
+
+        model.Answer = Proposal();
+        var option = asked!.Parts.Single().Options.First(o => o.Label == "Every morning");
+        await session.ChooseAsync(asked.AnswerId, [option.Id], CancellationToken.None);
+
+        Assert.Equal("Standup digest", session.Snapshot.Proposal?.Name);
+        Assert.Equal(2, model.Requests.Count);
+    }
 }

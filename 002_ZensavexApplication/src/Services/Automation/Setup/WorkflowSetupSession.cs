@@ -286,19 +286,20 @@ public sealed partial class WorkflowSetupSession
 
             // A single-answer question has exactly one part; Single throws if it has none or more.
             var part = question.Parts.Single();
+            var chosenId = optionIds is { Count: > 0 } ? optionIds[0] : null;
             if (part.Restated)
             {
-                if (!part.Options.Any(o => string.Equals(o.Id, questionId, StringComparison.Ordinal)))
+                if (!part.Options.Any(o => string.Equals(o.Id, chosenId, StringComparison.Ordinal)))
                 {
                     AddMessage(SetupMessageKind.Local, Texts.Cancelled, key: "stopped");
                     return;
                 }
                 ApplyCaptures(questionId, part);
                 AddMessage(SetupMessageKind.User, questionId);
-                await ModelTurnAsync(null, ct, question, [questionId]).ConfigureAwait(false);
+                await ModelTurnAsync(null, ct, question, [chosenId!]).ConfigureAwait(false);
                 return;
             }
-            var option = part.Options.FirstOrDefault(o => o.Id == questionId);
+            var option = part.Options.FirstOrDefault(o => o.Id == chosenId);
             if (option is null)
             {
                 AddMessage(SetupMessageKind.Local, Texts.Cancelled, key: "stopped");
