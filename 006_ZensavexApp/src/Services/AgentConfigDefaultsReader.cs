@@ -69,6 +69,24 @@ public sealed class AgentConfigDefaultsReader
         return new CodexConfigDefaults(Blank(root.GetString("model")), Blank(root.GetString("model_reasoning_effort")));
     }
 
+    /// <summary>The <c>model</c> opencode's global config names (<c>opencode.json</c>, else <c>opencode.jsonc</c>), or null.</summary>
+    public string? ReadOpenCodeModel()
+    {
+        foreach (var name in new[] { "opencode.json", "opencode.jsonc" })
+        {
+            try
+            {
+                using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(OpenCodePaths.ConfigDirectory(), name)),
+                    new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
+                return document.RootElement.ValueKind == JsonValueKind.Object ? Blank(StringOf(document.RootElement, "model")) : null;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+            {
+            }
+        }
+        return null;
+    }
+
     private static string StringOf(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString()!.Trim()
