@@ -137,7 +137,7 @@ public partial class ExperimentalSettingsViewModel : ViewModelBase, IClosableVie
                 await scope.ServiceProvider.GetRequiredService<ISettingsService>().SetBoolAsync(key, value);
             },
             SettingsRefresh.Experimental,
-            onSuccess: () =>
+            onCommitted: () =>
             {
                 committed();
                 _suppressAutosave = true;
@@ -147,7 +147,7 @@ public partial class ExperimentalSettingsViewModel : ViewModelBase, IClosableVie
                 try { revert(); } finally { _suppressAutosave = false; }
                 OnPropertyChanged(nameof(HasUnsavedChanges));
             },
-            onFailure: () =>
+            onFailed: () =>
             {
                 _suppressAutosave = true;
                 // On failure the baseline is unchanged, so the toggle snaps back to the last saved

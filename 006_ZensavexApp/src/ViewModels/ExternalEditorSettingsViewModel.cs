@@ -260,7 +260,7 @@ public partial class ExternalEditorSettingsViewModel : ViewModelBase, IClosableV
                 await settings.SetAsync("editor.kind", kind);
             },
             refresh: SettingsRefresh.None,
-            onSuccess: () =>
+            onCommitted: () =>
             {
                 SetSavedKind(kind);
                 // A preset is now stored, so the baseline stops being custom while keeping its
@@ -272,7 +272,7 @@ public partial class ExternalEditorSettingsViewModel : ViewModelBase, IClosableV
 
                 OnPropertyChanged(nameof(HasUnsavedChanges));
             },
-            onFailure: () =>
+            onFailed: () =>
             {
                 // Rolling back to the saved kind must not start another autosave of the kind being
                 // restored.

@@ -55,7 +55,7 @@ public partial class GettingStartedSettingsViewModel : ViewModelBase
             using var scope = _scopeFactory.CreateScope();
             var s = scope.ServiceProvider.GetRequiredService<ISettingsService>();
             // The stored flag is negative: true means tips are hidden, so ShowTips is its inverse.
-            var off = await s.GetBoolAsync("onboarding.tipsOff");
+            var off = await s.GetBoolAsync("onboarding.tipsOff", false);
             ShowTips = !off;
             CaptureBaseline();
             _loaded = true;

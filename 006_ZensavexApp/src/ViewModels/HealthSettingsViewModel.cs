@@ -279,7 +279,7 @@ public partial class HealthSettingsViewModel : ViewModelBase, IClosableViewModel
                 await scope.ServiceProvider.GetRequiredService<ISettingsService>().SetBoolAsync(key, value);
             },
             SettingsRefresh.Health,
-            succeeded: () =>
+            onCommitted: () =>
             {
                 // The written value becomes the baseline, and revert then sets the property to
                 // that same value. The suppress flag stops this assignment from starting another
@@ -289,7 +289,7 @@ public partial class HealthSettingsViewModel : ViewModelBase, IClosableViewModel
                 try { revert(); } finally { _suppressAutosave = false; }
                 OnPropertyChanged(nameof(HasUnsavedChanges));
             },
-            failed: () =>
+            onFailed: () =>
             {
                 // On failure the property goes back to the last committed value without writing
                 // anything.
