@@ -52,6 +52,7 @@ public partial class GitConfigEditorDialogViewModel : ViewModelBase
     public SettingsSaveState AdvancedSave => NewEntryDraft.State;
 
     public string RepositoryName { get; }
+    public bool HasLocalScope => _repositoryId is not null;
     public bool IsRepositoryScope => !UseGlobalScope && HasLocalScope;
 
     public ObservableCollection<GitConfigEntryViewModel> Entries { get; } = [];
@@ -262,8 +263,8 @@ public partial class GitConfigEditorDialogViewModel : ViewModelBase
         {
             using var scope = _scopeFactory.CreateScope();
             var svc = scope.ServiceProvider.GetRequiredService<IGitConfigService>();
-            var global = await svc.ListAsync();
-            var local = _repositoryId is null ? null : await svc.ListAsync(_repositoryId);
+            var global = await svc.ListAsync(null, null);
+            var local = _repositoryId is null ? null : await svc.ListAsync(_repositoryId, null);
             // Both scopes are fetched before either is hydrated, so a failing read leaves the
             // previous state untouched, and _hydrating keeps the bound selectors, refreshed by
             // ShowScope, from writing the loaded values back to Git.
@@ -503,12 +504,12 @@ public partial class GitConfigEditorDialogViewModel : ViewModelBase
                 await mutate(scope.ServiceProvider.GetRequiredService<IGitConfigService>());
             },
             refresh: SettingsRefresh.None,
-            committed: () =>
+            onCommitted: () =>
             {
                 committed?.Invoke();
                 NotifyChanges();
             },
-            failed: failed);
+            onFailed: failed);
     }
 
     /// <summary>Which scope a custom-entries save state writes to, or null if no state of this page owns it.</summary>

@@ -109,14 +109,14 @@ public partial class GitCredentialsSettingsViewModel : ViewModelBase
         // if PasswordStore changes before the queue runs it.
         var submitted = value;
         Queue.CommitAsync(PasswordStoreSave,
-                commit: async () =>
+                persist: async () =>
                 {
                     using var scope = _scopeFactory.CreateScope();
                     await scope.ServiceProvider.GetRequiredService<IGitCredentialService>()
                         .SetCredentialHelperAsync(submitted);
                 },
                 refresh: SettingsRefresh.None,
-                onApplied: () =>
+                onCommitted: () =>
                 {
                     _confirmedPasswordStore = submitted;
                     // After a write of one value git holds at most one helper; an empty value
@@ -129,7 +129,7 @@ public partial class GitCredentialsSettingsViewModel : ViewModelBase
                     ConfigWritten?.Invoke(new GitConfigWrite(true, HelperKey,
                         submitted.Length == 0 ? null : submitted));
                 },
-                revert: () => Show(() => PasswordStore = _confirmedPasswordStore));
+                onFailed: () => Show(() => PasswordStore = _confirmedPasswordStore));
     }
 
     // Redacted display: a helper value that stores a token is shown redacted and
@@ -293,14 +293,14 @@ public partial class GitCredentialsSettingsViewModel : ViewModelBase
         // The path is shown only after the write succeeds, so a failed save leaves the old key on
         // display.
         await Queue.CommitAsync(SshSave,
-            commit: async () =>
+            persist: async () =>
             {
                 using var scope = _scopeFactory.CreateScope();
                 await scope.ServiceProvider.GetRequiredService<IGitCredentialService>()
                     .SetSshKeyAsync(path);
             },
             refresh: SettingsRefresh.None,
-            onApplied: () =>
+            onCommitted: () =>
             {
                 SshKeyPath = path;
                 // core.sshCommand cannot hold a bare path: any value is the whole
@@ -313,14 +313,14 @@ public partial class GitCredentialsSettingsViewModel : ViewModelBase
     [RelayCommand]
     private Task ClearSshKeyAsync() =>
         Queue.CommitAsync(SshSave,
-            commit: async () =>
+            persist: async () =>
             {
                 using var scope = _scopeFactory.CreateScope();
                 await scope.ServiceProvider.GetRequiredService<IGitCredentialService>()
                     .ClearSshKeyAsync();
             },
             refresh: SettingsRefresh.None,
-            onApplied: () =>
+            onCommitted: () =>
             {
                 SshKeyPath = null;
                 ConfigWritten?.Invoke(new GitConfigWrite(true, SshCommandKey.ToLowerInvariant(), null));
@@ -402,14 +402,14 @@ public partial class GitCredentialsSettingsViewModel : ViewModelBase
         // A null item is ignored, so a command run with no parameter does nothing.
         if (item == null) return Task.CompletedTask;
         return Queue.CommitAsync(item.SaveState,
-            commit: async () =>
+            persist: async () =>
             {
                 using var scope = _scopeFactory.CreateScope();
                 await scope.ServiceProvider.GetRequiredService<IGitCredentialService>()
                     .ClearHttpsPatAsync(item.Host);
             },
             refresh: SettingsRefresh.None,
-            onApplied: () =>
+            onCommitted: () =>
             {
                 // Only what the forget did: the HTTPS hosts stay as they are.
                 StoredTokenHosts.Remove(item);
