@@ -320,7 +320,7 @@ public sealed partial class WorkspacePreferencesSettingsViewModel : ViewModelBas
             OnPropertyChanged(nameof(IsFileCountInvalid));
             OnPropertyChanged(nameof(IsMegabytesInvalid));
         }
-        else if (change.PropertyName == nameof(SettingsDraftGroup.Baseline))
+        else if (change.PropertyName == nameof(SettingsDraftGroup<int?>.Baseline))
             OnPropertyChanged(sender == Retention ? nameof(RetentionHint) : nameof(FolderLimitsHint));
     }
 
@@ -385,7 +385,7 @@ public sealed partial class WorkspacePreferencesSettingsViewModel : ViewModelBas
                 await scope.ServiceProvider.GetRequiredService<ISettingsService>().SetAsync(key, value);
             },
             refresh,
-            onSaved: () =>
+            onCommitted: () =>
             {
                 // After a save the baseline takes the new value, and the revert then restores that
                 // same value, so the controls end up matching what was stored.
@@ -399,7 +399,7 @@ public sealed partial class WorkspacePreferencesSettingsViewModel : ViewModelBas
                 // re-announced by hand.
                 OnPropertyChanged(nameof(HasUnsavedChanges));
             },
-            onFailure: () =>
+            onFailed: () =>
             {
                 // Without the guard the reverted marker would save the old value again at once.
                 _suppressAutosave = true;
