@@ -8,6 +8,9 @@ public interface IUpdateService
     /// <summary>Version of the running build.</summary>
     string CurrentVersion { get; }
 
+    /// <summary>The last check's outcome, or null before any check finished.</summary>
+    UpdateCheckResult? LastResult { get; }
+
     /// <summary>Checks for an available update but does not download it.</summary>
     Task<UpdateInfoDto> CheckAsync(CancellationToken cancellationToken = default);
 
