@@ -1359,7 +1359,7 @@ public partial class SkillCatalogViewModel : ViewModelBase
                     ? "Source: " + repository + " @ " + commit[..Math.Min(7, commit.Length)]
                     : "Source: " + repository));
         }
-        if (target.Note is { } note)
+        if (target.Footnote is { } note)
         {
             facts.Add(new ConfirmFact(NavTone.Blue, LucideIconKind.Info, note));
         }
