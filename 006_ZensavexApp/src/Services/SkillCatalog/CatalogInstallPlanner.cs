@@ -18,13 +18,13 @@ internal static class CatalogInstallPlanner
         string? acceptCommandSha = null,
         bool marketplaceMissing = false)
     {
-        if (entry.InstallMode == CatalogInstallMode.OpenAgents)
+        if (entry.InstallMode == CatalogInstallMode.CopySkill)
             return new CatalogInstallPlan(entry, target, Array.Empty<CatalogCliStep>(), null);
 
         // A plugin whose marketplace isn't on this machine yet: the marketplace is
         // added as one step before the install.
         if (marketplaceMissing
-            && entry.InstallMode == CatalogInstallMode.Marketplace
+            && entry.InstallMode == CatalogInstallMode.ClaudePlugin
             && entry.PluginId is not null)
         {
             var marketplaceAdd = new[] { "plugin", "marketplace", "add", "anthropics/skills" };
@@ -55,7 +55,7 @@ internal static class CatalogInstallPlanner
         {
             // The harness guard applies to both modes, so a plugin paired with a Codex target
             // falls through to the blocked result at the end.
-            case CatalogInstallMode.Plugin or CatalogInstallMode.Marketplace when target.Harness == "claude":
+            case CatalogInstallMode.ClaudePluginOnly or CatalogInstallMode.ClaudePlugin when target.Harness == "claude":
                 if (entry.PluginId is { } plugin)
                 {
                     var args = new List<string>

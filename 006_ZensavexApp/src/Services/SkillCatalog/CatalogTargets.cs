@@ -30,7 +30,7 @@ internal static class CatalogTargets
                 // Open-agents skills are copied into skill folders rather than installed through a
                 // CLI, so every option carries a destination path and no scope or config
                 // directory.
-                if (entry.InstallMode == CatalogInstallMode.OpenAgents)
+                if (entry.InstallMode == CatalogInstallMode.CopySkill)
                 {
                     options.Add(new CatalogTargetOption(
                         "skill:claude", "Claude — machine (~/.claude/skills)",
@@ -59,7 +59,7 @@ internal static class CatalogTargets
                 }
                 // Only marketplace skills go through the Claude CLI; any other skill install mode
                 // offers nothing.
-                if (entry.InstallMode != CatalogInstallMode.Marketplace)
+                if (entry.InstallMode != CatalogInstallMode.ClaudePlugin)
                     break;
 
                 // One user-scope option per Claude config directory; the id embeds the directory
