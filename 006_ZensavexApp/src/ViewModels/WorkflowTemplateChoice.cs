@@ -1,5 +1,6 @@
 using Zensavex.Application.Dto.Automation;
 using Zensavex.Application.Services.Automation;
+using Zensavex.Application.Services.Automation.Setup;
 
 namespace Zensavex.App.ViewModels;
 
