@@ -26,7 +26,7 @@ public sealed class CatalogRowViewModel(CatalogEntry entry)
     public string KindLabel => Entry.Kind switch
     {
         CatalogItemKind.Skill => "Skill",
-        CatalogItemKind.Mcp => "MCP",
+        CatalogItemKind.McpServer => "MCP",
         _ => "Plugin",
     };
 
@@ -61,7 +61,7 @@ internal static class CatalogFormat
     public static string Trust(CatalogEntry e) => e.Trust switch
     {
         CatalogTrust.Anthropic => "Anthropic",
-        CatalogTrust.Openai => "OpenAI",
+        CatalogTrust.OpenAI => "OpenAI",
         _ => "Third-party",
     };
 
@@ -72,8 +72,8 @@ internal static class CatalogFormat
         // Sources differ, so the unit and the source are both said.
         : metric.Kind switch
         {
-            CatalogMetricKind.Installs => $"{Compact(metric.Value)} installs · {metric.SourceLabel}",
-            CatalogMetricKind.Stars => $"{Compact(metric.Value)} stars · GitHub",
+            CatalogMetricKind.ClaudeInstalls => $"{Compact(metric.Value)} installs · {metric.SourceLabel}",
+            CatalogMetricKind.GitHubStars => $"{Compact(metric.Value)} stars · GitHub",
             _ => $"{Compact(metric.Value)} · {metric.SourceLabel}",
         };
 

@@ -48,6 +48,9 @@ public sealed partial class WorkflowProblemViewModel
     /// <summary>"Ln 14, Col 7" — how the panel locates it; empty when there is no position to show.</summary>
     public string Location => Line is { } line ? $"Ln {line}, Col {Column ?? 1}" : string.Empty;
 
+    /// <summary>True when the problem has a line to show.</summary>
+    public bool HasLocation => Line is not null;
+
     /// <summary>The row's first line given its location: "Ln 14, Col 7 · the trigger has no event".</summary>
     public string Label => HasLocation ? $"{Location} · {Message}" : Message;
 

@@ -54,8 +54,8 @@ public sealed partial class WorkflowRowViewModel : ObservableObject
 		background = runSettings.Background;
 		Trigger = entry.State switch
 		{
-			WorkflowListState.Valid => WorkflowTriggerPresentation.ServiceFor(entry.TriggerEvent),
-			WorkflowListState.InvalidSchema => WorkflowTriggerPresentation.Invalid,
+			WorkflowListState.Ok => WorkflowTriggerPresentation.ServiceFor(entry.TriggerEvent),
+			WorkflowListState.Invalid => WorkflowTriggerPresentation.Invalid,
 			_ => WorkflowTriggerPresentation.None,
 		};
 	}
@@ -75,7 +75,7 @@ public sealed partial class WorkflowRowViewModel : ObservableObject
 	/// Invalid and mismatched rows show the id, because their entry name cannot be relied on.
 	/// SortKey follows this, so such rows sort by id.
 	/// </summary>
-	public string Name => State is WorkflowListState.InvalidSchema or WorkflowListState.MismatchedFilename ? Entry.Id : Entry.Name;
+	public string Name => State is WorkflowListState.Invalid or WorkflowListState.BadName ? Entry.Id : Entry.Name;
 
 	public string SortKey => Name;
 
@@ -85,7 +85,7 @@ public sealed partial class WorkflowRowViewModel : ObservableObject
 	public string RowAutomationId => "WorkflowRow-" + Id;
 
 	/// <summary>
-	/// The trigger the row shows. A <see cref="WorkflowListState.Valid"/> row maps the entry's
+	/// The trigger the row shows. A <see cref="WorkflowListState.Ok"/> row maps the entry's
 	/// trigger event; an invalid row gets <see cref="WorkflowTriggerPresentation.Invalid"/>; every
 	/// other state gets <see cref="WorkflowTriggerPresentation.None"/>.
 	/// </summary>
@@ -101,10 +101,10 @@ public sealed partial class WorkflowRowViewModel : ObservableObject
 		? "Missing on disk"
 		: State switch
 		{
-			WorkflowListState.InvalidSchema =>
+			WorkflowListState.Invalid =>
 				Entry.ErrorLine is { } line ? $"Invalid · line {line}" : "Invalid",
-			WorkflowListState.InvalidSchemaVersion => "Newer format",
-			WorkflowListState.MismatchedFilename => "Bad file name",
+			WorkflowListState.NewerSchema => "Newer format",
+			WorkflowListState.BadName => "Bad file name",
 			WorkflowListState.Link => "Link — not edited by Zensavex",
 			_ => null,
 		};
@@ -117,7 +117,7 @@ public sealed partial class WorkflowRowViewModel : ObservableObject
 	/// </summary>
 	public NavTone BadgeTone => State switch
 	{
-		WorkflowListState.InvalidSchemaVersion => NavTone.Amber,
+		WorkflowListState.NewerSchema => NavTone.Amber,
 		WorkflowListState.Link => NavTone.Blue,
 		_ => NavTone.Red,
 	};
@@ -130,11 +130,11 @@ public sealed partial class WorkflowRowViewModel : ObservableObject
 		? "The file is gone from the library folder. Open it to save it again."
 		: State switch
 		{
-			WorkflowListState.Valid =>
-				Entry.Description is { Length: > 0 } d ? d : WorkflowTriggerPresentation.Summary(Entry.TriggerEvent, Entry.TriggerCount),
-			WorkflowListState.InvalidSchema => InvalidSummary,
-			WorkflowListState.InvalidSchemaVersion => "A newer version of Zensavex wrote this workflow. It opens read-only.",
-			WorkflowListState.MismatchedFilename => "Zensavex can't use this file name. Rename the file in the folder.",
+			WorkflowListState.Ok =>
+				WorkflowTriggerPresentation.Summary(Entry.TriggerEvent, Entry.TriggerCount),
+			WorkflowListState.Invalid => InvalidSummary,
+			WorkflowListState.NewerSchema => "A newer version of Zensavex wrote this workflow. It opens read-only.",
+			WorkflowListState.BadName => "Zensavex can't use this file name. Rename the file in the folder.",
 			WorkflowListState.Link => "A link to a file elsewhere. It opens read-only.",
 			_ => string.Empty,
 		};
@@ -142,7 +142,7 @@ public sealed partial class WorkflowRowViewModel : ObservableObject
 	/// <summary>The row's tooltip — the schema error message of an invalid, present file; null
 	/// for every other row.
 	/// </summary>
-	public string? RowTip => State == WorkflowListState.InvalidSchema && !IsMissing && !string.IsNullOrWhiteSpace(Entry.ErrorMessage)
+	public string? RowTip => State == WorkflowListState.Invalid && !IsMissing && !string.IsNullOrWhiteSpace(Entry.ErrorMessage)
 		? Entry.ErrorMessage
 		: null;
 
@@ -156,9 +156,9 @@ public sealed partial class WorkflowRowViewModel : ObservableObject
 	public string? Problems =>
 		State switch
 		{
-			WorkflowListState.Valid when Entry.ErrorCount > 0 => Count(Entry.ErrorCount, "error"),
-			WorkflowListState.Valid when Entry.WarningCount > 0 => Count(Entry.WarningCount, "warning"),
-			WorkflowListState.InvalidSchema when !IsMissing && Entry.ErrorCount > 0
+			WorkflowListState.Ok when Entry.ErrorCount > 0 => Count(Entry.ErrorCount, "error"),
+			WorkflowListState.Ok when Entry.WarningCount > 0 => Count(Entry.WarningCount, "warning"),
+			WorkflowListState.Invalid when !IsMissing && Entry.ErrorCount > 0
 				=> Count(Entry.ErrorCount, "error"),
 			_ => null,
 		};
@@ -168,40 +168,40 @@ public sealed partial class WorkflowRowViewModel : ObservableObject
 	/// <summary>Tone of <see cref="Problems"/> — muted for an invalid file, otherwise red for
 	/// errors and amber for warnings-only.
 	/// </summary>
-	public NavTone ProblemsTone => State == WorkflowListState.InvalidSchema
+	public NavTone ProblemsTone => State == WorkflowListState.Invalid
 		? NavTone.Muted
 		: Entry.ErrorCount > 0 ? NavTone.Red : NavTone.Amber;
 
 	/// <summary>One trailing span per flagging case. Invalid rows use
 	/// <see cref="ShowMutedProblems"/>, every other row uses <see cref="ShowTonedProblems"/>.
 	/// </summary>
-	public bool ShowTonedProblems => HasProblems && State != WorkflowListState.InvalidSchema;
+	public bool ShowTonedProblems => HasProblems && State != WorkflowListState.Invalid;
 
-	public bool ShowMutedProblems => HasProblems && State == WorkflowListState.InvalidSchema;
+	public bool ShowMutedProblems => HasProblems && State == WorkflowListState.Invalid;
 
 	/// <summary>True when the Open context item is enabled — every state but a mismatched file
 	/// name.
 	/// </summary>
-	public bool CanOpen => State is not WorkflowListState.MismatchedFilename;
+	public bool CanOpen => State is not WorkflowListState.BadName;
 
 	/// <summary>True for the states that keep the run-settings switches beneath the main row.
 	/// Only a mismatched-file-name row is name-only.
 	/// </summary>
-	public bool HasRunSettings => State is not WorkflowListState.MismatchedFilename;
+	public bool HasRunSettings => State is not WorkflowListState.BadName;
 
 	// Context-menu gates — by state, not display string.
-	public bool CanDuplicate => State == WorkflowListState.Valid && !IsMissing;
+	public bool CanDuplicate => State == WorkflowListState.Ok && !IsMissing;
 
 	/// <summary>
 	/// Unlike CanOpen, these also exclude a missing file. Opening a missing file is allowed, so it
 	/// can be saved again.
 	/// </summary>
-	public bool CanOpenInEditor => State != WorkflowListState.MismatchedFilename && !IsMissing;
+	public bool CanOpenInEditor => State != WorkflowListState.BadName && !IsMissing;
 
-	public bool CanDelete => State != WorkflowListState.MismatchedFilename && !IsMissing;
+	public bool CanDelete => State != WorkflowListState.BadName && !IsMissing;
 
 	// The start switch shows the current policy; its tooltip and accessible name offer the other one.
-	public bool IsAutoStart => StartPolicy == WorkflowStartPolicy.AutoStart;
+	public bool IsAutoStart => StartPolicy == WorkflowStartPolicy.Auto;
 
 	public string StartLabel => IsAutoStart ? "Auto-start" : "Ask first";
 
@@ -274,7 +274,7 @@ public sealed partial class WorkflowRowViewModel : ObservableObject
 	/// <summary>True for a valid, present workflow: the row can hand its file to the assistant
 	/// for editing.
 	/// </summary>
-	public bool CanEditWithAssistant => State == WorkflowListState.Valid && !IsMissing;
+	public bool CanEditWithAssistant => State == WorkflowListState.Ok && !IsMissing;
 
 	/// <summary>
 	/// Raised for every change to Background, including the constructor-free path through Apply.
