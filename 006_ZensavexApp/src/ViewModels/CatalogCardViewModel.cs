@@ -33,7 +33,7 @@ public partial class CatalogCardViewModel : ObservableObject
     public string Subtitle => Entry.Kind switch
     {
         CatalogItemKind.McpServer => "MCP server · Anthropic Directory",
-        CatalogItemKind.Skill when Entry.InstallMode == CatalogInstallMode.CodexSkillInstaller => "Skill · openai/skills",
+        CatalogItemKind.Skill when Entry.InstallMode == CatalogInstallMode.CopySkill => "Skill · openai/skills",
         CatalogItemKind.Skill => "Skills bundle · anthropics/skills (Claude plugin)",
         _ => $"Plugin · {Entry.MarketplaceName}",
     };
@@ -141,7 +141,7 @@ public partial class CatalogCardViewModel : ObservableObject
                         : "Acts on your computer.");
             }
 
-            if (Entry.Trust is CatalogTrust.Unverified)
+            if (Entry.Trust is CatalogTrust.ThirdParty)
             {
                 risks.Add("Third-party — it runs with your permissions. Install only what you trust.");
             }
@@ -170,12 +170,12 @@ public partial class CatalogCardViewModel : ObservableObject
     /// <summary>
     /// With no targets there is nowhere to install to, even when the entry itself is installable.
     /// </summary>
-    public bool CanInstall => !Entry.IsManagedByZensavex && Entry.InstallMode is not CatalogInstallMode.Unavailable && Targets.Count > 0;
+    public bool CanInstall => !Entry.IsManagedByZensavex && Entry.InstallMode is not CatalogInstallMode.None && Targets.Count > 0;
 
     public bool CanRemove => Entry.IsInstalled
         && !Entry.IsManagedByZensavex
         && (Entry.Kind is CatalogItemKind.Plugin or CatalogItemKind.McpServer
-            || Entry.InstallMode is CatalogInstallMode.CodexSkillInstaller);
+            || Entry.InstallMode is CatalogInstallMode.CopySkill);
 
     public string? ShelfNote => Entry.ShelfNote;
 
@@ -191,7 +191,7 @@ public partial class CatalogCardViewModel : ObservableObject
         };
 
     /// <summary>Why <see cref="CanInstall"/> is false, when no target was found, so the card still explains itself.</summary>
-    public string? UnavailableText => Entry.InstallMode is CatalogInstallMode.Unavailable && !Entry.IsManagedByZensavex
+    public string? UnavailableText => Entry.InstallMode is CatalogInstallMode.None && !Entry.IsManagedByZensavex
         ? Entry.Kind is not CatalogItemKind.McpServer
             ? "This item can't be installed from the catalog."
             : "Zensavex can't add this server for you: its install line needs your own values (keys, options) or isn't one Zensavex runs. Add it from a terminal using its documentation."
@@ -201,9 +201,9 @@ public partial class CatalogCardViewModel : ObservableObject
 
     public string? InstalledText => Entry.IsInstalled ? $"Installed: {string.Join(", ", Entry.InstalledIn)}" : null;
 
-    public string? SeenByText => SelectedTarget is { } target ? $"Seen by {target.SeenBy}" : null;
+    public string? SeenByText => SelectedTarget is { } target ? $"Seen by {target.Description}" : null;
 
-    public string? TargetNote => SelectedTarget?.Note;
+    public string? TargetNote => SelectedTarget?.Footnote;
 
     /// <summary>The exact command that will run, where there is one to show (NGE-1059).</summary>
     public string? CommandPreview
