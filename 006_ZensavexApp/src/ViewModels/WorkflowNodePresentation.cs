@@ -70,7 +70,7 @@ public static class WorkflowNodePresentation
                 : OneLine(Subtitle(node)),
             Tooltip: node.Spec?.Label ?? "Unknown type",
             Trigger: trigger,
-            HarnessKind: type is WorkflowNodeType.Spawn or WorkflowNodeType.Decision
+            HarnessKind: type is WorkflowNodeType.Agent or WorkflowNodeType.Router
                 ? BrandedHarness(node.GetText("harness"))
                 : null);
     }
@@ -79,30 +79,30 @@ public static class WorkflowNodePresentation
     public static WorkflowNodeShape ShapeOf(WorkflowNodeType type) => type switch
     {
         WorkflowNodeType.Trigger => WorkflowNodeShape.Trigger,
-        WorkflowNodeType.Fork or WorkflowNodeType.Join => WorkflowNodeShape.Compact,
-        WorkflowNodeType.Exit => WorkflowNodeShape.End,
+        WorkflowNodeType.Parallel or WorkflowNodeType.Join => WorkflowNodeShape.Compact,
+        WorkflowNodeType.End => WorkflowNodeShape.End,
         _ => WorkflowNodeShape.Standard,
     };
 
     /// <summary>Whether a node type is drawn dashed rather than solid.</summary>
     public static bool IsDashed(WorkflowNodeType type) =>
-        type is WorkflowNodeType.Wait or WorkflowNodeType.Schedule;
+        type is WorkflowNodeType.Wait or WorkflowNodeType.ReadEvents;
 
     /// <summary>The theme-resource key a node type's accent resolves to.</summary>
     public static string AccentKeyOf(WorkflowNodeType type) => type switch
     {
         WorkflowNodeType.Trigger => "ToneGoldBrush",
-        WorkflowNodeType.Spawn => "ToneOrangeBrush",
-        WorkflowNodeType.Decision => "WorkflowRouterBrush",
-        WorkflowNodeType.Operate => "WorkflowActionBrush",
-        WorkflowNodeType.Branch or WorkflowNodeType.Switch
-            or WorkflowNodeType.Fork or WorkflowNodeType.Join => "ToneVioletBrush",
-        WorkflowNodeType.Approval => "WorkflowHumanBrush",
-        WorkflowNodeType.Wait or WorkflowNodeType.Schedule or WorkflowNodeType.Emit => "WorkflowEventBrush",
-        WorkflowNodeType.Extract => "WorkflowDataBrush",
+        WorkflowNodeType.Agent => "ToneOrangeBrush",
+        WorkflowNodeType.Router => "WorkflowRouterBrush",
+        WorkflowNodeType.Action => "WorkflowActionBrush",
+        WorkflowNodeType.Condition or WorkflowNodeType.Switch
+            or WorkflowNodeType.Parallel or WorkflowNodeType.Join => "ToneVioletBrush",
+        WorkflowNodeType.Human => "WorkflowHumanBrush",
+        WorkflowNodeType.Wait or WorkflowNodeType.ReadEvents or WorkflowNodeType.Delay => "WorkflowEventBrush",
+        WorkflowNodeType.Variables => "WorkflowDataBrush",
         WorkflowNodeType.Memory => "WorkflowMemoryBrush",
-        WorkflowNodeType.Collect => "WorkflowArtifactsBrush",
-        WorkflowNodeType.Exit => "ToneGreyBrush",
+        WorkflowNodeType.Artifacts => "WorkflowArtifactsBrush",
+        WorkflowNodeType.End => "ToneGreyBrush",
         _ => "TextFaintBrush",
     };
 
@@ -110,20 +110,20 @@ public static class WorkflowNodePresentation
     public static LucideIconKind IconOf(WorkflowNodeType type) => type switch
     {
         WorkflowNodeType.Trigger => LucideIconKind.Zap,
-        WorkflowNodeType.Spawn => LucideIconKind.Sparkles,
-        WorkflowNodeType.Decision => LucideIconKind.Signpost,
-        WorkflowNodeType.Operate => LucideIconKind.Play,
-        WorkflowNodeType.Branch or WorkflowNodeType.Switch => LucideIconKind.Diamond,
-        WorkflowNodeType.Fork => LucideIconKind.Split,
+        WorkflowNodeType.Agent => LucideIconKind.Sparkles,
+        WorkflowNodeType.Router => LucideIconKind.Signpost,
+        WorkflowNodeType.Action => LucideIconKind.Play,
+        WorkflowNodeType.Condition or WorkflowNodeType.Switch => LucideIconKind.Diamond,
+        WorkflowNodeType.Parallel => LucideIconKind.Split,
         WorkflowNodeType.Join => LucideIconKind.Merge,
-        WorkflowNodeType.Approval => LucideIconKind.UserCheck,
+        WorkflowNodeType.Human => LucideIconKind.UserCheck,
         WorkflowNodeType.Wait => LucideIconKind.Hourglass,
-        WorkflowNodeType.Schedule => LucideIconKind.Inbox,
-        WorkflowNodeType.Emit => LucideIconKind.Timer,
-        WorkflowNodeType.Extract => LucideIconKind.Braces,
+        WorkflowNodeType.ReadEvents => LucideIconKind.Inbox,
+        WorkflowNodeType.Delay => LucideIconKind.Timer,
+        WorkflowNodeType.Variables => LucideIconKind.Braces,
         WorkflowNodeType.Memory => LucideIconKind.Database,
-        WorkflowNodeType.Collect => LucideIconKind.Package,
-        WorkflowNodeType.Exit => LucideIconKind.Flag,
+        WorkflowNodeType.Artifacts => LucideIconKind.Package,
+        WorkflowNodeType.End => LucideIconKind.Flag,
         _ => LucideIconKind.FileQuestionMark,
     };
 
@@ -141,13 +141,13 @@ public static class WorkflowNodePresentation
         var detail = node.Type switch
         {
             // The preset's label, unless it is the custom one.
-            WorkflowNodeType.Spawn => NonBlank(node.GetText("preset")) is { } preset &&
+            WorkflowNodeType.Agent => NonBlank(node.GetText("preset")) is { } preset &&
                 !string.Equals(preset, "custom", StringComparison.OrdinalIgnoreCase)
                     ? WorkflowAgentPresets.Find(preset)?.Label ?? WorkflowTriggerPresentation.Words(preset)
                     : null,
 
             // The package prefix of the reference, or the whole reference when it has none.
-            WorkflowNodeType.Operate => NonBlank(node.GetText("uses"))?.Trim() is { } uses &&
+            WorkflowNodeType.Action => NonBlank(node.GetText("uses"))?.Trim() is { } uses &&
                 uses.IndexOf('.') is var dot && dot != 0
                     ? dot < 0 ? uses : uses[..dot]
                     : null,
@@ -197,26 +197,26 @@ public static class WorkflowNodePresentation
                 : NotConfigured,
 
             // 'harness · effort · permissions' - every part optional, present only where written.
-            WorkflowNodeType.Spawn => Joined(
+            WorkflowNodeType.Agent => Joined(
                 Harness(node.GetText("harness")),
                 Effort(node.GetText("effort")),
                 Humanized(node.GetText("permissions"))),
 
-            WorkflowNodeType.Decision => Joined(
+            WorkflowNodeType.Router => Joined(
                 Counted(ItemCount(node, "routes"), "route"),
                 Effort(node.GetText("effort"))),
 
-            WorkflowNodeType.Operate => NonBlank(node.GetText("uses")) is { } uses
+            WorkflowNodeType.Action => NonBlank(node.GetText("uses")) is { } uses
                 ? Operation(uses)
                 : NotConfigured,
 
             // A condition is an expression, not prose to re-humanise.
-            WorkflowNodeType.Branch => NonBlank(node.GetText("if"))?.Trim() ?? "If / else",
+            WorkflowNodeType.Condition => NonBlank(node.GetText("if"))?.Trim() ?? "If / else",
 
             WorkflowNodeType.Switch => NonBlank(node.GetText("value"))?.Trim() ?? Counted(ItemCount(node, "cases"), "case"),
 
             // "mode · first channel".
-            WorkflowNodeType.Approval => Joined(
+            WorkflowNodeType.Human => Joined(
                 Humanized(node.Spec?.ModeOf(node.Mapping) ?? node.GetText("mode")),
                 Humanized(node.GetList("channels").FirstOrDefault())),
 
@@ -224,21 +224,21 @@ public static class WorkflowNodePresentation
                 WorkflowTriggerPresentation.Readable(waited),
             WorkflowNodeType.Wait => NotConfigured,
 
-            WorkflowNodeType.Schedule => Events(node.GetList("events")),
+            WorkflowNodeType.ReadEvents => Events(node.GetList("events")),
 
-            WorkflowNodeType.Emit => NonBlank(node.GetText("duration"))?.Trim(),
+            WorkflowNodeType.Delay => NonBlank(node.GetText("duration"))?.Trim(),
 
             // How many values a node works out - not how many keys the mapping holds.
-            WorkflowNodeType.Extract when node.Get("values") is YamlMapping values =>
+            WorkflowNodeType.Variables when node.Get("values") is YamlMapping values =>
                 Counted(values.Entries.Length, "value"),
-            WorkflowNodeType.Extract => Counted(0, "value"),
+            WorkflowNodeType.Variables => Counted(0, "value"),
 
             // Which operation this memory node performs.
             WorkflowNodeType.Memory => Humanized(node.GetText("operation")),
 
-            WorkflowNodeType.Collect => Counted(ItemCount(node, "collect"), "source"),
+            WorkflowNodeType.Artifacts => Counted(ItemCount(node, "collect"), "source"),
 
-            WorkflowNodeType.Exit => null,
+            WorkflowNodeType.End => null,
 
             WorkflowNodeType.Unknown => node.TypeName ?? "No type",
             _ => null,
