@@ -1,6 +1,4 @@
-using Zensavex.App.Services.Accounts;
 using Zensavex.App.Services.Onboarding;
-using Zensavex.App.Services.Workspaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Zensavex.App.ViewModels.Onboarding;
