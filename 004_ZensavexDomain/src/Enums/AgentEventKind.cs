@@ -11,5 +11,8 @@ public enum AgentEventKind
     Idle = 3,
     Ended = 4,
     SubagentStarted = 5,
-    SubagentStopped = 6
+    SubagentStopped = 6,
+    // Read by the App's rows and main window (agent ready for input; agent process exited).
+    Ready = 7,
+    Exited = 8
 }

@@ -138,6 +138,9 @@ public abstract partial class WorkspaceRowViewModel : ViewModelBase
     public bool IsAgentReady =>
         AgentStatus == AgentEventKind.Ready;
 
+    /// <summary>True when the row has an agent status to show.</summary>
+    public bool HasAgentStatus => AgentStatus is not null;
+
     /// <summary>Accessible row name: workspace, optional cloud, harness, and optional status.</summary>
     public virtual string WorkspaceAccessibleName
     {
