@@ -120,6 +120,9 @@ public partial class FolderSessionNodeViewModel : WorkspaceRowViewModel
 
     /// <summary>Closes the "unknown session" race (FEAT-67): the composer Go path and the agent-prompt
     /// running flip both gate on it.</summary>
+    /// <summary>True once a cleanup (removal) of the session has been requested.</summary>
+    public bool IsBeingRemoved => CleanupRequestedAt is not null;
+
     public bool CanLaunchAgent => CleanupRequestedAt is null && FolderSession.CanLaunchAgent(State);
 
     /// <summary>
@@ -249,7 +252,7 @@ public partial class FolderSessionNodeViewModel : WorkspaceRowViewModel
     /// agent-state text is not touched by this path.
     /// </summary>
     internal bool ApplyCompositeReview(int count, long ticket, System.DateTime nowUtc)
-        => ApplyReviewCountCore(count, stateText: null, ticket, nowUtc);
+        => ApplyReviewCountCore(count, facts: null, ticket, nowUtc);
 
     partial void OnStateChanged(FolderSessionState value)
     {

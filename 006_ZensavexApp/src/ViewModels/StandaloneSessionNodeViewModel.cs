@@ -20,6 +20,8 @@ public sealed partial class StandaloneSessionNodeViewModel : WorkspaceRowViewMod
     /// <summary>The session's own key.</summary>
     public string SessionKey { get; }
     public Guid? FolderId { get; }
+    /// <summary>True when the session is attached to a folder.</summary>
+    public bool IsFolderLink => FolderId is not null;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(WorkspaceTooltip))]

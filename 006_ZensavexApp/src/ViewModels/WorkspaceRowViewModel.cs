@@ -337,7 +337,7 @@ public abstract partial class WorkspaceRowViewModel : ViewModelBase
     /// and changes nothing if a newer read has already been applied.
     /// </summary>
     protected bool ApplyReviewCountCore(
-        int count, ReviewPrFacts facts, long ticket, DateTime nowUtc)
+        int count, ReviewPrFacts? facts, long ticket, DateTime nowUtc)
     {
         // Equal tickets are accepted, so reapplying the same read replaces its result; only
         // strictly older tickets are dropped. For example, if reads 3 and 4 are in flight and 4

@@ -28,7 +28,7 @@ public partial class WorktreeNodeViewModel : WorkspaceRowViewModel
     public string DisplayName => BranchName ?? System.IO.Path.GetFileName(Path.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar));
 
     public bool IsFolderSessionMember => OwningFolderSession is not null;
-    public WorkspaceRowViewModel StatusRow => OwningFolderSession ?? this;
+    public WorkspaceRowViewModel StatusRow => OwningFolderSession ?? (WorkspaceRowViewModel)this;
     public string? FolderSessionMarkerText
         => OwningFolderSession is { } session
             ? session.Folder is { } folder
