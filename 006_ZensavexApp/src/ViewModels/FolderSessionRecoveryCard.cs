@@ -9,14 +9,14 @@ public sealed record FolderSessionRecoveryActionItem(
     FolderSessionNodeViewModel Session,
     FolderSessionRecoveryAction Action,
     string Label,
-    bool IsAccent = false,
-    bool IsDangerSoft = false)
+    bool IsPrimary = false,
+    bool IsDestructive = false)
 {
     /// <summary>
     /// Every button that is not the accent is drawn outlined, whether or not it is also marked
     /// danger-soft.
     /// </summary>
-    public bool IsOutline => !IsAccent;
+    public bool IsOutline => !IsPrimary;
 }
 
 /// <summary>
