@@ -138,6 +138,9 @@ public abstract partial class WorkspaceRowViewModel : ViewModelBase
     public bool IsAgentReady =>
         AgentStatus == AgentEventKind.Ready;
 
+    /// <summary>True when the row has an agent status to show.</summary>
+    public bool HasAgentStatus => AgentStatus is not null;
+
     /// <summary>Accessible row name: workspace, optional cloud, harness, and optional status.</summary>
     public virtual string WorkspaceAccessibleName
     {
@@ -334,7 +337,7 @@ public abstract partial class WorkspaceRowViewModel : ViewModelBase
     /// and changes nothing if a newer read has already been applied.
     /// </summary>
     protected bool ApplyReviewCountCore(
-        int count, ReviewPrFacts facts, long ticket, DateTime nowUtc)
+        int count, ReviewPrFacts? facts, long ticket, DateTime nowUtc)
     {
         // Equal tickets are accepted, so reapplying the same read replaces its result; only
         // strictly older tickets are dropped. For example, if reads 3 and 4 are in flight and 4
