@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Zensavex.Application;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.FolderSessions;
 using Zensavex.Domain.Entities;
@@ -15,8 +16,7 @@ namespace Zensavex.Tests.FolderSessions;
 
 /// <summary>
 /// A temp folder holding loose files and a git repository, a data folder of its own, and the folder-session
-/// services registered the way the application registers them (AddFolderSessions beside the git engine, the
-/// folder file system and persistence).
+/// services registered by <c>AddZensavexApplication</c> as the program registers them.
 /// </summary>
 internal sealed class FolderSessionHarness : IAsyncDisposable
 {
@@ -30,40 +30,10 @@ internal sealed class FolderSessionHarness : IAsyncDisposable
 
         var services = new ServiceCollection();
         services.AddLogging(b => b.SetMinimumLevel(LogLevel.Warning));
-        services.AddZensavexPersistence(Path.Combine(DataRoot, "state.db"));
+        services.AddZensavexApplication(databasePath: Path.Combine(DataRoot, "state.db"));
         services.AddSingleton<IAppPaths>(new HarnessPaths(DataRoot));
-        services.AddSingleton<CliGitEngine>();
-        services.AddSingleton<IGitEngine>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitRepositoryProbe>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitWorkingCopy>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitDiffs>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitBranches>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitWorktrees>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitSnapshot>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitRemotes>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitIntegration>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitConflicts>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitHistory>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitStash>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitConfig>(sp => sp.GetRequiredService<CliGitEngine>());
-        // The application core's services the folder sessions call, as DependencyInjection registers them.
-        services.AddScoped<IGitContextResolver, GitContextResolver>();
-        services.AddScoped<IMainCheckoutResolver, MainCheckoutResolver>();
-        services.AddScoped<ISettingsService, SettingsService>();
-        services.AddScoped<IRepoService, RepoService>();
-        services.AddScoped<IWorktreeService, WorktreeService>();
-        services.AddScoped<IWorktreeCarryoverService, WorktreeCarryoverService>();
-        services.AddScoped<ICommitService, CommitService>();
-        services.AddScoped<ISyncService, SyncService>();
-        services.AddScoped<ICommitInspectionService, CommitInspectionService>();
-        services.AddScoped<IBranchOpsService, BranchOpsService>();
-        services.AddScoped<IIntegrationAccountService, IntegrationAccountService>();
-        services.AddZensavexIntegrations();
         // The program hands the container its one event log.
         services.AddSingleton<IEventLogService>(new EventLogService());
-        services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
-        services.AddSingleton(TimeProvider.System);
-        services.AddFolderSessions();
         Services = services.BuildServiceProvider();
     }
 

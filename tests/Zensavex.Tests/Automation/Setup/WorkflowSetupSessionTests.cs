@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
+using Zensavex.Application;
 using Zensavex.Application.Services.Automation;
 using Zensavex.Application.Services.Automation.Model;
 using Zensavex.Application.Services.Automation.Setup;
@@ -73,40 +74,10 @@ public class WorkflowSetupSessionTests
         var services = new ServiceCollection();
         services.AddSingleton<IAppPaths>(new Paths(root));
         services.AddLogging(b => b.SetMinimumLevel(LogLevel.Warning));
-        services.AddSingleton(TimeProvider.System);
-        services.AddZensavexPersistence(Path.Combine(root, "state.db"));
-        services.AddSingleton<CliGitEngine>();
-        services.AddSingleton<IGitEngine>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitRepositoryProbe>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitWorkingCopy>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitDiffs>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitBranches>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitWorktrees>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitSnapshot>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitRemotes>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitIntegration>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitConflicts>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitHistory>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitStash>(sp => sp.GetRequiredService<CliGitEngine>());
-        services.AddSingleton<IGitConfig>(sp => sp.GetRequiredService<CliGitEngine>());
-        // The application core's services the folder sessions call, as DependencyInjection registers them.
-        services.AddScoped<IGitContextResolver, GitContextResolver>();
-        services.AddScoped<IMainCheckoutResolver, MainCheckoutResolver>();
-        services.AddScoped<ISettingsService, SettingsService>();
-        services.AddScoped<IRepoService, RepoService>();
-        services.AddScoped<IWorktreeService, WorktreeService>();
-        services.AddScoped<IWorktreeCarryoverService, WorktreeCarryoverService>();
-        services.AddScoped<ICommitService, CommitService>();
-        services.AddScoped<ISyncService, SyncService>();
-        services.AddScoped<ICommitInspectionService, CommitInspectionService>();
-        services.AddScoped<IBranchOpsService, BranchOpsService>();
-        services.AddScoped<IIntegrationAccountService, IntegrationAccountService>();
-        services.AddZensavexIntegrations();
+        services.AddZensavexApplication(databasePath: Path.Combine(root, "state.db"));
         // The program hands the container its one event log.
         services.AddSingleton<IEventLogService>(new EventLogService());
-        services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
         services.AddSingleton(model);
-        services.AddAutomation();
         var provider = services.BuildServiceProvider();
         return (provider.GetRequiredService<WorkflowSetupSession>(), provider);
     }
