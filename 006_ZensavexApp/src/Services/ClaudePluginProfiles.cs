@@ -20,3 +20,17 @@ internal sealed record ClaudePluginTargetResult(
     ClaudePluginTarget Target,
     string ShippedVersion,
     Zensavex.Application.Services.ClaudeCodePluginInstallResult Result);
+
+/// <summary>Per-profile plugin-update results, folded for the manual update and its toast.</summary>
+internal sealed record ClaudePluginUpdateResult(System.Collections.Generic.IReadOnlyList<ClaudePluginTargetResult> Profiles)
+{
+    /// <summary>Every attempted profile updated.</summary>
+    public bool Success => Profiles.All(p => p.Result.Success);
+
+    /// <summary>The toast text: a lone default-home result shows its message alone; otherwise each is labeled.</summary>
+    public string Message => Profiles is [{ Target.ConfigDir: null } single]
+        ? single.Result.Message
+        : string.Join(
+            "\n\n",
+            Profiles.Select(p => $"{p.Target.Label}: {p.Result.Message}"));
+}

@@ -1,4 +1,3 @@
-using Zensavex.Domain.Git;
 
 namespace Zensavex.App.Services;
 

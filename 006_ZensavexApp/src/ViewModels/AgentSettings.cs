@@ -82,7 +82,8 @@ public enum SettingsSearchGate
     ZensavexServer,
     ZensavexAccount,
     DevelopmentBuild,
-    IsolatedFolderSessions
+    IsolatedFolderSessions,
+    AnyProviderKnown
 }
 
 public enum SettingsLinkTarget

@@ -363,7 +363,7 @@ public partial class ClaudeCodePluginSettingsViewModel : ViewModelBase, IClosabl
         var result = await ClaudePluginProfiles.UpdateOutdatedAsync(
             services.GetRequiredService<IClaudeCodePluginService>(),
             services.GetService<IClaudeProfileService>(),
-            update: (configDir, update) => AgentStatusOwnership.RunAsync(services, "claude",
+            runFor: (configDir, update) => AgentStatusOwnership.RunAsync(services, "claude",
                 AgentStatusOwnership.ClaudeDirectory(configDir),
                 _ => update(), () => PluginStatusMessage = WaitingForInstallMessage));
         PluginStatusMessage = result.Message;

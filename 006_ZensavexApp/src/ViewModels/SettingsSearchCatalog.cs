@@ -40,7 +40,7 @@ internal static class SettingsSearchCatalog
         yield return new SettingsSearchEntry(SettingsPane.Account, "Zensavex account",
             "Zensavex account", "ZensavexAccountSection",
             "sign in out log in login logout email zensavex cloud iphone ios mobile account profile devices",
-            gate: SettingsSearchGate.ZensavexAccount);
+            Gate: SettingsSearchGate.ZensavexAccount);
 
         // Agents
         yield return new SettingsSearchEntry(SettingsPane.Agents, "Claude Code",
@@ -98,7 +98,7 @@ internal static class SettingsSearchCatalog
         yield return new SettingsSearchEntry(SettingsPane.Agents, "Repair the zensavex CLI",
             "Agents", "AgentStatusSection",
             "status updates integrations path plugin hooks install shadowed stale link",
-            gate: SettingsSearchGate.CliRepair);
+            Gate: SettingsSearchGate.CliRepair);
 
         // Accounts
         yield return new SettingsSearchEntry(SettingsPane.Integrations, "Connected accounts",
@@ -114,7 +114,7 @@ internal static class SettingsSearchCatalog
             yield return new SettingsSearchEntry(SettingsPane.Integrations, provider.Name,
                 "Accounts", $"{provider.Section}Provider",
                 $"account accounts connect integration manage {provider.Keywords}",
-                providerKey: provider.Key);
+                ProviderKey: provider.Key);
             // Accounts are matched to providers by key only. An account whose ProviderKey is not
             // in Providers never gets an entry. The accounts list is scanned once for each
             // provider, six times in all. Two accounts with the same name each get their own
@@ -130,31 +130,31 @@ internal static class SettingsSearchCatalog
                 yield return new SettingsSearchEntry(SettingsPane.Integrations, $"{account.Name} {account.Credential}",
                     address, "AccountsSection",
                     "token pat key replace refused denied access sync now remove account credentials",
-                    providerKey: provider.Key, accountId: account.Id);
+                    ProviderKey: provider.Key, AccountId: account.Id);
                 // Per-account copy of the inbox filters. It shares its vocabulary with the
                 // aggregate card below, so one query can surface both.
                 yield return new SettingsSearchEntry(SettingsPane.Integrations, "Inbox filters",
                     address, "InboxFiltersSection", InboxFiltersKeywords,
-                    providerKey: provider.Key, accountId: account.Id);
+                    ProviderKey: provider.Key, AccountId: account.Id);
                 yield return new SettingsSearchEntry(SettingsPane.Integrations, "Task status",
                     address, "TaskStatusSection", TaskStatusKeywords,
-                    providerKey: provider.Key, accountId: account.Id);
+                    ProviderKey: provider.Key, AccountId: account.Id);
             }
             // Last: typing a provider name also offers Connect as a jump target.
             yield return new SettingsSearchEntry(SettingsPane.Integrations, $"{provider.Name} {provider.Example}",
                 $"Accounts › {provider.Name} › Connect", $"{provider.Section}ConnectForm",
                 $"token pat key connect add account sign in permissions scopes",
-                providerKey: provider.Key, gate: SettingsSearchGate.ProviderKnown);
+                ProviderKey: provider.Key, Gate: SettingsSearchGate.NotConnected);
         }
         // The policy vocabulary appears whether or not any account is connected:
         // settings are findable before integrations. These aggregate cards carry
         // no provider or account, so a jump opens the section.
         yield return new SettingsSearchEntry(SettingsPane.Integrations, "Inbox filters", "Accounts",
-            "InboxFiltersSection", InboxFiltersKeywords, gate: SettingsSearchGate.AnyProviderKnown);
+            "InboxFiltersSection", InboxFiltersKeywords, Gate: SettingsSearchGate.AnyProviderKnown);
         // Labelled "Task status rules" to tell it apart from the per-account "Task status" cards,
         // which use the same keywords and section.
         yield return new SettingsSearchEntry(SettingsPane.Integrations, "Task status rules", "Accounts",
-            "TaskStatusSection", TaskStatusKeywords, gate: SettingsSearchGate.AnyProviderKnown);
+            "TaskStatusSection", TaskStatusKeywords, Gate: SettingsSearchGate.AnyProviderKnown);
 
         // Git
         yield return new SettingsSearchEntry(SettingsPane.Git, "Settings for a repository",
@@ -195,7 +195,7 @@ internal static class SettingsSearchCatalog
         yield return new SettingsSearchEntry(SettingsPane.Git, "Password store",
             signInAddress, "GitPasswordStoreSetting",
             "credential helper manager osxkeychain keychain wincred store https passwords",
-            subtitle: "where Git keeps HTTPS tokens");
+            Description: "where Git keeps HTTPS tokens");
         yield return new SettingsSearchEntry(SettingsPane.Git, "SSH key for servers",
             signInAddress, "GitSshKeySection",
             "ssh private key identity file core.sshCommand credentials");
@@ -204,7 +204,7 @@ internal static class SettingsSearchCatalog
         yield return new SettingsSearchEntry(SettingsPane.Git, "Tokens stored in Zensavex",
             signInAddress, "GitHttpsTokensSection",
             "personal access token pat https host forget legacy credentials",
-            gate: SettingsSearchGate.Enterprise, subtitle: "Git doesn’t use them");
+            Gate: SettingsSearchGate.StoredTokens, Description: "Git doesn’t use them");
         yield return new SettingsSearchEntry(SettingsPane.Git, "Advanced: edit Git config",
             "Git › Advanced", "GitAdvancedSection",
             "git config all keys aliases set unset");
@@ -226,7 +226,7 @@ internal static class SettingsSearchCatalog
         yield return new SettingsSearchEntry(SettingsPane.Workspaces, "Large folders",
             "Workspaces › Folder sessions", "FolderSessionLimitsSection",
             "folder session large size files megabytes mb gigabytes limit threshold copy warning",
-            gate: SettingsSearchGate.FolderSessions);
+            Gate: SettingsSearchGate.IsolatedFolderSessions);
 
         // Notifications
         yield return new SettingsSearchEntry(SettingsPane.Notifications, "Desktop notifications",
@@ -261,18 +261,18 @@ internal static class SettingsSearchCatalog
         yield return new SettingsSearchEntry(SettingsPane.General, "Experimental",
             "General › Experimental", "ExperimentsSection",
             "advanced features co-authors beta",
-            gate: SettingsSearchGate.Experiments);
+            Gate: SettingsSearchGate.DevelopmentBuild);
 
         // Automation
         yield return new SettingsSearchEntry(SettingsPane.Automation, "Telegram",
             "Automation › Connections", "TelegramConnection",
             "bot group topic forum chat messages runs notify",
-            gate: SettingsSearchGate.Telegram, subtitle: "where workflow runs message you");
+            Gate: SettingsSearchGate.Telegram, Description: "where workflow runs message you");
         // Gated separately from Telegram, so each connection appears only under its own condition.
         yield return new SettingsSearchEntry(SettingsPane.Automation, "Zensavex webhooks",
             "Automation › Connections", "ZensavexServerConnection",
             "webhook webhooks trigger triggers device key",
-            gate: SettingsSearchGate.ZensavexServer);
+            Gate: SettingsSearchGate.ZensavexServer);
 
         // About
         yield return new SettingsSearchEntry(SettingsPane.About, "Version",
