@@ -1,0 +1,57 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Zensavex.App;
+using Zensavex.Application;
+using Zensavex.Application.Services;
+using Zensavex.Domain.Interfaces;
+using Zensavex.Persistence;
+
+namespace Zensavex.Tests.App.Settings;
+
+/// <summary>
+/// The settings screens' services as the program registers them (<c>AddZensavexApplication</c>, the
+/// data folder's paths, the build facts) over one data folder. Disposing it and starting another on
+/// the same folder is a restart.
+/// </summary>
+internal sealed class SettingsHost : IAsyncDisposable
+{
+    private SettingsHost(string dataRoot)
+    {
+        DataRoot = dataRoot;
+        var services = new ServiceCollection();
+        services.AddLogging(b => b.SetMinimumLevel(LogLevel.Warning));
+        services.AddZensavexApplication(databasePath: Path.Combine(dataRoot, "state.db"));
+        services.AddSingleton<IAppPaths>(new DataPaths(dataRoot));
+        services.AddSingleton<IEventLogService>(new EventLogService());
+        services.AddSingleton(BuildInfo.AppFacts);
+        Services = services.BuildServiceProvider();
+    }
+
+    public string DataRoot { get; }
+
+    public ServiceProvider Services { get; }
+
+    public IServiceScopeFactory Scopes => Services.GetRequiredService<IServiceScopeFactory>();
+
+    public static async Task<SettingsHost> StartAsync(string dataRoot)
+    {
+        Directory.CreateDirectory(dataRoot);
+        var host = new SettingsHost(dataRoot);
+        await host.Services.InitializeDatabaseAsync();
+        return host;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Services.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+    }
+
+    private sealed class DataPaths(string dataRoot) : IAppPaths
+    {
+        public string DataRoot { get; } = dataRoot;
+        public string ArtifactsRoot => Path.Combine(DataRoot, "artifacts");
+        public string RepositoriesRoot => Path.Combine(DataRoot, "repositories");
+        public string EditorProxyPath => Path.Combine(DataRoot, "editor-proxy");
+    }
+}
