@@ -20,6 +20,8 @@ internal sealed class AppCoreHost : IAsyncDisposable
 
     public ServiceProvider Services { get; }
 
+    public IServiceScopeFactory Scopes => Services.GetRequiredService<IServiceScopeFactory>();
+
     private AppCoreHost()
     {
         Directory.CreateDirectory(Root);
@@ -47,7 +49,7 @@ internal sealed class AppCoreHost : IAsyncDisposable
         try { Directory.Delete(Root, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
-    private sealed class TempAppPaths(string root) : IAppPaths
+    internal sealed class TempAppPaths(string root) : IAppPaths
     {
         public string DataRoot { get; } = root;
         public string ArtifactsRoot { get; } = Path.Combine(root, "artifacts");

@@ -6,6 +6,7 @@ using Zensavex.Domain.Interfaces;
 using Zensavex.Git.FileSystem;
 using Zensavex.Integrations.Credentials;
 using Zensavex.Stubs.ZensavexServer;
+using Zensavex.Tests.Application;
 
 namespace Zensavex.Tests.Diagnostics;
 
@@ -22,7 +23,7 @@ public sealed class ZensavexSignInTests : IAsyncLifetime
         var services = new ServiceCollection();
         services.AddLogging();
         services.AddSingleton(TimeProvider.System);
-        services.AddSingleton<IAppPaths>(new Paths(_root));
+        services.AddSingleton<IAppPaths>(new AppCoreHost.TempAppPaths(_root));
         services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
         services.AddSingleton<IFilesystemOpener, Browser>();
         services.AddSingleton<ICredentialStore>(new FileCredentialStore(Path.Combine(_root, "credentials")));
@@ -112,16 +113,8 @@ public sealed class ZensavexSignInTests : IAsyncLifetime
         Assert.Empty(Directory.EnumerateFiles(ZensavexServerAccountStore.SecretsRootOf(_root), "*", SearchOption.AllDirectories));
     }
 
-    private sealed class Paths(string root) : IAppPaths
-    {
-        public string DataRoot => root;
-        public string ArtifactsRoot => Path.Combine(root, "artifacts");
-        public string RepositoriesRoot => Path.Combine(root, "repositories");
-        public string EditorProxyPath => Path.Combine(root, "editor");
-    }
-
     /// <summary>The browser: follows the authorization URL's redirect back to the loopback listener.</summary>
-    private sealed class Browser : IFilesystemOpener
+    internal sealed class Browser : IFilesystemOpener
     {
         public Task OpenFolderAsync(string absolutePath, CancellationToken cancellationToken = default) => Task.CompletedTask;
 

@@ -11,7 +11,7 @@ public sealed class GitUserSettingsTests
     [Fact]
     public async Task A_repository_user_name_saved_in_settings_is_read_back_by_a_new_settings_view()
     {
-        await using var host = await GuiHost.StartAsync();
+        await using var host = await AppCoreHost.StartAsync();
         var repoPath = Path.Combine(host.Root, "repo");
         Directory.CreateDirectory(repoPath);
         CommitTests.Git(repoPath, "init", "-q", "-b", "main");

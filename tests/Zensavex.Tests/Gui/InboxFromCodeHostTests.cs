@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Zensavex.Application.Services;
 using Zensavex.Domain.Enums;
 using Zensavex.Stubs.CodeHostServer;
+using Zensavex.Tests.Application;
 
 namespace Zensavex.Tests.Gui;
 
@@ -33,7 +34,7 @@ public sealed class InboxFromCodeHostTests
     public async Task A_GitHub_account_added_with_a_token_fills_the_inbox_with_its_assigned_issues_but_not_its_pull_requests()
     {
         using var server = CodeHostStandIn.Start(Data);
-        await using var host = await GuiHost.StartAsync();
+        await using var host = await AppCoreHost.StartAsync();
 
         Guid accountId;
         using (var scope = host.Services.CreateScope())

@@ -11,38 +11,46 @@ namespace Zensavex.Tests.Integrations;
 /// </summary>
 internal sealed class LoopbackHttpServer : IDisposable
 {
-    private HttpListener _listener;
+    private readonly HttpListener _listener;
     private readonly Func<HttpListenerRequest, (int Status, string Body)> _handler;
     private readonly Task _loop;
 
     public LoopbackHttpServer(Func<HttpListenerRequest, (int Status, string Body)> handler)
     {
         _handler = handler;
-        // A free port is found by binding port 0; another test may take it before the listener
-        // does, so a taken port is tried again with a new one.
+        _listener = StartOnFreePort(out var baseUrl);
+        BaseUrl = baseUrl;
+        _loop = Task.Run(LoopAsync);
+    }
+
+    public string BaseUrl { get; }
+
+    /// <summary>
+    /// A listener on a free port of 127.0.0.1. A free port is found by binding port 0; another test
+    /// may take it before the listener does, so a taken port is tried again with a new one.
+    /// </summary>
+    internal static HttpListener StartOnFreePort(out string baseUrl)
+    {
         for (var attempt = 0; ; attempt++)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            BaseUrl = $"http://127.0.0.1:{port}";
-            _listener = new HttpListener();
-            _listener.Prefixes.Add(BaseUrl + "/");
+            baseUrl = $"http://127.0.0.1:{port}";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(baseUrl + "/");
             try
             {
-                _listener.Start();
-                break;
+                listener.Start();
+                return listener;
             }
             catch (HttpListenerException) when (attempt < 10)
             {
-                _listener.Close();
+                listener.Close();
             }
         }
-        _loop = Task.Run(LoopAsync);
     }
-
-    public string BaseUrl { get; private set; }
 
     /// <summary>Each request as "METHOD path?query", with its Authorization header.</summary>
     public ConcurrentQueue<(string Line, string? Authorization)> Requests { get; } = new();

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using Zensavex.Integrations.Catalog;
 
@@ -18,29 +17,12 @@ internal sealed class CatalogHostsListener : IDisposable
 
     public CatalogHostsListener()
     {
-        for (var attempt = 0; ; attempt++)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = $"http://127.0.0.1:{port}";
-            _listener = new HttpListener();
-            _listener.Prefixes.Add(BaseUrl + "/");
-            try
-            {
-                _listener.Start();
-                break;
-            }
-            catch (HttpListenerException) when (attempt < 10)
-            {
-                _listener.Close();
-            }
-        }
+        _listener = Integrations.LoopbackHttpServer.StartOnFreePort(out var baseUrl);
+        BaseUrl = baseUrl;
         _loop = Task.Run(LoopAsync);
     }
 
-    public string BaseUrl { get; private set; }
+    public string BaseUrl { get; }
 
     /// <summary>"host/path?query" → status and body. A missing document is a 404.</summary>
     public ConcurrentDictionary<string, (int Status, byte[] Body)> Documents { get; } = new();

@@ -12,6 +12,7 @@ using Zensavex.Git;
 using Zensavex.Git.FileSystem;
 using Zensavex.Integrations;
 using Zensavex.Persistence;
+using Zensavex.Tests.Application;
 
 namespace Zensavex.Tests.Automation.Setup;
 
@@ -21,14 +22,6 @@ namespace Zensavex.Tests.Automation.Setup;
 /// </summary>
 public class WorkflowSetupSessionTests
 {
-    private sealed class Paths(string root) : IAppPaths
-    {
-        public string DataRoot => root;
-        public string ArtifactsRoot => Path.Combine(root, "artifacts");
-        public string RepositoriesRoot => Path.Combine(root, "repos");
-        public string EditorProxyPath => Path.Combine(root, "editor");
-    }
-
     /// <summary>Answers every call with the current answer.</summary>
     private sealed class ScriptedModel(string answer) : IHeadlessModel
     {
@@ -72,7 +65,7 @@ public class WorkflowSetupSessionTests
         var root = Path.Combine(Path.GetTempPath(), "zx-setup-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         var services = new ServiceCollection();
-        services.AddSingleton<IAppPaths>(new Paths(root));
+        services.AddSingleton<IAppPaths>(new AppCoreHost.TempAppPaths(root));
         services.AddLogging(b => b.SetMinimumLevel(LogLevel.Warning));
         services.AddZensavexApplication(databasePath: Path.Combine(root, "state.db"));
         // The program hands the container its one event log.

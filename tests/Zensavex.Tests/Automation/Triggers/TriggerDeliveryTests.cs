@@ -19,7 +19,9 @@ using Zensavex.Git.FileSystem;
 using Zensavex.Integrations.Credentials;
 using Zensavex.Integrations.Webhooks;
 using Zensavex.Stubs.ZensavexServer;
+using Zensavex.Tests.Application;
 using Zensavex.Tests.Automation.Runs;
+using Zensavex.Tests.Diagnostics;
 using Zensavex.Tests.Persistence;
 
 namespace Zensavex.Tests.Automation.Triggers;
@@ -40,9 +42,9 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
         var services = new ServiceCollection();
         services.AddLogging();
         services.AddSingleton(TimeProvider.System);
-        services.AddSingleton<IAppPaths>(new Paths(_root));
+        services.AddSingleton<IAppPaths>(new AppCoreHost.TempAppPaths(_root));
         services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
-        services.AddSingleton<IFilesystemOpener, Browser>();
+        services.AddSingleton<IFilesystemOpener, ZensavexSignInTests.Browser>();
         services.AddSingleton<ICredentialStore>(new FileCredentialStore(Path.Combine(_root, "credentials")));
         ZensavexServerComposition.AddZensavexServerAccount(services, "1.4.2", allowLoopbackHttp: true,
             new ZensavexAccountOptions(AllowCustomServer: true, "account.json"));
@@ -318,33 +320,5 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
         }
 
         public Task<RunValue> ProbeAsync(ActionRequest request, CancellationToken ct) => Task.FromResult<RunValue>(RunValue.Null);
-    }
-
-    private sealed class Paths(string root) : IAppPaths
-    {
-        public string DataRoot => root;
-        public string ArtifactsRoot => Path.Combine(root, "artifacts");
-        public string RepositoriesRoot => Path.Combine(root, "repositories");
-        public string EditorProxyPath => Path.Combine(root, "editor");
-    }
-
-    /// <summary>The browser: follows the authorization URL's redirect back to the loopback listener.</summary>
-    private sealed class Browser : IFilesystemOpener
-    {
-        public Task OpenFolderAsync(string absolutePath, CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-        public Task OpenFileAsync(string absolutePath, CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-        public Task OpenPrivacySettingsAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-        public Task OpenUrlAsync(string url, CancellationToken cancellationToken = default)
-        {
-            _ = Task.Run(async () =>
-            {
-                using var http = new HttpClient();
-                using var _ = await http.GetAsync(url);
-            });
-            return Task.CompletedTask;
-        }
     }
 }
