@@ -4,7 +4,7 @@ using Zensavex.App;
 using Zensavex.Application;
 using Zensavex.Application.Services;
 using Zensavex.Domain.Interfaces;
-using Zensavex.Persistence;
+using Zensavex.Tests.Application;
 
 namespace Zensavex.Tests.App.Settings;
 
@@ -21,7 +21,7 @@ internal sealed class SettingsHost : IAsyncDisposable
         var services = new ServiceCollection();
         services.AddLogging(b => b.SetMinimumLevel(LogLevel.Warning));
         services.AddZensavexApplication(databasePath: Path.Combine(dataRoot, "state.db"));
-        services.AddSingleton<IAppPaths>(new DataPaths(dataRoot));
+        services.AddSingleton<IAppPaths>(new AppCoreHost.TempAppPaths(dataRoot));
         services.AddSingleton<IEventLogService>(new EventLogService());
         services.AddSingleton(BuildInfo.AppFacts);
         Services = services.BuildServiceProvider();
@@ -37,7 +37,7 @@ internal sealed class SettingsHost : IAsyncDisposable
     {
         Directory.CreateDirectory(dataRoot);
         var host = new SettingsHost(dataRoot);
-        await host.Services.InitializeDatabaseAsync();
+        await host.Services.InitializeZensavexAsync();
         return host;
     }
 
@@ -45,13 +45,5 @@ internal sealed class SettingsHost : IAsyncDisposable
     {
         await Services.DisposeAsync();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-    }
-
-    private sealed class DataPaths(string dataRoot) : IAppPaths
-    {
-        public string DataRoot { get; } = dataRoot;
-        public string ArtifactsRoot => Path.Combine(DataRoot, "artifacts");
-        public string RepositoriesRoot => Path.Combine(DataRoot, "repositories");
-        public string EditorProxyPath => Path.Combine(DataRoot, "editor-proxy");
     }
 }
