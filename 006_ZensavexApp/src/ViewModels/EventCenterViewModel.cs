@@ -13,8 +13,10 @@ public partial class EventCenterViewModel : ViewModelBase
     public ObservableCollection<EventLogEntry> Entries { get; } = new();
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ErrorCountLabel))]
+    [NotifyPropertyChangedFor(nameof(ErrorCountLabel), nameof(HasErrors))]
     private int errorCount;
+
+    public bool HasErrors => ErrorCount > 0;
 
     /// <summary>
     /// Pluralises by count: 1 gives "1 error", while 0 or 2 give "0 errors" or "2 errors".

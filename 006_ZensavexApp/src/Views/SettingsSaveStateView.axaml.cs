@@ -7,7 +7,7 @@ public partial class SettingsSaveStateView : UserControl
 {
     public SettingsSaveStateView()
     {
-        // Loads the markup; compiled bindings expect a SettingsViewModel DataContext.
+        // Loads the markup; compiled bindings expect a SettingsSaveState DataContext.
         InitializeComponent();
     }
 }
