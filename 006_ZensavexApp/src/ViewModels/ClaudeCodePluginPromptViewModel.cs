@@ -135,18 +135,18 @@ public partial class ClaudeCodePluginPromptViewModel : ViewModelBase, IClosableV
     /// </summary>
     public ClaudeCodePluginPromptViewModel(
         IServiceScopeFactory scopeFactory,
-        bool updateMode = false,
+        bool isUpdate = false,
         string? installedVersion = null,
         string? shippedVersion = null)
     {
         _scopeFactory = scopeFactory;
-        IsUpdate = updateMode;
+        IsUpdate = isUpdate;
         // A missing installed version is shown as an unknown version. When the installed version already
         // matches the shipped one, the update switches to the copy bundled with Zensavex.
-        _offerText = updateMode && (installedVersion is null || installedVersion != shippedVersion)
+        _offerText = isUpdate && (installedVersion is null || installedVersion != shippedVersion)
             ? $"Update zensavex-status from {installedVersion ?? "an unknown version"} to {shippedVersion}. "
                 + "The update applies to new Claude Code sessions. Manage it in Settings > Agents."
-            : updateMode
+            : isUpdate
                 ? $"Zensavex now ships the zensavex-status plugin itself. Update to switch from the old "
                     + "GitHub copy to the one bundled with Zensavex, which stays in step with the app. "
                     + "The update applies to new Claude Code sessions. Manage it in Settings > Agents."
