@@ -15,7 +15,7 @@ public partial class GitAdvancedSettingsView : UserControl
     public GitAdvancedSettingsView()
     {
         // Compiled bindings expect a GitConfigEditorDialogViewModel DataContext. Each row's Unset
-        // button finds this view by type to reach UnsetCommand.
+        // button finds this view by type to reach UnsetEntryCommand.
         InitializeComponent();
     }
 }
