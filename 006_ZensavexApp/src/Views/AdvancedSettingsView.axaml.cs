@@ -6,7 +6,7 @@ namespace Zensavex.App.Views
     {
         public AdvancedSettingsView()
         {
-            // Loads the paired markup, whose compiled bindings expect a SettingsViewModel data
+            // Loads the paired markup, whose compiled bindings expect an ExperimentalSettingsViewModel data
             // context.
             this.InitializeComponent();
         }
