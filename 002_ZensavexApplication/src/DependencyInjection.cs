@@ -59,6 +59,11 @@ public static class DependencyInjection
             WorkspaceLaunchService>();
         services.AddScoped<IClaudeProfileService,
             ClaudeProfileService>();
+        // Onboarding's recent-project list: the history sources are the GUI's (ProjectHistorySources);
+        // the gate is process-wide so a read that outlived one call still holds its source.
+        services.AddSingleton<Services.Onboarding.ProjectHistoryReadGate>();
+        services.AddScoped<Services.Onboarding.IProjectDiscoveryService,
+            Services.Onboarding.ProjectDiscoveryService>();
         // Prompt-image attachments: files inside process-shared data dir, so
         // the store is a process-wide singleton (like the agents directory).
         services.AddSingleton<IPromptAttachmentStore, PromptAttachmentStore>();

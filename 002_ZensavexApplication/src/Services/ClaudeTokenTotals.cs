@@ -14,6 +14,11 @@ public readonly record struct ClaudeTokenTotals(
 
     public bool IsZero => InputTokens == 0 && OutputTokens == 0 && CacheCreationTokens == 0 && CacheReadTokens == 0;
 
+    /// <summary>Whether every count is at least <paramref name="other"/>'s.</summary>
+    public bool Dominates(ClaudeTokenTotals other) =>
+        InputTokens >= other.InputTokens && OutputTokens >= other.OutputTokens
+        && CacheCreationTokens >= other.CacheCreationTokens && CacheReadTokens >= other.CacheReadTokens;
+
     public static ClaudeTokenTotals operator +(ClaudeTokenTotals a, ClaudeTokenTotals b) => new(
         a.InputTokens + b.InputTokens,
         a.OutputTokens + b.OutputTokens,

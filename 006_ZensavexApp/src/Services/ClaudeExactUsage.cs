@@ -83,7 +83,7 @@ if (appended.Count == 0)
 {
 // Nothing new to add — the record's own total stands, but only when nothing was
 // appended to the transcript since it was written.
-if (appendedSinceRecord is null || !appendedSinceRecord.IsZero)
+if (appendedSinceRecord is null || !appendedSinceRecord.Value.IsZero)
 {
 // A null count means the appended part is unknown and a non-zero one means unpriced tokens exist,
 // so either way the record's own total would undercount.

@@ -3,6 +3,19 @@ using Zensavex.Application.Dto.FolderSessions;
 namespace Zensavex.Application.Services.Onboarding;
 
 /// <summary>
+/// Finds the projects the user has worked in before, from the agents' own histories, and checks a
+/// picked path before it is added.
+/// </summary>
+public interface IProjectDiscoveryService
+{
+    /// <summary>The recent projects, within the discovery deadline.</summary>
+    Task<ProjectDiscoveryResult> FindRecentAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>What a picked path is today: a repository, a folder, one already added, or blocked.</summary>
+    Task<ProjectPickVerdict> VerifyAsync(string path, CancellationToken cancellationToken = default);
+}
+
+/// <summary>
 /// An independent project location, named by a source whose clock is meaningful on its own.
 /// </summary>
 public sealed record DiscoveredProject(
@@ -40,17 +53,23 @@ public sealed record ProjectPickVerdict(
     FolderRejection? Rejection,
     string? Message);
 
-/// <summary>What a fresh resolution found the listed project had become instead.</summary>
+/// <summary>What validating a pick found.</summary>
 public enum ProjectPickKind
 {
-    /// <summary>The project is still there.</summary>
-    Proved,
-    /// <summary>There is nothing to act on.</summary>
-    NothingToAct,
-    /// <summary>The repository the project belonged to is no longer a directory.</summary>
-    RepositoryGone,
-    /// <summary>The path is no longer a repository.</summary>
-    NoLongerSourceControlled,
-    /// <summary>Resolution failed for a reason other than the folder's absence.</summary>
-    Failed,
+    /// <summary>A repository root Zensavex does not have yet.</summary>
+    GitRepository,
+    /// <summary>A repository Zensavex already has (ExistingId is its id).</summary>
+    KnownRepository,
+    /// <summary>A folder without source control.</summary>
+    PlainFolder,
+    /// <summary>A folder Zensavex already has (ExistingId is its id).</summary>
+    KnownFolder,
+    /// <summary>A folder inside a repository.</summary>
+    InsideRepository,
+    /// <summary>The path cannot be read.</summary>
+    Forbidden,
+    /// <summary>Nothing is there any more.</summary>
+    Absent,
+    /// <summary>Zensavex refuses to open the path.</summary>
+    Blocked,
 }

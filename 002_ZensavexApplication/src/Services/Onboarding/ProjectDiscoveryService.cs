@@ -211,7 +211,7 @@ internal sealed class ProjectDiscoveryService(
         }
         catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
         {
-            return new(ProjectPickKind.Gone, path, RepositoryPath: null, FolderPath: null, AddedFolderId: null,
+            return new(ProjectPickKind.Absent, path, RepositoryPath: null, FolderPath: null, ExistingId: null,
                 Rejection: null, Message: null);
         }
         catch (UnauthorizedAccessException)
@@ -220,13 +220,13 @@ internal sealed class ProjectDiscoveryService(
         }
         catch (IOException e)
         {
-            return new(ProjectPickKind.Blocked, path, RepositoryPath: null, FolderPath: null, AddedFolderId: null,
+            return new(ProjectPickKind.Blocked, path, RepositoryPath: null, FolderPath: null, ExistingId: null,
                 Rejection: null, Message: e.Message);
         }
         catch (Exception e) when (e is ArgumentException or NotSupportedException)
         {
             // A string that reached this far is not a path on this machine.
-            return new(ProjectPickKind.Blocked, path, RepositoryPath: null, FolderPath: null, AddedFolderId: null,
+            return new(ProjectPickKind.Blocked, path, RepositoryPath: null, FolderPath: null, ExistingId: null,
                 Rejection: null, Message: e.Message);
         }
 
@@ -246,22 +246,22 @@ internal sealed class ProjectDiscoveryService(
 
                 // A repository Zensavex does not have yet is a new one; one it has answers with its id.
                 return repositoryId is null
-                    ? new(ProjectPickKind.NewRepository, path, repositoryPath, classified.CanonicalPath,
-                        AddedFolderId: null, Rejection: null, classified.Message)
-                    : new(ProjectPickKind.Repository, path, repositoryPath, classified.CanonicalPath,
+                    ? new(ProjectPickKind.GitRepository, path, repositoryPath, classified.CanonicalPath,
+                        ExistingId: null, Rejection: null, classified.Message)
+                    : new(ProjectPickKind.KnownRepository, path, repositoryPath, classified.CanonicalPath,
                         repositoryId.Value, Rejection: null, classified.Message);
             }
 
             case FolderRootKind.InsideRepository:
                 return new(ProjectPickKind.InsideRepository, path, classified.RepositoryPath,
-                    classified.CanonicalPath, AddedFolderId: null, Rejection: null, classified.Message);
+                    classified.CanonicalPath, ExistingId: null, Rejection: null, classified.Message);
 
             case FolderRootKind.PlainFolder:
                 return new(ProjectPickKind.PlainFolder, path, RepositoryPath: null, classified.CanonicalPath,
-                    AddedFolderId: null, Rejection: null, classified.Message);
+                    ExistingId: null, Rejection: null, classified.Message);
 
             case FolderRootKind.AlreadyAdded:
-                return new(ProjectPickKind.AlreadyAdded, path, classified.RepositoryPath, classified.CanonicalPath,
+                return new(ProjectPickKind.KnownFolder, path, classified.RepositoryPath, classified.CanonicalPath,
                     classified.ExistingFolderId, Rejection: null, classified.Message);
 
             default:
@@ -271,9 +271,9 @@ internal sealed class ProjectDiscoveryService(
                 {
                     FolderRejection.Missing or FolderRejection.Unreadable => Denied(path, classified.CanonicalPath),
                     FolderRejection.NotADirectory => new(ProjectPickKind.Blocked, path, RepositoryPath: null,
-                        classified.CanonicalPath, AddedFolderId: null, classified.Rejection, NotAFolderMessage),
+                        classified.CanonicalPath, ExistingId: null, classified.Rejection, NotAFolderMessage),
                     _ => new(ProjectPickKind.Blocked, path, RepositoryPath: null, classified.CanonicalPath,
-                        AddedFolderId: null, classified.Rejection,
+                        ExistingId: null, classified.Rejection,
                         classified.Message ?? FolderRejectedException.MessageFor(classified.Rejection ?? FolderRejection.Ambiguous)),
                 };
         }
@@ -398,7 +398,7 @@ internal sealed class ProjectDiscoveryService(
     private static string Key(string path) => HistoryPathRules.OneSeparator(HistoryPathRules.Trim(path));
 
     private static ProjectPickVerdict Denied(string path, string? folderPath) =>
-        new(ProjectPickKind.Denied, path, RepositoryPath: null, folderPath, AddedFolderId: null,
+        new(ProjectPickKind.Forbidden, path, RepositoryPath: null, folderPath, ExistingId: null,
             FolderRejection.Unreadable, FolderRejectedException.MessageFor(FolderRejection.Unreadable));
 
     private static (int FilesRead, int FilesSkipped, int Failed) Totals(
