@@ -48,10 +48,7 @@ internal sealed class TerminalGeometryDiagWindow : Window
         AiPanelView.ConfigureTerminalWebView(_web);
 
         // Real bridge + real shell + real welcome/HTML/fit/resize ownership.
-        _session = new WebTerminalSession(_web,
-            workingDirectory: Path.GetTempPath(),
-            handlers: null, rendererHandlers: null,
-            onExited: null, onError: null);
+        _session = new WebTerminalSession(_web, Path.GetTempPath());
 
         // The panel's actual structure: DockPanel { status strip dock Bottom; Grid { tab strip; host } }.
         _host = new Panel { Background = Brushes.Transparent };

@@ -182,7 +182,7 @@ public sealed class ClaudeCloudSessionLauncher : IClaudeCloudSessionLauncher
         env["TERM"] = "xterm-256color";
         // Set to empty so a value inherited from an app tab does not tie this process to that tab.
         env["ZENSAVEX_TAB_ID"] = string.Empty;
-        AgentGitEnvironment.ApplyToPtyOverlay(env, repoPath, worktreePath: null, OperatingSystem.IsWindows());
+        AgentGitEnvironment.ApplyToPtyOverlay(env, repoPath, folderSessionsRoot: null, standaloneRoot: null, OperatingSystem.IsWindows());
         ClaudeProfileEnvironment.Apply(env, claudeConfigDir);
 
         return new PtyOptions

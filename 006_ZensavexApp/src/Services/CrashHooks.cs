@@ -89,7 +89,7 @@ internal static class CrashHooks
             {
                 instance.Notice = new UiExceptionNotice(
                     dialogs, openReport, instance.Recovery, log: () => Serilog.Log.Logger,
-                    isHeld: noticeHeld);
+                    held: noticeHeld);
             }
             instance.Recovery.MarkStartupCompleted();
         }

@@ -26,7 +26,7 @@ public class EventLogSink : ILogEventSink
             Level: logEvent.Level.ToString(),
             Message: logEvent.RenderMessage(),
             Exception: logEvent.Exception?.ToString(),
-            Scope: null);
+            Category: null);
 
         _service.Append(entry);
     }
