@@ -13,11 +13,7 @@ namespace Zensavex.App.ViewModels
 {
     public partial class MainWindowViewModel : ViewModelBase
     {
-        /// <summary>
-        /// Creates a session for the folder; see <see cref="CreateFolderSessionAndFocusAsync"/>.
-        /// </summary>
-        [RelayCommand]
-        private Task CreateFolderSessionAsync(FolderNodeViewModel folder) => CreateFolderSessionAndFocusAsync(folder);
+
 
         /// <summary>
         /// Creates a session for the given folder through the AI panel, refreshes, and then
@@ -268,37 +264,6 @@ namespace Zensavex.App.ViewModels
             }
         }
 
-        /// <summary>
-        /// The picked folder sits inside a repository: asks whether to add it as a
-        /// folder or to add the enclosing repository instead. Cancelling adds nothing.
-        /// </summary>
-        private async Task AddInsideRepositoryAsync(FolderRootClassification verdict)
-        {
-            if (_scopeFactory is null) return;
-            var repositoryPath = verdict.RepositoryPath;
-            // With no enclosing repository path there is nothing to offer the user, so this is
-            // reported with the AddConsentMismatch message instead.
-            if (repositoryPath is null or "")
-            {
-                await ShowErrorDialogAsync("Couldn't add the folder",
-                    FolderRejectedException.MessageFor(FolderRejection.AddConsentMismatch));
-                return;
-            }
-            InsideRepositoryChoice? choice;
-            using (var scope = _scopeFactory.CreateScope())
-            {
-                var confirm = scope.ServiceProvider.GetService<IConfirmDialogService>();
-                // With no confirmation service, nothing is added.
-                if (confirm is null) return;
-                choice = await confirm.ConfirmAddInsideRepositoryAsync(verdict.CanonicalPath!, repositoryPath);
-            }
-            // A null choice means the dialog was cancelled, and in that case nothing is added.
-            if (choice is null) return; // cancelled
-            if (choice.UseAsFolder)
-                await AddFolderAsync(verdict.CanonicalPath!, allowInsideRepository: true);
-            else
-                await AddLocalRepositoryByPathAsync(repositoryPath);
-        }
 
         /// <summary>
         /// Registers a folder via IFolderService.AddFolderAsync, refreshes and lands on

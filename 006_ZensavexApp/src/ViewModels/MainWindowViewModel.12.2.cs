@@ -16,109 +16,9 @@ using Serilog;
 
 namespace Zensavex.App.ViewModels;
 
-/// <summary>
-/// The top-level navigation strip's destinations — the opinionated rails plus the global
-/// Inbox. Controls live in the bottom configure menu, not the strip.
-/// </summary>
-public enum ActivityTab
-{
-    Inbox,
-    Repositories,
-    Workspace,
-    Reviews,
-    /// <summary>The secondary per-workspace tab: the Git diff/commit/branch surfaces.</summary>
-    Git,
-    /// <summary>The single-instance skills-manager screen — a centered modal-style panel.</summary>
-    Skills,
-    Folders,
-    /// <summary>The single-instance Automation screen — GitHub bot runs across repositories.</summary>
-    Automation
-}
-
 public partial class MainWindowViewModel : ViewModelBase
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsInboxTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsRepositoriesTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsRepositoryPageSelected))]
-    [NotifyPropertyChangedFor(nameof(IsWorkspaceTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsReviewsTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsGitTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsSkillsTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsFolderPageSelected))]
-    [NotifyPropertyChangedFor(nameof(IsAutomationTabSelected))]
-    private ActivityTab selectedActivityTab;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSidebarCollapsed))]
-    [NotifyPropertyChangedFor(nameof(SidebarMinWidth))]
-    [NotifyPropertyChangedFor(nameof(SidebarMaxWidth))]
-    private bool isSidebarExpanded;
-
-    [ObservableProperty]
-    private double sidebarWidth;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasRailOverflow))]
-    [NotifyPropertyChangedFor(nameof(RailOverflowLabel))]
-    [NotifyPropertyChangedFor(nameof(HasRailWorkspaces))]
-    private int railOverflowCount;
-
-    [ObservableProperty]
-    private FolderNodeViewModel? currentFolder;
-
-    partial void OnSelectionChanged(object? value)
-    {
-        // Unhook the outgoing detail objects before dropping them, so a detail that is still
-        // loading cannot raise events into this view model after another item is selected.
-        if (_worktreeDetail is not null)
-        {
-            UnwireWorktreeDetail(_worktreeDetail);
-        }
-        if (value is not null)
-        {
-            ClearFolderReview();
-        }
-        if (_repositoryDetail is not null)
-        {
-            _repositoryDetail.WorktreeCreated -= OnWorktreeCreated;
-            _repositoryDetail.CommentsRequested -= OnCommentsRequested;
-        }
-
-        _worktreeDetail = null;
-        _repositoryDetail = null;
-
-        // Details are built only when a scope factory exists. Otherwise both stay null and the
-        // panels show nothing.
-        if (value is WorktreeNodeViewModel worktree && _scopeFactory is not null)
-        {
-            _worktreeDetail = new WorktreeDetailViewModel(worktree, _scopeFactory, ShowCoauthors, true);
-            WireWorktreeDetail(_worktreeDetail, false);
-            // Started without awaiting so that selection stays responsive. Status fills in when
-            // the load finishes.
-            _worktreeDetail.LoadStatusCommand.ExecuteAsync(null);
-        }
-        else if (value is RepositoryNodeViewModel repository && _scopeFactory is not null)
-        {
-            _repositoryDetail = new RepositoryDetailViewModel(repository, _scopeFactory);
-            _repositoryDetail.WorktreeCreated += OnWorktreeCreated;
-            _repositoryDetail.CommentsRequested += OnCommentsRequested;
-            _repositoryDetail.OpenIntegrationsAction = OpenRepositoryAccountsAsync;
-            _repositoryDetail.InitializeAsync(default);
-        }
-
-        // Detail and CurrentWorktreeDetail are read from the backing fields, so changes to them
-        // must be raised by hand.
-        OnPropertyChanged("Detail");
-        OnPropertyChanged("CurrentWorktreeDetail");
-
-        if (AiPanel is not null)
-        {
-            AiPanel.GitDetail = _worktreeDetail;
-            AiPanel.Properties.SetContext(value as WorktreeNodeViewModel);
-            RefreshStatusOffHintAsync(value as WorktreeNodeViewModel);
-        }
-    }
 
     partial void OnCurrentRepositoryChanged(RepositoryNodeViewModel? value)
     {
@@ -163,15 +63,6 @@ public partial class MainWindowViewModel : ViewModelBase
         OnPropertyChanged("FilteredBranchPickerItems");
     }
 
-    partial void OnShowAllBranchesChanged(bool value)
-    {
-        if (value)
-        {
-            LoadAllLocalBranchesAsync();
-            return;
-        }
-        OnPropertyChanged("FilteredBranchPickerItems");
-    }
 
     partial void OnBranchPickerTabIndexChanged(int value)
     {
@@ -226,41 +117,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    partial void OnSelectedActivityTabChanged(ActivityTab value)
-    {
-        // Every change counts, including the forced resets to Inbox from the visibility toggles
-        // below.
-        _screenChosenSinceLaunch = true;
-        if (AiPanel is not null)
-        {
-            AiPanel.IsWorkspaceScreenShown = value == ActivityTab.Workspace;
-        }
-
-        UpdateSidebarHighlights();
-        UpdateInboxOnScreen();
-
-        if (value != ActivityTab.Workspace)
-        {
-            Onboarding.CloseTypeAndEnter();
-        }
-        if (value == ActivityTab.Repositories)
-        {
-            Dashboard.ActivateAsync();
-        }
-        if (value == ActivityTab.Skills)
-        {
-            Skills.ActivateAsync();
-        }
-        // Automation returns early. Every other screen falls through so Automation learns it is
-        // hidden.
-        if (value == ActivityTab.Automation)
-        {
-            _automationProbedAt = DateTime.UtcNow;
-            Automation.ActivateAsync();
-            return;
-        }
-        Automation.NotifyHidden();
-    }
 
     partial void OnSidebarWidthChanged(double value)
     {

@@ -320,27 +320,6 @@ public partial class MainWindowViewModel : ViewModelBase
             total == 0 ? storedPart : $"{storedPart} Its other {Count(total)}: {howToClear.ToLowerInvariant()} on the folder's page.");
     }
 
-    private void ShowFolderPageFor(FolderNodeViewModel folder, FolderSessionNodeViewModel? focus)
-    {
-        FolderPage.Show(folder, focus);
-        RefreshFolderPageFacts();
-    }
-
-    /// <summary>
-    /// Starts loading the recovery facts of every session the folder page shows.
-    /// </summary>
-    private void RefreshFolderPageFacts()
-    {
-        var folder = FolderPage.Node;
-        if (folder is null || _scopeFactory is null)
-        {
-            return;
-        }
-
-        // The pre-incremented ticket marks this load as the newest; any older load still running
-        // sees a different ticket when it finishes and leaves the cards alone.
-        FolderRecoveryFactsRefresh = LoadFolderRecoveryFactsAsync(folder, ++_folderRecoveryFactsTicket);
-    }
 
     /// <summary>
     /// Reads each of the folder's sessions and fills its card with the recovery facts built from
@@ -402,11 +381,6 @@ public partial class MainWindowViewModel : ViewModelBase
         session.IsRemovingHere = true;
     }
 
-    private void EndRemovingHere(FolderSessionNodeViewModel session)
-    {
-        _folderSessionsRemovingHere.Remove(session.Id);
-        session.IsRemovingHere = false;
-    }
 
     /// <summary>The directory holding the session's path, or the path itself when it has none.</summary>
     private static string SessionFolderOf(FolderSessionNodeViewModel session)
@@ -418,26 +392,6 @@ public partial class MainWindowViewModel : ViewModelBase
         return parent is { Length: > 0 } ? parent : session.Path;
     }
 
-    /// <summary>
-    /// Reads what the unfinished apply under the session left on disk; on failure, shows an
-    /// error dialog with <paramref name="failureTitle"/> and returns <c>null</c>.
-    /// </summary>
-    private async Task<InterruptedApplyAnalysis?> AnalyzeInterruptedApplyAsync(FolderSessionNodeViewModel session,
-        string failureTitle)
-    {
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            return await scope.ServiceProvider.GetRequiredService<ILooseFileApplyService>()
-                .AnalyzeInterruptedAsync(session.Id);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Reading the unfinished apply of folder session {SessionId} failed", session.Id);
-            await ShowErrorDialogAsync(failureTitle, ex.Message);
-            return null;
-        }
-    }
 
     /// <summary>
     /// Acts on an unfinished apply: finishes it, or rolls every changed path back from its

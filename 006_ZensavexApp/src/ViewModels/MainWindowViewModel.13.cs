@@ -146,21 +146,6 @@ public
         UpdateSidebarHighlights();
     }
 
-    /// <summary>True while the folder page fills the right-hand side.</summary>
-    public bool IsFolderPageSelected
-    {
-        get => SelectedActivityTab == ActivityTab.FolderPage;
-        // Setting false does nothing. The page is only left by selecting another tab.
-        set
-        {
-            if (value) SelectedActivityTab = ActivityTab.FolderPage;
-        }
-    }
-
-    private void ShowFolderPage()
-    {
-        SelectedActivityTab = ActivityTab.FolderPage;
-    }
 
     // ------------------------------------------------------------------
     // Folder sessions
@@ -298,27 +283,6 @@ public
         });
     }
 
-    private async Task ReconcileFolderNodesAsync(IServiceScope scope)
-    {
-        IFolderService? folders = scope.ServiceProvider.GetService<IFolderService>();
-        if (folders is null)
-        {
-            return;
-        }
-
-        IReadOnlyList<FolderSummary> listed;
-        try
-        {
-            listed = await folders.ListAsync();
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Listing the folders failed; the sidebar keeps the ones it shows");
-            return;
-        }
-
-        ReconcileFolderNodes(listed);
-    }
 
     /// <summary>The part of reconciling that reads no disk. The folders themselves are already
     /// summaries; their sessions arrive along with them.</summary>
@@ -432,49 +396,6 @@ public
         folder.Sessions.Remove(session);
     }
 
-    /// <summary>Links worktree rows to the folder session that owns them, by worktree id or by
-    /// the session's worktree path.</summary>
-    private void MapNestedSessionRows()
-    {
-        var byWorktree = new Dictionary<Guid, FolderSessionNodeViewModel>();
-        // Paths compare case-insensitively on Windows and ordinally elsewhere. Both sides go
-        // through Normalize, so only normalized forms are ever compared.
-        var byWorktreePath = new Dictionary<string, FolderSessionNodeViewModel>(
-            OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
-        foreach (FolderSessionNodeViewModel session in AllFolders.SelectMany(f => f.Sessions))
-        {
-            foreach (FolderSessionRepoSummary repo in session.Repositories)
-            {
-                if (repo.WorktreeId is { } workTreeId)
-                {
-                    // If two sessions claim the same worktree id or path, the one enumerated last
-                    // wins.
-                    byWorktree[workTreeId] = session;
-                }
-                if (!string.IsNullOrWhiteSpace(repo.SessionWorktreePath))
-                {
-                    byWorktreePath[WorkspacePathMatcher.Normalize(repo.SessionWorktreePath)] = session;
-                }
-            }
-        }
-
-        foreach (WorktreeNodeViewModel worktree in AllRepositories.SelectMany(r => r.Worktrees))
-        {
-            // A worktree id match takes precedence; the path is only consulted when no session
-            // owns the id.
-            FolderSessionNodeViewModel? owner = byWorktree.GetValueOrDefault(worktree.Id)
-                ?? (string.IsNullOrEmpty(worktree.Path)
-                    ? null
-                    : byWorktreePath.GetValueOrDefault(WorkspacePathMatcher.Normalize(worktree.Path)));
-            if (!ReferenceEquals(worktree.OwningFolderSession, owner))
-            {
-                worktree.OwningFolderSession = owner;
-            }
-
-            // Hidden with the session means listed once, under the session, not twice.
-            worktree.IsHiddenFolderSessionMember = owner is not null && !IsolatedFolderSessions;
-        }
-    }
 
     /// <summary>
     /// Both bounds are inclusive: activity or an add time exactly at the cutoff counts as recent.
@@ -520,8 +441,6 @@ public
         return AllFolderSessions.FirstOrDefault(s => s.Id == id);
     }
 
-    private FolderSessionNodeViewModel? FindFolderSessionByPath(string path) =>
-        AllFolderSessions.FirstOrDefault(s => string.Equals(s.Path, path, StringComparison.Ordinal));
 
     /// <summary>Used when a listing removes or replaces the node the current selection points at.</summary>
     private void ReconcileCurrentFolder()
@@ -629,18 +548,6 @@ public
         RefreshFirstLaunchAfterRemoval();
     }
 
-    [RelayCommand]
-    private void SelectFolder(FolderNodeViewModel? folder)
-    {
-        if (folder is null)
-        {
-            return;
-        }
-
-        ShowFolderPage();
-        SelectFolderCore(folder);
-        ShowFolderPageFor(folder, null);
-    }
 
     private void SelectFolderCore(FolderNodeViewModel folder)
     {
@@ -754,39 +661,4 @@ public
         SelectFolderSessionCore(session);
     }
 
-    private void SelectFolderSessionCore(FolderSessionNodeViewModel session, Guid? focusRepositoryId = null)
-    {
-        if (RefuseHiddenFolderSession(session))
-        {
-            return;
-        }
-
-        // The stopped message is shown on the folder page.
-        if (session.ShowStoppedWithZensavexCard)
-        {
-            FolderNodeViewModel? owningFolder = session.Folder
-                ?? AllFolders.FirstOrDefault(f => f.Id == session.FolderId);
-            if (owningFolder is not null)
-            {
-                ShowFolderPage();
-                SelectFolderCore(owningFolder);
-                ShowFolderPageFor(owningFolder, session);
-                UpdateSidebarHighlights();
-                return;
-            }
-        }
-
-        // If entering fails, the panel and Git tab are left as they were.
-        if (!EnterFolderSession(session, focusRepositoryId))
-        {
-            return;
-        }
-
-        AiPanel.ShowFolderSessionAsync(session.Id, session.Path);
-
-        if (_folderReview is not null)
-        {
-            AiPanel.RevealGitTab();
-        }
-    }
 }

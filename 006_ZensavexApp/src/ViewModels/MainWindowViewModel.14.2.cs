@@ -130,9 +130,4 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private readonly record struct AgentTabSession(string SessionKey, string AgentKind, string TranscriptPath);
-
-    private sealed record CrashOffer(SessionLedger Ledger, SessionSnapshot Snapshot);
-
-    private sealed record FolderRecoveryStartupOffer(FolderRecoveryOffer Prompt, Guid FolderId, Guid SessionId);
 }

@@ -169,68 +169,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    /// <summary>
-    /// A blocked group reports its block's own message instead of the exception text.
-    /// </summary>
-    private static string FolderMergeFailureText(Exception ex) =>
-        ex is FolderSessionGroupBlockedException blocked ? blocked.Block.Message : ex.Message;
-
-    private async Task<RepoGroupIntegrationFacts> ReadFolderRepositoryFactsAsync(Guid sessionId, Guid worktreeId)
-    {
-        // The timeout covers only the facts read. It stays alive until the awaited read ends,
-        // because the using declaration lasts to the end of the method.
-        using var timeout = new CancellationTokenSource(FolderRepositoryFactsTimeout);
-        using var scope = _scopeFactory.CreateScope();
-        var service = scope.ServiceProvider.GetRequiredService<IFolderSessionIntegrationService>();
-        return await service.GetFactsAsync(sessionId, worktreeId, timeout.Token);
-    }
-
-    private async Task<string> FolderSessionCommitMessageAsync(FolderSessionNodeViewModel session, Guid worktreeId)
-    {
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            var worktreeService = scope.ServiceProvider.GetRequiredService<IWorktreeService>();
-            var prefill = await worktreeService.GetPrPrefillAsync(worktreeId);
-            // A blank prefill title, or any failure reading it, falls through to the generic
-            // message.
-            if (!string.IsNullOrWhiteSpace(prefill.Title))
-            {
-                return prefill.Title.Trim();
-            }
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogDebug(ex, "Composing the commit message of folder session {SessionId} failed", session.Id);
-        }
-
-        return $"Changes from folder session {session.DisplayName}";
-    }
-
-    /// <summary>
-    /// The loaded worktree row the merge acts on: the checkout the integration addresses, or - if the rows reloaded under
-    /// it - whichever row settles exactly that path.
-    /// </summary>
-    private WorktreeNodeViewModel? FindCheckoutNode(Guid worktreeId, string? path)
-    {
-        // The row id wins; the path is only a fallback when the rows were reloaded and the id no
-        // longer resolves. The first worktree with the same normalized path is returned.
-        if (FindWorktreeById(worktreeId) is { } byRow)
-        {
-            return byRow;
-        }
-
-        // A blank path can't match a row.
-        if (string.IsNullOrWhiteSpace(path))
-        {
-            return null;
-        }
-
-        var normalized = WorkspacePathMatcher.Normalize(path);
-        return AllRepositories.SelectMany(r => r.Worktrees)
-            .FirstOrDefault(w => !string.IsNullOrEmpty(w.Path) &&
-                                 WorkspacePathMatcher.Normalize(w.Path).Equals(normalized, WorkspacePathMatcher.PathComparison));
-    }
 
     /// <summary>
     /// Settles a merge that ended without persisting, and is safe to call when none is open (a refused start, a
@@ -257,53 +195,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    /// <summary>
-    /// Where a folder session's pull request goes: the branch its work came from when the remote has it, or the
-    /// repository's default branch otherwise. The note says when the two differ.
-    /// </summary>
-    internal async Task<PullRequestBaseChoice?> ResolveFolderPullRequestBaseAsync(
-        Guid sessionId, Guid worktreeId, string relativePath, Guid repositoryId)
-    {
-        var nodeDefault = AllRepositories.FirstOrDefault(r => r.Id == repositoryId)?.DefaultBranch;
-        RepoGroupIntegrationFacts facts;
-        try
-        {
-            facts = await ReadFolderRepositoryFactsAsync(sessionId, worktreeId);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Reading where a pull request of folder session {SessionId} goes failed", sessionId);
-            // If the facts can't be read, the pull request still targets the loaded default branch
-            // and the note asks for a check. Without a known default there is no choice at all.
-            return string.IsNullOrEmpty(nodeDefault)
-                ? null
-                : new PullRequestBaseChoice(nodeDefault!,
-                    $"Zensavex couldn't check which branch {relativePath}'s pull request should go into; it targets {nodeDefault}. Check the base.");
-        }
-
-        var sourceBranch = facts.RecordedSourceBranch;
-        // SourceBranchOnRemote is three-valued; only a confirmed true targets the recorded source
-        // branch.
-        if (facts.SourceBranchOnRemote == true && !string.IsNullOrEmpty(sourceBranch))
-        {
-            return new PullRequestBaseChoice(sourceBranch!, null);
-        }
-
-        if (string.IsNullOrEmpty(nodeDefault))
-        {
-            return null;
-        }
-
-        // The note appears only when the source branch is known to be missing from the remote and
-        // differs from the default. For example, source "feature/x" missing and default "main"
-        // gives main with a note. An unknown remote state (null) targets the default silently.
-        var note = facts.SourceBranchOnRemote == false
-                   && !string.IsNullOrEmpty(sourceBranch)
-                   && !string.Equals(sourceBranch, nodeDefault, StringComparison.Ordinal)
-            ? $"{relativePath}'s branch {sourceBranch} isn't on the remote; the PR targets {nodeDefault}."
-            : null;
-        return new PullRequestBaseChoice(nodeDefault!, note);
-    }
 
     /// <summary>
     /// Records one folder session repository's pull request and refreshes the rows that show it.
@@ -352,25 +243,6 @@ public partial class MainWindowViewModel : ViewModelBase
         });
     }
 
-    /// <summary>
-    /// Refuses deleting a worktree a folder session holds or works on.
-    /// </summary>
-    private async Task<bool> RefuseFolderSessionMemberDeleteAsync(WorktreeNodeViewModel node)
-    {
-        // A true result means the delete is refused and the caller must stop. The owner may be
-        // null, which gives the generic message.
-        if (!TryResolveFolderSessionOwner(node.Path, node, out var owner))
-        {
-            return false;
-        }
-
-        await ShowErrorDialogAsync(
-            "This workspace is part of a folder session",
-            owner != null
-                ? $"It belongs to the folder session {owner.DisplayName} in {FolderNameOf(owner)}. Discard that session to remove it."
-                : "It belongs to a folder session. Discard that session to remove it.");
-        return true;
-    }
 
     /// <summary>
     /// Refuses deleting a repository a folder session, a preparing one in a folder around it, or an open session
@@ -437,12 +309,6 @@ public partial class MainWindowViewModel : ViewModelBase
                normalized.StartsWith(normalizedRoot + Path.DirectorySeparatorChar, comparison);
     }
 
-    private void OnFolderSessionLaunchRefused(object? sender, FolderSessionLaunchRefusal refusal)
-    {
-        // The event handler can't await, so the dialog task is kept in FolderRefusalDialogTask.
-        FolderRefusalDialogTask = HandleFolderSessionLaunchRefusedAsync(refusal);
-        this.NoteFirstLaunchRefusal(refusal);
-    }
 
     /// <summary>
     /// Shows why a launch was refused, first bringing up the folder page of the session when the workspace tab is
@@ -481,19 +347,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private void WireFolderSessionPanel()
-    {
-        WireGettingStartedChecklist();
-        if (AiPanel is null)
-        {
-            return;
-        }
-
-        // The resolver yields null for a path that no folder session holds.
-        AiPanel.FolderSessionIdResolver = path => FindFolderSessionByPath(path)?.Id;
-        AiPanel.FolderSessionLaunchRefused += OnFolderSessionLaunchRefused;
-        AiPanel.PrimaryTabAdded += OnFirstLaunchPrimaryTabAdded;
-    }
 
     /// <summary>
     /// Creates a session in the chosen folder and the mode the page's toggle is on.
@@ -585,179 +438,4 @@ public partial class MainWindowViewModel : ViewModelBase
         return outcome;
     }
 
-    [RelayCommand]
-    private async Task OpenFolderInFinderAsync(FolderNodeViewModel? node)
-    {
-        if (_filesystemOpener is null || string.IsNullOrEmpty(node?.CanonicalPath))
-        {
-            return;
-        }
-
-        try
-        {
-            await _filesystemOpener.OpenFolderAsync(node!.CanonicalPath!);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Failed to open the file manager at folder {FolderId}", node.Id);
-            StatusMessage = $"Failed to open file manager: {ex.Message}";
-            Toasts.Show($"Couldn't open the folder: {ex.Message}");
-        }
-    }
-
-    [RelayCommand]
-    private async Task OpenFolderInTerminalAsync(FolderNodeViewModel? node)
-    {
-        if (_terminalLauncher is null || string.IsNullOrEmpty(node?.CanonicalPath))
-        {
-            return;
-        }
-
-        try
-        {
-            await _terminalLauncher.LaunchAsync(node!.CanonicalPath!);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Failed to open a terminal at folder {FolderId}", node.Id);
-            StatusMessage = $"Failed to open terminal: {ex.Message}";
-            Toasts.Show($"Couldn't open a terminal: {ex.Message}");
-        }
-    }
-
-    [RelayCommand]
-    private async Task OpenFolderInEditorAsync(FolderNodeViewModel? node)
-    {
-        if (_externalEditorLauncher is null || string.IsNullOrEmpty(node?.CanonicalPath))
-        {
-            return;
-        }
-
-        try
-        {
-            await _externalEditorLauncher.LaunchAsync(node!.CanonicalPath!);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Failed to open the external editor at folder {FolderId}", node.Id);
-            StatusMessage = $"Failed to open external editor: {ex.Message}";
-            Toasts.Show($"Couldn't open the editor: {ex.Message}");
-        }
-    }
-
-    [RelayCommand]
-    private async Task RemoveFolderAsync(FolderNodeViewModel? folder)
-    {
-        if (folder is null || _scopeFactory == null)
-        {
-            return;
-        }
-
-        // A folder that still has sessions can't be removed; the message depends on the isolated
-        // or linked mode.
-        if (folder.HasSessions)
-        {
-            var (title, message) = FolderStillHasSessions(folder, IsolatedFolderSessions);
-            await ShowErrorDialogAsync(title, message);
-            return;
-        }
-
-        using (var scope = _scopeFactory.CreateScope())
-        {
-            var confirmDialog = scope.ServiceProvider.GetService<IConfirmDialogService>();
-            // Without a confirm dialog service the folder is kept.
-            if (confirmDialog == null)
-            {
-                return;
-            }
-
-            if (!await confirmDialog.ConfirmRemoveFolderAsync(folder.DisplayName, folder.CanonicalPath))
-            {
-                return;
-            }
-        }
-
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            var service = scope.ServiceProvider.GetRequiredService<IFolderService>();
-            await service.RemoveFolderAsync(folder.Id);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Removing folder {FolderId} failed", folder.Id);
-            await ShowErrorDialogAsync("Couldn't remove the folder", ex.Message);
-            return;
-        }
-
-        // Removing a folder does not remove its repositories - those are shared across folders.
-        var pageWasShown = IsFolderPageSelected && FolderPage.Node == folder;
-        await RemoveFolderNodeAsync(folder);
-        if (pageWasShown)
-        {
-            SelectedActivityTab = ActivityTab.Inbox;
-        }
-
-        Toasts.Show($"Folder removed: {folder.DisplayName}");
-    }
-
-    /// <summary>
-    /// Adds a picked local path after classifying it. A git repository added this way becomes a loose repository;
-    /// a folder inside an existing loose repository is added under that repository; a plain folder becomes a folder,
-    /// and one already added is opened.
-    /// </summary>
-    internal async Task AddLocalPathAsync(string picked)
-    {
-        if (_scopeFactory == null)
-        {
-            return;
-        }
-
-        FolderRootClassification verdict;
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            var service = scope.ServiceProvider.GetService<IFolderService>();
-            if (service is null)
-            {
-                // Without a folder service the path is added as a plain repository, unclassified.
-                await AddLocalRepositoryByPathAsync(picked);
-                return;
-            }
-
-            verdict = await service.ClassifyAsync(picked);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Classifying a picked folder failed");
-            await ShowErrorDialogAsync("Couldn't add the folder", ex.Message);
-            return;
-        }
-
-        switch (verdict.Kind)
-        {
-            case FolderRootKind.Clean:
-            // A worktree of a loose repository is added through the repository path, like a clean
-            // repository.
-            case FolderRootKind.WorktreeOfLooseRepository:
-                await AddLocalRepositoryByPathAsync(picked);
-                break;
-            case FolderRootKind.Plain:
-                await AddFolderAsync(verdict!.CanonicalPath!, serverBacked: false);
-                break;
-            case FolderRootKind.AlreadyFolder:
-                await OpenAddedFolderAsync(verdict!.ExistingFolderId);
-                break;
-            case FolderRootKind.InsideLooseRepository:
-                await AddInsideRepositoryAsync(verdict);
-                break;
-            default:
-                // Rejected: the message says what to do.
-                await ShowErrorDialogAsync(
-                    "Couldn't add the folder",
-                    verdict.Message
-                    ?? FolderRejectedException.MessageFor(verdict.Rejection ?? FolderRejection.NotADirectory));
-                break;
-        }
-    }
 }

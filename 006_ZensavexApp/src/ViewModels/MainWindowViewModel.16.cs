@@ -91,51 +91,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private async Task AddFolderAsync(string canonicalPath, bool allowInsideRepository)
-    {
-        if (_scopeFactory is null) return;
-        IsBusy = true;
-        StatusMessage = "Adding the folder…";
-        try
-        {
-            FolderSummary added;
-            using (var scope = _scopeFactory.CreateScope())
-            {
-                var folders = scope.ServiceProvider.GetRequiredService<IFolderService>();
-                added = await folders.AddFolderAsync(canonicalPath, allowInsideRepository);
-            }
-
-            // Refresh comes before selection so the newly added folder is in AllFolders when
-            // selected.
-            await RefreshAsync();
-            SelectFolderById(added.Id);
-            StatusMessage = $"Added {added.DisplayName}";
-            Toasts.Show($"Folder added: {added.DisplayName}");
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogError(ex, "Adding a folder failed");
-            StatusMessage = $"Failed: {ex.Message}";
-            // Cleared before the error dialog so the window is not shown busy while the dialog
-            // waits; finally clears it again on success.
-            IsBusy = false;
-            await ShowErrorDialogAsync("Couldn't add the folder", ex.Message);
-        }
-        finally
-        {
-            IsBusy = false;
-        }
-    }
-
-    private async Task OpenAddedFolderAsync(Guid? folderId)
-    {
-        if (!folderId.HasValue) return;
-        var id = folderId.Value;
-        // An import adds its work between refreshes; pull one in when the
-        // folder is not yet on screen, then open it.
-        if (AllFolders.All(f => f.Id != id)) await RefreshAsync();
-        SelectFolderById(id);
-    }
 
     private OnboardingScreenViewModel CreateOnboardingAgentsScreen(OnboardingDialogMode mode)
         => new OnboardingAgentsViewModel(

@@ -11,17 +11,10 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     public partial string StatusMessage { get; set; } = AboutViewModel.StatusReady;
 
-    [ObservableProperty]
-    public partial bool IsBusy { get; set; }
 
     [ObservableProperty]
     public partial bool HasNoRepositories { get; set; }
 
-    [ObservableProperty]
-    public partial RepositoryNodeViewModel? CurrentRepository { get; set; }
-
-    [ObservableProperty]
-    public partial WorktreeNodeViewModel? CurrentWorktree { get; set; }
 
     [ObservableProperty]
     public partial string RepositoryFilter { get; set; } = string.Empty;
@@ -29,8 +22,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     public partial string BranchFilter { get; set; } = string.Empty;
 
-    [ObservableProperty]
-    public partial bool ShowAllBranches { get; set; }
 
     /// <summary>Index of the tab currently displayed in the Branch Picker flyout.</summary>
     [ObservableProperty]
@@ -64,18 +55,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyCanExecuteChangedFor(nameof(OpenDashboardCommand))]
     public partial bool ShowRepositoriesDashboard { get; set; }
 
-    /// <summary>Which view is shown in the left sidebar panel.</summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsInboxTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsRepositoriesTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsRepositoryPageSelected))]
-    [NotifyPropertyChangedFor(nameof(IsWorkspaceTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsReviewsTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsGitTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsSkillsTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsFolderPageSelected))]
-    [NotifyPropertyChangedFor(nameof(IsAutomationTabSelected))]
-    public partial ActivityTab SelectedActivityTab { get; set; } = ActivityTab.Inbox;
 
     /// <summary>
     /// Whether the sidebar is in its wide (default) state. Independent of
@@ -108,11 +87,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     public partial bool IsolatedFolderSessions { get; set; }
 
-    /// <summary>
-    /// The currently active folder workspace, or <c>null</c> when no folder view is shown.
-    /// </summary>
-    [ObservableProperty]
-    public partial FolderNodeViewModel? CurrentFolder { get; set; }
 
     /// <summary>True when unsaved user files exist separately from persisted workspaces.</summary>
     [ObservableProperty]
@@ -122,8 +96,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     public partial bool HasHiddenStandaloneSessions { get; set; }
 
-    [ObservableProperty]
-    public partial bool ShowAllStandaloneSessions { get; set; }
 
     #endregion
 
@@ -134,7 +106,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// are cleared, so its events and commands no longer reach this view model. A null selection
     /// leaves both details null and the folder review untouched.
     /// </summary>
-    private void OnSelectionChanged(object? value)
+    partial void OnSelectionChanged(object? value)
     {
         if (_worktreeDetail is not null)
             UnwireWorktreeDetail(_worktreeDetail);
@@ -188,44 +160,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    partial void OnCurrentRepositoryChanged(RepositoryNodeViewModel? value)
-    {
-        // A repository and a folder are never shown together. The check skips a needless change
-        // notice when no folder is open.
-        if (value is not null && CurrentFolder is not null)
-            CurrentFolder = null;
-
-        if (value is not null)
-            ClearFolderReview();
-
-        EnsureSelectedRepositoryVisible();
-        // The stale row highlight is dropped before the highlights are recomputed for the new
-        // repository.
-        _highlightedRow = null;
-        UpdateSidebarHighlights();
-        AiPanel?.ShowRepository(value?.CanonicalPath, value?.Id);
-
-        OnPropertyChanged("CurrentRepositoryWorktrees");
-        OnPropertyChanged("FilteredCurrentRepositoryWorktrees");
-        // The cached branches belong to the previous repository. They are refilled only when the
-        // all-branches view is on.
-        AllLocalBranches.Clear();
-        OnPropertyChanged("FilteredBranchPickerItems");
-
-        if (ShowAllBranches)
-            LoadAllLocalBranchesAsync();
-    }
-
-    partial void OnRepositoryFilterChanged(string value)
-    {
-        OnPropertyChanged("FilteredRepositories");
-    }
-
-    partial void OnBranchFilterChanged(string value)
-    {
-        OnPropertyChanged("FilteredCurrentRepositoryWorktrees");
-        OnPropertyChanged("FilteredBranchPickerItems");
-    }
 
     partial void OnShowAllBranchesChanged(bool value)
     {
@@ -240,42 +174,6 @@ public partial class MainWindowViewModel : ViewModelBase
         OnPropertyChanged("FilteredBranchPickerItems");
     }
 
-    partial void OnBranchPickerTabIndexChanged(int value)
-    {
-        // BranchPickerTab is derived from the index. Pull requests are loaded each time that tab
-        // is chosen, and only when a worktree detail exists.
-        if (BranchPickerTab == BranchPickerTab.PullRequests && _worktreeDetail is not null)
-            _worktreeDetail.LoadPrAccountsAndPrsCommand.ExecuteAsync(null);
-    }
-
-    partial void OnShowActivityBarChanged(bool value)
-    {
-        if (!value)
-            SelectedActivityTab = ActivityTab.Inbox;
-    }
-
-    partial void OnShowCoauthorsChanged(bool value)
-    {
-        if (_worktreeDetail is not null)
-            _worktreeDetail.CoauthorsEnabled = value;
-
-        if (_folderReview is not null)
-        {
-            _folderReview.CoauthorsEnabled = value;
-            // Worktree details created by the folder review are updated as well, so every card
-            // shown follows the toggle.
-            foreach (WorktreeDetailViewModel detail in _folderReview.CreatedDetails)
-                detail.CoauthorsEnabled = value;
-        }
-    }
-
-    partial void OnShowRepositoriesDashboardChanged(bool value)
-    {
-        // Leaving the dashboard while its Repositories tab is selected would leave the sidebar on
-        // a tab with nothing behind it, so it falls back to the inbox.
-        if (!value && SelectedActivityTab == ActivityTab.Repositories)
-            SelectedActivityTab = ActivityTab.Inbox;
-    }
 
     #endregion
 }

@@ -55,59 +55,12 @@ public partial class MainWindowViewModel : ViewModelBase
         Automation.NotifyHidden();
     }
 
-    partial void OnSidebarWidthChanged(double value)
-    {
-        // Only in-range widths set while expanded are remembered, so an expand animation always
-        // returns to the last valid expanded width.
-        if (IsSidebarExpanded && value >= SidebarExpandedMinWidth && value <= SidebarExpandedMaxWidth)
-        {
-            _rememberedExpandedWidth = value;
-        }
-    }
 
     partial void OnIsolatedFolderSessionsChanged(bool value) => ApplyIsolatedFolderSessionsVisibility();
 
-    partial void OnCurrentFolderChanged(FolderNodeViewModel? value)
-    {
-        // A folder review is cleared when the folder changes to another id or to null.
-        if (_folderReview != null && _folderReview.Session.FolderId != value?.Id)
-        {
-            ClearFolderReview();
-        }
-
-        if (value != null)
-        {
-            if (CurrentRepository != null)
-            {
-                // Folder and repository selection are exclusive. Clearing the repository here may
-                // run its own change handler.
-                CurrentRepository = null;
-            }
-
-            EnsureSelectedRepositoryVisible();
-            _highlightedRow = null;
-            UpdateSidebarHighlights();
-            AiPanel?.ShowRepository(value.CanonicalPath, null);
-            return;
-        }
-
-        // The AI panel is emptied only when neither a folder nor a repository is selected.
-        if (CurrentRepository == null)
-        {
-            AiPanel?.ShowRepository(null, null);
-        }
-    }
 
     partial void OnShowAllStandaloneSessionsChanged(bool value) => SyncStandaloneSessionRows();
 
-    // Animates the sidebar collapse or expansion, then toggles. Rapid repeated presses are a no-op while any transition is in flight so
-    // nothing can land the two settings in a mixed state.
-    [RelayCommand]
-    public void ToggleSidebar()
-    {
-        if (IsSidebarAnimating) { return; }
-        _ = ToggleSidebarAnimatedAsync();
-    }
 
     private async Task ToggleSidebarAnimatedAsync()
     {
@@ -174,19 +127,7 @@ public partial class MainWindowViewModel : ViewModelBase
             IsSidebarExpanded = true;
         }
     }
-    [RelayCommand]
-    private async Task OpenWorktreeInFinderAsync(WorktreeNodeViewModel? worktree)
-    {
-        if (worktree == null) { return; }
-        await OpenPathInFileManagerAsync(worktree.CanonicalPath);
-    }
 
-    [RelayCommand]
-    private async Task OpenRepositoryInFinderAsync(RepositoryNodeViewModel? repository)
-    {
-        if (repository == null) { return; }
-        await OpenPathInFileManagerAsync(repository.CanonicalPath);
-    }
 
     /// <summary>
     /// Opens the repository in its hosting provider (GitHub/GitLab) in the default browser. For remote repositories.
@@ -232,33 +173,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    [RelayCommand]
-    private async Task OpenWorktreeInTerminalAsync(WorktreeNodeViewModel? worktree)
-    {
-        if (worktree == null) { return; }
-        await OpenPathInTerminalAsync(worktree.CanonicalPath);
-    }
-
-    [RelayCommand]
-    private async Task OpenRepositoryInTerminalAsync(RepositoryNodeViewModel? repository)
-    {
-        if (repository == null) { return; }
-        await OpenPathInTerminalAsync(repository.CanonicalPath);
-    }
-
-    [RelayCommand]
-    private async Task OpenWorktreeInEditorAsync(WorktreeNodeViewModel? worktree)
-    {
-        if (worktree == null) { return; }
-        await OpenPathInEditorAsync(worktree.CanonicalPath);
-    }
-
-    [RelayCommand]
-    private async Task OpenRepositoryInEditorAsync(RepositoryNodeViewModel? repository)
-    {
-        if (repository == null) { return; }
-        await OpenPathInEditorAsync(repository.CanonicalPath);
-    }
 
     [RelayCommand]
     private void SelectRepository(RepositoryNodeViewModel? repository)
@@ -276,68 +190,6 @@ public partial class MainWindowViewModel : ViewModelBase
         _ = SelectRepositoryAndSwitchContextAsync(repository);
     }
 
-    [RelayCommand]
-    private void SelectWorktree(WorktreeNodeViewModel? worktree)
-    {
-        if (worktree == null)
-        {
-            WriteDebugTrace("SelectWorktreeCommand ignored because worktree is null.");
-            return;
-        }
-
-        WriteDebugTrace($"SelectWorktreeCommand worktree='{worktree.CanonicalPath}'.");
-
-        _ = SelectWorktreeAndSwitchContextAsync(worktree);
-    }
-
-    [RelayCommand]
-    private void SelectWorkspace(WorktreeNodeViewModel? worktree)
-    {
-        if (worktree == null)
-        {
-            WriteDebugTrace("SelectWorkspaceCommand ignored because worktree is null.");
-            return;
-        }
-
-        // Overlay pages (Skills, Dashboard, Sessions, Automation) must always yield to a workspace
-        // selection: clicking a row in the tree has to bring the Workspace into view, which otherwise
-        // lived behind the overlay. SelectedActivityTab drives the overlay visibility (and the sidebar
-        // recolor); the existing AI transition preamble still runs in line with it.
-        SelectedActivityTab = ActivityTab.Workspace;
-        // The tab is set before the switch starts, so its change handler runs first.
-        _ = SelectWorkspaceAndSwitchContextAsync(worktree, explicitUserSwitch: true);
-    }
-
-    [RelayCommand]
-    private void OpenWorkspaceRow(WorkspaceRowViewModel? row)
-    {
-        // Both a null row and a row without a workspace are ignored.
-        if (row?.Workspace == null)
-        {
-            WriteDebugTrace("OpenWorkspaceRowCommand ignored because row or workspace is null.");
-            return;
-        }
-
-        WriteDebugTrace($"OpenWorkspaceRowCommand repo='{row.CanonicalPath}'.");
-        OnOpenWorkspaceRow(row);
-    }
-
-    /// <summary>
-    /// Respawns a cloud session as a local <c>claude</c> process in that workspace so the checkout
-    /// files can be shared, then switches to the Local environment and reopens the main session.
-    /// </summary>
-    [RelayCommand]
-    private void ContinueCloudLocally(WorktreeNodeViewModel? worktree)
-    {
-        if (worktree == null)
-        {
-            return;
-        }
-
-        // The Workspace tab is shown before the local continuation starts.
-        SelectedActivityTab = ActivityTab.Workspace;
-        ContinueCloudSessionLocally(worktree);
-    }
 
     [RelayCommand]
     private async Task CreateAgentWorkspaceAsync(RepositoryNodeViewModel? repository)
@@ -490,42 +342,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    [RelayCommand]
-    private async Task CreateStarterWorkspaceAsync(StarterTask? task)
-    {
-        if (task is null)
-        {
-            return;
-        }
-
-        await CreateStarterWorkspaceForTaskAsync(task);
-    }
-
-    [RelayCommand]
-    private void OpenRepositoryGit(RepositoryNodeViewModel? repository)
-    {
-        if (repository == null)
-        {
-            WriteDebugTrace("OpenRepositoryGitCommand ignored because repository is null.");
-            return;
-        }
-
-        WriteDebugTrace($"OpenRepositoryGitCommand requested repo='{repository.CanonicalPath}'.");
-        _ = OpenRepositoryGitAndSwitchContextAsync(repository);
-    }
-
-    [RelayCommand]
-    private void OpenWorkspaceGit(WorktreeNodeViewModel? worktree)
-    {
-        if (worktree == null)
-        {
-            WriteDebugTrace("OpenWorkspaceGitCommand ignored because worktree is null.");
-            return;
-        }
-
-        WriteDebugTrace($"OpenWorkspaceGitCommand requested worktree='{worktree.CanonicalPath}'.");
-        _ = OpenWorkspaceGitAndSwitchContextAsync(worktree);
-    }
 
     [RelayCommand]
     private async Task DeleteAgentWorkspaceAsync(WorktreeNodeViewModel? worktree)

@@ -6,22 +6,7 @@ namespace Zensavex.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    internal static readonly TimeSpan GitViewRefreshInterval = TimeSpan.FromSeconds(2);
 
-    /// <summary>
-    /// The poll runs at twice the refresh interval: 4 seconds against 2.
-    /// </summary>
-    internal static readonly TimeSpan GitViewPollInterval = TimeSpan.FromSeconds(4);
-
-    internal static readonly TimeSpan AutomationProbeInterval = TimeSpan.FromSeconds(2);
-
-    internal static readonly TimeSpan ReviewCountRefreshInterval = TimeSpan.FromSeconds(3);
-    /// <summary>
-    /// The delete and discard checks get 3 seconds each, and repository facts for a folder get 60.
-    /// </summary>
-    private static readonly TimeSpan WorkspaceDeleteCheckTimeout = TimeSpan.FromSeconds(3);
-    private static readonly TimeSpan FolderSessionDiscardCheckTimeout = TimeSpan.FromSeconds(3);
-    private static readonly TimeSpan FolderRepositoryFactsTimeout = TimeSpan.FromSeconds(60);
     private static readonly TimeSpan StandaloneSessionContentsTimeout = TimeSpan.FromSeconds(5);
 
     /// <summary>

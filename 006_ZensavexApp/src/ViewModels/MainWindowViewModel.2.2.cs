@@ -18,19 +18,6 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private bool IsGitViewOnScreen => IsWorktreeGitViewOnScreen || IsFolderReviewOnScreen;
 
-    /// <summary>
-    /// Whether the active worktree's working-copy Git view is actually on
-    /// screen: a worktree detail is shown and either the activity bar is on the
-    /// Git tab, or it is on the Workspace tab and the AI panel's opened Git tab
-    /// is the selected one. A selected worktree alone is no signal, so an
-    /// expensive full-tree git enumeration would otherwise fire against a view
-    /// nobody is looking at.
-    /// </summary>
-    private bool IsWorktreeGitViewOnScreen =>
-        _worktreeDetail is not null
-        && (SelectedActivityTab == ActivityTab.Git
-            || (SelectedActivityTab == ActivityTab.Workspace
-                && AiPanel is { GitTabOpened: true, IsGitTabSelected: true }));
 
     private void OnAgentStatusChanged(object? sender, AgentStatusEvent e)
     {
@@ -177,129 +164,6 @@ public partial class MainWindowViewModel : ViewModelBase
             && !string.IsNullOrEmpty(s.Cwd)
             && ResolveStatusNode(s.SessionKey, s.Cwd) == node);
 
-    /// <summary>
-    /// Applies a VISIBLE tracker outcome to the matched worktree's icon, attention
-    /// state, the rail and the inbox. <paramref name="boundaryKind"/> is the event
-    /// that forced the repaint. For a SessionEnd that ended without a turn the
-    /// status is re-folded from the remaining sessions and the inbox card is
-    /// refreshed; nothing else happens.
-    /// </summary>
-    private void ApplyVisibleAgentStatus(AgentSessionStatusTracker.TrackerResult r, AgentEventKind boundaryKind, string? reportedAgentKind)
-    {
-        var node = ResolveStatusNode(r.SessionKey, r.Cwd);
-        if (node is null)
-        {
-            // Diagnostics for an agent-event cwd that matches no worktree, so a
-            // log trace shows why the workspace's status dot did not paint.
-            LogUnmatchedAgentCwd(r.Cwd);
-            // Nothing is repainted and neither the dashboard nor the inbox hears about a report
-            // whose cwd matches no workspace.
-            return;
-        }
-
-        var worktree = node as WorktreeNodeViewModel;
-        var agentName = AgentDisplayName(node, reportedAgentKind);
-
-        // Compared after the repaint so the dashboard is only notified when the
-        // icon actually changed.
-        var beforeStatus = node.AgentStatus;
-        var beforeFailed = node.IsAgentFailed;
-
-        // An end without a turn never raises the waiting toast, a review recount or an
-        // announcement.
-        if (r.EndedWithoutTurn)
-        {
-            // Re-fold the status from the sessions still on record; with none
-            // left the icon goes back to offline.
-            (var aggregatedKind, var aggregatedMessage, var aggregatedFailed) =
-                AggregateWorktreeStatus(node, null, null, false);
-            // The re-fold passes no event of its own, so only snapshots still visible in the
-            // tracker can supply a status.
-            if (aggregatedKind is { } kept)
-            {
-                node.ApplyAgentStatus(kept, aggregatedMessage, aggregatedFailed);
-            }
-            else if (node.IsAgentActive)
-            {
-                // Cleared only when something is showing, so an already-offline icon does not
-                // trigger a rebuild that changes nothing.
-                node.ClearAgentStatus();
-            }
-
-            RebuildRailWorkspaces();
-            if (beforeStatus != node.AgentStatus || beforeFailed != node.IsAgentFailed)
-            {
-                Dashboard.NotifyAgentStatusChanged();
-            }
-
-            // Still a boundary: the inbox card refreshes.
-            Inbox.ApplyAgentEvent(AgentEventKind.SessionEnd, r.SessionKey, r.Cwd,
-                message: null, node.InboxContext, node.Path, agentName,
-                false);
-            return;
-        }
-
-        // The event joins the re-fold as a candidate, so another session on the same path that
-        // ranks higher keeps the icon; on a rank tie the event wins because later snapshots must
-        // rank strictly higher.
-        var (aggregatedVisibleKind, aggregatedVisibleMessage, aggregatedVisibleFailed) =
-            AggregateWorktreeStatus(node, r.VisibleKind!.Value, r.Message, r.Failed);
-        // The Value access relies on eventKind being non-null, which makes the aggregate non-null
-        // too.
-        node.ApplyAgentStatus(aggregatedVisibleKind!.Value, aggregatedVisibleMessage, aggregatedVisibleFailed);
-        if (aggregatedVisibleKind == AgentEventKind.Working)
-        {
-            Onboarding.NotifyAgentWorking(node.Path);
-        }
-        RebuildRailWorkspaces();
-        if (beforeStatus != node.AgentStatus || beforeFailed != node.IsAgentFailed)
-        {
-            Dashboard.NotifyAgentStatusChanged();
-        }
-
-        if (worktree is not null)
-        {
-            // Both review refreshes are not awaited; they run on after this method returns.
-            RefreshReviewCountAsync(worktree, boundaryKind);
-        }
-        else if (node is FolderSessionNodeViewModel folderSession)
-        {
-            RefreshFolderSessionReviewCountAsync(folderSession, boundaryKind);
-        }
-
-        // A currently shown review (either the worktree's in the middle view or
-        // the selected folder's) sees the agent a moment earlier than the
-        // polling probe would, so give it an early hint to refresh.
-        if ((worktree is not null && _worktreeDetail?.Node.Id == worktree.Id)
-            || (node is FolderSessionNodeViewModel fs && _folderReview?.SessionId == fs.Id))
-        {
-            // Turn boundaries force a refresh past the throttle; a mid-turn Working report is
-            // still rate-limited.
-            RefreshVisibleGitView(force: boundaryKind is AgentEventKind.WaitingInput
-                or AgentEventKind.Finished or AgentEventKind.SessionEnd);
-        }
-
-        // A turn that ended waiting for input also raises the desktop alert.
-        if (r.BecameWaiting)
-        {
-            // Not awaited; failures are caught and logged inside the toast method.
-            ShowAgentWaitingToastAsync(node, r.Message, agentName);
-        }
-
-        // The repository name comes from the worktree's repository and, for a folder session, from
-        // its folder; any other node gets none.
-        Inbox.ApplyAgentEvent(r.VisibleKind.Value, r.SessionKey, r.Cwd, r.Message,
-            node.InboxContext,
-            node.Path,
-            agentName,
-            r.AnnounceDone,
-            worktree is null ? (node as FolderSessionNodeViewModel)?.Folder?.DisplayName : AllRepositories.FirstOrDefault(repo => repo.Id == worktree.RepositoryId)?.DisplayName,
-            node.WorkspaceDisplayName,
-            worktree?.SourceIssueUrl,
-            worktree?.SourceIssueTitle,
-            node.HarnessKind,
-            r.Failed);
-    }
 
     /// <summary>
     /// Only the most recent cwd is remembered, so two unmatched cwds that alternate log every time.
@@ -621,31 +485,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Dashboard.NotifyAgentStatusChanged();
     }
 
-    /// <summary>
-    /// Forgets every tracker session whose cwd resolves to this workspace, so a
-    /// straggler of the retracted run re-creates the map entry fresh instead of
-    /// extending a stale verdict.
-    /// </summary>
-    private void ForgetTrackerSessionsOf(WorkspaceRowViewModel wt)
-    {
-        // The keys are collected into a list before Forget, so the snapshot enumeration is not
-        // changed while it is being read.
-        var keys = _agentTracker.Snapshots
-            .Where(s => !string.IsNullOrEmpty(s.Cwd) && ResolveStatusNode(s.SessionKey, s.Cwd) == wt)
-            .Select(s => s.SessionKey)
-            .ToList();
-        _agentTracker.Forget(keys);
-        foreach (var key in keys)
-        {
-            _folderSessionBySessionKey.Remove(key);
-        }
-        if (wt is FolderSessionNodeViewModel folderSession)
-        {
-            // The sticky folder-session keys die with the retraction so the folder
-            // resolves fresh after the event.
-            ForgetStickyFolderSessionKeys(folderSession.Id);
-        }
-    }
 
     /// <summary>
     /// A worktree is leaving the rail (removed in either remove dialog): forget
@@ -687,41 +526,6 @@ public partial class MainWindowViewModel : ViewModelBase
         _ => 0,
     };
 
-    /// <summary>
-    /// Surfaces that a turn ended waiting for input as a desktop notification, labelled
-    /// with the agent ("Claude Code" vs "Codex") so the alert says which agent needs input.
-    /// Gated on the inbox desktop-notification setting, which is on by default.
-    /// </summary>
-    private async Task ShowAgentWaitingToastAsync(WorkspaceRowViewModel wt, string? message, string agentName)
-    {
-        try
-        {
-            if (_scopeFactory is not null)
-            {
-                using var scope = _scopeFactory.CreateScope();
-                var settings = scope.ServiceProvider.GetRequiredService<ISettingsService>();
-                // With no scope factory the setting is not read and the alert is shown anyway.
-                if (!await settings.GetBoolAsync("notifications.inboxDesktopOn", true))
-                {
-                    return; // inbox desktop notifications off
-                }
-            }
-
-            // Lead with what the inbox card says, then the agent's own words.
-            var context = wt.InboxContext;
-            // For example, context "repo / feature" and message "Need approval" gives "repo /
-            // feature: Need approval"; a blank message leaves just the context.
-            var body = string.IsNullOrWhiteSpace(message) ? context : $"{context}: {message}";
-            _desktopNotifier?.Show($"{agentName} is waiting", body,
-                new NotificationTarget.Worktree(wt.Path));
-        }
-        catch (Exception ex)
-        {
-            // A notification failure is only logged at debug level, so it never disturbs status
-            // handling.
-            _logger?.LogDebug(ex, "Showing the agent-waiting notification failed");
-        }
-    }
 
     /// <summary>
     /// Refreshes the Git view on screen, at most once per refresh interval (the poll
@@ -757,32 +561,6 @@ public partial class MainWindowViewModel : ViewModelBase
         _worktreeDetail?.RefreshWorkingCopyAsync(periodic);
     }
 
-    internal void NotifyWindowActivated()
-    {
-        _windowActive = true;
-        UpdateInboxOnScreen();
-        // Not forced: activating the window again soon after a refresh stays within the throttle.
-        RefreshVisibleGitView(force: false);
-        if (IsAutomationOnScreen && !Health.IsBreakActive)
-        {
-            // The shared timestamp makes the next timer tick wait a full interval after this
-            // probe.
-            _automationProbedAt = DateTime.UtcNow;
-            Automation.ProbeAsync();
-        }
-    }
-
-    internal void NotifyWindowDeactivated()
-    {
-        _windowActive = false;
-        UpdateInboxOnScreen();
-    }
-
-    internal void EndStartupLanding()
-    {
-        _startupLandingPending = false;
-        UpdateInboxOnScreen();
-    }
 
     private void UpdateInboxOnScreen()
     {
@@ -822,20 +600,12 @@ public partial class MainWindowViewModel : ViewModelBase
         return Onboarding.TickTypeAndEnterAsync(visible, panel.CurrentTerminalDirectory, agentInputReady);
     }
 
-    private void OnModalOpening(object? sender, EventArgs e)
-    {
-        Onboarding.CloseTypeAndEnter();
-    }
 
     private void OnOnboardingTipsReenabled(object? sender, EventArgs e)
     {
         RefreshStatusOffHintAsync(AiPanel?.Properties.Node);
     }
 
-    private bool IsAutomationOnScreen => ShowAutomation && SelectedActivityTab == ActivityTab.Automation;
-
-    internal void TickAutomationProbe(bool windowActive) =>
-        TickAutomationProbe(windowActive, DateTime.UtcNow);
 
     internal void TickAutomationProbe(bool windowActive, DateTime nowUtc)
     {

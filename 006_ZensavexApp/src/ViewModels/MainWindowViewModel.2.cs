@@ -842,9 +842,6 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public bool IsPrsTabSelected => BranchPickerTab == BranchPickerTab.PullRequests;
 
-    public bool IsExperimentalEnabled => BuildInfo.ExperimentalFeaturesEnabled;
-
-    public bool ShowStatusStrip => BuildInfo.IsDebugBuild;
 
     public bool IsInboxTabSelected
     {

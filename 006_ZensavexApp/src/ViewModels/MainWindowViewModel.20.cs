@@ -41,7 +41,7 @@ namespace Zensavex.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    private sealed partial record CrashOffer;
+
 
     private sealed record FolderRecoveryStartupOffer(
         FolderRecoveryOffer Prompt,

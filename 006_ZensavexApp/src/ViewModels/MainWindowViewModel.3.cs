@@ -48,20 +48,6 @@ public partial class MainWindowViewModel : ViewModelBase
         set { if (value) SelectedActivityTab = ActivityTab.Skills; }
     }
 
-    public bool IsAutomationTabSelected
-    {
-        get => SelectedActivityTab == ActivityTab.Automation;
-        set { if (value) SelectedActivityTab = ActivityTab.Automation; }
-    }
-
-    private void ShowDashboard()
-    {
-        // With the dashboard feature off, the current tab is left as it is rather than moving to a
-        // Repositories screen that is not offered.
-        if (!ShowRepositoriesDashboard)
-            return;
-        SelectedActivityTab = ActivityTab.Repositories;
-    }
 
     /// <summary>
     /// CanExecute follows ShowRepositoriesDashboard, whose field raises OpenDashboardCommand's
@@ -83,10 +69,6 @@ public partial class MainWindowViewModel : ViewModelBase
         SelectedActivityTab = ActivityTab.Workspace;
     }
 
-    internal void ShowAutomationScreen()
-    {
-        SelectedActivityTab = ActivityTab.Automation;
-    }
 
     public bool IsSidebarCollapsed => !IsSidebarExpanded;
     /// <summary>
@@ -94,7 +76,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// it open; both are 0 when the activity bar is hidden.
     /// </summary>
     public double SidebarMinWidth => ShowActivityBar ? (IsSidebarExpanded ? SidebarExpandedMinWidth : SidebarCollapsedWidth) : 0;
-    public double SidebarMaxWidth => ShowActivityBar ? (IsSidebarExpanded ? SidebarExpandedMaxWidth : SidebarCollapsedWidth) : 0;
+
 
     [RelayCommand]
     private void ToggleSidebar()
@@ -104,16 +86,14 @@ public partial class MainWindowViewModel : ViewModelBase
         // sidebar comes back at its old size.
         SidebarWidth = IsSidebarExpanded ? _rememberedExpandedWidth : SidebarCollapsedWidth;
     }
-    public int InboxCount => Inbox.UnreadCount;
-    public int ReviewsCount => 2;
-    public AiPanelViewModel AiPanel { get; }
+
 
     /// <summary>
     /// The worktree detail wins over the repository detail, which wins over the plain selection;
     /// clearing a more specific detail falls back to the next one.
     /// </summary>
     public object? Detail => _worktreeDetail ?? _repositoryDetail ?? Selection;
-    public WorktreeDetailViewModel? CurrentWorktreeDetail => _worktreeDetail;
+
 
     /// <summary>
     /// With no current repository this yields an empty sequence, so the filters below never see
@@ -122,19 +102,6 @@ public partial class MainWindowViewModel : ViewModelBase
     public IEnumerable<WorktreeNodeViewModel> CurrentRepositoryWorktrees =>
         CurrentRepository?.Worktrees ?? Enumerable.Empty<WorktreeNodeViewModel>();
 
-    public IEnumerable<WorktreeNodeViewModel> FilteredCurrentRepositoryWorktrees
-    {
-        get
-        {
-            var worktrees = CurrentRepositoryWorktrees;
-            // The filter is trimmed first, so a filter of only spaces counts as empty and shows
-            // every worktree.
-            var filter    = BranchFilter?.Trim();
-            if (string.IsNullOrEmpty(filter)) return worktrees;
-            return worktrees.Where(w =>
-                w.DisplayName.Contains(filter, StringComparison.OrdinalIgnoreCase));
-        }
-    }
 
     public IEnumerable<BranchPickerItemViewModel> FilteredBranchPickerItems
     {
@@ -215,27 +182,9 @@ public partial class MainWindowViewModel : ViewModelBase
     public ObservableCollection<RepositoryNodeViewModel> OtherRepositories { get; } = new();
     public ObservableCollection<RepositoryGroupViewModel> RepositoryGroups { get; } = new();
 
-    [ObservableProperty] private string statusMessage = string.Empty;
-    [ObservableProperty] private bool hasNoRepositories = true;
-    [ObservableProperty] private string repositoryFilter = string.Empty;
-    [ObservableProperty] private string branchFilter = string.Empty;
 
     public ObservableCollection<string> AllLocalBranches { get; } = [];
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SidebarMinWidth), nameof(SidebarMaxWidth))]
-    private bool showActivityBar = true;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(OpenDashboardCommand))]
-    private bool showRepositoriesDashboard = BuildInfo.RepositoriesDashboardEnabled;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSidebarCollapsed), nameof(SidebarMinWidth), nameof(SidebarMaxWidth))]
-    private bool isSidebarExpanded = true;
-
-    [ObservableProperty]
-    private double sidebarWidth = 244;
 
     /// <summary>
     /// Kept apart from SidebarWidth, which holds the collapsed width while collapsed, so the

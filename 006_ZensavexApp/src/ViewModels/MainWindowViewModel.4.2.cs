@@ -20,7 +20,7 @@ namespace Zensavex.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    public event EventHandler? ClaudeCodePluginPromptRequested;
+
 
     public event EventHandler? ClaudeCodePluginUpdatePromptRequested;
 
@@ -345,170 +345,6 @@ public partial class MainWindowViewModel : ViewModelBase
         });
     }
 
-    // Offer moving a task to a new provider status for the given surface.
-    // The prompt owns its own dialog scope.
-    internal async Task MaybeOfferIssueStatusChangeAsync(
-        IssueStatusSurface surface,
-        Guid? issueId = null,
-        Guid? worktreeId = null)
-    {
-        if (_scopeFactory is null)
-        {
-            return;
-        }
-
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            var svc = scope.ServiceProvider.GetRequiredService<IIssueStatusService>();
-            // An issue id takes precedence over a worktree id; with neither, there is no target.
-            var target = issueId is { } i
-                ? await svc.FindTargetByIssueIdAsync(i)
-                : worktreeId is { } w
-                    ? await svc.FindTargetForWorktreeAsync(w)
-                    : null;
-            if (target is null)
-            {
-                return; // Not an issue-backed worktree. No-op.
-            }
-
-            var decision = await svc.GetDecisionAsync(surface, target.IntegrationAccountId);
-            // Always means "don't ask again", so no prompt appears and no status change is made
-            // here.
-            if (decision.Mode == IssueStatusPromptMode.Always)
-            {
-                return; // "Don't ask again" — never prompt for this surface+account.
-            }
-
-            if (decision.Mode == IssueStatusPromptMode.AutoApply)
-            {
-                // Consent is established — apply without asking.
-                var auto = await svc.TryAutoApplyAsync(surface, target.IssueId);
-                // Any outcome other than Applied or Failed falls through to the manual prompt.
-                switch (auto.Outcome)
-                {
-                    case IssueStatusAutoApplyOutcome.Applied:
-                        Toasts.Show($"Changed {target.Label} to “{auto.StatusName}”");
-                        return;
-                    case IssueStatusAutoApplyOutcome.Failed:
-                        Toasts.Show($"Couldn't change status of {target.Label}: {auto.Error}");
-                        return;
-                    default:
-                        break; // Fell back to the prompt below.
-                }
-            }
-
-            var options = await svc.GetOptionsAsync(target.IssueId);
-            // With no status options there is nothing to offer, so the prompt is skipped.
-            if (options.Options.Count == 0)
-            {
-                return; // Nothing to offer.
-            }
-
-            var dialogs = scope.ServiceProvider.GetService<IDialogService>();
-            // No prompt is shown before the main window exists to own the dialog.
-            if (dialogs is null || !dialogs.HasOwner)
-            {
-                return;
-            }
-
-            var prompt = new IssueStatusPromptDialogViewModel(
-                _scopeFactory, target, surface, options, decision.RememberedStatus);
-            // The prompt gets the scope factory to open its own scope, because this scope ends
-            // once the dialog returns.
-            await dialogs.ShowDialogAsync<bool>(prompt);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Offering a task status change failed");
-        }
-    }
-
-    public async Task InitializeAsync()
-    {
-        // Stays Empty when the startup walk throws before reconciliation, so the later steps still
-        // receive a report.
-        var folderSessionReport = FolderSessionStartupReport.Empty;
-        try
-        {
-            // Onboarding state first, before RefreshAsync builds the tabs.
-            await Onboarding.LoadAsync();
-
-            // Push the onboarding account state before the folder-session/task
-            // refresh.
-            await PushOnboardingAccountStateAsync();
-
-            folderSessionReport = await ReconcileFolderSessionsAsync();
-            var lastRepositoryId = await ReadLastRepositoryIdAsync();
-
-            await RefreshAsync();
-            RestoreLastRepository(lastRepositoryId);
-        }
-        finally
-        {
-            // The splash ends whether the repository restored or the walk threw.
-            EndStartupLanding();
-        }
-
-        // Everything from here on runs only when the try block completed; an exception there
-        // passes through the finally and ends InitializeAsync.
-        await RestoreSidebarWidthAsync();
-
-        // Persisted properties panel visibility.
-        if (AiPanel is not null)
-        {
-            await AiPanel.Properties.RestoreVisibilityAsync();
-        }
-
-        // Persisted Experimental-features settings.
-        await LoadExperimentalSettingsAsync(applyTelemetry: false);
-
-        // Break reminders: arm the health ticker from the persisted settings.
-        await Health.ApplySettingsAsync(DateTime.UtcNow, false);
-
-        // Seed the app's count badge — nothing is "new" at launch.
-        await UpdateAppBadgeAsync(notifyNew: false);
-
-        // Crash-report offer: considered once per process, at most one dialog
-        // per app launch — the crash offer when there is one, otherwise the
-        // folder-recovery summary.
-        var crashOffer = await FindCrashOfferAsync();
-        // The folder-recovery summary is only built when there is no crash offer, so at most one
-        // of the two dialogs is shown.
-        var folderRecoveryOffer = crashOffer is null
-            ? BuildFolderRecoveryOffer(folderSessionReport)
-            : null;
-        // Recorded before the plugin prompts below, so they can tell that a startup dialog is
-        // already queued for this launch.
-        _startupOffersSuppressed = crashOffer is not null || folderRecoveryOffer is not null;
-
-        await MaybePromptClaudeCodePluginAsync();
-
-        await MaybeOfferOpenCodePluginUpdateAsync();
-
-        // Resume the folder sessions recorded at startup.
-        FolderSessionResumeTask = ResumeFolderSessionWorkAsync(folderSessionReport);
-
-        // Fire-and-forget the daemon's speculative-worktree sweep.
-        _ = this.CleanupSpeculativeLeftoversAsync();
-
-        // Called without await; this method does not wait for it to finish.
-        AdoptClaudeModelCatalogAsync();
-
-        if (crashOffer is not null)
-        {
-            CrashOfferTask = OfferCrashReportAsync(crashOffer);
-        }
-        else if (folderRecoveryOffer is not null)
-        {
-            FolderRecoveryOfferTask = OfferFolderRecoveryAsync(folderRecoveryOffer);
-        }
-    }
-
-    // Help ▸ Report a Problem… — the same dialog opens on every surface.
-    [RelayCommand]
-    private Task OpenReportProblemAsync() =>
-        this.ShowReportProblemDialogAsync(new ReportRequest(ReportTrigger.UserInvoked));
 
     private async Task ShowReportProblemDialogAsync(ReportRequest request)
     {
@@ -549,50 +385,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    // The offer's source. Reads the startup snapshot the session ledger
-    // captured, gated on the user setting, and is considered once per process.
-    private async Task<CrashOffer?> FindCrashOfferAsync()
-    {
-        if (_crashOfferConsidered || _scopeFactory is null)
-        {
-            return null;
-        }
-
-        // Set before the lookups so a failure or early return still counts as considered; a second
-        // call in the same process returns null at once.
-        _crashOfferConsidered = true;
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            var services = scope.ServiceProvider;
-            var ledger = services.GetService<SessionLedger>();
-            var snapshot = ledger?.StartupSnapshot;
-            if (ledger is null || snapshot is null || !snapshot.HasAbandoned)
-            {
-                return null;
-            }
-
-            // Only abandoned sessions whose marker is still on disk count.
-            if (!snapshot.Abandoned.Any(s => File.Exists(s.MarkerPath)))
-            {
-                return null;
-            }
-
-            var settings = services.GetService<ISettingsService>();
-            if (settings is not null &&
-                !await settings.GetBoolAsync("diagnostics.offerCrashReports", true))
-            {
-                return null;
-            }
-
-            return new CrashOffer(ledger, snapshot);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Checking for an earlier abnormal exit failed");
-            return null;
-        }
-    }
 
     private async Task OfferCrashReportAsync(CrashOffer offer)
     {
@@ -697,34 +489,6 @@ public partial class MainWindowViewModel : ViewModelBase
             scope.Count > 0 ? scope.Min(s => s.StartUtc) : snapshot.TakenUtc);
     }
 
-    // Detect the API provider from this machine's login shell environment;
-    // null = first party. Detection never fails the caller.
-    private async Task<string?> DetectClaudeApiProviderAsync()
-    {
-        if (_scopeFactory is null)
-        {
-            return null;
-        }
-
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            var shellEnv = scope.ServiceProvider.GetService<LoginShellEnvironment>();
-            return shellEnv is null
-                ? null
-                : await ClaudeApiProvider.DetectForThisMachineAsync(
-                    shellEnv,
-                    TimeSpan.FromSeconds(15),
-                    CancellationToken.None);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogDebug(
-                ex,
-                "Could not detect the Claude API provider; offering first-party rows");
-            return null;
-        }
-    }
 
     // The daemon's speculative-worktree sweep; a failure only logs.
     private async Task CleanupSpeculativeLeftoversAsync()

@@ -51,140 +51,6 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     public string FileManagerLabel => FileManagerLabels.ShowInFileManager;
 
-    [RelayCommand]
-    private async Task OpenWorktreeInFinderAsync(WorktreeNodeViewModel? node)
-    {
-        if (_filesystemOpener == null) return;
-        var path = node?.Path;
-        if (string.IsNullOrWhiteSpace(path)) return;
-        try
-        {
-            await _filesystemOpener.OpenFolderAsync(path);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Failed to open file manager at {Path}", path);
-            StatusMessage = "Failed to open file manager: " + ex.Message;
-        }
-    }
-
-    [RelayCommand]
-    private async Task OpenRepositoryInFinderAsync(RepositoryNodeViewModel? node)
-    {
-        if (_filesystemOpener == null) return;
-        var path = node?.CanonicalPath;
-        if (string.IsNullOrWhiteSpace(path)) return;
-        try
-        {
-            await _filesystemOpener.OpenFolderAsync(path);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Failed to open file manager at {Path}", path);
-            StatusMessage = "Failed to open file manager: " + ex.Message;
-            Toasts.Show("Couldn't open the folder: " + ex.Message);
-        }
-    }
-
-    [RelayCommand]
-    private async Task OpenRepositoryInProviderAsync(RepositoryNodeViewModel? node)
-    {
-        if (_filesystemOpener == null) return;
-        var url = node?.WebUrl;
-        if (string.IsNullOrWhiteSpace(url)) return;
-        try
-        {
-            await _filesystemOpener.OpenUrlAsync(url);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Failed to open repository page {Url}", url);
-            StatusMessage = "Failed to open repository page: " + ex.Message;
-            // The null-forgiving operator holds because a null node returns at the URL check
-            // above.
-            Toasts.Show($"Couldn't open {node!.ProviderDisplayName ?? "the repository page"}: {ex.Message}");
-        }
-    }
-
-    [RelayCommand]
-    private async Task OpenWorktreeInTerminalAsync(WorktreeNodeViewModel? node)
-    {
-        if (_terminalLauncher == null) return;
-        var path = node?.Path;
-        if (string.IsNullOrWhiteSpace(path)) return;
-        try
-        {
-            await _terminalLauncher.LaunchAsync(path);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Failed to open terminal at {Path}", path);
-            StatusMessage = "Failed to open terminal: " + ex.Message;
-        }
-    }
-
-    [RelayCommand]
-    private async Task OpenRepositoryInTerminalAsync(RepositoryNodeViewModel? node)
-    {
-        if (_terminalLauncher == null) return;
-        var path = node?.CanonicalPath;
-        if (string.IsNullOrWhiteSpace(path)) return;
-        try
-        {
-            await _terminalLauncher.LaunchAsync(path);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Failed to open terminal at {Path}", path);
-            StatusMessage = "Failed to open terminal: " + ex.Message;
-        }
-    }
-
-    [RelayCommand]
-    private async Task OpenWorktreeInEditorAsync(WorktreeNodeViewModel? node)
-    {
-        if (_externalEditorLauncher == null) return;
-        var path = node?.Path;
-        if (string.IsNullOrWhiteSpace(path)) return;
-        try
-        {
-            await _externalEditorLauncher.LaunchAsync(path);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Failed to open external editor at {Path}", path);
-            StatusMessage = "Failed to open external editor: " + ex.Message;
-        }
-    }
-
-    [RelayCommand]
-    private async Task OpenRepositoryInEditorAsync(RepositoryNodeViewModel? node)
-    {
-        if (_externalEditorLauncher == null) return;
-        var path = node?.CanonicalPath;
-        if (string.IsNullOrWhiteSpace(path)) return;
-        try
-        {
-            await _externalEditorLauncher.LaunchAsync(path);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Failed to open external editor at {Path}", path);
-            StatusMessage = "Failed to open external editor: " + ex.Message;
-        }
-    }
-
-    [RelayCommand]
-    private void SelectRepository(RepositoryNodeViewModel? repo)
-    {
-        if (repo == null)
-            return;
-        // The page is shown before the state change, and the page content is loaded last from the
-        // selected node.
-        ShowRepositoryPage();
-        SelectRepositoryCore(repo);
-        RepositoryPage.ShowAsync(repo);
-    }
 
     /// <summary>
     /// The rail/repo-selection state change without any navigation, used by
@@ -231,40 +97,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Selection = wt;
     }
 
-    [RelayCommand]
-    private void SelectWorkspace(WorktreeNodeViewModel? wt)
-    {
-        if (wt == null)
-            return;
-        // A workspace owned by a folder session opens that session instead, and none of the
-        // workspace-specific steps below run.
-        if (RouteToOwningFolderSession(wt)) return;
-
-        Onboarding.NotifyWorkspaceShown(wt.Path);
-        // Workspace reopened: any session status alert (a permission prompt or finished turn
-        // recorded while it was unfocused) is a record of what was watched, not yet seen, so
-        // opening it consumes the alert rather than flashing once and lingering (#267).
-        Inbox.ClearAgentSessionsForWorktree(wt.Path);
-        AcknowledgeAgentStatus(wt);
-        RequestPrRefreshAsync(wt);
-
-        var owningRepo = AllRepositories.FirstOrDefault(r => r.AgentWorkspaces.Contains(wt));
-        if (owningRepo != null && CurrentRepository != owningRepo)
-            CurrentRepository = owningRepo;
-
-        // The highlight is set before the screen switch so the sidebar pass triggered by the tab
-        // change already sees the new row.
-        HighlightWorkspace(wt);
-        ShowWorkspaceScreen();
-        // SelectWorktree runs after the owning repository is set here. Its own lookup only
-        // searches Worktrees, so it may not find an agent workspace.
-        SelectWorktree(wt);
-        // Falls back to CurrentRepository when no listed repository owns the workspace. The id may
-        // still be null.
-        AiPanel?.ShowWorkspaceAsync(wt.Path, (owningRepo ?? CurrentRepository)?.Id);
-        // Reopening on Changes (#274) matches clicking a workspace with no prior context.
-        AiPanel?.RevealGitTab();
-    }
 
     [RelayCommand]
     private void OpenWorkspaceRow(WorkspaceRowViewModel? row)
@@ -462,15 +294,6 @@ public partial class MainWindowViewModel : ViewModelBase
         return path;
     }
 
-    [RelayCommand]
-    private async Task CreateAgentWorkspaceAsync(RepositoryNodeViewModel? repo)
-    {
-        // Without a per-repo target, fall back to the repository the user is
-        // looking at.
-        repo ??= CurrentRepository;
-        if (repo == null || AiPanel == null) return;
-        await CreateWorkspaceAndFocusAsync(repo.Id);
-    }
 
     /// <summary>
     /// A repository-page starter card (#322): creates a workspace just like the

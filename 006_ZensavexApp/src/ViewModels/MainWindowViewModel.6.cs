@@ -248,49 +248,6 @@ public partial class MainWindowViewModel : ViewModelBase
 		}
 	}
 
-	[RelayCommand]
-	private Task OpenReportProblemAsync()
-	{
-		return ShowReportProblemDialogAsync(
-			new ReportRequest(ReportTrigger.UserMenu, SessionSnapshot: null, DefaultDescription: null));
-	}
-
-	private async Task ShowReportProblemDialogAsync(ReportRequest request)
-	{
-		if (_scopeFactory is null || _dialogService is null)
-		{
-			return;
-		}
-
-		IServiceScope? scope = null;
-		try
-		{
-			// The scope is created inside the factory and disposed in finally, so the dialog's
-			// services live until it closes. If the factory never runs, scope stays null and
-			// nothing is disposed.
-			await this.ShowDialogAsync<ReportProblemDialogViewModel>(sf =>
-			{
-				scope = sf.CreateScope();
-				var sp = scope.ServiceProvider;
-				return new ReportProblemDialogViewModel(
-					sp.GetRequiredService<IProblemReportService>(),
-					sp.GetRequiredService<IFilePicker>(),
-					_filesystemOpener ?? sp.GetRequiredService<IFilesystemOpener>(),
-					_dialogService,
-					request,
-					_reportDraft);
-			});
-		}
-		catch (Exception ex)
-		{
-			_logger?.LogWarning(ex, "Opening the problem report failed");
-			await ShowErrorDialogAsync("Couldn't open the problem report", ex.Message);
-		}
-		finally
-		{
-			scope?.Dispose();
-		}
-	}
 
 	/// <summary>
 	/// Finds an earlier abnormal exit worth offering a report for: an abandoned session whose
@@ -341,106 +298,6 @@ public partial class MainWindowViewModel : ViewModelBase
 		}
 	}
 
-	/// <summary>
-	/// Asks whether to review the earlier abnormal exit, then opens the Report Problem dialog
-	/// seeded with the unexpected-exit trigger.
-	/// </summary>
-	private async Task OfferCrashReportAsync(CrashOffer offer)
-	{
-		// Hands control back to the caller first, so startup carries on before any of the work
-		// below runs.
-		await Task.Yield();
-		if (_scopeFactory is null)
-		{
-			return;
-		}
-
-		try
-		{
-			// The macOS crash-report scan starts from the earliest abandoned session.
-			var first = offer.Snapshot.Abandoned.Min(s => s.StartUtc);
-			DateTimeOffset? newestReport;
-			try
-			{
-				// The scan runs on the thread pool; any failure counts as no macOS report rather
-				// than cancelling the offer.
-				newestReport = await Task.Run(() => MacCrashReportSource.Invoke(first));
-			}
-			catch (Exception ex)
-			{
-				_logger?.LogDebug(ex, "Looking for macOS crash reports failed");
-				newestReport = null;
-			}
-
-			var dialogs = _dialogService;
-			// The offer is dropped, not queued, when no owner window exists or another modal is
-			// already up.
-			if (dialogs is null || !dialogs.HasOwner || dialogs.IsModalOpen)
-			{
-				return;
-			}
-
-			// Never interrupt a break or an open onboarding prompt.
-			if (Health.IsBreakActive || Onboarding.IsTypeAndEnterOpen)
-			{
-				return;
-			}
-
-			using var scope = _scopeFactory.CreateScope();
-			var confirm = scope.ServiceProvider.GetService<IConfirmDialogService>();
-			if (confirm is null)
-			{
-				return;
-			}
-
-			// Claimed before the prompt goes up so the same findings are never offered twice.
-			var claimed = offer.Ledger.MarkOffered(offer.Snapshot);
-			// An empty claim means these findings were already offered, so no prompt goes up.
-			if (claimed.Count == 0)
-			{
-				return;
-			}
-
-			var summary = SummarizeCrashOffer(offer.Snapshot, claimed, newestReport);
-			if (!await confirm.ConfirmReviewCrashReportAsync(summary))
-			{
-				return;
-			}
-		}
-		catch (Exception ex)
-		{
-			_logger?.LogWarning(ex, "Offering a crash report failed");
-			return;
-		}
-
-		// Outside the try on purpose: the report dialog handles and reports its own failures.
-		await ShowReportProblemDialogAsync(new ReportRequest(
-			ReportTrigger.UnexpectedExit, offer.Snapshot, DefaultDescription: null));
-	}
-
-	internal static AbandonedSessionSummary SummarizeCrashOffer(
-		SessionSnapshot snapshot, IReadOnlyList<AbandonedSession> claimed, DateTimeOffset? newestMacCrashReport)
-	{
-		// Falls back to every abandoned session when nothing was claimed.
-		var list = claimed.Count > 0 ? claimed : snapshot.Abandoned;
-
-		DateTimeOffset? lastSeen = snapshot.Crashes.Count > 0
-			? snapshot.Crashes.Max(c => c.Record.Utc)
-			: (DateTimeOffset?)null;
-		if (newestMacCrashReport is { } mac && (lastSeen is null || mac > lastSeen.Value))
-		{
-			lastSeen = mac;
-		}
-
-		// Worked example: two claimed sessions started at 09:00 and 10:30, a recorded crash at
-		// 11:00 and a macOS report at 11:05 give (true, 11:05, 2, 09:00). With an empty list the
-		// count is still 1 and the start is the snapshot time.
-		return new AbandonedSessionSummary(
-			lastSeen.HasValue,
-			lastSeen,
-			Math.Max(1, list.Count),
-			list.Count > 0 ? list.Min(s => s.StartUtc) : snapshot.TakenUtc);
-	}
 
 	/// <summary>
 	/// Which Claude API provider this machine uses, detected through the login shell
@@ -474,31 +331,12 @@ public partial class MainWindowViewModel : ViewModelBase
 		}
 	}
 
-	private async Task CleanupSpeculativeLeftoversAsync()
-	{
-		if (_scopeFactory is null)
-		{
-			return;
-		}
-
-		try
-		{
-			using var scope = _scopeFactory.CreateScope();
-			var worktreeService = scope.ServiceProvider.GetRequiredService<ITerminalWorktreeService>();
-			await worktreeService.CleanupOrphanedSpeculativeWorktreesAsync();
-		}
-		catch (Exception ex)
-		{
-			_logger?.LogWarning(ex, "Speculative worktree sweep failed");
-		}
-	}
 
 	/// <summary>
 	/// Raised when startup detects `claude` on the PATH but the Zensavex plugin isn't installed.
 	/// </summary>
 	public event EventHandler? ClaudeCodePluginPromptRequested;
 
-	public event EventHandler? ClaudeCodePluginUpdatePromptRequested;
 
 	/// <summary>
 	/// Checks the Claude Code plugin across every target and raises the install prompt (once
@@ -651,7 +489,6 @@ public partial class MainWindowViewModel : ViewModelBase
 		}
 	}
 
-	public event EventHandler? OpenCodePluginUpdatePromptRequested;
 
 	/// <summary>
 	/// OpenCode counterpart of <see cref="MaybePromptClaudeCodePluginAsync"/>'s update phase:
@@ -778,24 +615,4 @@ public partial class MainWindowViewModel : ViewModelBase
 		await RecheckStatusOffHintAsync();
 	}
 
-	private void RememberStatusPlugin(string kind, bool cliFound, bool pluginInstalled)
-	{
-		// Stored as a finished task so later lookups skip the probe. The value is true only when
-		// the CLI exists but the plugin does not.
-		_statusPluginMissing[kind] = Task.FromResult<bool?>(cliFound && !pluginInstalled);
-	}
-
-	private Task<bool?> GetStatusPluginMissingAsync(string kind)
-	{
-		if (_statusPluginMissing.TryGetValue(kind, out var cached))
-		{
-			return cached;
-		}
-
-		// The probe task is cached before it completes, so concurrent callers share one probe. Its
-		// result stays cached until RememberStatusPlugin replaces it.
-		var probe = ProbeStatusPluginMissingAsync(kind);
-		_statusPluginMissing[kind] = probe;
-		return probe;
-	}
 }

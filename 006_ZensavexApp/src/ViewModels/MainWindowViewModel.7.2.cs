@@ -15,53 +15,7 @@ namespace Zensavex.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    /// <summary>
-    /// Removes one worktree node from its repository, forgets its agent state and clears its folder-session
-    /// link. NOT for ordinary node refreshes — those keep the live node and update it in place
-    /// (<see cref="NodeReconciler.ReconcileById{T}"/>).
-    /// </summary>
-    private void DropWorktreeNode(RepositoryNodeViewModel repoNode, WorktreeNodeViewModel wt)
-    {
-        if (wt.IsAgentWorkspace) repoNode.BumpPersistedAgentActivity(wt.LastActivityAt);
-        ForgetDeletedWorktreeAgentState(wt);
-        wt.OwningFolderSession = null;
-        repoNode.Worktrees.Remove(wt);
-    }
 
-    /// <summary>
-    /// Removes a worktree node from whichever repository owns it, and reconciles the selection. Used by
-    /// the optimistic-delete path.
-    /// </summary>
-    private async Task RemoveWorktreeNodeAsync(WorktreeNodeViewModel node)
-    {
-        // This takes the same gate the refresh path is expected to hold, so the removal never
-        // interleaves with a tree rebuild that is half done.
-        await _refreshGate.WaitAsync();
-        try
-        {
-            // The loop runs over every repository without stopping at the first match. Any
-            // repository holding a row with this Id loses it.
-            foreach (var repo in AllRepositories)
-            {
-                // Find by Id in the collection itself, not by reference to the caller's node instance.
-                var wt = repo.Worktrees.FirstOrDefault(w => w.Id == node.Id);
-                if (wt == null) continue;
-                DropWorktreeNode(repo, wt);
-                // The count is only decremented while positive, so it never goes below zero when
-                // it was already out of step with the list.
-                if (repo.WorktreeCount > 0) repo.WorktreeCount--;
-                repo.SyncAgentWorkspaces();
-            }
-
-            // Selection is re-resolved before the change notifications, so bindings read the
-            // corrected CurrentWorktree.
-            ReconcileCurrentSelection(); // drops CurrentWorktree if it was the deleted node
-            OnPropertyChanged(nameof(CurrentRepositoryWorktrees));
-            OnPropertyChanged(nameof(FilteredCurrentRepositoryWorktrees));
-            OnPropertyChanged(nameof(FilteredRepositories));
-        }
-        finally { _refreshGate.Release(); }
-    }
 
     /// <summary>
     /// Deletes a scope one-shot, assuming the caller has confirmed it. The node disappears
@@ -115,148 +69,6 @@ public partial class MainWindowViewModel : ViewModelBase
         await AfterWorkspaceDeletedAsync(node, result);
     }
 
-    /// <summary>
-    /// The shared reaction to a scope that is gone: re-read (when a refresh is supplied), and only then
-    /// tell the person what remains on disk. A failed refresh is logged and does not skip the notice —
-    /// the delete has already happened.
-    /// </summary>
-    private async Task AfterWorkspaceDeletedAsync(WorktreeNodeViewModel node, WorktreeDeleteResult result,
-        Func<Task> refresh = null)
-    {
-        if (refresh != null)
-        {
-            // A failing refresh is logged but does not stop the notice, because the delete has
-            // already happened.
-            try { await refresh(); }
-            catch (Exception refreshException) { _logger?.LogWarning(refreshException, "Workspace {WorktreeId} was deleted, but the refresh after it failed", node.Id); }
-        }
-
-        try
-        {
-            await ShowFolderLeftBehindDialogAsync(node, result);
-        }
-        catch (Exception ex)
-        {
-            // A failed notice is only logged. The delete stands regardless.
-            _logger?.LogWarning(ex, "Workspace {WorktreeId} was deleted, but its folder-left-behind notice failed", node.Id);
-        }
-    }
-
-    private async Task ShowErrorDialogAsync(string title, string message)
-    {
-        if (_dialogService == null) return;
-        await _dialogService.ShowDialogAsync(new ErrorDialogViewModel(title, message));
-    }
-
-    /// <summary>
-    /// Optional follow-up when a scope was removed from the app but its folder is still on disk
-    /// (<see cref="WorktreeDeleteResult"/>). Offers the folder in Finder; the person decides.
-    /// No notice at all when the folder was removed.
-    /// </summary>
-    private async Task ShowFolderLeftBehindDialogAsync(WorktreeNodeViewModel node, WorktreeDeleteResult result)
-    {
-        // A folder that was removed, or no dialog service, means no notice at all.
-        if (result.FolderRemoved || _dialogService == null) return;
-        var dialog = new WorktreeRemoveFailedDialogViewModel(
-            node.IsAgentWorkspace ? node.WorkspaceDisplayName : node.DisplayName,
-            result.Detail ?? "",
-            node.Path);
-        // The folder is opened only when the dialog returns true.
-        if (await _dialogService.ShowDialogAsync<bool>(dialog))
-            await OpenWorktreeInFinderAsync(node);
-    }
-
-    /// <summary>
-    /// Rebuilds the sidebar tree against the live <c>repo_service</c>, reusing unchanged node
-    /// instances so UI selection stays valid.
-    /// </summary>
-    private async Task RefreshCoreAsync()
-    {
-        if (_scopeFactory == null) return;
-
-        var sw = Stopwatch.StartNew();
-        using var scope = _scopeFactory.CreateScope();
-        var repo = scope.ServiceProvider.GetRequiredService<IRepoService>();
-        var repos = await repo.ListRepositoriesAsync();
-
-        // ToDictionary throws on a duplicate Id, so each node in AllRepositories must have a
-        // distinct Id.
-        var existingById = AllRepositories.ToDictionary(r => r.Id);
-        var desired = new List<RepositoryNodeViewModel>(repos.Count);
-        foreach (var item in repos.OrderBy(r => r.DisplayName, StringComparer.OrdinalIgnoreCase))
-        {
-            // An existing node is updated in place rather than replaced, so selection and bindings
-            // that hold it stay valid.
-            if (existingById.TryGetValue(item.Id, out var vm)) vm.Apply(item);
-            else vm = new RepositoryNodeViewModel(item);
-            desired.Add(vm);
-        }
-
-        var desiredRepoIds = desired.Select(r => r.Id).ToHashSet();
-
-        // Clear agent_session volatiles only for repos that left the catalog this refresh (not every node).
-        foreach (var vm in AllRepositories.Where(r => !desiredRepoIds.Contains(r.Id)).ToList())
-            ForgetRepositoryAgentState(vm);
-
-        // The repository list is reconciled before worktrees are read. Repositories new in this
-        // pass then get their worktrees too, and removed ones are no longer queried.
-        ReconcileRepositoryGroup(AllRepositories, desired);
-
-        // Worktrees are listed per repository and reconciled against the Worktrees
-        // already nested under each RepositoryNodeViewModel.
-        foreach (var vm in AllRepositories)
-        {
-            var wtItems = await repo.ListWorktreesAsync(vm.Id);
-            var wtById = wtItems.ToDictionary(w => w.Id);
-
-            // Worktrees that are no longer listed go through DropWorktreeNode first, so their
-            // agent state and folder-session link are cleared. The reconcile below would only
-            // remove them.
-            foreach (var wt in vm.Worktrees.Where(w => !wtById.ContainsKey(w.Id)).ToList())
-                DropWorktreeNode(vm, wt);
-
-            var wtExisting = vm.Worktrees.ToDictionary(w => w.Id);
-            var wtDesired = new List<WorktreeNodeViewModel>(wtItems.Count);
-            foreach (var item in wtItems)
-            {
-                // An optimistically deleted scope stays out of the tree while the background delete is
-                // still running, so a refresh can't bring it back as a "ghost" row. When the delete fails,
-                // DeleteWorktreeOptimisticAsync's catch refreshes (clearing the pending flag) and the row returns.
-                if (_pendingWorktreeDeletions.Contains(item.Id)) continue;
-                if (wtExisting.TryGetValue(item.Id, out var wtVm)) wtVm.Apply(item);
-                else wtVm = new WorktreeNodeViewModel(item);
-                wtDesired.Add(wtVm);
-            }
-
-            NodeReconciler.ReconcileById(vm.Worktrees, wtDesired, w => w.Id);
-            vm.SyncAgentWorkspaces();
-        }
-
-        // Folder nodes and the sessions under each.
-        await ReconcileFolderNodesAsync(scope);
-
-        // This runs after folder nodes are reconciled, so it maps against the current folder
-        // sessions.
-        MapNestedSessionRows();
-
-        // Partition the sidebar into Recent and Other and refresh each group's inline org groups.
-        SyncRepositoryGroups();
-        // Selection is resolved after the groups are rebuilt. The highlight comes after selection
-        // because it re-finds rows in the final tree.
-        ReconcileCurrentSelection();
-        ReconcileWorkspaceHighlight();
-        OnPropertyChanged(nameof(FilteredRepositories));
-        OnPropertyChanged(nameof(CurrentRepositoryWorktrees));
-        // Folders are configured places too: a folder registered and still empty must show the
-        // configured sidebar, not the first-run screen.
-        HasNoRepositories = AllRepositories.Count == 0 && AllFolders.Count == 0;
-        PushOnboardingRepositoryState();
-
-        sw.Stop();
-        _logger?.LogInformation(
-            "repos: refresh loaded {RepoCount} repos in {ElapsedMs}ms",
-            AllRepositories.Count, sw.ElapsedMilliseconds);
-    }
 
     private void ReconcileWorkspaceHighlight()
     {
@@ -494,54 +306,6 @@ public partial class MainWindowViewModel : ViewModelBase
         FolderRecoveryFactsRefresh = LoadFolderRecoveryFactsAsync(folder, ++_folderRecoveryFactsTicket);
     }
 
-    private async Task LoadFolderRecoveryFactsAsync(FolderNodeViewModel folder, long ticket)
-    {
-        var read = new List<(FolderSessionNodeViewModel Session, FolderSessionRecoveryFacts Facts)>();
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            var sessions = scope.ServiceProvider.GetService<IFolderSessionService>();
-            if (sessions == null) return;
-
-            // A snapshot of the sessions is iterated, so changes to folder.Sessions during the
-            // awaits do not break the loop.
-            foreach (var session in folder.Sessions.ToList())
-            {
-                try
-                {
-                    var detail = await sessions.GetAsync(session.Id);
-                    read.Add((session, FolderSessionRecoveryFacts.From(detail)));
-                }
-                catch (Exception ex)
-                {
-                    // A failure for one session only leaves that session out of the results. The
-                    // others are still read.
-                    _logger?.LogDebug(ex,
-                        "Reading folder session {SessionId} for its card failed", session.Id);
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogDebug(ex,
-                "Reading the sessions of folder {FolderId} for their cards failed", folder.Id);
-            // A failure opening the service leaves every session with its existing facts.
-            return;
-        }
-
-        // A newer read has started while this one worked: painting this session's facts onto the
-        // folder it was read for would affix one folder's answers to another folder's rows.
-        if (ticket != _folderRecoveryFactsTicket) return;
-
-        foreach (var (session, facts) in read)
-            session.RecoveryFacts = facts;
-    }
-
-    private void BeginRemovingHere(FolderSessionNodeViewModel session)
-    {
-        _folderSessionsRemovingHere.Add(session.Id);
-        session.IsRemovingHere = true;
-    }
 
     private void EndRemovingHere(FolderSessionNodeViewModel session)
     {
@@ -549,13 +313,6 @@ public partial class MainWindowViewModel : ViewModelBase
         session.IsRemovingHere = false;
     }
 
-    private static string SessionFolderOf(FolderSessionNodeViewModel session)
-    {
-        // The trailing separator is trimmed first: "/a/b/" gives "/a". For a root path the parent
-        // is null or empty, and the session path itself is returned.
-        var parent = System.IO.Path.GetDirectoryName(System.IO.Path.TrimEndingDirectorySeparator(session.Path));
-        return string.IsNullOrEmpty(parent) ? session.Path : parent;
-    }
 
     /// <summary>
     /// Reads how a session's interrupted apply can continue, with an error dialog on a failing read.

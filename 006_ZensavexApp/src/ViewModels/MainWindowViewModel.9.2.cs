@@ -68,35 +68,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    // ------------------------------------------------------------------ folder pages
-
-    private static bool IsRecentFolder(FolderNodeViewModel folder, DateTime cutoff)
-        => folder.LastAgentActivityAt >= cutoff || folder.AddedAt >= cutoff;
-
-    /// <summary>The lit row picks between the sidebar's two row-kinds: the highlighted workspace when a
-    /// workspace is on screen, else your folder's page. A workspace inside a folder gets its own row
-    /// there, not a second highlight on the picked folder.</summary>
-    private void UpdateFolderHighlights(bool workspaceActive)
-    {
-        var folderPageActive = SelectedActivityTab == ActivityTab.FolderPage;
-        foreach (var folder in AllFolders)
-        {
-            // A folder row stays lit on the workspace screen only when no workspace row is
-            // highlighted; otherwise the workspace row carries the highlight alone.
-            folder.IsSelected = (folderPageActive || (workspaceActive && _highlightedRow == null))
-                                && ReferenceEquals(folder, CurrentFolder);
-            foreach (var session in folder.Sessions)
-            {
-                session.IsSelected = workspaceActive && ReferenceEquals(session, _highlightedRow);
-            }
-        }
-    }
-
-    private IEnumerable<FolderSessionNodeViewModel> AllFolderSessions
-        => AllFolders.SelectMany(f => f.Sessions);
-
-    private FolderSessionNodeViewModel FindFolderSessionById(Guid? sessionId)
-        => sessionId is { } id ? AllFolderSessions.FirstOrDefault(s => s.Id == id) : null;
 
     /// <summary>
     /// Ordinal, unlike the sidecar map above: the path must match the session's stored Path
@@ -105,106 +76,6 @@ public partial class MainWindowViewModel : ViewModelBase
     private FolderSessionNodeViewModel FindFolderSessionByPath(string path)
         => AllFolderSessions.FirstOrDefault(s => string.Equals(s.Path, path, StringComparison.Ordinal));
 
-    private void ReconcileCurrentFolder()
-    {
-        // Both flags are read before ClearFolderReview drops the review; afterwards
-        // FolderReviewHostedAlone can no longer see it, so the panel would keep showing nothing
-        // for a session that no longer exists.
-        var reviewWasRetired = false;
-        var reviewWasOnScreen = false;
-        // A review whose session vanished from the rebuilt tree is retired here, before
-        // CurrentFolder is re-pointed, so the panel fallback below uses the rebuilt folder.
-        if (_folderReview is { } review && FindFolderSessionById(review.SessionId) == null)
-        {
-            (reviewWasRetired, reviewWasOnScreen) = FolderReviewHostedAlone(review.SessionId);
-            ClearFolderReview();
-        }
-
-        if (CurrentFolder is { } folder)
-        {
-            // A refresh rebuilds the folder nodes, so the held reference may be stale; matching by
-            // Id swaps in the new instance and clears the selection when the folder is gone.
-            var rebuilt = AllFolders.FirstOrDefault(f => f.Id == folder.Id);
-            if (rebuilt == null)
-            {
-                CurrentFolder = null;
-            }
-            else if (!ReferenceEquals(rebuilt, folder))
-            {
-                CurrentFolder = rebuilt;
-            }
-        }
-
-        if (reviewWasRetired)
-        {
-            // The review was the panel's only content; without this the panel would stay empty
-            // after ClearFolderReview.
-            AiPanel?.ShowRepository(CurrentFolder?.CanonicalPath);
-        }
-
-        if (reviewWasOnScreen && CurrentFolder is { } visibleFolder)
-        {
-            // The review was what the user was looking at, so land them on its folder's page
-            // rather than a blank workspace screen.
-            SelectFolder(visibleFolder);
-        }
-
-        if (FolderPage.Node is { } shown)
-        {
-            var rebuilt = AllFolders.FirstOrDefault(f => f.Id == shown.Id);
-            if (rebuilt == null)
-            {
-                FolderPage.Clear();
-            }
-            else if (!ReferenceEquals(rebuilt, shown))
-            {
-                // The focused session is looked up again by Id so the page points at the rebuilt
-                // session node, or at none when it was removed.
-                FolderPage.Show(rebuilt, FindFolderSessionById(FolderPage.FocusedSessionId));
-            }
-        }
-
-        if (IsFolderPageSelected && FolderPage.Node != null)
-        {
-            RefreshFolderPageFacts();
-        }
-    }
-
-    private async Task RemoveFolderNodeAsync(FolderNodeViewModel node)
-    {
-        // Held across the removal and the follow-up sync so a concurrent refresh can't rebuild the
-        // tree halfway through.
-        await _refreshGate.WaitAsync();
-        try
-        {
-            var existing = AllFolders.FirstOrDefault(f => f.Id == node.Id);
-            if (existing != null)
-            {
-                // Copied with ToList because DropFolderSessionNode may remove sessions from this
-                // collection while it is enumerated.
-                foreach (var session in existing.Sessions.ToList())
-                {
-                    DropFolderSessionNode(existing, session);
-                }
-
-                AllFolders.Remove(existing);
-            }
-
-            // Runs even when the folder was already gone, so ownership, groups and selection still
-            // settle to the current tree.
-            MapNestedSessionRows();
-            SyncRepositoryGroups();
-            ReconcileCurrentSelection();
-            // Both lists must be empty for the onboarding empty state; a lone folder counts as
-            // content.
-            HasNoRepositories = AllRepositories.Count == 0 && AllFolders.Count == 0;
-            PushOnboardingRepositoryState();
-        }
-        finally
-        {
-            _refreshGate.Release();
-        }
-    }
 
     [RelayCommand]
     private void SelectFolder(FolderNodeViewModel folder)
@@ -221,105 +92,6 @@ public partial class MainWindowViewModel : ViewModelBase
         ShowFolderPageFor(folder);
     }
 
-    /// <summary>Select a folder and persist it as the last repository, so the selection survives a relaunch.</summary>
-    private void SelectFolderCore(FolderNodeViewModel folder)
-    {
-        // An open review's tabs belong to the previous folder and must not carry over.
-        ClearFolderReview();
-        // Set after ClearFolderReview so that nothing reacting to the folder change still sees the
-        // old review.
-        CurrentFolder = folder;
-        EnsureSelectedRepositoryVisible();
-        CurrentWorktree = null;
-        Selection = null;
-        ClearWorkspaceSelection();
-        AiPanel?.ShowRepository(folder.CanonicalPath);
-        // Not awaited; the selection is applied in memory whether or not the save finishes.
-        PersistLastRepositoryAsync(folder.Id);
-    }
-
-    private void SelectFolderById(Guid folderId)
-    {
-        if (AllFolders.FirstOrDefault(f => f.Id == folderId) is { } folder)
-        {
-            SelectFolder(folder);
-        }
-    }
-
-    [RelayCommand]
-    private void SelectFolderSession(FolderSessionNodeViewModel session)
-    {
-        if (session == null)
-        {
-            return;
-        }
-
-        SelectFolderSessionCore(session, null);
-    }
-
-    /// <summary>"N changes" opens that session's whole change set — every repository it assigned — not
-    /// the one workspace row the click came from. No agent starts.</summary>
-    [RelayCommand]
-    private void ReviewFolderSessionChanges(FolderSessionNodeViewModel session)
-    {
-        if (session == null || AiPanel == null)
-        {
-            return;
-        }
-
-        // Session.Folder can be unset on a fresh node, so the folder is also looked up by
-        // FolderId.
-        var folder = session.Folder ?? AllFolders.FirstOrDefault(f => f.Id == session.FolderId);
-        if (folder == null)
-        {
-            return;
-        }
-
-        // These states get no review; SelectFolderSessionCore routes them to the folder page or
-        // the preparation view instead.
-        if (session.IsPreparing || session.IsBeingRemoved || session.NeedsRecovery)
-        {
-            // Nothing worth reviewing (building, tearing down, or broken) — put the user somewhere
-            // useful instead.
-            SelectFolderSessionCore(session, null);
-            return;
-        }
-
-        Inbox.ClearAgentSessionsForWorktree(session.Path);
-        AcknowledgeAgentStatus(session);
-        if (!ReferenceEquals(CurrentFolder, folder))
-        {
-            CurrentFolder = folder;
-        }
-
-        CurrentWorktree = null;
-        Selection = null;
-        AiPanel.ShowRepository(folder.CanonicalPath);
-        HighlightWorkspace(session);
-        ShowWorkspaceScreen();
-        PersistLastRepositoryAsync(folder.Id);
-        // Opened after the screen and folder are set, so the review attaches to the panel that now
-        // shows this folder.
-        EnsureFolderReview(session, null);
-        AiPanel.ShowGit();
-        _folderReview?.ShowReviewLanding();
-    }
-
-    /// <summary>Relaunch an idle agent from its dot's popover — the panel's exit card only covers a
-    /// session you're standing in, and the sidebar is where you look when you return.</summary>
-    [RelayCommand]
-    private void RelaunchFolderSessionAgent(FolderSessionNodeViewModel session)
-    {
-        if (session == null)
-        {
-            return;
-        }
-
-        // Cleared first so ShowStoppedWithZensavexCard no longer diverts SelectFolderSessionCore to
-        // the folder page.
-        session.AgentStoppedWithZensavex = false;
-        SelectFolderSessionCore(session, null);
-    }
 
     /// <summary>Every click on a folder session's worktree child lands in the session screen — the
     /// same role a plain workspace's terminal plays. Opening warms that session's agent — the same
@@ -358,88 +130,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private bool EnterFolderSession(FolderSessionNodeViewModel session, Guid? focusRepositoryId)
-    {
-        var folder = session.Folder ?? AllFolders.FirstOrDefault(f => f.Id == session.FolderId);
-        if (folder == null)
-        {
-            return false;
-        }
-
-        // A session marked preparing counts only when the panel still runs its build; a stale flag
-        // falls through to the terminal check.
-        var preparing = session is { IsPreparing: true, Id: var preparingSession }
-            && AiPanel?.HasLivePreparation(preparingSession) == true;
-        var landsInTerminal = !session.IsBeingRemoved
-            && (session.CanLaunchAgent || session.State == FolderSessionState.Completed);
-        // Without a panel, or with a session that can neither prepare nor open a terminal, the
-        // user gets the folder page with the session focused.
-        if (AiPanel == null || !preparing && !landsInTerminal)
-        {
-            ShowFolderPage();
-            SelectFolderCore(folder);
-            ShowFolderPageFor(folder, session);
-            UpdateSidebarHighlights();
-            return false;
-        }
-
-        Onboarding.NotifyWorkspaceShown(session.Path);
-
-        Inbox.ClearAgentSessionsForWorktree(session.Path);
-
-        AcknowledgeAgentStatus(session);
-        if (!ReferenceEquals(CurrentFolder, folder))
-        {
-            CurrentFolder = folder;
-        }
-
-        CurrentWorktree = null;
-        Selection = null;
-
-        HighlightWorkspace(session);
-        ShowWorkspaceScreen();
-        PersistLastRepositoryAsync(folder.Id);
-
-        if (preparing)
-        {
-            // Manual checkout still in flight — the terminal holds the build output until it
-            // finishes, which starts the agent and opens the review.
-            ClearFolderReview();
-            AiPanel.ShowFolderPreparation(session.Id);
-            return false;
-        }
-
-        EnsureFolderReview(session, focusRepositoryId);
-        return true;
-    }
-
-    private async Task OpenFolderSessionAgentAsync(FolderSessionNodeViewModel session, string agentSessionId, string cwd)
-    {
-        if (session == null)
-        {
-            await ShowUnknownFolderSessionAsync();
-            return;
-        }
-
-        if (!EnterFolderSession(session, null))
-        {
-            return;
-        }
-
-        // An explicit agent session id wins; otherwise the tracker is asked by the event's cwd and
-        // then by the session root.
-        var tracked = string.IsNullOrWhiteSpace(agentSessionId) ? TrackedAgentSessionAt(cwd) ?? TrackedAgentSessionAt(session.Path) : agentSessionId;
-        await AiPanel.OpenFolderSessionAsync(session.Id, session.Path, tracked);
-        // The Git tab is revealed only when the review that is open belongs to this very session
-        // node.
-        if (_folderReview is not null && ReferenceEquals(_folderReview.Session, session))
-        {
-            AiPanel.RevealGitTab();
-        }
-    }
-
-    private string TrackedAgentSessionAt(string path)
-        => _sessionByCwd.TryGetValue(WorkspacePathMatcher.Normalize(path), out var sessionId) ? sessionId : null;
 
     private void FocusFolderSession(FolderSessionNodeViewModel session)
     {
@@ -531,51 +221,6 @@ public partial class MainWindowViewModel : ViewModelBase
         return folder?.DisplayName ?? "its folder";
     }
 
-    private string TabKeyOfSession(string sessionKey) => _agentSessionByTab
-        .FirstOrDefault(kv => kv.Value.SessionKey == sessionKey).Key;
-
-    internal WorkspaceRowViewModel ResolveStatusNode(string sessionKey, string cwd)
-    {
-        if (!string.IsNullOrEmpty(sessionKey))
-        {
-            // A pinned key whose session has gone is dropped here so it falls through to the tab
-            // and path lookups.
-            if (_folderSessionBySessionKey.TryGetValue(sessionKey, out var memberFolderSessionId))
-            {
-                if (FindFolderSessionById(memberFolderSessionId) is { } folderSession)
-                {
-                    return folderSession;
-                }
-
-                _folderSessionBySessionKey.Remove(sessionKey);
-            }
-
-            var folderTabKey = TabKeyOfSession(sessionKey);
-            if (folderTabKey != null && AiPanel?.DirectoryOfTab(folderTabKey) is { } folderWorkspacePath)
-            {
-                if (FindFolderSessionByPath(folderWorkspacePath) is { } sessionViaTab)
-                {
-                    // Pinned so later events for this key skip the tab and path search.
-                    _folderSessionBySessionKey[sessionKey] = sessionViaTab.Id;
-                    return sessionViaTab;
-                }
-            }
-        }
-
-        if (string.IsNullOrEmpty(cwd))
-        {
-            return null;
-        }
-
-        var row = ResolveStatusNodeByPath(cwd);
-        // Only folder sessions are pinned; plain worktree rows keep resolving by path each time.
-        if (row is FolderSessionNodeViewModel folderSessionRow && !string.IsNullOrEmpty(sessionKey))
-        {
-            _folderSessionBySessionKey[sessionKey] = folderSessionRow.Id;
-        }
-
-        return row;
-    }
 
     /// <summary>Find the row an agent event's cwd lands in by matching the path against every
     /// known workspace at or under it; a member worktree resolves to its owning folder session.
@@ -632,13 +277,6 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>The review under the folder screen, or null when nothing is open. The screen picks at most one.</summary>
     internal FolderSessionReviewViewModel CurrentFolderReview => _folderReview;
 
-    /// <summary>Whether the open review is what's on screen: the workspace screen, with the panel's Git tab
-    /// opened and selected and hosting this review.</summary>
-    private bool IsFolderReviewOnScreen
-        => _folderReview != null
-           && SelectedActivityTab == ActivityTab.Workspace
-           && AiPanel is { GitTabOpened: true, IsGitTabSelected: true, FolderReview: var panelReview }
-           && ReferenceEquals(panelReview, _folderReview);
 
     /// <summary>One review may be open at a time; opening another retires the previous one.</summary>
     private void EnsureFolderReview(FolderSessionNodeViewModel session, Guid? focusRepositoryId)
@@ -740,36 +378,6 @@ public partial class MainWindowViewModel : ViewModelBase
         detail.PullRequestBaseResolver = () => ResolveFolderPullRequestBaseAsync(sessionId, worktreeId, relativePath, repositoryId);
     }
 
-    private async void OnHostedWorktreeDeleteRequested(object sender, EventArgs e)
-    {
-        if (sender is not WorktreeDetailViewModel detail)
-        {
-            return;
-        }
-
-        try
-        {
-            if (!await RefuseFolderSessionMemberDeleteAsync(detail.Node))
-            {
-                await ShowErrorDialogAsync(
-                    "This workspace is part of a folder session",
-                    "It belongs to a folder session. Discard that session to remove it.");
-            }
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Refusing a folder session member's delete failed");
-        }
-    }
-
-    private void OnFolderReviewDiscardRequested(object sender, EventArgs e)
-    {
-        if (sender is FolderSessionReviewViewModel { SessionId: var sessionId })
-        {
-            // Falls back to the review's own session node when the tree no longer lists that Id.
-            DiscardFolderSessionAsync(FindFolderSessionById(sessionId) ?? (sender as FolderSessionReviewViewModel)?.Session);
-        }
-    }
 
     private WorktreeNodeViewModel FindWorktreeById(Guid worktreeId)
         => AllRepositories.SelectMany(r => r.Worktrees).FirstOrDefault(w => w.Id == worktreeId);
@@ -777,34 +385,4 @@ public partial class MainWindowViewModel : ViewModelBase
     private IEnumerable<WorktreeNodeViewModel> MemberNodesOf(FolderSessionNodeViewModel session)
         => AllRepositories.SelectMany(r => r.Worktrees).Where(w => ReferenceEquals(w.OwningFolderSession, session));
 
-    private Task RefreshFolderSessionReviewCountAsync(FolderSessionNodeViewModel session, AgentEventKind kind)
-    {
-        // No host yet (tests) or still building — there's nothing to count yet.
-        if (_scopeFactory == null || session.IsPreparing || session.IsBeingRemoved || session.NeedsRecovery)
-        {
-            return Task.CompletedTask;
-        }
-
-        // The review on screen already shows this session's changes.
-        if (IsFolderReviewOnScreen && _folderReview.SessionId == session.Id)
-        {
-            return Task.CompletedTask;
-        }
-
-        // A turn boundary is worth a fresh read whatever just changed.
-        var now = DateTime.UtcNow;
-        // Stop, Notification and AgentExited always refresh; any other event is throttled per
-        // session by ReviewCountRefreshInterval.
-        if (kind is not (AgentEventKind.Stop or AgentEventKind.Notification or AgentEventKind.AgentExited)
-            && _folderSessionCountRefreshedAt.TryGetValue(session.Id, out var refreshedAt)
-            && now - refreshedAt < ReviewCountRefreshInterval)
-        {
-            return Task.CompletedTask;
-        }
-
-        // Stamped before the read starts, so events arriving during the read are throttled too.
-        _folderSessionCountRefreshedAt[session.Id] = now;
-        // A second read can land while the first is still running — the latest query simply sets the count.
-        return FolderSessionCountRefresh = ReadFolderSessionCountAsync(session);
-    }
 }

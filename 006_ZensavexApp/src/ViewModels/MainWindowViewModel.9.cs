@@ -129,12 +129,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    [RelayCommand]
-    private Task OpenConflictResolverFromBannerAsync()
-    {
-        if (CurrentWorktree == null) return Task.CompletedTask;
-        return OpenConflictResolverAsync(CurrentWorktree.Id, CurrentWorktree.Path);
-    }
 
     /// <summary>
     /// Wraps a git op (reset / stash pop / revert) with the busy flag and conflict
@@ -236,37 +230,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    private async Task OpenConflictResolverAsync(Guid worktreeId, string worktreePath)
-    {
-        if (_scopeFactory == null || _dialogService == null)
-        {
-            return;
-        }
-        var vm = new ConflictResolverWindowViewModel(worktreeId, worktreePath, _scopeFactory);
-        await vm.LoadAsync();
-        await _dialogService.ShowDialogAsync(vm);
-        // A failed refresh after the resolver closes is only logged, so closing the resolver never
-        // surfaces as an error.
-        try
-        {
-            await RefreshAsync();
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Refresh after resolver close failed");
-        }
-    }
-
-    [RelayCommand]
-    private Task RefreshCommand() => RefreshAsync();
-
-    [RelayCommand]
-    private Task OpenSettingsAsync() =>
-        OpenSettingsCoreAsync(SettingsPane.Agents);
-
-    [RelayCommand]
-    private Task OpenAboutAsync() =>
-        OpenSettingsCoreAsync(SettingsPane.About);
 
     /// <summary>
     /// <see langword="true"/> while a menu-bar command may start: no break is active, no modal
@@ -277,25 +240,6 @@ public partial class MainWindowViewModel
         && _dialogService?.IsModalOpen != true
         && !_setupHandoffActive;
 
-    [RelayCommand]
-    private Task OpenIntegrationsAsync() =>
-        OpenSettingsCoreAsync(SettingsPane.Integrations);
-
-    [RelayCommand]
-    private Task OpenRepositoryAccountsAsync()
-    {
-        // The selected repository takes precedence; the current repository is used only when the
-        // selection is not a repository node.
-        var repo = Selection as RepositoryNodeViewModel ?? CurrentRepository;
-        string? provider = repo != null
-            ? IntegrationsSettingsViewModel.ProviderKeyFor(repo.WebProvider, repo.ProviderHint)
-            : null;
-        return OpenSettingsCoreAsync(SettingsPane.Integrations, accountsProviderKey: provider);
-    }
-
-    [RelayCommand]
-    private Task OpenStatusIntegrationsAsync() =>
-        OpenSettingsCoreAsync(SettingsPane.Agents);
 
     /// <summary>See <see cref="OpenSettingsCoreAsync"/> for the full pattern.</summary>
     [RelayCommand]
@@ -429,9 +373,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    [RelayCommand]
-    private Task CheckForUpdatesAsync() =>
-        ShowDialogAsync(sf => new UpdateDialogViewModel(sf) { ConfirmRestartAsync = ConfirmCloseAsync });
 
     /// <summary>
     /// Opens the update dialog set to download the given version.
@@ -443,29 +384,6 @@ public partial class MainWindowViewModel
             ConfirmRestartAsync = ConfirmCloseAsync,
         });
 
-    private async Task ShowDialogAsync<TVm>(
-        Func<IServiceScopeFactory, TVm> createVm,
-        Func<TVm, Task>? loadAsync = null,
-        Func<TVm, Task>? onClosed = null)
-        where TVm : class
-    {
-        if (_scopeFactory == null || _dialogService == null)
-        {
-            return;
-        }
-        // Nothing is created or shown when the scope factory or dialog service is missing; the
-        // optional load runs before the dialog opens and onClosed runs only after it closes.
-        var vm = createVm(_scopeFactory);
-        if (loadAsync != null)
-        {
-            await loadAsync(vm);
-        }
-        await _dialogService.ShowDialogAsync(vm);
-        if (onClosed != null)
-        {
-            await onClosed(vm);
-        }
-    }
 
     [RelayCommand]
     private async Task OpenStashAsync()
@@ -685,44 +603,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    private async Task RunInteractiveRebaseDialogAsync(
-        InteractiveRebaseDialogViewModel dialogVm,
-        WorktreeNodeViewModel? target = null)
-    {
-        // Without an explicit target the rebase applies to the current worktree at the moment the
-        // dialog is run.
-        target ??= CurrentWorktree;
-        if (target == null || _dialogService == null)
-        {
-            return;
-        }
-        var submitted = await _dialogService.ShowDialogAsync<bool>(dialogVm);
-        // Cancelling, or submitting without a result, leaves the branch untouched.
-        if (!submitted || dialogVm.Result == null)
-        {
-            return;
-        }
-
-        // The id and path are copied before the rebase so later selection changes cannot retarget
-        // it.
-        var targetWorktreeId = target.Id;
-        var targetWorktreePath = target.Path;
-        await RunGitOperationAsync(
-            targetWorktreeId,
-            targetWorktreePath,
-            body: async () =>
-            {
-                using var scope = _scopeFactory.CreateScope();
-                var rebaseService = scope.ServiceProvider.GetRequiredService<IInteractiveRebaseService>();
-                await rebaseService.ApplyAsync(
-                    targetWorktreeId,
-                    dialogVm.Result.BaseRef,
-                    dialogVm.Result.Todo);
-            },
-            progressMessage: $"Rewriting {dialogVm.Result.Todo.Count} commit{(dialogVm.Result.Todo.Count == 1 ? "" : "s")}…",
-            doneMessage: "Interactive rebase complete.",
-            operationNoun: "Interactive rebase");
-    }
 
     /// <summary>
     /// Single gate for every tree reload + selection pass, serialized through
@@ -747,55 +627,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    /// <summary>
-    /// Removes a repo's sidebar node the instant the user confirms deletion, before the
-    /// delete itself has finished.
-    /// </summary>
-    private async Task RemoveRepositoryNodeAsync(RepositoryNodeViewModel node)
-    {
-        await _refreshGate.WaitAsync();
-        try
-        {
-            // The caller's node may be a stale copy of the tree entry; remove the live one.
-            var live = AllRepositories.FirstOrDefault(r => r.Id == node.Id);
-            if (live != null)
-            {
-                ForgetRepositoryAgentState(live);
-                AllRepositories.Remove(live);
-            }
-
-            MapNestedSessionRows();
-            SyncRepositoryGroups();
-            ReconcileCurrentSelection();
-            OnPropertyChanged(nameof(FilteredRepositories));
-            OnPropertyChanged(nameof(CurrentRepositoryWorktrees));
-            // The empty state requires both no repositories and no folders.
-            HasNoRepositories = AllRepositories.Count == 0 && AllFolders.Count == 0;
-            PushOnboardingRepositoryState();
-        }
-        finally
-        {
-            _refreshGate.Release();
-        }
-
-        // Show the first-run welcome again once the sidebar empties.
-        RefreshFirstLaunchAfterRemoval();
-    }
-
-    /// <summary>
-    /// Forgets the agent state of every worktree of a removed repo and drops their
-    /// folder-session membership so a stale reference can't outlive the node.
-    /// </summary>
-    private void ForgetRepositoryAgentState(RepositoryNodeViewModel repoNode)
-    {
-        // ToList snapshots the worktrees so the loop does not run over a live collection while
-        // clearing state.
-        foreach (var wt in repoNode.Worktrees.ToList())
-        {
-            ForgetDeletedWorktreeAgentState(wt);
-            wt.OwningFolderSession = null;
-        }
-    }
 
     /// <summary>
     /// Drops one worktree node from its repo. An agent workspace first bumps the repo's
@@ -855,36 +686,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    /// <summary>
-    /// Delete gated on <see cref="RefuseFolderSessionMemberDeleteAsync"/> — for branch rows,
-    /// which have no per-surface guard. Surfaces that confirm the delete themselves must call
-    /// <see cref="RemoveAndDeleteWorktreeAsync"/> directly and guard BEFORE showing their own
-    /// confirm dialog, so the two modal windows never stack.
-    /// </summary>
-    private async Task DeleteWorktreeOptimisticAsync(
-        WorktreeNodeViewModel node,
-        bool deleteLocalBranch,
-        bool forceBranchDelete,
-        string? successMessage = null)
-    {
-        if (_scopeFactory == null)
-        {
-            return;
-        }
-
-        // The folder-session check runs before any removal; a refused delete leaves the row and
-        // the worktree untouched.
-        if (await RefuseFolderSessionMemberDeleteAsync(node))
-        {
-            return;
-        }
-
-        await RemoveAndDeleteWorktreeAsync(
-            node,
-            deleteLocalBranch,
-            forceBranchDelete,
-            successMessage);
-    }
 
     /// <summary>
     /// Removes a worktree's sidebar node immediately (<see cref="RemoveWorktreeNodeAsync"/>),

@@ -17,71 +17,7 @@ namespace Zensavex.App.ViewModels;
 // Agent status, transcript probes, desktop notification, window activation
 // and session-open routing.
 public partial class MainWindowViewModel {
-    // Confirm an escape interrupt off the UI thread, then apply it on the
-    // UI thread.
-    private async Task ProbeInterruptAsync(
-        IAgentTranscriptProbe probe,
-        string tabKey,
-        AgentTabSession tab,
-        DateTime keyPressedUtc)
-    {
-        // Stays false when the probe throws, so a failed probe is treated as unconfirmed rather
-        // than applied.
-        var confirmed = false;
-        try
-        {
-            // ConfigureAwait(false) keeps the transcript wait off the UI thread; nothing after it
-            // touches view state until the posted callback.
-            confirmed = await probe.WaitForInterruptAsync(
-                tab.AgentKind, tab.TranscriptPath, keyPressedUtc).ConfigureAwait(false);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogDebug(ex,
-                "agent interrupt probe failed for tab {Tab}", tabKey);
-        }
 
-        // The UI-thread post runs whether or not the probe confirmed or threw, so the in-flight
-        // entry for this tab is always removed and a later escape can probe again.
-        Dispatcher.UIThread.Post(() =>
-        {
-            _interruptProbesInFlight.Remove(tabKey);
-            if (!confirmed) return;
-
-            try
-            {
-                // Confirmed asynchronously; `tab.SessionKey` is by
-                // construction what spawned the probe, so a clear in the
-                // interval turns this into a silent no-op.
-                if (_agentTracker.MarkInterrupted(tab.SessionKey) is not { } result)
-                    return;
-                _logger?.LogInformation(
-                    "agent interrupt detected agent={AgentKind} session={SessionId} tab={TabId} shows={Shows}",
-                    tab.AgentKind, tab.SessionKey, tabKey, result.VisibleKind);
-                ApplyVisibleAgentStatus(result, AgentEventKind.Stop, tab.AgentKind);
-            }
-            catch (Exception ex)
-            {
-                _logger?.LogWarning(ex, "Applying an agent interrupt failed");
-            }
-        });
-    }
-
-    // Drop a worktree's agent status once its agent has gone stale.
-    private void ClearStaleAgentStatus(string worktreeDirectory)
-    {
-        if (ResolveStatusNodeByPath(worktreeDirectory) is not { } wt)
-            return;
-        ForgetTrackerSessionsOf(wt);
-        // Tracker sessions are forgotten even when the row shows no active agent, so settled
-        // Done/Failed state cannot resurface later.
-        if (!wt.IsAgentActive)
-            return;
-        wt.ClearAgentStatus();
-        Inbox.ClearAgentSessionsForWorktree(wt.Path);
-        RebuildRailWorkspaces();
-        Dashboard.NotifyAgentStatusChanged();
-    }
 
     // Forget every tracker session whose status resolves to this row, plus
     // the sticky keys those sessions (and a session row's own id) held.
@@ -111,24 +47,6 @@ public partial class MainWindowViewModel {
             ForgetStickyStandaloneSessionKeys(standaloneSession.Id);
     }
 
-    // A worktree node we're discarding (a worktree removed after its agent
-    // finished) may still lead tracker sessions — some settled to Done/
-    // Failed, which the dot renders even with no live tab. Forget that state
-    // so the removed worktree stops reporting its agent's last outcome.
-    private void ForgetDeletedWorktreeAgentState(WorktreeNodeViewModel wt)
-    {
-        ForgetTrackerSessionsOf(wt);
-        // A removed worktree's sessions leave the inbox with it — they
-        // can't route into a path that no longer resolves.
-        Inbox.ClearAgentSessionsForWorktree(wt.Path);
-        // Clear the visible state regardless of whether tracker sessions ever
-        // reached this node, so it must not linger on a node we are discarding.
-        if (!wt.HasAgentStatus)
-            return;
-        wt.ClearAgentStatus();
-        RebuildRailWorkspaces();
-        Dashboard.NotifyAgentStatusChanged();
-    }
 
     // Status ordering of an agent event for a worktree's aggregated dot.
     private static int AgentStatusRank(AgentEventKind kind, bool failed = false,
@@ -186,8 +104,6 @@ public partial class MainWindowViewModel {
         }
     }
 
-    private bool IsGitViewOnScreen =>
-        IsWorktreeGitViewOnScreen || IsFolderReviewOnScreen;
 
     // A worktree detail is showing either on the Git activity tab or as the
     // opened, selected git tab of the workspace's AI panel.
@@ -206,28 +122,6 @@ public partial class MainWindowViewModel {
         }
     }
 
-    // Refresh whichever git view is on screen, throttled by the refresh
-    // interval (or the poll interval for the periodic tick) unless forced.
-    private void RefreshVisibleGitView(bool force, bool periodic = false)
-    {
-        if (!IsGitViewOnScreen)
-            return;
-        var now = GitViewUtcNow();
-        var interval = periodic ? GitViewPollInterval : GitViewRefreshInterval;
-        // Example: with a 5 s interval, a refresh 3 s after the last one is skipped unless forced.
-        if (!force && now - _gitViewRefreshedAt < interval)
-            return;
-        // The timestamp is stamped before the async refresh starts, so overlapping triggers within
-        // the interval are throttled even while a refresh is still running.
-        _gitViewRefreshedAt = now;
-        // The folder review takes precedence when both views could count as on screen.
-        if (IsFolderReviewOnScreen)
-        {
-            _folderReview.RefreshAsync(periodic);
-            return;
-        }
-        _worktreeDetail?.RefreshWorkingCopyAsync(periodic);
-    }
 
     internal void NotifyWindowActivated()
     {
@@ -283,32 +177,6 @@ public partial class MainWindowViewModel {
         UpdateInboxOnScreen();
     }
 
-    private void UpdateInboxOnScreen() =>
-        Inbox.IsOnScreen = !_startupLandingPending &&
-                           SelectedActivityTab == ActivityTab.Inbox &&
-                           _windowActive;
-
-    // Drive the onboarding type-and-enter step: it shows only while the
-    // primary terminal tab of the workspace is visible and nothing covers it.
-    internal Task TickOnboardingAsync(bool windowActive, bool agentInputReady)
-    {
-        // Nothing to drive unless the step is pending and the AI panel exists.
-        if (!Onboarding.IsTypeAndEnterPending || AiPanel is not { } panel)
-            return Task.CompletedTask;
-
-        var primaryTab = panel.CurrentTerminalTabs.FirstOrDefault(t => t.IsPrimary);
-        var visible = windowActive
-            && !(_dialogService?.IsModalOpen ?? false)
-            && !Health.IsBreakActive
-            && IsWorkspaceTabSelected
-            && !panel.IsLaunching
-            && panel.IsTerminalHostVisible
-            && primaryTab is not null
-            && string.Equals(panel.CurrentSessionKey, primaryTab.Key, StringComparison.Ordinal)
-            && (Onboarding.TypeAndEnterAsPopover || panel.Properties.ShowPanel);
-        return Onboarding.TickTypeAndEnterAsync(
-            visible, panel.CurrentTerminalDirectory, agentInputReady);
-    }
 
     private void OnModalOpening(object? sender, EventArgs e)
     {
@@ -316,8 +184,6 @@ public partial class MainWindowViewModel {
         Onboarding.CloseChecklist();
     }
 
-    private void OnOnboardingTipsReenabled(object? sender, EventArgs e) =>
-        RefreshStatusOffHintAsync(AiPanel?.Properties.Node);
 
     private bool IsAutomationOnScreen =>
         SelectedActivityTab == ActivityTab.Automation;
@@ -325,30 +191,6 @@ public partial class MainWindowViewModel {
     internal void TickAutomationProbe(bool windowActive) =>
         TickAutomationProbe(windowActive, DateTime.UtcNow);
 
-    internal void TickAutomationProbe(bool windowActive, DateTime nowUtc)
-    {
-        if (!windowActive)
-            return;
-        if (Health.IsBreakActive)
-            return;
-        if (!IsAutomationOnScreen)
-            return;
-        // A clock that went backwards probes again rather than waiting.
-        if (nowUtc >= _automationProbedAt &&
-            nowUtc - _automationProbedAt < AutomationProbeInterval)
-            return;
-        _automationProbedAt = nowUtc;
-        Automation.ProbeAsync();
-    }
-
-    internal void TickGitViewRefresh(bool windowActive)
-    {
-        if (!windowActive)
-            return;
-        if (Health.IsBreakActive)
-            return;
-        RefreshVisibleGitView(force: false, periodic: true);
-    }
 
     internal void TickDocumentRefresh(bool windowActive)
     {
@@ -359,79 +201,6 @@ public partial class MainWindowViewModel {
         AiPanel?.TickDocumentRefresh(windowActive);
     }
 
-    // Seeing a worktree acknowledges the failures of the sessions it shows.
-    private void AcknowledgeAgentStatus(WorkspaceRowViewModel worktree) =>
-        _agentTracker.AcknowledgeFailures(_agentTracker.Snapshots
-            .Where(s => s.Failed &&
-                        !string.IsNullOrEmpty(s.Cwd) &&
-                        ReferenceEquals(ResolveStatusNode(s.SessionKey, s.Cwd), worktree))
-            .Select(s => s.SessionKey)
-            .ToList());
-
-    private static string AgentDisplayName(
-        WorkspaceRowViewModel worktree, string? reportedKind)
-    {
-        // A blank reported kind falls back to the row's harness kind; a null kind is treated as
-        // Claude Code.
-        var kind = string.IsNullOrWhiteSpace(reportedKind)
-            ? worktree.HarnessKind
-            : reportedKind;
-        if (kind is null || string.Equals(kind, "claude", StringComparison.Ordinal))
-            return "Claude Code";
-        if (AgentCardFacts.IsPresetHarness(kind))
-            return AiHarness.ForKind(kind).DisplayName;
-        return worktree.HarnessDisplayName;
-    }
-
-    /// <summary>
-    /// Re-aggregate a worktree's change count after an agent event, so the
-    /// tree's +/− badge tracks actual edits.
-    /// Throttled per worktree: immediate on a finished turn
-    /// (UserPromptSubmit/Stop/SubagentStop), a floor on other events.
-    /// Skipped while this worktree's review is already on screen.
-    /// </summary>
-    private async Task RefreshReviewCountAsync(
-        WorktreeNodeViewModel wt, AgentEventKind kind)
-    {
-        if (_scopeFactory is null || wt.IsPrimary || !wt.IsAgentWorkspace)
-            return;
-        // The on-screen review tab refreshes itself, so a background count read here would
-        // duplicate it.
-        if (_worktreeDetail?.Node.Id == wt.Id &&
-            IsGitViewOnScreen &&
-            _worktreeDetail.IsReviewTabSelected)
-            return;
-
-        var now = DateTime.UtcNow;
-        // Turn-boundary events always refresh; other events refresh at most once per
-        // ReviewCountRefreshInterval per worktree.
-        if (kind is not (AgentEventKind.UserPromptSubmit
-            or AgentEventKind.Stop or AgentEventKind.SubagentStop) &&
-            _reviewCountRefreshedAt.TryGetValue(wt.Id, out var last) &&
-            now - last < ReviewCountRefreshInterval)
-            return;
-        // Stamped before the await so concurrent events for the same worktree are throttled while
-        // a read is in flight.
-        _reviewCountRefreshedAt[wt.Id] = now;
-
-        // The ticket is taken before the await so ApplyReview can discard this result if a newer
-        // read began meanwhile.
-        var ticket = wt.BeginReviewRead();
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            var svc = scope.ServiceProvider
-                .GetRequiredService<IWorktreeService>();
-            var review = await svc.GetWorkspaceReviewAsync(wt.Id);
-            // Ticket-stamped: a newer read started during the await wins.
-            wt.ApplyReview(review, ticket, DateTime.UtcNow);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogDebug(ex,
-                "Refreshing review change count failed for {Path}", wt.Path);
-        }
-    }
 
     private void OnAgentSessionActivateRequested(
         object? sender, AgentSessionActivation activation)
@@ -492,26 +261,6 @@ public partial class MainWindowViewModel {
     private void OnWorktreeFocusRequested(object? sender, string worktreePath) =>
         Dispatcher.UIThread.Post(() => ActivateAgentWorktree(worktreePath));
 
-    internal void ActivateAgentWorktree(string worktreePath)
-    {
-        if (Health.IsBreakActive)
-        {
-            // A break covers the shell; deferred like every other navigation.
-            _deferredNavigation = () => ActivateAgentWorktree(worktreePath);
-            return;
-        }
-
-        try
-        {
-            ActivateMainWindow();
-            FocusWorktree(worktreePath);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex,
-                "Activating worktree from notification failed");
-        }
-    }
 
     // The handler flips the activity tab and the Inbox tab, optionally
     // focuses a specific entity, and activates the main window.
@@ -636,15 +385,6 @@ public partial class MainWindowViewModel {
         }
     }
 
-    private static void ActivateMainWindow()
-    {
-        var window = GetMainWindow();
-        if (window is null) return;
-        // Activate alone does not restore a minimized window, so the state is set to Normal first.
-        if (window.WindowState == WindowState.Minimized)
-            window.WindowState = WindowState.Normal;
-        window.Activate();
-    }
 
     // The worktree whose path best matches the cwd.
     internal WorktreeNodeViewModel? FindWorktreeByPath(string cwd) =>
@@ -657,34 +397,6 @@ public partial class MainWindowViewModel {
         WorkspacePathMatcher.BestMatch(
             cwd, AllRepositories, repo => repo.CanonicalPath);
 
-    // Active in-app AI sessions by state: rows whose agent is working or
-    // waiting and whose path has a running terminal in the AI panel.
-    internal (int Working, int Waiting) CountActiveInAppAgents()
-    {
-        var terminals = AiPanel?.RunningTerminals;
-        // With no running terminal nothing counts as in-app, whatever the rows' status.
-        if (terminals is null || terminals.Count == 0) return (0, 0);
-
-        var working = 0;
-        var waiting = 0;
-        foreach (var node in AllRepositories.SelectMany(repo => repo.Worktrees)
-            .Cast<WorkspaceRowViewModel>()
-            .Concat(AllFolderSessions)
-            .Concat(AllStandaloneSessions))
-        {
-            if (!node.IsAgentWorking && !node.IsAgentWaiting) continue;
-            var path = WorkspacePathMatcher.Normalize(node.Path);
-            // Both sides are normalized and compared with the matcher's comparison, so separator
-            // or case differences do not hide a running terminal.
-            if (!terminals.Any(running =>
-                    WorkspacePathMatcher.Normalize(running).Equals(
-                        path, WorkspacePathMatcher.PathComparison))) continue;
-            // A row both working and waiting counts as waiting.
-            if (node.IsAgentWaiting) waiting++;
-            else working++;
-        }
-        return (working, waiting);
-    }
 
     public bool HasActiveInAppAgents
     {
@@ -730,23 +442,6 @@ public partial class MainWindowViewModel {
                 unsavedNames, working, waiting);
     }
 
-    private void OnRepositoriesChanged(object? sender, EventArgs e) =>
-        // The watcher fires off-thread: refresh on the UI dispatcher and
-        // skip if a scan is in flight.
-        Dispatcher.UIThread.Post(async () =>
-        {
-            // A refresh already in progress covers this change, so the event is dropped rather
-            // than queued.
-            if (IsBusy) return;
-            try
-            {
-                await RefreshAsync();
-            }
-            catch (Exception ex)
-            {
-                _logger?.LogWarning(ex, "Auto-refresh after background scan failed");
-            }
-        });
 
     // The worktree-detail callbacks shared by both hosts. The deletion
     // callback is the one split: a detail hosted by the folder review
@@ -771,20 +466,4 @@ public partial class MainWindowViewModel {
         detail.OpenIntegrationsAction = OpenRepositoryAccountsAsync;
     }
 
-    private void UnwireWorktreeDetail(WorktreeDetailViewModel detail)
-    {
-        detail.WorktreeDeleted -= OnWorktreeDeleted;
-        detail.WorktreeDeleted -= OnHostedWorktreeDeleteRequested;
-        detail.OpenResolverRequested -= OnOpenResolverRequested;
-        detail.RewordRequested -= OnRewordRequested;
-        detail.CherryPickRequested -= OnCherryPickRequested;
-        detail.CreatePrRequested -= OnCreatePrRequested;
-        detail.PrCreated -= OnPrCreated;
-        detail.BranchSwitched -= OnBranchSwitched;
-        detail.PrCheckedOut -= OnWorktreeCreated;
-        detail.OpenIntegrationsAction = null;
-        // Cleared here though not set by wiring, so a resolver assigned elsewhere does not keep
-        // the detail referenced.
-        detail.PullRequestBaseResolver = null;
-    }
 }

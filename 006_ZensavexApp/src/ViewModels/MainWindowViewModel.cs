@@ -84,14 +84,10 @@ public partial class MainWindowViewModel : ViewModelBase
 	[ObservableProperty]
 	private WorktreeNodeViewModel? currentWorktree;
 
-	[ObservableProperty]
-	[NotifyPropertyChangedFor(nameof(IsBranchesTabSelected), nameof(IsPrsTabSelected), nameof(BranchPickerTab))]
-	private int branchPickerTabIndex;
 
 	[ObservableProperty]
 	private bool showAllBranches;
-	[ObservableProperty]
-	private bool showCoauthors;
+
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(
@@ -136,9 +132,6 @@ public partial class MainWindowViewModel : ViewModelBase
 	/// </summary>
 	private WorkspaceRowViewModel? _highlightedRow;
 
-	[ObservableProperty]
-	[NotifyPropertyChangedFor(nameof(HasRailOverflow), nameof(RailOverflowLabel), nameof(HasRailWorkspaces))]
-	private int railOverflowCount;
 
 	/// <summary>
 	/// Set once the crash-report offer has been weighed for this window, so it is not considered
@@ -189,8 +182,6 @@ public partial class MainWindowViewModel : ViewModelBase
 	private FirstLaunchStripViewModel? _firstLaunchStrip;
 	private Guid? _firstLaunchStripAttemptId;
 
-	[ObservableProperty]
-	private bool isolatedFolderSessions;
 
 	/// <summary>Monotonic guard so an older folder-recovery fact lookup can't return
 	/// over a newer one for a different selection.</summary>
@@ -249,11 +240,6 @@ public partial class MainWindowViewModel : ViewModelBase
 	/// </summary>
 	internal const int StandaloneSessionsShownByDefault = 8;
 
-	[ObservableProperty]
-	private bool hasStandaloneSessions;
-
-	[ObservableProperty]
-	private bool hasHiddenStandaloneSessions;
 
 	[ObservableProperty]
 	private bool showAllStandaloneSessions;
