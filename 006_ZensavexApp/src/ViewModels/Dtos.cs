@@ -2,20 +2,9 @@ using System;
 using System.Text;
 using Zensavex.App.Services;
 using Zensavex.Application.Services;
-using Zensavex.Application.Services.Workspace;
-using Zensavex.Domain.Data;
 using Zensavex.Domain.Enums;
 
 namespace Zensavex.App.ViewModels;
-
-// Shared value types.
-public readonly record struct TerminalStartup(
-    string Command,
-    string? Prompt,
-    string? ClaudeConfigDir = null,
-    string? PromptLaunchId = null,
-    string? ArgumentCommand = null,
-    bool SubmitTypedPrompt = false);
 
 /// <summary>
 /// Header example: Name "Codex" with IsMissing true gives "Codex (not installed)".

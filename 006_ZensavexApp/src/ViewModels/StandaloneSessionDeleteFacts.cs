@@ -4,9 +4,6 @@ using Lucide.Avalonia;
 
 namespace Zensavex.App.ViewModels;
 
-/// <summary>One fact of a delete dialog: its tone, icon and text.</summary>
-public sealed record ConfirmFact(NavTone Tone, LucideIconKind Icon, string Text);
-
 /// <summary>
 /// Plain-text account of what removing a session deletes, shared by the
 /// delete dialogs so they read the same. Holds no widgets — each dialog

@@ -12,7 +12,7 @@ namespace Zensavex.App.ViewModels;
 /// harness available it falls back to the shell. This keeps every workspace tab view bound to one
 /// visual model.
 /// </summary>
-public abstract class WorkspaceTabViewModel : ObservableObject
+public abstract partial class WorkspaceTabViewModel : ObservableObject
 {
     /// <summary>The owning panel — every workspace tab data template reads <c>Panel.Workspace</c>.</summary>
     protected AiPanelViewModel Panel { get; }
