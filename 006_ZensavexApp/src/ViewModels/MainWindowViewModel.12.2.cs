@@ -1,13 +1,7 @@
 using System.Text.Json;
-using Zensavex.App.Models;
 using Zensavex.App.Services;
 using Zensavex.Application.Dto;
-using Zensavex.Application.Handlers.RepositoryGroups;
-using Zensavex.Application.Handlers.Repositories;
-using Zensavex.Application.Handlers.Workspaces;
-using Zensavex.Application.Queries;
 using Zensavex.Domain;
-using Zensavex.Application.Handlers.SyncCheckouts;
 using Zensavex.Application.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -11,9 +11,7 @@ using Zensavex.App.Services;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Dto.FolderSessions;
 using Zensavex.Application.Services;
-using Zensavex.Application.Services.Agents;
 using Zensavex.Application.Services.FolderSessions;
-using Zensavex.Domain.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 

@@ -2,23 +2,13 @@ using System.IO;
 using System.Threading.Channels;
 
 using Avalonia.Threading;
-
-using Zensavex.Application.Dependencies;
 using Zensavex.Application.Dto;
-using Zensavex.Application.Editor;
-using Zensavex.Application.Project;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.AgentStatus;
-using Zensavex.Application.Services.Automations;
 using Zensavex.Application.Services.Diagnostics;
 using Zensavex.Application.Services.FolderSessions;
 using Zensavex.Application.Services.Onboarding;
-using Zensavex.Application.Services.Preferences;
-using Zensavex.Application.Settings;
-using Zensavex.Application.WorkspaceModes;
 using Zensavex.Domain.Dto;
-using Zensavex.Domain.Ids;
-using Zensavex.Domain.Intake;
 
 using CommunityToolkit.Mvvm.Input;
 
@@ -27,13 +17,8 @@ using Microsoft.Data.Sqlite;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 
-using Zensavex.Infrastructure.Git;
-using Zensavex.Infrastructure.Git.Models;
 
 using Zensavex.App.Services;
-using Zensavex.App.Skills;
-using Zensavex.App.Startup;
-using Zensavex.App.Theming;
 
 using Microsoft.Extensions.Logging;
 

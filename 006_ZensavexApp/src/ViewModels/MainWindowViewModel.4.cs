@@ -3,7 +3,6 @@ using Avalonia.Threading;
 using Zensavex.App.Services;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.AgentStatus;
-using Zensavex.Application.Services.Containers;
 using Zensavex.Application.Services.FolderSessions;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using Zensavex.App.Services;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Services;
-using Zensavex.Domain.Aggregates;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;
 using Zensavex.Domain.ValueObjects;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using Zensavex.App.Services;
-using Zensavex.Application.Interfaces;
 using Zensavex.Application.Services;
 using Avalonia.Controls;
 using Zensavex.Domain.Dto;

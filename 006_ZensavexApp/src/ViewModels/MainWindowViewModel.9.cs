@@ -1,5 +1,4 @@
 using Avalonia.Threading;
-using Zensavex.App.Menu;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Services;
 using Zensavex.Domain.Enums;
@@ -9,18 +8,9 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Zensavex.App.Lucide;
-using Zensavex.Domain.Telegram;
 using Zensavex.Application;
-using Zensavex.Application.Paths;
-using Zensavex.Application.Settings;
-using Zensavex.Domain.Fonts;
-using Zensavex.Domain.Health;
-using Zensavex.Domain.ReleaseNotes;
-using Zensavex.Domain.Sound;
 using Velopack;
 using Zensavex.App.Services;
-using Zensavex.Application.Terminals;
 
 namespace Zensavex.App.ViewModels;
 
