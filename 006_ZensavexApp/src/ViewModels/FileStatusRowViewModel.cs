@@ -132,7 +132,7 @@ public partial class FileStatusRowViewModel : ObservableObject
 
         // The index status wins over the worktree status, so a file staged as Added and then
         // edited in the worktree still shows the added badge.
-        FileStatusCode status = IndexStatusKind != FileStatusCode.None
+        FileStatusCode status = IndexStatusKind != FileStatusCode.Unmodified
             ? IndexStatusKind
             : WorktreeStatusKind;
 

@@ -37,7 +37,7 @@ public partial class RepositoryDetailViewModel : ViewModelBase
     private IntegrationAccountListItem? selectedAccount;
 
     [ObservableProperty]
-    private PrFilter selectedFilter = PrFilter.Open;
+    private PrFilter selectedFilter = PrFilter.All;
 
     [ObservableProperty]
     private bool isSyncing;

@@ -259,7 +259,7 @@ public partial class RepositoryPageViewModel : ViewModelBase
             using (IServiceScope scope = _scopeFactory.CreateScope())
             {
                 IPrService prService = scope.ServiceProvider.GetRequiredService<IPrService>();
-                IReadOnlyList<PullRequestListItem> items = await prService.ListAsync(Node.Id, PrFilter.Open, ct);
+                IReadOnlyList<PullRequestListItem> items = await prService.ListAsync(Node.Id, PrFilter.All, ct);
 
                 ct.ThrowIfCancellationRequested();
                 PullRequests.Clear();

@@ -8,14 +8,12 @@ using Avalonia.Threading;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Services;
 using Zensavex.App.Services;
-using Zensavex.App.ViewModels.Workspace;
 using Zensavex.Domain;
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Enums;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using ApplicationInProgressOperation = Zensavex.Application.Services.InProgressOperation;
 using DomainInProgressOperation = Zensavex.Domain.Enums.InProgressOperation;
 
 namespace Zensavex.App.ViewModels;

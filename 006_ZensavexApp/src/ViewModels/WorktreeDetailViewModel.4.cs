@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Zensavex.Application.Dto;
-using Zensavex.Application.Harness;
 using Zensavex.Application.Services;
 using Zensavex.App.Services;
-using Zensavex.App.Settings;
-using Zensavex.App.Stores;
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Enums;
 using Zensavex.Domain.Exceptions;
@@ -900,7 +897,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
             _suppressHistoryReload = false;
         }
 
-        LoadHistoryAsync(resetPagination: false);
+        LoadHistoryAsync(append: false);
     }
 
     /// <summary>
@@ -918,7 +915,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
         // The page limit goes back to one page whenever the scope changes, so a deep scroll in one
         // file's history doesn't carry over.
         _fileHistoryLimit = HistoryPageSize;
-        LoadHistoryAsync(resetPagination: false);
+        LoadHistoryAsync(append: false);
     }
 
     /// <summary>
@@ -1009,7 +1006,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
             return;
         }
 
-        CherryPickRequested?.Invoke(this, new CherryPickRequest(sha, isFromHistoryRow: true));
+        CherryPickRequested?.Invoke(this, new CherryPickRequest(sha, ChooseTarget: false));
     }
 
     /// <summary>
@@ -1025,7 +1022,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
 
         // Trimmed here because LooksLikeSha trims only for its own test; the raw text may carry
         // surrounding whitespace.
-        CherryPickRequested?.Invoke(this, new CherryPickRequest(sha.Trim(), isFromHistoryRow: false));
+        CherryPickRequested?.Invoke(this, new CherryPickRequest(sha.Trim(), ChooseTarget: false));
     }
 
     /// <summary>

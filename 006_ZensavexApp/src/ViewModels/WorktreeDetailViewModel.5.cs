@@ -8,10 +8,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Zensavex.App.Models;
 using Zensavex.App.Services;
-using Zensavex.App.ViewModels.Diff;
-using Zensavex.App.ViewModels.Tabs;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Services;
 using Zensavex.Domain.Dto;
@@ -238,7 +235,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
     private async Task LoadReviewFileDiffAsync(ReviewFileRowViewModel file)
     {
         WhitespaceMode whitespace = IgnoreWhitespace
-            ? WhitespaceMode.IgnoreAllWhitespace
+            ? WhitespaceMode.IgnoreAllSpace
             : WhitespaceMode.None;
         // The whitespace mode is part of the key, so toggling IgnoreWhitespace counts as a new
         // view rather than a refresh.
@@ -892,7 +889,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
         try
         {
             string stashRef = stash.Ref;
-            string repositoryId = Node.RepositoryId;
+            Guid repositoryId = Node.RepositoryId;
             using (IServiceScope scope = _scopeFactory.CreateScope())
             {
                 var stashService = scope.ServiceProvider.GetRequiredService<IStashService>();

@@ -176,7 +176,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
 
     private async Task LoadDiffAsyncCore(FileStatusRowViewModel row)
     {
-        var whitespace = IgnoreWhitespace ? WhitespaceMode.Ignore : WhitespaceMode.Off;
+        var whitespace = IgnoreWhitespace ? WhitespaceMode.IgnoreAllSpace : WhitespaceMode.None;
         var source = ResolveDiffSource(row);
         // The key holds the row, the source and the whitespace mode, so toggling whitespace or a
         // staging change that alters the source counts as a new load and clears the pane.

@@ -4,22 +4,12 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
-using Zensavex.App.Diff;
-using Zensavex.App.Editing;
-using Zensavex.App.Pty;
 using Zensavex.App.Services;
-using Zensavex.App.Utilities;
 using Zensavex.App.Views;
 using Zensavex.Application;
-using Zensavex.Application.Account;
-using Zensavex.Application.Browser;
 using Zensavex.Application.Dto;
-using Zensavex.Application.Effects;
-using Zensavex.Application.Git;
-using Zensavex.Application.Integrations;
 using Zensavex.Domain.Dto;
 using Zensavex.Domain.Enums;
-using Zensavex.Domain.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Configuration;
@@ -304,7 +294,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
         // avoids redundant or racing loads.
         if (value == 1 && !_suppressHistoryReload)
         {
-            _ = LoadHistoryAsync(resetFilter: false);
+            _ = LoadHistoryAsync(append: false);
         }
 
         if (value == 2)
@@ -358,7 +348,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
         // loads it later.
         if (IsHistoryTabSelected && !_suppressHistoryReload)
         {
-            _ = LoadHistoryAsync(resetFilter: false);
+            _ = LoadHistoryAsync(append: false);
         }
         // The empty-state flag depends on the mode, so it is refreshed even when no reload
         // happens.

@@ -1,7 +1,6 @@
 using Zensavex.App;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Zensavex.Application.Dto;
-using Zensavex.Application.Git;
 using Zensavex.Application.Services;
 
 namespace Zensavex.App.ViewModels;
@@ -38,7 +37,7 @@ public partial class WorktreeDetailViewModel
     [NotifyPropertyChangedFor(nameof(BranchPrChecksGlyph))]
     [NotifyPropertyChangedFor(nameof(BranchPrChecksColorKey))]
     [NotifyPropertyChangedFor(nameof(BranchPrChecksTooltip))]
-    private PrChecksAggregate? branchPrChecks;
+    private PrChecksAggregate branchPrChecks;
 
     /// <summary>The currently open pull request in the PR drill-down, or null when none is selected.</summary>
     [ObservableProperty]
