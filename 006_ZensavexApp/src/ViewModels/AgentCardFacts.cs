@@ -506,8 +506,8 @@ internal static class AgentCardFacts
         // The Claude total is preferred. The harness total is used only when there is no exact or
         // transcript figure.
         var total = SessionTotal(usage, exact) ?? HarnessTotal(harness);
-        return total is { IsZero: false }
-            ? $"{FormatTokens(total.InputTokens)} in · {FormatTokens(total.OutputTokens)} out"
+        return total is { IsZero: false } sum
+            ? $"{FormatTokens(sum.InputTokens)} in · {FormatTokens(sum.OutputTokens)} out"
             : null;
     }
 
@@ -520,10 +520,9 @@ internal static class AgentCardFacts
         // Claude figures win here too, so the Cache row always describes the same total as the
         // tokens row.
         var total = SessionTotal(usage, exact);
-        if (total is { IsZero: false })
-            return $"{FormatTokens(total.CacheCreationTokens)} written · {FormatTokens(total.CacheReadTokens)} read";
-        var harnessTotal = HarnessTotal(harness);
-        if (harnessTotal is not { IsZero: false })
+        if (total is { IsZero: false } sum)
+            return $"{FormatTokens(sum.CacheCreationTokens)} written · {FormatTokens(sum.CacheReadTokens)} read";
+        if (HarnessTotal(harness) is not { IsZero: false } harnessTotal)
             return null;
         // Codex logs cached input tokens and no creation counter, so its Cache
         // row shows reads alone rather than a phantom write of zero.
