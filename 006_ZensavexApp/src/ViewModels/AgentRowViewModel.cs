@@ -180,7 +180,7 @@ public sealed partial class AgentRowViewModel : ObservableObject
     /// <c>NotFoundOnPath</c> covers a manual CLI path that doesn't resolve, not only
     /// a harness that was never installed.
     /// </summary>
-    public bool IsMissing => Install is AgentInstallState.NotInstalled or AgentInstallState.NotFoundOnPath;
+    public bool IsMissing => Install is AgentInstallState.Missing or AgentInstallState.NotFound;
 
     /// <summary>
     /// The trigger in the collapsed heading: "Configure" once the CLI is found, "Install" while it is not.
@@ -387,7 +387,7 @@ public sealed partial class AgentRowViewModel : ObservableObject
         // A record holds only a yes or no for the CLI, so a missing CLI maps to the platform's
         // missing state: NotInstalled on Windows, NotFoundOnPath elsewhere.
         Install = record.CliInstalled ? AgentInstallState.Installed
-            : _isWindows ? AgentInstallState.NotInstalled : AgentInstallState.NotFoundOnPath;
+            : _isWindows ? AgentInstallState.Missing : AgentInstallState.NotFound;
         Version = record.CliVersion;
         // Status updates are set only together with a record; with a null record the caller's
         // value is not applied.
