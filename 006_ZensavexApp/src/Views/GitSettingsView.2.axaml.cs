@@ -14,11 +14,6 @@ namespace Zensavex.App.Views;
 // section (GitCredentialsSettingsView) and Advanced (GitAdvancedSettingsView).
 public partial class GitSettingsView : UserControl
 {
-    public GitSettingsView()
-    {
-        InitializeComponent();
-    }
-
     // Option template for the Git pickers: the option's label, followed by its note when it
     // has one. The note is a Run whose colour binds to the theme's TextDimBrush.
     public static IDataTemplate OptionTemplate { get; } = new FuncDataTemplate<GitSettingOption>((option, _) =>
