@@ -982,7 +982,7 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IClosableViewM
         {
             using var scope = _scopeFactory.CreateScope();
             await write(scope.ServiceProvider.GetRequiredService<ISettingsService>());
-        }, refresh, committed: () =>
+        }, refresh, onCommitted: () =>
         {
             // After a commit the baseline moves first, then revert reapplies the baseline to the
             // switch; the two now agree, so this only reasserts the saved value without a second
@@ -991,7 +991,7 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IClosableViewM
             _suppressAutosave = true;
             try { revert(); } finally { _suppressAutosave = false; }
             OnPropertyChanged(nameof(HasUnsavedChanges));
-        }, failed: () =>
+        }, onFailed: () =>
         {
             // On failure the baseline is unchanged, so revert returns the switch to what is truly
             // stored.
