@@ -9,6 +9,8 @@ public enum PluginMarketplaceOrigin
     GitHub,
     /// <summary><c>source.source = "directory"</c> — a local checkout that tracks only its own checked-out branch (a stale pin).</summary>
     Directory,
+    /// <summary>Another marketplace registered under the name <c>zensavex</c>, which Zensavex leaves alone.</summary>
+    OtherReplacement,
 }
 
 /// <summary>Point-in-time state of the bundled Claude Code plugin.</summary>

@@ -51,6 +51,9 @@ public interface IClaudeCodePluginService
     /// <summary>Point Claude's user-scope <c>statusLine</c> at Zensavex's status-line script, unconditionally — every Claude worktree gets Zensavex's context/cost/limits line; the script delegates to any prior line the user had (<c>zensavexStatuslineInner</c>) and tees to the usage pipeline.</summary>
     Task<StatuslineConfigResult> EnableStatuslineAsync(string? claudeConfigDir = null, CancellationToken cancellationToken = default);
 
+    /// <summary>Take Zensavex's status line out of Claude's user-scope <c>statusLine</c> again (the settings pane's Disable).</summary>
+    Task<StatuslineConfigResult> DisableStatuslineAsync(string? claudeConfigDir = null, CancellationToken cancellationToken = default);
+
     /// <summary>Rewrite Zensavex's heartbeat interval to the current fixed value, preserving the user's appearance flags — run before a Claude launch so the settled-session pulse cadence (display-only since #315) tracks the build.</summary>
     Task<StatuslineConfigResult> EnsureStatuslineHeartbeatAsync(string? claudeConfigDir = null, CancellationToken cancellationToken = default);
 }

@@ -12,6 +12,11 @@ public interface IOpenCodePluginService
     /// </summary>
     Task<OpenCodePluginStatus> GetStatusAsync(CancellationToken cancellationToken = default);
     /// <summary>
+    /// The same read with a CLI status the caller already holds, so the plugin check and the CLI
+    /// flags agree.
+    /// </summary>
+    Task<OpenCodePluginStatus> GetStatusAsync(CliInstallStatus cliStatus, CancellationToken cancellationToken = default);
+    /// <summary>
     /// Install and uninstall return a result object rather than throwing for expected outcomes.
     /// </summary>
     Task<OpenCodePluginInstallResult> InstallAsync(CancellationToken cancellationToken = default);

@@ -47,7 +47,7 @@ public partial class ClaudeCodePluginSettingsViewModel : ViewModelBase, IClosabl
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PluginVersionText), nameof(CanToggleStatusUpdates),
         nameof(StatusUpdatesNote))]
-    private PluginMarketplaceOrigin pluginOrigin = PluginMarketplaceOrigin.NotInstalled;
+    private PluginMarketplaceOrigin pluginOrigin = PluginMarketplaceOrigin.Missing;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanUpdatePlugin), nameof(PluginVersionText), nameof(StatusUpdates))]
@@ -162,7 +162,7 @@ public partial class ClaudeCodePluginSettingsViewModel : ViewModelBase, IClosabl
             }
 
             // The label already shows the status; only the updatable states need a note beneath.
-            return PluginOrigin == PluginMarketplaceOrigin.LegacyGitHubCopy || CanUpdatePlugin
+            return PluginOrigin == PluginMarketplaceOrigin.GitHub || CanUpdatePlugin
                 ? PluginVersionText
                 : null;
         }
@@ -194,7 +194,7 @@ public partial class ClaudeCodePluginSettingsViewModel : ViewModelBase, IClosabl
                 return "";
             }
 
-            if (PluginOrigin == PluginMarketplaceOrigin.LegacyGitHubCopy)
+            if (PluginOrigin == PluginMarketplaceOrigin.GitHub)
             {
                 return $"Installed: v{InstalledPluginVersion}, from the old GitHub copy. Update to switch to the copy bundled with Zensavex.";
             }
@@ -351,7 +351,7 @@ public partial class ClaudeCodePluginSettingsViewModel : ViewModelBase, IClosabl
 
         // Ownership is recorded only once every install has succeeded.
         await AgentStatusOwnership.WriteRecordAsync(settings!, "claude",
-            AgentStatusSetupState.Enabled, AgentStatusOwnership.ClaudeDirectory(directories[^1]));
+            AgentStatusSetupState.Installed, AgentStatusOwnership.ClaudeDirectory(directories[^1]));
     }, RefreshPluginFlagsAsync);
 
     [RelayCommand]
@@ -518,7 +518,7 @@ public partial class ClaudeCodePluginSettingsViewModel : ViewModelBase, IClosabl
         PluginStatusMessage = status.PluginInstalled
             ? status.Origin switch
             {
-                PluginMarketplaceOrigin.LegacyGitHubCopy =>
+                PluginMarketplaceOrigin.GitHub =>
                     "The zensavex-status plugin is installed from the old GitHub copy, which no longer gets updates. Update to switch to the copy bundled with Zensavex.",
                 PluginMarketplaceOrigin.OtherReplacement =>
                     "The zensavex-status plugin is installed from a different marketplace named 'zensavex', which Zensavex won't update. Remove it with `claude plugin marketplace remove zensavex`, then install from here.",

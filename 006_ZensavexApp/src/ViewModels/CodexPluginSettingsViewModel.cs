@@ -396,7 +396,7 @@ public partial class CodexPluginSettingsViewModel
                             ? "The zensavex-status plugin is not installed."
                             : "Install the zensavex CLI to PATH first, then install the plugin."
                         : "Codex (the `codex` CLI) wasn't found. Install Codex, then install the plugin from here."
-                : status.Origin == PluginMarketplaceOrigin.Github
+                : status.Origin == PluginMarketplaceOrigin.GitHub
                     ? "The zensavex-status plugin is installed from the old GitHub copy, which no longer gets updates. Update to switch to the copy bundled with Zensavex."
                 : status.UpdateAvailable
                     ? $"The zensavex-status plugin is installed (v{status.InstalledVersion ?? "unknown"}). " + $"Update to v{status.ShippedVersion}."

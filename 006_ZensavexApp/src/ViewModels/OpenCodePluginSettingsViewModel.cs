@@ -236,7 +236,7 @@ public partial class OpenCodePluginSettingsViewModel : ViewModelBase, IClosableV
                     var after = await plugin.GetStatusAsync();
                     // An older plugin left by the other install does not count. It falls through
                     // and is installed again.
-                    if (after is { PluginInstalled: true, PluginCurrent: true })
+                    if (after is { PluginInstalled: true, PluginIsCurrent: true })
                     {
                         return new OpenCodePluginInstallResult(true, "The zensavex-status plugin is installed. It applies to new OpenCode sessions.");
                     }
@@ -246,7 +246,7 @@ public partial class OpenCodePluginSettingsViewModel : ViewModelBase, IClosableV
                 if (installed.Success)
                 {
                     // The install is Zensavex's now: record it, so the next visit knows the file as Zensavex's own.
-                    await AgentStatusOwnership.WriteRecordAsync(settings, "opencode", AgentStatusSetupState.Zensavex, directory);
+                    await AgentStatusOwnership.WriteRecordAsync(settings, "opencode", AgentStatusSetupState.Installed, directory);
                 }
 
                 return installed;
@@ -346,10 +346,10 @@ public partial class OpenCodePluginSettingsViewModel : ViewModelBase, IClosableV
         // Messages take priority in this order: installed, then whether OpenCode is found, then
         // whether the CLI is on PATH. This matches the order in StatusUpdatesNote.
         PluginStatusMessage = status.PluginInstalled
-            ? status.PluginCurrent
+            ? status.PluginIsCurrent
                 ? "The zensavex-status plugin is installed. It applies to new OpenCode sessions."
                 : "An older zensavex-status plugin is installed. Update it to the version this Zensavex ships."
-            : status.OpenCodeCliFound
+            : status.IsInstalled
                 ? status.ZensavexCliOnPath
                     ? "The zensavex-status plugin is not installed."
                     : "Install the zensavex CLI to PATH first, then install the plugin."
@@ -361,8 +361,8 @@ public partial class OpenCodePluginSettingsViewModel : ViewModelBase, IClosableV
         PluginInstalled = status.PluginInstalled;
         // An update is only offered for an installed plugin. A plugin that is not installed is
         // never reported as outdated.
-        PluginUpdateAvailable = status.PluginInstalled && !status.PluginCurrent;
-        OpenCodeCliFound = status.OpenCodeCliFound;
+        PluginUpdateAvailable = status.PluginInstalled && !status.PluginIsCurrent;
+        OpenCodeCliFound = status.IsInstalled;
         ZensavexCliOnPath = status.ZensavexCliOnPath;
         // Set after the flags, so the switch and its note become live only once real values are in
         // place.
