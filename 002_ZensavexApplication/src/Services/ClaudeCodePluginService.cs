@@ -9,8 +9,14 @@ public enum PluginMarketplaceOrigin
     GitHub,
     /// <summary><c>source.source = "directory"</c> — a local checkout that tracks only its own checked-out branch (a stale pin).</summary>
     Directory,
-    /// <summary>Another marketplace registered under the name <c>zensavex</c>, which Zensavex leaves alone.</summary>
-    OtherReplacement,
+    /// <summary>A directory source that is the copy bundled with this Zensavex.</summary>
+    Bundled,
+    /// <summary>The legacy dev feed: the old repository, or a directory checkout of the plugins elsewhere.</summary>
+    Dev,
+    /// <summary>The published plugin registry on GitHub.</summary>
+    Official,
+    /// <summary>Any other source registered under the name <c>zensavex</c>, which Zensavex leaves alone.</summary>
+    Unknown,
 }
 
 /// <summary>Point-in-time state of the bundled Claude Code plugin.</summary>

@@ -143,19 +143,19 @@ public sealed class CodexPluginService : ICodexPluginService
 
         // Origin is worked out only from the installed entry's own source fields; when the plugin
         // is not listed it is Absent.
-        var origin = plugin == null ? PluginMarketplaceOrigin.Absent : OriginOf(plugin);
+        var origin = plugin == null ? PluginMarketplaceOrigin.Missing : OriginOf(plugin);
         return new CodexPluginStatus(
-            CodexOnPath: codex != null,
-            CodexPath: codex,
-            Installed: plugin != null,
-            ZensavexOnPath: zensavexOnPath,
+            CodexCliFound: codex != null,
+            CodexCliPath: codex,
+            PluginInstalled: plugin != null,
+            ZensavexCliOnPath: zensavexOnPath,
             InstalledVersion: plugin?.Version,
-            NeedsUpgrade: plugin != null && (IsOlderThanShipped(plugin.Version) || origin == PluginMarketplaceOrigin.Diverged),
+            UpdateAvailable: plugin != null && (IsOlderThanShipped(plugin.Version) || origin == PluginMarketplaceOrigin.Dev),
             ShippedVersion: ShippedPluginVersion,
             Origin: origin,
-            InventoryReadFailed: failure != null,
-            InventoryReadFailureReason: failure,
-            Unsupported: unsupported);
+            PluginCheckFailed: failure != null,
+            CheckFailure: failure,
+            PluginsUnsupported: unsupported);
     }
 
     /// <inheritdoc />
@@ -185,10 +185,10 @@ public sealed class CodexPluginService : ICodexPluginService
                 return Unable("Codex returned an invalid marketplace list.");
 
             return new CodexMarketplaceProbe(
-                CodexMarketplaceProbeOutcome.Understood,
+                CodexMarketplaceProbeOutcome.Read,
                 origin,
                 source,
-                Reason: null);
+                Failure: null);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -252,7 +252,7 @@ public sealed class CodexPluginService : ICodexPluginService
             // Zensavex owns its marketplace name, but never a source merely because the name is named
             // "zensavex". Only the two verified Zensavex sources may be replaced automatically; any other
             // source under this owned name is user or organization configuration.
-            if (origin == PluginMarketplaceOrigin.Unrelated)
+            if (origin == PluginMarketplaceOrigin.Unknown)
             {
                 // A blank source becomes readable text rather than an empty pair of quotes.
                 var sourceDescription = string.IsNullOrWhiteSpace(configuredSource)
@@ -265,7 +265,7 @@ public sealed class CodexPluginService : ICodexPluginService
 
             // `Self` is already the copy bundled with Zensavex; the other verified Zensavex origins are
             // removed because Codex's marketplace add command does not expose force/upgrade semantics.
-            if (origin is PluginMarketplaceOrigin.FromGitHub or PluginMarketplaceOrigin.Diverged)
+            if (origin is PluginMarketplaceOrigin.Official or PluginMarketplaceOrigin.Dev)
             {
                 var remove = await RunAsync(codex, cancellationToken,
                     "plugin", "marketplace", "remove", MarketplaceName, "--json");
@@ -275,12 +275,12 @@ public sealed class CodexPluginService : ICodexPluginService
 
             // Absent needs an add, and FromGitHub and Diverged need one after the remove above;
             // Self is skipped because its registration already points at the bundled copy.
-            if (origin != PluginMarketplaceOrigin.Self)
+            if (origin != PluginMarketplaceOrigin.Bundled)
             {
                 var add = await RunInAsync(codex, MarketplaceWorkingDirectory, cancellationToken,
                     "plugin", "marketplace", "add", MarketplaceArgument, "--json");
                 if (add.ExitCode != 0)
-                    return Failure(origin == PluginMarketplaceOrigin.Absent
+                    return Failure(origin == PluginMarketplaceOrigin.Missing
                             ? "Couldn't add the zensavex Codex marketplace bundled with Zensavex."
                             : "Removed the old zensavex Codex marketplace but couldn't add the one bundled with Zensavex. Install the plugin again from Settings > Agents.",
                         add);
@@ -309,12 +309,12 @@ public sealed class CodexPluginService : ICodexPluginService
                         $"Codex still lists zensavex-status {installed.Version}, not {ShippedPluginVersion}. Try again.");
                 // Absent is accepted because an entry with no source fields cannot be shown to
                 // come from elsewhere.
-                if (resultOrigin is not (PluginMarketplaceOrigin.Absent or PluginMarketplaceOrigin.Self))
+                if (resultOrigin is not (PluginMarketplaceOrigin.Missing or PluginMarketplaceOrigin.Bundled))
                     return new CodexPluginInstallResult(false,
                         "Codex lists zensavex-status from '" + installed.MarketplaceSource + "', not the copy bundled with Zensavex.");
 
                 return new CodexPluginInstallResult(true,
-                    origin is PluginMarketplaceOrigin.FromGitHub or PluginMarketplaceOrigin.Diverged
+                    origin is PluginMarketplaceOrigin.Official or PluginMarketplaceOrigin.Dev
                         ? "Switched the zensavex-status plugin to the copy bundled with Zensavex (v" + (installed.Version ?? ShippedPluginVersion) + "). It applies to new Codex sessions; if its status doesn't show, review the hooks in /hooks."
                         : "The zensavex-status plugin (v" + (installed.Version ?? ShippedPluginVersion) + ") is installed. It applies to new Codex sessions.");
             }
@@ -553,7 +553,7 @@ public sealed class CodexPluginService : ICodexPluginService
     private PluginMarketplaceOrigin OriginOf(InstalledZensavexPlugin plugin)
         => plugin.MarketplaceSourceType != null || plugin.MarketplaceSource != null
             ? ClassifyMarketplaceSource(plugin.MarketplaceSourceType, plugin.MarketplaceSource, _codexRoot)
-            : PluginMarketplaceOrigin.Absent;
+            : PluginMarketplaceOrigin.Missing;
 
     /// <summary>
     /// Only "local" and "git" can be recognised as Zensavex's; any other or missing source type is
@@ -564,7 +564,7 @@ public sealed class CodexPluginService : ICodexPluginService
         {
             "local" => PluginMarketplaceSources.ClassifyDirectory(source, bundledRoot, "codex"),
             "git" => PluginMarketplaceSources.ClassifyGitUrl(source),
-            _ => PluginMarketplaceOrigin.Unrelated,
+            _ => PluginMarketplaceOrigin.Unknown,
         };
 
     /// <summary>
@@ -579,7 +579,7 @@ public sealed class CodexPluginService : ICodexPluginService
     {
         // The out values are set first so that every false return still leaves them defined as
         // Absent and null.
-        origin = PluginMarketplaceOrigin.Absent;
+        origin = PluginMarketplaceOrigin.Missing;
         configuredSource = null;
         if (String.IsNullOrWhiteSpace(json))
         {
@@ -624,7 +624,7 @@ public sealed class CodexPluginService : ICodexPluginService
                 matches++;
                 if (matches > 1)
                 {
-                    origin = PluginMarketplaceOrigin.Unrelated;
+                    origin = PluginMarketplaceOrigin.Unknown;
                     configuredSource = "multiple configured sources";
                     return true;
                 }
@@ -634,7 +634,7 @@ public sealed class CodexPluginService : ICodexPluginService
                 if (!marketplace.TryGetProperty("marketplaceSource", out var source)
                     || source.ValueKind != JsonValueKind.Object)
                 {
-                    origin = PluginMarketplaceOrigin.Unrelated;
+                    origin = PluginMarketplaceOrigin.Unknown;
                     return true;
                 }
 
@@ -721,7 +721,7 @@ public sealed class CodexPluginService : ICodexPluginService
     /// Origin.
     /// </summary>
     internal static CodexMarketplaceProbe Unable(String reason)
-        => new(CodexMarketplaceProbeOutcome.Unable, PluginMarketplaceOrigin.Absent, null, reason);
+        => new(CodexMarketplaceProbeOutcome.Failed, PluginMarketplaceOrigin.Missing, null, reason);
 }
 
 /// <summary>

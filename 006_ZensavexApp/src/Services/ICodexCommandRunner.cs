@@ -13,11 +13,3 @@ internal interface ICodexCommandRunner
         string workingDirectory,
         CancellationToken cancellationToken);
 }
-
-/// <summary>
-/// Represents the captured result of a codex CLI invocation.
-/// </summary>
-internal readonly record struct CodexCommandResult(
-    int ExitCode,
-    string StdOut,
-    string StdErr);

@@ -128,7 +128,7 @@ public partial class ClaudeCodePluginSettingsViewModel : ViewModelBase, IClosabl
     /// marketplace.
     /// </summary>
     public bool CanToggleStatusUpdates => HasStatus && !ActionState.IsSaving &&
-        (PluginInstalled || (CanInstallPlugin && PluginOrigin != PluginMarketplaceOrigin.OtherReplacement));
+        (PluginInstalled || (CanInstallPlugin && PluginOrigin != PluginMarketplaceOrigin.Unknown));
 
     public string? StatusUpdatesNote
     {
@@ -141,7 +141,7 @@ public partial class ClaudeCodePluginSettingsViewModel : ViewModelBase, IClosabl
 
             // When another marketplace named 'zensavex' is present, the note shows the removal
             // instruction from PluginStatusMessage, whether or not the plugin is installed.
-            if (PluginOrigin == PluginMarketplaceOrigin.OtherReplacement)
+            if (PluginOrigin == PluginMarketplaceOrigin.Unknown)
             {
                 return PluginStatusMessage;
             }
@@ -520,7 +520,7 @@ public partial class ClaudeCodePluginSettingsViewModel : ViewModelBase, IClosabl
             {
                 PluginMarketplaceOrigin.GitHub =>
                     "The zensavex-status plugin is installed from the old GitHub copy, which no longer gets updates. Update to switch to the copy bundled with Zensavex.",
-                PluginMarketplaceOrigin.OtherReplacement =>
+                PluginMarketplaceOrigin.Unknown =>
                     "The zensavex-status plugin is installed from a different marketplace named 'zensavex', which Zensavex won't update. Remove it with `claude plugin marketplace remove zensavex`, then install from here.",
                 _ => status.UpdateAvailable
                     ? $"The zensavex-status plugin is installed (v{status.InstalledVersion ?? "unknown"}). " +
@@ -529,7 +529,7 @@ public partial class ClaudeCodePluginSettingsViewModel : ViewModelBase, IClosabl
             }
             : !status.ClaudeCliFound
                 ? "Claude Code (the `claude` CLI) wasn't found. Install Claude Code, then install the plugin from here."
-                : status.Origin == PluginMarketplaceOrigin.OtherReplacement
+                : status.Origin == PluginMarketplaceOrigin.Unknown
                     ? "The zensavex-status plugin is not installed, and Claude Code already has a different marketplace named 'zensavex', which Zensavex won't replace. Remove it with `claude plugin marketplace remove zensavex`, then install from here."
                     : "The zensavex-status plugin is not installed.";
         // StatusUpdatesNote may return PluginStatusMessage, which changed after ApplyStatusFlags
