@@ -11,5 +11,8 @@ public enum ProviderKind
     GitLab = 3,
     Jira = 4,
     Linear = 5,
-    YouTrack = 6
+    YouTrack = 6,
+    // Read by the GUI's inbox filter rows (Gitea/Forgejo hosts); no provider of theirs is built.
+    Forgejo = 7,
+    GiteaForgejoHost = 8
 }

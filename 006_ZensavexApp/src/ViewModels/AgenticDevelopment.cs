@@ -65,7 +65,9 @@ public enum InboxCategory
 {
     Ai,
     Pr,
-    Task
+    Task,
+    // A row with no category (read by InboxRowViewModel.IsTriageable).
+    Unspecified
 }
 
 /// <summary>

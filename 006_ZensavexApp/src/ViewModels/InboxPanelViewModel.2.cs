@@ -1099,7 +1099,7 @@ public partial class InboxPanelViewModel : ViewModelBase
         _agentSessions.TryGetValue(key, out var before);
         switch (kind)
         {
-            case AgentEventKind.WaitingForInput:
+            case AgentEventKind.Waiting:
                 // The waiting time holds across repeated Waiting events. It resets only when the
                 // session enters Waiting from another state.
                 var stateSince = before is { State: AgentRowState.Waiting }
@@ -1110,7 +1110,7 @@ public partial class InboxPanelViewModel : ViewModelBase
                     before?.AnnounceSeq ?? 0, repositoryName, workspaceName,
                     sourceIssueUrl, sourceIssueTitle, harnessKind, before?.ReadAt);
                 break;
-            case AgentEventKind.TurnComplete:
+            case AgentEventKind.Idle:
                 var seq = before?.AnnounceSeq ?? 0;
                 // A failure rings again only when it moves an existing session into Failed. A
                 // first event is already new, and a repeat failure doesn't re-announce.
@@ -1655,7 +1655,7 @@ public partial class InboxPanelViewModel : ViewModelBase
     /// The store kind for a row: tasks are tasks, everything else is a PR (inbox-panel.md §13).
     /// </summary>
     private static InboxItemKind KindFor(InboxCategory category)
-        => category == InboxCategory.Task ? InboxItemKind.Task : InboxItemKind.Pr;
+        => category == InboxCategory.Task ? InboxItemKind.Task : InboxItemKind.PullRequest;
 
     /// <summary>
     /// Snooze presets resolve in local time and store UTC (inbox-panel.md §13). The
@@ -1894,9 +1894,9 @@ public partial class InboxPanelViewModel : ViewModelBase
             var dialogs = scope.ServiceProvider.GetService<Services.IConfirmDialogService>();
             // With no confirm service the merge runs without a prompt, and a declined prompt stops
             // it.
-            if (dialogs is not null && !await dialogs.ConfirmMergePrAsync(row.ExternalId, PrMergeStrategy.Merge))
+            if (dialogs is not null && !await dialogs.ConfirmMergePrAsync(row.ExternalId, PrMergeStrategy.Merge, deleteSourceBranch: false))
                 return;
-            await scope.ServiceProvider.GetRequiredService<IPrService>().MergePrAsync(prId, PrMergeStrategy.Merge);
+            await scope.ServiceProvider.GetRequiredService<IPrService>().MergePrAsync(prId, PrMergeStrategy.Merge, deleteSourceBranch: false);
         }
         catch (Exception ex)
         {
@@ -1914,7 +1914,7 @@ public partial class InboxPanelViewModel : ViewModelBase
         try
         {
             using var scope = _scopeFactory.CreateScope();
-            await scope.ServiceProvider.GetRequiredService<IPrService>().SetPrStateAsync(prId, isOpen: true);
+            await scope.ServiceProvider.GetRequiredService<IPrService>().SetPrStateAsync(prId, open: true);
         }
         catch (Exception ex)
         {
@@ -1989,7 +1989,7 @@ public partial class InboxPanelViewModel : ViewModelBase
         }
         if (_startWorkspaceRepoId is not { } targetRepoId) return;
 
-        var postMerge = kind == InboxPrLaunchKind.PostMerge;
+        var postMerge = kind == InboxPrLaunchKind.PostMergeCiFailure;
         string? brief = null;
         SourceIssueRef? prRef = null;
         Application.Dto.PrCheckoutIntent? checkout = null;
@@ -2015,7 +2015,7 @@ public partial class InboxPanelViewModel : ViewModelBase
 
         StartWorkspaceRequested?.Invoke(
             this,
-            new StartWorkspaceRequest(targetRepoId, brief, prRef, EntityId: null, Checkout: checkout));
+            new StartWorkspaceRequest(targetRepoId, brief, prRef, IssueId: null, PrCheckout: checkout));
     }
 
     /// <summary>

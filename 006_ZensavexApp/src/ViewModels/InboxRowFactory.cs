@@ -13,7 +13,7 @@ namespace Zensavex.App.ViewModels;
 /// Builds inbox rows and the fully populated detail pane behind one:
 /// pull-request rows, task rows and agent rows, live and archived.
 /// </summary>
-public static class InboxRowFactory
+public static partial class InboxRowFactory
 {
     // The agent's latest message becomes the row headline: its first line,
     // bounded so a long agent message cannot blow the row layout.
@@ -541,7 +541,7 @@ public static class InboxRowFactory
                 ? c.Line is { } line ? $"{path} · L{line}" : path
                 : null;
             return new InboxCommentCard(avatar, author, InboxFormat.Short(c.CreatedAt), location,
-                InboxPanelViewModel.StripImages(c.Body, plainText: false), c.MentionsMe, c.IsResolved);
+                InboxPanelViewModel.StripImages(c.Body, keepLocalFiles: false), c.MentionsMe, c.IsResolved);
         }).ToList();
 
     // Task rows carry no events of their own, just the ticket's lifecycle:

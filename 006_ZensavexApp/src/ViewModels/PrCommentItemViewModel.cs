@@ -41,7 +41,7 @@ public partial class PrCommentItemViewModel : ObservableObject
     {
         CommentKind.Issue => "Issue",
         CommentKind.Review => "Review",
-        CommentKind.Summary => "Summary",
+        CommentKind.ReviewSummary => "Summary",
         _ => Item.Kind.ToString()
     };
 

@@ -85,7 +85,7 @@ public partial class PrListItemViewModel : ObservableObject
             switch (check.State)
             {
                 case Domain.Enums.PrCheckState.Failure:
-                case Domain.Enums.PrCheckState.TimedOut:
+                case Domain.Enums.PrCheckState.Error:
                     // Failure and TimedOut return at once, so a later Pending or Success in the
                     // list can't hide a failure.
                     return PrChecksAggregate.Failure;
