@@ -22,7 +22,7 @@ public static class AccountProblemLines
 
         // A rejected credential outranks everything else and yields a single line, since
         // permission or throttling details are meaningless until sign-in works.
-        if (list.Any(p => p.Kind == AccountSyncProblemKind.RejectedCredential))
+        if (list.Any(p => p.Kind == AccountSyncProblemKind.TokenRefused))
         {
             // An empty linkedVia counts the same as none, so the generic "refused this token" line
             // is shown.
@@ -35,7 +35,7 @@ public static class AccountProblemLines
         // Sorted by feed so the lines keep a stable order between syncs; each denied feed gets its
         // own line.
         List<AccountSyncProblemInfo> noAccess = list
-            .Where(p => p.Kind == AccountSyncProblemKind.InsufficientPermission)
+            .Where(p => p.Kind == AccountSyncProblemKind.NoAccess)
             .OrderBy(p => p.Feed)
             .ToList();
         if (noAccess.Count > 0)
@@ -44,7 +44,7 @@ public static class AccountProblemLines
         }
 
         List<AccountSyncProblemInfo> throttling = list
-            .Where(p => p.Kind == AccountSyncProblemKind.Throttled)
+            .Where(p => p.Kind == AccountSyncProblemKind.RateLimited)
             .ToList();
         if (throttling.Count == 0)
         {
@@ -90,17 +90,17 @@ public static class AccountProblemLines
         string detail = ProviderName(provider) + " denied access to " + target + "." + (scope is null ? string.Empty : " The token needs " + scope + ".");
 
         string tokenPage = provider == ProviderKind.Jira
-            ? ProviderTokenPages.Jira(baseUrl)
+            ? ProviderTokenPages.Jira(baseUrl, deployment: null)
             : ProviderTokenPages.For(provider, baseUrl);
         return new AccountProblemLine(true, detail, "Create a new token ↗", tokenPage);
     }
 
     internal static string FeedNoun(ProviderKind provider, AccountSyncFeed feed) => (feed, provider) switch
     {
-        (AccountSyncFeed.Iterations, ProviderKind.AzureDevOps) => "work items",
-        (AccountSyncFeed.Iterations, _) => "issues",
-        (AccountSyncFeed.Activities, ProviderKind.GitLab) => "merge requests",
-        (AccountSyncFeed.Activities, _) => "pull requests",
+        (AccountSyncFeed.Tasks, ProviderKind.AzureDevOps) => "work items",
+        (AccountSyncFeed.Tasks, _) => "issues",
+        (AccountSyncFeed.PullRequests, ProviderKind.GitLab) => "merge requests",
+        (AccountSyncFeed.PullRequests, _) => "pull requests",
         (_, ProviderKind.GitLab) => "merge request activity",
         _ => "pull request activity",
     };
@@ -115,5 +115,5 @@ public static class AccountProblemLines
     /// Throttling is left out because it clears without the user doing anything.
     /// </summary>
     public static bool NeedsAttention(AccountSyncProblemKind kind) =>
-        kind is AccountSyncProblemKind.RejectedCredential or AccountSyncProblemKind.InsufficientPermission;
+        kind is AccountSyncProblemKind.TokenRefused or AccountSyncProblemKind.NoAccess;
 }
