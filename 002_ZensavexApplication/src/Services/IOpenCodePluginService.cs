@@ -11,6 +11,7 @@ public interface IOpenCodePluginService
     /// Reports the current install state without changing anything.
     /// </summary>
     Task<OpenCodePluginStatus> GetStatusAsync(CancellationToken cancellationToken = default);
+    Task<OpenCodePluginStatus> GetStatusAsync(CliInstallStatus cliStatus, CancellationToken cancellationToken = default);
     /// <summary>
     /// Install and uninstall return a result object rather than throwing for expected outcomes.
     /// </summary>

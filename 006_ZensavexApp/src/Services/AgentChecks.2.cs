@@ -117,7 +117,7 @@ public static class AgentChecks
         {
             // Every target is read in turn with the same CLI status, so one slow config dir delays
             // the whole card.
-            var profileStatus = await plugin.GetStatusAsync(target.ConfigDir, cli, cancellationToken);
+            var profileStatus = await plugin.GetStatusAsync(target.ConfigDir, cancellationToken);
             targets.Add(new ClaudeTargetCheck(target.ConfigDir, target.Label, profileStatus));
             // The first target becomes the representative; later ones only add to the outdated
             // flag.
@@ -130,7 +130,7 @@ public static class AgentChecks
         {
             // A null config dir reads the default one, and the card lists it as a single "Default"
             // target.
-            own = await plugin.GetStatusAsync(null, cli, cancellationToken);
+            own = await plugin.GetStatusAsync(null, cancellationToken);
             targets.Add(new ClaudeTargetCheck(null, "Default", own));
         }
 
@@ -226,8 +226,8 @@ public static class AgentChecks
         var services = scope.ServiceProvider;
 
         var status = await services.GetRequiredService<IOpenCodePluginService>().GetStatusAsync(cli, cancellationToken);
-        var install = Combine(presence.StateOf("opencode"), status.OpenCodeCliFound);
-        var version = await VersionAsync(services, status.OpenCodeCliPath, cancellationToken);
+        var install = Combine(presence.StateOf("opencode"), status.IsInstalled);
+        var version = await VersionAsync(services, status.CliPath, cancellationToken);
 
         // OpenCode reports no plugin version, so the record always stores null for it.
         var record = RecordFor(
@@ -235,7 +235,7 @@ public static class AgentChecks
             install,
             version,
             status.PluginInstalled,
-            outdated: status.PluginInstalled && !status.PluginCurrent,
+            outdated: status.PluginInstalled && !status.PluginIsCurrent,
             pluginVersion: null,
             utcNow);
         return new AgentCheckResult(
@@ -281,7 +281,7 @@ public static class AgentChecks
     /// Catalog kinds get presence only; with no record nothing is ever remembered for them.
     /// </summary>
     public static AgentCheckResult CheckCatalog(string kind, InstalledHarnesses presence)
-        => new(kind, Succeeded: true, presence.StateOf(kind), Version: null, Failure: null, Record: null);
+        => new(kind, Succeeded: true, presence.StateOf(kind), CliVersion: null, Failure: null, Record: null);
 
     /// <summary>
     /// Antigravity's binary name. Tests pass their own locator through
@@ -292,7 +292,7 @@ public static class AgentChecks
     internal static string AntigravityWorkingDirectory
         => AntigravityCatalogReader.WorkingDirectoryUnder(Zensavex.Domain.PlatformPaths.GetDefaultDataRoot());
 
-    internal static string? LocateOnAgentPath(string executable) => AgentCliLocator.Locate(executable, CliInstaller.BuildAgentSearchPath());
+    internal static string? LocateOnAgentPath(string executable) => AgentCliLocator.Locate(executable, CliInstaller.BuildAugmentedPath());
 
     /// <summary>
     /// A CLI the probe resolved is the strongest proof the agent is there: a
@@ -339,7 +339,7 @@ public static class AgentChecks
             PluginInstalled: pluginInstalled,
             PluginOutdated: pluginInstalled == true && outdated,
             PluginVersion: pluginVersion,
-            CheckedUtc: (utcNow ?? (() => DateTime.UtcNow))());
+            CheckedAtUtc: (utcNow ?? (() => DateTime.UtcNow))());
     }
 
     private static async Task<string?> VersionAsync(IServiceProvider services, string? cliPath, CancellationToken cancellationToken)

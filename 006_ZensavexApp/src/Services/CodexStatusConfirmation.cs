@@ -1,5 +1,4 @@
 using Zensavex.Application.Services;
-using Zensavex.Domain.Git;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Zensavex.App.Services;

@@ -12,7 +12,7 @@ internal static class AgentStatusOwnership
 {
     internal static string CodexDirectory => CodexPaths.Home;
 
-    internal static string OpenCodeDirectory => OpenCodePaths.ConfigDirectory();
+    internal static string OpenCodeDirectory => Zensavex.App.Services.OpenCodePaths.ConfigDirectory();
 
     internal static string ClaudeDirectory(string configDir) => ClaudePaths.HomeFor(configDir);
 

@@ -47,7 +47,7 @@ internal static class AgentStatusSetupGate
         var record = AgentStatusSetupRecord.Parse(values.GetValueOrDefault(setupKey));
         // Configured, Stale and Conflict all hold; any other state, or a record that fails to
         // parse to a non-null value, lets setup proceed.
-        return record is { State: AgentStatusSetupState.Configured or AgentStatusSetupState.Stale or AgentStatusSetupState.Conflict };
+        return record is { State: AgentStatusSetupState.Installed };
     }
 
     /// <summary>

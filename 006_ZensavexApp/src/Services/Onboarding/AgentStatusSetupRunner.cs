@@ -131,7 +131,7 @@ internal sealed class AgentStatusSetupRunner
             // An approval for an integration that is already in place is recorded as completed
             // without installing it again.
             if (choice == AgentStatusChoice.Approve
-                && detected is { Verdict: StatusInstallability.AlreadyInstalled or StatusInstallability.AwaitingTrust, Target: not null })
+                && detected is { Verdict: StatusInstallability.AlreadyOn or StatusInstallability.AwaitingTrust, Target: not null })
             {
                 var target = detected.Target!;
                 // A decline flag is cleared only when one was set before, so a fresh approval
@@ -141,7 +141,7 @@ internal sealed class AgentStatusSetupRunner
                     records[CoreServices.SettingsKeys.AgentStatusDeclined(kind)] = "false";
                 }
                 records[CoreServices.SettingsKeys.AgentStatusSetup(kind)] = Record(kind,
-                    CoreServices.AgentStatusSetupState.Completed, target.Directory, null, now);
+                    CoreServices.AgentStatusSetupState.Installed, target.Directory, null, now);
                 MarkPromptShown(records, kind);
                 progress.Add((kind, detected.Verdict == StatusInstallability.AwaitingTrust
                     ? AgentStatusProgress.AwaitingTrust : AgentStatusProgress.On, null));
@@ -150,7 +150,7 @@ internal sealed class AgentStatusSetupRunner
             // Reassigning choice lets an approval that cannot be installed reach the Ineligible
             // branch below.
             if (choice == AgentStatusChoice.Approve
-                && (detected.Verdict != StatusInstallability.Install || detected.Target is null))
+                && (detected.Verdict != StatusInstallability.Installable || detected.Target is null))
             {
                 // An approval with nothing to install into is recorded as ineligible.
                 choice = AgentStatusChoice.Ineligible;
@@ -171,7 +171,7 @@ internal sealed class AgentStatusSetupRunner
                     records[CoreServices.SettingsKeys.AgentStatusDeclined(kind)] = "false";
                 }
                 records[CoreServices.SettingsKeys.AgentStatusSetup(kind)] = Record(kind,
-                    CoreServices.AgentStatusSetupState.Pending, detected.Target!.Directory, null, now);
+                    CoreServices.AgentStatusSetupState.Approved, detected.Target!.Directory, null, now);
                 MarkPromptShown(records, kind);
                 installs.Add(decision);
                 progress.Add((kind, AgentStatusProgress.Waiting, null));
@@ -364,12 +364,12 @@ internal sealed class AgentStatusSetupRunner
 
             switch (decided.Verdict)
             {
-                case StatusInstallability.Install when decided.Target is not null:
+                case StatusInstallability.Installable when decided.Target is not null:
                     await RetryInstallAsync(kind, decided, decided.Target);
                     break;
-                case StatusInstallability.AlreadyInstalled or StatusInstallability.AwaitingTrust when decided.Target is not null:
+                case StatusInstallability.AlreadyOn or StatusInstallability.AwaitingTrust when decided.Target is not null:
                     // Already in place: record it as completed.
-                    await WriteRecordAsync(kind, CoreServices.AgentStatusSetupState.Completed, decided.Target.Directory, null);
+                    await WriteRecordAsync(kind, CoreServices.AgentStatusSetupState.Installed, decided.Target.Directory, null);
                     SetProgress(kind, decided.Verdict == StatusInstallability.AwaitingTrust
                         ? AgentStatusProgress.AwaitingTrust : AgentStatusProgress.On, message: null);
                     break;
@@ -393,7 +393,7 @@ internal sealed class AgentStatusSetupRunner
         var decision = new AgentStatusDecision(kind, AgentStatusChoice.Approve, decided, false);
         if (!decided.NeedsZensavexCli)
         {
-            await WriteRecordAsync(kind, CoreServices.AgentStatusSetupState.Pending, target.Directory, null);
+            await WriteRecordAsync(kind, CoreServices.AgentStatusSetupState.Approved, target.Directory, null);
             await InstallOneAsync(decision);
             return;
         }
@@ -404,7 +404,7 @@ internal sealed class AgentStatusSetupRunner
         (bool Ok, string? Message) cliResult;
         try
         {
-            await WriteRecordAsync(kind, CoreServices.AgentStatusSetupState.Pending, target.Directory, null);
+            await WriteRecordAsync(kind, CoreServices.AgentStatusSetupState.Approved, target.Directory, null);
             SetProgress(kind, AgentStatusProgress.InstallingCli, message: null);
             cliResult = await EnsureZensavexCliAsync();
         }
@@ -477,13 +477,13 @@ internal sealed class AgentStatusSetupRunner
                     {
                         return (InstallOutcome.Withdrawn, (string?)null);
                     }
-                    if (record.State == CoreServices.AgentStatusSetupState.Completed)
+                    if (record.State == CoreServices.AgentStatusSetupState.Installed)
                     {
                         return (InstallOutcome.AlreadyThere, (string?)null);
                     }
                     // Only Pending and Failed records are installable; an Ineligible or any other
                     // state means the decision changed while this install waited.
-                    if (record.State is not CoreServices.AgentStatusSetupState.Pending
+                    if (record.State is not CoreServices.AgentStatusSetupState.Approved
                         and not CoreServices.AgentStatusSetupState.Failed)
                     {
                         return (InstallOutcome.Withdrawn, (string?)null);
@@ -496,13 +496,13 @@ internal sealed class AgentStatusSetupRunner
                         && await IsInstalledAndCurrentAsync(services, kind, target))
                     {
                         await AgentStatusOwnership.WriteRecordAsync(settings, kind,
-                            CoreServices.AgentStatusSetupState.Completed, target.Directory, null);
+                            CoreServices.AgentStatusSetupState.Installed, target.Directory, null);
                         return (InstallOutcome.AlreadyThere, (string?)null);
                     }
 
                     var (ok, installMessage) = await InstallPluginAsync(services, kind, target);
                     await AgentStatusOwnership.WriteRecordAsync(settings, kind, ok
-                        ? CoreServices.AgentStatusSetupState.Completed
+                        ? CoreServices.AgentStatusSetupState.Installed
                         : CoreServices.AgentStatusSetupState.Failed, target.Directory, ok ? null : installMessage);
                     return (ok ? InstallOutcome.Installed : InstallOutcome.Failed, installMessage);
                 });
@@ -596,7 +596,7 @@ internal sealed class AgentStatusSetupRunner
             case "opencode":
             {
                 var status = await services.GetRequiredService<CoreServices.IOpenCodePluginService>().GetStatusAsync();
-                return status is { PluginInstalled: true, PluginCurrent: true };
+                return status is { PluginInstalled: true, PluginIsCurrent: true };
             }
             default:
                 return false;
@@ -619,7 +619,7 @@ internal sealed class AgentStatusSetupRunner
         using var scope = _scopes!.CreateScope();
         var record = CoreServices.AgentStatusSetupRecord.Parse(await scope.ServiceProvider.GetRequiredService<CoreServices.ISettingsService>()
             .GetAsync(CoreServices.SettingsKeys.AgentStatusSetup(decision.Kind)));
-        return record is { State: CoreServices.AgentStatusSetupState.Completed }
+        return record is { State: CoreServices.AgentStatusSetupState.Installed }
             && AgentStatusTargets.SameDirectory(record.Target, target.Directory);
     }
 

@@ -99,7 +99,7 @@ internal static class AgentStatusTargets
         // Conflict means the probe answered and the two directories differ.
         // Without a shell reading, claim nothing.
         var conflict = shell is null
-            ? StatusTargetConflict.Unknown
+            ? StatusTargetConflict.ShellUnknown
             : shellDirectory is null || SameDirectory(shellDirectory, directory)
                 ? StatusTargetConflict.None
                 : StatusTargetConflict.ShellDiffers;
@@ -142,7 +142,7 @@ internal static class AgentStatusTargets
             if (services.GetService<ISettingsService>() is { } settings &&
                 AgentStatusSetupRecord.Parse(await settings.GetAsync(
                     SettingsKeys.AgentStatusSetup("claude"), cancellationToken)) is
-                { State: not AgentStatusSetupState.Stopped } record &&
+                { State: not AgentStatusSetupState.Ineligible } record &&
                 record.Target is { } target &&
                 ClaudePaths.ProfileConfigDirectory(target) is { } accepted)
             {

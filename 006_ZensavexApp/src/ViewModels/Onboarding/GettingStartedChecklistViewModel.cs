@@ -281,7 +281,7 @@ public sealed partial class GettingStartedChecklistViewModel : ObservableObject
             null,
             gone ? "Your first " + (_madeSession ? "session" : "workspace") + " is gone. Pick a project again; your task is saved." : "A folder or repository to work in",
             null,
-            needsAttention: gone);
+            isAttention: gone);
     }
 
     private bool _madeSession;
@@ -331,7 +331,7 @@ public sealed partial class GettingStartedChecklistViewModel : ObservableObject
                 {
                     FirstAgentItem.Set(ChecklistItemState.Current, "Start the agent", null,
                         FirstLaunchLine.Capitalized(agent) + " didn't start. Restart it, fix the CLI or start over above its terminal.",
-                        null, needsAttention: true);
+                        null, isAttention: true);
                     _rowAttentionNote = "Agent didn't start; your task hasn't been sent.";
                     return ("Start the agent", true);
                 }

@@ -1,6 +1,5 @@
 using Zensavex.App.Services;
 using Zensavex.App.Services.Onboarding;
-using Zensavex.App.Services.Workspaces;
 using Zensavex.App.ViewModels;
 using Zensavex.Domain;
 using CommunityToolkit.Mvvm.Input;

@@ -1,16 +1,10 @@
 using Avalonia.Threading;
 using Zensavex.App.Services;
-using Zensavex.App.Services.InstanceAnnouncements;
 using Zensavex.App.Services.Onboarding;
-using Zensavex.App.Transcription.OutputFilters;
-using Zensavex.App.Transcription.Protocols.Acp;
-using Zensavex.Application.Pipeline;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.FolderSessions;
 using Zensavex.Application.Services.Onboarding;
-using Zensavex.Application.Services.Updates;
 using Zensavex.Domain;
-using Zensavex.Domain.Notebooks.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lucide.Avalonia;

@@ -24,5 +24,6 @@ internal enum ChecklistStatusOutcome
     NeedsZensavexCli,
     Interrupted,
     Unavailable,
-    Declined
+    Declined,
+    NotApplicable
 }
