@@ -389,8 +389,8 @@ public sealed partial class OnboardingAgentRowViewModel : ObservableObject
 
     internal AgentRowEdit Edit => new(
         Kind: Kind,
-        Enabled: IsDefault || IsOffered,
-        StatusOn: LineKind == OnboardingStatusLineKind.Tick && IsTicked,
+        Offered: IsDefault || IsOffered,
+        StatusTicked: LineKind == OnboardingStatusLineKind.Tick && IsTicked,
         StatusUntickedByUser: LineKind == OnboardingStatusLineKind.Tick && StatusUntickedByUser);
 
     /// <summary>
@@ -504,7 +504,7 @@ public sealed partial class OnboardingAgentRowViewModel : ObservableObject
 
         // Work in progress outranks both the live result and the stored verdict, so a spinner is
         // never replaced by an earlier outcome.
-        if (progress is AgentStatusProgress.InstallingCli or AgentStatusProgress.InstallingPlugin or AgentStatusProgress.Preparing)
+        if (progress is AgentStatusProgress.InstallingCli or AgentStatusProgress.InstallingPlugin or AgentStatusProgress.Waiting)
         {
             var label = progress switch
             {
@@ -558,13 +558,13 @@ public sealed partial class OnboardingAgentRowViewModel : ObservableObject
             default:
                 // A prior attempt either failed or was cut short. A setup still waiting its turn while
                 // work is in flight is not a failure yet, so it falls through to the verdict.
-                if (OnboardingAgentsPlan.IsFailedOrInterrupted(State) && !(inFlight && State.StoredSetup?.State == AgentStatusSetupState.Acknowledged))
+                if (OnboardingAgentsPlan.IsFailedOrInterrupted(State) && !(inFlight && State.StoredSetup?.State == AgentStatusSetupState.Approved))
                 {
                     // A refusal for the missing zensavex command reads as that line rather than a generic failure.
                     var stored = State.StoredSetup;
                     // The reason is compared ordinally against this exact text. NeedsZensavexCli
                     // drops the same text from its detail, so it is not shown twice.
-                    if (stored.State == AgentStatusSetupState.Refused && string.Equals(stored.Reason, "needs the zensavex command", StringComparison.Ordinal))
+                    if (stored.State == AgentStatusSetupState.Failed && string.Equals(stored.Reason, "needs the zensavex command", StringComparison.Ordinal))
                     {
                         NeedsZensavexCli(null);
                     }
@@ -573,7 +573,7 @@ public sealed partial class OnboardingAgentRowViewModel : ObservableObject
                         Line(
                             OnboardingStatusLineKind.Failed,
                             "Status install failed",
-                            stored.State == AgentStatusSetupState.Refused ? stored.Reason ?? $"Zensavex couldn't set up {name} status." : $"The last install for {name} didn't finish.",
+                            stored.State == AgentStatusSetupState.Failed ? stored.Reason ?? $"Zensavex couldn't set up {name} status." : $"The last install for {name} didn't finish.",
                             OnboardingStatusTone.Bad);
                     }
 

@@ -254,17 +254,17 @@ internal static class OnboardingAgentsPlan
 
         // These verdicts are tested before the stored setup, so a host whose version or install
         // blocks setup always yields Leave, even when a failed record also exists.
-        if (detected.Verdict is StatusInstallability.ClaudeTooOld
-            or StatusInstallability.VersionUnreadable
-            or StatusInstallability.HookMissingOnHost
-            or StatusInstallability.StaleInstall
+        if (detected.Verdict is StatusInstallability.PluginsUnsupported
+            or StatusInstallability.CheckFailed
+            or StatusInstallability.ShellOnlyCli
+            or StatusInstallability.NeedsRestart
             or StatusInstallability.CliNotFound)
             return AgentStatusChoice.Leave;
 
         // This runs before the eligibility test, so a failed or plugin-less configured setup
         // yields Leave rather than Ineligible, and the user's tick is never read for it.
         if (IsFailedOrInterrupted(row)) return AgentStatusChoice.Leave;
-        if (detected.Verdict != StatusInstallability.Eligible) return AgentStatusChoice.Ineligible;
+        if (detected.Verdict != StatusInstallability.Installable) return AgentStatusChoice.Ineligible;
         // An explicit untick wins over StatusTicked when both are true, giving Decline rather than
         // Approve.
         if (edit?.StatusUntickedByUser == true) return AgentStatusChoice.Decline;
@@ -285,7 +285,7 @@ internal static class OnboardingAgentsPlan
             return true;
         // PluginPresent is read only for a Configured record, so a row with no stored setup never
         // counts as interrupted.
-        return setup is { State: AgentStatusSetupState.Configured } && !row.PluginPresent;
+        return setup is { State: AgentStatusSetupState.Installed } && !row.PluginPresent;
     }
 
     private static AgentRowState? Find(IReadOnlyList<AgentRowState> rows, string kind) =>

@@ -322,8 +322,8 @@ public sealed partial class OnboardingAgentsViewModel : OnboardingScreenViewMode
             }
             // Settled lines keep the master out of the plain-unchecked state, so a list in which
             // everything has already run reads as mixed rather than untouched.
-            if (ticked.Count(r => r.IsTicked) + StatusLines.Count(r => r.LineKind is OnboardingStatusLineKind.Finished or OnboardingStatusLineKind.Settings
-                or OnboardingStatusLineKind.Failed or OnboardingStatusLineKind.Canceled) == 0)
+            if (ticked.Count(r => r.IsTicked) + StatusLines.Count(r => r.LineKind is OnboardingStatusLineKind.On or OnboardingStatusLineKind.AwaitingTrust
+                or OnboardingStatusLineKind.Failed or OnboardingStatusLineKind.NeedsZensavexCli) == 0)
             {
                 return false;
             }
@@ -571,14 +571,14 @@ public sealed partial class OnboardingAgentsViewModel : OnboardingScreenViewMode
                 kind,
                 NameFor(kind),
                 install, detection?.Check.CliVersion,
-                Enable: enabled.IsEnabled(kind),
-                Eligible: install == AgentInstallState.Missing && UsedBefore(kind),
-                Source: AiHarness.Find(kind)?.Status ?? AgentStatusSource.None,
+                Enabled: enabled.IsEnabled(kind),
+                UsedBefore: install == AgentInstallState.Missing && UsedBefore(kind),
+                Status: AiHarness.Find(kind)?.Status ?? AgentStatusSource.None,
                 // Catalog agents settle through their own setup history, never through
                 // these legacy decisions.
-                Decision: AiHarness.IsCatalogKind(kind) ? null : detection?.Decision,
-                Setup: AgentStatusSetupRecord.Parse(values.GetValueOrDefault(SettingsKeys.AgentStatusSetup(kind))),
-                DeclinedBefore: AgentStatusSetupGate.IsTrue(values.GetValueOrDefault(SettingsKeys.AgentStatusDeclined(kind))),
+                StatusDecision: AiHarness.IsCatalogKind(kind) ? null : detection?.Decision,
+                StoredSetup: AgentStatusSetupRecord.Parse(values.GetValueOrDefault(SettingsKeys.AgentStatusSetup(kind))),
+                Declined: AgentStatusSetupGate.IsTrue(values.GetValueOrDefault(SettingsKeys.AgentStatusDeclined(kind))),
                 PluginPresent: detection is not null && PluginPresent(detection)));
         }
         // An agent that left the PATH takes its row with it.
@@ -640,7 +640,7 @@ public sealed partial class OnboardingAgentsViewModel : OnboardingScreenViewMode
             var inFlight = _runner.IsInFlight(row.Kind);
             // Finished and Settings are the settled progress states that `ApplyLine` receives as
             // settled. Failed and Canceled are not passed as settled here.
-            bool settled = progress is AgentStatusProgress.Finished or AgentStatusProgress.Settings;
+            bool settled = progress is AgentStatusProgress.On or AgentStatusProgress.AwaitingTrust;
             row.ApplyLine(progress, inFlight, _live.Contains(row.Kind), _runner.MessageFor(row.Kind), settled, manual);
         }
         // A line shows for the default row, for an offered row that is installed or unknown, and

@@ -1,6 +1,5 @@
 using Avalonia.Threading;
 using Zensavex.App.Services;
-using Zensavex.App.Services.CodeHosting;
 using Zensavex.Domain;
 using Serilog;
 
