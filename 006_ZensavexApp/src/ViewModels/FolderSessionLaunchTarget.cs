@@ -36,9 +36,6 @@ public sealed record FolderSessionLaunchChoices(
     public IReadOnlyList<string> ExcludedPaths => Scan.EffectiveExclusions;
 }
 
-/// <summary>How a launch attempt came out: a created session, a cancellation, or a failure.</summary>
-public enum FolderSessionLaunchOutcomeKind { Created, Cancelled, Failed }
-
 /// <summary>
 /// The outcome of a launch attempt; <see cref="LeftNeedsRecovery"/> is raised when a session record was left
 /// needing recovery.
@@ -84,22 +81,6 @@ public sealed record FolderSessionLaunchOutcome(
     /// </summary>
     public static FolderSessionLaunchOutcome Failed(Guid? sessionId, string message, bool leftNeedsRecovery)
         => new(FolderSessionLaunchOutcomeKind.Failed, sessionId, null, false, message, leftNeedsRecovery);
-}
-
-/// <summary>What became of the agent launch.</summary>
-public enum FolderAgentLaunchDisposition
-{
-    /// <summary>The resolved command was handed to the launcher.</summary>
-    Launched,
-
-    /// <summary>The launch was held back.</summary>
-    Held,
-
-    /// <summary>The resolved command was refused.</summary>
-    Refused,
-
-    /// <summary>The launch failed.</summary>
-    Failed
 }
 
 /// <summary>
