@@ -463,15 +463,15 @@ public sealed class McpConfigReader : IMcpConfigReader
             ArgumentCount: args,
             // Helper presence is metadata; the helper program itself is
             // never displayed.
-            HasDynamicCredentials: def.TryGetProperty("headersHelper", out _),
-            HasOAuthConfigured: def.TryGetProperty("oauth", out _));
+            HasHeadersHelper: def.TryGetProperty("headersHelper", out _),
+            HasOAuth: def.TryGetProperty("oauth", out _));
     }
 
     internal static McpServerInfo Unparsed(
         string harness, string name, McpScope scope, string? source, string? label) =>
         new(harness, name, scope, McpTransport.Unknown, null, null,
             source, label, McpServerState.Unparsed, ShadowedBy: null, EnvKeys: [], HeaderKeys: [],
-            ArgumentCount: 0, HasDynamicCredentials: false, HasOAuthConfigured: false);
+            ArgumentCount: 0, HasHeadersHelper: false, HasOAuth: false);
 
     /// <summary>
     /// Reads one JSON config. A missing or forbidden file means "no servers";
@@ -487,7 +487,7 @@ public sealed class McpConfigReader : IMcpConfigReader
         var status = AgentConfigFile.ReadJson(path, ConfigMaxBytes, out doc!, _read);
         if (status == ConfigReadStatus.Ok) return true;
         // A missing file is "no servers", not a failure worth surfacing.
-        if (reportFailure && status != ConfigReadStatus.NotFound && status != ConfigReadStatus.Forbidden)
+        if (reportFailure && status != ConfigReadStatus.Missing && status != ConfigReadStatus.Forbidden)
             b.Failures.Add(new McpSourceFailure(harness, scope, path,
                 status switch
                 {
@@ -642,8 +642,8 @@ public sealed class McpConfigReader : IMcpConfigReader
             HeaderKeys: def["headers"] is JsonObject headers
                 ? McpRedaction.Cap(headers.Select(p => p.Key)) : [],
             ArgumentCount: command is { Count: > 1 } ? command.Count - 1 : 0,
-            HasDynamicCredentials: false,
-            HasOAuthConfigured: def.ContainsKey("oauth"));
+            HasHeadersHelper: false,
+            HasOAuth: def.ContainsKey("oauth"));
     }
 
     // ── Codex ───────────────────────────────────────────────────────
@@ -710,7 +710,7 @@ public sealed class McpConfigReader : IMcpConfigReader
         var read = _read(path);
         // A missing or forbidden file is treated as absent and adds no failure, as in the JSON
         // path.
-        if (read.Status is ConfigReadStatus.NotFound or ConfigReadStatus.Forbidden)
+        if (read.Status is ConfigReadStatus.Missing or ConfigReadStatus.Forbidden)
             return null; // genuinely absent, not a failure
         if (read.Status != ConfigReadStatus.Ok)
         {
@@ -746,7 +746,7 @@ public sealed class McpConfigReader : IMcpConfigReader
             source, null,
             config.Enabled == false ? McpServerState.Disabled : McpServerState.Enabled,
             ShadowedBy: null, EnvKeys: McpRedaction.Cap(config.EnvKeys), HeaderKeys: McpRedaction.Cap(config.HeaderKeys),
-            ArgumentCount: config.ArgumentCount, HasDynamicCredentials: false, HasOAuthConfigured: false);
+            ArgumentCount: config.ArgumentCount, HasHeadersHelper: false, HasOAuth: false);
     }
 
     /// <summary>

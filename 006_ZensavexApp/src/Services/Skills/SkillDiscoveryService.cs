@@ -336,7 +336,7 @@ public sealed class SkillDiscoveryService : ISkillDiscoveryService
         state.Add(key, entry, registered, () => new DiscoveredSkill(
             spec.Harness, spec.Scope, displayName, parsed.Description, path, skillFile,
             parsed.Body, spec.RepositoryName, spec.PluginName,
-            IsSlashCommand: false, SupportingFileCount: CountSupportingFiles(path))
+            IsLegacyCommand: false, SupportingFileCount: CountSupportingFiles(path))
         {
             PluginScope = spec.PluginScope,
             PluginVersion = spec.PluginVersion,
@@ -397,7 +397,7 @@ public sealed class SkillDiscoveryService : ISkillDiscoveryService
             [.. spec.SeenBy], linkTarget, entryState, spec.ProfileLabel, spec.RepositoryName, spec.IsFallback);
         state.Add(key, entry, registered, () => new DiscoveredSkill(
             spec.Harness, spec.Scope, name, null, path, Path.Combine(path, "SKILL.md"),
-            string.Empty, spec.RepositoryName, spec.PluginName, IsSlashCommand: false,
+            string.Empty, spec.RepositoryName, spec.PluginName, IsLegacyCommand: false,
             SupportingFileCount: 0), resolvedPath: null);
     }
 
@@ -499,7 +499,7 @@ public sealed class SkillDiscoveryService : ISkillDiscoveryService
                         "claude", spec.Scope, parsed.Name ?? CommandNameFor(spec.Root, file),
                         parsed.Description, Path.GetDirectoryName(file) ?? spec.Root, file,
                         parsed.Body, spec.RepositoryName, PluginName: null,
-                        IsSlashCommand: true, SupportingFileCount: 0), resolvedPath: canonicalFile);
+                        IsLegacyCommand: true, SupportingFileCount: 0), resolvedPath: canonicalFile);
                 }
                 catch (Exception)
                 {
@@ -691,7 +691,7 @@ public sealed class SkillDiscoveryService : ISkillDiscoveryService
                                                   or PluginInstallScope.Managed);
                 if (user is not null
                     && ClaudePluginEnablementPolicy.IsEnabled(
-                        pluginName, user.Scope, enabledUser, project: null, local: null, enabledManaged))
+                        pluginName, user.Scope, [enabledUser, null, null, enabledManaged]))
                 {
                     AddSkillDirs(state, PluginSpec(user, profileLabel, repository: null), ct);
                 }
@@ -721,7 +721,7 @@ public sealed class SkillDiscoveryService : ISkillDiscoveryService
                     }
 
                     if (!ClaudePluginEnablementPolicy.IsEnabled(
-                            pluginName, project.Scope, enabledUser, layers.Project, layers.Local, enabledManaged))
+                            pluginName, project.Scope, [enabledUser, layers.Project, layers.Local, enabledManaged]))
                     {
                         continue;
                     }

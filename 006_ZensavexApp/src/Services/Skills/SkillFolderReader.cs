@@ -431,14 +431,14 @@ public sealed class SkillFolderReader : ISkillFolderReader
             {
                 var (frontmatter, body) = SkillFrontmatter.Split(text);
                 return new SkillFilePreview(
-                    SkillFilePreviewKind.SkillMarkdown,
+                    SkillFilePreviewKind.Markdown,
                     fullPath,
-                    ByteSize: read,
-                    Body: body,
+                    SizeBytes: read,
+                    Text: body,
                     Frontmatter: frontmatter);
             }
 
-            return new SkillFilePreview(SkillFilePreviewKind.Text, fullPath, ByteSize: read, Body: text);
+            return new SkillFilePreview(SkillFilePreviewKind.Text, fullPath, SizeBytes: read, Text: text, Frontmatter: null);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -463,13 +463,13 @@ public sealed class SkillFolderReader : ISkillFolderReader
     /// A refused path carries no path at all: there is nothing here worth revealing.
     /// </remarks>
     private static SkillFilePreview Refused()
-        => new(SkillFilePreviewKind.Refused, string.Empty);
+        => new(SkillFilePreviewKind.Refused, string.Empty, null, null, null);
 
     /// <summary>
     /// <paramref name="fullPath"/> is the path the caller verified; the preview carries no body.
     /// </summary>
     private static SkillFilePreview Preview(SkillFilePreviewKind kind, string fullPath, long? size = null)
-        => new(kind, fullPath, ByteSize: size);
+        => new(kind, fullPath, SizeBytes: size, Text: null, Frontmatter: null);
 
     /// <summary>
     /// <see cref="Stream.Read(byte[], int, int)"/> may return short counts, so the preview loop
