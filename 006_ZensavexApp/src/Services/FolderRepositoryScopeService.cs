@@ -1,4 +1,3 @@
-using Zensavex.Domain.Services;
 
 namespace Zensavex.App.Services;
 

@@ -1,6 +1,5 @@
 using Avalonia.Media;
 
-using Zensavex.Domain.Models;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
