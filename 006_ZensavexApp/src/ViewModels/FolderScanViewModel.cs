@@ -269,7 +269,7 @@ public sealed partial class FolderScanViewModel : ViewModelBase
                 issue.RelativePath,
                 issue.Message,
                 issue.CanBeExcluded && issue.RelativePath.Length > 0,
-                issue.Severity == FolderScanIssueSeverity.Error);
+                issue.Severity == FolderScanIssueSeverity.Blocking);
             (row.IsBlocking ? Blockers : Warnings).Add(row);
         }
 
@@ -493,13 +493,13 @@ public sealed partial class FolderScanViewModel : ViewModelBase
     /// session.
     /// </summary>
     private static bool IsUsableRoot(FolderScanResult scan) =>
-        scan.Root.Kind == FolderRootKind.Directory
+        scan.Root.Kind == FolderRootKind.PlainFolder
         || scan.Root.Kind == FolderRootKind.InsideRepository && scan.FolderModeInsideRepository;
 
     private static string DescribeRoot(FolderRootClassification root) => root.Kind switch
     {
-        FolderRootKind.IsRepository => "it is a repository now. Add it as a repository instead.",
-        FolderRootKind.IsWorktree => "it is a worktree of a repository now.",
+        FolderRootKind.RepositoryRoot => "it is a repository now. Add it as a repository instead.",
+        FolderRootKind.LinkedWorktreeRoot => "it is a worktree of a repository now.",
         FolderRootKind.InsideRepository => "it is inside a repository now.",
         _ => "it can't be read."
     };

@@ -64,7 +64,7 @@ public sealed partial class FolderSessionPreparationViewModel : ViewModelBase
     /// recorded or the work is being taken back.
     /// </summary>
     public bool CanCancel =>
-        !IsCancelling && !IsReadyAwaitingBreak && Phase is not (FolderSessionPhase.RecordingStartingPoints or FolderSessionPhase.Vanishing);
+        !IsCancelling && !IsReadyAwaitingBreak && Phase is not (FolderSessionPhase.Finishing or FolderSessionPhase.CleaningUp);
 
     public FolderSessionPreparationViewModel(string folderName, CancellationTokenSource cancellation)
     {
@@ -107,11 +107,11 @@ public sealed partial class FolderSessionPreparationViewModel : ViewModelBase
 
         switch (progress.Phase)
         {
-            case FolderSessionPhase.Inspecting:
+            case FolderSessionPhase.Verifying:
                 SetIndeterminate("Checking the folder's repositories");
                 break;
 
-            case FolderSessionPhase.Materializing:
+            case FolderSessionPhase.Copying:
                 // Bytes are the fraction (FT-4 §7.5); a file fraction is the fallback when the engine reports none.
                 if (progress.FilesTotal > 0 || progress.BytesTotal > 0)
                 {
@@ -138,15 +138,15 @@ public sealed partial class FolderSessionPreparationViewModel : ViewModelBase
                 SetRepositoryStep("Adding", "to Zensavex", progress);
                 break;
 
-            case FolderSessionPhase.CreatingWorkspaces:
+            case FolderSessionPhase.CreatingWorktrees:
                 SetRepositoryStep("Creating the", "workspace", progress);
                 break;
 
-            case FolderSessionPhase.RecordingStartingPoints:
+            case FolderSessionPhase.Finishing:
                 SetIndeterminate("Recording the starting point");
                 break;
 
-            case FolderSessionPhase.Vanishing:
+            case FolderSessionPhase.CleaningUp:
                 SetIndeterminate("Taking back what was made");
                 break;
         }

@@ -142,14 +142,14 @@ public sealed partial class LooseFileDiffViewModel : ViewModelBase
                     // the document stays as parsed and gaps cannot be expanded.
                     var source = string.IsNullOrEmpty(diff.NewBlobId)
                         ? null
-                        : new DiffContentSource(diff.NewBlobId, row.RelativePath, WhitespaceMode.Show);
+                        : new DiffContentSource(diff.NewBlobId, row.RelativePath, WhitespaceMode.None);
                     var expansion = DiffExpansionContext.TryCreate(document, source);
                     // TryCreate may return null, in which case the plain parsed document is kept.
                     document = expansion?.BuildDocument() ?? document;
                     break;
                 }
                 case LooseFileDiffKind.Binary:
-                case LooseFileDiffKind.LargeFile:
+                case LooseFileDiffKind.TooLarge:
                     card = BinaryCard(diff);
                     // Binary and large images still get before and after pictures; the card stays
                     // set, which makes ShowsCardBesideImage true rather than ShowsCardAlone.
@@ -172,24 +172,24 @@ public sealed partial class LooseFileDiffViewModel : ViewModelBase
                         };
                     }
                     break;
-                case LooseFileDiffKind.Symlink:
+                case LooseFileDiffKind.Link:
                     card = new(
                         "Link",
                         "Zensavex shows a link's target as stored and never follows it.",
                         Side("When the session started", diff.OldType, diff.OldSize, diff.OldSha256, diff.OldLinkTarget),
                         Side("In the session", diff.NewType, diff.NewSize, diff.NewSha256, diff.NewLinkTarget));
                     break;
-                case LooseFileDiffKind.TypeChange:
+                case LooseFileDiffKind.Structure:
                     card = new(
                         $"{TypeText(diff.OldType)} → {TypeText(diff.NewType)}",
                         null,
                         Side("When the session started", diff.OldType, diff.OldSize, diff.OldSha256, diff.OldLinkTarget),
                         Side("In the session", diff.NewType, diff.NewSize, diff.NewSha256, diff.NewLinkTarget));
                     break;
-                case LooseFileDiffKind.Unreadable:
+                case LooseFileDiffKind.Unsupported:
                     message = diff.Message ?? "This change can't be brought back to your folder.";
                     break;
-                case LooseFileDiffKind.Deleted:
+                case LooseFileDiffKind.NoLongerChanged:
                     message = "This file is no longer changed in the session.";
                     break;
             }
@@ -280,8 +280,8 @@ public sealed partial class LooseFileDiffViewModel : ViewModelBase
     }
 
     private static LooseFileCard BinaryCard(LooseFileDiff diff) => new(
-        diff.Kind == LooseFileDiffKind.LargeFile ? "Too large to show" : "Binary file",
-        diff.Kind == LooseFileDiffKind.LargeFile
+        diff.Kind == LooseFileDiffKind.TooLarge ? "Too large to show" : "Binary file",
+        diff.Kind == LooseFileDiffKind.TooLarge
             ? "This file is over the size Zensavex shows as text."
             : null,
         Side("When the session started", diff.OldType, diff.OldSize, diff.OldSha256, null),
@@ -295,7 +295,7 @@ public sealed partial class LooseFileDiffViewModel : ViewModelBase
 
     internal static string TypeText(FolderObjectType type) => type switch
     {
-        FolderObjectType.Absent => "Nothing",
+        FolderObjectType.None => "Nothing",
         FolderObjectType.File => "File",
         FolderObjectType.ExecutableFile => "Executable file",
         FolderObjectType.Symlink => "Link",

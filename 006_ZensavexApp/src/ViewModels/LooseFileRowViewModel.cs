@@ -61,44 +61,44 @@ public sealed partial class LooseFileRowViewModel : ObservableObject
 
     public FolderChangeKey Key => Change.Key;
     public string RelativePath => Change.RelativePath;
-    public string? OriginalPath => Change.Kind == FolderChangeKind.Renamed ? Change.OriginalRelativePath : null;
+    public string? OriginalPath => Change.Kind == FolderChangeKind.Rename ? Change.OriginalRelativePath : null;
     public FolderChangeKind Kind => Change.Kind;
     public string DisplayPath => OriginalPath is { Length: > 0 } original ? $"{original} → {RelativePath}" : RelativePath;
 
     public LucideIconKind KindGlyph => Change.Kind switch
     {
-        FolderChangeKind.Added => LucideIconKind.Plus,
-        FolderChangeKind.Deleted => LucideIconKind.Trash2,
-        FolderChangeKind.Renamed => LucideIconKind.ArrowRight,
-        FolderChangeKind.TypeChanged when Change.NewType == FolderObjectType.File => LucideIconKind.FileText,
-        FolderChangeKind.TypeChanged => LucideIconKind.FolderX,
+        FolderChangeKind.Add => LucideIconKind.Plus,
+        FolderChangeKind.Delete => LucideIconKind.Trash2,
+        FolderChangeKind.Rename => LucideIconKind.ArrowRight,
+        FolderChangeKind.TypeChange when Change.NewType == FolderObjectType.File => LucideIconKind.FileText,
+        FolderChangeKind.TypeChange => LucideIconKind.FolderX,
         _ => LucideIconKind.Pencil
     };
 
     public string KindText => Change.Kind switch
     {
-        FolderChangeKind.Added => "Added",
-        FolderChangeKind.Deleted => "Deleted",
-        FolderChangeKind.Renamed => Change.IsCaseOnlyRename ? "Renamed (case only)" : "Renamed",
-        FolderChangeKind.TypeChanged => "Type changed",
+        FolderChangeKind.Add => "Added",
+        FolderChangeKind.Delete => "Deleted",
+        FolderChangeKind.Rename => Change.IsCaseOnlyRename ? "Renamed (case only)" : "Renamed",
+        FolderChangeKind.TypeChange => "Type changed",
         _ => "Modified"
     };
 
     public string KindBadge => Change.Kind switch
     {
-        FolderChangeKind.Added => "A",
-        FolderChangeKind.Deleted => "D",
-        FolderChangeKind.Renamed => "R",
-        FolderChangeKind.TypeChanged => "T",
+        FolderChangeKind.Add => "A",
+        FolderChangeKind.Delete => "D",
+        FolderChangeKind.Rename => "R",
+        FolderChangeKind.TypeChange => "T",
         _ => "M"
     };
 
     public string? ConflictText => Change.Conflict switch
     {
-        FolderChangeConflict.OverwriteConflict => "Changed in your folder",
-        FolderChangeConflict.UnsupportedPath => "Can't be applied",
+        FolderChangeConflict.Conflict => "Changed in your folder",
+        FolderChangeConflict.Blocked => "Can't be applied",
         FolderChangeConflict.AlreadyApplied => "Already applied",
-        FolderChangeConflict.SourceMissing => "No longer changed",
+        FolderChangeConflict.NoLongerChanged => "No longer changed",
         _ => null
     };
 
@@ -106,8 +106,8 @@ public sealed partial class LooseFileRowViewModel : ObservableObject
 
     public NavTone ConflictTone => Change.Conflict switch
     {
-        FolderChangeConflict.OverwriteConflict => NavTone.Amber,
-        FolderChangeConflict.UnsupportedPath => NavTone.Red,
+        FolderChangeConflict.Conflict => NavTone.Amber,
+        FolderChangeConflict.Blocked => NavTone.Red,
         FolderChangeConflict.AlreadyApplied => NavTone.Green,
         _ => NavTone.Muted
     };
@@ -116,10 +116,10 @@ public sealed partial class LooseFileRowViewModel : ObservableObject
     /// <summary>
     /// UnsupportedPath rows are never selectable, whatever the change itself reports.
     /// </summary>
-    public bool IsSelectable => Change.IsSelectable && Change.Conflict != FolderChangeConflict.UnsupportedPath;
+    public bool IsSelectable => Change.IsSelectable && Change.Conflict != FolderChangeConflict.Blocked;
     public bool IsApplied => Change.Apply == FolderChangeApplyState.Applied;
     public bool CanSelect => IsSelectable && !IsApplied;
-    public bool CanForce => Change.CanForce && Change.Conflict == FolderChangeConflict.OverwriteConflict;
+    public bool CanForce => Change.CanForce && Change.Conflict == FolderChangeConflict.Conflict;
     public string? UnsupportedReason => Change.UnsupportedReason;
 
     /// <summary>

@@ -105,7 +105,7 @@ public sealed partial class LooseFilesReviewViewModel : ViewModelBase
     public bool HasNoFiles => HasLoaded && !IsBlocked && Files.Count == 0;
 
     /// <summary>How many changed files the user has to choose between.</summary>
-    public int ConflictCount => Files.Count(static f => f.Change.Conflict is FolderChangeConflict.ModifiedOverApplied);
+    public int ConflictCount => Files.Count(static f => f.Change.Conflict is FolderChangeConflict.Conflict);
 
     /// <summary>The one-line count of loose files, for the tab's heading.</summary>
     public string SummaryText
@@ -440,8 +440,8 @@ public sealed partial class LooseFilesReviewViewModel : ViewModelBase
             // back are counted rather than skipped quietly. Any one of them stops the whole apply
             // below.
             if (item.UnsupportedReason is not null || verdict.Status is
-                    FolderChangeConflict.SessionChanged or FolderChangeConflict.Uncheckable
-                    or FolderChangeConflict.Unsupported)
+                    FolderChangeConflict.NotApplicable or FolderChangeConflict.NotChecked
+                    or FolderChangeConflict.Blocked)
             {
                 unchanged++;
                 continue;
@@ -449,11 +449,11 @@ public sealed partial class LooseFilesReviewViewModel : ViewModelBase
 
             switch (verdict.Status)
             {
-                case FolderChangeConflict.ClearToAct:
+                case FolderChangeConflict.Safe:
                     chosen.Add(new Chosen(row, item, Forced: false, Writes: true));
                     break;
 
-                case FolderChangeConflict.ModifiedOverApplied:
+                case FolderChangeConflict.Conflict:
                     // A conflict is written only when the user ticked Force overwrite and the
                     // fresh verdict still allows forcing. A forced row whose verdict no longer
                     // allows it counts as unforced.
@@ -635,7 +635,7 @@ public sealed partial class LooseFilesReviewViewModel : ViewModelBase
             // Stopped means nothing was written. StoppedText prefers the folder's refusal, then
             // the number of files that changed since the prompt was confirmed, then the service's
             // own message.
-            case LooseApplyOutcome.Stopped:
+            case LooseApplyOutcome.StoppedBeforeWriting:
                 await ShowErrorAsync("Nothing was changed", StoppedText(result));
                 break;
 
@@ -647,7 +647,7 @@ public sealed partial class LooseFilesReviewViewModel : ViewModelBase
                         : result.FailureMessage);
                 break;
 
-            case LooseApplyOutcome.NotRestored:
+            case LooseApplyOutcome.NeedsRecovery:
                 await ShowErrorAsync(
                     "Applying didn't finish",
                     $"Zensavex couldn't finish applying the files or undo it, so {folder} may be partly updated. " +
@@ -674,7 +674,7 @@ public sealed partial class LooseFilesReviewViewModel : ViewModelBase
                 .ToList();
 
             var preflight = await scope.ServiceProvider.GetRequiredService<ILooseFileApplyService>()
-                .PreflightAsync(_sessionId, selections, LooseHashing.Overlapping);
+                .PreflightAsync(_sessionId, selections, LooseHashing.Always);
 
             return (preflight, null);
         }
@@ -698,18 +698,18 @@ public sealed partial class LooseFilesReviewViewModel : ViewModelBase
     /// </summary>
     private static LooseApplyEffect EffectOf(LooseApplyPreflightItem item) => (item.Kind, item.SourceNow?.IsAbsent == false) switch
     {
-        (FolderChangeKind.Deleted, _) => LooseApplyEffect.Delete,
-        (FolderChangeKind.Renamed, _) => LooseApplyEffect.Rename,
-        (_, true) => LooseApplyEffect.Modify,
+        (FolderChangeKind.Delete, _) => LooseApplyEffect.Delete,
+        (FolderChangeKind.Rename, _) => LooseApplyEffect.Rename,
+        (_, true) => LooseApplyEffect.Replace,
         _ => LooseApplyEffect.Create,
     };
 
     private static string ProgressText(LooseApplyProgress progress) => progress.Phase switch
     {
         LooseApplyPhase.Checking => "Checking the files…",
-        LooseApplyPhase.Capturing => $"Saving backups {progress.Done} of {progress.Total}…",
-        LooseApplyPhase.Applying => $"Applying {progress.Done} of {progress.Total}…",
-        LooseApplyPhase.Restoring => "Putting back what was written…",
+        LooseApplyPhase.SavingRecoveryCopies => $"Saving backups {progress.Done} of {progress.Total}…",
+        LooseApplyPhase.Writing => $"Applying {progress.Done} of {progress.Total}…",
+        LooseApplyPhase.RollingBack => "Putting back what was written…",
         _ => "Applying…",
     };
 
