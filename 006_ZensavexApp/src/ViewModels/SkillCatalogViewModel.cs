@@ -465,7 +465,7 @@ public partial class SkillCatalogViewModel : ViewModelBase
         entries = KindFilter switch
         {
             "plugin" => entries.Where(e => e.Kind == CatalogItemKind.Plugin),
-            "mcp" => entries.Where(e => e.Kind == CatalogItemKind.Mcp),
+            "mcp" => entries.Where(e => e.Kind == CatalogItemKind.McpServer),
             "skill" => entries.Where(e => e.Kind == CatalogItemKind.Skill),
             _ => entries,
         };
@@ -493,7 +493,7 @@ public partial class SkillCatalogViewModel : ViewModelBase
         var filtered = entries.ToList();
         // Unavailable entries are removed after every other filter, so the count reflects how many
         // matching entries were hidden. That count feeds the "Show unavailable" hint.
-        _hiddenUnavailable = ShowUnavailable ? 0 : filtered.RemoveAll(e => e.InstallMode == CatalogInstallMode.Unavailable && !e.IsInstalled);
+        _hiddenUnavailable = ShowUnavailable ? 0 : filtered.RemoveAll(e => e.InstallMode == CatalogInstallMode.None && !e.IsInstalled);
 
         // Without name sorting, the service's own order is kept; that order serves as the
         // popularity sort.
@@ -632,14 +632,14 @@ public partial class SkillCatalogViewModel : ViewModelBase
         }
 
         // A loose skill is not a marketplace entry, so it does not go through the catalog CLI.
-        if (entry.InstallMode == CatalogInstallMode.SkillDirectory)
+        if (entry.InstallMode == CatalogInstallMode.CopySkill)
         {
             await InstallSkillAsync(scope.ServiceProvider, confirm, card, target);
             return;
         }
 
         // Whether the skills marketplace still has to be added for this target.
-        var marketplaceMissing = entry.InstallMode == CatalogInstallMode.AddMarketplaceAndInstalPlugin
+        var marketplaceMissing = entry.InstallMode == CatalogInstallMode.ClaudePlugin
             && cli.ReadClaudeMarketplaces(target.ConfigDir).All(m => m.Name != "anthropic-agent-skills");
         var plan = CatalogInstallPlanner.Install(entry, target, null, marketplaceMissing);
         if (plan.Blocker is { } blocker)
@@ -689,7 +689,7 @@ public partial class SkillCatalogViewModel : ViewModelBase
         // An MCP server is checked by name before the confirmation: the same name at the same
         // scope blocks the install, the same name elsewhere is stated.
         string? mcpName = null;
-        if (entry.InstallMode == CatalogInstallMode.CodexAddMcpServer)
+        if (entry.InstallMode == CatalogInstallMode.McpServer)
         {
             // A null name from the parser skips the preflight check and the post-install check
             // below.
@@ -705,11 +705,11 @@ public partial class SkillCatalogViewModel : ViewModelBase
 
         var confirmation = await confirm.ConfirmCatalogActionAsync(
             new CatalogConfirmPrompt(
-                Action: "Install",
-                Title: "Install " + entry.Name + "?",
-                Confirm: "Install",
-                Subject: entry.Name,
-                Summary: "Into: " + target.Label + ". " + card.SeenByText + ".",
+                WindowTitle: "Install",
+                Heading: "Install " + entry.Name + "?",
+                ConfirmLabel: "Install",
+                Identity: entry.Name,
+                Message: "Into: " + target.Label + ". " + card.SeenByText + ".",
                 Facts: risks,
                 Command: string.Join("\n", steps.Select(s => s.DisplayCommand))));
         if (!confirmation.Confirmed)
@@ -777,7 +777,7 @@ public partial class SkillCatalogViewModel : ViewModelBase
 
             // Offer to carry the choice into new workspaces only when the main checkout got it and
             // it is not carried yet.
-            if (carry is { Carries: false, MainCheckoutCertain: true }
+            if (carry is { LocalReaches: false, MainCheckoutCertain: true }
                 && _repositoryId is { } offeredFor)
             {
                 await OfferCarryAsync(scope.ServiceProvider, confirm, offeredFor);
@@ -820,7 +820,7 @@ public partial class SkillCatalogViewModel : ViewModelBase
             }
             var risks = new List<ConfirmFact>
             {
-                new(NavTone.Gray, LucideIconKind.Scale,
+                new(NavTone.Grey, LucideIconKind.Scale,
                     "License: " + (prepared.License.Spdx ?? prepared.License.Kind.ToString())
                     + " — " + prepared.License.Reason),
                 new(NavTone.Blue, LucideIconKind.FileStack, prepared.Files == 1 ? "1 file." : $"{prepared.Files} files."),
@@ -843,16 +843,16 @@ public partial class SkillCatalogViewModel : ViewModelBase
             {
                 risks.Add(new ConfirmFact(NavTone.Blue, LucideIconKind.Info, shelfNote));
             }
-            risks.Add(new ConfirmFact(NavTone.Gray, LucideIconKind.GitCommitHorizontal,
+            risks.Add(new ConfirmFact(NavTone.Grey, LucideIconKind.GitCommitHorizontal,
                 $"Source: {entry.RepositoryUrl}/{entry.RepositoryPath} @ {entry.Commit?[..7]}"));
 
             var confirmed = await confirm.ConfirmCatalogActionAsync(
                 new CatalogConfirmPrompt(
-                    Action: "Install skill",
-                    Title: "Install " + entry.Name + "?",
-                    Confirm: "Install skill",
-                    Subject: entry.Name,
-                    Summary: "Into: " + target.Label + ". " + card.SeenByText + ".",
+                    WindowTitle: "Install skill",
+                    Heading: "Install " + entry.Name + "?",
+                    ConfirmLabel: "Install skill",
+                    Identity: entry.Name,
+                    Message: "Into: " + target.Label + ". " + card.SeenByText + ".",
                     Facts: risks,
                     Command: "copy " + entry.RepositoryPath + " → " + Path.Combine(target.SkillsRoot, prepared.Name)));
             if (!confirmed.Confirmed)
@@ -902,14 +902,14 @@ public partial class SkillCatalogViewModel : ViewModelBase
             return;
         }
         var entry = card.Entry;
-        if (entry.InstallMode == CatalogInstallMode.SkillDirectory)
+        if (entry.InstallMode == CatalogInstallMode.CopySkill)
         {
             await RemoveSkillAsync(entry, target);
             return;
         }
         // A server Zensavex added from the catalog removes with the command that added it; the
         // marketplace flow below is only for catalog entries.
-        if (entry.Kind == CatalogItemKind.Mcp)
+        if (entry.Kind == CatalogItemKind.McpServer)
         {
             await RemoveMcpAsync(entry, target);
             return;
@@ -932,11 +932,11 @@ public partial class SkillCatalogViewModel : ViewModelBase
         }
         var confirmation = await confirm.ConfirmCatalogActionAsync(
             new CatalogConfirmPrompt(
-                Action: "Remove plugin",
-                Title: "Remove " + entry.Name + "?",
-                Confirm: "Remove plugin",
-                Subject: entry.Name,
-                Summary: "From: " + target.Label + ".",
+                WindowTitle: "Remove plugin",
+                Heading: "Remove " + entry.Name + "?",
+                ConfirmLabel: "Remove plugin",
+                Identity: entry.Name,
+                Message: "From: " + target.Label + ".",
                 Facts: Array.Empty<ConfirmFact>(),
                 Command: plan.DisplayCommand,
                 Destructive: true,
@@ -1006,11 +1006,11 @@ public partial class SkillCatalogViewModel : ViewModelBase
         var step = CatalogInstallPlanner.UninstallMcp(record);
         var confirmation = await confirm.ConfirmCatalogActionAsync(
             new CatalogConfirmPrompt(
-                Action: "Remove MCP server",
-                Title: "Remove " + entry.Name + "?",
-                Confirm: "Remove server",
-                Subject: entry.Name,
-                Summary: record.Harness == "codex"
+                WindowTitle: "Remove MCP server",
+                Heading: "Remove " + entry.Name + "?",
+                ConfirmLabel: "Remove server",
+                Identity: entry.Name,
+                Message: record.Harness == "codex"
                     ? "From Codex."
                     : $"From Claude Code ({record.Scope} scope{(record.TargetPath.Length > 0 ? ", " + record.TargetPath : "")}).",
                 Facts: Array.Empty<ConfirmFact>(),
@@ -1165,15 +1165,15 @@ public partial class SkillCatalogViewModel : ViewModelBase
 
         var confirmation = await confirm.ConfirmCatalogActionAsync(
             new CatalogConfirmPrompt(
-                Action: "Remove skill",
-                Title: $"Move {entry.Name} to the {FileManagerLabels.TrashName}?",
-                Confirm: "Move to " + FileManagerLabels.TrashName,
-                Subject: entry.Name,
-                Summary: "Zensavex installed it in " + record.TargetPath + ".",
+                WindowTitle: "Remove skill",
+                Heading: $"Move {entry.Name} to the {FileManagerLabels.TrashName}?",
+                ConfirmLabel: "Move to " + FileManagerLabels.TrashName,
+                Identity: entry.Name,
+                Message: "Zensavex installed it in " + record.TargetPath + ".",
                 Facts: Array.Empty<ConfirmFact>(),
                 Command: null,
                 Destructive: true,
-                Footnote: "You can put it back from the " + FileManagerLabels.TrashName + "."));
+                FooterNote: "You can put it back from the " + FileManagerLabels.TrashName + "."));
         if (!confirmation.Confirmed)
         {
             return;
@@ -1211,14 +1211,14 @@ public partial class SkillCatalogViewModel : ViewModelBase
             return;
         }
 
-        var step = CatalogInstallPlanner.AddOfficialMarketplace();
+        var step = CatalogInstallPlanner.AddOfficialMarketplace(null!);
         var confirmation = await confirm.ConfirmCatalogActionAsync(
             new CatalogConfirmPrompt(
-                Action: "Add marketplace",
-                Title: "Add Anthropic's official plugin marketplace?",
-                Confirm: "Add marketplace",
-                Subject: "claude-plugins-official",
-                Summary: "Claude Code adds it on its first interactive start; this does the same now.",
+                WindowTitle: "Add marketplace",
+                Heading: "Add Anthropic's official plugin marketplace?",
+                ConfirmLabel: "Add marketplace",
+                Identity: "claude-plugins-official",
+                Message: "Claude Code adds it on its first interactive start; this does the same now.",
                 Facts: new[] { new ConfirmFact(NavTone.Blue, LucideIconKind.Store,
                     "A new plugin source: github.com/anthropics/claude-plugins-official.") },
                 Command: step.DisplayCommand));
@@ -1271,11 +1271,11 @@ public partial class SkillCatalogViewModel : ViewModelBase
             }
             var reveal = await confirm.ConfirmCatalogActionAsync(
                 new CatalogConfirmPrompt(
-                    Action: "Plugin command",
-                    Title: "Let " + entry.Name + " run this command?",
-                    Confirm: "Run and install",
-                    Subject: entry.Name,
-                    Summary: "The marketplace asks Claude Code to run this to install the plugin.",
+                    WindowTitle: "Plugin command",
+                    Heading: "Let " + entry.Name + " run this command?",
+                    ConfirmLabel: "Run and install",
+                    Identity: entry.Name,
+                    Message: "The marketplace asks Claude Code to run this to install the plugin.",
                     Facts: new[] { new ConfirmFact(NavTone.Red, LucideIconKind.Terminal,
                         "It runs on your computer with your permissions.") },
                     Command: shown.Text));
@@ -1316,16 +1316,17 @@ public partial class SkillCatalogViewModel : ViewModelBase
         }
         var choice = await confirm.ConfirmCatalogActionAsync(
             new CatalogConfirmPrompt(
-                Action: "Carry local choices",
-                Title: "Carry your local choices into new workspaces?",
-                Confirm: "Add to .worktreeinclude",
-                Subject: ".claude/settings.local.json",
-                Summary: "In this repository's layout Claude keeps local choices per workspace. "
+                WindowTitle: "Carry local choices",
+                Heading: "Carry your local choices into new workspaces?",
+                ConfirmLabel: "Add to .worktreeinclude",
+                Identity: ".claude/settings.local.json",
+                Message: "In this repository's layout Claude keeps local choices per workspace. "
                     + "Zensavex made the choice in the main checkout too; listing the file in its "
                     + ".worktreeinclude copies it into every new workspace.",
                 Facts: new[] { new ConfirmFact(NavTone.Amber, LucideIconKind.FileDiff,
                     "A new .worktreeinclude is an untracked file in the main checkout — commit it or ignore it. "
                     + "It keeps carrying .env files.") },
+                Command: null,
                 CheckboxLabel: "Don't ask again for this repository"));
         // The "don't ask again" choice is saved even when the user declines the offer.
         if (choice.Checked && settings is not null)
@@ -1354,7 +1355,7 @@ public partial class SkillCatalogViewModel : ViewModelBase
         facts.Add(new ConfirmFact(NavTone.Blue, LucideIconKind.Package, card.CompositionText));
         if (card.Entry.RepositoryUrl is { } repository)
         {
-            facts.Add(new ConfirmFact(NavTone.Gray, LucideIconKind.GitCommitHorizontal,
+            facts.Add(new ConfirmFact(NavTone.Grey, LucideIconKind.GitCommitHorizontal,
                 card.Entry.Commit is { } commit
                     ? "Source: " + repository + " @ " + commit[..Math.Min(7, commit.Length)]
                     : "Source: " + repository));

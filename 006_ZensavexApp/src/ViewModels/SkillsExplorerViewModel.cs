@@ -610,12 +610,12 @@ public partial class SkillsExplorerViewModel : ViewModelBase
         var removalOtherPaths = plan.OtherEntries.Select(e => e.Path).ToList();
         var removalSeenByLabels = row.Skill.SeenBy.Select(k => AiHarness.ForKind(k).DisplayName).ToList();
         var prompt = new SkillDeletePrompt(
-            Name: removalName, Path: removalPath, LinkOnly: removalLink, Corrupt: removalCorrupt,
-            LinkTarget: removalLinkTarget, LegacyCommand: removalLegacyCommand,
-            OtherEntryPaths: removalOtherPaths, SeenByLabels: removalSeenByLabels,
+            Name: removalName, EntryPath: removalPath, IsLink: removalLink, IsBrokenLink: removalCorrupt,
+            LinkTarget: removalLinkTarget, IsLegacyCommand: removalLegacyCommand,
+            OtherEntryPaths: removalOtherPaths, SeenBy: removalSeenByLabels,
             // The placement's profile names — none for a Claude plugin placement.
-            ProfileLabels: plan.Target.Origin != SkillOrigin.ClaudePlugin ? plan.Target.ProfileLabels ?? [] : [],
-            HasImpact: worktree is not null, Brand: TryBrand(row));
+            AffectedProfiles: plan.Target.Origin != SkillOrigin.ClaudePlugin ? plan.Target.ProfileLabels ?? [] : [],
+            InWorkspace: worktree is not null, HarnessIcon: TryBrand(row));
         // Impact is only assessed under a fixed worktree; the global view passes null and the
         // prompt shows no impact.
         Func<CancellationToken, Task<SkillDeleteImpact>>? loadImpact = worktree is null ? null : async ct =>
