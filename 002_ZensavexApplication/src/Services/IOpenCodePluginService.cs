@@ -11,10 +11,6 @@ public interface IOpenCodePluginService
     /// Reports the current install state without changing anything.
     /// </summary>
     Task<OpenCodePluginStatus> GetStatusAsync(CancellationToken cancellationToken = default);
-    /// <summary>
-    /// The same read with a CLI status the caller already holds, so the plugin check and the CLI
-    /// flags agree.
-    /// </summary>
     Task<OpenCodePluginStatus> GetStatusAsync(CliInstallStatus cliStatus, CancellationToken cancellationToken = default);
     /// <summary>
     /// Install and uninstall return a result object rather than throwing for expected outcomes.
