@@ -10,7 +10,7 @@ namespace Zensavex.App.Views;
 public partial class NotificationsSettingsView : UserControl
 {
     /// <summary>
-    /// DataContext must be a SettingsViewModel; the XAML bindings are compiled against that type.
+    /// DataContext must be a NotificationSettingsViewModel; the XAML bindings are compiled against that type.
     /// </summary>
     public NotificationsSettingsView()
     {
