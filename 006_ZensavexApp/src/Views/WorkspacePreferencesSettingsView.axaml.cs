@@ -7,7 +7,7 @@ namespace Zensavex.App.Views
     {
         public WorkspacePreferencesSettingsView()
         {
-            // Loads the markup; its compiled bindings expect a SettingsViewModel DataContext.
+            // Loads the markup; its compiled bindings expect a WorkspacePreferencesSettingsViewModel DataContext.
             InitializeComponent();
         }
     }
