@@ -23,6 +23,7 @@ public sealed class ConfirmDialogService(IDialogService dialogs) : IConfirmDialo
     /// The fact shown wherever confirming throws away workflow edits that have not been saved.
     /// </summary>
     internal const string UnsavedWorkflowEditsLostText = "Unsaved edits will be lost";
+    internal const string AutomationHiddenText = "Automation is hidden — turn it on in Settings to keep editing";
 
     /// <summary>
     /// The fact both setup dialogs show about saved workflows. Replacing a setup adds
@@ -437,10 +438,10 @@ public sealed class ConfirmDialogService(IDialogService dialogs) : IConfirmDialo
     /// <summary>
     /// Asked when a quit would discard unsaved workflow edits, together with any running agents, in one dialog.
     /// </summary>
-    public Task<bool> ConfirmCloseWithUnsavedWorkflowsAsync(IReadOnlyList<string> workflowNames, int working, int waiting) =>
-        ShowAsync(BuildQuitWithUnsavedWorkflows(workflowNames, working, waiting));
+    public Task<bool> ConfirmCloseWithUnsavedWorkflowsAsync(IReadOnlyList<string> workflowNames, int working, int waiting, bool automationHidden) =>
+        ShowAsync(BuildQuitWithUnsavedWorkflows(workflowNames, working, waiting, automationHidden));
 
-    internal static ConfirmDialogViewModel BuildQuitWithUnsavedWorkflows(IReadOnlyList<string> workflowNames, int working, int waiting)
+    internal static ConfirmDialogViewModel BuildQuitWithUnsavedWorkflows(IReadOnlyList<string> workflowNames, int working, int waiting, bool automationHidden = false)
     {
         var count = workflowNames.Count;
         // Waiting agents count as running here, so a quit with only waiting agents still takes the
@@ -453,7 +454,7 @@ public sealed class ConfirmDialogService(IDialogService dialogs) : IConfirmDialo
             ? RunningBreakdown(working, waiting) + ". " + AppLabels.QuittingVerb + " stops them mid-task, so their current "
                 + "turn may be lost, and loses the workflow edits you have not saved."
             : AppLabels.QuittingVerb + " now loses the edits you have not saved. Workflow files on disk are kept as they are.";
-        return new ConfirmDialogViewModel
+        var viewModel = new ConfirmDialogViewModel
         {
             WindowTitle = AppLabels.QuitVerb + " Zensavex",
             Heading = agents ? "Agents are still running and " + were + " unsaved changes"
@@ -468,6 +469,12 @@ public sealed class ConfirmDialogService(IDialogService dialogs) : IConfirmDialo
                 new ConfirmFact(NavTone.Red, LucideIconKind.CircleAlert, UnsavedWorkflowEditsLostText),
             },
         };
+        // Only said when closing really leaves automation hidden again.
+        if (automationHidden)
+        {
+            viewModel.Facts.Add(new ConfirmFact(NavTone.Blue, LucideIconKind.Info, AutomationHiddenText));
+        }
+        return viewModel;
     }
 
     /// <summary>

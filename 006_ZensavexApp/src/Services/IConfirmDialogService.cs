@@ -178,6 +178,11 @@ public interface IConfirmDialogService
     Task<bool> ConfirmCloseWithUnsavedWorkflowsAsync(IReadOnlyList<string> workflowNames,
         int working, int waiting, bool automationHidden);
     /// <summary>
+    /// Asked when the first session's check failed: null for Close, else try again, start over or
+    /// open the project.
+    /// </summary>
+    Task<FirstLaunchCheckChoice?> ConfirmFirstLaunchCheckFailedAsync(FirstLaunchCheckPrompt prompt);
+    /// <summary>
     /// Confirms closing a workflow whose file is gone from disk.
     /// </summary>
     /// <param name="id">The stable workflow id, presented with the name.</param>
