@@ -231,7 +231,85 @@ sealed class Program
                     prior.Abandoned.Count, prior.Crashes.Count);
             }
 
-            host = Host.CreateDefaultBuilder(args)
+            host = BuildHost(args, dbPath, telemetryRoot, appPaths, eventLogService, sessionLedger);
+
+            StartHost(host, dbPath);
+            hostStarted = true;
+
+            // Not awaited. The launcher keeps its default Enabled value until this read completes.
+            _ = Task.Run(() => PrimeClaudeTelemetrySettingAsync(host.Services));
+        }
+        catch (Exception ex)
+        {
+            Log.Fatal(ex, "Fatal startup error");
+            // Startup is not aborted here. The UI loop below still runs, and App is expected to
+            // show the fallback error window from StartupFailure.
+            StartupFailure = Zensavex.App.StartupFailure.From(ex, dataRoot, dbPath);
+            Environment.ExitCode = 1;
+        }
+
+        try
+        {
+            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+
+            // A completed run removes its own record, whether or not the close was clean.
+            sessionLedger?.DeleteOwn();
+            // ExitCode is set again after the run loop returns, so a failed startup still exits
+            // with 1 once the error window closes.
+            if (StartupFailure is not null)
+            {
+                Environment.ExitCode = 1;
+            }
+        }
+        catch (Exception ex)
+        {
+            // If the fallback window itself could not run, a native dialog is the last way to show
+            // the failure. The exception is swallowed and the exit code stays 1.
+            if (StartupFailure is not null)
+            {
+                Log.Fatal(ex, "Startup error window could not be shown");
+                NativeErrorDialog.TryShow(
+                    StartupFailure.Title,
+                    NativeErrorDialog.WithReportHint(StartupFailure.ToPlainText(), CliInstaller.BundledCliPath, OperatingSystem.IsWindows()));
+            }
+            else
+            {
+                Log.Fatal(ex, "UI run loop crashed");
+                // The exception is marked before rethrowing, because it has already been logged
+                // above and rethrowing will reach the process crash hooks.
+                CrashHooks.MarkLogged(ex);
+                throw;
+            }
+        }
+        finally
+        {
+            try
+            {
+                // Stop only a host that actually started. A failed startup can leave host built
+                // but never started, or null.
+                if (hostStarted)
+                {
+                    // Shutdown is bounded at 5 seconds so a hung hosted service cannot keep the
+                    // process alive after the window closes.
+                    host!.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
+                }
+            }
+            catch (Exception hostEx)
+            {
+                Log.Warning(hostEx, "Host shutdown did not complete cleanly");
+            }
+            host?.Dispose();
+            // Runs last, so warnings from host shutdown and disposal still reach the log files.
+            Log.CloseAndFlush();
+        }
+    }
+
+    /// <summary>The host <see cref="Main"/> runs: the Application's services and the app's own, on
+    /// the given data folder.</summary>
+    internal static IHost BuildHost(string[] args, string dbPath, string telemetryRoot, AppPaths appPaths,
+        EventLogService eventLogService, SessionLedger? sessionLedger)
+    {
+            return Host.CreateDefaultBuilder(args)
                 .UseContentRoot(AppContext.BaseDirectory)
                 // File-change reload machinery would silently re-run config binding for any key
                 // added later. Watching off is the conservative, behavior-preserving choice.
@@ -365,7 +443,12 @@ sealed class Program
                     services.AddHostedService<Zensavex.App.Services.Ipc.NamedPipeIpcServer>();
                 })
                 .Build();
+    }
 
+    /// <summary>The start <see cref="Main"/> gives the host: singletons that must be alive before the
+    /// UI, the database initialized, then the hosted services started.</summary>
+    internal static void StartHost(IHost host, string dbPath)
+    {
             // Assigned before database initialization, which reads Services. MainWindow and the
             // activation recovery also read it.
             Services = host.Services;
@@ -384,74 +467,6 @@ sealed class Program
             InitializeDatabaseWithWatchdog(dbPath);
             Log.Information("Database initialized at {DbPath}", dbPath);
             host.StartAsync().GetAwaiter().GetResult();
-            hostStarted = true;
-
-            // Not awaited. The launcher keeps its default Enabled value until this read completes.
-            _ = Task.Run(() => PrimeClaudeTelemetrySettingAsync(host.Services));
-        }
-        catch (Exception ex)
-        {
-            Log.Fatal(ex, "Fatal startup error");
-            // Startup is not aborted here. The UI loop below still runs, and App is expected to
-            // show the fallback error window from StartupFailure.
-            StartupFailure = Zensavex.App.StartupFailure.From(ex, dataRoot, dbPath);
-            Environment.ExitCode = 1;
-        }
-
-        try
-        {
-            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
-
-            // A completed run removes its own record, whether or not the close was clean.
-            sessionLedger?.DeleteOwn();
-            // ExitCode is set again after the run loop returns, so a failed startup still exits
-            // with 1 once the error window closes.
-            if (StartupFailure is not null)
-            {
-                Environment.ExitCode = 1;
-            }
-        }
-        catch (Exception ex)
-        {
-            // If the fallback window itself could not run, a native dialog is the last way to show
-            // the failure. The exception is swallowed and the exit code stays 1.
-            if (StartupFailure is not null)
-            {
-                Log.Fatal(ex, "Startup error window could not be shown");
-                NativeErrorDialog.TryShow(
-                    StartupFailure.Title,
-                    NativeErrorDialog.WithReportHint(StartupFailure.ToPlainText(), CliInstaller.BundledCliPath, OperatingSystem.IsWindows()));
-            }
-            else
-            {
-                Log.Fatal(ex, "UI run loop crashed");
-                // The exception is marked before rethrowing, because it has already been logged
-                // above and rethrowing will reach the process crash hooks.
-                CrashHooks.MarkLogged(ex);
-                throw;
-            }
-        }
-        finally
-        {
-            try
-            {
-                // Stop only a host that actually started. A failed startup can leave host built
-                // but never started, or null.
-                if (hostStarted)
-                {
-                    // Shutdown is bounded at 5 seconds so a hung hosted service cannot keep the
-                    // process alive after the window closes.
-                    host!.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
-                }
-            }
-            catch (Exception hostEx)
-            {
-                Log.Warning(hostEx, "Host shutdown did not complete cleanly");
-            }
-            host?.Dispose();
-            // Runs last, so warnings from host shutdown and disposal still reach the log files.
-            Log.CloseAndFlush();
-        }
     }
 
     internal static void DisableConfigFileWatching(IConfigurationBuilder cfg)
