@@ -1,100 +1,87 @@
-using System.Diagnostics;
 using System.Text.Json;
+using Zensavex.App.Services.AgentSessions;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Zensavex.App.Services;
 
+// Written from its callers (Program registers it; the agents settings page and the onboarding
+// agents step ask it whether a tool is signed in): defined nowhere in the first commit.
+
 /// <summary>
-/// Reads whether an installed agent CLI is signed in, from the agent's own records and without
-/// touching its secrets: Claude Code's global configuration names the signed-in account
-/// (<c>oauthAccount</c>) or the environment carries an API key; Codex answers
-/// <c>codex login status</c> with exit code 0 when signed in. Kinds it cannot read are Unknown.
+/// Reads whether an agent CLI is signed in from the credentials it keeps on disk: Claude Code's
+/// <c>.credentials.json</c> in its config directory (or an <c>ANTHROPIC_API_KEY</c>), Codex's
+/// <c>auth.json</c> under <c>CODEX_HOME</c>, and OpenCode's provider list in its
+/// <c>auth.json</c>. A signed-out tool is handed its own sign-in command.
 /// </summary>
 public sealed class AgentSignInProbe
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+    /// <summary>The kinds whose sign-in this probe can read.</summary>
+    public static bool Supports(string kind) => kind is "claude" or "codex" or "opencode";
 
-    /// <summary>The kinds this probe can read.</summary>
-    public static bool Supports(string kind) => kind is "claude" or "codex";
-
-    /// <summary>Whether this probe reads <paramref name="kind"/>.</summary>
+    /// <summary>Whether this probe reads <paramref name="kind"/>'s sign-in.</summary>
     public bool Reads(string kind) => Supports(kind);
 
-    public async Task<AgentSignInStatus> CheckAsync(AgentCheckResult check, IServiceScopeFactory scopes, CancellationToken cancellationToken = default)
+    /// <summary>Reads the sign-in of the checked agent; Unknown for a kind it can't read.</summary>
+    public Task<AgentSignInStatus> CheckAsync(AgentCheckResult check, IServiceScopeFactory scopes, CancellationToken cancellationToken = default)
     {
-        try
+        ArgumentNullException.ThrowIfNull(check);
+        cancellationToken.ThrowIfCancellationRequested();
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        AgentSignInStatus status;
+        switch (check.Kind)
         {
-            return check.Kind switch
+            case "claude":
             {
-                "claude" => await ClaudeAsync(cancellationToken).ConfigureAwait(false),
-                "codex" => await CodexAsync(cancellationToken).ConfigureAwait(false),
-                _ => AgentSignInStatus.Unknown,
-            };
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
-        {
-            return AgentSignInStatus.Unknown;
-        }
-    }
-
-    private static async Task<AgentSignInStatus> ClaudeAsync(CancellationToken cancellationToken)
-    {
-        var config = ClaudePaths.GlobalConfigFileFor(string.Empty);
-        if (File.Exists(config))
-        {
-            await using var stream = new FileStream(config, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            using var doc = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken).ConfigureAwait(false);
-            if (doc.RootElement.ValueKind == JsonValueKind.Object
-                && doc.RootElement.TryGetProperty("oauthAccount", out var account)
-                && account.ValueKind == JsonValueKind.Object)
-            {
-                return new AgentSignInStatus(AgentSignInState.SignedIn, "Claude account");
+                var configDir = check.Claude?.Targets.FirstOrDefault()?.ConfigDir;
+                var claudeHome = string.IsNullOrWhiteSpace(configDir) ? ClaudePaths.Home : ClaudePaths.HomeFor(configDir);
+                if (File.Exists(Path.Combine(claudeHome, ".credentials.json")))
+                    status = new AgentSignInStatus(AgentSignInState.SignedIn);
+                else if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ANTHROPIC_API_KEY")))
+                    status = new AgentSignInStatus(AgentSignInState.SignedIn, Method: "an API key");
+                else
+                    status = new AgentSignInStatus(AgentSignInState.SignedOut,
+                        SignInCommand: AgentTerminalCommands.SignIn("claude", check.Claude?.Plugin.ClaudeCliPath, configDir));
+                break;
             }
+            case "codex":
+                status = File.Exists(Path.Combine(CodexPaths.Home, "auth.json"))
+                    ? new AgentSignInStatus(AgentSignInState.SignedIn)
+                    : new AgentSignInStatus(AgentSignInState.SignedOut,
+                        SignInCommand: AgentTerminalCommands.SignIn("codex", check.Codex?.Plugin.CodexCliPath, null));
+                break;
+            case "opencode":
+            {
+                var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+                var authFile = Path.Combine(string.IsNullOrWhiteSpace(dataHome) ? Path.Combine(home, ".local", "share") : dataHome,
+                    "opencode", "auth.json");
+                var providers = CountProviders(authFile);
+                status = (providers > 0
+                    ? new AgentSignInStatus(AgentSignInState.SignedIn, Providers: providers)
+                    : new AgentSignInStatus(AgentSignInState.SignedOut,
+                        SignInCommand: AgentTerminalCommands.SignIn("opencode", check.OpenCode?.Plugin.CliPath, null)))
+                    with { IsOptional = true };
+                break;
+            }
+            default:
+                status = AgentSignInStatus.Unknown;
+                break;
         }
-        if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ANTHROPIC_API_KEY")))
-            return new AgentSignInStatus(AgentSignInState.SignedIn, "API key");
-        return new AgentSignInStatus(AgentSignInState.SignedOut);
+        return Task.FromResult(status);
     }
 
-    private static async Task<AgentSignInStatus> CodexAsync(CancellationToken cancellationToken)
+    private static int CountProviders(string authFile)
     {
-        if (AgentCliLocator.Locate("codex") is not { } codex) return AgentSignInStatus.Unknown;
-        var start = new ProcessStartInfo(codex)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            RedirectStandardInput = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-        };
-        start.ArgumentList.Add("login");
-        start.ArgumentList.Add("status");
-        start.Environment["PATH"] = CliInstaller.BuildAugmentedPath();
-        using var process = new Process { StartInfo = start };
         try
         {
-            process.Start();
+            if (!File.Exists(authFile)) return 0;
+            using var document = JsonDocument.Parse(File.ReadAllText(authFile));
+            return document.RootElement.ValueKind == JsonValueKind.Object
+                ? document.RootElement.EnumerateObject().Count()
+                : 0;
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
-            return AgentSignInStatus.Unknown;
+            return 0;
         }
-        process.StandardInput.Close();
-        _ = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
-        _ = process.StandardError.ReadToEndAsync(CancellationToken.None);
-        using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        wait.CancelAfter(Timeout);
-        try
-        {
-            await process.WaitForExitAsync(wait.Token).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-            cancellationToken.ThrowIfCancellationRequested();
-            return AgentSignInStatus.Unknown;
-        }
-        return new AgentSignInStatus(process.ExitCode == 0 ? AgentSignInState.SignedIn : AgentSignInState.SignedOut);
     }
 }
