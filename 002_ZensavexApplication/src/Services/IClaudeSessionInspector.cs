@@ -9,7 +9,7 @@ public interface IClaudeSessionInspector
 	/// knownTranscriptPath points straight at a transcript; claudeConfigDir roots the lookup at an
 	/// account directory.
 	/// </summary>
-	Task<ClaudeSessionUsage> GetLatestSessionAsync(
+	Task<ClaudeSessionUsage?> GetLatestSessionAsync(
 		string worktreePath,
 		string? knownTranscriptPath = null,
 		string? claudeConfigDir = null,
@@ -18,7 +18,7 @@ public interface IClaudeSessionInspector
 	/// <summary>
 	/// Takes the same locating hints as GetLatestSessionAsync.
 	/// </summary>
-	Task<string> GetSessionTitleAsync(
+	Task<string?> GetSessionTitleAsync(
 		string worktreePath,
 		string? knownTranscriptPath = null,
 		string? claudeConfigDir = null,
@@ -27,7 +27,7 @@ public interface IClaudeSessionInspector
 	/// <summary>
 	/// A null claudeConfigDir reads the defaults without an account-specific directory.
 	/// </summary>
-	Task<ClaudeDefaultsInfo> GetDefaultsAsync(
+	Task<ClaudeDefaultsInfo?> GetDefaultsAsync(
 		string? claudeConfigDir = null,
 		CancellationToken cancellationToken = default);
 }
