@@ -18,35 +18,12 @@ public partial class SettingsWindow : Window
     public SettingsWindow()
     {
         InitializeComponent();
-        DataContextChanged += (_, _) =>
-        {
-            // Unhook the previous view model so a swapped DataContext does not keep revealing into
-            // this window.
-            if (_viewModel is not null) _viewModel.RevealRequested -= Reveal;
-            _viewModel = DataContext as SettingsViewModel;
-            if (_viewModel is null) return;
-            _viewModel.RequestClose = () =>
-            {
-                _acceptedClose = true;
-                Close();
-            };
-            _viewModel.RevealRequested += Reveal;
-        };
-        Closing += (_, args) =>
-        {
-            // Only user-initiated closes are intercepted; closes from the owner, app shutdown or
-            // an accepted request proceed at once.
-            if (_acceptedClose || args.CloseReason != WindowCloseReason.WindowClosing ||
-                _viewModel is null) return;
-            args.Cancel = true;
-            // Cancel this close and let the view model decide; its RequestClose sets
-            // _acceptedClose before calling Close, so the second Closing pass goes through.
-            Dispatcher.UIThread.Post(async () => await _viewModel.TryCloseAsync());
-        };
-        Closed += (_, _) =>
-        {
-            if (_viewModel is not null) _viewModel.RevealRequested -= Reveal;
-        };
+        // The handlers live in SettingsWindow.axaml.cs, which also watches the view model's
+        // changes and the window's activation.
+        DataContextChanged += OnDataContextChanged;
+        Closing += OnClosing;
+        Closed += OnClosed;
+        Activated += OnActivated;
     }
 
     protected override void OnOpened(EventArgs e)

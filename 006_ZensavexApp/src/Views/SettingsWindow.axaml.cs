@@ -50,6 +50,20 @@ public partial class SettingsWindow : Window
         Dispatcher.UIThread.Post(async () => await _viewModel.TryCloseAsync());
     }
 
+    // Written from the handlers above, which subscribe and unsubscribe them.
+    private void OnActivated(object? sender, EventArgs e)
+    {
+        // Coming back to Settings re-checks the agents (the view model throttles the rounds).
+        _ = _viewModel?.Agents.RecheckOnActivatedAsync();
+    }
+
+    private void OnViewModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        // A failed save names its setting; bring it into view once its pane shows.
+        if (e.PropertyName == nameof(SettingsViewModel.FailedSetting) && _viewModel?.FailedSetting is { } failed)
+            Reveal(failed.Anchor);
+    }
+
     private void OnClosed(object? sender, EventArgs e)
     {
         // Detach everything on close so the view model holds no reference back to a dead window.
