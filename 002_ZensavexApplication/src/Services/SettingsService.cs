@@ -25,17 +25,17 @@ public class SettingsService : ISettingsService
         return setting?.ValueJson;
     }
 
-    public async Task<IReadOnlyDictionary<string, string>> GetManyAsync(IReadOnlyCollection<string> keys, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyDictionary<string, string?>> GetManyAsync(IReadOnlyCollection<string> keys, CancellationToken cancellationToken = default)
     {
-        // keys.Contains becomes a SQL IN over the supplied keys; keys with no row are simply
-        // absent from the result, never mapped to null.
+        // keys.Contains becomes a SQL IN over the supplied keys; keys with no row map to null, so
+        // every requested key is in the result, as ISettingsService.GetManyAsync promises.
         var settings = await _db.Settings
             .AsNoTracking()
             .Where(s => keys.Contains(s.Key))
             .Select(s => new { s.Key, s.ValueJson })
             .ToListAsync(cancellationToken);
 
-        var result = new Dictionary<string, string>();
+        var result = keys.Distinct().ToDictionary(key => key, string? (_) => null);
         foreach (var setting in settings)
             result[setting.Key] = setting.ValueJson;
 
