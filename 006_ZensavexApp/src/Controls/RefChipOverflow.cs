@@ -60,10 +60,10 @@ public static class RefChipOverflow
         var visibleIndices = Enumerable.Range(0, VisibleWhenCollapsed).ToList();
         // Slots 0..2 always exist here because at least five refs remain after the threshold
         // check.
-        if (visibleIndices.All(i => prioritized[i].Kind != RefChipKind.Remote))
+        if (visibleIndices.All(i => prioritized[i].Kind != RefChipKind.RemoteBranch))
         {
             // No visible slot is a remote; swap the last visible slot for the first one.
-            var remoteIndex = prioritized.FindIndex(r => r.Kind == RefChipKind.Remote);
+            var remoteIndex = prioritized.FindIndex(r => r.Kind == RefChipKind.RemoteBranch);
             if (remoteIndex >= 0)
             {
                 // The displaced third-priority ref is not lost; it falls into overflow because its
@@ -81,8 +81,8 @@ public static class RefChipOverflow
     private static int KindRank(RefChipKind kind) => kind switch
     {
         RefChipKind.Head => 0,
-        RefChipKind.Branch => 1,
-        RefChipKind.Remote => 2,
+        RefChipKind.LocalBranch => 1,
+        RefChipKind.RemoteBranch => 2,
         _ => 3,
     };
 }

@@ -38,7 +38,7 @@ public sealed record AgentSessionSnapshot(
     string? ReportedKind = null,
     bool LimitsLive = false,
     string? HookedSessionId = null,
-    AgentSessions.NestedHarnessUsage? NestedUsage = null,
+    Services.AgentSessions.NestedHarnessUsage? NestedUsage = null,
     bool NestedLimitsLive = false)
 {
     /// <summary>An empty snapshot: nothing known yet for a bare tab.</summary>
