@@ -76,7 +76,7 @@ internal class ProgramStatusTabStatus
     {
         Zensavex.Application.Services.AgentStatusEvent Event(AgentEventKind eventKind) =>
             new Zensavex.Application.Services.AgentStatusEvent(
-                eventKind, directory, Agent: AgentKind, Session: _sessionIdForTab(tabKey), ProgramTabKey: tabKey);
+                eventKind, directory, Message: string.Empty, SessionId: _sessionIdForTab(tabKey), AgentKind: AgentKind, TabId: tabKey);
 
         // Debounce: a reload replays `working kind=resume` for a session that's already working, and a shell's cleared per
         // prompt would otherwise reset an in-flight estimate. Same state + kind + message as the last event speaks nothing.
@@ -114,7 +114,7 @@ internal class ProgramStatusTabStatus
                         _phase = Phase.Ready;
                         // Leaving Busy by a clear or idle is reported as an interrupted stop, not
                         // a success.
-                        return Event(AgentEventKind.Stopped) with { Interrupted = true };
+                        return Event(AgentEventKind.Idle) with { Interrupted = true };
                     default:
                         // Ready and Done both land here, so an idle after "done" does not raise a
                         // second event.
@@ -138,14 +138,14 @@ internal class ProgramStatusTabStatus
 
             case "done":
                 _phase = Phase.Done;
-                return Event(AgentEventKind.Stopped);
+                return Event(AgentEventKind.Idle);
 
             case ErrorState:
             case FailedError:
                 _phase = Phase.Done;
                 // A CLI refused the turn (rate limit, provider failure, or unclassified). `error` is the CLI's own word and the
                 // terminal kind shows verbatim, so legacy Zensavex-owned `failed` (same meaning) serves mixed testing installs.
-                return Event(AgentEventKind.Stopped) with { Error = state, ErrorMessage = DecodeMessage(messageBase64, MaxErrorMessageLength, singleLine: false) };
+                return Event(AgentEventKind.Idle) with { Error = state, ErrorMessage = DecodeMessage(messageBase64, MaxErrorMessageLength, singleLine: false) };
 
             default:
                 return null; // Unknown or retired provider-native reports are not Zensavex contract.
@@ -250,8 +250,8 @@ internal sealed class TerminalSignalTabStatus
     internal AgentStatusEvent? Apply(string tabKey, string directory, TerminalSignal signal)
     {
         AgentStatusEvent Event(AgentEventKind kind) => new AgentStatusEvent(
-            kind, directory, Agent: _agentKind, Session: AiHarness.TerminalTabSessionId(tabKey),
-            ProgramTabKey: tabKey);
+            kind, directory, Message: string.Empty, SessionId: AiHarness.TerminalTabSessionId(tabKey),
+            AgentKind: _agentKind, TabId: tabKey);
 
         // Ready is the only signal taken in Boot; a second Ready is ignored.
         if (signal.Kind == TerminalSignalKind.Ready)
@@ -307,7 +307,7 @@ internal sealed class TerminalSignalTabStatus
                         // An error settle is the same ordinary completion, but with a vocabulary the user can name, so the chip shows
                         // "finished — progress-error" instead of a bare "interrupted". Bare error KIND is the client's settle-OSC
                         // detector, so the word goes in the error-kind field.
-                        return Event(AgentEventKind.Stopped) with { Error = ProgressError };
+                        return Event(AgentEventKind.Idle) with { Error = ProgressError };
 
                     default: // Remove
                         var barWasUp = _barUp;
@@ -320,7 +320,7 @@ internal sealed class TerminalSignalTabStatus
                         }
 
                         _phase = Phase.Done;
-                        return Event(AgentEventKind.Stopped);
+                        return Event(AgentEventKind.Idle);
                 }
             }
 
