@@ -135,8 +135,8 @@ public partial class FolderSessionNodeViewModel : WorkspaceRowViewModel
     /// </summary>
     public bool OwesApplyRecovery =>
         State == FolderSessionState.NeedsRecovery &&
-        RecoveryReason is FolderSessionRecoveryReason.ApplyPreflightParkedReviewFiles
-            or FolderSessionRecoveryReason.ApplyWorktreeLost;
+        RecoveryReason is FolderSessionRecoveryReason.ProjectionContentConflict
+            or FolderSessionRecoveryReason.MissingProjection;
 
     /// <summary>
     /// Which recovery card this row wears, read off <see cref="RecoveryFacts"/> and
@@ -149,10 +149,10 @@ public partial class FolderSessionNodeViewModel : WorkspaceRowViewModel
         State == FolderSessionState.NeedsRecovery ? RecoveryReason switch
         {
             FolderSessionRecoveryReason.PreparationFailed
-                or FolderSessionRecoveryReason.RecoveryNotesUnreadable => FolderSessionRecoveryKind.Preparation,
-            FolderSessionRecoveryReason.ApplyPreflightParkedReviewFiles
-                or FolderSessionRecoveryReason.ApplyWorktreeLost => FolderSessionRecoveryKind.Apply,
-            FolderSessionRecoveryReason.StateUnreadable when RecoveryFacts?.ManifestProblem
+                or FolderSessionRecoveryReason.PreparationInterrupted => FolderSessionRecoveryKind.Preparation,
+            FolderSessionRecoveryReason.ProjectionContentConflict
+                or FolderSessionRecoveryReason.MissingProjection => FolderSessionRecoveryKind.Apply,
+            FolderSessionRecoveryReason.ManifestProblem when RecoveryFacts?.ManifestProblem
                 == FolderSessionManifestProblem.NewerSchema => FolderSessionRecoveryKind.NewerSchema,
             _ => FolderSessionRecoveryKind.Unreadable,
         } :

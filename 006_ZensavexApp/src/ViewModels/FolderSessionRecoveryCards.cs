@@ -152,28 +152,28 @@ public static class FolderSessionRecoveryCards
         => action switch
         {
             FolderSessionRecoveryAction.RollBack =>
-                new FolderSessionRecoveryActionItem(session, action, "Roll back…", isPrimary: false, isDestructive: true),
+                new FolderSessionRecoveryActionItem(session, action, "Roll back…", IsPrimary: false, IsDestructive: true),
             FolderSessionRecoveryAction.FinishApplying =>
-                new FolderSessionRecoveryActionItem(session, action, "Finish applying…", isPrimary: false, isDestructive: true),
+                new FolderSessionRecoveryActionItem(session, action, "Finish applying…", IsPrimary: false, IsDestructive: true),
             FolderSessionRecoveryAction.ShowBackups =>
-                new FolderSessionRecoveryActionItem(session, action, "Show backups", isPrimary: false, false),
+                new FolderSessionRecoveryActionItem(session, action, "Show backups", IsPrimary: false, false),
             FolderSessionRecoveryAction.MarkAsFixed =>
-                new FolderSessionRecoveryActionItem(session, action, "Mark as fixed…", isPrimary: false, false),
+                new FolderSessionRecoveryActionItem(session, action, "Mark as fixed…", IsPrimary: false, false),
             FolderSessionRecoveryAction.Discard =>
-                new FolderSessionRecoveryActionItem(session, action, "Discard…", isPrimary: false, isDestructive: true),
+                new FolderSessionRecoveryActionItem(session, action, "Discard…", IsPrimary: false, IsDestructive: true),
             FolderSessionRecoveryAction.ShowFolder =>
-                new FolderSessionRecoveryActionItem(session, action, "Show folder", isPrimary: false, false),
+                new FolderSessionRecoveryActionItem(session, action, "Show folder", IsPrimary: false, false),
             FolderSessionRecoveryAction.Forget =>
-                new FolderSessionRecoveryActionItem(session, action, "Forget…", isPrimary: false, isDestructive: true),
+                new FolderSessionRecoveryActionItem(session, action, "Forget…", IsPrimary: false, IsDestructive: true),
             FolderSessionRecoveryAction.RetryCleanup =>
-                new FolderSessionRecoveryActionItem(session, action, "Retry cleanup", isPrimary: true, false),
+                new FolderSessionRecoveryActionItem(session, action, "Retry cleanup", IsPrimary: true, false),
             FolderSessionRecoveryAction.ReviewChanges =>
-                new FolderSessionRecoveryActionItem(session, action, "Review changes", isPrimary: true, false),
+                new FolderSessionRecoveryActionItem(session, action, "Review changes", IsPrimary: true, false),
             FolderSessionRecoveryAction.RelaunchAgent =>
-                new FolderSessionRecoveryActionItem(session, action, "Relaunch agent", isPrimary: false, false),
+                new FolderSessionRecoveryActionItem(session, action, "Relaunch agent", IsPrimary: false, false),
             FolderSessionRecoveryAction.Resolve =>
-                new FolderSessionRecoveryActionItem(session, action, "Resolve conflicts", isPrimary: true, false),
-            _ => new FolderSessionRecoveryActionItem(session, action, action.ToString(), isPrimary: false, false),
+                new FolderSessionRecoveryActionItem(session, action, "Resolve conflicts", IsPrimary: true, false),
+            _ => new FolderSessionRecoveryActionItem(session, action, action.ToString(), IsPrimary: false, false),
         };
 
     /// <summary>The branch the session is waiting to land on, for the card's title.</summary>

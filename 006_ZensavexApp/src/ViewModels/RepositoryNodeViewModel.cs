@@ -170,8 +170,8 @@ public partial class RepositoryNodeViewModel : SourceNodeViewModel
     // Empty for clean rows.
     public string StatusBadge => Status switch
     {
-        Zensavex.Domain.Enums.RepositoryStatus.Unknown => string.Empty,
-        Zensavex.Domain.Enums.RepositoryStatus.Broken => "missing",
+        Zensavex.Domain.Enums.RepositoryStatus.Active => string.Empty,
+        Zensavex.Domain.Enums.RepositoryStatus.Missing => "missing",
         Zensavex.Domain.Enums.RepositoryStatus.Moved => "moved",
         Zensavex.Domain.Enums.RepositoryStatus.Disabled => "disabled",
         _ => Status.ToString().ToLowerInvariant(),
