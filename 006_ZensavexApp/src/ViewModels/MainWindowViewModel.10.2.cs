@@ -282,6 +282,147 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
+    private async Task MergeFolderRepositoryCoreAsync(
+        FolderSessionNodeViewModel session, FolderReviewRepositoryGroupViewModel group, Guid worktreeId)
+    {
+        var rel = group.RelativePath;
+
+        // The read is bounded: past the deadline, what is shown is "Zensavex took
+        // too long", not a verdict on the repository.
+        RepoGroupIntegrationFacts facts;
+        try
+        {
+            // A timeout surfaces here as OperationCanceledException and is reported as a slow read
+            // rather than as a fault in the repository.
+            facts = await this.ReadFolderRepositoryFactsAsync(session.Id, worktreeId);
+        }
+        catch (Exception ex)
+        {
+            this._logger?.LogWarning(ex, "Checking a repository of folder session {SessionId} before merging it failed", session.Id);
+            await this.ShowErrorDialogAsync("Couldn't check " + rel,
+                ex is OperationCanceledException
+                    ? "Zensavex took too long to read where the repository stands. Try again."
+                    : ex.Message);
+            return;
+        }
+        // A block from the service wins over every other check, and its message is shown verbatim.
+        if (facts.Block is { } block)
+        {
+            await this.ShowErrorDialogAsync("Can't merge " + rel, block.Message);
+            return;
+        }
+
+        var sourceBranch = facts.SourceBranch;
+        // Both a branch and a checkout to merge into are required; a merge missing either cannot
+        // be aimed anywhere.
+        if (string.IsNullOrEmpty(sourceBranch) || facts.SourceCheckoutWorktreeId is not { } sourceRowId)
+        {
+            await this.ShowErrorDialogAsync("Can't merge " + rel, "Zensavex couldn't tell which checkout and branch to merge into.");
+            return;
+        }
+
+        // Uncommitted leftovers are committed first, and need a message.
+        var message = facts.HasLeftovers
+            ? await this.FolderSessionCommitMessageAsync(session, worktreeId)
+            : string.Empty;
+
+        // The source checkout's node may be missing; it then counts as having no agent working or
+        // waiting.
+        var sourceWorktree = this.FindCheckoutNode(sourceRowId, facts.SourceCheckoutPath);
+        var prompt = new FolderRepositoryMergePrompt(
+            rel, sourceBranch, facts.SourceCheckoutPath, facts.SessionBranch, HarnessNameOf(session),
+            facts.UncommittedFiles, facts.UntrackedFiles, message, facts.CommitsToMerge,
+            facts.SourceCommitsNotInSession, facts.FastForward, facts.HistoryRewritten,
+            session.IsAgentWorking, session.IsAgentWaiting, this.HasLiveTerminal(session.Path),
+            sourceWorktree?.IsAgentWorking ?? false, sourceWorktree?.IsAgentWaiting ?? false,
+            this.HasLiveTerminal(facts.SourceCheckoutPath));
+
+        // A state that cannot be acted on is not asked about: the prompt would
+        // offer a merge that then cannot run.
+        var state = FolderRepositoryMergeFacts.Blocker(prompt);
+        if (state is not null)
+        {
+            await this.ShowErrorDialogAsync("Can't merge " + rel + " now", state);
+            return;
+        }
+
+        // The scope only lives for the confirm dialog; a missing dialog service counts as the user
+        // declining.
+        using (var scope = this._scopeFactory.CreateScope())
+        {
+            var dialogService = scope.ServiceProvider.GetService<IConfirmDialogService>();
+            if (dialogService is null || !await dialogService.ConfirmMergeFolderRepositoryAsync(prompt))
+            {
+                return;
+            }
+        }
+
+        // A dialog stays on screen while the user's own tools keep working:
+        // the agent can start a turn and the user can open a terminal before
+        // Merge is pressed. Re-derive what was shown and refuse what has since
+        // become active.
+        var sourceWorktreeAfter = this.FindCheckoutNode(sourceRowId, facts.SourceCheckoutPath);
+        // Only the live activity fields are re-read; the git facts stay as they were when the
+        // prompt was shown.
+        var blockerAfter = FolderRepositoryMergeFacts.Blocker(prompt with
+        {
+            AgentWorking = session.IsAgentWorking,
+            AgentWaiting = session.IsAgentWaiting,
+            AgentTerminalOpen = this.HasLiveTerminal(session.Path),
+            OriginalAgentWorking = sourceWorktreeAfter?.IsAgentWorking ?? false,
+            OriginalAgentWaiting = sourceWorktreeAfter?.IsAgentWaiting ?? false,
+            OriginalTerminalOpen = this.HasLiveTerminal(facts.SourceCheckoutPath),
+        });
+        if (blockerAfter is not null)
+        {
+            await this.ShowErrorDialogAsync("Can't merge " + rel + " now", blockerAfter);
+            return;
+        }
+        // The session tip read before the prompt is passed along so the merge applies to the
+        // commits the user actually confirmed.
+        var request = new RepoMergeRequest(session.Id, worktreeId, facts.SessionTipSha,
+            sourceBranch, message, facts.HistoryRewritten);
+        RepoMergeOutcome? outcome = null;
+        try
+        {
+            // The merge runs under the source checkout's git-operation wrapper, which reports
+            // progress, success and failure, and passes failures to onFailure.
+            await this.RunGitOperationAsync(sourceRowId, facts.SourceCheckoutPath, async () =>
+            {
+                using var scope = this._scopeFactory!.CreateScope();
+                outcome = await scope.ServiceProvider.GetRequiredService<IFolderSessionIntegrationService>()
+                    .MergeIntoSourceAsync(request);
+            },
+            operationDescription: "Merging " + rel + " into " + sourceBranch + "…",
+            successMessage: "Merged " + rel + " into " + sourceBranch + ".",
+            context: "Merge",
+            onFailure: ex => this.ShowErrorDialogAsync("Couldn't merge " + rel, FolderMergeFailureText(ex)));
+        }
+        finally
+        {
+            // Settles whatever the merge left of its session's integration
+            // columns. Best effort, and never the reason a completed merge is
+            // reported as a failure.
+            await this.ReconcileFolderMergeAsync(session.Id, worktreeId);
+
+            // After the reconcile, so the review reloads what it settled.
+            if (this._folderReview is { } shown && shown.SessionId == session.Id)
+            {
+                await shown.ReloadAfterIntegrationAsync(group);
+            }
+        }
+
+        // The outcome stays null when the merge threw, so neither toast is shown. Results other
+        // than these two add no toast of their own.
+        if (outcome is { Result: RepoMergeResult.Merged })
+        {
+            Toasts.Show("Merged " + rel + " into " + sourceBranch);
+        }
+        else if (outcome is { Result: RepoMergeResult.NothingToMerge })
+        {
+            Toasts.Show(rel + " was already in " + sourceBranch);
+        }
+    }
 
     /// <summary>
     /// The message shown for a failed merge: a blocked group's own message,

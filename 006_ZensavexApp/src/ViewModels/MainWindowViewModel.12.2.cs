@@ -14,6 +14,59 @@ public partial class MainWindowViewModel : ViewModelBase
 {
 
 
+    partial void OnSelectionChanged(object? value)
+    {
+        // Unhook the outgoing detail objects before dropping them, so a detail that is still
+        // loading cannot raise events into this view model after another item is selected.
+        if (_worktreeDetail is not null)
+        {
+            UnwireWorktreeDetail(_worktreeDetail);
+        }
+        if (value is not null)
+        {
+            ClearFolderReview();
+        }
+        if (_repositoryDetail is not null)
+        {
+            _repositoryDetail.WorktreeCreated -= OnWorktreeCreated;
+            _repositoryDetail.CommentsRequested -= OnCommentsRequested;
+        }
+
+        _worktreeDetail = null;
+        _repositoryDetail = null;
+
+        // Details are built only when a scope factory exists. Otherwise both stay null and the
+        // panels show nothing.
+        if (value is WorktreeNodeViewModel worktree && _scopeFactory is not null)
+        {
+            _worktreeDetail = new WorktreeDetailViewModel(worktree, _scopeFactory, ShowCoauthors, true);
+            WireWorktreeDetail(_worktreeDetail, false);
+            // Started without awaiting so that selection stays responsive. Status fills in when
+            // the load finishes.
+            _worktreeDetail.LoadStatusCommand.ExecuteAsync(null);
+        }
+        else if (value is RepositoryNodeViewModel repository && _scopeFactory is not null)
+        {
+            _repositoryDetail = new RepositoryDetailViewModel(repository, _scopeFactory);
+            _repositoryDetail.WorktreeCreated += OnWorktreeCreated;
+            _repositoryDetail.CommentsRequested += OnCommentsRequested;
+            _repositoryDetail.OpenIntegrationsAction = OpenRepositoryAccountsAsync;
+            _repositoryDetail.InitializeAsync(default);
+        }
+
+        // Detail and CurrentWorktreeDetail are read from the backing fields, so changes to them
+        // must be raised by hand.
+        OnPropertyChanged("Detail");
+        OnPropertyChanged("CurrentWorktreeDetail");
+
+        if (AiPanel is not null)
+        {
+            AiPanel.GitDetail = _worktreeDetail;
+            AiPanel.Properties.SetContext(value as WorktreeNodeViewModel);
+            RefreshStatusOffHintAsync(value as WorktreeNodeViewModel);
+        }
+    }
+
     partial void OnCurrentRepositoryChanged(RepositoryNodeViewModel? value)
     {
         // A repository and a folder are never selected together. Clearing the folder runs

@@ -333,57 +333,6 @@ public
         SyncFolderLinkSessions();
     }
 
-    /// <summary>Makes a folder's session rows match what the store says, keeping the row objects
-    /// a session row's selection and open editors are bound to.</summary>
-    private void ReconcileFolderSessionNodes(FolderNodeViewModel folder, IReadOnlyList<FolderSessionSummary> sessions)
-    {
-        // Gone rows are dropped first, so the dictionary below is built only from rows that stay.
-        // Duplicate session ids in one folder would make ToDictionary throw.
-        var listedIds = sessions.Select(s => s.Id).ToHashSet();
-
-        // A session removed elsewhere stops showing here rather than lingering.
-        foreach (FolderSessionNodeViewModel gone in folder.Sessions.Where(s => !listedIds.Contains(s.Id)).ToList())
-        {
-            DropFolderSessionNode(folder, gone);
-        }
-
-        var existing = folder.Sessions.ToDictionary(s => s.Id);
-        var desired = new List<FolderSessionNodeViewModel>(sessions.Count);
-        foreach (FolderSessionSummary summary in sessions)
-        {
-            bool alreadyPresent = existing.TryGetValue(summary.Id, out FolderSessionNodeViewModel? node);
-            if (!alreadyPresent)
-            {
-                node = new FolderSessionNodeViewModel(summary);
-            }
-            else
-            {
-                node!.Apply(summary);
-            }
-
-            node!.Folder = folder;
-            // This is recomputed on every listing from the set, so it clears itself once the id
-            // leaves the set.
-            node.IsRemovingHere = _folderSessionsRemovingHere.Contains(summary.Id);
-
-            // Only after this listing has shown it: the marker is wanted in the sidebar,
-            // not raised unseen just because a check ran in the background.
-            if (_folderSessionsStoppedWithZensavex.Remove(summary.Id) &&
-                summary.State == FolderSessionState.AgentLost)
-            {
-                node.AgentStoppedWithZensavex = true;
-            }
-
-            desired.Add(node);
-        }
-
-
-        NodeReconciler.ReconcileById(folder.Sessions, desired, s => s.Id);
-
-        // Runs after the collection is in its final order, so anything derived from the sessions
-        // sees the settled list.
-        folder.RaiseSessionsDerived();
-    }
 
     /// <summary>Takes a removed folder session row, and everything still bound to its agent,
     /// off the folder it was listed under.</summary>
@@ -508,46 +457,19 @@ public
         }
     }
 
-    /// <summary>Drops a folder from the sidebar.</summary>
-    private async Task RemoveFolderNodeAsync(FolderNodeViewModel node)
+
+    [RelayCommand]
+    private void SelectFolder(FolderNodeViewModel? folder)
     {
-        // Under the gate: this writes what the sidebar shows.
-        await _refreshGate.WaitAsync();
-        try
+        if (folder is null)
         {
-            FolderNodeViewModel? live = AllFolders.FirstOrDefault(f => f.Id == node.Id);
-            if (live is not null)
-            {
-                foreach (FolderSessionNodeViewModel session in live.Sessions.ToList())
-                {
-                    DropFolderSessionNode(live, session);
-                }
-
-                live.LinkSessions.Clear();
-                AllFolders.Remove(live);
-            }
-
-            // Worktree ownership, standalone rows, groups and selection are re-derived after the
-            // folder is gone, all under the gate.
-            MapNestedSessionRows();
-            SyncStandaloneSessionRows();
-            SyncRepositoryGroups();
-            ReconcileCurrentSelection();
-
-            // A folder alone must count as a project: the empty add state is the right
-            // answer only when there is nothing to show at all.
-            HasNoRepositories = AllRepositories.Count == 0 && AllFolders.Count == 0;
-            PushOnboardingRepositoryState();
-        }
-        finally
-        {
-            _refreshGate.Release();
+            return;
         }
 
-        // Runs after the gate is released.
-        RefreshFirstLaunchAfterRemoval();
+        ShowFolderPage();
+        SelectFolderCore(folder);
+        ShowFolderPageFor(folder, null);
     }
-
 
     private void SelectFolderCore(FolderNodeViewModel folder)
     {
@@ -576,89 +498,6 @@ public
         {
             SelectFolder(folder);
         }
-    }
-
-    /// <summary>Selects a folder session.</summary>
-    [RelayCommand]
-    private void SelectFolderSession(FolderSessionNodeViewModel? session)
-    {
-        if (session is null)
-        {
-            return;
-        }
-
-        SelectFolderSessionCore(session);
-    }
-
-    /// <summary>
-    /// Opens the folder's review for a session from the sidebar menu, with the session as the
-    /// lone highlight.
-    /// </summary>
-    [RelayCommand]
-    private void ReviewFolderSessionChanges(FolderSessionNodeViewModel? session)
-    {
-        if (session is null || AiPanel is null || RefuseHiddenFolderSession(session))
-        {
-            return;
-        }
-
-        FolderNodeViewModel? folder = session.Folder
-            ?? AllFolders.FirstOrDefault(f => f.Id == session.FolderId);
-        if (folder is null)
-        {
-            return;
-        }
-
-        // For these states the plain entry path below names or offers the state itself.
-        if (session.IsPreparing || session.IsBeingRemoved || session.NeedsRecovery)
-        {
-            // No workspace exists yet / is already going / is owed a recovery choice; only
-            // the plain entry path (which names or offers those states) is appropriate.
-            SelectFolderSessionCore(session);
-            return;
-        }
-
-        // Clear any workspace status highlight before showing the session.
-        Inbox.ClearAgentSessionsForWorktree(session.Path);
-        AcknowledgeAgentStatus(session);
-
-        if (!ReferenceEquals(CurrentFolder, folder))
-        {
-            CurrentFolder = folder;
-        }
-        CurrentWorktree = null;
-        Selection = null;
-
-        AiPanel.ShowRepository(folder.CanonicalPath, null);
-
-        // Put this session as the lone highlight so nothing in the selected tree keeps
-        // stale emphasis while the review stands.
-        HighlightWorkspace(session);
-
-        ShowWorkspaceScreen();
-        PersistLastRepositoryAsync(folder.Id);
-
-        EnsureFolderReview(session, null);
-        AiPanel.ShowGit();
-        _folderReview?.ShowReviewLanding();
-    }
-
-    /// <summary>
-    /// Clears the "agent stopped with Zensavex" marker and goes through the ordinary
-    /// folder-session entry.
-    /// </summary>
-    [RelayCommand]
-    private void RelaunchFolderSessionAgent(FolderSessionNodeViewModel? session)
-    {
-        if (session is null)
-        {
-            return;
-        }
-
-        // Cleared before entry, so the ShowStoppedWithZensavexCard check in SelectFolderSessionCore
-        // sees the session without the marker.
-        session.AgentStoppedWithZensavex = false;
-        SelectFolderSessionCore(session);
     }
 
 }

@@ -19,62 +19,7 @@ namespace Zensavex.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    private bool EnterFolderSession(FolderSessionNodeViewModel session, Guid? focusRepositoryId)
-    {
-        if (RefuseHiddenFolderSession(session))
-        {
-            return false;
-        }
 
-        var folder = session.Folder ?? AllFolders.FirstOrDefault(f => f.Id == session.FolderId);
-        if (folder is null)
-        {
-            return false;
-        }
-
-        // A preparation counts as live only while the AI panel still holds it for this session; a
-        // session flagged as preparing without one falls through to the launchable check.
-        var livePreparation = session.IsPreparing && (AiPanel?.HasLivePreparation(session.Id) ?? false);
-        // Sessions awaiting recovery are let through even when they can't launch an agent. A
-        // session being removed never is.
-        var launchable = !session.IsBeingRemoved
-            && (session.CanLaunchAgent || session.State == FolderSessionState.AwaitingRecovery);
-        // When there is no panel, or nothing to show in it, the folder page opens with this
-        // session selected. False tells the caller not to start an agent.
-        if (AiPanel is null || (!livePreparation && !launchable))
-        {
-            ShowFolderPage();
-            SelectFolderCore(folder);
-            ShowFolderPageFor(folder, session);
-            UpdateSidebarHighlights();
-            return false;
-        }
-
-        Onboarding.NotifyWorkspaceShown(session.Path);
-        Inbox.ClearAgentSessionsForWorktree(session.Path);
-        AcknowledgeAgentStatus(session);
-        if (CurrentFolder != folder)
-        {
-            CurrentFolder = folder;
-        }
-        // The workspace screen now shows the whole session, so any single worktree or selection is
-        // cleared.
-        CurrentWorktree = null;
-        Selection = null;
-        HighlightWorkspace(session);
-        ShowWorkspaceScreen();
-        PersistLastRepositoryAsync(folder.Id);
-        // A live preparation replaces the review. False keeps the caller from opening an agent
-        // over it.
-        if (livePreparation)
-        {
-            ClearFolderReview();
-            AiPanel.ShowFolderPreparation(session.Id);
-            return false;
-        }
-        EnsureFolderReview(session, focusRepositoryId);
-        return true;
-    }
 
     private async Task OpenFolderSessionAgentAsync(FolderSessionNodeViewModel session, string agentSessionId, string cwd)
     {
@@ -118,73 +63,6 @@ public partial class MainWindowViewModel : ViewModelBase
     private string TabKeyOfSession(string sessionKey)
         => _agentSessionByTab.FirstOrDefault(kv => kv.Value.SessionKey == sessionKey).Key;
 
-    /// <summary>
-    /// A session key is pinned to the first folder or standalone session it resolves to. Later cwd
-    /// changes then don't move it. Pins whose node has gone are dropped and resolved again.
-    /// </summary>
-    internal WorkspaceRowViewModel ResolveStatusNode(string sessionKey, string cwd)
-    {
-        if (!string.IsNullOrEmpty(sessionKey))
-        {
-            if (_folderSessionBySessionKey.TryGetValue(sessionKey, out var stickyFolderId))
-            {
-                if (FindFolderSessionById(stickyFolderId) is { } node)
-                {
-                    return node;
-                }
-                _folderSessionBySessionKey.Remove(sessionKey);
-            }
-
-            if (_standaloneSessionBySessionKey.TryGetValue(sessionKey, out var stickyStandaloneId))
-            {
-                if (FindStandaloneSessionById(stickyStandaloneId) is { } node)
-                {
-                    return node;
-                }
-                _standaloneSessionBySessionKey.Remove(sessionKey);
-            }
-
-            // The tab's directory is tried before the reported cwd.
-            var tabKey = TabKeyOfSession(sessionKey);
-            if (tabKey is not null && AiPanel?.DirectoryOfTab(tabKey) is { } tabPath)
-            {
-                if (FindFolderSessionByPath(tabPath) is { } folderByTab)
-                {
-                    _folderSessionBySessionKey[sessionKey] = folderByTab.Id;
-                    return folderByTab;
-                }
-
-                if (FindStandaloneSessionByPath(tabPath) is { } standaloneByTab)
-                {
-                    _standaloneSessionBySessionKey[sessionKey] = standaloneByTab.Id;
-                    return standaloneByTab;
-                }
-            }
-        }
-
-        // With no pin, no tab match and no cwd, there is nothing to resolve.
-        if (string.IsNullOrEmpty(cwd))
-        {
-            return null;
-        }
-
-        var node2 = ResolveStatusNodeByPath(cwd);
-        // Only folder and standalone sessions are pinned. A plain worktree match is resolved again
-        // each time.
-        if (!string.IsNullOrEmpty(sessionKey))
-        {
-            if (node2 is FolderSessionNodeViewModel folder)
-            {
-                _folderSessionBySessionKey[sessionKey] = folder.Id;
-            }
-            else if (node2 is StandaloneSessionNodeViewModel standalone)
-            {
-                _standaloneSessionBySessionKey[sessionKey] = standalone.Id;
-            }
-        }
-
-        return node2;
-    }
 
     private void ForgetStickySessionKey(string sessionKey)
     {

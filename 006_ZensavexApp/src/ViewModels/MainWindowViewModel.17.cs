@@ -6,11 +6,8 @@ namespace Zensavex.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
+
     #region Observable Properties
-
-    [ObservableProperty]
-    public partial string StatusMessage { get; set; } = AboutViewModel.StatusReady;
-
 
     [ObservableProperty]
     public partial bool HasNoRepositories { get; set; }
@@ -96,70 +93,8 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     public partial bool HasHiddenStandaloneSessions { get; set; }
 
-
     #endregion
-
     #region Selection & View Switching
-
-    /// <summary>
-    /// Switches the detail pane to the new selection. The old detail is unwired before the fields
-    /// are cleared, so its events and commands no longer reach this view model. A null selection
-    /// leaves both details null and the folder review untouched.
-    /// </summary>
-    partial void OnSelectionChanged(object? value)
-    {
-        if (_worktreeDetail is not null)
-            UnwireWorktreeDetail(_worktreeDetail);
-
-        // Only a real selection displaces the folder review; clearing the selection keeps it.
-        if (value is not null)
-            ClearFolderReview();
-
-        if (_repositoryDetail is not null)
-        {
-            // Unsubscribing here keeps the discarded repository detail from raising
-            // WorktreeCreated or CommentsRequested into this window.
-            _repositoryDetail.WorktreeCreated -= OnWorktreeCreated;
-            _repositoryDetail.CommentsRequested -= OnCommentsRequested;
-        }
-
-        _worktreeDetail = null;
-        _repositoryDetail = null;
-
-        // Without a scope factory, no detail is built and both detail properties report null.
-        if (value is WorktreeNodeViewModel worktree && _scopeFactory is not null)
-        {
-            // The current coauthor setting is passed at construction; later toggles reach it
-            // through OnShowCoauthorsChanged.
-            _worktreeDetail = new WorktreeDetailViewModel(worktree, _scopeFactory, ShowCoauthors, true);
-            WireWorktreeDetail(_worktreeDetail, isFolderAuthoritative: false);
-            // The load is not awaited, so the detail appears first and fills in its status as the
-            // load completes.
-            _worktreeDetail.LoadStatusCommand.ExecuteAsync(null);
-        }
-        else if (value is RepositoryNodeViewModel repository && _scopeFactory is not null)
-        {
-            _repositoryDetail = new RepositoryDetailViewModel(repository, _scopeFactory);
-            _repositoryDetail.WorktreeCreated += OnWorktreeCreated;
-            _repositoryDetail.CommentsRequested += OnCommentsRequested;
-            _repositoryDetail.OpenIntegrationsAction = OpenRepositoryAccountsAsync;
-            _repositoryDetail.InitializeAsync(CancellationToken.None);
-        }
-
-        // Raised only after both fields are reassigned, so bindings read the new detail and never
-        // the old one.
-        OnPropertyChanged("Detail");
-        OnPropertyChanged("CurrentWorktreeDetail");
-
-        if (AiPanel is not null)
-        {
-            // Set even when null, so the assistant panel drops the previous worktree's detail.
-            AiPanel.GitDetail = _worktreeDetail;
-            AiPanel.Properties.SetContext(value as WorktreeNodeViewModel);
-            RefreshStatusOffHintAsync(value as WorktreeNodeViewModel);
-        }
-    }
-
 
     partial void OnShowAllBranchesChanged(bool value)
     {

@@ -2,6 +2,7 @@ using System.IO;
 using System.Threading.Channels;
 
 using Avalonia.Threading;
+
 using Zensavex.Application.Dto;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.AgentStatus;

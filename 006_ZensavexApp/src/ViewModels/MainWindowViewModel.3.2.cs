@@ -74,6 +74,39 @@ public partial class MainWindowViewModel : ViewModelBase
         FocusWorktree(worktreePath);
     }
 
+    /// <summary>
+    /// Resolves a filesystem path to the folder session or worktree that owns it
+    /// and brings it forward.
+    /// </summary>
+    private void FocusWorktree(string worktreePath)
+    {
+        // A folder session that owns the path takes precedence over a worktree matched by path.
+        if (TryResolveFolderSessionOwner(worktreePath, null, out var owner))
+        {
+            FocusFolderSession(owner);
+            return;
+        }
+
+        var target = FindWorktreeByPath(worktreePath);
+        if (target is null)
+            return;
+        // Act 3: the owning folder is about to show its full detail, so mark its
+        // sessions as seen — the primary folder pill no longer carries its count.
+        Inbox.ClearAgentSessionsForWorktree(target.Path);
+        AcknowledgeAgentStatus(target);
+        if (target.IsAgentWorkspace)
+        {
+            SelectWorkspace(target);
+            AiPanel?.ShowAiTerminal();
+        }
+        else
+        {
+            SelectWorktree(target);
+            ShowWorkspaceScreen();
+            AiPanel?.ShowGit();
+        }
+    }
+
 
     // Visible for testing.
     // While a break is active the navigation is deferred until the break ends.
@@ -97,6 +130,52 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
+
+    // Visible for testing. Opens the requested conversation for its cwd, in the owning
+    // folder session if there is one, else in the AI panel.
+    // While a break is active the request is deferred until the break ends.
+    internal async Task HandleSessionOpenRequestAsync(Zensavex.Application.Services.SessionOpenRequest e)
+    {
+        try
+        {
+            if (Health.IsBreakActive)
+            {
+                // The replay goes through OnSessionOpenRequested, so when the break ends the
+                // request is posted to the UI thread again rather than run inline.
+                _deferredNavigation = () => OnSessionOpenRequested(this, e);
+                return;
+            }
+            ActivateMainWindow();
+            // A folder session owner takes the request before any repository or AI-panel state is
+            // changed.
+            if (TryResolveFolderSessionOwner(e.Cwd, null, out var owner))
+            {
+                await OpenFolderSessionAgentAsync(owner, e.SessionId, e.Cwd);
+                return;
+            }
+
+            var repo = FindRepositoryByPath(e.Cwd);
+            if (repo is not null && !ReferenceEquals(CurrentRepository, repo))
+                CurrentRepository = repo;
+
+            // Resume the requested session, else the one last opened for this cwd,
+            // else start a fresh one.
+            ShowWorkspaceScreen();
+            // The explicit session id wins. Otherwise the session last opened for the normalized
+            // cwd is resumed. If neither exists, null starts a fresh session.
+            var resumeId = !string.IsNullOrWhiteSpace(e.SessionId)
+                ? e.SessionId
+                : _sessionByCwd.TryGetValue(WorkspacePathMatcher.Normalize(e.Cwd), out var known)
+                    ? known
+                    : null;
+            if (AiPanel is not null)
+                await AiPanel.OpenSessionAsync(e.Cwd, repo?.Id, resumeId);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Handling session-open request failed");
+        }
+    }
 
     private static void ActivateMainWindow()
     {
@@ -228,6 +307,26 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
+    [RelayCommand]
+    private async Task OpenRepositoryInProviderAsync(RepositoryNodeViewModel? node)
+    {
+        if (_filesystemOpener is null)
+            return;
+        var url = node?.WebUrl;
+        if (string.IsNullOrWhiteSpace(url))
+            return;
+        try
+        {
+            await _filesystemOpener.OpenUrlAsync(url);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Failed to open repository page {Url}", url);
+            StatusMessage = $"Failed to open repository page: {ex.Message}";
+            // node is non-null here, because the url was read from it and checked above.
+            Toasts.Show($"Couldn't open {node!.ProviderDisplayName ?? "the repository page"}: {ex.Message}");
+        }
+    }
 
     [RelayCommand]
     private async Task OpenWorktreeInTerminalAsync(WorktreeNodeViewModel? node)

@@ -170,6 +170,8 @@ public partial class MainWindowViewModel : ViewModelBase
     public ObservableCollection<RepositoryNodeViewModel> OtherRepositories { get; } = new();
     public ObservableCollection<RepositoryGroupViewModel> RepositoryGroups { get; } = new();
 
+    [ObservableProperty] private string statusMessage = string.Empty;
+
 
     public ObservableCollection<string> AllLocalBranches { get; } = [];
 

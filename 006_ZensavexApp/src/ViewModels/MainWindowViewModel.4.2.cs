@@ -345,6 +345,85 @@ public partial class MainWindowViewModel : ViewModelBase
         });
     }
 
+    // Offer moving a task to a new provider status for the given surface.
+    // The prompt owns its own dialog scope.
+    internal async Task MaybeOfferIssueStatusChangeAsync(
+        IssueStatusSurface surface,
+        Guid? issueId = null,
+        Guid? worktreeId = null)
+    {
+        if (_scopeFactory is null)
+        {
+            return;
+        }
+
+        try
+        {
+            using var scope = _scopeFactory.CreateScope();
+            var svc = scope.ServiceProvider.GetRequiredService<IIssueStatusService>();
+            // An issue id takes precedence over a worktree id; with neither, there is no target.
+            var target = issueId is { } i
+                ? await svc.FindTargetByIssueIdAsync(i)
+                : worktreeId is { } w
+                    ? await svc.FindTargetForWorktreeAsync(w)
+                    : null;
+            if (target is null)
+            {
+                return; // Not an issue-backed worktree. No-op.
+            }
+
+            var decision = await svc.GetDecisionAsync(surface, target.IntegrationAccountId);
+            // Always means "don't ask again", so no prompt appears and no status change is made
+            // here.
+            if (decision.Mode == IssueStatusPromptMode.Always)
+            {
+                return; // "Don't ask again" — never prompt for this surface+account.
+            }
+
+            if (decision.Mode == IssueStatusPromptMode.AutoApply)
+            {
+                // Consent is established — apply without asking.
+                var auto = await svc.TryAutoApplyAsync(surface, target.IssueId);
+                // Any outcome other than Applied or Failed falls through to the manual prompt.
+                switch (auto.Outcome)
+                {
+                    case IssueStatusAutoApplyOutcome.Applied:
+                        Toasts.Show($"Changed {target.Label} to “{auto.StatusName}”");
+                        return;
+                    case IssueStatusAutoApplyOutcome.Failed:
+                        Toasts.Show($"Couldn't change status of {target.Label}: {auto.Error}");
+                        return;
+                    default:
+                        break; // Fell back to the prompt below.
+                }
+            }
+
+            var options = await svc.GetOptionsAsync(target.IssueId);
+            // With no status options there is nothing to offer, so the prompt is skipped.
+            if (options.Options.Count == 0)
+            {
+                return; // Nothing to offer.
+            }
+
+            var dialogs = scope.ServiceProvider.GetService<IDialogService>();
+            // No prompt is shown before the main window exists to own the dialog.
+            if (dialogs is null || !dialogs.HasOwner)
+            {
+                return;
+            }
+
+            var prompt = new IssueStatusPromptDialogViewModel(
+                _scopeFactory, target, surface, options, decision.RememberedStatus);
+            // The prompt gets the scope factory to open its own scope, because this scope ends
+            // once the dialog returns.
+            await dialogs.ShowDialogAsync<bool>(prompt);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Offering a task status change failed");
+        }
+    }
+
 
     private async Task ShowReportProblemDialogAsync(ReportRequest request)
     {

@@ -239,10 +239,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    // ---- Workspace actions ---------------------------------------------
-
-    [RelayCommand]
-    private Task CreateWorktreeAsync(RepositoryNodeViewModel? node) => OpenCreateWorktreeDialogAsync(node);
 
     /// <summary>
     /// Opens the add-workspace dialog for the current repository with <paramref name="branchName"/>
@@ -416,6 +412,111 @@ public partial class MainWindowViewModel : ViewModelBase
             // Shown after the finally block, so the modal never runs while IsBusy is still set.
             await ShowErrorDialogAsync("Couldn't remove the repository", failure);
         }
+    }
+
+    // Merge dialog: destination worktree fixed to the current Commits
+    // panel selection so user intent stays explicit. Source worktree is
+    // resolved from the Branches row the hamburger was opened on.
+    [RelayCommand]
+    private async Task MergeBranchAsync(WorktreeNodeViewModel? sourceNode)
+    {
+        if (sourceNode is null || _scopeFactory is null) return;
+        // The merge target is always the selected workspace, never the row the menu was opened on.
+        if (CurrentWorktree is null)
+        {
+            StatusMessage = "Select a workspace before merging.";
+            return;
+        }
+        var sourceBranchName = sourceNode.BranchName;
+        if (string.IsNullOrWhiteSpace(sourceBranchName))
+        {
+            StatusMessage = "Source branch has no name (detached HEAD).";
+            return;
+        }
+        // Compared ordinally, so names that differ only in case count as different branches.
+        if (string.Equals(sourceBranchName, CurrentWorktree.BranchName, StringComparison.Ordinal))
+        {
+            StatusMessage = "Cannot merge a branch into itself.";
+            return;
+        }
+
+        if (_dialogService is null) return;
+        var dialogVm = new MergeDialogViewModel(
+            sourceNode.RepositoryId,
+            CurrentWorktree.Id,
+            CurrentWorktree.BranchName,
+            sourceBranchName,
+            _scopeFactory);
+        await dialogVm.LoadAsync();
+        var saved = await _dialogService.ShowDialogAsync<bool>(dialogVm);
+        if (!saved || dialogVm.Result is null) return;
+
+        // Id and path are captured after the dialog closes. A selection change during the
+        // operation therefore does not retarget it.
+        var targetWorktreeId = CurrentWorktree.Id;
+        var targetWorktreePath = CurrentWorktree.Path;
+        await RunGitOperationAsync(
+            targetWorktreeId,
+            targetWorktreePath,
+            async () =>
+            {
+                using var scope = _scopeFactory.CreateScope();
+                var svc = scope.ServiceProvider.GetRequiredService<IBranchOpsService>();
+                await svc.MergeAsync(targetWorktreeId, dialogVm.Result.SourceRef, dialogVm.Result.Mode, dialogVm.Result.Message);
+            },
+            $"Merging {dialogVm.Result.SourceRef}...",
+            $"Merged {dialogVm.Result.SourceRef}.",
+            "Merge");
+    }
+
+    [RelayCommand]
+    private async Task RebaseBranchAsync(WorktreeNodeViewModel? sourceNode)
+    {
+        if (sourceNode is null || _scopeFactory is null) return;
+        if (CurrentWorktree is null)
+        {
+            StatusMessage = "Select a workspace before rebasing.";
+            return;
+        }
+        var ontoBranchName = sourceNode.BranchName;
+        if (string.IsNullOrWhiteSpace(ontoBranchName))
+        {
+            StatusMessage = "Onto branch has no name (detached HEAD).";
+            return;
+        }
+        // A rebase onto the workspace's own branch is refused here, before any dialog opens.
+        if (string.Equals(ontoBranchName, CurrentWorktree.BranchName, StringComparison.Ordinal))
+        {
+            StatusMessage = "Cannot rebase a branch onto itself.";
+            return;
+        }
+
+        if (_dialogService is null) return;
+        var dialogVm = new RebaseDialogViewModel(
+            sourceNode.RepositoryId,
+            CurrentWorktree.Id,
+            CurrentWorktree.BranchName,
+            ontoBranchName,
+            _scopeFactory);
+        await dialogVm.LoadAsync();
+        var saved = await _dialogService.ShowDialogAsync<bool>(dialogVm);
+        if (!saved || dialogVm.Result is null) return;
+
+        // Captured once, so the lambda and the scaffold both act on the same worktree.
+        var targetWorktreeId = CurrentWorktree.Id;
+        var targetWorktreePath = CurrentWorktree.Path;
+        await RunGitOperationAsync(
+            targetWorktreeId,
+            targetWorktreePath,
+            async () =>
+            {
+                using var scope = _scopeFactory.CreateScope();
+                var svc = scope.ServiceProvider.GetRequiredService<IBranchOpsService>();
+                await svc.RebaseAsync(targetWorktreeId, dialogVm.Result.OntoRef, dialogVm.Result.Options);
+            },
+            $"Rebasing onto {dialogVm.Result.OntoRef}...",
+            $"Rebased onto {dialogVm.Result.OntoRef}.",
+            "Rebase");
     }
 
 

@@ -51,6 +51,18 @@ public partial class MainWindowViewModel : ViewModelBase
     public string FileManagerLabel => FileManagerLabels.ShowInFileManager;
 
 
+    [RelayCommand]
+    private void SelectRepository(RepositoryNodeViewModel? repo)
+    {
+        if (repo == null)
+            return;
+        // The page is shown before the state change, and the page content is loaded last from the
+        // selected node.
+        ShowRepositoryPage();
+        SelectRepositoryCore(repo);
+        RepositoryPage.ShowAsync(repo);
+    }
+
     /// <summary>
     /// The rail/repo-selection state change without any navigation, used by
     /// <see cref="SelectRepository"/>.
@@ -293,6 +305,15 @@ public partial class MainWindowViewModel : ViewModelBase
         return path;
     }
 
+    [RelayCommand]
+    private async Task CreateAgentWorkspaceAsync(RepositoryNodeViewModel? repo)
+    {
+        // Without a per-repo target, fall back to the repository the user is
+        // looking at.
+        repo ??= CurrentRepository;
+        if (repo == null || AiPanel == null) return;
+        await CreateWorkspaceAndFocusAsync(repo.Id);
+    }
 
     /// <summary>
     /// A repository-page starter card (#322): creates a workspace just like the

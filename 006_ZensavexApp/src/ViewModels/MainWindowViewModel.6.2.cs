@@ -233,6 +233,10 @@ public partial class MainWindowViewModel : ViewModelBase
     private Task OpenSettingsAsync() =>
         OpenSettingsCoreAsync(SettingsPane.Agents);
 
+    [RelayCommand]
+    private Task OpenAboutAsync() =>
+        OpenSettingsCoreAsync(SettingsPane.General, "DiagnosticsSection");
+
 
     [RelayCommand]
     private Task OpenIntegrationsAsync() =>
@@ -294,6 +298,80 @@ public partial class MainWindowViewModel : ViewModelBase
                 }
             });
 
+    private async Task ApplyCommittedSettingsAsync(SettingsRefresh changes)
+    {
+        // Account changes reach onboarding, the repository detail and
+        // the worktree PR lists.
+        if (changes.HasFlag(SettingsRefresh.Accounts))
+        {
+            await PushOnboardingAccountStateAsync();
+            if (_repositoryDetail is not null)
+            {
+                await _repositoryDetail.ReloadAccountsAsync();
+            }
+            if (_worktreeDetail is not null)
+            {
+                await _worktreeDetail.LoadPrAccountsAndPrsCommand.ExecuteAsync(null);
+            }
+        }
+
+        if (changes.HasFlag(SettingsRefresh.Experimental))
+        {
+            await LoadExperimentalSettingsAsync(force: true);
+        }
+
+        if (changes.HasFlag(SettingsRefresh.ClaudeTelemetry))
+        {
+            await ReloadClaudeTelemetrySettingAsync(true);
+        }
+
+        if (changes.HasFlag(SettingsRefresh.Onboarding))
+        {
+            await Onboarding.LoadAsync(force: true);
+        }
+
+        if (changes.HasFlag(SettingsRefresh.AgentStatus))
+        {
+            await RecheckStatusOffHintAsync();
+        }
+
+        if (changes.HasFlag(SettingsRefresh.AgentOptions) && AiPanel is not null)
+        {
+            // Tab-bar menus hold point-in-time snapshots.
+            await AiPanel.RefreshAddTabOptionsAsync(force: true);
+        }
+
+        // Profile edits reach the open workspace's properties at commit
+        // rather than at the next workspace switch.
+        if (changes.HasFlag(SettingsRefresh.ClaudeProfiles) &&
+            AiPanel?.Properties is { Node: not null } propertiesVm)
+        {
+            await propertiesVm.RefreshAsync(true);
+        }
+
+        if (changes.HasFlag(SettingsRefresh.Health))
+        {
+            await Health.ApplySettingsAsync(DateTime.UtcNow, true);
+        }
+
+        // Both loads run for either flag so the issue list and archive stay consistent with the
+        // current accounts.
+        if (changes.HasFlag(SettingsRefresh.Inbox) || changes.HasFlag(SettingsRefresh.Accounts))
+        {
+            // Accounts too: the cached issues can go stale when an
+            // account is added or removed.
+            await Inbox.LoadIssuesAsync(force: true);
+
+            // Reload the archive on commit too.
+            await Inbox.LoadArchiveAsync(force: true);
+        }
+
+        // Badge, inbox and account changes all move the app badge.
+        if ((changes & (SettingsRefresh.Badge | SettingsRefresh.Inbox | SettingsRefresh.Accounts)) != 0)
+        {
+            await UpdateAppBadgeAsync(true);
+        }
+    }
 
     [RelayCommand]
     private Task CheckForUpdatesAsync() => ShowDialogAsync(

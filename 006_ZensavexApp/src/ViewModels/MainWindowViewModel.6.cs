@@ -19,87 +19,7 @@ namespace Zensavex.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-	/// <summary>
-	/// Offers an out-of-band task status change for an issue, or for the issue behind a worktree,
-	/// as the user chose: ask first (a dialog offering the available states), change it
-	/// automatically, or never.
-	/// </summary>
-	internal async Task MaybeOfferIssueStatusChangeAsync(
-		IssueStatusSurface surface, Guid? issueId = null, Guid? worktreeId = null)
-	{
-		if (_scopeFactory is null)
-		{
-			return;
-		}
 
-		try
-		{
-			using var scope = _scopeFactory.CreateScope();
-			var service = scope.ServiceProvider.GetRequiredService<IIssueStatusService>();
-
-			// An issue id wins over a worktree id; with neither, there is no target and nothing is
-			// offered.
-			var target = issueId is { } id
-				? await service.FindTargetByIssueIdAsync(id)
-				: worktreeId is { } wt
-					? await service.FindTargetForWorktreeAsync(wt)
-					: null;
-			if (target is null)
-			{
-				return;
-			}
-
-			var decision = await service.GetDecisionAsync(surface, target.IntegrationAccountId);
-			switch (decision.Mode)
-			{
-				case IssueStatusPromptMode.None:
-					// The user said never.
-
-					return;
-
-				case IssueStatusPromptMode.Automatic:
-					var auto = await service.TryAutoApplyAsync(surface, target.IssueId);
-					// NeedsChoice, and any other outcome, falls through to the prompt.
-					switch (auto.Outcome)
-					{
-						case IssueStatusAutoApplyOutcome.Applied:
-							Toasts.Show($"Changed {target.Label} to “{auto.StatusName}”", null);
-							return;
-						case IssueStatusAutoApplyOutcome.Failed:
-							Toasts.Show($"Couldn't change status of {target.Label}: {auto.Error}", null);
-							return;
-					}
-
-					// NeedsChoice: nothing could be applied silently — fall through to the prompt
-					// so the user picks a status.
-					break;
-			}
-
-			var store = await service.GetOptionsAsync(target.IssueId);
-			// With no states to offer, no dialog opens, even when automatic mode could not apply
-			// one.
-			if (store.Options.Count == 0)
-			{
-				return;
-			}
-
-			// The prompt needs an owner window; without one there is nothing to show.
-			var dialogs = scope.ServiceProvider.GetService<IDialogService>();
-			if (dialogs is null || !dialogs.HasOwner)
-			{
-				return;
-			}
-
-			var prompt = new IssueStatusPromptDialogViewModel(
-				_scopeFactory, target, surface, store, decision.RememberedStatus);
-			await dialogs.ShowDialogAsync<bool>(prompt);
-		}
-		catch (Exception ex)
-		{
-			// Failures are only logged; the user is never interrupted by this optional offer.
-			_logger?.LogWarning(ex, "Offering a task status change failed");
-		}
-	}
 
 	public async Task InitializeAsync()
 	{
@@ -246,6 +166,13 @@ public partial class MainWindowViewModel : ViewModelBase
 
 			await RefreshFirstLaunchAsync();
 		}
+	}
+
+	[RelayCommand]
+	private Task OpenReportProblemAsync()
+	{
+		return ShowReportProblemDialogAsync(
+			new ReportRequest(ReportTrigger.UserMenu, SessionSnapshot: null, DefaultDescription: null));
 	}
 
 

@@ -70,6 +70,98 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
 
+    /// <summary>
+    /// Rebuilds the sidebar tree against the live <c>repo_service</c>, reusing unchanged node
+    /// instances so UI selection stays valid.
+    /// </summary>
+    private async Task RefreshCoreAsync()
+    {
+        if (_scopeFactory == null) return;
+
+        var sw = Stopwatch.StartNew();
+        using var scope = _scopeFactory.CreateScope();
+        var repo = scope.ServiceProvider.GetRequiredService<IRepoService>();
+        var repos = await repo.ListRepositoriesAsync();
+
+        // ToDictionary throws on a duplicate Id, so each node in AllRepositories must have a
+        // distinct Id.
+        var existingById = AllRepositories.ToDictionary(r => r.Id);
+        var desired = new List<RepositoryNodeViewModel>(repos.Count);
+        foreach (var item in repos.OrderBy(r => r.DisplayName, StringComparer.OrdinalIgnoreCase))
+        {
+            // An existing node is updated in place rather than replaced, so selection and bindings
+            // that hold it stay valid.
+            if (existingById.TryGetValue(item.Id, out var vm)) vm.Apply(item);
+            else vm = new RepositoryNodeViewModel(item);
+            desired.Add(vm);
+        }
+
+        var desiredRepoIds = desired.Select(r => r.Id).ToHashSet();
+
+        // Clear agent_session volatiles only for repos that left the catalog this refresh (not every node).
+        foreach (var vm in AllRepositories.Where(r => !desiredRepoIds.Contains(r.Id)).ToList())
+            ForgetRepositoryAgentState(vm);
+
+        // The repository list is reconciled before worktrees are read. Repositories new in this
+        // pass then get their worktrees too, and removed ones are no longer queried.
+        ReconcileRepositoryGroup(AllRepositories, desired);
+
+        // Worktrees are listed per repository and reconciled against the Worktrees
+        // already nested under each RepositoryNodeViewModel.
+        foreach (var vm in AllRepositories)
+        {
+            var wtItems = await repo.ListWorktreesAsync(vm.Id);
+            var wtById = wtItems.ToDictionary(w => w.Id);
+
+            // Worktrees that are no longer listed go through DropWorktreeNode first, so their
+            // agent state and folder-session link are cleared. The reconcile below would only
+            // remove them.
+            foreach (var wt in vm.Worktrees.Where(w => !wtById.ContainsKey(w.Id)).ToList())
+                DropWorktreeNode(vm, wt);
+
+            var wtExisting = vm.Worktrees.ToDictionary(w => w.Id);
+            var wtDesired = new List<WorktreeNodeViewModel>(wtItems.Count);
+            foreach (var item in wtItems)
+            {
+                // An optimistically deleted scope stays out of the tree while the background delete is
+                // still running, so a refresh can't bring it back as a "ghost" row. When the delete fails,
+                // DeleteWorktreeOptimisticAsync's catch refreshes (clearing the pending flag) and the row returns.
+                if (_pendingWorktreeDeletions.Contains(item.Id)) continue;
+                if (wtExisting.TryGetValue(item.Id, out var wtVm)) wtVm.Apply(item);
+                else wtVm = new WorktreeNodeViewModel(item);
+                wtDesired.Add(wtVm);
+            }
+
+            NodeReconciler.ReconcileById(vm.Worktrees, wtDesired, w => w.Id);
+            vm.SyncAgentWorkspaces();
+        }
+
+        // Folder nodes and the sessions under each.
+        await ReconcileFolderNodesAsync(scope);
+
+        // This runs after folder nodes are reconciled, so it maps against the current folder
+        // sessions.
+        MapNestedSessionRows();
+
+        // Partition the sidebar into Recent and Other and refresh each group's inline org groups.
+        SyncRepositoryGroups();
+        // Selection is resolved after the groups are rebuilt. The highlight comes after selection
+        // because it re-finds rows in the final tree.
+        ReconcileCurrentSelection();
+        ReconcileWorkspaceHighlight();
+        OnPropertyChanged(nameof(FilteredRepositories));
+        OnPropertyChanged(nameof(CurrentRepositoryWorktrees));
+        // Folders are configured places too: a folder registered and still empty must show the
+        // configured sidebar, not the first-run screen.
+        HasNoRepositories = AllRepositories.Count == 0 && AllFolders.Count == 0;
+        PushOnboardingRepositoryState();
+
+        sw.Stop();
+        _logger?.LogInformation(
+            "repos: refresh loaded {RepoCount} repos in {ElapsedMs}ms",
+            AllRepositories.Count, sw.ElapsedMilliseconds);
+    }
+
     private void ReconcileWorkspaceHighlight()
     {
         // A known terminal directory wins: the highlight follows that path, whatever row was

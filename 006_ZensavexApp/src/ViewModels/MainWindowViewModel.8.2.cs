@@ -61,5 +61,57 @@ namespace Zensavex.App.ViewModels
             ReconcileFolderNodes(listed);
         }
 
+
+        /// <summary>
+        /// Keeps or creates a session card for every session the folder holds, removes the
+        /// ones the folder no longer lists (the store is the authority on which exist),
+        /// and shows them in the order it gave.
+        /// </summary>
+        private void ReconcileFolderSessionNodes(
+            FolderNodeViewModel folder,
+            IReadOnlyList<FolderSessionSummary> sessions)
+        {
+            var listedIds = sessions.Select(s => s.Id).ToHashSet();
+
+            // Remove sessions the folder list no longer holds.
+            foreach (var stale in folder.Sessions.Where(s => !listedIds.Contains(s.Id)).ToList())
+            {
+                DropFolderSessionNode(folder, stale);
+            }
+
+            // Built after stale sessions are removed, so only surviving cards are reused.
+            var existing = folder.Sessions.ToDictionary(s => s.Id);
+            var desired = new List<FolderSessionNodeViewModel>(sessions.Count);
+
+            foreach (var session in sessions)
+            {
+                if (!existing.TryGetValue(session.Id, out var node))
+                {
+                    node = new FolderSessionNodeViewModel(session);
+                }
+                else
+                {
+                    node.Apply(session);
+                }
+
+                // Set on every pass so a session moved between folders points at its current
+                // folder.
+                node.Folder = folder;
+                node.IsRemovingHere = _folderSessionsRemovingHere.Contains(session.Id);
+
+                // A running session whose agent ended along with the last run.
+                if (_folderSessionsStoppedWithZensavex.Remove(session.Id)
+                    && session.State == FolderSessionState.Running)
+                {
+                    node.AgentStoppedWithZensavex = true;
+                }
+
+                desired.Add(node);
+            }
+
+            NodeReconciler.ReconcileById(folder.Sessions, desired, s => s.Id);
+            folder.RaiseSessionsDerived();
+        }
+
     }
 }

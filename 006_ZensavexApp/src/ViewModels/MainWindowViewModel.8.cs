@@ -68,6 +68,11 @@ namespace Zensavex.App.ViewModels
         }
 
 
+        [RelayCommand]
+        private System.Threading.Tasks.Task CreateWorktreeAsync(RepositoryNodeViewModel node)
+            => OpenCreateWorktreeDialogAsync(node, presetBranch: null);
+
+
         /// <summary>
         /// Returns the created worktree so callers can act on it, as the cherry-pick flow does.
         /// Returns null if a dependency is missing, the user cancels, or creation fails. A failure
@@ -125,116 +130,6 @@ namespace Zensavex.App.ViewModels
             }
         }
 
-
-        [RelayCommand]
-        private async System.Threading.Tasks.Task MergeBranchAsync(WorktreeNodeViewModel sourceNode)
-        {
-            if (sourceNode is null || _scopeFactory is null) return;
-            if (CurrentWorktree is null)
-            {
-                StatusMessage = "Select a workspace before merging.";
-                return;
-            }
-
-            var sourceRef = sourceNode.BranchName;
-            if (string.IsNullOrWhiteSpace(sourceRef))
-            {
-                StatusMessage = "Source branch has no name (detached HEAD).";
-                return;
-            }
-            // The comparison is ordinal, so names that differ only in case are treated as
-            // different branches.
-            if (string.Equals(sourceRef, CurrentWorktree.BranchName, StringComparison.Ordinal))
-            {
-                StatusMessage = "Cannot merge a branch into itself.";
-                return;
-            }
-
-            if (_dialogService is null) return;
-            var dialogVm = new MergeDialogViewModel(
-                sourceNode.RepositoryId,
-                CurrentWorktree.Id,
-                CurrentWorktree.BranchName,
-                sourceRef,
-                _scopeFactory);
-            await dialogVm.LoadAsync();
-
-            var ok = await _dialogService.ShowDialogAsync<bool>(dialogVm);
-            if (!ok || dialogVm.Result is null) return;
-
-            // Capture the target's id and path before the operation starts. Then a selection
-            // change while it runs can't redirect the merge or the status messages to another
-            // worktree.
-            var targetWorktreeId = CurrentWorktree.Id;
-            var targetWorktreePath = CurrentWorktree.Path;
-            await RunGitOperationAsync(targetWorktreeId, targetWorktreePath, async () =>
-            {
-                // The compiler doesn't carry the field's earlier null check into the lambda, so
-                // the null-forgiving operator is needed here.
-                using var scope = _scopeFactory!.CreateScope();
-                var svc = scope.ServiceProvider.GetRequiredService<IBranchOpsService>();
-                await svc.MergeAsync(
-                    targetWorktreeId,
-                    dialogVm.Result.SourceRef,
-                    dialogVm.Result.Mode,
-                    dialogVm.Result.Message);
-            }, busyStatus: "Merging " + dialogVm.Result.SourceRef + "...",
-               successStatus: "Merged " + dialogVm.Result.SourceRef + ".",
-               operationLabel: "Merge");
-        }
-
-        [RelayCommand]
-        private async System.Threading.Tasks.Task RebaseBranchAsync(WorktreeNodeViewModel sourceNode)
-        {
-            if (sourceNode is null || _scopeFactory is null) return;
-            if (CurrentWorktree is null)
-            {
-                StatusMessage = "Select a workspace before rebasing.";
-                return;
-            }
-
-            // The clicked node supplies the branch to rebase onto. The worktree that gets rebased
-            // is the current one.
-            var ontoRef = sourceNode.BranchName;
-            if (string.IsNullOrWhiteSpace(ontoRef))
-            {
-                StatusMessage = "Onto branch has no name (detached HEAD).";
-                return;
-            }
-            if (string.Equals(ontoRef, CurrentWorktree.BranchName, StringComparison.Ordinal))
-            {
-                StatusMessage = "Cannot rebase a branch onto itself.";
-                return;
-            }
-
-            if (_dialogService is null) return;
-            var dialogVm = new RebaseDialogViewModel(
-                sourceNode.RepositoryId,
-                CurrentWorktree.Id,
-                CurrentWorktree.BranchName,
-                ontoRef,
-                _scopeFactory);
-            await dialogVm.LoadAsync();
-
-            var ok = await _dialogService.ShowDialogAsync<bool>(dialogVm);
-            if (!ok || dialogVm.Result is null) return;
-
-            // Same capture as in the merge: the rebase stays bound to the worktree that was
-            // current when the dialog closed.
-            var targetWorktreeId = CurrentWorktree.Id;
-            var targetWorktreePath = CurrentWorktree.Path;
-            await RunGitOperationAsync(targetWorktreeId, targetWorktreePath, async () =>
-            {
-                using var scope = _scopeFactory!.CreateScope();
-                var svc = scope.ServiceProvider.GetRequiredService<IBranchOpsService>();
-                await svc.RebaseAsync(
-                    targetWorktreeId,
-                    dialogVm.Result.OntoRef,
-                    dialogVm.Result.Options);
-            }, busyStatus: "Rebasing onto " + dialogVm.Result.OntoRef + "...",
-               successStatus: "Rebased onto " + dialogVm.Result.OntoRef + ".",
-               operationLabel: "Rebase");
-        }
 
         [RelayCommand]
         private async System.Threading.Tasks.Task CherryPickFromBranchAsync(WorktreeNodeViewModel sourceNode)

@@ -76,21 +76,117 @@ public partial class MainWindowViewModel : ViewModelBase
         => AllFolderSessions.FirstOrDefault(s => string.Equals(s.Path, path, StringComparison.Ordinal));
 
 
-    [RelayCommand]
-    private void SelectFolder(FolderNodeViewModel folder)
+    private async Task RemoveFolderNodeAsync(FolderNodeViewModel node)
     {
+        // Held across the removal and the follow-up sync so a concurrent refresh can't rebuild the
+        // tree halfway through.
+        await _refreshGate.WaitAsync();
+        try
+        {
+            var existing = AllFolders.FirstOrDefault(f => f.Id == node.Id);
+            if (existing != null)
+            {
+                // Copied with ToList because DropFolderSessionNode may remove sessions from this
+                // collection while it is enumerated.
+                foreach (var session in existing.Sessions.ToList())
+                {
+                    DropFolderSessionNode(existing, session);
+                }
+
+                AllFolders.Remove(existing);
+            }
+
+            // Runs even when the folder was already gone, so ownership, groups and selection still
+            // settle to the current tree.
+            MapNestedSessionRows();
+            SyncRepositoryGroups();
+            ReconcileCurrentSelection();
+            // Both lists must be empty for the onboarding empty state; a lone folder counts as
+            // content.
+            HasNoRepositories = AllRepositories.Count == 0 && AllFolders.Count == 0;
+            PushOnboardingRepositoryState();
+        }
+        finally
+        {
+            _refreshGate.Release();
+        }
+    }
+
+
+    [RelayCommand]
+    private void SelectFolderSession(FolderSessionNodeViewModel session)
+    {
+        if (session == null)
+        {
+            return;
+        }
+
+        SelectFolderSessionCore(session, null);
+    }
+
+    /// <summary>"N changes" opens that session's whole change set — every repository it assigned — not
+    /// the one workspace row the click came from. No agent starts.</summary>
+    [RelayCommand]
+    private void ReviewFolderSessionChanges(FolderSessionNodeViewModel session)
+    {
+        if (session == null || AiPanel == null)
+        {
+            return;
+        }
+
+        // Session.Folder can be unset on a fresh node, so the folder is also looked up by
+        // FolderId.
+        var folder = session.Folder ?? AllFolders.FirstOrDefault(f => f.Id == session.FolderId);
         if (folder == null)
         {
             return;
         }
 
-        // A folder is a place you're picking among sessions — walk there without starting an agent, the
-        // way a workspace is.
-        ShowFolderPage();
-        SelectFolderCore(folder);
-        ShowFolderPageFor(folder);
+        // These states get no review; SelectFolderSessionCore routes them to the folder page or
+        // the preparation view instead.
+        if (session.IsPreparing || session.IsBeingRemoved || session.NeedsRecovery)
+        {
+            // Nothing worth reviewing (building, tearing down, or broken) — put the user somewhere
+            // useful instead.
+            SelectFolderSessionCore(session, null);
+            return;
+        }
+
+        Inbox.ClearAgentSessionsForWorktree(session.Path);
+        AcknowledgeAgentStatus(session);
+        if (!ReferenceEquals(CurrentFolder, folder))
+        {
+            CurrentFolder = folder;
+        }
+
+        CurrentWorktree = null;
+        Selection = null;
+        AiPanel.ShowRepository(folder.CanonicalPath);
+        HighlightWorkspace(session);
+        ShowWorkspaceScreen();
+        PersistLastRepositoryAsync(folder.Id);
+        // Opened after the screen and folder are set, so the review attaches to the panel that now
+        // shows this folder.
+        EnsureFolderReview(session, null);
+        AiPanel.ShowGit();
+        _folderReview?.ShowReviewLanding();
     }
 
+    /// <summary>Relaunch an idle agent from its dot's popover — the panel's exit card only covers a
+    /// session you're standing in, and the sidebar is where you look when you return.</summary>
+    [RelayCommand]
+    private void RelaunchFolderSessionAgent(FolderSessionNodeViewModel session)
+    {
+        if (session == null)
+        {
+            return;
+        }
+
+        // Cleared first so ShowStoppedWithZensavexCard no longer diverts SelectFolderSessionCore to
+        // the folder page.
+        session.AgentStoppedWithZensavex = false;
+        SelectFolderSessionCore(session, null);
+    }
 
     /// <summary>Every click on a folder session's worktree child lands in the session screen — the
     /// same role a plain workspace's terminal plays. Opening warms that session's agent — the same
@@ -127,6 +223,61 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             AiPanel.RevealGitTab();
         }
+    }
+
+    private bool EnterFolderSession(FolderSessionNodeViewModel session, Guid? focusRepositoryId)
+    {
+        var folder = session.Folder ?? AllFolders.FirstOrDefault(f => f.Id == session.FolderId);
+        if (folder == null)
+        {
+            return false;
+        }
+
+        // A session marked preparing counts only when the panel still runs its build; a stale flag
+        // falls through to the terminal check.
+        var preparing = session is { IsPreparing: true, Id: var preparingSession }
+            && AiPanel?.HasLivePreparation(preparingSession) == true;
+        var landsInTerminal = !session.IsBeingRemoved
+            && (session.CanLaunchAgent || session.State == FolderSessionState.Completed);
+        // Without a panel, or with a session that can neither prepare nor open a terminal, the
+        // user gets the folder page with the session focused.
+        if (AiPanel == null || !preparing && !landsInTerminal)
+        {
+            ShowFolderPage();
+            SelectFolderCore(folder);
+            ShowFolderPageFor(folder, session);
+            UpdateSidebarHighlights();
+            return false;
+        }
+
+        Onboarding.NotifyWorkspaceShown(session.Path);
+
+        Inbox.ClearAgentSessionsForWorktree(session.Path);
+
+        AcknowledgeAgentStatus(session);
+        if (!ReferenceEquals(CurrentFolder, folder))
+        {
+            CurrentFolder = folder;
+        }
+
+        CurrentWorktree = null;
+        Selection = null;
+
+        HighlightWorkspace(session);
+        ShowWorkspaceScreen();
+        PersistLastRepositoryAsync(folder.Id);
+
+        if (preparing)
+        {
+            // Manual checkout still in flight — the terminal holds the build output until it
+            // finishes, which starts the agent and opens the review.
+            ClearFolderReview();
+            AiPanel.ShowFolderPreparation(session.Id);
+            return false;
+        }
+
+        EnsureFolderReview(session, focusRepositoryId);
+        return true;
     }
 
 
@@ -220,6 +371,49 @@ public partial class MainWindowViewModel : ViewModelBase
         return folder?.DisplayName ?? "its folder";
     }
 
+
+    internal WorkspaceRowViewModel ResolveStatusNode(string sessionKey, string cwd)
+    {
+        if (!string.IsNullOrEmpty(sessionKey))
+        {
+            // A pinned key whose session has gone is dropped here so it falls through to the tab
+            // and path lookups.
+            if (_folderSessionBySessionKey.TryGetValue(sessionKey, out var memberFolderSessionId))
+            {
+                if (FindFolderSessionById(memberFolderSessionId) is { } folderSession)
+                {
+                    return folderSession;
+                }
+
+                _folderSessionBySessionKey.Remove(sessionKey);
+            }
+
+            var folderTabKey = TabKeyOfSession(sessionKey);
+            if (folderTabKey != null && AiPanel?.DirectoryOfTab(folderTabKey) is { } folderWorkspacePath)
+            {
+                if (FindFolderSessionByPath(folderWorkspacePath) is { } sessionViaTab)
+                {
+                    // Pinned so later events for this key skip the tab and path search.
+                    _folderSessionBySessionKey[sessionKey] = sessionViaTab.Id;
+                    return sessionViaTab;
+                }
+            }
+        }
+
+        if (string.IsNullOrEmpty(cwd))
+        {
+            return null;
+        }
+
+        var row = ResolveStatusNodeByPath(cwd);
+        // Only folder sessions are pinned; plain worktree rows keep resolving by path each time.
+        if (row is FolderSessionNodeViewModel folderSessionRow && !string.IsNullOrEmpty(sessionKey))
+        {
+            _folderSessionBySessionKey[sessionKey] = folderSessionRow.Id;
+        }
+
+        return row;
+    }
 
     /// <summary>Find the row an agent event's cwd lands in by matching the path against every
     /// known workspace at or under it; a member worktree resolves to its owning folder session.

@@ -211,48 +211,6 @@ public partial class MainWindowViewModel {
         FocusWorktree(activation.ActivatePath);
     }
 
-    private void FocusWorktree(string worktreePath)
-    {
-        // Resolution order matters: standalone sessions, then folder sessions, then added folders,
-        // and only then worktrees, so a path under a session resolves to the session and not to an
-        // enclosing worktree.
-        if (StandaloneSessionAt(worktreePath) is { } standaloneSession)
-        {
-            FocusStandaloneSession(standaloneSession);
-            return;
-        }
-        if (TryResolveFolderSessionOwner(worktreePath, null, out var folderSession))
-        {
-            FocusFolderSession(folderSession);
-            return;
-        }
-        // An added folder (a top-level sidebar row) has no worktree node:
-        // focus it in place.
-        if (FolderAt(worktreePath) is { } folder)
-        {
-            SelectFolder(folder);
-            return;
-        }
-
-        var wt = FindWorktreeByPath(worktreePath);
-        if (wt is null) return;
-
-        // Clear the worktree's whole aggregated set of agent sessions.
-        Inbox.ClearAgentSessionsForWorktree(wt.Path);
-        AcknowledgeAgentStatus(wt);
-
-        // Agent workspaces land on the AI terminal; other worktrees open the git view.
-        if (wt.IsAgentWorkspace)
-        {
-            SelectWorkspace(wt);
-            AiPanel?.ShowAiTerminal();
-            return;
-        }
-
-        SelectWorktree(wt);
-        ShowWorkspaceScreen();
-        AiPanel?.ShowGit();
-    }
 
     /// <summary>
     /// Focus a worktree the user chose from an attention surface
@@ -307,83 +265,6 @@ public partial class MainWindowViewModel {
         SessionOpenRequest e) =>
         Dispatcher.UIThread.Post(
             async () => await HandleSessionOpenRequestAsync(e));
-
-    internal async Task HandleSessionOpenRequestAsync(SessionOpenRequest e)
-    {
-        try
-        {
-            if (Health.IsBreakActive)
-            {
-                // A break covers the shell; every other navigation
-                // defers the same way.
-                _deferredNavigation = () => OnSessionOpenRequested(this, e);
-                return;
-            }
-
-            // Activate main FIRST, before anything that can throw.
-            ActivateMainWindow();
-
-            // A folder session isn't a repo/worktree node, so it never
-            // resolves through FindRepositoryByPath below — checked first
-            // and short-circuited.
-            if (TryResolveFolderSessionOwner(
-                    e.Cwd,
-                    null,
-                    out var folderSession))
-            {
-                await OpenFolderSessionAgentAsync(
-                    folderSession,
-                    e.SessionId,
-                    e.Cwd);
-                return;
-            }
-            if (StandaloneSessionAt(e.Cwd) is { } standaloneSession)
-            {
-                await OpenStandaloneSessionAtAsync(
-                    standaloneSession,
-                    e.SessionId,
-                    e.Cwd);
-                return;
-            }
-
-            // An added folder isn't a repo/worktree node either: land
-            // on its agent tab.
-            if (FolderAt(e.Cwd) is { } folder)
-            {
-                await OpenAddedFolderAtAsync(folder, e.SessionId);
-                return;
-            }
-
-            var repo = FindRepositoryByPath(e.Cwd);
-            // Only assigned on change, so the property setter's side effects are not re-triggered
-            // for the same repository.
-            if (repo is not null && CurrentRepository != repo)
-                CurrentRepository = repo;
-            ShowWorkspaceScreen();
-
-            // Prefer the event's session id, falling back to the cwd's
-            // most recent one.
-            var cwdKey = WorkspacePathMatcher.Normalize(e.Cwd);
-            // A whitespace session id counts as missing; with no cwd entry either, resumeId is
-            // null.
-            var resumeId = !string.IsNullOrWhiteSpace(e.SessionId)
-                ? e.SessionId
-                : _sessionByCwd.TryGetValue(cwdKey, out var sid) ? sid : null;
-
-            if (AiPanel is not null)
-            {
-                await AiPanel.OpenSessionAsync(e.Cwd, repo?.Id, resumeId);
-            }
-
-        }
-        catch (Exception ex)
-        {
-            // This runs from an async void dispatcher callback: an exception
-            // escaping here would be unobserved and could take the app down.
-            // Opening a session is best-effort.
-            _logger?.LogWarning(ex, "Handling session-open request failed");
-        }
-    }
 
 
     // The worktree whose path best matches the cwd.

@@ -115,6 +115,26 @@ public partial class MainWindowViewModel
 
 
     /// <summary>
+    /// Fixes the status off hint's gap: for Claude, offer its plugin dialog; otherwise
+    /// open the status integrations area.
+    /// </summary>
+    [RelayCommand]
+    private async Task FixStatusIntegrationAsync()
+    {
+        // Only Claude has a dialog here. Other harnesses, or a Claude dialog that could not be
+        // created, fall through to the integrations area.
+        if (Onboarding.StatusOffHarnessKind == "claude")
+        {
+            if (CreateClaudeCodePluginPromptViewModel() is { } claudePrompt)
+            {
+                await ShowPluginPromptAsync(claudePrompt);
+                return;
+            }
+        }
+        await OpenStatusIntegrationsAsync();
+    }
+
+    /// <summary>
     /// Work every agent launch needs before its command runs: put the zensavex CLI on the
     /// PATH so hooks can resolve it, then offer the harness's status plugin if it's
     /// missing (Claude only for the shared install, not for profile workspace sessions).
