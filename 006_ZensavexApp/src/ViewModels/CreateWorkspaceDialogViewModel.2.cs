@@ -266,7 +266,7 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
         }
         // These run only after the flag is cleared, so the base-branch check and catalogue load
         // see the fully seeded form rather than a half-applied one.
-        StartBaseBranchCheck(automatic: true);
+        StartBaseBranchCheck(refreshFromRemote: true);
         EnsureCatalogueLoaded();
     }
 
@@ -382,16 +382,16 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
         ModelRows = VisibleModels.Select(o => new ChipMenuRow(
             ChipAxis.Model, o.Id, o.DisplayName, o.Detail,
             // Header and action rows are never the selected model.
-            isSelected: !o.IsHeader && !o.IsAction && o.Equals(SelectedModel),
-            isHeaderRow: o.IsHeader,
-            isAlwaysVisible: o.IsAction)).ToList();
+            IsSelected: !o.IsHeader && !o.IsAction && o.Equals(SelectedModel),
+            IsHeader: o.IsHeader,
+            IsAction: o.IsAction)).ToList();
 
     private void RebuildEffortRows() =>
         // The empty-id row is listed only while it is the selection.
         EffortRows = AiHarness.Efforts.Where(e => e.Id.Length > 0 || string.Equals(e.Id, SelectedEffort?.Id, StringComparison.Ordinal))
             .Select(e => new ChipMenuRow(
                 ChipAxis.Effort, e.Id, e.DisplayName, e.Description,
-                isSelected: string.Equals(e.Id, SelectedEffort?.Id, StringComparison.Ordinal))).ToList();
+                IsSelected: string.Equals(e.Id, SelectedEffort?.Id, StringComparison.Ordinal))).ToList();
 
     /// <summary>
     /// Every permission mode is always listed. Each row keeps its tone so riskier modes can be
@@ -400,15 +400,15 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
     private void RebuildPermissionRows() =>
         PermissionRows = AiHarness.PermissionModes.Select(p => new ChipMenuRow(
             ChipAxis.PermissionMode, p.Id, p.DisplayName, p.Description,
-            isSelected: string.Equals(p.Id, SelectedPermissionMode?.Id, StringComparison.Ordinal),
+            IsSelected: string.Equals(p.Id, SelectedPermissionMode?.Id, StringComparison.Ordinal),
             tone: p.Tone)).ToList();
 
     private void RebuildProfileRows() =>
         ProfileRows = ClaudeProfiles.Select(p => new ChipMenuRow(
-            ChipAxis.Profile, p.Id.ToString(), p.Name,
+            ChipAxis.ClaudeProfile, p.Id.ToString(), p.Name,
             // The built-in profile describes itself; a custom one shows its account.
             p.IsDefault ? "Same Claude as in your terminal (~/.claude)" : p.AccountText ?? string.Empty,
-            isSelected: p.Id == SelectedClaudeProfile?.Id)).ToList();
+            IsSelected: p.Id == SelectedClaudeProfile?.Id)).ToList();
 
     /// <summary>
     /// Only the branch equal to _defaultBranch, compared ordinally, gets the "Default branch"
@@ -418,24 +418,24 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
         BranchRows = AvailableBranches.Select(b => new ChipMenuRow(
             ChipAxis.Branch, b, b,
             string.Equals(b, _defaultBranch, StringComparison.Ordinal) ? "Default branch" : string.Empty,
-            isSelected: string.Equals(b, SelectedBranch, StringComparison.Ordinal))).ToList();
+            IsSelected: string.Equals(b, SelectedBranch, StringComparison.Ordinal))).ToList();
 
     private void RebuildCodexRows()
     {
         // Rows with an empty id appear only while one of them is the current pick, so the
         // placeholder never shows up as a choice once something else is chosen.
         CodexModelRows = CodexModels.Rows(_codexSurface, SelectedCodexModel).Where(o => o.Id.Length > 0 || o.Equals(SelectedCodexModel))
-            .Select(o => new ChipMenuRow(ChipAxis.CodexModel, o.Id, o.DisplayName, o.Detail, isSelected: o.Equals(SelectedCodexModel))).ToList();
+            .Select(o => new ChipMenuRow(ChipAxis.CodexModel, o.Id, o.DisplayName, o.Detail, IsSelected: o.Equals(SelectedCodexModel))).ToList();
         // Effort rows depend on the selected model, so they are built after the model, and the
         // same empty-id rule applies.
         CodexEffortRows = CodexModels.EffortRowsFor(_codexSurface, SelectedCodexModel?.Id, SelectedCodexEffort).Where(e => e.Id.Length > 0 || string.Equals(e.Id, SelectedCodexEffort?.Id, StringComparison.Ordinal))
-            .Select(e => new ChipMenuRow(ChipAxis.CodexEffort, e.Id, e.DisplayName, e.Description, isSelected: string.Equals(e.Id, SelectedCodexEffort?.Id, StringComparison.Ordinal))).ToList();
+            .Select(e => new ChipMenuRow(ChipAxis.CodexEffort, e.Id, e.DisplayName, e.Description, IsSelected: string.Equals(e.Id, SelectedCodexEffort?.Id, StringComparison.Ordinal))).ToList();
         CodexSandboxRows = CodexModels.SandboxRows(_codexSurface, SelectedCodexSandbox).Select(s => new ChipMenuRow(
             ChipAxis.CodexSandbox, s.Id, s.DisplayName, s.Description,
-            isSelected: string.Equals(s.Id, SelectedCodexSandbox?.Id, StringComparison.Ordinal), tone: s.Tone)).ToList();
+            IsSelected: string.Equals(s.Id, SelectedCodexSandbox?.Id, StringComparison.Ordinal), tone: s.Tone)).ToList();
         CodexApprovalRows = CodexModels.ApprovalRows(_codexSurface, SelectedCodexApproval).Select(a => new ChipMenuRow(
             ChipAxis.CodexApproval, a.Id, a.DisplayName, a.Description,
-            isSelected: string.Equals(a.Id, SelectedCodexApproval?.Id, StringComparison.Ordinal), tone: a.Tone)).ToList();
+            IsSelected: string.Equals(a.Id, SelectedCodexApproval?.Id, StringComparison.Ordinal), tone: a.Tone)).ToList();
         // Runs after the sandbox and approval rows are rebuilt, so the permission state reads the
         // new selections.
         RefreshCodexPermissions();
@@ -448,14 +448,14 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
         var rows = OpenCodeModels.Rows(_openCodeCatalog, IsOpenCodeModelCustom ? null : SelectedOpenCodeModel).Select(o => new ChipMenuRow(
             ChipAxis.OpenCodeModel, o.Id, o.DisplayName, o.Detail,
             // The box, not a chip row, carries the pick while the custom model is selected.
-            isSelected: !IsOpenCodeModelCustom && o.Equals(SelectedOpenCodeModel))).ToList();
+            IsSelected: !IsOpenCodeModelCustom && o.Equals(SelectedOpenCodeModel))).ToList();
         // The custom entry is always appended last and stays visible whatever filtering the menu
         // applies. It is selected exactly when the custom box holds the pick.
         rows.Add(new ChipMenuRow(ChipAxis.OpenCodeModel, OpenCodeCustomModelRowId,
-            "Custom model…", string.Empty, isSelected: IsOpenCodeModelCustom, isAlwaysVisible: true));
+            "Custom model…", string.Empty, IsSelected: IsOpenCodeModelCustom, IsAction: true));
         OpenCodeModelRows = rows;
         OpenCodeAgentRows = OpenCodeModels.AgentRows(SelectedOpenCodeAgent).Select(a => new ChipMenuRow(
             ChipAxis.OpenCodeAgent, a.Id, a.DisplayName, a.Description,
-            isSelected: string.Equals(a.Id, SelectedOpenCodeAgent?.Id, StringComparison.Ordinal), tone: a.Tone)).ToList();
+            IsSelected: string.Equals(a.Id, SelectedOpenCodeAgent?.Id, StringComparison.Ordinal), tone: a.Tone)).ToList();
     }
 }

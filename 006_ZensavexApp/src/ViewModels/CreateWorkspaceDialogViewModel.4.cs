@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Zensavex.App.Services;
-using Zensavex.App.ViewModels.Hooks;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.Onboarding;
@@ -151,24 +150,24 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
             "This computer",
             "Run the agent in the local workspace.",
             !EffectiveRunInCloud,
-            ExcludesOthers: false,
-            StrikeThrough: false,
+            IsHeader: false,
+            IsAction: false,
             AiOptionTone.Neutral,
-            IsEnabled: true,
-            ShowTrailing: true,
-            icon: LucideIconKind.Laptop),
+            IsAvailable: true,
+            HasIcon: true,
+            Icon: LucideIconKind.Laptop),
         new(
             ChipAxis.WorkIn,
             "cloud",
             "Cloud",
             CloudChoiceDescription,
             EffectiveRunInCloud,
-            ExcludesOthers: false,
-            StrikeThrough: false,
+            IsHeader: false,
+            IsAction: false,
             AiOptionTone.Neutral,
-            IsEnabled: CanUseClaudeCloud,
-            ShowTrailing: true,
-            icon: LucideIconKind.Cloud),
+            IsAvailable: CanUseClaudeCloud,
+            HasIcon: true,
+            Icon: LucideIconKind.Cloud),
     };
 
     /// <summary>
@@ -263,8 +262,8 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
                         ? "Read workspace files, with approval required for edits or internet access"
                         : "This Codex CLI does not support read-only with on-request approvals.",
                     CodexPermissionPreset == CodexReadOnlyPreset,
-                    ExcludesOthers: false,
-                    StrikeThrough: false,
+                    IsHeader: false,
+                    IsAction: false,
                     AiOptionTone.Safe,
                     readOnly,
                     true,
@@ -277,8 +276,8 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
                         ? "Read and edit workspace files and run commands, with approval required for internet access or edits outside the workspace"
                         : "This Codex CLI does not support workspace-write with on-request approvals.",
                     CodexPermissionPreset == CodexAskPreset,
-                    ExcludesOthers: false,
-                    StrikeThrough: false,
+                    IsHeader: false,
+                    IsAction: false,
                     AiOptionTone.Neutral,
                     workspaceWrite,
                     true,
@@ -289,11 +288,11 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
                     "Approve for me",
                     "Only ask for actions detected as potentially unsafe",
                     CodexPermissionPreset == "approve-for-me",
-                    ExcludesOthers: false,
-                    StrikeThrough: false,
+                    IsHeader: false,
+                    IsAction: false,
                     AiOptionTone.Neutral,
-                    IsEnabled: true,
-                    ShowTrailing: true,
+                    IsAvailable: true,
+                    HasIcon: true,
                     LucideIconKind.ShieldCheck),
                 new(
                     ChipAxis.CodexPermissions,
@@ -301,11 +300,11 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
                     "Full access",
                     "Use with caution: Codex can edit files outside this workspace and access the internet without approval",
                     CodexPermissionPreset == "bypass-all",
-                    ExcludesOthers: false,
-                    StrikeThrough: false,
+                    IsHeader: false,
+                    IsAction: false,
                     AiOptionTone.Danger,
-                    IsEnabled: true,
-                    ShowTrailing: true,
+                    IsAvailable: true,
+                    HasIcon: true,
                     LucideIconKind.ShieldAlert),
             };
         }
@@ -383,9 +382,9 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
         AntigravityModelRows = AntigravityModels.Rows(_antigravityCatalog, SelectedAntigravityModel)
             .Select(o => new ChipMenuRow(
                 ChipAxis.AntigravityModel, o.Id, o.DisplayName, o.Detail,
-                o.Equals(SelectedAntigravityModel), ExcludesOthers: false,
-                StrikeThrough: false, AiOptionTone.Neutral, IsEnabled: true,
-                ShowTrailing: false, icon: LucideIconKind.ShieldCheck)).ToList();
+                o.Equals(SelectedAntigravityModel), IsHeader: false,
+                IsAction: false, AiOptionTone.Neutral, IsAvailable: true,
+                HasIcon: false, Icon: LucideIconKind.ShieldCheck)).ToList();
 
         // Effort rows depend on the selected model, so they are rebuilt whenever the model
         // changes.
@@ -393,15 +392,15 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
             .Select(e => new ChipMenuRow(
                 ChipAxis.AntigravityEffort, e.Id, e.DisplayName, e.Description,
                 string.Equals(e.Id, SelectedAntigravityEffort?.Id, StringComparison.Ordinal),
-                ExcludesOthers: false, StrikeThrough: false, AiOptionTone.Neutral,
-                IsEnabled: true, ShowTrailing: false, icon: LucideIconKind.ShieldCheck)).ToList();
+                IsHeader: false, IsAction: false, AiOptionTone.Neutral,
+                IsAvailable: true, HasIcon: false, Icon: LucideIconKind.ShieldCheck)).ToList();
 
         AntigravityModeRows = AntigravityModels.ModeRows(SelectedAntigravityMode)
             .Select(m => new ChipMenuRow(
                 ChipAxis.AntigravityMode, m.Id, m.DisplayName, m.Description,
                 string.Equals(m.Id, SelectedAntigravityMode?.Id, StringComparison.Ordinal),
-                ExcludesOthers: false, StrikeThrough: false, m.Tone,
-                IsEnabled: true, ShowTrailing: false, icon: LucideIconKind.ShieldCheck)).ToList();
+                IsHeader: false, IsAction: false, m.Tone,
+                IsAvailable: true, HasIcon: false, Icon: LucideIconKind.ShieldCheck)).ToList();
 
         // Whether the effort chip shows also depends on the model, so it is raised with the rows.
         OnPropertyChanged(nameof(ShowAntigravityEffortChip));

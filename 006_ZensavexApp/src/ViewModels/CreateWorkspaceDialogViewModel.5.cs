@@ -267,15 +267,15 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
             ? new ChipMenuRow(
                 ChipAxis.Project, NoProjectRowId, "No project",
                 "The agent works in a private folder of its own", _selectedProject.IsNoProject,
-                false, BadgeOrDotHidden: false,
-                AiOptionTone.Neutral, ShowBranchGlyph: true, ShowSelectionMark: true,
-                DropdownGlyph: LucideIconKind.HardDrive)
+                false, IsAction: false,
+                AiOptionTone.Neutral, IsAvailable: true, HasIcon: true,
+                Icon: LucideIconKind.HardDrive)
             : new ChipMenuRow(
                 ChipAxis.Project, ProjectRowId(p), NameOf(p),
                 GitSettingsText.Abbreviate(p.Path) ?? string.Empty, p.Equals(_selectedProject),
-                false, BadgeOrDotHidden: false,
-                AiOptionTone.Neutral, ShowBranchGlyph: true, ShowSelectionMark: true,
-                DropdownGlyph: LucideIconKind.FolderGit2)).ToList();
+                false, IsAction: false,
+                AiOptionTone.Neutral, IsAvailable: true, HasIcon: true,
+                Icon: LucideIconKind.FolderGit2)).ToList();
     }
 
     /// <summary>

@@ -140,7 +140,7 @@ public partial class CreateWorkspaceDialogViewModel
             return;
         }
 
-        StartBaseBranchCheck(isAutomatic: false);
+        StartBaseBranchCheck(refreshFromRemote: false);
     }
 
     /// <summary>
