@@ -272,7 +272,7 @@ public partial class CompareBranchesDialogViewModel : ViewModelBase
             // Wrap the document so its gaps can be expanded from the head revision.
             var doc = DiffParser.Parse(file.FilePath, raw);
             var exp = DiffExpansionContext.TryCreate(
-                doc, new DiffContentSource(headRef, file.FilePath, WhitespaceMode.Default));
+                doc, new DiffContentSource(headRef, file.FilePath, WhitespaceMode.None));
             // When no expansion context can be built, the plain parsed document is shown without
             // expandable gaps.
             FileDiffDocument = exp == null ? doc : exp.BuildDocument();

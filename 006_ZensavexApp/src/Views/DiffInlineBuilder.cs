@@ -49,7 +49,7 @@ internal static class DiffInlineBuilder
 
         // These lines carry no source code, so they are drawn unhighlighted and clear the grammar
         // state.
-        if (line.Kind is DiffLineKind.HunkHeader or DiffLineKind.Meta or DiffLineKind.Truncation)
+        if (line.Kind is DiffLineKind.Hunk or DiffLineKind.Meta)
         {
             // No real source: reset so the next hunk tokenises from a clean state.
             state = null;
