@@ -1,20 +1,9 @@
 using System.Text.Json;
 using Avalonia.Threading;
-using Zensavex.Application.Dto.Automation.Inbox;
 using Zensavex.Application.Dto.Automation.Runs;
-using Zensavex.Application.Dto.Sidecar;
-using Zensavex.Application.Dto.Tasks;
 using Zensavex.Application.Services;
-using Zensavex.Application.Services.Command;
-using Zensavex.Application.Services.Git.Diff;
-using Zensavex.Application.Services.Integrations.ClientIntegrations;
-using Zensavex.Application.Services.IssueTracking;
 using Zensavex.Application.Services.FolderSessions;
-using Zensavex.Application.Services.Notifications;
 using Zensavex.Application.Services.Onboarding;
-using Zensavex.Application.Services.Onboarding.Health;
-using Zensavex.Application.Services.Tasks;
-using Zensavex.Domain.Constants;
 using Zensavex.Domain.Entities;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -29,22 +18,9 @@ using Avalonia.Platform.Storage;
 using Zensavex.App.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Zensavex.Application.Dto.AgentMonitoring;
-using Zensavex.Application.Dto.Tray;
-using Zensavex.Application.Dto.Diff;
 using Lucide.Avalonia;
-using Zensavex.App.FormWorkflows;
-using Zensavex.App.Properties;
 using Zensavex.App.Services;
-using Zensavex.App.Services.Git.Diff;
-using Zensavex.App.Services.IssueTracking;
-using Zensavex.App.Services.Integrations.ClientIntegrations;
-using Zensavex.App.Services.Integrations.PreflightIntegrations;
 using Zensavex.App.Services.Onboarding;
-using Zensavex.App.Services.Onboarding.Health;
-using Zensavex.App.Services.Sidecar;
-using Zensavex.App.ViewModels.Automation;
-using Zensavex.App.ViewModels.IssueTracking;
 using Zensavex.App.ViewModels.Onboarding;
 
 namespace Zensavex.App.ViewModels;
@@ -842,9 +818,6 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public bool IsPrsTabSelected => BranchPickerTab == BranchPickerTab.PullRequests;
 
-    public bool IsExperimentalEnabled => BuildInfo.ExperimentalFeaturesEnabled;
-
-    public bool ShowStatusStrip => BuildInfo.IsDebugBuild;
 
     public bool IsInboxTabSelected
     {
