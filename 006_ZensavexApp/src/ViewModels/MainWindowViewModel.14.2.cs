@@ -7,52 +7,20 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Zensavex.App.Asset;
-using App_AppPaths = Zensavex.App.AppPaths;
-using Zensavex.App.Brands;
-using Zensavex.App.Handlers;
-using Zensavex.App.Halting;
-using Zensavex.Application.Attributes;
-using Zensavex.Application.Brands;
-using Zensavex.App.Diagnostics;
-using Zensavex.Application.Diagnostics;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Dto.FolderSessions;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.AgentStatus;
-using Zensavex.Application.Services.AgentStatus.AgentTurn;
 using Zensavex.Application.Services.Diagnostics;
-using Zensavex.App.Diagnostics.Boot;
-using Zensavex.App.Diagnostics.Coexistence;
-using Zensavex.App.Diagnostics.Shell;
-using Zensavex.App.Diagnostics.Teardown;
-using Zensavex.App.Diagnostics.WebView;
-using DiagnosticsPhase = Zensavex.App.Diagnostics.DiagnosticsPhase;
 using Zensavex.Application.Services.FolderSessions;
-using Zensavex.App.Services.Edits;
 using Microsoft.Extensions.Configuration;
-using Zensavex.Application.Configuration;
-using Zensavex.Application.Services.FileChanges;
 using Zensavex.Domain;
 using Zensavex.Domain.Dto;
-using Zensavex.App.Dialogs;
-using Zensavex.App.Handlers.Claude;
 using Zensavex.App.Services;
-using Zensavex.App.Services.Claude;
-using Zensavex.App.Services.Claude.SessionMarks;
-using Zensavex.App.Services.Claude.VoiceTurns;
-using Zensavex.App.Services.LiveEdits;
-using Zensavex.App.Services.Edits.Checkpoints;
-using Zensavex.App.Services.Notifications;
-using Zensavex.App.Services.Shell;
 using System.Text.Encodings.Web;
 using Microsoft.Extensions.FileSystemGlobbing;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Zensavex.App.Services.FolderSessions;
-using Zensavex.App.Services.BoardManifestWrites;
-using Zensavex.App.Services.FolderRecovery;
-using Zensavex.App.Views.Dialogs;
 
 namespace Zensavex.App.ViewModels;
 
@@ -130,9 +98,4 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private readonly record struct AgentTabSession(string SessionKey, string AgentKind, string TranscriptPath);
-
-    private sealed record CrashOffer(SessionLedger Ledger, SessionSnapshot Snapshot);
-
-    private sealed record FolderRecoveryStartupOffer(FolderRecoveryOffer Prompt, Guid FolderId, Guid SessionId);
 }
