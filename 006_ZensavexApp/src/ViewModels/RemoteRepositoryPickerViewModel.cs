@@ -271,7 +271,7 @@ public sealed partial class RemoteRepositoryPickerViewModel : ViewModelBase
         // recognised.
         var parent = AddRepositoryDialogViewModel.ExpandHome(ParentDirectory.Trim());
         // CanClone has just proved SelectedCloneUrl non-null.
-        return new CloneRepositoryRequest(SelectedCloneUrl!, parent, Name.Trim());
+        return new CloneRepositoryRequest(SelectedCloneUrl!, parent, Name.Trim(), Branch: null);
     }
 
     private Task StartLoad()
