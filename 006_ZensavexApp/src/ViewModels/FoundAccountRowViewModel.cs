@@ -79,6 +79,9 @@ public sealed partial class FoundAccountRowViewModel : ObservableObject
     /// </summary>
     public bool HasNote => Note is not null && !IsConnected;
 
+    /// <summary>Connected once an integration account exists for it — found that way, or connected from this row.</summary>
+    public bool IsConnected => ConnectedAccountId is not null;
+
     /// <summary>
     /// Checkable and connectable at all. A sign-in that could not be copied somewhere
     /// Zensavex can read is reported, not offered a button that can only fail.

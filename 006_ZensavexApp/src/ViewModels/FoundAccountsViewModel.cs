@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Zensavex.Application.Bootstrap;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.Accounts;
@@ -255,7 +256,7 @@ public sealed partial class FoundAccountsViewModel : ObservableObject
         switch (ex)
         {
             case AccountConnectException connect:
-                if (connect.Failure is AccountConnectFailure.TestFailed)
+                if (connect.Failure is AccountConnectFailure.Refused)
                     return $"{row.ProviderName} refused the token {row.Account.Source} gave. "
                            + $"Sign in to {row.Account.Source} again, or connect it with a token instead.";
 
