@@ -99,9 +99,9 @@ public partial class AccountSettingsRowViewModel : ObservableObject
         // Only the authentication refusal earns the replace-the-token control: that is what
         // the first line literally tells someone to do. The other two kinds explain a limit,
         // not a credential, so offering a token paste there would be a lie about the fix.
-        IsTokenRefused = problems.Any(p => p.Kind == AccountSyncProblemKind.Authentication);
-        HasNoAccess = problems.Any(p => p.Kind == AccountSyncProblemKind.Permission);
-        IsRateLimited = problems.Any(p => p.Kind == AccountSyncProblemKind.RateLimit);
+        IsTokenRefused = problems.Any(p => p.Kind == AccountSyncProblemKind.TokenRefused);
+        HasNoAccess = problems.Any(p => p.Kind == AccountSyncProblemKind.NoAccess);
+        IsRateLimited = problems.Any(p => p.Kind == AccountSyncProblemKind.RateLimited);
         // The problem lines are built from the full list, so a rate limit still gets its line even
         // when the label shows a refusal.
         ProblemLines = AccountProblemLines.For(Provider, _item.BaseUrl, problems, utcNow, LinkedVia);

@@ -265,7 +265,7 @@ public partial class IntegrationsSettingsViewModel : ViewModelBase, IClosableVie
         new SettingsSaveState(),
         () => Task.CompletedTask, // the dialog already saved the account
         SettingsRefresh.Inbox | SettingsRefresh.Accounts,
-        refreshAsync: async () =>
+        refreshView: async () =>
         {
             // The dialog saved the account before this runs, so the body is empty and the refresh
             // does all the work; its own save state keeps the dialog's errors out of the page's
@@ -491,7 +491,7 @@ public partial class IntegrationsSettingsViewModel : ViewModelBase, IClosableVie
             var provider = AccountProblemLines.ProviderName(problem.Provider);
             // A rejected credential reads as a refused token; every other attention kind reads as
             // denied access.
-            var who = problem.Kind == AccountSyncProblemKind.CredentialRejected
+            var who = problem.Kind == AccountSyncProblemKind.TokenRefused
                 ? $"{provider} refused {problem.DisplayName}’s token at the last sync"
                 : $"{provider} denied {problem.DisplayName} access at the last sync";
             var others = OtherAccountsNeedingAttention;
@@ -515,7 +515,7 @@ public partial class IntegrationsSettingsViewModel : ViewModelBase, IClosableVie
             }
 
             var provider = AccountProblemLines.ProviderName(problem.Provider);
-            var who = problem.Kind == AccountSyncProblemKind.CredentialRejected
+            var who = problem.Kind == AccountSyncProblemKind.TokenRefused
                 ? $"Accounts. Needs you: {provider} refused a token at the last sync"
                 : $"Accounts. Needs you: {provider} denied access at the last sync";
             var others = OtherAccountsNeedingAttention;
@@ -966,7 +966,7 @@ public partial class IntegrationsSettingsViewModel : ViewModelBase, IClosableVie
                 }
             }
         }, SettingsRefresh.Inbox | SettingsRefresh.Accounts,
-            refreshAsync: async () =>
+            refreshView: async () =>
             {
                 await ReloadAccountsAsync();
                 // Only connects that ask for a sync start one; the others, and any account whose
@@ -1266,11 +1266,11 @@ public partial class IntegrationsSettingsViewModel : ViewModelBase, IClosableVie
     public string? JiraKindLabel => JiraDeployment switch
     {
         JiraDeploymentKind.Cloud => "Jira Cloud",
-        JiraDeploymentKind.DataCenter => "Jira Data Center",
+        JiraDeploymentKind.SelfHosted => "Jira Data Center",
         _ => null,
     };
 
-    public bool IsJiraCloud => JiraDeployment != JiraDeploymentKind.DataCenter;
+    public bool IsJiraCloud => JiraDeployment != JiraDeploymentKind.SelfHosted;
 
     public string JiraTokenLabel => IsJiraCloud ? "API token" : "Access token";
     public string JiraTokenLinkText => IsJiraCloud ? "Create an API token ↗" : "Open your Jira tokens ↗";
@@ -1437,7 +1437,7 @@ public partial class IntegrationsSettingsViewModel : ViewModelBase, IClosableVie
             catch (AccountConnectException connectFailure)
             {
                 // Connect's own sentences, restated beside the field they are about.
-                if (connectFailure.Failure == AccountConnectFailure.InvalidCredentials)
+                if (connectFailure.Failure == AccountConnectFailure.Refused)
                 {
                     JiraTokenError = connectFailure.Message;
                 }
@@ -1737,7 +1737,7 @@ public partial class IntegrationsSettingsViewModel : ViewModelBase, IClosableVie
                 await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>()
                     .RemoveAsync(row.Id);
             }, SettingsRefresh.Inbox | SettingsRefresh.Accounts,
-                refreshAsync: async () =>
+                refreshView: async () =>
                 {
                     // Problems reload after the accounts because the rows they pin to are rebuilt
                     // by the accounts reload.
@@ -1830,7 +1830,7 @@ public partial class IntegrationsSettingsViewModel : ViewModelBase, IClosableVie
                         row.ReplaceError = failure.Message;
                     }
                 }, SettingsRefresh.None,
-                    refreshAsync: async () =>
+                    refreshView: async () =>
                     {
                         if (replaced is null)
                         {
