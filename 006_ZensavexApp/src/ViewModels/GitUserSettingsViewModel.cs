@@ -610,6 +610,7 @@ public partial class GitUserSettingsViewModel : ViewModelBase
 		// even when no write follows.
 		LocalSignChoice?.Refresh();
 		OnPropertyChanged(nameof(SelectedLocalSign));
+		OnPropertyChanged(nameof(LocalGitSignCommits));
 		AutoSave(false, SignKey, value, LocalSigningSave,
 			() => _confirmedLocalSign, v => _confirmedLocalSign = v, v => LocalSign = v);
 	}
