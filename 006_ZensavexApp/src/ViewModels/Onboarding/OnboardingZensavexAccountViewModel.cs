@@ -185,21 +185,21 @@ public sealed partial class OnboardingZensavexAccountViewModel : OnboardingScree
     /// Whether an account is signed in
     /// </summary>
     public bool IsSignedIn =>
-        View.Availability == ZensavexAccountAvailability.Present
-        && View.Phase == ZensavexServerAccountPhase.Active;
+        View.Availability == ZensavexAccountAvailability.Available
+        && View.Phase == ZensavexServerAccountPhase.SignedIn;
 
     /// <summary>
     /// Whether a sign-in is running: the browser has been asked, and has not yet answered
     /// </summary>
     public bool IsSigningIn => !IsSignedIn
-        && (IsStarting || View.Phase == ZensavexServerAccountPhase.AwaitingUser);
+        && (IsStarting || View.Phase == ZensavexServerAccountPhase.SigningIn);
 
     /// <summary>
     /// Whether the account is failing or missing
     /// </summary>
     public bool IsAccountHeld => View.Availability is
-        ZensavexAccountAvailability.Failing
-        or ZensavexAccountAvailability.Missing;
+        ZensavexAccountAvailability.Unreadable
+        or ZensavexAccountAvailability.Corrupt or ZensavexAccountAvailability.Newer;
 
     /// <summary>
     /// Whether the sign in control can be pressed at all
@@ -344,13 +344,12 @@ public sealed partial class OnboardingZensavexAccountViewModel : OnboardingScree
         // Any other phase leaves Problem as it was.
         switch (read.Phase)
         {
-            case ZensavexServerAccountPhase.AwaitingUser:
-            case ZensavexServerAccountPhase.Active:
+            case ZensavexServerAccountPhase.SigningIn:
+            case ZensavexServerAccountPhase.SignedIn:
                 // A sign-in in progress or finished clears a problem from an earlier attempt.
                 Problem = null;
                 break;
-            case ZensavexServerAccountPhase.Broken:
-            case ZensavexServerAccountPhase.NeedsLogin:
+            case ZensavexServerAccountPhase.SignedOut:
                 // only a sign in this page began may say what its outcome was - and only
                 // while no new one of its own is running: a cancellation completes the
                 // older attempt after the newer one is the thing in front
@@ -409,7 +408,7 @@ public sealed partial class OnboardingZensavexAccountViewModel : OnboardingScree
         && !IsAccountHeld
         && !IsStarting
         && !IsSignedIn
-        && View.Phase != ZensavexServerAccountPhase.AwaitingUser;
+        && View.Phase != ZensavexServerAccountPhase.SigningIn;
 
     [RelayCommand(CanExecute = nameof(CanSignIn), AllowConcurrentExecutions = true)]
     private Task SignInAsync()
@@ -467,7 +466,7 @@ public sealed partial class OnboardingZensavexAccountViewModel : OnboardingScree
     /// the user.
     /// </summary>
     private bool CanCancelSignIn() =>
-        IsStarting || View.Phase == ZensavexServerAccountPhase.AwaitingUser;
+        IsStarting || View.Phase == ZensavexServerAccountPhase.SigningIn;
 
     [RelayCommand(CanExecute = nameof(CanCancelSignIn))]
     private Task CancelSignInAsync()
