@@ -5,19 +5,16 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Data;
 using Avalonia.Threading;
-using Zensavex.App.LlmProviders;
 using Zensavex.App.Services;
 using Zensavex.App.Services.Onboarding;
 using Zensavex.App.ViewModels.Onboarding;
 using Zensavex.App.Views;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Services;
-using Zensavex.Application.Sessions;
 using Zensavex.Domain;
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Zensavex.Application.Services.Auth;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
@@ -137,200 +134,6 @@ public partial class MainWindowViewModel : ViewModelBase
         _logger?.LogInformation("repos: refresh loaded {RepoCount} repos in {ElapsedMs}ms", AllRepositories.Count, stopwatch.ElapsedMilliseconds);
     }
 
-    private void ReconcileWorkspaceHighlight()
-    {
-        // ADR 0101 §11: the destructured panel's CURRENT terminal is ground truth.
-        // ADR 0102: it may be a regular worktree, a nested folder session, or a
-        // standalone session — the terminal directory's own suffix disambiguates
-        // (repos/ vs folders/ vs sess/) and each layer resolves its own node type.
-        var terminalDirectory = AiPanel?.CurrentTerminalDirectory;
-        // An open terminal wins: its directory is matched ordinally against repository workspaces,
-        // then folder sessions, then standalone sessions; no match clears the highlight.
-        if (terminalDirectory is not null)
-        {
-            _highlightedRow = AllRepositories.SelectMany(r => r.AgentWorkspaces)
-                                  .FirstOrDefault(w => string.Equals(w.Path, terminalDirectory, StringComparison.Ordinal))
-                              ?? (WorkspaceRowViewModel?)FindFolderSessionByPath(terminalDirectory)
-                              ?? FindStandaloneSessionByPath(terminalDirectory);
-        }
-        else if (AiPanel?.HasNoWorkspaceOpen == true || AiPanel?.ShowSelectRepoEmptyState == true)
-        {
-            // The panel's empty messages name their own rows — a stale peer
-            // highlight (closing the folder session, ADR 0101 §2.3) contradicts them.
-            _highlightedRow = null;
-        }
-        else
-        {
-            // Peer selection — idempotent when unchanged (CurrentWorktree/CurrentFolder
-            // are current by construction), re-resolving against this refresh's trees.
-            switch (_highlightedRow)
-            {
-                // Re-resolves the previous highlight by id against this refresh's nodes; if the
-                // row is gone the lookup yields null and the highlight clears.
-                case WorktreeNodeViewModel current:
-                    _highlightedRow = AllRepositories.SelectMany(r => r.AgentWorkspaces)
-                        .FirstOrDefault(w => w.Id == current.Id);
-                    break;
-                case FolderSessionNodeViewModel folder:
-                    _highlightedRow = FindFolderSessionById(folder.Id);
-                    break;
-                case StandaloneSessionNodeViewModel session:
-                    _highlightedRow = FindStandaloneSessionById(session.Id);
-                    break;
-            }
-        }
-        UpdateSidebarHighlights();
-    }
-
-    private void SyncRepositoryGroups()
-    {
-        // Recent means agent activity or addition within the last 14 days, in UTC; e.g. a refresh
-        // at 20 March 12:00 UTC keeps anything touched since 6 March 12:00.
-        var cutoff = DateTime.UtcNow.AddDays(-14);
-
-        var recentRepositories = AllRepositories
-            .Where(r => r.LastAgentActivityAt >= cutoff || r.AddedAt >= cutoff)
-            .OrderBy(r => r.DisplayName, StringComparer.OrdinalIgnoreCase)
-            .ToList();
-
-        var recentFolders = AllFolders.Where(f => IsRecentFolder(f, cutoff)).ToList();
-        HasRecentRepositories = recentRepositories.Count > 0 || recentFolders.Count > 0;
-
-        var recentIds = recentRepositories.Select(r => r.Id).ToHashSet();
-        // When nothing is recent, Other holds every repository and folder and is shown without a
-        // header, so the sidebar reads as one flat list.
-        var otherRepositories = HasRecentRepositories
-            ? AllRepositories.Where(r => !recentIds.Contains(r.Id)).ToList()
-            : AllRepositories.ToList();
-        var recentFolderIds = recentFolders.Select(f => f.Id).ToHashSet();
-        var otherFolders = HasRecentRepositories
-            ? AllFolders.Where(f => !recentFolderIds.Contains(f.Id)).ToList()
-            : AllFolders.ToList();
-
-        ReconcileRepositoryGroup(RecentRepositories, recentRepositories);
-        ReconcileRepositoryGroup(OtherRepositories, otherRepositories);
-        NodeReconciler.ReconcileById(RecentFolders, recentFolders, f => f.Id);
-        NodeReconciler.ReconcileById(OtherFolders, otherFolders, f => f.Id);
-        _recentGroup.SyncOrgGroups();
-        _otherGroup.SyncOrgGroups();
-
-        _recentGroup.ShowHeader = false;
-        _recentGroup.IsVisible = HasRecentRepositories;
-        _otherGroup.ShowHeader = HasRecentRepositories;
-        // Other stays visible when grouping is off even if empty, but is hidden once everything is
-        // recent.
-        _otherGroup.IsVisible = !HasRecentRepositories || OtherRepositories.Count > 0 || OtherFolders.Count > 0;
-        _recentGroup.IsExpanded = true;
-
-        // The Other group's expansion is only forced when grouping switches on or off: collapsed
-        // once a Recent section appears, expanded when everything falls into one list. Otherwise
-        // the user's own expand/collapse choice survives refreshes.
-        var modeChanged = _lastGroupingActive != HasRecentRepositories;
-        if (modeChanged)
-        {
-            _lastGroupingActive = HasRecentRepositories;
-            _otherGroup.IsExpanded = !HasRecentRepositories;
-        }
-
-        (Guid, bool)? selectionState = CurrentRepository is { } repository
-            ? (repository.Id, recentIds.Contains(repository.Id))
-            : CurrentFolder is { } folder
-                ? (folder.Id, recentFolderIds.Contains(folder.Id))
-                : null;
-        // Reveal the selection only when the grouping mode flips or the selected item moves
-        // between Recent and Other (or a different item is selected); an unchanged selection
-        // leaves the groups as the user set them.
-        if (selectionState is not null && (modeChanged || _lastSelectionSection != selectionState))
-        {
-            EnsureSelectedRepositoryVisible();
-        }
-        _lastSelectionSection = selectionState;
-    }
-
-    private void EnsureSelectedRepositoryVisible()
-    {
-        if (CurrentRepository is not null)
-        {
-            if (RecentRepositories.Contains(CurrentRepository))
-            {
-                _recentGroup.IsExpanded = true;
-                _lastSelectionSection = (CurrentRepository.Id, true);
-            }
-
-            if (OtherRepositories.Contains(CurrentRepository))
-            {
-                _otherGroup.IsExpanded = true;
-                _lastSelectionSection = (CurrentRepository.Id, false);
-            }
-            return;
-        }
-
-        if (CurrentFolder is not null)
-        {
-            if (RecentFolders.Contains(CurrentFolder))
-            {
-                _recentGroup.IsExpanded = true;
-                _lastSelectionSection = (CurrentFolder.Id, true);
-            }
-
-            if (OtherFolders.Contains(CurrentFolder))
-            {
-                _otherGroup.IsExpanded = true;
-                _lastSelectionSection = (CurrentFolder.Id, false);
-            }
-        }
-    }
-
-    private static void ReconcileRepositoryGroup(
-        ObservableCollection<RepositoryNodeViewModel> target,
-        IReadOnlyList<RepositoryNodeViewModel> desired) =>
-        NodeReconciler.ReconcileById(target, desired, repository => repository.Id);
-
-    private void ReconcileCurrentSelection()
-    {
-        // ADR 0101 §11: the folder's own reconcile (vanished/renamed path).
-        ReconcileCurrentFolder();
-
-        // Rebinds the selection to the freshly reconciled node with the same id; if the repository
-        // has vanished, worktree and selection are cleared too.
-        if (CurrentRepository is not null)
-        {
-            var repositoryById = AllRepositories.FirstOrDefault(r => r.Id == CurrentRepository.Id);
-            if (repositoryById is null)
-            {
-                CurrentRepository = null;
-                CurrentWorktree = null;
-                Selection = null;
-                return;
-            }
-
-            if (!ReferenceEquals(repositoryById, CurrentRepository))
-            {
-                CurrentRepository = repositoryById;
-            }
-        }
-
-        // Same rebinding for the worktree, reached only when the repository survived.
-        if (CurrentWorktree is not null && CurrentRepository is not null)
-        {
-            var worktreeById = CurrentRepository.Worktrees.FirstOrDefault(w => w.Id == CurrentWorktree.Id);
-            if (worktreeById is null)
-            {
-                CurrentWorktree = null;
-                Selection = null;
-                return;
-            }
-
-            if (!ReferenceEquals(worktreeById, CurrentWorktree))
-            {
-                CurrentWorktree = worktreeById;
-                Selection = worktreeById;
-            }
-        }
-    }
-
-    private static Window? GetMainWindow() =>
-        (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
 
     internal FirstLaunchTracker FirstLaunch =>
         _firstLaunch ??= new FirstLaunchTracker(_scopeFactory, () => IsolatedFolderSessions);

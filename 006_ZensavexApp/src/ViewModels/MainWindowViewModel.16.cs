@@ -7,42 +7,12 @@ using Zensavex.App.Services.Onboarding;
 using Zensavex.App.ViewModels.Onboarding;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.FolderSessions;
-using Zensavex.Application.Services.MobileHandoff;
 using Zensavex.Application.Services.Onboarding;
 using Zensavex.Application.Services.StandaloneSessions;
-using Zensavex.Application.Services.TerminalRuns.Lifecycle;
-using Zensavex.Application.Services.TerminalRuns.Tmux;
-using Zensavex.Application.Services.Updates;
-using Zensavex.Application.Services.Workspaces;
 using Zensavex.Application.Dto.FolderSessions;
-using Zensavex.Application.Dto.TerminalRuns;
 using Zensavex.Application.Dto.StandaloneSessions;
-using Zensavex.Application.Dto.Updates;
-using Zensavex.Application.Services.Collaboration;
-using Zensavex.Application.Services.Collaboration.BackgroundTasks;
-using Zensavex.Application.Dto.CodeHosts;
-using Zensavex.Application.Dto.People;
-using Zensavex.Application.Services.Inbox;
-using Zensavex.App.ViewModels.Inbox.AgentTabs;
-using Zensavex.App.ViewModels.Inbox.Shared;
-using Zensavex.App.ViewModels.Inbox.Triage;
 using Zensavex.App;
-using Zensavex.Application.Services.Collaboration.Chrome;
-using Zensavex.Application.Services.Collaboration.WorkspacePeopleStore;
-using Zensavex.Application.Services.Inbox.ActionQueue;
-using Zensavex.Application.Services.Inbox.Github;
-using Zensavex.Application.Services.Inbox.Github.Webhooks;
-using Zensavex.Application.Services.Inbox.QuickSwitch;
-using Zensavex.Application.Services.Inbox.Refresh;
-using Zensavex.Application.Services.Inbox.Snooze;
-using Zensavex.Application.Services.Inbox.Triage;
-using Zensavex.Application.Services.Inbox.Wait;
-using Zensavex.Application.Services.Workspaces.WorkspaceStore;
-using Zensavex.Domain.Agents;
-using Zensavex.Domain.Collaboration;
 using Zensavex.Domain.Dto;
-using Zensavex.Domain.Github;
-using Zensavex.Domain.Inbox;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
@@ -91,51 +61,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private async Task AddFolderAsync(string canonicalPath, bool allowInsideRepository)
-    {
-        if (_scopeFactory is null) return;
-        IsBusy = true;
-        StatusMessage = "Adding the folder…";
-        try
-        {
-            FolderSummary added;
-            using (var scope = _scopeFactory.CreateScope())
-            {
-                var folders = scope.ServiceProvider.GetRequiredService<IFolderService>();
-                added = await folders.AddFolderAsync(canonicalPath, allowInsideRepository);
-            }
-
-            // Refresh comes before selection so the newly added folder is in AllFolders when
-            // selected.
-            await RefreshAsync();
-            SelectFolderById(added.Id);
-            StatusMessage = $"Added {added.DisplayName}";
-            Toasts.Show($"Folder added: {added.DisplayName}");
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogError(ex, "Adding a folder failed");
-            StatusMessage = $"Failed: {ex.Message}";
-            // Cleared before the error dialog so the window is not shown busy while the dialog
-            // waits; finally clears it again on success.
-            IsBusy = false;
-            await ShowErrorDialogAsync("Couldn't add the folder", ex.Message);
-        }
-        finally
-        {
-            IsBusy = false;
-        }
-    }
-
-    private async Task OpenAddedFolderAsync(Guid? folderId)
-    {
-        if (!folderId.HasValue) return;
-        var id = folderId.Value;
-        // An import adds its work between refreshes; pull one in when the
-        // folder is not yet on screen, then open it.
-        if (AllFolders.All(f => f.Id != id)) await RefreshAsync();
-        SelectFolderById(id);
-    }
 
     private OnboardingScreenViewModel CreateOnboardingAgentsScreen(OnboardingDialogMode mode)
         => new OnboardingAgentsViewModel(
