@@ -74,7 +74,7 @@ public sealed partial class OnboardingProjectRowViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsAdded), nameof(WillAddRepository), nameof(WillAddFolder), nameof(CanBeAdded),
-        nameof(TargetName), nameof(IsTickable), nameof(IsChecking))]
+        nameof(TargetName), nameof(IsTickable), nameof(IsChecking), nameof(IsInsideRepository))]
     private OnboardingProjectRowState state;
 
     [ObservableProperty]
@@ -121,6 +121,9 @@ public sealed partial class OnboardingProjectRowViewModel : ObservableObject
 
     public bool IsAdded => State == OnboardingProjectRowState.Added;
 
+    /// <summary>A folder inside a repository: the user says whether to add the repository or the folder.</summary>
+    public bool IsInsideRepository => State == OnboardingProjectRowState.InsideRepository;
+
     public bool HasAddError => AddError is not null;
 
     public bool ShowRetry => HasAddError && AddErrorRetryable;
@@ -158,7 +161,7 @@ public sealed partial class OnboardingProjectRowViewModel : ObservableObject
     private Task RetryAsync() => _owner.RetryRowAsync(this);
 
     [RelayCommand]
-    private void Recheck() => _owner.Recheck(this);
+    private void ChooseInside(OnboardingInsideChoice choice) => InsideChoice = choice;
 
     /// <summary>A check has started: whatever the last one said is gone.</summary>
     internal void BeginCheck()
