@@ -464,7 +464,7 @@ public sealed partial class OnboardingCodeHostViewModel : OnboardingScreenViewMo
         var server = string.IsNullOrWhiteSpace(ServerUrl) ? null : ServerUrl.Trim();
         return ConnectTask = RunConnectAsync(kind, async accounts
             => await (ResolveCli() ?? throw new CodeHostCliSignInException("The CLI sign-in isn't available. Paste a token instead."))
-                .ImportAsync(kind, server, accounts));
+                .ImportAsync(kind, server, accounts, CancellationToken.None));
     }
 
     private async Task RunConnectAsync(ProviderKind kind, Func<IIntegrationAccountService, Task<IntegrationAccountListItem>> connect)
