@@ -155,7 +155,7 @@ public partial class SkillFolderViewModel : ViewModelBase
             // The image base path derives from the preview; announce it too.
             OnPropertyChanged(nameof(PreviewImageBasePath));
             PreviewMarkdown = preview.Kind == SkillFilePreviewKind.Markdown && preview.Text is { } text
-                ? InboxPanelViewModel.StripImages(text, embeddingAllowed: true)
+                ? InboxPanelViewModel.StripImages(text, keepLocalFiles: true)
                 : null;
             var full = preview.FullPath;
             // Existence is checked again here because the reader's result can be stale by the time
