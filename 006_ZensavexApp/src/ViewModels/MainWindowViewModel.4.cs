@@ -3,7 +3,6 @@ using Avalonia.Threading;
 using Zensavex.App.Services;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.AgentStatus;
-using Zensavex.Application.Services.Containers;
 using Zensavex.Application.Services.FolderSessions;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;
@@ -307,139 +306,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    private void OnAgentStatusChanged(object? sender, AgentStatusEvent e)
-    {
-        Dispatcher.UIThread.Post(() =>
-        {
-            try
-            {
-                // The tracker gets every event, agent sub-events and heartbeats too; the block
-                // below runs only for top-level, non-heartbeat, non-error events.
-                var r = _agentTracker.Apply(e);
-
-                if (e.AgentId is null
-                    && e.Kind is not (AgentEventKind.Heartbeat or AgentEventKind.Error))
-                {
-                    TryConfirmFirstLaunchFromEvent(e);
-
-                    // Remember which agent tab hosts this session, so an interrupt keypress
-                    // in that tab can be matched against the transcript the agent writes.
-                    if (!string.IsNullOrEmpty(e.TabId))
-                    {
-                        TrackAgentTab(e.TabId, r.SessionKey, e);
-                    }
-
-                    var chatRow = ResolveStatusNode(r.SessionKey, e.Cwd);
-
-                    // A conversation in a folder link is recorded against the link.
-                    if (chatRow is StandaloneSessionNodeViewModel conversation && conversation.IsFolderLink)
-                    {
-                        RecordFolderLinkConversation(conversation, e);
-                    }
-
-                    // With no reported kind, the row's harness kind is used only for events that
-                    // have no tab; a tab's own harness may differ from the row's.
-                    var agentKind = e.AgentKind
-                        ?? (e.TabId is null ? chatRow?.HarnessKind : null);
-
-                    if (agentKind is null or "claude" or "custom")
-                    {
-                        AiPanel?.NotifyAgentActivity(
-                            e.Cwd,
-                            e.TranscriptPath,
-                            e.Kind,
-                            e.TabId,
-                            AgentStartSources.IsCompaction(e.StartSource));
-                    }
-
-                    // Remember the session id per working directory, and under the chat
-                    // row's own path too.
-                    if (!string.IsNullOrWhiteSpace(e.Cwd) && !string.IsNullOrWhiteSpace(e.SessionId))
-                    {
-                        // A folder or standalone chat row can sit at a path other than the event's
-                        // cwd, so the session id is stored under both; Distinct drops the
-                        // duplicate when the two normalised paths match.
-                        var cwdKeys = (chatRow is FolderSessionNodeViewModel or StandaloneSessionNodeViewModel)
-                            && !string.IsNullOrEmpty(chatRow.Path)
-                                ? new[]
-                                {
-                                    WorkspacePathMatcher.Normalize(e.Cwd),
-                                    WorkspacePathMatcher.Normalize(chatRow.Path),
-                                }
-                                : new[] { WorkspacePathMatcher.Normalize(e.Cwd) };
-                        foreach (var cwdKey in cwdKeys.Distinct(StringComparer.Ordinal))
-                        {
-                            if (e.Kind == AgentEventKind.SessionEnded)
-                            {
-                                // An end removes the entry only if it still holds this session, so
-                                // an old session ending after a new one started in the same folder
-                                // keeps the new id.
-                                if (_sessionByCwd.TryGetValue(cwdKey, out var storedId)
-                                    && string.Equals(storedId, e.SessionId, StringComparison.Ordinal))
-                                {
-                                    _sessionByCwd.Remove(cwdKey);
-                                }
-                            }
-                            else if (AiHarness.IsResumableSessionId(e.SessionId))
-                            {
-                                _sessionByCwd[cwdKey] = e.SessionId;
-                            }
-                        }
-                    }
-
-                    // A session end cancels the row's scheduled Enter, unless it is an
-                    // OpenCode boot hand-over.
-                    if (e.Kind == AgentEventKind.SessionEnded
-                        && chatRow is not null
-                        && !IsOpenCodeBootHandover(e, chatRow)
-                        && ScheduledEnters.TryGet(chatRow.Path) is { } cancelling
-                        && (e.TabId is null || string.Equals(e.TabId, cancelling.TabKey, StringComparison.Ordinal))
-                        && ScheduledEnters.Cancel(chatRow.Path))
-                    {
-                        Toasts.Show("Scheduled Enter cancelled. The agent session ended.");
-                    }
-                }
-
-                // With nothing to show, the sticky key is still dropped on a session end, so ended
-                // sessions do not keep a row association.
-                if (r.VisibleKind is null)
-                {
-                    if (e.Kind == AgentEventKind.SessionEnded && e.AgentId is null)
-                    {
-                        ForgetStickySessionKey(r.SessionKey);
-                    }
-                    return;
-                }
-
-                // Heartbeats and errors are not status changes, so the already visible kind is
-                // used as the boundary for refresh decisions.
-                var boundaryKind = e.Kind is AgentEventKind.Heartbeat or AgentEventKind.Error
-                    ? r.VisibleKind.Value
-                    : e.Kind;
-                ApplyVisibleAgentStatus(r, boundaryKind, e.AgentKind);
-
-                if (e.Kind == AgentEventKind.SessionEnded && e.AgentId is null)
-                {
-                    ForgetStickySessionKey(r.SessionKey);
-                }
-            }
-            catch (Exception ex)
-            {
-                _logger?.LogWarning(ex, "Handling agent status event failed");
-            }
-        });
-    }
-
-    /// <summary>
-    /// An OpenCode boot session ending counts as a hand-over only while another tracked session
-    /// with a visible status still resolves to the same row.
-    /// </summary>
-    private bool IsOpenCodeBootHandover(AgentStatusEvent e, WorkspaceRowViewModel node)
-        => AiHarness.IsOpenCodeBootSessionId(e.SessionId)
-            && _agentTracker.Snapshots.Any(s =>
-                s.VisibleKind is not null
-                && !string.IsNullOrEmpty(s.Cwd)
-                && ReferenceEquals(ResolveStatusNode(s.SessionKey, s.Cwd), node));
 
     private void ApplyVisibleAgentStatus(
         AgentSessionStatusTracker.TrackerResult result,
@@ -595,17 +461,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    private void LogUnmatchedAgentCwd(string cwd)
-    {
-        // Only a change of unmatched cwd is logged; the same cwd repeated on every heartbeat would
-        // fill the log.
-        if (string.Equals(_lastUnmatchedAgentCwd, cwd, StringComparison.Ordinal))
-        {
-            return;
-        }
-        _lastUnmatchedAgentCwd = cwd;
-        _logger?.LogInformation("agent-event cwd {Cwd} matched no worktree — status not shown", cwd);
-    }
 
     /// <summary>
     /// The signal on a chat tab belongs to the worktree the chat is working in. What shows
@@ -654,79 +509,6 @@ public partial class MainWindowViewModel
         return (bestKind, bestMessage, bestFailed, bestPaused);
     }
 
-    private IAgentUsageStore? UsageStore
-    {
-        get
-        {
-            // The lookup is retried on each access while it stays null, so a store registered
-            // later is still picked up; a missing store is not cached.
-            if (_usageStore is null && _scopeFactory is not null)
-            {
-                try
-                {
-                    using var scope = _scopeFactory.CreateScope();
-                    _usageStore = scope.ServiceProvider.GetService<IAgentUsageStore>();
-                }
-                catch
-                {
-                    // Usage is decoration: no store leaves every key unknown.
-                }
-            }
-            return _usageStore;
-        }
-    }
-
-    private void ForgetWorkspaceUsage(string worktreeDirectory)
-    {
-        try
-        {
-            UsageStore?.Forget(worktreeDirectory);
-        }
-        catch
-        {
-            // Decoration only.
-        }
-    }
-
-    private void ForgetTabUsage(string tabKey)
-    {
-        try
-        {
-            UsageStore?.ForgetTab(tabKey);
-        }
-        catch
-        {
-            // Decoration only.
-        }
-    }
-
-    /// <summary>
-    /// Remember which agent tab hosts each session, so the reader's interrupt keypress can
-    /// be routed to the right transcript. Session ends forget the entry.
-    /// </summary>
-    private void TrackAgentTab(string tabId, string sessionKey, AgentStatusEvent e)
-    {
-        _agentSessionByTab.TryGetValue(tabId, out var prior);
-        // A default entry has a null SessionKey, so a tab with no prior entry counts as the same
-        // session only when sessionKey is null too.
-        var sameSession = prior.SessionKey == sessionKey;
-        if (e.Kind == AgentEventKind.SessionEnded)
-        {
-            // An end from another session leaves the tab's current session mapped.
-            if (sameSession)
-            {
-                _agentSessionByTab.Remove(tabId);
-            }
-            return;
-        }
-        _agentSessionByTab[tabId] =
-            new AgentTabSession(sessionKey, e.AgentKind ?? "claude", e.TranscriptPath ?? (sameSession ? prior.TranscriptPath : null));
-    }
-
-    private void ForgetAgentTab(string tabKey)
-    {
-        _agentSessionByTab.Remove(tabKey);
-    }
 
     private string? TabHostingSession(string sessionKey)
     {
@@ -741,70 +523,4 @@ public partial class MainWindowViewModel
         return null;
     }
 
-    private void ForgetAgentTabsOf(string worktreeDirectory)
-    {
-        // Tab keys of a worktree start with its directory and "#"; the trailing "#" stops a
-        // directory from matching a sibling whose name has it as a prefix.
-        var prefix = worktreeDirectory + "#";
-        // The keys are copied with ToList first, because removing while enumerating the dictionary
-        // would throw.
-        foreach (var key in _agentSessionByTab.Keys
-                     .Where(k => k.StartsWith(prefix, StringComparison.Ordinal))
-                     .ToList())
-        {
-            _agentSessionByTab.Remove(key);
-        }
-    }
-
-    private IAgentTranscriptProbe? TranscriptProbe
-    {
-        get
-        {
-            if (_transcriptProbe is null && _scopeFactory is not null)
-            {
-                try
-                {
-                    using var scope = _scopeFactory.CreateScope();
-                    _transcriptProbe = scope.ServiceProvider.GetService<IAgentTranscriptProbe>();
-                }
-                catch
-                {
-                    // Probing is decoration: no probe means no attention icon.
-                }
-            }
-            return _transcriptProbe;
-        }
-    }
-
-    private void OnAgentInterruptKeyTyped(object? sender, AiPanelViewModel.AgentInterruptKey key)
-    {
-        if (!_agentSessionByTab.TryGetValue(key.TabKey, out var tab))
-        {
-            return;
-        }
-        if (tab.AgentKind is not ("claude" or "custom" or "codex"))
-        {
-            return; // Only these agents write a transcript to probe.
-        }
-        if (string.IsNullOrEmpty(tab.TranscriptPath))
-        {
-            return; // No transcript to probe.
-        }
-        var visible = _agentTracker.Snapshots
-            .FirstOrDefault(s => s.SessionKey == tab.SessionKey).VisibleKind;
-        if (visible is not (AgentEventKind.Working or AgentEventKind.WaitingForInput))
-        {
-            return; // Only a working or waiting agent can be interrupted.
-        }
-        if (TranscriptProbe is not { } transcriptProbe)
-        {
-            return;
-        }
-        // One probe per tab at a time.
-        if (!_interruptProbesInFlight.Add(key.TabKey))
-        {
-            return;
-        }
-        InterruptProbe = ProbeInterruptAsync(transcriptProbe, key.TabKey, tab, key.AtUtc);
-    }
 }
