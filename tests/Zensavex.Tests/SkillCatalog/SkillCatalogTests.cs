@@ -215,7 +215,7 @@ public sealed class SkillCatalogTests : IDisposable
         Assert.Null(McpInstallCommandParser.Parse("npx some-server"));
     }
 
-    private static byte[] Zip(params (string Name, string Content)[] files)
+    internal static byte[] Zip(params (string Name, string Content)[] files)
     {
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
@@ -247,7 +247,7 @@ public sealed class SkillCatalogTests : IDisposable
     }
 
     /// <summary>A machine with neither agent CLI: the seam the interface keeps for tests.</summary>
-    private sealed class NoAgentCli : IAgentCatalogCli
+    internal sealed class NoAgentCli : IAgentCatalogCli
     {
         public bool ClaudeAvailable => false;
         public bool CodexAvailable => false;
@@ -259,7 +259,7 @@ public sealed class SkillCatalogTests : IDisposable
     }
 
     /// <summary>A trash that is a folder of its own, so a removal can be checked.</summary>
-    private sealed class TrashFolder(string trash) : IRecycleBin
+    internal sealed class TrashFolder(string trash) : IRecycleBin
     {
         public Task<TrashResult> MoveToTrashAsync(string path, CancellationToken cancellationToken = default)
         {
