@@ -205,7 +205,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
         // agent's own turn finishing.
         _reconcileMergesPending = true;
 
-        return LoadSummaryAsync(FolderChangeRefresh.Full, periodic: false);
+        return LoadSummaryAsync(FolderChangeRefresh.Gesture, periodic: false);
     }
 
     /// <summary>
@@ -231,7 +231,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
             return Task.CompletedTask;
         }
 
-        return LoadSummaryAsync(periodic ? FolderChangeRefresh.Lightweight : FolderChangeRefresh.Full, periodic);
+        return LoadSummaryAsync(periodic ? FolderChangeRefresh.Poll : FolderChangeRefresh.Gesture, periodic);
     }
 
     /// <summary>
@@ -252,7 +252,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
             RefreshFacts(group);
         }
 
-        LoadSummaryAsync(FolderChangeRefresh.Full, periodic: false);
+        LoadSummaryAsync(FolderChangeRefresh.Gesture, periodic: false);
     }
 
     /// <summary>
@@ -273,7 +273,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
             RefreshFacts(group);
         }
 
-        return LoadSummaryAsync(FolderChangeRefresh.Full, periodic: false);
+        return LoadSummaryAsync(FolderChangeRefresh.Gesture, periodic: false);
     }
 
     /// <summary>
@@ -346,7 +346,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
     {
         if (!_detached)
         {
-            LoadSummaryAsync(FolderChangeRefresh.Full, periodic: false);
+            LoadSummaryAsync(FolderChangeRefresh.Gesture, periodic: false);
         }
     }
 

@@ -20,7 +20,7 @@ namespace Zensavex.Tests.FolderSessions;
 /// </summary>
 internal sealed class FolderSessionHarness : IAsyncDisposable
 {
-    private FolderSessionHarness(string root)
+    private FolderSessionHarness(string root, Action<IServiceCollection>? configure = null)
     {
         Root = root;
         Source = Path.Combine(root, "source");
@@ -34,6 +34,7 @@ internal sealed class FolderSessionHarness : IAsyncDisposable
         services.AddSingleton<IAppPaths>(new HarnessPaths(DataRoot));
         // The program hands the container its one event log.
         services.AddSingleton<IEventLogService>(new EventLogService());
+        configure?.Invoke(services);
         Services = services.BuildServiceProvider();
     }
 
@@ -43,10 +44,11 @@ internal sealed class FolderSessionHarness : IAsyncDisposable
     public ServiceProvider Services { get; }
 
     /// <summary>The folder: two loose files, and a repository "app" with one commit.</summary>
-    public static async Task<FolderSessionHarness> CreateAsync()
+    /// <param name="configure">What the screen under test adds to the container (the GUI's own services).</param>
+    public static async Task<FolderSessionHarness> CreateAsync(Action<IServiceCollection>? configure = null)
     {
         var root = Path.Combine(Path.GetTempPath(), "zensavex-folder-" + Guid.NewGuid().ToString("N")[..8]);
-        var harness = new FolderSessionHarness(root);
+        var harness = new FolderSessionHarness(root, configure);
         await harness.Services.InitializeDatabaseAsync();
         await File.WriteAllTextAsync(Path.Combine(harness.Source, "notes.txt"), "first notes\n");
         Directory.CreateDirectory(Path.Combine(harness.Source, "docs"));
