@@ -63,7 +63,7 @@ public sealed partial class FolderReviewRepositoryGroupViewModel : FolderReviewG
     public WorktreeNodeViewModel? Node { get; private set; }
     public string? BlockedReason { get; private set; }
     public bool IsBlocked => BlockedReason is not null;
-    public FolderChangeApplyState GroupApply { get; private set; } = FolderChangeApplyState.NoBranchChanges;
+    public FolderChangeApplyState GroupApply { get; private set; } = FolderChangeApplyState.NotApplied;
 
     /// <summary>The details the group hosts (none or its one detail).</summary>
     public IReadOnlyList<WorktreeDetailViewModel> Details => Detail is { } d ? [d] : [];

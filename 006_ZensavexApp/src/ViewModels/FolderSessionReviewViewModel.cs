@@ -170,7 +170,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
             var group = SelectedRepositoryGroup;
             // The Merged check runs after the session-wide reasons, because the group's apply
             // state is the least reliable of these signals.
-            if (group is not null && group.GroupApply == FolderChangeApplyState.Merged)
+            if (group is not null && group.GroupApply == FolderChangeApplyState.Applied)
             {
                 return "Merged into " + (group.SourceBranch ?? "the original branch") + ". Nothing new to merge.";
             }
@@ -689,7 +689,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
 
             var node = repository.WorktreeId is { } id ? _resolveWorktreeNode(id) : null;
             var blockedReason = group is { Health: FolderGroupHealth.Blocked } ? group.BlockedReason ?? "This repository couldn't be read." : null;
-            viewModel.Update(repository, blockedReason, node, group?.GroupApply ?? FolderChangeApplyState.NoBranchChanges);
+            viewModel.Update(repository, blockedReason, node, group?.GroupApply ?? FolderChangeApplyState.NotApplied);
             desired.Add(viewModel);
 
             // The workspace review is handed only to the node whose ticket was taken for this
@@ -722,7 +722,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
         Session.ApplyCompositeReview(repositoryChanges + (looseChanges ?? 0), sessionTicket, now);
         HeaderText = ComposeHeader(
             review.Repositories.Count,
-            loose.Health == FolderGroupHealth.Readable ? loose.Changes.Count : null);
+            loose.Health == FolderGroupHealth.Ready ? loose.Changes.Count : null);
 
         if (_pendingFocusRepositoryId is { } focus)
         {
