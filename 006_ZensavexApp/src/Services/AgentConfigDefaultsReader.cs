@@ -66,7 +66,10 @@ public sealed class AgentConfigDefaultsReader
         {
             return null;
         }
-        return new CodexConfigDefaults(Blank(root.GetString("model")), Blank(root.GetString("model_reasoning_effort")));
+        return new CodexConfigDefaults(Blank(root.GetString("model")), Blank(root.GetString("model_reasoning_effort")))
+        {
+            ModelProviderName = Blank(root.GetString("model_provider")),
+        };
     }
 
     /// <summary>The <c>model</c> opencode's global config names (<c>opencode.json</c>, else <c>opencode.jsonc</c>), or null.</summary>

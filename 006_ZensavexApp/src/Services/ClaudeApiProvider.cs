@@ -69,6 +69,27 @@ public static class ClaudeApiProvider
     }
 
     /// <summary>
+    /// The provider a Claude profile's own settings select (with the process environment under
+    /// them); a null location reads the default config folder.
+    /// </summary>
+    public static string? DetectForProfile(string? location) =>
+        Detect(ProcessEnvironment(), SettingsEnvironment(
+            location is null ? ClaudePaths.UserSettingsFile : Path.Combine(location, "settings.json")));
+
+    /// <summary>The name a person knows a provider id by; null (no switch set) is Anthropic itself.</summary>
+    public static string DisplayName(string? provider) => provider switch
+    {
+        null => "Anthropic",
+        "bedrock" => "Amazon Bedrock",
+        "vertex" => "Google Vertex AI",
+        "foundry" => "Microsoft Foundry",
+        "anthropic_aws" => "Anthropic on AWS",
+        "anthropic_google_cloud" => "Anthropic on Google Cloud",
+        "mantle" => "Mantle",
+        _ => provider,
+    };
+
+    /// <summary>
     /// The truthy spellings 1/true/yes/on, trimmed and case-insensitive, so a
     /// value Zensavex wrote ("1") and one the user wrote count as the same switch.
     /// </summary>

@@ -14,3 +14,11 @@ public record SetupReplacement(SetupReplacementKind Kind, string? TemplateName =
     /// </summary>
     public static SetupReplacement Description { get; } = new(SetupReplacementKind.Description);
 }
+
+/// <summary>Where the record that replaces the draft comes from.</summary>
+public enum SetupReplacementKind
+{
+    History,
+    Template,
+    Description
+}

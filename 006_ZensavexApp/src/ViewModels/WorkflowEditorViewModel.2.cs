@@ -76,7 +76,7 @@ public sealed partial class WorkflowEditorViewModel : ViewModelBase
             Surface,
             new WorkflowInspectorSuggestions(scopeFactory),
             showYaml: () => ShowYaml(),
-            renameId: id => _ = RenameNodeAsync(id));
+            renameNode: id => _ = RenameNodeAsync(id));
 
         // The inspector's text fields keep drafts of their own; the header's Save has to know
         // about them.
@@ -228,14 +228,14 @@ public sealed partial class WorkflowEditorViewModel : ViewModelBase
     /// <summary>The "Start:" segmented control's two sides. Exclusive by construction.</summary>
     public bool IsAutoStart
     {
-        get => StartPolicy == WorkflowStartPolicy.AutoStart;
-        set { if (value) _ = SetStartPolicyAsync(WorkflowStartPolicy.AutoStart); }
+        get => StartPolicy == WorkflowStartPolicy.Auto;
+        set { if (value) _ = SetStartPolicyAsync(WorkflowStartPolicy.Auto); }
     }
 
     public bool IsAskFirst
     {
-        get => StartPolicy == WorkflowStartPolicy.AskFirst;
-        set { if (value) _ = SetStartPolicyAsync(WorkflowStartPolicy.AskFirst); }
+        get => StartPolicy == WorkflowStartPolicy.Ask;
+        set { if (value) _ = SetStartPolicyAsync(WorkflowStartPolicy.Ask); }
     }
 
     /// <summary>Both run controls are disabled together while a setting is being saved.</summary>
@@ -937,7 +937,7 @@ public sealed partial class WorkflowEditorViewModel : ViewModelBase
             case WorkflowEditorIntent.CreateLoop:
                 if (result.LoopId is { } created)
                 {
-                    Surface.Select(new WorkflowSelection([], Edge: null, Loop: created));
+                    Surface.Select(new WorkflowSelection([], Edge: null, LoopId: created));
                 }
 
                 break;
@@ -1052,7 +1052,7 @@ public sealed partial class WorkflowEditorViewModel : ViewModelBase
         switch (result.Outcome)
         {
             // The reveal puts the caret at the fault.
-            case WorkflowSaveOutcome.ParseError when result.TextError is { } fault:
+            case WorkflowSaveOutcome.InvalidText when result.TextError is { } fault:
                 Yaml.RequestReveal(fault.Line, fault.Column);
                 break;
 
@@ -1067,14 +1067,14 @@ public sealed partial class WorkflowEditorViewModel : ViewModelBase
                 break;
 
             // The file changed nature on disk: the unsaved document is offered as a new workflow.
-            case WorkflowSaveOutcome.Refused when _session is { IsDirty: true }:
+            case WorkflowSaveOutcome.ReadOnly when _session is { IsDirty: true }:
                 var reason = _session.ReadOnlyReason == WorkflowReadOnlyReason.Link
                     ? "a link"
                     : "made by a newer Zensavex";
                 await SaveCopyAsync($"Zensavex can't replace {FileName} any more — it is now {reason}. Save your version as a new workflow.");
                 break;
 
-            case WorkflowSaveOutcome.LibraryRejected:
+            case WorkflowSaveOutcome.CannotWrite:
                 await ShowErrorAsync($"Couldn't save {Name}", "Zensavex could not write this workflow as YAML. The file on disk was not changed.");
                 break;
 
@@ -1226,7 +1226,7 @@ public sealed partial class WorkflowEditorViewModel : ViewModelBase
 
         // A failed read changes nothing in the session, so the error is the only follow-up and no
         // restore is offered.
-        if (result.Outcome == WorkflowReloadOutcome.ReadFailed)
+        if (result.Outcome == WorkflowReloadOutcome.Unreadable)
         {
             await ShowErrorAsync("Couldn't reload", "Zensavex could not read the workflow file. Nothing changed.");
         }

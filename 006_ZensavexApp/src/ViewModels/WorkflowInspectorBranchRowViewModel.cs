@@ -193,7 +193,7 @@ public sealed partial class WorkflowInspectorBranchRowViewModel : WorkflowInspec
             text,
             value => Send(field.Id, value),
             _table.HostDraftChanged,
-            field.Control == WorkflowFormControl.MultiLine);
+            field.Control == WorkflowFormControl.Multiline);
 
         draft.Show(text);
         draft.Placeholder = field.Placeholder;

@@ -30,7 +30,7 @@ public sealed partial class WorkflowInspectorChoiceFieldViewModel : WorkflowInsp
         ApplyField();
     }
 
-    public bool IsSegment => Control == WorkflowFormControl.SegmentedControl;
+    public bool IsSegment => Control == WorkflowFormControl.Segment;
 
     /// <summary>
     /// The chosen option, or null when no option matches the value. The blank entry is

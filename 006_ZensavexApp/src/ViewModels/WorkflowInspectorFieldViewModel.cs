@@ -59,17 +59,16 @@ public abstract partial class WorkflowInspectorFieldViewModel : ObservableObject
         return field.Control switch
         {
             WorkflowFormControl.Text or WorkflowFormControl.Multiline
-                or WorkflowFormControl.Number or WorkflowFormControl.Code
-                or WorkflowFormControl.Keyboard
+                or WorkflowFormControl.Number or WorkflowFormControl.Expression
                 => new WorkflowInspectorTextFieldViewModel(host, field, canEdit),
 
-            WorkflowFormControl.Target when field.Id == FailureFieldId
+            WorkflowFormControl.NodeReference when field.Id == FailureFieldId
                 => new WorkflowInspectorTargetFieldViewModel(host, field, canEdit),
 
-            WorkflowFormControl.Choice or WorkflowFormControl.Radio
+            WorkflowFormControl.Select or WorkflowFormControl.Segment
                 => new WorkflowInspectorChoiceFieldViewModel(host, field, canEdit),
 
-            WorkflowFormControl.Target
+            WorkflowFormControl.NodeReference
                 => new WorkflowInspectorChoiceFieldViewModel(host, field, canEdit),
 
             WorkflowFormControl.Toggle
@@ -285,7 +284,7 @@ public abstract partial class WorkflowInspectorFieldViewModel : ObservableObject
         Help = Field.Control == WorkflowFormControl.Note ? null : Field.Help;
         // Editing needs both the host's permission and a declaration that is writable; either one
         // alone leaves the field disabled.
-        IsEnabled = _canEdit && Field.Write != WorkflowFormWrite.Unavailable;
+        IsEnabled = _canEdit && Field.Write != WorkflowFormWrite.None;
 
         // The list is replaced only when the problems differ, so an unchanged update raises no
         // change notifications for Problems, HasProblems or HasErrors.

@@ -120,20 +120,20 @@ public sealed partial class WorkflowInspectorLoopPanelViewModel : WorkflowInspec
 		NameField = Keep(_host, NameField, OwnField(
 			NameFieldId,
 			"Name",
-			WorkflowFormControl.TextBox,
+			WorkflowFormControl.Text,
 			next.Name,
 			next.LoopId));
 		MaxIterationsField = Keep(_host, MaxIterationsField, OwnField(
 			MaxIterationsFieldId,
 			"Maximum iterations",
-			WorkflowFormControl.NumberBox,
+			WorkflowFormControl.Number,
 			next.MaxIterations,
 			problems: fieldProblems,
 			shared: true));
 		OnLimitField = Keep(_host, OnLimitField, OwnField(
 			OnLimitFieldId,
 			"When the limit is reached",
-			WorkflowFormControl.RadioGroup,
+			WorkflowFormControl.Segment,
 			next.OnLimit,
 			options: next.OnLimitOptions));
 

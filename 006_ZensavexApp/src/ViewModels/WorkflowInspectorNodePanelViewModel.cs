@@ -114,7 +114,7 @@ public sealed partial class WorkflowInspectorNodePanelViewModel : WorkflowInspec
         [
             new WorkflowInspectorTabViewModel(this, WorkflowFormTab.Settings, "Settings"),
             new WorkflowInspectorTabViewModel(this, WorkflowFormTab.Data, "Data"),
-            new WorkflowInspectorTabViewModel(this, WorkflowFormTab.Retry, "Retry & errors"),
+            new WorkflowInspectorTabViewModel(this, WorkflowFormTab.Policy, "Retry & errors"),
         ];
 
         // One page per tab, built in tab order, so SelectedPage can always find the page of a
@@ -401,21 +401,21 @@ public sealed partial class WorkflowInspectorNodePanelViewModel : WorkflowInspec
     /// </summary>
     private static WorkflowFormField NameFieldOf(WorkflowNodeForm form) => new(
         NameFieldId,
-        WorkflowFieldStep.Path([NameFieldId]),
+        [WorkflowFieldStep.Of(NameFieldId)],
         Label: "Name",
         Control: WorkflowFormControl.Text,
-        Write: WorkflowFormWrite.Path,
-        Value: form.Name is null ? null : WorkflowFieldValue.Of(form.Name),
-        Placeholder: null,
-        Options: [],
-        OptionsSource: null,
-        Help: null,
+        Write: WorkflowFormWrite.Field,
+        Value: form.Name is null ? null! : WorkflowFieldValue.Of(form.Name),
         Default: form.NodeId,
-        Severity: null,
-        Required: false,
+        Options: [],
+        OptionsSource: null!,
+        Unit: null!,
+        Placeholder: null!,
+        Help: null!,
+        IsRequired: false,
         Problems: [],
-        Requires: [],
-        Summary: []);
+        Columns: [],
+        Rows: []);
 
     /// <summary>
     /// The one write seam for the fields: the name field's write rides its
@@ -440,7 +440,7 @@ public sealed partial class WorkflowInspectorNodePanelViewModel : WorkflowInspec
 
         return field.Write switch
         {
-            WorkflowFormWrite.Path when !field.Path.IsEmpty
+            WorkflowFormWrite.Field when !field.Path.IsEmpty
                 => Owner.Send(new WorkflowEditorIntent.SetNodeField(NodeId, field.Path, value!)),
             WorkflowFormWrite.Preset
                 => Owner.Send(new WorkflowEditorIntent.ApplyPreset(NodeId, (value as WorkflowFieldValue.Text)?.Value)),

@@ -141,24 +141,25 @@ public abstract class WorkflowInspectorPanelViewModel : ObservableObject
         string? help = null,
         ImmutableArray<WorkflowFormOption> options = default,
         IEnumerable<WorkflowFormProblem>? problems = null,
-        bool isRequired = false)
+        bool isRequired = false,
+        bool shared = false)
     {
         return new WorkflowFormField(
             Id: id,
-            Step: WorkflowFieldStep.Path([id]),
+            Path: [WorkflowFieldStep.Of(id)],
             Label: label,
             Control: control,
-            Access: WorkflowFormWrite.ReadWrite,
-            Value: value is null ? null : WorkflowFieldValue.Of(value),
-            Availability: null,
+            Write: WorkflowFormWrite.Field,
+            Value: value is null ? null! : WorkflowFieldValue.Of(value),
+            Default: null!,
             Options: options.IsDefault ? [] : options,
-            OptionsSource: null,
-            InputFormat: null,
-            Placeholder: placeholder,
-            Help: help,
+            OptionsSource: null!,
+            Unit: null!,
+            Placeholder: placeholder!,
+            Help: help!,
             IsRequired: isRequired,
             Problems: [.. problems ?? []],
-            Grammar: [],
+            Columns: [],
             Rows: []);
     }
 

@@ -19,6 +19,9 @@ public sealed class WorkflowInspectorSuggestions
 
     public WorkflowInspectorSuggestions(IServiceScopeFactory scopes) => _scopes = scopes;
 
+    /// <summary>A standalone set: efforts and models only, no repositories or profiles read.</summary>
+    public WorkflowInspectorSuggestions() { }
+
     public event EventHandler? Changed;
     /// <summary>
     /// Completes immediately when no load has been started, so awaiting it never blocks before the
@@ -30,6 +33,9 @@ public sealed class WorkflowInspectorSuggestions
     /// Unknown sources yield an empty list; the first repository or profile request returns empty
     /// and raises Changed once the background load fills the cache.
     /// </summary>
+    /// <summary>The options of a source for the default harness.</summary>
+    public IReadOnlyList<WorkflowFormOption> For(string source) => For(source, string.Empty);
+
     public IReadOnlyList<WorkflowFormOption> For(string source, string harness) => source switch
     {
         "harness-effort" => EffortsFor(harness),

@@ -43,7 +43,7 @@ public sealed partial class WorkflowInspectorTextFieldViewModel : WorkflowInspec
 
     public bool HasUnit => !string.IsNullOrEmpty(Unit);
     public bool HasSuggestions => Suggestions.Count > 0;
-    public bool IsMultiline => Control == WorkflowFormControl.MultiLine;
+    public bool IsMultiline => Control == WorkflowFormControl.Multiline;
 
     /// <summary>The spelling the pattern currently stores.</summary>
     public string Shown => _shown;
@@ -126,7 +126,7 @@ public sealed partial class WorkflowInspectorTextFieldViewModel : WorkflowInspec
     private void ApplySuggestions()
     {
         // Only a combo has suggestions; other controls keep the empty list.
-        if (Control != WorkflowFormControl.ComboBox)
+        if (Control != WorkflowFormControl.Suggest)
         {
             return;
         }

@@ -108,13 +108,13 @@ public sealed partial class WorkflowInspectorTransitionPanelViewModel : Workflow
         // becomes true and the failure help applies.
         if (next.CanChangeKind)
         {
-            var value = next.Kind == WorkflowTransitionKind.Backward ? BackValue : FlowValue;
+            var value = next.Kind == WorkflowTransitionKind.LoopBack ? BackValue : FlowValue;
             // Keep reuses the existing field where it can, so a refresh after each edit does not
             // rebuild the controls.
             this.KindField = Keep(
                 this._host,
                 this.KindField,
-                OwnField(KindFieldId, "Kind", WorkflowFormControl.Choice, value, options: KindOptions, problems: routingProblems));
+                OwnField(KindFieldId, "Kind", WorkflowFormControl.Select, value, options: KindOptions, problems: routingProblems));
         }
         else
         {

@@ -304,7 +304,7 @@ public sealed partial class WorkflowInspectorViewModel : ObservableObject
         if (document == null) return WorkflowTriggerPresentation.None;
         // Only the first event node is read; with no event node the service is looked up from null
         // text.
-        var node = document.Graph.Nodes.FirstOrDefault(n => n.Type == WorkflowNodeType.Event);
+        var node = document.Graph.Nodes.FirstOrDefault(n => n.Type == WorkflowNodeType.Trigger);
         return WorkflowTriggerPresentation.ServiceFor(node?.GetText("event"));
     }
 }

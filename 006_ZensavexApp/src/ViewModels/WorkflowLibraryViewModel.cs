@@ -296,7 +296,7 @@ public sealed partial class WorkflowLibraryViewModel : ViewModelBase
             foreach (var entry in entries)
             {
                 // An archived workflow's settings are never read (REV-096).
-                var settings = entry.State == WorkflowListState.Archived
+                var settings = entry.State != WorkflowListState.Ok
                     ? WorkflowRunSettings.Default
                     : await automation.GetRunSettingsAsync(entry.Id);
                 // Rows are built off-screen and only swapped in by ReplaceRows, so a stale or
@@ -462,7 +462,7 @@ public sealed partial class WorkflowLibraryViewModel : ViewModelBase
                 {
                     // Same rule as LoadAsync: archived entries get the default settings without a
                     // read.
-                    settings = entry.State == WorkflowListState.Archived
+                    settings = entry.State != WorkflowListState.Ok
                         ? WorkflowRunSettings.Default
                         : await automation.GetRunSettingsAsync(entry.Id);
                 }
@@ -503,8 +503,7 @@ public sealed partial class WorkflowLibraryViewModel : ViewModelBase
     }
 
     private static WorkflowRowViewModel MissingRow(string id, string name, WorkflowRunSettings settings) =>
-        new(new WorkflowListEntry(id, WorkflowListState.Enabled, name, null, 0, 0, 0, null, null,
-            null), settings)
+        new(new WorkflowListEntry(id, WorkflowListState.Ok, name, null, 0, 0, 0, null, null), settings)
         {
             IsMissing = true, // the workflow session sign (FR-006).
         };
@@ -783,7 +782,7 @@ public sealed partial class WorkflowLibraryViewModel : ViewModelBase
         // Kept so a failed write can restore exactly what was shown before.
         var before = row.StartPolicy;
         // Any policy other than OnLogin toggles to OnLogin; OnLogin toggles to Manual.
-        var next = before == WorkflowStartPolicy.OnLogin ? WorkflowStartPolicy.Manual : WorkflowStartPolicy.OnLogin;
+        var next = before == WorkflowStartPolicy.Auto ? WorkflowStartPolicy.Ask : WorkflowStartPolicy.Auto;
         // Bumped before the display changes, so a quiet refresh already reading discards a listing
         // taken before this write.
         _settingsEpoch++;
@@ -980,7 +979,7 @@ public sealed partial class WorkflowLibraryViewModel : ViewModelBase
             // An exception is recorded as TrashFailed with no trashed path, so it is reported like
             // any other failed removal.
             result = new WorkflowRemovalResult(
-                WorkflowRemovalOutcome.TrashFailed, null, "Zensavex couldn't move the workflow to the trash. " +
+                WorkflowRemovalOutcome.Failed, null, "Zensavex couldn't move the workflow to the trash. " +
                 "Nothing was deleted.");
         }
 
@@ -996,7 +995,7 @@ public sealed partial class WorkflowLibraryViewModel : ViewModelBase
         WorkflowRemoved?.Invoke(this, row.Id);
 
         // Any removed outcome other than Removed means the file had already gone from the folder.
-        if (result.Outcome == WorkflowRemovalOutcome.Removed)
+        if (result.Outcome == WorkflowRemovalOutcome.Trashed)
         {
             // Offer to show the file in the trash when a recycle bin is available.
             var recycleBin = scope.ServiceProvider.GetService<IRecycleBin>();
@@ -1122,7 +1121,7 @@ public sealed partial class WorkflowLibraryViewModel : ViewModelBase
     /// runs instance yields false.
     /// </summary>
     private bool CanRunNow(WorkflowRowViewModel? row) =>
-        row?.State == WorkflowListState.Enabled && !row.IsMissing && _runs?.CanStart == true;
+        row?.State == WorkflowListState.Ok && !row.IsMissing && _runs?.CanStart == true;
 
     /// <summary>
     /// "Run now" — asks the shell to run the row's workflow (FR-007/G4): only an enabled, present

@@ -28,13 +28,13 @@ public sealed partial class WorkflowNodeItemViewModel : ObservableObject
     public string Id { get; }
 
     /// <summary>This node's latest run finished successfully.</summary>
-    public bool IsRunDone => RunStatus is WorkflowNodeRunStatus.Succeeded;
+    public bool IsRunDone => RunStatus is WorkflowNodeRunStatus.Done;
 
     /// <summary>This node is currently running — the animated badge.</summary>
-    public bool IsRunActive => RunStatus is WorkflowNodeRunStatus.Running;
+    public bool IsRunActive => RunStatus is WorkflowNodeRunStatus.Active;
 
     /// <summary>This node is paused awaiting a resume — the waiting badge.</summary>
-    public bool IsRunWaiting => RunStatus is WorkflowNodeRunStatus.WaitingForResume;
+    public bool IsRunWaiting => RunStatus is WorkflowNodeRunStatus.Waiting;
 
     /// <summary>This node's latest run failed.</summary>
     public bool IsRunFailed => RunStatus is WorkflowNodeRunStatus.Failed;
@@ -46,15 +46,17 @@ public sealed partial class WorkflowNodeItemViewModel : ObservableObject
     public LucideIconKind RunStatusIcon =>
         RunStatus switch
         {
-            WorkflowNodeRunStatus.Succeeded => LucideIconKind.Check,
-            WorkflowNodeRunStatus.Running => LucideIconKind.Loader,
-            WorkflowNodeRunStatus.WaitingForResume => LucideIconKind.Clock,
+            WorkflowNodeRunStatus.Done => LucideIconKind.Check,
+            WorkflowNodeRunStatus.Active => LucideIconKind.Loader,
+            WorkflowNodeRunStatus.Waiting => LucideIconKind.Clock,
             WorkflowNodeRunStatus.Failed => LucideIconKind.CircleAlert,
             _ => LucideIconKind.Dot,
         };
 
     /// <summary>True when there's a run status to draw a badge for — drives the badge's visibility.</summary>
-    public bool HasRunBadge => RunStatus is WorkflowNodeRunStatus.Succeeded or WorkflowNodeRunStatus.Failed or WorkflowNodeRunStatus.Running or WorkflowNodeRunStatus.WaitingForResume;
+    public bool HasRunStatus => RunStatus is not null;
+
+    public bool HasRunBadge => RunStatus is WorkflowNodeRunStatus.Done or WorkflowNodeRunStatus.Failed or WorkflowNodeRunStatus.Active or WorkflowNodeRunStatus.Waiting;
 
     /// <summary>A trigger node — the view draws it as a pill rather than a rectangle.</summary>
     public bool IsTrigger => Shape == WorkflowNodeShape.Trigger;

@@ -21,8 +21,8 @@ public static class WorkflowRunPresentation
     public static string PhaseText(WorkflowRunPhase phase) => phase switch
     {
         WorkflowRunPhase.Running => "Running",
-        WorkflowRunPhase.NeedsInput => "Waiting for you",
-        WorkflowRunPhase.Waiting => "Waiting",
+        WorkflowRunPhase.WaitingForYou => "Waiting for you",
+        WorkflowRunPhase.WaitingExternal => "Waiting",
         WorkflowRunPhase.Failed => "Failed",
         WorkflowRunPhase.Completed => "Completed",
         WorkflowRunPhase.Cancelled => "Cancelled",
@@ -37,8 +37,8 @@ public static class WorkflowRunPresentation
     public static NavTone PhaseTone(WorkflowRunPhase phase) => phase switch
     {
         WorkflowRunPhase.Running => NavTone.Accent,
-        WorkflowRunPhase.NeedsInput => NavTone.Amber,
-        WorkflowRunPhase.Waiting => NavTone.Blue,
+        WorkflowRunPhase.WaitingForYou => NavTone.Amber,
+        WorkflowRunPhase.WaitingExternal => NavTone.Blue,
         WorkflowRunPhase.Failed or WorkflowRunPhase.Unreadable => NavTone.Red,
         WorkflowRunPhase.Completed => NavTone.Green,
         _ => NavTone.Muted
@@ -72,8 +72,8 @@ public static class WorkflowRunPresentation
     /// <summary>Whether the run still has something going on, as opposed to having stopped or being unreadable.</summary>
     public static bool IsGoing(WorkflowRunPhase phase) =>
         phase == WorkflowRunPhase.Running
-        || phase == WorkflowRunPhase.NeedsInput
-        || phase == WorkflowRunPhase.Waiting;
+        || phase == WorkflowRunPhase.WaitingForYou
+        || phase == WorkflowRunPhase.WaitingExternal;
 
     /// <summary>
     /// The order the section's filter chips offer, driest first: what is waiting on a person before
@@ -84,9 +84,9 @@ public static class WorkflowRunPresentation
     /// </summary>
     public static int PhaseRank(WorkflowRunPhase phase) => phase switch
     {
-        WorkflowRunPhase.NeedsInput => 0,
+        WorkflowRunPhase.WaitingForYou => 0,
         WorkflowRunPhase.Running => 1,
-        WorkflowRunPhase.Waiting => 2,
+        WorkflowRunPhase.WaitingExternal => 2,
         WorkflowRunPhase.Failed => 3,
         WorkflowRunPhase.Unreadable => 4,
         _ => 5
@@ -97,10 +97,10 @@ public static class WorkflowRunPresentation
     /// </summary>
     public static string StatusText(WorkflowNodeRunStatus status) => status switch
     {
-        WorkflowNodeRunStatus.NotStarted => "Not started",
-        WorkflowNodeRunStatus.Running => "Running",
+        WorkflowNodeRunStatus.Pending => "Not started",
+        WorkflowNodeRunStatus.Active => "Running",
         WorkflowNodeRunStatus.Waiting => "Waiting",
-        WorkflowNodeRunStatus.Succeeded => "Done",
+        WorkflowNodeRunStatus.Done => "Done",
         WorkflowNodeRunStatus.Failed => "Failed",
         WorkflowNodeRunStatus.Skipped => "Skipped",
         _ => status.ToString()
@@ -109,9 +109,9 @@ public static class WorkflowRunPresentation
     /// <summary>A step the run has not begun shows a plain circle.</summary>
     public static LucideIconKind StatusIcon(WorkflowNodeRunStatus status) => status switch
     {
-        WorkflowNodeRunStatus.Running => LucideIconKind.CircleDot,
+        WorkflowNodeRunStatus.Active => LucideIconKind.CircleDot,
         WorkflowNodeRunStatus.Waiting => LucideIconKind.CirclePause,
-        WorkflowNodeRunStatus.Succeeded => LucideIconKind.CircleCheck,
+        WorkflowNodeRunStatus.Done => LucideIconKind.CircleCheck,
         WorkflowNodeRunStatus.Failed => LucideIconKind.CircleX,
         WorkflowNodeRunStatus.Skipped => LucideIconKind.CircleSlash,
         _ => LucideIconKind.Circle
@@ -122,9 +122,9 @@ public static class WorkflowRunPresentation
     /// </summary>
     public static NavTone StatusTone(WorkflowNodeRunStatus status) => status switch
     {
-        WorkflowNodeRunStatus.Running => NavTone.Accent,
+        WorkflowNodeRunStatus.Active => NavTone.Accent,
         WorkflowNodeRunStatus.Waiting => NavTone.Amber,
-        WorkflowNodeRunStatus.Succeeded => NavTone.Green,
+        WorkflowNodeRunStatus.Done => NavTone.Green,
         WorkflowNodeRunStatus.Failed => NavTone.Red,
         _ => NavTone.Muted
     };
@@ -146,14 +146,14 @@ public static class WorkflowRunPresentation
         // Validation name their System only when it has visible text.
         return waiting.Kind switch
         {
-            WorkflowRunWaitKind.HarnessAsk => string.Equals(waiting.System, "Terminal", StringComparison.Ordinal)
+            WorkflowRunWaitKind.YourAnswer => string.Equals(waiting.System, "Terminal", StringComparison.Ordinal)
                 ? "Continued in a terminal" : "Waiting for your answer",
-            WorkflowRunWaitKind.Message => string.IsNullOrWhiteSpace(waiting.System)
+            WorkflowRunWaitKind.ExternalReply => string.IsNullOrWhiteSpace(waiting.System)
                 ? "Waiting for a reply" : "Waiting for a reply in " + waiting.System,
             WorkflowRunWaitKind.Review => "Waiting for review",
-            WorkflowRunWaitKind.CiChecks => "Waiting for CI",
+            WorkflowRunWaitKind.Ci => "Waiting for CI",
             WorkflowRunWaitKind.Merge => "Waiting for the merge",
-            WorkflowRunWaitKind.Validation => string.IsNullOrWhiteSpace(waiting.System)
+            WorkflowRunWaitKind.Qa => string.IsNullOrWhiteSpace(waiting.System)
                 ? "Waiting for QA" : "Waiting for QA in " + waiting.System,
             WorkflowRunWaitKind.Deploy => "Waiting for the deploy",
             _ => "Waiting"
@@ -165,7 +165,7 @@ public static class WorkflowRunPresentation
     /// because that is the only thing in this language asking to be clicked.
     /// </summary>
     public static NavTone WaitingTone(WorkflowRunWaiting? waiting) =>
-        waiting is not null && waiting.Kind == WorkflowRunWaitKind.HarnessAsk ? NavTone.Amber : NavTone.Blue;
+        waiting is not null && waiting.Kind == WorkflowRunWaitKind.YourAnswer ? NavTone.Amber : NavTone.Blue;
 
     /// <summary>The agent's name as Zensavex writes it. A harness it does not know keeps the id the workflow asked for.</summary>
     public static string HarnessName(string harness) => harness?.Trim().ToLowerInvariant() switch
@@ -201,13 +201,13 @@ public static class WorkflowRunPresentation
     public static LucideIconKind KindIcon(WorkflowRunStepKind kind) => kind switch
     {
         WorkflowRunStepKind.Note => LucideIconKind.StickyNote,
-        WorkflowRunStepKind.Posted => LucideIconKind.RefreshCw,
+        WorkflowRunStepKind.QaReturn => LucideIconKind.RefreshCw,
         WorkflowRunStepKind.Check => LucideIconKind.GitPullRequest,
-        WorkflowRunStepKind.Attempt => LucideIconKind.Wrench,
-        WorkflowRunStepKind.Log => LucideIconKind.FileText,
-        WorkflowRunStepKind.Failure => LucideIconKind.CirclePause,
+        WorkflowRunStepKind.Work => LucideIconKind.Wrench,
+        WorkflowRunStepKind.Review => LucideIconKind.FileText,
+        WorkflowRunStepKind.Wait => LucideIconKind.CirclePause,
         WorkflowRunStepKind.Decision => LucideIconKind.Route,
-        WorkflowRunStepKind.Next => LucideIconKind.ChevronRight,
+        WorkflowRunStepKind.Question => LucideIconKind.ChevronRight,
         _ => LucideIconKind.Pin
     };
 
@@ -216,8 +216,8 @@ public static class WorkflowRunPresentation
     /// </summary>
     public static LucideIconKind LinkIcon(WorkflowRunLinkKind kind) => kind switch
     {
-        WorkflowRunLinkKind.Cycle => LucideIconKind.RefreshCw,
-        WorkflowRunLinkKind.Pull => LucideIconKind.GitPullRequest,
+        WorkflowRunLinkKind.Ticket => LucideIconKind.RefreshCw,
+        WorkflowRunLinkKind.PullRequest => LucideIconKind.GitPullRequest,
         _ => LucideIconKind.Link
     };
 
@@ -263,9 +263,9 @@ public static class WorkflowRunPresentation
     public static string BadgeText(WorkflowRunPhase phase, WorkflowRunWaiting? waiting) =>
         phase switch
         {
-            WorkflowRunPhase.NeedsInput when waiting is not null
-                && waiting.Kind == WorkflowRunWaitKind.HarnessAsk => WaitingText(waiting),
-            WorkflowRunPhase.Waiting when waiting is not null => WaitingText(waiting),
+            WorkflowRunPhase.WaitingForYou when waiting is not null
+                && waiting.Kind == WorkflowRunWaitKind.YourAnswer => WaitingText(waiting),
+            WorkflowRunPhase.WaitingExternal when waiting is not null => WaitingText(waiting),
             _ => PhaseText(phase)
         };
 
@@ -273,10 +273,10 @@ public static class WorkflowRunPresentation
     public static LucideIconKind PhaseIcon(WorkflowRunPhase phase, WorkflowRunWaiting? waiting) =>
         phase switch
         {
-            WorkflowRunPhase.NeedsInput or WorkflowRunPhase.Waiting when waiting is not null
-                && waiting.Kind == WorkflowRunWaitKind.HarnessAsk && waiting.System == "Terminal" => LucideIconKind.TerminalSquare,
-            WorkflowRunPhase.NeedsInput => LucideIconKind.MessageSquareReply,
-            WorkflowRunPhase.Waiting => LucideIconKind.CirclePause,
+            WorkflowRunPhase.WaitingForYou or WorkflowRunPhase.WaitingExternal when waiting is not null
+                && waiting.Kind == WorkflowRunWaitKind.YourAnswer && waiting.System == "Terminal" => LucideIconKind.TerminalSquare,
+            WorkflowRunPhase.WaitingForYou => LucideIconKind.MessageSquareReply,
+            WorkflowRunPhase.WaitingExternal => LucideIconKind.CirclePause,
             WorkflowRunPhase.Failed => LucideIconKind.CircleX,
             WorkflowRunPhase.Unreadable => LucideIconKind.OctagonX,
             WorkflowRunPhase.Running => LucideIconKind.CircleDot,

@@ -85,11 +85,11 @@ public sealed partial class WorkflowRunRowViewModel : ObservableObject
     WorkflowName = summary.WorkflowName;
     // The waiting label wins over the stage name, which wins over the node id; with none of them
     // the row shows an empty stage.
-    Stage = summary.Waiting?.Label ?? summary.StageName ?? summary.CurrentNodeId ?? string.Empty;
+    Stage = summary.Waiting?.Label ?? summary.CurrentNodeId ?? string.Empty;
     // Only a failed run gets failure text; any other phase clears it to null, so a retried run
     // drops the old failure.
     FailureText = summary.Phase == WorkflowRunPhase.Failed
-        ? WorkflowRunPresentation.FailureText(summary.FailureCode) : null;
+        ? WorkflowRunPresentation.FailureText(null) : null;
     Phase = summary.Phase;
     BadgeText = WorkflowRunPresentation.BadgeText(summary.Phase, summary.Waiting);
     StatusIcon = WorkflowRunPresentation.PhaseIcon(summary.Phase, summary.Waiting);

@@ -107,7 +107,7 @@ public sealed partial class WorkflowRunStageViewModel : ObservableObject
 
     public bool HasPlainIcon => HarnessKind is null;
 
-    public bool IsActive => Status is WorkflowNodeRunStatus.Running or WorkflowNodeRunStatus.Waiting;
+    public bool IsActive => Status is WorkflowNodeRunStatus.Active or WorkflowNodeRunStatus.Waiting;
 
     public string StatusText => WorkflowRunPresentation.StatusText(Status);
 

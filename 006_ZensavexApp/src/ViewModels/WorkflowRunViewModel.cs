@@ -496,7 +496,7 @@ public sealed partial class WorkflowRunViewModel : ViewModelBase
     }
 
     private string NowStatus(WorkflowRunStageViewModel stage) =>
-        Phase is WorkflowRunPhase.Waiting or WorkflowRunPhase.Failed or WorkflowRunPhase.Closed ? PhaseText : stage.WaitingText ?? stage.StatusText;
+        Phase is WorkflowRunPhase.WaitingExternal or WorkflowRunPhase.Failed or WorkflowRunPhase.Cancelled ? PhaseText : stage.WaitingText ?? stage.StatusText;
 
     private void ApplyQuestion(WorkflowRunView view, RunPageModel model)
     {

@@ -12,7 +12,7 @@ namespace Zensavex.App.ViewModels;
 public sealed record WorkflowSelection(
     ImmutableArray<string> NodeIds,
     WorkflowEdgeRef? Edge,
-    string? LoopId)
+    string? LoopId = null)
 {
     /// <summary>
     /// What a new workflow starts with: nothing selected.

@@ -94,7 +94,7 @@ public sealed partial class WorkflowSetupDraftViewModel : ObservableObject
         // With no policy given, the run settings default decides, so the start line still matches
         // what a triggered run would do.
         var policy = startPolicy ?? WorkflowRunSettings.Default.Start;
-        IsAutoStart = policy == WorkflowStartPolicy.AutoStart;
+        IsAutoStart = policy == WorkflowStartPolicy.Auto;
         // Only triggered proposals get a start line; null hides it through HasStartPolicyLine.
         StartPolicyLine = proposal is { IsTriggered: true }
             ? IsAutoStart ? AutoStartLine : AskFirstLine

@@ -45,7 +45,7 @@ public sealed class WorkflowSetupFailureViewModel
 
         // The offer of another agent is made only for a missing agent or a model error; an
         // Alternative on any other kind is ignored.
-        if (failure.Alternative is { } other && Kind is SetupFailureKind.MissingAgent or SetupFailureKind.ModelError)
+        if (failure.Alternative is { } other && Kind is SetupFailureKind.CliMissing or SetupFailureKind.Failed)
         {
             string otherName = SetupTexts.EngineName(other);
             AlternativeEngine = other;
@@ -63,7 +63,7 @@ public sealed class WorkflowSetupFailureViewModel
 
         (string title, string? hint) = Kind switch
         {
-            SetupFailureKind.MissingAgent => failure.Alternative is not null
+            SetupFailureKind.CliMissing => failure.Alternative is not null
                 ? ($"{engine} isn't installed",
                    offersTemplates
                        ? $"{SetupTexts.EngineName(failure.Alternative)} is installed and can answer instead. The templates work without either."
@@ -74,13 +74,13 @@ public sealed class WorkflowSetupFailureViewModel
                        : "The assistant asks your own Claude Code (or Codex). Install one, then try again."),
 
             // Analyzing a summary is not writing a proposal, so the title says which of the two failed.
-            SetupFailureKind.ModelError => analyzingHistory
+            SetupFailureKind.Failed => analyzingHistory
                 ? (engine + " couldn't analyze the summary", null)
                 : (engine + " couldn't answer", null),
 
             SetupFailureKind.Timeout              => ("The model took too long", "Try again sends a shorter summary of your history."),
-            SetupFailureKind.Unparseable          => ("The answer wasn't usable", "The model did not answer in the shape Zensavex asked for. Try again asks again."),
-            SetupFailureKind.Cancelled            => ("Zensavex was closed mid-answer", "Try again asks the model again from where the conversation was."),
+            SetupFailureKind.BadOutput          => ("The answer wasn't usable", "The model did not answer in the shape Zensavex asked for. Try again asks again."),
+            SetupFailureKind.Aborted            => ("Zensavex was closed mid-answer", "Try again asks the model again from where the conversation was."),
             _                                     => ("The assistant couldn't answer", offersTemplates ? "Try again asks again, or start from a template." : "Try again asks again."),
         };
 
@@ -175,7 +175,7 @@ public sealed class WorkflowSetupFailureViewModel
     public bool HasMessage => !string.IsNullOrWhiteSpace(Message)
         && !string.Equals(Message.Trim().TrimEnd('.'), Title, StringComparison.OrdinalIgnoreCase);
 
-    public bool OffersInstall => Kind == SetupFailureKind.MissingAgent;
+    public bool OffersInstall => Kind == SetupFailureKind.CliMissing;
 
     /// <summary>Whether the row links to the gallery — a missing model never ran, so the guide answers for it too.</summary>
     public bool OffersTemplates { get; }
@@ -183,5 +183,5 @@ public sealed class WorkflowSetupFailureViewModel
     /// Plain-language description is offered only where the model can be expected to run: not when
     /// it is missing, and not after it has errored.
     /// </summary>
-    public bool OffersDescribe => OffersTemplates && !OffersInstall && Kind != SetupFailureKind.ModelError;
+    public bool OffersDescribe => OffersTemplates && !OffersInstall && Kind != SetupFailureKind.Failed;
 }

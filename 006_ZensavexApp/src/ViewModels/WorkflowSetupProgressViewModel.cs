@@ -32,7 +32,7 @@ public sealed partial class WorkflowSetupProgressViewModel : ObservableObject
 
         // Still reading while the history stage runs, and also at any stage until a history
         // exists, so a later stage never shows an empty summary.
-        IsReading = progress.Stage == SetupProgressStage.History || progress.History is null;
+        IsReading = progress.Stage == SetupProgressStage.ReadingHistory || progress.History is null;
         // From the second reading pass onward the running tally replaces the generic reading text.
         ReadingText = progress.History is { ReadingPass: > 0 } ? texts.ProgressCollected(progress.History) : texts.ReadingHistory;
 
@@ -43,7 +43,7 @@ public sealed partial class WorkflowSetupProgressViewModel : ObservableObject
             SentText = texts.ProgressSent(history.Characters, engine);
         }
 
-        IsAnalyzing = progress.Stage == SetupProgressStage.Analysis;
+        IsAnalyzing = progress.Stage == SetupProgressStage.AnalyzingHistory;
         SearchingText = texts.ProgressSearching;
         UsuallyText = texts.ProgressUsually;
     }

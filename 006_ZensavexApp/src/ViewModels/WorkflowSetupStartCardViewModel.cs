@@ -654,7 +654,7 @@ public sealed partial class WorkflowSetupStartCardViewModel : ViewModelBase
         // even when the canvas folds some away.
         _shownSteps = stages.Count;
 
-        if (graph.Nodes.FirstOrDefault(n => n.Type == WorkflowNodeType.Input) is { } trigger)
+        if (graph.Nodes.FirstOrDefault(n => n.Type == WorkflowNodeType.Trigger) is { } trigger)
         {
             DraftTrigger = WorkflowTriggerPresentation.ServiceFor(trigger.GetText("event"));
         }
@@ -663,7 +663,7 @@ public sealed partial class WorkflowSetupStartCardViewModel : ViewModelBase
         foreach (WorkflowStageRowViewModel stage in stages.Take(MaxMiniNodes))
         {
             WorkflowNode? node = graph.FindNode(stage.NodeId);
-            WorkflowTriggerService? service = node is { Type: WorkflowNodeType.Input }
+            WorkflowTriggerService? service = node is { Type: WorkflowNodeType.Trigger }
                 ? WorkflowTriggerPresentation.ServiceFor(node.GetText("event"))
                 : null;
             MiniNodes.Add(new WorkflowSetupMiniNodeViewModel(

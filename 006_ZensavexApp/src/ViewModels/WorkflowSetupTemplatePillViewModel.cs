@@ -1,4 +1,5 @@
 using Zensavex.Application.Services.Automation;
+using Zensavex.Application.Services.Automation.Setup;
 
 namespace Zensavex.App.ViewModels;
 

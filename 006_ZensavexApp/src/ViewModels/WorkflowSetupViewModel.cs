@@ -1,7 +1,7 @@
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using Avalonia.Threading;
-using Zensavex.App.Helpers;
+using Zensavex.App.Services;
 using Zensavex.App.Services;
 using Zensavex.App.Services.Automation;
 using Zensavex.Application.Dto.Automation;
@@ -556,7 +556,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
     /// <summary>
     /// Sending is also blocked while the conversation waits for a route, even with text typed.
     /// </summary>
-    public bool CanSend => CanType && !IsBusy && Phase != SetupPhase.NeedsRoute &&
+    public bool CanSend => CanType && !IsBusy && Phase != SetupPhase.NeedsConnection &&
         !string.IsNullOrWhiteSpace(Draft);
 
     /// <summary>Start cards are usable whenever no model call is running.</summary>
@@ -581,7 +581,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
     /// <summary>The composer's placeholder: a usable sentence in the current state, never a dead-looking field.</summary>
     public string ComposerWatermark => Phase switch
     {
-        SetupPhase.NeedsRoute => "Choose how to go on above first",
+        SetupPhase.NeedsConnection => "Choose how to go on above first",
         _ when IsBusy => "Write a message…",
         SetupPhase.Discovery => "Describe the process in your own words…",
         _ when !HasQuestion => HasProposal ? "Say what to change…" : "Write a message…",
@@ -590,7 +590,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
     };
 
     /// <summary>How Enter behaves, shown under the composer rather than left to a try.</summary>
-    public string? ComposerHint => Phase == SetupPhase.NeedsRoute
+    public string? ComposerHint => Phase == SetupPhase.NeedsConnection
         ? null
         : IsBusy ? "You can type — Send waits for the draft" : "Enter sends";
 
@@ -598,7 +598,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
     public bool HasComposerHint => ComposerHint is not null;
 
     /// <summary>The send button's own tip: availability plus the keyboard convention.</summary>
-    public string SendTip => Phase == SetupPhase.NeedsRoute
+    public string SendTip => Phase == SetupPhase.NeedsConnection
         ? "Send (unavailable)"
         : IsBusy
             ? "Send (waits for the draft)"
@@ -613,7 +613,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
     /// <see cref="GraphView"/> earns its place by naming the choice in plain words
     /// (<c>plans/launch-diagram-fresh-eyes-audit.md</c> D3: its indicator line carries that work).
     /// </summary>
-    public WorkflowSurfaceKind DiagramKind => _surfaces.Resolve(host: null);
+    public WorkflowSurfaceKind DiagramKind => _surfaces.Resolve(language: null);
 
     /// <summary>The draft has a diagram to show; otherwise the overlay link is never offered.</summary>
     public bool CanShowFullDiagram => Proposal?.Document is not null;
@@ -1363,7 +1363,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
         return new WorkflowSetupFailureViewModel(
             failure,
             offerTemplates: snapshot.Proposal is null,
-            modelRequired: snapshot.Mode == SetupMode.Description && snapshot.Proposal is null,
+            modelRequired: snapshot.Mode == SetupMode.Manual && snapshot.Proposal is null,
             alternativeLabel: AlternativeLabelFor(failure));
     }
 
@@ -1377,8 +1377,8 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
         var analyzer = ConversationAnalyzer(snapshot);
 
         // A failure whose assistant is not signed in names that assistant here, and says why.
-        var blocked = snapshot.Phase == SetupPhase.NeedsRoute &&
-            snapshot.Failure is { Kind: SetupFailureKind.NotSignedIn };
+        var blocked = snapshot.Phase == SetupPhase.NeedsConnection &&
+            snapshot.Failure is { Kind: SetupFailureKind.NotLoggedIn };
         var engine = blocked
             ? snapshot.Failure!.Engine ?? analyzer?.Engine
             : analyzer?.Engine ?? snapshot.Engine;
@@ -1569,7 +1569,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
     {
         // Only a pending question or review is worth naming. Any other block shows just the
         // standard caption.
-        return block is SetupSaveBlock.PendingQuestion or SetupSaveBlock.PendingReview
+        return block is SetupSaveBlock.OpenQuestion or SetupSaveBlock.LocalElement
             ? SetupSnapshot.SaveBlockReason(block) + " " + SavingStartsNoRun
             : SavingStartsNoRun;
     }
@@ -1666,8 +1666,8 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
         // The alternative is offered only while the conversation waits for a route after a failure
         // that names another engine.
         CanUseAlternative = free && !snapshot.IsBusy &&
-            snapshot.Phase == SetupPhase.NeedsRoute && snapshot.Failure?.Alternative is not null;
-        UseAlternativeLabel = snapshot.Phase == SetupPhase.NeedsRoute && snapshot.Failure?.Alternative is { } failureEngine
+            snapshot.Phase == SetupPhase.NeedsConnection && snapshot.Failure?.Alternative is not null;
+        UseAlternativeLabel = snapshot.Phase == SetupPhase.NeedsConnection && snapshot.Failure?.Alternative is { } failureEngine
             ? "Use " + SetupTexts.EngineName(failureEngine) + " instead"
             : null;
         ApplyAgent(snapshot);
@@ -1742,7 +1742,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
     {
         // A progress line shows only for a busy description-mode wait that has no draft yet. Every
         // other wait uses the busy row.
-        var latest = snapshot is not null && snapshot.IsBusy && snapshot.Mode == SetupMode.Description &&
+        var latest = snapshot is not null && snapshot.IsBusy && snapshot.Mode == SetupMode.Manual &&
             snapshot.Proposal is null ? snapshot.Progress : null;
         if (latest is { Stage: SetupProgressStage.Preparing or SetupProgressStage.Thinking })
         {

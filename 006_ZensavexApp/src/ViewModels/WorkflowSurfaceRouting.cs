@@ -44,14 +44,3 @@ public sealed record WorkflowSurfaceState(
             document.Graph, errors, canEdit, WorkflowDataLinks.Of(document.Graph));
     }
 }
-
-/// <summary>
-/// The host-owned callbacks every graph surface implementation routes through.
-/// Edits go through <see cref="Dispatch"/>.
-/// </summary>
-public sealed class WorkflowSurfaceHost(Func<WorkflowEditorIntent, WorkflowEditResult> dispatch)
-{
-    /// <summary>Validated intent dispatch.</summary>
-    public Func<WorkflowEditorIntent, WorkflowEditResult> Dispatch { get; } =
-        dispatch ?? throw new ArgumentNullException(nameof(dispatch));
-}

@@ -17,6 +17,8 @@ public sealed record WorkflowTriggerService(
     /// <summary>
     /// True when the mark draws as its text glyph — a service with a vector icon draws that instead.
     /// </summary>
+    public bool HasIcon => Icon is not null;
+
     public bool HasGlyph => Icon is null && Glyph.Length > 0;
 
     /// <summary>

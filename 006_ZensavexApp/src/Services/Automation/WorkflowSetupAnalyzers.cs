@@ -241,7 +241,7 @@ public sealed class WorkflowSetupAnalyzers(
         var agents = ImmutableArray.Create(
             Agent("claude", installed),
             Agent("codex", installed),
-            new WorkflowSetupAgentChoice("opencode", "OpenCode", Installed: false, "OpenCode history can't be read yet."));
+            new WorkflowSetupAgentChoice("opencode", "OpenCode", IsOffered: false, "OpenCode history can't be read yet."));
 
         var choices = new WorkflowSetupAnalyzerChoices(
             Current: null,
@@ -249,7 +249,7 @@ public sealed class WorkflowSetupAnalyzers(
             Agents: agents,
             ClaudeModels: claudeModels,
             CodexModels: codexModels,
-            Profiles: profiles,
+            ClaudeProfiles: profiles,
             DefaultClaudeModel: defaultClaudeModel,
             DefaultCodexModel: codexModel,
             Destination: null)
@@ -321,8 +321,8 @@ public sealed class WorkflowSetupAnalyzers(
 
     private static WorkflowSetupAgentChoice Agent(string engine, IReadOnlyList<string> installed)
         => installed.Contains(engine, StringComparer.Ordinal)
-            ? new WorkflowSetupAgentChoice(engine, SetupTexts.EngineName(engine), Installed: true, Unavailable: null)
-            : new WorkflowSetupAgentChoice(engine, SetupTexts.EngineName(engine), Installed: false, $"{SetupTexts.EngineName(engine)} isn't installed.");
+            ? new WorkflowSetupAgentChoice(engine, SetupTexts.EngineName(engine), IsOffered: true, Note: null!)
+            : new WorkflowSetupAgentChoice(engine, SetupTexts.EngineName(engine), IsOffered: false, $"{SetupTexts.EngineName(engine)} isn't installed.");
 
     /// <summary>The provider the pick will send turns to; `null` when it carries no detail.</summary>
     private string? Destination(
