@@ -33,7 +33,7 @@ public sealed partial class AgentFeedItemViewModel : ObservableObject
         // The && binds tighter than the or-pattern, so the whole is-pattern is tested first: only
         // a Command, Result or Check with more than FoldedLines lines folds. A 12-line body stays
         // whole; a 13-line body folds.
-        IsFoldable = item.Kind is AgentFeedKind.Command or AgentFeedKind.Result or AgentFeedKind.Check && lines.Length > FoldedLines;
+        IsFoldable = item.Kind is AgentFeedKind.Command or AgentFeedKind.ToolResult or AgentFeedKind.Check && lines.Length > FoldedLines;
         // The head keeps the first FoldedLines lines and adds an ellipsis line, so a 40-line
         // output shows 12 lines plus "…". A body that does not fold keeps its text unchanged.
         FoldedText = IsFoldable ? string.Join('\n', lines.Take(FoldedLines)) + "\n…" : item.Text;
@@ -49,7 +49,7 @@ public sealed partial class AgentFeedItemViewModel : ObservableObject
     public string Time => Item.At.ToLocalTime().ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>Whether this is the agent's reply.</summary>
-    public bool IsAssistant => Kind == AgentFeedKind.AgentText;
+    public bool IsAssistant => Kind == AgentFeedKind.Assistant;
 
     /// <summary>Whether this is thinking.</summary>
     public bool IsThinking => Kind == AgentFeedKind.Thinking;
@@ -61,7 +61,7 @@ public sealed partial class AgentFeedItemViewModel : ObservableObject
     public bool IsCheck => Kind == AgentFeedKind.Check;
 
     /// <summary>Whether this is a tool call or result.</summary>
-    public bool IsTool => Kind is AgentFeedKind.Tool or AgentFeedKind.Result;
+    public bool IsTool => Kind is AgentFeedKind.ToolCall or AgentFeedKind.ToolResult;
 
     /// <summary>Whether this is the agent's question.</summary>
     public bool IsQuestion => Kind == AgentFeedKind.Question;
@@ -70,7 +70,7 @@ public sealed partial class AgentFeedItemViewModel : ObservableObject
     public bool IsAnswer => Kind == AgentFeedKind.Answer;
 
     /// <summary>Whether this is a session start, a note, an error line or a turn end (quiet).</summary>
-    public bool IsMeta => Kind is AgentFeedKind.SessionStart or AgentFeedKind.Note or AgentFeedKind.Error or AgentFeedKind.TurnResult;
+    public bool IsMeta => Kind is AgentFeedKind.Session or AgentFeedKind.Note or AgentFeedKind.Error or AgentFeedKind.TurnEnd;
 
     /// <summary>Whether this item is an error (a failed command or an error line).</summary>
     public bool IsError => Item.IsError || Kind == AgentFeedKind.Error
@@ -94,32 +94,32 @@ public sealed partial class AgentFeedItemViewModel : ObservableObject
     /// <summary>The kind badge label.</summary>
     public string Label => Kind switch
     {
-        AgentFeedKind.SessionStart => "Session",
+        AgentFeedKind.Session => "Session",
         AgentFeedKind.Thinking => "Thinking",
         AgentFeedKind.Command => "Command",
         AgentFeedKind.Check => "Check",
-        AgentFeedKind.Tool => "Tool",
-        AgentFeedKind.Result => "Result",
+        AgentFeedKind.ToolCall => "Tool",
+        AgentFeedKind.ToolResult => "Result",
         AgentFeedKind.Question => "Question",
         AgentFeedKind.Answer => "Answer",
         AgentFeedKind.Note => "Note",
         AgentFeedKind.Error => "Error",
-        AgentFeedKind.TurnResult => "Turn ended",
+        AgentFeedKind.TurnEnd => "Turn ended",
         _ => "Agent",
     };
 
     /// <summary>The kind badge icon.</summary>
     public LucideIconKind Icon => Kind switch
     {
-        AgentFeedKind.SessionStart => LucideIconKind.Play,
+        AgentFeedKind.Session => LucideIconKind.Play,
         AgentFeedKind.Thinking => LucideIconKind.Sparkles,
         AgentFeedKind.Command => LucideIconKind.SquareTerminal,
         AgentFeedKind.Check => LucideIconKind.ShieldCheck,
-        AgentFeedKind.Tool or AgentFeedKind.Result => LucideIconKind.Box,
+        AgentFeedKind.ToolCall or AgentFeedKind.ToolResult => LucideIconKind.Box,
         AgentFeedKind.Question => LucideIconKind.MessageCircleQuestionMark,
         AgentFeedKind.Answer => LucideIconKind.User,
         AgentFeedKind.Error => LucideIconKind.TriangleAlert,
-        AgentFeedKind.TurnResult => LucideIconKind.CircleCheck,
+        AgentFeedKind.TurnEnd => LucideIconKind.CircleCheck,
         _ => LucideIconKind.Bot,
     };
 

@@ -239,7 +239,7 @@ public sealed partial class AgentFeedViewModel : ObservableObject
                 while (!_closed)
                 {
                     // Resuming on the captured context keeps Add, and so Items, on the UI thread.
-                    var items = await feeds.ReadAsync(Key, after, PageSize).ConfigureAwait(true);
+                    var items = await feeds.ReadAsync(Key, after, PageSize, CancellationToken.None).ConfigureAwait(true);
                     foreach (var item in items)
                     {
                         Add(item);
@@ -438,7 +438,7 @@ public sealed partial class AgentFeedViewModel : ObservableObject
             WorkflowRunView? view;
             try
             {
-                view = await query.GetAsync(Key.RunId).ConfigureAwait(true);
+                view = await query.GetAsync(Key.RunId, CancellationToken.None).ConfigureAwait(true);
             }
             catch (Exception)
             {
@@ -572,7 +572,7 @@ public sealed partial class AgentFeedViewModel : ObservableObject
         try
         {
             var failure = await inbox
-                .AnswerAsync(Key.RunId, question.QuestionId, new RunAnswer(option, text, "feed", "zensavex"))
+                .AnswerAsync(Key.RunId, question.QuestionId, new RunAnswer(option, text, "feed", "zensavex"), CancellationToken.None)
                 .ConfigureAwait(true);
             if (failure is null)
             {
@@ -631,7 +631,7 @@ public sealed partial class AgentFeedViewModel : ObservableObject
         {
             // Either path returns null on success, which clears Error, or a message to show.
             Error = Agent.IsPaused
-                ? await inbox.SetHandedOffAsync(Key, false).ConfigureAwait(true)
+                ? await inbox.SetHandedOffAsync(Key, false, CancellationToken.None).ConfigureAwait(true)
                 : await HandOffAsync(inbox).ConfigureAwait(true);
         }
         catch (Exception)
@@ -666,7 +666,7 @@ public sealed partial class AgentFeedViewModel : ObservableObject
 
         // The hold comes first: to open the terminal before it existed would leave Zensavex
         // resuming a session the run still believed it owned.
-        var handOff = await inbox.SetHandedOffAsync(Key, true).ConfigureAwait(true);
+        var handOff = await inbox.SetHandedOffAsync(Key, true, CancellationToken.None).ConfigureAwait(true);
         if (handOff is not null)
         {
             return handOff;
@@ -697,7 +697,7 @@ public sealed partial class AgentFeedViewModel : ObservableObject
             // to undo leaves the open's own explanation.
             try
             {
-                await inbox.SetHandedOffAsync(Key, false).ConfigureAwait(true);
+                await inbox.SetHandedOffAsync(Key, false, CancellationToken.None).ConfigureAwait(true);
             }
             catch (Exception)
             {
@@ -710,7 +710,7 @@ public sealed partial class AgentFeedViewModel : ObservableObject
         {
             try
             {
-                await inbox.SetHandedOffAsync(Key, false).ConfigureAwait(true);
+                await inbox.SetHandedOffAsync(Key, false, CancellationToken.None).ConfigureAwait(true);
             }
             catch (Exception)
             {

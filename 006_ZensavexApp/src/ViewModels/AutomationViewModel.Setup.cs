@@ -187,8 +187,8 @@ public sealed partial class AutomationViewModel
         {
             return;
         }
-        var analyzer = StartCard.Chooser.Current;
-        var sheet = new WorkflowSetupSummaryDialogViewModel(preview, analyzer, StartCard.Chooser.Choices, _scopeFactory);
+        var analyzer = StartCard.Analyzer;
+        var sheet = new WorkflowSetupSummaryDialogViewModel(preview, analyzer, StartCard.Choices, _scopeFactory);
         var choice = await dialogs.ShowDialogAsync<WorkflowSetupSummaryChoice>(sheet);
         if (choice == WorkflowSetupSummaryChoice.Change)
         {

@@ -121,9 +121,9 @@ public sealed partial class WorkflowSetupAnalyzerViewModel : ObservableObject
         foreach (var c in choices.Agents)
         {
             Agents.Add(new(WorkflowSetupPickKind.Agent, c.Engine, c.Label,
-                selected: c.Engine == pick.Engine,
-                onPicked: OnPicked, key: c.Engine,
-                enabled: c.IsOffered, note: c.Note));
+                isSelected: c.Engine == pick.Engine,
+                picked: OnPicked, engine: c.Engine,
+                isEnabled: c.IsOffered, reason: c.Note));
         }
 
         // Models follow the picked engine: Claude's list for Claude, Codex's list for anything
@@ -148,8 +148,8 @@ public sealed partial class WorkflowSetupAnalyzerViewModel : ObservableObject
                 Profiles.Add(new(
                     WorkflowSetupPickKind.Profile, p.Id?.ToString("D") ?? "", p.Name,
                     p.Id == pick.ClaudeProfileId,
-                    OnPicked, note, enabled: true,
-                    tooltip: note is null ? p.Location : null));
+                    OnPicked, note, isEnabled: true,
+                    tip: note is null ? p.Location : null));
             }
         }
 

@@ -524,7 +524,7 @@ public sealed partial class WorkflowSetupStartCardViewModel : ViewModelBase
                     // Marked chosen so a later folder pick carries this model instead of resetting
                     // it.
                     ModelChosen = true;
-                    await analyzers.RememberAsync(picked, sticky: true);
+                    await analyzers.RememberAsync(picked, modelChosen: true);
                     break;
 
                 default:

@@ -1362,8 +1362,8 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
     {
         return new WorkflowSetupFailureViewModel(
             failure,
-            offerTemplates: snapshot.Proposal is null,
-            modelRequired: snapshot.Mode == SetupMode.Manual && snapshot.Proposal is null,
+            offersTemplates: snapshot.Proposal is null,
+            analyzingHistory: snapshot.Mode == SetupMode.History && snapshot.Proposal is null,
             alternativeLabel: AlternativeLabelFor(failure));
     }
 
@@ -1744,7 +1744,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
         // other wait uses the busy row.
         var latest = snapshot is not null && snapshot.IsBusy && snapshot.Mode == SetupMode.Manual &&
             snapshot.Proposal is null ? snapshot.Progress : null;
-        if (latest is { Stage: SetupProgressStage.Preparing or SetupProgressStage.Thinking })
+        if (latest is { Stage: SetupProgressStage.Drafting or SetupProgressStage.Reasoning })
         {
             // Prefers the analyzer the wait was sent to, so a route picked away mid-wait does not
             // rename it.
@@ -1849,7 +1849,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
 
     /// <summary>Same speaker as the message just before this one, even across saved messages where an error line was dropped between them.</summary>
     private static bool SameSpeaker(SetupMessage? before, string? engine)
-        => before is { Kind: SetupMessageKind.Conversation } && string.Equals(before.Engine ?? "claude", engine ?? "claude", StringComparison.Ordinal);
+        => before is { Kind: SetupMessageKind.Assistant } && string.Equals(before.Engine ?? "claude", engine ?? "claude", StringComparison.Ordinal);
 
     /// <summary>
     /// The current question's "who is asking" heading: the active analyzer's company for a

@@ -142,7 +142,7 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
             // A failure that says Codex WOULD help — Claude is absent or signed out — falls
             // through. Anything else — an answer, a timeout, a run that could not start — is
             // terminal: a second engine may cost real usage.
-            if (claudeOutcome.Failure is not (HeadlessModelFailure.NotInstalled or HeadlessModelFailure.NotSignedIn))
+            if (claudeOutcome.Failure is not (HeadlessModelFailure.CliMissing or HeadlessModelFailure.NotLoggedIn))
             {
                 return claudeOutcome;
             }
@@ -161,7 +161,7 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
         // When Codex is missing too, a signed-out Claude outcome is reported rather than "not
         // installed".
         return claudeOutcome ?? new HeadlessModelResponse(
-            null, Claude, HeadlessModelFailure.NotInstalled,
+            null, Claude, HeadlessModelFailure.CliMissing,
             "Neither Claude Code nor Codex is installed.");
     }
 
@@ -177,7 +177,7 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
             var codex = _locate(Codex);
             return codex is not null
                 ? await AskCodexAsync(codex, request, model, ct).ConfigureAwait(false)
-                : new HeadlessModelResponse(null, Codex, HeadlessModelFailure.NotInstalled,
+                : new HeadlessModelResponse(null, Codex, HeadlessModelFailure.CliMissing,
                     "Codex is not installed.");
         }
         if (string.Equals(engine, Claude, StringComparison.OrdinalIgnoreCase))
@@ -185,11 +185,11 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
             var claude = _locate(Claude);
             return claude is not null
                 ? await AskClaudeAsync(claude, request, model, ct).ConfigureAwait(false)
-                : new HeadlessModelResponse(null, Claude, HeadlessModelFailure.NotInstalled,
+                : new HeadlessModelResponse(null, Claude, HeadlessModelFailure.CliMissing,
                     "Claude Code is not installed.");
         }
         // Any other engine name is an Error rather than NotInstalled.
-        return new HeadlessModelResponse(null, Claude, HeadlessModelFailure.Error,
+        return new HeadlessModelResponse(null, Claude, HeadlessModelFailure.Failed,
             $"Zensavex asks Claude Code or Codex; “{engine}” is not offered for this.");
     }
 
@@ -207,7 +207,7 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
             && !string.IsNullOrWhiteSpace(request.Harness)
             && !string.Equals(request.Harness.Trim(), Claude, StringComparison.OrdinalIgnoreCase))
         {
-            return new HeadlessModelResponse(null, Claude, HeadlessModelFailure.Error,
+            return new HeadlessModelResponse(null, Claude, HeadlessModelFailure.Failed,
                 $"A webhook's run uses Claude or Codex; “{request.Harness}” is not offered for it.");
         }
 
@@ -216,20 +216,20 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
             if (!CodexSandboxAvailable())
             {
                 // An unsandboxed Codex is exactly what a webhook's run must never reach.
-                return new HeadlessModelResponse(null, Codex, HeadlessModelFailure.Error,
+                return new HeadlessModelResponse(null, Codex, HeadlessModelFailure.Failed,
                     "Codex cannot be sandboxed on this computer, and a webhook's run never runs it unsandboxed.");
             }
             var cli = _locate(Codex);
             return cli is not null
                 ? await AskCodexAsync(cli, request, Clean(request.Model), ct).ConfigureAwait(false)
-                : new HeadlessModelResponse(null, Codex, HeadlessModelFailure.NotInstalled,
+                : new HeadlessModelResponse(null, Codex, HeadlessModelFailure.CliMissing,
                     "Codex is not installed.");
         }
 
         var claude = _locate(Claude);
         return claude is not null
             ? await AskClaudeAsync(claude, request, Clean(request.Model), ct).ConfigureAwait(false)
-            : new HeadlessModelResponse(null, Claude, HeadlessModelFailure.NotInstalled,
+            : new HeadlessModelResponse(null, Claude, HeadlessModelFailure.CliMissing,
                 "Claude Code is not installed.");
     }
 
@@ -269,7 +269,7 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
             {
                 // Installed but refusing to start is an error, not a reason to try Codex.
                 _logger.LogWarning(ex, "Headless model: Claude could not be run ({Purpose})", request.Purpose ?? "-");
-                return new HeadlessModelResponse(null, Claude, HeadlessModelFailure.Error,
+                return new HeadlessModelResponse(null, Claude, HeadlessModelFailure.Failed,
                     "Claude Code could not be run.");
             }
 
@@ -374,10 +374,10 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
                 // non-zero exit still reads as NotSignedIn. That lets the caller fall back to
                 // Codex.
                 return LooksSignedOut(result.StdErr) || LooksSignedOut(result.StdOut)
-                    ? new HeadlessModelResponse(null, Claude, HeadlessModelFailure.NotSignedIn, "Claude Code is not signed in.")
+                    ? new HeadlessModelResponse(null, Claude, HeadlessModelFailure.NotLoggedIn, "Claude Code is not signed in.")
                     : result.ExitCode != 0
-                    ? new HeadlessModelResponse(null, Claude, HeadlessModelFailure.Error, ExitDetail("Claude Code", result))
-                    : new HeadlessModelResponse(null, Claude, HeadlessModelFailure.NoAnswer, "Claude Code printed no answer.");
+                    ? new HeadlessModelResponse(null, Claude, HeadlessModelFailure.Failed, ExitDetail("Claude Code", result))
+                    : new HeadlessModelResponse(null, Claude, HeadlessModelFailure.BadOutput, "Claude Code printed no answer.");
             }
 
             var root = document.RootElement;
@@ -390,8 +390,8 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
             if (isError || result.ExitCode != 0)
             {
                 return LooksSignedOut(resultText) || LooksSignedOut(result.StdErr)
-                    ? new HeadlessModelResponse(null, Claude, HeadlessModelFailure.NotSignedIn, "Claude Code is not signed in.")
-                    : new HeadlessModelResponse(null, Claude, HeadlessModelFailure.Error,
+                    ? new HeadlessModelResponse(null, Claude, HeadlessModelFailure.NotLoggedIn, "Claude Code is not signed in.")
+                    : new HeadlessModelResponse(null, Claude, HeadlessModelFailure.Failed,
                         $"Claude Code could not answer ({(root.TryGetProperty("subtype", out var subtype) && subtype.ValueKind == JsonValueKind.String ? subtype.GetString() : null) ?? "error"}).");
             }
 
@@ -399,15 +399,15 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
             // JSON object in the result text is taken.
             if (root.TryGetProperty("structured_output", out var structured) && structured.ValueKind == JsonValueKind.Object)
             {
-                return new HeadlessModelResponse(structured.GetRawText(), Claude, HeadlessModelFailure.None);
+                return new HeadlessModelResponse(structured.GetRawText(), Claude, HeadlessModelFailure.None, null);
             }
 
             // Falls back to the first object inside the result text, which covers replies wrapped
             // in code fences or prose.
             var fromResult = FirstJsonObject(resultText);
             return fromResult is not null
-                ? new HeadlessModelResponse(fromResult, Claude, HeadlessModelFailure.None)
-                : new HeadlessModelResponse(null, Claude, HeadlessModelFailure.NoAnswer, "Claude Code answered without the JSON Zensavex asked for.");
+                ? new HeadlessModelResponse(fromResult, Claude, HeadlessModelFailure.None, null)
+                : new HeadlessModelResponse(null, Claude, HeadlessModelFailure.BadOutput, "Claude Code answered without the JSON Zensavex asked for.");
         }
     }
 
@@ -440,7 +440,7 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
             catch (Exception ex) when (ex is InvalidOperationException or IOException or System.ComponentModel.Win32Exception)
             {
                 _logger.LogWarning(ex, "Headless model: Codex could not be run ({Purpose})", request.Purpose ?? "-");
-                return new HeadlessModelResponse(null, Codex, HeadlessModelFailure.Error,
+                return new HeadlessModelResponse(null, Codex, HeadlessModelFailure.Failed,
                     "Codex could not be run.");
             }
 
@@ -497,7 +497,7 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
         var fromFile = FirstJsonObject(lastMessage);
         if (fromFile is not null)
         {
-            return new HeadlessModelResponse(fromFile, Codex, HeadlessModelFailure.None);
+            return new HeadlessModelResponse(fromFile, Codex, HeadlessModelFailure.None, null);
         }
 
         // Auth failures show in the console: strip the echoed input first, so words in the
@@ -505,11 +505,11 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
         if (string.IsNullOrWhiteSpace(lastMessage)
             && (LooksSignedOut(WithoutEcho(result.StdErr, input)) || LooksSignedOut(WithoutEcho(result.StdOut, input))))
         {
-            return new HeadlessModelResponse(null, Codex, HeadlessModelFailure.NotSignedIn, "Codex is not signed in.");
+            return new HeadlessModelResponse(null, Codex, HeadlessModelFailure.NotLoggedIn, "Codex is not signed in.");
         }
         return result.ExitCode != 0
-            ? new HeadlessModelResponse(null, Codex, HeadlessModelFailure.Error, ExitDetail("Codex", result))
-            : new HeadlessModelResponse(null, Codex, HeadlessModelFailure.NoAnswer,
+            ? new HeadlessModelResponse(null, Codex, HeadlessModelFailure.Failed, ExitDetail("Codex", result))
+            : new HeadlessModelResponse(null, Codex, HeadlessModelFailure.BadOutput,
                 "Codex answered without the JSON Zensavex asked for.");
     }
 
@@ -574,7 +574,7 @@ public sealed partial class AgentCliHeadlessModel : IHeadlessModel
     }
 
     private static HeadlessModelResponse Timeout(string engine, HeadlessModelRequest request) =>
-        new(null, engine, HeadlessModelFailure.TimedOut,
+        new(null, engine, HeadlessModelFailure.Timeout,
             $"{(engine == Codex ? "Codex" : "Claude Code")} did not answer within {request.Timeout.TotalSeconds:0} seconds.");
 
     private static string ExitDetail(string cli, AgentCliResult result) =>

@@ -92,7 +92,7 @@ internal sealed class AgentProcessHost(AgentProcess process, TimeProvider time, 
         {
             // A token that is already cancelled runs the callback right here, so the child is
             // interrupted before any pipe is touched.
-            var registration = appLifetime.Register(() => RequestStop(AgentTurnStop.Shutdown));
+            var registration = appLifetime.Register(() => RequestStop(AgentTurnStop.Interrupted));
 
             try
             {
@@ -194,11 +194,11 @@ internal sealed class AgentProcessHost(AgentProcess process, TimeProvider time, 
         // The ceiling is checked first, so when both limits are exceeded the reason is TimedOut.
         if (_limits.Timeout > TimeSpan.Zero && now - _started >= _limits.Timeout)
         {
-            RequestStop(AgentTurnStop.TimedOut);
+            RequestStop(AgentTurnStop.Timeout);
         }
         else if (_limits.IdleTimeout > TimeSpan.Zero && now - LastActivity >= _limits.IdleTimeout)
         {
-            RequestStop(AgentTurnStop.NoOutput);
+            RequestStop(AgentTurnStop.IdleTimeout);
         }
     }
 

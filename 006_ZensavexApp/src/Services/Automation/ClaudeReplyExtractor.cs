@@ -94,7 +94,7 @@ internal sealed class ClaudeReplyExtractor : IReplyExtractor
                 _path(),
                 ReplyExtractorCommand.Arguments(request.Schema),
                 isWindows: _isWindows,
-                cwd: cwd);
+                workingDirectory: cwd);
 
             // Both streams are read asynchronously from the start, so a full stderr pipe cannot
             // block the child while stdin is still being written.
@@ -167,7 +167,7 @@ internal sealed class ClaudeReplyExtractor : IReplyExtractor
             // A zero exit with no structured output is still Failed, not a verdict.
             var output = ReplyExtractorCommand.StructuredOutputOf(stdout.ToString());
 
-            return output is null ? ReplyExtraction.Failed : new ReplyExtraction(output);
+            return output is null ? ReplyExtraction.Failed : new ReplyExtraction(output, null);
         }
         finally
         {

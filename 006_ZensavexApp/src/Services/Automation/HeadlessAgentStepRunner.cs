@@ -232,11 +232,11 @@ public sealed class HeadlessAgentStepRunner
                     : "The agent's earlier turn had already asked Zensavex a question; it continues once that is answered."))
                 .ConfigureAwait(false);
             return AgentTurnClassifier.Classify(new AgentTurnFacts(
-                Ended: null,
+                TurnEnded: null,
                 SessionId: resumeSessionId,
-                LastText: null,
-                Finished: replayed.Finished,
-                Asked: replayed.Asked,
+                LastAssistantText: null,
+                FinishedByVerb: replayed.Finished,
+                AskedByVerb: replayed.Asked,
                 ExitCode: null,
                 Stop: AgentTurnStop.None,
                 StdErrTail: null,
@@ -245,7 +245,7 @@ public sealed class HeadlessAgentStepRunner
 
         // On resume the message is shown when given, else the prompt; a first turn always shows
         // the prompt.
-        await FeedAsync(key, AgentFeedProjector.Input(resume ? message ?? request.Prompt : request.Prompt, Now, continued: resume))
+        await FeedAsync(key, AgentFeedProjector.Input(resume ? message ?? request.Prompt : request.Prompt, Now, resume: resume))
             .ConfigureAwait(false);
 
         var cli = _host.Locate(harness);
@@ -275,16 +275,16 @@ public sealed class HeadlessAgentStepRunner
         // Codex picks its own id and reports it in stream.
         string? ownedSessionId = codex || resume ? null : Guid.NewGuid().ToString();
         string protocol = RunProtocolText.ForRequest(
-            request, withZensavexCli: !string.IsNullOrEmpty(_host.ZensavexCli));
+            request, bundledCliKnown: !string.IsNullOrEmpty(_host.ZensavexCli));
         AgentCommandLine line = AgentCommandLines.Build(
             request, protocol, execFolder, ownedSessionId, resumeSessionId, message);
 
         var start = AgentCliProcess.CreateStartInfo(
-            cli: cli,
-            childPath: ChildPath(),
+            cliPath: cli,
+            augmentedPath: ChildPath(),
             arguments: line.Arguments,
             workingDirectory: request.WorktreePath,
-            profileDirectory: profileDirectory);
+            claudeConfigDir: profileDirectory);
         ApplyRunEnvironment(start.Environment, key, request.Token, outbox,
             bundleExtractDir: AgentCommandLines.BundleExtractDirectory(request, execFolder));
         // A stale last-message file from an earlier turn must not be read as this one's answer.
@@ -301,12 +301,18 @@ public sealed class HeadlessAgentStepRunner
         // The session record is written with the temp-file-and-move in WriteSession, so a reader
         // never sees a half-written file.
         var record = new AgentSessionRecord(
-            Version: 1,
+            Schema: AgentSessionRecord.CurrentSchema,
             Harness: harness,
-            SessionId: session,
+            SessionId: session!,
             State: "starting",
-            Attempt: 3,
-            StartedAt: Now);
+            ArgsVersion: 3,
+            StartedAt: Now,
+            Pid: null,
+            ProcessName: null!,
+            ProcessStartUtc: null,
+            EndedAt: null,
+            ExitCode: null,
+            Stop: null!);
         WriteSession(execFolder, record);
         // PendingStop is read only after the "starting" record is written, so a stop arriving at
         // any point either lands here or reaches the host through Attach; it is never lost between
@@ -324,7 +330,7 @@ public sealed class HeadlessAgentStepRunner
             // On app shutdown the race ends as a cancellation rather than a Stopped result, so the
             // turn is rerun on the next start.
             appLifetime.ThrowIfCancellationRequested();
-            return new AgentTurnResult(AgentTurnOutcome.Stopped, resumeSessionId, null, null, [], null, false, null);
+            return new AgentTurnResult(AgentTurnOutcome.Interrupted, resumeSessionId, null, null, [], null, false, null);
         }
 
         turn.MarkLive();
@@ -507,7 +513,7 @@ public sealed class HeadlessAgentStepRunner
         // Interrupted counts as a failure only when the classifier already said Failed.
         bool failed = outcome.Stop is AgentTurnStop.Timeout or AgentTurnStop.IdleTimeout
             || result.Outcome == AgentTurnOutcome.Failed;
-        return new AgentFeedItem(0, Now, failed ? AgentFeedKind.Error : AgentFeedKind.End, text, null, null, null, failed, false);
+        return new AgentFeedItem(0, Now, failed ? AgentFeedKind.Error : AgentFeedKind.TurnEnd, text, null, null, null, failed, false);
     }
 
     private string ChildPath()
@@ -694,31 +700,35 @@ public sealed class HeadlessAgentStepRunner
     public async Task<IReadOnlyList<InterruptedStep>> RecoverAsync(CancellationToken ct)
     {
         var recovered = new List<InterruptedStep>();
-        foreach (var run in await _runs.ListAsync(ct).ConfigureAwait(false))
+        foreach (var run in await _runs.LoadActiveAsync(ct).ConfigureAwait(false))
         {
-            foreach (var exec in run.Executions.Where(e =>
-                e.Status == ExecutionStatus.Running
-                && string.Equals(run.Nodes.FirstOrDefault(n => n.Id == e.NodeId)?.Type, AgentNodeTypes.Agent, StringComparison.Ordinal)))
+            foreach (var exec in run.Executions.Where(e => e.Status == ExecutionStatus.Running))
             {
                 var key = new StepKey(run.Id, exec.Id);
                 string folder = _runs.EnsureExecFolder(key);
                 AgentSessionRecord? record = ReadSession(folder);
+                // Only an agent turn leaves a session record; any other running step is no turn.
+                if (record is null)
+                {
+                    continue;
+                }
 
                 // A turn this very process is still running is not an orphan.
                 if (_turns.ContainsKey(key))
                 {
-                    recovered.Add(new InterruptedStep(run.Id, exec.Id, record?.SessionId));
+                    recovered.Add(new InterruptedStep(key, record?.Harness, record?.SessionId, OrphanKilled: false));
                     continue;
                 }
 
                 // A process left running by an earlier app process is stopped.
-                if (record is { Version: 1, State: "running" } r && IsOrphan(r))
+                bool orphanKilled = false;
+                if (record is { Schema: 1, State: "running" } r && IsOrphan(r))
                 {
                     _logger.LogInformation("Stopping an agent turn left running by a previous app process: run {RunId}/{ExecId} (pid {Pid})",
                         run.Id, exec.Id, r.Pid);
                     // Stopped only when IsOrphan matched pid, name and start time, so a reused pid
                     // belonging to an unrelated process is never killed.
-                    AgentProcessHost.StopOrphan(_host.Processes, r.Pid!.Value, _host.StopGrace);
+                    orphanKilled = _host.Processes.Kill(r.Pid!.Value);
                 }
                 // A turn an earlier process left running may have reported its own end into the
                 // outbox: replay it first, so a finished run is never re-run. A turn that truly
@@ -726,12 +736,12 @@ public sealed class HeadlessAgentStepRunner
                 await DrainOutboxAsync(key, Path.Combine(folder, OutboxFileName), _ => { }).ConfigureAwait(false);
                 // Reloaded after the drain because the replayed verbs may have ended the
                 // execution; the earlier snapshot would still say Running.
-                var current = _runs.Load(run.Id)?.Executions.FirstOrDefault(e => e.Id == exec.Id);
-                if (current is { Status: ExecutionStatus.Succeeded or ExecutionStatus.Failed or ExecutionStatus.NoNode })
+                var current = (await _runs.ReadAsync(run.Id, ct).ConfigureAwait(false))?.Executions.FirstOrDefault(e => e.Id == exec.Id);
+                if (current is { Status: ExecutionStatus.Succeeded or ExecutionStatus.Failed or ExecutionStatus.Cancelled })
                 {
                     continue;
                 }
-                recovered.Add(new InterruptedStep(run.Id, exec.Id, record?.SessionId));
+                recovered.Add(new InterruptedStep(key, record?.Harness, record?.SessionId, orphanKilled));
             }
         }
         return recovered;
