@@ -2,7 +2,7 @@ using Zensavex.App.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Zensavex.Application.Workflows;
+
 using System.ComponentModel;
 
 namespace Zensavex.App.Views;
