@@ -74,7 +74,7 @@ public partial class WorkflowRunsView : UserControl
         // model leave it open.
         if (e.PropertyName == nameof(WorkflowRunsViewModel.FilterWorkflowId))
         {
-            WorkflowRunsFilterButton.Flyout?.Hide();
+            WorkflowRunsFilterChip.Flyout?.Hide();
         }
     }
 }
