@@ -13,7 +13,7 @@ namespace Zensavex.Tests.App.Automation;
 /// <summary>
 /// The services the automation page reads, over a temp data folder, registered as the program
 /// registers them (<c>AddZensavexApplication</c>, then the App's automation host), with
-/// <c>experimental.automation</c> on and the run engine started.
+/// <c>experimental.automation</c> on (unless a test turns it off) and the run engine started.
 /// </summary>
 internal sealed class AutomationHost : IAsyncDisposable
 {
@@ -35,13 +35,13 @@ internal sealed class AutomationHost : IAsyncDisposable
         Services = services.BuildServiceProvider();
     }
 
-    public static async Task<AutomationHost> StartAsync(Action<IServiceCollection>? configure = null)
+    public static async Task<AutomationHost> StartAsync(Action<IServiceCollection>? configure = null, bool automationOn = true)
     {
         var host = new AutomationHost(configure);
         await host.Services.InitializeZensavexAsync();
         using (var scope = host.Scopes.CreateScope())
         {
-            await scope.ServiceProvider.GetRequiredService<ISettingsService>().SetBoolAsync("experimental.automation", true);
+            await scope.ServiceProvider.GetRequiredService<ISettingsService>().SetBoolAsync("experimental.automation", automationOn);
         }
         await host.Services.GetRequiredService<RunEngineHost>().StartAsync(CancellationToken.None);
         return host;
