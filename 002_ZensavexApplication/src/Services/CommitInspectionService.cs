@@ -22,7 +22,10 @@ public sealed class CommitInspectionService(IGitContextResolver context, IGitEng
     private readonly IGitEngine _git = git;
 
     public async Task<IReadOnlyList<ReflogEntry>> ListCommitsAsync(Guid worktreeId, string sourceRef, int limit, CancellationToken cancellationToken = default)
-        => await _git.GetCommitsAsync(await PathOf(worktreeId, cancellationToken), sourceRef, limit, cancellationToken);
+        => string.IsNullOrEmpty(sourceRef)
+            // No source ref: the worktree's own history (HEAD), as the History tab asks for it.
+            ? await _git.GetCommitsWithGraphAsync(await PathOf(worktreeId, cancellationToken), "HEAD", 0, limit, cancellationToken)
+            : await _git.GetCommitsAsync(await PathOf(worktreeId, cancellationToken), sourceRef, limit, cancellationToken);
 
     public async Task<IReadOnlyList<CommitGraphRow>> GetGraphAsync(Guid worktreeId, int limit, CancellationToken cancellationToken = default)
     {

@@ -46,6 +46,8 @@ public sealed class ConflictService : IConflictService
     {
         var wt = await _context.ResolveWorktreeAsync(worktreeId, cancellationToken);
         await _git.WriteResolvedConflictAsync(wt.Path, relativePath, content, cancellationToken);
+        // The interface's contract: the written file is staged, which marks it resolved.
+        await _git.MarkResolvedAsync(wt.Path, [relativePath], cancellationToken);
     }
 
     public async Task ContinueAsync(Guid worktreeId, CancellationToken cancellationToken = default)

@@ -22,7 +22,7 @@ public sealed class InteractiveRebaseService(
     public async Task<IReadOnlyList<ReflogEntry>> ListCommitsAsync(Guid worktreeId, string baseRef, int limit, CancellationToken cancellationToken = default)
     {
         var path = await _context.ResolveWorktreePathAsync(worktreeId, cancellationToken);
-        return await _history.GetCommitsAsync(path, baseRef, limit, cancellationToken);
+        return await _history.GetBranchOwnCommitsAsync(path, baseRef, limit, cancellationToken);
     }
 
     public async Task ApplyAsync(Guid worktreeId, string baseRef, IReadOnlyList<RebaseTodoEntry> todo, CancellationToken cancellationToken = default)

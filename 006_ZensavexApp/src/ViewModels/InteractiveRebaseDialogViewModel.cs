@@ -78,7 +78,9 @@ public partial class InteractiveRebaseDialogViewModel : ViewModelBase
         {
             using var scope = _scopeFactory.CreateScope();
             var rebase = scope.ServiceProvider.GetRequiredService<IInteractiveRebaseService>();
-            var newestFirst = await rebase.ListCommitsAsync(_worktreeId, "HEAD", Math.Max(1, VisibleCount), cancellationToken);
+            var count = Math.Max(1, VisibleCount);
+            // The commits since HEAD~N, newest first.
+            var newestFirst = await rebase.ListCommitsAsync(_worktreeId, $"HEAD~{count}", count, cancellationToken);
             Commits.Clear();
             for (var i = newestFirst.Count - 1; i >= 0; i--)
             {

@@ -29,6 +29,8 @@ internal sealed class AppCoreHost : IAsyncDisposable
         services.AddLogging(b => b.SetMinimumLevel(LogLevel.Warning));
         services.AddZensavexApplication(databasePath: Path.Combine(Root, "zensavex.db"));
         services.AddSingleton<IAppPaths>(new TempAppPaths(Root));
+        // Program registers the one event log its log sink writes to; the git operations record into it.
+        services.AddSingleton<IEventLogService>(new EventLogService());
 
         // Secrets stay in the temp folder instead of the user's data folder.
         services.AddSingleton<ICredentialStore>(new FileCredentialStore(Path.Combine(Root, "secrets", "credentials")));

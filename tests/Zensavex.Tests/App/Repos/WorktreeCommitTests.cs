@@ -1,0 +1,48 @@
+using Microsoft.Extensions.DependencyInjection;
+using Zensavex.App.ViewModels;
+using Zensavex.Application.Services;
+using Zensavex.Tests.Application;
+
+namespace Zensavex.Tests.App.Repos;
+
+public sealed class WorktreeCommitTests
+{
+    [Fact]
+    public async Task A_new_file_staged_and_committed_in_the_worktree_detail_shows_in_its_history()
+    {
+        await using var host = await AppCoreHost.StartAsync();
+        var path = RepoFixtures.Repository(host.Root);
+        var (repositoryId, worktreeId) = await RepoFixtures.AddAsync(host, path);
+        WorktreeNodeViewModel node;
+        using (var scope = host.Scopes.CreateScope())
+        {
+            var worktrees = await scope.ServiceProvider.GetRequiredService<IRepoService>().ListWorktreesAsync(repositoryId);
+            node = new WorktreeNodeViewModel(worktrees.Single(w => w.Id == worktreeId));
+        }
+
+        // As MainWindowViewModel builds the detail for the selected workspace and loads its status.
+        var detail = new WorktreeDetailViewModel(node, host.Scopes, false, true);
+        File.WriteAllText(Path.Combine(path, "notes.md"), "# Notes\n");
+        await detail.LoadStatusCommand.ExecuteAsync(null);
+        var row = Assert.Single(detail.StatusRows);
+        Assert.Equal("notes.md", row.Path);
+        Assert.False(detail.CommitCommand.CanExecute(null));
+
+        await detail.ToggleStageAllCommand.ExecuteAsync(null);
+        await detail.LoadStatusCommand.ExecuteAsync(null);
+        Assert.True(Assert.Single(detail.StatusRows).IsStaged);
+
+        detail.CommitSummary = "Add notes";
+        Assert.True(detail.CommitCommand.CanExecute(null));
+        await detail.CommitCommand.ExecuteAsync(null);
+
+        Assert.Null(detail.CommitError);
+        Assert.Empty(detail.StatusRows);
+        // The history reloads after the commit (a later reload supersedes an earlier one).
+        await RepoFixtures.WaitUntil(() => detail.HistoryRows.Count == 2 && !detail.IsLoadingHistory);
+        Assert.Null(detail.HistoryError);
+        Assert.Equal("Add notes", detail.HistoryRows.First().Subject);
+        Assert.Equal("Add notes", RepoFixtures.Git(path, "log", "-1", "--format=%s"));
+        Assert.Equal(string.Empty, detail.CommitSummary);
+    }
+}
