@@ -29,6 +29,9 @@ public sealed record ProjectChoice(
     /// <summary>No repository — either no project at all or a repo-less folder.</summary>
     public bool IsNoProject => RepositoryId is null;
 
+    /// <summary>A top-level folder (named by <see cref="FolderId"/>) rather than a repository or nothing.</summary>
+    public bool IsFolder => FolderId is not null;
+
     /// <summary>
     /// Name and Path are ignored: two choices naming the same repository and folder are equal even
     /// when their labels or paths differ.

@@ -401,7 +401,7 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
         PermissionRows = AiHarness.PermissionModes.Select(p => new ChipMenuRow(
             ChipAxis.PermissionMode, p.Id, p.DisplayName, p.Description,
             IsSelected: string.Equals(p.Id, SelectedPermissionMode?.Id, StringComparison.Ordinal),
-            tone: p.Tone)).ToList();
+            Tone: p.Tone)).ToList();
 
     private void RebuildProfileRows() =>
         ProfileRows = ClaudeProfiles.Select(p => new ChipMenuRow(
@@ -432,10 +432,10 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
             .Select(e => new ChipMenuRow(ChipAxis.CodexEffort, e.Id, e.DisplayName, e.Description, IsSelected: string.Equals(e.Id, SelectedCodexEffort?.Id, StringComparison.Ordinal))).ToList();
         CodexSandboxRows = CodexModels.SandboxRows(_codexSurface, SelectedCodexSandbox).Select(s => new ChipMenuRow(
             ChipAxis.CodexSandbox, s.Id, s.DisplayName, s.Description,
-            IsSelected: string.Equals(s.Id, SelectedCodexSandbox?.Id, StringComparison.Ordinal), tone: s.Tone)).ToList();
+            IsSelected: string.Equals(s.Id, SelectedCodexSandbox?.Id, StringComparison.Ordinal), Tone: s.Tone)).ToList();
         CodexApprovalRows = CodexModels.ApprovalRows(_codexSurface, SelectedCodexApproval).Select(a => new ChipMenuRow(
             ChipAxis.CodexApproval, a.Id, a.DisplayName, a.Description,
-            IsSelected: string.Equals(a.Id, SelectedCodexApproval?.Id, StringComparison.Ordinal), tone: a.Tone)).ToList();
+            IsSelected: string.Equals(a.Id, SelectedCodexApproval?.Id, StringComparison.Ordinal), Tone: a.Tone)).ToList();
         // Runs after the sandbox and approval rows are rebuilt, so the permission state reads the
         // new selections.
         RefreshCodexPermissions();
@@ -456,6 +456,6 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
         OpenCodeModelRows = rows;
         OpenCodeAgentRows = OpenCodeModels.AgentRows(SelectedOpenCodeAgent).Select(a => new ChipMenuRow(
             ChipAxis.OpenCodeAgent, a.Id, a.DisplayName, a.Description,
-            IsSelected: string.Equals(a.Id, SelectedOpenCodeAgent?.Id, StringComparison.Ordinal), tone: a.Tone)).ToList();
+            IsSelected: string.Equals(a.Id, SelectedOpenCodeAgent?.Id, StringComparison.Ordinal), Tone: a.Tone)).ToList();
     }
 }

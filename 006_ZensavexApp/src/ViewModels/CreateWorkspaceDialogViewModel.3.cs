@@ -107,7 +107,7 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
             // method ends here and does not apply the rest.
             if (!string.Equals(preferred, SelectedCodexModel?.Id, StringComparison.Ordinal))
             {
-                SelectedCodexModel = AiHarness.ModelRowForId(CodexModels.Rows(loaded), preferred);
+                SelectedCodexModel = AiHarness.ModelRowForId(CodexModels.Rows(loaded, SelectedCodexModel), preferred);
                 return;
             }
         }
@@ -122,7 +122,7 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
         // The backing field is set directly to swap in the row from the fresh catalogue without
         // running the setter's side effects; the change is raised by hand so bindings still
         // update.
-        selectedCodexModel = AiHarness.ModelRowForId(CodexModels.Rows(loaded), SelectedCodexModel?.Id);
+        selectedCodexModel = AiHarness.ModelRowForId(CodexModels.Rows(loaded, SelectedCodexModel), SelectedCodexModel?.Id);
         OnPropertyChanged(nameof(SelectedCodexModel));
         RebuildCodexRows();
     }
@@ -156,7 +156,7 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
         _openCodeCatalog = loaded;
 
         // A saved model the new catalog no longer offers falls back to OpenCode's own default.
-        selectedOpenCodeModel = AiHarness.ModelRowForId(OpenCodeModels.Rows(loaded), SelectedOpenCodeModel?.Id);
+        selectedOpenCodeModel = AiHarness.ModelRowForId(OpenCodeModels.Rows(loaded, SelectedOpenCodeModel), SelectedOpenCodeModel?.Id);
         OnPropertyChanged(nameof(SelectedOpenCodeModel));
         OnPropertyChanged(nameof(OpenCodeModelChipLabel));
         RebuildOpenCodeRows();
@@ -205,7 +205,7 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
                 break;
             case ChipAxis.CodexModel:
                 _codexModelAuto = false;
-                SelectedCodexModel = AiHarness.ModelRowForId(CodexModels.Rows(_codexSurface), row.Id);
+                SelectedCodexModel = AiHarness.ModelRowForId(CodexModels.Rows(_codexSurface, SelectedCodexModel), row.Id);
                 break;
             case ChipAxis.CodexEffort:
                 _codexEffortAuto = false;
@@ -240,7 +240,7 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
                 else
                 {
                     IsOpenCodeModelCustom = false;
-                    SelectedOpenCodeModel = AiHarness.ModelRowForId(OpenCodeModels.Rows(_openCodeCatalog), row.Id);
+                    SelectedOpenCodeModel = AiHarness.ModelRowForId(OpenCodeModels.Rows(_openCodeCatalog, SelectedOpenCodeModel), row.Id);
                 }
                 break;
             case ChipAxis.OpenCodeAgent:

@@ -31,7 +31,7 @@ public partial class CreateWorkspaceDialogViewModel
         if (!CodexModels.Supports(_codexSurface, value?.Id, SelectedCodexEffort?.Id))
         {
             SelectedCodexEffort = AiHarness.CodexEffortForId(
-                HarnessDefaults.CodexEffort(value?.Id, surface: _codexSurface));
+                HarnessDefaults.CodexEffort(value?.Id, configEffort: null, surface: _codexSurface));
         }
     }
 
