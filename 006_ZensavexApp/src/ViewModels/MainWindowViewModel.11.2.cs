@@ -16,69 +16,6 @@ namespace Zensavex.App.ViewModels
 
 
         /// <summary>
-        /// Creates a session for the given folder through the AI panel, refreshes, and then
-        /// selects the new session, returns to the folder or reports the failure, depending on
-        /// the outcome. <paramref name="folder"/> null falls back to <see cref="CurrentFolder"/>.
-        /// Returns null when there is no folder or panel, or when no attempt was made.
-        /// </summary>
-        internal async Task<FolderSessionLaunchOutcome?> CreateFolderSessionAndFocusAsync(
-            FolderNodeViewModel? folder, string? seedPrompt = null)
-        {
-            if (folder is null) folder = CurrentFolder;
-            if (folder is null || AiPanel is null) return null;
-            // The dialog's choices, captured for the onboarding check below.
-            CreateWorkspaceDialogResult? choices = null;
-            var flowOutcome = await AiPanel.CreateFolderSessionAsync(
-                FolderSessionLaunchTarget.For(folder), seedPrompt,
-                c => choices = c);
-            // No attempt was made.
-            if (flowOutcome is null) return null;
-            // From here on, flowOutcome is known to be non-null.
-            var rehydrated = flowOutcome;
-            // Adopt the refreshed instance of the folder when there is one.
-            await RefreshAsync();
-            // The lookup matches by Id because RefreshAsync may have replaced the node objects;
-            // the original instance is the fallback when the folder no longer appears in
-            // AllFolders.
-            folder = AllFolders.FirstOrDefault(f => f.Id == folder.Id) ?? folder;
-            switch (rehydrated.Kind)
-            {
-                case FolderSessionLaunchOutcomeKind.Created:
-                    // Focus follows the new session when an agent was launched.
-                    if (rehydrated.AgentLaunched &&
-                        FindFolderSessionById(rehydrated.SessionId) is { } createdNode)
-                    {
-                        SelectFolderSessionCore(createdNode);
-                        // The dialog choices come from the callback passed to the panel, so this
-                        // is null when the flow never reported them.
-                        if (OnboardingViewModel.IsPromptlessAgentLaunch(choices))
-                        {
-                            Onboarding.ArmTypeAndEnter(createdNode.Path);
-                        }
-                    }
-                    break;
-                case FolderSessionLaunchOutcomeKind.Cancelled:
-                    // Returns to the folder only when the workspace tab is selected and the panel
-                    // shows no terminal directory and no folder preparation; otherwise the cancel
-                    // leaves the current view as it is.
-                    if (IsWorkspaceTabSelected && AiPanel.CurrentTerminalDirectory is null &&
-                        AiPanel.FolderPreparation is null)
-                        SelectFolder(folder);
-                    Toasts.Show("Session cancelled");
-                    break;
-                case FolderSessionLaunchOutcomeKind.Failed:
-                    SelectFolder(folder);
-                    await ShowErrorDialogAsync("Couldn't create the folder session",
-                        (rehydrated.Message ?? "Something went wrong.")
-                        + (rehydrated.LeftNeedsRecovery
-                            ? " Zensavex kept what it created so nothing is lost; open the folder to recover or discard it."
-                            : string.Empty));
-                    break;
-            }
-            return rehydrated;
-        }
-
-        /// <summary>
         /// Opens the file manager at the folder's canonical path. A failure is reported
         /// in the status message and a toast.
         /// </summary>

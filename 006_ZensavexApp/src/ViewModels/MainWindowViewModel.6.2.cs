@@ -259,44 +259,6 @@ public partial class MainWindowViewModel : ViewModelBase
     private Task OpenStatusIntegrationsAsync() =>
         OpenSettingsCoreAsync(SettingsPane.Agents);
 
-    private Task OpenSettingsCoreAsync(
-        SettingsPane initialPane,
-        string? revealAnchor = null,
-        string? accountsProviderKey = null) =>
-        ShowDialogAsync(
-            scope => new SettingsViewModel(
-                scope, CurrentRepository?.CanonicalPath, CurrentRepository?.Id, CurrentRepository?.DisplayName)
-            {
-                SelectedPane = initialPane,
-                RevealOnOpen = revealAnchor,
-                // Apply-on-commit hook.
-                ApplyChangesAsync = ApplyCommittedSettingsAsync,
-                Integrations = { SelectedProviderKey = accountsProviderKey }
-            },
-            onClosed: async vm =>
-            {
-                // Runs after the modal closes so the login tab opens in the main window instead of
-                // behind the settings dialog.
-                if (vm.PendingClaudeLogin is { } login)
-                {
-                    // Settings has closed, so the opened tab is visible.
-                    // Fallback: no AI panel, or no workspace open for
-                    // the tab to run in.
-                    if (AiPanel is null ||
-                        !await AiPanel.OpenClaudeLoginTabAsync(login.Name, login.ConfigDirectory))
-                    {
-                        // The toast covers both a missing AI panel and a failed tab open; both
-                        // need an open workspace.
-                        Toasts.Show($"Open a workspace first, then sign {login.Name} in from Settings.");
-                    }
-                }
-
-                if (vm.PendingReportProblem)
-                {
-                    await ShowReportProblemDialogAsync(
-                        new ReportRequest(ReportTrigger.Help));
-                }
-            });
 
     private async Task ApplyCommittedSettingsAsync(SettingsRefresh changes)
     {
