@@ -130,7 +130,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		_ = CleanupSpeculativeLeftoversAsync();
 
 		// Refresh the Claude model catalog in the background; never awaited.
-		_ = AdoptClaudeModelCatalogAsync();
+		_ = LoadClaudeModelCatalogAsync();
 
 		// At most one gate is started: crash offer first, then folder recovery, then the setup
 		// wizard.

@@ -1,0 +1,115 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Zensavex.Application.Services;
+using Zensavex.Application.Services.Onboarding;
+
+namespace Zensavex.App.ViewModels;
+
+/// <summary>
+/// Members the other pieces of the main window's view model call and that no piece defines,
+/// written from those callers.
+/// </summary>
+public partial class MainWindowViewModel
+{
+    /// <summary>The setting the last selected repository or folder is kept under.</summary>
+    private const string LastRepositorySettingKey = "ui.lastRepositoryId";
+
+    /// <summary>The setting the expanded sidebar width is kept under.</summary>
+    private const string SidebarWidthSettingKey = "ui.sidebarWidth";
+
+    /// <summary>Whether the first launch runs in a standalone session (it names one).</summary>
+    private static bool HasStandaloneSession(OnboardingAttempt attempt) => attempt.StandaloneSessionId is not null;
+
+    /// <summary>The sidebar's standalone session with this id, or null.</summary>
+    private StandaloneSessionNodeViewModel? FindStandaloneSessionById(Guid? sessionId) =>
+        sessionId is { } id ? AllStandaloneSessions.FirstOrDefault(s => s.Id == id) : null;
+
+    /// <summary>
+    /// Shows the first <see cref="StandaloneSessionsShownByDefault"/> standalone sessions, or all of
+    /// them once the user asked to, and says whether any are hidden.
+    /// </summary>
+    private void SyncStandaloneSessionRows()
+    {
+        var shown = ShowAllStandaloneSessions
+            ? AllStandaloneSessions.ToList()
+            : AllStandaloneSessions.Take(StandaloneSessionsShownByDefault).ToList();
+        if (!shown.SequenceEqual(StandaloneSessions))
+        {
+            StandaloneSessions.Clear();
+            foreach (var session in shown)
+            {
+                StandaloneSessions.Add(session);
+            }
+        }
+        HasStandaloneSessions = AllStandaloneSessions.Count > 0;
+        HasHiddenStandaloneSessions = AllStandaloneSessions.Count > shown.Count;
+    }
+
+    /// <summary>Remembers the selected repository or folder for the next start.</summary>
+    private async Task PersistLastRepositoryAsync(Guid id)
+    {
+        if (_scopeFactory is null) return;
+        try
+        {
+            using var scope = _scopeFactory.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<ISettingsService>().SetAsync(LastRepositorySettingKey, id.ToString());
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Remembering the last repository failed");
+        }
+    }
+
+    /// <summary>The repository or folder selected when the app last ran, or null.</summary>
+    private async Task<Guid?> ReadLastRepositoryIdAsync()
+    {
+        if (_scopeFactory is null) return null;
+        using var scope = _scopeFactory.CreateScope();
+        var stored = await scope.ServiceProvider.GetRequiredService<ISettingsService>().GetAsync(LastRepositorySettingKey);
+        return Guid.TryParse(stored, out var id) ? id : null;
+    }
+
+    /// <summary>Selects the remembered repository, or folder, when it is still in the sidebar.</summary>
+    private void RestoreLastRepository(Guid? id)
+    {
+        if (id is not { } wanted) return;
+        if (AllRepositories.FirstOrDefault(r => r.Id == wanted) is { } repository)
+        {
+            SelectRepository(repository);
+        }
+        else if (AllFolders.FirstOrDefault(f => f.Id == wanted) is { } folder)
+        {
+            SelectFolder(folder);
+        }
+    }
+
+    /// <summary>Keeps the expanded sidebar width the splitter was dragged to.</summary>
+    internal async Task PersistSidebarWidthAsync()
+    {
+        if (_scopeFactory is null || !IsSidebarExpanded) return;
+        try
+        {
+            using var scope = _scopeFactory.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<ISettingsService>().SetAsync(
+                SidebarWidthSettingKey, SidebarWidth.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Remembering the sidebar width failed");
+        }
+    }
+
+    /// <summary>Puts back the kept sidebar width, held between the expanded bounds.</summary>
+    private async Task RestoreSidebarWidthAsync()
+    {
+        if (_scopeFactory is null) return;
+        using var scope = _scopeFactory.CreateScope();
+        var stored = await scope.ServiceProvider.GetRequiredService<ISettingsService>().GetAsync(SidebarWidthSettingKey);
+        if (!double.TryParse(stored, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var width)) return;
+        _rememberedExpandedWidth = Math.Clamp(width, SidebarExpandedMinWidth, SidebarExpandedMaxWidth);
+        if (IsSidebarExpanded)
+        {
+            SidebarWidth = _rememberedExpandedWidth;
+        }
+    }
+}
