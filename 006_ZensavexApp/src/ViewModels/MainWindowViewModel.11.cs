@@ -55,7 +55,7 @@ public partial class MainWindowViewModel : ViewModelBase
             // looping.
             if (!replaced)
             {
-                await LoadSetupForFirstLaunchAsync(throwOnFailure: true);
+                await LoadSetupForFirstLaunchAsync(force: true);
                 if (SetupStore.Current.Attempt?.Id == attempt.Id)
                 {
                     SetFirstLaunchStatus(status);

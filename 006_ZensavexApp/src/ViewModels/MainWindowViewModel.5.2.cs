@@ -97,9 +97,9 @@ public partial class MainWindowViewModel : ViewModelBase
                 // says; only automation is read.
                 if (BuildInfo.ExperimentalFeaturesEnabled)
                 {
-                    coauthors = await settings.GetBoolAsync("experimental.coauthors");
+                    coauthors = await settings.GetBoolAsync("experimental.coauthors", false);
                 }
-                automation = await settings.GetBoolAsync("experimental.automation");
+                automation = await settings.GetBoolAsync("experimental.automation", false);
             }
         }
         catch (Exception ex)

@@ -279,7 +279,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         if (changes.HasFlag(SettingsRefresh.Experimental))
         {
-            await LoadExperimentalSettingsAsync(force: true);
+            await LoadExperimentalSettingsAsync();
         }
 
         if (changes.HasFlag(SettingsRefresh.ClaudeTelemetry))

@@ -94,7 +94,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		}
 
 		// Read before the health monitor arms, so the first poll already reflects the setting.
-		await LoadExperimentalSettingsAsync(restartSocketOnChange: false);
+		await LoadExperimentalSettingsAsync();
 
 		await Health.ApplySettingsAsync(DateTime.UtcNow);
 

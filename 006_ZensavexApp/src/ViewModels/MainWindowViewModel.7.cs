@@ -173,7 +173,7 @@ public partial class MainWindowViewModel : ViewModelBase
             using var scope = _scopeFactory!.CreateScope();
             var settings = scope.ServiceProvider.GetService<ISettingsService>();
             if (settings == null) return;
-            if (await settings.GetBoolAsync("claudeCode.pluginPromptShown"))
+            if (await settings.GetBoolAsync("claudeCode.pluginPromptShown", false))
             {
                 _claudeCodePluginPromptShown = true;
                 return;
@@ -244,7 +244,7 @@ public partial class MainWindowViewModel : ViewModelBase
             using var scope = _scopeFactory!.CreateScope();
             var settings = scope.ServiceProvider.GetService<ISettingsService>();
             if (settings == null) return;
-            if (await settings.GetBoolAsync("codex.pluginPromptShown"))
+            if (await settings.GetBoolAsync("codex.pluginPromptShown", false))
             {
                 _codexPluginPromptShown = true;
                 return;

@@ -191,7 +191,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>Every click on a folder session's worktree child lands in the session screen — the
     /// same role a plain workspace's terminal plays. Opening warms that session's agent — the same
     /// deferred start a plain workspace gets.</summary>
-    private void SelectFolderSessionCore(FolderSessionNodeViewModel session, Guid? focusRepositoryId)
+    private void SelectFolderSessionCore(FolderSessionNodeViewModel session, Guid? focusRepositoryId = null)
     {
         if (session.ShowStoppedWithZensavexCard)
         {
@@ -225,7 +225,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private bool EnterFolderSession(FolderSessionNodeViewModel session, Guid? focusRepositoryId)
+    private bool EnterFolderSession(FolderSessionNodeViewModel session, Guid? focusRepositoryId = null)
     {
         var folder = session.Folder ?? AllFolders.FirstOrDefault(f => f.Id == session.FolderId);
         if (folder == null)

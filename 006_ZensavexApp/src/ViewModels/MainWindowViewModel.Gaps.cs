@@ -112,4 +112,22 @@ public partial class MainWindowViewModel
             SidebarWidth = _rememberedExpandedWidth;
         }
     }
+
+    /// <summary>
+    /// Forgets the agent state of a standalone session the service no longer lists, as
+    /// <see cref="ForgetDeletedWorktreeAgentState"/> does for a deleted worktree.
+    /// </summary>
+    private void ForgetDeletedStandaloneSessionAgentState(StandaloneSessionNodeViewModel session)
+    {
+        ForgetTrackerSessionsOf(session);
+        Inbox.ClearAgentSessionsForWorktree(session.Path);
+        if (!session.HasAgentStatus)
+        {
+            return;
+        }
+
+        session.ClearAgentStatus();
+        RebuildRailWorkspaces();
+        Dashboard.NotifyAgentStatusChanged();
+    }
 }

@@ -158,13 +158,13 @@ public partial class MainWindowViewModel : ViewModelBase
 	/// What first launch last bound to: (agent tab, cwd, target repo, target worktree). When it
 	/// changes the binding is rebuilt.
 	/// </summary>
-	private (Guid Tab, string? Cwd, Guid? RepoId, Guid? WtId)? _firstLaunchBinding;
+	private (Guid AttemptId, string? WorkspacePath, Guid? FolderSessionId, Guid? StandaloneSessionId)? _firstLaunchBinding;
 
 	/// <summary>Tab with a guided start in flight (its Start button disabled).</summary>
 	private Guid? _firstLaunchCreateInFlight;
 
 	/// <summary>The agent's answer keyed to its tab, until that tab's own start reports back.</summary>
-	private (Guid Tab, FolderAgentLaunchResult Result)? _firstLaunchLiveResult;
+	private (Guid AttemptId, FolderAgentLaunchResult Launch)? _firstLaunchLiveResult;
 	private bool _firstLaunchRefreshing;
 	private bool _firstLaunchRefreshAgain;
 	/// <summary>
