@@ -130,4 +130,7 @@ public partial class MainWindowViewModel
         RebuildRailWorkspaces();
         Dashboard.NotifyAgentStatusChanged();
     }
+
+    /// <summary>Whether a terminal is open in the agent panel for this folder.</summary>
+    private bool HasLiveTerminal(string? path) => path is not null && AiPanel?.HasPrimaryTerminal(path) == true;
 }
