@@ -418,7 +418,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             Toasts.Show("Merged " + rel + " into " + sourceBranch);
         }
-        else if (outcome is { Result: RepoMergeResult.NothingToMerge })
+        else if (outcome is { Result: RepoMergeResult.NoPendingMerge })
         {
             Toasts.Show(rel + " was already in " + sourceBranch);
         }

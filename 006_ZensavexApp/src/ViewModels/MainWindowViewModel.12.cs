@@ -474,7 +474,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         switch (result.Outcome)
         {
-            case LooseApplyOutcome.Committed:
+            case LooseApplyOutcome.Applied:
                 Toasts.Show($"Finished applying files to {folder}");
                 break;
             // A rollback asked for by the user is a success. A RolledBack outcome from a finish
@@ -489,11 +489,11 @@ public partial class MainWindowViewModel : ViewModelBase
                         ? rb
                         : $"{folder} is as it was before the apply: Zensavex put back every file it had changed.");
                 break;
-            case LooseApplyOutcome.NothingApplied:
+            case LooseApplyOutcome.StoppedBeforeWriting:
                 Toasts.Show(result.FailureMessage ?? $"Nothing in {folder} was changed");
                 break;
             // The outcome list has no default case; any other outcome shows nothing.
-            case LooseApplyOutcome.SessionUnrecoverable:
+            case LooseApplyOutcome.NeedsRecovery:
                 await ShowErrorDialogAsync(title,
                     result.FailureMessage is { Length: > 0 } f
                         ? $"{f} The session's card is still on its page."

@@ -340,7 +340,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
             if (worktreeId is { } id)
             {
-                await MaybeOfferIssueStatusChangeAsync(IssueStatusSurface.Pr, worktreeId: id);
+                await MaybeOfferIssueStatusChangeAsync(IssueStatusSurface.PullRequestCreation, worktreeId: id);
             }
         });
     }
@@ -380,7 +380,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 return; // "Don't ask again" — never prompt for this surface+account.
             }
 
-            if (decision.Mode == IssueStatusPromptMode.AutoApply)
+            if (decision.Mode == IssueStatusPromptMode.Always)
             {
                 // Consent is established — apply without asking.
                 var auto = await svc.TryAutoApplyAsync(surface, target.IssueId);
@@ -539,7 +539,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // Open the problem-report dialog in its crash-led mode.
         await this.ShowReportProblemDialogAsync(
-            new ReportRequest(ReportTrigger.CrashOffer, offer.Snapshot));
+            new ReportRequest(ReportTrigger.UnexpectedExit, offer.Snapshot));
     }
 
     // The modal's wording inputs: the claimed entries when there are any, else

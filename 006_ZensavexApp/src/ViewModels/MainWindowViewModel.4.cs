@@ -35,7 +35,7 @@ public partial class MainWindowViewModel
         await Inbox.LoadIssuesAsync(forceRefresh: false);
         if (request.IssueId is { } issueId)
         {
-            await MaybeOfferIssueStatusChangeAsync(IssueStatusSurface.Inbox, issueId);
+            await MaybeOfferIssueStatusChangeAsync(IssueStatusSurface.WorkspaceCreation, issueId);
         }
     }
 
