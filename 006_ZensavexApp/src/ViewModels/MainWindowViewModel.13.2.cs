@@ -76,17 +76,6 @@ public partial class MainWindowViewModel : ViewModelBase
         else if (CurrentFolder is { } folder) SelectFolder(folder);
     }
 
-    private void OnAgentTabExited(object? sender, AiPanelViewModel.TerminalTabExit tab)
-    {
-        ForgetTabUsage(tab.TabKey);
-        ForgetAgentTab(tab.TabKey);
-        // Cancel only when the pending Enter belongs to this exact tab; another tab in the same
-        // directory keeps its scheduled Enter. The key comparison is ordinal and case-sensitive.
-        if (ScheduledEnters.TryGet(tab.Directory) is { } pending &&
-            string.Equals(pending.TabKey, tab.TabKey, StringComparison.Ordinal) &&
-            ScheduledEnters.Cancel(tab.Directory))
-            Toasts.Show("Scheduled Enter cancelled. Its terminal tab closed.");
-    }
 
     /// <summary>
     /// Refresh requested by the panel itself: bring the workspace screen back up.

@@ -36,44 +36,6 @@ public partial class MainWindowViewModel : ViewModelBase
             : null;
     }
 
-    /// <summary>
-    /// Failures are logged as warnings and never rethrown, so a failed schedule cannot fault the
-    /// caller's task.
-    /// </summary>
-    private async Task ScheduleEnterAsync(WorkspacePropertiesViewModel.ScheduleEnterRequest request)
-    {
-        try
-        {
-            var tabKey = AiPanel?.ActiveTabKeyFor(request.Path);
-            // With no active agent tab for the path, or no dialog service, nothing is shown and
-            // nothing is scheduled.
-            if (tabKey == null || _dialogService == null)
-                return;
-
-            var dialog = new ScheduleEnterDialogViewModel(request.FiveHourResetsAt, null);
-            if (!await _dialogService.ShowDialogAsync<bool>(dialog) || dialog.ResultDueUtc is not { } dueUtc)
-                return;
-
-            // The tab is checked again after the dialog closes, because it may have ended while
-            // the user was choosing a time. The key is compared ordinally, so only an exact match
-            // counts.
-            var panel = AiPanel;
-            if (panel is null || !panel.LiveTabs.Any(t => string.Equals(t.Key, tabKey, StringComparison.Ordinal)))
-            {
-                Toasts.Show("Enter was not scheduled. Start the terminal again and retry.", null, null, null);
-                return;
-            }
-
-            ScheduledEnters.Schedule(request.Path, tabKey, dueUtc, DateTime.UtcNow);
-            // The due time is marked as UTC before it is converted, so the toast shows local time
-            // even if the dialog returned an unspecified kind.
-            Toasts.Show($"Enter scheduled for {DateTime.SpecifyKind(dueUtc, DateTimeKind.Utc).ToLocalTime():HH:mm}", null, null, null);
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogWarning(ex, "Scheduling Enter failed for {Path}", request.Path);
-        }
-    }
 
     private async Task LoadClaudeModelCatalogAsync()
     {

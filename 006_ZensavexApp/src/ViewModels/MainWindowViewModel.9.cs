@@ -286,16 +286,6 @@ public partial class MainWindowViewModel
     }
 
 
-    /// <summary>
-    /// Opens the update dialog set to download the given version.
-    /// </summary>
-    private Task OpenUpdateDownloadAsync(string? version) =>
-        ShowDialogAsync(sf => new UpdateDialogViewModel(sf)
-        {
-            DownloadVersion = version,
-            ConfirmRestartAsync = ConfirmCloseAsync,
-        });
-
 
     [RelayCommand]
     private async Task OpenStashAsync()
