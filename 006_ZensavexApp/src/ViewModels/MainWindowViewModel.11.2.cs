@@ -176,17 +176,16 @@ namespace Zensavex.App.ViewModels
             {
                 // A repository root and an already tracked repository both go through the
                 // repository path, which handles either case.
-                case FolderRootKind.IsRepositoryRoot:
-                case FolderRootKind.AlreadyTracked:
+                case FolderRootKind.RepositoryRoot:
                     await AddLocalRepositoryByPathAsync(picked);
                     break;
-                case FolderRootKind.IsPlainFolder:
+                case FolderRootKind.PlainFolder:
                     // allowInsideRepository stays false because the service classified the path as
                     // a plain folder; only the explicit choice in AddInsideRepositoryAsync passes
                     // true.
                     await AddFolderAsync(verdict.CanonicalPath!, allowInsideRepository: false);
                     break;
-                case FolderRootKind.FolderAlreadyTracked:
+                case FolderRootKind.AlreadyAdded:
                     await OpenAddedFolderAsync(verdict.ExistingFolderId);
                     break;
                 case FolderRootKind.InsideRepository:

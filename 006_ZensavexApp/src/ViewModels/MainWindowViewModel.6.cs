@@ -62,7 +62,7 @@ public partial class MainWindowViewModel : ViewModelBase
 			// and never raises a second dialog.
 
 			_setupSlotReserved = !_setupHandoffActive && Onboarding.IsLoaded && Onboarding.SetupEligible
-				&& Onboarding.SetupState == SetupState.NotStarted;
+				&& Onboarding.SetupState == "";
 			if (_setupSlotReserved)
 			{
 				// Marked active before any awaits, so a window initialized later sees the handoff
