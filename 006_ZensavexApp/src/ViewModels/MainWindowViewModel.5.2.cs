@@ -51,9 +51,9 @@ public partial class MainWindowViewModel : ViewModelBase
             var status = await pluginService.GetStatusAsync();
             // Recorded before the early returns, so the status is kept even when no prompt is
             // offered.
-            RememberStatusPlugin("opencode", status.OpenCodeCliFound, status.PluginInstalled);
+            RememberStatusPlugin("opencode", status.IsInstalled, status.PluginInstalled);
             // No OpenCode CLI → nothing to integrate with.
-            if (!status.OpenCodeCliFound) return;
+            if (!status.IsInstalled) return;
             // Already installed → nothing to offer.
             if (status.PluginInstalled) return;
 

@@ -440,7 +440,7 @@ public partial class MainWindowViewModel : ViewModelBase
 			}
 
 			var status = await opencodePlugin.GetStatusAsync();
-			RememberStatusPlugin("opencode", status.OpenCodeCliFound, status.PluginInstalled);
+			RememberStatusPlugin("opencode", status.IsInstalled, status.PluginInstalled);
 			if (_startupOffersSuppressed)
 			{
 				return;
@@ -448,12 +448,12 @@ public partial class MainWindowViewModel : ViewModelBase
 
 			// Only an installed plugin that is behind the shipped one qualifies; a missing install
 			// never gets an OpenCode prompt here.
-			if (!status.OpenCodeCliFound || !status.PluginInstalled || status.PluginCurrent)
+			if (!status.IsInstalled || !status.PluginInstalled || status.PluginIsCurrent)
 			{
 				return;
 			}
 
-			var shipped = status.ShippedVersion;
+			var shipped = status.ShippedPluginVersion;
 			if (shipped is null)
 			{
 				return;

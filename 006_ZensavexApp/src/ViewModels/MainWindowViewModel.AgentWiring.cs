@@ -237,8 +237,8 @@ public partial class MainWindowViewModel {
             Inbox.IsOnScreen = false;
             // Only handoff items open the Handoffs tab; every other kind lands on Following.
             Inbox.SelectedTab = kind == InboxItemKind.Handoff
-                ? InboxTab.Handoffs
-                : InboxTab.Following;
+                ? InboxTab.Ai
+                : InboxTab.All;
             if (entityId is { } id)
                 Inbox.FocusEntity(id);
             SelectedActivityTab = ActivityTab.Inbox;

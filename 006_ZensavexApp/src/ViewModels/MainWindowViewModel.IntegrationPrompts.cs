@@ -72,7 +72,7 @@ public partial class MainWindowViewModel
                         break;
                     case "opencode" when scope.ServiceProvider.GetService<IOpenCodePluginService>() is { } opencode:
                         var openCodeStatus = await opencode.GetStatusAsync();
-                        missing = openCodeStatus.OpenCodeCliFound && !openCodeStatus.PluginInstalled;
+                        missing = openCodeStatus.IsInstalled && !openCodeStatus.PluginInstalled;
                         break;
                 }
             }
