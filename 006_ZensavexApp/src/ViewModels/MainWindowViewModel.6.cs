@@ -62,7 +62,7 @@ public partial class MainWindowViewModel : ViewModelBase
 			// and never raises a second dialog.
 
 			_setupSlotReserved = !_setupHandoffActive && Onboarding.IsLoaded && Onboarding.SetupEligible
-				&& Onboarding.SetupState == SetupState.NotStarted;
+				&& Onboarding.SetupState == "";
 			if (_setupSlotReserved)
 			{
 				// Marked active before any awaits, so a window initialized later sees the handoff
@@ -94,7 +94,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		}
 
 		// Read before the health monitor arms, so the first poll already reflects the setting.
-		await LoadExperimentalSettingsAsync(restartSocketOnChange: false);
+		await LoadExperimentalSettingsAsync();
 
 		await Health.ApplySettingsAsync(DateTime.UtcNow);
 
@@ -130,7 +130,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		_ = CleanupSpeculativeLeftoversAsync();
 
 		// Refresh the Claude model catalog in the background; never awaited.
-		_ = AdoptClaudeModelCatalogAsync();
+		_ = LoadClaudeModelCatalogAsync();
 
 		// At most one gate is started: crash offer first, then folder recovery, then the setup
 		// wizard.
@@ -440,7 +440,7 @@ public partial class MainWindowViewModel : ViewModelBase
 			}
 
 			var status = await opencodePlugin.GetStatusAsync();
-			RememberStatusPlugin("opencode", status.OpenCodeCliFound, status.PluginInstalled);
+			RememberStatusPlugin("opencode", status.IsInstalled, status.PluginInstalled);
 			if (_startupOffersSuppressed)
 			{
 				return;
@@ -448,12 +448,12 @@ public partial class MainWindowViewModel : ViewModelBase
 
 			// Only an installed plugin that is behind the shipped one qualifies; a missing install
 			// never gets an OpenCode prompt here.
-			if (!status.OpenCodeCliFound || !status.PluginInstalled || status.PluginCurrent)
+			if (!status.IsInstalled || !status.PluginInstalled || status.PluginIsCurrent)
 			{
 				return;
 			}
 
-			var shipped = status.ShippedVersion;
+			var shipped = status.ShippedPluginVersion;
 			if (shipped is null)
 			{
 				return;
