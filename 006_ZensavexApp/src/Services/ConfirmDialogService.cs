@@ -325,7 +325,7 @@ public sealed class ConfirmDialogService(IDialogService dialogs) : IConfirmDialo
         var operationLabel = operation switch
         {
             Zensavex.Domain.Enums.InProgressOperation.Merge => "merge",
-            Zensavex.Domain.Enums.InProgressOperation.Rebase or Zensavex.Domain.Enums.InProgressOperation.RebaseMerge => "rebase",
+            Zensavex.Domain.Enums.InProgressOperation.Rebase or Zensavex.Domain.Enums.InProgressOperation.InteractiveRebase => "rebase",
             Zensavex.Domain.Enums.InProgressOperation.CherryPick => "cherry-pick",
             Zensavex.Domain.Enums.InProgressOperation.Revert => "revert",
             _ => "operation",

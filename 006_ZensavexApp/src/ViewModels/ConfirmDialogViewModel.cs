@@ -24,7 +24,24 @@ public partial class ConfirmDialogViewModel : ViewModelBase
     public string WindowTitle { get; init; } = string.Empty;
     public string Heading { get; init; } = string.Empty;
     public ObservableCollection<ConfirmFact> Facts { get; } = new();
-    public IReadOnlyList<string> Items { get; init; } = Array.Empty<string>();
+    /// <summary>The listed items; a loader may replace them once the dialog is open.</summary>
+    public IReadOnlyList<string> Items
+    {
+        get => _items;
+        set
+        {
+            if (SetProperty(ref _items, value)) OnPropertyChanged(nameof(HasItems));
+        }
+    }
+    private IReadOnlyList<string> _items = Array.Empty<string>();
+
+    /// <summary>Other ways out besides confirm and cancel; picking one confirms with its id in <see cref="ChosenId"/>.</summary>
+    public IReadOnlyList<ConfirmChoice> Choices { get; init; } = Array.Empty<ConfirmChoice>();
+
+    /// <summary>The id of the choice picked, or null when the dialog was confirmed or cancelled plainly.</summary>
+    public string? ChosenId { get; private set; }
+
+    public bool HasChoices => Choices.Count > 0;
     public string ConfirmLabel { get; init; } = "OK";
     public string CancelLabel { get; init; } = "Cancel";
     public bool ConfirmOnEnter { get; init; } = true;
@@ -150,6 +167,13 @@ public partial class ConfirmDialogViewModel : ViewModelBase
 
     [RelayCommand]
     private void Cancel() => RequestClose?.Invoke(false);
+
+    [RelayCommand]
+    private void Choose(ConfirmChoice choice)
+    {
+        ChosenId = choice.Id;
+        RequestClose?.Invoke(true);
+    }
 
     /// <summary>
     /// HasFacts is computed from Facts.Count, so every add, remove or clear has to raise its change

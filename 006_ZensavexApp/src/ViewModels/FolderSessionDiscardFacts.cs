@@ -42,6 +42,39 @@ public static class FolderSessionDiscardFacts
     /// </summary>
     private static string Count(int n, string noun) => n == 1 ? $"1 {noun}" : $"{n} {noun}s";
 
+    /// <summary>
+    /// The facts the discard dialog lists once the impact is known: what would be lost in each
+    /// repository and among the loose files, or that nothing would be.
+    /// </summary>
+    public static IReadOnlyList<ConfirmFact> Compose(Zensavex.App.Services.FolderSessionDiscardPrompt prompt, FolderSessionDiscardImpact impact)
+    {
+        var facts = new List<ConfirmFact>();
+        if (impact.InterruptedApply)
+            facts.Add(new ConfirmFact(NavTone.Red, Lucide.Avalonia.LucideIconKind.TriangleAlert, InterruptedApplyText(prompt.FolderName)));
+        if (impact.CheckFailed)
+            facts.Add(new ConfirmFact(NavTone.Red, Lucide.Avalonia.LucideIconKind.CircleAlert, CheckFailedText));
+
+        var uncommitted = impact.Repositories.Where(r => r.UncommittedFiles > 0).Select(r => r.RelativePath).ToList();
+        if (uncommitted.Count > 0)
+            facts.Add(new ConfirmFact(NavTone.Red, Lucide.Avalonia.LucideIconKind.GitCommitHorizontal,
+                $"Uncommitted changes in {JoinNames(uncommitted)} will be lost"));
+        var unmerged = impact.Repositories.Where(r => r.CommitsNotInSource > 0 && r.MergedIntoSource != true).ToList();
+        foreach (var repository in unmerged)
+            facts.Add(new ConfirmFact(NavTone.Amber, Lucide.Avalonia.LucideIconKind.GitBranch,
+                $"{repository.RelativePath}: {Count(repository.CommitsNotInSource!.Value, "commit")} not in {repository.SourceBranch}"
+                + (repository.AllCommitsOnRemote == true ? " (pushed)" : "")));
+
+        if (impact.PendingLooseChanges is null && !impact.CheckFailed)
+            facts.Add(new ConfirmFact(NavTone.Red, Lucide.Avalonia.LucideIconKind.Files, LooseCheckFailedText));
+        else if (impact.PendingLooseChanges is > 0 and var loose)
+            facts.Add(new ConfirmFact(NavTone.Red, Lucide.Avalonia.LucideIconKind.Files,
+                $"{Count(loose, "changed file")} outside the repositories will be lost"));
+
+        if (facts.Count == 0)
+            facts.Add(new ConfirmFact(NavTone.Green, Lucide.Avalonia.LucideIconKind.CircleCheck, NothingLost));
+        return facts;
+    }
+
     /// <summary>An impact that records only that the check failed: no repositories and no figures.</summary>
     public static FolderSessionDiscardImpact FailedImpact { get; } = new(
         Array.Empty<FolderSessionRepoDiscardImpact>(),
