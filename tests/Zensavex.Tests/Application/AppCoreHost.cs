@@ -22,7 +22,7 @@ internal sealed class AppCoreHost : IAsyncDisposable
 
     public IServiceScopeFactory Scopes => Services.GetRequiredService<IServiceScopeFactory>();
 
-    private AppCoreHost()
+    private AppCoreHost(Action<IServiceCollection>? configure = null)
     {
         Directory.CreateDirectory(Root);
         var services = new ServiceCollection();
@@ -32,12 +32,14 @@ internal sealed class AppCoreHost : IAsyncDisposable
 
         // Secrets stay in the temp folder instead of the user's data folder.
         services.AddSingleton<ICredentialStore>(new FileCredentialStore(Path.Combine(Root, "secrets", "credentials")));
+        // What the GUI's Program adds on top, where a test needs it.
+        configure?.Invoke(services);
         Services = services.BuildServiceProvider();
     }
 
-    public static async Task<AppCoreHost> StartAsync()
+    public static async Task<AppCoreHost> StartAsync(Action<IServiceCollection>? configure = null)
     {
-        var host = new AppCoreHost();
+        var host = new AppCoreHost(configure);
         await host.Services.InitializeZensavexAsync();
         return host;
     }
