@@ -170,7 +170,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
             var group = SelectedRepositoryGroup;
             // The Merged check runs after the session-wide reasons, because the group's apply
             // state is the least reliable of these signals.
-            if (group is not null && group.GroupApply == FolderChangeApplyState.Merged)
+            if (group is not null && group.GroupApply == FolderChangeApplyState.Applied)
             {
                 return "Merged into " + (group.SourceBranch ?? "the original branch") + ". Nothing new to merge.";
             }
@@ -205,7 +205,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
         // agent's own turn finishing.
         _reconcileMergesPending = true;
 
-        return LoadSummaryAsync(FolderChangeRefresh.Full, periodic: false);
+        return LoadSummaryAsync(FolderChangeRefresh.Gesture, periodic: false);
     }
 
     /// <summary>
@@ -231,7 +231,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
             return Task.CompletedTask;
         }
 
-        return LoadSummaryAsync(periodic ? FolderChangeRefresh.Lightweight : FolderChangeRefresh.Full, periodic);
+        return LoadSummaryAsync(periodic ? FolderChangeRefresh.Poll : FolderChangeRefresh.Gesture, periodic);
     }
 
     /// <summary>
@@ -252,7 +252,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
             RefreshFacts(group);
         }
 
-        LoadSummaryAsync(FolderChangeRefresh.Full, periodic: false);
+        LoadSummaryAsync(FolderChangeRefresh.Gesture, periodic: false);
     }
 
     /// <summary>
@@ -273,7 +273,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
             RefreshFacts(group);
         }
 
-        return LoadSummaryAsync(FolderChangeRefresh.Full, periodic: false);
+        return LoadSummaryAsync(FolderChangeRefresh.Gesture, periodic: false);
     }
 
     /// <summary>
@@ -346,7 +346,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
     {
         if (!_detached)
         {
-            LoadSummaryAsync(FolderChangeRefresh.Full, periodic: false);
+            LoadSummaryAsync(FolderChangeRefresh.Gesture, periodic: false);
         }
     }
 
@@ -689,7 +689,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
 
             var node = repository.WorktreeId is { } id ? _resolveWorktreeNode(id) : null;
             var blockedReason = group is { Health: FolderGroupHealth.Blocked } ? group.BlockedReason ?? "This repository couldn't be read." : null;
-            viewModel.Update(repository, blockedReason, node, group?.GroupApply ?? FolderChangeApplyState.NoBranchChanges);
+            viewModel.Update(repository, blockedReason, node, group?.GroupApply ?? FolderChangeApplyState.NotApplied);
             desired.Add(viewModel);
 
             // The workspace review is handed only to the node whose ticket was taken for this
@@ -722,7 +722,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
         Session.ApplyCompositeReview(repositoryChanges + (looseChanges ?? 0), sessionTicket, now);
         HeaderText = ComposeHeader(
             review.Repositories.Count,
-            loose.Health == FolderGroupHealth.Readable ? loose.Changes.Count : null);
+            loose.Health == FolderGroupHealth.Ready ? loose.Changes.Count : null);
 
         if (_pendingFocusRepositoryId is { } focus)
         {

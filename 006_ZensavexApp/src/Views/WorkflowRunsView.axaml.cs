@@ -2,7 +2,7 @@ using Zensavex.App.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Zensavex.Application.Workflows;
+
 using System.ComponentModel;
 
 namespace Zensavex.App.Views;
@@ -74,7 +74,7 @@ public partial class WorkflowRunsView : UserControl
         // model leave it open.
         if (e.PropertyName == nameof(WorkflowRunsViewModel.FilterWorkflowId))
         {
-            WorkflowRunsFilterButton.Flyout?.Hide();
+            WorkflowRunsFilterChip.Flyout?.Hide();
         }
     }
 }
