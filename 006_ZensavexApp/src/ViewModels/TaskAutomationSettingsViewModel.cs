@@ -265,7 +265,7 @@ public partial class TaskAutomationSettingsViewModel : ViewModelBase, IClosableV
             // Only checkbox changes autosave; text edits in the type box only update the dirty and
             // pending flags.
             if (_loaded && !_suppressAutosave && Commits != null
-                && e.PropertyName is nameof(InboxTypeFilterRow.IsHidden)
+                && e.PropertyName is nameof(InboxTypeChoice.IsHidden)
                                   or nameof(InboxTypeFilterRow.HideSubtasks))
             {
                 _ = SaveFilterRowAsync(row);
@@ -311,7 +311,7 @@ public partial class TaskAutomationSettingsViewModel : ViewModelBase, IClosableV
                 await statuses.SetDecisionAsync(row.Surface, row.AccountId, submitted);
             },
             SettingsRefresh.None,
-            applied: () =>
+            onCommitted: () =>
             {
                 // Only this row's entry in the baseline moves to the submitted values, so other
                 // rows' unsaved edits stay dirty.
@@ -325,7 +325,7 @@ public partial class TaskAutomationSettingsViewModel : ViewModelBase, IClosableV
                 row.ApplyDecision(submitted);
                 OnPropertyChanged(nameof(HasUnsavedChanges));
             },
-            revert: () =>
+            onFailed: () =>
             {
                 var saved = _baseline.FirstOrDefault(value =>
                     value.AccountId == row.AccountId && value.Surface == row.Surface
@@ -396,7 +396,7 @@ public partial class TaskAutomationSettingsViewModel : ViewModelBase, IClosableV
                 await issues.SetIssueTypeFilterAsync(row.AccountId, hidden, hideSubtasks);
             },
             SettingsRefresh.Inbox,
-            applied: () =>
+            onCommitted: () =>
             {
                 // Re-read the baseline so the saved row doesn't show as a
                 // phantom dirty row (and an enabled Save that re-submits the
@@ -439,7 +439,7 @@ public partial class TaskAutomationSettingsViewModel : ViewModelBase, IClosableV
                 OnPropertyChanged(nameof(HasUnsavedChanges));
                 OnPropertyChanged(nameof(HasPendingTextChanges));
             },
-            revert: () =>
+            onFailed: () =>
             {
                 // A missing baseline entry means there is no saved state to return to, so the
                 // checkboxes are left as the user set them.
