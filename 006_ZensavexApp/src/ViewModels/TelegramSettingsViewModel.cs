@@ -173,6 +173,9 @@ public partial class TelegramSettingsViewModel : ViewModelBase
     /// <summary>A bot is connected but no group has been chosen yet.</summary>
     public bool ShowGroupSteps => IsConnected && !ChatId.HasValue;
 
+    /// <summary>A bot is connected and a group has been chosen for it.</summary>
+    public bool IsGroupChosen => IsConnected && ChatId.HasValue;
+
     /// <summary>A group has been chosen, so a test message has somewhere to go.</summary>
     public bool CanSendTest => IsGroupChosen;
 
@@ -539,18 +542,18 @@ public partial class TelegramSettingsViewModel : ViewModelBase
         if (!configuration.HasBot) return (string.Empty, false);
         return status.State switch
         {
-            TelegramPollerState.Disabled => (status.Detail ?? "Not connected.", status.Detail is not null),
+            TelegramPollerState.NotRunning => (status.Detail ?? "Not connected.", status.Detail is not null),
             TelegramPollerState.Starting => ("Checking the bot…", false),
-            TelegramPollerState.Listening => ("Listening. Send /start in your group.", false),
-            TelegramPollerState.Connected => ("Connected. Listening for answers in the group.", false),
-            TelegramPollerState.WebhookSet =>
+            TelegramPollerState.WaitingForGroup => ("Listening. Send /start in your group.", false),
+            TelegramPollerState.Polling => ("Connected. Listening for answers in the group.", false),
+            TelegramPollerState.RefusedWebhook =>
                 ("Stopped: this bot delivers updates to a webhook"
                     + (status.Detail is null ? string.Empty : " (" + status.Detail + ")")
                     + ". Zensavex never changes a bot's webhook; connect a separate bot made for Zensavex.", true),
             TelegramPollerState.Unauthorized => ("Stopped: Telegram rejected the token. Connect the bot again.", true),
             TelegramPollerState.Conflict =>
                 ("Another program is reading this bot's updates. Zensavex tries again every minute.", true),
-            TelegramPollerState.RetryPending => ("Can't reach Telegram right now. Zensavex keeps trying.", true),
+            TelegramPollerState.Offline => ("Can't reach Telegram right now. Zensavex keeps trying.", true),
             TelegramPollerState.RateLimited => ("Telegram asked Zensavex to slow down. Trying again shortly.", false),
             _ => ("Zensavex reads the bot while the app runs.", false),
         };
