@@ -193,4 +193,8 @@ public interface IConfirmDialogService
     /// </summary>
     Task<bool> ConfirmConvertSwitchToConditionAsync(
         string nodeName, string nodeId, int removedBranches);
+    /// <summary>
+    /// Asks before forgetting the Zensavex sign-in on this computer, naming the server and what stops working.
+    /// </summary>
+    Task<bool> ConfirmZensavexSignOutAsync(ZensavexSignOutPrompt prompt);
 }

@@ -111,7 +111,7 @@ public static class ZensavexAccountPresentation
   public static bool IsParked(ZensavexServerAccountView view)
   {
     return view.Availability == ZensavexAccountAvailability.Available
-      && (view.Phase == ZensavexServerAccountPhase.SignInUnfinished || view.Attention == ZensavexAccountAttention.ServerTrouble);
+      && view.Attention == ZensavexAccountAttention.SignInAgain;
   }
 
   /// <summary>
@@ -123,7 +123,7 @@ public static class ZensavexAccountPresentation
     // reported as parked instead.
     return view.Availability == ZensavexAccountAvailability.Available
       && view.Phase == ZensavexServerAccountPhase.SignedIn
-      && view.Attention == ZensavexAccountAttention.ReplaceApp;
+      && view.Attention == ZensavexAccountAttention.UpdateZensavex;
   }
 
   /// <summary>
@@ -172,8 +172,8 @@ public static class ZensavexAccountPresentation
   {
     return view.Availability switch
     {
-      ZensavexAccountAvailability.AppNeedsUpdate => "Update Zensavex",
-      ZensavexAccountAvailability.ServerNeedsUpdate or ZensavexAccountAvailability.Unreadable => "Couldn't read it",
+      ZensavexAccountAvailability.Newer => "Update Zensavex",
+      ZensavexAccountAvailability.Unreadable or ZensavexAccountAvailability.Corrupt => "Couldn't read it",
       _ when IsParked(view) => Action(view, allowCustomServer)!.Label.TrimEnd('…'),
       _ when NeedsUpdate(view) => "Update Zensavex",
       _ => null,
@@ -189,18 +189,18 @@ public static class ZensavexAccountPresentation
   {
     // The order matters. Availability states take precedence over parked and update states,
     // matching AttentionSentence and AttentionShort.
-    if (view.Availability == ZensavexAccountAvailability.AppNeedsUpdate)
+    if (view.Availability == ZensavexAccountAvailability.Newer)
     {
       return CheckForUpdates;
     }
 
-    if (view.Availability == ZensavexAccountAvailability.Unreadable)
+    if (view.Availability == ZensavexAccountAvailability.Corrupt)
     {
       return new ZensavexAccountAction(ZensavexAccountActionKind.SignIn, SignInWithBrowserLabel, ZensavexSignInTarget.ZensavexCloud);
     }
 
     // A server that needs updating has no action the user can take from this tile.
-    if (view.Availability == ZensavexAccountAvailability.ServerNeedsUpdate)
+    if (view.Availability == ZensavexAccountAvailability.Unreadable)
     {
       return null;
     }
@@ -232,7 +232,7 @@ public static class ZensavexAccountPresentation
     // The pattern "is … or …" applies to Phase only, so the condition reads as Available AND
     // (SignedIn OR SignInUnfinished).
     var settles = view.Availability == ZensavexAccountAvailability.Available
-      && view.Phase is ZensavexServerAccountPhase.SignedIn or ZensavexServerAccountPhase.SignInUnfinished;
+      && (view.Phase is ZensavexServerAccountPhase.SignedIn || view.Attention == ZensavexAccountAttention.SignInAgain);
     // A server with no manage-account address never offers the web pages, even when the account is
     // signed in.
     return settles && ZensavexLinks.ManageAccountUrl(view.ServerAddress) is not null;

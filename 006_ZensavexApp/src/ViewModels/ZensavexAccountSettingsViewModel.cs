@@ -229,7 +229,7 @@ public partial class ZensavexAccountSettingsViewModel : ViewModelBase
     /// <summary>True when the card shows its sign-in action button: signed out without the address form,
     /// parked, or with an unreadable account.</summary>
     public bool ShowSignInButton =>
-        (IsSignedOut && !ShowAddressForm) || IsParked || _view.Availability == ZensavexAccountAvailability.Unreadable;
+        (IsSignedOut && !ShowAddressForm) || IsParked || _view.Availability == ZensavexAccountAvailability.Corrupt;
 
     public string SignInLabel => SignInAction?.Label ?? "Sign in with browser…";
 
@@ -270,12 +270,12 @@ public partial class ZensavexAccountSettingsViewModel : ViewModelBase
     public bool ShowSignOut => HasIdentity;
 
     /// <summary>Forget, when the account could not be read.</summary>
-    public bool ShowForget => _view.Availability == ZensavexAccountAvailability.Unreadable;
+    public bool ShowForget => _view.Availability == ZensavexAccountAvailability.Corrupt;
 
     public bool ShowCheckForUpdates =>
-        NeedsUpdate || _view.Availability == ZensavexAccountAvailability.UpdateNeeded;
+        NeedsUpdate || _view.Availability == ZensavexAccountAvailability.Newer;
 
-    public bool ShowTryAgain => _view.Availability == ZensavexAccountAvailability.ServiceError;
+    public bool ShowTryAgain => _view.Availability == ZensavexAccountAvailability.Unreadable;
 
     /// <summary>True while the address form holds a non-blank address that differs from the stored one;
     /// it counts toward the bar.</summary>
@@ -293,7 +293,7 @@ public partial class ZensavexAccountSettingsViewModel : ViewModelBase
             // The checks run in priority order. Unavailable and outdated states win over phase,
             // and parked is tested before the plain signed-out text.
             if (IsUnavailable)
-                return _view.Availability == ZensavexAccountAvailability.UpdateNeeded
+                return _view.Availability == ZensavexAccountAvailability.Newer
                     ? "Update Zensavex to use webhooks"
                     : "Zensavex couldn't read your Zensavex account";
             if (NeedsUpdate) return $"{ServerLabel} needs a newer Zensavex";
@@ -475,7 +475,7 @@ public partial class ZensavexAccountSettingsViewModel : ViewModelBase
         try
         {
             // When the account comes back Missing, the card is not refreshed here.
-            if (await service.RefreshAccountAsync() == ZensavexAccountCheck.Missing) return;
+            if (await service.RefreshAccountAsync() == ZensavexAccountCheck.Skipped) return;
         }
         catch
         {

@@ -24,8 +24,8 @@ public partial class ZensavexAccountStatusViewModel : ViewModelBase, IDisposable
     internal static readonly ZensavexServerAccountView UnreadableView =
         ZensavexServerAccountView.SignedOut with
         {
-            Availability = ZensavexAccountAvailability.Unreachable,
-            Attention = ZensavexAccountAttention.Unreadable,
+            Availability = ZensavexAccountAvailability.Unreadable,
+            Attention = ZensavexAccountAttention.Unavailable,
         };
 
     internal const string SignInHint = "Sign in to Zensavex (optional)";
@@ -103,7 +103,7 @@ public partial class ZensavexAccountStatusViewModel : ViewModelBase, IDisposable
     public ZensavexServerAccountPhase Phase => View.Phase;
     public bool IsSignedIn => Phase == ZensavexServerAccountPhase.SignedIn;
     public bool IsSigningIn => Phase == ZensavexServerAccountPhase.SigningIn;
-    public bool IsSignedOutByServer => Phase == ZensavexServerAccountPhase.SignedOutByServer;
+    public bool IsSignedOutByServer => View.Attention == ZensavexAccountAttention.SignInAgain;
 
     /// <summary>Who it is, or who it used to be: both render as the same name and email row.</summary>
     public bool HasIdentity => IsSignedIn || IsSignedOutByServer;
@@ -124,7 +124,7 @@ public partial class ZensavexAccountStatusViewModel : ViewModelBase, IDisposable
     public string RowText => Phase switch
     {
         ZensavexServerAccountPhase.SigningIn => SigningInText,
-        ZensavexServerAccountPhase.SignedIn or ZensavexServerAccountPhase.SignedOutByServer => DisplayName,
+        _ when HasIdentity => DisplayName,
         _ => HasAttention ? SignOutNoticeTitle : "Sign in to Zensavex",
     };
 
@@ -162,7 +162,7 @@ public partial class ZensavexAccountStatusViewModel : ViewModelBase, IDisposable
             var who = Phase switch
             {
                 ZensavexServerAccountPhase.SigningIn => "Zensavex account, signing in",
-                ZensavexServerAccountPhase.SignedIn or ZensavexServerAccountPhase.SignedOutByServer =>
+                _ when HasIdentity =>
                     DisplayName == SignOutNoticeTitle ? DisplayName : "Zensavex account, " + DisplayName,
                 _ => HasAttention ? SignOutNoticeTitle : SignInHint,
             };
@@ -270,7 +270,7 @@ public partial class ZensavexAccountStatusViewModel : ViewModelBase, IDisposable
         await RefreshQuietlyAsync();
         // Blocked and device-only results are lighter notices shown as a toast. Every other result
         // is shown in the error dialog under the account title.
-        if (outcome.Result is ZensavexSignOutResult.Blocked or ZensavexSignOutResult.DeviceOnly)
+        if (outcome.Result is ZensavexSignOutResult.Recut or ZensavexSignOutResult.SignedOutLocal)
             Toasts?.Show(outcome.Line);
         else if (ShowError is { } notify)
             await notify(SignOutNoticeTitle, outcome.Line);
