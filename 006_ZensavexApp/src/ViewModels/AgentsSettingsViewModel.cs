@@ -97,10 +97,10 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
             () => Workspaces.AntigravityHarnessEnabled, value => Workspaces.AntigravityHarnessEnabled = value,
             () => Workspaces.CanToggleAntigravity,
             () => RetryAsync("antigravity"),
-            onTurnOn: () => Task.CompletedTask,
-            onUpdatePlugin: () => Task.CompletedTask,
-            onSignIn: null,
-            onInstall: () => InstallAsync("antigravity"));
+            turnOn: () => Task.CompletedTask,
+            update: () => Task.CompletedTask,
+            signIn: null,
+            install: () => InstallAsync("antigravity"));
         Rows = [ClaudeRow, CodexRow, OpenCodeRow, AntigravityRow];
 
         _catalogRows = [.. AiHarness.CatalogOptions.Select(option => NewCatalogRow(option.Kind, isWindows))];
@@ -154,10 +154,10 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
             value => Workspaces.SetCatalogHarnessEnabled(kind, value),
             () => Workspaces.CanToggleCatalogHarness(kind),
             () => RetryAsync(kind),
-            onTurnOn: () => Task.CompletedTask,
-            onUpdatePlugin: () => Task.CompletedTask,
-            onSignIn: () => SignInAsync(kind),
-            onInstall: () => InstallAsync(kind))
+            turnOn: () => Task.CompletedTask,
+            update: () => Task.CompletedTask,
+            signIn: () => SignInAsync(kind),
+            install: () => InstallAsync(kind))
         {
             StatusUpdates = AgentStatusUpdates.Terminal,
         };

@@ -17,6 +17,8 @@ public partial class TaskAutomationSettingsViewModel : ViewModelBase, IClosableV
         ];
     private bool _suppressAutosave;
     private bool _loaded;
+    /// <summary>True once the first load has finished; the integrations page reconciles after that instead of loading again.</summary>
+    public bool HasLoaded => _loaded;
     public SettingsCommitCoordinator? Commits { get; set; }
 
     // True while any inbox type box holds text that was typed but not yet added.
