@@ -274,7 +274,7 @@ public sealed partial class AutomationSettingsViewModel : ViewModelBase
             // Asks the Telegram live updates to refresh the quota after a credential update only
             // when no new connection load was started. When a load is running it is expected to
             // bring in fresh state anyway.
-            Telegram.ResumeLiveUpdates(refreshQuotaAfterCredentialUpdate: !refreshedConnections);
+            Telegram.ResumeLiveUpdates(catchUp: !refreshedConnections);
         }
         else
         {
