@@ -22,22 +22,26 @@ internal sealed class AppCoreHost : IAsyncDisposable
 
     public IServiceScopeFactory Scopes => Services.GetRequiredService<IServiceScopeFactory>();
 
-    private AppCoreHost()
+    private AppCoreHost(Action<IServiceCollection>? configure = null)
     {
         Directory.CreateDirectory(Root);
         var services = new ServiceCollection();
         services.AddLogging(b => b.SetMinimumLevel(LogLevel.Warning));
         services.AddZensavexApplication(databasePath: Path.Combine(Root, "zensavex.db"));
         services.AddSingleton<IAppPaths>(new TempAppPaths(Root));
+        // Program registers the one event log its log sink writes to; the git operations record into it.
+        services.AddSingleton<IEventLogService>(new EventLogService());
 
         // Secrets stay in the temp folder instead of the user's data folder.
         services.AddSingleton<ICredentialStore>(new FileCredentialStore(Path.Combine(Root, "secrets", "credentials")));
+        // What the GUI's Program adds on top, where a test needs it.
+        configure?.Invoke(services);
         Services = services.BuildServiceProvider();
     }
 
-    public static async Task<AppCoreHost> StartAsync()
+    public static async Task<AppCoreHost> StartAsync(Action<IServiceCollection>? configure = null)
     {
-        var host = new AppCoreHost();
+        var host = new AppCoreHost(configure);
         await host.Services.InitializeZensavexAsync();
         return host;
     }
