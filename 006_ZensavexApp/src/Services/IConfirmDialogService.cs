@@ -193,4 +193,10 @@ public interface IConfirmDialogService
     /// </summary>
     Task<bool> ConfirmConvertSwitchToConditionAsync(
         string nodeName, string nodeId, int removedBranches);
+    /// <summary>Asks before a new setup replaces the draft in progress (what it loses, and what starts).</summary>
+    Task<bool> ConfirmReplaceSetupAsync(SetupReplacement starting, SetupDraftLoss draft);
+    /// <summary>Asks before Start over drops the setup draft in progress.</summary>
+    Task<bool> ConfirmStartOverSetupAsync(SetupDraftLoss draft);
+    /// <summary>Asks before the Telegram bot (and its group, when one is chosen) is disconnected.</summary>
+    Task<bool> ConfirmDisconnectTelegramAsync(string botUsername, string? groupTitle);
 }
