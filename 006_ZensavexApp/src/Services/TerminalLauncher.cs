@@ -45,6 +45,19 @@ public sealed record HarnessDefaultHints(
     public string CodexModelFor(CodexCliSurface surface)
         => HarnessDefaults.CodexModel(Codex?.Model, surface);
 
+    /// <summary>True when no Antigravity model is configured, so agy picks its own (set by the loader when it knows).</summary>
+    public bool AntigravityModelAuto { get; init; }
+
+    /// <summary>True when no Antigravity effort is configured.</summary>
+    public bool AntigravityEffortAuto { get; init; }
+
+    /// <summary>
+    /// The automatic Antigravity model and effort: empty ids, which leave both to agy's own settings
+    /// (<see cref="AntigravityModels.AutoRow"/>); the form normalises them against the catalog.
+    /// </summary>
+    public (string Model, string Effort) AntigravityModelFor(AntigravityCatalog? catalog)
+        => (AntigravityModels.AutoRow.Id, string.Empty);
+
     /// <summary>
     /// The Codex config effort is checked against this model, so changing the model can clear a
     /// configured effort.

@@ -32,6 +32,28 @@ public static class WorkspaceDefaultsLoader
         return LoadCoreAsync(null, scopeFactory, cancellationToken);
     }
 
+    /// <summary>Loads the defaults for a session with no repository (no project chosen): no branches.</summary>
+    public static Task<WorkspaceDefaults> LoadWithoutRepositoryAsync(
+        IServiceScopeFactory scopeFactory, CancellationToken cancellationToken = default)
+        => LoadCoreAsync(null, scopeFactory, cancellationToken);
+
+    /// <summary>The repository's branch section alone, for a project switched to in the open form.</summary>
+    public static async Task<RepositoryBranchDefaults> LoadBranchesAsync(
+        Guid repositoryId, IServiceScopeFactory scopeFactory, CancellationToken cancellationToken = default)
+        => (await LoadCoreAsync(repositoryId, scopeFactory, cancellationToken)).BranchSection;
+
+    /// <summary>The managed repositories the Project chip offers, in the order the repository service lists them.</summary>
+    public static async Task<IReadOnlyList<ProjectChoice>> LoadProjectsAsync(
+        IServiceScopeFactory scopeFactory, CancellationToken cancellationToken = default)
+    {
+        using var scope = scopeFactory.CreateScope();
+        var repositories = await scope.ServiceProvider.GetRequiredService<IRepoService>()
+            .ListRepositoriesAsync(cancellationToken);
+        return repositories
+            .Select(r => ProjectChoice.ForRepository(r.Id, r.DisplayName, r.CanonicalPath))
+            .ToList();
+    }
+
     private static async Task<WorkspaceDefaults> LoadCoreAsync(
         Guid? repositoryId, IServiceScopeFactory scopeFactory, CancellationToken cancellationToken)
     {

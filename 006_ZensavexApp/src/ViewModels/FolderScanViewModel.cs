@@ -40,6 +40,10 @@ public sealed partial class FolderScanViewModel : ViewModelBase
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(CanProceed), nameof(HasScanError))]
     private string? scanError;
 
+    /// <summary>Whether the panel shows its folder-trust hint; the onboarding launch turns it off (its notes carry the trust story).</summary>
+    [ObservableProperty]
+    private bool showTrustHint = true;
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(
         nameof(CanProceed), nameof(HasScan), nameof(SummaryText), nameof(HasBlockers), nameof(RootBlockerText),
