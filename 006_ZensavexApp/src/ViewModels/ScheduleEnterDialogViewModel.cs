@@ -119,6 +119,9 @@ public partial class ScheduleEnterDialogViewModel : ViewModelBase
         RequestClose?.Invoke(true);
     }
 
+    /// <summary>Schedule is offered only while the chosen option composes a due instant.</summary>
+    private bool CanSchedule() => ComposeResult() is not null;
+
     [RelayCommand]
     private void Cancel() => RequestClose?.Invoke(false);
 

@@ -9,7 +9,7 @@ using Zensavex.App.ViewModels;
 
 namespace Zensavex.App.Views
 {
-    public class ScheduleEnterDialog : Window
+    public partial class ScheduleEnterDialog : Window
     {
         public ScheduleEnterDialog() => InitializeComponent();
 
@@ -21,8 +21,5 @@ namespace Zensavex.App.Views
                 viewModel.RequestClose = confirmed => Close(confirmed);
             }
         }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0"), ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); }
     }
 }
