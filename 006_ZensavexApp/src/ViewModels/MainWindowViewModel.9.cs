@@ -387,41 +387,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    [RelayCommand]
-    private async Task OpenCompareBranchesAsync()
-    {
-        if (_scopeFactory == null)
-        {
-            return;
-        }
-        if (CurrentRepository == null || CurrentWorktree == null)
-        {
-            StatusMessage = "Select a workspace before comparing branches.";
-            return;
-        }
-        if (_dialogService == null)
-        {
-            return;
-        }
-        using var scope = _scopeFactory.CreateScope();
-        var repoService = scope.ServiceProvider.GetRequiredService<IRepositoryService>();
-        var worktreeService = scope.ServiceProvider.GetRequiredService<IWorktreeService>();
-        // The repository is looked up again for its root path; if it is gone the dialog does not
-        // open and no message is shown.
-        var repo = await repoService.GetByIdAsync(CurrentRepository.Id);
-        if (repo == null)
-        {
-            return;
-        }
-        var branches = await worktreeService.GetBranchesAsync(repo.RootPath);
-        var dialogVm = new CompareBranchesDialogViewModel(
-            CurrentRepository.Id,
-            branches,
-            CurrentWorktree.BranchName,
-            _scopeFactory);
-        await dialogVm.LoadAsync();
-        await _dialogService.ShowDialogAsync(dialogVm);
-    }
 
     [RelayCommand]
     private async Task OpenReflogAsync()
