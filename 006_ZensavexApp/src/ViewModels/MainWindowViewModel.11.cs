@@ -404,7 +404,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 // The attempt id is known only once the dialog saves. If it never saves, savedId
                 // stays null and the run reports Cancelled.
                 savedId = await SaveFirstLaunchAttemptAsync(
-                    target, intent, replacing, reservation, dialogResult, task);
+                    reservation, target, dialogResult, task, intent, replacing);
             },
             SaveFirstLaunchDraftAsync,
             ex => createFailure = ex);

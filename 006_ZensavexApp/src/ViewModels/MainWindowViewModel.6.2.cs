@@ -72,7 +72,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 // Shared create dialog, reached through the picker's
                 // secondary option. Cancelled creation → nothing to
                 // cherry-pick.
-                var created = await OpenCreateWorktreeDialogAsync(sourceRepository);
+                var created = await OpenCreateWorktreeDialogAsync(sourceRepository, presetBranch: null);
                 // A null result means the create dialog was cancelled, so nothing is
                 // cherry-picked.
                 if (created is not null)
