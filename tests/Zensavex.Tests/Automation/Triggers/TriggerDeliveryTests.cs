@@ -143,7 +143,9 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
             var (deliveryId, _, body) = outcome;
             Assert.Equal("succeeded", JsonNode.Parse(body)!["outcome"]!.GetValue<string>());
 
-            var obligation = obligations.Read(signedIn.Issuer, signedIn.AccountId, deliveryId)!;
+            // The server saw the outcome before the receiver records that it was reported.
+            var obligation = await UntilAsync(() => obligations.Read(signedIn.Issuer, signedIn.AccountId, deliveryId)
+                is { OutcomeReportedAt: not null } reported ? reported : null);
             // The accept named the run the delivery started; that run took the delivery's payload and ended well.
             var accept = _server.Steps.Single(s => s.DeliveryId == deliveryId && s.Step == "accept");
             Assert.Equal(obligation.RunId, JsonNode.Parse(accept.Body)!["runRef"]!.GetValue<string>());
