@@ -193,6 +193,10 @@ public interface IConfirmDialogService
     /// </summary>
     Task<bool> ConfirmConvertSwitchToConditionAsync(
         string nodeName, string nodeId, int removedBranches);
+    /// <summary>
+    /// Asks before forgetting the Zensavex sign-in on this computer, naming the server and what stops working.
+    /// </summary>
+    Task<bool> ConfirmZensavexSignOutAsync(ZensavexSignOutPrompt prompt);
     /// <summary>Asks before a new setup replaces the draft in progress (what it loses, and what starts).</summary>
     Task<bool> ConfirmReplaceSetupAsync(SetupReplacement starting, SetupDraftLoss draft);
     /// <summary>Asks before Start over drops the setup draft in progress.</summary>
