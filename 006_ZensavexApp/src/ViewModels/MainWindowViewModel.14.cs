@@ -142,8 +142,8 @@ public partial class MainWindowViewModel : ViewModelBase
         }
 
         var now = System.DateTime.UtcNow;
-        var blockingStatus = kind is Zensavex.Domain.Enums.AgentEventKind.NeedsAttention
-            or Zensavex.Domain.Enums.AgentEventKind.WorkCompleted
+        var blockingStatus = kind is Zensavex.Domain.Enums.AgentEventKind.Waiting
+            or Zensavex.Domain.Enums.AgentEventKind.Idle
             or Zensavex.Domain.Enums.AgentEventKind.Exited;
         // NeedsAttention, WorkCompleted and Exited bypass the interval. Other events are throttled
         // per session.

@@ -35,7 +35,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
                 // Agent-scoped reports and heartbeat/rejoin reports leave tab
                 // tracking, the resume map and scheduled Enters alone.
-                if (e.AgentId is null && e.Kind is not (AgentEventKind.Heartbeat or AgentEventKind.Rejoined))
+                if (e.AgentId is null)
                 {
                     if (!string.IsNullOrEmpty(e.TabId))
                     {
@@ -68,7 +68,7 @@ public partial class MainWindowViewModel : ViewModelBase
                         {
                             // A SessionEnd never stores an id, even a resumable one; it can only
                             // remove.
-                            if (e.Kind == AgentEventKind.SessionEnd)
+                            if (e.Kind == AgentEventKind.Ended)
                             {
                                 // The session behind this cwd just ended: drop the stale
                                 // remembered id so the next tab starts fresh instead of
@@ -95,7 +95,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     // for that workspace — the send would reach the shell behind it.
                     // An OpenCode boot handover (TUI restart) is not an exit, so it
                     // doesn't cancel.
-                    if (e.Kind == AgentEventKind.SessionEnd && node is not null
+                    if (e.Kind == AgentEventKind.Ended && node is not null
                         && !IsOpenCodeBootHandover(e, node)
                         && ScheduledEnters.TryGet(node.Path) is { } pending)
                     {
@@ -119,7 +119,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 {
                     // The folder-session mapping is dropped on end even for a report that paints
                     // nothing; returning early would otherwise leak it.
-                    if (e.Kind == AgentEventKind.SessionEnd && e.AgentId is null)
+                    if (e.Kind == AgentEventKind.Ended && e.AgentId is null)
                     {
                         _folderSessionBySessionKey.Remove(result.SessionKey);
                     }
@@ -129,15 +129,13 @@ public partial class MainWindowViewModel : ViewModelBase
                 }
                 // A heartbeat or rejoin carries no boundary of its own: the
                 // tracker's visible kind stands in for it.
-                var shownKind = e.Kind is AgentEventKind.Heartbeat or AgentEventKind.Rejoined
-                    ? visibleKind
-                    : e.Kind;
+                var shownKind = e.Kind;
                 // shownKind is what drives the force flag of the Git refresh; the inbox card uses
                 // the tracker's own visible kind.
                 ApplyVisibleAgentStatus(result, shownKind, e.AgentKind);
 
                 // The session ended: drop its folder-session mapping.
-                if (e.Kind == AgentEventKind.SessionEnd && e.AgentId is null)
+                if (e.Kind == AgentEventKind.Ended && e.AgentId is null)
                 {
                     // Removed only after the repaint, because ResolveStatusNode may still need
                     // this mapping to find the folder node.
@@ -279,7 +277,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // is false for any real session key.
         _agentSessionByTab.TryGetValue(tabId, out var existing);
         var sameSession = existing.SessionKey == sessionKey;
-        if (e.Kind == AgentEventKind.SessionEnd)
+        if (e.Kind == AgentEventKind.Ended)
         {
             if (sameSession)
             {
@@ -372,7 +370,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // still cancellable, so its Escape counts like any other.
         var visibleKind = _agentTracker.Snapshots
             .FirstOrDefault(s => s.SessionKey == tab.SessionKey).VisibleKind;
-        if (visibleKind is not (AgentEventKind.Working or AgentEventKind.WaitingInput))
+        if (visibleKind is not (AgentEventKind.Working or AgentEventKind.Waiting))
         {
             return;
         }
@@ -447,7 +445,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 // interrupt as the end of a turn.
                 ApplyVisibleAgentStatus(
                     result,
-                    AgentEventKind.Finished,
+                    AgentEventKind.Idle,
                     tab.AgentKind);
             }
             catch (Exception ex)
@@ -516,13 +514,10 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private static int AgentStatusRank(AgentEventKind kind, bool failed = false) => kind switch
     {
-        AgentEventKind.WaitingInput => 5,
+        AgentEventKind.Waiting => 5,
         AgentEventKind.Working => 4,
-        AgentEventKind.Finished or AgentEventKind.SessionEnd when failed => 3,
-        AgentEventKind.Finished => 2,
-        // Idle is plain-shell presence: below Working and Finished, so a shell
-        // heartbeat can never claim a worktree away from an agent.
-        AgentEventKind.Idle => 1,
+        AgentEventKind.Idle or AgentEventKind.Ended when failed => 3,
+        AgentEventKind.Idle => 2,
         _ => 0,
     };
 

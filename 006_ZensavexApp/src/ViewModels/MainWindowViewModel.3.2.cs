@@ -44,7 +44,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // Started, Stopped and AttentionCleared always refresh, because those changes alter what
         // the count should show. Every other event kind is dropped if this workspace was refreshed
         // less than ReviewCountRefreshInterval ago.
-        if (kind is not (AgentEventKind.Started or AgentEventKind.Stopped or AgentEventKind.AttentionCleared) &&
+        if (kind is not (AgentEventKind.Started or AgentEventKind.Ended or AgentEventKind.Idle) &&
             _reviewCountRefreshedAt.TryGetValue(wt.Id, out var last) && requestStartedAt - last < ReviewCountRefreshInterval)
         {
             return;

@@ -360,7 +360,7 @@ public partial class MainWindowViewModel
             // A clean end still leaves a completed unread item to clear. The descriptor carries
             // no message.
             Inbox.ApplyAgentEvent(
-                AgentEventKind.SessionEnded,
+                AgentEventKind.Ended,
                 result.SessionKey,
                 result.Cwd,
                 message: null,
@@ -419,9 +419,8 @@ public partial class MainWindowViewModel
             || (worktree is FolderSessionNodeViewModel node && _folderReview?.SessionId == node.Id))
         {
             RefreshVisibleGitView(
-                snapshotDeferredByForceUntil: boundaryKind
-                    is AgentEventKind.WaitingForInput or AgentEventKind.Done or AgentEventKind.SessionEnded,
-                viaFileChange: false);
+                force: boundaryKind
+                    is AgentEventKind.Waiting or AgentEventKind.Idle or AgentEventKind.Ended);
         }
 
         if (result.BecameWaiting)
@@ -479,7 +478,7 @@ public partial class MainWindowViewModel
         // -1 sits below every real rank, so with no event kind any matching snapshot wins; equal
         // ranks keep the earlier choice because the compare is strict.
         var bestRank = eventKind is { } kind
-            ? AgentStatusRank(kind, eventFailed, eventPaused)
+            ? AgentStatusRank(kind, eventFailed)
             : -1;
         var bestMessage = eventMessage;
         var bestFailed = eventFailed;
@@ -495,7 +494,7 @@ public partial class MainWindowViewModel
             {
                 continue;
             }
-            var rank = AgentStatusRank(snapKind, snap.Failed, snap.Paused);
+            var rank = AgentStatusRank(snapKind, snap.Failed);
             if (rank > bestRank)
             {
                 bestKind = snapKind;

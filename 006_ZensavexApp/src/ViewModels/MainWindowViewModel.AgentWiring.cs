@@ -48,25 +48,6 @@ public partial class MainWindowViewModel {
     }
 
 
-    // Status ordering of an agent event for a worktree's aggregated dot.
-    private static int AgentStatusRank(AgentEventKind kind, bool failed = false,
-                                       bool paused = false) =>
-        kind switch
-        {
-            AgentEventKind.PermissionRequest => 1, // waiting on the user
-            AgentEventKind.Stop => failed
-                ? 3
-                : 2,                     // Failed | Done
-            AgentEventKind.SubagentStop => failed
-                ? 3
-                : 0,                     // Failed | no rank of its own
-            AgentEventKind.Notification => paused
-                ? 4
-                : 5,               // paused-text dimmed-waiting | quiet waiting
-            AgentEventKind.UserPromptSubmit => 6, // working → frost (worktree dot)
-            _ => 0,                    // idle, or unknown harness/event kind
-        };
-
     // The desktop "X is waiting" nudge, unless the inbox desktop
     // notifications setting is off.
     private async Task ShowAgentWaitingToastAsync(
