@@ -117,16 +117,9 @@ namespace Zensavex.App.ViewModels
             return _tabs.Where(t => DirEquals(t.Directory, dir)).ToList();
         }
 
-        public string ClaudeTabHeader => TabHeader("Claude", IsClaudeTabMissing);
 
-        public string CodexTabHeader => TabHeader("Codex", IsCodexTabMissing);
 
-        public string OpenCodeTabHeader => TabHeader("OpenCode", IsOpenCodeTabMissing);
 
-        private static string TabHeader(string name, bool missing)
-        {
-            return missing ? name + " (not installed)" : name;
-        }
 
         /// <summary>Re-reads the agent command the add-tab options are built from.</summary>
         public Task RefreshAddTabOptionsAsync(bool throwOnError = false)
@@ -242,92 +235,7 @@ namespace Zensavex.App.ViewModels
             OnRunningChanged();
         }
 
-        /// <summary>
-        /// The saved agent command with the chosen harness's settings composed on through
-        /// <see cref="AiHarness.ComposeStartupCommand"/>. Settings that can't be read compose as unset.
-        /// </summary>
-        private async Task<string> ComposeHarnessCommandAsync(string kind)
-        {
-            string? customCommand = null;
-            string? model = null;
-            string? effort = null;
-            string? permissionMode = null;
-            string? ultracodePath = null;
-            var ultracode = false;
-            CodexLaunchOptions? codexLaunch = null;
-            OpenCodeLaunchOptions? openCodeLaunch = null;
-            if (_scopeFactory != null)
-            {
-                try
-                {
-                    using var scope = _scopeFactory.CreateScope();
-                    var settings = scope.ServiceProvider.GetService<ISettingsService>();
-                    if (settings != null)
-                    {
-                        // When no agent command is saved, "claude" is used; any unread setting
-                        // stays null and composes as unset.
-                        customCommand = await settings.GetAsync("terminal.agentCommand") ?? "claude";
-                        model = await settings.GetAsync("terminal.model");
-                        effort = await settings.GetAsync("terminal.effort");
-                        (effort, ultracode) = AiHarness.NormalizeClaudeUltracode(effort, ultracode);
-                        // The stored effort may already be `ultracode`, and the stored boolean may be
-                        // set as well. Either one is enough.
-                        ultracode = ultracode | await settings.GetBoolAsync("terminal.ultracode", false);
-                        permissionMode = await settings.GetAsync("terminal.permissionMode");
-                        if (string.Equals(kind, "codex", StringComparison.Ordinal))
-                        {
-                            var codexModel = await settings.GetAsync("terminal.codex.model") ?? string.Empty;
-                            var codexEffort = await settings.GetAsync("terminal.codex.effort") ?? string.Empty;
-                            var sandbox = await settings.GetAsync("terminal.codex.sandbox") ?? string.Empty;
-                            var approval = await settings.GetAsync("terminal.codex.approval") ?? string.Empty;
-                            codexLaunch = new CodexLaunchOptions(
-                                codexModel,
-                                codexEffort,
-                                sandbox,
-                                approval,
-                                "");
-                            // The saved Codex options are reconciled against what the installed
-                            // CLI reports; when no reader is registered, the surface passed on is
-                            // null.
-                            codexLaunch = await NormalizeCodexLaunchAsync(scope.ServiceProvider, codexLaunch);
-                        }
-                        else if (string.Equals(kind, "opencode", StringComparison.Ordinal))
-                        {
-                            var openCodeModel = await settings.GetAsync("terminal.opencode.model") ?? string.Empty;
-                            var agent = await settings.GetAsync("terminal.opencode.agent") ?? string.Empty;
-                            openCodeLaunch = new OpenCodeLaunchOptions(openCodeModel, agent);
-                        }
-                    }
 
-                    // The ultracode settings path is resolved only when ultracode is on, and
-                    // inside the try block, so a failure here also just leaves it unset.
-                    if (ultracode)
-                    {
-                        var paths = scope.ServiceProvider.GetService<IAppPaths>();
-                        if (paths != null)
-                        {
-                            ultracodePath = UltracodeSettings.ResolvePath(paths);
-                        }
-                    }
-                }
-                catch
-                {
-                }
-            }
-
-            return AiHarness.ComposeStartupCommand(
-                kind, customCommand,
-                HarnessLaunchOptions.From(model, effort, ultracode, permissionMode, ultracodePath, codexLaunch, openCodeLaunch));
-        }
-
-        private static async Task<CodexLaunchOptions> NormalizeCodexLaunchAsync(IServiceProvider services, CodexLaunchOptions launch)
-        {
-            var reader = services.GetService<CodexCliSurfaceReader>();
-            var surface = reader is null
-                ? null
-                : await reader.LoadAsync();
-            return CodexCliSurface.Normalize(launch, surface);
-        }
 
         /// <summary>The env hook, awaited — <see cref="BeforeAgentLaunchAsync"/>.</summary>
         private Task PrepareAgentLaunchAsync(string kind, string? claudeConfigDir)
@@ -365,11 +273,7 @@ namespace Zensavex.App.ViewModels
         /// </summary>
         public string AiTabHarnessKind => AiHarness.InferKindFromCommandLine(StartupFor(SelectedWorkspacePath).Command);
 
-        /// <summary>The AI tab's brand icon for the selected workspace's harness.</summary>
-        public Geometry? AiTabBrandIcon => HarnessIcons.BrandFor(AiTabHarnessKind);
 
-        /// <summary>The AI tab's glyph for the selected workspace's harness.</summary>
-        public LucideIconKind AiTabGlyph => HarnessIcons.GlyphFor(AiTabHarnessKind);
 
         /// <summary>
         /// The session title held for a tab, or <c>null</c> until a read has produced one.
@@ -535,60 +439,6 @@ namespace Zensavex.App.ViewModels
             _workspaceTabByDir[leaving] = new WorkspaceTabMemory(SelectedWorkspaceTab, GitTabOpened, SkillsTabOpened);
         }
 
-        /// <summary>
-        /// Restores the arriving worktree's surface.
-        /// </summary>
-        /// <param name="willRelaunchPrimary">The arrival spawns its primary tab; it then always lands on the
-        /// agent surface and remembered memory is not read.</param>
-        private void ApplyRememberedWorkspaceTab(string dir, bool willRelaunchPrimary)
-        {
-            _axisOwnerPath = dir;
-
-            if (willRelaunchPrimary)
-            {
-                GitTabOpened = false;
-                SkillsTabOpened = false;
-                SelectedWorkspaceTab = WorkspaceTab.Ai;
-                return;
-            }
-
-            // An unseen worktree gets the default memory, which means no surfaces open.
-            var mem = _workspaceTabByDir.TryGetValue(dir, out var m) ? m : default;
-
-            var skillsOpened = mem.SkillsOpened;
-            var remembered = mem.Tab;
-            // Skills without its open bit falls back to the agent surface.
-            if (remembered == WorkspaceTab.Skills && !skillsOpened)
-            {
-                remembered = WorkspaceTab.Ai;
-            }
-
-            // Git falls back too when it wasn't open or its review belongs to another worktree.
-            if (remembered == WorkspaceTab.Git && (!mem.GitOpened || !GitViewPointsAt(dir)))
-            {
-                remembered = WorkspaceTab.Ai;
-            }
-
-            var oldTab = SelectedWorkspaceTab;
-            GitTabOpened = mem.GitOpened;
-            SkillsTabOpened = skillsOpened;
-            SelectedWorkspaceTab = remembered;
-            // Re-arriving on a surface that was already showing doesn't change the selection, so the
-            // content is refreshed here.
-            if (remembered == oldTab)
-            {
-                if (remembered == WorkspaceTab.Git)
-                {
-                    RefreshGitTabContent();
-                }
-                else if (remembered == WorkspaceTab.Skills)
-                {
-                    WorkspaceSkills.ActivateAsync();
-                }
-            }
-
-            RaiseTabSelectionChanged();
-        }
 
         /// <summary>
         /// Whether the Git detail shows <paramref name="dir"/>.
@@ -616,30 +466,6 @@ namespace Zensavex.App.ViewModels
                 && string.Equals(fr.WorkspaceRoot, dir, StringComparison.Ordinal);
         }
 
-        /// <summary>
-        /// Switches to a repository with no worktree open yet.
-        /// </summary>
-        public void ShowRepository(string repoPath, Guid? repositoryId)
-        {
-            DetachFolderPreparation(true);
-            ShowBranchSwitcher = false;
-            // The leaving surface must be captured before _axisOwnerPath is cleared, because
-            // CaptureWorkspaceTab keys its memory by that path.
-            CaptureWorkspaceTab();
-            _axisOwnerPath = null;
-            _repositoryId = repositoryId;
-            _repoPath = string.IsNullOrWhiteSpace(repoPath) ? null : repoPath;
-            _pendingShowPath = null;
-            SelectedWorkspacePath = null;
-            GitTabOpened = false;
-            SkillsTabOpened = false;
-            SelectedWorkspaceTab = WorkspaceTab.Ai;
-            Properties.SetContext(null);
-            OnPropertyChanged(nameof(HasRepository));
-            OnPropertyChanged(nameof(HasNoRepository));
-            OnPropertyChanged(nameof(ShowSelectRepoEmptyState));
-            OnPropertyChanged(nameof(HasNoWorkspaceOpen));
-        }
 
         /// <summary>
         /// Shows a worktree, launching its primary tab when it has none yet.

@@ -339,71 +339,11 @@ public partial class AiPanelViewModel : ViewModelBase
         return tab;
     }
 
-    private WorkspaceTerminalTabViewModel AddTabCore(
-        string dir, string title, bool isPrimary, TerminalStartup? explicitStartup)
-    {
-        AiPanelViewModel owner = this;
-        var tab = new WorkspaceTerminalTabViewModel(
-            owner, $"{dir}#{_nextTabId++}", dir, title, isPrimary, explicitStartup);
-        // A primary tab is inserted before the directory's first existing tab, so it always comes
-        // first among that directory's tabs. That is the order CurrentWorkspaceTabs relies on.
-        int primaryIndex = isPrimary
-            ? _tabs.FindIndex(t => DirEquals(t.Directory, dir))
-            : -1;
-        if (primaryIndex >= 0)
-            _tabs.Insert(primaryIndex, tab);
-        else
-            _tabs.Add(tab);
-        _running.Add(dir);
-        if (isPrimary)
-            _launchedThisRun.Add(dir);
-        // A primary tab always takes focus. A custom tab takes it only when the directory has no
-        // active tab yet.
-        if (isPrimary || !_activeTabKeyByDir.ContainsKey(dir))
-            _activeTabKeyByDir[dir] = tab.Key;
-        return tab;
-    }
 
-    /// <summary>
-    /// The next unused tab title in a directory: the bare base first, then numbered
-    /// ("Claude 2", "Claude 3").
-    /// </summary>
-    internal static string NextTitle(IEnumerable<string> existingTitles, string baseTitle)
-    {
-        var taken = new HashSet<string>(existingTitles, StringComparer.Ordinal);
-        // The loop always ends, because a finite set cannot hold every numbered candidate. With
-        // "Terminal" and "Terminal 2" taken, the result is "Terminal 3".
-        for (int n = 1; ; n++)
-        {
-            string candidate = n == 1 ? baseTitle : $"{baseTitle} {n}";
-            if (!taken.Contains(candidate))
-                return candidate;
-        }
-    }
 
-    private void RaiseTabSelectionChanged()
-    {
-        // Every tab is re-raised, not just the old and new ones. Selection is computed from shared
-        // state, so any tab's IsSelected may have changed.
-        foreach (WorkspaceTerminalTabViewModel tab in _tabs)
-        {
-            tab.RaiseIsSelectedChanged();
-            tab.RaiseHarnessChanged();
-        }
-        _gitTab?.RaiseIsSelectedChanged();
-        _skillsTab?.RaiseIsSelectedChanged();
-        _documentTab?.RaiseIsSelectedChanged();
-        // Liveness bindings read the workspace host's process table; re-evaluate on a tab change.
-        Properties.NotifyTerminalLivenessChanged();
-    }
 
-    private static bool DirEquals(string? a, string? b) => string.Equals(a, b, StringComparison.Ordinal);
 
-    private WorkspaceTerminalTabViewModel? FindTab(string key) =>
-        _tabs.FirstOrDefault(t => string.Equals(t.Key, key, StringComparison.Ordinal));
 
-    private List<WorkspaceTerminalTabViewModel> TabsFor(string dir) =>
-        _tabs.Where(t => DirEquals(t.Directory, dir)).ToList();
 
     /// <summary>The Claude tab's view-model label: the product name, or "Claude (not installed)"
     /// when the agent CLI failed its availability probe, so the tab strip reads true.</summary>
@@ -424,78 +364,9 @@ public partial class AiPanelViewModel : ViewModelBase
     private static string TabHeader(string name, bool missing) =>
         missing ? name + " (not installed)" : name;
 
-    /// <summary>Re-resolves the agent launch command and "+" tab availability. The manual
-    /// refresh uses the throwing form so a DB failure shows as an actionable error.</summary>
-    public Task RefreshAddTabOptionsAsync(bool throwOnError = false) =>
-        RefreshAgentCommandAsync(throwOnError);
 
-    [RelayCommand]
-    private void OpenTerminalTab()
-    {
-        string? dir = CurrentTerminalDirectory;
-        if (dir is null)
-            return;
 
-        string title = NextTitle(TabsFor(dir).Select(t => t.Title), "Terminal");
 
-        WorkspaceTerminalTabViewModel tab = AddTabCore(dir, title, isPrimary: false,
-            new TerminalStartup(null, null, StartupFor(dir).ClaudeConfigDir));
-        _activeTabKeyByDir[dir] = tab.Key;
-        SelectedWorkspaceTab = WorkspaceTab.Ai;
-        OnRunningChanged();
-    }
-
-    [RelayCommand]
-    private void OpenRepoSkillsTab()
-    {
-        string? dir = CurrentTerminalDirectory;
-        if (dir is null)
-            return;
-        // Repo skills are not opened during a launch, or while the side tabs belong to another
-        // worktree.
-        if (IsLaunching || (_axisOwnerPath is { } owner && !DirEquals(owner, dir)))
-            return;
-
-        WorkspaceSkills.SetFixedProjectRoot(string.Empty, dir, _repositoryId);
-        ShowRepoSkills();
-    }
-
-    /// <summary>
-    /// Always adds an agent tab - even when one is already running - so several conversations can
-    /// run at once. A harness whose binary is missing resolves to no command, and no tab opens.
-    /// </summary>
-    [RelayCommand]
-    private async Task OpenHarnessTabAsync(string kind)
-    {
-        string? dir = CurrentTerminalDirectory;
-        if (dir is null)
-            return;
-
-        // A tab is resumed from this exact command by cold restore, so an unknown kind (which
-        // composes from the saved free-text command) would resume as a plain shell. Normalize.
-        if (!string.Equals(AiHarness.ForKind(kind).Kind, kind, StringComparison.Ordinal))
-            return;
-
-        string? command = await ComposeHarnessCommandAsync(kind);
-        // An empty command means the harness binary is missing, so no tab is added.
-        if (string.IsNullOrWhiteSpace(command))
-            return;
-
-        await PrepareAgentLaunchAsync(kind, StartupFor(dir).ClaudeConfigDir);
-        // The compose awaits a settings read; a workspace switch during the await window opened
-        // the new workspace's tab, which this "+" would otherwise spawn under a name computed from
-        // (and dispatched at) the old one.
-        if (!DirEquals(dir, CurrentTerminalDirectory))
-            return;
-
-        string title = NextTitle(TabsFor(dir).Select(t => t.Title), AiHarness.TabTitleForKind(kind));
-
-        WorkspaceTerminalTabViewModel tab = AddTabCore(dir, title, isPrimary: false,
-            new TerminalStartup(command, null, StartupFor(dir).ClaudeConfigDir));
-        _activeTabKeyByDir[dir] = tab.Key;
-        SelectedWorkspaceTab = WorkspaceTab.Ai;
-        OnRunningChanged();
-    }
 
     /// <summary>A "+" tab's command for a known harness kind, composed from the user's saved
     /// model/effort/permission/ultracode options and the harness's own saved options, on top of the
@@ -593,28 +464,10 @@ public partial class AiPanelViewModel : ViewModelBase
         return CodexCliSurface.Normalize(launch, surface);
     }
 
-    private Task PrepareAgentLaunchAsync(string kind, string? claudeConfigDir) =>
-        BeforeAgentLaunchAsync?.Invoke(kind, claudeConfigDir) ?? Task.CompletedTask;
 
-    /// <summary>The harness kind a tab was spawned with, inferred from its launch command.</summary>
-    internal string HarnessKindForTab(WorkspaceTerminalTabViewModel tab) =>
-        AiHarness.InferKindFromCommandLine(StartupForTab(tab).Command);
 
-    /// <summary>The base tab title for a tab's harness.</summary>
-    internal string BaseTitleForTab(WorkspaceTerminalTabViewModel tab) =>
-        AiHarness.TabTitleForKind(HarnessKindForTab(tab));
 
-    internal string? ActiveTabHarnessKindFor(string dir)
-    {
-        string? key = ActiveTabKeyFor(dir);
-        // A key can go stale between the two lookups, so a missing tab gives null and never
-        // throws.
-        return key is null || FindTab(key) is not { } tab ? null : HarnessKindForTab(tab);
-    }
 
-    /// <summary>The selected workspace's harness kind, inferred from its launch command.</summary>
-    public string AiTabHarnessKind =>
-        AiHarness.InferKindFromCommandLine(StartupFor(SelectedWorkspacePath).Command);
 
     /// <summary>The brand mark the selected workspace's AI tab shows while the agent works.</summary>
     public Geometry AiTabBrandIcon => HarnessIcons.BrandFor(AiTabHarnessKind);
@@ -622,17 +475,7 @@ public partial class AiPanelViewModel : ViewModelBase
     /// <summary>The glyph the selected workspace's AI tab shows while the agent works.</summary>
     public LucideIconKind AiTabGlyph => HarnessIcons.GlyphFor(AiTabHarnessKind);
 
-    internal string? SessionTitleForTab(WorkspaceTerminalTabViewModel tab) =>
-        _aiTitles.TryGetValue(tab.Key, out string? title) ? title : null;
 
-    /// <summary>The hosted AI tab's custom session title, surfaced while it is live. Null when the
-    /// Claude hasn't named its session yet — the tab keeps its generic name.</summary>
-    public string? AiTabTitle =>
-        SelectedWorkspacePath is { } path &&
-        PrimaryTabFor(path) is { } primary &&
-        _aiTitles.TryGetValue(primary.Key, out string? title)
-            ? title
-            : null;
 
     public void NotifyAgentActivity(string cwd, string? transcriptPath, AgentEventKind kind,
         string? tabId = null, bool sameSession = false)
@@ -664,82 +507,9 @@ public partial class AiPanelViewModel : ViewModelBase
         _ = RefreshAiTitleAsync(tab, transcriptPath, force: titleEvent);
     }
 
-    internal async Task RefreshAiTitleAsync(WorkspaceTerminalTabViewModel tab, string? transcriptPath, bool force)
-    {
-        if (_scopeFactory is null || FindTab(tab.Key) is null)
-            return;
 
-        // A path-less event cannot title a secondary tab, so skip the read rather than file a
-        // watch nothing will use.
-        if (transcriptPath is null && !tab.IsPrimary)
-            return;
 
-        DateTime now = DateTime.UtcNow;
-        // Events that are not titling events are rate-limited per tab to one read per
-        // AiTitleRefreshInterval. Forced events always read.
-        if (!force && _aiTitleReadAt.TryGetValue(tab.Key, out DateTime last) &&
-            now - last < AiTitleRefreshInterval)
-            return;
-        // The time is stamped before the read, so concurrent events in the window skip the read
-        // instead of queueing more of them.
-        _aiTitleReadAt[tab.Key] = now;
 
-        try
-        {
-            using IServiceScope scope = _scopeFactory.CreateScope();
-            var inspector = scope.ServiceProvider.GetService<IClaudeSessionInspector>();
-            if (inspector is null)
-                return;
-
-            string? title = await inspector.GetSessionTitleAsync(
-                tab.Directory, transcriptPath, StartupForTab(tab).ClaudeConfigDir);
-            ApplyAiTitle(tab, title);
-        }
-        catch (Exception)
-        {
-        }
-    }
-
-    internal void ApplyAiTitle(WorkspaceTerminalTabViewModel tab, string? title)
-    {
-        if (string.IsNullOrEmpty(title))
-            return;
-
-        // A lookup can finish after the tab closed; a title for a dead tab would lie until that path
-        // reopened behind an unrelated session, so a vanished tab gets no title at all.
-        if (FindTab(tab.Key) is null)
-            return;
-
-        // An unchanged title raises nothing, so bindings and the primary-title event do not churn.
-        if (_aiTitles.TryGetValue(tab.Key, out string? current) &&
-            string.Equals(current, title, StringComparison.Ordinal))
-            return;
-
-        _aiTitles[tab.Key] = title;
-        RaiseAiTabTitle(tab.Directory);
-
-        if (tab.IsPrimary)
-            PrimarySessionTitleChanged?.Invoke(this, new PrimarySessionTitle(tab.Directory, title));
-    }
-
-    private void RaiseAiTabTitle(string dir)
-    {
-        foreach (WorkspaceTerminalTabViewModel tab in TabsFor(dir))
-            tab.RaiseTitleChanged();
-
-        if (DirEquals(dir, SelectedWorkspacePath))
-            OnPropertyChanged(nameof(AiTabTitle));
-    }
-
-    private void CaptureWorkspaceTab()
-    {
-        string? dir = _axisOwnerPath;
-        // With no owning worktree there is nothing to key the memory by, so nothing is saved.
-        if (dir is null || dir.Length == 0)
-            return;
-        _workspaceTabByDir[dir] = new WorkspaceTabMemory(
-            SelectedWorkspaceTab, GitTabOpened, SkillsTabOpened, DocumentTabOpened ? _workspaceDocument?.Path : null);
-    }
 
     /// <summary>
     /// Reopens the workspace's last Git/Skills/Document tabs and selected tab. A remembered
@@ -797,12 +567,7 @@ public partial class AiPanelViewModel : ViewModelBase
         RaiseTabSelectionChanged();
     }
 
-    private bool GitDetailPointsAt(string dir) =>
-        GitDetail is { } detail && string.Equals(detail.Node.Path, dir, StringComparison.Ordinal);
 
-    private bool GitViewPointsAt(string dir) =>
-        GitDetailPointsAt(dir)
-        || (FolderReview is { } review && string.Equals(review.WorkspaceRoot, dir, StringComparison.Ordinal));
 
     public void ShowRepository(string? repoPath, Guid? repositoryId)
     {

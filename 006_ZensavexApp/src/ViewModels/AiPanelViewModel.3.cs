@@ -3,7 +3,6 @@ using Avalonia.Threading;
 using Zensavex.App.Services;
 using Zensavex.Application.Dto;
 using Avalonia.Media;
-using Zensavex.App.Terminal;
 using Zensavex.Application.Services;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.ValueObjects;
@@ -640,75 +639,9 @@ public partial class AiPanelViewModel : ViewModelBase
         }
     }
 
-    private async Task BackfillHarnessKindAsync(string worktreePath)
-    {
-        if (_scopeFactory is null)
-        {
-            return;
-        }
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            var worktrees = scope.ServiceProvider.GetService<IWorktreeService>();
-            if (worktrees is null)
-            {
-                return;
-            }
 
-            await worktrees.BackfillHarnessKindAsync(
-                worktreePath,
-                AiHarness.InferKindFromCommandLine(StartupFor(worktreePath).Command) ?? "shell");
-        }
-        catch
-        {
-            // Persisting an inferred launch choice is a cache; terminal use stays local.
-        }
-    }
 
-    // The agent command configured to type into a NEW workspace and the
-    // harness kind stamped onto the worktree row.
-    private WorkspaceLaunchSpec RecordedLaunch(CreateWorkspaceDialogResult? choices)
-    {
-        if (choices?.CloudSession is not null)
-        {
-            // A cloud launch is recorded as the claude harness with an empty command.
-            return new WorkspaceLaunchSpec("claude", string.Empty,
-                ClaudeProfileId: choices.ClaudeProfileId);
-        }
-        // Trimmed so that surrounding whitespace neither changes harness inference nor gets
-        // recorded. An empty result is recorded as the empty string, and its kind falls back to
-        // "shell" when inference yields nothing.
-        var command = (choices?.StartupCommand ?? AgentCommand)?.Trim() ?? string.Empty;
-        return new WorkspaceLaunchSpec(
-            AiHarness.InferKindFromCommandLine(command) ?? "shell",
-            command,
-            ClaudeProfileId: choices?.ClaudeProfileId);
-    }
 
-    private static string? StartupPrompt(CreateWorkspaceDialogResult choices) =>
-        AiHarness.ComposeStartupPrompt(choices.HarnessKind, choices.Prompt, choices.CodexLaunch);
-
-    // The `prompt` column records only what the user wrote and what was actually
-    // sent: the cloud description for a cloud launch, the dialog Prompt for a
-    // local launch with a start command.
-    internal static string? RecordedPrompt(CreateWorkspaceDialogResult? choices, WorkspaceLaunchSpec launch, string? sentCloudDescription)
-    {
-        if (choices is null)
-        {
-            return null;
-        }
-        if (choices.CloudSession is not null)
-        {
-            // A blank sent description is recorded as null.
-            return string.IsNullOrWhiteSpace(sentCloudDescription) ? null : sentCloudDescription;
-        }
-        // With no start command the prompt was never delivered, so none is recorded.
-        if (string.IsNullOrWhiteSpace(launch.Command))
-        {
-            return null;
-        }
-        return string.IsNullOrWhiteSpace(choices.Prompt) ? null : choices.Prompt;
-    }
 
     // Persist the Agent chosen for this workspace as the new default, and
     // optionally the dialog's Cloud flag. Best-effort — never blocks the workspace opening.

@@ -13,25 +13,6 @@ namespace Zensavex.App.ViewModels;
 
 public partial class AiPanelViewModel : ViewModelBase
 {
-    /// <summary>
-    /// Forgets a worktree whose terminal tabs all exited by themselves (the agent app quit, or the shell
-    /// was closed with `exit`).
-    /// </summary>
-    public void NotifyTerminalExited(string worktreeDirectory)
-    {
-        if (string.IsNullOrEmpty(worktreeDirectory))
-            return;
-
-        // Telemetry is sent before the removal below, because once the tabs are removed their keys
-        // can no longer be listed.
-        foreach (var tabKey in _tabs.Where(t => DirEquals(t.Directory, worktreeDirectory)).Select(t => t.Key).ToList())
-            Telemetry?.TabClosed(tabKey);
-        _tabs.RemoveAll(t => DirEquals(t.Directory, worktreeDirectory));
-
-        // Runs even when no tab matched, so an exit report for a directory with no tabs still
-        // clears its state.
-        HandleLastTabGone(worktreeDirectory);
-    }
 
     /// <summary>
     /// Forgets a directory's running state once its last terminal tab is gone. Also removes what was
@@ -119,44 +100,6 @@ public partial class AiPanelViewModel : ViewModelBase
             WorkspaceContentEmptied?.Invoke(this, EventArgs.Empty);
     }
 
-    private async Task RefreshAgentCommandAsync(bool throwOnError = false)
-    {
-        // Without a scope factory there are no settings, and the current values stay as they are.
-        if (_scopeFactory is null)
-            return;
-
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            if (scope.ServiceProvider.GetService<ISettingsService>() is { } settings)
-            {
-                // An unset command falls back to "claude".
-                AgentCommand = await settings.GetAsync("terminal.agentCommand") ?? "claude";
-                WindowsShell = await settings.GetAsync("terminal.defaultShell");
-                _storedHarnessOffers = await HarnessAvailability.LoadAsync(settings, _installedAgents);
-                var antigravityChoice = await settings.GetAsync(SettingsKeys.TerminalHarnessEnabled("antigravity"));
-                // Any stored value that doesn't parse as a bool, missing included, counts as
-                // unset. The offer then follows whether the agent is installed.
-                _antigravityOfferUnset = !bool.TryParse(antigravityChoice, out _);
-                _catalogOfferUnset = await ReadUnsetCatalogFlagsAsync(settings);
-                ApplyHarnessOffers();
-                var customName = await settings.GetAsync("terminal.customHarnessName");
-                // The custom tab header falls back to the default when the name is blank or
-                // whitespace.
-                CustomTabHeader = string.IsNullOrWhiteSpace(customName) ? DefaultCustomTabHeader : $"{AiHarness.CustomDisplayName(customName)}…";
-            }
-
-            // Off-thread: probing shells out to the agent CLIs.
-            if (scope.ServiceProvider.GetService<AgentCliPresence>() is { } presence)
-                _ = RefreshInstalledAgentsAsync(presence);
-        }
-        catch
-        {
-            // Settings not readable yet: keep the last/default command so an early launch still works.
-            if (throwOnError)
-                throw;
-        }
-    }
 
     private async Task RefreshInstalledAgentsAsync(AgentCliPresence presence)
     {
@@ -211,19 +154,6 @@ public partial class AiPanelViewModel : ViewModelBase
         HasEnabledHarnesses = IsClaudeTabOffered || IsCodexTabOffered || IsOpenCodeTabOffered || IsAntigravityTabOffered || IsCustomTabOffered || CatalogTabOffers.Count > 0;
     }
 
-    private void OnRunningChanged()
-    {
-        OnPropertyChanged(nameof(CurrentTerminalDirectory));
-        OnPropertyChanged(nameof(IsTerminalVisible));
-        OnPropertyChanged(nameof(HasNoWorkspaceOpen));
-        OnPropertyChanged(nameof(CurrentSessionKey));
-        OnPropertyChanged(nameof(CurrentWorkspaceTabs));
-        OnPropertyChanged(nameof(AiTabHarnessKind));
-        OnPropertyChanged(nameof(AiTabBrandIcon));
-        OnPropertyChanged(nameof(AiTabGlyph));
-        RaiseTabSelectionChanged();
-        RunningTerminalsChanged?.Invoke(this, EventArgs.Empty);
-    }
 
     /// <summary>True while the first-launch strip should show for the open directory's primary tab.</summary>
     public bool ShowFirstLaunchStrip
@@ -361,35 +291,12 @@ public partial class AiPanelViewModel : ViewModelBase
         return scope.ServiceProvider.GetRequiredService<ITerminalWorktreeService>().ReserveTerminalSlot(repositoryId);
     }
 
-    /// <summary>
-    /// A first launch boots only while terminals aren't suppressed and the workspace screen is
-    /// shown; otherwise it is held.
-    /// </summary>
-    private bool MayBootFirstLaunch => !AreTerminalsSuppressed && IsWorkspaceScreenShown;
 
-    public bool IsWorktreeGitTabSelected => IsGitTabSelected && FolderReview is null;
 
-    public bool IsFolderReviewTabSelected => IsGitTabSelected && FolderReview is not null;
 
-    public bool ShowGenericLaunching => IsLaunching && FolderPreparation is null;
 
-    /// <summary>
-    /// The folder-session root lines; tests may seed them, otherwise the app's configured roots are used.
-    /// </summary>
-    internal IReadOnlyList<string> FolderSessionsRoots
-    {
-        get => _folderSessionsRoots ?? AppFolderSessionsRoots.Value;
-        set => _folderSessionsRoots = value;
-    }
 
-    /// <summary>
-    /// Resolves the folder session a directory is rooted at when this panel has no record of it;
-    /// an empty seam means no resolution.
-    /// </summary>
-    internal Func<string, Guid?>? FolderSessionIdResolver { get; set; }
 
-    /// <summary>Raised when the panel refuses to start an agent for a folder session, naming the reason.</summary>
-    public event EventHandler<FolderSessionLaunchRefusal>? FolderSessionLaunchRefused;
 
     /// <summary>
     /// The folder session whose workspace is rooted at <paramref name="dir"/>: this panel's own record
@@ -402,9 +309,6 @@ public partial class AiPanelViewModel : ViewModelBase
         return sessionId;
     }
 
-    /// <summary>Whether this window holds a preparation for <paramref name="sessionId"/>.</summary>
-    internal bool HasLivePreparation(Guid sessionId)
-        => _preparations.Any(p => p.Item1.SessionId == sessionId);
 
     /// <summary>
     /// Declares a session's Discard begun, so its terminals exiting meanwhile don't report the agent ended.
@@ -414,19 +318,6 @@ public partial class AiPanelViewModel : ViewModelBase
     /// <summary>Drops a discard declaration.</summary>
     internal void EndFolderSessionDiscard(Guid sessionId) => _folderDiscardsInFlight.Remove(sessionId);
 
-    /// <summary>
-    /// Opens a folder session's workspace: marks the root, then switches workspaces.
-    /// </summary>
-    public Task ShowFolderSessionAsync(Guid sessionId, string workspaceRoot)
-    {
-        if (string.IsNullOrWhiteSpace(workspaceRoot))
-            return Task.CompletedTask;
-
-        // The root is recorded before the switch, so the workspace code already resolves the
-        // session while it opens.
-        _folderSessionByRoot[workspaceRoot] = sessionId;
-        return ShowWorkspaceAsync(workspaceRoot);
-    }
 
     /// <summary>Reserves a folder session id up front through the folder-session service.</summary>
     private async Task<Guid> ReserveFolderSessionIdAsync()
@@ -435,126 +326,10 @@ public partial class AiPanelViewModel : ViewModelBase
         return await scope.ServiceProvider.GetRequiredService<IFolderSessionService>().ReserveSessionIdAsync();
     }
 
-    /// <summary>
-    /// Re-attaches a session's live preparation, if this window holds one.
-    /// </summary>
-    public void ShowFolderPreparation(Guid sessionId)
-    {
-        var found = _preparations.FirstOrDefault(p => p.Item1.SessionId == sessionId);
-        // A default tuple has a null preparation, which means no live preparation was found.
-        if (found.Item1 is not null)
-            AttachPreparation(found.Item1, found.Item2);
-    }
 
-    /// <summary>
-    /// Starts a prepared folder session's agent in its workspace root, once. The launch is held instead
-    /// when the preparation is no longer the one shown or terminals may not boot yet.
-    /// </summary>
-    private async Task<FolderAgentLaunchResult> LaunchPreparedFolderSessionAsync(PreparedFolderLaunch prepared)
-    {
-        var root = prepared.Created.WorkspaceRoot;
-        var gate = PrimaryLaunchGateFor(root);
-        // A per-root gate serialises launches. Two concurrent launches can't both miss the primary
-        // tab and start two agents. The gate is always released in the finally.
-        await gate.WaitAsync();
-        try
-        {
-            // Already running: never start a second agent.
-            if (HasPrimaryTab(root))
-            {
-                if (ReferenceEquals(FolderPreparation, prepared.Preparation))
-                    DetachFolderPreparation(false);
-                return FolderAgentLaunchResult.Launched;
-            }
 
-            var start = await BeginFolderSessionAgentAsync(prepared.Created.SessionId, root);
-            if (!start.Started)
-            {
-                if (ReferenceEquals(FolderPreparation, prepared.Preparation))
-                    DetachFolderPreparation(false);
-                return FolderAgentLaunchResult.Refused(start.Message, start.Refusal);
-            }
 
-            // The override must be in place before the tab is added, so that tab starts with the
-            // prepared startup.
-            _startupOverrides[root] = prepared.Startup;
-            await PersistHarnessChoiceAsync(prepared.Choices, prepared.WriteCloudChoice);
 
-            // The shown preparation may have changed, or terminals may have been suppressed,
-            // during the awaits above. Then the override is undone and the started agent ended, so
-            // the service doesn't count an agent with no terminal. The launch is then kept as
-            // held.
-            if (!ReferenceEquals(FolderPreparation, prepared.Preparation) || !MayBootFirstLaunch)
-            {
-                _startupOverrides.Remove(root);
-                await EndFolderSessionAgentAsync(prepared.Created.SessionId);
-                HoldFirstLaunch(prepared);
-                return FolderAgentLaunchResult.Held(HeldLaunchReason);
-            }
-
-            DetachFolderPreparation(false);
-            AddPrimaryTab(root);
-            // The launched root owns the axis and is selected before the running notifications go
-            // out.
-            _axisOwnerPath = root;
-            SelectedWorkspacePath = root;
-            OnRunningChanged();
-            return FolderAgentLaunchResult.Launched;
-        }
-        catch (Exception e)
-        {
-            Serilog.Log.Warning(e, "Starting the agent of folder session {SessionId} failed", prepared.Created.SessionId);
-            // The preparation is detached only when it is still the one shown; a newer one on
-            // screen is left alone.
-            if (ReferenceEquals(FolderPreparation, prepared.Preparation))
-                DetachFolderPreparation(false);
-            return FolderAgentLaunchResult.Failed(e.Message);
-        }
-        finally
-        {
-            gate.Release();
-        }
-    }
-
-    /// <summary>
-    /// Holds a first launch: while its preparation is still shown, the pane waits for the break and the
-    /// launch is kept ready; otherwise it becomes the workspace's pending first launch.
-    /// </summary>
-    private void HoldFirstLaunch(PreparedFolderLaunch prepared)
-    {
-        // A preparation still on screen keeps the launch ready to run in place. Otherwise it
-        // becomes the workspace's pending first launch, and a toast tells the user.
-        if (ReferenceEquals(FolderPreparation, prepared.Preparation))
-        {
-            prepared.Preparation.MarkReadyAwaitingBreak(AreTerminalsSuppressed);
-            _readyFolderLaunch = prepared;
-            return;
-        }
-
-        // There is one pending launch per root, and a later one replaces an earlier one.
-        _pendingFirstLaunchByDir[prepared.Created.WorkspaceRoot] = prepared.Startup;
-        Toasts?.Show($"Folder session {prepared.Created.DisplayName} is ready", null, null);
-    }
-
-    private async Task RunHeldFolderLaunchAfterNavigationAsync()
-    {
-        // Let the navigation's bindings settle first.
-        await Task.Yield();
-        if (TryRunHeldFolderLaunch())
-            await HeldFolderLaunch!;
-    }
-
-    private bool TryRunHeldFolderLaunch()
-    {
-        if (MayBootFirstLaunch && _readyFolderLaunch is { } launch && ReferenceEquals(FolderPreparation, launch.Preparation))
-        {
-            // The ready launch is cleared before starting, so it can't be run twice.
-            _readyFolderLaunch = null;
-            HeldFolderLaunch = LaunchPreparedFolderSessionAsync(launch);
-            return true;
-        }
-        return false;
-    }
 
     /// <summary>
     /// The agent-start gate: refused where no agent may be hosted; a folder session's workspace also
@@ -573,23 +348,7 @@ public partial class AiPanelViewModel : ViewModelBase
         return (await BeginFolderSessionAgentAsync(sessionId, dir)).Started;
     }
 
-    /// <summary>The folder-session workspace owning <paramref name="path"/>, or null outside one.</summary>
-    internal string? FolderSessionWorkspaceRootOf(string? path)
-    {
-        if (string.IsNullOrWhiteSpace(path))
-            return null;
-        return FolderSessionsRoots
-            .Select(root => AgentGitEnvironment.FolderSessionWorkspaceRootFor(path, root))
-            .FirstOrDefault(r => r != null);
-    }
 
-    private bool IsBelowFolderSessionRoot(string dir)
-    {
-        var root = FolderSessionWorkspaceRootOf(dir);
-        // The trailing separator is trimmed, so the root given with a trailing slash isn't taken
-        // as nested below itself.
-        return root is not null && !DirEquals(Path.TrimEndingDirectorySeparator(dir), root);
-    }
 
     /// <summary>
     /// Whether an agent may run at <paramref name="dir"/>: anywhere outside a folder session's workspace,
@@ -618,50 +377,9 @@ public partial class AiPanelViewModel : ViewModelBase
         return false;
     }
 
-    internal string? DirectoryOfTab(string tabKey) => FindTab(tabKey)?.Directory;
 
-    internal Task OpenFolderSessionAsync(Guid sessionId, string workspaceRoot, string? agentSessionId)
-    {
-        if (string.IsNullOrWhiteSpace(workspaceRoot))
-            return Task.CompletedTask;
 
-        // The root is recorded before opening, so the session is resolvable during the open.
-        _folderSessionByRoot[workspaceRoot] = sessionId;
-        return OpenSessionAsync(workspaceRoot, null, agentSessionId);
-    }
 
-    /// <summary>Ends a session's agent for its discard, after any end already in flight.</summary>
-    internal async Task EndFolderSessionAgentForDiscardAsync(Guid sessionId)
-    {
-        // An end already in flight is awaited and dropped first, so the discard's own end doesn't
-        // overlap it.
-        if (_folderAgentEndsInFlight.Remove(sessionId, out var inFlight))
-            await inFlight;
-        await EndFolderSessionAgentAsync(sessionId);
-    }
-
-    /// <summary>Forgets everything this panel recorded for a folder session.</summary>
-    internal void ForgetFolderSession(Guid sessionId, string? workspaceRoot)
-    {
-        if (!string.IsNullOrWhiteSpace(workspaceRoot))
-        {
-            _pendingFirstLaunchByDir.Remove(workspaceRoot);
-            // The root mapping is removed only when it still names this session, so a newer
-            // session at the same root keeps its record.
-            if (_folderSessionByRoot.TryGetValue(workspaceRoot, out var known) && known == sessionId)
-                _folderSessionByRoot.Remove(workspaceRoot);
-        }
-
-        if (_readyFolderLaunch is { } ready && ready.Created.SessionId == sessionId)
-        {
-            if (ReferenceEquals(FolderPreparation, ready.Preparation))
-                DetachFolderPreparation(false);
-            _readyFolderLaunch = null;
-        }
-
-        // An end already in flight is forgotten but not awaited.
-        _folderAgentEndsInFlight.Remove(sessionId);
-    }
 
     /// <summary>
     /// Asks the folder-session service whether the session's agent may start, reconciling the session

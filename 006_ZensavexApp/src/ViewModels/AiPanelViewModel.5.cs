@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Zensavex.App.Services;
 using Zensavex.App.Services.AgentConfig;
-using Zensavex.App.Services.Terminal;
-using Zensavex.Application.Data;
 using Zensavex.Application.Services.StandaloneSessions;
 using Zensavex.Application.Dto.StandaloneSessions;
 using System.Diagnostics;
@@ -47,48 +45,12 @@ public partial class AiPanelViewModel : ViewModelBase
         IsLaunching = false;
     }
 
-    [ObservableProperty]
-    private IReadOnlyList<CatalogTabOffer> catalogTabOffers = [];
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasNoWorkspaceOpen))]
-    [NotifyPropertyChangedFor(nameof(ShowGenericLaunching))]
-    [NotifyPropertyChangedFor(nameof(ShowSelectRepoEmptyState))]
-    [NotifyPropertyChangedFor(nameof(ShowStandaloneSessionEndedState))]
-    private bool isLaunching;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CurrentTerminalDirectory))]
-    [NotifyPropertyChangedFor(nameof(IsTerminalVisible))]
-    [NotifyPropertyChangedFor(nameof(IsTabbedPanelVisible))]
-    [NotifyPropertyChangedFor(nameof(HasNoWorkspaceOpen))]
-    [NotifyPropertyChangedFor(nameof(CurrentSessionKey))]
-    [NotifyPropertyChangedFor(nameof(CurrentWorkspaceTabs))]
-    [NotifyPropertyChangedFor(nameof(AiTabTitle))]
-    [NotifyPropertyChangedFor(nameof(AiTabHarnessKind))]
-    [NotifyPropertyChangedFor(nameof(AiTabBrandIcon))]
-    [NotifyPropertyChangedFor(nameof(AiTabGlyph))]
-    private string? selectedWorkspacePath;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsAiTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsGitTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsWorktreeGitTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsFolderReviewTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsSkillsTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsDocumentTabSelected))]
-    [NotifyPropertyChangedFor(nameof(IsTerminalHostVisible))]
-    private WorkspaceTab selectedWorkspaceTab;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsTerminalHostVisible))]
-    private bool areTerminalsSuppressed;
 
-    [ObservableProperty]
-    private WorktreeDetailViewModel? gitDetail;
 
-    [ObservableProperty]
-    private bool showBranchSwitcher;
 
     /// The root of the standalone session (no repository) the panel shows, or null.
     public string? StandaloneRoot
@@ -155,15 +117,6 @@ public partial class AiPanelViewModel : ViewModelBase
         StandaloneSessionEnded = true;
     }
 
-    [RelayCommand]
-    private Task RelaunchStandaloneSessionAsync()
-    {
-        // While a launch is in progress, Relaunch does nothing, so two sessions are never started
-        // at once.
-        if (IsLaunching || StandaloneRoot is not { } root) return Task.CompletedTask;
-        return StandaloneRelaunchHandler is { } relaunch ? relaunch(root)
-            : ShowWorkspaceAsync(root);
-    }
 
     /// Points the panel at a standalone session's root, which is the session itself
     /// (no repository scope).

@@ -1,6 +1,4 @@
 using Zensavex.App.ViewModels.Onboarding;
-using Zensavex.App.ViewModels.TabbedPanel;
-using Zensavex.App.ViewModels.TabbedPanel.PanelTabs;
 using Zensavex.Application.Services;
 using Zensavex.Domain;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -70,47 +68,19 @@ public partial class AiPanelViewModel : ViewModelBase
     /// </summary>
     private static readonly TimeSpan FolderTrustWait = TimeSpan.FromSeconds(3);
 
-    // Remembered state for review pane.
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsTabbedPanelVisible), nameof(HasNoWorkspaceOpen), nameof(CurrentWorkspaceTabs))]
-    private bool gitTabOpened;
 
-    // Remembered state for skills pane.
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsTabbedPanelVisible), nameof(HasNoWorkspaceOpen), nameof(CurrentWorkspaceTabs))]
-    private bool skillsTabOpened;
 
-    // Remembered state for document pane.
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsTabbedPanelVisible), nameof(HasNoWorkspaceOpen), nameof(CurrentWorkspaceTabs))]
-    private bool documentTabOpened;
 
     // The git tab's width, shared across switches; a user drag carries into the next workspace.
     [ObservableProperty]
     private double gitPanelWidth = 600;
 
-    [ObservableProperty] private bool isClaudeTabOffered;
-    [ObservableProperty] private bool isCodexTabOffered;
-    [ObservableProperty] private bool isOpenCodeTabOffered;
-    [ObservableProperty] private bool isCustomTabOffered;
-    [ObservableProperty] private bool isAntigravityTabOffered;
-    // Cached so the Harness menu's nested slot recompiles only when the visibility flips, not on every open.
-    [ObservableProperty] private bool hasEnabledHarnesses;
-    [ObservableProperty] private string customTabHeader;
-    /// <summary>
-    /// Each missing flag changes the matching tab header text.
-    /// </summary>
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(ClaudeTabHeader))] private bool isClaudeTabMissing;
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(CodexTabHeader))] private bool isCodexTabMissing;
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(OpenCodeTabHeader))] private bool isOpenCodeTabMissing;
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(AntigravityTabHeader))] private bool isAntigravityTabMissing;
 
     // First-launch onboarding strip; while one is set the panel and its properties are watched for it.
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowFirstLaunchStrip))]
     private FirstLaunchStripViewModel? firstLaunchStrip;
 
-    [ObservableProperty] private bool isWorkspaceScreenShown;
 
     // Folder launch that still needs a visible name or confirmation before sessions can start; the workspace screen shows a launching notice until it lands.
     [ObservableProperty]
@@ -121,29 +91,8 @@ public partial class AiPanelViewModel : ViewModelBase
     [ObservableProperty]
     private FolderSessionReviewViewModel? folderReview;
 
-    /// <summary>
-    /// Command to open a new Terminal agent tab. Reachable from the
-    /// hamburger menu in panel mode, and from the workspace screen's prompt line in screen mode.
-    /// Server-initiated spawns go through <c>TryOpenTerminalFromServerAsync</c> instead, which
-    /// pins the ACP session id so no client tab appears alongside the adopted one.
-    /// </summary>
-    [RelayCommand]
-    // Open terminal tab.
-    public void OpenTerminalTab() => AddTerminalTab();
 
-    /// <summary>
-    /// Command to open the Skills tab showing the current workspace's repo skills.
-    /// </summary>
-    [RelayCommand]
-    // Open repo skills tab.
-    public void OpenRepoSkillsTab() => AddSkillsTab();
 
-    /// <summary>
-    /// Command to open a new custom-harness agent tab, or focus the one already open.
-    /// </summary>
-    [RelayCommand]
-    // Open harness tab.
-    public Task OpenHarnessTabAsync(string? harnessId) => AddNewHarnessTabOrFocusExistingAsync(harnessId);
 
     /// <summary>Starts a fresh standalone harness session after the previous ACP session ended.</summary>
     [RelayCommand]
@@ -305,5 +254,5 @@ public partial class AiPanelViewModel : ViewModelBase
     }
 
     // Tab state remembered per workspace across switches.
-    private readonly partial record struct WorkspaceTabMemory(WorkspaceTab Tab, bool GitOpened, bool SkillsOpened, string? DocumentPath = null);
+    private readonly record struct WorkspaceTabMemory(WorkspaceTab Tab, bool GitOpened, bool SkillsOpened, string? DocumentPath = null);
 }

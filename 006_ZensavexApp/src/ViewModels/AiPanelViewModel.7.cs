@@ -10,81 +10,8 @@ namespace Zensavex.App.ViewModels;
 
 public partial class AiPanelViewModel : ViewModelBase
 {
-    /// <summary>Per-tab memory: which panel was open, and for Document tabs,
-    /// which file.</summary>
-    private readonly partial struct WorkspaceTabMemory : IEquatable<WorkspaceTabMemory>
-    {
-        public bool SkillsOpened
-        {
-            get => ezh;
-            init => ezh = value;
-        }
 
-        public string? DocumentPath
-        {
-            get => ezi;
-            init => ezi = value;
-        }
-
-        public override string ToString()
-        {
-            var builder = new StringBuilder();
-            builder.Append("WorkspaceTabMemory { ");
-            // Always true, so a space is always written before the closing brace.
-            if (PrintMembers(builder))
-                builder.Append(' ');
-            builder.Append('}');
-            return builder.ToString();
-        }
-
-        private bool PrintMembers(StringBuilder builder)
-        {
-            // Field order here matches the Deconstruct order.
-            builder.Append("Tab = ").Append(Tab.ToString());
-            builder.Append(", GitOpened = ").Append(GitOpened.ToString());
-            builder.Append(", SkillsOpened = ").Append(SkillsOpened.ToString());
-            builder.Append(", DocumentPath = ").Append((object?)DocumentPath);
-            return true;
-        }
-
-        public static bool operator ==(WorkspaceTabMemory left, WorkspaceTabMemory right)
-            => left.Equals(right);
-
-        public static bool operator !=(WorkspaceTabMemory left, WorkspaceTabMemory right)
-            => !(left == right);
-
-        public override int GetHashCode()
-        {
-            var hash = EqualityComparer<WorkspaceTab>.Default.GetHashCode(ezf);
-            // Same multiply-and-add mixing a compiler-generated record uses, which keeps equal
-            // values hashing equally across all four fields.
-            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(ezg);
-            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(ezh);
-            // The null-forgiving operator only silences the warning; the default comparer hashes a
-            // null path as zero, so memories without a document still hash consistently.
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ezi!);
-            return hash;
-        }
-
-        public override bool Equals(object? obj)
-            => obj is WorkspaceTabMemory other && Equals(other);
-
-        public bool Equals(WorkspaceTabMemory other)
-            => EqualityComparer<WorkspaceTab>.Default.Equals(ezf, other.ezf)
-               && ezg == other.ezg
-               && ezh == other.ezh
-               && string.Equals(ezi, other.ezi);
-
-        public void Deconstruct(out WorkspaceTab Tab, out bool GitOpened, out bool SkillsOpened, out string? DocumentPath)
-        {
-            Tab = this.Tab;
-            GitOpened = this.GitOpened;
-            SkillsOpened = this.SkillsOpened;
-            DocumentPath = this.DocumentPath;
-        }
-    }
-
-    private sealed class SpeculationHandle
+    internal sealed class SpeculationHandle
     {
         public required Guid RepositoryId { get; init; }
         public string? BaseBranch { get; init; }

@@ -1,19 +1,12 @@
 using System.Buffers;
 using System.Diagnostics;
 using Zensavex.App.Services;
-using Zensavex.App.Terminal;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Dto.FolderSessions;
-using Zensavex.Application.Dto.SessionKinds;
-using Zensavex.Application.Dto.Tooling;
 using Zensavex.Application.Services;
-using Zensavex.Application.Services.Cloud;
 using Zensavex.Application.Services.FolderSessions;
-using Zensavex.Application.Services.Planning;
 using Zensavex.Domain.Entities;
 using Zensavex.Domain.Enums;
-using Zensavex.Domain.Ids;
-using Zensavex.Domain.Repositories;
 using Zensavex.Domain.ValueObjects;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -39,12 +32,12 @@ public partial class AiPanelViewModel : ViewModelBase
             // synchronously.
             if (_context is null || SynchronizationContext.Current == _context)
             {
-                fak(value);
+                _handler?.Invoke(value);
             }
             else
             {
                 // The callback travels as the state object, so the lambda itself can stay static.
-                _context.Post(static state => ((Action)state!).Invoke(), new Action(() => fak(value)));
+                _context.Post(static state => ((Action)state!).Invoke(), new Action(() => _handler?.Invoke(value)));
             }
         }
     }

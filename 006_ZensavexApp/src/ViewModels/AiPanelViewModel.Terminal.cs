@@ -153,90 +153,6 @@ public partial class AiPanelViewModel
         HandleLastTabGone(worktreeDirectory);
     }
 
-    /// <summary>
-    /// What follows a path losing its last tab: discarding a speculation nobody will finish, noting that the path
-    /// is no longer running, pruning its per-tab state, and dropping it as the center zone's subject if it was.
-    /// </summary>
-    private void HandleLastTabGone(string worktreeDirectory)
-    {
-        // Nothing live now, so there is nothing to hold: a speculative diff is discarded.
-        if (_speculationsByPath.Remove(worktreeDirectory, out var dying))
-        {
-            dying.Status = SpeculationStatus.Discarded;
-            if (dying.Worktree is not null)
-                DiscardSpeculativeViaServiceAsync(dying.Worktree);
-        }
-
-        // Regardless of whether this directory is currently the selected workspace,
-        // mark it as no longer running so SelectedWorkspacePath can re-resolve when
-        // the user switches to it. Without this, two workspaces sharing the same
-        // root directory mislabel each other.
-        var wasRunning = _running.Remove(worktreeDirectory);
-        // The startup override belongs to the launch that just ended. Keeping it would hand it to
-        // an unrelated later tab.
-        _startupOverrides.Remove(worktreeDirectory);
-        // Prune the rest of the per-tab bookkeeping alongside.
-        _activeTabKeyByDir.Remove(worktreeDirectory);
-        // The dying tab is no longer ours to restore; without the prune a later, unrelated tab could revive it.
-        _workspaceTabByDir.Remove(worktreeDirectory);
-        // An axis held on the last tab is meaningless once nothing is running -- a later tab must not inherit it.
-        if (DirEquals(worktreeDirectory, _axisOwnerPath))
-            _axisOwnerPath = null;
-
-        // Drop this workspace's per-tab memos -- key-prefixed, so a fresh tab gets no title and re-reads the
-        // transcript.
-        var keyPrefix = worktreeDirectory + "#";
-        foreach (var key in _aiTitles.Keys.Where(k => k.StartsWith(keyPrefix, StringComparison.Ordinal)).ToList())
-            _aiTitles.Remove(key);
-        foreach (var key in _aiTitleReadAt.Keys.Where(k => k.StartsWith(keyPrefix, StringComparison.Ordinal)).ToList())
-            _aiTitleReadAt.Remove(key);
-
-        var centerEmptied = false;
-        // This is an ordinal, case-sensitive match, unlike the DirEquals comparisons used for
-        // tabs.
-        if (string.Equals(SelectedWorkspacePath, worktreeDirectory, StringComparison.Ordinal))
-        {
-            // A selection whose terminal died stops pinning its tab.
-            SelectedWorkspacePath = null;
-
-            // If the user was on the Git tab when that directory's last tab exits, stay there and show the
-            // directory as gone rather than bouncing to AI. The selection is cleared above, so the Git view sees the
-            // directory as gone.
-            if (GitTabOpened && GitViewPointsAt(worktreeDirectory))
-            {
-                SelectedWorkspaceTab = WorkspaceTab.Git;
-                RefreshGitTabContent();
-                // With no AI terminal here, show the review landing.
-                if (GitDetailPointsAt(worktreeDirectory))
-                    GitDetail.SwitchToReviewTab();
-                else
-                    FolderReview?.ShowReviewLanding();
-            }
-            else
-            {
-                // The center zone closes fully through the event, whoever is listening. AI reappears once a real
-                // tab starts, when there is something for it to show.
-                GitTabOpened = false;
-                SkillsTabOpened = false;
-                SelectedWorkspaceTab = WorkspaceTab.Ai;
-                centerEmptied = true;
-            }
-        }
-
-        // The exit events fire only for a directory that was in the running set. A repeated exit
-        // for the same path raises nothing.
-        if (wasRunning)
-        {
-            OnFolderSessionTerminalsExited(worktreeDirectory);
-            OnRunningChanged();
-            WorkspaceTerminalsExited?.Invoke(this, worktreeDirectory);
-        }
-
-        // The emptied notice comes after the running-set events, so listeners see the final
-        // running state.
-        if (centerEmptied)
-            WorkspaceContentEmptied?.Invoke(this, EventArgs.Empty);
-    }
 
     private async Task RefreshAgentCommandAsync(bool throwOnError = false)
     {
@@ -286,24 +202,6 @@ public partial class AiPanelViewModel
         }
     }
 
-    /// <summary>
-    /// Which agents are installed, so the harness picker labels a missing one before its terminal has to fail.
-    /// </summary>
-    private async Task RefreshInstalledAgentsAsync(AgentCliPresence presence)
-    {
-        try
-        {
-            // The probe runs on the thread pool. The labels are set after the await.
-            var installed = await Task.Run(presence.Probe);
-            IsClaudeTabMissing = installed.IsMissing("claude");
-            IsCodexTabMissing = installed.IsMissing("codex");
-            IsOpenCodeTabMissing = installed.IsMissing("opencode");
-        }
-        catch
-        {
-            // Cosmetic only: a probe that dies leaves the labels where they were.
-        }
-    }
 
     /// <summary>
     /// Anything the center zone renders off the running set -- the terminal directory, the tab list and selection,
@@ -348,11 +246,6 @@ public partial class AiPanelViewModel
     /// </summary>
     public bool ShowGenericLaunching => IsLaunching && FolderPreparation is null;
 
-    private sealed record PreparedFolderLaunch(
-        FolderSessionPreparationViewModel Preparation,
-        FolderSessionCreated Created,
-        CreateWorkspaceDialogResult Choices,
-        TerminalStartup Startup);
 
     /// <summary>
     /// The app's folder-session storage roots, or a test's stand-in.
@@ -364,7 +257,6 @@ public partial class AiPanelViewModel
         set => _folderSessionsRoots = value;
     }
 
-    private IReadOnlyList<string>? _folderSessionsRoots;
 
     /// <summary>
     /// Resolves a workspace root to its folder-session id -- the fallback for a root not bound this run.
@@ -377,20 +269,12 @@ public partial class AiPanelViewModel
     /// </summary>
     public event EventHandler<FolderSessionLaunchRefusal>? FolderSessionLaunchRefused;
 
-    /// <summary>
-    /// The folder session bound to a directory this run (<see cref="_folderSessionByRoot"/>) -- falling back to the
-    /// storage resolver.
-    /// </summary>
-    internal Guid? FolderSessionIdFor(string dir)
-        => _folderSessionByRoot.TryGetValue(dir, out var id) ? id : FolderSessionIdResolver?.Invoke(dir);
 
     /// <summary>
     /// Whether <paramref name="sessionId"/> still has a live preparation in flight.
     /// </summary>
     internal bool HasLivePreparation(Guid sessionId) => _preparations.Any(p => p.Preparation.SessionId == sessionId);
 
-    internal void BeginFolderSessionDiscard(Guid sessionId) => _folderDiscardsInFlight.Add(sessionId);
-    internal void EndFolderSessionDiscard(Guid sessionId) => _folderDiscardsInFlight.Remove(sessionId);
 
     /// <summary>
     /// Shows an opened folder session's checkout: the folder root itself, bound to <paramref name="sessionId"/>,
@@ -685,19 +569,6 @@ public partial class AiPanelViewModel
         return true;
     }
 
-    /// <summary>
-    /// May an agent start at <paramref name="dir"/>? The nested-launch gate applies first; a folder session's
-    /// checkout additionally needs its session agent to begin.
-    /// </summary>
-    private async Task<bool> MayLaunchAgentAtAsync(string? dir)
-    {
-        // This gate runs first. A refused nested launch never begins a session agent.
-        if (!MayHostAgentAt(dir)) return false;
-        var id = FolderSessionIdFor(dir!);
-        // An ordinary directory has no folder session, so nothing more is needed.
-        if (id is not { } folderSessionId) return true;
-        return (await BeginFolderSessionAgentAsync(folderSessionId, dir!)).Started;
-    }
 
     /// <summary>
     /// The workspace root of the folder session whose storage tree contains <paramref name="path"/>, or null.
@@ -725,29 +596,6 @@ public partial class AiPanelViewModel
             && !DirEquals(Path.TrimEndingDirectorySeparator(dir!), owner);
     }
 
-    /// <summary>
-    /// The single gate every agent-launch path consults. Rule: an agent may only start at a folder session's
-    /// checkout (the clone root), never nested at a subdirectory of one, and never inside a storage root whose
-    /// session is unknown.
-    /// </summary>
-    private bool MayHostAgentAt(string? dir)
-    {
-        var owner = FolderSessionWorkspaceRootOf(dir);
-        if (owner is null) return true;                 // not a folder-session tree; plain launch rules apply
-        // A nested launch is refused even when the session is known. A launch at the root itself
-        // is refused only when no session id resolves.
-        var nested = IsBelowFolderSessionRoot(dir);
-        var sessionId = FolderSessionIdFor(owner);
-        // This is the one allowed case inside a folder-session tree: the checkout itself with a
-        // known session.
-        if (!nested && sessionId is not null) return true;
-        Serilog.Log.Information("A launch inside a folder session's workspace was refused (nested {Nested}, session known {Known})",
-            nested, sessionId is not null);
-        FolderSessionLaunchRefused?.Invoke(this, new FolderSessionLaunchRefusal(sessionId, owner, nested
-            ? "A folder session's agent runs in the session's own folder, never inside one of its repositories. Open the session instead."
-            : "Zensavex doesn't know this folder session yet, so it can't start its agent. Open it from the sidebar."));
-        return false;
-    }
 
     /// <summary>
     /// The directory of the tab with <paramref name="tabKey"/>, or null when there is no such tab.

@@ -162,19 +162,11 @@ public partial class AiPanelViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(AntigravityTabHeader))]
     private bool isAntigravityTabMissing;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowFirstLaunchStrip))]
-    private FirstLaunchStripViewModel? firstLaunchStrip;
 
     private bool _firstLaunchStripWatching;
     private OnboardingViewModel? _firstLaunchStripTips;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowGenericLaunching))]
-    private FolderSessionPreparationViewModel? folderPreparation;
 
-    [ObservableProperty]
-    private FolderSessionReviewViewModel? folderReview;
 
     private PreparedFolderLaunch _readyFolderLaunch;
     private IReadOnlyList<string>? _folderSessionsRoots;
@@ -200,8 +192,6 @@ public partial class AiPanelViewModel : ViewModelBase
     private readonly HashSet<string> _launchedThisRun = new(StringComparer.Ordinal);
     private readonly Dictionary<string, SpeculationHandle> _speculationsByPath = new(StringComparer.Ordinal);
 
-    [ObservableProperty]
-    private double gitPanelWidth = 392d;
 
     public string AgentCommand { get; private set; } = "claude";
 
@@ -232,7 +222,6 @@ public partial class AiPanelViewModel : ViewModelBase
     private readonly Dictionary<string, Guid> _folderSessionByRoot = new(StringComparer.Ordinal);
     private readonly Dictionary<string, TerminalStartup> _pendingFirstLaunchByDir = new(StringComparer.Ordinal);
     private readonly HashSet<Guid> _folderDiscardsInFlight = new();
-    private readonly Dictionary<Guid, Task> _folderAgentEndsInFlight = new();
 
     internal Task HeldFolderLaunch { get; private set; } = Task.CompletedTask;
 
