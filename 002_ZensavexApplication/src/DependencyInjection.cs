@@ -120,6 +120,8 @@ public static class DependencyInjection
         services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
         // Folder sessions register themselves (Services/FolderSessions/FolderSessionsRegistration.cs).
         services.AddFolderSessions();
+        // Standalone sessions (a session in a folder of its own, or in a link to an imported folder).
+        services.AddScoped<Zensavex.Application.Services.StandaloneSessions.IStandaloneSessionService, Zensavex.Application.Services.StandaloneSessions.StandaloneSessionService>();
 
         // A single clock for schedulers and reporting; tests can replace this registration to
         // control time.

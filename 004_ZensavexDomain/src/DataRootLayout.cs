@@ -92,4 +92,8 @@ public static class DataRootLayout
     /// <summary>Standalone sessions: a folder of their own per session, under "standalone".</summary>
     public static string Standalone(string dataRoot) =>
         Path.Combine(dataRoot, "standalone");
+
+    /// <summary>A folder's sessions: one Zensavex-owned link per session, under "folder-links".</summary>
+    public static string FolderLinks(string dataRoot) =>
+        Path.Combine(dataRoot, "folder-links");
 }
