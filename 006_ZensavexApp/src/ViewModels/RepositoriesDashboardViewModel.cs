@@ -4,6 +4,7 @@ using Zensavex.App.Controls;
 using Zensavex.App.Services;
 using Zensavex.Application.Dto;
 using Zensavex.Application.Services;
+using DailyActivityPoint = Zensavex.Application.Services.DailyActivityPoint;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -340,7 +341,7 @@ public partial class RepositoriesDashboardViewModel : ViewModelBase
                 var stats = scope.ServiceProvider.GetService<IActivityStatsService>();
                 if (stats is not null)
                 {
-                    activity = await stats.GetDailyActivityAsync(workspaceId: null, days, cts.Token);
+                    activity = await stats.GetDailyActivityAsync(repositoryId: null, days, cts.Token);
                     activityAvailable = true;
                 }
             }
