@@ -7,4 +7,4 @@ public record CloneRepositoryRequest(
     string Url,
     string ParentDirectory,
     string? Name,
-    string? Branch);
+    string? Branch = null);

@@ -259,7 +259,7 @@ public partial class AddRepositoryDialogViewModel : ViewModelBase
     /// is distinguishable from a plain statement.
     /// </summary>
     public bool LocalKindIsProblem =>
-        LocalKind is FolderRootKind.LinkedWorktree or FolderRootKind.RejectedInZensavex;
+        LocalKind is FolderRootKind.LinkedWorktreeRoot or FolderRootKind.Blocked;
 
     /// <summary>
     /// The words under the input — what Zensavex could tell about the path, without being asked
@@ -276,16 +276,16 @@ public partial class AddRepositoryDialogViewModel : ViewModelBase
             // Any kind not listed yields null, which hides the hint and makes HasLocalKind false.
             return classification.Kind switch
             {
-                FolderRootKind.Repository => "Git repository",
+                FolderRootKind.RepositoryRoot => "Git repository",
                 FolderRootKind.PlainFolder => "Folder · agents work right in it",
                 FolderRootKind.InsideRepository =>
                     $"Inside the repository {LeafName(classification.RepositoryPath)}",
-                FolderRootKind.LinkedWorktree => "A linked worktree · add its main repository instead",
-                FolderRootKind.AlreadyOpen => "Already in Zensavex",
-                FolderRootKind.RejectedInZensavex =>
+                FolderRootKind.LinkedWorktreeRoot => "A linked worktree · add its main repository instead",
+                FolderRootKind.AlreadyAdded => "Already in Zensavex",
+                FolderRootKind.Blocked =>
                     classification.Message
                     ?? FolderRejectedException.MessageFor(
-                        classification.Rejection ?? FolderRejection.ZensavexInternal),
+                        classification.Rejection ?? FolderRejection.InsideZensavexData),
                 _ => null,
             };
         }
@@ -297,9 +297,9 @@ public partial class AddRepositoryDialogViewModel : ViewModelBase
         : IsLocalTab
             ? LocalKind switch
             {
-                FolderRootKind.Repository => "Add repository",
+                FolderRootKind.RepositoryRoot => "Add repository",
                 FolderRootKind.PlainFolder => "Add folder",
-                FolderRootKind.AlreadyOpen => "Open",
+                FolderRootKind.AlreadyAdded => "Open",
                 _ => "Add",
             }
             : "Clone";
@@ -521,7 +521,7 @@ public partial class AddRepositoryDialogViewModel : ViewModelBase
                 CloneRepositoryRequest? request = picker.BuildCloneRequest();
                 Result = request is null
                     ? null
-                    : new AddRepositoryDialogResult(Request: request);
+                    : new AddRepositoryDialogResult(CloneRequest: request);
             }
             // When the picker cannot build a request, the dialog stays open and Result stays null.
             if (Result is null) return;
@@ -542,7 +542,7 @@ public partial class AddRepositoryDialogViewModel : ViewModelBase
         // Only one of the local path or the clone request is set, matching the tab that submitted.
         Result = IsLocalTab
             ? new AddRepositoryDialogResult(LocalPath: LocalPath.Trim())
-            : new AddRepositoryDialogResult(Request: BuildRequest());
+            : new AddRepositoryDialogResult(CloneRequest: BuildRequest());
 
         RequestClose?.Invoke(true);
     }
