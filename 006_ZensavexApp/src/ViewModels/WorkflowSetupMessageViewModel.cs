@@ -16,7 +16,7 @@ public sealed partial class WorkflowSetupMessageViewModel : ObservableObject
         // Only replies go through image stripping; user, local and question rows leave Markdown
         // empty and show their own text properties.
         Markdown = IsReply
-            ? InboxPanelViewModel.StripImages(message.Text, hideRemote: false).Trim()
+            ? InboxPanelViewModel.StripImages(message.Text, keepLocalFiles: false).Trim()
             : string.Empty;
         // A question row never names its speaker, whatever showWho says, because ShowWho also
         // requires an assistant message.
