@@ -42,17 +42,11 @@ public partial class WorkflowLibraryView : UserControl
     private WrapPanel WorkflowLibraryFooter = null!;
     private Button WorkflowLibraryOpenFolderLink = null!;
 
-    public WorkflowLibraryView()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
         var scope = new NameScope();
 
-        Resources.Add("Tone", BuildToneResource());
-        Resources.Add("Trigger", BuildTriggerResource());
+        AddLibraryResources();
 
         AddStyles();
 
@@ -63,6 +57,9 @@ public partial class WorkflowLibraryView : UserControl
         var card = new Border { Child = layout };
         card.Classes.Add("git-card");
         Content = card;
+
+        AttachNewWorkflowMenu(scope);
+        SizeChanged += OnRootSizeChanged;
 
         NameScope.SetNameScope(this, scope);
         scope.Complete();
@@ -239,16 +236,16 @@ public partial class WorkflowLibraryView : UserControl
             Padding = new Thickness(10, 0, 10, 0),
             Height = 28,
             FontSize = 12,
-            Content = BuildIconLabel(LucideIconKind.Sparkles, 12, BuildBoundText("SuggestWorkflowLabel"))
+            Content = BuildIconLabel(LucideIconKind.Sparkles, 12, new TextBlock { Text = "Suggest a workflow" })
         });
         Grid.SetColumn(HeaderSuggestWorkflowButton, 2);
         HeaderSuggestWorkflowButton.Classes.Add("outline");
         // The header Suggest button appears only when workflows exist. The empty state carries its
         // own Suggest button, bound to the same command.
-        HeaderSuggestWorkflowButton.Bind(IsVisibleProperty, new Binding("HasWorkflows"));
+        HeaderSuggestWorkflowButton.Bind(IsVisibleProperty, new Binding("ShowList"));
         ToolTip.SetTip(HeaderSuggestWorkflowButton, "Propose a workflow from your Claude Code and Codex prompt history");
-        HeaderSuggestWorkflowButton.Bind(AutomationProperties.NameProperty, new Binding("SuggestWorkflowLabel"));
-        HeaderSuggestWorkflowButton.Bind(Button.CommandProperty, new Binding("SuggestWorkflowCommand"));
+        AutomationProperties.SetName(HeaderSuggestWorkflowButton, "Suggest a workflow");
+        HeaderSuggestWorkflowButton.Bind(Button.CommandProperty, new Binding("SuggestFromHistoryCommand"));
         row.Children.Add(HeaderSuggestWorkflowButton);
 
         CreateWorkflowButton = Named(scope, "CreateWorkflowButton", new Button
@@ -262,7 +259,6 @@ public partial class WorkflowLibraryView : UserControl
         CreateWorkflowButton.Classes.Add("accent");
         AutomationProperties.SetName(CreateWorkflowButton, "Create workflow");
         AutomationProperties.SetAutomationId(CreateWorkflowButton, "CreateWorkflowButton");
-        CreateWorkflowButton.Bind(Button.CommandProperty, new Binding("CreateWorkflowCommand"));
         row.Children.Add(CreateWorkflowButton);
 
         AutomationHeader.Child = row;
@@ -280,7 +276,7 @@ public partial class WorkflowLibraryView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Spacing = 14
         });
-        WorkflowLibraryLoading.Bind(IsVisibleProperty, new Binding("IsLoading"));
+        WorkflowLibraryLoading.Bind(IsVisibleProperty, new Binding("ShowLoading"));
         WorkflowLibraryLoading.Children.Add(new ProgressBar
         {
             IsIndeterminate = true,
@@ -304,7 +300,7 @@ public partial class WorkflowLibraryView : UserControl
         };
         // The scroller and the loading panel are bound to opposite values of IsLoading, so exactly
         // one of them is shown at a time.
-        scroller.Bind(IsVisibleProperty, new Binding("!IsLoading"));
+        scroller.Bind(IsVisibleProperty, new Binding("!ShowLoading"));
 
         var column = new Grid();
         // The star column fills the available width up to 996, so content stops growing on very
@@ -336,8 +332,8 @@ public partial class WorkflowLibraryView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<WorkflowRowViewModel>((_, _) => BuildWorkflowRow())
         });
-        WorkflowRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Workflows"));
-        WorkflowRows.Bind(IsVisibleProperty, new Binding("HasWorkflows"));
+        WorkflowRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
+        WorkflowRows.Bind(IsVisibleProperty, new Binding("ShowList"));
         content.Children.Add(WorkflowRows);
 
         content.Children.Add(BuildFooter(scope));
@@ -377,7 +373,7 @@ public partial class WorkflowLibraryView : UserControl
             Converter = toneConverter,
             ConverterParameter = "tint-border"
         });
-        WorkflowLibraryError.Bind(IsVisibleProperty, new Binding("HasError"));
+        WorkflowLibraryError.Bind(IsVisibleProperty, new Binding("ShowError"));
 
         var row = new Grid
         {
@@ -402,7 +398,7 @@ public partial class WorkflowLibraryView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(message, 1);
-        message.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        message.Bind(TextBlock.TextProperty, new Binding("LoadError"));
         BindResource(message, TextBlock.ForegroundProperty, "DangerTextBrush");
         row.Children.Add(message);
 
@@ -435,7 +431,7 @@ public partial class WorkflowLibraryView : UserControl
         });
         // The empty panel sits inside the scroller, so it is also hidden while loading, whatever
         // IsEmpty says.
-        WorkflowLibraryEmpty.Bind(IsVisibleProperty, new Binding("IsEmpty"));
+        WorkflowLibraryEmpty.Bind(IsVisibleProperty, new Binding("ShowEmpty"));
 
         var iconFrame = new Border
         {
@@ -480,12 +476,12 @@ public partial class WorkflowLibraryView : UserControl
             Height = 30,
             FontSize = 12,
             Margin = new Thickness(0, 4, 0, 0),
-            Content = BuildIconLabel(LucideIconKind.Sparkles, 12, BuildBoundText("EmptySuggestWorkflowLabel"))
+            Content = BuildIconLabel(LucideIconKind.Sparkles, 12, new TextBlock { Text = "Suggest a workflow" })
         });
         SuggestWorkflowButton.Classes.Add("accent");
-        SuggestWorkflowButton.Bind(AutomationProperties.NameProperty, new Binding("EmptySuggestWorkflowLabel"));
+        AutomationProperties.SetName(SuggestWorkflowButton, "Suggest a workflow");
         AutomationProperties.SetAutomationId(SuggestWorkflowButton, "SuggestWorkflowButton");
-        SuggestWorkflowButton.Bind(Button.CommandProperty, new Binding("SuggestWorkflowCommand"));
+        SuggestWorkflowButton.Bind(Button.CommandProperty, new Binding("SuggestFromHistoryCommand"));
         WorkflowLibraryEmpty.Children.Add(SuggestWorkflowButton);
 
         EmptyCreateWorkflowButton = Named(scope, "EmptyCreateWorkflowButton", new Button
@@ -498,7 +494,7 @@ public partial class WorkflowLibraryView : UserControl
         });
         EmptyCreateWorkflowButton.Classes.Add("outline");
         AutomationProperties.SetName(EmptyCreateWorkflowButton, "Create workflow");
-        EmptyCreateWorkflowButton.Bind(Button.CommandProperty, new Binding("CreateWorkflowCommand"));
+        EmptyCreateWorkflowButton.Bind(Button.CommandProperty, new Binding("CreateBlankCommand"));
         WorkflowLibraryEmpty.Children.Add(EmptyCreateWorkflowButton);
 
         return WorkflowLibraryEmpty;
@@ -511,7 +507,7 @@ public partial class WorkflowLibraryView : UserControl
             ItemSpacing = 6,
             Margin = new Thickness(12, 12, 12, 0)
         });
-        WorkflowLibraryFooter.Bind(IsVisibleProperty, new Binding("ShowFooter"));
+        WorkflowLibraryFooter.Bind(IsVisibleProperty, new Binding("ShowList"));
 
         var note = new TextBlock
         {
@@ -560,7 +556,7 @@ public partial class WorkflowLibraryView : UserControl
         // Lookup checks this control's resources first, then the application's. If neither has the
         // key, or there is no current application, the result is null, and the setters that use it
         // receive null.
-        return this.TryFindResource(key, out var value) ? value : Application.Current?.FindResource(key);
+        return this.TryFindResource(key, out var value) ? value : Avalonia.Application.Current?.FindResource(key);
     }
 
     private static TextBlock BuildBoundText(string path)

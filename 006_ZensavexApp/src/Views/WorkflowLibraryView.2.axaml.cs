@@ -23,8 +23,8 @@ public partial class WorkflowLibraryView : UserControl
     {
     // The keys must match the names the layout looks up, and assigning through the indexer
     // replaces any entry already under that key instead of throwing.
-    Resources["NavToneBrushConverter"] = new NavToneBrushConverter();
-    Resources["WorkflowTriggerBrushConverter"] = new WorkflowTriggerBrushConverter();
+    Resources["Tone"] = new NavToneBrushConverter();
+    Resources["Trigger"] = new WorkflowTriggerBrushConverter();
     // DataType makes this template match only WorkflowTemplateChoice items.
     Resources["WorkflowTemplateChoiceTemplate"] = new DataTemplate
     {

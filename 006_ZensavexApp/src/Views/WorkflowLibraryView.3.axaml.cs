@@ -24,12 +24,12 @@ public partial class WorkflowLibraryView : Avalonia.Controls.UserControl
         row.Classes.Add("menu-row");
         row.Classes.Add("keyed");
         row.Classes.Add(MenuRowClass);
-        row.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
-        row.Bind(AutomationProperties.NameProperty, new Binding("Title"));
+        row.Bind(AutomationProperties.AutomationIdProperty, new Binding("MenuAutomationId"));
+        row.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         // The row's own DataContext is the item, so the command is read from the nearest
         // ItemsControl ancestor's DataContext. Until the row sits under an ItemsControl this
         // binding has no source.
-        row.Bind(Button.CommandProperty, new Binding("DataContext.CreateWorkflowCommand")
+        row.Bind(Button.CommandProperty, new Binding("DataContext.StartTemplateCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -50,12 +50,12 @@ public partial class WorkflowLibraryView : Avalonia.Controls.UserControl
 
         var tile = new Border();
         tile.Classes.Add("new-workflow-tile");
-        tile.Bind(Border.BackgroundProperty, new Binding("Tile")
+        tile.Bind(Border.BackgroundProperty, new Binding("Trigger")
         {
             Converter = trigger,
             ConverterParameter = "tile",
         });
-        tile.Bind(Border.BorderBrushProperty, new Binding("Tile")
+        tile.Bind(Border.BorderBrushProperty, new Binding("Trigger")
         {
             Converter = trigger,
             ConverterParameter = "tile-border",
@@ -73,18 +73,18 @@ public partial class WorkflowLibraryView : Avalonia.Controls.UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        glyph.Bind(TextBlock.TextProperty, new Binding("Tile.Text"));
-        glyph.Bind(IsVisibleProperty, new Binding("Tile.HasText"));
-        glyph.Bind(TextBlock.ForegroundProperty, new Binding("Tile") { Converter = trigger });
+        glyph.Bind(TextBlock.TextProperty, new Binding("Trigger.Glyph"));
+        glyph.Bind(IsVisibleProperty, new Binding("Trigger.HasGlyph"));
+        glyph.Bind(TextBlock.ForegroundProperty, new Binding("Trigger") { Converter = trigger });
         tileContent.Children.Add(glyph);
 
         var icon = new LucideIcon
         {
             Size = 13,
         };
-        icon.Bind(LucideIcon.KindProperty, new Binding("Tile.IconKind"));
-        icon.Bind(IsVisibleProperty, new Binding("Tile.HasIcon"));
-        icon.Bind(LucideIcon.ForegroundProperty, new Binding("Tile") { Converter = trigger });
+        icon.Bind(LucideIcon.KindProperty, new Binding("Trigger.IconKind"));
+        icon.Bind(IsVisibleProperty, new Binding("Trigger.HasIcon"));
+        icon.Bind(LucideIcon.ForegroundProperty, new Binding("Trigger") { Converter = trigger });
         tileContent.Children.Add(icon);
 
         var text = new StackPanel();
@@ -93,7 +93,7 @@ public partial class WorkflowLibraryView : Avalonia.Controls.UserControl
 
         var label = new TextBlock();
         label.Classes.Add("new-workflow-label");
-        label.Bind(TextBlock.TextProperty, new Binding("Title"));
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
         text.Children.Add(label);
 
         var description = new TextBlock();

@@ -20,11 +20,6 @@ namespace Zensavex.App.Views;
 /// </summary>
 public partial class WorkflowLibraryView : UserControl
 {
-    public WorkflowLibraryView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one template card: a 28px tile (the template's trigger
     /// label or icon, or a dashed placeholder when it has no trigger),
@@ -38,11 +33,11 @@ public partial class WorkflowLibraryView : UserControl
 
         var card = new Button();
         card.Classes.Add("workflow-template-card");
-        card.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
+        card.Bind(AutomationProperties.AutomationIdProperty, new Binding("CardAutomationId"));
         card.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         // The card's DataContext is the template, so the select command is taken from the
         // DataContext of the enclosing ItemsControl instead.
-        card.Bind(Button.CommandProperty, new Binding("DataContext.SelectTemplateCommand")
+        card.Bind(Button.CommandProperty, new Binding("DataContext.StartTemplateCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -68,7 +63,7 @@ public partial class WorkflowLibraryView : UserControl
 
         var tile = new Border();
         tile.Classes.Add("workflow-tile");
-        tile.Bind(Visual.IsVisibleProperty, new Binding("HasTrigger"));
+        tile.Bind(Visual.IsVisibleProperty, new Binding("HasTriggerTile"));
         tile.Bind(Border.BackgroundProperty, new Binding("Trigger")
         {
             Converter = trigger,
@@ -93,20 +88,20 @@ public partial class WorkflowLibraryView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Trigger.Label"));
-        label.Bind(Visual.IsVisibleProperty, new Binding("Trigger.HasLabel"));
+        label.Bind(TextBlock.TextProperty, new Binding("Trigger.Glyph"));
+        label.Bind(Visual.IsVisibleProperty, new Binding("Trigger.HasGlyph"));
         // Bound without a ConverterParameter, unlike the tile's background and border bindings.
         label.Bind(TextBlock.ForegroundProperty, new Binding("Trigger") { Converter = trigger });
         tileContent.Children.Add(label);
 
         var icon = new LucideIcon { Size = 14 };
-        icon.Bind(LucideIcon.KindProperty, new Binding("Trigger.Icon"));
+        icon.Bind(LucideIcon.KindProperty, new Binding("Trigger.IconKind"));
         icon.Bind(Visual.IsVisibleProperty, new Binding("Trigger.HasIcon"));
         icon.Bind(LucideIcon.ForegroundProperty, new Binding("Trigger") { Converter = trigger });
         tileContent.Children.Add(icon);
 
         var placeholder = new Panel();
-        placeholder.Bind(Visual.IsVisibleProperty, new Binding("HasNoTrigger"));
+        placeholder.Bind(Visual.IsVisibleProperty, new Binding("IsBlank"));
         iconSlot.Children.Add(placeholder);
 
         var outline = new Rectangle { RadiusX = 8, RadiusY = 8 };
