@@ -18,6 +18,9 @@ public partial class WorkflowCanvasView : WorkflowSurfaceView
     /// <summary>The last measured width of the legend in each of its shapes.</summary>
     private readonly double[] _legendWidths = new double[3]; // 0 = flow only, 1 = flow and data mapping, 2 = data mapping only
 
+    /// <summary>The tool last pressed with the pointer, until its click hands focus back.</summary>
+    private Button? _pressedTool;
+
     /// <summary>The gap between the lens segment, the tool cluster and the lens note.</summary>
     public const double LensGap = 8;
 
