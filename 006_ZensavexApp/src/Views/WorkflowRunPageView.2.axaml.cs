@@ -14,7 +14,7 @@ public partial class WorkflowRunPageView : UserControl
     private static partial class Templates
     {
         public static object BuildNavToneBrushConverter(IServiceProvider provider)
-            => new NavToneBrushConverter().ProvideValue(provider);
+            => new NavToneBrushConverter();
 
         public static object BuildWorkflowNodeBrushConverter(IServiceProvider provider)
             => new WorkflowNodeBrushConverter().ProvideValue(provider);

@@ -15,7 +15,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Lucide.Avalonia;
 using Zensavex.App.Converters;
-using Zensavex.App.Stores;
 using Zensavex.App.ViewModels;
 
 namespace Zensavex.App.Views;
@@ -77,7 +76,7 @@ public partial class WorkflowRunPageView : UserControl
         header.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
         // The header's accessible name is the stage title, which lets assistive tools and tests
         // pick out a stage by title.
-        header.Bind(AutomationProperties.NameProperty, new Binding("Title"));
+        header.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         // Added last, the header fills whatever width the open agent button leaves.
         headerRow.Children.Add(header);
 
@@ -103,8 +102,8 @@ public partial class WorkflowRunPageView : UserControl
         var tile = new Border { Margin = new Thickness(0, 0, 10, 0) };
         tile.Classes.Add("run-tile");
         DockPanel.SetDock(tile, Dock.Left);
-        tile.Bind(Border.BackgroundProperty, new Binding("Kind") { Converter = nodeBrush, ConverterParameter = "tile" });
-        tile.Bind(Border.BorderBrushProperty, new Binding("Kind") { Converter = nodeBrush, ConverterParameter = "tile-border" });
+        tile.Bind(Border.BackgroundProperty, new Binding("AccentKey") { Converter = nodeBrush, ConverterParameter = "tile" });
+        tile.Bind(Border.BorderBrushProperty, new Binding("AccentKey") { Converter = nodeBrush, ConverterParameter = "tile-border" });
         headerContent.Children.Add(tile);
 
         var tileContent = new Panel();
@@ -120,16 +119,16 @@ public partial class WorkflowRunPageView : UserControl
         };
         // The brand mark and the plain icon share one Panel and overlap. HasHarnessBrand and
         // ShowTileIcon decide which of them is visible.
-        brandMark.Bind(Visual.IsVisibleProperty, new Binding("HasHarnessBrand"));
-        brandMark.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("Harness") { Converter = new HarnessBrandGeometryConverter() });
-        brandMark.Bind(Shape.FillProperty, new Binding("Harness") { Converter = new BrandBrushConverter() });
+        brandMark.Bind(Visual.IsVisibleProperty, new Binding("HasHarnessMark"));
+        brandMark.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("HarnessKind") { Converter = new HarnessBrandGeometryConverter() });
+        brandMark.Bind(Shape.FillProperty, new Binding("HarnessKind") { Converter = new BrandBrushConverter() });
         tileContent.Children.Add(brandMark);
 
         var tileIcon = new LucideIcon { Size = 13 };
-        tileIcon.Bind(LucideIcon.KindProperty, new Binding("TileIcon"));
-        tileIcon.Bind(Visual.IsVisibleProperty, new Binding("ShowTileIcon"));
+        tileIcon.Bind(LucideIcon.KindProperty, new Binding("Icon"));
+        tileIcon.Bind(Visual.IsVisibleProperty, new Binding("HasPlainIcon"));
         // With no ConverterParameter, the node type brush converter returns its default brush.
-        tileIcon.Bind(LucideIcon.ForegroundProperty, new Binding("Kind") { Converter = nodeBrush });
+        tileIcon.Bind(LucideIcon.ForegroundProperty, new Binding("AccentKey") { Converter = nodeBrush });
         tileContent.Children.Add(tileIcon);
 
         // Right-hand meta: status badge, duration, count, state icon.
@@ -147,14 +146,14 @@ public partial class WorkflowRunPageView : UserControl
 
         var badge = new Border();
         badge.Classes.Add("run-badge");
-        badge.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
-        badge.Bind(Border.BackgroundProperty, new Binding("StatusTone") { Converter = tone, ConverterParameter = "tint-bg" });
-        badge.Bind(Border.BorderBrushProperty, new Binding("StatusTone") { Converter = tone, ConverterParameter = "tint-border" });
+        badge.Bind(Visual.IsVisibleProperty, new Binding("HasWaiting"));
+        badge.Bind(Border.BackgroundProperty, new Binding("WaitingTone") { Converter = tone, ConverterParameter = "tint-bg" });
+        badge.Bind(Border.BorderBrushProperty, new Binding("WaitingTone") { Converter = tone, ConverterParameter = "tint-border" });
         meta.Children.Add(badge);
 
         var badgeText = new TextBlock();
-        badgeText.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
-        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("StatusTone") { Converter = tone, ConverterParameter = "tint-text" });
+        badgeText.Bind(TextBlock.TextProperty, new Binding("WaitingText"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("WaitingTone") { Converter = tone, ConverterParameter = "tint-text" });
         badge.Child = badgeText;
 
         var duration = new TextBlock
@@ -162,8 +161,8 @@ public partial class WorkflowRunPageView : UserControl
             FontSize = 11,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        duration.Bind(TextBlock.TextProperty, new Binding("DurationLabel"));
-        duration.Bind(Visual.IsVisibleProperty, new Binding("HasDuration"));
+        duration.Bind(TextBlock.TextProperty, new Binding("VisitsText"));
+        duration.Bind(Visual.IsVisibleProperty, new Binding("HasVisits"));
         duration.Bind(TextBlock.ForegroundProperty, duration.GetResourceObservable("TextFaintBrush"));
         meta.Children.Add(duration);
 
@@ -173,8 +172,8 @@ public partial class WorkflowRunPageView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        count.Bind(TextBlock.TextProperty, new Binding("CountLabel"));
-        count.Bind(Visual.IsVisibleProperty, new Binding("HasCount"));
+        count.Bind(TextBlock.TextProperty, new Binding("StepsText"));
+        count.Bind(Visual.IsVisibleProperty, new Binding("HasSteps"));
         count.Bind(TextBlock.ForegroundProperty, count.GetResourceObservable("TextMutedBrush"));
         meta.Children.Add(count);
 
@@ -183,9 +182,9 @@ public partial class WorkflowRunPageView : UserControl
             Size = 14,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        stateIcon.Bind(LucideIcon.KindProperty, new Binding("StateIcon"));
-        stateIcon.Bind(ToolTip.TipProperty, new Binding("StateTooltip"));
-        stateIcon.Bind(LucideIcon.ForegroundProperty, new Binding("StateTone") { Converter = tone });
+        stateIcon.Bind(LucideIcon.KindProperty, new Binding("StatusIcon"));
+        stateIcon.Bind(ToolTip.TipProperty, new Binding("StatusText"));
+        stateIcon.Bind(LucideIcon.ForegroundProperty, new Binding("StatusTone") { Converter = tone });
         meta.Children.Add(stateIcon);
 
         // Type line + title.
@@ -205,7 +204,7 @@ public partial class WorkflowRunPageView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         typeLine.Bind(TextBlock.TextProperty, new Binding("TypeLine"));
-        typeLine.Bind(TextBlock.ForegroundProperty, new Binding("Kind") { Converter = nodeBrush, ConverterParameter = "type-line" });
+        typeLine.Bind(TextBlock.ForegroundProperty, new Binding("AccentKey") { Converter = nodeBrush, ConverterParameter = "type-line" });
         titles.Children.Add(typeLine);
 
         var title = new TextBlock
@@ -214,7 +213,7 @@ public partial class WorkflowRunPageView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("TextPrimaryBrush"));
         titles.Children.Add(title);
 

@@ -70,13 +70,13 @@ public partial class WorkflowRunPageView : UserControl
         header.Inlines!.Add(new Run("Waiting for your answer · "));
         header.Inlines.Add(" ");
         var stepRun = new Run();
-        stepRun.Bind(Run.TextProperty, new Binding("StepName"));
+        stepRun.Bind(Run.TextProperty, new Binding("StageName"));
         header.Inlines.Add(stepRun);
         stack.Children.Add(header);
 
         var question = new SelectableTextBlock { Name = "WorkflowRunQuestionText" };
         scope.Register("WorkflowRunQuestionText", question);
-        question.Bind(TextBlock.TextProperty, new Binding("Question"));
+        question.Bind(TextBlock.TextProperty, new Binding("Text"));
         question.TextWrapping = TextWrapping.Wrap;
         question.FontSize = 12.5;
         question.MaxHeight = 160;
@@ -106,7 +106,7 @@ public partial class WorkflowRunPageView : UserControl
         stack.Children.Add(options);
 
         var replyRow = new DockPanel();
-        replyRow.Bind(IsVisibleProperty, new Binding("CanReply"));
+        replyRow.Bind(IsVisibleProperty, new Binding("AllowFreeText"));
 
         // The Send button is added before the TextBox because a DockPanel gives the last child the
         // remaining width; docked right first, the reply box fills the rest.
@@ -138,7 +138,7 @@ public partial class WorkflowRunPageView : UserControl
         stack.Children.Add(replyRow);
 
         var error = new TextBlock();
-        error.Bind(TextBlock.TextProperty, new Binding("ErrorText"));
+        error.Bind(TextBlock.TextProperty, new Binding("Error"));
         error.Bind(IsVisibleProperty, new Binding("HasError"));
         error.FontSize = 11.5;
         error.TextWrapping = TextWrapping.Wrap;
@@ -146,8 +146,8 @@ public partial class WorkflowRunPageView : UserControl
         stack.Children.Add(error);
 
         var status = new TextBlock();
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-        status.Bind(IsVisibleProperty, new Binding("HasStatus"));
+        status.Bind(TextBlock.TextProperty, new Binding("OthersText"));
+        status.Bind(IsVisibleProperty, new Binding("HasOthers"));
         status.FontSize = 11;
         status.Bind(TextBlock.ForegroundProperty, status.GetResourceObservable("TextMutedBrush"));
         stack.Children.Add(status);

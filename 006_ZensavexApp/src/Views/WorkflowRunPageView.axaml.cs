@@ -59,8 +59,8 @@ public partial class WorkflowRunPageView : UserControl
         var scope = new NameScope();
 
         var resources = (ResourceDictionary)Resources;
-        resources.AddDeferred("Tone", _ => CreateToneResource());
-        resources.AddDeferred("NodeBrush", _ => CreateNodeBrushResource());
+        resources.AddDeferred("Tone", _ => Templates.BuildNavToneBrushConverter(null!));
+        resources.AddDeferred("NodeBrush", _ => Templates.BuildWorkflowNodeBrushConverter(null!));
 
         AddStyles();
 
@@ -76,8 +76,8 @@ public partial class WorkflowRunPageView : UserControl
             FontSize = 12,
         });
         DockPanel.SetDock(answeredElsewhere, Dock.Top);
-        answeredElsewhere.Bind(TextBlock.TextProperty, new Binding("AnsweredElsewhereText"));
-        answeredElsewhere.Bind(IsVisibleProperty, new Binding("IsAnsweredElsewhere"));
+        answeredElsewhere.Bind(TextBlock.TextProperty, new Binding("AnsweredElsewhere"));
+        answeredElsewhere.Bind(IsVisibleProperty, new Binding("HasAnsweredElsewhere"));
         answeredElsewhere.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextMutedBrush"));
         root.Children.Add(answeredElsewhere);
 
@@ -85,7 +85,7 @@ public partial class WorkflowRunPageView : UserControl
         DockPanel.SetDock(answerHost, Dock.Top);
         answerHost.Bind(ContentControl.ContentProperty, new Binding("Question"));
         answerHost.Bind(IsVisibleProperty, new Binding("HasQuestion"));
-        answerHost.DataTemplates.Add(new FuncDataTemplate<WorkflowRunQuestionViewModel>((_, _) => CreateQuestionView()));
+        answerHost.DataTemplates.Add(new FuncDataTemplate<WorkflowRunQuestionViewModel>((_, _) => BuildAnswerCard()));
         root.Children.Add(answerHost);
 
         root.Children.Add(BuildOrigin(scope));
@@ -97,8 +97,8 @@ public partial class WorkflowRunPageView : UserControl
             TextWrapping = TextWrapping.Wrap,
         });
         DockPanel.SetDock(error, Dock.Top);
-        error.Bind(TextBlock.TextProperty, new Binding("Error"));
-        error.Bind(IsVisibleProperty, new Binding("HasError"));
+        error.Bind(TextBlock.TextProperty, new Binding("LoadError"));
+        error.Bind(IsVisibleProperty, new Binding("HasLoadError"));
         error.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("DangerTextBrush"));
         root.Children.Add(error);
 
@@ -264,15 +264,15 @@ public partial class WorkflowRunPageView : UserControl
         // the phase badge lands to its left. The titles, added last without a dock, fill the
         // remaining width.
         DockPanel.SetDock(diagramToggle, Dock.Right);
-        diagramToggle.Bind(IsVisibleProperty, new Binding("HasDiagram"));
+        diagramToggle.Bind(IsVisibleProperty, new Binding("CanShowDiagram"));
         // ToggleButton.IsChecked binds two-way by default, so clicking writes IsDiagramOpen back
         // to the view model. That also flips the body between stages and diagram.
-        diagramToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDiagramOpen"));
+        diagramToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDiagramShown") { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(diagramToggle, "The whole workflow, read only, with this run's state on each node");
         AutomationProperties.SetAutomationId(diagramToggle, "WorkflowRunDiagramToggle");
 
         var phaseText = new TextBlock();
-        phaseText.Bind(TextBlock.TextProperty, new Binding("PhaseLabel"));
+        phaseText.Bind(TextBlock.TextProperty, new Binding("PhaseText"));
         phaseText.Bind(TextBlock.ForegroundProperty, ToneBinding(tone, "tint-text"));
 
         phase = Named(scope, "WorkflowRunPhase", new Border
@@ -335,8 +335,8 @@ public partial class WorkflowRunPageView : UserControl
 
         var links = Named(scope, "WorkflowRunLinks", new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(() => CreateLinksPanel()),
-            ItemTemplate = new FuncDataTemplate<WorkflowRunLinkViewModel>((_, _) => CreateLinkView()),
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Templates.BuildItemsPanel(null!)),
+            ItemTemplate = new FuncDataTemplate<WorkflowRunLinkViewModel>((_, _) => (Control)Templates.BuildLinkItem(null!)),
         });
         links.Bind(ItemsControl.ItemsSourceProperty, new Binding("Links"));
         // HasLinks hides the whole links row, so an empty list leaves no gap.
@@ -376,7 +376,7 @@ public partial class WorkflowRunPageView : UserControl
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        nowText.Bind(TextBlock.TextProperty, new Binding("NowStageText"));
+        nowText.Bind(TextBlock.TextProperty, new Binding("NowText"));
         nowText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextPrimaryBrush"));
 
         // A full-width Button with square corners makes the whole strip clickable. NaN width lets
@@ -397,10 +397,10 @@ public partial class WorkflowRunPageView : UserControl
             },
         });
         DockPanel.SetDock(nowStrip, Dock.Top);
-        nowStrip.Bind(IsVisibleProperty, new Binding("HasNowStage"));
+        nowStrip.Bind(IsVisibleProperty, new Binding("HasNow"));
         ToolTip.SetTip(nowStrip, "Show the current stage");
         AutomationProperties.SetAutomationId(nowStrip, "WorkflowRunNowStrip");
-        nowStrip.Bind(Button.CommandProperty, new Binding("ShowCurrentStageCommand"));
+        nowStrip.Bind(Button.CommandProperty, new Binding("RevealCurrentCommand"));
         return nowStrip;
     }
 
@@ -419,7 +419,7 @@ public partial class WorkflowRunPageView : UserControl
             FontSize = 11.5,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        originDetail.Bind(TextBlock.TextProperty, new Binding("OriginDetail"));
+        originDetail.Bind(TextBlock.TextProperty, new Binding("OriginRequest"));
 
         originUntrusted = Named(scope, "WorkflowRunOriginUntrusted", new TextBlock
         {
@@ -481,7 +481,7 @@ public partial class WorkflowRunPageView : UserControl
             FontSize = 11.5,
             TextWrapping = TextWrapping.Wrap,
         };
-        answerDetail.Bind(TextBlock.TextProperty, new Binding("AnswerDetail"));
+        answerDetail.Bind(TextBlock.TextProperty, new Binding("AnswerDelivery"));
 
         answerResult = Named(scope, "WorkflowRunAnswerResult", new SelectableTextBlock
         {
@@ -525,7 +525,7 @@ public partial class WorkflowRunPageView : UserControl
                 resultScroller,
             },
         };
-        answer.Bind(IsVisibleProperty, new Binding("HasAnswer"));
+        answer.Bind(IsVisibleProperty, new Binding("HasQuestion"));
 
         // HasOrigin hides the whole card. Inputs and answer have their own flags, so the card can
         // show with only source and detail.
@@ -561,7 +561,7 @@ public partial class WorkflowRunPageView : UserControl
         stages = Named(scope, "WorkflowRunStages", new ItemsControl
         {
             Margin = new Thickness(12, 10, 16, 12),
-            ItemTemplate = new FuncDataTemplate<WorkflowRunStageViewModel>((_, _) => CreateStageView()),
+            ItemTemplate = new FuncDataTemplate<WorkflowRunStageViewModel>((_, _) => BuildStage()),
         });
         stages.Bind(ItemsControl.ItemsSourceProperty, new Binding("Stages"));
 
@@ -583,7 +583,7 @@ public partial class WorkflowRunPageView : UserControl
         {
             Children = { diagramPresenter },
         });
-        diagramTab.Bind(IsVisibleProperty, new Binding("IsDiagramOpen"));
+        diagramTab.Bind(IsVisibleProperty, new Binding("IsDiagramShown"));
 
         // Both children fill the same cell. Only the two IsVisible bindings keep them from
         // overlapping.
@@ -605,7 +605,7 @@ public partial class WorkflowRunPageView : UserControl
     /// is built, so unlike DynamicResourceExtension it won't follow later resource changes. It is
     /// null if there is no application or no such key.
     /// </summary>
-    private static object? StaticResource(string key) => Application.Current?.FindResource(key);
+    private static object? StaticResource(string key) => Avalonia.Application.Current?.FindResource(key);
 
     /// <summary>
     /// Sets Name and registers the element under it, so each name must be unique within the scope.
