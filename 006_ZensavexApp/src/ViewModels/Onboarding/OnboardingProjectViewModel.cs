@@ -941,7 +941,7 @@ public sealed partial class OnboardingProjectViewModel : OnboardingScreenViewMod
     [RelayCommand(CanExecute = nameof(CanClone))]
     private async Task CloneAnyAsync()
     {
-        var opening = Picker is not null ? AddRepositoryOpening.PickChoice : AddRepositoryOpening.CloneUrl;
+        var opening = Picker is not null ? AddRepositoryOpening.Auto : AddRepositoryOpening.CloneUrl;
         var request = await AskCloneRequestAsync(null, opening);
         if (request is not null)
         {
