@@ -463,7 +463,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             using var scope = this._scopeFactory!.CreateScope();
             var prefill = await scope.ServiceProvider.GetRequiredService<IWorktreeService>()
-                .GetPrPrefillAsync(worktreeId);
+                .GetPrPrefillAsync(worktreeId, null);
             if (!string.IsNullOrWhiteSpace(prefill.Title))
             {
                 // The title is trimmed so surrounding whitespace from the prefill does not end up

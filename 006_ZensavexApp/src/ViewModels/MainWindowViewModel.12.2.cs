@@ -63,7 +63,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             AiPanel.GitDetail = _worktreeDetail;
             AiPanel.Properties.SetContext(value as WorktreeNodeViewModel);
-            RefreshStatusOffHintAsync(value as WorktreeNodeViewModel);
+            RefreshStatusOffProbeAsync(value as WorktreeNodeViewModel);
         }
     }
 

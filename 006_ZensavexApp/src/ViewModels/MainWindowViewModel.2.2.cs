@@ -598,7 +598,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private void OnOnboardingTipsReenabled(object? sender, EventArgs e)
     {
-        RefreshStatusOffHintAsync(AiPanel?.Properties.Node);
+        RefreshStatusOffProbeAsync(AiPanel?.Properties.Node);
     }
 
 

@@ -32,7 +32,7 @@ public partial class MainWindowViewModel
 
         // forceRefresh false lets the inbox reuse cached issues, so starting a workspace does not
         // force a remote fetch.
-        await Inbox.LoadIssuesAsync(forceRefresh: false);
+        await Inbox.LoadIssuesAsync();
         if (request.IssueId is { } issueId)
         {
             await MaybeOfferIssueStatusChangeAsync(IssueStatusSurface.WorkspaceCreation, issueId);
@@ -365,10 +365,10 @@ public partial class MainWindowViewModel
                 result.Cwd,
                 message: null,
                 context: worktree.InboxContext,
-                path: worktree.Path,
-                displayName: displayName,
+                activatePath: worktree.Path,
+                agentName: displayName,
                 announceDone: false,
-                repoName: null);
+                repositoryName: null);
             return;
         }
 
@@ -445,18 +445,17 @@ public partial class MainWindowViewModel
                 worktree.Path,
                 displayName,
                 announceDone: result.AnnounceDone,
-                repoName: worktreeNode is not null
+                repositoryName: worktreeNode is not null
                     ? AllRepositories
                         .FirstOrDefault(repo => repo.Id == worktreeNode.RepositoryId)
                         ?.DisplayName
                     : (worktree as FolderSessionNodeViewModel)?.Folder?.DisplayName
                       ?? (worktree as StandaloneSessionNodeViewModel)?.FolderName,
                 worktree.WorkspaceDisplayName,
-                issueUrl: worktreeNode?.SourceIssueUrl,
-                issueTitle: worktreeNode?.SourceIssueTitle,
+                sourceIssueUrl: worktreeNode?.SourceIssueUrl,
+                sourceIssueTitle: worktreeNode?.SourceIssueTitle,
                 harnessKind: worktree.HarnessKind,
-                failed: result.Failed,
-                agentTabKey: TabHostingSession(result.SessionKey));
+                failed: result.Failed);
         }
     }
 

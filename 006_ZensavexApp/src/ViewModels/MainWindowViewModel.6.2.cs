@@ -289,7 +289,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         if (changes.HasFlag(SettingsRefresh.Onboarding))
         {
-            await Onboarding.LoadAsync(force: true);
+            await Onboarding.LoadAsync();
         }
 
         if (changes.HasFlag(SettingsRefresh.AgentStatus))
@@ -322,10 +322,10 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             // Accounts too: the cached issues can go stale when an
             // account is added or removed.
-            await Inbox.LoadIssuesAsync(force: true);
+            await Inbox.LoadIssuesAsync();
 
             // Reload the archive on commit too.
-            await Inbox.LoadArchiveAsync(force: true);
+            await Inbox.LoadArchiveAsync();
         }
 
         // Badge, inbox and account changes all move the app badge.

@@ -37,7 +37,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         // A fresh plugin probe beats any memo.
         _statusPluginMissing.Clear();
-        return RefreshStatusOffHintAsync(AiPanel?.Properties.Node);
+        return RefreshStatusOffProbeAsync(AiPanel?.Properties.Node);
     }
 
 

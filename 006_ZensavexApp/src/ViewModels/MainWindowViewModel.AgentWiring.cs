@@ -301,7 +301,7 @@ public partial class MainWindowViewModel {
         return unsavedNames.Count == 0
             ? await dialog.ConfirmCloseWithActiveAgentsAsync(working, waiting)
             : await dialog.ConfirmCloseWithUnsavedWorkflowsAsync(
-                unsavedNames, working, waiting);
+                unsavedNames, working, waiting, !ShowAutomation);
     }
 
 
