@@ -344,11 +344,11 @@ public partial class MainWindowViewModel : ViewModelBase
         var facts = new GettingStartedChecklistFacts(
             setup,
             status,
-            SetupTargetName: setupTargetName,
-            FirstLaunchNeedsRecovery: needsRecovery,
-            FirstLaunchRefusal: refusal,
-            Agents: ChecklistAgentStatuses(setup),
-            SelectedProject: session?.DisplayName);
+            TargetName: setupTargetName,
+            DidNotStart: needsRecovery,
+            Refusal: refusal,
+            AgentStatuses: ChecklistAgentStatuses(setup),
+            SessionName: session?.DisplayName);
 
         ChecklistFacts = facts;
         this.Onboarding.Checklist.Apply(facts);

@@ -520,7 +520,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // Replaces the default inbox before any inbox handlers are attached, so all subscriptions
         // below land on this instance.
-        Inbox = new InboxPanelViewModel(scopeFactory, pausePolling: false);
+        Inbox = new InboxPanelViewModel(scopeFactory);
         Inbox.Toasts = Toasts;
         Inbox.Onboarding = Onboarding;
         // Runs before PropertyChanged is subscribed, so the starting state is applied directly and
@@ -529,7 +529,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Inbox.PropertyChanged += OnInboxPropertyChanged;
         Inbox.AgentSessionActivateRequested += OnAgentSessionActivateRequested;
         Inbox.StartWorkspaceRequested += OnInboxStartWorkspaceRequested;
-        Inbox.RunOpenRequested += OnInboxRunOpenRequested;
         Inbox.FolderSessionPathResolver = path =>
         {
             // Standalone chats are path-backed and opened by path; folder ids

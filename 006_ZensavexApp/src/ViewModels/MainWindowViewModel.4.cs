@@ -122,7 +122,6 @@ public partial class MainWindowViewModel
         }
         Inbox.PropertyChanged -= OnInboxPropertyChanged;
         Inbox.AgentSessionActivateRequested -= OnAgentSessionActivateRequested;
-        Inbox.RunOpenRequested -= OnInboxRunOpenRequested;
         Inbox.StartWorkspaceRequested -= OnInboxStartWorkspaceRequested;
         Inbox.Unsubscribe();
         Health.BreakStarted -= OnHealthBreakStarted;

@@ -339,11 +339,12 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         // The arguments are, in order: any repository or folder exists; any Git repository or
         // project folder exists; any repository exists.
+        // Called in its written form (any repository or folder; whether an agent workspace was
+        // ever seen, which this refresh leaves as it is; any Git repository: every repository is one).
         Onboarding.ApplyRepositoryState(
             AllRepositories.Count > 0 || AllFolders.Count > 0,
-            AllRepositories.Any(r => r.IsGitRepo)
-                || AllFolders.Any(f => f.FolderKind == FolderKind.Project),
-            AllRepositories.Count > 0);
+            Onboarding.HasEverHadAgentWorkspace,
+            hasGitRepositories: AllRepositories.Count > 0);
     }
 
     /// <summary>

@@ -172,6 +172,8 @@ public sealed class FolderRejectedException(FolderRejection rejection) : Invalid
         FolderRejection.InsideZensavexData => "This folder is part of Zensavex's own data.",
         FolderRejection.GitEntryUnrecognized => "This folder has a .git entry that Git doesn't recognize as a repository.",
         FolderRejection.InsideGitDir => "This folder is inside Git's internal data.",
+        FolderRejection.AddConsentMismatch => "The folder changed after you chose it. Add it again.",
+        FolderRejection.MissingFilesystemFacts => "Zensavex couldn't read enough about this folder to add it.",
         _ => "Git reports this folder in a way Zensavex doesn't recognize.",
     };
 }
