@@ -425,14 +425,12 @@ public partial class MainWindowViewModel : ViewModelBase
             if (target.IsNoProject)
             {
                 created = await CreateWorkspaceAndFocusAsync(
-                    repositoryId: null, draftTask: draft, dialogDefaults: null,
-                    worktreeDefaults: null, noProject: true, firstLaunch: mode);
+                    repositoryId: null, seedPrompt: draft, onboarding: mode);
             }
             else if (folder is null)
             {
                 created = await CreateWorkspaceAndFocusAsync(
-                    repositoryId: target.Id, draftTask: draft, dialogDefaults: null,
-                    worktreeDefaults: null, noProject: false, firstLaunch: mode);
+                    repositoryId: target.Id, seedPrompt: draft, onboarding: mode);
             }
             else if (folderLink)
             {

@@ -65,7 +65,7 @@ public partial class MainWindowViewModel : ViewModelBase
             // up still counts as shown. The offer is never repeated.
             await settings.SetBoolAsync("opencode.pluginPromptShown", true);
             await _dialogService!.ShowDialogAsync(
-                new OpenCodePluginPromptViewModel(_scopeFactory!, runInitialChecksOnOpen: false));
+                new OpenCodePluginPromptViewModel(_scopeFactory!));
             // The user may have toggled the plugin or the per-group menu entry
             // off in Settings while the dialog was open.
             RecheckStatusOffHintAsync();
@@ -273,7 +273,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // dialog service.
         if (_dialogService is null) return;
         var dialogVm = new MigrateToWorktreeDialogViewModel(
-            node.Id, node.CanonicalPath, node.DefaultBranch, onWizard: null, _scopeFactory);
+            node.Id, node.CanonicalPath, node.DefaultBranch, originUrl: null, _scopeFactory);
         // Loaded before showing, so the dialog opens with its data already in place.
         await dialogVm.LoadAsync();
         var saved = await _dialogService.ShowDialogAsync<bool>(dialogVm);

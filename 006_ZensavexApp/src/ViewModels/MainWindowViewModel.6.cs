@@ -172,7 +172,7 @@ public partial class MainWindowViewModel : ViewModelBase
 	private Task OpenReportProblemAsync()
 	{
 		return ShowReportProblemDialogAsync(
-			new ReportRequest(ReportTrigger.UserMenu, SessionSnapshot: null, DefaultDescription: null));
+			new ReportRequest(ReportTrigger.UserMenu));
 	}
 
 
@@ -492,7 +492,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		}
 
 		return new OpenCodePluginPromptViewModel(
-			_scopeFactory, isUpdate: true, _openCodePluginUpdateShippedVersion);
+			_scopeFactory, updateMode: true, shippedVersion: _openCodePluginUpdateShippedVersion);
 	}
 
 	/// <summary>
