@@ -271,9 +271,23 @@ public partial class MainWindowViewModel
         SettingsViewModel? opened = null;
         try
         {
+            // Built in its written form: the pane and anchor to open on are set on it, and the
+            // changes it commits reach ApplyCommittedSettingsAsync through its callback.
             await ShowDialogAsync<SettingsViewModel>(
-                _ => opened = new SettingsViewModel(initialPane, revealAnchor, accountsProviderKey, automationConnection),
-                onClosed: vm => ApplyCommittedSettingsAsync(vm.CommittedChanges));
+                scopeFactory =>
+                {
+                    opened = new SettingsViewModel(scopeFactory)
+                    {
+                        SelectedPane = initialPane,
+                        RevealOnOpen = accountsProviderKey is not null
+                            ? SettingsViewModel.AccountRevealPrefix + accountsProviderKey
+                            : revealAnchor,
+                        ApplyChangesAsync = ApplyCommittedSettingsAsync,
+                    };
+                    if (automationConnection is not null)
+                        opened.Automation.ExpandedConnection = automationConnection;
+                    return opened;
+                });
         }
         finally
         {
