@@ -133,4 +133,20 @@ public partial class MainWindowViewModel
 
     /// <summary>Whether a terminal is open in the agent panel for this folder.</summary>
     private bool HasLiveTerminal(string? path) => path is not null && AiPanel?.HasPrimaryTerminal(path) == true;
+    /// <summary>
+    /// A worktree made by a detail view (a branch or pull request checked out): the sidebar is
+    /// refreshed and the new workspace focused.
+    /// </summary>
+    private void OnWorktreeCreated(object? sender, Zensavex.Application.Dto.PrCheckoutResult result)
+        => _ = FocusCreatedWorkspaceAsync(result.WorktreePath);
+
+    /// <summary>
+    /// The worktree detail's delete button: the worktree goes with its branch, after the user
+    /// confirms (DeleteBranchAsync).
+    /// </summary>
+    private void OnWorktreeDeleted(object? sender, EventArgs e)
+    {
+        if (sender is WorktreeDetailViewModel detail)
+            _ = DeleteBranchAsync(detail.Node);
+    }
 }
