@@ -149,4 +149,38 @@ public partial class MainWindowViewModel
         if (sender is WorktreeDetailViewModel detail)
             _ = DeleteBranchAsync(detail.Node);
     }
+    /// <summary>
+    /// The standalone session whose folder holds <paramref name="path"/> (the deepest match), or null.
+    /// </summary>
+    private StandaloneSessionNodeViewModel? StandaloneSessionAt(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+            return null;
+        return AllStandaloneSessions
+            .Where(s => !string.IsNullOrEmpty(s.Path) && IsSameOrUnderPath(path, s.Path))
+            .MaxBy(s => s.Path.Length);
+    }
+
+    /// <summary>
+    /// Opens a standalone session as a workspace is opened: its unread agent items are cleared,
+    /// it is highlighted in the sidebar and the agent panel shows it.
+    /// </summary>
+    private async Task SelectStandaloneSessionAsync(StandaloneSessionNodeViewModel session)
+    {
+        Onboarding.NotifyWorkspaceShown(session.Path);
+        Inbox.ClearAgentSessionsForWorktree(session.Path);
+        AcknowledgeAgentStatus(session);
+        HighlightWorkspace(session);
+        ShowWorkspaceScreen();
+        if (AiPanel is not null)
+            await AiPanel.ShowWorkspaceAsync(session.Path, null);
+    }
+
+    /// <summary>After a standalone session is created: refresh the sidebar and open the new session.</summary>
+    private async Task FocusCreatedStandaloneSessionAsync(string root)
+    {
+        await RefreshAsync();
+        if (StandaloneSessionAt(root) is { } created)
+            await SelectStandaloneSessionAsync(created);
+    }
 }
