@@ -14,5 +14,9 @@ public enum AgentEventKind
     SubagentStopped = 6,
     // Read by the App's rows and main window (agent ready for input; agent process exited).
     Ready = 7,
-    Exited = 8
+    Exited = 8,
+    // Read by the App's AI panel, which refreshes a tab's AI title on these hook events.
+    UserPromptSubmit = 9,
+    BackgroundTaskCompleted = 10,
+    McpServersReady = 11
 }

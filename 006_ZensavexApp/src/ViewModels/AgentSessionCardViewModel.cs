@@ -104,8 +104,8 @@ public sealed partial class AgentSessionCardViewModel : ViewModelBase
     /// </summary>
     private AgentCardFacts.Fact EffortFact => AgentCardFacts.Effort(
         Fresh, Snapshot.Hook, Snapshot.Usage, Snapshot.Launch, Snapshot.HarnessKind, Snapshot.Defaults,
-        modelPresent: ModelFact.Text is not null,
-        harnessUsage: Snapshot.HarnessUsage);
+        modelKnown: ModelFact.Text is not null,
+        harness: Snapshot.HarnessUsage);
 
     private AgentCardFacts.Fact ContextFact => AgentCardFacts.Context(Fresh, Snapshot.Usage, Snapshot.HarnessUsage);
 

@@ -146,9 +146,8 @@ namespace Zensavex.App.ViewModels
 
             // A terminal is a shell, not an agent, so it takes a bland title rather than the harness name.
             var title = NextTitle(TabsFor(dir).Select(t => t.Title), "Terminal");
-            var tab = AddTabCore(dir, title, false, new TerminalStartup(Command: null, HookSettingsPath: null,
-                ClaudeConfigDir: StartupFor(dir).ClaudeConfigDir,
-                AgentSessionId: null, AgentTranscriptPath: null, AgentIsResume: false));
+            var tab = AddTabCore(dir, title, false, new TerminalStartup(Command: null, Prompt: null,
+                ClaudeConfigDir: StartupFor(dir).ClaudeConfigDir));
             // AddTabCore only makes a non-primary tab active when the directory had none, so a
             // newly opened terminal is made active here explicitly.
             _activeTabKeyByDir[dir] = tab.Key;
@@ -226,9 +225,8 @@ namespace Zensavex.App.ViewModels
             }
 
             var title = NextTitle(TabsFor(dir).Select(t => t.Title), AiHarness.TabTitleForKind(kind));
-            var tab = AddTabCore(dir, title, false, new TerminalStartup(command, HookSettingsPath: null,
-                ClaudeConfigDir: StartupFor(dir).ClaudeConfigDir,
-                AgentSessionId: null, AgentTranscriptPath: null, AgentIsResume: false));
+            var tab = AddTabCore(dir, title, false, new TerminalStartup(command, Prompt: null,
+                ClaudeConfigDir: StartupFor(dir).ClaudeConfigDir));
 
             _activeTabKeyByDir[dir] = tab.Key;
             SelectedWorkspaceTab = WorkspaceTab.Ai;
@@ -297,41 +295,6 @@ namespace Zensavex.App.ViewModels
             }
         }
 
-        /// <summary>
-        /// An event from an agent. Resolved to the tab named by <paramref name="tabId"/>, else to the primary
-        /// tab of the running workspace best matching <paramref name="cwd"/>; then the tab's title is refreshed.
-        /// </summary>
-        public void NotifyAgentActivity(string cwd, string? transcriptPath, AgentEventKind kind,
-            string? tabId = null)
-        {
-            WorkspaceTerminalTabViewModel? tab = tabId is null ? null : FindTab(tabId);
-
-            if (tab is null)
-            {
-                // The best match is taken over running directories, so an event from a subfolder
-                // still reaches the workspace that contains it.
-                var workspace = WorkspacePathMatcher.BestMatch(cwd, _running, p => p);
-                if (workspace is null || PrimaryTabFor(workspace) is not { } primaryTab) return;
-                tab = primaryTab;
-            }
-
-            // A card that clears the title drops the held one before it is read again.
-            if (kind == AgentEventKind.ClearedTitle && _aiTitles.Remove(tab.Key))
-            {
-                RaiseAiTabTitle(tab.Directory);
-            }
-
-            // These event kinds can change the session title, so they bypass the throttle. Other
-            // events are read at most once per interval.
-            var force = kind == AgentEventKind.ClearedTitle
-                || kind == AgentEventKind.ToolCall
-                || kind == AgentEventKind.ToolFailed
-                || kind == AgentEventKind.Stop;
-
-            // The call is not awaited on purpose. Failures are caught inside, and the event
-            // handler does not wait for the read.
-            RefreshAiTitleAsync(tab, transcriptPath, force);
-        }
 
         /// <summary>
         /// Reads the session's title and shows it. A read that fails leaves the title the tab already had.
@@ -474,7 +437,7 @@ namespace Zensavex.App.ViewModels
         /// The launch is serialized per worktree and abandoned when the user moves on to another
         /// worktree while it is being prepared.
         /// </remarks>
-        public async Task ShowWorkspaceAsync(string worktreePath, Guid? repositoryId)
+        public async Task ShowWorkspaceAsync(string worktreePath, Guid? repositoryId = null)
         {
             if (string.IsNullOrWhiteSpace(worktreePath))
             {

@@ -500,7 +500,7 @@ public partial class AiPanelViewModel : ViewModelBase
         if (kind == AgentEventKind.UserPromptSubmit && !sameSession && _aiTitles.Remove(tab.Key))
             RaiseAiTabTitle(tab.Directory);
 
-        bool titleEvent = kind is AgentEventKind.UserPromptSubmit or AgentEventKind.Stop
+        bool titleEvent = kind is AgentEventKind.UserPromptSubmit or AgentEventKind.Idle
             or AgentEventKind.BackgroundTaskCompleted or AgentEventKind.McpServersReady;
         // This runs fire-and-forget. Errors are swallowed inside the refresh, and an unawaited
         // task would otherwise lose them.
@@ -569,7 +569,7 @@ public partial class AiPanelViewModel : ViewModelBase
 
 
 
-    public void ShowRepository(string? repoPath, Guid? repositoryId)
+    public void ShowRepository(string? repoPath, Guid? repositoryId = null)
     {
         // The host's bookkeeping de-selects too (StandaloneRoot = null means "the repository"), so the
         // view root's own state must follow before the repository context publishes below.

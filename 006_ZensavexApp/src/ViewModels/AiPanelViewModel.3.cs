@@ -170,14 +170,12 @@ public partial class AiPanelViewModel : ViewModelBase
                 {
                     defaults = await WorkspaceDefaultsLoader.LoadAsync(
                         loadedRepository,
-                        _scopeFactory,
-                        onboarding?.AgentKind);
+                        _scopeFactory);
                 }
                 else
                 {
                     defaults = await WorkspaceDefaultsLoader.LoadWithoutRepositoryAsync(
-                        _scopeFactory,
-                        onboarding?.AgentKind);
+                        _scopeFactory);
                 }
                 // The defaults timing also includes the agent command refresh above.
                 defaultsMs = clock.ElapsedMilliseconds;
@@ -275,12 +273,11 @@ public partial class AiPanelViewModel : ViewModelBase
                 freshReason = SpeculationMismatchReason(speculation.BaseBranch, choices, speculation.ClaudeProfileId, speculation.Status, speculation.RepositoryId);
                 if (freshReason is null)
                 {
-                    var adopted = await TryAdoptSpeculationAsync(speculation, effectiveRepositoryId, choices, sourceIssue);
+                    var adopted = await FinishSpeculativeLaunchAsync(speculation, choices, sourceIssue, effectiveRepositoryId);
                     if (adopted is not null)
                     {
                         // Reached only on success, so it is called with no exception. The failure
                         // path below passes the exception instead.
-                        CancelDoomedSpeculativeReservation(null);
                         return adopted;
                     }
                     // Adoption can fail after the first check passed, for example when the status
@@ -322,8 +319,7 @@ public partial class AiPanelViewModel : ViewModelBase
                         launch.Command,
                         choices?.CloudSession,
                         launch.ClaudeProfileId,
-                        initialPrompt,
-                        reservedSlot: reservedSlot);
+                        initialPrompt);
                 }
                 else
                 {
@@ -356,7 +352,6 @@ public partial class AiPanelViewModel : ViewModelBase
             _axisOwnerPath = worktreePath;
             SelectedWorkspacePath = worktreePath;
             OnRunningChanged();
-            CancelDoomedSpeculativeReservation(null);
             TerminalWorktreeCreated?.Invoke(this, EventArgs.Empty);
             if (choices?.CloudSession is { } cloudSession)
             {
@@ -366,7 +361,6 @@ public partial class AiPanelViewModel : ViewModelBase
         }
         catch (Exception failed)
         {
-            CancelDoomedSpeculativeReservation(failed);
             onboarding?.OnCreateFailed?.Invoke(failed);
             Toasts?.Show("Couldn't create the workspace. Open the event log for details.");
             if (choices?.CloudSession is { } cloudSession)
@@ -393,7 +387,7 @@ public partial class AiPanelViewModel : ViewModelBase
     {
         // Runs before IsLaunching and the launch event, then resets every secondary tab so the new
         // workspace opens on the AI surface.
-        DetachFolderPreparation(awaitTailOwnership: true);
+        DetachFolderPreparation();
         IsLaunching = true;
         WorkspaceLaunchStarted?.Invoke(this, EventArgs.Empty);
         CaptureWorkspaceTab();
@@ -499,7 +493,7 @@ public partial class AiPanelViewModel : ViewModelBase
         {
             // Failed is set only while still Starting, so a teardown that already marked the
             // handle Discarded is not overwritten.
-            if (handle.Status == SpeculationStatus.Starting)
+            if (handle.Status == SpeculationStatus.Pending)
             {
                 handle.Status = SpeculationStatus.Failed;
             }
@@ -507,7 +501,7 @@ public partial class AiPanelViewModel : ViewModelBase
         }
         // Any status other than Starting means teardown already claimed this handle. Registering
         // here would recreate a tab and state for a worktree that is about to be discarded.
-        if (handle.Status != SpeculationStatus.Starting)
+        if (handle.Status != SpeculationStatus.Pending)
         {
             // Closed (or otherwise ended) before creation finished.
             return;

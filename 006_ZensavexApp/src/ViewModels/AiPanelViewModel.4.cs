@@ -83,7 +83,7 @@ public partial class AiPanelViewModel : ViewModelBase
         // The ended card appears only when the whole workspace was emptied and the directory was
         // the standalone root. With persist false, the card is shown but not stored.
         if (showedStandaloneEndedCard && DirEquals(worktreeDirectory, StandaloneRoot))
-            ShowStandaloneEndedCard(persist: false);
+            ShowStandaloneEndedCard(folderUnavailable: false);
 
         // Only raised after the state above is cleared, so a handler that loops back finds nothing left.
         if (wasRunning)
@@ -283,13 +283,6 @@ public partial class AiPanelViewModel : ViewModelBase
         return PrimaryTabKeyFor(dir);
     }
 
-    private ReservedTerminalSlot ReserveSlot(Guid repositoryId)
-    {
-        using var scope = _scopeFactory.CreateScope();
-        // The scope is disposed once the slot is returned, so the service doesn't outlive this
-        // call.
-        return scope.ServiceProvider.GetRequiredService<ITerminalWorktreeService>().ReserveTerminalSlot(repositoryId);
-    }
 
 
 

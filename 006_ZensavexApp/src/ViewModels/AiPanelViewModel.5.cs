@@ -118,6 +118,16 @@ public partial class AiPanelViewModel : ViewModelBase
     }
 
 
+    [RelayCommand]
+    private Task RelaunchStandaloneSessionAsync()
+    {
+        // While a launch is in progress, Relaunch does nothing, so two sessions are never started
+        // at once.
+        if (IsLaunching || StandaloneRoot is not { } root) return Task.CompletedTask;
+        return StandaloneRelaunchHandler is { } relaunch ? relaunch(root)
+            : ShowWorkspaceAsync(root);
+    }
+
     /// Points the panel at a standalone session's root, which is the session itself
     /// (no repository scope).
     public void ShowStandaloneSession(string root)
@@ -185,7 +195,7 @@ public partial class AiPanelViewModel : ViewModelBase
             var defaultsWatch = Stopwatch.StartNew();
             await RefreshAgentCommandAsync();
             var defaults = await WorkspaceDefaultsLoader.LoadWithoutRepositoryAsync(
-                _scopeFactory, onboarding?.AgentKind);
+                _scopeFactory);
             defaultsMs = defaultsWatch.ElapsedMilliseconds;
             var dialogVm = new CreateWorkspaceDialogViewModel(
                 ProjectChoice.ForFolder(folder.FolderId, folder.DisplayName, folder.SourceRoot), _scopeFactory)
@@ -270,7 +280,7 @@ public partial class AiPanelViewModel : ViewModelBase
                 StartupPrompt(choices), choices.ClaudeConfigDir);
             // During onboarding the harness choice is kept but the default profile is left
             // unchanged.
-            await PersistHarnessChoiceAsync(choices, persistDefaultProfile: onboarding is null);
+            await PersistHarnessChoiceAsync(choices, onboarding is null);
             AddPrimaryTab(root);
             _axisOwnerPath = root;
             SelectedWorkspacePath = root;

@@ -94,28 +94,6 @@ public partial class AiPanelViewModel : ViewModelBase
 
 
 
-    /// <summary>Starts a fresh standalone harness session after the previous ACP session ended.</summary>
-    [RelayCommand]
-    // Relaunch standalone session.
-    public Task RelaunchStandaloneSessionAsync()
-    {
-        // Refuse the relaunch while a repo-wide review is under way for this workspace, which the toolbar can't see on its own.
-        ReviewHarnessTab? review = HarnessTabs
-            .OfType<ReviewHarnessTab>()
-            .FirstOrDefault(tab => !tab.HarnessTab.IsSessionCompleted && IsCurrentWorkspaceRoot(tab.WorkspacePath));
-        if (review is not null)
-        {
-            Transcript.AppendSystemMessage(ZensavexResources.RepoReviewOngoingMessage);
-            // Marking the running review's session as failed lets its tab show the refusal as well
-            // as the transcript message.
-            review.HarnessTab.SessionFailed = true;
-            return Task.CompletedTask;
-        }
-
-        // Only a completed review, or one for another workspace, lets the relaunch go ahead.
-        return RelaunchStandaloneSessionCoreAsync();
-    }
-
     /// <summary>
     /// Only a non-null path resets the switcher and the ended-session flag; clearing the selection
     /// leaves both as they were.

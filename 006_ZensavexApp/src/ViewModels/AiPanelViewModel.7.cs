@@ -20,7 +20,7 @@ public partial class AiPanelViewModel : ViewModelBase
         /// <summary>
         /// Always set; Worktree stays null until this task's result is stored.
         /// </summary>
-        public required Task<SpeculativeTerminalWorktree> Creation { get; init; }
+        public Task<SpeculativeTerminalWorktree> Creation { get; set; } = null!;
         public SpeculativeTerminalWorktree? Worktree { get; set; }
         public SpeculationStatus Status { get; set; }
     }

@@ -42,7 +42,7 @@ public partial class AiPanelViewModel : ViewModelBase
         }
     }
 
-    public async Task<FolderSessionLaunchOutcome?> LaunchFolderSessionAsync(
+    public async Task<FolderSessionLaunchOutcome?> CreateFolderSessionAsync(
         FolderSessionLaunchTarget target,
         string? seedPrompt = null,
         Action<CreateWorkspaceDialogResult>? onConfirmed = null,
@@ -67,7 +67,7 @@ public partial class AiPanelViewModel : ViewModelBase
             }
 
             await RefreshAgentCommandAsync(false);
-            var defaults = await WorkspaceDefaultsLoader.LoadForFolderAsync(_scopeFactory, onboarding?.AgentKind, CancellationToken.None);
+            var defaults = await WorkspaceDefaultsLoader.LoadForFolderAsync(_scopeFactory, CancellationToken.None);
 
             var dialogVm = CreateWorkspaceDialogViewModel.ForFolder(_scopeFactory, target);
             if (!string.IsNullOrWhiteSpace(seedPrompt))

@@ -20,6 +20,7 @@ public partial class AiPanelViewModel : ViewModelBase
     {
         Pending,
         Live,
+        TornDown,
         Failed,
         Adopted,
         Discarded
@@ -83,7 +84,7 @@ public partial class AiPanelViewModel : ViewModelBase
             choices.ClaudeConfigDir);
         PrimaryTabFor(worktree.Path)?.RaiseHarnessChanged();
 
-        await PersistHarnessChoiceAsync(choices, specEditEnabled: true);
+        await PersistHarnessChoiceAsync(choices);
 
         _repositoryId = repositoryId;
         _axisOwnerPath = worktree.Path;

@@ -70,7 +70,7 @@ public partial class AiPanelViewModel
     /// otherwise the prompt. Nothing without choices, for a launch with no command, or for an empty prompt.
     /// </summary>
     internal static string? RecordedPrompt(
-        CreateWorkspaceDialogResult? choices, WorkspaceLaunchSpec launch, string? sentCloudDescription)
+        CreateWorkspaceDialogResult? choices, WorkspaceLaunchSpec launch, string? sentCloudDescription = null)
     {
         if (choices is null)
             return null;
@@ -86,46 +86,6 @@ public partial class AiPanelViewModel
             return null;                                                      // the agent is started with no prompt
 
         return string.IsNullOrWhiteSpace(choices.Prompt) ? null : choices.Prompt;
-    }
-
-    private async Task PersistHarnessChoiceAsync(CreateWorkspaceDialogResult choices)
-    {
-        if (_scopeFactory is null) return;
-
-        try
-        {
-            using var scope = _scopeFactory.CreateScope();
-            var settings = scope.ServiceProvider.GetService<ISettingsService>();
-            if (settings is null) return;
-
-            await settings.SetAsync("terminal.harnessKind", choices.HarnessKind);
-            // Only Custom owns the stored command.
-            if (string.Equals(choices.HarnessKind, "custom", StringComparison.Ordinal))
-                await settings.SetAsync("terminal.agentCommand", choices.CustomCommand);
-            await settings.SetAsync("terminal.model", choices.Model);
-            await settings.SetAsync("terminal.effort", choices.Effort);
-            await settings.SetBoolAsync("terminal.ultracode", choices.Ultracode);
-            await settings.SetAsync("terminal.permissionMode", choices.PermissionMode);
-            // With no Codex choices, the stored Codex values are overwritten with the empty option
-            // values.
-            var codex = choices.CodexLaunch ?? CodexLaunchOptions.None;
-            await settings.SetAsync("terminal.codex.model", codex.Model);
-            await settings.SetAsync("terminal.codex.effort", codex.Effort);
-            await settings.SetAsync("terminal.codex.sandbox", codex.Sandbox);
-            await settings.SetAsync("terminal.codex.approval", codex.Approval);
-            await settings.SetAsync("terminal.codex.mode", codex.Mode);
-            var openCode = choices.OpenCodeLaunch ?? OpenCodeLaunchOptions.None;
-            await settings.SetAsync("terminal.opencode.model", openCode.Model);
-            await settings.SetAsync("terminal.opencode.agent", openCode.Agent);
-            // Run the session in Claude Code on the web -- a per-launch choice, so the next new one opens ticked.
-            await settings.SetAsync("terminal.claudeCloud", choices.RunInCloud ? "true" : "false");
-            // No profile is stored as an empty string.
-            await settings.SetAsync("terminal.claudeProfileId", choices.ClaudeProfileId?.ToString() ?? string.Empty);
-        }
-        catch
-        {
-            // Best-effort: the terminal still launches with the chosen values even if persisting them fails.
-        }
     }
 
     /// <summary>
@@ -303,210 +263,70 @@ public partial class AiPanelViewModel
             AttachPreparation(match.Preparation, match.SourceRoot);
     }
 
-    /// <summary>
-    /// Creates a folder session from the standard composer flow: the dialog is the folder flavour, its progress
-    /// drives the preparing card, and the first agent either starts right away or is held until the card is shown.
-    /// </summary>
-    public async Task<FolderSessionLaunchOutcome?> CreateFolderSessionAsync(
-        FolderSessionLaunchTarget target, string? seedPrompt = null, Action<CreateWorkspaceDialogResult>? onConfirmed = null)
-    {
-        ArgumentNullException.ThrowIfNull(target);
-        if (_scopeFactory is null) return null;
-
-        CreateWorkspaceDialogResult? choices;
-        using (var scope = _scopeFactory.CreateScope())
-        {
-            var dialogs = scope.ServiceProvider.GetService<IDialogService>();
-            // A dialog needs an owner window, so without one the flow ends before anything is
-            // created.
-            if (dialogs is null || !dialogs.HasOwner) return null;
-
-            await RefreshAgentCommandAsync();
-            var defaults = await WorkspaceDefaultsLoader.LoadForFolderAsync(_scopeFactory);
-            var dialogVm = CreateWorkspaceDialogViewModel.ForFolder(_scopeFactory, target);
-            if (!string.IsNullOrWhiteSpace(seedPrompt))
-                dialogVm.Prompt = seedPrompt;
-            dialogVm.ApplyDefaults(defaults);
-            dialogVm.StartFolderScan();
-            var confirmed = await dialogs.ShowDialogAsync<bool>(dialogVm);
-            choices = confirmed ? dialogVm.Result : null;
-            // A cancelled dialog, or a result without a folder session, creates nothing.
-            // onConfirmed runs only for a real folder confirmation.
-            if (choices?.FolderSession is null) return null;
-            onConfirmed?.Invoke(choices);
-        }
-
-        var clock = Stopwatch.StartNew();
-        var cancellation = new CancellationTokenSource();
-        var preparation = new FolderSessionPreparationViewModel(target.DisplayName, cancellation);
-        // The preparation is registered before attaching, so ShowFolderPreparation can find it
-        // again while it runs.
-        _preparations.Add((preparation, target.SourceRoot));
-        AttachPreparation(preparation, target.SourceRoot);
-        WorkspaceLaunchStarted?.Invoke(this, EventArgs.Empty);
-
-        var launch = RecordedLaunch(choices);
-        // No cloud description is sent in this flow, so a cloud choice records no prompt.
-        var initialPrompt = RecordedPrompt(choices, launch, sentCloudDescription: null);
-        var startup = new TerminalStartup(choices.StartupCommand,
-            StartupPrompt(choices), choices.ClaudeConfigDir);
-
-        Guid? sessionId = null;
-        Exception? failure = null;
-        FolderSessionLaunchOutcome outcome;
-        try
-        {
-            await PrepareAgentLaunchAsync(launch.HarnessKind, choices.ClaudeConfigDir);
-            // Cancelling while the agent launch is being prepared stops the flow here, before the
-            // service call creates anything on disk, so the outcome is Cancelled with no session
-            // id.
-            cancellation.Token.ThrowIfCancellationRequested();
-
-            // The service reports through the same progress object the card renders; the session identity is taken
-            // from it as soon as it arrives, so a cancel or failure knows which clone it concerns.
-            IProgress<FolderSessionProgress> forwarding = new CallerContextProgress<FolderSessionProgress>(progress =>
-            {
-                // Only the first reported id is kept. A cancel or failure that lands before
-                // CreateAsync returns can still name the clone it concerns.
-                sessionId ??= progress.SessionId;
-                preparation.Report(progress);
-            });
-
-            FolderSessionCreated created;
-            using (var scope = _scopeFactory.CreateScope())
-                created = await scope.ServiceProvider.GetRequiredService<IFolderSessionService>().CreateAsync(
-                    new CreateFolderSessionRequest(target.FolderId, choices.FolderSession!.Scan,
-                        FolderSessionNames.Next(target.ExistingSessionNames),
-                        choices.FolderSession.ContinueFromCommittedHead,
-                        choices.FolderSession.SizeConfirmed,
-                        launch.HarnessKind, launch.Command, launch.ClaudeProfileId, initialPrompt),
-                    forwarding, cancellation.Token);
-
-            sessionId = created.SessionId;
-            preparation.SessionId ??= created.SessionId;
-            // The root is bound before any launch, so the launch gate sees this as a known session
-            // rather than refusing it.
-            _folderSessionByRoot[created.WorkspaceRoot] = created.SessionId;
-            var prepared = new PreparedFolderLaunch(preparation, created, choices, startup);
-
-            bool agentLaunched;
-            // Booting now needs both conditions: this card is still the attached one, and
-            // terminals may start on the workspace screen.
-            if (FolderPreparation == preparation && MayBootFirstLaunch)
-            {
-                agentLaunched = await LaunchPreparedFolderSessionAsync(prepared);
-            }
-            else
-            {
-                // The card is not in front, or a first launch may not boot now: remember the choices and hold it.
-                await PersistHarnessChoiceAsync(choices);
-                // The choices are persisted before holding, so the defaults already match when the
-                // held launch later runs.
-                HoldFirstLaunch(prepared);
-                agentLaunched = false;
-            }
-
-            outcome = FolderSessionLaunchOutcome.Created(created.SessionId, created.WorkspaceRoot, agentLaunched);
-        }
-        catch (OperationCanceledException)
-        {
-            outcome = FolderSessionLaunchOutcome.Cancelled(sessionId);
-        }
-        // Carrying the thrower's own sessionId when it has one.
-        catch (FolderSessionPreparationException ex)
-        {
-            failure = ex;
-            // The exception's own session id wins over the one taken from progress, and only this
-            // exception type can report LeftNeedsRecovery.
-            outcome = FolderSessionLaunchOutcome.Failed(ex.SessionId ?? sessionId, ex.Message, ex.LeftNeedsRecovery);
-        }
-        catch (Exception ex)
-        {
-            failure = ex;
-            outcome = FolderSessionLaunchOutcome.Failed(sessionId, ex.Message, false);
-        }
-        finally
-        {
-            // The preparation always leaves the live list, whatever the outcome, so
-            // HasLivePreparation turns false even for a held launch.
-            _preparations.RemoveAll(p => p.Preparation == preparation);
-            if (FolderPreparation == preparation)
-            {
-                // A held launch keeps its card in front until its launch runs.
-                if (_readyFolderLaunch?.Preparation != preparation)
-                    DetachFolderPreparation(true);
-            }
-        }
-
-        Serilog.Log.Write(failure is null ? Serilog.Events.LogEventLevel.Information : Serilog.Events.LogEventLevel.Warning,
-            failure, "Folder session launch: {Outcome} (agent launched {AgentLaunched}) for folder {FolderId}, session {SessionId}; {ElapsedMs} ms",
-            outcome.Kind, outcome.AgentLaunched, target.FolderId, outcome.SessionId, clock.ElapsedMilliseconds);
-        return outcome;
-    }
 
     /// <summary>
-    /// Launches a prepared folder-session clone's first agent in its checkout, under the root's primary launch
-    /// gate. When the card was replaced or a first launch may no longer boot, the started agent is ended again
-    /// and the launch is held instead.
+    /// Starts a prepared folder session's agent in its workspace root, once. The launch is held instead
+    /// when the preparation is no longer the one shown or terminals may not boot yet.
     /// </summary>
-    /// <returns><c>true</c> when the session's primary tab is up (already, or started here) -- false when the agent
-    /// could not start, failed, or the launch was held.</returns>
-    private async Task<bool> LaunchPreparedFolderSessionAsync(PreparedFolderLaunch prepared)
+    private async Task<FolderAgentLaunchResult> LaunchPreparedFolderSessionAsync(PreparedFolderLaunch prepared)
     {
         var root = prepared.Created.WorkspaceRoot;
         var gate = PrimaryLaunchGateFor(root);
-        // The per-root gate serializes every primary launch on this checkout. The HasPrimaryTab
-        // check below runs under it, so two paths can't both add a primary tab.
+        // A per-root gate serialises launches. Two concurrent launches can't both miss the primary
+        // tab and start two agents. The gate is always released in the finally.
         await gate.WaitAsync();
         try
         {
-            // Another path may have opened the primary tab while this one waited on the gate.
+            // Already running: never start a second agent.
             if (HasPrimaryTab(root))
             {
-                // Another path already opened the primary tab; nothing to add over it.
-                if (FolderPreparation == prepared.Preparation)
+                if (ReferenceEquals(FolderPreparation, prepared.Preparation))
                     DetachFolderPreparation(false);
-                return true;
+                return FolderAgentLaunchResult.Launched;
             }
 
-            if (!(await BeginFolderSessionAgentAsync(prepared.Created.SessionId, root)).Started)
+            var start = await BeginFolderSessionAgentAsync(prepared.Created.SessionId, root);
+            if (!start.Started)
             {
-                if (FolderPreparation == prepared.Preparation)
+                if (ReferenceEquals(FolderPreparation, prepared.Preparation))
                     DetachFolderPreparation(false);
-                return false;
+                return FolderAgentLaunchResult.Refused(start.Message, start.Refusal);
             }
 
-            // Keyed as the tab's effective startup -- the first tab inherits it (StartupFor).
+            // The override must be in place before the tab is added, so that tab starts with the
+            // prepared startup.
             _startupOverrides[root] = prepared.Startup;
-            await PersistHarnessChoiceAsync(prepared.Choices);
+            await PersistHarnessChoiceAsync(prepared.Choices, prepared.WriteCloudChoice);
 
-            // Checked again after the awaits above. The card or the suppression state can change
-            // while the agent begins and while the choices persist.
-            if (FolderPreparation != prepared.Preparation || !MayBootFirstLaunch)
+            // The shown preparation may have changed, or terminals may have been suppressed,
+            // during the awaits above. Then the override is undone and the started agent ended, so
+            // the service doesn't count an agent with no terminal. The launch is then kept as
+            // held.
+            if (!ReferenceEquals(FolderPreparation, prepared.Preparation) || !MayBootFirstLaunch)
             {
-                // The card moved on while the agent was starting: undo the start and hold the launch.
                 _startupOverrides.Remove(root);
                 await EndFolderSessionAgentAsync(prepared.Created.SessionId);
                 HoldFirstLaunch(prepared);
-                return false;
+                return FolderAgentLaunchResult.Held(HeldLaunchReason);
             }
 
-            // The card is detached before the tab is added and selected. OnRunningChanged runs
-            // last so every dependent reads the finished state.
             DetachFolderPreparation(false);
             AddPrimaryTab(root);
+            // The launched root owns the axis and is selected before the running notifications go
+            // out.
             _axisOwnerPath = root;
             SelectedWorkspacePath = root;
             OnRunningChanged();
-            return true;
+            return FolderAgentLaunchResult.Launched;
         }
-        catch (Exception ex)
+        catch (Exception e)
         {
-            // A start failure is logged and reported as false, never thrown to the creating flow.
-            Serilog.Log.Warning(ex, "Starting the agent of folder session {SessionId} failed", prepared.Created.SessionId);
-            if (FolderPreparation == prepared.Preparation)
+            Serilog.Log.Warning(e, "Starting the agent of folder session {SessionId} failed", prepared.Created.SessionId);
+            // The preparation is detached only when it is still the one shown; a newer one on
+            // screen is left alone.
+            if (ReferenceEquals(FolderPreparation, prepared.Preparation))
                 DetachFolderPreparation(false);
-            return false;
+            return FolderAgentLaunchResult.Failed(e.Message);
         }
         finally
         {

@@ -218,7 +218,7 @@ public partial class AiPanelViewModel : ViewModelBase
     [ObservableProperty]
     private bool isWorkspaceScreenShown = true;
 
-    private readonly List<(FolderSessionPreparationViewModel, string)> _preparations = new();
+    private readonly List<(FolderSessionPreparationViewModel Preparation, string SourceRoot)> _preparations = new();
     private readonly Dictionary<string, Guid> _folderSessionByRoot = new(StringComparer.Ordinal);
     private readonly Dictionary<string, TerminalStartup> _pendingFirstLaunchByDir = new(StringComparer.Ordinal);
     private readonly HashSet<Guid> _folderDiscardsInFlight = new();

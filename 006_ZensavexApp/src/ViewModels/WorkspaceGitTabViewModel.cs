@@ -32,7 +32,7 @@ public sealed class WorkspaceGitTabViewModel : WorkspaceTabViewModel
     /// a Folder, so the ring and the commit header never name different ones.
     /// </summary>
     public override WorkspaceRowViewModel? ReviewBadgeNode =>
-        Panel.FolderReview?.Session ?? Panel.GitDetail?.Node;
+        (WorkspaceRowViewModel?)Panel.FolderReview?.Session ?? Panel.GitDetail?.Node;
 
     /// <summary>
     /// Follows the panel's Git tab selection; only selecting the tab is passed

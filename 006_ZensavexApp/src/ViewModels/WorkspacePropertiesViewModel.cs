@@ -536,7 +536,7 @@ public partial class WorkspacePropertiesViewModel : ViewModelBase
     private void OnNodePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (e.PropertyName is nameof(WorkspaceRowViewModel.AgentStatus)
-            or nameof(WorkspaceRowViewModel.BranchName)
+            or nameof(WorktreeNodeViewModel.BranchName)
             or nameof(WorkspaceRowViewModel.HarnessKind))
         {
             RaiseDerived();
@@ -1387,7 +1387,7 @@ public partial class WorkspacePropertiesViewModel : ViewModelBase
             else
             {
                 // No id is known: locate the one unclaimed session running in the worktree.
-                var located = await reader.ReadAsync(new HarnessUsageQuery(worktreePath, Claimed: claimed));
+                var located = await reader.ReadAsync(new HarnessUsageQuery(worktreePath, ExcludedIds: claimed));
                 // A located session must still date from this launch. The previously accepted id
                 // is offered as a fallback only when the caller keeps accepted bindings.
                 var belongs = located is not null
@@ -1630,7 +1630,7 @@ public partial class WorkspacePropertiesViewModel : ViewModelBase
             var statusline = usesClaudeTiers ? session?.Statusline : null;
 
             // Keyed by tab: the session knows which tab's shell started it.
-            AgentSessionUsage? tabSession = null;
+            ClaudeSessionUsage? tabSession = null;
             var pinnedTranscript = hook?.TranscriptPath ?? statusline?.TranscriptPath;
             var known = AgentCardFacts.Fresh(statusline, UtcNow())?.SessionId ?? hook?.SessionId;
             // A Claude transcript is read only when the hook or statusline pins a transcript path.
@@ -1812,7 +1812,7 @@ public partial class WorkspacePropertiesViewModel : ViewModelBase
     private void OnExtraSessionChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (e.PropertyName is nameof(AgentSessionCardViewModel.HasRows)
-            or nameof(AgentSessionCardViewModel.HasContextBar))
+            or "HasContextBar")
         {
             RaiseLimitRows();
         }
@@ -2241,7 +2241,7 @@ public partial class WorkspacePropertiesViewModel : ViewModelBase
         AgentCardFacts.Effort(
             FreshStatusline, Hook, Usage, PrimaryLaunch,
             _primaryEffectiveKind ?? _primaryHarnessKind ?? Row?.HarnessKind ?? _launch?.Kind,
-            Defaults, hasModel: ModelText is not null, HarnessUsage);
+            Defaults, modelKnown: ModelText is not null, HarnessUsage);
 
     private AgentCardFacts.Fact ContextFact =>
         AgentCardFacts.Context(FreshStatusline, Usage, HarnessUsage);
@@ -2729,7 +2729,7 @@ public partial class WorkspacePropertiesViewModel : ViewModelBase
         ? purpose switch
         {
             WorktreePurpose.Feature => "Feature",
-            WorktreePurpose.AgentWorkspace => "Agent workspace",
+            WorktreePurpose.Agent => "Agent workspace",
             _ => purpose.ToString()
         }
         : string.Empty;
