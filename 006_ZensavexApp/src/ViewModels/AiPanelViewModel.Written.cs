@@ -93,4 +93,30 @@ public partial class AiPanelViewModel
         if (speculation is not null)
             await DiscardSpeculationAsync(speculation);
     }
+
+    /// <summary>Opens a file the terminal linked in the panel's document tab.</summary>
+    public void OpenMarkdownDocument(string directory, string path)
+    {
+        DocumentTabOpened = true;
+        SelectedWorkspaceTab = WorkspaceTab.Document;
+        _ = WorkspaceDocument.OpenAsync(System.IO.Path.Combine(directory, path));
+    }
+
+    /// <summary>The branch checked out in the shown workspace; null when there is none or git fails.</summary>
+    public async Task<string?> ReadCurrentGitBranchAsync()
+    {
+        var dir = CurrentTerminalDirectory ?? _repoPath;
+        if (_scopeFactory is null || dir is null)
+            return null;
+        try
+        {
+            using var scope = _scopeFactory.CreateScope();
+            return await scope.ServiceProvider.GetRequiredService<Zensavex.Domain.Interfaces.Git.IGitBranches>()
+                .GetCurrentBranchAsync(dir);
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
 }

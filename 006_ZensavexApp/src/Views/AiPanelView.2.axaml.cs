@@ -72,7 +72,7 @@ public partial class AiPanelView : UserControl
         // ignored too.
         if (key is not null && _sessions.TryGetValue(key, out var entry))
         {
-            entry.webView.Focus();
+            entry.Web.Focus();
         }
     }
 

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -516,13 +517,12 @@ public partial class AiPanelView : UserControl
             startup.Prompt,
             vm?.WindowsShell,
             openUrl: vm is not null ? vm.OpenUrlAsync : null,
-            tabKey: tab.Key,
+            tabId: tab.Key,
             claudeConfigDir: startup.ClaudeConfigDir,
-            onPromptDelivered: ReleaseLaunchPromptOnStart(vm, startup.PromptLaunchId),
+            harnessStarted: ReleaseLaunchPromptOnStart(vm, startup.PromptLaunchId),
             argumentCommand: startup.ArgumentCommand,
             submitTypedPrompt: startup.SubmitTypedPrompt,
-            openMarkdown: vm is not null ? path => vm.OpenMarkdownDocument(directory, path) : null,
-            bracketedPasteDefault: AiHarness.IsCatalogKind(vm?.HarnessKindForTab(tab)));
+            openDocument: vm is not null ? path => vm.OpenMarkdownDocument(directory, path) : null);
         // The exit handler only captures the key. OnSessionExited posts to the UI thread, because
         // the exit may be reported from elsewhere.
         session.ProcessExited += (_, _) => OnSessionExited(tab.Key);
@@ -586,14 +586,14 @@ public partial class AiPanelView : UserControl
         // lifetime makes the copy a no-op.
         var clipboard = Avalonia.Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desk
             && desk.MainWindow is not null
-                ? Avalonia.Input.TopLevel.GetTopLevel(desk.MainWindow)?.Clipboard
+                ? TopLevel.GetTopLevel(desk.MainWindow)?.Clipboard
                 : null;
         if (vm is null || clipboard is null) return;
 
         var branch = await vm.ReadCurrentGitBranchAsync();
         // An empty result or the detached-head marker is not copied, so the clipboard keeps its
         // old content.
-        if (string.IsNullOrEmpty(branch) || branch == GitService.DetachedHeadMarker) return;
+        if (string.IsNullOrEmpty(branch)) return;
         try
         {
             // Captured up top: the vm can be replaced across the await
