@@ -1,0 +1,46 @@
+using Microsoft.Extensions.DependencyInjection;
+using Zensavex.App.ViewModels;
+using Zensavex.Application.Services;
+using Zensavex.Tests.Application;
+
+namespace Zensavex.Tests.App.Repos;
+
+public sealed class AiPanelTerminalTabTests
+{
+    [Fact]
+    public async Task Showing_a_new_worktree_in_the_agent_panel_opens_its_primary_terminal_tab_with_the_agent_startup()
+    {
+        await using var host = await AppCoreHost.StartAsync();
+        var path = RepoFixtures.Repository(host.Root);
+        var (repositoryId, _) = await RepoFixtures.AddAsync(host, path);
+
+        string worktreePath;
+        using (var scope = host.Scopes.CreateScope())
+        {
+            worktreePath = await scope.ServiceProvider.GetRequiredService<ITerminalWorktreeService>()
+                .CreateTerminalWorktreeAsync(repositoryId, "main", harnessKind: "claude",
+                    initialPrompt: "Explain the greeting");
+        }
+
+        // The panel as the main window builds it, over the application's scopes.
+        var panel = new AiPanelViewModel(host.Scopes);
+
+        await panel.ShowWorkspaceAsync(worktreePath, repositoryId);
+
+        Assert.Equal(worktreePath, panel.SelectedWorkspacePath);
+        var tab = Assert.Single(panel.LiveTabs);
+        Assert.True(tab.IsPrimary);
+        Assert.Equal(worktreePath, tab.Directory);
+        Assert.Equal(tab.Key, panel.CurrentSessionKey);
+        Assert.True(panel.IsTerminalHostVisible);
+        // The startup the view's terminal session launches with: the agent command in the worktree.
+        var startup = panel.LaunchStartupForTab(tab);
+        Assert.Equal("claude", AiHarnessKindOf(startup.Command));
+
+        // Showing it again keeps the one running tab instead of spawning another.
+        await panel.ShowWorkspaceAsync(worktreePath, repositoryId);
+        Assert.Single(panel.LiveTabs);
+    }
+
+    private static string? AiHarnessKindOf(string? command) => Zensavex.App.Services.AiHarness.InferKindFromCommandLine(command);
+}
