@@ -14,9 +14,9 @@ public partial class WorkflowEditorView : UserControl
     /// The converter is used as a markup extension, so ProvideValue is called with no service
     /// provider and its result cast to a converter.
     /// </summary>
-    private static object BuildToneConverter() => new NavToneBrushConverter().ProvideValue(null!);
+    private static IValueConverter CreateToneConverter() => new NavToneBrushConverter();
 
-    private static object BuildTriggerBrushConverter() => new WorkflowTriggerBrushConverter().ProvideValue(null!);
+    private static IValueConverter CreateTriggerConverter() => new WorkflowTriggerBrushConverter();
 
     // A menu row: a tone dot beside the label, an optional description and an optional monospace detail line.
     private static Control BuildMenuRow()
@@ -46,7 +46,7 @@ public partial class WorkflowEditorView : UserControl
             Width = 6, Height = 6, Margin = new Thickness(0, 5, 0, 0),
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top
         };
-        dot[!Shape.FillProperty] = new Binding("Tone") { Converter = (IValueConverter)BuildToneConverter() };
+        dot[!Shape.FillProperty] = new Binding("Tone") { Converter = CreateToneConverter() };
         grid.Children.Add(dot);
 
         var text = new StackPanel { Spacing = 2 };
@@ -79,7 +79,7 @@ public partial class WorkflowEditorView : UserControl
         detail[!TextBlock.TextProperty] = new Binding("Detail");
         // Read once from the application resources and not tracked, so a later theme change does
         // not update the detail font; throws if the resource or application is absent.
-        detail.FontFamily = (Avalonia.Media.FontFamily)Application.Current!.FindResource("MonoFontFamily")!;
+        detail.FontFamily = (Avalonia.Media.FontFamily)Avalonia.Application.Current!.FindResource("MonoFontFamily")!;
         detail[!Visual.IsVisibleProperty] = new Binding("HasDetail");
         detail.Bind(TextBlock.ForegroundProperty, detail.GetResourceObservable("TextFaintBrush"));
         text.Children.Add(detail);
