@@ -177,3 +177,23 @@ public partial class WorkflowCanvasView : WorkflowSurfaceView
 
     public override void FocusSurface() => WorkflowCanvas.Focus();
 }
+
+/// <summary>
+/// Hosts a workflow surface (the editor's canvas, a run's diagram) in the presenters the pages
+/// leave for it: the surface view model read from <paramref name="path"/> is shown through its view.
+/// </summary>
+internal static class WorkflowSurfaceHosting
+{
+    public static Control For(string path)
+    {
+        var host = new ContentControl
+        {
+            HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+            VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Stretch,
+        };
+        host.DataTemplates.Add(new Avalonia.Controls.Templates.FuncDataTemplate<Zensavex.App.ViewModels.WorkflowCanvasViewModel>(
+            (_, _) => new WorkflowCanvasView()));
+        host.Bind(ContentControl.ContentProperty, new Avalonia.Data.Binding(path));
+        return host;
+    }
+}

@@ -16,6 +16,7 @@ public partial class WorkflowEditorView
     public WorkflowEditorView()
     {
         InitializeComponent();
+        this.FindControl<Decorator>("WorkflowSurfacePresenter")!.Child = WorkflowSurfaceHosting.For("Surface");
     }
 
     /// <summary>One problem (<see cref="WorkflowProblemViewModel"/>): a tone dot, its label and its hint.</summary>

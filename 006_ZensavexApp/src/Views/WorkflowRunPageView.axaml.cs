@@ -46,7 +46,11 @@ public partial class WorkflowRunPageView : UserControl
     private Panel? diagramTab;
     private Decorator? diagramPresenter;
 
-    public WorkflowRunPageView() => InitializeComponent();
+    public WorkflowRunPageView()
+    {
+        InitializeComponent();
+        diagramPresenter!.Child = WorkflowSurfaceHosting.For("Diagram");
+    }
 
     /// <summary>
     /// Builds the whole tree in code. The deferred resources must be added before
