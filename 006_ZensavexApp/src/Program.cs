@@ -399,6 +399,7 @@ sealed class Program
                     services.AddSingleton<Zensavex.Application.Services.Accounts.ILinkedCredentialResolver>(sp =>
                         new Zensavex.Application.Services.Accounts.LinkedCredentialCache(
                             sp.GetRequiredService<Zensavex.App.Services.Accounts.LinkedCredentialSources>().ReadAsync));
+                    services.AddScoped<Zensavex.Application.Bootstrap.IAccountDiscoveryService, Zensavex.App.Services.Accounts.AccountDiscoveryService>();
                     services.AddSingleton<Zensavex.Application.Services.Accounts.ISignInScanner>(sp => new Zensavex.App.Services.Accounts.LocalSignInScanner(
                         sp.GetRequiredService<Zensavex.App.Services.Telemetry.LoginShellEnvironment>(),
                         sp.GetRequiredService<ILogger<Zensavex.App.Services.Accounts.LocalSignInScanner>>()));
