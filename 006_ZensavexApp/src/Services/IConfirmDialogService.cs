@@ -187,6 +187,8 @@ public interface IConfirmDialogService
     /// </summary>
     /// <param name="id">The stable workflow id, presented with the name.</param>
     Task<bool> ConfirmCloseMissingWorkflowAsync(string name, string id);
+    /// <summary>The first agent's launch failed: true to start it again.</summary>
+    Task<bool> ConfirmRestartFirstAgentAsync(FirstLaunchFailurePrompt prompt);
     /// <summary>
     /// Confirms converting a switch node to a condition, which removes
     /// <paramref name="removedBranches"/> of its branches.
