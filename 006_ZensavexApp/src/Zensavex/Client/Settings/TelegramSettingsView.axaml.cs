@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Zensavex.App.Views;
+
+public partial class TelegramSettingsView : UserControl
+{
+    public TelegramSettingsView()
+    {
+        InitializeComponent();
+    }
+}
