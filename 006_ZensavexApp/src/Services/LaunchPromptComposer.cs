@@ -20,6 +20,14 @@ public sealed class LaunchPromptComposer
     private readonly ConcurrentDictionary<string, string?> _extensionByLookup
         = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>The composer the program registers: the configured shell's flavour, and a command's extension as
+    /// found on PATH.</summary>
+    public LaunchPromptComposer(ILaunchPromptStore store, ILogger<LaunchPromptComposer> logger)
+        : this(store, logger, shell => TerminalShell.FlavorOf(TerminalShell.ResolveShellApp(shell)),
+            name => AgentCliLocator.Locate(name) is { } path ? Path.GetExtension(path) : null)
+    {
+    }
+
     internal LaunchPromptComposer(
         ILaunchPromptStore store,
         ILogger logger,
