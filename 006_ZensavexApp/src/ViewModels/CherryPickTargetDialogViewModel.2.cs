@@ -4,13 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Zensavex.Domain.ValueObjects;
 
 namespace Zensavex.App.ViewModels;
-/// <summary>
-/// Result of the cherry-pick target dialog.
-/// </summary>
-/// <param name="CreateNewWorktree">True when the user chose the manual "open a new worktree" path.</param>
-/// <param name="WorktreeId">Existing worktree id when <c>CreateNewWorktree</c> is false; otherwise <see cref="Guid.Empty"/>.</param>
-/// <param name="WorktreePath">Existing worktree path when <c>CreateNewWorktree</c> is false; otherwise empty.</param>
-public sealed record CherryPickTargetResult(bool CreateNewWorktree, Guid WorktreeId, string WorktreePath);
 
 /// <summary>
 /// View model for the "which worktree should get the picked commit?" dialog shown before a

@@ -393,9 +393,9 @@ public partial class MainWindowViewModel : ViewModelBase
                 outcome = await scope.ServiceProvider.GetRequiredService<IFolderSessionIntegrationService>()
                     .MergeIntoSourceAsync(request);
             },
-            operationDescription: "Merging " + rel + " into " + sourceBranch + "…",
-            successMessage: "Merged " + rel + " into " + sourceBranch + ".",
-            context: "Merge",
+            progressMessage: "Merging " + rel + " into " + sourceBranch + "…",
+            doneMessage: "Merged " + rel + " into " + sourceBranch + ".",
+            operationNoun: "Merge",
             onFailure: ex => this.ShowErrorDialogAsync("Couldn't merge " + rel, FolderMergeFailureText(ex)));
         }
         finally

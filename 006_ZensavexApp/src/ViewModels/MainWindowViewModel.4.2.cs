@@ -317,12 +317,6 @@ public partial class MainWindowViewModel : ViewModelBase
         //   1. Open the PR URL in the user's default browser.
         //   2. Offer the linked task's status change for the PR surface.
         var worktreeId = (sender as WorktreeDetailViewModel)?.Node.Id;
-        // The PR exists — record it on the folder's session.
-        if (sender is WorktreeDetailViewModel prCreatedDetail)
-        {
-            // The recording is fire-and-forget and does not delay the browser or the status offer.
-            _ = this.RecordFolderSessionPullRequestAsync(prCreatedDetail, url);
-        }
 
         _ = Dispatcher.UIThread.InvokeAsync(async () =>
         {

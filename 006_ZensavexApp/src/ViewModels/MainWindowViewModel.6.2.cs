@@ -300,7 +300,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (changes.HasFlag(SettingsRefresh.AgentOptions) && AiPanel is not null)
         {
             // Tab-bar menus hold point-in-time snapshots.
-            await AiPanel.RefreshAddTabOptionsAsync(force: true);
+            await AiPanel.RefreshAddTabOptionsAsync();
         }
 
         // Profile edits reach the open workspace's properties at commit

@@ -171,7 +171,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             // Paths are compared ordinally, so they must match exactly, including case and
             // trailing separators.
-            _highlightedRow = AllRepositories.SelectMany(r => r.AgentWorkspaces)
+            _highlightedRow = (WorkspaceRowViewModel?)AllRepositories.SelectMany(r => r.AgentWorkspaces)
                 .FirstOrDefault(w => string.Equals(w.Path, dir, StringComparison.Ordinal))
                 // Session rows are not the repos catalog's agent workspaces — without this lookup the
                 // folder session a directory change just reported never highlights.
