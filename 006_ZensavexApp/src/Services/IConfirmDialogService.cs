@@ -203,4 +203,5 @@ public interface IConfirmDialogService
     Task<bool> ConfirmStartOverSetupAsync(SetupDraftLoss draft);
     /// <summary>Asks before the Telegram bot (and its group, when one is chosen) is disconnected.</summary>
     Task<bool> ConfirmDisconnectTelegramAsync(string botUsername, string? groupTitle);
+    Task<bool> ConfirmRestartFirstAgentAsync(FirstLaunchFailurePrompt prompt);
 }

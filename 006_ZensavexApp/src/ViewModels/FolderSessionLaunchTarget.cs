@@ -96,6 +96,8 @@ public sealed record FolderAgentLaunchResult(
     /// other Launched result with no reason or refusal.
     /// </summary>
     public static FolderAgentLaunchResult Launched { get; } = new(FolderAgentLaunchDisposition.Launched);
+    /// <summary>The disposition as the onboarding attempt stores it ("launched", "held", "refused").</summary>
+    public string RecordedDisposition => Disposition.ToString().ToLowerInvariant();
     public static FolderAgentLaunchResult Held(string reason) => new(FolderAgentLaunchDisposition.Held, reason);
     /// <summary>
     /// The refusal is optional, so a refused launch can carry only a reason.

@@ -432,7 +432,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 default:
                     // With no progress reported this run, the recorded decision decides, along
                     // with whether setup declined this kind.
-                    row = AgentCheckRecord.ChecklistStatus(
+                    row = AgentStatusSetupRecord.ChecklistStatus(
                         kind,
                         _checklistStatusRecords.GetValueOrDefault(kind),
                         runner.IsInFlight(kind),
