@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Zensavex.App.Controls;
 
 namespace Zensavex.App.Views;
 
@@ -13,13 +14,13 @@ public partial class RepositoryPageView : UserControl
     /// <summary>
     /// Each template call builds a fresh control tree, so rows share no control instances.
     /// </summary>
-    internal static readonly FuncDataTemplate<object> CommitRowTemplate = new((_, _) => BuildCommitRow());
+    public static readonly FuncDataTemplate<object> CommitRowTemplate = new((_, _) => BuildCommitRow());
 
-    internal static readonly FuncTemplate<Panel?> NarrowItemsPanel = new(() => BuildStackPanel(4));
+    public static readonly FuncTemplate<Panel?> NarrowItemsPanel = new(() => BuildStackPanel(4));
 
-    internal static readonly FuncDataTemplate<object> LinkTemplate = new((_, _) => BuildLinkButton());
+    public static readonly FuncDataTemplate<object> LinkTemplate = new((_, _) => BuildLinkButton());
 
-    internal static readonly FuncTemplate<Panel?> WideItemsPanel = new(() => BuildStackPanel(8));
+    public static readonly FuncTemplate<Panel?> WideItemsPanel = new(() => BuildStackPanel(8));
 
     public RepositoryPageView()
     {
@@ -91,7 +92,7 @@ public partial class RepositoryPageView : UserControl
             TextAlignment = TextAlignment.Right,
             Margin = new Thickness(8, 0, 0, 0),
         };
-        date.Bind(TextBlock.TextProperty, new Binding("Date"));
+        date.Bind(TextBlock.TextProperty, new Binding("AtLocal"));
         date.Bind(TextBlock.ForegroundProperty, date.GetResourceObservable("TextFaintBrush"));
         Grid.SetColumn(date, 4);
         row.Children.Add(date);
