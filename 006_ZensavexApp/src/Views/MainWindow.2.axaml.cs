@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         var branchAction = new MenuItem();
         // The header and command come from the window's view-model, so one slot can offer a
         // different action per state; visibility and parameter still come from the row's item.
-        branchAction.Bind(HeaderedSelectingItemsControl.HeaderProperty, WindowViewModelBinding("BranchActionHeader"));
+        branchAction.Bind(MenuItem.HeaderProperty, WindowViewModelBinding("BranchActionHeader"));
         branchAction.Bind(IsVisibleProperty, new Binding("IsLocal"));
         branchAction.Bind(MenuItem.CommandProperty, WindowViewModelBinding("BranchActionCommand"));
         branchAction.Bind(MenuItem.CommandParameterProperty, new Binding("Branch"));
