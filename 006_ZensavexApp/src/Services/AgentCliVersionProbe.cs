@@ -15,6 +15,16 @@ public sealed class AgentCliVersionProbe
         => GetAsync(cliPath, null, cancellationToken);
 
     public async Task<CliVersion?> GetAsync(string cliPath, string? workingDirectory, CancellationToken cancellationToken = default)
+        => await RunAsync(cliPath, ["--version"], workingDirectory, Timeout, cancellationToken).ConfigureAwait(false) is { } output
+            ? CliVersion.TryParse(output)
+            : null;
+
+    /// <summary>
+    /// Runs a CLI with the augmented PATH and gives what it printed when it exits with 0; a CLI that cannot start,
+    /// fails or runs past <paramref name="timeout"/> gives null.
+    /// </summary>
+    internal static async Task<string?> RunAsync(string cliPath, IEnumerable<string> arguments, string? workingDirectory,
+        TimeSpan timeout, CancellationToken cancellationToken)
     {
         var start = new ProcessStartInfo(cliPath)
         {
@@ -27,7 +37,8 @@ public sealed class AgentCliVersionProbe
                 ? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
                 : workingDirectory,
         };
-        start.ArgumentList.Add("--version");
+        foreach (var argument in arguments)
+            start.ArgumentList.Add(argument);
         start.Environment["PATH"] = CliInstaller.BuildAugmentedPath();
 
         using var process = new Process { StartInfo = start };
@@ -43,10 +54,10 @@ public sealed class AgentCliVersionProbe
         var stdOut = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
         _ = process.StandardError.ReadToEndAsync(CancellationToken.None);
         using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        wait.CancelAfter(Timeout);
+        wait.CancelAfter(timeout);
         try
         {
-            await process.WaitForExitAsync(wait.Token);
+            await process.WaitForExitAsync(wait.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -54,6 +65,6 @@ public sealed class AgentCliVersionProbe
             cancellationToken.ThrowIfCancellationRequested();
             return null;
         }
-        return process.ExitCode == 0 ? CliVersion.TryParse(await stdOut) : null;
+        return process.ExitCode == 0 ? await stdOut.ConfigureAwait(false) : null;
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 
 namespace Zensavex.App.Services;
@@ -41,47 +40,8 @@ public sealed class CodexCliSurfaceReader
         }
     }
 
-    private static async Task<string?> RunAsync(string codex, CancellationToken cancellationToken)
-    {
-        var start = new ProcessStartInfo(codex)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            RedirectStandardInput = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-        };
-        start.ArgumentList.Add("debug");
-        start.ArgumentList.Add("models");
-        start.Environment["PATH"] = CliInstaller.BuildAugmentedPath();
-
-        using var process = new Process { StartInfo = start };
-        try
-        {
-            process.Start();
-        }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
-        {
-            return null;
-        }
-        process.StandardInput.Close();
-        var stdOut = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
-        _ = process.StandardError.ReadToEndAsync(CancellationToken.None);
-        using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        wait.CancelAfter(Timeout);
-        try
-        {
-            await process.WaitForExitAsync(wait.Token).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-            cancellationToken.ThrowIfCancellationRequested();
-            return null;
-        }
-        return process.ExitCode == 0 ? await stdOut.ConfigureAwait(false) : null;
-    }
+    private static Task<string?> RunAsync(string codex, CancellationToken cancellationToken)
+        => AgentCliVersionProbe.RunAsync(codex, ["debug", "models"], null, Timeout, cancellationToken);
 
     /// <summary>
     /// The model catalog Codex prints: a JSON object with a <c>models</c> array (or the bare
