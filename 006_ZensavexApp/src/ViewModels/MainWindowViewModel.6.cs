@@ -53,6 +53,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		{
 			await ZensavexAccount.LoadAsync();
 
+			WireGettingStartedChecklist();
 			// Loaded before the first refresh so setup eligibility is known from the start.
 			await Onboarding.LoadAsync();
 			await ReloadSetupStoreQuietlyAsync();
