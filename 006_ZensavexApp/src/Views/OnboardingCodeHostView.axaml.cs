@@ -108,7 +108,7 @@ public partial class OnboardingCodeHostView : UserControl
     private StackPanel BuildFoundSection(INameScope scope)
     {
         var section = Named(new StackPanel { Spacing = 8 }, "FoundSection", scope);
-        section.Bind(Visual.IsVisibleProperty, new Binding("ShowFoundAccounts"));
+        section.Bind(Visual.IsVisibleProperty, new Binding("ShowFoundSection"));
 
         var heading = new Grid
         {
@@ -174,7 +174,7 @@ public partial class OnboardingCodeHostView : UserControl
         openManual.Classes.Add("strong");
         openManual.HorizontalAlignment = HorizontalAlignment.Left;
         openManual.Content = "Connect another account with a token";
-        openManual.Bind(Visual.IsVisibleProperty, new Binding("CanOpenManual"));
+        openManual.Bind(Visual.IsVisibleProperty, new Binding("ShowManualLink"));
         openManual.Bind(Button.CommandProperty, new Binding("OpenManualCommand"));
         section.Children.Add(openManual);
 
@@ -310,7 +310,7 @@ public partial class OnboardingCodeHostView : UserControl
         var row = Named(new Grid(), "ConnectedRow", scope);
         row.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
         row.ColumnSpacing = 8;
-        row.Bind(Visual.IsVisibleProperty, new Binding("IsConnected"));
+        row.Bind(Visual.IsVisibleProperty, new Binding("IsSelectedConnected"));
 
         var icon = new LucideIcon
         {
@@ -324,7 +324,7 @@ public partial class OnboardingCodeHostView : UserControl
         var connectedText = Named(new TextBlock(), "ConnectedText", scope);
         Grid.SetColumn(connectedText, 1);
         connectedText.Classes.Add("onboarding-row-title");
-        connectedText.Bind(TextBlock.TextProperty, new Binding("ConnectedSummary"));
+        connectedText.Bind(TextBlock.TextProperty, new Binding("ConnectedText"));
         connectedText.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(connectedText);
 
@@ -336,7 +336,7 @@ public partial class OnboardingCodeHostView : UserControl
         useAnother.VerticalAlignment = VerticalAlignment.Center;
         // "Use another account" is shown only when CanUseAnotherAccount is true, even while the
         // connected row itself is visible.
-        useAnother.Bind(Visual.IsVisibleProperty, new Binding("CanUseAnotherAccount"));
+        useAnother.Bind(Visual.IsVisibleProperty, new Binding("ShowUseAnotherAccount"));
         useAnother.Bind(Button.CommandProperty, new Binding("UseAnotherAccountCommand"));
         row.Children.Add(useAnother);
 
@@ -372,10 +372,10 @@ public partial class OnboardingCodeHostView : UserControl
     private static StackPanel BuildSignInForm(INameScope scope)
     {
         var form = Named(new StackPanel { Spacing = 10 }, "SignInForm", scope);
-        form.Bind(Visual.IsVisibleProperty, new Binding("ShowSignInForm"));
+        form.Bind(Visual.IsVisibleProperty, new Binding("ShowForm"));
 
         var heading = new TextBlock();
-        heading.Bind(TextBlock.TextProperty, new Binding("SignInTitle"));
+        heading.Bind(TextBlock.TextProperty, new Binding("FormHeading"));
         heading.Classes.Add("onboarding-section");
         form.Children.Add(heading);
 
@@ -391,7 +391,7 @@ public partial class OnboardingCodeHostView : UserControl
         var permissions = Named(new TextBlock(), "PermissionsText", scope);
         permissions.Classes.Add("onboarding-host-note");
         permissions.VerticalAlignment = VerticalAlignment.Center;
-        permissions.Bind(TextBlock.TextProperty, new Binding("Permissions"));
+        permissions.Bind(TextBlock.TextProperty, new Binding("PermissionsText"));
         actions.Children.Add(permissions);
 
         var connect = Named(new Button(), "ConnectButton", scope);
@@ -415,13 +415,13 @@ public partial class OnboardingCodeHostView : UserControl
         row.ColumnSpacing = 12;
         // The whole CLI sign-in row is hidden when HasCli is false. The token fields below stay
         // visible either way.
-        row.Bind(Visual.IsVisibleProperty, new Binding("HasCli"));
+        row.Bind(Visual.IsVisibleProperty, new Binding("ShowCliButton"));
 
         var cliSignIn = Named(new Button(), "CliSignInButton", scope);
         cliSignIn.Classes.Add("outline");
         cliSignIn.Classes.Add("row-button");
         cliSignIn.VerticalAlignment = VerticalAlignment.Center;
-        cliSignIn.Bind(Button.CommandProperty, new Binding("CliSignInCommand"));
+        cliSignIn.Bind(Button.CommandProperty, new Binding("ImportFromCliCommand"));
 
         var buttonContent = new StackPanel
         {
@@ -436,7 +436,7 @@ public partial class OnboardingCodeHostView : UserControl
         });
 
         var buttonText = new TextBlock();
-        buttonText.Bind(TextBlock.TextProperty, new Binding("CliSignInLabel"));
+        buttonText.Bind(TextBlock.TextProperty, new Binding("CliButtonText"));
         buttonText.VerticalAlignment = VerticalAlignment.Center;
         buttonContent.Children.Add(buttonText);
 
@@ -447,7 +447,7 @@ public partial class OnboardingCodeHostView : UserControl
         Grid.SetColumn(note, 1);
         note.Classes.Add("onboarding-host-note");
         note.VerticalAlignment = VerticalAlignment.Center;
-        note.Bind(TextBlock.TextProperty, new Binding("CliNote"));
+        note.Bind(TextBlock.TextProperty, new Binding("CliHint"));
         row.Children.Add(note);
 
         return row;
@@ -496,8 +496,8 @@ public partial class OnboardingCodeHostView : UserControl
         createToken.Classes.Add("link");
         createToken.Classes.Add("strong");
         createToken.VerticalAlignment = VerticalAlignment.Center;
-        createToken.Bind(ContentControl.ContentProperty, new Binding("CreateTokenLabel"));
-        createToken.Bind(Button.CommandProperty, new Binding("CreateTokenCommand"));
+        createToken.Bind(ContentControl.ContentProperty, new Binding("TokenPageText"));
+        createToken.Bind(Button.CommandProperty, new Binding("OpenTokenPageCommand"));
         tokenRow.Children.Add(createToken);
 
         fields.Children.Add(tokenRow);
@@ -512,7 +512,7 @@ public partial class OnboardingCodeHostView : UserControl
         Grid.SetRow(serverBox, 1);
         Grid.SetColumn(serverBox, 1);
         serverBox.Classes.Add("field");
-        serverBox.Bind(TextBox.TextProperty, new Binding("Server"));
+        serverBox.Bind(TextBox.TextProperty, new Binding("ServerUrl"));
         serverBox.Bind(TextBox.WatermarkProperty, new Binding("ServerWatermark"));
         serverBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsConnecting"));
         // The server box takes its accessible name from the same ServerLabel text that its visible
