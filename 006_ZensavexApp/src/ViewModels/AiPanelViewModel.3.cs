@@ -150,6 +150,7 @@ public partial class AiPanelViewModel : ViewModelBase
         long? dialogMs = null;
         ReservedTerminalSlot? reservedSlot = null;
         Guid? reservedStandaloneId = null;
+        string? onboardingTask = null;
         using (var scope = _scopeFactory.CreateScope())
         {
             var dialogs = scope.ServiceProvider.GetService<IDialogService>();
@@ -216,7 +217,7 @@ public partial class AiPanelViewModel : ViewModelBase
                 if (onboarding is not null)
                 {
                     dialogVm.EnterOnboarding(onboarding);
-                    dialogVm.BeforeCloseAsync = (_, _) => CloseSpeculationBeforeOnboardingCloseAsync(speculation!);
+                    dialogVm.BeforeCloseAsync = (_, text) => { onboardingTask = text; return CloseSpeculationBeforeOnboardingCloseAsync(speculation!); };
                 }
                 dialogVm.ApplyDefaults(defaults);   // progressive: fields appear, then become interactive
                 if (onboarding is not null)
@@ -332,6 +333,13 @@ public partial class AiPanelViewModel : ViewModelBase
                         launch.ClaudeProfileId,
                         initialPrompt);
                 }
+            }
+            if (onboarding is not null && choices is not null)
+            {
+                // No service reserves a slot ahead of the create, so the first launch's attempt is
+                // saved against the workspace just made, before its primary tab opens.
+                reservedSlot = new ReservedTerminalSlot(effectiveRepositoryId, Guid.NewGuid().ToString("N"), worktreePath, choices.BaseBranch);
+                await onboarding.SaveAttemptAsync(new OnboardingReservation.Worktree(reservedSlot), choices, onboardingTask ?? choices.Prompt);
             }
             _repositoryId = effectiveRepositoryId;
             // The opened workspace is now the window's context.
