@@ -287,6 +287,13 @@ public partial class MainWindowViewModel
                     if (automationConnection is not null)
                         opened.Automation.ExpandedConnection = automationConnection;
                     return opened;
+                },
+                // What the window asked for on its way out runs once it is gone.
+                onClosed: async settings =>
+                {
+                    if (settings.PendingReportProblem) await OpenReportProblemAsync();
+                    else if (settings.PendingSetupWizard) await RunGettingStartedAsync();
+                    else if (settings.PendingUpdateDownload is not null) await CheckForUpdatesAsync();
                 });
         }
         finally
