@@ -30,7 +30,8 @@
   var host = window.zensavexHostOptions || {};
   for (var k in host) { options[k] = host[k]; }
 
-  var term = new Terminal.Terminal(options);
+  // The xterm.js bundle puts its exports on the global object, so Terminal is the class itself.
+  var term = new Terminal(options);
   var fit = new FitAddon.FitAddon();
   term.loadAddon(fit);
   term.loadAddon(new WebLinksAddon.WebLinksAddon(function (event, uri) { post({ type: 'openLink', url: uri }); }));
