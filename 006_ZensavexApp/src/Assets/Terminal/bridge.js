@@ -25,6 +25,9 @@
     fontSize: 13,
     scrollback: 10000,
     allowProposedApi: true,
+    // Porta.Pty 1.0.7 starts Linux PTYs with opost/onlcr off, so a bare \n from the shell must
+    // also return to column 0 here.
+    convertEol: true,
     theme: { background: '#1e1e1e' }
   };
   var host = window.zensavexHostOptions || {};
