@@ -310,8 +310,13 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnAnyActionCloseFlyouts(object? sender, RoutedEventArgs e)
     {
-        RepositoryPickerButton?.Flyout?.Hide();
-        BranchPickerButton?.Flyout?.Hide();
+        // Posted: a hidden flyout's buttons lose their data context, and with it the command the
+        // clicked button runs right after this handler.
+        Dispatcher.UIThread.Post(() =>
+        {
+            RepositoryPickerButton?.Flyout?.Hide();
+            BranchPickerButton?.Flyout?.Hide();
+        });
     }
 
     private void OnAddRepositoryMenuRequested(object? sender, RoutedEventArgs e)
