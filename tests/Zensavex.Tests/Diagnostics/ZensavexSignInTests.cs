@@ -20,16 +20,7 @@ public sealed class ZensavexSignInTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _server = await StandInServer.StartAsync();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton(TimeProvider.System);
-        services.AddSingleton<IAppPaths>(new AppCoreHost.TempAppPaths(_root));
-        services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
-        services.AddSingleton<IFilesystemOpener, Browser>();
-        services.AddSingleton<ICredentialStore>(new FileCredentialStore(Path.Combine(_root, "credentials")));
-        ZensavexServerComposition.AddZensavexServerAccount(services, "1.4.2", allowLoopbackHttp: true,
-            new ZensavexAccountOptions(AllowCustomServer: true, "account.json"));
-        _services = services.BuildServiceProvider();
+        _services = ComposeAccount(_root);
     }
 
     public async Task DisposeAsync()
@@ -69,9 +60,7 @@ public sealed class ZensavexSignInTests : IAsyncLifetime
     [Fact]
     public async Task Device_key_is_registered_by_answering_the_sealed_challenge()
     {
-        var account = _services.GetRequiredService<ZensavexServerAccountService>();
-        Assert.Null(await account.BeginSignInAsync(ZensavexSignInTarget.Address(_server.Origin)));
-        await account.LastSignIn!.WaitAsync(TimeSpan.FromSeconds(30));
+        var account = await SignInAsync(_services, _server);
 
         Assert.Null(await account.SetUpDeviceKeyAsync());
 
@@ -83,9 +72,7 @@ public sealed class ZensavexSignInTests : IAsyncLifetime
     [Fact]
     public async Task A_session_ended_on_the_server_parks_the_account()
     {
-        var account = _services.GetRequiredService<ZensavexServerAccountService>();
-        Assert.Null(await account.BeginSignInAsync(ZensavexSignInTarget.Address(_server.Origin)));
-        await account.LastSignIn!.WaitAsync(TimeSpan.FromSeconds(30));
+        var account = await SignInAsync(_services, _server);
         _server.RevokeAll();
 
         await Assert.ThrowsAsync<ZensavexServerSignedOutException>(
@@ -100,9 +87,7 @@ public sealed class ZensavexSignInTests : IAsyncLifetime
     [Fact]
     public async Task Sign_out_revokes_at_the_server_and_forgets_the_sign_in()
     {
-        var account = _services.GetRequiredService<ZensavexServerAccountService>();
-        Assert.Null(await account.BeginSignInAsync(ZensavexSignInTarget.Address(_server.Origin)));
-        await account.LastSignIn!.WaitAsync(TimeSpan.FromSeconds(30));
+        var account = await SignInAsync(_services, _server);
         var signedIn = await account.GetViewAsync();
 
         Assert.Equal(ZensavexSignOutResult.Recut, await account.SignOutAsync("someone-else"));
@@ -111,6 +96,30 @@ public sealed class ZensavexSignInTests : IAsyncLifetime
         Assert.Equal(ZensavexServerAccountPhase.SignedOut, (await account.GetViewAsync()).Phase);
         Assert.Equal(0, _server.LiveRefreshTokens);
         Assert.Empty(Directory.EnumerateFiles(ZensavexServerAccountStore.SecretsRootOf(_root), "*", SearchOption.AllDirectories));
+    }
+
+    /// <summary>The account services as the app composes them, on a temp data root.</summary>
+    internal static ServiceProvider ComposeAccount(string root)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton(TimeProvider.System);
+        services.AddSingleton<IAppPaths>(new AppCoreHost.TempAppPaths(root));
+        services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
+        services.AddSingleton<IFilesystemOpener, Browser>();
+        services.AddSingleton<ICredentialStore>(new FileCredentialStore(Path.Combine(root, "credentials")));
+        ZensavexServerComposition.AddZensavexServerAccount(services, "1.4.2", allowLoopbackHttp: true,
+            new ZensavexAccountOptions(AllowCustomServer: true, "account.json"));
+        return services.BuildServiceProvider();
+    }
+
+    /// <summary>Signs in at the server through the loopback redirect and waits for it to be filed.</summary>
+    internal static async Task<ZensavexServerAccountService> SignInAsync(IServiceProvider services, StandInServer server)
+    {
+        var account = services.GetRequiredService<ZensavexServerAccountService>();
+        Assert.Null(await account.BeginSignInAsync(ZensavexSignInTarget.Address(server.Origin)));
+        await account.LastSignIn!.WaitAsync(TimeSpan.FromSeconds(30));
+        return account;
     }
 
     /// <summary>The browser: follows the authorization URL's redirect back to the loopback listener.</summary>

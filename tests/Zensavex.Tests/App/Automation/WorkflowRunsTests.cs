@@ -12,30 +12,10 @@ public sealed class WorkflowRunsTests
     public async Task A_workflow_started_by_hand_from_the_runs_list_runs_to_its_end_and_its_page_and_row_show_it()
     {
         await using var host = await AutomationHost.StartAsync();
-        var paths = host.Services.GetRequiredService<IAutomationPaths>();
-        Directory.CreateDirectory(paths.WorkflowsRoot);
-        File.WriteAllText(Path.Combine(paths.WorkflowsRoot, "close-out" + WorkflowLibrary.Extension), """
-            schemaVersion: 1
-            name: Close out
-            nodes:
-              T1:
-                type: trigger
-                event: zensavex.manual
-                next: DONE
-              DONE:
-                type: end
-                status: completed
-            """);
-
-        WorkflowRunPorts ports;
-        using (var scope = host.Scopes.CreateScope())
-            ports = WorkflowRunPorts.Resolve(scope.ServiceProvider);
-        var runs = new WorkflowRunsViewModel(ports);
+        var runs = RunsListOfCloseOut(host, out var ports);
         Assert.True(runs.CanStart);
         string? opened = null;
         runs.OpenRequested += (_, id) => opened = id;
-        runs.SetStartChoices([new WorkflowStartChoice("close-out", "Close out")]);
-        runs.StartWorkflow = runs.StartChoices.Single();
 
         await runs.StartCommand.ExecuteAsync(null);
         Assert.Null(runs.StartError);
@@ -59,6 +39,22 @@ public sealed class WorkflowRunsTests
     public async Task With_automation_switched_off_a_start_is_refused_on_the_runs_list_and_no_run_opens()
     {
         await using var host = await AutomationHost.StartAsync(automationOn: false);
+        var runs = RunsListOfCloseOut(host, out _);
+        string? opened = null;
+        runs.OpenRequested += (_, id) => opened = id;
+
+        await runs.StartCommand.ExecuteAsync(null);
+
+        Assert.Equal(Zensavex.Application.Services.Automation.Runs.RunEngineHost.OffRefusal, runs.StartError);
+        Assert.Null(opened);
+        await runs.RefreshAsync();
+        Assert.True(runs.IsEmpty);
+    }
+
+    /// <summary>The runs list over the program's run ports, with "Close out" (started by hand, straight to a
+    /// completed end) in the library and chosen to start.</summary>
+    private static WorkflowRunsViewModel RunsListOfCloseOut(AutomationHost host, out WorkflowRunPorts ports)
+    {
         var paths = host.Services.GetRequiredService<IAutomationPaths>();
         Directory.CreateDirectory(paths.WorkflowsRoot);
         File.WriteAllText(Path.Combine(paths.WorkflowsRoot, "close-out" + WorkflowLibrary.Extension), """
@@ -73,20 +69,12 @@ public sealed class WorkflowRunsTests
                 type: end
                 status: completed
             """);
-        WorkflowRunPorts ports;
+
         using (var scope = host.Scopes.CreateScope())
             ports = WorkflowRunPorts.Resolve(scope.ServiceProvider);
         var runs = new WorkflowRunsViewModel(ports);
-        string? opened = null;
-        runs.OpenRequested += (_, id) => opened = id;
         runs.SetStartChoices([new WorkflowStartChoice("close-out", "Close out")]);
         runs.StartWorkflow = runs.StartChoices.Single();
-
-        await runs.StartCommand.ExecuteAsync(null);
-
-        Assert.Equal(Zensavex.Application.Services.Automation.Runs.RunEngineHost.OffRefusal, runs.StartError);
-        Assert.Null(opened);
-        await runs.RefreshAsync();
-        Assert.True(runs.IsEmpty);
+        return runs;
     }
 }

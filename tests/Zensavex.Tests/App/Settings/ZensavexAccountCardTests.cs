@@ -24,16 +24,7 @@ public sealed class ZensavexAccountCardTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _server = await StandInServer.StartAsync();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton(TimeProvider.System);
-        services.AddSingleton<IAppPaths>(new AppCoreHost.TempAppPaths(_root));
-        services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
-        services.AddSingleton<IFilesystemOpener, ZensavexSignInTests.Browser>();
-        services.AddSingleton<ICredentialStore>(new FileCredentialStore(Path.Combine(_root, "credentials")));
-        ZensavexServerComposition.AddZensavexServerAccount(services, "1.4.2", allowLoopbackHttp: true,
-            new ZensavexAccountOptions(AllowCustomServer: true, "account.json"));
-        _services = services.BuildServiceProvider();
+        _services = ZensavexSignInTests.ComposeAccount(_root);
     }
 
     public async Task DisposeAsync()
@@ -46,9 +37,7 @@ public sealed class ZensavexAccountCardTests : IAsyncLifetime
     [Fact]
     public async Task A_session_ended_at_the_server_shows_the_card_parked_with_a_sign_in_again()
     {
-        var account = _services.GetRequiredService<ZensavexServerAccountService>();
-        Assert.Null(await account.BeginSignInAsync(ZensavexSignInTarget.Address(_server.Origin)));
-        await account.LastSignIn!.WaitAsync(TimeSpan.FromSeconds(30));
+        var account = await ZensavexSignInTests.SignInAsync(_services, _server);
 
         var card = new ZensavexAccountSettingsViewModel(_services.GetRequiredService<IServiceScopeFactory>());
         await card.LoadAsync();

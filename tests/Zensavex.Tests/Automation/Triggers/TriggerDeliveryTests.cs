@@ -39,20 +39,9 @@ public sealed class TriggerDeliveryTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _server = await StandInServer.StartAsync();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton(TimeProvider.System);
-        services.AddSingleton<IAppPaths>(new AppCoreHost.TempAppPaths(_root));
-        services.AddSingleton<IFolderFileSystem, FolderFileSystem>();
-        services.AddSingleton<IFilesystemOpener, ZensavexSignInTests.Browser>();
-        services.AddSingleton<ICredentialStore>(new FileCredentialStore(Path.Combine(_root, "credentials")));
-        ZensavexServerComposition.AddZensavexServerAccount(services, "1.4.2", allowLoopbackHttp: true,
-            new ZensavexAccountOptions(AllowCustomServer: true, "account.json"));
-        _services = services.BuildServiceProvider();
+        _services = ZensavexSignInTests.ComposeAccount(_root);
 
-        var account = _services.GetRequiredService<ZensavexServerAccountService>();
-        Assert.Null(await account.BeginSignInAsync(ZensavexSignInTarget.Address(_server.Origin)));
-        await account.LastSignIn!.WaitAsync(TimeSpan.FromSeconds(30));
+        var account = await ZensavexSignInTests.SignInAsync(_services, _server);
         Assert.Null(await account.SetUpDeviceKeyAsync());
     }
 
