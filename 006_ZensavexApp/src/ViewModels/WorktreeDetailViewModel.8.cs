@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Zensavex.Domain;
+using Zensavex.Domain.Enums;
 
 namespace Zensavex.App.ViewModels;
 
@@ -127,4 +128,97 @@ public partial class WorktreeDetailViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(PushBadge))]
     [NotifyPropertyChangedFor(nameof(CanForcePush))]
     private int aheadCount;
+
+    // The change handlers of the fields above, from WorktreeDetailViewModel.10.cs (left out):
+    // without them no piece loads the selected file's diff or re-evaluates Commit/Push/Pull.
+    /// <summary>
+    /// Maps a graph row index to its commit. Any index outside GraphRows (for example -1 when
+    /// nothing is selected) clears the history selection instead of throwing.
+    /// </summary>
+    partial void OnSelectedGraphIndexChanged(int value)
+    {
+        if (value < 0 || value >= GraphRows.Count)
+        {
+            SelectedHistoryItem = null;
+            return;
+        }
+
+        SelectedHistoryItem = GraphRows[value].Commit;
+    }
+
+    partial void OnCommitSummaryChanged(string value) => CommitCommand.NotifyCanExecuteChanged();
+
+    /// <summary>
+    /// Turning amend on starts the message prefill without awaiting it. Turning it off wipes both
+    /// message fields, so the draft typed before amending is not restored.
+    /// </summary>
+    partial void OnIsAmendingChanged(bool value)
+    {
+        CommitCommand.NotifyCanExecuteChanged();
+
+        if (value)
+        {
+            _ = PrefillAmendMessageAsync();
+        }
+        else
+        {
+            CommitSummary = string.Empty;
+            CommitDescription = string.Empty;
+        }
+    }
+
+    partial void OnIsCommittingChanged(bool value) => NotifyNetworkCanExecuteChanged();
+
+    partial void OnIsPushingChanged(bool value) => NotifyNetworkCanExecuteChanged();
+
+    partial void OnIsPullingChanged(bool value) => NotifyNetworkCanExecuteChanged();
+
+    partial void OnIsFetchingChanged(bool value) => NotifyNetworkCanExecuteChanged();
+
+    /// <summary>
+    /// Changes made before _pullStrategyLoaded is set are not persisted. This keeps the value just
+    /// read from config from being written straight back.
+    /// </summary>
+    partial void OnPullStrategyChanged(PullStrategy value)
+    {
+        if (!_pullStrategyLoaded)
+        {
+            return;
+        }
+
+        // The save is not awaited, so the property setter returns before the value is stored.
+        _ = PersistPullStrategyAsync(value);
+    }
+
+    /// <summary>
+    /// Blame and any PR diff lines belong to the previous selection, so they are reset before
+    /// anything else. EffectiveDiffLines and EffectiveDiffHeader are raised so the view drops the
+    /// PR diff.
+    /// </summary>
+    partial void OnSelectedFileChanged(FileStatusRowViewModel? value)
+    {
+        OnPropertyChanged(nameof(CanStashSelectedFiles));
+        ClearBlame();
+        _prDiffLines.Clear();
+        OnPropertyChanged(nameof(EffectiveDiffLines));
+        OnPropertyChanged(nameof(EffectiveDiffHeader));
+        if (value is not null)
+        {
+            // The diff load is not awaited; selection changes return immediately while the diff
+            // loads.
+            _ = LoadDiffAsyncCore(value);
+        }
+        else
+        {
+            // With no selection, all diff state is reset. Clearing _lastDiffKey makes the next
+            // load of the same file reassign the document instead of being skipped as unchanged.
+            SelectedDiff = string.Empty;
+            DiffLines.Clear();
+            SelectedDiffDocument = null;
+            IsLoadingDiff = false;
+            IsCombinedChangesDiff = false;
+            _lastDiffKey = null;
+            OnPropertyChanged(nameof(EffectiveDiffLines));
+        }
+    }
 }

@@ -45,4 +45,31 @@ public sealed class WorktreeCommitTests
         Assert.Equal("Add notes", RepoFixtures.Git(path, "log", "-1", "--format=%s"));
         Assert.Equal(string.Empty, detail.CommitSummary);
     }
+
+    [Fact]
+    public async Task Selecting_a_changed_file_shows_its_diff_and_a_typed_summary_enables_commit()
+    {
+        await using var host = await AppCoreHost.StartAsync();
+        var path = RepoFixtures.Repository(host.Root);
+        var (repositoryId, worktreeId) = await RepoFixtures.AddAsync(host, path);
+        WorktreeNodeViewModel node;
+        using (var scope = host.Scopes.CreateScope())
+        {
+            var worktrees = await scope.ServiceProvider.GetRequiredService<IRepoService>().ListWorktreesAsync(repositoryId);
+            node = new WorktreeNodeViewModel(worktrees.Single(w => w.Id == worktreeId));
+        }
+        var detail = new WorktreeDetailViewModel(node, host.Scopes, false, true);
+        File.WriteAllText(Path.Combine(path, "greeting.txt"), "hello\nagain\n");
+        await detail.LoadStatusCommand.ExecuteAsync(null);
+
+        // The list box sets SelectedFile; its change handler loads the diff the pane shows.
+        detail.SelectedFile = Assert.Single(detail.StatusRows);
+        await RepoFixtures.WaitUntil(() => detail.EffectiveDiffLines.Any(l => l.Text == "+again"));
+
+        // The Commit button follows CanExecuteChanged, raised as the summary is typed.
+        var raised = false;
+        detail.CommitCommand.CanExecuteChanged += (_, _) => raised = true;
+        detail.CommitSummary = "Say it again";
+        Assert.True(raised);
+    }
 }
