@@ -14,13 +14,13 @@ public partial class CliGitEngine
     // ---- IGitRemotes ----
 
     public Task PushAsync(string worktreePath, string remoteName, string branchName, CancellationToken cancellationToken = default)
-        => PushCoreAsync(worktreePath, ["push", remoteName, "refs/heads/" + branchName], remoteName, cancellationToken);
+        => PushCoreAsync(worktreePath, ["push", remoteName, branchName is null ? "HEAD" : "refs/heads/" + branchName], remoteName, cancellationToken);
 
     public Task PushSetUpstreamAsync(string worktreePath, string remoteName, string branchName, CancellationToken cancellationToken = default)
         => PushCoreAsync(worktreePath, ["push", "--set-upstream", remoteName, branchName], remoteName, cancellationToken);
 
     public Task ForcePushWithLeaseAsync(string worktreePath, string remoteName, string branchName, CancellationToken cancellationToken = default)
-        => PushCoreAsync(worktreePath, ["push", "--force-with-lease", remoteName, "refs/heads/" + branchName], remoteName, cancellationToken);
+        => PushCoreAsync(worktreePath, ["push", "--force-with-lease", remoteName, branchName is null ? "HEAD" : "refs/heads/" + branchName], remoteName, cancellationToken);
 
     private async Task PushCoreAsync(string worktreePath, IReadOnlyList<string> args, string remoteName, CancellationToken cancellationToken)
     {
@@ -51,7 +51,7 @@ public partial class CliGitEngine
                 break;
         }
         args.Add(remoteName);
-        args.Add(branchName);
+        if (branchName is not null) args.Add(branchName);
         ProcessOutput result = await RunGitWithArgsListAsync(worktreePath, args, cancellationToken, LongOpTimeout).ConfigureAwait(false);
         if (result.ExitCode == 0)
         {
