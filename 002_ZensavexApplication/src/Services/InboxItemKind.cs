@@ -4,7 +4,6 @@ namespace Zensavex.Application.Services;
 public enum InboxItemKind
 {
     PullRequest,
-    Issue,
     Task,
     Handoff
 }

@@ -159,7 +159,7 @@ public class InboxLifecycleService : IInboxLifecycleService
         Action<AssignedIssue> stampIssue, Action<InboxPullRequest> stampPullRequest,
         CancellationToken cancellationToken)
     {
-        if (kind == InboxItemKind.Issue)
+        if (kind == InboxItemKind.Task)
         {
             var issue = await _issues.FindAsync(id, cancellationToken);
             // An unknown id returns before saving, so nothing is written.

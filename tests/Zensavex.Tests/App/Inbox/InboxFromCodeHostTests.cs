@@ -56,6 +56,25 @@ public sealed class InboxFromCodeHostTests
     }
 
     [Fact]
+    public async Task Archiving_a_task_row_moves_it_to_the_archive_pane()
+    {
+        using var server = CodeHostStandIn.Start(Data);
+        await using var host = await AppCoreHost.StartAsync(GuiServices);
+        using (var scope = host.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>()
+                .AddGitHubPatAsync("ghp_test_token", server.BaseUrl);
+        }
+        var inbox = new InboxPanelViewModel(host.Scopes, isOnScreen: false);
+        await inbox.RefreshCommand.ExecuteAsync(null);
+
+        await inbox.ArchiveCommand.ExecuteAsync(Assert.Single(inbox.VisibleEvents));
+
+        Assert.Empty(inbox.VisibleEvents);
+        Assert.Equal(1, inbox.ArchivedCount);
+    }
+
+    [Fact]
     public async Task A_failing_account_read_is_called_out_above_the_list()
     {
         using var server = CodeHostStandIn.Start(Data);
