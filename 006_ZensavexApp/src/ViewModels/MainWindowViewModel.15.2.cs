@@ -13,6 +13,7 @@ namespace Zensavex.App.ViewModels;
 public partial class MainWindowViewModel : ViewModelBase
 {
 	/// <summary>Choose the session to discard, ask what to do about the work it shipped, tear it down.</summary>
+	[CommunityToolkit.Mvvm.Input.RelayCommand]
 	private async Task DiscardFolderSessionAsync(FolderSessionNodeViewModel session)
 	{
 		if (session is null || _scopeFactory is null)

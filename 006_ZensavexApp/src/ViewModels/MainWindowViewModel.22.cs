@@ -24,6 +24,7 @@ namespace Zensavex.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
+    [RelayCommand]
     private async Task RunFolderSessionRecoveryActionAsync(FolderSessionRecoveryActionItem item)
     {
         if (item is null || _scopeFactory is null)
