@@ -87,6 +87,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         var coauthors = false;
         var automation = false;
+        var isolated = false;
         try
         {
             using var scope = _scopeFactory?.CreateScope();
@@ -100,6 +101,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     coauthors = await settings.GetBoolAsync("experimental.coauthors", false);
                 }
                 automation = await settings.GetBoolAsync("experimental.automation", false);
+                isolated = await settings.GetBoolAsync("experimental.isolatedFolderSessions", false);
             }
         }
         catch (Exception ex)
@@ -120,6 +122,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // never leaves one toggle new and the other stale.
         ShowCoauthors = coauthors;
         ShowAutomation = automation;
+        IsolatedFolderSessions = isolated;
     }
 
     /// <summary>
