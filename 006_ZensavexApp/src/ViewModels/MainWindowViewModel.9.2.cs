@@ -238,7 +238,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var preparing = session is { IsPreparing: true, Id: var preparingSession }
             && AiPanel?.HasLivePreparation(preparingSession) == true;
         var landsInTerminal = !session.IsBeingRemoved
-            && (session.CanLaunchAgent || session.State == FolderSessionState.Completed);
+            && (session.CanLaunchAgent || session.State == FolderSessionState.Running);
         // Without a panel, or with a session that can neither prepare nor open a terminal, the
         // user gets the folder page with the session focused.
         if (AiPanel == null || !preparing && !landsInTerminal)
