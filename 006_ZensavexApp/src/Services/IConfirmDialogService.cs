@@ -161,6 +161,11 @@ public interface IConfirmDialogService
         FolderSessionDiscardPrompt prompt,
         Func<CancellationToken, Task<FolderSessionDiscardImpact>> loadImpact);
 
+    /// <summary>Deletes a standalone session: its own folder with what it holds, or a folder's session's link.</summary>
+    Task<bool> ConfirmDeleteStandaloneSessionAsync(
+        StandaloneSessionDeletePrompt prompt,
+        Func<CancellationToken, Task<Zensavex.Application.Dto.StandaloneSessions.StandaloneSessionContents>> loadContents);
+
     /// <summary>
     /// Each of these folder and workflow prompts returns true only for the confirming action. Any
     /// other dismissal reports false, and the caller does nothing.

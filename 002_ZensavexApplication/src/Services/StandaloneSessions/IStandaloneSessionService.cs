@@ -20,4 +20,10 @@ public interface IStandaloneSessionService
 
     /// <summary>Records the id the agent gave its own conversation, so the session can resume it.</summary>
     Task RecordResumeSessionAsync(Guid sessionId, string agentSessionId, CancellationToken cancellationToken = default);
+
+    /// <summary>Sets the user's own name for the session; a blank name restores the predefined one.</summary>
+    Task RenameAsync(Guid sessionId, string? name, CancellationToken cancellationToken = default);
+
+    /// <summary>Deletes the session: its own folder with every file in it, or, for a folder's session, only its link.</summary>
+    Task<StandaloneSessionDeleteResult> DeleteAsync(Guid sessionId, CancellationToken cancellationToken = default);
 }

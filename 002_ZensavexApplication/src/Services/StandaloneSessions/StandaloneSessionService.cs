@@ -74,6 +74,41 @@ internal sealed class StandaloneSessionService : IStandaloneSessionService
             await _unitOfWork.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
     }
 
+    public async Task RenameAsync(Guid sessionId, string? name, CancellationToken cancellationToken = default)
+    {
+        var session = await _sessions.FindAsync(sessionId, cancellationToken).ConfigureAwait(false)
+            ?? throw new StandaloneSessionNotFoundException(sessionId);
+        if (session.Rename(name))
+            await _unitOfWork.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task<StandaloneSessionDeleteResult> DeleteAsync(Guid sessionId, CancellationToken cancellationToken = default)
+    {
+        var session = await _sessions.FindAsync(sessionId, cancellationToken).ConfigureAwait(false);
+        if (session is null)
+            return new StandaloneSessionDeleteResult(StandaloneSessionDeleteOutcome.AlreadyGone, "");
+        var dataRoot = FolderSessionDataRoot.Resolve(_fileSystem, _appPaths.DataRoot);
+        var root = session.WorkspaceRoot;
+        if (session.FolderId is not null)
+        {
+            // A folder's session only drops its own link (in Zensavex's links area); the folder it names stays.
+            if (!FolderLinkLayout.TryParse(dataRoot, root, out _, out var relative) || relative.Length != 0)
+                return new StandaloneSessionDeleteResult(StandaloneSessionDeleteOutcome.FolderNotOwned, "");
+            if (_fileSystem.Lstat(root).Exists)
+                File.Delete(Path.TrimEndingDirectorySeparator(root));
+        }
+        else if (Directory.Exists(root))
+        {
+            // Only the session's own directory under the standalone storage is deleted.
+            if (!StandaloneSessionLayout.IsOwnedSessionDirectory(dataRoot, root))
+                return new StandaloneSessionDeleteResult(StandaloneSessionDeleteOutcome.FolderNotOwned, "");
+            Directory.Delete(root, recursive: true);
+        }
+        _sessions.Remove(session);
+        await _unitOfWork.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        return new StandaloneSessionDeleteResult(StandaloneSessionDeleteOutcome.Deleted, "");
+    }
+
     private static StandaloneSessionItem ToItem(StandaloneSession s) => new(
         s.Id,
         s.SessionKey,
