@@ -59,7 +59,7 @@ public abstract partial class WorkflowInspectorFieldViewModel : ObservableObject
         return field.Control switch
         {
             WorkflowFormControl.Text or WorkflowFormControl.Multiline
-                or WorkflowFormControl.Number or WorkflowFormControl.Expression
+                or WorkflowFormControl.Number or WorkflowFormControl.Expression or WorkflowFormControl.Suggest
                 => new WorkflowInspectorTextFieldViewModel(host, field, canEdit),
 
             WorkflowFormControl.NodeReference when field.Id == FailureFieldId

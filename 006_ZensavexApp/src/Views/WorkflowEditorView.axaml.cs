@@ -198,14 +198,14 @@ namespace Zensavex.App.Views
             }
 
             // Header: view mode, background runs, trigger start mode and save.
-            var canvasSegment = Segment("WorkflowCanvasSegment", "Canvas", "IsCanvasMode");
+            var canvasSegment = Segment("WorkflowCanvasSegment", "Canvas", "IsCanvasShown");
             canvasSegment.Bind(InputElement.IsEnabledProperty, new Binding("CanShowCanvas"));
-            canvasSegment.Bind(ToolTip.TipProperty, new Binding("CanvasUnavailableReason"));
+            canvasSegment.Bind(ToolTip.TipProperty, new Binding("CanvasBlockedReason"));
             ToolTip.SetShowOnDisabled(canvasSegment, true);
-            canvasSegment.Bind(ToolTip.ServiceEnabledProperty, new Binding("HasCanvasUnavailableReason"));
+            canvasSegment.Bind(ToolTip.ServiceEnabledProperty, new Binding("HasCanvasBlockedReason"));
             AutomationProperties.SetAutomationId(canvasSegment, "WorkflowCanvasSegment");
 
-            var yamlSegment = Segment("WorkflowYamlSegment", "YAML", "IsYamlMode");
+            var yamlSegment = Segment("WorkflowYamlSegment", "YAML", "IsYamlShown");
             ToolTip.SetTip(yamlSegment, "Edit the workflow as text");
             AutomationProperties.SetAutomationId(yamlSegment, "WorkflowYamlSegment");
 
@@ -224,8 +224,8 @@ namespace Zensavex.App.Views
 
             var backgroundSwitch = Named(new CheckBox(), "WorkflowEditorBackgroundSwitch");
             backgroundSwitch.Classes.Add("switch");
-            backgroundSwitch.Bind(ToggleButton.IsCheckedProperty, new Binding("RunInBackground"));
-            backgroundSwitch.Bind(InputElement.IsEnabledProperty, new Binding("CanEditSettings"));
+            backgroundSwitch.Bind(ToggleButton.IsCheckedProperty, new Binding("Background"));
+            backgroundSwitch.Bind(InputElement.IsEnabledProperty, new Binding("CanChangeRunSettings"));
             AutomationProperties.SetName(backgroundSwitch, "Background");
             AutomationProperties.SetAutomationId(backgroundSwitch, "WorkflowEditorBackgroundSwitch");
 
@@ -248,12 +248,12 @@ namespace Zensavex.App.Views
             ToolTip.SetTip(backgroundGroup, "Runs keep going without an open window; agent sessions stay attachable");
 
             var autoStartSegment = Segment("WorkflowAutoStartSegment", "Auto-start", "IsAutoStart");
-            autoStartSegment.Bind(InputElement.IsEnabledProperty, new Binding("CanEditSettings"));
+            autoStartSegment.Bind(InputElement.IsEnabledProperty, new Binding("CanChangeRunSettings"));
             ToolTip.SetTip(autoStartSegment, "Triggered runs start by themselves");
             AutomationProperties.SetAutomationId(autoStartSegment, "WorkflowAutoStartSegment");
 
             var askFirstSegment = Segment("WorkflowAskFirstSegment", "Ask first", "IsAskFirst");
-            askFirstSegment.Bind(InputElement.IsEnabledProperty, new Binding("CanEditSettings"));
+            askFirstSegment.Bind(InputElement.IsEnabledProperty, new Binding("CanChangeRunSettings"));
             ToolTip.SetTip(askFirstSegment, "Triggered runs wait for you to confirm");
             AutomationProperties.SetAutomationId(askFirstSegment, "WorkflowAskFirstSegment");
 
@@ -288,9 +288,9 @@ namespace Zensavex.App.Views
             saveButton.Classes.Add("workflow-sm");
             saveButton.Bind(InputElement.IsEnabledProperty, new Binding("CanSave"));
             saveButton.Bind(Button.CommandProperty, new Binding("SaveCommand"));
-            saveButton.Bind(ToolTip.TipProperty, new Binding("SaveToolTip"));
+            saveButton.Bind(ToolTip.TipProperty, new Binding("SaveTooltip"));
             ToolTip.SetShowOnDisabled(saveButton, true);
-            saveButton.Bind(ToolTip.ServiceEnabledProperty, new Binding("HasSaveToolTip"));
+            saveButton.Bind(ToolTip.ServiceEnabledProperty, new Binding("HasSaveTooltip"));
             AutomationProperties.SetName(saveButton, "Save");
             AutomationProperties.SetAutomationId(saveButton, "WorkflowSaveButton");
 
@@ -357,13 +357,13 @@ namespace Zensavex.App.Views
             nameBox.Classes.Add("workflow-name");
             TrimOrderPanel.SetTrimOrder(nameBox, 1);
             TrimOrderPanel.SetFloor(nameBox, 90d);
-            nameBox.Bind(TextBox.TextProperty, new Binding("Name")
+            nameBox.Bind(TextBox.TextProperty, new Binding("NameDraft")
             {
                 Mode = BindingMode.TwoWay,
                 UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged,
             });
             nameBox.Bind(TextBox.IsReadOnlyProperty, new Binding("IsNameReadOnly"));
-            nameBox.Bind(ToolTip.TipProperty, new Binding("NameToolTip"));
+            nameBox.Bind(ToolTip.TipProperty, new Binding("RenameTooltip"));
             AutomationProperties.SetName(nameBox, "Workflow name");
             AutomationProperties.SetAutomationId(nameBox, "WorkflowEditorName");
 
@@ -434,7 +434,7 @@ namespace Zensavex.App.Views
             issuesIcon.Bind(LucideIcon.ForegroundProperty, new Binding("IssuesTone") { Converter = tone });
 
             var issuesText = new TextBlock();
-            issuesText.Bind(TextBlock.TextProperty, new Binding("IssuesSummary"));
+            issuesText.Bind(TextBlock.TextProperty, new Binding("IssuesText"));
             issuesText.Bind(TextBlock.ForegroundProperty, new Binding("IssuesTone") { Converter = tone, ConverterParameter = "tint-text" });
 
             var issuesChip = Named(new Button
@@ -450,7 +450,7 @@ namespace Zensavex.App.Views
             issuesChip.Classes.Add("workflow-chip");
             TrimOrderPanel.SetTrimOrder(issuesChip, 2);
             TrimOrderPanel.SetFloor(issuesChip, double.PositiveInfinity);
-            issuesChip.Bind(AutomationProperties.NameProperty, new Binding("IssuesSummary"));
+            issuesChip.Bind(AutomationProperties.NameProperty, new Binding("IssuesText"));
             AutomationProperties.SetAutomationId(issuesChip, "WorkflowEditorIssuesChip");
 
             var titleRow = new TrimOrderPanel
@@ -527,7 +527,7 @@ namespace Zensavex.App.Views
             ToolTip.SetTip(keepMineButton, "Your version replaces the one on disk when you save");
 
             var openLookAlikeButton = BannerButton("WorkflowBannerOpenLookAlike", "CanOpenLookAlike", "OpenLookAlikeCommand");
-            openLookAlikeButton.Bind(ContentControl.ContentProperty, new Binding("LookAlikeLabel"));
+            openLookAlikeButton.Bind(ContentControl.ContentProperty, new Binding("OpenLookAlikeLabel"));
 
             var saveAgainButton = BannerButton("WorkflowBannerSaveAgain", "CanSaveAgain", "SaveAgainCommand");
             saveAgainButton.Content = "Save again";
@@ -558,7 +558,7 @@ namespace Zensavex.App.Views
                 },
             }, "WorkflowEditorBanner");
             Grid.SetRow(banner, 1);
-            banner.Bind(Visual.IsVisibleProperty, new Binding("IsBannerVisible"));
+            banner.Bind(Visual.IsVisibleProperty, new Binding("ShowBanner"));
             banner.Bind(Border.BackgroundProperty, new Binding("BannerTone") { Converter = tone, ConverterParameter = "tint-bg" });
             banner.Bind(Border.BorderBrushProperty, new Binding("BannerTone") { Converter = tone, ConverterParameter = "tint-border" });
 
@@ -577,14 +577,14 @@ namespace Zensavex.App.Views
             {
                 Children = { new DockPanel { Children = { palette, inspector, surfacePresenter } } },
             }, "WorkflowCanvasTab");
-            canvasTab.Bind(Visual.IsVisibleProperty, new Binding("IsCanvasMode"));
+            canvasTab.Bind(Visual.IsVisibleProperty, new Binding("IsCanvasShown"));
             BindResource(canvasTab, Panel.BackgroundProperty, "ChromeBackgroundBrush");
 
             var yamlView = Named(new WorkflowYamlView(), "WorkflowYaml");
             yamlView.Bind(StyledElement.DataContextProperty, new Binding("Yaml"));
 
             var yamlTab = Named(new Panel { Children = { yamlView } }, "WorkflowYamlTab");
-            yamlTab.Bind(Visual.IsVisibleProperty, new Binding("IsYamlMode"));
+            yamlTab.Bind(Visual.IsVisibleProperty, new Binding("IsYamlShown"));
 
             var body = Named(new Panel { Children = { canvasTab, yamlTab } }, "WorkflowEditorBody");
             Grid.SetRow(body, 2);
