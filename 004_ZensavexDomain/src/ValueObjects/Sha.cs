@@ -9,6 +9,7 @@ public readonly record struct Sha : IEquatable<Sha>
     /// <summary>
     /// A null value is kept but reads back as the empty string.
     /// </summary>
+    [System.Text.Json.Serialization.JsonConstructor]
     public Sha(string? value) => _value = value;
 
     public string Value => _value ?? string.Empty;

@@ -289,6 +289,7 @@ internal sealed partial class IpcDispatcher
         var req = Deserialize<CreateWorktreeRequest>(paramsElement);
         var result = await _services.GetRequiredService<IWorktreeService>()
             .CreateWorktreeAsync(req, ct);
+        _services.GetService<IRepositoryListChangeNotifier>()?.NotifyChanged();
         return Ok(result);
     }
 
@@ -297,6 +298,7 @@ internal sealed partial class IpcDispatcher
         var req = Deserialize<IpcWorktreeRmParams>(paramsElement);
         var result = await _services.GetRequiredService<IWorktreeService>()
             .DeleteWorktreeAsync(req.WorktreeId, req.DeleteLocalBranch, false, ct);
+        _services.GetService<IRepositoryListChangeNotifier>()?.NotifyChanged();
         return Ok(new IpcWorktreeRmResult(Removed: true, result.FolderRemoved, result.Detail));
     }
 
@@ -305,6 +307,7 @@ internal sealed partial class IpcDispatcher
         var req = Deserialize<IpcPrCheckoutParams>(paramsElement);
         var result = await _services.GetRequiredService<IPrService>()
             .CheckoutPrAsync(req.PullRequestId, ct);
+        _services.GetService<IRepositoryListChangeNotifier>()?.NotifyChanged();
         return Ok(result);
     }
 
