@@ -76,6 +76,24 @@ public sealed class CliCommandTests
     }
 
     [Fact]
+    public async Task A_worktree_the_gui_makes_comes_back_with_its_head_and_refreshes_the_gui_list()
+    {
+        using var sandbox = new CliSandbox();
+        var repo = sandbox.MakeRepository();
+        await using var gui = await TestGui.StartAsync(sandbox);
+        await RegisterAsync(gui.Services, repo);
+        var refreshed = 0;
+        gui.Services.GetRequiredService<IRepositoryListChangeNotifier>().RepositoriesChanged += (_, _) => refreshed++;
+
+        var created = await sandbox.RunInAsync(repo, null, null, "worktree", "new", "feature/head", "--json");
+
+        Assert.True(created.ExitCode == 0, created.Error);
+        var head = JsonDocument.Parse(created.Out).RootElement.GetProperty("head").GetString();
+        Assert.Matches("^[0-9a-f]{40}$", head);
+        Assert.Equal(1, refreshed);
+    }
+
+    [Fact]
     public async Task Worktree_rm_of_an_unknown_name_exits_1()
     {
         using var sandbox = new CliSandbox();
