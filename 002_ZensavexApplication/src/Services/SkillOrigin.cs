@@ -11,8 +11,9 @@ public enum SkillOrigin
     Plugin,
     ClaudePlugin,
     PluginCatalog,
-    Harness,
     Profile,
-    RepositoryRegistered,
-    Synced
+    Synced,
+    // The discovery scan's names for the same origins: a repository's own skills, a harness home's.
+    RepositoryRegistered = Project,
+    Harness = User
 }

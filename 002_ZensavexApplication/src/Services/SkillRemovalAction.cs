@@ -5,5 +5,6 @@ public enum SkillRemovalAction
 {
     MoveToTrash,
     RemoveLink,
-    RemoveLinkOnly
+    // The Skills screen's name for the same action.
+    RemoveLinkOnly = RemoveLink
 }

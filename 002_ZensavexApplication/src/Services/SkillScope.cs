@@ -4,8 +4,9 @@ namespace Zensavex.Application.Services;
 public enum SkillScope
 {
     Project,
-    Repository,
-    Personal,
     Machine,
-    Plugin
+    Plugin,
+    // The discovery scan's names for the same scopes.
+    Repository = Project,
+    Personal = Machine
 }

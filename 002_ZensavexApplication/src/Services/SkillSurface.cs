@@ -4,7 +4,8 @@ namespace Zensavex.Application.Services;
 public enum SkillSurface
 {
     MachineScreen,
-    ProjectSkills,
     Workspace,
-    WorkspaceSkills
+    // The Skills screens' names for the same surfaces: the project page (no worktree), a workspace's Repo skills tab.
+    ProjectSkills = MachineScreen,
+    WorkspaceSkills = Workspace
 }
