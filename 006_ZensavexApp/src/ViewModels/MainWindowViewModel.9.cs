@@ -294,6 +294,16 @@ public partial class MainWindowViewModel
                     if (settings.PendingReportProblem) await OpenReportProblemAsync();
                     else if (settings.PendingSetupWizard) await RunGettingStartedAsync();
                     else if (settings.PendingUpdateDownload is not null) await CheckForUpdatesAsync();
+                    else if (settings.PendingClaudeLogin is { } profile && _terminalLauncher is not null
+                        && Zensavex.App.Services.AgentTerminalCommands.SignIn("claude", null, profile.ConfigDirectory) is { } signIn)
+                    {
+                        try { await _terminalLauncher.RunAsync(signIn); }
+                        catch (Exception ex)
+                        {
+                            _logger?.LogWarning(ex, "Opening a terminal to sign in to Claude failed");
+                            Toasts.Show($"Couldn't open a terminal to sign in: {ex.Message}");
+                        }
+                    }
                 });
         }
         finally
