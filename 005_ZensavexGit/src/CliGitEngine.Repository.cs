@@ -137,6 +137,15 @@ public partial class CliGitEngine
         {
             throw NetworkFailure("git clone --bare", sourcePath, result);
         }
+        // A bare clone keeps no remote-tracking branches: give origin its fetch refspec, fetch, and let the
+        // default branch track origin's, so worktrees on it can pull and push.
+        await RunGitWithArgsListAsync(targetBarePath, ["config", "remote.origin.fetch", "+refs/heads/*:refs/remotes/origin/*"], cancellationToken).ConfigureAwait(false);
+        await RunGitWithArgsListAsync(targetBarePath, ["fetch", "origin"], cancellationToken, LongOpTimeout).ConfigureAwait(false);
+        ProcessOutput head = await RunGitWithArgsListAsync(targetBarePath, ["symbolic-ref", "--short", "HEAD"], cancellationToken).ConfigureAwait(false);
+        if (head.ExitCode == 0 && head.StdOut.Trim() is { Length: > 0 } branch)
+        {
+            await RunGitWithArgsListAsync(targetBarePath, ["branch", "--set-upstream-to=origin/" + branch, branch], cancellationToken).ConfigureAwait(false);
+        }
     }
 
     // ---- IGitConfig ----

@@ -43,6 +43,8 @@ public sealed class CloneRepositoryTests
         // The clone is a bare repository with the default branch checked out beside it.
         Assert.Equal(Path.Combine(parent, "origin", "main"), cloned.WorktreePath);
         Assert.Equal("hello\n", File.ReadAllText(Path.Combine(cloned.WorktreePath, "greeting.txt")));
+        // ...tracking origin's branch, so the worktree can pull.
+        Assert.Equal("origin/main", RepoFixtures.Git(cloned.WorktreePath, "rev-parse", "--abbrev-ref", "@{u}").Trim());
         using (var scope = host.Scopes.CreateScope())
         {
             var listed = await scope.ServiceProvider.GetRequiredService<IRepoService>().ListRepositoriesAsync();
