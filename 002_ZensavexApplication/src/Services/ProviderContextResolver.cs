@@ -50,9 +50,9 @@ public sealed class ProviderContextResolver : IProviderContextResolver
         var token = await _accounts.GetTokenAsync(account.Id, cancellationToken)
             ?? throw new InvalidOperationException(
                 "Credentials are missing for the selected account. Reconnect it in Settings > Accounts.");
-        // DisplayName fills two positions of ProviderUser; the last argument is always null here.
+        // The login (the display name where none is stored) and the display name; the last argument is always null here.
         var user = new ProviderUser(
-            account.UserExternalId, account.DisplayName, account.UserEmail, account.DisplayName, null);
+            account.UserExternalId, string.IsNullOrEmpty(account.UserLogin) ? account.DisplayName : account.UserLogin, account.UserEmail, account.DisplayName, null);
         return new ProviderContext(provider, account, token, user);
     }
 }

@@ -53,6 +53,8 @@ public sealed class InboxFromCodeHostTests
         Assert.Equal("#7", detail.RefLabel);
         Assert.Equal("Steps inside.", detail.DescriptionMarkdown);
         Assert.Equal(InboxPrimaryAction.StartWorkspace, detail.Primary);
+        // The pull request searches name the account's login, not its display name.
+        Assert.Contains(server.Requests, r => r.Path == "/api/v3/search/issues" && r.Query.Contains("q=author:ada+"));
     }
 
     [Fact]
