@@ -384,7 +384,7 @@ public partial class AiPanelViewModel : ViewModelBase
             {
                 _ = DiscardSpeculativeViaServiceAsync(doomedSpeculation);
             }
-            else if (speculation is not null && speculation.Status is not (SpeculationStatus.TornDown or SpeculationStatus.Discarded))
+            else if (speculation is not null && speculation.Status is not (SpeculationStatus.TornDown or SpeculationStatus.Discarded or SpeculationStatus.Adopted))
             {
                 _ = DiscardSpeculationAsync(speculation);
             }
