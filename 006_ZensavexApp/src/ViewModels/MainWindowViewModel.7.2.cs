@@ -138,6 +138,8 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // Folder nodes and the sessions under each.
         await ReconcileFolderNodesAsync(scope);
+        // Standalone sessions after the folders: a folder's session is shown under its folder.
+        await ReconcileStandaloneSessionNodesAsync(scope);
 
         // This runs after folder nodes are reconciled, so it maps against the current folder
         // sessions.
