@@ -30,9 +30,11 @@ public partial class MainWindowViewModel
     /// </summary>
     private void SyncStandaloneSessionRows()
     {
+        // A folder's session is listed under its folder, not among the sessions with no project.
+        var projectless = AllStandaloneSessions.Where(IsProjectlessRow).ToList();
         var shown = ShowAllStandaloneSessions
-            ? AllStandaloneSessions.ToList()
-            : AllStandaloneSessions.Take(StandaloneSessionsShownByDefault).ToList();
+            ? projectless
+            : projectless.Take(StandaloneSessionsShownByDefault).ToList();
         if (!shown.SequenceEqual(StandaloneSessions))
         {
             StandaloneSessions.Clear();
@@ -41,8 +43,8 @@ public partial class MainWindowViewModel
                 StandaloneSessions.Add(session);
             }
         }
-        HasStandaloneSessions = AllStandaloneSessions.Count > 0;
-        HasHiddenStandaloneSessions = AllStandaloneSessions.Count > shown.Count;
+        HasStandaloneSessions = projectless.Count > 0;
+        HasHiddenStandaloneSessions = projectless.Count > shown.Count;
     }
 
     /// <summary>Remembers the selected repository or folder for the next start.</summary>
