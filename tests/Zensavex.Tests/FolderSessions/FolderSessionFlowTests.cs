@@ -137,8 +137,11 @@ public class FolderSessionFlowTests
         await using (var scope = harness.Scope())
         {
             var service = scope.ServiceProvider.GetRequiredService<IFolderSessionService>();
-            // The dialog first says what would be lost: the repository's one commit its folder doesn't have.
-            var impact = Assert.Single((await service.GetDiscardImpactAsync(created.SessionId)).Repositories);
+            // The dialog first says what would be lost: the repository's one commit its folder doesn't have,
+            // and the one loose file never brought back.
+            var whole = await service.GetDiscardImpactAsync(created.SessionId);
+            var impact = Assert.Single(whole.Repositories);
+            Assert.Equal(1, whole.PendingLooseChanges);
             Assert.Equal((1, false, 0), (impact.CommitsNotInSource, impact.MergedIntoSource, impact.UncommittedFiles));
             result = await service.DiscardAsync(created.SessionId, FolderSessionDiscardOptions.Default);
         }

@@ -57,6 +57,7 @@ internal sealed class FolderSessionService : IFolderSessionService
     private readonly IGitWorkingCopy _workingCopy;
     private readonly IGitBranches _branches;
     private readonly ILogger<FolderSessionService> _logger;
+    private readonly ICompositeChangeCollector _collector;
 
     public FolderSessionService(
         IFolderSessionScanner scanner,
@@ -69,8 +70,10 @@ internal sealed class FolderSessionService : IFolderSessionService
         IFolderSessionChangeNotifier notifier,
         IGitWorkingCopy workingCopy,
         IGitBranches branches,
-        ILogger<FolderSessionService> logger)
+        ILogger<FolderSessionService> logger,
+        ICompositeChangeCollector collector)
     {
+        _collector = collector;
         _scanner = scanner;
         _orchestrator = orchestrator;
         _store = store;
@@ -243,10 +246,22 @@ internal sealed class FolderSessionService : IFolderSessionService
                 r.SourceBranch ?? string.Empty, uncommitted, notInSource, merged, null, null!, failed));
         }
 
+        // The loose files changed and not applied back yet, counted as the review counts them; unknown when that read fails.
+        int? pendingLoose = null;
+        try
+        {
+            pendingLoose = FolderSessionChangeCount.LooseCountOf(
+                (await _collector.CollectAsync(sessionId, FolderChangeRefresh.Poll, cancellationToken)).LooseGroup);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogDebug(ex, "Folder session {SessionId}: its loose changes could not be counted", sessionId);
+        }
+
         var backups = Directory.Exists(_store.PathsFor(sessionId).Recovery)
             ? Directory.GetDirectories(_store.PathsFor(sessionId).Recovery).Length
             : 0;
-        return new FolderSessionDiscardImpact(repositories, null, backups, repositories.Any(r => r.CheckFailed))
+        return new FolderSessionDiscardImpact(repositories, pendingLoose, backups, repositories.Any(r => r.CheckFailed))
         {
             InterruptedApply = manifest.ActiveApply is not null,
         };
