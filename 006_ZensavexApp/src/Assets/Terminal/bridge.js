@@ -25,12 +25,16 @@
     fontSize: 13,
     scrollback: 10000,
     allowProposedApi: true,
+    // Porta.Pty 1.0.7 starts Linux PTYs with opost/onlcr off, so a bare \n from the shell must
+    // also return to column 0 here.
+    convertEol: true,
     theme: { background: '#1e1e1e' }
   };
   var host = window.zensavexHostOptions || {};
   for (var k in host) { options[k] = host[k]; }
 
-  var term = new Terminal.Terminal(options);
+  // The xterm.js bundle puts its exports on the global object, so Terminal is the class itself.
+  var term = new Terminal(options);
   var fit = new FitAddon.FitAddon();
   term.loadAddon(fit);
   term.loadAddon(new WebLinksAddon.WebLinksAddon(function (event, uri) { post({ type: 'openLink', url: uri }); }));
