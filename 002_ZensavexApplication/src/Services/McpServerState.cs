@@ -3,24 +3,25 @@ namespace Zensavex.Application.Services;
 /// <summary>Whether the harness will start an MCP server entry.</summary>
 public enum McpServerState
 {
-    Active,
     Enabled,
     Declared,
     Pending,
-    AwaitingApproval,
-    TrustDialogOutstanding,
     RequiresTrust,
     RequiresWorkspaceTrust,
     Denied,
-    Disabled,
-    DisabledInApproval,
-    ToggledOff,
     UserDisabled,
-    Overridden,
     Shadowed,
-    Blocked,
     ManagedOut,
     ManagedPolicyUnknown,
     UserOverridable,
-    Unparsed
+    Unparsed,
+    // The MCP reader's and Claude's approval rule's names for the same states the servers list words.
+    Active = Enabled,
+    AwaitingApproval = Pending,
+    TrustDialogOutstanding = RequiresTrust,
+    Blocked = RequiresWorkspaceTrust,
+    DisabledInApproval = Denied,
+    Disabled = UserDisabled,
+    ToggledOff = UserDisabled,
+    Overridden = Shadowed
 }

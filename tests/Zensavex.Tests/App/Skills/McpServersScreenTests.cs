@@ -49,6 +49,7 @@ public sealed class McpServersScreenTests : IDisposable
         Assert.Contains("Authorization", rows["docs"].KeysText);
         // A project's servers wait for the user's approval in Claude before they run.
         Assert.All(rows.Values, r => Assert.False(r.IsActive));
+        Assert.All(rows.Values, r => Assert.Equal("Waiting for approval", r.StateText));
         var shown = string.Join("\n", rows.Values.SelectMany(r => new[] { r.Name, r.Target, r.KeysText, r.StateText, r.SourceHint }));
         Assert.DoesNotContain("secret", shown, StringComparison.Ordinal);
     }
