@@ -9,11 +9,11 @@ public enum SkillOrigin
     System,
     Managed,
     Plugin,
-    ClaudePlugin,
-    PluginCatalog,
     Profile,
     Synced,
-    // The discovery scan's names for the same origins: a repository's own skills, a harness home's.
+    // The discovery scan's names for the same origins: a repository's own skills, a harness home's, a plugin's.
     RepositoryRegistered = Project,
-    Harness = User
+    Harness = User,
+    PluginCatalog = Plugin,
+    ClaudePlugin = Plugin
 }

@@ -42,4 +42,32 @@ public sealed class SkillsExplorerScreenTests : IDisposable
         Assert.True(row.CanRemove);
         Assert.Equal(SkillRemovalAction.MoveToTrash, row.RemovalPlan!.Action);
     }
+
+    [Fact]
+    public async Task An_installed_plugins_skill_is_listed_as_the_plugins_on_the_skills_screen()
+    {
+        var claudeHome = Path.Combine(_root, "home", ".claude");
+        var plugin = Path.Combine(_root, "market", "plugins", "doc-tools");
+        Directory.CreateDirectory(Path.Combine(plugin, "skills", "doc-writer"));
+        await File.WriteAllTextAsync(Path.Combine(plugin, "skills", "doc-writer", "SKILL.md"),
+            "---\nname: doc-writer\ndescription: Writes project documents\n---\n# Doc writer\n");
+        Directory.CreateDirectory(Path.Combine(claudeHome, "plugins"));
+        await File.WriteAllTextAsync(Path.Combine(claudeHome, "plugins", "installed_plugins.json"), $$$"""
+            {"version": 2, "plugins": {"doc-tools@local-market": [
+              {"scope": "user", "installPath": "{{{plugin}}}", "version": "1.0.0"}]}}
+            """);
+        var services = new ServiceCollection()
+            .AddSingleton<ISkillDiscoveryService>(new SkillDiscoveryService(
+                claudeHome, Path.Combine(_root, "home", ".codex"), Path.Combine(_root, "home", ".agents", "skills")))
+            .BuildServiceProvider();
+
+        var vm = new SkillsExplorerViewModel(services.GetRequiredService<IServiceScopeFactory>());
+        await vm.ActivateAsync();
+        vm.IsPluginScope = true;
+
+        Assert.Null(vm.ErrorMessage);
+        var row = Assert.Single(vm.Rows);
+        Assert.Equal("doc-writer", row.Name);
+        Assert.Equal("Plugin · doc-tools", row.ScopeLabel);
+    }
 }
