@@ -13,6 +13,8 @@ public sealed class CliReportTests
         Assert.True(result.ExitCode == 0, result.Error);
         Assert.True(File.Exists(zip));
         Assert.Contains("nothing sent", result.Out);
+        // Sections with nothing to stage (no crash here) are left off, not called unclean.
+        Assert.DoesNotContain("couldn't be cleaned", result.Out);
     }
 
     [Fact]

@@ -181,6 +181,8 @@ public sealed class ProblemReportService : IProblemReportService
                 return [("logs-legacy.txt", scrubber.ScrubText(string.Join("\n", lines), "\n"), scrubber.Stats)];
             }));
 
+        // A section with nothing to stage (no crash, no logs in the window) is left off the list.
+        items.RemoveAll(i => i.State == ReportItemState.Ready && i.Files.Count == 0);
         var staged = new StagedReport(request.Trigger, folder, items, report.Scrub.SourceName) { Scrub = report.Scrub };
         _stagings[folder] = new Staging(reportId, request, report, placeholders, now, records);
         return staged;
@@ -279,7 +281,7 @@ public sealed class ProblemReportService : IProblemReportService
 
         foreach (var item in staged.Items)
         {
-            if (item.State is ReportItemState.Excluded or ReportItemState.Failed) continue;
+            if (item.State is ReportItemState.Failed) continue;
             if (!item.AlwaysIncluded && !chosen.Contains(item.Id)) continue;
             var files = new Dictionary<string, byte[]>(StringComparer.Ordinal);
             string? hit = null;
@@ -338,7 +340,7 @@ public sealed class ProblemReportService : IProblemReportService
         {
             var files = collect();
             if (files.Count == 0)
-                return new ReportItem(id, title, detail, alwaysIncluded, includedByDefault, ReportItemState.Excluded, 0, string.Empty, []);
+                return new ReportItem(id, title, detail, alwaysIncluded, includedByDefault, ReportItemState.Ready, 0, string.Empty, []);
             long size = 0;
             var stats = new ScrubStats();
             var any = false;

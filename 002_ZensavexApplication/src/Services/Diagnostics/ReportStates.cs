@@ -7,10 +7,10 @@ public enum ReportItemState
     Ready,
     /// <summary>Staged, but the scrub removed more than <see cref="Scrubbing.ScrubStats.UncertainThreshold"/> of its lines; off by default.</summary>
     Uncertain,
-    /// <summary>There was nothing to stage for it (no crash, no logs in the window).</summary>
-    Excluded,
-    /// <summary>Staging it failed; it is never sent.</summary>
+    /// <summary>Staging it failed (it couldn't be cleaned safely); it is never sent.</summary>
     Failed,
+    /// <summary>The CLI's name for <see cref="Failed"/>.</summary>
+    Excluded = Failed,
 }
 
 /// <summary>What became of one send.</summary>
