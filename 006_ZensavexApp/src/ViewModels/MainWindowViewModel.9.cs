@@ -287,6 +287,23 @@ public partial class MainWindowViewModel
                     if (automationConnection is not null)
                         opened.Automation.ExpandedConnection = automationConnection;
                     return opened;
+                },
+                // What the window asked for on its way out runs once it is gone.
+                onClosed: async settings =>
+                {
+                    if (settings.PendingReportProblem) await OpenReportProblemAsync();
+                    else if (settings.PendingSetupWizard) await RunGettingStartedAsync();
+                    else if (settings.PendingUpdateDownload is not null) await CheckForUpdatesAsync();
+                    else if (settings.PendingClaudeLogin is { } profile && _terminalLauncher is not null
+                        && Zensavex.App.Services.AgentTerminalCommands.SignIn("claude", null, profile.ConfigDirectory) is { } signIn)
+                    {
+                        try { await _terminalLauncher.RunAsync(signIn); }
+                        catch (Exception ex)
+                        {
+                            _logger?.LogWarning(ex, "Opening a terminal to sign in to Claude failed");
+                            Toasts.Show($"Couldn't open a terminal to sign in: {ex.Message}");
+                        }
+                    }
                 });
         }
         finally
