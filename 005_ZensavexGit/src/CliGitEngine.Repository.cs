@@ -399,8 +399,8 @@ public partial class CliGitEngine
     public async Task CreateTagAsync(string repoPath, string tagName, string targetSha, string? message, CancellationToken cancellationToken = default)
     {
         IReadOnlyList<string> args = message is null
-            ? ["tag", "--", tagName, targetSha]
-            : ["tag", "-a", "-m", message, "--", tagName, targetSha];
+            ? ["tag", "--", tagName, targetSha ?? "HEAD"]
+            : ["tag", "-a", "-m", message, "--", tagName, targetSha ?? "HEAD"];
         await RunOrThrowAsync(repoPath, args, "git tag", cancellationToken).ConfigureAwait(false);
     }
 
