@@ -1,0 +1,39 @@
+using Microsoft.Extensions.DependencyInjection;
+using Zensavex.App.Services;
+using Zensavex.App.ViewModels;
+using Zensavex.Application.Services;
+using Zensavex.Domain.Enums;
+using Zensavex.Domain.Interfaces;
+using Zensavex.Tests.Application;
+
+namespace Zensavex.Tests.App.Repos;
+
+public sealed class InteractiveRebaseTests
+{
+    [Fact]
+    public async Task A_commit_reworded_in_the_interactive_rebase_dialog_is_rewritten_through_the_editor_proxy_beside_the_app()
+    {
+        // The program's AppPaths, which finds git-editor-proxy beside the app's assembly.
+        await using var host = await AppCoreHost.StartAsync(s => s.AddSingleton<IAppPaths>(new AppPaths(Path.GetTempPath())));
+        var path = RepoFixtures.Repository(host.Root);
+        File.WriteAllText(Path.Combine(path, "greeting.txt"), "hello again\n");
+        RepoFixtures.Git(path, "commit", "-q", "-am", "second");
+        var (_, worktreeId) = await RepoFixtures.AddAsync(host, path);
+
+        // As MainWindowViewModel.OpenInteractiveRebaseAsync opens it, then RunInteractiveRebaseDialogAsync applies it.
+        var dialog = new InteractiveRebaseDialogViewModel(worktreeId, "main", host.Scopes) { VisibleCount = 1 };
+        await dialog.LoadAsync();
+        var row = Assert.Single(dialog.Commits);
+        row.SelectedAction = RebaseAction.Reword;
+        row.EditMessage = "Second, reworded";
+        dialog.ApplyCommand.Execute(null);
+        using (var scope = host.Scopes.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IInteractiveRebaseService>()
+                .ApplyAsync(worktreeId, dialog.Result!.BaseRef, dialog.Result.Todo);
+        }
+
+        Assert.Equal("Second, reworded", RepoFixtures.Git(path, "log", "-1", "--format=%s"));
+        Assert.Equal("first", RepoFixtures.Git(path, "log", "-1", "--format=%s", "HEAD~1"));
+    }
+}
