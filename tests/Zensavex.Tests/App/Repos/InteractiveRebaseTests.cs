@@ -14,7 +14,7 @@ public sealed class InteractiveRebaseTests
     public async Task A_commit_reworded_in_the_interactive_rebase_dialog_is_rewritten_through_the_editor_proxy_beside_the_app()
     {
         // The program's AppPaths, which finds git-editor-proxy beside the app's assembly.
-        await using var host = await AppCoreHost.StartAsync(s => s.AddSingleton<IAppPaths>(new AppPaths(Path.GetTempPath())));
+        await using var host = await AppCoreHost.StartAsync(s => s.AddSingleton<IAppPaths>(new AppPaths(Path.Combine(Path.GetTempPath(), "zensavex-rebase-" + Guid.NewGuid().ToString("N")))));
         var path = RepoFixtures.Repository(host.Root);
         File.WriteAllText(Path.Combine(path, "greeting.txt"), "hello again\n");
         RepoFixtures.Git(path, "commit", "-q", "-am", "second");
