@@ -14,7 +14,9 @@ public sealed class InteractiveRebaseTests
     public async Task A_commit_reworded_in_the_interactive_rebase_dialog_is_rewritten_through_the_editor_proxy_beside_the_app()
     {
         // The program's AppPaths, which finds git-editor-proxy beside the app's assembly.
-        await using var host = await AppCoreHost.StartAsync(s => s.AddSingleton<IAppPaths>(new AppPaths(Path.Combine(Path.GetTempPath(), "zensavex-rebase-" + Guid.NewGuid().ToString("N")))));
+        var dataRoot = Path.Combine(Path.GetTempPath(), "zensavex-rebase-" + Guid.NewGuid().ToString("N"));
+        await using var host = await AppCoreHost.StartAsync(s => s.AddSingleton<IAppPaths>(new AppPaths(dataRoot)));
+        using var cleanup = new DirectoryCleanup(dataRoot);
         var path = RepoFixtures.Repository(host.Root);
         File.WriteAllText(Path.Combine(path, "greeting.txt"), "hello again\n");
         RepoFixtures.Git(path, "commit", "-q", "-am", "second");
@@ -35,5 +37,13 @@ public sealed class InteractiveRebaseTests
 
         Assert.Equal("Second, reworded", RepoFixtures.Git(path, "log", "-1", "--format=%s"));
         Assert.Equal("first", RepoFixtures.Git(path, "log", "-1", "--format=%s", "HEAD~1"));
+    }
+}
+
+internal sealed class DirectoryCleanup(string path) : IDisposable
+{
+    public void Dispose()
+    {
+        try { Directory.Delete(path, recursive: true); } catch (DirectoryNotFoundException) { }
     }
 }
