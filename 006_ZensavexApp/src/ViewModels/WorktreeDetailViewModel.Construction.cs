@@ -25,6 +25,8 @@ public partial class WorktreeDetailViewModel
         Node = node;
         _scopeFactory = scopeFactory;
         AiAvailable = aiAvailable;
+        // The clock the review-facts and branch-PR-checks throttles read (a seam the tests may replace).
+        UtcNow = () => DateTime.UtcNow;
         // folderSessionGitReview: the folder-session review passes it by name; nothing here reads it.
 
         using (IServiceScope scope = scopeFactory.CreateScope())
