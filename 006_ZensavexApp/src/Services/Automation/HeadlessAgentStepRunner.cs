@@ -284,7 +284,8 @@ public sealed class HeadlessAgentStepRunner
             augmentedPath: ChildPath(),
             arguments: line.Arguments,
             workingDirectory: request.WorktreePath,
-            claudeConfigDir: profileDirectory);
+            claudeConfigDir: profileDirectory,
+            redirectStandardInput: true);
         ApplyRunEnvironment(start.Environment, key, request.Token, outbox,
             bundleExtractDir: AgentCommandLines.BundleExtractDirectory(request, execFolder));
         // A stale last-message file from an earlier turn must not be read as this one's answer.

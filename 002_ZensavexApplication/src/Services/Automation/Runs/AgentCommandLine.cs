@@ -8,4 +8,4 @@ namespace Zensavex.Application.Services.Automation.Runs;
 public sealed record AgentCommandLine(
     IReadOnlyList<string> Arguments,
     string? StandardInput,
-    string LastMessageFile = "");
+    string? LastMessageFile = null);
