@@ -242,6 +242,7 @@ public sealed partial class AutomationViewModel : ViewModelBase
             return;
         }
         WorkflowRunPorts ports;
+        Zensavex.App.Services.Automation.AgentFeedWindows? feeds = null;
         if (_scopeFactory is null)
         {
             ports = WorkflowRunPorts.None;
@@ -250,8 +251,14 @@ public sealed partial class AutomationViewModel : ViewModelBase
         {
             using var scope = _scopeFactory.CreateScope();
             ports = WorkflowRunPorts.Resolve(scope.ServiceProvider);
+            feeds = scope.ServiceProvider.GetService<Zensavex.App.Services.Automation.AgentFeedWindows>();
         }
         var run = new WorkflowRunViewModel(runId, ports, scopeFactory: _scopeFactory);
+        // An agent stage's "Open" button shows its feed in the one window per attempt.
+        if (feeds is not null)
+        {
+            run.OpenAgentFeed = agent => feeds.ShowOrActivate(agent.Key, () => new AgentFeedViewModel(agent, ports));
+        }
         run.BackRequested += (_, _) =>
         {
             Run = null;
