@@ -48,6 +48,11 @@ public sealed partial class AutomationViewModel
     partial void WireSetup()
     {
         Library.StartCard = StartCard;
+        // The library's setup section shows while the card reads a setup in progress.
+        StartCard.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(WorkflowSetupStartCardViewModel.Mode)) Library.HasSetupInProgress = StartCard.IsInProgressMode;
+        };
         Library.EditWithAssistantRequested += (_, id) => _ = EditWithAssistantAsync(id);
         Library.StartTemplate = choice => StartNamedTemplateAsync(choice.Id, choice.Name);
         Library.ContinueSetup = () => { ContinueSetup(); return Task.CompletedTask; };

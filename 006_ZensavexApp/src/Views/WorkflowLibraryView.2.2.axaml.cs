@@ -319,6 +319,12 @@ public partial class WorkflowLibraryView : UserControl
         content.Children.Add(BuildError(scope));
         content.Children.Add(BuildEmpty(scope));
 
+        // A setup in progress is continued from the shell's start card (WorkflowSetupStartCardView).
+        var setupCard = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        setupCard.Bind(ContentControl.ContentProperty, new Binding("StartCard"));
+        setupCard.Bind(IsVisibleProperty, new Binding("ShowSetupBanner"));
+        content.Children.Add(setupCard);
+
         WorkflowRunsHost = Named(scope, "WorkflowRunsHost", new Panel());
         WorkflowRunsHost.Bind(IsVisibleProperty, new Binding("HasRuns"));
         // The runs view takes Runs as its DataContext, while the host's visibility follows HasRuns
