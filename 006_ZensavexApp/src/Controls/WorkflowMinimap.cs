@@ -22,6 +22,8 @@ public sealed class WorkflowMinimap : Control
     {
         Width = MapWidth;
         Height = MapHeight;
+        // The visible part of the canvas is often larger than the scene: its outline stays inside the map.
+        ClipToBounds = true;
         Focusable = true;
     }
 
