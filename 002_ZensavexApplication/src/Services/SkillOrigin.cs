@@ -9,10 +9,11 @@ public enum SkillOrigin
     System,
     Managed,
     Plugin,
-    ClaudePlugin,
-    PluginCatalog,
-    Harness,
     Profile,
-    RepositoryRegistered,
-    Synced
+    Synced,
+    // The discovery scan's names for the same origins: a repository's own skills, a harness home's, a plugin's.
+    RepositoryRegistered = Project,
+    Harness = User,
+    PluginCatalog = Plugin,
+    ClaudePlugin = Plugin
 }

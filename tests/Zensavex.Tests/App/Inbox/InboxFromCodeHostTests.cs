@@ -53,6 +53,27 @@ public sealed class InboxFromCodeHostTests
         Assert.Equal("#7", detail.RefLabel);
         Assert.Equal("Steps inside.", detail.DescriptionMarkdown);
         Assert.Equal(InboxPrimaryAction.StartWorkspace, detail.Primary);
+        // The pull request searches name the account's login, not its display name.
+        Assert.Contains(server.Requests, r => r.Path == "/api/v3/search/issues" && r.Query.Contains("q=author:ada+"));
+    }
+
+    [Fact]
+    public async Task Archiving_a_task_row_moves_it_to_the_archive_pane()
+    {
+        using var server = CodeHostStandIn.Start(Data);
+        await using var host = await AppCoreHost.StartAsync(GuiServices);
+        using (var scope = host.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>()
+                .AddGitHubPatAsync("ghp_test_token", server.BaseUrl);
+        }
+        var inbox = new InboxPanelViewModel(host.Scopes, isOnScreen: false);
+        await inbox.RefreshCommand.ExecuteAsync(null);
+
+        await inbox.ArchiveCommand.ExecuteAsync(Assert.Single(inbox.VisibleEvents));
+
+        Assert.Empty(inbox.VisibleEvents);
+        Assert.Equal(1, inbox.ArchivedCount);
     }
 
     [Fact]
