@@ -50,5 +50,7 @@ public sealed class SetupAssistantTests
         var proposal = Assert.IsType<SetupProposal>(setup.Snapshot.Proposal);
         Assert.Equal("Every morning sum up my commits", proposal.Name);
         Assert.Contains("zensavex.manual", proposal.Yaml);
+        // The user's words stand in the conversation the page shows.
+        Assert.Contains(setup.Messages, m => m.IsUser && m.Text == "Every morning sum up my commits");
     }
 }

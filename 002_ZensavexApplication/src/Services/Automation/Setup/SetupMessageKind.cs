@@ -14,6 +14,7 @@ public enum SetupMessageKind
     /// </summary>
     System,
     Status,
-    Mine,
+    /// <summary>The user's own line: the name the prompt builder reads for <see cref="User"/>.</summary>
+    Mine = User,
     InteractiveReview,
 }

@@ -242,7 +242,12 @@ public sealed partial class WorkflowSetupSession
     }
 
     public Task SendAsync(string text, CancellationToken ct) =>
-        Exclusive(() => ModelTurnAsync(text, ct));
+        Exclusive(() =>
+        {
+            // The typed line joins the transcript first; the prompt then sends it once, as the user's words.
+            AddMessage(SetupMessageKind.User, text.Trim());
+            return ModelTurnAsync(text.Trim(), ct);
+        });
 
     public Task ChooseAsync(string questionId, IReadOnlyList<string> optionIds, CancellationToken ct) =>
         Exclusive(async () =>
