@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Media;
+using Avalonia.Input;
 using Zensavex.App.ViewModels;
 
 namespace Zensavex.App.Views;
@@ -17,6 +18,16 @@ public partial class WorkflowEditorView
     {
         InitializeComponent();
         this.FindControl<Decorator>("WorkflowSurfacePresenter")!.Child = WorkflowSurfaceHosting.For("Surface");
+        // Ctrl+S (Cmd+S on macOS) is the document save the editor's CanSaveByKey gates, unless a surface field
+        // holds the keyboard for its own text entry.
+        KeyDown += (_, e) =>
+        {
+            var save = OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control;
+            if (e.Key != Key.S || e.KeyModifiers != save || DataContext is not WorkflowEditorViewModel editor || editor.Surface.IsEditingText)
+                return;
+            e.Handled = true;
+            if (editor.SaveCommand.CanExecute(null)) editor.SaveCommand.Execute(null);
+        };
     }
 
     /// <summary>One problem (<see cref="WorkflowProblemViewModel"/>): a tone dot, its label and its hint.</summary>
