@@ -23,8 +23,9 @@ public sealed class InteractiveRebaseTests
         var (_, worktreeId) = await RepoFixtures.AddAsync(host, path);
 
         // As MainWindowViewModel.OpenInteractiveRebaseAsync opens it, then RunInteractiveRebaseDialogAsync applies it.
+        // Setting the count (one commit, the repository has two) loads the list, as the dialog's count box does.
         var dialog = new InteractiveRebaseDialogViewModel(worktreeId, "main", host.Scopes) { VisibleCount = 1 };
-        await dialog.LoadAsync();
+        await RepoFixtures.WaitUntil(() => !dialog.IsBusy && dialog.Commits.Count > 0);
         var row = Assert.Single(dialog.Commits);
         row.SelectedAction = RebaseAction.Reword;
         row.EditMessage = "Second, reworded";
