@@ -16,20 +16,10 @@ namespace Zensavex.Tests.App.Automation;
 /// </summary>
 public sealed class AgentStepRunTests
 {
-    private static string StandIn()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var claude = Path.Combine(dir.FullName, "stubs", "agent-cli", "claude");
-            if (File.Exists(claude)) return claude;
-        }
-        throw new FileNotFoundException("stubs/agent-cli/claude");
-    }
-
     [Fact]
     public async Task A_run_started_by_hand_runs_its_agent_step_in_the_repository_to_the_end()
     {
-        var claude = StandIn();
+        var claude = AutomationHost.ClaudeStandIn();
         await using var host = await AutomationHost.StartAsync(services =>
             services.AddSingleton(sp => new HeadlessAgentStepRunner(
                 sp.GetRequiredService<IRunStore>(), sp.GetRequiredService<IAgentFeedStore>(),

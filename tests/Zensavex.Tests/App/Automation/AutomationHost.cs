@@ -47,6 +47,17 @@ internal sealed class AutomationHost : IAsyncDisposable
         return host;
     }
 
+    /// <summary>The Claude Code stand-in (stubs/agent-cli/claude), found above the test's output folder.</summary>
+    public static string ClaudeStandIn()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+        {
+            var claude = Path.Combine(dir.FullName, "stubs", "agent-cli", "claude");
+            if (File.Exists(claude)) return claude;
+        }
+        throw new FileNotFoundException("stubs/agent-cli/claude");
+    }
+
     /// <summary>Waits until <paramref name="read"/> gives a value (10 s at most).</summary>
     public static async Task<T> UntilAsync<T>(Func<T?> read, string what) where T : class
     {

@@ -14,20 +14,10 @@ namespace Zensavex.Tests.App.Automation;
 /// </summary>
 public sealed class SetupAssistantTests
 {
-    private static string StandIn()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var claude = Path.Combine(dir.FullName, "stubs", "agent-cli", "claude");
-            if (File.Exists(claude)) return claude;
-        }
-        throw new FileNotFoundException("stubs/agent-cli/claude");
-    }
-
     [Fact]
     public async Task Described_in_the_users_words_the_assistant_proposes_a_workflow_through_the_agent_cli()
     {
-        var claude = StandIn();
+        var claude = AutomationHost.ClaudeStandIn();
         await using var host = await AutomationHost.StartAsync(services =>
             services.AddSingleton<IHeadlessModel>(sp => new AgentCliHeadlessModel(
                 sp.GetRequiredService<IAutomationPaths>(),

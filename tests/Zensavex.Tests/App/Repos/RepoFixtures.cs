@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Zensavex.App.ViewModels;
 using Zensavex.Application.Services;
 using Zensavex.Tests.Application;
 
@@ -44,6 +45,15 @@ internal static class RepoFixtures
         var repository = await repos.AddLocalRepositoryAsync(path);
         var worktrees = await repos.ListWorktreesAsync(repository.Id);
         return (repository.Id, worktrees.Single(w => w.IsPrimary).Id);
+    }
+
+    /// <summary>Adds the folder and builds its main worktree's detail as MainWindowViewModel does for the selected workspace.</summary>
+    public static async Task<WorktreeDetailViewModel> DetailAsync(AppCoreHost host, string path)
+    {
+        var (repositoryId, worktreeId) = await AddAsync(host, path);
+        using var scope = host.Scopes.CreateScope();
+        var worktrees = await scope.ServiceProvider.GetRequiredService<IRepoService>().ListWorktreesAsync(repositoryId);
+        return new WorktreeDetailViewModel(new WorktreeNodeViewModel(worktrees.Single(w => w.Id == worktreeId)), host.Scopes, false, true);
     }
 
     public static string Git(string cwd, params string[] args) => CommitTests.Git(cwd, args);

@@ -12,16 +12,9 @@ public sealed class WorktreeCommitTests
     {
         await using var host = await AppCoreHost.StartAsync();
         var path = RepoFixtures.Repository(host.Root);
-        var (repositoryId, worktreeId) = await RepoFixtures.AddAsync(host, path);
-        WorktreeNodeViewModel node;
-        using (var scope = host.Scopes.CreateScope())
-        {
-            var worktrees = await scope.ServiceProvider.GetRequiredService<IRepoService>().ListWorktreesAsync(repositoryId);
-            node = new WorktreeNodeViewModel(worktrees.Single(w => w.Id == worktreeId));
-        }
 
         // As MainWindowViewModel builds the detail for the selected workspace and loads its status.
-        var detail = new WorktreeDetailViewModel(node, host.Scopes, false, true);
+        var detail = await RepoFixtures.DetailAsync(host, path);
         File.WriteAllText(Path.Combine(path, "notes.md"), "# Notes\n");
         await detail.LoadStatusCommand.ExecuteAsync(null);
         var row = Assert.Single(detail.StatusRows);
@@ -51,14 +44,7 @@ public sealed class WorktreeCommitTests
     {
         await using var host = await AppCoreHost.StartAsync();
         var path = RepoFixtures.Repository(host.Root);
-        var (repositoryId, worktreeId) = await RepoFixtures.AddAsync(host, path);
-        WorktreeNodeViewModel node;
-        using (var scope = host.Scopes.CreateScope())
-        {
-            var worktrees = await scope.ServiceProvider.GetRequiredService<IRepoService>().ListWorktreesAsync(repositoryId);
-            node = new WorktreeNodeViewModel(worktrees.Single(w => w.Id == worktreeId));
-        }
-        var detail = new WorktreeDetailViewModel(node, host.Scopes, false, true);
+        var detail = await RepoFixtures.DetailAsync(host, path);
         File.WriteAllText(Path.Combine(path, "greeting.txt"), "hello\nagain\n");
         await detail.LoadStatusCommand.ExecuteAsync(null);
 

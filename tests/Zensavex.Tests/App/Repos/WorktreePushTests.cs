@@ -18,14 +18,7 @@ public sealed class WorktreePushTests
         RepoFixtures.Git(path, "push", "-q", "-u", "origin", "main");
         File.WriteAllText(Path.Combine(path, "greeting.txt"), "hello again\n");
         RepoFixtures.Git(path, "commit", "-q", "-am", "second");
-        var (repositoryId, worktreeId) = await RepoFixtures.AddAsync(host, path);
-        WorktreeNodeViewModel node;
-        using (var scope = host.Scopes.CreateScope())
-        {
-            var worktrees = await scope.ServiceProvider.GetRequiredService<IRepoService>().ListWorktreesAsync(repositoryId);
-            node = new WorktreeNodeViewModel(worktrees.Single(w => w.Id == worktreeId));
-        }
-        var detail = new WorktreeDetailViewModel(node, host.Scopes, false, true);
+        var detail = await RepoFixtures.DetailAsync(host, path);
         await detail.LoadStatusCommand.ExecuteAsync(null);
         await RepoFixtures.WaitUntil(() => detail.HasUpstream);
 
