@@ -144,7 +144,7 @@ public sealed class FolderPageMainWindowTests : IDisposable
     }
 
     /// <summary>The main window over these services, its window services doing nothing unless a test says otherwise.</summary>
-    private static MainWindowViewModel NewWindow(IServiceProvider services, IDialogService dialogs) =>
+    internal static MainWindowViewModel NewWindow(IServiceProvider services, IDialogService dialogs) =>
         new(services.GetRequiredService<IServiceScopeFactory>(),
             Answering<IFolderPicker>.Create((_, _) => null),
             Answering<ITerminalLauncher>.Create((_, _) => null),

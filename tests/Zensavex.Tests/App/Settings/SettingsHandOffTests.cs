@@ -1,10 +1,10 @@
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Zensavex.App;
 using Zensavex.App.Services;
 using Zensavex.App.ViewModels;
 using Zensavex.Application.Services;
 using Zensavex.Tests.Application;
+using Zensavex.Tests.App.Folders;
 using static Zensavex.Tests.App.Folders.FolderPageMainWindowTests;
 
 namespace Zensavex.Tests.App.Settings;
@@ -44,21 +44,5 @@ public sealed class SettingsHandOffTests
     }
 
     internal static MainWindowViewModel NewWindow(AppCoreHost host, IDialogService dialogs) =>
-        new(host.Scopes,
-            Answering<IFolderPicker>.Create((_, _) => null),
-            Answering<ITerminalLauncher>.Create((_, _) => null),
-            Answering<IFilesystemOpener>.Create((_, _) => null),
-            Answering<IExternalEditorLauncher>.Create((_, _) => null),
-            NullLogger<MainWindowViewModel>.Instance,
-            new EventCenterViewModel(host.Services.GetRequiredService<IEventLogService>()),
-            Answering<IRepositoryListChangeNotifier>.Create((_, _) => null),
-            Answering<IUpdateAvailableNotifier>.Create((_, _) => null),
-            Answering<IAgentStatusNotifier>.Create((_, _) => null),
-            Answering<ISessionOpenNotifier>.Create((_, _) => null),
-            Answering<IWorktreeFocusNotifier>.Create((_, _) => null),
-            Answering<IInboxFocusNotifier>.Create((_, _) => null),
-            Answering<IAppActivationNotifier>.Create((_, _) => null),
-            Answering<IDesktopNotifier>.Create((_, _) => null),
-            dialogs,
-            Answering<IAppBadgeService>.Create((_, _) => null));
+        FolderPageMainWindowTests.NewWindow(host.Services, dialogs);
 }
