@@ -1373,6 +1373,9 @@ internal sealed class WebTerminalSession : IDisposable
 
             var typed = BuildTypedPromptInput(prompt);
             var typingStarted = Environment.TickCount64;
+            // The echo watch starts before the write: a terminal that echoes at once would otherwise be missed.
+            _echoSeen = false;
+            _echoNeedle = ChooseEchoNeedle(prompt);
             WriteInput(typed);
             var promptTyped = Environment.TickCount64;
             var delivery = await VerifyDeliveryAsync(prompt, typed, typingStarted).ConfigureAwait(false);
@@ -1710,7 +1713,6 @@ internal sealed class WebTerminalSession : IDisposable
         {
             return StartupPromptOutcome.NotVerified;
         }
-        _echoSeen = false;
         _echoNeedle = needle;
         try
         {
