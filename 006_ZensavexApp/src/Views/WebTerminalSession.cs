@@ -1373,6 +1373,10 @@ internal sealed class WebTerminalSession : IDisposable
 
             var typed = BuildTypedPromptInput(prompt);
             var typingStarted = Environment.TickCount64;
+            // The echo is watched for before typing: a program whose terminal echoes at once (the
+            // tty's own echo) answers before VerifyDeliveryAsync would start watching.
+            _echoSeen = false;
+            _echoNeedle = ChooseEchoNeedle(prompt);
             WriteInput(typed);
             var promptTyped = Environment.TickCount64;
             var delivery = await VerifyDeliveryAsync(prompt, typed, typingStarted).ConfigureAwait(false);
@@ -1710,7 +1714,6 @@ internal sealed class WebTerminalSession : IDisposable
         {
             return StartupPromptOutcome.NotVerified;
         }
-        _echoSeen = false;
         _echoNeedle = needle;
         try
         {
