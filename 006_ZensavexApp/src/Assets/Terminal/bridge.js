@@ -66,8 +66,9 @@
       for (var row = Math.max(1, y - 2); row <= y + 2; row++) {
         var line = buffer.getLine(row - 1);
         if (!line) { continue; }
-        var next = buffer.getLine(row);
-        lines.push({ y: row, text: line.translateToString(false), wrapped: !!(next && next.isWrapped) });
+        // wrapped: the row continues the one above (xterm's isWrapped), which is how
+        // TerminalFileLinks joins rows into lines.
+        lines.push({ y: row, text: line.translateToString(false), wrapped: !!line.isWrapped });
       }
       var id = nextLinkId++;
       pendingLinks[id] = callback;
