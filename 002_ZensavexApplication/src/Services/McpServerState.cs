@@ -4,7 +4,6 @@ namespace Zensavex.Application.Services;
 public enum McpServerState
 {
     Enabled,
-    Declared,
     Pending,
     RequiresTrust,
     RequiresWorkspaceTrust,
@@ -17,6 +16,7 @@ public enum McpServerState
     Unparsed,
     // The MCP reader's and Claude's approval rule's names for the same states the servers list words.
     Active = Enabled,
+    Declared = Enabled,
     AwaitingApproval = Pending,
     TrustDialogOutstanding = RequiresTrust,
     Blocked = RequiresWorkspaceTrust,

@@ -639,7 +639,7 @@ public partial class SkillCatalogViewModel : ViewModelBase
         }
 
         // Whether the skills marketplace still has to be added for this target.
-        var marketplaceMissing = entry.InstallMode == CatalogInstallMode.ClaudePlugin
+        var marketplaceMissing = entry.InstallMode == CatalogInstallMode.ClaudePluginOnly
             && cli.ReadClaudeMarketplaces(target.ConfigDir).All(m => m.Name != "anthropic-agent-skills");
         var plan = CatalogInstallPlanner.Install(entry, target, null, marketplaceMissing);
         if (plan.Blocker is { } blocker)

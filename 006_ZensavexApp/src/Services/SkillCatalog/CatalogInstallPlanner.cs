@@ -24,7 +24,7 @@ internal static class CatalogInstallPlanner
         // A plugin whose marketplace isn't on this machine yet: the marketplace is
         // added as one step before the install.
         if (marketplaceMissing
-            && entry.InstallMode == CatalogInstallMode.ClaudePlugin
+            && entry.InstallMode == CatalogInstallMode.ClaudePluginOnly
             && entry.PluginId is not null)
         {
             var marketplaceAdd = new[] { "plugin", "marketplace", "add", "anthropics/skills" };

@@ -53,4 +53,26 @@ public sealed class McpServersScreenTests : IDisposable
         var shown = string.Join("\n", rows.Values.SelectMany(r => new[] { r.Name, r.Target, r.KeysText, r.StateText, r.SourceHint }));
         Assert.DoesNotContain("secret", shown, StringComparison.Ordinal);
     }
+
+    [Fact]
+    public async Task A_user_server_from_the_home_claude_json_is_listed_as_enabled()
+    {
+        var home = Path.Combine(_root, "home");
+        Directory.CreateDirectory(home);
+        await File.WriteAllTextAsync(Path.Combine(home, ".claude.json"), """
+            {"mcpServers": {"files": {"type": "stdio", "command": "npx", "args": ["-y", "files-mcp"]}}}
+            """);
+        var env = new McpReaderEnvironment(home, Path.Combine(_root, "managed"), Path.Combine(home, ".codex"),
+            Path.Combine(home, ".config", "opencode"), null);
+        var services = new ServiceCollection()
+            .AddSingleton<IMcpConfigReader>(new McpConfigReader(env, null, null))
+            .BuildServiceProvider();
+
+        var vm = new McpServersViewModel(services.GetRequiredService<IServiceScopeFactory>());
+        await vm.LoadAsync();
+
+        var row = Assert.Single(vm.Items.OfType<McpServerRowViewModel>());
+        Assert.Equal("Enabled", row.StateText);
+        Assert.True(row.IsActive);
+    }
 }
