@@ -1373,7 +1373,8 @@ internal sealed class WebTerminalSession : IDisposable
 
             var typed = BuildTypedPromptInput(prompt);
             var typingStarted = Environment.TickCount64;
-            // The echo watch starts before the write: a terminal that echoes at once would otherwise be missed.
+            // The echo is watched for before typing: a program whose terminal echoes at once (the
+            // tty's own echo) answers before VerifyDeliveryAsync would start watching.
             _echoSeen = false;
             _echoNeedle = ChooseEchoNeedle(prompt);
             WriteInput(typed);
