@@ -8,8 +8,8 @@ namespace Zensavex.Tests.Gui;
 
 /// <summary>
 /// The integrations page's "add a GitHub account with a token" and the inbox's issue sync, through the
-/// Application services those view models call (the view models themselves are still Pending), against
-/// the code-host stand-in serving a GitHub Enterprise-style API from the run's data.
+/// Application services those view models call, against the code-host stand-in serving a GitHub
+/// Enterprise-style API from the run's data: an assigned pull request is no task.
 /// </summary>
 public sealed class InboxFromCodeHostTests
 {

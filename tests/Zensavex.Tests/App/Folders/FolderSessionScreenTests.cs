@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Zensavex.App.Services;
 using Zensavex.App.ViewModels;
@@ -106,26 +105,12 @@ public sealed class FolderSessionScreenTests
         public List<LooseFilesApplyPrompt> LooseApplyPrompts { get; } = [];
         public IConfirmDialogService Service { get; }
 
-        public ConfirmAnswers()
+        public ConfirmAnswers() => Service = FolderPageMainWindowTests.Answering<IConfirmDialogService>.Create((method, args) =>
         {
-            var proxy = DispatchProxy.Create<IConfirmDialogService, Dialog>();
-            ((Dialog)(object)proxy).Owner = this;
-            Service = proxy;
-        }
-
-        public class Dialog : DispatchProxy
-        {
-            internal ConfirmAnswers Owner = null!;
-
-            protected override object? Invoke(MethodInfo? method, object?[]? args)
-            {
-                if (method?.Name == nameof(IConfirmDialogService.ConfirmApplyLooseFilesAsync))
-                {
-                    Owner.LooseApplyPrompts.Add((LooseFilesApplyPrompt)args![0]!);
-                    return Task.FromResult(true);
-                }
-                throw new InvalidOperationException("The folder screen asked an unexpected question: " + method?.Name);
-            }
-        }
+            if (method.Name != nameof(IConfirmDialogService.ConfirmApplyLooseFilesAsync))
+                throw new InvalidOperationException("The folder screen asked an unexpected question: " + method.Name);
+            LooseApplyPrompts.Add((LooseFilesApplyPrompt)args![0]!);
+            return Task.FromResult(true);
+        });
     }
 }

@@ -26,19 +26,22 @@ public sealed class InboxFromCodeHostTests
     ] }
     """;
 
-    /// <summary>The event log Program.cs registers beside AddZensavexApplication (the PR sync announces into it).</summary>
-    private static void GuiServices(IServiceCollection services) => services.AddSingleton<IEventLogService>(new EventLogService());
+    /// <summary>The program's services, with the event log Program.cs registers beside AddZensavexApplication (the PR
+    /// sync announces into it), and a GitHub account added with a token at the stand-in.</summary>
+    private static async Task<AppCoreHost> WithAccountAsync(CodeHostStandIn server)
+    {
+        var host = await AppCoreHost.StartAsync(s => s.AddSingleton<IEventLogService>(new EventLogService()));
+        using var scope = host.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>()
+            .AddGitHubPatAsync("ghp_test_token", server.BaseUrl);
+        return host;
+    }
 
     [Fact]
     public async Task Refresh_fills_the_inbox_with_the_assigned_issue_from_the_code_host()
     {
         using var server = CodeHostStandIn.Start(Data);
-        await using var host = await AppCoreHost.StartAsync(GuiServices);
-        using (var scope = host.Services.CreateScope())
-        {
-            await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>()
-                .AddGitHubPatAsync("ghp_test_token", server.BaseUrl);
-        }
+        await using var host = await WithAccountAsync(server);
 
         var inbox = new InboxPanelViewModel(host.Scopes, isOnScreen: false);
         await inbox.RefreshCommand.ExecuteAsync(null);
@@ -61,12 +64,7 @@ public sealed class InboxFromCodeHostTests
     public async Task Archiving_a_task_row_moves_it_to_the_archive_pane()
     {
         using var server = CodeHostStandIn.Start(Data);
-        await using var host = await AppCoreHost.StartAsync(GuiServices);
-        using (var scope = host.Services.CreateScope())
-        {
-            await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>()
-                .AddGitHubPatAsync("ghp_test_token", server.BaseUrl);
-        }
+        await using var host = await WithAccountAsync(server);
         var inbox = new InboxPanelViewModel(host.Scopes, isOnScreen: false);
         await inbox.RefreshCommand.ExecuteAsync(null);
 
@@ -80,12 +78,7 @@ public sealed class InboxFromCodeHostTests
     public async Task A_failing_account_read_is_called_out_above_the_list()
     {
         using var server = CodeHostStandIn.Start(Data);
-        await using var host = await AppCoreHost.StartAsync(GuiServices);
-        using (var scope = host.Services.CreateScope())
-        {
-            await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>()
-                .AddGitHubPatAsync("ghp_test_token", server.BaseUrl);
-        }
+        await using var host = await WithAccountAsync(server);
         server.Dispose(); // the host stops answering after the account was added
 
         var inbox = new InboxPanelViewModel(host.Scopes, isOnScreen: false);

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Zensavex.App.Services;
 using Zensavex.App.ViewModels;
@@ -6,6 +5,7 @@ using Zensavex.Application.Services;
 using Zensavex.Application.Services.SkillCatalog;
 using Zensavex.Domain.Interfaces;
 using Zensavex.Integrations;
+using Zensavex.Tests.App.Folders;
 using Zensavex.Tests.SkillCatalog;
 
 namespace Zensavex.Tests.App.Skills;
@@ -136,27 +136,13 @@ public sealed class SkillCatalogScreenTests : IDisposable
         public List<CatalogConfirmPrompt> Prompts { get; } = [];
         public IConfirmDialogService Service { get; }
 
-        public ConfirmAnswers()
+        public ConfirmAnswers() => Service = FolderPageMainWindowTests.Answering<IConfirmDialogService>.Create((method, args) =>
         {
-            var proxy = DispatchProxy.Create<IConfirmDialogService, Dialog>();
-            ((Dialog)(object)proxy).Owner = this;
-            Service = proxy;
-        }
-
-        public class Dialog : DispatchProxy
-        {
-            internal ConfirmAnswers Owner = null!;
-
-            protected override object? Invoke(MethodInfo? method, object?[]? args)
-            {
-                if (method?.Name == nameof(IConfirmDialogService.ConfirmCatalogActionAsync))
-                {
-                    var prompt = (CatalogConfirmPrompt)args![0]!;
-                    Owner.Prompts.Add(prompt);
-                    return Task.FromResult(new CatalogConfirmChoice(Owner.Answer, prompt.CheckboxDefault));
-                }
-                throw new InvalidOperationException("The catalog asked an unexpected question: " + method?.Name);
-            }
-        }
+            if (method.Name != nameof(IConfirmDialogService.ConfirmCatalogActionAsync))
+                throw new InvalidOperationException("The catalog asked an unexpected question: " + method.Name);
+            var prompt = (CatalogConfirmPrompt)args![0]!;
+            Prompts.Add(prompt);
+            return Task.FromResult(new CatalogConfirmChoice(Answer, prompt.CheckboxDefault));
+        });
     }
 }
