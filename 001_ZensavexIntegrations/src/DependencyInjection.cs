@@ -85,7 +85,10 @@ public static class DependencyInjection
             UseCookies = false,
             AutomaticDecompression = System.Net.DecompressionMethods.All
         }));
-        Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Zensavex.Domain.Interfaces.ITelegramBotApi>((services), (sp) => new global::Zensavex.Integrations.Telegram.TelegramBotApi(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<System.Net.Http.IHttpClientFactory>(sp), Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<Microsoft.Extensions.Logging.ILogger<global::Zensavex.Integrations.Telegram.TelegramBotApi>>(sp)));
+        // ZENSAVEX_TELEGRAM_ENDPOINT names another Bot API server (a stand-in on this machine) in place of Telegram's.
+        Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Zensavex.Domain.Interfaces.ITelegramBotApi>((services), (sp) => System.Environment.GetEnvironmentVariable("ZENSAVEX_TELEGRAM_ENDPOINT") is { Length: > 0 } endpoint
+            ? new global::Zensavex.Integrations.Telegram.TelegramBotApi(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<System.Net.Http.IHttpClientFactory>(sp), Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<Microsoft.Extensions.Logging.ILogger<global::Zensavex.Integrations.Telegram.TelegramBotApi>>(sp), new System.Uri(endpoint))
+            : new global::Zensavex.Integrations.Telegram.TelegramBotApi(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<System.Net.Http.IHttpClientFactory>(sp), Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<Microsoft.Extensions.Logging.ILogger<global::Zensavex.Integrations.Telegram.TelegramBotApi>>(sp)));
         return services;
     }
 
