@@ -36,6 +36,8 @@ public partial class SettingsWindow : Window
         _viewModel.LoadsSearchValues = true;
         _viewModel.RevealRequested += Reveal;
         _viewModel.PropertyChanged += OnViewModelChanged;
+        // The Telegram page follows its connection (a group's /start, a user waiting) while Settings is open.
+        _viewModel.Automation.Telegram.StartLiveUpdates(refresh => Dispatcher.UIThread.Post(async () => await refresh()));
     }
 
     private void OnClosing(object? sender, WindowClosingEventArgs args)
@@ -74,5 +76,6 @@ public partial class SettingsWindow : Window
         _viewModel.Agents.Dismiss();
         // Closing Settings is when the account's live counters stop being watched.
         _viewModel.Account.StopLiveUpdates();
+        _viewModel.Automation.Telegram.StopLiveUpdates();
     }
 }
