@@ -159,6 +159,9 @@ public sealed class TelegramUpdatePoller : BackgroundService
         var state = _state.Read(configuration.BotId ?? 0);
         var updates = await _api.GetUpdatesAsync(token, state.OffsetToAsk(_time.GetUtcNow()), LongPollSeconds, ct)
             .ConfigureAwait(false);
+        // The long poll outlasts a change made while it waited (a group chosen, a user allowed): the updates it brought
+        // are read against the connection as it is now.
+        configuration = await _settings.ReadAsync(ct).ConfigureAwait(false);
         foreach (var update in updates.OrderBy(u => u.UpdateId))
         {
             if (!state.IsDone(update.UpdateId))
