@@ -12,6 +12,7 @@ using Zensavex.Application.Services.Automation.Runs;
 using Zensavex.Application.Services.Automation.Telegram;
 using Zensavex.Git.FileSystem;
 using Zensavex.Integrations.Telegram;
+using Zensavex.Stubs.TelegramBotApi;
 
 namespace Zensavex.Tests.Automation.Runs;
 
@@ -95,6 +96,49 @@ public sealed class TelegramRoutingTests
         Assert.Equal(RunStatus.Completed, run.Status);
         Assert.Contains(run.Executions, e => e.NodeId == "SHIPPED");
         Assert.Equal("telegram", run.Questions.Single().Answer?.Source);
+    }
+
+    [Fact]
+    public async Task A_message_in_the_runs_topic_answers_its_waiting_question_through_the_Bot_API_stand_in()
+    {
+        await using var harness = new RunEngineHarness();
+        harness.AddWorkflow("ship", Workflow);
+        using var telegram = TelegramStandIn.Start(Token, "zx_bot");
+        var asked = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
+        telegram.Called += call =>
+        {
+            if (call.Method == "sendMessage" && JsonNode.Parse(call.Arguments) is JsonObject sent && sent["reply_markup"] is not null)
+                asked.TrySetResult(sent);
+        };
+        // The group becomes known to the bot with the member's /start in it.
+        telegram.PostMessage(ChatId, Owner, "Ann", "/start", chatTitle: "Team");
+
+        var files = new FolderFileSystem();
+        var settings = new ReadySettings();
+        var api = new TelegramBotApi(new Clients(), null, new Uri(telegram.BaseUrl));
+        var channel = new TelegramChannel(api, settings, harness.Paths, files);
+        var topics = new TelegramTopics(api, settings, harness.Paths, files);
+        var conversation = new TelegramRunConversation(channel, topics, settings, harness.Store);
+        await harness.StartAsync(conversation: conversation);
+        var router = new TelegramRouter(channel, topics, conversation, harness.Store, harness.Paths,
+            inbox: harness.Host, ingress: harness.Host);
+        using var poller = new TelegramUpdatePoller(api, settings, new TelegramSetupInbox(), new TelegramPollerStatusBoard(),
+            new TelegramStateStore(harness.Paths, files), router);
+        await poller.StartAsync(CancellationToken.None);
+
+        var published = await harness.Host.PublishAsync(new AutomationEvent("test.ticket", "", "ticket-8", "DEMO-8",
+            DateTimeOffset.UtcNow, RunValue.Map(("title", RunValue.Of("the login fix"))), "test"), CancellationToken.None);
+        var question = await asked.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Contains("Ship the login fix?", question["text"]!.GetValue<string>());
+
+        // Ann writes her answer into the run's topic instead of pressing a button.
+        telegram.PostMessage(ChatId, Owner, "Ann", "approve", threadId: question["message_thread_id"]!.GetValue<int>());
+
+        var run = await harness.FinishedAsync(published.RunId!);
+        await poller.StopAsync(CancellationToken.None);
+        Assert.Equal(RunStatus.Completed, run.Status);
+        Assert.Contains(run.Executions, e => e.NodeId == "SHIPPED");
+        Assert.Equal(new RunAnswer("approve", null, "telegram", "telegram:42"), run.Questions.Single().Answer);
     }
 
     /// <summary>The bot connected to a group and one allowed member (the settings store the tests stand in for).</summary>
