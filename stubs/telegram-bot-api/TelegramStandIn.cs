@@ -17,7 +17,8 @@ using System.Text.RegularExpressions;
 
 namespace Zensavex.Stubs.TelegramBotApi;
 
-public sealed record BotCall(string Method, string Arguments);
+/// <summary>One call the bot made: its method, its arguments and what it was answered ("ok", or the error).</summary>
+public sealed record BotCall(string Method, string Arguments, string Answer);
 
 /// <summary>A refusal in the Bot API's own shape: its error code and description.</summary>
 public sealed class BotApiError(int code, string description) : Exception(description)
@@ -425,24 +426,23 @@ public sealed partial class TelegramStandIn : IDisposable
             var slash = rest.IndexOf('/');
             if (!rest.StartsWith("bot", StringComparison.Ordinal) || slash < 0)
                 throw new BotApiError(404, "Not Found");
-            if (rest[3..slash] != Token)
-                throw new BotApiError(401, "Unauthorized");
-            if (file)
-            {
-                Download(context.Response, rest[(slash + 1)..]);
-                return;
-            }
-            var method = rest[(slash + 1)..];
-            JsonNode result;
+            var method = file ? "file" : rest[(slash + 1)..];
+            var arguments = file ? rest[(slash + 1)..] : args.ToJsonString(Readable);
             try
             {
-                result = await CallAsync(method, args).ConfigureAwait(false);
+                if (rest[3..slash] != Token)
+                    throw new BotApiError(401, "Unauthorized");
+                if (file)
+                    Download(context.Response, rest[(slash + 1)..]);
+                else
+                    Write(context.Response, 200, new JsonObject { ["ok"] = true, ["result"] = await CallAsync(method, args).ConfigureAwait(false) });
+                Record(new BotCall(method, arguments, "ok"));
             }
-            finally
+            catch (BotApiError error)
             {
-                Record(new BotCall(method, args.ToJsonString(Readable)));
+                Record(new BotCall(method, arguments, error.Code + " " + error.Message));
+                throw;
             }
-            Write(context.Response, 200, new JsonObject { ["ok"] = true, ["result"] = result });
         }
         catch (BotApiError error)
         {
@@ -476,7 +476,6 @@ public sealed partial class TelegramStandIn : IDisposable
             bytes = _files.Values.FirstOrDefault(f => f.Path == filePath).Bytes;
         if (bytes is null)
             throw new BotApiError(404, "Not Found");
-        Record(new BotCall("file", filePath));
         response.StatusCode = 200;
         response.ContentLength64 = bytes.Length;
         response.OutputStream.Write(bytes);
