@@ -6,7 +6,7 @@
 // queue live in memory. Another token is answered 401, as Telegram does. A user's side is posted through
 // the stand-in's own routes: POST /standin/message (a message, or a voice note from a local file, into a
 // chat, which the first message creates) and POST /standin/press (a press on a button of a bot message);
-// GET /standin/chats shows what it holds. Every call the bot makes is recorded (Calls) with its arguments.
+// GET /standin/chats shows what it holds. Every call the bot makes is recorded (Calls) with its arguments and answer.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
