@@ -126,7 +126,7 @@ public sealed class StandupCollectActivityAction : IRunAction
             repositories = await scope.ServiceProvider.GetRequiredService<IRepoService>().ListRepositoriesAsync(ct).ConfigureAwait(false);
         var repository = RunRepositories.Resolve(repositories, name);
 
-        var commits = await _history.GetCommitsAsync(repository.CanonicalPath, "HEAD", CommitLimit, ct).ConfigureAwait(false);
+        var commits = await _history.GetCommitsWithGraphAsync(repository.CanonicalPath, "HEAD", 0, CommitLimit, ct).ConfigureAwait(false);
         foreach (var commit in commits)
         {
             if (commit.At < since) continue;
