@@ -33,7 +33,7 @@ internal sealed class AgentHandler : IRunNodeHandler
         var lent = plan.ReuseSessionOf is { } donorNode
             ? ReusedAgent(context, donorNode, execution.Id)
             : null;
-        if (lent is null && plan.Repository is null)
+        if (lent is null && plan.Repository is null && plan.WorktreeMode != "scratch")
         {
             return new NodeOutcome.Fail("agent.invalid",
                 $"“{RunStepContext.StageName(node)}” has no repository.", false);
