@@ -258,6 +258,13 @@ public sealed partial class WorkflowSetupSession
             var question = Snapshot.Question;
             if (question is null || question.AnswerId != questionId) return;
 
+            // A start or template question picks the start or fills the template; it is no model turn.
+            if (question.Source is StartSource or TemplateSource)
+            {
+                await AnswerOptionsAsync(questionId, optionIds, ct).ConfigureAwait(false);
+                return;
+            }
+
             if (question.AllowsSeveralAnswers)
             {
                 var chosen = optionIds ?? [];
