@@ -122,9 +122,12 @@ public sealed class StandupCollectActivityAction : IRunAction
             ?? throw new ArgumentException($"“{Id}” reads git but names no repository: set with.repository.");
 
         IReadOnlyList<Application.Dto.RepositoryListItem> repositories;
-        await using (var scope = _scopes.CreateAsyncScope())
-            repositories = await scope.ServiceProvider.GetRequiredService<IRepoService>().ListRepositoriesAsync(ct).ConfigureAwait(false);
+        await using var scope = _scopes.CreateAsyncScope();
+        repositories = await scope.ServiceProvider.GetRequiredService<IRepoService>().ListRepositoriesAsync(ct).ConfigureAwait(false);
         var repository = RunRepositories.Resolve(repositories, name);
+        // "me" is the setup's "configured Git author": the name the repository's commits are made under.
+        if (author == "me")
+            author = (await scope.ServiceProvider.GetRequiredService<IGitConfig>().GetGitUserAsync(repository.CanonicalPath, ct).ConfigureAwait(false)).Name ?? author;
 
         var commits = await _history.GetCommitsWithGraphAsync(repository.CanonicalPath, "HEAD", 0, CommitLimit, ct).ConfigureAwait(false);
         foreach (var commit in commits)
