@@ -15,6 +15,7 @@ public sealed class GitDialogViewsTests
             typeof(MergeDialogViewModel), typeof(RebaseDialogViewModel), typeof(RenameBranchDialogViewModel),
             typeof(StashDialogViewModel), typeof(TagsDialogViewModel), typeof(LfsDialogViewModel),
             typeof(InteractiveRebaseDialogViewModel), typeof(ConflictResolverWindowViewModel),
+            typeof(CherryPickDialogViewModel), typeof(RevertDialogViewModel),
         };
         foreach (var vm in viewModels)
         {
