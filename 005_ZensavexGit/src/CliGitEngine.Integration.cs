@@ -193,13 +193,13 @@ public partial class CliGitEngine
         var builder = new StringBuilder();
         foreach (RebaseTodoEntry entry in todo)
         {
-            if (entry.Action == RebaseAction.Reword && !string.IsNullOrEmpty(entry.NewMessage))
+            if (entry.Action is RebaseAction.Reword or RebaseAction.Squash && !string.IsNullOrEmpty(entry.NewMessage))
             {
                 // The new message goes in through an exec step that amends the commit just
-                // picked, so no editor is needed for it.
+                // picked or squashed, so no editor is needed for it.
                 string messageFile = WriteMessageFile(entry.NewMessage);
                 messageFiles.Add(messageFile);
-                builder.Append("pick ").Append(entry.Sha).Append(' ').Append(entry.Subject).Append('\n');
+                builder.Append(entry.Action == RebaseAction.Squash ? "squash " : "pick ").Append(entry.Sha).Append(' ').Append(entry.Subject).Append('\n');
                 builder.Append("exec git commit --amend -q -F ").Append(QuoteForShell(messageFile)).Append('\n');
                 continue;
             }

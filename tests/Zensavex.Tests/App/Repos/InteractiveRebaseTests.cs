@@ -39,6 +39,36 @@ public sealed class InteractiveRebaseTests
         Assert.Equal("Second, reworded", RepoFixtures.Git(path, "log", "-1", "--format=%s"));
         Assert.Equal("first", RepoFixtures.Git(path, "log", "-1", "--format=%s", "HEAD~1"));
     }
+
+    [Fact]
+    public async Task A_commit_squashed_in_the_interactive_rebase_dialog_takes_the_typed_message()
+    {
+        var dataRoot = Path.Combine(Path.GetTempPath(), "zensavex-rebase-" + Guid.NewGuid().ToString("N"));
+        await using var host = await AppCoreHost.StartAsync(s => s.AddSingleton<IAppPaths>(new AppPaths(dataRoot)));
+        using var cleanup = new DirectoryCleanup(dataRoot);
+        var path = RepoFixtures.Repository(host.Root);
+        File.WriteAllText(Path.Combine(path, "greeting.txt"), "hello again\n");
+        RepoFixtures.Git(path, "commit", "-q", "-am", "second");
+        File.WriteAllText(Path.Combine(path, "greeting.txt"), "hello once more\n");
+        RepoFixtures.Git(path, "commit", "-q", "-am", "third");
+        var (_, worktreeId) = await RepoFixtures.AddAsync(host, path);
+
+        // The oldest row leads; the third commit is squashed into the second under a new message.
+        var dialog = new InteractiveRebaseDialogViewModel(worktreeId, "main", host.Scopes) { VisibleCount = 2 };
+        await RepoFixtures.WaitUntil(() => !dialog.IsBusy && dialog.Commits.Count == 2);
+        dialog.Commits[1].SelectedAction = RebaseAction.Squash;
+        dialog.Commits[1].EditMessage = "Second and third";
+        dialog.ApplyCommand.Execute(null);
+        using (var scope = host.Scopes.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IInteractiveRebaseService>()
+                .ApplyAsync(worktreeId, dialog.Result!.BaseRef, dialog.Result.Todo);
+        }
+
+        Assert.Equal("Second and third", RepoFixtures.Git(path, "log", "-1", "--format=%B"));
+        Assert.Equal("first", RepoFixtures.Git(path, "log", "-1", "--format=%s", "HEAD~1"));
+        Assert.Equal("hello once more", File.ReadAllText(Path.Combine(path, "greeting.txt")).Trim());
+    }
 }
 
 internal sealed class DirectoryCleanup(string path) : IDisposable
