@@ -96,7 +96,6 @@ public partial class TagsDialogViewModel : ViewModelBase
     public async Task LoadAsync(CancellationToken cancellationToken = default)
     {
         IsLoading = true;
-        ErrorMessage = null;
         try
         {
             using var scope = _scopeFactory.CreateScope();
@@ -181,8 +180,8 @@ public partial class TagsDialogViewModel : ViewModelBase
         }
 
         // Reload runs after the finally block has cleared IsBusy, and it runs whether or not
-        // creation succeeded. LoadAsync clears ErrorMessage, so a creation failure set above does
-        // not survive the reload.
+        // creation succeeded. LoadAsync leaves ErrorMessage alone, so a creation failure set above
+        // stays shown after the reload.
         await LoadAsync();
     }
 
@@ -226,8 +225,8 @@ public partial class TagsDialogViewModel : ViewModelBase
             IsBusy = false;
         }
 
-        // Reload even after a failed delete so the list matches the repository. This also clears
-        // the error message, as in CreateAsync.
+        // Reload even after a failed delete so the list matches the repository. The error message
+        // stays, as in CreateAsync.
         await LoadAsync();
     }
 
