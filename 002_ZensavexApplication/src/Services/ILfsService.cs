@@ -10,9 +10,9 @@ public interface ILfsService
     Task<bool> IsAvailableAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Patterns are read per repository, while tracking and listing below run inside one worktree.
+    /// Patterns are read in the given worktree, where tracking and listing below run too.
     /// </summary>
-    Task<IReadOnlyList<string>> GetTrackedPatternsAsync(Guid repositoryId, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<string>> GetTrackedPatternsAsync(Guid worktreeId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Writes the pattern in the given worktree, so other worktrees see it only once that change
     /// reaches them.

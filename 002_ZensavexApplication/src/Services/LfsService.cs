@@ -5,31 +5,29 @@ using Zensavex.Domain.Interfaces.Git;
 namespace Zensavex.Application.Services;
 
 /// <summary>
-/// Application implementation of <see cref="ILfsService"/>. Resolves the main
-/// checkout or worktree path before delegating to <see cref="IGitLfs"/>.
+/// Application implementation of <see cref="ILfsService"/>. Resolves the worktree
+/// path before delegating to <see cref="IGitLfs"/>.
 /// </summary>
 public sealed class LfsService : ILfsService
 {
     private readonly IGitContextResolver _context;
-    private readonly IMainCheckoutResolver _mainCheckout;
     private readonly IGitLfs _git;
 
-    public LfsService(IGitContextResolver context, IMainCheckoutResolver mainCheckout, IGitLfs git)
+    public LfsService(IGitContextResolver context, IGitLfs git)
     {
         _context = context;
-        _mainCheckout = mainCheckout;
         _git = git;
     }
 
     public Task<bool> IsAvailableAsync(CancellationToken cancellationToken = default)
         => _git.IsLfsAvailableAsync(cancellationToken);
 
-    public async Task<IReadOnlyList<string>> GetTrackedPatternsAsync(Guid repositoryId, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<string>> GetTrackedPatternsAsync(Guid worktreeId, CancellationToken cancellationToken = default)
     {
-        // Tracked patterns are read from the main checkout, so every worktree of the repository
-        // reports the same list.
-        var mainPath = await _mainCheckout.RequireMainCheckoutPathAsync(repositoryId, cancellationToken);
-        return await _git.GetLfsTrackedPatternsAsync(mainPath, cancellationToken);
+        // Tracked patterns are read in the worktree that tracks them, so a pattern just tracked
+        // there shows in its list.
+        var worktreePath = await _context.ResolveWorktreePathAsync(worktreeId, cancellationToken);
+        return await _git.GetLfsTrackedPatternsAsync(worktreePath, cancellationToken);
     }
 
     public async Task TrackPatternAsync(Guid worktreeId, string pattern, CancellationToken cancellationToken = default)

@@ -8,19 +8,17 @@ namespace Zensavex.App.ViewModels;
 
 /// <summary>
 /// The Git LFS dialog (<c>Views/LfsDialog.axaml</c>), opened by <c>MainWindowViewModel.OpenLfsAsync</c>
-/// for the current repository and workspace: shows whether git-lfs is installed, lists the
-/// repository's tracked patterns and tracks a new one in the workspace through <see cref="ILfsService"/>.
+/// for the current workspace: shows whether git-lfs is installed, lists the workspace's
+/// tracked patterns and tracks a new one there through <see cref="ILfsService"/>.
 /// Written from the dialog's bindings and its caller.
 /// </summary>
 public partial class LfsDialogViewModel : ViewModelBase, IClosableViewModel
 {
-    private readonly Guid _repositoryId;
     private readonly Guid _worktreeId;
     private readonly IServiceScopeFactory _scopeFactory;
 
-    public LfsDialogViewModel(Guid repositoryId, Guid worktreeId, IServiceScopeFactory scopeFactory)
+    public LfsDialogViewModel(Guid worktreeId, IServiceScopeFactory scopeFactory)
     {
-        _repositoryId = repositoryId;
         _worktreeId = worktreeId;
         _scopeFactory = scopeFactory;
         PropertyChanged += (_, e) =>
@@ -122,7 +120,7 @@ public partial class LfsDialogViewModel : ViewModelBase, IClosableViewModel
 
     private async Task ReloadPatternsAsync(ILfsService lfs, CancellationToken cancellationToken)
     {
-        var patterns = await lfs.GetTrackedPatternsAsync(_repositoryId, cancellationToken);
+        var patterns = await lfs.GetTrackedPatternsAsync(_worktreeId, cancellationToken);
         TrackedPatterns.Clear();
         foreach (var pattern in patterns)
         {

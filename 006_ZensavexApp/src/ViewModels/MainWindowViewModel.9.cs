@@ -386,7 +386,6 @@ public partial class MainWindowViewModel
             return;
         }
         var dialogVm = new LfsDialogViewModel(
-            CurrentRepository.Id,
             CurrentWorktree.Id,
             _scopeFactory);
         await dialogVm.LoadAsync();
