@@ -221,16 +221,16 @@ public partial class CliGitEngine
         return result.StdOut;
     }
 
-    public async Task<IReadOnlyList<string>> GetCommitChangedFilesAsync(string repoPath, string sha, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<ChangedPath>> GetCommitChangedFilesAsync(string repoPath, string sha, CancellationToken cancellationToken = default)
     {
         // --root lists a first commit's files against the empty tree; -m none keeps a merge to its
-        // first parent's view.
+        // first parent's view. The raw records carry each file's status letter.
         ProcessOutput result = await RunOrThrowAsync(
             repoPath,
-            ["diff-tree", "--no-commit-id", "--name-only", "-r", "-z", "--root", "-m", "--first-parent", sha],
+            ["diff-tree", "--no-commit-id", "--raw", "--no-abbrev", "-r", "-z", "--root", "-m", "--first-parent", sha],
             "git diff-tree",
             cancellationToken).ConfigureAwait(false);
-        return SplitNulSeparated(result.StdOut).Distinct(StringComparer.Ordinal).ToList();
+        return RawDiffParser.Parse(System.Text.Encoding.UTF8.GetBytes(result.StdOut)).DistinctBy(c => c.Path, StringComparer.Ordinal).ToList();
     }
 
     public Task<string> GetCommitFileDiffAsync(string repoPath, string sha, string filePath, CancellationToken cancellationToken = default)

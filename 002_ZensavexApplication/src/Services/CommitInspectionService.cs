@@ -46,7 +46,7 @@ public sealed class CommitInspectionService(IGitContextResolver context, IGitEng
     public async Task<IReadOnlyList<PrChangedFile>> GetCommitChangedFilesAsync(Guid worktreeId, string sha, CancellationToken cancellationToken = default)
     {
         var files = await _git.GetCommitChangedFilesAsync(await PathOf(worktreeId, cancellationToken), sha, cancellationToken);
-        return files.Select(f => new PrChangedFile(f, "modified")).ToList();
+        return files.Select(f => new PrChangedFile(f.Path, f.Status.ToString())).ToList();
     }
 
     public async Task<string> GetCommitFileDiffAsync(Guid worktreeId, string sha, string filePath, CancellationToken cancellationToken = default)

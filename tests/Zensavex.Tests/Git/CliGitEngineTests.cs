@@ -114,7 +114,7 @@ public sealed class CliGitEngineTests : IDisposable
         var after = await _git.GetHeadShaAsync(repo);
         Assert.NotEqual(before, after);
         Assert.Equal("add c", await _git.GetCommitMessageAsync(repo, "HEAD"));
-        Assert.Equal(["c.txt"], await _git.GetCommitChangedFilesAsync(repo, after!));
+        Assert.Equal(["c.txt"], (await _git.GetCommitChangedFilesAsync(repo, after!)).Select(c => c.Path));
         Assert.True(await _git.IsWorkingTreeCleanAsync(repo));
         var own = await _git.GetBranchOwnCommitsAsync(repo, before!, 10);
         Assert.Equal(after, Assert.Single(own).Sha.Value);

@@ -28,9 +28,9 @@ public interface IGitDiffs
     Task<IReadOnlyList<string>> GetPrChangedFilesAsync(string repoPath, string baseRef, string headRef, CancellationToken cancellationToken = default);
     Task<string> GetFileDiffBetweenRefsAsync(string repoPath, string baseRef, string headRef, string filePath, CancellationToken cancellationToken = default);
     /// <summary>
-    /// Paths changed by one commit, to pair with GetCommitFileDiffAsync.
+    /// Paths changed by one commit, each with its status, to pair with GetCommitFileDiffAsync.
     /// </summary>
-    Task<IReadOnlyList<string>> GetCommitChangedFilesAsync(string repoPath, string sha, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<ChangedPath>> GetCommitChangedFilesAsync(string repoPath, string sha, CancellationToken cancellationToken = default);
     /// <summary>
     /// Single-file form; the list overload runs one git call for many paths.
     /// </summary>

@@ -58,4 +58,25 @@ public sealed class WorktreeCommitTests
         detail.CommitSummary = "Say it again";
         Assert.True(raised);
     }
+
+    [Fact]
+    public async Task A_file_a_commit_added_shows_as_added_in_the_history_file_list()
+    {
+        await using var host = await AppCoreHost.StartAsync();
+        var path = RepoFixtures.Repository(host.Root);
+        File.WriteAllText(Path.Combine(path, "notes.md"), "# Notes\n");
+        File.WriteAllText(Path.Combine(path, "greeting.txt"), "hello\nagain\n");
+        RepoFixtures.Git(path, "add", ".");
+        RepoFixtures.Git(path, "commit", "-q", "-m", "Add notes");
+        var detail = await RepoFixtures.DetailAsync(host, path);
+
+        // The History tab loads the history; selecting a commit loads its files.
+        detail.SelectedTabIndex = 1;
+        await RepoFixtures.WaitUntil(() => detail.HistoryRows.Count == 2 && !detail.IsLoadingHistory);
+        detail.SelectedHistoryItem = detail.HistoryRows.First();
+        await RepoFixtures.WaitUntil(() => detail.CommitChangedFiles.Count == 2 && !detail.IsLoadingCommitFiles);
+
+        Assert.Equal("A", detail.CommitChangedFiles.Single(f => f.FilePath == "notes.md").StatusBadge);
+        Assert.Equal("M", detail.CommitChangedFiles.Single(f => f.FilePath == "greeting.txt").StatusBadge);
+    }
 }
