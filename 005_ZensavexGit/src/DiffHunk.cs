@@ -53,9 +53,10 @@ public static class DiffHunkParser
             return Array.Empty<DiffHunk>();
 
         var hunks = new List<DiffHunk>();
-        // Splitting on '\n' alone leaves any '\r' on each line, and a trailing newline produces a
-        // final empty string that is added to the last hunk body.
-        var lines = fullDiff.Split('\n');
+        // Splitting on '\n' alone leaves any '\r' on each line. The diff's closing newline is
+        // dropped first: the empty string after it would end the last hunk's body as a context
+        // line the file doesn't have, and git apply would refuse the patch.
+        var lines = fullDiff.TrimEnd('\n').Split('\n');
 
         var currentFile = string.Empty;
         var currentFileHeader = string.Empty;
