@@ -144,12 +144,26 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// The worktree detail's delete button: the worktree goes with its branch, after the user
-    /// confirms (DeleteBranchAsync).
+    /// confirms as DeleteBranchAsync asks. The detail shows the open workspace, which
+    /// DeleteBranchAsync refuses (switch away first), so the confirmation and delete run here.
     /// </summary>
-    private void OnWorktreeDeleted(object? sender, EventArgs e)
+    private async void OnWorktreeDeleted(object? sender, EventArgs e)
     {
-        if (sender is WorktreeDetailViewModel detail)
-            _ = DeleteBranchAsync(detail.Node);
+        if (sender is not WorktreeDetailViewModel { Node: var node } || _scopeFactory is null)
+            return;
+        try
+        {
+            using var scope = _scopeFactory.CreateScope();
+            var merged = await scope.ServiceProvider.GetRequiredService<IWorktreeService>().IsBranchMergedIntoDefaultAsync(node.Id);
+            if (await scope.ServiceProvider.GetRequiredService<Zensavex.App.Services.IConfirmDialogService>().ConfirmDeleteBranchAsync(
+                    node.BranchName ?? node.DisplayName, isUnmerged: !merged, await HasUncommittedChangesAsync(node.Id)))
+                await DeleteWorktreeOptimisticAsync(node, deleteLocalBranch: node.BranchName is not null, forceBranchDelete: !merged,
+                    successMessage: $"Deleted workspace '{node.DisplayName}'.");
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Deleting the workspace from its Git tab failed");
+        }
     }
     /// <summary>
     /// The standalone session whose folder holds <paramref name="path"/> (the deepest match), or null.
