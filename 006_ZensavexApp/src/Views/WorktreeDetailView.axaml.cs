@@ -97,4 +97,19 @@ public partial class WorktreeDetailView : UserControl
     {
         ChangesListBox.SelectAll();
     }
+
+    private void OnDiffRowTapped(object? sender, TappedEventArgs e)
+    {
+        // A word of an expander row asks for the hidden lines it names.
+        if (sender is TextBlock { DataContext: DiffLine line } row && DataContext is WorktreeDetailViewModel vm
+            && DiffExpanderRowRenderer.HitTest(row.TextLayout, e.GetPosition(row), [line]) is { } request)
+            vm.ExpandDiffGapCommand.Execute(request);
+    }
+
+    private void OnPullRequestsExpanded(object? sender, RoutedEventArgs e)
+    {
+        // The repository's pull requests load when their list opens.
+        if (DataContext is WorktreeDetailViewModel vm)
+            _ = vm.LoadPrAccountsAndPrsCommand.ExecuteAsync(null);
+    }
 }
