@@ -129,7 +129,13 @@ public sealed class CommitInspectionService(IGitContextResolver context, IGitEng
         => await _git.GetSignatureStatusesAsync(await PathOf(worktreeId, cancellationToken), limit, cancellationToken);
 
     public async Task<byte[]> GetFileBlobAsync(Guid worktreeId, string rev, string relativePath, CancellationToken cancellationToken = default)
-        => await _git.GetFileBlobAsync(await PathOf(worktreeId, cancellationToken), rev, relativePath, cancellationToken) ?? [];
+    {
+        var path = await PathOf(worktreeId, cancellationToken);
+        // "WORKTREE", the diff views' name for the working copy, is no revision git can show: the file is read from disk.
+        if (rev == "WORKTREE")
+            return await File.ReadAllBytesAsync(Path.Combine(path, relativePath), cancellationToken);
+        return await _git.GetFileBlobAsync(path, rev, relativePath, cancellationToken) ?? [];
+    }
 
     public async Task<IReadOnlyList<string>> GetContributorsAsync(Guid worktreeId, CancellationToken cancellationToken = default)
         => await _git.GetContributorsAsync(await PathOf(worktreeId, cancellationToken), cancellationToken);

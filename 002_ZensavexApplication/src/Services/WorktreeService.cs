@@ -841,15 +841,8 @@ public class WorktreeService(IWorktreeRepository worktrees, ITicketRefStore tick
     public Task<IReadOnlyList<Zensavex.Domain.Dto.CommitSignatureStatus>> GetSignatureStatusesAsync(Guid worktreeId, int limit, CancellationToken cancellationToken = default)
         => _commitInspectionService.GetSignatureStatusesAsync(worktreeId, limit, cancellationToken);
 
-    public async Task<byte[]> GetFileBlobAsync(Guid worktreeId, string rev, string relativePath, CancellationToken cancellationToken = default)
-    {
-        // "WORKTREE", the diff views' name for the working copy, is no revision git can show: the
-        // file is read from the worktree.
-        if (rev == "WORKTREE")
-            return await File.ReadAllBytesAsync(
-                Path.Combine(await RequireWorktreePathAsync(worktreeId, cancellationToken), relativePath), cancellationToken);
-        return await _commitInspectionService.GetFileBlobAsync(worktreeId, rev, relativePath, cancellationToken);
-    }
+    public Task<byte[]> GetFileBlobAsync(Guid worktreeId, string rev, string relativePath, CancellationToken cancellationToken = default)
+        => _commitInspectionService.GetFileBlobAsync(worktreeId, rev, relativePath, cancellationToken);
 
     public Task<IReadOnlyList<string>> GetContributorsAsync(Guid worktreeId, CancellationToken cancellationToken = default)
         => _commitInspectionService.GetContributorsAsync(worktreeId, cancellationToken);
