@@ -57,19 +57,21 @@ public partial class AiPanelViewModel
     }
 
     /// <summary>
-    /// Opens a tab that resumes the agent session <paramref name="agentSessionId"/> in <paramref name="dir"/>:
+    /// Opens a tab that resumes the agent session <paramref name="agentSessionId"/> in <paramref name="dir"/>,
+    /// or starts the workspace's agent afresh when there is no id:
     /// beside the workspace's tabs when it is running, else as its first launch.
     /// </summary>
-    public async Task OpenSessionAsync(string dir, Guid? repositoryId, string agentSessionId)
+    public async Task OpenSessionAsync(string dir, Guid? repositoryId, string? agentSessionId)
     {
-        if (string.IsNullOrWhiteSpace(dir) || string.IsNullOrWhiteSpace(agentSessionId))
+        if (string.IsNullOrWhiteSpace(dir))
             return;
 
         await RefreshAgentCommandAsync(false);
         var current = StartupFor(dir);
         var kind = AiHarness.InferKindFromCommandLine(current.Command) ?? AiHarness.InferKindFromCommandLine(AgentCommand);
-        var startup = new TerminalStartup(
-            AiHarness.ComposeResumeCommand(kind ?? "claude", current.Command ?? AgentCommand, agentSessionId),
+        var startup = new TerminalStartup(string.IsNullOrWhiteSpace(agentSessionId)
+            ? current.Command ?? AgentCommand
+            : AiHarness.ComposeResumeCommand(kind ?? "claude", current.Command ?? AgentCommand, agentSessionId),
             null, current.ClaudeConfigDir);
 
         if (!HasPrimaryTab(dir))

@@ -1,7 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using Zensavex.App.ViewModels;
 using Zensavex.Application.Services;
+using Zensavex.Tests.App.Folders;
 using Zensavex.Tests.Application;
+using static Zensavex.Tests.App.Folders.FolderPageMainWindowTests;
 
 namespace Zensavex.Tests.App.Repos;
 
@@ -40,6 +42,28 @@ public sealed class AiPanelTerminalTabTests
         // Showing it again keeps the one running tab instead of spawning another.
         await panel.ShowWorkspaceAsync(worktreePath, repositoryId);
         Assert.Single(panel.LiveTabs);
+    }
+
+    [Fact]
+    public async Task Opening_a_workspace_with_no_session_id_starts_its_agent_afresh()
+    {
+        await using var host = await AppCoreHost.StartAsync();
+        var path = RepoFixtures.Repository(host.Root);
+        await RepoFixtures.AddAsync(host, path);
+        var window = FolderPageMainWindowTests.NewWindow(host.Services, Answering<Zensavex.App.Services.IDialogService>.Create((_, _) => null));
+        await window.RefreshAsync();
+
+        // `zensavex open <path>` with no --session-id, as the pipe's handler passes it to the main window.
+        await window.HandleSessionOpenRequestAsync(new SessionOpenRequest(path, null));
+
+        var tab = Assert.Single(window.AiPanel.LiveTabs);
+        Assert.True(tab.IsPrimary);
+        Assert.Equal(path, tab.Directory);
+        // The agent command itself: no earlier session resumed or continued.
+        var command = window.AiPanel.LaunchStartupForTab(tab).Command;
+        Assert.Equal("claude", AiHarnessKindOf(command));
+        Assert.DoesNotContain("--resume", command);
+        Assert.DoesNotContain("--continue", command);
     }
 
     private static string? AiHarnessKindOf(string? command) => Zensavex.App.Services.AiHarness.InferKindFromCommandLine(command);
