@@ -1,4 +1,3 @@
-using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Zensavex.App.Views;
 using Zensavex.Application.Services.StandaloneSessions;
@@ -85,15 +84,15 @@ public partial class MainWindowViewModel
             session.AgentTitle = title.Title;
     }
 
-    /// <summary>At the five-hour reset (now when unknown), presses Enter in the workspace's primary tab.</summary>
+    /// <summary>
+    /// Asks when (ScheduleEnterDialog) and arms the workspace's primary tab for that time; the shell's
+    /// tick presses Enter once it is due, and the properties' Cancel drops it.
+    /// </summary>
     private async Task ScheduleTypeAndEnterAsync(WorkspacePropertiesViewModel.ScheduleEnterRequest request)
     {
-        var wait = (request.FiveHourResetsAt ?? DateTimeOffset.UtcNow) - DateTimeOffset.UtcNow;
-        if (wait > TimeSpan.Zero) await Task.Delay(wait);
-        await Dispatcher.UIThread.InvokeAsync(() =>
-        {
-            if (AiPanel?.PrimaryTabKeyFor(request.Path) is { } key)
-                AiPanel.RequestEnterDelivery(new AiPanelViewModel.EnterDeliveryRequest(request.Path, key));
-        });
+        if (_dialogService is null || AiPanel?.PrimaryTabKeyFor(request.Path) is not { } key) return;
+        var dialog = new ScheduleEnterDialogViewModel(request.FiveHourResetsAt);
+        if (!await _dialogService.ShowDialogAsync<bool>(dialog) || dialog.ResultDueUtc is not { } dueUtc) return;
+        ScheduledEnters.Schedule(request.Path, key, dueUtc, DateTime.UtcNow);
     }
 }
