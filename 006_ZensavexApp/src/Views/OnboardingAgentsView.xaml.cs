@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Zensavex.App.ViewModels.Onboarding;
 
@@ -14,5 +15,13 @@ public partial class OnboardingAgentsView : UserControl
         // Loads the row template from the XAML; no controls or bindings exist until this call
         // returns.
         InitializeComponent();
+    }
+
+    // The screen's copy reaches the window's clipboard, which only the view can find.
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (DataContext is OnboardingAgentsViewModel vm)
+            vm.CopyText = text => TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(text) ?? Task.CompletedTask;
     }
 }
