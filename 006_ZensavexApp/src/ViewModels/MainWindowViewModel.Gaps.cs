@@ -165,17 +165,16 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Opens a standalone session as a workspace is opened: its unread agent items are cleared,
-    /// it is highlighted in the sidebar and the agent panel shows it.
+    /// it is highlighted in the sidebar and the agent panel shows it in the session's own scope
+    /// (whose ended card offers Relaunch).
     /// </summary>
     private async Task SelectStandaloneSessionAsync(StandaloneSessionNodeViewModel session)
     {
         Onboarding.NotifyWorkspaceShown(session.Path);
         Inbox.ClearAgentSessionsForWorktree(session.Path);
         AcknowledgeAgentStatus(session);
-        HighlightWorkspace(session);
-        ShowWorkspaceScreen();
-        if (AiPanel is not null)
-            await AiPanel.ShowWorkspaceAsync(session.Path, null);
+        if (!EnterStandaloneSession(session)) return;
+        await OpenStandaloneSessionAgentAsync(session, () => AiPanel.ShowWorkspaceAsync(session.Path, null));
     }
 
     /// <summary>After a standalone session is created: refresh the sidebar and open the new session.</summary>
