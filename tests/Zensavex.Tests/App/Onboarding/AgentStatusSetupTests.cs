@@ -40,6 +40,8 @@ public class AgentStatusSetupTests
         Environment.SetEnvironmentVariable("PATH", StubsAgentCli() + Path.PathSeparator + "/usr/bin:/bin");
         foreach (var name in new[] { "CLAUDE_CONFIG_DIR", "CODEX_HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "SHELL" })
             Environment.SetEnvironmentVariable(name, null);
+        // The step links the zensavex command in /usr/local/bin to this build; a link the test made goes with it.
+        var linkedBefore = new FileInfo("/usr/local/bin/zensavex").LinkTarget is not null;
         try
         {
             // The services the agents step reaches, registered as Program registers them.
@@ -93,6 +95,7 @@ public class AgentStatusSetupTests
         finally
         {
             foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
+            if (!linkedBefore && new FileInfo("/usr/local/bin/zensavex").LinkTarget is not null) File.Delete("/usr/local/bin/zensavex");
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             try { Directory.Delete(root, recursive: true); } catch (IOException) { }
         }
