@@ -35,10 +35,11 @@ public sealed record SetupDiscoveryState(
 	public int Asked { get; init; }
 
 	/// <summary>
-	/// True once the whole shortlist is on screen and none is chosen: then only the model can
-	/// bring more ideas.
+	/// True while an idea is chosen and the shortlist holds another not yet saved, as the window
+	/// offers Explore ideas: then the model is asked for ideas beyond the shortlist.
 	/// </summary>
-	public bool MoreIdeas() => Selected is null && !Ideas.IsDefaultOrEmpty && Visible >= Ideas.Length;
+	public bool MoreIdeas() => Selected is { } chosen && !Ideas.IsDefaultOrEmpty
+		&& Ideas.Where((_, i) => i != chosen && !Saved.Contains(i)).Any();
 
 	public static SetupDiscoveryState Empty { get; } = new(
 		"", ImmutableArray<SetupHistoryIdea>.Empty, 3, null,

@@ -214,12 +214,12 @@ public sealed partial class WorkflowSetupSession {
         var request = answer is null ? "None. Show different directions beyond the shortlist."
             : SetupDiscoveryFlow.QuickChoices.Contains(answer) ? answer
             : "Custom earlier in this setup: " + answer;
+        // The log position is recorded before this attempt's first line (the pick, then the status
+        // line), so its messages can be rewritten on success or removed on failure.
+        var atStart = Log.Count; var visibleAtStart = Snapshot.Discovery is null ? 0 : state.Visible;
         var pick = AddMessage(SetupMessageKind.Local, $"{request} More ideas");
         AddMessage(SetupMessageKind.Status, "Looking for other workflows that fit the same request. Zensavex keeps the first three ideas unchanged.", null, true);
         if (Digest is null) StartHistory();
-        // The log position is recorded so this attempt's messages can be rewritten on success or
-        // removed on failure.
-        var atStart = Log.Count; var visibleAtStart = Snapshot.Discovery is null ? 0 : state.Visible;
         Busy(SetupPhase.Analyzing, Texts.ReadingHistory, null, SetupProgressStage.ReadingHistory);
         try {
             var outcome = await _digests.BuildAsync(null!, ct, ShowReadingProgress).ConfigureAwait(false);
@@ -251,9 +251,10 @@ public sealed partial class WorkflowSetupSession {
             var originalTexts = new HashSet<string>(
                 originalIdeas.Select(i => Normalize(i.Title)).Concat(originalIdeas.Select(i => Normalize(i.Text))),
                 StringComparer.Ordinal);
-            var extra = Parse(Digest!, response.Json)
-                .Where(i => SetupSuggestionPolicy.StillGrounded(i, Digest!)
-                    && !originalTexts.Contains(Normalize(i.Title)) && !originalTexts.Contains(Normalize(i.Text)))
+            // The reply's ideas are grounded as the first search's are (which stamps the fingerprint
+            // a chosen idea is checked against later).
+            var extra = SetupSuggestionPolicy.Ground([.. Parse(Digest!, response.Json)], Digest!, _catalog, state.Goal)
+                .Where(i => !originalTexts.Contains(Normalize(i.Title)) && !originalTexts.Contains(Normalize(i.Text)))
                 .Take(SetupDiscoveryFlow.ExtraIdeaLimit).ToImmutableArray();
             var summary = Log.Count > atStart && Log[atStart].Id == "history"
                 ? Log[atStart].Text

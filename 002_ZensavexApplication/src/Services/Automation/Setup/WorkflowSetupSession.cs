@@ -259,7 +259,10 @@ public sealed partial class WorkflowSetupSession
             if (question is null || question.AnswerId != questionId) return;
 
             // A start or template question picks the start or fills the template; it is no model turn.
-            if (question.Source is StartSource or TemplateSource)
+            // So is a discovery question but the goal (whose answer is the model turn that lists the
+            // ideas): picking an idea, answering its questions and confirming its draft.
+            if (question.Source is StartSource or TemplateSource
+                || question.Source == DiscoverySource && question.Id != DiscoverySource + ".goal")
             {
                 await AnswerOptionsAsync(questionId, optionIds, ct).ConfigureAwait(false);
                 return;
