@@ -464,7 +464,7 @@ public sealed partial class WorkflowSetupSession
                 .SelectMany(fact => fact.ExampleIds.Concat([fact.Id])
                     .Where(id => id is not null)
                     .Distinct(StringComparer.Ordinal)
-                    .Select(id => new SetupEvidence(fact.Name, id, read.Examples.TryGetValue(id, out var example) ? example.Text : fact.Name, fact.Project, "git")))
+                    .Select(id => new SetupEvidence(fact.Name, id, read.Examples.TryGetValue(id, out var example) ? example.Text : fact.Name, read.ProjectNames.GetValueOrDefault(fact.Project ?? "", fact.Project), "git")))
                 .ToImmutableArray();
         }
 
