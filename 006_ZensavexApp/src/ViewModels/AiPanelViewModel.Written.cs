@@ -84,6 +84,7 @@ public partial class AiPanelViewModel
         await ShowWorkspaceAsync(dir, repositoryId);
         var tab = AddTabCore(dir, NextTitle(TabsFor(dir).Select(t => t.Title), AiHarness.TabTitleForKind(kind)), false, startup);
         SelectTab(tab.Key);
+        OnRunningChanged();
     }
 
     /// <summary>

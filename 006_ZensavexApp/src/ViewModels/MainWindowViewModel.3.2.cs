@@ -154,9 +154,17 @@ public partial class MainWindowViewModel : ViewModelBase
                 return;
             }
 
-            var repo = FindRepositoryByPath(e.Cwd);
+            // A worktree beside the repository's folder is found by its own path. The workspace opened becomes
+            // the window's selection, as a click on its row makes it, so the top bar and properties follow it.
+            var wt = FindWorktreeByPath(e.Cwd);
+            var repo = wt is null ? FindRepositoryByPath(e.Cwd) : AllRepositories.FirstOrDefault(r => r.Worktrees.Contains(wt));
             if (repo is not null && !ReferenceEquals(CurrentRepository, repo))
                 CurrentRepository = repo;
+            if (wt is not null)
+            {
+                SelectWorktree(wt);
+                HighlightWorkspace(wt);
+            }
 
             // Resume the requested session, else the one last opened for this cwd,
             // else start a fresh one.

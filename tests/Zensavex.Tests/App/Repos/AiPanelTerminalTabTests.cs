@@ -49,7 +49,7 @@ public sealed class AiPanelTerminalTabTests
     {
         await using var host = await AppCoreHost.StartAsync();
         var path = RepoFixtures.Repository(host.Root);
-        await RepoFixtures.AddAsync(host, path);
+        var (repositoryId, _) = await RepoFixtures.AddAsync(host, path);
         var window = FolderPageMainWindowTests.NewWindow(host.Services, Answering<Zensavex.App.Services.IDialogService>.Create((_, _) => null));
         await window.RefreshAsync();
 
@@ -64,6 +64,16 @@ public sealed class AiPanelTerminalTabTests
         Assert.Equal("claude", AiHarnessKindOf(command));
         Assert.DoesNotContain("--resume", command);
         Assert.DoesNotContain("--continue", command);
+
+        // With that workspace shown, another one beside the repository's folder: the window selects it and starts its agent.
+        var other = Path.Combine(host.Root, "repo-feat");
+        using (var scope = host.Scopes.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IWorktreeService>().CreateWorktreeAsync(new(repositoryId, other, "feat", true, "main"));
+        await window.RefreshAsync();
+        await window.HandleSessionOpenRequestAsync(new SessionOpenRequest(other, null));
+        Assert.Equal(other, window.CurrentWorktree?.Path);
+        Assert.Equal(other, window.AiPanel.SelectedWorkspacePath);
+        Assert.Contains(window.AiPanel.CurrentTerminalTabs, t => t.IsPrimary);
     }
 
     private static string? AiHarnessKindOf(string? command) => Zensavex.App.Services.AiHarness.InferKindFromCommandLine(command);
