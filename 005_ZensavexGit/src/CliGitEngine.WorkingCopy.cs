@@ -204,12 +204,13 @@ public partial class CliGitEngine
         return result.StdOut;
     }
 
-    public async Task<IReadOnlyList<string>> GetPrChangedFilesAsync(string repoPath, string baseRef, string headRef, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<ChangedPath>> GetPrChangedFilesAsync(string repoPath, string baseRef, string headRef, CancellationToken cancellationToken = default)
     {
+        // The raw records carry each file's status letter.
         ProcessOutput result = await RunOrThrowAsync(
-            repoPath, ["diff", "--name-only", "-z", baseRef + "..." + headRef, "--"], "git diff --name-only", cancellationToken)
+            repoPath, ["diff", "--raw", "--no-abbrev", "-z", baseRef + "..." + headRef, "--"], "git diff --raw", cancellationToken)
             .ConfigureAwait(false);
-        return SplitNulSeparated(result.StdOut);
+        return RawDiffParser.Parse(System.Text.Encoding.UTF8.GetBytes(result.StdOut));
     }
 
     public async Task<string> GetFileDiffBetweenRefsAsync(

@@ -64,7 +64,7 @@ public sealed class CommitInspectionService(IGitContextResolver context, IGitEng
         var mergeBase = await _git.GetMergeBaseAsync(path, baseRef, headRef, cancellationToken) ?? string.Empty;
         var commits = await _git.GetCommitsForRangeAsync(path, baseRef, headRef, ReviewCommitLimit, cancellationToken);
         var files = await _git.GetPrChangedFilesAsync(path, baseRef, headRef, cancellationToken);
-        return new BranchComparison(baseRef, headRef, mergeBase, commits, files);
+        return new BranchComparison(baseRef, headRef, mergeBase, commits, files.Select(f => f.Path).ToList());
     }
 
     public async Task<WorkspaceReview> GetWorkspaceReviewAsync(Guid worktreeId, CancellationToken cancellationToken = default)

@@ -237,7 +237,7 @@ public sealed class PrService(
     {
         var (pr, repoPath) = await PrWithRepoPathAsync(pullRequestId, cancellationToken);
         var files = await _git.GetPrChangedFilesAsync(repoPath, "origin/" + pr.TargetBranch, pr.SourceSha.ToString(), cancellationToken);
-        return files.Select(f => new PrChangedFile(f, "modified")).ToList();
+        return files.Select(f => new PrChangedFile(f.Path, f.Status.ToString())).ToList();
     }
 
     public async Task<string> GetFileDiffAsync(Guid pullRequestId, string filePath, CancellationToken cancellationToken = default)

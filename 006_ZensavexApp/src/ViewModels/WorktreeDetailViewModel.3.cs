@@ -106,7 +106,12 @@ public partial class WorktreeDetailViewModel : ViewModelBase
 
     public ObservableCollection<DiffHunkActionViewModel> DiscardableHunks { get; }
 
-    public bool HasDiscardableHunks => DiscardableHunks.Count > 0;
+    /// <summary>
+    /// The hunks belong to the working-copy diff they were built from: only while that diff is the
+    /// one on screen (not a PR's, a commit's or a stash's) are they offered.
+    /// </summary>
+    public bool HasDiscardableHunks =>
+        DiscardableHunks.Count > 0 && EffectiveDiffDocument is { } shown && ReferenceEquals(shown, SelectedDiffDocument);
 
     public ObservableCollection<BlameLine> BlameLines { get; }
 

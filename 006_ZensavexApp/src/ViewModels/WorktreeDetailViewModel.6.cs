@@ -430,7 +430,8 @@ namespace Zensavex.App.ViewModels
         [RelayCommand]
         private async Task DiscardHunkAsync(DiffHunkActionViewModel hunk)
         {
-            if (hunk is null || SelectedFile is null) return;
+            // A hunk acts only while the working-copy diff it came from is on screen.
+            if (hunk is null || SelectedFile is null || !HasDiscardableHunks) return;
             // Captured before the awaits, because the reload can replace or clear SelectedFile.
             var row = SelectedFile;
             try

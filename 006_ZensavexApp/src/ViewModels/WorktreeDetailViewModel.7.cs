@@ -32,6 +32,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(EffectiveDiffLines))]
     [NotifyPropertyChangedFor(nameof(EffectiveDiffDocument))]
     [NotifyPropertyChangedFor(nameof(ShowCombinedDiffNote))]
+    [NotifyPropertyChangedFor(nameof(HasDiscardableHunks))]
     private int selectedTabIndex;
 
     [ObservableProperty]

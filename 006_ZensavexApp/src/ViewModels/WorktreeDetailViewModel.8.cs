@@ -12,6 +12,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveDiffDocument))]
+    [NotifyPropertyChangedFor(nameof(HasDiscardableHunks))]
     private DiffDocument? selectedDiffDocument;
 
     [ObservableProperty]

@@ -47,6 +47,7 @@ public partial class WorktreeDetailViewModel
     [NotifyPropertyChangedFor(nameof(IsChangesTabAndNotDrillDown))]
     [NotifyPropertyChangedFor(nameof(EffectiveDiffDocument))]
     [NotifyPropertyChangedFor(nameof(ShowCombinedDiffNote))]
+    [NotifyPropertyChangedFor(nameof(HasDiscardableHunks))]
     private PrListItemViewModel? selectedPr;
 
     /// <summary>The selected changed file of the open pull request, or null when none is selected.</summary>

@@ -22,10 +22,10 @@ public interface IGitDiffs
     /// </summary>
     Task<string> GetDiffBetweenRefsAsync(string repoPath, string baseRef, string headRef, CancellationToken cancellationToken = default);
     /// <summary>
-    /// Paths changed between the two refs; the per-file diff comes from
+    /// Paths changed between the two refs, each with its status; the per-file diff comes from
     /// GetFileDiffBetweenRefsAsync.
     /// </summary>
-    Task<IReadOnlyList<string>> GetPrChangedFilesAsync(string repoPath, string baseRef, string headRef, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<ChangedPath>> GetPrChangedFilesAsync(string repoPath, string baseRef, string headRef, CancellationToken cancellationToken = default);
     Task<string> GetFileDiffBetweenRefsAsync(string repoPath, string baseRef, string headRef, string filePath, CancellationToken cancellationToken = default);
     /// <summary>
     /// Paths changed by one commit, each with its status, to pair with GetCommitFileDiffAsync.
