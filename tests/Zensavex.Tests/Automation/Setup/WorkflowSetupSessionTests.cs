@@ -143,4 +143,25 @@ public class WorkflowSetupSessionTests
         Assert.Equal("Standup digest", session.Snapshot.Proposal?.Name);
         Assert.Equal(2, model.Requests.Count);
     }
+
+    [Fact]
+    public async Task ATypedAnswerAnswersTheTemplatesQuestionAndTheNextOneFollows()
+    {
+        var model = new ScriptedModel(Proposal());
+        var (session, provider) = Session(model);
+        using var _ = provider;
+
+        await session.StartFromTemplateAsync("standup-digest", CancellationToken.None);
+        foreach (var typed in new[] { "Answer myself", "Personal report", "Manual notes", "Yesterday", "Weekdays" })
+            await session.SendAsync(typed, CancellationToken.None);
+        Assert.Equal("At what local time is the report due?", session.Snapshot.Question?.Text);
+
+        await session.SendAsync("08:45", CancellationToken.None);
+        Assert.Equal("Which time zone?", session.Snapshot.Question?.Text);
+        foreach (var typed in new[] { "Etc/UTC", "30 minutes", "English", "Short bullet list", "Claude Code", "Review in Zensavex first" })
+            await session.SendAsync(typed, CancellationToken.None);
+
+        Assert.Contains("at: \"08:45\"", session.Snapshot.Proposal?.Yaml);
+        Assert.Empty(model.Requests);
+    }
 }

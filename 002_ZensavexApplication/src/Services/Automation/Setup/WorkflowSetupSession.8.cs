@@ -28,7 +28,8 @@ public sealed partial class WorkflowSetupSession : IWorkflowSetupSession
         var current = Snapshot;
         switch (current.Question)
         {
-            case { Source: DiscoverySource } active:
+            // The goal, as ChooseAsync takes it, is answered by the model turn that lists the ideas.
+            case { Source: DiscoverySource } active when active.Id != DiscoverySource + ".goal":
             {
                 // Matches on label or id, ignoring case. With no match, the id is null and the raw
                 // typed text is passed on as the answer.

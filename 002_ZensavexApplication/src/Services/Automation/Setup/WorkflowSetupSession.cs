@@ -241,13 +241,10 @@ public sealed partial class WorkflowSetupSession
         finally { _gate.Release(); }
     }
 
+    // Typed text answers the open template or discovery question, revises with "Change <question>",
+    // or else joins the transcript and goes to the model as the user's words.
     public Task SendAsync(string text, CancellationToken ct) =>
-        Exclusive(() =>
-        {
-            // The typed line joins the transcript first; the prompt then sends it once, as the user's words.
-            AddMessage(SetupMessageKind.User, text.Trim());
-            return ModelTurnAsync(text.Trim(), ct);
-        });
+        Exclusive(() => AnswerAsync(text, ct));
 
     public Task ChooseAsync(string questionId, IReadOnlyList<string> optionIds, CancellationToken ct) =>
         Exclusive(async () =>
