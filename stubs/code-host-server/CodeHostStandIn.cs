@@ -3,6 +3,7 @@
 //   { "routes": [ { "method": "GET", "path": "/repos/o/r/pulls", "query": "state=open",
 //                   "bodyContains": "issueUpdate", "status": 200, "headers": { "X-OAuth-Scopes": "repo" },
 //                   "body": { ... } } ] }
+// (a route with "bodyBase64" in place of "body" answers those bytes, e.g. an issue's image),
 // and each request gets the first route whose method and path match (path "*" segments match any one
 // segment, a trailing "/**" any rest), whose "query" pairs are all in the query string and whose
 // "bodyContains" text is in the request body (how the GraphQL calls, all POSTs to one path, are told
@@ -92,6 +93,12 @@ public sealed class CodeHostStandIn : IDisposable
                 foreach (var (name, value) in headers)
                     response.Headers[name] = value?.ToString();
             var status = route["status"]?.GetValue<int>() ?? 200;
+            if (route["bodyBase64"]?.GetValue<string>() is { } base64)
+            {
+                // A binary body (an image an issue shows) goes out as its bytes, typed by the route's headers.
+                Write(response, status, Convert.FromBase64String(base64));
+                return;
+            }
             Write(response, status, route["body"]?.ToJsonString() ?? (status == 204 ? "" : "{}"));
         }
         catch (HttpListenerException) { }
@@ -134,9 +141,14 @@ public sealed class CodeHostStandIn : IDisposable
     private static void Write(HttpListenerResponse response, int status, string json)
     {
         var bytes = Encoding.UTF8.GetBytes(json);
-        response.StatusCode = status;
         if (bytes.Length > 0)
             response.ContentType = "application/json; charset=utf-8";
+        Write(response, status, bytes);
+    }
+
+    private static void Write(HttpListenerResponse response, int status, byte[] bytes)
+    {
+        response.StatusCode = status;
         response.ContentLength64 = bytes.Length;
         response.OutputStream.Write(bytes);
         response.Close();

@@ -27,6 +27,7 @@ public sealed class IssueService(
     IIssueSyncNotifier notifier,
     ISettingsService settings,
     IAppPaths appPaths,
+    IIssueImageFetcher imageFetcher,
     ILogger<IssueService> logger,
     TimeProvider? timeProvider = null) : IIssueService
 {
@@ -36,6 +37,7 @@ public sealed class IssueService(
     private readonly IIssueSyncNotifier _notifier = notifier;
     private readonly ISettingsService _settings = settings;
     private readonly IAppPaths _appPaths = appPaths;
+    private readonly IIssueImageFetcher _imageFetcher = imageFetcher;
     private readonly ILogger<IssueService> _logger = logger;
     private readonly TimeProvider _time = timeProvider ?? TimeProvider.System;
 
@@ -124,6 +126,35 @@ public sealed class IssueService(
         {
             IssueImageStore.DeleteFiles(_appPaths, issueId, images);
         }
+
+        // The images the sync recorded and no pass has fetched yet are downloaded with the account's
+        // base URL and token, written under the data folder, and recorded on their issue.
+        foreach (var issue in _db.AssignedIssues.Local.Where(i => i.IntegrationAccountId == integrationAccountId && i.Images.Any(m => m.NeedsDownload)).ToList())
+        {
+            var wanted = issue.Images.Where(m => m.NeedsDownload).Select(m => new IssueImageRef(m.SourceUrl, m.AltText ?? string.Empty)).ToList();
+            var fetched = (await _imageFetcher.FetchAsync(account.Provider, account.BaseUrl, token, wanted, cancellationToken))
+                .ToDictionary(f => f.SourceUrl, StringComparer.Ordinal);
+            var pass = new List<IssueImage>(issue.Images.Count);
+            for (var ordinal = 0; ordinal < issue.Images.Count; ordinal++)
+            {
+                var image = issue.Images[ordinal];
+                if (!image.NeedsDownload || !fetched.TryGetValue(image.SourceUrl, out var got))
+                {
+                    pass.Add(image);
+                }
+                else if (got.Outcome == ImageFetchOutcome.Success)
+                {
+                    pass.Add(image with { FileName = await IssueImageStore.SaveAsync(_appPaths, issue.Id, ordinal, image.SourceUrl, got.Extension!, got.Content, cancellationToken) });
+                }
+                else
+                {
+                    // A permanent failure is not tried again; a transient one is, until MaxAttempts.
+                    pass.Add(image with { Failed = got.Outcome == ImageFetchOutcome.PermanentFailure, Attempts = image.Attempts + 1 });
+                }
+            }
+            issue.RecordImageDownloadPass(pass);
+        }
+        await _db.SaveChangesAsync(cancellationToken);
 
         return new IssueSyncReport(result.Added, result.Updated, result.Closed);
     }
