@@ -59,7 +59,6 @@ public partial class StashDialogViewModel : ViewModelBase
     public async Task LoadAsync(CancellationToken cancellationToken = default)
     {
         IsLoading = true;
-        ErrorMessage = null;
         try
         {
             using var scope = _scopeFactory.CreateScope();
@@ -141,7 +140,7 @@ public partial class StashDialogViewModel : ViewModelBase
         }
 
         // The list reloads even when the push fails, so it always matches the repository;
-        // LoadAsync clears ErrorMessage, so a push error does not survive the reload.
+        // LoadAsync leaves ErrorMessage alone, so a push error stays shown after the reload.
         await LoadAsync();
     }
 
