@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Zensavex.Application.Dto.Automation.Runs;
 using Zensavex.Application.Services.Automation.Runs;
 using Zensavex.Application.Services.Automation.Telegram;
+using Zensavex.Domain.Dto;
 using Zensavex.Git.FileSystem;
 using Zensavex.Integrations.Telegram;
 using Zensavex.Stubs.TelegramBotApi;
@@ -139,6 +140,53 @@ public sealed class TelegramRoutingTests
         Assert.Equal(RunStatus.Completed, run.Status);
         Assert.Contains(run.Executions, e => e.NodeId == "SHIPPED");
         Assert.Equal(new RunAnswer("approve", null, "telegram", "telegram:42"), run.Questions.Single().Answer);
+    }
+
+    [Fact]
+    public async Task A_Jira_tickets_run_is_the_ticket_so_its_topic_names_it_and_take_finds_it_in_progress()
+    {
+        await using var harness = new RunEngineHarness();
+        harness.AddWorkflow("ship", Workflow.Replace("event: test.ticket", "event: jira.issue.assigned\n    connection: jira")
+            .Replace("{{ trigger.title }}", "{{ trigger.issue.key }}"));
+        using var telegram = TelegramStandIn.Start(Token, "zx_bot");
+        var asked = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var replied = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        telegram.Called += call =>
+        {
+            if (call.Method != "sendMessage" || JsonNode.Parse(call.Arguments) is not JsonObject sent)
+                return;
+            if (sent["reply_markup"] is not null)
+                asked.TrySetResult();
+            else if (sent["message_thread_id"] is null && sent["text"]?.GetValue<string>() is { } text && text.Contains("ABC-42"))
+                replied.TrySetResult(text);
+        };
+        telegram.PostMessage(ChatId, Owner, "Ann", "/start", chatTitle: "Team");
+
+        var files = new FolderFileSystem();
+        var settings = new ReadySettings();
+        var api = new TelegramBotApi(new Clients(), null, new Uri(telegram.BaseUrl));
+        var channel = new TelegramChannel(api, settings, harness.Paths, files);
+        var topics = new TelegramTopics(api, settings, harness.Paths, files);
+        var conversation = new TelegramRunConversation(channel, topics, settings, harness.Store);
+        await harness.StartAsync(conversation: conversation);
+        var router = new TelegramRouter(channel, topics, conversation, harness.Store, harness.Paths,
+            inbox: harness.Host, ingress: harness.Host);
+        using var poller = new TelegramUpdatePoller(api, settings, new TelegramSetupInbox(), new TelegramPollerStatusBoard(),
+            new TelegramStateStore(harness.Paths, files), router);
+        await poller.StartAsync(CancellationToken.None);
+
+        // The ticket assigned to Ann, as the Jira poller publishes it; its run waits on the question in its topic.
+        var issue = new IssueDetail("ABC-42", "10042", "Fix login", null, new IssueStatusInfo("1", "To Do", "new"), null, "Task", false,
+            "ABC", null, null, null, [], null, DateTimeOffset.UtcNow, "https://jira.test/browse/ABC-42", [], [], null, false, true);
+        var published = await harness.Host.PublishAsync(JiraEvents.AssignedEvent("jira", issue, "poller"), CancellationToken.None);
+        Assert.True(published.Accepted);
+        await asked.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        telegram.PostMessage(ChatId, Owner, "Ann", "take ABC-42");
+
+        Assert.Contains("is already in progress", await replied.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        var topic = telegram.Calls.Single(c => c.Method == "createForumTopic");
+        Assert.Equal("ABC-42 · Fix login", JsonNode.Parse(topic.Arguments)!["name"]!.GetValue<string>());
+        await poller.StopAsync(CancellationToken.None);
     }
 
     /// <summary>The bot connected to a group and one allowed member (the settings store the tests stand in for).</summary>

@@ -43,10 +43,15 @@ public sealed partial class AutomationEventRouter
         RunActor actor;
         try
         {
-            // An event without a correlation key (a manual start) gives a run without a subject.
+            // An event without a correlation key (a manual start) gives a run without a subject; a
+            // Jira event's subject is the ticket its payload carries ("ABC-1", its project, summary
+            // and url), another event's is its correlation key.
+            var issue = e.Payload["issue"];
             var subject = string.IsNullOrEmpty(e.CorrelationKey)
                 ? null
-                : new RunSubject(e.Id, e.Connection, e.CorrelationKey, null, null, null);
+                : issue["key"].AsText() is { Length: > 0 } ticket
+                    ? new RunSubject(e.Id, e.Connection, ticket, issue["project"].AsText(), issue["summary"].AsText(), issue["url"].AsText())
+                    : new RunSubject(e.Id, e.Connection, e.CorrelationKey, null, null, null);
             var keys = string.IsNullOrEmpty(e.CorrelationKey)
                 ? ImmutableArray.Create(key)
                 : ImmutableArray.Create(key, e.CorrelationKey);
