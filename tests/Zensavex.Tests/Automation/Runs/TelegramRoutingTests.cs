@@ -53,18 +53,7 @@ public sealed class TelegramRoutingTests
         harness.AddWorkflow("ship", Workflow);
         using var bot = new FakeBotApi();
 
-        var files = new FolderFileSystem();
-        var settings = new ReadySettings();
-        var api = new TelegramBotApi(new Clients(), null, bot.BaseAddress);
-        var channel = new TelegramChannel(api, settings, harness.Paths, files);
-        var topics = new TelegramTopics(api, settings, harness.Paths, files);
-        var conversation = new TelegramRunConversation(channel, topics, settings, harness.Store);
-        await harness.StartAsync(conversation: conversation);
-        var router = new TelegramRouter(channel, topics, conversation, harness.Store, harness.Paths,
-            inbox: harness.Host, ingress: harness.Host);
-        using var poller = new TelegramUpdatePoller(api, settings, new TelegramSetupInbox(), new TelegramPollerStatusBoard(),
-            new TelegramStateStore(harness.Paths, files), router);
-        await poller.StartAsync(CancellationToken.None);
+        using var poller = await StartBotAsync(harness, bot.BaseAddress);
 
         var published = await harness.Host.PublishAsync(new AutomationEvent("test.ticket", "", "ticket-7", "DEMO-7",
             DateTimeOffset.UtcNow, RunValue.Map(("title", RunValue.Of("the login fix"))), "test"), CancellationToken.None);
@@ -114,18 +103,7 @@ public sealed class TelegramRoutingTests
         // The group becomes known to the bot with the member's /start in it.
         telegram.PostMessage(ChatId, Owner, "Ann", "/start", chatTitle: "Team");
 
-        var files = new FolderFileSystem();
-        var settings = new ReadySettings();
-        var api = new TelegramBotApi(new Clients(), null, new Uri(telegram.BaseUrl));
-        var channel = new TelegramChannel(api, settings, harness.Paths, files);
-        var topics = new TelegramTopics(api, settings, harness.Paths, files);
-        var conversation = new TelegramRunConversation(channel, topics, settings, harness.Store);
-        await harness.StartAsync(conversation: conversation);
-        var router = new TelegramRouter(channel, topics, conversation, harness.Store, harness.Paths,
-            inbox: harness.Host, ingress: harness.Host);
-        using var poller = new TelegramUpdatePoller(api, settings, new TelegramSetupInbox(), new TelegramPollerStatusBoard(),
-            new TelegramStateStore(harness.Paths, files), router);
-        await poller.StartAsync(CancellationToken.None);
+        using var poller = await StartBotAsync(harness, new Uri(telegram.BaseUrl));
 
         var published = await harness.Host.PublishAsync(new AutomationEvent("test.ticket", "", "ticket-8", "DEMO-8",
             DateTimeOffset.UtcNow, RunValue.Map(("title", RunValue.Of("the login fix"))), "test"), CancellationToken.None);
@@ -162,18 +140,7 @@ public sealed class TelegramRoutingTests
         };
         telegram.PostMessage(ChatId, Owner, "Ann", "/start", chatTitle: "Team");
 
-        var files = new FolderFileSystem();
-        var settings = new ReadySettings();
-        var api = new TelegramBotApi(new Clients(), null, new Uri(telegram.BaseUrl));
-        var channel = new TelegramChannel(api, settings, harness.Paths, files);
-        var topics = new TelegramTopics(api, settings, harness.Paths, files);
-        var conversation = new TelegramRunConversation(channel, topics, settings, harness.Store);
-        await harness.StartAsync(conversation: conversation);
-        var router = new TelegramRouter(channel, topics, conversation, harness.Store, harness.Paths,
-            inbox: harness.Host, ingress: harness.Host);
-        using var poller = new TelegramUpdatePoller(api, settings, new TelegramSetupInbox(), new TelegramPollerStatusBoard(),
-            new TelegramStateStore(harness.Paths, files), router);
-        await poller.StartAsync(CancellationToken.None);
+        using var poller = await StartBotAsync(harness, new Uri(telegram.BaseUrl));
 
         // The ticket assigned to Ann, as the Jira poller publishes it; its run waits on the question in its topic.
         var issue = new IssueDetail("ABC-42", "10042", "Fix login", null, new IssueStatusInfo("1", "To Do", "new"), null, "Task", false,
@@ -187,6 +154,24 @@ public sealed class TelegramRoutingTests
         var topic = telegram.Calls.Single(c => c.Method == "createForumTopic");
         Assert.Equal("ABC-42 · Fix login", JsonNode.Parse(topic.Arguments)!["name"]!.GetValue<string>());
         await poller.StopAsync(CancellationToken.None);
+    }
+
+    /// <summary>Starts the harness with the bot's run conversation, and the update poller that routes the group's messages.</summary>
+    private static async Task<TelegramUpdatePoller> StartBotAsync(RunEngineHarness harness, Uri botApi)
+    {
+        var files = new FolderFileSystem();
+        var settings = new ReadySettings();
+        var api = new TelegramBotApi(new Clients(), null, botApi);
+        var channel = new TelegramChannel(api, settings, harness.Paths, files);
+        var topics = new TelegramTopics(api, settings, harness.Paths, files);
+        var conversation = new TelegramRunConversation(channel, topics, settings, harness.Store);
+        await harness.StartAsync(conversation: conversation);
+        var router = new TelegramRouter(channel, topics, conversation, harness.Store, harness.Paths,
+            inbox: harness.Host, ingress: harness.Host);
+        var poller = new TelegramUpdatePoller(api, settings, new TelegramSetupInbox(), new TelegramPollerStatusBoard(),
+            new TelegramStateStore(harness.Paths, files), router);
+        await poller.StartAsync(CancellationToken.None);
+        return poller;
     }
 
     /// <summary>The bot connected to a group and one allowed member (the settings store the tests stand in for).</summary>
