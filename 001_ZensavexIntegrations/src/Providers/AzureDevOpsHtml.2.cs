@@ -450,9 +450,10 @@ internal static partial class AzureDevOpsHtml
                     break;
                 }
 
-                if (BlockElements.Contains(name))
+                if (BlockElements.Contains(name) && !EndsWithMarker(sb))
                 {
-                    // Both the start and end tags of a block element separate paragraphs.
+                    // Both the start and end tags of a block element separate paragraphs, but a
+                    // block right after a quote marker keeps its text on the marker's line.
                     EnsureBlankLine(sb);
                 }
 
@@ -460,6 +461,24 @@ internal static partial class AzureDevOpsHtml
                 // <font>, <span> and the rest of the inline styling carriers go.
                 break;
         }
+    }
+
+    /// <summary>True when the current line holds only a quote marker.</summary>
+    private static bool EndsWithMarker(System.Text.StringBuilder sb)
+    {
+        var end = sb.Length;
+        while (end > 0 && sb[end - 1] is ' ' or '\t')
+        {
+            end--;
+        }
+
+        var start = end;
+        while (start > 0 && sb[start - 1] != '\n')
+        {
+            start--;
+        }
+
+        return sb.ToString(start, end - start).TrimStart() == ">";
     }
 
     private static void AppendText(System.Text.StringBuilder sb, string text)
