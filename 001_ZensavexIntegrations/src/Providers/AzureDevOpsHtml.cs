@@ -319,8 +319,22 @@ internal static partial class AzureDevOpsHtml
 			return;
 		}
 
-		if (BlockElements.Contains(name))
+		// A block that opens right after a list or quote marker keeps its text on the marker's line.
+		if (BlockElements.Contains(name) && !EndsWithMarker(sb))
 			EnsureBlankLine(sb);
+	}
+
+	// True when the current line holds only a list bullet, an ordered item number, or a quote marker.
+	private static bool EndsWithMarker(StringBuilder sb)
+	{
+		int end = sb.Length;
+		while (end > 0 && sb[end - 1] is ' ' or '\t')
+			end--;
+		int start = end;
+		while (start > 0 && sb[start - 1] != '\n')
+			start--;
+		string line = sb.ToString(start, end - start).TrimStart();
+		return line is "-" or ">" || (line.Length > 1 && line[^1] == '.' && line[..^1].All(char.IsAsciiDigit));
 	}
 
 	private static void AppendText(StringBuilder sb, string text)
