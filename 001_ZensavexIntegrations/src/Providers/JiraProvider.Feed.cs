@@ -159,10 +159,10 @@ public partial class JiraProvider
                 throw;
             }
 
-            // startAt moves by the page size asked, not by the count returned; a short page ends
-            // the loop anyway.
-            startAt += PageSize;
-            if (returned < PageSize || startAt >= total)
+            // startAt moves by the count returned, since the server may cap the page size below
+            // the one asked; an empty page ends the loop.
+            startAt += returned;
+            if (returned == 0 || startAt >= total)
             {
                 complete = true;
                 break;
@@ -345,10 +345,10 @@ public partial class JiraProvider
 
     /// <summary>
     /// The REST base path of one deployment, version 3 on the Cloud, version 2 on
-    /// the Server.
+    /// the Server, relative to the site URL so a context path is kept.
     /// </summary>
     private static string ApiBase(JiraDeployment deployment) => deployment == JiraDeployment.Cloud
-        ? "/rest/api/3" : "/rest/api/2";
+        ? "rest/api/3" : "rest/api/2";
 
     /// <summary>
     /// The personal token of a composite token, the part after its first colon,
@@ -387,11 +387,11 @@ public partial class JiraProvider
         try
         {
             using var probe = NewHttpClient();
-            probe.BaseAddress = new Uri(key);
+            probe.BaseAddress = new Uri(key + "/");
             probe.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             // serverInfo is served under v2 on both deployments, so it can be probed before the
             // deployment is known.
-            using var response = await probe.GetAsync("/rest/api/2/serverInfo", cancellationToken).ConfigureAwait(false);
+            using var response = await probe.GetAsync("rest/api/2/serverInfo", cancellationToken).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
                 using var info = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
@@ -418,7 +418,7 @@ public partial class JiraProvider
     private HttpClient CreateClient(string compositeToken, string baseUrl, JiraDeployment deployment)
     {
         var http = NewHttpClient();
-        http.BaseAddress = new Uri(baseUrl.TrimEnd('/'));
+        http.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
         if (deployment == JiraDeployment.Cloud)
         {
             // The Cloud takes the whole composite token, email:token, as Basic credentials; the
