@@ -77,7 +77,7 @@ public sealed class AgentSessionStatusTracker
         {
             return null;
         }
-        // Touch also moves the entry to the newest position.
+        // Touch also marks the entry as the most recently touched.
         Touch(sessionKey); // recency, so an interrupt keeps the session off the eviction list
         return ShowInterrupted(s, backgroundAgentsSurvive: true);
     }
@@ -415,22 +415,26 @@ public sealed class AgentSessionStatusTracker
         return e.SessionId;
     }
 
-    // Re-inserting on every event keeps dictionary iteration order oldest-first, so the first
-    // key is the stalest session at eviction time.
+    // Rising stamp handed out on every touch.
+    private long _touchCounter;
+
+    // Every event stamps its session with a rising counter, so the smallest stamp is the
+    // stalest session at eviction time.
     private Session Touch(string key)
     {
         if (_sessions.Remove(key, out var s))
         {
             _sessions[key] = s;
+            s.LastTouched = ++_touchCounter;
             return s;
         }
         // Eviction happens only when a new key is added, never when an existing one is re-touched,
         // so the count never goes over MaxSessions.
         if (_sessions.Count >= MaxSessions)
         {
-            _sessions.Remove(_sessions.Keys.First());
+            _sessions.Remove(_sessions.Values.MinBy(x => x.LastTouched)!.Key);
         }
-        var fresh = new Session { Key = key };
+        var fresh = new Session { Key = key, LastTouched = ++_touchCounter };
         _sessions[key] = fresh;
         return fresh;
     }
@@ -438,6 +442,7 @@ public sealed class AgentSessionStatusTracker
     private sealed class Session
     {
         public required string Key { init; get; }
+        public long LastTouched;
         public string Cwd = "";
         public AgentEventKind? VisibleKind;
         public string? Message;
