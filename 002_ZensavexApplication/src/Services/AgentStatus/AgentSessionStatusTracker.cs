@@ -31,6 +31,8 @@ public sealed class AgentSessionStatusTracker
 
     private readonly Dictionary<string, Session> _sessions = new(StringComparer.Ordinal);
 
+    private long _touchCounter;
+
     /// <summary>
     /// Snapshots of the retained sessions. Exposed for tests and diagnostics; the hot path never
     /// pays for it.
@@ -518,22 +520,19 @@ public sealed class AgentSessionStatusTracker
 
     private Session Touch(string key)
     {
-        // A key is removed and then added again so that it goes to the end of the order. An
-        // indexer assignment on an existing key would leave it where it was and break the
-        // oldest-first eviction.
-        if (_sessions.Remove(key, out var existing))
+        // Each touch stamps the session with a rising counter, and eviction picks the lowest
+        // stamp, so the dictionary's enumeration order is never relied on.
+        if (_sessions.TryGetValue(key, out var existing))
         {
-            _sessions[key] = existing; // move to newest
+            existing.LastTouched = ++_touchCounter;
             return existing;
         }
         if (_sessions.Count >= MaxSessions)
         {
-            // Touch moves every used key to the end, so the first key in the dictionary's
-            // enumeration order is treated as the least recently used session. This leans on
-            // insertion order being kept after a remove and re-add.
-            _sessions.Remove(_sessions.Keys.First());
+            // The session with the lowest touch stamp is the least recently used one.
+            _sessions.Remove(_sessions.Values.MinBy(s => s.LastTouched)!.Key);
         }
-        var session = new Session { Key = key };
+        var session = new Session { Key = key, LastTouched = ++_touchCounter };
         _sessions[key] = session;
         return session;
     }
@@ -564,6 +563,7 @@ public sealed class AgentSessionStatusTracker
     private sealed class Session
     {
         public required string Key { get; init; }
+        public long LastTouched;
         public string Cwd = "";
         public AgentEventKind? VisibleKind;
         public string? Message;
