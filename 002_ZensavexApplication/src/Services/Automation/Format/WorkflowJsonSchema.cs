@@ -328,10 +328,10 @@ public static class WorkflowJsonSchema
 
     private static void AddRequired(JsonObject schema, IEnumerable<WorkflowFieldSpec> fields)
     {
-        // A field counts as required either when marked so or when it has any requirement set, so
-        // the schema may ask for keys the runtime only needs in some cases.
+        // A field counts as required only when marked so; a conditional requirement is left to the
+        // runtime, so the schema never asks for keys the runtime only needs in some cases.
         var required = fields
-            .Where(f => f.IsRequired || f.Requirement is not null)
+            .Where(f => f.IsRequired)
             .Select(f => (JsonNode)f.Key)
             .ToArray();
 
