@@ -41,6 +41,7 @@ public sealed partial class RunActor : IAsyncDisposable
 
     private readonly Lock _timersGate = new();
     private readonly Dictionary<string, ITimer> _timers = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, RunTimer> _armedTimers = new(StringComparer.Ordinal);
 
     /// <summary>
     /// One turn per execution at a time: the agent's. Its continuation rides in a later
@@ -1335,6 +1336,7 @@ public sealed partial class RunActor : IAsyncDisposable
         {
             // Re-arming replaces (a timer that moves later, after its question is answered).
             if (_timers.Remove(timer.Id, out var previous)) previous.Dispose();
+            _armedTimers[timer.Id] = timer;
             // One-shot: the period is infinite, and each firing re-arms explicitly if needed.
             _timers[timer.Id] = _ports.Time.CreateTimer(_ => Fire(timer), null, wait, Timeout.InfiniteTimeSpan);
         }
@@ -1344,7 +1346,9 @@ public sealed partial class RunActor : IAsyncDisposable
     {
         using (_timersGate.EnterScope())
         {
-            // A timer that was disarmed in the meantime says nothing.
+            // A timer that was disarmed or re-armed in the meantime says nothing.
+            if (!_armedTimers.TryGetValue(timer.Id, out var armed) || !Equals(armed, timer)) return;
+            _armedTimers.Remove(timer.Id);
             if (!_timers.Remove(timer.Id, out var timerHandle)) return;
             timerHandle.Dispose();
         }
@@ -1364,7 +1368,10 @@ public sealed partial class RunActor : IAsyncDisposable
     private void Disarm(string timerId)
     {
         using (_timersGate.EnterScope())
+        {
+            _armedTimers.Remove(timerId);
             if (_timers.Remove(timerId, out var timer)) timer.Dispose();
+        }
     }
 
     private void Enter()
