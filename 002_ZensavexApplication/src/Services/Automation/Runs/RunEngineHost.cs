@@ -463,7 +463,7 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
             try
             {
                 // The maintenance pass runs once at start, then every MaintenanceInterval. A
-                // failed pass skips its delay and is retried at once.
+                // failed pass waits out the same interval before it is tried again.
                 await MaintainAsync(ct).ConfigureAwait(false);
                 await Task.Delay(MaintenanceInterval, _services.Time, ct).ConfigureAwait(false);
             }
@@ -474,6 +474,7 @@ public sealed class RunEngineHost : BackgroundService, IAutomationIngress, IRunI
             catch (Exception ex) // observability must never stop the system it observes
             {
                 _logger.LogWarning(ex, "The run engine's maintenance pass failed");
+                await Task.Delay(MaintenanceInterval, _services.Time, ct).ConfigureAwait(false);
             }
         }
     }
