@@ -177,11 +177,12 @@ internal static class RunFlow
                     return;
                 }
                 context.Run = context.Run with { LoopCounters = context.Run.LoopCounters.SetItem(loop.Id, afterLimit ? 1 : counter + 1) };
+                StartCycle(context, edge, from);
             }
             else
             {
-                // A back edge that belongs to no loop has no counter to check, so it opens a new
-                // cycle instead.
+                // A back edge that belongs to no loop has no counter to check, so it only opens a
+                // new cycle.
                 StartCycle(context, edge, from);
             }
         }
