@@ -164,9 +164,10 @@ internal static partial class RunQuestionFactory
         }
 
         var tail = finalText.TrimEnd();
-        // Either a trailing question mark or a question phrase anywhere in the text counts, so a
-        // phrase early in a long final message also blocks the run.
-        return tail.EndsWith('?') || QuestionWords().IsMatch(tail);
+        var start = tail[..^1].LastIndexOfAny(['.', '!', '?', '\n']) + 1;
+        // Either a trailing question mark or a question phrase in the last sentence counts, so a
+        // phrase early in a long final message that ends on a statement does not block the run.
+        return tail.EndsWith('?') || QuestionWords().IsMatch(tail[start..]);
     }
 
     // ----------------------------------------------------------------- the question kinds
