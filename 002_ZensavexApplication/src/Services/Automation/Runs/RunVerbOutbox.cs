@@ -76,6 +76,9 @@ public static class RunVerbOutbox
         // With a missing newline the buffer is one leading newline, the JSON and one trailing
         // newline, so a 10-byte record takes 12 bytes.
         var framed = new byte[(needsNewline ? 1 : 0) + json.Length + 1];
+        // A record that would take the file past the bound a reader accepts is refused.
+        if (stream.Length + framed.Length > MaxFileBytes)
+            throw new IOException("The outbox is full.");
         if (needsNewline) framed[0] = (byte)'\n';
         json.CopyTo(framed, needsNewline ? 1 : 0);
         framed[^1] = (byte)'\n';
