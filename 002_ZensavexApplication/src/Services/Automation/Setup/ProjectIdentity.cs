@@ -183,7 +183,6 @@ public sealed class HistoryProjects
         // entry. For example, ("/a", null) and ("/a", "") both become "/a\n". Distinct raw paths
         // that trim to the same cwd still get separate entries.
         var key = path + "\n" + repositoryUrl;
-        // The stored value may be null, and a null is served from the cache like any other result.
         if (_cache.TryGetValue(key, out var cached)) return cached!;
 
         var resolved = ResolveCore(string.IsNullOrWhiteSpace(path) ? null : path.Trim(), repositoryUrl);
@@ -208,9 +207,10 @@ public sealed class HistoryProjects
 
         if (path is null)
         {
-            // With no usable cwd, only the URL can place the conversation. The result is null when
-            // there is no URL or the URL does not canonicalize.
-            return repositoryUrl is not null ? ByRemote(repositoryUrl) : null;
+            // With no usable cwd, only the URL can place the conversation. The result is the home
+            // catch-all when there is no URL or the URL does not canonicalize.
+            return (repositoryUrl is not null ? ByRemote(repositoryUrl) : null)
+                ?? new ProjectIdentity("home", HomeName, null, HistoryProjectScope.Home);
         }
 
         // A cwd can name a subdirectory of a checkout, which would mint a second project for one repository.
