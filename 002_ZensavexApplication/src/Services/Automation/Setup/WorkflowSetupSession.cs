@@ -790,7 +790,7 @@ public sealed partial class WorkflowSetupSession
 
             // Outside discovery, a thin history stops here. In discovery it stops when the digest
             // has no discovery fact, however long it is.
-            if (Snapshot.Discovery is null ? outcome.Digest.IsThin
+            if (discovery is null ? outcome.Digest.IsThin
                 : !outcome.Digest.Model.Facts.Any(f => string.Equals(f.Kind, DiscoverySource, StringComparison.Ordinal)))
             {
                 Set(s => s with { Snapshot = s.Snapshot with { Phase = SetupPhase.HistoryThin, Question = StartSetupQuestion.HistoryThin(Texts) } });
