@@ -376,7 +376,8 @@ public sealed class TriggerDeliveryReceiver
         if (existing is not null)
         {
             // A delivery already taken is not handled again under a fresh run id.
-            if (existing.State != TriggerReceiptState.NotAccepted)
+            if (existing.State != TriggerReceiptState.NotAccepted &&
+                existing is not { State: TriggerReceiptState.Provisional, LeaseToken: null })
             {
                 return TriggerDeliveryOutcome.AlreadyHandled;
             }
