@@ -132,7 +132,18 @@ public sealed partial class EventProjector
                 // tail.
                 if (seen == total - KeepPerShape - 1)
                 {
-                    lines.Add(RepeatedLine(e.Template, total - 2 * KeepPerShape, e.Time));
+                    var template = scrubber.ScrubValueCore(e.Template);
+                    var templateResidue = scrubber.Validator.Check(template);
+                    if (templateResidue is not null)
+                    {
+                        var detail = "residue:" + templateResidue;
+                        scrubber.Stats.CountRemoved(detail);
+                        lines.Add(RemovedLine(e, detail));
+                    }
+                    else
+                    {
+                        lines.Add(RepeatedLine(template, total - 2 * KeepPerShape, e.Time));
+                    }
                 }
                 continue;
             }
