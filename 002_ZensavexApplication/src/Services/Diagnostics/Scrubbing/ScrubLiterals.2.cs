@@ -122,9 +122,9 @@ public static class ScrubLiterals
             // begins there.
             var at = url.IndexOf('@');
             var colon = url.IndexOf(':', at + 1);
-            // A string without a colon, or one starting with it, is not a remote; this also
-            // rejects plain local paths.
-            if (colon <= 0) return false;
+            // A string without a colon, or one starting with it, is not a remote, nor is a
+            // drive-letter path; this also rejects plain local paths.
+            if (colon <= 0 || (at < 0 && colon == 1 && char.IsLetter(url[0]))) return false;
             host = url[(at + 1)..colon].ToLowerInvariant();
             rest = url[(colon + 1)..];
         }
