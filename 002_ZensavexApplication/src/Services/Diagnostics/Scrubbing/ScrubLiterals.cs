@@ -226,7 +226,10 @@ public static class ScrubLiterals
                 return false;
             }
 
-            host = url[(at + 1)..colon].ToLowerInvariant();
+            // A single letter before ":\" or ":/" is a Windows drive, not a host.
+            var drive = at < 0 && colon == 1 && char.IsLetter(url[0]) &&
+                url.Length > 2 && (url[2] == '\\' || url[2] == '/');
+            host = drive ? string.Empty : url[(at + 1)..colon].ToLowerInvariant();
             path = url[(colon + 1)..];
         }
 
