@@ -577,9 +577,10 @@ internal sealed partial class LooseFileApplyService : ILooseFileApplyService
         private async Task<LooseApplyResult> FinishAsync(List<(LooseApplyOp Op, OpEffect Effect)> done)
         {
             var plan = _plan;
-            // The manifest records key on the item index, while `changed` holds OpIds, so the two
-            // line up only when operation ids and item indexes match.
-            var changed = done.Where(pair => pair.Effect.Result is not null).Select(pair => pair.Op.OpId).ToHashSet();
+            // The manifest records key on the item index, so `changed` holds the item indexes of
+            // the operations that changed something.
+            var changed = done.Where(pair => pair.Effect.Result is not null && pair.Op.Item is not null)
+                .Select(pair => pair.Op.Item!.Value).ToHashSet();
             var at = DateTime.UtcNow;
             var records = plan.Items.Select(item => new ManifestAppliedChange
             {
