@@ -122,7 +122,7 @@ public sealed partial class StandaloneSkillInstaller : IStandaloneSkillInstaller
             catch (IOException) when (!Occupied(target)) { CopyDirectory(skill.Folder, target); }
 
             // The record stores "owner/repo" when the URL parses, which InstallsOf later matches
-            // as a URL suffix.
+            // against the entry's parsed owner/repo or as a URL suffix.
             var sourceRepo = OwnerRepo(skill.Entry.RepositoryUrl) is (var owner, var repo)
                 ? owner + "/" + repo
                 : skill.Entry.RepositoryUrl ?? "";
@@ -147,7 +147,9 @@ public sealed partial class StandaloneSkillInstaller : IStandaloneSkillInstaller
     public IReadOnlyList<CatalogInstallRecord> InstallsOf(CatalogEntry entry) => _provenance.List()
         .Where(r => r.Kind == "skill"
             && r.SourcePath == entry.RepositoryPath
-            && entry.RepositoryUrl?.EndsWith("/" + r.SourceRepo, StringComparison.OrdinalIgnoreCase) == true)
+            && (entry.RepositoryUrl?.EndsWith("/" + r.SourceRepo, StringComparison.OrdinalIgnoreCase) == true
+                || (OwnerRepo(entry.RepositoryUrl) is (var o, var p)
+                    && string.Equals(o + "/" + p, r.SourceRepo, StringComparison.OrdinalIgnoreCase))))
         .ToList();
 
     /// <summary>Moves the folder Zensavex installed to the trash and drops its record; a link is left alone.</summary>
