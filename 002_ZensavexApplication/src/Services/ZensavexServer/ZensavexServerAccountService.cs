@@ -661,6 +661,12 @@ public sealed partial class ZensavexServerAccountService : IZensavexServerAccoun
     /// <summary>Revokes the tokens of a sign-in Zensavex will not use.</summary>
     async Task RetireAsync(BoundZensavexServer server, ZensavexServerTokenResponse obtained)
     {
+        // A server that offers no revocation endpoint has nothing to revoke at.
+        if (server.RevocationEndpoint is null)
+        {
+            return;
+        }
+
         try
         {
             // A non-empty refresh token is revoked in preference; otherwise the access token is

@@ -195,9 +195,8 @@ public static class ZensavexServerBinder
 
         Uri authorizationEndpoint = Endpoint(origin, configuration.AuthorizationEndpoint);
         Uri tokenEndpoint = Endpoint(origin, configuration.TokenEndpoint);
-        // This goes through Endpoint, which throws on null or empty, so a configuration with no
-        // revocation endpoint is refused.
-        Uri? revocationEndpoint = Endpoint(origin, configuration.RevocationEndpoint);
+        // The revocation endpoint is optional; when present it goes through Endpoint like the others.
+        Uri? revocationEndpoint = string.IsNullOrEmpty(configuration.RevocationEndpoint) ? null : Endpoint(origin, configuration.RevocationEndpoint);
 
         // This runs after the endpoint checks, so an off-origin endpoint is reported as a mismatch
         // even when PKCE support is also missing.
