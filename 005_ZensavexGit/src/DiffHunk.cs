@@ -139,8 +139,10 @@ public static class DiffHunkParser
     /// </summary>
     private static string ExtractFilePath(string diffLine)
     {
-        // Splitting on spaces breaks paths that contain spaces; such a header yields a wrong or
-        // partial path.
+        // The post-image path is taken from the last " b/" so paths that contain spaces stay whole.
+        // Without a " b/" prefix the line is split on spaces, which breaks paths that contain spaces.
+        var bIndex = diffLine.LastIndexOf(" b/", StringComparison.Ordinal);
+        if (bIndex >= 0) return diffLine[(bIndex + 3)..];
         var parts = diffLine.Split(' ');
         if (parts.Length < 4) return string.Empty;
         // parts[2] = "a/path", parts[3] = "b/path"
