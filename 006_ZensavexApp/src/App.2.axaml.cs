@@ -16,7 +16,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Zensavex.App;
 
-public class App : Avalonia.Application
+public partial class App : Avalonia.Application
 {
     /// <summary>
     /// The Avalonia resource URI of the app icon.
