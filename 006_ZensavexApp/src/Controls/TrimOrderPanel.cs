@@ -166,7 +166,10 @@ public sealed class TrimOrderPanel : Panel
                 }
 
                 visible[i].Measure(new Size(slot[i], availableSize.Height));
-                height = Math.Max(height, visible[i].DesiredSize.Height);
+                if (!dropped[i])
+                {
+                    height = Math.Max(height, visible[i].DesiredSize.Height);
+                }
             }
         }
 
