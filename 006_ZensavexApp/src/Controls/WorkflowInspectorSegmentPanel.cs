@@ -21,7 +21,7 @@ public class WorkflowInspectorSegmentPanel : Panel
     {
         var exactHeight = availableSize.Height > 0 && !double.IsInfinity(availableSize.Height)
             ? availableSize.Height
-            : 0;
+            : double.PositiveInfinity;
         // Unbounded width makes DesiredSize the natural width, which arrange later scales down.
         var childConstraint = new Size(double.PositiveInfinity, exactHeight);
 
@@ -74,7 +74,7 @@ public class WorkflowInspectorSegmentPanel : Panel
         // Shared children only shrink, never grow: three children 50 wide with Spacing 2 in a
         // 122-wide frame get (122 - 4) / 150 ≈ 0.79, so each is about 39 wide.
         var scale = totalSharedWidth + extraSpacing > 0
-            ? Math.Min(1d, (finalSize.Width - extraSpacing) / totalSharedWidth)
+            ? Math.Max(0d, Math.Min(1d, (finalSize.Width - extraSpacing) / totalSharedWidth))
             : 1;
         var x = 0d;
 
