@@ -22,7 +22,7 @@ public static class ClaudePaths
     /// are all read from that profile's own directory.
     /// </summary>
     public static string HomeFor(string configDirectory) =>
-        string.IsNullOrWhiteSpace(configDirectory) ? Home : configDirectory.Trim();
+        string.IsNullOrWhiteSpace(configDirectory) ? Home : ExpandHome(configDirectory.Trim());
 
     /// <summary>
     /// The normalised configuration directory a profile launch should set
@@ -109,7 +109,7 @@ public static class ClaudePaths
             ? System.IO.Path.Combine(
                 System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile),
                 ".claude.json")
-            : System.IO.Path.Combine(configDirectory.Trim(), ".claude.json");
+            : System.IO.Path.Combine(ExpandHome(configDirectory.Trim()), ".claude.json");
 
     /// <summary><c>settings.json</c> under a profile store root — where its hooks, statusLine, and env live.</summary>
     public static string SettingsFileFor(string configDirectory) =>
