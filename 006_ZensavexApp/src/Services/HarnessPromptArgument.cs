@@ -122,7 +122,7 @@ internal static class HarnessPromptArgument
             return TypedOrArgument("leading-dash");
         }
 
-        if (shell is ShellFlavor.BourneShell or ShellFlavor.VintageSh or ShellFlavor.Fish)
+        if (shell is ShellFlavor.BourneShell or ShellFlavor.VintageSh)
         {
             // POSIX prompts up to 100,000 characters go on argv; longer ones are typed.
             if (text.Length > MaxPosixArgumentChars)
@@ -319,7 +319,7 @@ internal static class HarnessPromptArgument
             return null;
         }
 
-        if (shell is ShellFlavor.BourneShell or ShellFlavor.VintageSh or ShellFlavor.Fish)
+        if (shell is ShellFlavor.BourneShell or ShellFlavor.VintageSh)
         {
             // A null quote (control character or `!`) makes the whole command null so the caller
             // types instead.
