@@ -106,7 +106,7 @@ internal static class PluginMarketplaceSources
     {
         // Splits on both separators without normalizing, so the raw path text decides the last two
         // segments.
-        var segments = path.Trim().Split('/', '\\', StringSplitOptions.RemoveEmptyEntries);
+        var segments = path.Trim().Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
         return segments.Length >= 2
             && string.Equals(segments[^1], key, StringComparison.OrdinalIgnoreCase)
             && string.Equals(segments[^2], "agent-plugins", StringComparison.OrdinalIgnoreCase);
