@@ -275,7 +275,7 @@ public sealed class OtlpLogReceiver : BackgroundService
             {
                 break;  // StopAsync arrived between the loop check and the await.
             }
-            catch (SocketException)
+            catch (SocketException) when (_stopping)
             {
                 break;  // StopAsync stopped the listener between the check and the accept.
             }
