@@ -403,11 +403,11 @@ internal sealed class TerminalSignalScanner
         {
             if (isBody)
             {
-                _kittyBody = decoded;
+                _kittyBody = AppendPart(_kittyBody, decoded);
             }
             else
             {
-                _kittyTitle = decoded;
+                _kittyTitle = AppendPart(_kittyTitle, decoded);
             }
         }
 
@@ -427,6 +427,18 @@ internal sealed class TerminalSignalScanner
             signals.Add(new TerminalSignal(TerminalSignalKind.Notification,
                 TerminalProgressState.Clear, null, message));
         }
+    }
+
+    private static string AppendPart(string? stored, string part)
+    {
+        // Chunked parts are joined in order and kept within MaxTextLength without splitting a
+        // surrogate pair.
+        var joined = stored + part;
+        if (joined.Length <= MaxTextLength)
+        {
+            return joined;
+        }
+        return joined[..(char.IsHighSurrogate(joined[MaxTextLength - 1]) ? MaxTextLength - 1 : MaxTextLength)];
     }
 
     internal static string? CleanText(ReadOnlySpan<byte> bytes)
