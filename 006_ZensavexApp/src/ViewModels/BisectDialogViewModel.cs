@@ -18,11 +18,12 @@ public partial class BisectDialogViewModel : ViewModelBase, IClosableViewModel
     public Action? RequestClose { get; set; }
 
     /// <summary>
-    /// Raising CanStart and CanMark lets the generated command CanExecute checks re-evaluate while
+    /// Notifying the generated commands lets their CanStart and CanMark checks re-evaluate while
     /// an operation runs.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanStart), nameof(CanMark))]
+    [NotifyCanExecuteChangedFor(nameof(StartCommand), nameof(MarkGoodCommand), nameof(MarkBadCommand), nameof(SkipCommand))]
     private bool isBusy;
 
     /// <summary>
@@ -35,6 +36,7 @@ public partial class BisectDialogViewModel : ViewModelBase, IClosableViewModel
         nameof(CurrentSha), nameof(CurrentSubject), nameof(RevisionsLeftText),
         nameof(FirstBadSha), nameof(HasFirstBad), nameof(HasCurrent),
         nameof(CanStart), nameof(CanMark))]
+    [NotifyCanExecuteChangedFor(nameof(StartCommand), nameof(MarkGoodCommand), nameof(MarkBadCommand), nameof(SkipCommand))]
     private BisectStatus status = new(false, null, null, null, null);
 
     public bool InProgress => Status.InProgress;
