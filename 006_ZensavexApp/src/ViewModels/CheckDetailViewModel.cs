@@ -12,7 +12,17 @@ public sealed class CheckDetailViewModel : DetailViewModelBase
     private IReadOnlyList<InboxPill> pills = System.Array.Empty<InboxPill>();
 
     public IReadOnlyList<InboxCheckCard> Checks { get => checks; set => SetProperty(ref checks, value); }
-    public IReadOnlyList<InboxPill> Pills { get => pills; set => SetProperty(ref pills, value); }
+    public IReadOnlyList<InboxPill> Pills
+    {
+        get => pills;
+        set
+        {
+            if (SetProperty(ref pills, value))
+            {
+                OnPropertyChanged(nameof(HasPills));
+            }
+        }
+    }
     /// <summary>
     /// An empty list and the default value both give false.
     /// </summary>
