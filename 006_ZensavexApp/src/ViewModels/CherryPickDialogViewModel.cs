@@ -21,6 +21,7 @@ public partial class CherryPickDialogViewModel : ViewModelBase
     private readonly string? _currentBranchName;
     private readonly IServiceScopeFactory _scopeFactory;
     private bool _suppressReload;
+    private int _commitLoadVersion;
 
     public Guid WorktreeId { get; }
 
@@ -144,6 +145,7 @@ public partial class CherryPickDialogViewModel : ViewModelBase
     {
         // LoadCommitsAsync sets IsLoading to false in its own finally block. When it is called
         // from LoadAsync, the flag therefore drops before LoadAsync finishes.
+        var version = ++_commitLoadVersion;
         IsLoading = true;
         ErrorMessage = null;
         try
@@ -162,6 +164,8 @@ public partial class CherryPickDialogViewModel : ViewModelBase
             // Only the first 100 commits of the source ref are listed, so older commits cannot be
             // picked.
             var entries = await worktrees.ListCommitsAsync(WorktreeId, sourceRef, limit: 100, cancellationToken);
+            if (version != _commitLoadVersion)
+                return;
             foreach (var e in entries)
             {
                 var item = new CommitListItemViewModel(
@@ -176,11 +180,13 @@ public partial class CherryPickDialogViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            ErrorMessage = ex.Message;
+            if (version == _commitLoadVersion)
+                ErrorMessage = ex.Message;
         }
         finally
         {
-            IsLoading = false;
+            if (version == _commitLoadVersion)
+                IsLoading = false;
         }
     }
 
