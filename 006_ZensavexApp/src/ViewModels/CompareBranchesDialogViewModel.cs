@@ -69,16 +69,19 @@ public partial class CompareBranchesDialogViewModel : ViewModelBase
     /// <summary>True while a compare is in flight.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanCompare))]
+    [NotifyCanExecuteChangedFor(nameof(CompareCommand))]
     private bool isComparing;
 
     /// <summary>The base — the "before" ref.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanCompare))]
+    [NotifyCanExecuteChangedFor(nameof(CompareCommand))]
     private string? baseRef;
 
     /// <summary>The head — the "after" ref.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanCompare))]
+    [NotifyCanExecuteChangedFor(nameof(CompareCommand))]
     private string? headRef;
 
     /// <summary>The merge base, shown only in the compare results header.</summary>
