@@ -27,6 +27,9 @@ public partial class ConflictResolverWindowViewModel : ViewModelBase
    /// <summary>The parsed conflict structure for the selected file; null when no textual file is loaded.</summary>
    private ParsedConflictFile? _parsed;
 
+   /// <summary>The file whose stage content has been loaded into the panes; null while a load is pending.</summary>
+   private ConflictedFileViewModel? _loadedFile;
+
    [ObservableProperty]
    private ConflictHunkViewModel? selectedHunk;
 
@@ -284,6 +287,7 @@ public partial class ConflictResolverWindowViewModel : ViewModelBase
       // All per-file state is reset before the early returns, so a null or blocked selection never
       // shows the previous file's text or hunks.
       SelectedAccessFailed = false;
+      _loadedFile = null;
       ErrorMessage = null;
       OursText = string.Empty;
       TheirsText = string.Empty;
@@ -337,6 +341,7 @@ public partial class ConflictResolverWindowViewModel : ViewModelBase
          TheirsText = theirs;
          BaseText = basis;
          ResultText = fileContent;
+         _loadedFile = file;
 
          if (file.IsTextual)
          {
@@ -451,7 +456,7 @@ public partial class ConflictResolverWindowViewModel : ViewModelBase
    [RelayCommand]
    private async Task MarkResolvedAsync(CancellationToken cancellationToken)
    {
-      if (!IsTextualSelected)
+      if (!IsTextualSelected || !ReferenceEquals(_loadedFile, SelectedFile))
       {
          return;
       }
