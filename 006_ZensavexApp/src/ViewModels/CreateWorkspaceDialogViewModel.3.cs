@@ -301,6 +301,8 @@ public partial class CreateWorkspaceDialogViewModel : ViewModelBase
         // Each call takes a new ticket; every later write checks it, so only the newest
         // selection's answers reach the dialog, and older runs stop at their next check.
         int ticket = ++_baseBranchCheckSeq;
+        // A new check starts with the spinner off; it shows again only if this run waits on a fetch.
+        IsCheckingBaseBranch = false;
         string? branch = SelectedBranch;
         // With no branch or no repository there is nothing to measure, so the shown upstream and
         // behind count are reset rather than left from an earlier selection.
