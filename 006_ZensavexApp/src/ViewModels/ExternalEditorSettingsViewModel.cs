@@ -110,6 +110,10 @@ public partial class ExternalEditorSettingsViewModel : ViewModelBase, IClosableV
         {
             var kind = GetKind();
             var command = CustomCommand ?? string.Empty;
+            if (kind == "custom" && command.Trim().Length == 0)
+            {
+                throw new InvalidOperationException(MissingCommandText);
+            }
 
             using var scope = _scopeFactory.CreateScope();
             var settings = scope.ServiceProvider.GetRequiredService<ISettingsService>();
