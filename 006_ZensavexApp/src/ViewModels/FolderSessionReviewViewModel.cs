@@ -584,6 +584,9 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
                 // The flag is cleared before the read, so a request that arrives during this pass
                 // triggers exactly one more pass.
                 _summaryPending = false;
+                // Only non-periodic callers queue a follow-up pass, and they all ask for a Gesture (fresh) read.
+                var passRefresh = refresh;
+                refresh = FolderChangeRefresh.Gesture;
 
                 // Merges are settled before the review is read, so the read sees the state after
                 // reconciling. The flag is cleared first so that a failure inside reconciling
@@ -620,7 +623,7 @@ public sealed partial class FolderSessionReviewViewModel : ViewModelBase
                 {
                     using var scope = _scopeFactory.CreateScope();
                     review = await scope.ServiceProvider.GetRequiredService<IFolderSessionReviewService>()
-                        .GetReviewAsync(SessionId, refresh);
+                        .GetReviewAsync(SessionId, passRefresh);
                 }
                 catch (Exception ex)
                 {
