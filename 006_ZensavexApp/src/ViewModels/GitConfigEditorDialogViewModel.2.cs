@@ -107,11 +107,11 @@ public partial class GitConfigEditorDialogViewModel : ViewModelBase, IClosableVi
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnsavedChanges), nameof(HasPendingTextChanges))]
     private string credentialHelper = string.Empty;
     [ObservableProperty] private bool useGlobalScope = true;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanSetCustom), nameof(HasPendingTextChanges))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanSetCustom), nameof(HasPendingTextChanges)), NotifyCanExecuteChangedFor(nameof(SetCustomCommand))]
     private string newKey = string.Empty;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasPendingTextChanges))]
     private string newValue = string.Empty;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanSetCustom))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanSetCustom)), NotifyCanExecuteChangedFor(nameof(SetCustomCommand))]
     private bool isLoading;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanSetCustom))]
     private bool isBusy;
@@ -202,13 +202,14 @@ public partial class GitConfigEditorDialogViewModel : ViewModelBase, IClosableVi
     {
         bool global = UseGlobalScope; Guid? repo = ScopeRepositoryId;
         var values = CurrentValues();
+        bool helperReadOnly = IsCredentialHelperReadOnly;
         return RunMutationAsync(async svc =>
         {
             await ApplyAsync(svc, repo, global, "pull.rebase", values.PullRebase);
             await ApplyAsync(svc, repo, global, "core.autocrlf", values.Autocrlf);
             // A credential helper that carries credentials is skipped, so saving never overwrites
             // it with its redacted form.
-            if (!IsCredentialHelperReadOnly)
+            if (!helperReadOnly)
                 await ApplyAsync(svc, repo, global, "credential.helper", values.CredentialHelper);
         }, HelperSave, () => { if (global == UseGlobalScope) { _baseline = values; NotifyChanges(); } });
     }
