@@ -106,8 +106,8 @@ public partial class GitSettingsViewModel : ViewModelBase
 
         // Any child property change re-raises the aggregate so bindings refresh. The notification
         // is not filtered to the relevant property.
-        Identity.PropertyChanged += (_, _) => OnPropertyChanged(nameof(HasPendingTextChanges));
-        Configuration.PropertyChanged += (_, _) => OnPropertyChanged(nameof(HasPendingTextChanges));
+        Identity.PropertyChanged += (_, _) => { OnPropertyChanged(nameof(HasPendingTextChanges)); OnPropertyChanged(nameof(HasUnsavedChanges)); };
+        Configuration.PropertyChanged += (_, _) => { OnPropertyChanged(nameof(HasPendingTextChanges)); OnPropertyChanged(nameof(HasUnsavedChanges)); };
         Credentials.PropertyChanged += (_, _) => OnPropertyChanged(nameof(HasPendingTextChanges));
 
         RepositoryScopeNote = repoDisplayName == null ? null : $"Repository: {repoDisplayName}";
