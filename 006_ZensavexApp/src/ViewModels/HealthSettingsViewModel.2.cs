@@ -211,6 +211,7 @@ public partial class HealthSettingsViewModel : ViewModelBase, IClosableViewModel
     {
         _baseline = CurrentValues();
         OnPropertyChanged(nameof(HasUnsavedChanges));
+        OnPropertyChanged(nameof(HasPendingTextChanges));
     }
 
     private void AutoSave(SettingsSaveState state, string key, bool value, Action committed, Action revert)
