@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Zensavex.App.ViewModels;
 
-public partial class InitRepoDialogViewModel : ObservableObject
+public partial class InitRepoDialogViewModel
 {
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanInit))]
