@@ -26,6 +26,7 @@ public sealed partial class RemoteRepositoryPickerViewModel : ViewModelBase
     private readonly IServiceScopeFactory? _scopes;
     private CancellationTokenSource? _loadCts;
     private long _loadTicket;
+    private bool _loadInterrupted;
 
     /// <summary>Read once, at the first load: switching accounts does not re-read it.</summary>
     private GitCredentialOverview? _gitSetup;
@@ -104,8 +105,8 @@ public sealed partial class RemoteRepositoryPickerViewModel : ViewModelBase
     public Task ActivateAsync()
     {
         _active = true;
-        // Re-activation after a seeded load is a no-op; a failed or never-run load retries.
-        return _allRows.Count > 0 && ErrorText is null && !IsLoading ? Task.CompletedTask : StartLoad();
+        // Re-activation after a seeded load is a no-op; a failed, interrupted or never-run load retries.
+        return _allRows.Count > 0 && ErrorText is null && !IsLoading && !_loadInterrupted ? Task.CompletedTask : StartLoad();
     }
 
     /// <summary>The dialog is leaving this mode: the load is cancelled and its later
@@ -113,6 +114,7 @@ public sealed partial class RemoteRepositoryPickerViewModel : ViewModelBase
     public void Deactivate()
     {
         _active = false;
+        _loadInterrupted |= IsLoading;
         _loadCts?.Cancel();
         _loadCts = null;
         // Bumping the ticket makes every pending check in LoadAsync see a mismatch, so rows or
@@ -282,6 +284,7 @@ public sealed partial class RemoteRepositoryPickerViewModel : ViewModelBase
         // newest load may touch rows, errors or IsLoading. A cancelled load that finishes late
         // changes nothing.
         long ticket = ++_loadTicket;
+        _loadInterrupted = false;
         _allRows.Clear();
         Rows.Clear();
         // Clearing the selection here also clears the clone URL and disables submit until a row
