@@ -474,13 +474,13 @@ public sealed partial class ReportProblemDialogViewModel : ViewModelBase
         .ToHashSet(StringComparer.Ordinal);
 
     /// <summary>
-    /// Precedence: &amp;&amp; binds tighter than the "or" pattern, and the "is ... or ..." pattern
-    /// applies to State alone, so all four conditions must hold.
+    /// Precedence: the "is ... or ..." pattern applies to State alone; a failed preparation can
+    /// always be retried, otherwise the state must allow sending and sending must not be blocked.
     /// </summary>
     private bool CanSend() => !IsSaving
-        && !IsPrepareFailed
-        && State is ReportDialogState.Ready or ReportDialogState.Failed
-        && !IsSendBlocked;
+        && (IsPrepareFailed
+            || (State is ReportDialogState.Ready or ReportDialogState.Failed
+                && !IsSendBlocked));
 
     [RelayCommand(CanExecute = nameof(CanSend))]
     private async Task SendAsync()
