@@ -123,6 +123,7 @@ public partial class RepositoriesDashboardViewModel : ViewModelBase
         // RepositoryHealthChanged.
         RebuildRows();
         RebuildAttention();
+        RecomputeKpis();
         _health?.RequestRefresh(null);
         OnPropertyChanged(nameof(RepoCountLabel));
         return LoadStatsAsync();
