@@ -41,6 +41,7 @@ public partial class RepositoryPageViewModel : ViewModelBase
 
     private CancellationTokenSource? _loadCts;
     private int _graphLimit = GraphPageSize;
+    private bool _prsAndSyncPending;
 
     /// Drives which surface the Repository tab shows (H5): an interactive first-run checklist (SSH auth check +
     /// shell-integration hook) until the user completes it, then the normal repo page. Re-evaluated each time the
@@ -175,7 +176,9 @@ public partial class RepositoryPageViewModel : ViewModelBase
         {
             // The three loads run concurrently and each writes its own properties; cancellation
             // from any of them is swallowed below because a newer refresh has taken over.
+            _prsAndSyncPending = true;
             await Task.WhenAll(LoadGraphAsync(cts.Token), LoadPrsAsync(cts.Token), LoadSyncStateAsync(cts.Token));
+            _prsAndSyncPending = false;
         }
         catch (OperationCanceledException)
         {
@@ -273,8 +276,9 @@ public partial class RepositoryPageViewModel : ViewModelBase
         {
             throw;
         }
-        catch
+        catch (Exception ex)
         {
+            Toasts?.Show($"Couldn't load pull requests: {ex.Message}");
         }
         finally
         {
@@ -339,13 +343,21 @@ public partial class RepositoryPageViewModel : ViewModelBase
     private async Task RefreshGraphOnly()
     {
         // This shares _loadCts with RefreshAsync, so Load More cancels any in-flight PR and sync
-        // loads as well as the graph load.
+        // loads as well as the graph load, and restarts them when a full refresh hadn't finished.
         _loadCts?.Cancel();
         CancellationTokenSource cts = _loadCts = new CancellationTokenSource();
 
         try
         {
-            await LoadGraphAsync(cts.Token);
+            if (_prsAndSyncPending)
+            {
+                await Task.WhenAll(LoadGraphAsync(cts.Token), LoadPrsAsync(cts.Token), LoadSyncStateAsync(cts.Token));
+                _prsAndSyncPending = false;
+            }
+            else
+            {
+                await LoadGraphAsync(cts.Token);
+            }
         }
         catch (OperationCanceledException)
         {
