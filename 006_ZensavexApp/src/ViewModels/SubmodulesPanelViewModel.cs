@@ -79,6 +79,9 @@ public partial class SubmodulesPanelViewModel : ViewModelBase
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor("CanAct")]
+	[NotifyCanExecuteChangedFor("InitCommand")]
+	[NotifyCanExecuteChangedFor("UpdateCommand")]
+	[NotifyCanExecuteChangedFor("SyncCommand")]
 	private bool isBusy;
 
 	[ObservableProperty]
