@@ -107,20 +107,26 @@ public abstract class WorkflowInspectorPanelViewModel : ObservableObject
         IReadOnlyList<WorkflowInspectorFieldViewModel> shown,
         IEnumerable<WorkflowFormField> fields)
     {
-        // ToDictionary throws on a duplicate id, so the shown list must never hold two fields with
-        // the same id.
-        var byId = shown.ToDictionary(static f => f.Id, StringComparer.Ordinal);
+        // Shown fields are queued per id in their shown order, so a shown list that holds two
+        // fields with the same id is still reconciled.
+        var byId = shown.GroupBy(static f => f.Id, StringComparer.Ordinal)
+            .ToDictionary(static g => g.Key, static g => new Queue<WorkflowInspectorFieldViewModel>(g), StringComparer.Ordinal);
         var next = new List<WorkflowInspectorFieldViewModel>();
         foreach (var field in fields)
         {
-            // Removing the match as it is claimed means a model that repeats an id gets a fresh
-            // field for the second one, and whatever is left in the dictionary afterwards is
-            // exactly the set the model dropped.
-            byId.Remove(field.Id, out var current);
+            // Dequeuing the match as it is claimed means each repeat of an id takes the next shown
+            // field with that id, or a fresh field when none is left, and whatever is left in the
+            // dictionary afterwards is exactly the set the model dropped.
+            WorkflowInspectorFieldViewModel? current = null;
+            if (byId.TryGetValue(field.Id, out var queue))
+            {
+                queue.TryDequeue(out current);
+            }
+
             next.Add(Keep(host, current, field));
         }
 
-        foreach (var dropped in byId.Values)
+        foreach (var dropped in byId.Values.SelectMany(static q => q))
         {
             dropped.Detach();
         }
