@@ -11,7 +11,7 @@ namespace Zensavex.App.ViewModels;
 /// One proposal the agent produced, shown as the diff against the workflow it edits plus the evidence
 /// and the warnings. Nothing is saved until the user chooses to, and even then the result is a copy.
 /// </summary>
-public sealed class WorkflowSetupProposalViewModel
+public sealed partial class WorkflowSetupProposalViewModel
 {
     public WorkflowSetupProposalViewModel(SetupProposal proposal)
     {
