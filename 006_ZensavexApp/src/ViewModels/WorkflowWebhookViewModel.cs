@@ -190,6 +190,8 @@ public sealed partial class WorkflowWebhookViewModel : ObservableObject
 
     /// <summary>The trigger id, once one has been recorded: what every action that follows is about.</summary>
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(RotateSigningSecretCommand), nameof(RotateCallbackSecretCommand),
+        nameof(TogglePauseCommand), nameof(DeleteCommand))]
     private string? triggerId;
 
     /// <summary>The working webhook URL: sending a request to it starts the workflow. Shown whether or not it is paused.</summary>
