@@ -37,8 +37,8 @@ public sealed partial class WorkspacePreferencesSettingsViewModel : ViewModelBas
     /// them with the stored values.
     /// </summary>
     [ObservableProperty] private int? leftoverCleanupDays = 14;
-    [ObservableProperty] private int? folderSessionWarnFileCount = 20000;
-    [ObservableProperty] private int? folderSessionWarnTotalMegabytes = 1024;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsFileCountInvalid))] private int? folderSessionWarnFileCount = 20000;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsMegabytesInvalid))] private int? folderSessionWarnTotalMegabytes = 1024;
 
     /// <summary>The instant-save groups share the page's commit coordinator, set once the Settings window exists.</summary>
     public SettingsCommitCoordinator? Commits { get; set; }
