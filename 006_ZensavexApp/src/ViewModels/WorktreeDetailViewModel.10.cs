@@ -859,15 +859,15 @@ public partial class WorktreeDetailViewModel : ViewModelBase
 
             if (targetIndex > 0)
             {
-                // The rebase base is the entry just before the target in the list.
-                int newBaseIndex = targetIndex - 1;
+                // The list is newest-first, so the rebase base is the entry just after the target.
+                int newBaseIndex = targetIndex + 1;
                 string newBaseRef = allCommits[newBaseIndex].ShortId;
 
                 await commitService.BeginInteractiveRebaseAsync(newBaseRef);
 
-                // Counts the commits after the base. With 10 commits and the target at index 3,
-                // the base is at index 2 and remaining is 7.
-                int remaining = allCommits.Count - newBaseIndex - 1;
+                // Counts the commits newer than the base. With the target at index 3, the base is
+                // at index 4 and remaining is 4.
+                int remaining = newBaseIndex;
 
                 await commitService.WriteSequenceToAmendEditorAsync(1, remaining);
             }
