@@ -14,7 +14,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 namespace Zensavex.App.Views;
 
-public class AdvancedSettingsView : UserControl
+public partial class AdvancedSettingsView : UserControl
 {
     [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0")]
     internal CheckBox? AutomationSetting;
