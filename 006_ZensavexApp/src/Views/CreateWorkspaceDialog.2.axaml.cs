@@ -118,6 +118,10 @@ public partial class CreateWorkspaceDialog : Window
         {
             chip.Flyout = flyout;
         };
+        if (chip.GetVisualRoot() != null)
+        {
+            chip.Flyout = flyout;
+        }
 
         Log.Debug("Attached chip menu with {Count} entry (Copy Name)", menuItems.Count);
     }
