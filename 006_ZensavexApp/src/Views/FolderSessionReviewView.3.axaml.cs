@@ -23,19 +23,27 @@ public partial class FolderSessionReviewView : UserControl
     private void OnAttached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
     {
         VoidEvidence.LensRegistry.StampUiTestId(this);
-        // Detaching can set _disposed, so a view re-attached afterwards holds a disposed view
-        // model; OnClose returns early here because _disposed is already true, so this call does
-        // nothing.
-        if (_disposed) OnClose();
+        // The view model lives until the owning window closes, so detach and re-attach keep it usable.
+        if (e.Root is Window window)
+        {
+            window.Closed -= OnWindowClosed;
+            window.Closed += OnWindowClosed;
+        }
     }
 
     private void OnDetached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
     {
+    }
+
+    private void OnWindowClosed(object? sender, System.EventArgs e)
+    {
+        if (sender is Window window)
+            window.Closed -= OnWindowClosed;
         OnClose();
     }
 
     /// <summary>
-    /// Runs at most once per view; any later detach or attach returns early.
+    /// Runs at most once per view, when the owning window closes; any later call returns early.
     /// </summary>
     private void OnClose()
     {
