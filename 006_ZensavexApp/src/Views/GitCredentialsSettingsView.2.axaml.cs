@@ -4,7 +4,7 @@ using Avalonia.Controls;
 
 namespace Zensavex.App.Views;
 
-public class GitCredentialsSettingsView : UserControl
+public partial class GitCredentialsSettingsView : UserControl
 {
     [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0")]
     internal StackPanel GitAuthenticationSection;
