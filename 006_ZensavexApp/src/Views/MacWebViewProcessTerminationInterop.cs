@@ -6,7 +6,7 @@ namespace Zensavex.App.Views;
 
 /// <summary>
 /// macOS listener for WebKit's WebContent-process termination.
-/// It adds <c>webContentProcessDidTerminate:</c> to the reported class of the
+/// It adds <c>webViewWebContentProcessDidTerminate:</c> to the reported class of the
 /// WebView's navigation delegate. It then re-sets the delegate so that WebKit
 /// picks up the new method. Each callback goes to the handler registered for
 /// the WebView that reported it.
@@ -19,7 +19,7 @@ internal static class MacWebViewProcessTerminationInterop
     private static readonly nint SelNavigationDelegate = sel_registerName("navigationDelegate");
     private static readonly nint SelSetNavigationDelegate = sel_registerName("setNavigationDelegate:");
     private static readonly nint SelWebContentProcessDidTerminate =
-        sel_registerName("webContentProcessDidTerminate:");
+        sel_registerName("webViewWebContentProcessDidTerminate:");
 
     // Associated-object key on the WebView. It holds the delegate that was last
     // re-set.
