@@ -31,7 +31,7 @@ public partial class OnboardingAgentsView : UserControl
         // Render priority defers the scroll until pending layout has run, so the list has been
         // measured when it is brought into view.
         Dispatcher.UIThread.Post(
-            () => AgentsList?.ScrollIntoView(AgentsList),
+            () => AgentsList?.BringIntoView(),
             Avalonia.Threading.DispatcherPriority.Render);
     }
 
