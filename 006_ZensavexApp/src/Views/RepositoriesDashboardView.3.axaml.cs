@@ -24,7 +24,7 @@ namespace Zensavex.App.Views;
 
 public partial class RepositoriesDashboardView : UserControl
 {
-    private class XamlBuilder
+    private partial class XamlBuilder
     {
         public static object BuildViewTree(IServiceProvider serviceProvider)
         {
