@@ -62,9 +62,10 @@ public partial class Sidebar : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         });
 
-        // No column is set, so the label sits in column 0 with the icon; only the add button is
-        // moved to column 2.
+        // The label sits in the star column 1 beside the icon; the add button is moved to
+        // column 2.
         var label = new TextBlock { Text = "Folders & repositories" };
+        Grid.SetColumn(label, 1);
         label.Classes.Add("nav-label");
         header.Children.Add(label);
 
