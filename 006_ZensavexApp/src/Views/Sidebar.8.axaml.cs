@@ -7,7 +7,7 @@ namespace Zensavex.App.Views;
 /// <summary>
 /// Row commands bind through this control's DataContext, which must be a MainWindowViewModel.
 /// </summary>
-public class Sidebar : UserControl
+public partial class Sidebar : UserControl
 {
     public Sidebar()
     {
