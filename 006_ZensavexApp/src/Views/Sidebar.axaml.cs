@@ -70,7 +70,7 @@ public partial class Sidebar : UserControl
                 : e.Key == Key.Down
                     ? current < 0 ? 0 : Math.Min(current + 1, rows.Count - 1)
                     : current < 0 ? 0 : Math.Max(current - 1, 0);
-        rows[target].Focus(NavigationMethod.Pointer);
+        rows[target].Focus(NavigationMethod.Directional);
     }
 
     private void OnAccountButtonClick(object? sender, RoutedEventArgs e)
