@@ -9,7 +9,7 @@ namespace Zensavex.App.Views;
 
 public partial class WorkflowInspectorView : UserControl
 {
-    private class InspectorViewBuilder
+    private partial class InspectorViewBuilder
     {
         public static object BuildContent(IServiceProvider serviceProvider)
         {
