@@ -11,6 +11,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Zensavex.App.ViewModels;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Lucide.Avalonia;
@@ -19,6 +20,7 @@ namespace Zensavex.App.Views;
 
 public partial class WorkflowInspectorView : UserControl
 {
+  private WorkflowControlState? _state;
   public WorkflowInspectorView()
   {
     InitializeComponent();
@@ -35,7 +37,7 @@ public partial class WorkflowInspectorView : UserControl
 
     // The row's command is bound to SelectCommand, so the option's own command does the selecting;
     // this handler only refreshes the staged context afterwards.
-    Refresh();
+    Dispatcher.UIThread.Post(Refresh);
   }
 
   protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
@@ -54,6 +56,13 @@ public partial class WorkflowInspectorView : UserControl
   {
     base.OnDataContextChanged(e);
     var state = ResolveState();
+
+    if (_state is not null && !ReferenceEquals(_state, state))
+    {
+      _state.PropertyChanged -= State_OnPropertyChanged;
+    }
+
+    _state = state;
 
     if (state is not null)
     {
