@@ -616,11 +616,10 @@ public partial class WorkflowLibraryView : UserControl
         // example, 329 gives "Auto" and "Suggest", while 330 gives "Automation" and "Suggest a
         // workflow".
         var compact = Bounds.Width is > 0 and < 330;
-        // In full mode the header's bottom border also gets 16 on each side. Compact mode drops
-        // those side widths, which leaves room for the buttons.
+        // Both modes keep only the header's one-pixel bottom border, with no side widths.
         AutomationHeader.BorderThickness = compact
             ? new Thickness(0, 0, 0, 1)
-            : new Thickness(16, 0, 16, 1);
+            : new Thickness(0, 0, 0, 1);
         AutomationHeader.Padding = compact
             ? new Thickness(10, 10, 10, 10)
             : new Thickness(16, 11, 16, 11);
