@@ -17,7 +17,7 @@ public partial class WorkflowSetupView : UserControl
         InitializeComponent();
 
         // Enter sends; Shift+Enter inserts a newline.
-        SetupComposer.AddHandler(KeyDownEvent, OnComposerKeyDown, RoutingStrategies.Bubble);
+        SetupComposer.AddHandler(KeyDownEvent, OnComposerKeyDown, RoutingStrategies.Tunnel);
         DataContextChanged += OnDataContextChanged;
     }
 
