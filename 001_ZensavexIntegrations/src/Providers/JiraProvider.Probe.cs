@@ -17,9 +17,9 @@ public partial class JiraProvider : IJiraDeploymentProbe
         try
         {
             using var probe = NewHttpClient();
-            probe.BaseAddress = new Uri(siteUrl.TrimEnd('/'));
+            probe.BaseAddress = new Uri(siteUrl.TrimEnd('/') + "/");
             probe.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            using var response = await probe.GetAsync("/rest/api/2/serverInfo", cancellationToken).ConfigureAwait(false);
+            using var response = await probe.GetAsync("rest/api/2/serverInfo", cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return null;
 
             using var info = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
