@@ -97,6 +97,30 @@ public sealed class ProviderCallTests
     }
 
     [Fact]
+    public async Task Jira_feed_of_a_site_under_a_context_path_reads_every_page_of_a_server_that_caps_the_page_size()
+    {
+        // The Server answers two issues a page whatever maxResults asks, three in all.
+        static string Page(bool second) => second
+            ? """{"total": 3, "startAt": 2, "maxResults": 2, "issues": [{"key": "ABC-3", "fields": {"summary": "c"}}]}"""
+            : """{"total": 3, "startAt": 0, "maxResults": 2, "issues": [{"key": "ABC-1", "fields": {"summary": "a"}}, {"key": "ABC-2", "fields": {"summary": "b"}}]}""";
+        using var server = new LoopbackHttpServer(r => r.Url!.AbsolutePath switch
+        {
+            "/jira/rest/api/2/serverInfo" => (200, """{"deploymentType": "Server", "version": "9.12.0"}"""),
+            "/jira/rest/api/2/search" => (200, Page(new StreamReader(r.InputStream).ReadToEnd().Contains("\"startAt\":2"))),
+            _ => (404, """{"errorMessages": ["not here"]}"""),
+        });
+        using var sp = Services();
+        var feed = new FeedStatus();
+
+        var keys = new List<string>();
+        await foreach (var issue in Provider(sp, ProviderKind.Jira).ListAssignedIssuesAsync("me@x.test:pat", server.BaseUrl + "/jira", Me, feed))
+            keys.Add(issue.ExternalId);
+
+        Assert.Equal(["ABC-1", "ABC-2", "ABC-3"], keys);
+        Assert.True(feed.IsComplete);
+    }
+
+    [Fact]
     public async Task Azure_DevOps_pull_request_is_read_from_the_organization_url_and_mapped()
     {
         const string pr = """
