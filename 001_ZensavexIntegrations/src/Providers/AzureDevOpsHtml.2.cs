@@ -453,7 +453,7 @@ internal static partial class AzureDevOpsHtml
                 if (BlockElements.Contains(name) && !EndsWithMarker(sb))
                 {
                     // Both the start and end tags of a block element separate paragraphs, but a
-                    // block right after a quote marker keeps its text on the marker's line.
+                    // block right after a list or quote marker keeps its text on the marker's line.
                     EnsureBlankLine(sb);
                 }
 
@@ -463,7 +463,10 @@ internal static partial class AzureDevOpsHtml
         }
     }
 
-    /// <summary>True when the current line holds only a quote marker.</summary>
+    /// <summary>
+    /// True when the current line holds only a list bullet, an ordered item number, or a quote
+    /// marker.
+    /// </summary>
     private static bool EndsWithMarker(System.Text.StringBuilder sb)
     {
         var end = sb.Length;
@@ -478,7 +481,8 @@ internal static partial class AzureDevOpsHtml
             start--;
         }
 
-        return sb.ToString(start, end - start).TrimStart() == ">";
+        var line = sb.ToString(start, end - start).TrimStart();
+        return line is "-" or ">" || (line.Length > 1 && line[^1] == '.' && line[..^1].All(char.IsAsciiDigit));
     }
 
     private static void AppendText(System.Text.StringBuilder sb, string text)
