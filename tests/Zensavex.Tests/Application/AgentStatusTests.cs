@@ -39,4 +39,20 @@ public sealed class AgentStatusTests
         Assert.True(result.Paused);
         Assert.False(result.AnnounceDone);
     }
+
+    [Fact]
+    public void A_full_tracker_evicts_the_least_recently_active_session_not_one_that_just_reported()
+    {
+        var tracker = new AgentSessionStatusTracker();
+        for (var i = 0; i < AgentSessionStatusTracker.MaxSessions; i++)
+            tracker.Apply(new AgentStatusEvent(AgentEventKind.Working, "/work/app", "", $"s-{i}"));
+
+        // s-0 reports again, so s-1 is now the one heard from longest ago.
+        tracker.Apply(new AgentStatusEvent(AgentEventKind.Waiting, "/work/app", "Allow Bash?", "s-0", NotificationType: "permission_prompt"));
+        tracker.Apply(new AgentStatusEvent(AgentEventKind.Working, "/work/app", "", "s-new"));
+
+        var keys = tracker.Snapshots.Select(s => s.SessionKey).ToList();
+        Assert.Contains("s-0", keys);
+        Assert.DoesNotContain("s-1", keys);
+    }
 }
