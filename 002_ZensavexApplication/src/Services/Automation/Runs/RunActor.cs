@@ -61,6 +61,7 @@ public sealed partial class RunActor : IAsyncDisposable
 
     private readonly Lock _timersGate = new();
     private readonly Dictionary<string, ITimer> _timers = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, RunTimer> _armedTimers = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _turns = new(StringComparer.Ordinal);
     private readonly Lock _effectsGate = new();
     private readonly Dictionary<string, int> _effectsInFlight = new(StringComparer.Ordinal);
@@ -1453,6 +1454,7 @@ public sealed partial class RunActor : IAsyncDisposable
             {
                 previous.Dispose();
             }
+            _armedTimers[timer.Id] = timer;
             // A one-shot timer (infinite period). Any earlier timer with the same id is disposed
             // first, so each id has at most one live timer.
             _timers[timer.Id] = _ports.Time.CreateTimer(_ => Fire(timer), null, wait, Timeout.InfiniteTimeSpan);
@@ -1464,8 +1466,10 @@ public sealed partial class RunActor : IAsyncDisposable
         lock (_timersGate)
         {
             // Taking the timer out of the table is what decides that this firing counts. A Disarm
-            // that got there first leaves nothing to remove, and the firing is dropped.
-            if (_timers.Remove(timer.Id, out var firing))
+            // that got there first leaves nothing to remove, and a re-arm leaves another timer in
+            // its place; either way the firing is dropped.
+            if (_armedTimers.TryGetValue(timer.Id, out var armed) && Equals(armed, timer)
+                && _armedTimers.Remove(timer.Id) && _timers.Remove(timer.Id, out var firing))
             {
                 firing.Dispose();
             }
@@ -1490,6 +1494,7 @@ public sealed partial class RunActor : IAsyncDisposable
     {
         lock (_timersGate)
         {
+            _armedTimers.Remove(timerId);
             if (_timers.Remove(timerId, out var timer))
             {
                 timer.Dispose();
