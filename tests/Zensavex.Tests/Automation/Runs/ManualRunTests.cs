@@ -73,6 +73,62 @@ public sealed class ManualRunTests
         Assert.DoesNotContain(run.Executions, e => e.NodeId is "C1" or "BIG" or "SMALL");
     }
 
+    [Fact]
+    public async Task Each_crossing_of_a_bounded_loops_back_edge_opens_a_new_cycle()
+    {
+        await using var harness = new RunEngineHarness();
+        harness.AddWorkflow("again", """
+            schemaVersion: 1
+            name: Measure until big
+            nodes:
+              T1:
+                type: trigger
+                event: zensavex.manual
+                next: X1
+              X1:
+                type: action
+                uses: test.grow
+                next: C1
+              C1:
+                type: condition
+                if: "{{ nodes.X1.output.big }}"
+                then: DONE
+                else: {to: X1, back: true}
+              DONE:
+                type: end
+                status: completed
+            loops:
+              L1:
+                members: [X1, C1]
+                maxIterations: 3
+            """);
+        await harness.StartAsync(actions: [new GrowAction()]);
+
+        var started = await harness.Host.StartAsync("again", RunValue.Map(), CancellationToken.None);
+        Assert.Null(started.Refusal);
+
+        // The action is big on its second call: the loop went back once, so the run is in its second cycle.
+        var run = await harness.FinishedAsync(started.RunId!);
+        Assert.Equal(RunStatus.Completed, run.Status);
+        Assert.Equal(2, run.Context.Cycle);
+        Assert.Equal([1, 2], run.Executions.Where(e => e.NodeId == "X1").Select(e => e.Cycle));
+    }
+
+    /// <summary>An action that says it is big from its second call on.</summary>
+    private sealed class GrowAction : IRunAction
+    {
+        private int _calls;
+
+        public string Uses => "test.grow";
+
+        public RunActionInfo Info { get; } = new("test.grow", "Grow", ImmutableArray<string>.Empty);
+
+        public Task<RunValue> ExecuteAsync(ActionRequest request, CancellationToken ct) =>
+            Task.FromResult<RunValue>(RunValue.Map(("big", RunValue.Of(++_calls >= 2))));
+
+        public Task<RunValue> ProbeAsync(ActionRequest request, CancellationToken ct) => Task.FromResult<RunValue>(RunValue.Null);
+    }
+
     /// <summary>An action the workflow names by <c>uses</c>: it reads its size and says whether it is big.</summary>
     private sealed class MeasureAction : IRunAction
     {
