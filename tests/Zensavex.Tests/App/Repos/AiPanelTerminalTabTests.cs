@@ -76,5 +76,19 @@ public sealed class AiPanelTerminalTabTests
         Assert.Contains(window.AiPanel.CurrentTerminalTabs, t => t.IsPrimary);
     }
 
+    [Fact]
+    public void A_kitty_notification_sent_in_chunks_shows_its_whole_text()
+    {
+        var scanner = new Zensavex.App.Services.TerminalSignalScanner();
+        var signals = new List<Zensavex.App.Services.TerminalSignal>();
+
+        // OSC 99 with d=0 marks a chunk; the body arrives in two chunks before the closing one.
+        scanner.Scan("\u001b]99;i=1:d=0:p=body;Build fin\u001b\\"u8, signals);
+        scanner.Scan("\u001b]99;i=1:d=1:p=body;ished on main\u001b\\"u8, signals);
+
+        var notification = Assert.Single(signals);
+        Assert.Equal("Build finished on main", notification.Text);
+    }
+
     private static string? AiHarnessKindOf(string? command) => Zensavex.App.Services.AiHarness.InferKindFromCommandLine(command);
 }

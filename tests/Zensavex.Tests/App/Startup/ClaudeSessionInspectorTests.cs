@@ -56,4 +56,14 @@ public class ClaudeSessionInspectorTests
             Directory.Delete(root, recursive: true);
         }
     }
+
+    [Fact]
+    public void A_profile_directory_spelled_with_a_tilde_is_read_where_its_launch_points_Claude_Code()
+    {
+        // The launch exports the expanded directory as CLAUDE_CONFIG_DIR; the readers must look there too.
+        var launched = ClaudePaths.ProfileConfigDirectory("~/.claude-work");
+
+        Assert.Equal(Path.Combine(launched, "settings.json"), ClaudePaths.SettingsFileFor("~/.claude-work"));
+        Assert.Equal(Path.Combine(launched, ".claude.json"), ClaudePaths.GlobalConfigFileFor("~/.claude-work"));
+    }
 }
