@@ -154,7 +154,10 @@ public sealed class TrimOrderPanel : Panel
                 // Shrunk children are measured again at their reduced width, since wrapping or
                 // trimming can change their height.
                 visible[index].Measure(new Size(widths[index], availableSize.Height));
-                height = Math.Max(height, visible[index].DesiredSize.Height);
+                if (!dropped[index])
+                {
+                    height = Math.Max(height, visible[index].DesiredSize.Height);
+                }
             }
         }
 
