@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Zensavex.App.ViewModels;
 using Zensavex.Application.Services;
+using Zensavex.Domain.Enums;
 using Zensavex.Domain.Exceptions;
 using Zensavex.Tests.Application;
 
@@ -52,5 +53,26 @@ public sealed class MergeConflictTests
         var parents = CommitTests.Git(path, "rev-list", "--parents", "-n", "1", "HEAD").Trim().Split(' ');
         Assert.Equal(3, parents.Length);
         Assert.Equal(string.Empty, CommitTests.Git(path, "status", "--porcelain").Trim());
+    }
+
+    [Fact]
+    public async Task Marking_a_file_resolved_before_its_content_has_loaded_leaves_it_conflicted()
+    {
+        await using var host = await AppCoreHost.StartAsync();
+        var path = RepoFixtures.RepositoryWithDivergedBranches(host.Root);
+        var (_, worktreeId) = await RepoFixtures.AddAsync(host, path);
+        using (var scope = host.Scopes.CreateScope())
+        {
+            await Assert.ThrowsAsync<GitMergeConflictException>(() => scope.ServiceProvider
+                .GetRequiredService<IBranchOpsService>().MergeAsync(worktreeId, "feature", MergeMode.Default, null));
+        }
+
+        // Mark resolved right after the first file is selected, before its stage content is read.
+        var resolver = new ConflictResolverWindowViewModel(worktreeId, path, host.Scopes);
+        await resolver.LoadAsync();
+        await resolver.MarkResolvedCommand.ExecuteAsync(null);
+
+        Assert.Single(resolver.Files);
+        Assert.Contains("hello from feature", File.ReadAllText(Path.Combine(path, "greeting.txt")));
     }
 }
