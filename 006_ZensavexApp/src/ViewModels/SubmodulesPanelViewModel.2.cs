@@ -102,6 +102,7 @@ public partial class SubmodulesPanelViewModel : ViewModelBase
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanAct))]
+    [NotifyCanExecuteChangedFor(nameof(InitCommand), nameof(UpdateCommand), nameof(SyncCommand))]
     private bool isBusy;
 
     [ObservableProperty]
