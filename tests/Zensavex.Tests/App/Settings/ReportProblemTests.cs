@@ -4,6 +4,7 @@ using Zensavex.App.Services;
 using Zensavex.App.ViewModels;
 using Zensavex.Application.Services;
 using Zensavex.Application.Services.Diagnostics;
+using static Zensavex.Tests.App.Folders.FolderPageMainWindowTests;
 
 namespace Zensavex.Tests.App.Settings;
 
@@ -52,6 +53,31 @@ public sealed class ReportProblemTests : IDisposable
         Assert.Equal("Saved as report.zip.", vm.StatusMessage);
         using var zip = ZipFile.OpenRead(savePath);
         Assert.Contains(zip.Entries, e => e.FullName == "report.json");
+    }
+
+    [Fact]
+    public async Task Try_again_after_a_failed_preparation_prepares_the_report_again()
+    {
+        await using var host = await SettingsHost.StartAsync(Path.Combine(_root, "data"));
+        using var scope = host.Services.CreateScope();
+        var real = scope.ServiceProvider.GetRequiredService<IProblemReportService>();
+        // The first staging fails (a full disk); the next one is the service's own.
+        var stagings = 0;
+        var service = Answering<IProblemReportService>.Create((method, args) =>
+            method.Name == nameof(IProblemReportService.StageAsync) && ++stagings == 1
+                ? Task.FromException<StagedReport>(new IOException("No space left on device"))
+                : method.Invoke(real, args));
+        var vm = new ReportProblemDialogViewModel(
+            service, new FixedSavePicker(Path.Combine(_root, "report.zip")), new NoOpener(), new RecordingDialogs(),
+            new ReportRequest(ReportTrigger.UserMenu), new ReportDraft());
+
+        await vm.StartAsync();
+        Assert.True(vm.IsPrepareFailed);
+        Assert.Equal("Try again", vm.SendLabel);
+
+        Assert.True(vm.SendCommand.CanExecute(null));
+        await vm.SendCommand.ExecuteAsync(null);
+        Assert.Equal(ReportDialogState.Ready, vm.State);
     }
 
     private sealed class FixedSavePicker(string path) : IFilePicker
