@@ -6,7 +6,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Zensavex.App.Diagnostics;
-using Zensavex.EvlaRa.MacOS;
+using Zensavex.Platform.MacOS;
 using Zensavex.App.Services;
 using Zensavex.App.ViewModels;
 using Zensavex.App.Views;

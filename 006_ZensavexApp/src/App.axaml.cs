@@ -24,7 +24,7 @@ public partial class App : Avalonia.Application
         if (OperatingSystem.IsMacOS())
         {
             // The macOS menu bar is built once, here, and set on the application.
-            _menuBar = Zensavex.EvlaRa.MacOS.MacMenuBar.Create();
+            _menuBar = Zensavex.Platform.MacOS.MacMenuBar.Create();
             NativeMenu.SetMenu(this, _menuBar.AppMenu);
         }
     }
@@ -91,7 +91,7 @@ public partial class App : Avalonia.Application
                     }
 
                     // Notification actions are only routed when running inside an app bundle.
-                    if (Zensavex.EvlaRa.MacOS.MacOSUserNotification.IsRunningInAppBundle())
+                    if (Zensavex.Platform.MacOS.MacOSUserNotification.IsRunningInAppBundle())
                     {
                         // Both notifiers are required; if either is missing, no delegate is
                         // registered, so worktree actions are dropped as well.
@@ -99,7 +99,7 @@ public partial class App : Avalonia.Application
                             Program.Services.GetService<IInboxFocusNotifier>() is { } inboxNotifier)
                         {
                             // One delegate receives the notification actions for both.
-                            Zensavex.EvlaRa.MacOS.MacOSUserNotification.EnsureDelegate(notifier.Notify,
+                            Zensavex.Platform.MacOS.MacOSUserNotification.EnsureDelegate(notifier.Notify,
                                 (token, idToken) =>
                                 {
                                     // An unrecognised tab token drops the action; a bad id token
@@ -178,7 +178,7 @@ public partial class App : Avalonia.Application
 
         var pixels = LoadDockIconBytes();
         // Empty artwork is never handed to the native call; the short-circuit returns false first.
-        return pixels.Length > 0 && Zensavex.EvlaRa.MacOS.MacOSDockIcon.TrySetFromPng(pixels);
+        return pixels.Length > 0 && Zensavex.Platform.MacOS.MacOSDockIcon.TrySetFromPng(pixels);
     }
 
     internal static byte[] LoadDockIconBytes()
@@ -197,5 +197,5 @@ public partial class App : Avalonia.Application
     /// </summary>
     internal const string MacDockIconAssetUri = "avares://Zensavex/Assets/app-icon-macos.png";
 
-    private Zensavex.EvlaRa.MacOS.MacMenuBar? _menuBar;
+    private Zensavex.Platform.MacOS.MacMenuBar? _menuBar;
 }

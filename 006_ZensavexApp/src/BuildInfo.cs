@@ -2,7 +2,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Avalonia;
-using Zensavex.EvlaRa.MacOS;
+using Zensavex.Platform.MacOS;
 using Zensavex.Application.Services.Diagnostics;
 
 namespace Zensavex.App;

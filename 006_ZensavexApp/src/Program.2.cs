@@ -1,6 +1,6 @@
 using Avalonia;
 using Velopack;
-using Zensavex.EvlaRa.Windows;
+using Zensavex.Platform.Windows;
 using Zensavex.App.Services;
 using Zensavex.App.Services.Automation;
 using Zensavex.App.Services.AgentSessions;

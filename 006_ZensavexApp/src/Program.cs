@@ -1,5 +1,5 @@
 using Avalonia;
-using Zensavex.EvlaRa.Windows;
+using Zensavex.Platform.Windows;
 using Zensavex.App.Services;
 using Zensavex.App.Services.AgentSessions;
 using Zensavex.App.Services.Ipc;

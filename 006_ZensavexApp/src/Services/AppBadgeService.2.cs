@@ -1,5 +1,5 @@
-using Zensavex.EvlaRa.MacOS;
-using Zensavex.EvlaRa.Windows;
+using Zensavex.Platform.MacOS;
+using Zensavex.Platform.Windows;
 using Zensavex.Application.Services;
 using Microsoft.Extensions.Logging;
 

@@ -9,7 +9,7 @@ public sealed class AppBadgeService : IAppBadgeService
 {
     private readonly ILogger<AppBadgeService> _logger;
     private int? _lastApplied;
-    private Zensavex.EvlaRa.Windows.WindowsTaskbarBadge? _windowsBadge;
+    private Zensavex.Platform.Windows.WindowsTaskbarBadge? _windowsBadge;
 
     public AppBadgeService(ILogger<AppBadgeService> logger)
     {
@@ -51,7 +51,7 @@ public sealed class AppBadgeService : IAppBadgeService
             if (OperatingSystem.IsMacOS())
             {
                 var dockLabel = FormatDockLabel(count);
-                if (Zensavex.EvlaRa.MacOS.MacOSDockIcon.TrySetBadgeLabel(dockLabel))
+                if (Zensavex.Platform.MacOS.MacOSDockIcon.TrySetBadgeLabel(dockLabel))
                 {
                     _lastApplied = count;
                     _logger.LogInformation("Dock badge set to {Count}", count);
@@ -65,7 +65,7 @@ public sealed class AppBadgeService : IAppBadgeService
                 // No main window handle yet means nothing to badge; the count is not cached, so it
                 // is retried later.
                 if (hwnd is null or 0) return;
-                _windowsBadge ??= new Zensavex.EvlaRa.Windows.WindowsTaskbarBadge();
+                _windowsBadge ??= new Zensavex.Platform.Windows.WindowsTaskbarBadge();
                 if (_windowsBadge.Apply(hwnd.Value, FormatOverlayText(count), FormatAccessibleText(count)))
                 {
                     _lastApplied = count;

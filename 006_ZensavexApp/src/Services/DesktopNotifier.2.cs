@@ -49,8 +49,8 @@ public sealed class DesktopNotifier : Zensavex.Application.Services.IDesktopNoti
 
         // TryDeliver is tried only inside a real app bundle; outside one, or when it returns
         // false, osascript is used and the notification carries no activation target.
-        if (Zensavex.EvlaRa.MacOS.MacOSUserNotification.IsRunningInAppBundle()
-            && Zensavex.EvlaRa.MacOS.MacOSUserNotification.TryDeliver(
+        if (Zensavex.Platform.MacOS.MacOSUserNotification.IsRunningInAppBundle()
+            && Zensavex.Platform.MacOS.MacOSUserNotification.TryDeliver(
                 title, body, placeholder, unit, entityKey, entityId))
             return;
 

@@ -43,8 +43,8 @@ public sealed class DesktopNotifier : IDesktopNotifier
 
         // Delivered through UNUserNotificationCenter when Zensavex is running as a bundle
         // (needed for Focus routing); falls back to osascript outside a bundle (dev runs).
-        if (Zensavex.EvlaRa.MacOS.MacOSUserNotification.IsRunningInAppBundle()
-            && Zensavex.EvlaRa.MacOS.MacOSUserNotification.TryDeliver(
+        if (Zensavex.Platform.MacOS.MacOSUserNotification.IsRunningInAppBundle()
+            && Zensavex.Platform.MacOS.MacOSUserNotification.TryDeliver(
                 title, body, targetInfo.TargetKind, targetInfo.TargetPath, EntityKey, entityTokenValue))
         {
             return;

@@ -1,6 +1,6 @@
 using System.Diagnostics;
-using Zensavex.EvlaRa.MacOS;
-using Zensavex.EvlaRa.Windows;
+using Zensavex.Platform.MacOS;
+using Zensavex.Platform.Windows;
 using Zensavex.Application.Services;
 
 namespace Zensavex.App.Services;

@@ -16,7 +16,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Zensavex.Application.Dto.Ipc;
 using Zensavex.Application.Services;
-using Zensavex.EvlaRa;
+using Zensavex.Platform;
 using Zensavex.App.Services;
 using Zensavex.Domain;
 using Porta.Pty;

@@ -16,7 +16,7 @@ using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using Zensavex.EvlaRa;
+using Zensavex.Platform;
 using Zensavex.App.Services;
 using Zensavex.Application.Dto.Ipc;
 using Zensavex.Application.Services;

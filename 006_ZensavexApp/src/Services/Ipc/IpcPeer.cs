@@ -16,6 +16,6 @@ internal static class IpcPeer
             return true;
 
         // On macOS, trust rests entirely on the platform code-signature verifier's result.
-        return Zensavex.EvlaRa.MacOS.MacPeerCodeVerifier.IsTrustedPeer(pipe);
+        return Zensavex.Platform.MacOS.MacPeerCodeVerifier.IsTrustedPeer(pipe);
     }
 }

@@ -1,6 +1,6 @@
 using System.Runtime.Versioning;
 
-namespace Zensavex.EvlaRa.MacOS;
+namespace Zensavex.Platform.MacOS;
 
 /// <summary>The app's Dock tile: its image and its badge label.</summary>
 [SupportedOSPlatform("macos")]

@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 
-namespace Zensavex.EvlaRa.MacOS;
+namespace Zensavex.Platform.MacOS;
 
 /// <summary>
 /// Notifications through UNUserNotificationCenter, which only works for a process running from an

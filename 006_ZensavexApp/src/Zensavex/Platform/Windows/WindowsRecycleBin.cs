@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Zensavex.Application.Services;
 
-namespace Zensavex.EvlaRa.Windows;
+namespace Zensavex.Platform.Windows;
 
 /// <summary>Moves a path to the Recycle Bin through the shell's file operation.</summary>
 [SupportedOSPlatform("windows")]

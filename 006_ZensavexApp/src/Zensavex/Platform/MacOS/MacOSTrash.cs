@@ -1,7 +1,7 @@
 using System.Runtime.Versioning;
 using Zensavex.Application.Services;
 
-namespace Zensavex.EvlaRa.MacOS;
+namespace Zensavex.Platform.MacOS;
 
 /// <summary>Moves a path to the user's Trash through NSFileManager.</summary>
 [SupportedOSPlatform("macos")]

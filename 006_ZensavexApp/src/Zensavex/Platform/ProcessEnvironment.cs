@@ -1,4 +1,4 @@
-namespace Zensavex.EvlaRa;
+namespace Zensavex.Platform;
 
 /// <summary>
 /// This process's own environment block, which every child process the app starts inherits.

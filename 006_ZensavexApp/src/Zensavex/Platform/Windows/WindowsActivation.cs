@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Microsoft.Win32;
 
-namespace Zensavex.EvlaRa.Windows;
+namespace Zensavex.Platform.Windows;
 
 /// <summary>
 /// The process's identity for the shell: the AppUserModelID its toasts are posted under, and the

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 
-namespace Zensavex.EvlaRa.Windows;
+namespace Zensavex.Platform.Windows;
 
 /// <summary>
 /// The unread count as an overlay on the app's taskbar button (ITaskbarList3.SetOverlayIcon):

@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Zensavex.App.ViewModels;
 
-namespace Zensavex.EvlaRa.MacOS;
+namespace Zensavex.Platform.MacOS;
 
 /// <summary>
 /// The macOS menu bar: the application menu (set on the application before any window exists)

@@ -1,6 +1,6 @@
 using System.Runtime.Versioning;
 
-namespace Zensavex.EvlaRa.Windows;
+namespace Zensavex.Platform.Windows;
 
 /// <summary>
 /// One Zensavex per user session: the first process holds a named mutex for its whole life; a

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Microsoft.Win32.SafeHandles;
 
-namespace Zensavex.EvlaRa.MacOS;
+namespace Zensavex.Platform.MacOS;
 
 /// <summary>
 /// Verifies the code identity of the peer on the other end of a Unix socket

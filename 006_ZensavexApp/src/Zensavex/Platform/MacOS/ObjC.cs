@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace Zensavex.EvlaRa.MacOS;
+namespace Zensavex.Platform.MacOS;
 
 /// <summary>
 /// The few Objective-C runtime calls the macOS classes make (AppKit, Foundation and
