@@ -48,7 +48,7 @@ public partial class AzureDevOpsProvider : IProvider
         return status == PolicyEvaluationStatus.Approved || status == PolicyEvaluationStatus.NotApplicable;
     }
 
-    private static bool IsMinimumReviewerApproved2((PolicyEvaluationRecord Record, ReviewerPolicy? Policy) entry)
+    private static bool IsMinimumReviewerApproved((PolicyEvaluationRecord Record, ReviewerPolicy? Policy) entry)
     {
         return entry.Policy == ReviewerPolicy.MinimumReviewers
             && entry.Record.Status.GetValueOrDefault() == PolicyEvaluationStatus.Approved;
@@ -107,7 +107,7 @@ public partial class AzureDevOpsProvider : IProvider
         return issue with { Ancestors = Array.Empty<IssueAncestorRef>() };
     }
 
-    private static bool HasIterationId2(GitPullRequestIteration iteration)
+    private static bool HasIterationId(GitPullRequestIteration iteration)
     {
         return iteration.Id.HasValue;
     }
@@ -120,7 +120,7 @@ public partial class AzureDevOpsProvider : IProvider
     private static int IterationIdValueOf(GitPullRequestIteration iteration)
     {
         // This throws when Id is null, so it should only be used on iterations that pass
-        // HasIterationId2.
+        // HasIterationId.
         return iteration.Id.Value;
     }
 
@@ -149,7 +149,7 @@ public partial class AzureDevOpsProvider : IProvider
         return WorthRestoring(pr, reviewerIsMe, me.ExternalId);
     }
 
-    private static Task<GitPullRequest> GetPullRequestAsync2(GitHttpClient gitClient, int id, CancellationToken ct)
+    private static Task<GitPullRequest> GetPullRequestByIdAsync(GitHttpClient gitClient, int id, CancellationToken ct)
     {
         return gitClient.GetPullRequestByIdAsync(id, null, ct);
     }

@@ -352,7 +352,7 @@ public partial class AzureDevOpsProvider : IProviderRepositoryCatalog
         {
             try
             {
-                var full = await GetPullRequestAsync2(git, pr.PullRequestId!.Value, cancellationToken).ConfigureAwait(false);
+                var full = await GetPullRequestByIdAsync(git, pr.PullRequestId!.Value, cancellationToken).ConfigureAwait(false);
                 return (pr, full, limited: false);
             }
             catch (Exception e) when (IsRateLimit(e))
