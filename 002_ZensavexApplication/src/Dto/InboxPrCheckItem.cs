@@ -7,7 +7,7 @@ namespace Zensavex.Application.Dto;
 /// review row. Populated from <c>PullRequestStateSidecar.Checks</c>
 /// (hydrated on the originating workspace's PullRequestStateMonitor).
 /// Sorted worst-state-first by the builder so a failing check is
-/// always at the top of the sub-list. Issue #255.
+/// always at the top of the sub-list.
 /// </summary>
 public sealed record InboxPrCheckItem(
     string Name,

@@ -2,7 +2,7 @@ namespace Zensavex.Application.Dto;
 
 /// <summary>
 /// Resolution of the repository a bird-PR Review action should open.
-/// Issue #227. Set on
+/// Set on
 /// <see cref="Zensavex.Domain.ZensavexEnvironment.CurrentGitHubRepository"/>
 /// by the app-layer command before the existing NewFlowWindow trigger
 /// flow runs.

@@ -6,7 +6,7 @@ namespace Zensavex.Application.Dto;
 /// Per-reviewer review entry the Inbox window
 /// surfaces under each PR's CI-checks row. Populated from
 /// <c>PullRequestStateSidecar.Reviews</c> (hydrated on the originating
-/// workspace's PullRequestStateMonitor). Issue #254.
+/// workspace's PullRequestStateMonitor).
 /// </summary>
 public sealed record InboxPrReviewItem(
     string AuthorLogin,

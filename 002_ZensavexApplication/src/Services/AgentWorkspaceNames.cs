@@ -6,7 +6,7 @@ namespace Zensavex.Application.Services;
 public static class AgentWorkspaceNames
 {
     /// <summary>
-    /// The final visible title fallback (#1532). It is distinct from the
+    /// The final visible title fallback. It is distinct from the
     /// MCP queued-session placeholder so the running workspace rename can
     /// tell "not named yet" apart from a user's session title.
     /// </summary>
@@ -20,7 +20,7 @@ public static class AgentWorkspaceNames
     /// The explicit title precedence: a GitHub issue title wins, then an
     /// agent-reported name, then a meaningful branch tail, then a cleaned
     /// prompt title, then a meaningful workspace folder name, and finally
-    /// an explicit "New workspace" fallback (#1532).
+    /// an explicit "New workspace" fallback.
     /// </summary>
     public static string Resolve(
         string? sourceIssueTitle,
@@ -53,8 +53,8 @@ public static class AgentWorkspaceNames
             return promptTitle.Trim();
         }
 
-        // A bare folder name can be as locally generated as a branch
-        // (#1532 finding 3): accept it only when it carries real text.
+        // A bare folder name can be as locally generated as a branch:
+        // accept it only when it carries real text.
         if (!string.IsNullOrWhiteSpace(folderName) && IsMeaningfulSegment(folderName.Trim()))
         {
             return folderName.Trim();
@@ -83,7 +83,7 @@ public static class AgentWorkspaceNames
     }
 
     /// <summary>
-    /// The issue #1532 title precedence for branch-derived names. GitHub
+    /// The title precedence for branch-derived names. GitHub
     /// issue, proposal and agent-session evidence still win above this
     /// helper in <see cref="Resolve"/>.
     /// </summary>

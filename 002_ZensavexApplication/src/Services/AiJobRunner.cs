@@ -24,7 +24,7 @@ internal sealed class AiJobCallbacks
 }
 
 /// <summary>
-/// #1180 Phase B: the bounded retry-with-backoff loop for an AI job, pulled
+/// The bounded retry-with-backoff loop for an AI job, pulled
 /// out of <c>AiGenerationJobService</c> so the shell service is ONLY the
 /// process start / start-timeout handling it legitimately owns. Created
 /// synchronously when the job is <c>Started</c>; drained from the
@@ -130,7 +130,7 @@ internal sealed class AiJobRunner<TJob>
 
 /// <summary>
 /// Pure helpers lifted out of <c>AiGenerationJobService</c> so the job engine
-/// stays the single owner of process start / timeouts / lifecycle (#1107).
+/// stays the single owner of process start / timeouts / lifecycle.
 /// </summary>
 internal static class AiJob
 {
@@ -138,7 +138,7 @@ internal static class AiJob
     /// Clamps <paramref name="value"/> to <paramref name="maxLength"/> for the
     /// bounded last-error / log previews surfaced in the projection and on the
     /// commit-committed event payload. Behaviour-preserving lift of the shell's
-    /// private <c>Truncate</c> (#1116 detach).
+    /// private <c>Truncate</c>.
     /// </summary>
     public static string Truncate(string? value, int maxLength)
     {

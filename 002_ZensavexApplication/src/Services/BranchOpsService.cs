@@ -8,9 +8,9 @@ namespace Zensavex.Application.Services;
 
 /// <summary>
 /// Application service that owns merge / rebase / cherry-pick / revert against
-/// a registered worktree (issue #849). It bundles the two preconditions every
+/// a registered worktree. It bundles the two preconditions every
 /// op shares — no in-progress operation and a clean working tree — and
-/// appends a parseable entry to the event log (#824) for each completed or
+/// appends a parseable entry to the event log for each completed or
 /// conflicted op, rethrowing the conflict exception to the caller.
 /// </summary>
 /// <remarks>

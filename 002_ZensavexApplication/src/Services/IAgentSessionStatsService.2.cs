@@ -15,7 +15,7 @@ public interface IAgentSessionStatsService
     ///
     /// Per-harness dispatch comes for free: each Zensavex harness records a distinct
     /// <c>claude_config_dir</c>, so passing the harness's config dir scopes the walk to that
-    /// profile. Passing no config dirs falls back to walking every profile on disk (the post-#234
+    /// profile. Passing no config dirs falls back to walking every profile on disk (the
     /// single-harness layout).
     /// </summary>
     Task<IReadOnlyList<AgentSessionDaily>> GetSessionsPerDayAsync(

@@ -35,7 +35,7 @@ public interface IClaudeCodePluginService
     //
     // Zensavex ships a status-line script in the plugin but NOT wired as a plugin statusLine: a
     // plugin-contributed <c>settings.json</c> is ignored, so a user never gets the status line by
-    // installing the plugin (#264). We also don't replace an existing <c>statusLine</c> — that's the
+    // installing the plugin. We also don't replace an existing <c>statusLine</c> — that's the
     // user's own line and any other tool's cost reporter — so a second path is exposed:
     // <b>only</b> under <c>CLAUDE_CONFIG_DIR</c> do we write user settings
     // (<c>$CLAUDE_CONFIG_DIR/settings.json#statusLine</c>, always a Zensavex-owned profile by construction),
@@ -54,6 +54,6 @@ public interface IClaudeCodePluginService
     /// <summary>Take Zensavex's status line out of Claude's user-scope <c>statusLine</c> again (the settings pane's Disable).</summary>
     Task<StatuslineConfigResult> DisableStatuslineAsync(string? claudeConfigDir = null, CancellationToken cancellationToken = default);
 
-    /// <summary>Rewrite Zensavex's heartbeat interval to the current fixed value, preserving the user's appearance flags — run before a Claude launch so the settled-session pulse cadence (display-only since #315) tracks the build.</summary>
+    /// <summary>Rewrite Zensavex's heartbeat interval to the current fixed value, preserving the user's appearance flags — run before a Claude launch so the settled-session pulse cadence (display-only) tracks the build.</summary>
     Task<StatuslineConfigResult> EnsureStatuslineHeartbeatAsync(string? claudeConfigDir = null, CancellationToken cancellationToken = default);
 }

@@ -9,7 +9,7 @@ namespace Zensavex.Application.Services;
 /// (<c>CLAUDE_CONFIG_DIR</c>), a harness binary (<c>claude_code_path_override</c>, optional),
 /// and a last-validation verdict.
 ///
-/// Catalog scope (#234): the read surface (<see cref="ListAsync"/> / <see cref="GetDefaultAsync"/>
+/// Catalog scope: the read surface (<see cref="ListAsync"/> / <see cref="GetDefaultAsync"/>
 /// / <see cref="GetAsync"/> / <see cref="GetConfigDirectoryAsync"/>) is what every harness-
 /// spawning code path needs. The write surface is the additive management surface for multi-
 /// account rollover later — it lets you capture account B without switching and provision /

@@ -16,7 +16,7 @@ namespace Zensavex.Application.Services;
 /// Caller resolves the Default profile via the global Claude config (CLAUDE_CONFIG_DIR
 /// unset) before calling this service — profile.ClaudeConfigDir is read as-is.
 ///
-/// Catalog scope (#234): read-only. Profile rows arrive fully validated; the service
+/// Catalog scope: read-only. Profile rows arrive fully validated; the service
 /// observes filesystem auth state and reports. The one allowed write is the best-effort
 /// expiry-stamp refresh for the evidence cache (WriteExpiryStampAsync, §5) — never an auth
 /// mutation.

@@ -2,7 +2,7 @@ namespace Zensavex.Application.Services;
 
 /// <summary>
 /// Serves an allowlisted saved git credential to a zensavex process a detached child spawned
-/// (see the CLI <c>cred</c> verb and git's keyed <c>credential.helper</c>, #333): <paramref name="key"/>
+/// (see the CLI <c>cred</c> verb and git's keyed <c>credential.helper</c>): <paramref name="key"/>
 /// is a stamped credential's external id, and the free, non-prompting read runs at Zensavex's (trusted,
 /// GUI) layer — under the identity that created the secret — not at the agent/MCP layer that might
 /// have set the env. Distinct from the CLI↔GUI IPC channel, which is reserved for agent lifecycle

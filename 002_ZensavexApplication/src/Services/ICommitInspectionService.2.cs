@@ -55,7 +55,7 @@ public interface ICommitInspectionService
 
     /// <summary>
     /// Same review as <see cref="GetWorkspaceReviewAsync"/>, but the "ahead" set is
-    /// bounded below by <paramref name="baselineCommit"/> (a session baseline, #216 A4)
+    /// bounded below by <paramref name="baselineCommit"/> (a session baseline)
     /// instead of the merge base with the upstream. Shifts the baseline earlier or
     /// later without changing the diff machinery. The upstream's merge-base is folded
     /// in as a second, more-recent boundary — times compare unreliably across histories,

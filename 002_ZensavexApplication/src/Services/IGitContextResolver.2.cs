@@ -53,7 +53,7 @@ public interface IGitContextResolver
     /// (<c>docs/plans/topic-filters.md</c> item 8.8) as check-out candidates the
     /// GUI can show unconditionally, derived the same way the sidebar's expandable
     /// per-repository worktree lists are. Resolved from the group's on-demand git
-    /// path discovery (#219), not the curated watched roots, so it includes any
+    /// path discovery, not the curated watched roots, so it includes any
     /// enrolled external repository. Empty when the group does not exist or has no
     /// repositories.
     /// </summary>

@@ -26,7 +26,7 @@ public interface IInboxWorkspaceService
     /// <summary>Bounded read-only PR brief assembled from this store's synced content only (the PR assembler is intentionally disjoint from the issue brief's).</summary>
     Task<string> BuildPrBriefAsync(Guid inboxPrId, InboxPrLaunchKind kind, CancellationToken cancellationToken = default);
 
-    /// <summary>The inbox PR's linked ledger PR, when it was checked out before — read-only (never a new link); drives review posted-back body linking (#557).</summary>
+    /// <summary>The inbox PR's linked ledger PR, when it was checked out before — read-only (never a new link); drives review posted-back body linking.</summary>
     Task<Guid?> FindLinkedPullRequestIdAsync(Guid inboxPrId, CancellationToken cancellationToken = default);
 
     /// <summary>Canonical PR identity ref (provider-tagged scoping key + owner-repo/number identity) from the indexed columns — unlike issues, PRs ARE scope-filtered at poll time and need no file parse.</summary>

@@ -4,7 +4,7 @@ namespace Zensavex.Application.Services;
 // for the tree, and size-capped text previews for the shared file preview.
 // No writes, no link following, and no path leaves the skill directory — the
 // relative-path guard is the structural safeguard, mirroring SkillDiffer.
-// Consumed by the skills viewer; the two scaffolding ops (issue #353) follow
+// Consumed by the skills viewer; the two scaffolding ops follow
 // as separate methods+requests in a later release.
 public interface ISkillFolderReader
 {

@@ -21,7 +21,7 @@ public enum LaneKind
 
     /// <summary>
     /// Lane ends at this row — commit consumed this lane with no parents (root commit) or branch terminates.
-    /// Color column reserved until the next commit reuses it (#410).
+    /// Color column reserved until the next commit reuses it.
     /// </summary>
     End = 4,
 }

@@ -21,7 +21,7 @@ namespace Zensavex.Domain.Interfaces;
 ///    exactly who this seam exists to stop.
 ///  - RFC 7807 problem-details bodies are normalized here rather than leaking
 ///    <c>title</c>/<c>detail</c> off every place that catches an HTTP failure.
-///  - <c>NotFound</c> closes the loop #3200's pre-render prefetch left open:
+///  - <c>NotFound</c> closes the loop the pre-render prefetch left open:
 ///    a detail grip on an uncached image sent the user to the tracker as if
 ///    Zensavex had nothing to offer, when it does. Closing that loop is why the
 ///    prefetch's own exclusion of it costs the clipboard copy nothing.

@@ -6,7 +6,7 @@ namespace Zensavex.Domain.Interfaces;
 /// <summary>
 /// Provider-neutral seam for the tasks integration.
 ///
-/// Stories (#7.3.3) own one implementation per <see cref="Kind"/>; until then
+/// Later stories own one implementation per <see cref="Kind"/>; until then
 /// repository registration registers no implementations, so these methods are
 /// unreachable on purpose — the gear endpoints are refused at the outer
 /// <c>IssueTrackerAutomationClient</c> facade with no authenticated secret read

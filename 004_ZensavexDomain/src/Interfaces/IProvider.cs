@@ -40,7 +40,7 @@ public interface IProvider
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// A single PR/MR by its provider id — #128's lookup when the feed's window is empty, running the same mapping as the list so the date and membership are not adapter-specific. Null for a PR in another repository (shares /threads/{id}) — callers degrade to the provider's remembered URL. Throws <see cref="ProviderAuthException"/> for a PR that exists but the token cannot read (e.g. a stale org-scoped token the user could fix).
+    /// A single PR/MR by its provider id — the lookup when the feed's window is empty, running the same mapping as the list so the date and membership are not adapter-specific. Null for a PR in another repository (shares /threads/{id}) — callers degrade to the provider's remembered URL. Throws <see cref="ProviderAuthException"/> for a PR that exists but the token cannot read (e.g. a stale org-scoped token the user could fix).
     /// </summary>
     Task<PrDto?> GetPrByIdAsync(
         string token,

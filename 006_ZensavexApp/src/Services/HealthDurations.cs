@@ -4,7 +4,7 @@ using System.Globalization;
 namespace Zensavex.App.Services;
 
 /// <summary>
-/// Parsing and range rules for the Health settings (#1015). Pure: the settings pane owns the controls,
+/// Parsing and range rules for the Health settings. Pure: the settings pane owns the controls,
 /// this owns what a stored value is allowed to be.
 /// </summary>
 internal static class HealthDurations

@@ -9,10 +9,10 @@ namespace Zensavex.App.ViewModels;
 /// <summary>The Agents page: where one agent's harness, status line, sign-in, and
 /// repair live together. It owns no state of its own: it reads and writes the other
 /// pages' view models, so the Claude Code page stays the whole Claude harness and
-/// Status-Line integrations stays the whole status line (#1663).</summary>
+/// Status-Line integrations stays the whole status line.</summary>
 public sealed partial class AgentsSettingsViewModel : ViewModelBase
 {
-    /// <summary>Shortest gap between two activation check rounds (#1913).</summary>
+    /// <summary>Shortest gap between two activation check rounds.</summary>
     internal static readonly TimeSpan ActivationThrottle = TimeSpan.FromSeconds(30);
 
     // Stands in for the CLI basis when its own read fails.
@@ -133,7 +133,7 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
             () => !Status.OpenCode.PluginInstalled && Status.OpenCode.CanToggleStatusUpdates);
 
         // One CLI for every agent, so its repair belongs to the page rather than
-        // any one harness's status view model (#1663 point 4).
+        // any one harness's status view model.
         Status.PropertyChanged += (_, change) =>
         {
             if (change.PropertyName == nameof(StatusIntegrationsSettingsViewModel.ShowCliRepair))
@@ -205,7 +205,7 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
     }
 
     /// <summary>Loads the workspaces settings this page reads and writes, then starts
-    /// the rounds (#1663).</summary>
+    /// the rounds.</summary>
     public async Task LoadAsync()
     {
         await Workspaces.LoadAsync();
@@ -214,8 +214,8 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
         Start();
     }
 
-    /// <summary>Starts the round that shows the stored records and runs the live checks
-    /// (#1904), once.</summary>
+    /// <summary>Starts the round that shows the stored records and runs the live checks,
+    /// once.</summary>
     public void Start()
     {
         if (_started)
@@ -229,7 +229,7 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
             // while it runs.
             row.ShowLastKnown(Workspaces.LastChecks.GetValueOrDefault(row.Kind), LastKnownUpdates(row.Kind));
         }
-        // More agents lists installed harnesses before available ones (#1664).
+        // More agents lists installed harnesses before available ones.
         var installed = Workspaces.Installed;
         // OrderBy is stable, so the catalog order is kept within the installed group and within
         // the available group.
@@ -240,7 +240,7 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
     }
 
     /// <summary>Re-checks on window activation: any row waiting on an external action
-    /// at once; otherwise the whole page once per throttle window (#1913).</summary>
+    /// at once; otherwise the whole page once per throttle window.</summary>
     public Task RecheckOnActivatedAsync()
     {
         if (_started)
@@ -255,7 +255,7 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
         }
 
         // Rows waiting on an install get a full round; rows waiting on a sign-in
-        // re-run only their sign-in check (#1314, #1877).
+        // re-run only their sign-in check.
         List<AgentRowViewModel> installing = [.. AllRows.Where(row => row.AwaitingInstall && row.CheckState != AgentCheckState.Checking)];
         // A row awaiting both an install and a sign-in goes only to the full round, which runs its
         // sign-in check anyway. Rows already checking are skipped because their running round
@@ -282,7 +282,7 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
     }
 
     /// <summary>Stops applying: pending results are dropped and every row stays Not
-    /// checked, matching the abandoned-check contract (#1509). Called when the
+    /// checked, matching the abandoned-check contract. Called when the
     /// drawer closes.</summary>
     public void Dismiss() => _checks.Cancel();
 
@@ -338,7 +338,7 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
     {
         // Each row's action generation and stored record are captured at the round's
         // start, so an action that finished in between fails the apply and its fresh
-        // record survives (#1509).
+        // record survives.
         var started = rows.ToDictionary(
             row => row.Kind,
             row => (generation: GenerationOf(row.Kind), record: row.LastKnown));
@@ -398,7 +398,7 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
             cli = null;
         }
         // A recheck re-walks the shell's PATH, so a CLI installed since the app
-        // launched is detected without a restart (#1499).
+        // launched is detected without a restart.
         var presence = scope.ServiceProvider.GetService<AgentCliPresence>() is { } probe
             ? recheckShell ? await probe.RecheckAsync() : probe.Probe()
             : InstalledHarnesses.Unknown;
@@ -434,8 +434,8 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
         await CheckSignInAsync(row, result, cancellationToken);
     }
 
-    // Agents with not-signed-in copy have one only when this CLI can tell (#1663
-    // point 2). A result applies only while the round that asked it is the row's
+    // Agents with not-signed-in copy have one only when this CLI can tell.
+    // A result applies only while the round that asked it is the row's
     // latest, so a slow sign-in check cannot stamp a verdict onto a row the next
     // round already settled.
     async Task CheckSignInAsync(AgentRowViewModel row, AgentCheckResult result, CancellationToken cancellationToken)
@@ -639,7 +639,7 @@ public sealed partial class AgentsSettingsViewModel : ViewModelBase
         "claude" => Status.ClaudeCode.ActionState.IsSaving,
         "codex" => Status.Codex.ActionState.IsSaving,
         "opencode" => Status.OpenCode.ActionState.IsSaving,
-        "antigravity" => false, // it draws no status line (#1909)
+        "antigravity" => false, // it draws no status line
         _ when AiHarness.IsCatalogKind(kind) => false,
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "Not an agent Settings checks."),
     };

@@ -123,7 +123,7 @@ public sealed partial class LooseFilesReviewViewModel : ViewModelBase
     /// <summary>The folder's display name, for sentences.</summary>
     public string FolderName => Session?.Folder?.DisplayName ?? "your folder";
 
-    /// <summary>Full folder path, shown on Apply confirmations with the display name in parentheses (issue 341).</summary>
+    /// <summary>Full folder path, shown on Apply confirmations with the display name in parentheses.</summary>
     private string FolderPath => Session?.Folder?.CanonicalPath ?? string.Empty;
 
     /// The Select-all header's state: checked, unchecked, or indeterminate.
@@ -305,7 +305,7 @@ public sealed partial class LooseFilesReviewViewModel : ViewModelBase
 
     /// <summary>
     /// Ticks every forceable conflict among the ticked rows after the same confirmation a single force
-    /// row uses (issue 341), so force-all never runs before its named prompt. Only ticked conflicts
+    /// row uses, so force-all never runs before its named prompt. Only ticked conflicts
     /// that can be forced are touched, and a cancelled or nothing-to-do click writes nothing.
     /// </summary>
     [RelayCommand]

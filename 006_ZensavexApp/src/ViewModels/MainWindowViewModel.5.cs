@@ -150,7 +150,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Continues a cloud session in a local CLI tab (#128's teleport bridge):
+    /// Continues a cloud session in a local CLI tab (the teleport bridge):
     /// opens a teleport tab for the workspace with the cloud session's
     /// continuation command.
     /// </summary>
@@ -158,7 +158,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private void ContinueCloudLocally(WorktreeNodeViewModel? wt)
     {
         // A folder workspace's cloud session was promoted into the owning native
-        // session row — teleport it into that folder's CLI tab (#118) instead of
+        // session row — teleport it into that folder's CLI tab instead of
         // opening a duplicate prefilled tab next to the promoted row.
         if (wt != null && RouteToOwningFolderSession(wt)) return;
 
@@ -222,7 +222,7 @@ public partial class MainWindowViewModel : ViewModelBase
             var prRefreshService = scope.ServiceProvider.GetService<IPrRefreshService>();
             if (prRefreshService == null) return;
             // Single refresh code path: the coordinator resolves its own service scope.
-            // The repo id supplies the issue source (#198).
+            // The repo id supplies the issue source.
             prRefreshService.RequestRefresh(wt.RepositoryId, branch);
         }
         catch (Exception ex)
@@ -248,9 +248,9 @@ public partial class MainWindowViewModel : ViewModelBase
     /// workspace, and focuses it.
     /// </summary>
     /// <returns>The created workspace path, or null if cancelled / unavailable.</returns>
-    // seedPrompt: when set (starter cards on the repo page — #322), it is handed
+    // seedPrompt: when set (starter cards on the repo page), it is handed
     // on to the workspace creation.
-    // prCheckout: when set, the workspace is seeded on the PR's head (#323, #324).
+    // prCheckout: when set, the workspace is seeded on the PR's head.
     // The repository's display name is passed as the dialog's origin header when
     // repositoryId matches a listed repository.
     internal async Task<string?> CreateWorkspaceAndFocusAsync(
@@ -283,7 +283,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (choices?.Project is { IsNoProject: true })
         {
             await FocusCreatedStandaloneSessionAsync(path);
-            // Project-less launch (#346).
+            // Project-less launch.
             if (onboarding != null)
                 AiPanel.SelectPrimaryTab(path);
             else if (OnboardingViewModel.IsPromptlessAgentLaunch(choices))
@@ -316,9 +316,9 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// A repository-page starter card (#322): creates a workspace just like the
+    /// A repository-page starter card: creates a workspace just like the
     /// dialog's freeform create, with the card's prompt as the seed prompt.
-    /// During the guided setup (#601) a card runs the setup create instead.
+    /// During the guided setup a card runs the setup create instead.
     /// </summary>
     [RelayCommand]
     private async Task CreateStarterWorkspaceAsync(StarterTask? starter)
@@ -348,8 +348,8 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Feeds the getting-started tips whether any integration account is connected
-    /// (#748). No service counts as connected: there is nothing to check against.
+    /// Feeds the getting-started tips whether any integration account is connected.
+    /// No service counts as connected: there is nothing to check against.
     /// </summary>
     private async Task PushOnboardingAccountStateAsync()
     {
@@ -384,7 +384,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // The main checkout when one exists — correct for real main repos —
         // else the oldest up-to-date workspace. Never fabricated from repo.Id,
         // which could build a Git page for a path that isn't a worktree this
-        // app knows (#265).
+        // app knows.
         if (RepositoryCheckouts.ResolveForGitView(repo, IsCheckoutUsable) is not { } checkout)
             return;
 
@@ -394,7 +394,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// Selects <paramref name="wt"/> (and its repository) and opens that
     /// checkout's Git & PR page. Split from <see cref="OpenRepositoryGit"/> so
-    /// the launch circuit-breaker (#265) can run end to end against a test
+    /// the launch circuit-breaker can run end to end against a test
     /// double checkout without the sidebar's interactive calls.
     /// </summary>
     private void OpenRepositoryGitAt(RepositoryNodeViewModel repo, WorktreeNodeViewModel wt)
@@ -438,7 +438,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         if (node == null || AiPanel == null) return;
 
-        // Per-workspace Git deep link (#660): a workspace owned by a folder session
+        // Per-workspace Git deep link: a workspace owned by a folder session
         // routes to that session instead.
         if (TryResolveFolderSessionOwner(node.Path, node, out var owner))
         {

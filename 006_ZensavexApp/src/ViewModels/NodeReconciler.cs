@@ -3,10 +3,10 @@ using System.Collections.ObjectModel;
 namespace Zensavex.App.ViewModels;
 
 /// <summary>
-/// Keeps a bound collection's instances alive across live refreshes (#281). Replacing a bound
+/// Keeps a bound collection's instances alive across live refreshes. Replacing a bound
 /// collection's contents — <c>Clear</c> + re-<c>Add</c>, or swapping in a new instance — tears
 /// down every visual subscribed to the old items; under the accessibility backend the focused
-/// one completes late with a native null reference (#349). Reconciling in place keeps a row
+/// one completes late with a native null reference. Reconciling in place keeps a row
 /// whose identity didn't change untouched, then removes, inserts and moves rows by key — so
 /// the user's focus and the collection's scroll position survive the refresh (LEARNING-14).
 /// </summary>

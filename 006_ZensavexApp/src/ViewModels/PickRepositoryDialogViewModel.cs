@@ -10,7 +10,7 @@ namespace Zensavex.App.ViewModels;
 public sealed record PickRepositoryItem(Guid Id, string DisplayName, string Path);
 
 /// <summary>
-/// ViewModel for the "Start workspace from a pasted link…" picker (spec #009). Shown when a
+/// ViewModel for the "Start workspace from a pasted link…" picker. Shown when a
 /// link can't be matched against a known repository — the user picks one of their existing
 /// repositories, which confirms the match for this and all future links. Mirrors
 /// <see cref="CloneRepositoryDialogViewModel"/> in structure (loaded-gated IsEmpty, result

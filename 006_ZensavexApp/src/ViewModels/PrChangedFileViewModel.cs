@@ -7,8 +7,7 @@ namespace Zensavex.App.ViewModels;
 /// <summary>
 /// Projection of a <see cref="PrChangedFile"/> into view-ready pieces: single status character +
 /// resolved brush and pre-extracted filename view the Files changed tab binds single-level paths through
-/// (no <c>Item.</c> prefix), mirroring <see cref="PrListItemViewModel"/> (spec #005 slice 1;
-/// styling-review F-005-01/F-005-02).
+/// (no <c>Item.</c> prefix), mirroring <see cref="PrListItemViewModel"/>.
 /// </summary>
 public sealed class PrChangedFileViewModel
 {
@@ -61,7 +60,7 @@ public sealed class PrChangedFileViewModel
         _ => ("●", LookupBrush("BadgeModifiedBrush")),
     };
 
-    // Same look-up as PrListItemViewModel.LookupBrush (spec #005 slice 2): TryGetResource
+    // Same look-up as PrListItemViewModel.LookupBrush: TryGetResource
     // whenever the app exists, neutral hard-coded fallback only when no app/resource is available.
     private static IBrush LookupBrush(string key)
     {

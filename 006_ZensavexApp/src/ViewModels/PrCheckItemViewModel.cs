@@ -5,7 +5,7 @@ namespace Zensavex.App.ViewModels;
 
 /// <summary>
 /// View-ready projection of one <see cref="PrCheck"/> for the expanded checks list under the list-row
-/// CI badge (spec #005 slice 3). Exposes single-level paths for <c>PrListRow.axaml</c> to bind —
+/// CI badge. Exposes single-level paths for <c>PrListRow.axaml</c> to bind —
 /// never the <see cref="PrCheck"/> item itself (styling-standard F-005-01, mirroring the row VMs).
 /// Forge state→visual mapping is the issue's §5 table (ci-status.css equivalent; deviation D-1).
 /// </summary>
@@ -20,7 +20,7 @@ public sealed class PrCheckItemViewModel
     /// <summary>Check name shown in the row.</summary>
     public string Name => Check.Name;
 
-    /// <summary>Details link (null on runners without a details URL — the check renders without one, spec #005 slice 3).</summary>
+    /// <summary>Details link (null on runners without a details URL — the check renders without one).</summary>
     public string? Url => Check.Url;
 
     /// <summary>True when the check has a details link.</summary>

@@ -6,7 +6,7 @@ namespace Zensavex.App.ViewModels;
 /// <summary>
 /// Combined-status presentation math shared by <see cref="PrListItemViewModel"/> (list rows) and
 /// <see cref="PrDetailPanelViewModel"/> (detail header) — one place for the §5 aggregation glyph,
-/// colour and word (spec #005 slice 2), mirroring the ci-status.css encoding the web dashboard uses.
+/// colour and word, mirroring the ci-status.css encoding the web dashboard uses.
 /// </summary>
 internal static class PrChecksPresentation
 {
@@ -23,7 +23,7 @@ internal static class PrChecksPresentation
     };
 
     /// <summary>Resource key for the glyph's foreground brush. Failure is the highest-impact
-    /// aggregate (spec #005 slice 3, DR-17 deviation), so it reads red; all-neutral reads red too.</summary>
+    /// aggregate, so it reads red; all-neutral reads red too.</summary>
     public static string ColorKeyFor(PrChecksAggregate aggregate) => aggregate switch
     {
         PrChecksAggregate.Success => "BadgeAddedBrush",
@@ -42,7 +42,7 @@ internal static class PrChecksPresentation
     };
 
     /// <summary>
-    /// Short per-check state word (spec #005 slice 3) — reuses the §5 words already consumed in
+    /// Short per-check state word — reuses the §5 words already consumed in
     /// this display for aggregation (one word model); the GitHub-only canonical states (Neutral /
     /// Skipped / Canceled) keep their natural lowercase word.
     /// </summary>
@@ -58,7 +58,7 @@ internal static class PrChecksPresentation
         _ => state.ToString().ToLowerInvariant(),
     };
 
-    /// <summary>Accessible-name value for the badge (spec #005 slice 3 a11y + click discoverability):
+    /// <summary>Accessible-name value for the badge (accessibility and click discoverability):
     /// the failed count when any check failed, otherwise the plain total — "N checks".</summary>
     public static string BadgeTextFor(IReadOnlyList<PrCheck> checks)
     {
@@ -87,7 +87,7 @@ internal static class PrChecksPresentation
     }
 
     /// <summary>
-    /// The indicator tooltip (spec #005 slice 3): summary line + one "Name: state" line per check,
+    /// The indicator tooltip: summary line + one "Name: state" line per check,
     /// truncated past <see cref="TooltipMaxChecks"/> with an "… and N more" tail.
     /// </summary>
     public static string BuildTooltip(IReadOnlyList<PrCheck> checks)

@@ -5,8 +5,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace Zensavex.App.ViewModels;
 
 /// <summary>
-/// View-ready projection of one <see cref="PullRequestCommentListItem"/> for the comments pane
-/// (spec #007). Exposes pre-resolved strings — author display name, local timestamp, kind badge,
+/// View-ready projection of one <see cref="PullRequestCommentListItem"/> for the comments pane.
+/// Exposes pre-resolved strings — author display name, local timestamp, kind badge,
 /// file-line location — rather than the raw DTO (FORGE ADR-008: single-level paths
 /// only in bindings; never leak a nested item object).
 /// </summary>
@@ -31,7 +31,7 @@ public partial class PrCommentItemViewModel : ObservableObject
     /// <summary>True when the comment is anchored to a file — <see cref="Item"/>.<see cref="PullRequestCommentListItem.FilePath"/> is non-empty (line nullable).</summary>
     public bool HasFileLine => !string.IsNullOrEmpty(Item.FilePath);
 
-    /// <summary>"{file}:{line}" location line, or just the file when the forge gave no line (spec #022: GitLab positions can be oldPath-only, line null).</summary>
+    /// <summary>"{file}:{line}" location line, or just the file when the forge gave no line (GitLab positions can be oldPath-only, line null).</summary>
     public string FileLineDisplay => Item.Line is int line
         ? $"{Item.FilePath}:{line}"
         : Item.FilePath ?? string.Empty;
@@ -51,11 +51,11 @@ public partial class PrCommentItemViewModel : ObservableObject
     /// <summary>Whether the badge is visible — a resolved comment. Read-only.</summary>
     public bool IsResolved => Item.IsResolved;
 
-    // --- Fix-this-comment surface (spec #015) -------------------------------------------------
+    // --- Fix-this-comment surface -------------------------------------------------
 
     /// <summary>
     /// True while this comment's fix-this send is in flight — drives the per-row spinner and
-    /// disables Fix on THIS card only (spec #015 criterion 7); other rows stay independently
+    /// disables Fix on THIS card only; other rows stay independently
     /// actionable.
     /// </summary>
     [ObservableProperty]
@@ -63,8 +63,7 @@ public partial class PrCommentItemViewModel : ObservableObject
     private bool isFixing;
 
     /// <summary>
-    /// Fix is actionable: nothing is in flight for this comment and the comment is not resolved
-    /// (spec #015 criterion 6).
+    /// Fix is actionable: nothing is in flight for this comment and the comment is not resolved.
     /// </summary>
     public bool CanFix => !IsFixing && !Item.IsResolved;
 }

@@ -125,7 +125,7 @@ public partial class WorktreeNodeViewModel : WorkspaceRowViewModel
                 return session.DisplayName;
             }
 
-            // The linked issue's title is the most useful thing a row can call itself (#290963);
+            // The linked issue's title is the most useful thing a row can call itself;
             // the raw branch name — issue number and slug included — folds into the tooltip.
             if (!string.IsNullOrWhiteSpace(SourceIssueTitle))
             {

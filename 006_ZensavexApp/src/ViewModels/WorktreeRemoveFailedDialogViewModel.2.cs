@@ -4,8 +4,8 @@ using CommunityToolkit.Mvvm.Input;
 namespace Zensavex.App.ViewModels;
 
 /// <summary>
-/// The dialog shown when a workspace's branch came off but its folder outlived the removal
-/// (#290965). A plain message box could end only one way — an error — and left the workspace in
+/// The dialog shown when a workspace's branch came off but its folder outlived the removal.
+/// A plain message box could end only one way — an error — and left the workspace in
 /// a stable, unrecoverable state: the folder is not broken, something was using it; close that
 /// thing and delete again. An error is a correct description ("this could not be removed") and a
 /// false reason (nothing is wrong with what the user asked for), and it buried the better next

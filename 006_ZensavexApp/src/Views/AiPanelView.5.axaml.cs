@@ -12,7 +12,7 @@ using Avalonia.Interactivity;
 namespace Zensavex.App.Views;
 
 /// <summary>
-/// Displays the Console panel content (GitHub #437). The panel has two shapes: with zero live
+/// Displays the Console panel content. The panel has two shapes: with zero live
 /// terminals it is the single default tab in its empty state (a centered "Start terminal" prompt,
 /// no tab strip at all); as soon as one or more terminals exist the tab strip appears and the
 /// terminal session area shows per-tab terminals.
@@ -42,8 +42,7 @@ public partial class AiPanelView : UserControl
         // The handler is registered at Bubble so it sees a Tab key that no inner element has
         // already handled.
         TerminalHost.AddHandler(InputElement.KeyDownEvent, OnTerminalHostKeyDown, RoutingStrategies.Bubble);
-        // Dropping an item on the terminal host pastes its shell token(s) into the visible terminal
-        // (GitHub #161).
+        // Dropping an item on the terminal host pastes its shell token(s) into the visible terminal.
         TerminalHost.AddHandler(DragDrop.DragEnterEvent, OnTerminalDragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         TerminalHost.AddHandler(DragDrop.DragOverEvent, OnTerminalDragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         TerminalHost.AddHandler(DragDrop.DropEvent, OnTerminalDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -74,7 +73,7 @@ public partial class AiPanelView : UserControl
 
     /// <summary>
     /// The terminal WebView the view currently shows — the single seam for every visible-terminal
-    /// interaction (drag-drop #161). Null when there are no terminals or the panel is suppressed
+    /// interaction (drag-drop). Null when there are no terminals or the panel is suppressed
     /// (Changes tab), so droppable targets can opt out cleanly.
     /// </summary>
     private WebTerminalSession? CurrentSession()
@@ -122,14 +121,14 @@ public partial class AiPanelView : UserControl
         if (paths.Count > 0)
         {
             // A file, folder, tag label (" path\n"), or comment-header reference → its shell path
-            // token(s), bracketed-pasted without submitting — never Enter (GitHub #637/#161).
+            // token(s), bracketed-pasted without submitting — never Enter.
             session.InsertDroppedPaths(paths);
             Serilog.Log.Information("Terminal drop: inserted {Count} dropped file path(s)", paths.Count);
             e.Handled = true;
             return;
         }
 
-        // Plain-text drag (GitHub #747) — e.g. a sentence dragged out of a terminal drab. Pasted
+        // Plain-text drag — e.g. a sentence dragged out of a terminal drab. Pasted
         // bracketed, never auto-submitted: the operator stays the agent.
         var text = e.DataTransfer?.TryGetText();
         // A null or empty text payload falls through to the log line below and leaves the drop
@@ -181,8 +180,7 @@ public partial class AiPanelView : UserControl
     }
 
     /// <summary>
-    /// Delivers a post-creation startup line into the directory's PRIMARY session on its owner thread
-    /// (GitHub #164, #407).
+    /// Delivers a post-creation startup line into the directory's PRIMARY session on its owner thread.
     /// </summary>
     private void OnStartupDeliveryRequested(object? sender, AiPanelViewModel.StartupDeliveryRequest e)
     {
@@ -195,21 +193,21 @@ public partial class AiPanelView : UserControl
             return;
         }
         // Every creation delivery rides the deferred launch handoff, never a synchronous primary-tab
-        // probe; it carries the launch's own command + prompt (#794). The release callback retires the
-        // prompt once the deferred delivery has handed it over (#947).
+        // probe; it carries the launch's own command + prompt. The release callback retires the
+        // prompt once the deferred delivery has handed it over.
         active.Session.LaunchDeferredAsync(
             e.Command,
             e.Prompt,
             ReleaseLaunchPromptOnStart(vm, e.PromptLaunchId),
             argumentCommand: e.ArgumentCommand,
             submitTypedPrompt: e.SubmitTypedPrompt);
-        // The handoff was taken over (#947): the VM's timeout path must not ALSO retire/type the
+        // The handoff was taken over: the VM's timeout path must not ALSO retire/type the
         // prompt. Marked AFTER the session is actually driven.
         e.Delivered = true;
     }
 
     /// <summary>
-    /// The release seam for a launch prompt's own wired command (#947, #1018): retires the prompt when
+    /// The release seam for a launch prompt's own wired command: retires the prompt when
     /// the deferred delivery (or a synchronous step) has already delivered it early, so neither
     /// Enter-delivery path re-submits it. Null when the launch carries no prompt or its process cannot
     /// be attributed.
@@ -220,7 +218,7 @@ public partial class AiPanelView : UserControl
             : null;
 
     /// <summary>
-    /// The shared tab resolution for startup deliveries and the shell-readiness check (#975): the
+    /// The shared tab resolution for startup deliveries and the shell-readiness check: the
     /// directory's PRIMARY tab.
     /// </summary>
     internal static WorkspaceTerminalTabViewModel? ResolveDeliveryTab(
@@ -229,7 +227,7 @@ public partial class AiPanelView : UserControl
         tabs.FirstOrDefault(t => t.IsPrimary && string.Equals(t.Directory, directory, StringComparison.Ordinal));
 
     /// <summary>
-    /// The shared tab resolution for harness-owned Enter deliveries (#1129 pending prompt and #1135
+    /// The shared tab resolution for harness-owned Enter deliveries (the pending prompt and the
     /// commander command share this path): the tab the view model resolved at request time, verified
     /// still alive — the operator can close it in the window between the request and this handler. A
     /// dead tab resolves to null, never to the directory's primary terminal.
@@ -243,7 +241,7 @@ public partial class AiPanelView : UserControl
 
     /// <summary>
     /// Delivers the wired prompt's healing Enter into the request-time tab's session on its owner
-    /// thread (#1129/#1130). A dead tab resolves to no session, so Delivered stays false and the view
+    /// thread. A dead tab resolves to no session, so Delivered stays false and the view
     /// model's retry-then-drop handles it — no false confirm, and the prompt never wakes a primary
     /// terminal the operator closed.
     /// </summary>
@@ -262,7 +260,7 @@ public partial class AiPanelView : UserControl
 
     /// <summary>
     /// Delivers a commander-issued command's submitting Enter into the request-time tab's session on
-    /// its owner thread (#1135/#1137) — same tab resolution and no-false-confirm contract as the prompt
+    /// its owner thread — same tab resolution and no-false-confirm contract as the prompt
     /// healing Enter. A dead tab resolves to no session and the view model's ask-to-run path takes
     /// over.
     /// </summary>
@@ -301,7 +299,7 @@ public partial class AiPanelView : UserControl
     /// rest. Nothing is disposed on switch, so a folder's or tab's terminal keeps its full xterm.js
     /// buffer AND its PTY attached while another is showing.
     ///
-    /// GitHub #529: only the VISIBLE AI tab's session gets WebView2 keyboard focus. Hiding a
+    /// Only the VISIBLE AI tab's session gets WebView2 keyboard focus. Hiding a
     /// ContentControl child does not release the child's focus — WebView2 keeps the caret and swallows
     /// every key, so the Git and Changes tabs could not take input while a terminal existed. When the
     /// operator returns to the AI tab, the shown terminal is refocused AND refitted.
@@ -368,7 +366,7 @@ public partial class AiPanelView : UserControl
 
     /// <summary>
     /// Makes a terminal's WebView click-focusable AND a drag-drop target, so dropping files works
-    /// even while a TUI is raw-driven with no buffer selection (GitHub #161 follow-up). Without
+    /// even while a TUI is raw-driven with no buffer selection. Without
     /// these, WebView2 renders its own platform view over the native drop target.
     /// </summary>
     internal static void ConfigureTerminalWebView(InputElement web)
@@ -400,27 +398,27 @@ public partial class AiPanelView : UserControl
         // here, and then the URL opener and shell are null too.
         var session = new WebTerminalSession(
             web, tab.Directory, startup.Command, startup.Prompt, vm?.WindowsShell,
-            // Typing an ASK locator in the live TUI opens it in the internal browser (#251) — the same
+            // Typing an ASK locator in the live TUI opens it in the internal browser — the same
             // central opener the Git column reads through.
             vm is null ? null : vm.OpenUrlAsync,
             sessionKey: tab.Key,
-            // #415 per-directory Claude Code account override: this directory's resolved config folder
+            // Per-directory Claude Code account override: this directory's resolved config folder
             // (its pinned account, or the shared default) goes into the child env only, both spawn
             // paths. Null when no account is registered — the process stays on the local Claude profile.
             claudeConfigDir: startup.ClaudeConfigDir,
-            // #947 one-shot release for the prompt's own wired command: the launch carries the EXACT
+            // One-shot release for the prompt's own wired command: the launch carries the EXACT
             // prompt id its own command's process produced (TerminalStartup.PromptLaunchId), so the
             // verified-past-boot release of THAT process retires THAT prompt — never a queued one's.
-            // Null for launches with no harness-bound LLM process (a command-less directory agent, #564).
+            // Null for launches with no harness-bound LLM process (a command-less directory agent).
             onStartDelivered: ReleaseLaunchPromptOnStart(vm, startup.PromptLaunchId),
-            // #1018 typed submit fallback: the launch's argument form of the prompt and whether a
+            // Typed submit fallback: the launch's argument form of the prompt and whether a
             // typed prompt is submitted.
             startup.ArgumentCommand,
             startup.SubmitTypedPrompt);
         // Exit events can arrive off the UI thread; OnSessionExited posts to the dispatcher before
         // it touches the view model.
         session.ProcessExited += (_, _) => OnSessionExited(tab.Key);
-        // Torn-CLI demotion (#935): the moment the agent's INTERRUPT key is typed in this terminal,
+        // Torn-CLI demotion: the moment the agent's INTERRUPT key is typed in this terminal,
         // the view model is told at the KEYSTROKE.
         session.InterruptKeyTyped += (_, _) => _vm?.NotifyInterruptKey(tab.Key);
         // The WebView joins the visual tree before it is registered; Reconcile sets its visibility
@@ -442,7 +440,7 @@ public partial class AiPanelView : UserControl
     }
 
     /// <summary>
-    /// A terminal's program exited on its own (GitHub #156): settle on the posting thread by telling
+    /// A terminal's program exited on its own: settle on the posting thread by telling
     /// the view model which session exited.
     /// </summary>
     private void OnSessionExited(string key) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
@@ -467,7 +465,7 @@ public partial class AiPanelView : UserControl
         }, Avalonia.Threading.DispatcherPriority.Loaded);
 
     /// <summary>
-    /// Copy-branch icon next to the vertically-oriented branch name (#521): copies the branch name
+    /// Copy-branch icon next to the vertically-oriented branch name: copies the branch name
     /// through the view model.
     /// </summary>
     private async void OnCopyBranchName(object? _, RoutedEventArgs e)
@@ -479,7 +477,7 @@ public partial class AiPanelView : UserControl
     }
 
     /// <summary>
-    /// Lazy-loads the Git-tab branch picker when its hover flyout opens (#673): the flyout stays in
+    /// Lazy-loads the Git-tab branch picker when its hover flyout opens: the flyout stays in
     /// the visual tree when closed, so <see cref="Visual.IsEffectivelyVisible"/> alone cannot
     /// tell "never opened" from "open"; only the flyout's Opened event deterministically marks an
     /// actual show, and the bounded list keeps the fetch trivial either way.
@@ -496,7 +494,7 @@ public partial class AiPanelView : UserControl
 
     /// <summary>
     /// Plain left-click on a branch-switch row: decide the switch target right here from the row's
-    /// branch and dirty state (#731) — never from the picker's last-loaded CurrentBranch, which could
+    /// branch and dirty state — never from the picker's last-loaded CurrentBranch, which could
     /// be stale or momentarily NULL while a row's flyout is still open (a NULL fallback misroutes a
     /// focus-only switch onto the inherit-mode modal). Runs the picker's own command and closes the
     /// flyout. Modified clicks deliberately keep the row merely focused in the picker, menu-style.
@@ -532,7 +530,7 @@ public partial class AiPanelView : UserControl
 
     /// <summary>
     /// Whether the terminal where the harness's LLM runs (the launch directory's PRIMARY session,
-    /// found by the deterministic tab key, #407) has a live, idle shell prompt (#975) — the Enter fuse
+    /// found by the deterministic tab key) has a live, idle shell prompt — the Enter fuse
     /// for held prompts and the spawn-time command delivery. False before any session exists, so
     /// harness actions keep waiting pending rather than typing into an unbuilt terminal.
     /// </summary>
@@ -548,8 +546,8 @@ public partial class AiPanelView : UserControl
 
     /// <summary>
     /// Whether the "Type and Press Enter" card's own top-level window is the active window — the
-    /// screenshot harness's observable proof the popover truly lives in its own native window
-    /// (GitHub #330): a programmatic click would leave focus in the terminal; a real OS click brings
+    /// screenshot harness's observable proof the popover truly lives in its own native window:
+    /// a programmatic click would leave focus in the terminal; a real OS click brings
     /// the popup's window forward.
     /// </summary>
     internal bool IsTypeAndEnterPopoverActive()
@@ -562,9 +560,9 @@ public partial class AiPanelView : UserControl
     }
 
     /// <summary>
-    /// The Type and Press Enter card's Got it / Turn off tips button was clicked (#438). The
+    /// The Type and Press Enter card's Got it / Turn off tips button was clicked. The
     /// native bubble dismisses the popover on its own; hand focus back to the terminal so the operator
-    /// can type immediately instead of having to click into the WebView (GitHub #516 — Got it left
+    /// can type immediately instead of having to click into the WebView (Got it left
     /// keyboard focus on the button).
     /// </summary>
     private void OnTypeAndEnterButtonClick(object? sender, RoutedEventArgs e)
@@ -593,7 +591,7 @@ public partial class AiPanelView : UserControl
 
     /// <summary>
     /// Mirrors the bubble's dismissal (Got it, Turn off tips, or a click outside it) into the
-    /// onboarding view model's persistent flag (#438).
+    /// onboarding view model's persistent flag.
     /// </summary>
     private void OnTypeAndEnterPopoverClosed(object? _, EventArgs e)
     {

@@ -6,8 +6,8 @@ using Zensavex.Application.Services.Automation.Format;
 namespace Zensavex.Application.Services.Automation;
 
 /// <summary>
-/// The forms the editor renders in its inspector, derived from a lossless tree (issue
-/// #353). <see cref="WorkflowFormCatalog"/> says what the type may carry,
+/// The forms the editor renders in its inspector, derived from a lossless tree.
+/// <see cref="WorkflowFormCatalog"/> says what the type may carry,
 /// <see cref="WorkflowTree"/> says what is actually written, and this combines them with
 /// the document's diagnostics.
 /// </summary>
@@ -96,7 +96,7 @@ public static class WorkflowForms
     }
 
     /// <summary>
-    /// The persisted <c>loop</c> record of one loop, as a form (issue #624): a trimmed,
+    /// The persisted <c>loop</c> record of one loop, as a form: a trimmed,
     /// standalone view of the YAML. <c>null</c> when <paramref name="loopId"/> names no
     /// loop the document has.
     /// </summary>
@@ -183,7 +183,7 @@ public static class WorkflowForms
     }
 
     /// <summary>
-    /// The form of a multi-selection (issue #385 item 11): the selected nodes, and whether
+    /// The form of a multi-selection: the selected nodes, and whether
     /// they may be grouped into a loop. Null when the selection is empty or names a node
     /// the graph does not have.
     /// </summary>
@@ -215,8 +215,8 @@ public static class WorkflowForms
     }
 
     /// <summary>
-    /// One transition, rebuilt from its written condition by rule rather than generically
-    /// (issue #394 decision 6): every route choice is a picker over the actual option
+    /// One transition, rebuilt from its written condition by rule rather than generically:
+    /// every route choice is a picker over the actual option
     /// collection at that path, plain comparison sides are typed text with their type
     /// named. Null when the reference no longer names an edge of the current graph.
     /// </summary>
@@ -669,8 +669,7 @@ public static class WorkflowForms
                 return Page(WorkflowFormTab.Data, [], "This node has no inputs or outputs.");
             }
 
-            // The reference syntax is stated once, as a read-only note after the sections
-            // (issue #351).
+            // The reference syntax is stated once, as a read-only note after the sections.
             sections.Add(new WorkflowFormSection("",
             [
                 Plain("data.note", "", WorkflowFormControl.Note, WorkflowFormWrite.None) with { Help = "Reference any upstream value with {{nodes.<id>.output.<field>}}." },
@@ -810,7 +809,7 @@ public static class WorkflowForms
             // A choice may only offer values it can then write back honestly: a written
             // value that is no shape of the control's own would be rendered and then
             // written as something it was not (a `false` toggle, a 0 slider) — show such
-            // a stale value as itself instead (issue #338).
+            // a stale value as itself instead.
             if (!Fits(control, yaml))
             {
                 if (IsScalarControl(control) && yaml is YamlScalar)
@@ -870,7 +869,7 @@ public static class WorkflowForms
         /// <summary>
         /// Whether a written value can be rendered by the control at all — the same shape
         /// each control writes back, so a round trip through it never changes the value
-        /// the author wrote. <c>finalOutput</c> chips over a written sequence (issue #338)
+        /// the author wrote. <c>finalOutput</c> chips over a written sequence
         /// are the case the inspector used to corrupt.
         /// </summary>
         private static bool Fits(WorkflowFormControl control, YamlNode? yaml) => yaml is null or YamlScalar { IsAbsent: true } || control switch
@@ -917,7 +916,7 @@ public static class WorkflowForms
                 WorkflowFormChoices.Operations => WorkflowPaletteCatalog.Items.Where(i => i.Kind == WorkflowPaletteItemKind.Extension && i.Uses is not null).Select(i => new WorkflowFormOption(i.Uses!, i.Label, false)).ToArray().AsImmutableArray(),
                 WorkflowFormChoices.Kinds => [new WorkflowFormOption(WorkflowNodeCatalog.Get(WorkflowNodeType.Condition).TypeName, "Condition", false), new WorkflowFormOption(WorkflowNodeCatalog.Get(WorkflowNodeType.Switch).TypeName, "Switch", false)],
 
-                // The outputs/inputs value vocabulary (issue #255): base types plus their
+                // The outputs/inputs value vocabulary: base types plus their
                 // `[]` array forms, so the picker can never offer a type the validator
                 // would reject.
                 WorkflowFormChoices.FieldTypes => WorkflowValueGrammar.BaseTypes.Select(t => new WorkflowFormOption(t, t, false)).Concat(WorkflowValueGrammar.BaseTypes.Select(t => new WorkflowFormOption(t + "[]", t + "[]", false))).ToArray().AsImmutableArray(),
@@ -1001,7 +1000,7 @@ public static class WorkflowForms
 
         /// <summary>
         /// The display text of one record column of one row. A node-reference cell shows
-        /// the target's label (issue #248) and keeps the id as the fallback when it names
+        /// the target's label and keeps the id as the fallback when it names
         /// nothing in the graph.
         /// </summary>
         private string CellOf(WorkflowFieldSpec field, YamlNode? value)
@@ -1094,7 +1093,7 @@ public static class WorkflowForms
             WorkflowFieldValue? condition = null;
 
             // The switch's own discriminator (moved off the transition target onto
-            // each case in issue #394), read from the case itself.
+            // each case), read from the case itself.
             if (exit is { Shape: WorkflowExitShape.Cases, Discriminator: { } discriminator })
             {
                 on = discriminator.Key;

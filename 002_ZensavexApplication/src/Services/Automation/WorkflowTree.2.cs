@@ -4,7 +4,7 @@ using Zensavex.Application.Services.Automation.Format;
 namespace Zensavex.Application.Services.Automation;
 
 /// <summary>
-///     EPIC 4 - Functions that take a tree and a path to a spot, and that read the value at the spot or return another
+///     Functions that take a tree and a path to a spot, and that read the value at the spot or return another
 ///     tree with it removed, set or updated.
 /// </summary>
 internal static class WorkflowTree

@@ -12,7 +12,7 @@ namespace Zensavex.Application.Services.FolderSessions;
 /// <param name="LastWriteUtc">UTC time of the entry's last write.</param>
 /// <param name="LinkTarget">A symbolic link's stored target; otherwise null.</param>
 /// <param name="UnsupportedReason">
-/// Why the entry can't be brought back (#914); otherwise null.
+/// Why the entry can't be brought back; otherwise null.
 /// </param>
 internal sealed record FolderSnapshotItem(
     string RelativePath,
@@ -26,7 +26,7 @@ internal sealed record FolderSnapshotItem(
 {
     /// <summary>
     /// Whether Zensavex can bring this entry back from Save state and whether a live drift on it is
-    /// worth quoting (#914).
+    /// worth quoting.
     /// </summary>
     public bool IsTracked =>
         UnsupportedReason is null && this.Type is FolderObjectType.File

@@ -12,38 +12,38 @@ namespace Zensavex.Application.Services.FolderSessions;
 /// accounting of what it saw).
 /// </summary>
 /// <remarks>
-/// A directory that held nothing is parked as an empty directory (#914); a directory that only
+/// A directory that held nothing is parked as an empty directory; a directory that only
 /// held an unsupported entry is not empty. A handful of reasons are specific to the walk:
 /// names never brought back from Save state, special files, junctions, other volumes, cloud
 /// placeholders, and a name that can't be read back exactly.
 /// </remarks>
 internal sealed class FolderSnapshotWalk
 {
-    /// <summary>The reason the reserved Git names give (#914).</summary>
+    /// <summary>The reason the reserved Git names give.</summary>
     internal const string ReservedReason =
         "Files and folders named like .git are never brought back to the original folder.";
 
-    /// <summary>The reason special files give (#914).</summary>
+    /// <summary>The reason special files give.</summary>
     internal const string SpecialReason =
         "This is a special file (a pipe, a socket or a device), which can't be brought back.";
 
-    /// <summary>The reason junctions give (#914).</summary>
+    /// <summary>The reason junctions give.</summary>
     internal const string JunctionReason =
         "This is a junction, which can't be brought back. Use a symbolic link with a relative target instead.";
 
-    /// <summary>The reason an entry on another volume gives (#914).</summary>
+    /// <summary>The reason an entry on another volume gives.</summary>
     internal const string OtherVolumeReason =
         "This folder is on another drive or volume, so Zensavex doesn't look inside it.";
 
-    /// <summary>The reason a cloud placeholder gives (#914).</summary>
+    /// <summary>The reason a cloud placeholder gives.</summary>
     internal const string PlaceholderReason =
         "This file's content isn't on this computer, so Zensavex can't compare it.";
 
-    /// <summary>The reason an unaccountable entry gives (#914).</summary>
+    /// <summary>The reason an unaccountable entry gives.</summary>
     private const string UnaccountedMessage =
         "The session's workspace holds an entry Zensavex can't account for.";
 
-    /// <summary>The reason a name the storage can't record gives (#914).</summary>
+    /// <summary>The reason a name the storage can't record gives.</summary>
     private const string UnkeyableMessage =
         "A file in the session has a name Zensavex can't read back exactly. " +
         "Rename it to see the session's loose changes.";
@@ -79,7 +79,7 @@ internal sealed class FolderSnapshotWalk
     /// <summary>The directories the walk claimed.</summary>
     public IReadOnlySet<FolderPathKey> Directories { get; }
 
-    /// <summary>Directories that held nothing, in path order (#914).</summary>
+    /// <summary>Directories that held nothing, in path order.</summary>
     public IReadOnlyList<FolderSnapshotItem> EmptyDirectories { get; }
 
     /// <summary>Keys of entries that live in case-collision groups.</summary>
@@ -215,7 +215,7 @@ internal sealed class FolderSnapshotWalk
     }
 
     /// <summary>
-    /// The drift-check signature over exactly this walk's facts (#914): the baseline id, every
+    /// The drift-check signature over exactly this walk's facts: the baseline id, every
     /// item's path, kind, size, last-write time, link target and reason, the claimed
     /// directories, the empty directories and the case-collision paths, hashed in walk order.
     /// The UTF-8 strings are hashed once per chunk rather than copied whole onto a heap that

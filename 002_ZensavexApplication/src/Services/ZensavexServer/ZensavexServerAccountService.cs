@@ -826,7 +826,7 @@ public sealed partial class ZensavexServerAccountService : IZensavexServerAccoun
 
     /// <summary>
     /// Sends through a session, as <see cref="SendAsync"/>, with the one reaction the host's
-    /// answer itself demands: <c>426</c> as the gate this app is stopped at (#409).
+    /// answer itself demands: <c>426</c> as the gate this app is stopped at.
     /// </summary>
     async Task<ZensavexServerApiResponse> SendCoreAsync(
         ZensavexServerTokenSession session,
@@ -932,7 +932,7 @@ public sealed partial class ZensavexServerAccountService : IZensavexServerAccoun
         RaiseChanged();
     }
 
-    /// <summary>Lets the host's acceptance of this application version show again (#409).</summary>
+    /// <summary>Lets the host's acceptance of this application version show again.</summary>
     void ClearUpdateRequired(string sessionId)
     {
         lock (_lock)

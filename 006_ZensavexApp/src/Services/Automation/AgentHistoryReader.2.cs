@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Zensavex.App.Services.Automation;
 
 /// <summary>
-/// Mines YOUR past prompts from the Claude Code and Codex histories (issue #222).
+/// Mines YOUR past prompts from the Claude Code and Codex histories.
 ///
 /// Both agents keep a chronological, append-only <c>history.jsonl</c> recording
 /// everything you typed, including sessions run OUTSIDE Zensavex (the CLI is a

@@ -5,7 +5,7 @@ namespace Zensavex.App.Services.Automation;
 /// <summary>
 /// The Agent step's dependencies on the shell: the one registry, the executable's location,
 /// a profile's temporary directory, the process PATH and how it stops. A host value rather
-/// than a file each, because they change together (issue #266).
+/// than a file each, because they change together.
 /// </summary>
 /// <remarks>
 /// The task and the timeout are deliberately not on it. One host serves every Agent step in

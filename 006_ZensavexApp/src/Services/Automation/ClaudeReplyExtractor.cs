@@ -50,7 +50,7 @@ internal sealed class ClaudeReplyExtractor : IReplyExtractor
     public string? Unavailable()
         => Native() is not null ? null : "extractor_unavailable";
 
-    /// <summary>The native binary, never the npm <c>.cmd</c> shim (issue #159).</summary>
+    /// <summary>The native binary, never the npm <c>.cmd</c> shim.</summary>
     private string? Native()
     {
         var binary = _locate();
@@ -59,7 +59,7 @@ internal sealed class ClaudeReplyExtractor : IReplyExtractor
             return null;
 
         // A batch shim here would fail a grading anyone needs, because it is the same
-        // quoting problem that finished the backend off by default (#175).
+        // quoting problem that finished the backend off by default.
         return _isWindows && (binary.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase)
                               || binary.EndsWith(".bat", StringComparison.OrdinalIgnoreCase))
             ? null

@@ -5,7 +5,7 @@ using Zensavex.Application.Dto.Automation.Runs;
 
 namespace Zensavex.Application.Services.Automation.Runs;
 
-// read-events pulls pending events (BACKLOG.md #106.1): whatever came in since this node last read
+// read-events pulls pending events: whatever came in since this node last read
 // them, or since the run started, optionally filtered by event id. `consume` removes what it returns,
 // so the next receiver reads only what arrived after it.
 internal sealed class ReadEventsHandler : IRunNodeHandler

@@ -6,7 +6,7 @@ using Zensavex.Application.Services.Automation.Format;
 
 namespace Zensavex.Application.Services.Automation.Runs;
 
-// router.classify (BACKLOG.md #106.2): lets a run take a different path because what it found
+// router.classify: lets a run take a different path because what it found
 // differs. The node's input text is classified against its declared routes. A known route with enough
 // confidence takes that route's edge; anything else asks the steward to pick one. A failed call fails
 // the node, retryably.

@@ -58,8 +58,8 @@ internal sealed class TriggerHandler : IRunNodeHandler
 
 public static class RunTriggers
 {
-    // The dedupe key of a trigger payload: what `dedupeBy` renders in the payload's own scope
-    // (BACKLOG.md #106.2). Null when the trigger declares none.
+    // The dedupe key of a trigger payload: what `dedupeBy` renders in the payload's own scope.
+    // Null when the trigger declares none.
     public static RunRender DedupeValue(WorkflowNode trigger, RunValue payload)
     {
         ArgumentNullException.ThrowIfNull(trigger);

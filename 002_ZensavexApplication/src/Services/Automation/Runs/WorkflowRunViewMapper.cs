@@ -5,7 +5,7 @@ using Zensavex.Application.Dto.Automation.Runs;
 
 namespace Zensavex.Application.Services.Automation.Runs;
 
-/// <summary>How a persisted run's events are turned into the run page's model (issue #439).</summary>
+/// <summary>How a persisted run's events are turned into the run page's model.</summary>
 /// <remarks><para>
 /// <see cref="Zensavex.Application.Services.Automation.Recorder.WorkflowRunRecorder"/> has already done
 /// the persistence-side work. The view holds the stages, the steps in append order and the cycles; the

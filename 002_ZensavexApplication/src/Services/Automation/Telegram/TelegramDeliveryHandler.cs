@@ -4,14 +4,14 @@ using Zensavex.Domain.Dto;
 namespace Zensavex.Application.Services.Automation.Telegram;
 
 /// <summary>
-///     EPIC 7 - A message ready for the outbox: an evaluated <c>onComplete.notify</c>, a connection message, or an
+///     A message ready for the outbox: an evaluated <c>onComplete.notify</c>, a connection message, or an
 ///     outbound question prompt. DedupeKey is how the queue tells one run item, one outcome and one
 ///     (run, question) prompt apart (and so re-delivers, never duplicates).
 /// </summary>
 public sealed record TelegramPost(string DedupeKey, int? ThreadId, string Html, TelegramKeyboard? Keyboard = null, int? ReplyToMessageId = null, string? RunId = null, string? QuestionId = null);
 
 /// <summary>
-///     EPIC 7 - The outcome of delivering one post: whether it must be re-tried, the chat and thread it went to, and
+///     The outcome of delivering one post: whether it must be re-tried, the chat and thread it went to, and
 ///     the message ids Telegram answered it with (one per delivered part, in the order sent; MessageId is the last).
 /// </summary>
 public sealed record TelegramDelivery(TelegramDeliveryState State, long ChatId, int? ThreadId, ImmutableArray<int> MessageIds)
@@ -23,7 +23,7 @@ public sealed record TelegramDelivery(TelegramDeliveryState State, long ChatId, 
     private readonly ImmutableArray<int> messageIds = MessageIds.IsDefault ? [] : MessageIds;
 
     /// <summary>
-    ///     EPIC 7, issue 25 - A post with no chat yet, kept for the later edits rather than sent on the spot.
+    ///     A post with no chat yet, kept for the later edits rather than sent on the spot.
     /// </summary>
     public static TelegramDelivery NotConfigured { get; } = new(TelegramDeliveryState.NotConfigured, 0, null, []);
 
