@@ -15,7 +15,7 @@ public interface IProblemReportTransport
     /// <exception cref="ProblemReportSubmissionException">
     /// Failed, unreachable, timed out, or malformed. Sent either way, since
     /// nothing in the contract makes a receipt conditional on the listener
-    /// committing the file (milestone 6, UNCERTAIN UPLOAD branching).
+    /// committing the file.
     /// </exception>
     Task<ProblemReportUploadResponse> UploadAsync(
         ProblemReportUpload upload,

@@ -671,7 +671,7 @@ public static class AiHarness
     /// composition path: the dialog and restart paths already spell "one option's absence"
     /// inside this shared profile contract, so there is no second argument source to drift
     /// against the persisted/order-aware args. The compatibility overload above seeds the
-    /// same profile for existing Phase 22 tests or untouched call sites.
+    /// same profile for existing tests or untouched call sites.
     /// </summary>
     public static string ComposeStartupCommand(
         string kind,

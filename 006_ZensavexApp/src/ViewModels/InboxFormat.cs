@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Zensavex.App.ViewModels;
 
 /// <summary>
-/// Compact, human-readable durations for the Agent Inbox (v0.51 Phase 4 §10 — the locked copy:
+/// Compact, human-readable durations for the Agent Inbox (the locked copy:
 /// "done 10m ago · until 16:00 · intervened 2m ago · 17m running"). Relative times read in the
 /// reader's local clock; a snooze resurfaces at the END of that local DAY, so absolute times
 /// anchor on the local date ("until 16:00" same-day, weekday within the week, else date) — never

@@ -15,7 +15,7 @@ public sealed record InboxRowPresentation(
 {
     /// <summary>
     /// The presentation for a kind. Total: an unmapped kind is muted with its
-    /// raw name, which is enough to notice it in review (05 Stage 5) rather
+    /// raw name, which is enough to notice it in review rather
     /// than rendering a blank.
     /// </summary>
     public static InboxRowPresentation For(InboxRowKind kind) => kind switch

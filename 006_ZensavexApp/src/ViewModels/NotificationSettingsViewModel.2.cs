@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Zensavex.App.ViewModels;
 
 /// <summary>
-/// The Notifications settings page (v0.51 Phase 4 §2.3.6) — Fix #3's guarantee: the
+/// The Notifications settings page: the
 /// always-visible switches stay, disclosed over them is the real story. Every toggle
 /// auto-persists through the <see cref="SettingsCommitCoordinator"/> (ADR-008): sound,
 /// desktop and badge each have their own setting; the badge toggle also asks for a badge refresh.

@@ -1,7 +1,7 @@
 namespace Zensavex.App.ViewModels;
 
 /// <summary>
-/// One change-request row on the Lineage board (v0.51 Phase2 Slice A, #15) — the
+/// One change-request row on the Lineage board — the
 /// implementation layer's chain as pure data. The state glyph is a token; the numbers and
 /// branch are sealed server facts; <see cref="Next"/> is the row's own sentence for what is
 /// keeping it moving; the tones (<see cref="StateTone"/>, <see cref="ChecksTone"/>) and

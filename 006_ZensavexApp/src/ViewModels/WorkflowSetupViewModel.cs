@@ -828,7 +828,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
         return RunAsync(ct => _session.RetryAsync(ct));
     }
 
-    /// <summary>The failure's offered launch alternative, run under the wait's own gating (milestone 3B).</summary>
+    /// <summary>The failure's offered launch alternative, run under the wait's own gating.</summary>
     [RelayCommand(CanExecute = nameof(CanUseAlternative))]
     private Task UseAlternativeAsync()
     {
@@ -849,7 +849,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
 
 
     /// <summary>
-    /// The install prompt's "I've installed it" (milestone 3B): nothing in Zensavex ran the installer
+    /// The install prompt's "I've installed it": nothing in Zensavex ran the installer
     /// and sign-in stays a terminal matter, so this only asks again with the route picked already.
     /// Subscription follows the CLI's own sign-in here; no profile is passed where none was picked.
     /// </summary>
@@ -1130,7 +1130,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
         ErrorMessage = message;
     }
 
-    // ----- The provider/model panel (automation-setup-assistant.md, milestone 4B) -------------
+    // ----- The provider/model panel -------------
 
     /// <summary>
     /// Ask the page to host the wording model panel. The page owns the dock and the rest of
@@ -1140,8 +1140,7 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
 
     /// <summary>
     /// The panel saved a new runner kind or model: conversations started from now on use it.
-    /// Only requested when the panel reported a change, so pressing Esc is a true no-op
-    /// (setup-wording-model.md, milestone 4B).
+    /// Only requested when the panel reported a change, so pressing Esc is a true no-op.
     /// </summary>
     public event EventHandler? AnalyzerRemembered;
 
@@ -1400,9 +1399,9 @@ public sealed partial class WorkflowSetupViewModel : ViewModelBase
         else
         {
             // Who will actually do the analyzing: the named assistant, its route words (Subscription
-            // or API key: automation-setup-assistant.md, milestone 2C), and, for a Subscription assistant,
-            // the chosen profile as an account of it. Facts only, never "ready"
-            // (automation-setup-assistant.md, milestone 2A): nothing is called until you send.
+            // or API key), and, for a Subscription assistant,
+            // the chosen profile as an account of it. Facts only, never "ready":
+            // nothing is called until you send.
             var model = analyzer is null ? null : _choices?.ModelLabel(analyzer) ?? WorkflowSetupAgents.ModelWords(analyzer);
             // The profile shows only for Claude, and only when at least one Claude profile exists.
             var profile = analyzer is not null && analyzer.IsClaude && _choices?.ClaudeProfiles is { IsDefaultOrEmpty: false }

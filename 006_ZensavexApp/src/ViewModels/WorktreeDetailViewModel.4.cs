@@ -1058,7 +1058,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Detaches HEAD onto a pull request's exact source SHA (slice 3.3). The
+    /// Detaches HEAD onto a pull request's exact source SHA. The
     /// workspace stays "current" on its branch.
     /// </summary>
     [RelayCommand]
