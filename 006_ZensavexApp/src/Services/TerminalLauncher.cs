@@ -1,67 +1,87 @@
-using Zensavex.Application.Dto;
+using System.Diagnostics;
 using Zensavex.Application.Services;
-using Zensavex.App.ViewModels;
-using Zensavex.Domain.Enums;
 
 namespace Zensavex.App.Services;
 
 /// <summary>
-/// Resolved prompt delivery for a launch: the delivery path, why it was chosen,
-/// the prompt kind, the staged prompt files keyed by absolute path, and whether
-/// the typed prompt is submitted after the agent launches.
+/// Production <see cref="ITerminalLauncher"/>, opening the platform's own
+/// terminal app with the working directory set — the <c>open -a Terminal</c>
+/// pattern on macOS, and on Windows Terminal when present with a
+/// <c>cmd.exe</c> fallback.
 /// </summary>
-internal sealed record PromptArgumentPlan(
-    PromptDelivery Delivery,
-    string? Reason,
-    string? Kind,
-    IReadOnlyDictionary<string, string>? Files)
+/// <remarks>
+/// The path is passed as its own argument or as the working directory — never
+/// string-built into a command line — so folder names with shell
+/// metacharacters cannot run commands.
+/// </remarks>
+public sealed class TerminalLauncher : ITerminalLauncher
 {
-    /// <summary>
-    /// Defaults to false, so a typed prompt is not submitted unless the plan sets it.
-    /// </summary>
-    public bool SubmitTypedPrompt { get; init; }
-}
+    public Task LaunchAsync(string workingDirectory, CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(workingDirectory))
+        {
+            // Validation throws before any platform check, so a bad path fails the same way
+            // everywhere.
+            throw new ArgumentException("Working directory must not be empty.", nameof(workingDirectory));
+        }
 
-public sealed record HarnessDefaultHints(
-    IReadOnlyDictionary<Guid, ClaudeDefaultsInfo> ClaudeSettingsByProfile,
-    string ProcessEnvModel,
-    CodexConfigDefaults? Codex,
-    bool ClaudeModelAuto,
-    bool ClaudeEffortAuto,
-    bool CodexModelAuto,
-    bool CodexEffortAuto)
-{
-    public ClaudeDefaultsInfo? ClaudeSettingsFor(Guid? profileId)
-        => ClaudeSettingsByProfile.TryGetValue(profileId ?? ClaudeProfile.DefaultId, out var settings)
-            ? settings
-            : null;
+        if (!Directory.Exists(workingDirectory))
+        {
+            throw new DirectoryNotFoundException($"Working directory does not exist: {workingDirectory}");
+        }
 
-    public string ClaudeModelFor(Guid? profileId)
-        => HarnessDefaults.ClaudeModel(ClaudeSettingsFor(profileId), ProcessEnvModel);
+        if (OperatingSystem.IsMacOS())
+        {
+            LaunchMacOS(workingDirectory);
+        }
+        else if (OperatingSystem.IsWindows())
+        {
+            LaunchWindows(workingDirectory);
+        }
+        else
+        {
+            // Unlike the recycle bin, an unsupported platform throws here.
+            throw new PlatformNotSupportedException("Terminal launch is supported on macOS and Windows only.");
+        }
 
-    public string ClaudeEffortFor(string modelId, Guid? profileId)
-        => HarnessDefaults.ClaudeEffort(modelId, ClaudeSettingsFor(profileId));
+        return Task.CompletedTask;
+    }
 
-    public string CodexModelFor(CodexCliSurface surface)
-        => HarnessDefaults.CodexModel(Codex?.Model, surface);
+    private static void LaunchMacOS(string workingDirectory)
+    {
+        Process.Start(new ProcessStartInfo
+        {
+            FileName = "open",
+            UseShellExecute = false,
+            ArgumentList = { "-a", "Terminal", workingDirectory },
+        });
+    }
 
-    /// <summary>True when no Antigravity model is configured, so agy picks its own (set by the loader when it knows).</summary>
-    public bool AntigravityModelAuto { get; init; }
-
-    /// <summary>True when no Antigravity effort is configured.</summary>
-    public bool AntigravityEffortAuto { get; init; }
-
-    /// <summary>
-    /// The automatic Antigravity model and effort: empty ids, which leave both to agy's own settings
-    /// (<see cref="AntigravityModels.AutoRow"/>); the form normalises them against the catalog.
-    /// </summary>
-    public (string Model, string Effort) AntigravityModelFor(AntigravityCatalog? catalog)
-        => (AntigravityModels.AutoRow.Id, string.Empty);
-
-    /// <summary>
-    /// The Codex config effort is checked against this model, so changing the model can clear a
-    /// configured effort.
-    /// </summary>
-    public string CodexEffortFor(string modelId, CodexCliSurface surface)
-        => HarnessDefaults.CodexEffort(modelId, Codex?.Effort, surface);
+    private static void LaunchWindows(string workingDirectory)
+    {
+        // wt.exe takes -d's value as the new tab's working directory, passed
+        // as its own argument like on macOS.
+        try
+        {
+            // Any failure to start wt.exe, not just absence, falls back to cmd.exe.
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = "wt.exe",
+                UseShellExecute = false,
+                ArgumentList = { "-d", workingDirectory },
+            });
+        }
+        catch
+        {
+            // Windows Terminal not installed — fall back to cmd.exe started
+            // in the working directory.
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = "cmd.exe",
+                WorkingDirectory = workingDirectory,
+                UseShellExecute = true,
+                ArgumentList = { "/K" },
+            });
+        }
+    }
 }
