@@ -16,7 +16,7 @@ namespace Zensavex.App.ViewModels;
 
 /// <summary>
 /// The Inbox panel: a single GitHub-style list of assigned work — assigned issues plus
-/// agent notifications, interleaved by recency (tech-design/inbox-panel.md §Build spec). Rows
+/// agent notifications, interleaved by recency. Rows
 /// are flat and skimmable, with a sectioned detail on the right. If an external system says
 /// someone should look at something, it shows up here.
 /// </summary>
@@ -401,7 +401,7 @@ public partial class InboxPanelViewModel : ViewModelBase
 
     /// <summary>
     /// Persists the list-pane width through <c>ISettingsService</c> as
-    /// <c>ui.inboxListWidth</c> (tech-design/inbox-panel.md §Build spec step 7);
+    /// <c>ui.inboxListWidth</c>;
     /// <c>RestoreListWidthAsync</c> reads it back on construction. <c>ISettingsService</c>
     /// lives in a scoped service provider, so we build a scope per save rather than holding a
     /// reference (AGENTS.md, Service Lifetime). Failures are swallowed — a lost drag should
@@ -591,8 +591,8 @@ public partial class InboxPanelViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Populates the task rows from the mapped external systems — assigned issues only
-    /// (tech-design/inbox-panel.md §Build spec step 2), interleaved with PRs and agent
+    /// Populates the task rows from the mapped external systems — assigned issues only,
+    /// interleaved with PRs and agent
     /// notifications by <see cref="ApplyFilter"/>. Failures are swallowed unless asked for:
     /// a panel that fails to load shows empty rather than blowing up the Inbox page.
     /// </summary>
@@ -621,8 +621,8 @@ public partial class InboxPanelViewModel : ViewModelBase
     /// <summary>
     /// Populates the PR rows from the mapped provider pull requests — the
     /// same list the PRs panel shows (providers.md §Read Surfaces), now
-    /// interleaved alongside assigned issues and agent notifications
-    /// (tech-design/inbox-panel.md §Build spec step 4). Failures are swallowed: a panel that
+    /// interleaved alongside assigned issues and agent notifications.
+    /// Failures are swallowed: a panel that
     /// fails to load shows empty rather than blowing up the Inbox page.
     /// </summary>
     public async Task LoadPrsAsync()
@@ -728,7 +728,7 @@ public partial class InboxPanelViewModel : ViewModelBase
 
     /// <summary>
     /// Shows the rows for the selected tab, then interleaves agent notifications by recency
-    /// (tech-design/inbox-panel.md §Build spec step 3): "one list, sorted by recency". Keeps
+    /// into one list. Keeps
     /// the same row selected across rebuilds when it's still present; falls back to the first
     /// row when it isn't, or none selected on empty.
     /// </summary>
@@ -1064,8 +1064,8 @@ public partial class InboxPanelViewModel : ViewModelBase
     internal Func<string, string?>? FolderSessionPathResolver { get; set; }
 
     /// <summary>
-    /// Applies one agent transition to the panel (tech-design/inbox-panel.md §Build spec
-    /// step 3). <paramref name="sessionId"/> keys the row — stable across transitions, while
+    /// Applies one agent transition to the panel.
+    /// <paramref name="sessionId"/> keys the row — stable across transitions, while
     /// the activate path changes on every one — so a Waiting/Failed row updates in place as
     /// the session moves, and a new session lands at the top.
     /// </summary>
