@@ -9,7 +9,7 @@ namespace Zensavex.App.Views;
 /// </summary>
 /// <param name="Y">The row's absolute buffer line.</param>
 /// <param name="Text">The row's text, one character per terminal cell.</param>
-/// <param name="Wrapped">Whether the line continues onto the next row because it filled this one, which is what separates a wrapped line from a newline.</param>
+/// <param name="Wrapped">Whether this row continues the line above because that line filled its row (xterm's <c>isWrapped</c>), which is what separates a wrapped line from a newline.</param>
 internal readonly record struct TerminalRow(int Y, string Text, bool Wrapped);
 
 /// <summary>

@@ -217,9 +217,9 @@ public sealed class ClaudeTelemetryStore : IClaudeTelemetryStore
         var firstLaunch = firstLaunchId != null
             ? _launches.GetValueOrDefault(firstLaunchId)
             : null;
-        // A session counts as externally resumed when its first segment's launch exists but did
-        // not target this session; a first segment with no launch gives false.
-        var externalResumed = firstLaunch != null && !IsResumeTarget(firstLaunch, session.SessionId);
+        // A session is covered from its start when its first segment's launch exists and did not
+        // resume this session; a first segment with no launch gives false.
+        var coveredFromStart = firstLaunch != null && !IsResumeTarget(firstLaunch, session.SessionId);
         // The terminal launch is the last segment whose launch is still registered, so a pruned
         // launch falls back to an earlier one instead of yielding null.
         var terminal = session.Segments
@@ -235,7 +235,7 @@ public sealed class ClaudeTelemetryStore : IClaudeTelemetryStore
             session.SessionId,
             terminal?.WorktreePath,
             terminal?.TabKey,
-            externalResumed,
+            coveredFromStart,
             session.Models.ToList(),
             session.Segments.Select(s => s.Snapshot()).ToList(),
             live);
