@@ -10,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Zensavex.App.ViewModels;
 
-/// <summary>The cross-repo dashboard (issues 64 + 65). KPIs, the Activity chart, per-repo rows and the
+/// <summary>The cross-repo dashboard. KPIs, the Activity chart, per-repo rows and the
 /// attention list combine RUNTIME state (agent status, repo health) with SQLite AUDIT COUNTERS (activity
 /// totals, AI-session stats). Every async update marshals through the small <see cref="_post"/>
 /// seam (UI thread in the app). Tolerant of missing services: always "Unavailable" instead of a
@@ -64,7 +64,7 @@ public partial class RepositoriesDashboardViewModel : ViewModelBase
     /// <summary>Toast service, set after construction.</summary>
     internal IToastService? Toasts { get; set; }
 
-    // ---------- Period (issue 64) ------------------------------------------
+    // ---------- Period ------------------------------------------------------
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Is7d), nameof(Is30d), nameof(Is90d), nameof(PeriodLabel))]
@@ -88,7 +88,7 @@ public partial class RepositoriesDashboardViewModel : ViewModelBase
 
     public string RepoCountLabel => SidebarCopy.RepositoryCountLabel(_repositories.Count);
 
-    // ---------- Per-repository rows (issue 65) ------------------------------
+    // ---------- Per-repository rows -----------------------------------------
 
     public ObservableCollection<DashboardRepoRowViewModel> RepoRows { get; } = new();
     public ObservableCollection<AttentionRowViewModel> AttentionRows { get; } = new();
@@ -100,7 +100,7 @@ public partial class RepositoriesDashboardViewModel : ViewModelBase
     partial void OnSearchTextChanged(string value) => ApplyRowFilter();
 
     /// <summary>"all" | "active" | "attention" | "inactive" — AI is deliberately NOT a lens (agent AI
-    /// usage is not attributed to repositories; issue 65a).</summary>
+    /// usage is not attributed to repositories).</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsAllFilter), nameof(IsActiveFilter), nameof(IsAttentionFilter), nameof(IsInactiveFilter))]
     private string rowFilter = "all";
@@ -208,7 +208,7 @@ public partial class RepositoriesDashboardViewModel : ViewModelBase
         row.HasHealthAttention = h.ConflictCount > 0 || h.DivergedCount > 0 || h.UnpushedCount > 0 || h.MissingPathCount > 0;
     }
 
-    // ---------- Needs attention (issue 65b) ---------------------------------
+    // ---------- Needs attention ---------------------------------------------
 
     /// <summary>RUNTIME/HEALTH entries only (agent state from the view-model tree + repo-health snapshot)
     /// — ordered most-urgent first. Empty when nothing needs attention; rows are tied to their repository
@@ -407,7 +407,7 @@ public partial class RepositoriesDashboardViewModel : ViewModelBase
             KpiWorkspacesCreated = activityAvailable ? activity.Sum(p => p.WorkspacesCreated).ToString() : "Unavailable";
             KpiMyCommits = activityAvailable ? activity.Sum(p => p.MyCommits).ToString() : "Unavailable";
 
-            // AI statistics: one period summary per metric (issue 65).
+            // AI statistics: one period summary per metric.
             AiSessionsText = usageAvailable ? usage.Sessions.ToString() : "Unavailable";
             // This depends only on ObservedTime being present, not on usageAvailable. With the
             // Empty summary it shows "Unavailable" only if Empty carries no time. For example, 90

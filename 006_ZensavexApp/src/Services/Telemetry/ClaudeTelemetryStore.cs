@@ -13,7 +13,7 @@ namespace Zensavex.App.Services.Telemetry;
 /// API-STATUS synthesized responses (no usage object, zero tokens) implicitly
 /// contribute 0 through that field.
 /// Retention (24h) is swept from Record at most every five minutes; a session
-/// stays while any of its launch tabs is still open (issue #934).
+/// stays while any of its launch tabs is still open.
 /// </summary>
 public sealed class ClaudeTelemetryStore : IClaudeTelemetryStore
 {
@@ -32,7 +32,7 @@ public sealed class ClaudeTelemetryStore : IClaudeTelemetryStore
     /// <summary>Retention period for telemetry data (24 hours).</summary>
     internal static TimeSpan Retention = TimeSpan.FromHours(24);
 
-    /// <summary>Minimum interval between expensive prune sweeps (issue #934).</summary>
+    /// <summary>Minimum interval between expensive prune sweeps.</summary>
     private static readonly TimeSpan PruneInterval = TimeSpan.FromMinutes(5);
 
     /// <summary>
@@ -338,9 +338,9 @@ public sealed class ClaudeTelemetryStore : IClaudeTelemetryStore
 
         public string? LaunchId { get; }
 
-        // Additive ONLY: never assigned or max'd (issue #934). Buckets are
+        // Additive ONLY: never assigned or max'd. Buckets are
         // formed from the outcome's OWN attribution signals via the shared
-        // ClaudeTelemetryBuckets classifier (issue #936).
+        // ClaudeTelemetryBuckets classifier.
         public void Fold(ClaudeApiRequestEvent ev)
         {
             switch (ClaudeTelemetryBuckets.Classify(ev.QuerySource, ev.WorkflowRunId))
