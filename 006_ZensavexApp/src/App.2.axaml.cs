@@ -6,7 +6,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Zensavex.App.Diagnostics;
-using Zensavex.EvlaRa.MacOS;
+using Zensavex.Platform.MacOS;
 using Zensavex.App.Services;
 using Zensavex.App.ViewModels;
 using Zensavex.App.Views;
@@ -16,7 +16,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Zensavex.App;
 
-public class App : Avalonia.Application
+public partial class App : Avalonia.Application
 {
     /// <summary>
     /// The Avalonia resource URI of the app icon.
