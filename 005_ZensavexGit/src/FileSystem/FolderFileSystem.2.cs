@@ -83,18 +83,24 @@ public sealed class FolderFileSystem : IFolderFileSystem
 	}
 
 	/// <summary>
-	/// Shares read, write and delete so that other processes can keep writing, renaming or deleting
-	/// the file while it is copied.
+	/// Opens with O_NOFOLLOW, so a link put where the file was is refused and never read through;
+	/// other processes can keep writing, renaming or deleting the file while it is copied.
 	/// </summary>
 	public Stream OpenForCopy(string fullPath)
-		=> new FileStream(PrepareFullPath(fullPath), new FileStreamOptions
+	{
+		var full = PrepareFullPath(fullPath);
+		try
 		{
-			Mode = FileMode.Open,
-			Access = FileAccess.Read,
-			Share = FileShare.Read | FileShare.Write | FileShare.Delete,
-			Options = FileOptions.SequentialScan,
-			BufferSize = CopyBufferSize,
-		});
+			return new FileStream(this._abi == NoFollowNative.NativeFileAbi.Windows
+				? NoFollowNative.OpenWindows(Path.GetFullPath(full), directory: false)
+				: NoFollowNative.Own(NoFollowNative.Open(full, NoFollowNative.NoFollow | NoFollowNative.CloseOnExec)),
+				FileAccess.Read, CopyBufferSize);
+		}
+		catch (NoFollowViolationException violation)
+		{
+			throw Translate(violation);
+		}
+	}
 
 	/// <summary>
 	/// Commits a file over <paramref name="targetPath"/> atomically. On Windows the replacement

@@ -68,14 +68,21 @@ public sealed class FolderFileSystem : IFolderFileSystem
 
     /// <inheritdoc />
     public Stream OpenForCopy(string fullPath)
-        => new FileStream(PrepareFullPath(fullPath), new FileStreamOptions
+    {
+        var full = PrepareFullPath(fullPath);
+        try
         {
-            Mode = FileMode.Open,
-            Access = FileAccess.Read,
-            Share = FileShare.Read | FileShare.Write | FileShare.Delete,
-            Options = FileOptions.SequentialScan,
-            BufferSize = CopyBufferSize,
-        });
+            // Opened with O_NOFOLLOW, so a link put where the file was is refused, never read through.
+            return new FileStream(_abi == NativeFileAbi.Windows
+                ? NoFollowNative.OpenWindows(Path.GetFullPath(full), directory: false)
+                : NoFollowNative.Own(NoFollowNative.Open(full, NoFollowNative.NoFollow | NoFollowNative.CloseOnExec)),
+                FileAccess.Read, CopyBufferSize);
+        }
+        catch (NoFollowViolationException violation)
+        {
+            throw Translate(violation);
+        }
+    }
 
     /// <inheritdoc />
     public void ReplaceFile(string sourcePath, string targetPath)

@@ -85,4 +85,21 @@ public sealed class FolderFileSystemTests : IDisposable
         Assert.Equal(AnchoredWritability.Missing, tree.ProbeWritable("nothing"));
         Assert.Empty(Directory.GetFiles(Path.Combine(_root, "dir"), ".zensavex-*"));
     }
+
+    [Fact]
+    public void OpenForCopy_reads_a_file_and_refuses_a_link_in_its_place()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var file = Path.Combine(_root, "f.txt");
+        File.WriteAllText(file, "12345");
+        var link = Path.Combine(_root, "l");
+        File.CreateSymbolicLink(link, file);
+
+        using (var read = new StreamReader(_fs.OpenForCopy(file)))
+        {
+            Assert.Equal("12345", read.ReadToEnd());
+        }
+        Assert.ThrowsAny<IOException>(() => _fs.OpenForCopy(link).Dispose());
+        Assert.Throws<FileNotFoundException>(() => _fs.OpenForCopy(Path.Combine(_root, "none")));
+    }
 }
