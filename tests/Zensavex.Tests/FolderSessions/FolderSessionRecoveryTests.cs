@@ -86,6 +86,47 @@ public class FolderSessionRecoveryTests
         }
     }
 
+    [Fact]
+    public void A_batch_whose_flush_failed_after_its_lines_landed_keeps_the_journal_replayable()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "zensavex-journal-" + Guid.NewGuid().ToString("N"));
+        FailingFlushStream? stream = null;
+        try
+        {
+            using (var journal = FolderSessionJournal.Open(path, null, (p, o) => stream = new FailingFlushStream(p, o)))
+            {
+                // The disk fills up: the lines are written, the flush throws.
+                stream!.FailNext = true;
+                Assert.Throws<IOException>(() => journal.AppendBatch(
+                    [new CleanupRepoJournalRecord("a", "removed"), new CleanupRepoJournalRecord("b", "removed")]));
+                journal.Append(new CleanupRepoJournalRecord("c", "kept"));
+            }
+
+            var read = FolderSessionJournal.Read(path);
+            Assert.True(read.IsReplayable);
+            Assert.Equal(["a", "b", "c"], read.Records.Select(r => ((CleanupRepoJournalRecord)r).Key));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    private sealed class FailingFlushStream(string path, FileStreamOptions options) : FileStream(path, options)
+    {
+        public bool FailNext { get; set; }
+
+        public override void Flush(bool flushToDisk)
+        {
+            if (FailNext)
+            {
+                FailNext = false;
+                throw new IOException("No space left on device.");
+            }
+            base.Flush(flushToDisk);
+        }
+    }
+
     /// <summary>A session of the folder that was prepared, ran its agent and is waiting for review.</summary>
     private static async Task<Guid> ReviewedSessionAsync(FolderSessionHarness harness, Guid folderId)
     {

@@ -149,8 +149,9 @@ internal sealed class FolderSessionJournal : IDisposable
             return;
 
         using var buffer = new MemoryStream();
-        // Seqs are stamped into a local counter and _lastSeq is only moved after the durable write
-        // succeeds. If the write throws, the next append reuses the same seqs.
+        // Seqs are stamped into a local counter and _lastSeq is moved before the durable write, as
+        // Append's Stamp does: a write that throws may already have put some lines on disk, so the
+        // next append never reuses their seqs.
         var next = _lastSeq;
         foreach (var record in records)
         {
@@ -162,8 +163,8 @@ internal sealed class FolderSessionJournal : IDisposable
 
         // The whole batch goes out in a single write and flush. A crash can still cut it at any
         // line boundary, or mid-line, which the next Open seals.
-        WriteDurably(buffer.ToArray());
         _lastSeq = next;
+        WriteDurably(buffer.ToArray());
     }
 
     /// <inheritdoc />
