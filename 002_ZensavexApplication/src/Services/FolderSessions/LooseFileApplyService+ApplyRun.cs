@@ -18,12 +18,11 @@ internal sealed partial class LooseFileApplyService
     {
         private static ManifestFingerprint ResultOf(LooseApplyPlanItem item, List<(LooseApplyOp Op, OpEffect Effect)> done)
         {
-            // Takes the OpId of the last op in done whose OpId is below this item's, or null when
-            // there is none.
-            var opId = done.Where(e => e.Op.OpId < item.Index).Select(e => (int?)e.Op.OpId).LastOrDefault();
-            if (opId is null)
+            // Takes the mode the last done op of this item left, or null when none recorded one.
+            var mode = done.Where(e => e.Op.Item == item.Index && e.Effect.Mode is not null).Select(e => e.Effect.Mode).LastOrDefault();
+            if (mode is null)
                 return item.Session;
-            return item.Session with { Mode = opId.Value & UnixPermissionBits };
+            return item.Session with { Mode = mode.Value & UnixPermissionBits };
         }
 
         /// <summary>Undoes <paramref name="undo"/> in reverse <see cref="LooseApplyOp.OpId"/> order.</summary>
