@@ -58,8 +58,9 @@ public class CommentSyncService : ICommentSyncService
 
         // First-time sync: every comment in the threads is new to us. Queueing one
         // notification per historical comment would be notification spam — the
-        // comments already exist on GitHub, so we record them silently and notify
-        // only on subsequent cycles when genuinely new ones show up.
+        // comments already exist on GitHub, so we record silently those made before
+        // Zensavex first saw the PR. A PR synced before with no comments has none of
+        // those, so its first comment is notified like any later one.
         var suppressNotifications = pr.Comments.Count == 0;
 
         var newComments = new List<PullRequestComment>();
@@ -81,7 +82,8 @@ public class CommentSyncService : ICommentSyncService
             else
             {
                 var added_ = pr.RecordComment(dto, now);
-                newComments.Add(added_);
+                if (!suppressNotifications || added_.CreatedAt > pr.FirstSeenAt)
+                    newComments.Add(added_);
                 added++;
             }
         }
@@ -90,7 +92,7 @@ public class CommentSyncService : ICommentSyncService
         // is persisted.
         await _uow.SaveChangesAsync(cancellationToken);
 
-        if (!suppressNotifications && newComments.Count > 0)
+        if (newComments.Count > 0)
         {
             foreach (var c in newComments)
             {
@@ -107,14 +109,12 @@ public class CommentSyncService : ICommentSyncService
             "Comment sync for PR {PullRequestId} (#{ExternalId}): +{Added} ~{Updated}",
             pullRequestId, pr.ExternalId, added, updated);
 
-        // On the first sync the report has no new comments, so callers see the same quiet
-        // behaviour as the event log.
-        IReadOnlyList<NewCommentSummary> newSummaries = suppressNotifications
-            ? []
-            : newComments
-                .Select(c => new NewCommentSummary(
-                    c.Id, c.ExternalId, c.AuthorLogin, BuildSnippet(c.Body)))
-                .ToArray();
+        // On the first sync the report leaves out the comments made before the PR was first
+        // seen, so callers see the same quiet behaviour as the event log.
+        IReadOnlyList<NewCommentSummary> newSummaries = newComments
+            .Select(c => new NewCommentSummary(
+                c.Id, c.ExternalId, c.AuthorLogin, BuildSnippet(c.Body)))
+            .ToArray();
 
         return new CommentSyncReport(added, updated, newSummaries);
     }

@@ -41,21 +41,7 @@ public sealed class PrCommentsTests
     {
         using var server = CodeHostStandIn.Start(Data);
         await using var host = await AppCoreHost.StartAsync(s => s.AddSingleton<IEventLogService>(new EventLogService()));
-        var repoPath = Path.Combine(host.Root, "app");
-        Git(host.Root, "init", "-q", "-b", "main", repoPath);
-        Git(repoPath, "-c", "user.name=t", "-c", "user.email=t@example.invalid", "commit", "-q", "--allow-empty", "-m", "init");
-        Git(repoPath, "remote", "add", "origin", server.BaseUrl + "acme/app.git");
-
-        Guid prId;
-        using (var scope = host.Services.CreateScope())
-        {
-            var account = await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>()
-                .AddGitHubPatAsync("ghp_test_token", server.BaseUrl);
-            var repo = await scope.ServiceProvider.GetRequiredService<IRepoService>().AddLocalRepositoryAsync(repoPath);
-            var prs = scope.ServiceProvider.GetRequiredService<IPrService>();
-            await prs.SyncForRepositoryAsync(repo.Id, account.Id);
-            prId = Assert.Single(await prs.ListAsync(repo.Id, Zensavex.Domain.Dto.PrFilter.All)).Id;
-        }
+        var prId = await SyncedPrAsync(host, server);
 
         var window = new PrCommentsWindowViewModel(prId, "5", "Fix the empty inbox", host.Scopes);
         await window.SyncCommand.ExecuteAsync(null);
@@ -67,6 +53,51 @@ public sealed class PrCommentsTests
         var inline = Assert.Single(window.Comments, c => c.HasFileLine);
         Assert.Equal("src/Inbox.cs:12", inline.FileLineDisplay);
         Assert.Contains(window.Comments, c => c.Item.Body == "Looks good, one question below.");
+    }
+
+    [Fact]
+    public async Task The_first_comment_on_a_pull_request_synced_before_with_none_is_reported_new()
+    {
+        // The first match wins, so routes put in front answer the comment listings.
+        static string With(string issueComments) => Data.Replace("{ \"routes\": [", $$"""
+            { "routes": [
+              { "method": "GET", "path": "/api/v3/repos/acme/app/issues/5/comments", "body": {{issueComments}} },
+              { "method": "GET", "path": "/api/v3/repos/acme/app/pulls/5/comments", "body": [] },
+            """);
+        await using var host = await AppCoreHost.StartAsync();
+        var server = CodeHostStandIn.Start(With("[]"));
+        var prId = await SyncedPrAsync(host, server);
+        using (var scope = host.Services.CreateScope())
+            Assert.Empty((await scope.ServiceProvider.GetRequiredService<ICommentSyncService>().SyncForPullRequestAsync(prId)).NewComments);
+        var port = new Uri(server.BaseUrl).Port;
+        server.Dispose();
+
+        using var later = CodeHostStandIn.Start(With($$"""
+            [ { "id": 7003, "body": "One more thing.", "user": { "id": 9, "login": "grace" }, "created_at": "{{DateTime.UtcNow:O}}",
+                "updated_at": "{{DateTime.UtcNow:O}}", "html_url": "http://127.0.0.1/acme/app/pull/5#issuecomment-7003" } ]
+            """), port);
+        using (var scope = host.Services.CreateScope())
+        {
+            var report = await scope.ServiceProvider.GetRequiredService<ICommentSyncService>().SyncForPullRequestAsync(prId);
+            Assert.Equal("One more thing.", Assert.Single(report.NewComments).BodySnippet);
+        }
+    }
+
+    /// <summary>A local repository whose origin is the stand-in, its account added and its one PR synced.</summary>
+    private static async Task<Guid> SyncedPrAsync(AppCoreHost host, CodeHostStandIn server)
+    {
+        var repoPath = Path.Combine(host.Root, "app");
+        Git(host.Root, "init", "-q", "-b", "main", repoPath);
+        Git(repoPath, "-c", "user.name=t", "-c", "user.email=t@example.invalid", "commit", "-q", "--allow-empty", "-m", "init");
+        Git(repoPath, "remote", "add", "origin", server.BaseUrl + "acme/app.git");
+
+        using var scope = host.Services.CreateScope();
+        var account = await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>()
+            .AddGitHubPatAsync("ghp_test_token", server.BaseUrl);
+        var repo = await scope.ServiceProvider.GetRequiredService<IRepoService>().AddLocalRepositoryAsync(repoPath);
+        var prs = scope.ServiceProvider.GetRequiredService<IPrService>();
+        await prs.SyncForRepositoryAsync(repo.Id, account.Id);
+        return Assert.Single(await prs.ListAsync(repo.Id, Zensavex.Domain.Dto.PrFilter.All)).Id;
     }
 
     private static void Git(string workDir, params string[] args)
