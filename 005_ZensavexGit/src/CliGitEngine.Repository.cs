@@ -183,12 +183,13 @@ public partial class CliGitEngine
     }
 
     public async Task<IReadOnlyList<(string Key, string Value)>> ListConfigAsync(
-        string repoPath, string? regexp, CancellationToken cancellationToken = default)
+        string repoPath, string? regexp, CancellationToken cancellationToken = default, bool localOnly = false)
     {
         // -z: "key\nvalue\0", so values holding newlines survive.
+        string[] scope = localOnly ? ["--local"] : [];
         IReadOnlyList<string> args = regexp is null
-            ? ["config", "-z", "-l"]
-            : ["config", "-z", "--get-regexp", regexp];
+            ? ["config", .. scope, "-z", "-l"]
+            : ["config", .. scope, "-z", "--get-regexp", regexp];
         ProcessOutput result = await RunGitWithArgsListAsync(repoPath ?? Path.GetTempPath(), args, cancellationToken).ConfigureAwait(false);
         if (result.ExitCode == 1)
         {

@@ -79,7 +79,8 @@ public class GitUserService : IGitUserService
         if (repoPath == null)
             return GitSigningOverride.None;
 
-        var entries = await _git.ListConfigAsync(repoPath, SigningKeysRegexp, cancellationToken);
+        // Only the repository's own config: a value set globally is inherited, not an override.
+        var entries = await _git.ListConfigAsync(repoPath, SigningKeysRegexp, cancellationToken, localOnly: true);
 
         var sign = GitConfigLookup.LastValue(entries, "commit.gpgsign");
 

@@ -13,17 +13,7 @@ public sealed class GitUserSettingsTests
     {
         await using var host = await AppCoreHost.StartAsync();
         var repoPath = Path.Combine(host.Root, "repo");
-        Directory.CreateDirectory(repoPath);
-        CommitTests.Git(repoPath, "init", "-q", "-b", "main");
-        Guid repositoryId;
-        using (var scope = host.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<ZensavexDbContext>();
-            var repo = new Repository { CanonicalPath = repoPath, GitDir = Path.Combine(repoPath, ".git"), Fingerprint = "test", DefaultBranch = "main" };
-            db.Repositories.Add(repo);
-            await db.SaveChangesAsync();
-            repositoryId = repo.Id;
-        }
+        var repositoryId = await AddRepositoryAsync(host, repoPath);
 
         var settings = new GitUserSettingsViewModel(host.Scopes, repoPath, repositoryId, "repo");
         await settings.LoadAsync();
@@ -37,5 +27,44 @@ public sealed class GitUserSettingsTests
         await reopened.LoadAsync();
         Assert.Equal("Ada Lovelace", reopened.LocalName);
         Assert.True(reopened.HasLocalNameOverride);
+    }
+
+    [Fact]
+    public async Task Signing_set_only_in_the_global_config_shows_as_global_not_as_a_repository_override()
+    {
+        await using var host = await AppCoreHost.StartAsync();
+        var globalConfig = Path.Combine(host.Root, "gitconfig");
+        File.WriteAllText(globalConfig, "[commit]\n\tgpgsign = true\n[user]\n\tsigningkey = ABC123\n");
+        var repoPath = Path.Combine(host.Root, "repo");
+        var repositoryId = await AddRepositoryAsync(host, repoPath);
+
+        var old = Environment.GetEnvironmentVariable("GIT_CONFIG_GLOBAL");
+        Environment.SetEnvironmentVariable("GIT_CONFIG_GLOBAL", globalConfig);
+        try
+        {
+            var settings = new GitUserSettingsViewModel(host.Scopes, repoPath, repositoryId, "repo");
+            await settings.LoadAsync();
+            Assert.Null(settings.ErrorMessage);
+            Assert.Equal("ABC123", settings.GlobalSigningKeyDraft.Baseline);
+            Assert.False(settings.HasLocalSignOverride);
+            Assert.False(settings.HasLocalSigningKeyOverride);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GIT_CONFIG_GLOBAL", old);
+        }
+    }
+
+    /// <summary>A new git repository at repoPath, added to the database as the program adds one.</summary>
+    private static async Task<Guid> AddRepositoryAsync(AppCoreHost host, string repoPath)
+    {
+        Directory.CreateDirectory(repoPath);
+        CommitTests.Git(repoPath, "init", "-q", "-b", "main");
+        using var scope = host.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ZensavexDbContext>();
+        var repo = new Repository { CanonicalPath = repoPath, GitDir = Path.Combine(repoPath, ".git"), Fingerprint = "test", DefaultBranch = "main" };
+        db.Repositories.Add(repo);
+        await db.SaveChangesAsync();
+        return repo.Id;
     }
 }

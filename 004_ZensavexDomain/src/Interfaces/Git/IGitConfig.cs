@@ -45,9 +45,10 @@ public interface IGitConfig
     /// <summary>
     /// Lists config entries — all keys when <paramref name="regexp"/> is null
     /// (<c>git config -l</c>), otherwise only keys matching the POSIX regexp
-    /// (<c>git config --get-regexp &lt;regexp&gt;</c>).
+    /// (<c>git config --get-regexp &lt;regexp&gt;</c>). With <paramref name="localOnly"/>, only the
+    /// repository's own config (<c>--local</c>); otherwise every scope git reads there.
     /// </summary>
-    Task<IReadOnlyList<(string Key, string Value)>> ListConfigAsync(string repoPath, string? regexp, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<(string Key, string Value)>> ListConfigAsync(string repoPath, string? regexp, CancellationToken cancellationToken = default, bool localOnly = false);
 
     /// <summary>
     /// Removes a config key entirely (<c>git config --unset-all</c>). No-op if the key is absent.
