@@ -114,6 +114,37 @@ public sealed class ManualRunTests
         Assert.Equal([1, 2], run.Executions.Where(e => e.NodeId == "X1").Select(e => e.Cycle));
     }
 
+    [Fact]
+    public async Task A_wait_expects_its_event_until_its_after_limit_and_reminds_every_remind_interval()
+    {
+        await using var harness = new RunEngineHarness();
+        harness.AddWorkflow("hold", """
+            schemaVersion: 1
+            name: Hold for QA
+            nodes:
+              T1:
+                type: trigger
+                event: zensavex.manual
+                next: W1
+              W1:
+                type: wait
+                event: jira.issue.updated
+                ifNoEvent: {remindEvery: 1h, after: 2d, then: continue}
+                next: DONE
+              DONE:
+                type: end
+                status: completed
+            """);
+        await harness.StartAsync();
+
+        var started = await harness.Host.StartAsync("hold", RunValue.Map(), CancellationToken.None);
+        Assert.Null(started.Refusal);
+        var run = await harness.UntilAsync(started.RunId!, r => r.Expectations.Length > 0);
+        var expectation = Assert.Single(run.Expectations);
+        Assert.Equal(TimeSpan.FromDays(2), expectation.Deadline - expectation.RegisteredAt);
+        Assert.Equal(TimeSpan.FromHours(1), expectation.RemindAt - expectation.RegisteredAt);
+    }
+
     /// <summary>An action that says it is big from its second call on.</summary>
     private sealed class GrowAction : IRunAction
     {
