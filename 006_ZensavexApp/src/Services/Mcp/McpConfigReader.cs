@@ -138,8 +138,8 @@ public sealed class McpConfigReader : IMcpConfigReader
 
     /// <summary>
     /// Machine-wide managed MCP list (managed-mcp.json). <c>null</c> when the
-    /// file is absent or could not be read; when present, the builder gives
-    /// every other Claude candidate the managed-policy state.
+    /// file is absent or could not be read; when it could not be read, the builder
+    /// gives every other Claude candidate the managed-policy state.
     /// </summary>
     private List<McpServerInfo>? ReadClaudeManaged(Builder b)
     {
@@ -802,9 +802,9 @@ public sealed class McpConfigReader : IMcpConfigReader
             List<Candidate> group, List<McpServerInfo>? managed,
             Func<Candidate, McpServerState> stateFor)
         {
-            // Whenever a managed list was read, every parsed candidate takes
-            // the managed-policy state.
-            bool unreadableManaged = managed is not null;
+            // When the managed list exists but could not be read, its policy is
+            // unknown, so every parsed candidate takes the managed-policy state.
+            bool unreadableManaged = Failures.Any(f => f.Scope == McpScope.Managed);
             foreach (var g in group.GroupBy(c => c.Name, StringComparer.Ordinal))
             {
                 // OrderBy is stable, so when two candidates share a rank, as two plugin
@@ -813,8 +813,8 @@ public sealed class McpConfigReader : IMcpConfigReader
                 var winner = ranked[0];
                 foreach (var c in ranked)
                 {
-                    // Unparsed always stays unparsed. Otherwise, when a managed list exists, the
-                    // managed-policy state replaces both the winner state and Overridden for every
+                    // Unparsed always stays unparsed. Otherwise, when the managed list is unreadable,
+                    // the managed-policy state replaces both the winner state and Overridden for every
                     // candidate.
                     var state = c.State == McpServerState.Unparsed
                         ? McpServerState.Unparsed

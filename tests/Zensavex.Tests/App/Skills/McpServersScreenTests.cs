@@ -75,4 +75,31 @@ public sealed class McpServersScreenTests : IDisposable
         Assert.Equal("Enabled", row.StateText);
         Assert.True(row.IsActive);
     }
+
+    [Fact]
+    public async Task A_readable_managed_list_leaves_a_user_server_enabled_beside_the_managed_one()
+    {
+        var home = Path.Combine(_root, "home");
+        var managed = Path.Combine(_root, "managed");
+        Directory.CreateDirectory(home);
+        Directory.CreateDirectory(managed);
+        await File.WriteAllTextAsync(Path.Combine(home, ".claude.json"), """
+            {"mcpServers": {"files": {"type": "stdio", "command": "npx"}}}
+            """);
+        await File.WriteAllTextAsync(Path.Combine(managed, "managed-mcp.json"), """
+            {"mcpServers": {"company": {"type": "stdio", "command": "company-mcp"}}}
+            """);
+        var env = new McpReaderEnvironment(home, managed, Path.Combine(home, ".codex"),
+            Path.Combine(home, ".config", "opencode"), null);
+        var services = new ServiceCollection()
+            .AddSingleton<IMcpConfigReader>(new McpConfigReader(env, null, null))
+            .BuildServiceProvider();
+
+        var vm = new McpServersViewModel(services.GetRequiredService<IServiceScopeFactory>());
+        await vm.LoadAsync();
+
+        var rows = vm.Items.OfType<McpServerRowViewModel>().ToDictionary(r => r.Name);
+        Assert.Equal("Enabled", rows["files"].StateText);
+        Assert.Equal("Enabled", rows["company"].StateText);
+    }
 }
