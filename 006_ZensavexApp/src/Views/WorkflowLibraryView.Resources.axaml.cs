@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml.Templates;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Zensavex.App.Converters;
 using Zensavex.App.ViewModels;
 
@@ -25,10 +26,8 @@ public partial class WorkflowLibraryView : UserControl
     // replaces any entry already under that key instead of throwing.
     Resources["Tone"] = new NavToneBrushConverter();
     Resources["Trigger"] = new WorkflowTriggerBrushConverter();
-    // DataType makes this template match only WorkflowTemplateChoice items.
-    Resources["WorkflowTemplateChoiceTemplate"] = new DataTemplate
-    {
-        DataType = typeof(WorkflowTemplateChoice)
-    };
+    // The type argument makes this template match only WorkflowTemplateChoice items; each shows its name.
+    Resources["WorkflowTemplateChoiceTemplate"] = new FuncDataTemplate<WorkflowTemplateChoice>((_, _) =>
+        new TextBlock { [!TextBlock.TextProperty] = new Binding(nameof(WorkflowTemplateChoice.Name)) });
     }
 }
