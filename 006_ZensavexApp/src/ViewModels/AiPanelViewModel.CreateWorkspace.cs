@@ -204,7 +204,7 @@ public partial class AiPanelViewModel : ViewModelBase
                 };
                 dialogVm.CloudSessionFactory = async (description, claudeConfigDir, cancellationToken) =>
                 {
-                    var cloudSession = await CreateCloudSessionAsync(repositoryId.GetValueOrDefault(), description, claudeConfigDir, cancellationToken);
+                    var cloudSession = await CreateCloudSessionAsync(dialogVm.SelectedRepositoryId.GetValueOrDefault(), description, claudeConfigDir, cancellationToken);
                     // Recorded only after the cloud session was actually created, so a failed or
                     // cancelled attempt leaves no description to record as the prompt.
                     sentCloudDescription = description;

@@ -31,8 +31,42 @@ public sealed class CreateWorkspaceFromPanelTests
         Assert.Contains(worktrees, w => Path.GetFullPath(w.Path) == Path.GetFullPath(created));
     }
 
+    [Fact]
+    public async Task A_cloud_launch_starts_in_the_project_picked_in_the_dialog()
+    {
+        var cloud = new RecordingCloudLauncher();
+        var dialogs = new ConfirmingDialogs("Add a farewell line", async dialog =>
+        {
+            // The user switches the project chip to the other repository and turns on Run in cloud.
+            dialog.SelectProject(dialog.Projects.Single(p => p.Path is { } path && path.Contains("other")));
+            await RepoFixtures.WaitUntil(() => !dialog.IsLoadingBranches);
+            dialog.IsCloudAvailable = true;
+            dialog.RunInCloud = true;
+        });
+        await using var host = await AppCoreHost.StartAsync(s => s.AddSingleton<IDialogService>(dialogs).AddSingleton<IClaudeCloudSessionLauncher>(cloud));
+        var (repositoryId, _) = await RepoFixtures.AddAsync(host, RepoFixtures.Repository(host.Root));
+        var other = RepoFixtures.Repository(Path.Combine(host.Root, "other"));
+        await RepoFixtures.AddAsync(host, other);
+
+        await new AiPanelViewModel(host.Scopes).CreateWorkspaceAsync(repositoryId);
+
+        Assert.Equal(Path.GetFullPath(other), Path.GetFullPath(Assert.Single(cloud.RepoPaths)));
+    }
+
+    /// <summary>Records the repository each cloud session is asked for and refuses it, so the dialog stays open.</summary>
+    private sealed class RecordingCloudLauncher : IClaudeCloudSessionLauncher
+    {
+        public List<string> RepoPaths { get; } = [];
+
+        public Task<Zensavex.Domain.ValueObjects.CloudSessionRef> CreateAsync(string repoPath, string description, string? claudeConfigDir = null, CancellationToken cancellationToken = default)
+        {
+            RepoPaths.Add(repoPath);
+            throw new InvalidOperationException("No cloud here");
+        }
+    }
+
     /// <summary>The user types a prompt in the create-workspace dialog and presses Create.</summary>
-    private sealed class ConfirmingDialogs(string prompt) : IDialogService
+    private sealed class ConfirmingDialogs(string prompt, Func<CreateWorkspaceDialogViewModel, Task>? choose = null) : IDialogService
     {
         public bool HasOwner => true;
         public bool IsModalOpen => false;
@@ -42,6 +76,7 @@ public sealed class CreateWorkspaceFromPanelTests
         {
             var dialog = Assert.IsType<CreateWorkspaceDialogViewModel>(viewModel);
             dialog.Prompt = prompt;
+            if (choose is not null) await choose(dialog);
             await dialog.CreateCommand.ExecuteAsync(null);
             return (TResult)(object)(dialog.Result is not null);
         }
