@@ -1095,6 +1095,12 @@ public partial class WorktreeDetailViewModel : ViewModelBase
             IPrService prSvc = scope.ServiceProvider.GetRequiredService<IPrService>();
             IReadOnlyList<PrChangedFile> files =
                 await prSvc.GetChangedFilesAsync(pr.Item.Id);
+            // The user may have selected another PR during the read. Its list must not be
+            // replaced by this PR's files.
+            if (!ReferenceEquals(SelectedPr, pr))
+            {
+                return;
+            }
 
             // Cleared only after the read succeeds. A failed read keeps the previous list and
             // shows the error beside it.

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Zensavex.App.ViewModels;
 using Zensavex.Application.Services;
@@ -9,11 +10,11 @@ namespace Zensavex.Tests.App.Repos;
 /// <summary>
 /// A pull request opened from the Git tab's Pull requests list, as the worktree detail loads it: the PR (#7, from the
 /// code-host stand-in) adds topic.txt, modifies notes.txt and deletes old.txt against origin/main, while the
-/// workspace has its own change in greeting.txt.
+/// workspace has its own change in greeting.txt. A second PR, #8, is main itself and changes nothing.
 /// </summary>
 public sealed class WorktreePrDiffTests
 {
-    private static string Data(string sha) => """
+    private static string Data(string sha, string mainSha) => """
     { "routes": [
       { "method": "GET", "path": "/api/v3/user", "headers": { "X-OAuth-Scopes": "repo, read:org" },
         "body": { "id": 42, "login": "ada", "name": "Ada Lovelace" } },
@@ -21,10 +22,14 @@ public sealed class WorktreePrDiffTests
         "body": [ { "id": 700, "number": 7, "title": "Add a topic", "body": "", "state": "open",
           "html_url": "http://127.0.0.1/acme/app/pull/7", "user": { "id": 42, "login": "ada" },
           "head": { "ref": "topic", "sha": "SHA" }, "base": { "ref": "main", "sha": "SHA" },
+          "created_at": "2026-12-01T10:00:00Z", "updated_at": "2026-12-02T10:00:00Z", "draft": false, "merged": false },
+        { "id": 800, "number": 8, "title": "Nothing yet", "body": "", "state": "open",
+          "html_url": "http://127.0.0.1/acme/app/pull/8", "user": { "id": 42, "login": "ada" },
+          "head": { "ref": "empty", "sha": "MAIN" }, "base": { "ref": "main", "sha": "MAIN" },
           "created_at": "2026-12-01T10:00:00Z", "updated_at": "2026-12-02T10:00:00Z", "draft": false, "merged": false } ] },
       { "method": "GET", "path": "/api/v3/repos/acme/app/commits/**", "body": { "total_count": 0, "check_runs": [], "statuses": [], "state": "success" } }
     ] }
-    """.Replace("SHA", sha);
+    """.Replace("SHA", sha).Replace("MAIN", mainSha);
 
     [Fact]
     public async Task A_pull_requests_added_modified_and_deleted_files_show_their_own_status()
@@ -58,6 +63,29 @@ public sealed class WorktreePrDiffTests
         Assert.True(detail.HasDiscardableHunks);
     }
 
+    [Fact]
+    public async Task A_slower_file_list_of_the_pr_selected_first_does_not_replace_the_list_of_the_pr_selected_after_it()
+    {
+        var held = new HeldPrService.Gate();
+        await using var host = await AppCoreHost.StartAsync(s => s.AddScoped<IPrService>(sp => HeldPrService.Create(ActivatorUtilities.CreateInstance<PrService>(sp), held)));
+        var (detail, _, server) = await OpenPullRequestAsync(host);
+        using var standIn = server;
+        var topic = detail.SelectedPr!;
+        var empty = detail.PullRequests.Single(p => p.Title == "Nothing yet");
+
+        detail.SelectedPr = empty;
+        await RepoFixtures.WaitUntil(() => !detail.IsLoadingPrFiles);
+        // #7's list is slow; #8 (no changes), selected after it, comes back first.
+        held.Hold = (method, args) => method == nameof(IPrService.GetChangedFilesAsync) && (Guid)args[0]! == topic.Item.Id;
+        detail.SelectedPr = topic;
+        detail.SelectedPr = empty;
+        await RepoFixtures.WaitUntil(() => !detail.IsLoadingPrFiles);
+        held.Release.SetResult();
+        await Task.Delay(500);
+
+        Assert.Empty(detail.PrChangedFiles);
+    }
+
     /// <summary>
     /// The repository, the PR and a workspace change in greeting.txt whose diff (one hunk) is shown; then the PR list
     /// loads as the Pull requests expander opens it, Sync fetches #7 and its row is selected.
@@ -79,7 +107,7 @@ public sealed class WorktreePrDiffTests
         var sha = RepoFixtures.Git(path, "rev-parse", "HEAD").Trim();
         RepoFixtures.Git(path, "checkout", "-q", "main");
         File.AppendAllText(Path.Combine(path, "greeting.txt"), "local\n");
-        var server = CodeHostStandIn.Start(Data(sha));
+        var server = CodeHostStandIn.Start(Data(sha, RepoFixtures.Git(path, "rev-parse", "main").Trim()));
         RepoFixtures.Git(path, "remote", "add", "origin", server.BaseUrl + "acme/app.git");
         using (var scope = host.Scopes.CreateScope())
             await scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>().AddGitHubPatAsync("ghp_test_token", server.BaseUrl);
@@ -91,8 +119,43 @@ public sealed class WorktreePrDiffTests
         await detail.LoadPrAccountsAndPrsCommand.ExecuteAsync(null);
         await detail.SyncPrsCommand.ExecuteAsync(null);
         Assert.Null(detail.PrListError);
-        detail.SelectedPr = Assert.Single(detail.PullRequests);
+        detail.SelectedPr = detail.PullRequests.Single(p => p.Title == "Add a topic");
         await RepoFixtures.WaitUntil(() => detail.PrChangedFiles.Count == 3 && !detail.IsLoadingPrFiles);
         return (detail, path, server);
+    }
+
+    /// <summary>The program's IPrService, with the calls that Hold names waiting for Release, as a slow host's would.</summary>
+    public class HeldPrService : DispatchProxy
+    {
+        public sealed class Gate
+        {
+            public Func<string, object?[], bool> Hold { get; set; } = (_, _) => false;
+            public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+
+        private IPrService _inner = null!;
+        private Gate _gate = null!;
+
+        public static IPrService Create(IPrService inner, Gate gate)
+        {
+            var proxy = Create<IPrService, HeldPrService>();
+            ((HeldPrService)(object)proxy)._inner = inner;
+            ((HeldPrService)(object)proxy)._gate = gate;
+            return proxy;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (!_gate.Hold(method!.Name, args!)) return method.Invoke(_inner, args);
+            return method.Name == nameof(IPrService.GetFileDiffAsync)
+                ? Later<string>(method, args)
+                : Later<IReadOnlyList<Zensavex.Application.Dto.PrChangedFile>>(method, args);
+        }
+
+        private async Task<T> Later<T>(MethodInfo method, object?[]? args)
+        {
+            await _gate.Release.Task;
+            return await (Task<T>)method.Invoke(_inner, args)!;
+        }
     }
 }
