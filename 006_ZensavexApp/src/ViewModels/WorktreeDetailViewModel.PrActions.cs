@@ -1137,7 +1137,7 @@ public partial class WorktreeDetailViewModel : ViewModelBase
             string diff = await prSvc.GetFileDiffAsync(pr.Item.Id, file.FilePath);
 
             // The user may have switched PR or file while this awaited.
-            if (!ReferenceEquals(SelectedPr, pr))
+            if (!ReferenceEquals(SelectedPr, pr) || !ReferenceEquals(SelectedPrFile, file))
             {
                 return;
             }

@@ -64,6 +64,24 @@ public sealed class WorktreePrDiffTests
     }
 
     [Fact]
+    public async Task A_slower_diff_of_the_file_clicked_first_does_not_replace_the_diff_of_the_file_clicked_after_it()
+    {
+        var held = new HeldPrService.Gate();
+        await using var host = await AppCoreHost.StartAsync(s => s.AddScoped<IPrService>(sp => HeldPrService.Create(ActivatorUtilities.CreateInstance<PrService>(sp), held)));
+        var (detail, _, server) = await OpenPullRequestAsync(host);
+        using var standIn = server;
+
+        held.Hold = (method, args) => method == nameof(IPrService.GetFileDiffAsync) && (string)args[1]! == "topic.txt";
+        detail.SelectedPrFile = detail.PrChangedFiles.Single(f => f.FilePath == "topic.txt");
+        detail.SelectedPrFile = detail.PrChangedFiles.Single(f => f.FilePath == "notes.txt");
+        await RepoFixtures.WaitUntil(() => detail.EffectiveDiffDocument is { FilePath: "notes.txt" });
+        held.Release.SetResult();
+        await Task.Delay(500);
+
+        Assert.Equal("notes.txt", detail.EffectiveDiffDocument?.FilePath);
+    }
+
+    [Fact]
     public async Task A_slower_file_list_of_the_pr_selected_first_does_not_replace_the_list_of_the_pr_selected_after_it()
     {
         var held = new HeldPrService.Gate();
