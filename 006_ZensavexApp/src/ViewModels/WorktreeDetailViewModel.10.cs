@@ -919,9 +919,8 @@ public partial class WorktreeDetailViewModel : ViewModelBase
 
         _hasRunStashSelectedFiles = true;
 
-        // Both messages are built now, so the restore uses the branch name from stash time.
+        // The message is built now, so it names the branch at stash time.
         string pushMessage = $"[AI] Moved {CurrentBranch} changes to Stash";
-        string popMessage = $"[AI] Moving {CurrentBranch} changes back from Stash";
 
         await _gitStashService.StashAsync(
             SelectedWorktreePath!,
@@ -937,9 +936,10 @@ public partial class WorktreeDetailViewModel : ViewModelBase
         TypedEventHandler<PopupContainer, PopupCloseEventArgs> callback =
         async (sender, e) =>
         {
+            // The stash pushed above is the newest one.
             await _gitStashService.ApplyStashAsync(
                 SelectedWorktreePath!,
-                popMessage,
+                "stash@{0}",
                 toPop: true);
 
             await RefreshStatusAsync(); // Reload
