@@ -28,7 +28,7 @@ public partial class Sidebar
 
         var revealItem = new MenuItem();
         revealItem.Bind(MenuItem.HeaderProperty, SidebarBinding("RevealInFileManagerLabel"));
-        revealItem.Bind(MenuItem.CommandProperty, SidebarBinding("OpenSessionCommand"));
+        revealItem.Bind(MenuItem.CommandProperty, SidebarBinding("RevealInFileManagerCommand"));
         revealItem.Bind(MenuItem.CommandParameterProperty, new ReflectionBinding());
 
         header.ContextFlyout = new MenuFlyout
