@@ -62,16 +62,7 @@ public sealed class McpServersScreenTests : IDisposable
         await File.WriteAllTextAsync(Path.Combine(home, ".claude.json"), """
             {"mcpServers": {"files": {"type": "stdio", "command": "npx", "args": ["-y", "files-mcp"]}}}
             """);
-        var env = new McpReaderEnvironment(home, Path.Combine(_root, "managed"), Path.Combine(home, ".codex"),
-            Path.Combine(home, ".config", "opencode"), null);
-        var services = new ServiceCollection()
-            .AddSingleton<IMcpConfigReader>(new McpConfigReader(env, null, null))
-            .BuildServiceProvider();
-
-        var vm = new McpServersViewModel(services.GetRequiredService<IServiceScopeFactory>());
-        await vm.LoadAsync();
-
-        var row = Assert.Single(vm.Items.OfType<McpServerRowViewModel>());
+        var row = Assert.Single(await MachineRowsAsync(home, Path.Combine(_root, "managed")));
         Assert.Equal("Enabled", row.StateText);
         Assert.True(row.IsActive);
     }
@@ -89,6 +80,14 @@ public sealed class McpServersScreenTests : IDisposable
         await File.WriteAllTextAsync(Path.Combine(managed, "managed-mcp.json"), """
             {"mcpServers": {"company": {"type": "stdio", "command": "company-mcp"}}}
             """);
+        var rows = (await MachineRowsAsync(home, managed)).ToDictionary(r => r.Name);
+        Assert.Equal("Enabled", rows["files"].StateText);
+        Assert.Equal("Enabled", rows["company"].StateText);
+    }
+
+    /// <summary>The list's rows with no workspace open, read from the given home and managed folders.</summary>
+    private async Task<List<McpServerRowViewModel>> MachineRowsAsync(string home, string managed)
+    {
         var env = new McpReaderEnvironment(home, managed, Path.Combine(home, ".codex"),
             Path.Combine(home, ".config", "opencode"), null);
         var services = new ServiceCollection()
@@ -97,9 +96,6 @@ public sealed class McpServersScreenTests : IDisposable
 
         var vm = new McpServersViewModel(services.GetRequiredService<IServiceScopeFactory>());
         await vm.LoadAsync();
-
-        var rows = vm.Items.OfType<McpServerRowViewModel>().ToDictionary(r => r.Name);
-        Assert.Equal("Enabled", rows["files"].StateText);
-        Assert.Equal("Enabled", rows["company"].StateText);
+        return vm.Items.OfType<McpServerRowViewModel>().ToList();
     }
 }
