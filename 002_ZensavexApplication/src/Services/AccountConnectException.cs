@@ -17,7 +17,7 @@ public sealed class AccountConnectException : InvalidOperationException
         string host, Exception innerException)
         : base(MessageFor(failure, provider), innerException)
     {
-        // Failure decides the wording: Unauthorized gets the refused-token text, and every other
+        // Failure decides the wording: Refused gets the refused-token text, and every other
         // value gets the couldn't-reach text.
         Failure = failure;
         Provider = provider;

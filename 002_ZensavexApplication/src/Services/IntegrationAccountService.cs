@@ -24,7 +24,8 @@ public sealed class IntegrationAccountService(
     ICredentialStore credentials,
     ILogger<IntegrationAccountService> logger,
     IJiraDeploymentProbe? jiraProbe = null,
-    ILinkedCredentialResolver? linkedCredentials = null) : IIntegrationAccountService
+    ILinkedCredentialResolver? linkedCredentials = null,
+    IProviderFailureClassifier? failures = null) : IIntegrationAccountService
 {
     internal const string GitHubDefaultBaseUrl = "https://api.github.com";
     internal const string GitLabDefaultBaseUrl = "https://gitlab.com";
@@ -37,6 +38,7 @@ public sealed class IntegrationAccountService(
     private readonly ILogger<IntegrationAccountService> _logger = logger;
     private readonly IJiraDeploymentProbe? _jiraProbe = jiraProbe;
     private readonly ILinkedCredentialResolver? _linked = linkedCredentials;
+    private readonly IProviderFailureClassifier? _failures = failures;
 
     public Task<IntegrationAccountListItem> AddGitHubPatAsync(string personalAccessToken, string? baseUrl, CancellationToken cancellationToken = default)
         => AddWithSecretAsync(ProviderKind.GitHub, personalAccessToken, OrDefault(baseUrl, GitHubDefaultBaseUrl), AuthType.Pat, cancellationToken);
@@ -55,7 +57,7 @@ public sealed class IntegrationAccountService(
         var site = siteUrl.Trim().TrimEnd('/');
         // Jira takes the pair as one composite secret, email:token.
         var credential = $"{email.Trim()}:{apiToken.Trim()}";
-        var user = await ProviderFor(ProviderKind.Jira).VerifyAsync(credential, site, cancellationToken);
+        var user = await VerifyAsync(ProviderKind.Jira, credential, site, cancellationToken);
         return new JiraAccountVerification(site, email.Trim(), credential, user);
     }
 
@@ -76,7 +78,10 @@ public sealed class IntegrationAccountService(
         var secret = account.Provider == ProviderKind.Jira
             ? $"{(jiraEmail ?? throw new ArgumentException("A Jira account needs its email.", nameof(jiraEmail))).Trim()}:{token.Trim()}"
             : token.Trim();
-        var user = await ProviderFor(account.Provider).VerifyAsync(secret, account.BaseUrl, verifyCancellation);
+        var user = await VerifyAsync(account.Provider, secret, account.BaseUrl, verifyCancellation);
+        // A token of another user is refused before anything is written.
+        if (user.ExternalId != account.UserExternalId)
+            throw new AccountMismatchException(account.Provider, account.DisplayName, !string.IsNullOrWhiteSpace(user.DisplayName) ? user.DisplayName! : user.Login);
 
         // A linked account that gets a pasted secret becomes a stored-secret account.
         account.CredentialRef = AccountKey(account.Id);
@@ -97,7 +102,7 @@ public sealed class IntegrationAccountService(
     {
         var resolver = _linked ?? throw new InvalidOperationException("No linked credential source is registered.");
         var credential = await resolver.ResolveAsync(locator, verifyCancellation);
-        var user = await ProviderFor(kind).VerifyAsync(credential.Token, baseUrl, verifyCancellation);
+        var user = await VerifyAsync(kind, credential.Token, baseUrl, verifyCancellation);
         return await SaveAsync(kind, baseUrl, AuthType.Linked, user, secret: null, locator, verifyCancellation);
     }
 
@@ -188,7 +193,7 @@ public sealed class IntegrationAccountService(
     private async Task<IntegrationAccountListItem> AddWithSecretAsync(ProviderKind kind, string secret, string baseUrl, AuthType authType, CancellationToken cancellationToken)
     {
         var trimmed = secret.Trim();
-        var user = await ProviderFor(kind).VerifyAsync(trimmed, baseUrl, cancellationToken);
+        var user = await VerifyAsync(kind, trimmed, baseUrl, cancellationToken);
         return await SaveAsync(kind, baseUrl, authType, user, trimmed, locator: null, cancellationToken);
     }
 
@@ -227,6 +232,27 @@ public sealed class IntegrationAccountService(
         account.Status = IntegrationAccountStatus.Active;
         account.LastVerifiedAt = DateTime.UtcNow;
     }
+
+    /// <summary>
+    /// The provider's check of a secret, with a refused token or a host that could not be reached
+    /// raised as the <see cref="AccountConnectException"/> the settings pages word for the user.
+    /// </summary>
+    private async Task<ProviderUser> VerifyAsync(ProviderKind kind, string secret, string? baseUrl, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await ProviderFor(kind).VerifyAsync(secret, baseUrl, cancellationToken);
+        }
+        catch (Exception failure) when (ConnectFailureOf(failure) is { } reason)
+        {
+            throw new AccountConnectException(reason, kind, HostOf(baseUrl) ?? string.Empty, failure);
+        }
+    }
+
+    private AccountConnectFailure? ConnectFailureOf(Exception failure)
+        => _failures?.Classify(failure)?.Kind == AccountSyncProblemKind.TokenRefused ? AccountConnectFailure.Refused
+           : failure is HttpRequestException { StatusCode: null } ? AccountConnectFailure.Unreachable
+           : null;
 
     private IProvider ProviderFor(ProviderKind kind)
         => _providers.FirstOrDefault(p => p.Kind == kind)

@@ -55,8 +55,36 @@ public sealed class AccountWithTokenTests
         accounts.GitHubBaseUrl = server.BaseUrl;
         await accounts.AddGitHubPatCommand.ExecuteAsync(null);
 
-        Assert.NotNull(accounts.GitHubConnectError);
+        Assert.Equal("GitHub refused this token. Check it, or create a new one.", accounts.GitHubConnectError);
         Assert.Equal("ghp_bad", accounts.GitHubPat);
         Assert.Empty(accounts.GitHub.Accounts);
+    }
+
+    [Fact]
+    public async Task A_replacement_token_of_another_user_is_refused_by_name_and_the_stored_token_kept()
+    {
+        await using var host = await AppCoreHost.StartAsync();
+        var accounts = new IntegrationsSettingsViewModel(host.Scopes);
+        int port;
+        using (var ada = CodeHostStandIn.Start(Data))
+        {
+            accounts.SelectProviderCommand.Execute("github");
+            accounts.GitHubPat = "ghp_ada";
+            accounts.GitHubBaseUrl = ada.BaseUrl;
+            await accounts.AddGitHubPatCommand.ExecuteAsync(null);
+            port = new Uri(ada.BaseUrl).Port;
+        }
+        using var bob = CodeHostStandIn.Start(Data.Replace("\"id\": 42, \"login\": \"ada\", \"name\": \"Ada Lovelace\"", "\"id\": 7, \"login\": \"bob\", \"name\": \"Bob Babbage\""), port);
+
+        var row = Assert.Single(accounts.GitHub.Accounts);
+        row.ReplaceToken = "ghp_bob";
+        await row.SubmitReplaceTokenCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("This token belongs to Bob Babbage, not Ada Lovelace.", row.ReplaceError);
+        using var scope = host.Services.CreateScope();
+        var service = scope.ServiceProvider.GetRequiredService<IIntegrationAccountService>();
+        var saved = Assert.Single(await service.ListAsync());
+        Assert.Equal("Ada Lovelace", saved.DisplayName);
+        Assert.Equal("ghp_ada", await service.GetTokenAsync(saved.Id));
     }
 }
