@@ -2,6 +2,8 @@ using System.Collections.Immutable;
 
 using Zensavex.Application.Dto.Automation.Runs;
 using Zensavex.Application.Services.Automation.Runs;
+using Zensavex.Domain.Dto;
+using Zensavex.Domain.Enums;
 
 namespace Zensavex.Tests.Automation.Runs;
 
@@ -145,6 +147,48 @@ public sealed class ManualRunTests
         Assert.Equal(TimeSpan.FromHours(1), expectation.RemindAt - expectation.RegisteredAt);
     }
 
+    [Fact]
+    public async Task Pr_merge_merges_the_pull_requests_of_a_known_repository_and_passes_over_one_named_only_by_url()
+    {
+        await using var harness = new RunEngineHarness();
+        harness.AddWorkflow("ship", """
+            schemaVersion: 1
+            name: Ship
+            nodes:
+              T1:
+                type: trigger
+                event: zensavex.manual
+                next: X1
+              X1:
+                type: action
+                uses: test.find
+                next: X2
+              X2:
+                type: action
+                uses: pr.merge
+                next: E
+              E:
+                type: end
+                status: completed
+            """);
+        var pullRequests = new MergingPullRequests();
+        await harness.StartAsync(actions: [new FindAction(), new PrMergeAction(pullRequests, null!)]);
+
+        var started = await harness.Host.StartAsync("ship", RunValue.Map(), CancellationToken.None);
+        // The merge is a write, so the project's rules are confirmed first.
+        var asking = await harness.UntilAsync(started.RunId!, r => r.Status == RunStatus.NeedsAnswer);
+        var rule = Assert.Single(asking.PendingQuestions());
+        Assert.Equal("rule", rule.Kind);
+        Assert.Null(await harness.Host.AnswerAsync(rule.Id, new RunAnswer("Confirm", null, "zensavex", "test"), CancellationToken.None));
+        var run = await harness.UntilAsync(started.RunId!, r => r.Executions.Any(e => e.NodeId == "X2" && (e.Status == ExecutionStatus.Succeeded || e.Error is not null)));
+
+        var merge = run.Executions.Last(e => e.NodeId == "X2");
+        Assert.Null(merge.Error);
+        Assert.Equal(ExecutionStatus.Succeeded, merge.Status);
+        Assert.Equal(["7"], pullRequests.Merged);
+        Assert.Equal(RunStatus.Completed, (await harness.FinishedAsync(started.RunId!)).Status);
+    }
+
     /// <summary>An action that says it is big from its second call on.</summary>
     private sealed class GrowAction : IRunAction
     {
@@ -180,5 +224,50 @@ public sealed class ManualRunTests
         }
 
         public Task<RunValue> ProbeAsync(ActionRequest request, CancellationToken ct) => Task.FromResult<RunValue>(RunValue.Null);
+    }
+
+    /// <summary>An action that names two pull requests: one of a repository the run knows, one by its URL alone.</summary>
+    private sealed class FindAction : IRunAction
+    {
+        public string Uses => "test.find";
+
+        public RunActionInfo Info { get; } = new("test.find", "Find", ImmutableArray<string>.Empty);
+
+        public Task<RunValue> ExecuteAsync(ActionRequest request, CancellationToken ct) =>
+            Task.FromResult<RunValue>(RunValue.Map(("pullRequests", RunValue.List([
+                RunValue.Map(("url", RunValue.Of("https://github.com/acme/widgets/pull/7")), ("id", RunValue.Of("7")),
+                    ("repositoryId", RunValue.Of(MergingPullRequests.Repository.ToString()))),
+                RunValue.Map(("url", RunValue.Of("https://github.com/acme/other/pull/3")), ("id", RunValue.Of("3"))),
+            ]))));
+
+        public Task<RunValue> ProbeAsync(ActionRequest request, CancellationToken ct) => Task.FromResult<RunValue>(RunValue.Null);
+    }
+
+    /// <summary>The pull requests of one repository, open until merged.</summary>
+    private sealed class MergingPullRequests : IRunPullRequests
+    {
+        public static readonly Guid Repository = Guid.NewGuid();
+
+        public List<string> Merged { get; } = [];
+
+        public Task<PrDto> GetAsync(Guid repositoryId, string externalId, CancellationToken ct) =>
+            Task.FromResult(new PrDto(ProviderKind.GitHub, externalId, "https://github.com/acme/widgets/pull/" + externalId,
+                "Widgets", "", "1", false, false, "feature", "main", "abc",
+                Merged.Contains(externalId) ? PullRequestState.Merged : PullRequestState.Open, ""));
+
+        public Task MergeAsync(Guid repositoryId, string externalId, PrMergeStrategy strategy, bool deleteSourceBranch, CancellationToken ct)
+        {
+            Assert.Equal(Repository, repositoryId);
+            Merged.Add(externalId);
+            return Task.CompletedTask;
+        }
+
+        public Task<IReadOnlyList<PrCheck>> ChecksAsync(Guid repositoryId, string externalId, string headSha, CancellationToken ct) => throw new NotSupportedException();
+        public Task<IReadOnlyList<PrReviewDto>> ReviewsAsync(Guid repositoryId, string externalId, CancellationToken ct) => throw new NotSupportedException();
+        public Task<IReadOnlyList<PrCommentDto>> CommentsAsync(Guid repositoryId, string externalId, CancellationToken ct) => throw new NotSupportedException();
+        public Task<PrDto> FindForBranchAsync(Guid repositoryId, string branch, CancellationToken ct) => throw new NotSupportedException();
+        public Task<PrWriteResult> OpenAsync(Guid repositoryId, CreatePrRequest request, CancellationToken ct) => throw new NotSupportedException();
+        public Task PushBranchAsync(Guid repositoryId, string worktreePath, string branch) => throw new NotSupportedException();
+        public Task<int?> CommitsAheadAsync(Guid repositoryId, string worktreePath, string branch, string targetBranch, CancellationToken ct) => throw new NotSupportedException();
     }
 }

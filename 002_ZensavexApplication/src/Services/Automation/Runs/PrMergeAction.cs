@@ -121,8 +121,8 @@ public sealed class PrMergeAction(IRunPullRequests pullRequests, IServiceScopeFa
             var name = ActionArgs.Text(request.With, "repository", "project");
             if (name is null)
             {
-                // When several links share this id, the one added last decides the repository.
-                var link = links.LastOrDefault(l => l.Id == id) ?? throw new ArgumentException(
+                // When several links share this id, the one added last with a repository decides it.
+                var link = links.LastOrDefault(l => l.Id == id && l.RepositoryId is not null) ?? throw new ArgumentException(
                     $"“{request.Uses}” cannot tell the repository of pull request {id}: set with.repository.");
                 return [new Target(link.Repository, link.RepositoryId!.Value, id, link.SourceBranch, link.TargetBranch)];
             }
@@ -136,7 +136,8 @@ public sealed class PrMergeAction(IRunPullRequests pullRequests, IServiceScopeFa
             return [new Target(name, repository.Id, id, null, null)];
         }
 
-        var all = links.Where(l => l.Id is not null).ToList();
+        // A link the run holds no repository for (one an agent registered by its URL) is no target.
+        var all = links.Where(l => l.Id is not null && l.RepositoryId is not null).ToList();
         // Open pull requests are preferred. Only when none is open are all linked ones taken, so a
         // closed one throws in ExecuteAsync and a merged one is just reported. For example, three
         // links with one open give one target, and three merged or closed links give all three.
