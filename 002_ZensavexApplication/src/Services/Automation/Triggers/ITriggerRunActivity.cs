@@ -183,13 +183,14 @@ public sealed class TriggerRunActivity : ITriggerRunActivity
     }
 
     var now = _time.GetUtcNow();
-    // Returning null from the updater leaves an already dismissed item as it was, so the result is
-    // false for a second dismiss as well as for an absent delivery.
+    // Returning null from the updater leaves an already dismissed item as it was, and Update then
+    // hands that item back with its earlier time, so the result is false for a second dismiss as
+    // well as for an absent delivery.
     return _obligations.Update(account.Issuer, account.AccountId, deliveryId,
       current => current.InboxDismissedAt is not null
         ? null
         : current with { InboxDismissedAt = now, UpdatedAt = now })
-      is not null;
+      ?.InboxDismissedAt == now;
   }
 
   /// <inheritdoc />
